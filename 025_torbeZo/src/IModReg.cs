@@ -1,0 +1,21 @@
+using RepCommon.Constantes;
+using RepGestionBase;
+using RepGestionBase.Replication;
+using RepGestionSQL.Connections.Struct;
+using RepMetier;
+using TemplateObjet.Tools;
+using TemplateObjet;
+using RepCommon;
+
+namespace torbeZo
+{
+    public interface IModReg
+    {
+        /// <summary>
+        /// Rg as exposed by the implementation.
+        /// </summary>
+        decimal Rg { get; set; }
+        TypeQuarantaine Quarantaine { get; set; }
+        Instruction Instruction { get; }
+    }
+}

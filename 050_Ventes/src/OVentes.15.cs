@@ -1,0 +1,13 @@
+using AvSaisie;
+using AvSaisie.Lieur;
+
+namespace Ventes
+{
+	#region OVente
+
+    public partial class OVentes : AvSaisie.Lieur.IOVentes
+	{
+    }
+
+    #endregion
+}
