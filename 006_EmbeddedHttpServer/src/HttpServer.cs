@@ -25,6 +25,10 @@ namespace EmbeddedHttpServer
     public class HttpServer : IDisposable
     {
         /// <summary>
+        /// Le journal du serveur, repris par le gestionnaire UPnP
+        /// </summary>
+        public logger.ULog Logs = logger.ULog.AppLog;
+        /// <summary>
         /// Finds the session of each request. Null keeps no session.
         /// </summary>
         public IVirtualSessionsManager SessionsManager;
@@ -105,6 +109,7 @@ namespace EmbeddedHttpServer
                 }
                 catch (Exception ex)
                 {
+                    Logs.Warning(ex, "Impossible d'écouter sur {0}", directive);
                     lastError = ex;
                     continue;
                 }
@@ -295,8 +300,9 @@ namespace EmbeddedHttpServer
             {
                 mapping.Handler(request, response);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logs.Warning(ex, "Erreur du traitement de {0} {1}", request.Method, request.RawUrl);
                 response.StatusCode = 500;
                 response.OutputStream = new MemoryStream();
             }
