@@ -46,7 +46,7 @@ namespace ImpressionDirect.Afficheur
 
         public bool IsOpen()
         {
-            return Port.IsOpen;
+            return PortImpression.IsOpen;
         }
 
         public void CursorOff()

@@ -344,7 +344,7 @@ namespace ImpressionDirect.Ticket
                 // FinChaine marker. For example, "12345" becomes "0000000000012345".
                 this.Write(ParamIDirect.OptionIDirect.BCCodeBarreCheque,
                                     Bon.Code.Code.Trim().PadLeft(13, '0') + CodePos.FinChaine[0],
-                                    CodePos.CodeBarres);
+                                    new object[] { CodePos.CodeBarres });
 
                 this.Write(ParamIDirect.OptionIDirect.BCCodeCheque,
                                     Bon.Code.Code,
@@ -366,7 +366,7 @@ namespace ImpressionDirect.Ticket
 
                     this.Write(ParamIDirect.OptionIDirect.BCCodeBarreClient,
                                         Membre.Cartes[0].CodeCartes[0].Code.Code.Trim().PadLeft(13, '0') + CodePos.FinChaine[0],
-                                        CodePos.CodeBarres);
+                                        new object[] { CodePos.CodeBarres });
                 }
 
                 this.Write(ParamIDirect.OptionIDirect.BCDateCreation,
