@@ -67,14 +67,6 @@ namespace EmbeddedHttpServer
             return result;
         }
 
-        public void Unmap(Mapping mapping)
-        {
-            lock (_Mappings)
-            {
-                _Mappings.Remove(mapping);
-            }
-        }
-
         /// <summary>
         /// Démarre l'écoute sur une liste "any, lan, 127.0.0.1, https://host:443/..." (voir ListenAddressDirective)
         /// </summary>
