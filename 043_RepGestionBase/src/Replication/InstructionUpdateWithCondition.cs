@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+
+namespace RepGestionBase.Replication
+{
+    /// <summary>
+    /// UPDATE des lignes répondant à une condition SQL dont {0}, {1}... sont les valeurs des champs Conditions
+    /// (passées en paramètres). Ne toucher aucune ligne est un échec (sauf Erreur faux).
+    /// </summary>
+    public class InstructionUpdateWithCondition : Instruction
+    {
+        public string Where;
+        public Field[] Conditions;
+
+        public InstructionUpdateWithCondition(string Table, IEnumerable<Field> Fields, string Where, params Field[] Conditions)
+            : base(Table, Fields)
+        {
+            this.Where = Where;
+            this.Conditions = Conditions ?? new Field[0];
+        }
+
+        public InstructionUpdateWithCondition(string Table, Field Field, string Where, params Field[] Conditions)
+            : this(Table, new[] { Field }, Where, Conditions)
+        {
+        }
+
+        protected override bool ZeroEstErreur
+        {
+            get { return true; }
+        }
+
+        protected override int Ecrire(ContexteApplication Contexte)
+        {
+            Contexte.Commande();
+            List<string> Sets = new List<string>();
+            foreach (Field F in Fields) Sets.Add(F.UpdateSQL(Contexte));
+            return Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2}", _Table, string.Join(", ", Sets), Condition(Contexte, Where, Conditions)));
+        }
+    }
+}

@@ -1,0 +1,29 @@
+namespace RepGestionBase.Replication
+{
+    /// <summary>
+    /// Champ valant la clé de la ligne repérée par un MagicNumber quand cette ligne a été insérée dans le lot,
+    /// sinon la valeur donnée (une valeur vide vaut alors NULL).
+    /// </summary>
+    public class MagicField : Field
+    {
+        private readonly MagicNumber _Magic;
+
+        public MagicField(string Name, object Value, MagicNumber Magic = null)
+            : base(Name, Value)
+        {
+            _Magic = Magic;
+        }
+
+        public MagicNumber GetMagicNumber()
+        {
+            return _Magic;
+        }
+
+        public override object GetValue(ContexteApplication Contexte)
+        {
+            string Cle;
+            if (_Magic != null && Contexte != null && Contexte.Magics.TryGetValue(_Magic.Magic, out Cle)) return Cle;
+            return (Value is string && (string)Value == "") ? null : Value;
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Data;
+using RepCommon.Constantes;
+using TemplateObjet;
+
+namespace RepGestionBase.Replication
+{
+    /// <summary>
+    /// Un travail du réplicateur : un lot d'instructions, les magasins concernés et sa priorité.
+    /// TraitementOperation l'applique en base en une transaction : tout ou rien.
+    /// </summary>
+    public class Operation
+    {
+        public Instructions Instructions = new Instructions();
+        public string[] No_Magasins = new string[0];
+        public RepPriorities Priority = RepPriorities.Normal;
+        public int NombreJours;
+
+        /// <summary>
+        /// Applique le lot sur SqlConnection (à défaut, une connexion du pool du réplicateur de Environment) et
+        /// rend les clés reçues par les insertions. Hors transaction, le lot a la sienne, annulée en cas d'échec ;
+        /// dans une transaction déjà ouverte, l'échec est laissé à celle-ci.
+        /// </summary>
+        public NoReturns TraitementOperation(ProgressTraitment Traitment, RepEnvironment Environment, IDbConnection SqlConnection)
+        {
+            bool Pris = SqlConnection == null;
+            if (Pris) SqlConnection = Environment.Daemon.SqlPool.GetConnection(Traitment);
+            try
+            {
+                IDbTransaction Transaction = null;
+                try { Transaction = SqlConnection.BeginTransaction(); }
+                catch (InvalidOperationException) { }
+                try
+                {
+                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection);
+                    Contexte.Appliquer(Instructions, null);
+                    if (Transaction != null) Transaction.Commit();
+                    return Contexte.NoReturns;
+                }
+                catch
+                {
+                    if (Transaction != null) Transaction.Rollback();
+                    throw;
+                }
+            }
+            finally
+            {
+                if (Pris) Environment.Daemon.SqlPool.Delock(SqlConnection);
+            }
+        }
+    }
+}

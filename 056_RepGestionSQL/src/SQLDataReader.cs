@@ -1,0 +1,69 @@
+using System;
+using System.Data;
+using System.Globalization;
+
+namespace RepGestionSQL
+{
+    /// <summary>
+    /// Lecteur remis aux traitements : les Get* convertissent la valeur de la colonne au type demandé
+    /// (GetString d'un entier rend son texte, GetString d'un NULL rend null).
+    /// </summary>
+    public class SQLDataReader : IDataReader
+    {
+        private readonly IDataReader _Reader;
+
+        public SQLDataReader(IDataReader Reader)
+        {
+            _Reader = Reader;
+        }
+
+        private object _Valeur(int i)
+        {
+            object v = _Reader.GetValue(i);
+            if (v == DBNull.Value) throw new InvalidCastException(string.Format("La colonne {0} ({1}) est NULL", i, _Reader.GetName(i)));
+            return v;
+        }
+
+        public string GetString(int i)
+        {
+            object v = _Reader.GetValue(i);
+            if (v == DBNull.Value) return null;
+            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        public bool GetBoolean(int i) { object v = _Valeur(i); return v is string ? ((string)v == "1" || ((string)v).StartsWith("t", StringComparison.OrdinalIgnoreCase)) : Convert.ToBoolean(v, CultureInfo.InvariantCulture); }
+        public byte GetByte(int i) { return Convert.ToByte(_Valeur(i), CultureInfo.InvariantCulture); }
+        public char GetChar(int i) { return Convert.ToChar(_Valeur(i), CultureInfo.InvariantCulture); }
+        public short GetInt16(int i) { return Convert.ToInt16(_Valeur(i), CultureInfo.InvariantCulture); }
+        public int GetInt32(int i) { return Convert.ToInt32(_Valeur(i), CultureInfo.InvariantCulture); }
+        public long GetInt64(int i) { return Convert.ToInt64(_Valeur(i), CultureInfo.InvariantCulture); }
+        public float GetFloat(int i) { return Convert.ToSingle(_Valeur(i), CultureInfo.InvariantCulture); }
+        public double GetDouble(int i) { return Convert.ToDouble(_Valeur(i), CultureInfo.InvariantCulture); }
+        public decimal GetDecimal(int i) { return Convert.ToDecimal(_Valeur(i), CultureInfo.InvariantCulture); }
+        public DateTime GetDateTime(int i) { return Convert.ToDateTime(_Valeur(i), CultureInfo.InvariantCulture); }
+        public Guid GetGuid(int i) { object v = _Valeur(i); return v is Guid ? (Guid)v : new Guid(Convert.ToString(v)); }
+
+        public object GetValue(int i) { return _Reader.GetValue(i); }
+        public int GetValues(object[] values) { return _Reader.GetValues(values); }
+        public bool IsDBNull(int i) { return _Reader.IsDBNull(i); }
+        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length) { return _Reader.GetBytes(i, fieldOffset, buffer, bufferoffset, length); }
+        public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length) { return _Reader.GetChars(i, fieldoffset, buffer, bufferoffset, length); }
+        public IDataReader GetData(int i) { return _Reader.GetData(i); }
+        public string GetDataTypeName(int i) { return _Reader.GetDataTypeName(i); }
+        public Type GetFieldType(int i) { return _Reader.GetFieldType(i); }
+        public string GetName(int i) { return _Reader.GetName(i); }
+        public int GetOrdinal(string name) { return _Reader.GetOrdinal(name); }
+        public int FieldCount { get { return _Reader.FieldCount; } }
+        public object this[int i] { get { return _Reader[i]; } }
+        public object this[string name] { get { return _Reader[name]; } }
+        public int Depth { get { return _Reader.Depth; } }
+        public bool IsClosed { get { return _Reader.IsClosed; } }
+        public int RecordsAffected { get { return _Reader.RecordsAffected; } }
+        public bool Read() { return _Reader.Read(); }
+        public bool NextResult() { return _Reader.NextResult(); }
+        public DataTable GetSchemaTable() { return _Reader.GetSchemaTable(); }
+        public void Close() { _Reader.Close(); }
+        public void Dispose() { _Reader.Dispose(); }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using global::RepGestionBase;
+using global::RepGestionBase.Replication;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using TemplateObjet;
+using Xunit;
+
+namespace Magasin.Tests.RepGestionBase
+{
+    public class ReplicationTests
+    {
+        private const string Schema =
+            "CREATE TABLE entmvt (no_entmvt bigserial PRIMARY KEY, no_collection bigint, code_ent int, libelle varchar(40), nblignes int);" +
+            "CREATE TABLE ligmvt (no_ligmvt bigserial PRIMARY KEY, no_entmvt bigint NOT NULL REFERENCES entmvt, code_ligne int, qte int);" +
+            "CREATE TABLE article (no_article bigserial PRIMARY KEY, pva numeric(12,2));";
+
+        private static RepEnvironment Environnement(BaseDeTest b)
+        {
+            return new RepEnvironment(new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString)), "1");
+        }
+
+        [Fact]
+        public void Lot_DevientSQLEtSApplique()
+        {
+            using (var b = new BaseDeTest(Schema + "INSERT INTO entmvt (no_collection, code_ent) VALUES (7, 4);"))
+            {
+                var entete = new InstructionInsert("entmvt", new[] { new Field("no_collection", "7"), new Field("libelle", "Réception"), new Field("nblignes", 0) },
+                    new AutoCode("code_ent", "no_collection"));
+                for (int i = 1; i <= 2; i++)
+                {
+                    // Les lignes ne portent pas no_entmvt : elles la reçoivent de leur entête.
+                    entete.Instructions.Add(new InstructionInsert("ligmvt", new Field[] { new Field("qte", i * 10) }, new AutoCode("code_ligne", "no_entmvt")));
+                    entete.Instructions.Add(new InsUpdateMagic("entmvt", new UField("nblignes", 1, "+", "0"), entete.MagicNumber));
+                }
+                // Article absent : sans Erreur, l'échec n'arrête pas le lot.
+                var prix = new InstructionUpdate("article", new[] { new Field("pva", 9.5m) }, "999") { Erreur = false };
+                var op = new Operation();
+                op.Instructions.Add(new Instructions { entete, prix });
+
+                NoReturns retour = op.TraitementOperation(new ProgressTraitment(null, "test"), Environnement(b), null);
+
+                string no_entmvt = retour.ReturnNo_Interne("entmvt");
+                Assert.Equal(Convert.ToInt64(b.Scalaire("SELECT max(no_entmvt) FROM entmvt")).ToString(), no_entmvt);
+                Assert.Equal(2, retour.ReturnNo_Internes("ligmvt").Count);
+                Assert.Equal("5|Réception|2", b.Scalaire("SELECT code_ent || '|' || libelle || '|' || nblignes FROM entmvt WHERE no_entmvt = " + no_entmvt));
+                Assert.Equal("1:10,2:20", b.Scalaire("SELECT string_agg(code_ligne || ':' || qte, ',' ORDER BY code_ligne) FROM ligmvt WHERE no_entmvt = " + no_entmvt));
+            }
+        }
+
+        [Fact]
+        public void EchecDUneInstruction_AnnuleToutLeLot()
+        {
+            using (var b = new BaseDeTest(Schema))
+            {
+                var op = new Operation();
+                op.Instructions.Add(new InstructionInsert("entmvt", new Field("libelle", "A")));
+                op.Instructions.Add(new InstructionUpdateWithCondition("article", new[] { new Field("pva", 1) }, "no_article = '{0}'", new Field("no_article", "42")));
+
+                Assert.Throws<RepException>(() => op.TraitementOperation(new ProgressTraitment(null, "test"), Environnement(b), null));
+                Assert.Equal(0L, Convert.ToInt64(b.Scalaire("SELECT count(*) FROM entmvt")));
+            }
+        }
+    }
+}
