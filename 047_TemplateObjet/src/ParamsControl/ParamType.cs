@@ -48,6 +48,14 @@ namespace TemplateObjet.ParamsControl
         TypePortEltron,
         CustomReport,
         TypePortTiroir,
-        Decimal6
+        Decimal6,
+        CString,
+        ttStringComboText,
+        Custom,
+        StringML,
+        // Autres noms donnés par les appelants
+        Int = Integer,
+        ttInteger = Integer,
+        String = Text
     }
 }
