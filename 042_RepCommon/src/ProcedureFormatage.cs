@@ -5,7 +5,6 @@ using LoadResources;
 using TemplateObjet;
 using TemplateObjet.API;
 using TemplateObjet.ParamsControl;
-using TemplateObjet.Objet;
 using System.Collections.Generic;
 using System.Globalization;
 using RepCommon.Formats;

@@ -50,6 +50,18 @@ namespace TemplateObjet.API
             return string.Join(" ", Textes.Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()));
         }
 
+        /// <summary>
+        /// Ajoute Texte (sans ses blancs) à Sb, précédé d'un espace si Sb n'est pas vide ni en fin de
+        /// ligne. Un texte vide laisse Sb tel quel (null reste null).
+        /// </summary>
+        public static StringBuilder SansChaineVide(StringBuilder Sb, string Texte)
+        {
+            if (string.IsNullOrWhiteSpace(Texte)) return Sb;
+            if (Sb == null) Sb = new StringBuilder();
+            else if (Sb.Length > 0 && Sb[Sb.Length - 1] != '\n') Sb.Append(' ');
+            return Sb.Append(Texte.Trim());
+        }
+
         /// <summary>Texte sur Largeur caractères, calé à gauche (coupé s'il est trop long).</summary>
         public static string PadRight(string Texte, int Largeur)
         {

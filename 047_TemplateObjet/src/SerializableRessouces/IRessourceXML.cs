@@ -3,9 +3,7 @@ namespace TemplateObjet.SerializableRessouces
     #region Using Directives
 
     using System.Windows.Forms;
-    using Objets.SuperForm;
     using System.Xml.Serialization;
-    using Logger;
 
     #endregion
 
