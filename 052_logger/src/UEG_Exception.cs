@@ -26,3 +26,13 @@ namespace logger
         }
     }
 }
+
+namespace logger
+{
+    /// <summary>Erreur codée d'un périphérique d'impression (port ou imprimante mal réglés).</summary>
+    [System.Serializable]
+    public class FENBEZO_Exception : UEG_Exception
+    {
+        public FENBEZO_Exception(int IdErr, params object[] Args) : base(IdErr, Args) { }
+    }
+}

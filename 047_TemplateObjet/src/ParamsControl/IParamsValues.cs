@@ -26,6 +26,8 @@ namespace TemplateObjet.ParamsControl
         string XmlFilter { get; }
         /// <summary>Les ventes antérieures à cette date ne sont plus modifiables.</summary>
         DateTime LimitDateVte { get; }
+        /// <summary>La licence de la session (posée à la connexion).</summary>
+        global::IOLicence.IOLicence Licence { get; }
 
         ParamsComportement Comportement { get; }
         ParamsComportement LocalComportement { get; }

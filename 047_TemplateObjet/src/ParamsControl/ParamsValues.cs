@@ -31,6 +31,7 @@ namespace TemplateObjet.ParamsControl
         public string No_Magasin { get; set; } = "";
         public CultureInfo ProfilCulture { get; set; } = LoadResources.LoadPack.CurrentCulture;
         public bool Drafting { get; set; }
+        public global::IOLicence.IOLicence Licence { get; set; }
         public string XmlFilter { get { return GetString("XmlFilter"); } }
         public DateTime LimitDateVte { get { return GetDateTime("LimitDateVte"); } }
 
