@@ -8,9 +8,9 @@ namespace TemplateObjet
     /// <summary>
     /// Copie profonde d'un objet : champs copiés un à un, objets et tableaux référencés copiés à
     /// leur tour (une référence partagée reste partagée dans la copie). Les textes, types simples
-    /// et délégués ne sont pas copiés.
+    /// et délégués ne sont pas copiés. Sert aussi de base aux objets de réglages.
     /// </summary>
-    public static class AutoObject
+    public class AutoObject
     {
         public static T StaticClone<T>(T Source)
         {
