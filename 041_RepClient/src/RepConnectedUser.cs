@@ -1,11 +1,13 @@
 using System;
+using TemplateObjet;
 
 namespace RepClient
 {
 	/// <summary>
 	/// L'utilisateur identifié sur le service (réponse à « userinfos »)
 	/// </summary>
-	public class RepConnectedUser
+	[Serializable]
+	public class RepConnectedUser : SerializableXml<RepConnectedUser>
 	{
 		public string Login = "";
 		public int No_Profil = 0;

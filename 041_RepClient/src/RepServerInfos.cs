@@ -1,11 +1,13 @@
 using System;
+using TemplateObjet;
 
 namespace RepClient
 {
 	/// <summary>
 	/// Informations d'identification du service connecté (réponse à « serverinfos »)
 	/// </summary>
-	public class RepServerInfos
+	[Serializable]
+	public class RepServerInfos : SerializableXml<RepServerInfos>
 	{
 		public string HostName = "";
 		public string AliasName = "";

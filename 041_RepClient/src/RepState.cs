@@ -1,11 +1,13 @@
 using System;
+using TemplateObjet;
 
 namespace RepClient
 {
 	/// <summary>
 	/// L'état du service de réplication (notification REPSTAT)
 	/// </summary>
-	public class RepState
+	[Serializable]
+	public class RepState : SerializableXml<RepState>
 	{
 		/// <summary>
 		/// Identité d'un réplicateur : hôte, port d'écoute et numéro unique

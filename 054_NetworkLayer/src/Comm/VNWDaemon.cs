@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using RepClient.RepMessaging;
+using TemplateObjet;
 
 namespace NetworkLayer.Comm
 {
@@ -157,9 +158,10 @@ namespace NetworkLayer.Comm
 		/// <summary>
 		/// Prévient les clients puis arrête le service dans Seconds secondes
 		/// </summary>
-		public void PlanifyClose(int Seconds)
+		public virtual void PlanifyClose(ProgressTraitment Traitment, int Seconds)
 		{
 			if (Seconds < 0) Seconds = 0;
+			if (Traitment != null) Traitment.Logs.Info("Arrêt du service planifié dans {0} seconde(s)", Seconds);
 			Broadcast("PLANIFIED_CLOSE", Seconds.ToString());
 			Timer Old = _CloseTimer;
 			_CloseTimer = new Timer(delegate (object State) { Stop(); }, null, Seconds * 1000, Timeout.Infinite);
