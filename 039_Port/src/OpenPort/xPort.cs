@@ -19,7 +19,9 @@ namespace Port.OpenPort
         }
 
         readonly string _Chemin;
-        FileStream _Flux;
+        // Hors Windows, un flux pour écrire et un pour lire : un même FileStream de mono relirait
+        // ce qu'il vient d'écrire dans son tampon.
+        FileStream _Flux, _FluxLecture;
         IAsyncResult _LectureEnCours;
         readonly byte[] _Octet = new byte[1];
 
@@ -51,7 +53,7 @@ namespace Port.OpenPort
         static extern SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode,
             IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
-        static FileStream Ouvre(string Chemin)
+        static FileStream Ouvre(string Chemin, FileAccess Acces = FileAccess.ReadWrite)
         {
             string chemin = CheminReel(Chemin);
             if (IsWindows)
@@ -61,7 +63,7 @@ namespace Port.OpenPort
                     throw new IOException("Impossible d'ouvrir le port " + Chemin, Marshal.GetHRForLastWin32Error());
                 return new FileStream(h, FileAccess.ReadWrite, 1, true);
             }
-            return new FileStream(chemin, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            return new FileStream(chemin, FileMode.Open, Acces, FileShare.ReadWrite, 1);
         }
 
         /// <summary>
@@ -87,7 +89,10 @@ namespace Port.OpenPort
         public void Open()
         {
             if (_Flux == null)
-                _Flux = Ouvre(_Chemin);
+            {
+                _Flux = Ouvre(_Chemin, IsWindows ? FileAccess.ReadWrite : FileAccess.Write);
+                _FluxLecture = IsWindows ? _Flux : Ouvre(_Chemin, FileAccess.Read);
+            }
         }
 
         public void Close()
@@ -96,7 +101,9 @@ namespace Port.OpenPort
             {
                 _Flux.Flush();
                 _Flux.Dispose();
+                _FluxLecture.Dispose();
                 _Flux = null;
+                _FluxLecture = null;
                 _LectureEnCours = null;
             }
         }
@@ -123,10 +130,10 @@ namespace Port.OpenPort
         public int ReadByte(int TimeOut)
         {
             if (_LectureEnCours == null)
-                _LectureEnCours = _Flux.BeginRead(_Octet, 0, 1, null, null);
+                _LectureEnCours = _FluxLecture.BeginRead(_Octet, 0, 1, null, null);
             if (!_LectureEnCours.AsyncWaitHandle.WaitOne(TimeOut))
                 return -1;
-            int n = _Flux.EndRead(_LectureEnCours);
+            int n = _FluxLecture.EndRead(_LectureEnCours);
             _LectureEnCours = null;
             return n == 1 ? _Octet[0] : -1;
         }
