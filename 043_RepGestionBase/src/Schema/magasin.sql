@@ -40,6 +40,7 @@ CREATE TABLE IF NOT EXISTS entrecbar (no_entrecbar bigserial PRIMARY KEY, coef_p
 CREATE TABLE IF NOT EXISTS entremisebanque (no_entremisebanque bigserial PRIMARY KEY, date timestamp);
 CREATE TABLE IF NOT EXISTS enttrabar (no_enttrabar bigserial PRIMARY KEY, coef_pa numeric, libelle text, no_collection bigint, date timestamp, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS entvte (no_entvte bigserial PRIMARY KEY, caisse smallint, cloture boolean, compta boolean, controle text, date_vte date, findejournee boolean, libelle text, n_detail integer, n_maj integer, no_magasin bigint, quarantaine integer, fondcaisse numeric);
+CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS facture (no_facture bigserial PRIMARY KEY, annee text, codefacture bigint, datecreation timestamp, dateimpression timestamp, no_familleclient bigint, no_magasin bigint, no_magasine bigint, no_membre bigint, no_societe bigint, no_societee bigint, nolien bigint, t_annulation boolean, t_nolien bigint);
 CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon bigint);
 CREATE TABLE IF NOT EXISTS familleclient (no_familleclient bigserial PRIMARY KEY, date_create timestamp, flag integer, no_adresses bigint, no_magasin bigint, no_secteurcom bigint, quarantaine integer, t_lastmaj timestamp, t_totalacompte numeric, t_totalarrhes numeric, t_totalavoir numeric, t_totalboncad numeric, t_totalchcad numeric, t_totalcredit numeric);
@@ -63,7 +64,7 @@ CREATE TABLE IF NOT EXISTS lienligmvtcritmod (no_critmod bigint, no_ligmulti big
 CREATE TABLE IF NOT EXISTS lienrecbar (no_entcde bigint, no_entrecbar bigint);
 CREATE TABLE IF NOT EXISTS ligcde (no_ligcde bigserial PRIMARY KEY, code_ligne bigint, date_liv timestamp, ligmulti bigint, no_critmod bigint, no_entcde bigint);
 CREATE TABLE IF NOT EXISTS ligmvt (no_ligmvt bigserial PRIMARY KEY, code_ligne bigint, ligmulti bigint, no_critmod bigint, no_entmvt bigint, no_ligcde bigint, no_magasin bigint);
-CREATE TABLE IF NOT EXISTS ligvte (no_ligvte bigserial PRIMARY KEY, annulation boolean, code_postal varchar, flag integer, libelle varchar, maj integer, majcarte boolean, montantcadeaux numeric, n_article integer, n_debit bigint, n_passage integer, n_point integer, no_carte bigint, no_critmod bigint, no_entvte bigint, no_vendeur bigint, point integer, typevente integer, vente numeric, fidelite integer);
+CREATE TABLE IF NOT EXISTS ligvte (no_ligvte bigserial PRIMARY KEY, annulation boolean, code_postal varchar, flag integer, libelle varchar, maj integer, majcarte boolean, montantcadeaux numeric, n_article integer, n_debit bigint, n_passage integer, n_point integer, no_carte bigint, no_critmod bigint, no_entvte bigint, no_vendeur bigint, point integer, typevente integer, vente numeric, fidelite integer, no_vente bigint, code text, quantite integer);
 CREATE TABLE IF NOT EXISTS ligvtecdecli (no_ligvte bigint, no_si_entcdecli bigint);
 CREATE TABLE IF NOT EXISTS ligvtefacture (no_facture bigint, no_ligvte bigint);
 CREATE TABLE IF NOT EXISTS liste_grille_qte (no_liste_grille_qte bigserial PRIMARY KEY, no_grille_qte bigint, ordre integer, qt_liv integer);
@@ -79,11 +80,11 @@ CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto big
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_externe text);
-CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, code_modele text, crit1 text, crit2 text, crit3 text, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, libelle text, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, no_modele bigint, no_mvtmagasin bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
+CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 text, aa2 text, aa3 text, chef boolean, cle text, code_modele text, crit1 text, crit2 text, crit3 text, flag integer, ident text, jj1 text, jj2 text, jj3 text, libelle text, mail text, memo text, mm1 text, mm2 text, mm3 text, motdepasse text, no_familleclient bigint, no_modele bigint, no_mvtmagasin bigint, nom text, prenom text, quarantaine integer, sexe text, t_lastmaj timestamp, tel1 text, tel2 text);
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_categorie bigint, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint);
 CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, code_magasin text, date_dif timestamp, no_bon bigint, no_double_monnaie bigint, no_ligvte bigint, no_magasin bigint, no_monnaies bigint, no_reglement bigint, no_societe bigint, quarantaine integer, rg numeric, valeurdevise numeric);
-CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int varchar, flag bigint, nom varchar, symbole varchar);
+CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int varchar, flag bigint, nom varchar, symbole varchar, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtcode (code text, maj integer, no_entmvtbar bigint, qte_m integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtdet (no_mvtdet bigserial PRIMARY KEY, manuel integer, no_article bigint, no_mvtlig bigint, paht numeric, pcf numeric, pvht numeric, pvttc numeric, qt_a integer, qt_cde integer, qt_mvt integer, qt_mvtcde integer, t_sens integer, t_taxe1 numeric, t_taxe2 numeric, tarification integer);
 CREATE TABLE IF NOT EXISTS mvtent (no_mvtent bigserial PRIMARY KEY, code_ent bigint, date_ent date, libelle text, no_collection bigint, no_familleclient bigint, no_membre bigint, politiqueprixboutique integer, politiqueprixcession integer);
@@ -104,7 +105,7 @@ CREATE TABLE IF NOT EXISTS params_base (params_key text, params_value text);
 CREATE TABLE IF NOT EXISTS params_magasin (no_magasin bigint, params_key text, params_value text);
 CREATE TABLE IF NOT EXISTS parites (no_parites bigserial PRIMARY KEY, date_debut timestamp, date_fin timestamp, date_validite timestamp, flag bigint, no_monnaies bigint, parite numeric);
 CREATE TABLE IF NOT EXISTS pays (no_pays bigserial PRIMARY KEY, codeiso text, pays varchar, province varchar);
-CREATE TABLE IF NOT EXISTS photo (no_photo bigserial PRIMARY KEY, data bytea, md5 text, size integer);
+CREATE TABLE IF NOT EXISTS photo (no_photo bigserial PRIMARY KEY, data text, md5 text, size integer);
 CREATE TABLE IF NOT EXISTS piece_jointe (no_piece_jointe bigserial PRIMARY KEY, total_block integer);
 CREATE TABLE IF NOT EXISTS piece_jointe_data (no_piece_jointe bigint, ordre integer);
 CREATE TABLE IF NOT EXISTS planguelte (no_planguelte bigserial PRIMARY KEY, datefin timestamp);
@@ -115,7 +116,7 @@ CREATE TABLE IF NOT EXISTS promounite (no_promounite bigserial PRIMARY KEY, filt
 CREATE TABLE IF NOT EXISTS re_client (no_membre bigint, champ text);
 CREATE TABLE IF NOT EXISTS re_critmod (no_critmod bigint, champ text);
 CREATE TABLE IF NOT EXISTS reccode (no_reccode bigserial PRIMARY KEY, code text, maj integer, no_entrecbar bigint, pa numeric, pv numeric, qte_d integer, qte_m integer, quarantaine integer);
-CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg integer);
+CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
 CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar);
@@ -137,7 +138,7 @@ CREATE TABLE IF NOT EXISTS si_rayon (no_rayon bigint, no_si_site bigint, smart_u
 CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text);
 CREATE TABLE IF NOT EXISTS si_sous_famille (no_si_site bigint, no_sous_famille bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque integer, quarantaine integer, siret text, tel1 text, ville text);
+CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque text, quarantaine integer, siret text, tel1 text, ville text);
 CREATE TABLE IF NOT EXISTS soldeentete (no_soldeentete bigserial PRIMARY KEY, code text, internet boolean, quarantaine integer, t_lastmodif timestamp, promo boolean DEFAULT false);
 CREATE TABLE IF NOT EXISTS soldemagasin (no_soldemagasin bigserial PRIMARY KEY, date1 timestamp, date2 timestamp, date3 timestamp, date4 timestamp, date5 timestamp, date6 timestamp, date_fin timestamp, no_soldeentete bigint, quarantaine integer, t_lastmodif timestamp, no_magasin bigint, maj integer);
 CREATE TABLE IF NOT EXISTS soldeprix (no_soldeprix bigserial PRIMARY KEY, no_article bigint, no_soldemagasin bigint, p1 numeric, p2 numeric, p3 numeric, p4 numeric, p5 numeric, p6 numeric, pvs numeric, quarantaine integer, t_lastmodif timestamp);
