@@ -664,7 +664,7 @@ namespace update
                                 psi.Arguments = String.Format("\"conf={0}\"", Params.ConfFile);
 
                             Logs(String.Format("Lancement «{0}»...", psi.FileName));
-                            Process.Start(psi);
+                            _StartProcess(psi);
                             break;
                         case UpdateParams.ExecutingMethod.Service:
                             try
@@ -703,7 +703,7 @@ namespace update
                     // removed. The next run treats its own first entry as its staging folder.
                     try { psi.Arguments = "argfile \"" + Params.SaveIntoArgsFile() + "\""; }
                     catch (Exception e) { throw new Exception("Erreur à la compilation des paramètres de mise à jour", e); }
-                    Process.Start(psi);
+                    _StartProcess(psi);
                 }
 
             }
@@ -728,6 +728,20 @@ namespace update
 
             // This is not reached when the catch block returns, so a failure keeps the code -1.
             StopUpdate(0);
+        }
+
+        /// <summary>
+        /// Sous Unix le nom du programme est préfixé de "mono " : mono est alors lancé avec le
+        /// programme en premier argument.
+        /// </summary>
+        private static void _StartProcess(ProcessStartInfo psi)
+        {
+            if (psi.FileName.StartsWith("mono "))
+            {
+                psi.Arguments = "\"" + psi.FileName.Substring(5) + "\" " + psi.Arguments;
+                psi.FileName = "mono";
+            }
+            Process.Start(psi);
         }
 
         private static void SuppressionFile()
