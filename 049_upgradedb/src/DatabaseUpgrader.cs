@@ -31,7 +31,7 @@ namespace upgrade_db
 
             UpgradeParams UpgradeParams = new UpgradeParams();
 
-            List<string> SqlBaseDirs = _DetectPgSql();
+            List<string> SqlBaseDirs = UpgradeArgs.PgPath != "" ? new List<string> { UpgradeArgs.PgPath } : _DetectPgSql();
             Dictionary<string, Version> Installations = new Dictionary<string, Version>(SqlBaseDirs.Count);
             foreach (String _BaseDir in SqlBaseDirs)
             {
@@ -94,6 +94,8 @@ namespace upgrade_db
 
         public static bool Is64BitsExe(string ExePath)
         {
+            // Sous Unix le binaire n'a pas d'extension .exe
+            if (!File.Exists(ExePath) && File.Exists(Path.ChangeExtension(ExePath, null))) ExePath = Path.ChangeExtension(ExePath, null);
             using (FileStream fs = File.Open(ExePath, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader br = new BinaryReader(fs))
@@ -121,6 +123,9 @@ namespace upgrade_db
                     }
                     else
                     {
+                        fs.Position = 0;
+                        if (br.ReadUInt32() == 0x464C457F) //ELF signature, EI_CLASS 2 is 64 bits
+                            return br.ReadByte() == 2;
                         throw new ArgumentException();
                     }
                 }

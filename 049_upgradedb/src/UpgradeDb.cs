@@ -22,9 +22,9 @@ namespace upgrade_db
         public static MemoryMappedFile MemoryMappedFile;
 
         /// <summary>
-        /// Arguments of the form key=value become entries; a later duplicate key throws. Any
-        /// argument with no '=' past index 1 is taken as pgPath, the last one winning, unless
-        /// pgPath= was given explicitly.
+        /// Arguments of the form key=value become entries; a later duplicate key throws. A bare
+        /// break is the break entry. Any other argument with no '=' past index 1 is taken as
+        /// pgPath, the last one winning, unless pgPath= was given explicitly.
         /// </summary>
         private static Dictionary<string, string> GetArgs(string[] args)
         {
@@ -40,6 +40,10 @@ namespace upgrade_db
                     {
                         var kv = arg.Split('=');
                         dico.Add(kv[0], kv[1]);
+                    }
+                    else if (arg == "break")
+                    {
+                        dico.Add(arg, "");
                     }
                     else
                     {
@@ -90,6 +94,9 @@ namespace upgrade_db
 
                 upgradeArgs.Sortie = true;
             }
+
+            if (dico.ContainsKey("pgPath"))
+                upgradeArgs.PgPath = dico["pgPath"];
             // Uses log, so Main must have created the LogsUp before calling this.
             log.Log(string.Format("Heure programmée {0}",upgradeArgs.WaitUntil.ToString()));
 			return upgradeArgs;
