@@ -601,8 +601,7 @@ namespace MelnoBex
             return menu as VMainMenu;
         }
         /// <summary>
-        /// This is the only overload that wires the painter and sets OwnerDraw. Items added through
-        /// the caption overloads are not hooked to it.
+        /// Every overload ends here: this one wires the painter and sets OwnerDraw.
         /// </summary>
         public virtual int Add(VMenuItem menuItem)
         {
@@ -648,7 +647,7 @@ namespace MelnoBex
         /// </returns>
         public virtual VMenuItem Add(string caption)
         {
-            return menu.MenuItems.Add(caption) as VMenuItem;
+            VMenuItem m = new VMenuItem(caption); Add(m); return m;
         }
 
         /// <summary>
@@ -665,12 +664,12 @@ namespace MelnoBex
         /// </returns>
         public virtual VMenuItem Add(string caption, EventHandler onClick)
         {
-            return menu.MenuItems.Add(caption, onClick) as VMenuItem;
+            VMenuItem m = new VMenuItem(caption, onClick); Add(m); return m;
         }
 
         public virtual VMenuItem Add(string caption, VMenuItem[] Item)
         {
-            return menu.MenuItems.Add(caption, Item) as VMenuItem;
+            VMenuItem m = new VMenuItem(caption, Item); Add(m); return m;
         }
 
         public new VMenuItem this[int index]

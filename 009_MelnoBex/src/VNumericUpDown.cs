@@ -24,6 +24,7 @@ namespace MelnoBex
 		
 	    public void SelectToCorrect()
 	    {
+	        vTextBox1.SelectAll();
 	    }
 
 	    public void OnDataChanged()

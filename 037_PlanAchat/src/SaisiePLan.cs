@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections.Generic;
-using Utilitaires;
+
 using TemplateObjet;
 namespace PlanAchat
 {

@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace MelnoBex
+{
+    /// <summary>
+    /// Panneau des écrans.
+    /// </summary>
+    public class VPanel : Panel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace MelnoBex
+{
+    /// <summary>
+    /// Onglet des écrans.
+    /// </summary>
+    public class VTabPage : TabPage
+    {
+    }
+}

@@ -1,0 +1,235 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using TemplateObjet;
+
+namespace DesignProgress
+{
+    /// <summary>
+    /// Traitement de fond : TraitmentProc tourne sur un fil de travail, TraitmentComplete est levé
+    /// ensuite sur le fil de l'interface (avec l'exception éventuelle). Une fenêtre de progression
+    /// s'affiche si le travail dure plus de QuietTime millisecondes (jamais si QuietTime &lt; 0).
+    /// </summary>
+    public class Traitment : ProgressTraitment
+    {
+        public delegate void TraitmentEventHandler(Traitment Source, ProgressStats Stats);
+        public delegate void TraitmentSimpleEventHandler(Traitment Source);
+        public delegate void TraitmentCompleteEventHandler(Traitment Source, Exception Error, ref bool ExceptionHandled);
+
+        private TraitmentProcHandlers _TraitmentProc = new TraitmentProcHandlers();
+        private readonly ManualResetEvent _Fini = new ManualResetEvent(true);
+        private SynchronizationContext _Contexte;
+        private Form _MainForm;
+        private ProgressWindow _Fenetre;
+        private volatile bool _EnCours;
+
+        /// <summary>
+        /// Procédures exécutées sur le fil de travail.
+        /// </summary>
+        public TraitmentProcHandlers TraitmentProc
+        {
+            get { return _TraitmentProc; }
+            set { _TraitmentProc = value ?? new TraitmentProcHandlers(); }
+        }
+
+        /// <summary>
+        /// Levé sur le fil de l'interface à la fin du travail ; Error vaut null en cas de succès.
+        /// Une erreur laissée non traitée (ExceptionHandled faux) est affichée.
+        /// </summary>
+        public event TraitmentCompleteEventHandler TraitmentComplete;
+
+        /// <summary>
+        /// Autre nom de TraitmentComplete.
+        /// </summary>
+        public event TraitmentCompleteEventHandler OnError
+        {
+            add { TraitmentComplete += value; }
+            remove { TraitmentComplete -= value; }
+        }
+
+        /// <summary>
+        /// Levé quand l'utilisateur annule le traitement.
+        /// </summary>
+        public event EventHandler Canceling;
+
+        /// <summary>
+        /// Délai en millisecondes avant l'affichage de la fenêtre de progression (&lt; 0 : jamais).
+        /// </summary>
+        public int QuietTime = 500;
+
+        /// <summary>
+        /// Faux : aucune fenêtre de progression.
+        /// </summary>
+        public bool ShowProgression = true;
+
+        /// <summary>
+        /// Données passées à BeginExecute.
+        /// </summary>
+        public object[] ContextDatas;
+
+        public Traitment()
+        {
+        }
+
+        public Traitment(string Title)
+        {
+            this.Title = Title;
+        }
+
+        public Traitment(TraitmentEventHandler Proc)
+        {
+            TraitmentProc += Proc;
+        }
+
+        public Traitment(TraitmentSimpleEventHandler Proc)
+        {
+            TraitmentProc += Proc;
+        }
+
+        /// <summary>
+        /// Fenêtre qui a lancé le traitement.
+        /// </summary>
+        public Form MainForm
+        {
+            get { return _MainForm; }
+        }
+
+        /// <summary>
+        /// Contrôle par lequel le fil de travail s'adresse à l'interface.
+        /// </summary>
+        public Control GraphicsInvokeControl
+        {
+            get { return (Control)_Fenetre ?? _MainForm; }
+        }
+
+        /// <summary>
+        /// Vrai entre le lancement et la fin du travail.
+        /// </summary>
+        public bool IsRunning
+        {
+            get { return _EnCours; }
+        }
+
+        /// <summary>
+        /// Lance le travail sur un fil de travail et rend la main aussitôt.
+        /// </summary>
+        public void BeginExecute(Form MainForm, params object[] ContextDatas)
+        {
+            if (_EnCours)
+                throw new InvalidOperationException("Traitment déjà en cours");
+            _EnCours = true;
+            _Fini.Reset();
+            _MainForm = MainForm;
+            this.ContextDatas = ContextDatas;
+            _Contexte = SynchronizationContext.Current;
+
+            if (ShowProgression && QuietTime >= 0)
+                ThreadPool.RegisterWaitForSingleObject(_Fini, (s, Expire) => { if (Expire) VersInterface(AfficheFenetre); }, null, QuietTime, true);
+
+            Thread t = new Thread(() =>
+            {
+                Exception Erreur = Travail();
+                _Fini.Set();
+                VersInterface(() => Termine(Erreur));
+            });
+            t.IsBackground = true;
+            t.Name = Title;
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
+        /// <summary>
+        /// Exécute le travail sur le fil appelant, puis lève TraitmentComplete.
+        /// </summary>
+        public void Execute()
+        {
+            _EnCours = true;
+            _Fini.Reset();
+            Exception Erreur = Travail();
+            _Fini.Set();
+            Termine(Erreur);
+        }
+
+        private Exception Travail()
+        {
+            try
+            {
+                _TraitmentProc.Invoke(this, Stats);
+                return null;
+            }
+            catch (Exception ex)
+            {
+                return ex;
+            }
+        }
+
+        /// <summary>
+        /// Passe une action au fil de l'interface : par la fenêtre lanceuse si elle a une poignée,
+        /// sinon par le contexte de synchronisation du lancement, sinon directement.
+        /// </summary>
+        private void VersInterface(Action a)
+        {
+            Form f = _MainForm;
+            if (f != null && f.IsHandleCreated && !f.IsDisposed)
+            {
+                try
+                {
+                    f.BeginInvoke(a);
+                    return;
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+            if (_Contexte != null)
+                _Contexte.Post(s => a(), null);
+            else
+                a();
+        }
+
+        private void AfficheFenetre()
+        {
+            if (!_EnCours || _Fenetre != null)
+                return;
+            _Fenetre = new ProgressWindow(this);
+            if (_MainForm != null && !_MainForm.IsDisposed)
+                _Fenetre.Show(_MainForm);
+            else
+                _Fenetre.Show();
+        }
+
+        private void Termine(Exception Erreur)
+        {
+            _EnCours = false;
+            CloseProgressWindow();
+            bool Traitee = false;
+            TraitmentCompleteEventHandler h = TraitmentComplete;
+            if (h != null)
+                h(this, Erreur, ref Traitee);
+            if (Erreur != null && !Traitee && !(Erreur is CancelException))
+                MessageBox.Show(_MainForm, Erreur.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
+        /// Demande l'annulation : lève Canceling ; le travail s'arrête à son prochain CancelCheck.
+        /// </summary>
+        public void Cancel()
+        {
+            EventHandler h = Canceling;
+            if (h != null)
+                h(this, EventArgs.Empty);
+            UserCancel();
+        }
+
+        /// <summary>
+        /// Ferme la fenêtre de progression (appel depuis le fil de l'interface).
+        /// </summary>
+        public void CloseProgressWindow()
+        {
+            ProgressWindow f = _Fenetre;
+            _Fenetre = null;
+            if (f != null && !f.IsDisposed)
+                f.Close();
+        }
+    }
+}

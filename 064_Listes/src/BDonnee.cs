@@ -1,0 +1,28 @@
+using System.Windows.Forms;
+
+namespace Listes
+{
+    /// <summary>
+    /// Cellule d'une ligne de liste : la donnée, sa coche et un cumul décimal (lignes de total).
+    /// </summary>
+    public class BDonnee
+    {
+        public object donnee;
+        public CheckState Check = CheckState.Indeterminate;
+        public decimal Decimal;
+
+        public BDonnee()
+        {
+        }
+
+        public BDonnee(object donnee)
+        {
+            this.donnee = donnee;
+        }
+
+        public override string ToString()
+        {
+            return donnee == null ? "" : System.Convert.ToString(donnee);
+        }
+    }
+}

@@ -1,0 +1,96 @@
+// ============================================================================================
+// PROVISOIRE - À SUPPRIMER quand les vrais types arrivent sur main.
+// Types possédés par d'autres parties (core : TemplateObjet, LoadResources, Parametre ;
+// net : IOLicence), absents de main quand l'interface (branche ui) a été écrite. Seul ce dont
+// l'interface a besoin pour compiler est ici, sous la forme la plus simple.
+// Les contrôles de licence et de droits REFUSENT tout : aucune option, aucun spécifique, aucun droit.
+// ============================================================================================
+namespace IOLicence
+{
+    public enum CSTRights { Retraitstock, Traitement, Lancement, CST_ALL }
+    public enum IOLicenceOptions { CompteurPassage }
+
+    public class Rights
+    {
+        public bool ContainsAll(params CSTRights[] Droits) { return false; }
+    }
+
+    public class IOLicence
+    {
+        public int Magasins { get { return 0; } }
+        public bool HaveOption(IOLicenceOptions Option) { return false; }
+        public bool HaveSpecific(string Specifique) { return false; }
+    }
+}
+
+namespace TemplateObjet.ParamsControl
+{
+    public class ParamsSet { }
+    public interface IParamsValues { }
+}
+
+namespace TemplateObjet
+{
+    public class UserConfort { }
+    public interface IUpdateIU { void UpdateIU(UserConfort UserConfort); }
+    public interface IUserConfort { UserConfort UserConfort { get; } }
+    public class SerializableXml<T> { }
+
+    public class CancelException : System.Exception
+    {
+        public CancelException(bool Silencieux) : base("Traitement annulé") { }
+    }
+
+    public class ProgressStats { }
+
+    public class ProgressTraitment
+    {
+        private volatile bool _Annule;
+        public string Title = "";
+        public object ContextData;
+        public object ContextReturnData;
+        public readonly ProgressStats Stats = new ProgressStats();
+        public void UserCancel() { _Annule = true; }
+        public void CancelCheck() { if (_Annule) throw new CancelException(false); }
+    }
+}
+
+namespace LoadResources
+{
+    public static class LoadPack
+    {
+        public static string Translate(string Texte) { return Texte; }
+        public static string StringFormat(string Format, params object[] Args) { return string.Format(Format, Args); }
+        public static System.Drawing.Image Images(string Nom) { return null; }
+    }
+}
+
+namespace Parametre
+{
+    public class Theme
+    {
+        public System.Drawing.Color ParamsCouleurfond1 = System.Drawing.SystemColors.Control, ParamsCouleurfond2 = System.Drawing.SystemColors.ControlDark,
+            ParamsCouleurTextMenu = System.Drawing.SystemColors.MenuText, ParamsCouleurSelecteMenu = System.Drawing.SystemColors.Highlight,
+            ParamsCouleurFondMenu = System.Drawing.SystemColors.Menu, ParamsCouleurBarMenu = System.Drawing.SystemColors.ControlDark,
+            ParamsCouleurSaisie = System.Drawing.SystemColors.Window, ParamsCouleurText = System.Drawing.SystemColors.ControlText;
+        public bool ParamsBar;
+        public System.Drawing.Font ParamsFontMenu = System.Drawing.SystemFonts.MenuFont, ParamsFontFenetre = System.Drawing.SystemFonts.DefaultFont;
+    }
+
+    public class UParams
+    {
+        public readonly Theme Theme = new Theme();
+    }
+
+    public static class CurrentUser
+    {
+        public static readonly UParams Params = new UParams();
+    }
+
+    public static class Params
+    {
+        public static bool DesignMode;
+    }
+}
+
+namespace RepCommon { internal class EnAttente { } }
