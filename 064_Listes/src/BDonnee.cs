@@ -10,6 +10,10 @@ namespace Listes
         public object donnee;
         public CheckState Check = CheckState.Indeterminate;
         public decimal Decimal;
+        /// <summary>
+        /// Place du style de la cellule dans StyleCase (-1 : style de la colonne).
+        /// </summary>
+        public int Apparence = -1;
 
         public BDonnee()
         {

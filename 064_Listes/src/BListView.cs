@@ -1,19 +1,23 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
 using System.Windows.Forms;
+using AvControl;
 using MelnoBex;
 
 namespace Listes
 {
     /// <summary>
     /// Liste à lignes de données (BListViewItem) : sélection, objet de référence de la ligne,
-    /// validation de saisie par cellule, coches.
+    /// saisie des cellules par les contrôles de ControlSaisies, styles de cellules, coches.
     /// </summary>
     public class BListView : VListView
     {
         public delegate void PEdit(object sender, EventArgsEdit e);
 
         /// <summary>
-        /// Levé quand une saisie de cellule est validée.
+        /// Levé quand une saisie de cellule est validée (la cellule a déjà reçu la donnée).
         /// </summary>
         public event PEdit ValideChampSaisie;
 
@@ -23,6 +27,12 @@ namespace Listes
         public event EventHandler<EventArgsCheckBox> EvCheckBoxChange;
 
         private readonly BListViewItemCollection _Items;
+        private readonly ControlSaisieCollection _ControlSaisies = new ControlSaisieCollection();
+        private readonly List<BStyle> _StyleCase = new List<BStyle>();
+        private readonly HashSet<Control> _EditeursBranches = new HashSet<Control>();
+        private BListViewItem _DonneeTotal;
+        private IControlSaisie _Saisie;
+        private int _SaisieLigne = -1, _SaisieColonne = -1;
 
         public BListView()
         {
@@ -37,9 +47,67 @@ namespace Listes
         }
 
         /// <summary>
-        /// Vrai : les cellules se saisissent directement dans la liste.
+        /// Contrôles de saisie des cellules ; une colonne désigne le sien par TypeSaisie.
         /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public ControlSaisieCollection ControlSaisies
+        {
+            get { return _ControlSaisies; }
+        }
+
+        /// <summary>
+        /// Styles de cellules (BDonnee.Apparence est une place dans cette liste).
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public List<BStyle> StyleCase
+        {
+            get { return _StyleCase; }
+        }
+
+        /// <summary>
+        /// Ligne des totaux : une cellule par colonne, cumulées par les appelants (Decimal).
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public BListViewItem donneeTotal
+        {
+            get
+            {
+                if (_DonneeTotal == null || _DonneeTotal.data.Length < Columns.Count + 1)
+                    _DonneeTotal = NouvelleLigne();
+                return _DonneeTotal;
+            }
+        }
+
+        /// <summary>
+        /// Vrai : un clic sur une cellule saisissable ouvre sa saisie.
+        /// </summary>
+        [DefaultValue(false)]
         public bool SaisieBox { get; set; }
+
+        /// <summary>
+        /// Colonne (PosIndex) de la dernière cellule saisie ou à saisir.
+        /// </summary>
+        [Browsable(false)]
+        public int ColSelect { get; set; }
+
+        /// <summary>
+        /// Ligne sélectionnée (-1 : aucune).
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public int Selected
+        {
+            get { return SelectedIndices.Count > 0 ? SelectedIndices[0] : -1; }
+            set
+            {
+                SelectedIndices.Clear();
+                if (value >= 0 && value < Items.Count)
+                {
+                    Items[value].Selected = true;
+                    Items[value].Focused = true;
+                    EnsureVisible(value);
+                }
+            }
+        }
 
         /// <summary>
         /// Vrai si une ligne est sélectionnée.
@@ -76,13 +144,130 @@ namespace Listes
         }
 
         /// <summary>
-        /// Valide la saisie d'une cellule : lève ValideChampSaisie puis réaffiche la ligne.
+        /// Valeur affichée avec deux décimales (relue par Convert.ToDecimal dans la même culture).
         /// </summary>
-        public void ValideSaisie(int Ligne, int Colonne)
+        public static string ReturnDouble(object Valeur)
         {
+            return Convert.ToDecimal(Valeur).ToString("0.00");
+        }
+
+        private int ColonneDePos(int PosIndex)
+        {
+            for (int c = 0; c < Columns.Count; c++)
+            {
+                BColumnHeader b = Columns[c] as BColumnHeader;
+                if ((b != null ? b.PosIndex : c) == PosIndex)
+                    return c;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// Ouvre la saisie de la cellule (ligne, PosIndex) si sa colonne est saisissable et a un
+        /// contrôle de saisie : Entrée ou la perte du focus valident, Échap annule.
+        /// </summary>
+        public void EditCase(int Ligne, int PosIndex)
+        {
+            AnnuleSaisie();
+            int c = ColonneDePos(PosIndex);
+            if (Ligne < 0 || Ligne >= Items.Count || c < 0)
+                return;
+            BColumnHeader col = Columns[c] as BColumnHeader;
+            IControlSaisie saisie = col != null && col.ColonneEdit ? ControlSaisies[col.TypeSaisie] : null;
+            Control editeur = saisie as Control;
+            if (editeur == null)
+                return;
+            ColSelect = PosIndex;
+            Selected = Ligne;
+            BListViewItem l = Items[Ligne];
+            saisie.Donnee = PosIndex < l.data.Length ? l.data[PosIndex].donnee : null;
+            Rectangle r = l.GetBounds(ItemBoundsPortion.Entire);
+            int x = r.Left;
+            for (int i = 0; i < c; i++)
+                x += Columns[i].Width;
+            editeur.Bounds = new Rectangle(x, r.Top, Columns[c].Width, Math.Max(r.Height, editeur.Height));
+            if (_EditeursBranches.Add(editeur))
+            {
+                editeur.KeyDown += Editeur_KeyDown;
+                editeur.Leave += (s, e) => ValideCase();
+            }
+            _Saisie = saisie;
+            _SaisieLigne = Ligne;
+            _SaisieColonne = PosIndex;
+            if (editeur.Parent != this)
+                Controls.Add(editeur);
+            editeur.Visible = true;
+            editeur.BringToFront();
+            editeur.Focus();
+        }
+
+        private void Editeur_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Enter)
+            {
+                e.Handled = true;
+                ValideCase();
+            }
+            else if (e.KeyCode == Keys.Escape)
+            {
+                e.Handled = true;
+                AnnuleSaisie();
+            }
+        }
+
+        /// <summary>
+        /// Valide la saisie en cours : si le contrôle l'accepte, la cellule reçoit la donnée,
+        /// la saisie se ferme et ValideChampSaisie est levé.
+        /// </summary>
+        public bool ValideCase()
+        {
+            IControlSaisie saisie = _Saisie;
+            if (saisie == null)
+                return false;
+            if (!saisie.OnValidating())
+                return false;
+            int l = _SaisieLigne, c = _SaisieColonne;
+            FermeSaisie();
+            if (l < Items.Count && c < Items[l].data.Length)
+                Items[l].data[c].donnee = saisie.Donnee;
             if (ValideChampSaisie != null)
-                ValideChampSaisie(this, new EventArgsEdit(Ligne, Colonne));
-            Items[Ligne].MiseAJour(Columns.Count);
+                ValideChampSaisie(this, new EventArgsEdit(l, ColonneDePos(c), saisie));
+            if (l < Items.Count)
+                Items[l].MiseAJour(this);
+            return true;
+        }
+
+        /// <summary>
+        /// Ferme la saisie en cours sans rien garder.
+        /// </summary>
+        public void AnnuleSaisie()
+        {
+            if (_Saisie != null)
+                FermeSaisie();
+        }
+
+        private void FermeSaisie()
+        {
+            Control editeur = _Saisie as Control;
+            _Saisie = null;
+            _SaisieLigne = _SaisieColonne = -1;
+            if (editeur != null)
+                editeur.Visible = false;
+            Focus();
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            if (!SaisieBox || e.Button != MouseButtons.Left)
+                return;
+            ListViewHitTestInfo h = HitTest(e.Location);
+            if (h.Item == null)
+                return;
+            int c = h.SubItem != null ? h.Item.SubItems.IndexOf(h.SubItem) : 0;
+            BColumnHeader col = c >= 0 && c < Columns.Count ? Columns[c] as BColumnHeader : null;
+            if (col != null && col.ColonneEdit)
+                EditCase(h.Item.Index, col.PosIndex);
         }
 
         protected override void OnItemCheck(ItemCheckEventArgs e)

@@ -53,7 +53,7 @@ namespace Listes
                             ligne.data[0].donnee = d;
                         ligne.data[Columns.Count].donnee = d;
                     }
-                    ligne.MiseAJour(Columns.Count);
+                    ligne.MiseAJour(this);
                     Items.Add(ligne);
                 }
             }

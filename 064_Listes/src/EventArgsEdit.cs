@@ -10,11 +10,16 @@ namespace Listes
     {
         public readonly int Ligne;
         public readonly int Colonne;
+        /// <summary>
+        /// Contrôle de saisie qui porte la donnée validée.
+        /// </summary>
+        public readonly AvControl.IControlSaisie ControlSaisie;
 
-        public EventArgsEdit(int Ligne, int Colonne)
+        public EventArgsEdit(int Ligne, int Colonne, AvControl.IControlSaisie ControlSaisie)
         {
             this.Ligne = Ligne;
             this.Colonne = Colonne;
+            this.ControlSaisie = ControlSaisie;
         }
     }
 

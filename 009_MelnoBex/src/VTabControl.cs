@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace MelnoBex
+{
+    /// <summary>
+    /// Onglets des écrans.
+    /// </summary>
+    public class VTabControl : TabControl
+    {
+    }
+}
