@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace DesignProgress
 {
     /// <summary>
-    /// Fenêtre de progression d'un traitement : son titre, une barre continue et un bouton
-    /// d'annulation.
+    /// Fenêtre de progression d'un traitement : son titre, l'étape en cours, l'avancement général
+    /// et un bouton d'annulation.
     /// </summary>
     public class ProgressWindow : Form
     {
@@ -25,7 +25,7 @@ namespace DesignProgress
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(360, 100);
             lTitre = new Label { Name = "lTitre", Text = Traitment.Title, Location = new Point(12, 10), Size = new Size(336, 20) };
-            pBar = new ProgressBar { Name = "pBar", Style = ProgressBarStyle.Marquee, Location = new Point(12, 36), Size = new Size(336, 18) };
+            pBar = new ProgressBar { Name = "pBar", Minimum = 0, Maximum = 100, Location = new Point(12, 36), Size = new Size(336, 18) };
             bAnnuler = new Button { Name = "bAnnuler", Text = LoadResources.LoadPack.Translate("&Annuler"), Location = new Point(273, 66), Size = new Size(75, 23) };
             bAnnuler.Click += (s, e) =>
             {
@@ -33,6 +33,30 @@ namespace DesignProgress
                 _Traitment.Cancel();
             };
             Controls.AddRange(new Control[] { lTitre, pBar, bAnnuler });
+            Traitment.Stats.ChangeGeneralProgression += Stats_ChangeGeneralProgression;
+            Affiche(Traitment.Stats.GeneralProgression);
+        }
+
+        private void Affiche(int Pourcent)
+        {
+            pBar.Value = Math.Max(0, Math.Min(100, Pourcent));
+            TemplateObjet.ProgressStats s = _Traitment.Stats;
+            lTitre.Text = s.Count > 0 && s.CurrentStep < s.Count && !string.IsNullOrEmpty(s[s.CurrentStep].Title) ? s[s.CurrentStep].Title : _Traitment.Title;
+        }
+
+        /// <summary>
+        /// Avancement signalé par le fil de travail : affiché par le fil de la fenêtre.
+        /// </summary>
+        private void Stats_ChangeGeneralProgression(TemplateObjet.ProgressStats Stats, int Percent)
+        {
+            if (IsHandleCreated && !IsDisposed)
+                BeginInvoke((Action)(() => Affiche(Percent)));
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            _Traitment.Stats.ChangeGeneralProgression -= Stats_ChangeGeneralProgression;
+            base.OnFormClosed(e);
         }
     }
 }

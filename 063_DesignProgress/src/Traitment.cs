@@ -67,21 +67,20 @@ namespace DesignProgress
         /// </summary>
         public object[] ContextDatas;
 
-        public Traitment()
+        public Traitment() : this("")
         {
         }
 
-        public Traitment(string Title)
+        public Traitment(string Title) : base(null, Title)
         {
-            this.Title = Title;
         }
 
-        public Traitment(TraitmentEventHandler Proc)
+        public Traitment(TraitmentEventHandler Proc) : this("")
         {
             TraitmentProc += Proc;
         }
 
-        public Traitment(TraitmentSimpleEventHandler Proc)
+        public Traitment(TraitmentSimpleEventHandler Proc) : this("")
         {
             TraitmentProc += Proc;
         }
@@ -213,11 +212,19 @@ namespace DesignProgress
         /// <summary>
         /// Demande l'annulation : lève Canceling ; le travail s'arrête à son prochain CancelCheck.
         /// </summary>
-        public void Cancel()
+        public override void UserCancel()
         {
             EventHandler h = Canceling;
             if (h != null)
                 h(this, EventArgs.Empty);
+            base.UserCancel();
+        }
+
+        /// <summary>
+        /// Autre nom de UserCancel.
+        /// </summary>
+        public void Cancel()
+        {
             UserCancel();
         }
 

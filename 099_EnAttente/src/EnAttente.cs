@@ -38,20 +38,46 @@ namespace TemplateObjet
 
     public class CancelException : System.Exception
     {
-        public CancelException(bool Silencieux) : base("Traitement annulé") { }
+        public readonly bool ParUtilisateur;
+        public CancelException(bool ParUtilisateur) : base("Traitement annulé") { this.ParUtilisateur = ParUtilisateur; }
     }
 
-    public class ProgressStats { }
+    public class ProgressStep
+    {
+        public string Title;
+        public ProgressStep(string Title, string Description, bool Quantifiable) { this.Title = Title; }
+    }
+
+    public class ProgressStats
+    {
+        public delegate void ChangeGeneralProgressionEventHandler(ProgressStats Stats, int Percent);
+        public event ChangeGeneralProgressionEventHandler ChangeGeneralProgression;
+        private readonly System.Collections.Generic.List<ProgressStep> _Steps = new System.Collections.Generic.List<ProgressStep>();
+        private int _Current;
+        public int Count { get { return _Steps.Count; } }
+        public int CurrentStep { get { return _Current; } }
+        public ProgressStep this[int Index] { get { return _Steps[Index]; } }
+        public int GeneralProgression { get { return _Steps.Count == 0 ? 0 : _Current * 100 / _Steps.Count; } }
+        public void AddStep(ProgressStep Step) { _Steps.Add(Step); }
+        public void ChangeToStep(int Index, long NbToDo)
+        {
+            _Current = Index;
+            ChangeGeneralProgressionEventHandler h = ChangeGeneralProgression;
+            if (h != null) h(this, GeneralProgression);
+        }
+    }
 
     public class ProgressTraitment
     {
         private volatile bool _Annule;
-        public string Title = "";
+        public string Title;
         public object ContextData;
         public object ContextReturnData;
         public readonly ProgressStats Stats = new ProgressStats();
-        public void UserCancel() { _Annule = true; }
-        public void CancelCheck() { if (_Annule) throw new CancelException(false); }
+        public ProgressTraitment(object Logs, string Title) { this.Title = Title; }
+        public bool Canceled { get { return _Annule; } }
+        public virtual void UserCancel() { _Annule = true; }
+        public virtual void CancelCheck() { if (_Annule) throw new CancelException(true); }
     }
 }
 

@@ -50,7 +50,6 @@ namespace Magasin.Tests.UI
         {
             public int FilTravail = -1, FilFin = -1;
             public Exception Erreur;
-            public object Donnee;
             public readonly ManualResetEventSlim Fin = new ManualResetEventSlim();
         }
 
@@ -62,7 +61,6 @@ namespace Magasin.Tests.UI
             {
                 r.FilFin = Thread.CurrentThread.ManagedThreadId;
                 r.Erreur = Error;
-                r.Donnee = Source.ContextReturnData;
                 ExceptionHandled = true;
                 r.Fin.Set();
             };
@@ -77,15 +75,16 @@ namespace Magasin.Tests.UI
             using (FilInterface ui = new FilInterface())
             {
                 int filTravail = -1;
+                object donnee = null;
                 Traitment t = new Traitment("test");
                 t.TraitmentProc += (Traitment Source, ProgressStats Stats) =>
                 {
                     filTravail = Thread.CurrentThread.ManagedThreadId;
-                    Source.ContextReturnData = (int)Source.ContextDatas[0] * 2;
+                    donnee = (int)Source.ContextDatas[0] * 2;
                 };
                 Resultat r = Lance(ui, t, 21);
                 Assert.Null(r.Erreur);
-                Assert.Equal(42, r.Donnee);
+                Assert.Equal(42, donnee);
                 Assert.Equal(ui.Fil.ManagedThreadId, r.FilFin);
                 Assert.NotEqual(ui.Fil.ManagedThreadId, filTravail);
                 Assert.False(t.IsRunning);
@@ -127,7 +126,7 @@ namespace Magasin.Tests.UI
                     }
                 };
                 Resultat r = new Resultat();
-                ThreadPool.QueueUserWorkItem(_ => { demarre.Wait(); t.Cancel(); });
+                ThreadPool.QueueUserWorkItem(_ => { demarre.Wait(); t.UserCancel(); });
                 r = Lance(ui, t);
                 Assert.True(canceling);
                 Assert.IsType<CancelException>(r.Erreur);
