@@ -120,3 +120,14 @@ namespace Parametre
 }
 
 namespace RepCommon { internal class EnAttente { } }
+
+namespace logger
+{
+    public class UEG_Error
+    {
+        public int IdErr;
+        public object[] Args;
+        public UEG_Error(int IdErr, params object[] Args) { this.IdErr = IdErr; this.Args = Args ?? new object[0]; }
+        public string ErrorDescription { get { return string.Format("Erreur n°0x{0:X8}", IdErr); } }
+    }
+}
