@@ -34,7 +34,18 @@ namespace DesignProgress
             };
             Controls.AddRange(new Control[] { lTitre, pBar, bAnnuler });
             Traitment.Stats.ChangeGeneralProgression += Stats_ChangeGeneralProgression;
+            Traitment.ItemChange += Traitment_ItemChange;
             Affiche(Traitment.Stats.GeneralProgression);
+        }
+
+        /// <summary>
+        /// Avancement en éléments (Item sur LenProcess) quand le traitement les compte.
+        /// </summary>
+        private void Traitment_ItemChange(object sender, EventArgs e)
+        {
+            Traitment.Compteur c = _Traitment.ProgressValue;
+            if (c.LenProcess > 0 && IsHandleCreated && !IsDisposed)
+                BeginInvoke((Action)(() => Affiche(c.Item * 100 / c.LenProcess)));
         }
 
         private void Affiche(int Pourcent)
@@ -56,6 +67,7 @@ namespace DesignProgress
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             _Traitment.Stats.ChangeGeneralProgression -= Stats_ChangeGeneralProgression;
+            _Traitment.ItemChange -= Traitment_ItemChange;
             base.OnFormClosed(e);
         }
     }

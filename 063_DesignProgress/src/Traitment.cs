@@ -67,6 +67,35 @@ namespace DesignProgress
         /// </summary>
         public object[] ContextDatas;
 
+        /// <summary>
+        /// Données rendues par le travail à TraitmentComplete.
+        /// </summary>
+        public object[] ContextReturnDatas;
+
+        /// <summary>
+        /// Compteur d'éléments traités (Item sur LenProcess), affiché par la fenêtre de progression.
+        /// </summary>
+        public class Compteur
+        {
+            public int LenProcess;
+            public int Item;
+        }
+
+        public readonly Compteur ProgressValue = new Compteur();
+
+        /// <summary>
+        /// Compte un élément traité de plus (appel depuis le fil de travail) et le signale.
+        /// </summary>
+        public static void IncrementItem(Traitment Source)
+        {
+            System.Threading.Interlocked.Increment(ref Source.ProgressValue.Item);
+            EventHandler h = Source.ItemChange;
+            if (h != null)
+                h(Source, EventArgs.Empty);
+        }
+
+        internal event EventHandler ItemChange;
+
         public Traitment() : this("")
         {
         }
