@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections.Generic;
-
 using TemplateObjet;
 namespace PlanAchat
 {
