@@ -94,7 +94,7 @@ namespace MelnoBex
             | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer
             , true);
         
-        _loadingImgMaxFrame = _loadingImg.GetFrameCount(System.Drawing.Imaging.FrameDimension.Time);
+        _loadingImgMaxFrame = Array.IndexOf(_loadingImg.FrameDimensionsList, System.Drawing.Imaging.FrameDimension.Time.Guid) < 0 ? 0 : _loadingImg.GetFrameCount(System.Drawing.Imaging.FrameDimension.Time);
 
         _animTimer = new System.Windows.Forms.Timer();
         _animTimer.Tick += new EventHandler(_animTimer_Tick);
@@ -140,6 +140,7 @@ namespace MelnoBex
       // animation.
       if (++_animTimerLoop >= _TimerLoopQuietCount)
       {
+        if (_loadingImgMaxFrame > 0)
         _loadingImg.SelectActiveFrame(System.Drawing.Imaging.FrameDimension.Time, _loadingImgFrame++);
         if (_loadingImgFrame >= _loadingImgMaxFrame)
           _loadingImgFrame = 0;
