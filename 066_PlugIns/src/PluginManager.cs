@@ -70,17 +70,23 @@ namespace PlugIns
         }
 
         /// <summary>
-        /// Vrai si la licence porte ce dont le plug-in a besoin : ses options, son spécifique,
-        /// et plusieurs boutiques s'il ne travaille pas en mono-boutique.
+        /// Liste de la licence qui nomme les spécifiques accordés.
+        /// </summary>
+        public const string ListeSpecifiques = "Specifiques";
+
+        /// <summary>
+        /// Vrai si la licence, en cours de validité, porte ce dont le plug-in a besoin : ses
+        /// options, son spécifique (dans la liste Specifiques), et plusieurs boutiques s'il ne
+        /// travaille pas en mono-boutique.
         /// </summary>
         public static bool IsLicensed(Plugin Plugin, IOLicence.IOLicence Licence)
         {
-            if (Licence == null)
+            if (Licence == null || Licence.IsExpired)
                 return false;
-            foreach (IOLicenceOptions o in Plugin.LicenceNeed)
-                if (!Licence.HaveOption(o))
-                    return false;
-            if (Plugin.SpecificsNeed != "" && !Licence.HaveSpecific(Plugin.SpecificsNeed))
+            if (!Licence.ContainsAll(Plugin.LicenceNeed))
+                return false;
+            IOLicenceList specifiques = Licence.Lists.GetList(ListeSpecifiques);
+            if (Plugin.SpecificsNeed != "" && (specifiques == null || !specifiques.Values.Contains(Plugin.SpecificsNeed)))
                 return false;
             if (!Plugin.MonoBoutique && Licence.Magasins <= 1)
                 return false;

@@ -1,28 +1,8 @@
 // ============================================================================================
 // PROVISOIRE - À SUPPRIMER quand les vrais types arrivent sur main.
-// Types possédés par d'autres parties (core : TemplateObjet, Parametre ;
-// net : IOLicence), absents de main quand l'interface (branche ui) a été écrite. Seul ce dont
+// Types possédés par une autre partie (core : TemplateObjet, Parametre), absents de main quand l'interface (branche ui) a été écrite. Seul ce dont
 // l'interface a besoin pour compiler est ici, sous la forme la plus simple.
-// Les contrôles de licence et de droits REFUSENT tout : aucune option, aucun spécifique, aucun droit.
 // ============================================================================================
-namespace IOLicence
-{
-    public enum CSTRights { Retraitstock, Traitement, Lancement, CST_ALL }
-    public enum IOLicenceOptions { CompteurPassage }
-
-    public class Rights
-    {
-        public bool ContainsAll(params CSTRights[] Droits) { return false; }
-    }
-
-    public class IOLicence
-    {
-        public int Magasins { get { return 0; } }
-        public bool HaveOption(IOLicenceOptions Option) { return false; }
-        public bool HaveSpecific(string Specifique) { return false; }
-    }
-}
-
 namespace TemplateObjet.ParamsControl
 {
     public class ParamsSet { }

@@ -32,6 +32,36 @@ namespace Magasin.Tests.UI
             Assert.Equal(priorites.OrderBy(x => x), priorites);
         }
 
+        private static global::IOLicence.IOLicence Licence(int Magasins, string Specifique = null)
+        {
+            return global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='" + Magasins + "'>"
+                + (Specifique == null ? "" : "<list name='Specifiques'><value>" + Specifique + "</value></list>") + "</licence>");
+        }
+
+        private class PluginDev : Plugin
+        {
+            protected override string GetName() { return "dev"; }
+            protected override string GetSpecificsNeed() { return "Dev"; }
+            protected override PluginEntry[] GetEntries() { return new PluginEntry[0]; }
+        }
+
+        [Fact]
+        public void Licence_valide_donne_les_entrees_et_le_multi_boutique_filtre()
+        {
+            PluginManager m = Manager();
+            Assert.Equal(3, m.GetEntriesByType(typeof(PluginMenuEntry), Licence(1)).Count(e => e.Owner is DocsVideo.PlugInfos));
+            Assert.DoesNotContain(m.GetEntriesByType(typeof(VFormPluginEntry), Licence(1)), e => e.Owner is StockIdeal.PluginInfos2);
+            Assert.Contains(m.GetEntriesByType(typeof(VFormPluginEntry), Licence(2)), e => e.Owner is StockIdeal.PluginInfos2);
+        }
+
+        [Fact]
+        public void Specifique_exige_dans_la_liste_de_la_licence()
+        {
+            Assert.False(PluginManager.IsLicensed(new PluginDev(), Licence(2)));
+            Assert.False(PluginManager.IsLicensed(new PluginDev(), Licence(2, "Autre")));
+            Assert.True(PluginManager.IsLicensed(new PluginDev(), Licence(2, "Dev")));
+        }
+
         [Fact]
         public void Sans_licence_aucune_entree_n_est_donnee()
         {
@@ -44,8 +74,10 @@ namespace Magasin.Tests.UI
         public void Les_droits_de_l_entree_sont_exiges()
         {
             PluginEntry stock = Manager().GetAllEntries().Single(e => e.Owner is StockIdeal.PluginInfos2);
-            Assert.Equal(new[] { IOLicence.CSTRights.Retraitstock }, stock.Rights);
+            Assert.Equal(new[] { global::IOLicence.CSTRights.Retraitstock }, stock.Rights);
             Assert.False(stock.IsAllowed(null));
+            Assert.False(stock.IsAllowed(global::IOLicence.Rights.FromString("Traitement", false)));
+            Assert.True(stock.IsAllowed(global::IOLicence.Rights.FromString("Traitement Retraitstock", false)));
         }
 
         [Fact]
