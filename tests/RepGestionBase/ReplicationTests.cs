@@ -17,7 +17,7 @@ namespace Magasin.Tests.RepGestionBase
 
         private static RepEnvironment Environnement(BaseDeTest b)
         {
-            return new RepEnvironment(new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString)), "1");
+            return new RepEnvironment(new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString)), null, "1");
         }
 
         [Fact]
@@ -59,6 +59,40 @@ namespace Magasin.Tests.RepGestionBase
 
                 Assert.Throws<RepException>(() => op.TraitementOperation(new ProgressTraitment(null, "test"), Environnement(b), null));
                 Assert.Equal(0L, Convert.ToInt64(b.Scalaire("SELECT count(*) FROM entmvt")));
+            }
+        }
+
+        [Fact]
+        public void TransactionDuContexte_EcritAuDernierCommitSeulement()
+        {
+            using (var b = new BaseDeTest(Schema))
+            {
+                RepEnvironment env = Environnement(b);
+                var pt = new ProgressTraitment(null, "test");
+                var conn = env.Daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    ctx.Transaction();
+                    ctx.SendToReplicateur(new InstructionInsert("entmvt", new Field("libelle", "annulé")));
+                    ctx.RollBack();
+
+                    NoReturns cloture = null;
+                    ctx.Transaction().EvCloture += (s, e) => cloture = e.NoReturns;
+                    ctx.Transaction();
+                    ctx.SendToReplicateur(new InstructionInsert("entmvt", new Field("libelle", "A")));
+                    ctx.SendToReplicateur(new InstructionInsert("entmvt", new Field("libelle", "B")));
+                    ctx.Commit();
+                    Assert.Null(cloture);
+                    ctx.Commit();
+
+                    Assert.Equal(2, cloture.ReturnNo_Internes("entmvt").Count);
+                    Assert.Equal("A,B", b.Scalaire("SELECT string_agg(libelle, ',' ORDER BY no_entmvt) FROM entmvt"));
+                }
+                finally
+                {
+                    env.Daemon.SqlPool.Delock(conn);
+                }
             }
         }
     }

@@ -10,6 +10,10 @@ namespace RepGestionBase.Replication
         public long IdInsttruction;
         public object Tag;
 
+        public NoReturn()
+        {
+        }
+
         public NoReturn(string NomTable, string No_Interne, long IdInsttruction)
         {
             this.NomTable = NomTable;

@@ -1,6 +1,6 @@
 using System;
 
-namespace RepGestionBase.Replication
+namespace RepGestionBase
 {
     /// <summary>
     /// Échec d'application d'une instruction de réplication.
