@@ -29,8 +29,9 @@ namespace Magasin.Tests.RepGestionBase
                     new AutoCode("code_ent", "no_collection"));
                 for (int i = 1; i <= 2; i++)
                 {
-                    // Les lignes ne portent pas no_entmvt : elles la reçoivent de leur entête.
-                    entete.Instructions.Add(new InstructionInsert("ligmvt", new Field[] { new Field("qte", i * 10) }, new AutoCode("code_ligne", "no_entmvt")));
+                    // Les lignes ne portent pas no_entmvt (ou la laissent vide) : elles la reçoivent de leur entête.
+                    Field[] champs = i == 1 ? new[] { new Field("qte", i * 10) } : new[] { new Field("no_entmvt", ""), new Field("qte", i * 10) };
+                    entete.Instructions.Add(new InstructionInsert("ligmvt", champs, new AutoCode("code_ligne", "no_entmvt")));
                     entete.Instructions.Add(new InsUpdateMagic("entmvt", new UField("nblignes", 1, "+", "0"), entete.MagicNumber));
                 }
                 // Article absent : sans Erreur, l'échec n'arrête pas le lot.

@@ -94,8 +94,7 @@ namespace RepGestionBase.Replication
                 if (Traitment != null) Traitment.CancelCheck();
                 Fields Lies;
                 if (Liens.TryGetValue(Inst.IdInsttruction, out Lies))
-                    foreach (Field Lie in Lies)
-                        if (Inst.Fields.ReturnObject(Lie.Name) == null) Inst.Fields.Add(Lie);
+                    foreach (Field Lie in Lies) Inst.Completer(Lie);
                 if (Inst.Erreur)
                 {
                     Inst.Appliquer(this, Parent);

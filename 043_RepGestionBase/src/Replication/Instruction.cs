@@ -7,7 +7,7 @@ namespace RepGestionBase.Replication
     /// <summary>
     /// Une écriture d'un lot envoyé au réplicateur, sur une table. Ses instructions filles (Instructions)
     /// s'appliquent après elle ; une fille qui insère reçoit la clé de sa mère (no_&lt;table mère&gt;) si elle
-    /// ne la porte pas. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
+    /// ne la porte pas ou la laisse vide. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
     /// Erreur faux : un échec (ou aucune ligne touchée) n'arrête pas le lot.
     /// </summary>
     public abstract class Instruction
@@ -69,13 +69,22 @@ namespace RepGestionBase.Replication
         public void Appliquer(ContexteApplication Contexte, Instruction Parent)
         {
             _Mere = Parent;
-            if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction)
-                && Fields.ReturnObject(Parent.NoInterneColonne) == null)
-                Fields.Add(new Field(Parent.NoInterneColonne, Contexte.Cles[Parent.IdInsttruction]));
+            if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction))
+                Completer(new Field(Parent.NoInterneColonne, Contexte.Cles[Parent.IdInsttruction]));
             int Lignes = Ecrire(Contexte);
             if (Lignes == 0 && Erreur && ZeroEstErreur)
                 throw new RepException(string.Format("{0} sur {1} : aucune ligne", GetType().Name, _Table));
             Contexte.Appliquer(Instructions, this);
+        }
+
+        /// <summary>
+        /// Donne sa valeur à un champ de lien : ajouté s'il manque, rempli s'il est vide ("" ou null).
+        /// </summary>
+        public void Completer(Field Lien)
+        {
+            Field F = Fields.ReturnObject(Lien.Name);
+            if (F == null) Fields.Add(Lien);
+            else if (!(F is MagicField) && (F.Value == null || (F.Value is string && (string)F.Value == ""))) Fields[Fields.IndexOf(F)] = Lien;
         }
 
         /// <summary>
