@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Threading;
+using NetworkLayer.Utilitaires;
 using Npgsql;
 using RepCommon;
 using TemplateObjet;
@@ -19,9 +21,37 @@ namespace RepGestionSQL
         private int _Prises;
         private InfoTables _BaseSchema;
 
+        /// <summary>
+        /// Données internes de la base (table internaldata : type, valeur).
+        /// </summary>
+        public enum InternalDataTypes
+        {
+            BDDTag = 0,
+            LastRestore = 1,
+            NUR = 2
+        }
+
         public SqlConnectionsPool(string ConnectionString)
         {
             _ConnectionString = ConnectionString;
+        }
+
+        /// <summary>
+        /// Base des réglages du programme : la chaîne de connexion « Magasin » de son fichier de configuration,
+        /// à défaut la variable d'environnement MAGASIN_DB.
+        /// </summary>
+        public SqlConnectionsPool()
+            : this(ConfigurationManager.ConnectionStrings["Magasin"] != null ? ConfigurationManager.ConnectionStrings["Magasin"].ConnectionString : Environment.GetEnvironmentVariable("MAGASIN_DB"))
+        {
+        }
+
+        /// <summary>
+        /// Base d'une adresse de service (hôte, port, utilisateur, mot de passe, base dans Path).
+        /// </summary>
+        public SqlConnectionsPool(VNWURL SQLServerURL)
+            : this(new NpgsqlConnectionStringBuilder { Host = SQLServerURL.Host, Port = SQLServerURL.Port == 0 ? 5432 : SQLServerURL.Port, Username = SQLServerURL.User,
+                Password = SQLServerURL.Password, Database = SQLServerURL.Path.Trim('/') }.ToString())
+        {
         }
 
         public string ConnectionString
@@ -75,6 +105,7 @@ namespace RepGestionSQL
             }
             try
             {
+                if (string.IsNullOrEmpty(_ConnectionString)) throw new InvalidOperationException("Aucune base n'est donnée dans les réglages du programme");
                 NpgsqlConnection Connection = new NpgsqlConnection(_ConnectionString);
                 Connection.Open();
                 return Connection;
@@ -84,6 +115,35 @@ namespace RepGestionSQL
                 _Rendre();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Range une donnée interne de la base (remplace la précédente du même type).
+        /// </summary>
+        public void SetInternalDataValue(ProgressTraitment Traitment, IDbConnection SqlConnection, InternalDataTypes Type, string Valeur)
+        {
+            if (Traitment != null) Traitment.CancelCheck();
+            using (IDbCommand Command = SqlConnection.CreateCommand())
+            {
+                Command.CommandText = "DELETE FROM internaldata WHERE type = @type; INSERT INTO internaldata (type, valeur) VALUES (@type, @valeur)";
+                IDbDataParameter P = Command.CreateParameter();
+                P.ParameterName = "type";
+                P.Value = (int)Type;
+                Command.Parameters.Add(P);
+                P = Command.CreateParameter();
+                P.ParameterName = "valeur";
+                P.Value = (object)Valeur ?? DBNull.Value;
+                Command.Parameters.Add(P);
+                Command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Change la marque de la base (ce qui la distingue d'une copie).
+        /// </summary>
+        public void ChangeBDDTag(ProgressTraitment Traitment, IDbConnection SqlConnection, string Tag)
+        {
+            SetInternalDataValue(Traitment, SqlConnection, InternalDataTypes.BDDTag, Tag);
         }
 
         public void Delock(IDbConnection Connection)
