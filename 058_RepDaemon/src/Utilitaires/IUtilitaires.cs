@@ -1,0 +1,109 @@
+using System;
+using System.Data;
+using System.Windows.Forms;
+using Npgsql;
+using RepClient;
+using RepCommon;
+using RepGestionSQL;
+using TemplateObjet;
+
+namespace RepDaemon.Utilitaires
+{
+    /// <summary>
+    /// Utilitaire technique du service de réplication, sur la base de sa configuration : une fenêtre facultative
+    /// pour ses choix (OnUserInterfaceLaunch / OnUserInterfaceLaunched), puis Run, avec une connexion à la base,
+    /// son schéma et un journal.
+    /// </summary>
+    public abstract class IUtilitaires
+    {
+        /// <summary>
+        /// Niveau d'une ligne du journal de l'utilitaire.
+        /// </summary>
+        public enum LogType
+        {
+            Titre,
+            Step,
+            Infos
+        }
+
+        public RepConfig Configuration = new RepConfig();
+        public global::IOLicence.IOLicence Licence;
+        protected IDbConnection SqlConnection;
+        protected InfoTables Schema;
+        private ProgressTraitment _Traitment;
+
+        /// <summary>
+        /// Fenêtre des choix de l'utilitaire ; null s'il n'en a pas.
+        /// </summary>
+        public virtual Form OnUserInterfaceLaunch()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Lit les choix faits dans la fenêtre ; rend le texte qui les résume ("" par défaut).
+        /// </summary>
+        public virtual string OnUserInterfaceLaunched(Form InterfaceUtilisateur)
+        {
+            return "";
+        }
+
+        public abstract void Run(ProgressTraitment Traitment);
+
+        /// <summary>
+        /// Lance l'utilitaire pour la configuration et la licence du service.
+        /// </summary>
+        public void Execute(ProgressTraitment Traitment, RepConfig Configuration, global::IOLicence.IOLicence Licence)
+        {
+            _Traitment = Traitment;
+            this.Configuration = Configuration;
+            this.Licence = Licence;
+            Run(Traitment);
+        }
+
+        /// <summary>
+        /// Ouvre la connexion à la base de la configuration (SQLServerURL) ; LireSchema : lit aussi son schéma.
+        /// </summary>
+        protected void SqlConnexion(bool LireSchema)
+        {
+            SqlDeconnexion();
+            NpgsqlConnection Connection = new NpgsqlConnection(new SqlConnectionsPool(Configuration.SQLServerURL).ConnectionString);
+            Connection.Open();
+            SqlConnection = Connection;
+            if (LireSchema) Schema = InfoTables.GetShema(SqlConnection);
+        }
+
+        protected void SqlDeconnexion()
+        {
+            if (SqlConnection != null) SqlConnection.Dispose();
+            SqlConnection = null;
+        }
+
+        /// <summary>
+        /// Commande sur la connexion ouverte, sans limite de durée.
+        /// </summary>
+        protected IDbCommand CreateQuery(string Query)
+        {
+            IDbCommand Command = SqlConnection.CreateCommand();
+            Command.CommandText = Query;
+            Command.CommandTimeout = 0;
+            return Command;
+        }
+
+        protected void CancelCheck()
+        {
+            if (_Traitment != null) _Traitment.CancelCheck();
+        }
+
+        protected void Log(string Message, LogType Type)
+        {
+            if (_Traitment == null) return;
+            switch (Type)
+            {
+                case LogType.Titre: _Traitment.Logs.Info("{0}", Message); break;
+                case LogType.Step: _Traitment.Logs.DoStep("{0}", Message); break;
+                default: _Traitment.Logs.Info("{0}", Message); break;
+            }
+        }
+    }
+}
