@@ -1,4 +1,5 @@
 using System;
+using RepClient;
 
 namespace RepGestionBase
 {
@@ -9,6 +10,14 @@ namespace RepGestionBase
     {
         public RepException(string Message)
             : base(Message)
+        {
+        }
+
+        /// <summary>
+        /// Réponse du réplicateur autre que 250 : son code et son message.
+        /// </summary>
+        public RepException(RepMessage Reponse)
+            : base(string.Format("Réplicateur : {0} {1}", Reponse.AnswerCode, Reponse.StrErr))
         {
         }
 
