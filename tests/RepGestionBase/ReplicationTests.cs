@@ -13,7 +13,9 @@ namespace Magasin.Tests.RepGestionBase
         private const string Schema =
             "CREATE TABLE entmvt (no_entmvt bigserial PRIMARY KEY, no_collection bigint, code_ent int, libelle varchar(40), nblignes int);" +
             "CREATE TABLE ligmvt (no_ligmvt bigserial PRIMARY KEY, no_entmvt bigint NOT NULL REFERENCES entmvt, code_ligne int, qte int);" +
-            "CREATE TABLE article (no_article bigserial PRIMARY KEY, pva numeric(12,2));";
+            "CREATE TABLE article (no_article bigserial PRIMARY KEY, pva numeric(12,2), no_collection bigint, quarantaine int DEFAULT 0);" +
+            "CREATE TABLE logapplicatif (no_logapplicatif bigserial PRIMARY KEY, libelle varchar(60), date date, no_magasin bigint, caisse int, type int, niveau int);" +
+            "CREATE TABLE lignelogapplicatif (no_lignelogapplicatif bigserial PRIMARY KEY, no_logapplicatif bigint REFERENCES logapplicatif, datetime timestamp, type int, typemessage int, message text);";
 
         private static RepEnvironment Environnement(BaseDeTest b)
         {
@@ -94,6 +96,33 @@ namespace Magasin.Tests.RepGestionBase
                 {
                     env.Daemon.SqlPool.Delock(conn);
                 }
+            }
+        }
+
+        [Fact]
+        public void CriteresDeQuarantaine_EtJournalDuJour()
+        {
+            using (var b = new BaseDeTest(Schema + "INSERT INTO article (no_collection) VALUES (7), (7), (8);"))
+            {
+                RepEnvironment env = Environnement(b);
+                var pt = new ProgressTraitment(null, "test");
+                var conn = env.Daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var op = new Operation();
+                    op.Instructions.Add(new InstructionsTable("article", "no_collection", new long[] { 7 }).InstructionsWrite(pt, conn));
+                    for (int i = 0; i < 2; i++)
+                        op.Instructions.Add(new InstInsToLog(new DateTime(2026, 12, 13), "1", (short)2, global::RepGestionBase.Utilitaire.TypeLogApplicatif.GestionJournee,
+                            new Field("Datetime", "2026-12-13 10:00:0" + i), new Field("type", i), new Field("Message", "m" + i)));
+                    op.TraitementOperation(pt, env, conn);
+                }
+                finally
+                {
+                    env.Daemon.SqlPool.Delock(conn);
+                }
+                Assert.Equal("7:1,7:1,8:0", b.Scalaire("SELECT string_agg(no_collection || ':' || quarantaine, ',' ORDER BY no_article) FROM article"));
+                Assert.Equal(1L, Convert.ToInt64(b.Scalaire("SELECT count(*) FROM logapplicatif")));
+                Assert.Equal("m0,m1", b.Scalaire("SELECT string_agg(message, ',' ORDER BY datetime) FROM lignelogapplicatif"));
             }
         }
     }
