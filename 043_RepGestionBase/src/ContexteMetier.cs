@@ -120,6 +120,11 @@ namespace RepGestionBase
 
         public abstract string SendFilesToReplicateur(Stream data, string filename_to = null);
 
+        /// <summary>
+        /// Met un travail en file sur le service de réplication, à exécuter à partir de executionDate (tout de suite par défaut).
+        /// </summary>
+        public abstract void EnqueueWork(RepCommon.RepQueuedWork Work, DateTime executionDate = default(DateTime));
+
         public abstract bool IsTransaction { get; }
 
         /// <summary>

@@ -74,6 +74,12 @@ namespace RepGestionBase
             return Nom;
         }
 
+        public override void EnqueueWork(RepCommon.RepQueuedWork Work, DateTime executionDate = default(DateTime))
+        {
+            if (executionDate != default(DateTime)) Work.ExecutionDate = executionDate;
+            Daemon.EnqueueWork(Work);
+        }
+
         public override bool IsTransaction
         {
             get { return _ContexteTransaction != null; }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using RepCommon;
 using RepGestionSQL;
 
 namespace RepGestionBase
@@ -23,9 +26,32 @@ namespace RepGestionBase
         public bool IsTLR;
         public bool IsIsolated;
 
+        private readonly List<RepQueuedWork> _WorkQueue = new List<RepQueuedWork>();
+
         public ReplicationDaemon(ISqlConnectionsPool SqlPool)
         {
             this.SqlPool = SqlPool;
+        }
+
+        /// <summary>
+        /// Met un travail dans la file du service.
+        /// </summary>
+        public void EnqueueWork(RepQueuedWork Work)
+        {
+            lock (_WorkQueue) _WorkQueue.Add(Work);
+        }
+
+        /// <summary>
+        /// Retire de la file les travaux dont la date d'exécution est passée, dans l'ordre d'arrivée.
+        /// </summary>
+        public List<RepQueuedWork> DequeueWorks(DateTime Maintenant)
+        {
+            lock (_WorkQueue)
+            {
+                List<RepQueuedWork> Prets = _WorkQueue.FindAll(w => w.ExecutionDate <= Maintenant);
+                _WorkQueue.RemoveAll(w => w.ExecutionDate <= Maintenant);
+                return Prets;
+            }
         }
     }
 }
