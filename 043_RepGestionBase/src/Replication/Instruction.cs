@@ -15,7 +15,7 @@ namespace RepGestionBase.Replication
         private static long _DernierId;
 
         public readonly long IdInsttruction = Interlocked.Increment(ref _DernierId);
-        public readonly MagicNumber MagicNumber = MagicNumber.CreateMagic();
+        public MagicNumber MagicNumber = MagicNumber.CreateMagic();
         public readonly List<long> Liens = new List<long>();
         public Instructions Instructions = new Instructions();
         public Fields Fields = new Fields();

@@ -1,0 +1,179 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using RepGestionBase.Replication;
+
+namespace RepMetier
+{
+    /// <summary>
+    /// Une ligne d'une table d'un objet métier, avec ses tables filles (construites par l'événement EvConstruction de sa
+    /// TRefTable). Ses colonnes se lisent et s'écrivent par this["colonne"] ; les colonnes changées sont écrites à la
+    /// sauvegarde. Sans clé (no_&lt;table&gt;), la ligne est à créer (IsCreation).
+    /// Une table fille est liée à sa mère par la clé de l'une portée par l'autre.
+    /// </summary>
+    public class TClassTable : IEnumerable<TClassTable>
+    {
+        public readonly TRefTable Ref;
+        public readonly TClassTable Parent;
+        public readonly ContexteCMetier ContexteCMetier;
+        public readonly Comportement Comportement;
+        public readonly List<TClassTable> Filles = new List<TClassTable>();
+        public MagicNumber MagicNumber = MagicNumber.CreateMagic();
+        internal readonly Dictionary<string, object> _Valeurs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal bool _Supprimee;
+
+        public TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
+            : this(Parent, Ref, ContexteCMetier, true)
+        {
+        }
+
+        internal TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier, bool Inscrite)
+        {
+            this.Ref = Ref;
+            this.Parent = Parent;
+            this.ContexteCMetier = ContexteCMetier ?? (Parent == null ? null : Parent.ContexteCMetier);
+            Comportement = new Comportement(Ref.Table, Ref.TypeRW);
+            if (Inscrite && Parent != null) Parent.Filles.Add(this);
+            if (!(this is TClassTables)) Ref.OnConstruction(this);
+        }
+
+        public string NomTable
+        {
+            get { return Ref.Table; }
+        }
+
+        /// <summary>
+        /// Valeur d'une colonne (null si NULL ou non lue) ; l'écrire marque la colonne changée si la valeur change.
+        /// </summary>
+        public object this[string Colonne]
+        {
+            get { object V; return _Valeurs.TryGetValue(Colonne, out V) ? V : null; }
+            set
+            {
+                object Avant = this[Colonne];
+                if (Equals(Avant, value) && _Valeurs.ContainsKey(Colonne)) return;
+                _Valeurs[Colonne] = value;
+                _Modifiees.Add(Colonne);
+            }
+        }
+
+        /// <summary>
+        /// La ligne i (une table simple n'a que la ligne 0, elle-même).
+        /// </summary>
+        public virtual TClassTable this[int i]
+        {
+            get { if (i != 0) throw new ArgumentOutOfRangeException("i"); return this; }
+        }
+
+        public virtual int Count
+        {
+            get { return 1; }
+        }
+
+        /// <summary>
+        /// Vrai si la ligne a sa clé (elle existe en base).
+        /// </summary>
+        public bool IsPrimaryKey
+        {
+            get { return this[Comportement.NomNo_Interne] != null; }
+        }
+
+        public bool IsCreation
+        {
+            get { return !IsPrimaryKey; }
+        }
+
+        public bool IsModification
+        {
+            get { return _Modifiees.Count > 0; }
+        }
+
+        /// <summary>
+        /// Les lignes gardées (non supprimées).
+        /// </summary>
+        public virtual List<TClassTable> A_Afficher
+        {
+            get { return _Supprimee ? new List<TClassTable>() : new List<TClassTable> { this }; }
+        }
+
+        /// <summary>
+        /// Les lignes marquées supprimées.
+        /// </summary>
+        public virtual List<TClassTable> A_Supprimer
+        {
+            get { return _Supprimee ? new List<TClassTable> { this } : new List<TClassTable>(); }
+        }
+
+        /// <summary>
+        /// Marque la ligne supprimée : à la sauvegarde elle est mise en quarantaine (ou effacée si sa table n'en a pas).
+        /// </summary>
+        public void Delete()
+        {
+            _Supprimee = true;
+        }
+
+        public void Restore()
+        {
+            _Supprimee = false;
+        }
+
+        public List<string> GetModifiedFields()
+        {
+            return new List<string>(_Modifiees);
+        }
+
+        /// <summary>
+        /// La table fille simple nommée (nom ou alias), ou null.
+        /// </summary>
+        public TClassTable GetTable(string Table)
+        {
+            return Filles.Find(f => !(f is TClassTables) && _Nommee(f, Table));
+        }
+
+        /// <summary>
+        /// La table fille à plusieurs lignes nommée (nom ou alias), ou null.
+        /// </summary>
+        public TClassTables GetTables(string Table)
+        {
+            return (TClassTables)Filles.Find(f => f is TClassTables && _Nommee(f, Table));
+        }
+
+        private static bool _Nommee(TClassTable T, string Table)
+        {
+            return string.Equals(T.Ref.Table, Table, StringComparison.OrdinalIgnoreCase) || string.Equals(T.Comportement.Alias, Table, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Champ valant la colonne de la ligne : sa clé une fois insérée (par MagicNumber), ou sa valeur.
+        /// </summary>
+        public MagicField GetMagicField(string Colonne)
+        {
+            return new MagicField(Colonne, Convert.ToString(this[Colonne]),
+                string.Equals(Colonne, Comportement.NomNo_Interne, StringComparison.OrdinalIgnoreCase) ? MagicNumber : null);
+        }
+
+        /// <summary>
+        /// Remplit la ligne lue en base (colonnes lues selon Comportement) ; rien n'est marqué changé.
+        /// </summary>
+        internal void Remplir(IDictionary<string, object> Valeurs)
+        {
+            _Valeurs.Clear();
+            foreach (KeyValuePair<string, object> V in Valeurs)
+                if (Comportement.Lue(V.Key) || string.Equals(V.Key, Comportement.NomNo_Interne, StringComparison.OrdinalIgnoreCase))
+                    _Valeurs[V.Key] = V.Value;
+            _Modifiees.Clear();
+            _Supprimee = false;
+        }
+
+        public virtual IEnumerator<TClassTable> GetEnumerator()
+        {
+            yield return this;
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

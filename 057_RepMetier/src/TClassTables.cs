@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+
+namespace RepMetier
+{
+    /// <summary>
+    /// Table fille à plusieurs lignes : chaque ligne est une TClassTable construite sur la même TRefTable.
+    /// </summary>
+    public class TClassTables : TClassTable
+    {
+        internal readonly List<TClassTable> _Lignes = new List<TClassTable>();
+
+        public TClassTables(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
+            : base(Parent, Ref, ContexteCMetier, true)
+        {
+        }
+
+        public override TClassTable this[int i]
+        {
+            get { return _Lignes[i]; }
+        }
+
+        public override int Count
+        {
+            get { return _Lignes.Count; }
+        }
+
+        public override List<TClassTable> A_Afficher
+        {
+            get { return _Lignes.FindAll(l => !l._Supprimee); }
+        }
+
+        public override List<TClassTable> A_Supprimer
+        {
+            get { return _Lignes.FindAll(l => l._Supprimee); }
+        }
+
+        /// <summary>
+        /// Ajoute une ligne à créer ; EvAddNewClassTable de la TRefTable la prépare avec Champs.
+        /// </summary>
+        public TClassTable AddNewClassTable(object Champs = null)
+        {
+            TClassTable Ligne = NouvelleLigne();
+            Ref.OnAddNewClassTable(Ligne, Champs);
+            return Ligne;
+        }
+
+        internal TClassTable NouvelleLigne()
+        {
+            TClassTable Ligne = new TClassTable(Parent, Ref, ContexteCMetier, false);
+            _Lignes.Add(Ligne);
+            return Ligne;
+        }
+
+        public override IEnumerator<TClassTable> GetEnumerator()
+        {
+            return _Lignes.GetEnumerator();
+        }
+    }
+}

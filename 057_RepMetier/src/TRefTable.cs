@@ -1,0 +1,60 @@
+using System;
+
+namespace RepMetier
+{
+    /// <summary>
+    /// Une table lue au construction d'un objet métier : EvConstruction y ajoute ses tables filles, EvAddNewClassTable
+    /// prépare une ligne ajoutée.
+    /// </summary>
+    public class EventArgsConstruction : EventArgs
+    {
+        public readonly TClassTable Parent;
+
+        public EventArgsConstruction(TClassTable Parent)
+        {
+            this.Parent = Parent;
+        }
+    }
+
+    public class EventArgsAddNewClassTable : EventArgs
+    {
+        public readonly TClassTable ClassTable;
+        public readonly object Champs;
+
+        public EventArgsAddNewClassTable(TClassTable ClassTable, object Champs)
+        {
+            this.ClassTable = ClassTable;
+            this.Champs = Champs;
+        }
+    }
+
+    /// <summary>
+    /// Description d'une table d'un objet métier : son nom, son accès, la façon d'écrire ses lignes, et la construction de
+    /// ses tables filles (EvConstruction, levé pour chaque ligne construite).
+    /// </summary>
+    public class TRefTable
+    {
+        public readonly string Table;
+        public TypeRW TypeRW;
+        public TypeInsWrite TypeInsWrite = TypeInsWrite.Simple;
+
+        public event EventHandler<EventArgsConstruction> EvConstruction;
+        public event EventHandler<EventArgsAddNewClassTable> EvAddNewClassTable;
+
+        public TRefTable(string Table, TypeRW TypeRW = TypeRW.ReadWrite)
+        {
+            this.Table = Table;
+            this.TypeRW = TypeRW;
+        }
+
+        internal void OnConstruction(TClassTable Parent)
+        {
+            if (EvConstruction != null) EvConstruction(this, new EventArgsConstruction(Parent));
+        }
+
+        internal void OnAddNewClassTable(TClassTable ClassTable, object Champs)
+        {
+            if (EvAddNewClassTable != null) EvAddNewClassTable(this, new EventArgsAddNewClassTable(ClassTable, Champs));
+        }
+    }
+}
