@@ -102,7 +102,7 @@ CREATE TABLE IF NOT EXISTS niveau4 (no_niveau4 bigserial PRIMARY KEY, libelle va
 CREATE TABLE IF NOT EXISTS objectif (no_objectif bigserial PRIMARY KEY, ca_prev numeric, date_vte timestamp, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS objectifs_vendeur (no_objectifs_vendeur bigserial PRIMARY KEY, no_vendeur bigint, date_vte date);
 CREATE TABLE IF NOT EXISTS pamonnaies (no_pamonnaies bigserial PRIMARY KEY, no_article bigint, no_monnaies bigint, pa numeric, pa_hc numeric, pamp numeric);
-CREATE TABLE IF NOT EXISTS paramchauto (no_paramchauto bigserial PRIMARY KEY, libelle varchar, paramobject text);
+CREATE TABLE IF NOT EXISTS paramchauto (no_paramchauto bigserial PRIMARY KEY, libelle varchar, paramobject text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS paramchautomagasin (no_magasin bigint, no_paramchauto bigint);
 CREATE TABLE IF NOT EXISTS params_base (params_key text, params_value text);
 CREATE TABLE IF NOT EXISTS params_magasin (no_magasin bigint, params_key text, params_value text);
