@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Npgsql;
+using Magasin.Tests.RepGestionSQL;
 using Xunit;
 
 namespace Magasin.Tests.Schema
@@ -15,15 +15,10 @@ namespace Magasin.Tests.Schema
             while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             string sql = File.ReadAllText(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
-            using (var cnx = new NpgsqlConnection(Environment.GetEnvironmentVariable("MAGASIN_DB")))
+            using (var b = new BaseDeTest(sql))
             {
-                cnx.Open();
-                for (int i = 0; i < 2; i++)
-                    using (var cmd = new NpgsqlCommand(sql, cnx))
-                        cmd.ExecuteNonQuery();
-                using (var cmd = new NpgsqlCommand("SELECT datecreation, point, pointconso FROM cartepointflottant WHERE no_carte = 0 AND quarantaine = 0", cnx))
-                using (var dr = cmd.ExecuteReader())
-                    Assert.False(dr.Read());
+                b.Scalaire(sql);
+                Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM cartepointflottant WHERE no_carte = 0 AND quarantaine = 0"));
             }
         }
     }
