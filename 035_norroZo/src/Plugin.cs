@@ -2,11 +2,8 @@ using TemplateObjet;
 using PlugIns;
 using TemplateObjet.ParamsControl;
 using LoadResources;
-using Logger;
 using RepCommon;
 using RepClient;
-using EnvironmentInfo;
-using RepCommon.NetStats;
 using norroZo.IMail;
 
 namespace norroZo
