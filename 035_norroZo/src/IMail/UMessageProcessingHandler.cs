@@ -31,6 +31,7 @@ namespace norroZo
 			protected static string BodyFileName(UMessage Message)
 			{
 				string Name = Message.Subject;
+				foreach (char c in "\\/:*?\"<>|") Name = Name.Replace(c, '_'); // Interdits sous Windows, où le fichier peut aller
 				foreach (char c in Path.GetInvalidFileNameChars()) Name = Name.Replace(c, '_');
 				if (Name.Trim() == "") Name = "message";
 				return Name + "-" + Message.CreationDate.ToString("yyyyMMddHHmmss") + (Message.BigBodyIsHTML ? ".html" : ".txt");
