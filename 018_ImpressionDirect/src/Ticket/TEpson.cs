@@ -3,7 +3,6 @@ using System;
 using TemplateObjet.API;
 using Port;
 using LoadResources;
-using ParamIDirect;
 
 
 namespace ImpressionDirect.Ticket

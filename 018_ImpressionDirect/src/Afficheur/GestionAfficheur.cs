@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using Port;
+
+namespace ImpressionDirect.Afficheur
+{
+    /// <summary>
+    /// Ligne de vente ou total à montrer sur l'afficheur client.
+    /// </summary>
+    public class DonneeVente
+    {
+        public bool Total;
+        public decimal Qte;
+        public decimal Prix;
+        public decimal PrixTotal;
+        /// <summary>Reste à payer, montré avec un total.</summary>
+        public decimal? RestTotal;
+        public string Symbole = "";
+        public string Text = "";
+
+        /// <summary>
+        /// Les deux lignes de 20 caractères : le texte, puis "qte x prix" et le montant, ou le
+        /// montant total (et le reste à payer quand il diffère).
+        /// </summary>
+        public string[] Lignes(int Largeur)
+        {
+            string montant = Montant(PrixTotal);
+            string gauche;
+            if (Total)
+                gauche = RestTotal != null && RestTotal.Value != PrixTotal ? Montant(RestTotal.Value) : "";
+            else
+                gauche = string.Format(CultureInfo.CurrentCulture, "{0:0.###}x{1:0.00}", Qte, Prix);
+            if (gauche.Length + montant.Length + 1 > Largeur)
+                gauche = "";
+            string texte = Text ?? "";
+            return new string[] {
+                texte.Length > Largeur ? texte.Substring(0, Largeur) : texte.PadRight(Largeur),
+                gauche + montant.PadLeft(Largeur - gauche.Length) };
+        }
+
+        string Montant(decimal Valeur)
+        {
+            return (string.Format(CultureInfo.CurrentCulture, "{0:0.00}", Valeur) + " " + (Symbole ?? "").Trim()).Trim();
+        }
+    }
+
+    /// <summary>
+    /// File des lignes de vente, remplie par l'écran de vente et vidée par le fil de l'afficheur.
+    /// </summary>
+    public class FileDonneeVente
+    {
+        readonly Queue<DonneeVente> _File = new Queue<DonneeVente>();
+        public event EventHandler Ajout;
+
+        public void Enqueue(DonneeVente Donnee)
+        {
+            lock (_File)
+                _File.Enqueue(Donnee);
+            Ajout?.Invoke(this, EventArgs.Empty);
+        }
+
+        public int Count
+        {
+            get { lock (_File) return _File.Count; }
+        }
+
+        public void Clear()
+        {
+            lock (_File)
+                _File.Clear();
+        }
+
+        public bool TryDequeue(out DonneeVente Donnee)
+        {
+            lock (_File)
+            {
+                Donnee = _File.Count > 0 ? _File.Dequeue() : null;
+                return Donnee != null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Pilote de l'afficheur client du poste : un fil montre les lignes de vente mises en file.
+    /// Monitor est le verrou partagé avec les impressions (afficheur chaîné derrière l'imprimante).
+    /// </summary>
+    public class GestionAfficheur
+    {
+        public static readonly object Monitor = CodePos.VerrouAfficheur;
+        public static GestionAfficheur AfficheurEnCours = new GestionAfficheur();
+
+        /// <summary>Vrai pendant une vente : la file est montrée.</summary>
+        public bool ModeVente;
+        public readonly FileDonneeVente QueueVente = new FileDonneeVente();
+
+        readonly AutoResetEvent _Reveil = new AutoResetEvent(false);
+        Thread _Fil;
+        volatile bool _Arret;
+
+        public GestionAfficheur()
+        {
+            QueueVente.Ajout += delegate { _Reveil.Set(); };
+        }
+
+        /// <summary>
+        /// Ouvre l'afficheur sur Port et lance le fil qui montre la file.
+        /// </summary>
+        public void Demarre(IPort Port)
+        {
+            Arrete();
+            _Arret = false;
+            AfficheurEpson afficheur = new AfficheurEpson(Port);
+            afficheur.Open();
+            afficheur.InitAfficheur();
+            afficheur.Close();
+            _Fil = new Thread(delegate () { Boucle(afficheur); }) { IsBackground = true, Name = "Afficheur client" };
+            _Fil.Start();
+        }
+
+        public void Arrete()
+        {
+            if (_Fil == null)
+                return;
+            _Arret = true;
+            _Reveil.Set();
+            _Fil.Join(5000);
+            _Fil = null;
+        }
+
+        void Boucle(AfficheurEpson Afficheur)
+        {
+            while (!_Arret)
+            {
+                DonneeVente d;
+                if (ModeVente && QueueVente.TryDequeue(out d))
+                {
+                    string[] lignes = d.Lignes(AfficheurEpson.TailleX);
+                    Afficheur.Open();
+                    try
+                    {
+                        Afficheur.TextLigne1(lignes[0]);
+                        Afficheur.TextLigne2(lignes[1]);
+                    }
+                    catch (Exception ex)
+                    {
+                        LoadResources.LoadPack.AddErrorMessage(ex);
+                    }
+                    finally
+                    {
+                        Afficheur.Close();
+                    }
+                    continue;
+                }
+                _Reveil.WaitOne(AfficheurUneLigne.Delay);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Messages défilants de l'afficheur : pas du défilement (ms) et balises remplacées à
+    /// l'affichage ([DATE], [HEURE]).
+    /// </summary>
+    public static class AfficheurUneLigne
+    {
+        public static int Delay = 250;
+
+        public static string Balise(string Ligne)
+        {
+            DateTime maintenant = DateTime.Now;
+            return (Ligne ?? "").Replace("[DATE]", maintenant.ToString("d", CultureInfo.CurrentCulture))
+                                .Replace("[HEURE]", maintenant.ToString("t", CultureInfo.CurrentCulture));
+        }
+    }
+}
