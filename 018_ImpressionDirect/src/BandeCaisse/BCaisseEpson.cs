@@ -1,6 +1,5 @@
 using System;
 using Port;
-using Parametrage;
 using RepGestionBase;
 using logger;
 using TemplateObjet.API;
