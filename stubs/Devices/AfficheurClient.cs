@@ -1,6 +1,6 @@
 // Stand-in : afficheur client 2 x 20 caractères (jeu de commandes Epson : ESC @, ESC Q A / ESC Q B
-// texte CR pour la ligne haute / basse, US C n pour le curseur). Garde les deux lignes visibles et
-// l'historique de ce qui a été montré.
+// texte CR pour la ligne haute / basse, US C n pour le curseur), page de caractères PC858. Garde
+// les deux lignes visibles et l'historique de ce qui a été montré.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -23,6 +23,7 @@ namespace Stubs.Devices
         public class Ecran
         {
             const int ESC = 0x1B, US = 0x1F, CR = 0x0D;
+            static readonly Encoding _PC850 = Encoding.GetEncoding(850);
             readonly object _Verrou = new object();
             readonly string[] _Lignes = { "", "" };
             readonly List<string> _Historique = new List<string>();
@@ -51,7 +52,7 @@ namespace Stubs.Devices
                         _Texte = null;
                     }
                     else
-                        _Texte.Append((char)b);
+                        _Texte.Append(b == 0xD5 ? '€' : _PC850.GetString(new byte[] { (byte)b })[0]);
                     return;
                 }
                 if (_Commande.Count == 0 && b != ESC && b != US)

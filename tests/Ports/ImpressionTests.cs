@@ -1,0 +1,109 @@
+using System.Linq;
+using ImpressionDirect;
+using ImpressionDirect.Afficheur;
+using ImpressionDirect.BandeCaisse;
+using ImpressionDirect.Ticket;
+using ImpressionDirect.Tiroir;
+using Port;
+using Stubs.Devices;
+using Xunit;
+
+namespace Magasin.Tests.Ports
+{
+    public class ImpressionTests
+    {
+        [Fact]
+        public void TicketDeTest_TexteCoupeEtTiroir_SurLImprimante()
+        {
+            using (var p = new Peripherique<ImprimanteEscPos>("imprimante", c => new ImprimanteEscPos(c)))
+            {
+                IEditPort ticket = new TestImpressionTicket();
+                ticket.Port = p.PortPoste();
+                ticket.Print(null);
+                IEditPort tiroir = new TiroirEpson();
+                tiroir.Port = p.PortPoste();
+                tiroir.Print(null, new object[] { null });
+
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.ImpulsionsTiroir > 0);
+                Assert.Contains("ticket: Impression de test", p.Appareil.Lignes);
+                Assert.Equal(1, p.Appareil.Coupes);
+                Assert.Equal(1, p.Appareil.ImpulsionsTiroir);
+
+                byte[] recu = p.Appareil.Recu;
+                // ESC @, page PC858, station ticket, puis coupe GS V 1 et impulsion ESC p 0 25 250.
+                Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 19, 0x1B, 0x63, 0x30, 0x02 }, recu.Take(9));
+                Assert.Equal(new byte[] { 0x1D, 0x56, 0x01, 0x1B, 0x70, 0x00, 25, 250 }, recu.Skip(recu.Length - 8));
+            }
+        }
+
+        [Fact]
+        public void MessageTiroir_SurLaBandeCaisse_RevientAuTicket()
+        {
+            using (var p = new Peripherique<ImprimanteEscPos>("bande", c => new ImprimanteEscPos(c)))
+            {
+                IEditPort message = (IEditPort)System.Activator.CreateInstance(System.Type.GetType(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].MessageTiroir.Replace(",ImpressionDirect", ",Magasin")), true);
+                message.Port = p.PortPoste();
+                message.Print(null);
+
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Count >= 2);
+                var lignes = p.Appareil.Lignes;
+                Assert.StartsWith("bande: --", lignes[0]);
+                Assert.Equal("bande: Ouverture tiroir", lignes[1]);
+                Assert.Equal(0x02, p.Appareil.Recu.Last());
+            }
+        }
+
+        [Fact]
+        public void PortAbsent_Erreur()
+        {
+            var e = Assert.Throws<logger.UEG_Exception>(() => new TestImpressionTicket().Print(null));
+            Assert.Contains("port", e.Message);
+        }
+
+        [Fact]
+        public void Afficheur_MontreLesLignesDeVente()
+        {
+            using (var p = new Peripherique<AfficheurClient>("afficheur", c => new AfficheurClient(c)))
+            {
+                var gestion = new GestionAfficheur();
+                gestion.Demarre(p.PortPoste());
+                try
+                {
+                    gestion.ModeVente = true;
+                    gestion.QueueVente.Enqueue(new DonneeVente { Text = "CHEMISE LIN BLEUE", Qte = 2, Prix = 19.90m, PrixTotal = 39.80m, Symbole = "€" });
+                    Peripherique<AfficheurClient>.Attend(() => p.Appareil.Affichage.Historique.Count >= 2);
+                }
+                finally
+                {
+                    gestion.Arrete();
+                }
+                Assert.Equal("CHEMISE LIN BLEUE   ", p.Appareil.Affichage.Ligne1);
+                Assert.Equal("2x19.90      39.80 €", p.Appareil.Affichage.Ligne2.Replace(',', '.'));
+            }
+        }
+
+        [Fact]
+        public void AfficheurDerriereLImprimante_BasculeEtRevient()
+        {
+            using (var p = new Peripherique<ImprimanteEscPos>("prn-afficheur", c => new ImprimanteEscPos(c)))
+            {
+                ParamIDirect.OptionIDirect.AvecPRN = true;
+                try
+                {
+                    var afficheur = new AfficheurEpson(p.PortPoste());
+                    afficheur.Open();
+                    afficheur.TextLigne1("BONJOUR");
+                    afficheur.Close();
+                }
+                finally
+                {
+                    ParamIDirect.OptionIDirect.AvecPRN = false;
+                }
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Afficheur.Historique.Count > 0);
+                Assert.Equal("BONJOUR", p.Appareil.Afficheur.Ligne1);
+                Assert.Empty(p.Appareil.Lignes);
+                Assert.Equal(new byte[] { 0x1B, 0x3D, 0x01 }, p.Appareil.Recu.Skip(p.Appareil.Recu.Length - 3));
+            }
+        }
+    }
+}
