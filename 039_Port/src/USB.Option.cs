@@ -1,0 +1,10 @@
+namespace Port
+{
+    public partial class USB
+    {
+        public USB(TOptionUSB Option)
+            : this(Option.DiversUSB)
+        {
+        }
+    }
+}
