@@ -1,6 +1,6 @@
 namespace Port
 {
-    public class ParamPort
+    public partial class ParamPort
     {
         /// <summary>
         /// One slot per TypePortParam value, indexed by the enum cast to int; this assumes the enum

@@ -3,7 +3,6 @@ using ImpressionDirect;
 using ImpressionDirect.Afficheur;
 using ImpressionDirect.BandeCaisse;
 using ImpressionDirect.Ticket;
-using ImpressionDirect.Tiroir;
 using Port;
 using Stubs.Devices;
 using Xunit;
@@ -12,17 +11,24 @@ namespace Magasin.Tests.Ports
 {
     public class ImpressionTests
     {
+        static IEditPort Module(string Nom)
+        {
+            return (IEditPort)System.Activator.CreateInstance(System.Type.GetType(Nom, true), true);
+        }
+
         [Fact]
         public void TicketDeTest_TexteCoupeEtTiroir_SurLImprimante()
         {
             using (var p = new Peripherique<ImprimanteEscPos>("imprimante", c => new ImprimanteEscPos(c)))
             {
-                IEditPort ticket = new TestImpressionTicket();
+                // Modules chargés par leur nom, comme TOptionPort.TestImpressionTicket / OpenTiroirCode.
+                AssemblyPort modules = ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie];
+                IEditPort ticket = Module(modules.TestImpressionTicket);
                 ticket.Port = p.PortPoste();
                 ticket.Print(null);
-                IEditPort tiroir = new TiroirEpson();
+                IEditPort tiroir = Module(modules.Tiroir);
                 tiroir.Port = p.PortPoste();
-                tiroir.Print(null, new object[] { null });
+                tiroir.Print(null, null);
 
                 Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.ImpulsionsTiroir > 0);
                 Assert.Contains("ticket: Impression de test", p.Appareil.Lignes);
@@ -41,7 +47,7 @@ namespace Magasin.Tests.Ports
         {
             using (var p = new Peripherique<ImprimanteEscPos>("bande", c => new ImprimanteEscPos(c)))
             {
-                IEditPort message = (IEditPort)System.Activator.CreateInstance(System.Type.GetType(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].MessageTiroir.Replace(",ImpressionDirect", ",Magasin")), true);
+                IEditPort message = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].MessageTiroir);
                 message.Port = p.PortPoste();
                 message.Print(null);
 
