@@ -301,13 +301,13 @@ namespace Port
         }
 
         /// <summary>
-        /// Uses the RemiseBanque module entry, but passes it the extra reglement argument.
+        /// Blind deposit notice: the Aveugle module entry, which takes the extra reglement argument.
         /// </summary>
         public virtual void PrintAveugle(RepGestionBase.ContexteMetier Source, decimal Montant, decimal Ancien, string reglement, string Monnaies, OptionVente OptionVente)
         {
             if (!IsParametrage)
                 return;
-            IEditPort TicketClassePort = (IEditPort)Activator.CreateInstance(Type.GetType(ParamPort.OptionPort.Assembly[(int)TypePortParam].RemiseBanque));
+            IEditPort TicketClassePort = (IEditPort)Activator.CreateInstance(Type.GetType(ParamPort.OptionPort.Assembly[(int)TypePortParam].Aveugle));
             TicketClassePort.Port = CreatePort();
             TicketClassePort.Print(Source, Montant, Ancien, reglement, Monnaies, OptionVente);
         }

@@ -54,7 +54,7 @@ namespace ImpressionDirect.BandeCaisse
                     DebutActionBandeB();
                     // Information sur le N° ticket
                     WriteLn(LoadPack.StringFormat("M{0}C{1} {2:d}",
-                        UMsgLogFondCaisse.CodeMagasin, UMsgLogFondCaisse.Caisse, UMsgLogFondCaisse.Caisse));
+                        UMsgLogFondCaisse.CodeMagasin, UMsgLogFondCaisse.Caisse, UMsgLogFondCaisse.Date));
 
 
 
