@@ -60,6 +60,22 @@ namespace Magasin.Tests.Ports
         }
 
         [Fact]
+        public void EtiquetteDeTest_SurLEltron()
+        {
+            using (var p = new Peripherique<EtiquetteEltron>("eltron", c => new EtiquetteEltron(c)))
+            {
+                IEditPort test = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].TestImpressionEltron);
+                test.Port = p.PortPoste();
+                test.Print(null);
+
+                Peripherique<EtiquetteEltron>.Attend(() => p.Appareil.Etiquettes.Count > 0);
+                var etiquette = Assert.Single(p.Appareil.Etiquettes);
+                Assert.Contains("A337,155,2,3,1,1,N,\"Impression de test\"", etiquette);
+                Assert.Contains(etiquette, l => l.StartsWith("B290,100,2,E30"));
+            }
+        }
+
+        [Fact]
         public void PortAbsent_Erreur()
         {
             var e = Assert.Throws<logger.UEG_Exception>(() => new TestImpressionTicket().Print(null));
