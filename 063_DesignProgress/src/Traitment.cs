@@ -65,7 +65,11 @@ namespace DesignProgress
         /// <summary>
         /// Données passées à BeginExecute.
         /// </summary>
-        public object[] ContextDatas;
+        public object[] ContextDatas
+        {
+            get { return ContextData; }
+            set { ContextData = value; }
+        }
 
         /// <summary>
         /// Données rendues par le travail à TraitmentComplete.

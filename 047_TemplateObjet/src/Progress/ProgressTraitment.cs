@@ -18,6 +18,12 @@ namespace TemplateObjet
         public readonly DateTime Date = DateTime.Now;
         public string Title;
 
+        /// <summary>Données confiées au traitement par celui qui le lance.</summary>
+        public object[] ContextData;
+
+        /// <summary>Résultat rendu par le traitement à celui qui l'a lancé.</summary>
+        public object ContextReturnData;
+
         /// <summary>Logs null : une opération du journal de l'application, nommée du titre.</summary>
         public ProgressTraitment(ULog Logs, string Title)
         {
