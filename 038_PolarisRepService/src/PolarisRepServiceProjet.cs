@@ -124,6 +124,13 @@ namespace PolarisRepService
                         _ConfigurationFile = arg.Substring("conf=".Length);
                 }
             }
+            if (Type.GetType("Mono.Runtime") != null && !Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe"))
+            { // Sous mono sans mono-service : au premier plan, jusqu'à Ctrl+C
+                MyService Foreground = new MyService();
+                Foreground.OnStart(args);
+                Console.CancelKeyPress += delegate { Foreground.OnStop(); };
+                Thread.Sleep(Timeout.Infinite);
+            }
             ServiceBase.Run(new MyService());
         }
 
@@ -141,8 +148,11 @@ namespace PolarisRepService
         #region Code généré par le Concepteur de composants
         private void InitializeComponent()
         {
-            this.serviceController = new System.ServiceProcess.ServiceController();
-            this.serviceController.ServiceName = "PolaREP";
+            if (Type.GetType("Mono.Runtime") == null) // Mono n'a pas de contrôleur de services
+            {
+                this.serviceController = new System.ServiceProcess.ServiceController();
+                this.serviceController.ServiceName = "PolaREP";
+            }
 
             this.CanShutdown = true;
             this.ServiceName = "Service de réplication Polaris";
@@ -169,7 +179,7 @@ namespace PolarisRepService
         {
             // Asks the service manager for up to 300000 ms (5 minutes) before the start must be
             // reported as complete.
-            RequestAdditionalTime(300000);
+            try { RequestAdditionalTime(300000); } catch (NotImplementedException) { } // Mono n'a pas de gestionnaire de services à prévenir
 
             RepDaemon.RepDaemon._ExecutingMethod = RepClient.Utilitaires.UpdateParams.ExecutingMethod.Service;
 

@@ -8,10 +8,37 @@ namespace RepClient
     /// </summary>
     public class RepConfig
     {
+        /// <summary>
+        /// Un utilisateur admis par le service : son mot de passe n'est gardé que par son empreinte MD5
+        /// (hexadécimale), la clef du défi de connexion.
+        /// </summary>
+        public class Utilisateur
+        {
+            public string Login = "";
+            public string PasswordMD5 = "";
+            public int No_Profil = 0;
+            public TokenKind ProfilToken = TokenKind.None;
+            /// <summary>Droits au format texte de IOLicence.Rights</summary>
+            public string Rights = "";
+        }
+
+        /// <summary>Seule la première entrée active du fichier est démarrée.</summary>
+        public bool Active = true;
+        /// <summary>Adresse d'écoute ("" : toutes)</summary>
+        public string ListenAddress = "";
         public short ListenPort = 3000;
         public VNWURL SQLServerURL = new VNWURL();
         public VNWURL SQLServerROURL = new VNWURL();
         /// <summary>Répertoire bin du serveur PostgreSQL (pg_dump, psql...), finissant par un séparateur.</summary>
         public string BddSaveUtilities = "";
+        /// <summary>Certificat du service avec sa clef privée (PKCS#12, sans mot de passe)</summary>
+        public string CertificateFile = "";
+        /// <summary>Zone d'échange des fichiers du service</summary>
+        public string ZonePath = "";
+        /// <summary>Fichier de la licence tenue par le service</summary>
+        public string LicencePath = "";
+        public string NoMagasin = "";
+        public int NUR = 0;
+        public Utilisateur[] Users = new Utilisateur[0];
     }
 }

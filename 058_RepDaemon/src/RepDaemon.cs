@@ -1,0 +1,388 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+
+using IOLicence;
+using LoadResources;
+using logger;
+using NetworkLayer.Comm;
+using NetworkLayer.Utilitaires;
+using RepClient;
+using RepClient.RepMessaging;
+using RepGestionBase;
+using RepGestionBase.Replication;
+using RepGestionSQL;
+using TemplateObjet;
+
+namespace RepDaemon
+{
+    /// <summary>
+    /// Le service de réplication (« le réplicateur ») : toute écriture passe par lui. Il écoute à l'adresse et
+    /// au port de sa configuration, identifie ses utilisateurs, applique les lots d'instructions en base
+    /// (dans une transaction) et exécute les tâches planifiées des plug-ins.
+    /// </summary>
+    public partial class RepDaemon : VNWDaemon
+    {
+        /// <summary>Répertoire des fichiers de configuration (finit par un séparateur)</summary>
+        public static string _ConfPath = AppDomain.CurrentDomain.BaseDirectory;
+        public static RepClient.Utilitaires.UpdateParams.ExecutingMethod _ExecutingMethod;
+
+        public readonly string ConfigurationFile;
+        public readonly RepConfig Config;
+        public readonly ReplicationDaemon Daemon;
+        /// <summary>Texte de la licence tenue par le service</summary>
+        public readonly string LicenceString;
+        public readonly ULog Logs = ULog.AppLog.CreateLogOperation("Réplication");
+
+        /// <summary>Version du protocole servie (celle des clients RepStream)</summary>
+        public const int ProtocolVersion = 3;
+
+        private static readonly XmlSerializer _NoReturnsXml = new XmlSerializer(typeof(NoReturns));
+
+        /// <summary>
+        /// Sans licence, le service tient une licence vide et échue : aucune option, aucun magasin.
+        /// </summary>
+        private const string AucuneLicence = "<licence id=\"-\" magasins=\"0\" expire=\"0001-01-01\"/>";
+
+        public RepDaemon(string ConfigurationFile, RepConfig Config)
+        {
+            this.ConfigurationFile = ConfigurationFile;
+            this.Config = Config;
+            string Dossier = Path.GetDirectoryName(Path.GetFullPath(ConfigurationFile)); // Les chemins relatifs partent du fichier
+            ListenAddress = string.IsNullOrEmpty(Config.ListenAddress) ? IPAddress.Any : IPAddress.Parse(Config.ListenAddress);
+            ListenPort = Config.ListenPort;
+            if (!string.IsNullOrEmpty(Config.CertificateFile))
+                Certificate = new X509Certificate2(Path.Combine(Dossier, Config.CertificateFile), "", X509KeyStorageFlags.Exportable);
+            Daemon = new ReplicationDaemon(new SqlConnectionsPool(ConnectionString(Config.SQLServerURL)));
+            Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
+            Daemon.Config.TmpPath = TmpPath;
+            string Fichier = string.IsNullOrEmpty(Config.LicencePath) ? null : Path.Combine(Dossier, Config.LicencePath);
+            LicenceString = Fichier != null && File.Exists(Fichier) ? File.ReadAllText(Fichier) : AucuneLicence;
+            Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
+        }
+
+        /// <summary>
+        /// Chaîne de connexion Npgsql d'une adresse de base « pgsql://utilisateur:mdp@hôte:port/base »
+        /// </summary>
+        public static string ConnectionString(VNWURL Url)
+        {
+            return string.Format("Host={0};Port={1};Username={2};Password={3};Database={4}", Url.Host, Url.Port == 0 ? 5432 : Url.Port, Url.User, Url.Password, Url.Path);
+        }
+
+        #region Démarrage / arrêt
+        public override bool Start()
+        {
+            try
+            {
+                Directory.CreateDirectory(Daemon.Config.ZonePath);
+                AppliquerSchema();
+            }
+            catch (Exception Except)
+            {
+                LastStartError = Except;
+                Logs.Error(Except, "Démarrage du service de réplication");
+                return false;
+            }
+            if (!base.Start())
+            {
+                Logs.Error(LastStartError, "Écoute sur {0}:{1}", ListenAddress, ListenPort);
+                return false;
+            }
+            Logs.Info("Service de réplication à l'écoute sur {0}:{1}", ListenAddress, LocalPort);
+            return true;
+        }
+
+        public override void Stop()
+        {
+            base.Stop();
+            Logs.Info("Service de réplication arrêté");
+        }
+
+        /// <summary>
+        /// Applique le schéma de la base (magasin.sql, ressource de la bibliothèque) : il peut l'être à chaque démarrage.
+        /// </summary>
+        public void AppliquerSchema()
+        {
+            string Sql;
+            using (Stream S = typeof(RepDaemon).Assembly.GetManifestResourceStream("magasin.sql"))
+            using (StreamReader R = new StreamReader(S, Encoding.UTF8))
+                Sql = R.ReadToEnd();
+            IDbConnection Connexion = Daemon.SqlPool.GetConnection(null);
+            try
+            {
+                using (IDbCommand Cmd = Connexion.CreateCommand())
+                {
+                    Cmd.CommandText = Sql;
+                    Cmd.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
+        }
+        #endregion
+
+        #region Connexions
+        protected override void OnConnect(VNWSession Session)
+        {
+            Session.Tag = new RepSession();
+        }
+
+        protected override void OnDisconnect(VNWSession Session)
+        {
+            RepSession S = Session.Tag as RepSession;
+            if (S != null) S.AnnulerTransactions(Daemon.SqlPool);
+        }
+        #endregion
+
+        #region Requêtes
+        private static VNWPacket[] Reponse(RepProtocol Code, string Data)
+        {
+            return new VNWPacket[] { VNWPacket.BuildAnswer((int)Code, Data) };
+        }
+
+        /// <summary>
+        /// Des paquets de données suivis du code OK
+        /// </summary>
+        private static VNWPacket[] Donnees(params string[] Datas)
+        {
+            VNWPacket[] R = new VNWPacket[Datas.Length + 1];
+            for (int i = 0; i < Datas.Length; i++) R[i] = VNWPacket.BuildAnswer((int)RepProtocol.AnswerData, Datas[i]);
+            R[Datas.Length] = VNWPacket.BuildAnswer((int)RepProtocol.OK, "");
+            return R;
+        }
+
+        protected override VNWPacket[] OnQuery(VNWSession Session, VNWPacket Query)
+        {
+            RepSession S = (RepSession)Session.Tag;
+            string Data = Query.Data ?? "";
+            switch (Query.Query.ToLower())
+            {
+                case "hello":
+                    return Donnees("allowed protocol: " + ProtocolVersion);
+                case "options":
+                    foreach (string Option in Data.Split(','))
+                    {
+                        string[] NV = Option.Split('=');
+                        VNWCapabilities.PacketOptions Flag;
+                        if (NV.Length != 2 || !Enum.TryParse(NV[0].Trim(), out Flag))
+                            return Reponse(RepProtocol.SyntaxError, "Option inconnue : " + Option);
+                        if (NV[1].Trim() == "1") Session.EndPointCaps.ProtocolFlags |= Flag;
+                        else Session.EndPointCaps.ProtocolFlags &= ~Flag;
+                    }
+                    return Reponse(RepProtocol.OK, "");
+                case "serverinfos":
+                    return Donnees(ServerInfos().ToXml());
+                case "checkkey":
+                    if (Certificate == null || !Certificate.HasPrivateKey)
+                        return Reponse(RepProtocol.AccessDenied, "Aucune clef privée sur ce service");
+                    return Donnees(VNWAuthChallengeResponse.SolveChallenge(Certificate.GetRSAPrivateKey(), Data));
+                case "user":
+                    return User(S, Data);
+                case "register":
+                    return Register(S, Data);
+                case "pass":
+                    return Pass(S, Data);
+                case "abort": // Nous n'envoyons aucune chaîne d'annulation : rien à annuler
+                    return Reponse(RepProtocol.OK, "");
+                case "bye":
+                case "deskey":
+                    return base.OnQuery(Session, Query);
+            }
+            if (S.Utilisateur == null)
+                return Reponse(RepProtocol.AccessDenied, "Utilisateur non identifié");
+            switch (Query.Query.ToLower())
+            {
+                case "userinfos":
+                    return Donnees(UserInfos(S).ToXml());
+                case "transaction":
+                    return Reponse(RepProtocol.OK, S.OuvrirTransaction(Daemon.SqlPool));
+                case "job":
+                    return Job(S, Data);
+                case "commit":
+                    return Commit(S, Data.Trim());
+                case "rollback":
+                    if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
+                        return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
+                    return Reponse(RepProtocol.OK, "");
+            }
+            return base.OnQuery(Session, Query);
+        }
+
+        public RepServerInfos ServerInfos()
+        {
+            RepServerInfos Infos = new RepServerInfos();
+            Infos.HostName = Dns.GetHostName();
+            Infos.ListenPort = LocalPort;
+            Infos.NUR = Config.NUR;
+            Infos.NoReplicateur = Config.NUR;
+            Infos.NoMagasin = Config.NoMagasin;
+            Infos.IsMasterRep = Daemon.IsTLR;
+            Infos.IsolatedMode = Daemon.IsIsolated;
+            Infos.ProductRevision = LoadPack.ProductVersion.ToString();
+            Infos.PEMCertificate = Certificate == null ? "" : X509Utils.ToPEM(Certificate);
+            Infos.IsSureNetwork = IPAddress.IsLoopback(ListenAddress);
+            Infos.LicenceString = LicenceString;
+            return Infos;
+        }
+
+        /// <summary>
+        /// « user login *poste* » : rend le défi du mot de passe, que l'utilisateur soit connu ou non.
+        /// </summary>
+        private VNWPacket[] User(RepSession S, string Data)
+        {
+            Match M = Regex.Match(Data, @"^(?<login>\S+)\s*(\*(?<poste>[^*]*)\*)?");
+            if (!M.Success)
+                return Reponse(RepProtocol.SyntaxError, "Syntaxe : user login *poste*");
+            S.Utilisateur = null;
+            S.Login = M.Groups["login"].Value;
+            S.Poste = M.Groups["poste"].Value;
+            S.Defi = VNWAuthChallengeResponse.NewRandom(24);
+            return Donnees("<" + S.Defi + ">");
+        }
+
+        /// <summary>
+        /// « register n° [force] » : la caisse que le poste demande, jetée à la connexion suivante.
+        /// </summary>
+        private VNWPacket[] Register(RepSession S, string Data)
+        {
+            string[] A = Data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            short Caisse;
+            if (A.Length < 1 || !short.TryParse(A[0], out Caisse) || Caisse <= 0)
+                return Reponse(RepProtocol.SyntaxError, "Syntaxe : register n° [force]");
+            S.Caisse = Caisse;
+            return Reponse(RepProtocol.OK, "");
+        }
+
+        /// <summary>
+        /// « pass [with_enable_urgency_mode] challenge réponse » ou « pass maintenance-access mot-de-passe »
+        /// </summary>
+        private VNWPacket[] Pass(RepSession S, string Data)
+        {
+            string Defi = S.Defi;
+            S.Defi = null; // Un défi ne sert qu'une fois
+            RepConfig.Utilisateur U = Array.Find(Config.Users ?? new RepConfig.Utilisateur[0], u => u.Login == S.Login);
+            bool Accepte = false;
+            if (U != null && !string.IsNullOrEmpty(U.PasswordMD5))
+            {
+                string Empreinte = U.PasswordMD5.Trim().ToLowerInvariant();
+                Match M = Regex.Match(Data, @"^(with_enable_urgency_mode\s+)?challenge\s+(?<r>\S+)$");
+                if (M.Success)
+                    Accepte = Defi != null && M.Groups["r"].Value == VNWAuthChallengeResponse.GetResponse("_" + Empreinte, Defi);
+                else if (Data.StartsWith("maintenance-access "))
+                    Accepte = U.ProfilToken == TokenKind.Administrator && Md5(Data.Substring("maintenance-access ".Length)) == Empreinte;
+            }
+            if (!Accepte)
+            {
+                Logs.Warning("Connexion refusée pour «{0}» (poste {1})", S.Login, S.Poste);
+                return Reponse(RepProtocol.AccessDenied, "Utilisateur ou mot de passe incorrect");
+            }
+            S.Utilisateur = U;
+            S.Rights = Rights.FromString(U.Rights, false);
+            S.Token = new Token { Kind = S.Caisse > 0 ? TokenKind.CAISSE : U.ProfilToken, NoMagasin = Config.NoMagasin, CodeCaisse = S.Caisse };
+            return Reponse(RepProtocol.OK, "");
+        }
+
+        private static string Md5(string Texte)
+        {
+            using (MD5 H = MD5.Create())
+            {
+                StringBuilder SB = new StringBuilder();
+                foreach (byte b in H.ComputeHash(Encoding.UTF8.GetBytes(Texte))) SB.Append(b.ToString("x2"));
+                return SB.ToString();
+            }
+        }
+
+        public RepConnectedUser UserInfos(RepSession S)
+        {
+            RepConnectedUser U = new RepConnectedUser();
+            U.Login = S.Utilisateur.Login;
+            U.No_Profil = S.Utilisateur.No_Profil;
+            U.ProfilToken = S.Utilisateur.ProfilToken;
+            U.BaseParams = (string.IsNullOrEmpty(Config.SQLServerROURL.Host) ? Config.SQLServerURL : Config.SQLServerROURL).ToString();
+            U.Rights = S.Utilisateur.Rights;
+            U.UsedToken = S.Token.ToXml();
+            U.macHash = S.Poste;
+            return U;
+        }
+
+        /// <summary>
+        /// Environnement d'un travail fait pour l'utilisateur de la session
+        /// </summary>
+        public RepEnvironment Environnement(RepSession S)
+        {
+            RepEnvironment Env = new RepEnvironment(Daemon, null, Config.NoMagasin);
+            Env.NUR = Config.NUR;
+            if (S != null) Env.Rights = S.Rights;
+            return Env;
+        }
+
+        public static string NoReturnsXml(NoReturns Retours)
+        {
+            using (StringWriter W = new StringWriter())
+            {
+                _NoReturnsXml.Serialize(W, Retours ?? new NoReturns());
+                return W.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Un lot d'instructions : appliqué dans la transaction nommée, ou seul dans la sienne. En échec, la
+        /// transaction est annulée et l'erreur rendue.
+        /// </summary>
+        private VNWPacket[] Job(RepSession S, string Data)
+        {
+            string Nom;
+            RepJob Travail;
+            try
+            {
+                Travail = RepJobSerialiseur.Lire(Data, out Nom);
+            }
+            catch (Exception Except)
+            {
+                return Reponse(RepProtocol.SyntaxError, Except.Message);
+            }
+            RepSession.TransactionOuverte T = null;
+            if (Nom != "" && !S.Transactions.TryGetValue(Nom, out T))
+                return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Nom);
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, "Lot d'instructions");
+            try
+            {
+                NoReturns Retours = Travail.Operation.TraitementOperation(Traitment, Environnement(S), T == null ? null : T.Connexion);
+                if (T != null) T.Retours.Add(Retours);
+                return Reponse(RepProtocol.OK, NoReturnsXml(Retours));
+            }
+            catch (Exception Except)
+            {
+                if (T != null) S.Fermer(Nom, false, Daemon.SqlPool);
+                Logs.Error(Except, "Lot d'instructions rejeté");
+                return Reponse(RepProtocol.InternalError, Except.Message);
+            }
+        }
+
+        private VNWPacket[] Commit(RepSession S, string Nom)
+        {
+            RepSession.TransactionOuverte T;
+            if (!S.Transactions.TryGetValue(Nom, out T))
+                return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Nom);
+            try
+            {
+                S.Fermer(Nom, true, Daemon.SqlPool);
+            }
+            catch (Exception Except)
+            {
+                return Reponse(RepProtocol.InternalError, Except.Message);
+            }
+            return Reponse(RepProtocol.OK, NoReturnsXml(T.Retours));
+        }
+        #endregion
+    }
+}
