@@ -70,7 +70,9 @@ CREATE TABLE IF NOT EXISTS ligvtecdecli (no_ligvte bigint, no_si_entcdecli bigin
 CREATE TABLE IF NOT EXISTS ligvtefacture (no_facture bigint, no_ligvte bigint);
 CREATE TABLE IF NOT EXISTS liste_grille_qte (no_liste_grille_qte bigserial PRIMARY KEY, no_grille_qte bigint, ordre integer, qt_liv integer);
 CREATE TABLE IF NOT EXISTS listesequencephoto (index integer, no_photo bigint, no_sequencephoto bigint);
-CREATE TABLE IF NOT EXISTS logapplicatif (no_logapplicatif bigserial PRIMARY KEY, flag integer, datetime timestamp, message text, type integer, typemessage integer);
+CREATE TABLE IF NOT EXISTS logapplicatif (no_logapplicatif bigserial PRIMARY KEY, libelle varchar, date date, no_magasin bigint, caisse integer, type integer, niveau integer, flag integer);
+CREATE TABLE IF NOT EXISTS lignelogapplicatif (no_lignelogapplicatif bigserial PRIMARY KEY, no_logapplicatif bigint, datetime timestamp, type integer, typeligne integer, typemessage integer, refsolution bigint, message text);
+CREATE TABLE IF NOT EXISTS internaldata (type integer, valeur text);
 CREATE TABLE IF NOT EXISTS lot (no_lot bigserial PRIMARY KEY, no_lotplan bigint);
 CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, no_critmod bigint, no_libtaille bigint, no_lotprix bigint, qte integer);
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
