@@ -8,7 +8,6 @@ using RepCommon;
 using TemplateObjet;
 using RepClient;
 using System.Xml.Schema;
-using VReport;
 
 
 namespace RepGestionBase

@@ -8,10 +8,7 @@ using TemplateObjet.API;
 using RepGestionSQL;
 using RepCommon;
 using RepGestionBase.Replication;
-using RepCommonSQL;
-using Log_ApplicatifAPI;
-using RepGestionBase.Classe;
-using NetworkLayer.Repositories;
+using IOLicence;
 using LoadResources;
 
 namespace RepGestionBase.Utilitaire

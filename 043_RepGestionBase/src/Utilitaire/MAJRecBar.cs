@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using TemplateObjet.API;
-using TemplateObjet.TemplateObjet;
 using RepCommon;
 using RepGestionSQL;
-using RepGestionBase.BaseObjets;
 using RepGestionBase.Replication;
 using IOLicence;
 using LoadResources;

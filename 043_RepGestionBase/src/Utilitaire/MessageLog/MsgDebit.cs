@@ -6,9 +6,7 @@ using RepCommon;
 using TemplateObjet.ParamsControl;
 using TemplateObjet.API;
 using RepGestionBase;
-using RepGestionBase.Utilitaire.ReceptJournal;
 using System.Linq;
-using RepGestionSQL.Professionnel;
 using LoadResources;
 
 namespace RepGestionBase.Utilitaire.MessageLog
