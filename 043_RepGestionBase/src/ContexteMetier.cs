@@ -102,6 +102,14 @@ namespace RepGestionBase
         }
 
         /// <summary>
+        /// Filtre de l'utilisateur du contexte (son filtre de profil imposé), à appliquer aux requêtes.
+        /// </summary>
+        public Filters.FilterComponent CreateFilter()
+        {
+            return new Filters.UserFilterComponent(this, UserParam == null ? "" : UserParam.XmlFilter);
+        }
+
+        /// <summary>
         /// Fait écrire un lot par le réplicateur ; rend les clés reçues par ses insertions.
         /// </summary>
         public abstract NoReturns SendToReplicateur(Instructions Instructions, RepPriorities RepPriorities = RepPriorities.Normal, JobTypes JobTypes = JobTypes.Standard, string[] No_Magasins = null, bool Differee = false);
