@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using RepGestionSQL;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using RepGestionBase.Disp;
-using RepCommon.Declarations;
 using RepCommon;
 
 namespace GestionBase.ClassWrite

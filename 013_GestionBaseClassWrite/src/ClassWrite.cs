@@ -4,7 +4,6 @@ using System.Reflection;
 using RepGestionSQL;
 using RepGestionBase;
 using TemplateObjet;
-using RepGestionBase.Disp;
 using RepCommon;
 using RepGestionBase.Replication;
 

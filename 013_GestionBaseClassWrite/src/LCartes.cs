@@ -6,15 +6,11 @@ using Parametre;
 using System.Drawing;
 
 using RepCommon;
-using RepCommon.Graph2000CourbeObjet;
-using RepGestionBase.Objets;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using Tools;
 
 using RepGestionSQL;
 using System.Collections.Generic;
-using Parametre.Info;
 using norroZo.Utilitaire;
 using torbeZo;
 

@@ -5,7 +5,6 @@ using TemplateObjet;
 using RepGestionSQL;
 using torbeZo.Xml;
 using RepCommon;
-using RepCommon.Declarations;
 using RepGestionBase;
 
 namespace GestionBase.ClassWrite

@@ -4,7 +4,6 @@ using System;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionSQL;
-using RepGestionBase.Disp;
 
 
 namespace GestionBase.ClassWrite

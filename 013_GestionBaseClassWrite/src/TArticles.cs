@@ -1,6 +1,5 @@
 using System;
 using RepGestionBase.Replication;
-using RepGestionBase.SqlAgent;
 using RepGestionSQL;
 
 namespace GestionBase.ClassWrite

@@ -2,10 +2,7 @@ using TemplateObjet;
 using Parametre;
 
 using RepCommon;
-using RepCommon.Graph2000CourbeObjet;
-using RepGestionBase.Objets;
 using RepGestionBase;
-using Tools;
 
 using RepGestionSQL;
 

@@ -4,7 +4,6 @@ using TemplateObjet;
 using System.Data;
 using RepCommon;
 using RepGestionBase.Replication;
-using TemRefWrite;
 using torbeZo;
 
 namespace GestionBase.ClassWrite

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
 using GestionBase.ClassWrite.StuctureTable;
-using GestionBase.Localisation;
-using GestionBase.SqlParser.Definition;
 using RepGestionBase.Replication;
-using RepGestionBase.SqlAgent;
-using RepGestionBase.Stock;
 using RepCommon;
 using RepGestionSQL;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
-using GestionBase.Localisation;
 using RepCommon;
 using RepGestionBase.Replication;
-using RepGestionBase.SqlAgent;
 using RepGestionSQL;
 
 namespace GestionBase.ClassWrite

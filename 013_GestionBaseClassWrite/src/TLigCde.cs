@@ -3,11 +3,8 @@ using TemplateObjet;
 using Parametre;
 
 using RepCommon;
-using RepCommon.Graph2000CourbeObjet;
-using RepGestionBase.Objets;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using Tools;
 
 using RepGestionSQL;
 

@@ -3,10 +3,7 @@ using TemplateObjet;
 using Parametre;
 
 using RepCommon;
-using RepCommon.Graph2000CourbeObjet;
-using RepGestionBase.Objets;
 using RepGestionBase;
-using Tools;
 
 using RepGestionSQL;
 using System.Collections.Generic;

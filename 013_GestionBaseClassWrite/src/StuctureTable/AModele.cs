@@ -1,0 +1,45 @@
+using System;
+using RepCommon;
+
+namespace GestionBase.ClassWrite.StuctureTable
+{
+    /// <summary>
+    /// Structure générée de la table modele.
+    /// </summary>
+    public abstract class AModele : TClassWrite
+    {
+        internal string _I_No_Modele = "";
+        internal string _C_Code_Modele;
+        internal int _C_Flag;
+        internal string _C_Libelle;
+        internal string _C_No_Categorie = "%nil%";
+        internal string _C_No_Groupe_Taxe = "%nil%";
+        internal string _C_No_Marque = "%nil%";
+        internal string _C_No_Sous_Famille = "%nil%";
+        internal TypeQuarantaine _C_Quarantaine;
+        internal string _C_No_Categorie1 = "%nil%";
+        internal string _C_No_Categorie2 = "%nil%";
+        internal string _C_No_Categorie3 = "%nil%";
+        internal string _C_No_Categorie4 = "%nil%";
+        internal string _C_No_Saison = "%nil%";
+
+        protected AModele()
+        {
+        }
+
+        public string No_Modele { get { return _I_No_Modele; } }
+        public string Code_Modele { get { return _C_Code_Modele; } set { Change(ref _C_Code_Modele, value); } }
+        public int Flag { get { return _C_Flag; } set { Change(ref _C_Flag, value); } }
+        public string Libelle { get { return _C_Libelle; } set { Change(ref _C_Libelle, value); } }
+        public string No_Categorie { get { return _C_No_Categorie; } set { Change(ref _C_No_Categorie, value); } }
+        public string No_Groupe_Taxe { get { return _C_No_Groupe_Taxe; } set { Change(ref _C_No_Groupe_Taxe, value); } }
+        public string No_Marque { get { return _C_No_Marque; } set { Change(ref _C_No_Marque, value); } }
+        public string No_Sous_Famille { get { return _C_No_Sous_Famille; } set { Change(ref _C_No_Sous_Famille, value); } }
+        public TypeQuarantaine Quarantaine { get { return _C_Quarantaine; } set { Change(ref _C_Quarantaine, value); } }
+        public virtual string No_Categorie1 { get { return _C_No_Categorie1; } set { Change(ref _C_No_Categorie1, value); } }
+        public virtual string No_Categorie2 { get { return _C_No_Categorie2; } set { Change(ref _C_No_Categorie2, value); } }
+        public virtual string No_Categorie3 { get { return _C_No_Categorie3; } set { Change(ref _C_No_Categorie3, value); } }
+        public virtual string No_Categorie4 { get { return _C_No_Categorie4; } set { Change(ref _C_No_Categorie4, value); } }
+        public string No_Saison { get { return _C_No_Saison; } set { Change(ref _C_No_Saison, value); } }
+    }
+}

@@ -1,0 +1,32 @@
+using GestionBase.ClassWrite.StuctureTable;
+
+namespace GestionBase.ClassWrite
+{
+	public class TMembres : TClassWrites<TMembre>
+	{
+	}
+
+	/// <summary>
+	/// Membre d'une famille de clients, avec ses cartes (liste fille lue par no_membre).
+	/// </summary>
+	public class TMembre : AMembre
+	{
+		internal TCartes _Cartes = new TCartes();
+
+		public TCartes Cartes
+		{
+			get { return _Cartes; }
+		}
+
+		/// <summary>
+		/// Nouveau membre, hors quarantaine, à écrire.
+		/// </summary>
+		public static TMembre CreateMembre()
+		{
+			var Membre = new TMembre();
+			Membre.Quarantaine = RepCommon.TypeQuarantaine.Aucune;
+			Membre._Modifier = true;
+			return Membre;
+		}
+	}
+}

@@ -1,0 +1,39 @@
+namespace RepCommon
+{
+    /// <summary>
+    /// Opération de mise à jour en attente sur une ligne (colonne maj) : Creation (0) n'en demande aucune.
+    /// </summary>
+    public enum OpMaj
+    {
+        Creation = 0,
+        Aucune = Creation,
+        Aucune_Maj = Creation,
+        No = Creation,
+        NoUpdate = Creation,
+        Normal = Creation,
+        Initial = Creation,
+        Valid = Creation,
+        Valide = Creation,
+        Insert = 1,
+        Creee = Insert,
+        Modification = 2,
+        Update = Modification,
+        Maj = Modification,
+        Modifie = Modification,
+        Corrige = Modification,
+        Suppression = 3,
+        Supprimer = Suppression,
+        Delete = Suppression,
+        Erase = Suppression,
+        D = Suppression,
+        SupprLocale = 4,
+        Envoyee = 5,
+        Error = 6,
+        NonRecuperable = Error,
+        ReceptionStock = 7,
+        ReceptionTransfert = 8,
+        All = -1,
+        Tous = All,
+        e = Error
+    }
+}
