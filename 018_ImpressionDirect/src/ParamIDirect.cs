@@ -78,15 +78,4 @@ namespace ImpressionDirect
             public int EltronXCarte, EltronYCarte, EltronXCli, EltronYCli;
         }
     }
-
-    /// <summary>
-    /// Regroupement des lignes du ticket.
-    /// </summary>
-    public enum TypeRegroupementTicket
-    {
-        Aucun = 0,
-        AucuneRegroupement = 0,
-        Marque = 1,
-        RFS = 2,
-    }
 }

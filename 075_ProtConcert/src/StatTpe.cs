@@ -17,22 +17,4 @@ namespace ProtConcert
         Abandon = 20,
         ErreurCom = 21,
     }
-
-    public class EventArgsTPE : EventArgs
-    {
-        public StatTpe CodeTpe;
-        /// <summary>Montant rendu par le TPE.</summary>
-        public decimal Montant;
-        /// <summary>Champ Rep de la réponse (numéro de carte masqué, autorisation...), "" sinon.</summary>
-        public string Reponse = "";
-        /// <summary>Message à montrer au caissier.</summary>
-        public string Message = "";
-
-        public EventArgsTPE(StatTpe CodeTpe)
-        {
-            this.CodeTpe = CodeTpe;
-        }
-    }
-
-    public delegate void PEventTpe(object sender, EventArgsTPE e);
 }

@@ -1,51 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Threading;
 using Port;
 
 namespace ImpressionDirect.Afficheur
 {
-    /// <summary>
-    /// Ligne de vente ou total à montrer sur l'afficheur client.
-    /// </summary>
-    public class DonneeVente
-    {
-        public bool Total;
-        public decimal Qte;
-        public decimal Prix;
-        public decimal PrixTotal;
-        /// <summary>Reste à payer, montré avec un total.</summary>
-        public decimal? RestTotal;
-        public string Symbole = "";
-        public string Text = "";
-
-        /// <summary>
-        /// Les deux lignes de 20 caractères : le texte, puis "qte x prix" et le montant, ou le
-        /// montant total (et le reste à payer quand il diffère).
-        /// </summary>
-        public string[] Lignes(int Largeur)
-        {
-            string montant = Montant(PrixTotal);
-            string gauche;
-            if (Total)
-                gauche = RestTotal != null && RestTotal.Value != PrixTotal ? Montant(RestTotal.Value) : "";
-            else
-                gauche = string.Format(CultureInfo.CurrentCulture, "{0:0.###}x{1:0.00}", Qte, Prix);
-            if (gauche.Length + montant.Length + 1 > Largeur)
-                gauche = "";
-            string texte = Text ?? "";
-            return new string[] {
-                texte.Length > Largeur ? texte.Substring(0, Largeur) : texte.PadRight(Largeur),
-                gauche + montant.PadLeft(Largeur - gauche.Length) };
-        }
-
-        string Montant(decimal Valeur)
-        {
-            return (string.Format(CultureInfo.CurrentCulture, "{0:0.00}", Valeur) + " " + (Symbole ?? "").Trim()).Trim();
-        }
-    }
-
     /// <summary>
     /// File des lignes de vente, remplie par l'écran de vente et vidée par le fil de l'afficheur.
     /// </summary>
@@ -155,22 +114,6 @@ namespace ImpressionDirect.Afficheur
                 }
                 _Reveil.WaitOne(AfficheurUneLigne.Delay);
             }
-        }
-    }
-
-    /// <summary>
-    /// Messages défilants de l'afficheur : pas du défilement (ms) et balises remplacées à
-    /// l'affichage ([DATE], [HEURE]).
-    /// </summary>
-    public static class AfficheurUneLigne
-    {
-        public static int Delay = 250;
-
-        public static string Balise(string Ligne)
-        {
-            DateTime maintenant = DateTime.Now;
-            return (Ligne ?? "").Replace("[DATE]", maintenant.ToString("d", CultureInfo.CurrentCulture))
-                                .Replace("[HEURE]", maintenant.ToString("t", CultureInfo.CurrentCulture));
         }
     }
 }
