@@ -72,6 +72,10 @@ namespace ImpressionDirect
             public Point BCCodeBarreCheque, BCCodeCheque, BCClient, BCCodeClient, BCCodeBarreClient;
             public Point BCDateCreation, BCDateValidite, BCMontantA, BCMontantB, BCMagasin, BCVille1, BCVille2;
 
+            // Positions des champs du chèque (mode page de la station chèque).
+            public Point ChMontant = new Point(1000, 30), ChLettres1 = new Point(120, 70), ChLettres2 = new Point(20, 100);
+            public Point ChOrdre = new Point(60, 130), ChVille = new Point(800, 160), ChDate = new Point(1000, 160);
+
             // Etiquettes Eltron : impression des cartes, décalages en points, attente (ms).
             public bool EltronCarte;
             public int EltronDelayCarte = 1000;

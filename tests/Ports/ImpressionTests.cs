@@ -76,6 +76,23 @@ namespace Magasin.Tests.Ports
         }
 
         [Fact]
+        public void Cheque_MontantEnLettres_SurLaStationCheque()
+        {
+            using (var p = new Peripherique<ImprimanteEscPos>("cheque", c => new ImprimanteEscPos(c)))
+            {
+                IEditPort cheque = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].Cheque);
+                cheque.Port = p.PortPoste();
+                cheque.Print(null, new OptionCheque { Montant = 280.71m, OrdreCheque = "SARL DUPONT", Ville = "LYON", Date = new System.DateTime(2026, 12, 13) });
+
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Count > 0);
+                string page = Assert.Single(p.Appareil.Lignes);
+                Assert.StartsWith("facturette: **280,71**", page);
+                Assert.Contains("**DEUX CENT QUATRE-VINGTS EUROS ET SOIXANTE ET ONZE CENTIMES", page);
+                Assert.Contains("SARL DUPONTLYON13/12/2026", page);
+            }
+        }
+
+        [Fact]
         public void PortAbsent_Erreur()
         {
             var e = Assert.Throws<logger.UEG_Exception>(() => new TestImpressionTicket().Print(null));
