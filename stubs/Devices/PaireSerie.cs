@@ -14,7 +14,8 @@ namespace Stubs.Devices
 
         public PaireSerie(string Nom)
         {
-            string dossier = Path.Combine(Path.GetTempPath(), "magasin-ports");
+            // Un dossier par processus : plusieurs suites de tests peuvent tourner en même temps.
+            string dossier = Path.Combine(Path.GetTempPath(), "magasin-ports-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(dossier);
             CotePoste = Path.Combine(dossier, Nom + "-poste");
             CoteAppareil = Path.Combine(dossier, Nom + "-appareil");
