@@ -45,6 +45,13 @@ namespace Stubs.Devices
                 }
             }
             catch (InvalidOperationException) { }
+            try
+            {
+                File.Delete(CotePoste);
+                File.Delete(CoteAppareil);
+                Directory.Delete(Path.GetDirectoryName(CotePoste));
+            }
+            catch (IOException) { }
         }
     }
 }
