@@ -6,7 +6,7 @@ namespace Port
     /// <summary>
     /// Données de la vente passées aux éditions de caisse (magasin, caisse, date, monnaies).
     /// </summary>
-    public class OptionVente
+    public partial class OptionVente
     {
         public string No_Magasin = "";
         public string Code_Magasin = "";
@@ -27,18 +27,5 @@ namespace Port
         public string NomMonnaies2 = "";
         public string SymboleMonnaies2 = "";
         public CultureInfo Culture = CultureInfo.CurrentCulture;
-        /// <summary>Devise d'édition ; null : les montants restent dans la monnaie du magasin.</summary>
-        public GestionBase.ClassWrite.LMonnaies Devise;
-
-        /// <summary>
-        /// Montant de la monnaie du magasin converti dans la devise d'édition, arrondi au nombre de
-        /// décimales de la culture.
-        /// </summary>
-        public decimal ToConvert(decimal Montant)
-        {
-            if (Devise == null)
-                return Montant;
-            return Math.Round(Devise.Parites.ToDevise(Montant, 28), Culture.NumberFormat.CurrencyDecimalDigits);
-        }
     }
 }

@@ -93,6 +93,24 @@ namespace Magasin.Tests.Ports
         }
 
         [Fact]
+        public void RemiseEnAveugle_SurLaBandeCaisse_ALaLargeurDeLaBande()
+        {
+            using (var p = new Peripherique<ImprimanteEscPos>("aveugle", c => new ImprimanteEscPos(c)))
+            {
+                IEditPort message = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].Aveugle);
+                message.Port = p.PortPoste();
+                message.Print(null, 120m, 100m, "chèque", "EUR", new OptionVente { Code_Magasin = "12", Caisse = 3 });
+
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Count >= 4);
+                var lignes = p.Appareil.Lignes;
+                Assert.StartsWith("bande: M12C3 ", lignes[1]);
+                Assert.All(lignes, l => Assert.True(l.Length <= "bande: ".Length + 42, l));
+                Assert.Equal("Changement de la remise en banque du règlement Chèque de 100.00 vers 120.00",
+                    string.Concat(lignes.Skip(2).Select(l => l.Substring("bande: ".Length))).Replace(',', '.'));
+            }
+        }
+
+        [Fact]
         public void PortAbsent_Erreur()
         {
             var e = Assert.Throws<logger.UEG_Exception>(() => new TestImpressionTicket().Print(null));

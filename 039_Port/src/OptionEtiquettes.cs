@@ -1,4 +1,4 @@
-namespace Port.Params
+namespace Port
 {
     /// <summary>
     /// Demande d'étiquettes de bons, passée telle quelle au module nommé EtiquetteBons.
