@@ -29,8 +29,9 @@ namespace Port
         {
             if (SerialPort.IsOpen)
             {
-                // Les octets écrits partent avant la fermeture.
-                while (SerialPort.BytesToWrite > 0)
+                // Les octets écrits partent avant la fermeture (au plus le délai d'écriture).
+                DateTime fin = DateTime.Now.AddMilliseconds(SerialPort.WriteTimeout);
+                while (SerialPort.BytesToWrite > 0 && DateTime.Now < fin)
                     System.Threading.Thread.Sleep(5);
                 SerialPort.Close();
             }
