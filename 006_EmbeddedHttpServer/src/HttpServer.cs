@@ -161,11 +161,19 @@ namespace EmbeddedHttpServer
                     // Stop closed the listener.
                     return;
                 }
-                _Clients.TryAdd(client, true);
-                Thread connectionThread = new Thread(() => _Serve(client, directive));
-                connectionThread.IsBackground = true;
-                connectionThread.Start();
+                Serve(client, directive);
             }
+        }
+
+        /// <summary>
+        /// Sert une connexion acceptée, sur son propre fil (aussi pour un service qui partage son port)
+        /// </summary>
+        public void Serve(TcpClient client, ListenAddressDirective directive)
+        {
+            _Clients.TryAdd(client, true);
+            Thread connectionThread = new Thread(() => _Serve(client, directive));
+            connectionThread.IsBackground = true;
+            connectionThread.Start();
         }
 
         private void _Serve(TcpClient client, ListenAddressDirective directive)

@@ -7,11 +7,14 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Serialization;
 
 using IOLicence;
 using LoadResources;
 using logger;
+using norroZo.IMail;
+using RepCommon;
 using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using RepClient;
@@ -60,20 +63,13 @@ namespace RepDaemon
             ListenPort = Config.ListenPort;
             if (!string.IsNullOrEmpty(Config.CertificateFile))
                 Certificate = new X509Certificate2(Path.Combine(Dossier, Config.CertificateFile), "", X509KeyStorageFlags.Exportable);
-            Daemon = new ReplicationDaemon(new SqlConnectionsPool(ConnectionString(Config.SQLServerURL)));
+            Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
             string Fichier = string.IsNullOrEmpty(Config.LicencePath) ? null : Path.Combine(Dossier, Config.LicencePath);
             LicenceString = Fichier != null && File.Exists(Fichier) ? File.ReadAllText(Fichier) : AucuneLicence;
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
-        }
-
-        /// <summary>
-        /// Chaîne de connexion Npgsql d'une adresse de base « pgsql://utilisateur:mdp@hôte:port/base »
-        /// </summary>
-        public static string ConnectionString(VNWURL Url)
-        {
-            return string.Format("Host={0};Port={1};Username={2};Password={3};Database={4}", Url.Host, Url.Port == 0 ? 5432 : Url.Port, Url.User, Url.Password, Url.Path);
+            InitWeb();
         }
 
         #region Démarrage / arrêt
@@ -83,6 +79,7 @@ namespace RepDaemon
             {
                 Directory.CreateDirectory(Daemon.Config.ZonePath);
                 AppliquerSchema();
+                _Travaux = new Timer(delegate (object Etat) { ExecuterTravaux(); }, null, 1000, 1000);
             }
             catch (Exception Except)
             {
@@ -93,6 +90,7 @@ namespace RepDaemon
             if (!base.Start())
             {
                 Logs.Error(LastStartError, "Écoute sur {0}:{1}", ListenAddress, ListenPort);
+                ArreterTravaux();
                 return false;
             }
             Logs.Info("Service de réplication à l'écoute sur {0}:{1}", ListenAddress, LocalPort);
@@ -101,7 +99,9 @@ namespace RepDaemon
 
         public override void Stop()
         {
+            ArreterTravaux();
             base.Stop();
+            _Http.Stop();
             Logs.Info("Service de réplication arrêté");
         }
 
@@ -130,6 +130,86 @@ namespace RepDaemon
         }
         #endregion
 
+        #region Travaux en file
+        /// <summary>Délai avant un nouvel essai d'un travail en échec, et nombre d'essais</summary>
+        public static TimeSpan DelaiNouvelEssai = TimeSpan.FromMinutes(5);
+        public const int EssaisMax = 10;
+
+        private Timer _Travaux;
+        private int _TravauxEnCours;
+
+        static RepDaemon()
+        {
+            SerializableXml<RepQueuedWork>.AddInheritance(typeof(UMessage));
+        }
+
+        private void ArreterTravaux()
+        {
+            Timer T = _Travaux;
+            _Travaux = null;
+            if (T != null) T.Dispose();
+        }
+
+        /// <summary>
+        /// Exécute les travaux en file dont la date est venue (un passage à la fois). Un message remis en partie
+        /// est remis en file pour ses destinataires en échec, jusqu'à EssaisMax essais.
+        /// </summary>
+        public void ExecuterTravaux()
+        {
+            if (Interlocked.Exchange(ref _TravauxEnCours, 1) == 1) return;
+            try
+            {
+                foreach (RepQueuedWork Travail in Daemon.DequeueWorks(DateTime.Now))
+                {
+                    UMessage Message = Travail as UMessage;
+                    if (Message == null)
+                    {
+                        Logs.Error("Travail en file non pris en charge : {0}", Travail.GetType().Name);
+                        continue;
+                    }
+                    List<string> Echecs = null;
+                    Executer("Message « " + Message.Subject + " »", delegate (ContexteReplicateur Ctx) { Echecs = Message.Process(Ctx); });
+                    if (Echecs != null && Echecs.Count == 0) continue;
+                    if (Echecs != null) Message.Recipients = Echecs;
+                    if (++Message.Tries < EssaisMax)
+                    {
+                        Message.ExecutionDate = DateTime.Now + DelaiNouvelEssai;
+                        Daemon.EnqueueWork(Message);
+                    }
+                }
+            }
+            finally
+            {
+                _TravauxEnCours = 0;
+            }
+        }
+
+        /// <summary>
+        /// Exécute un traitement du service dans un contexte du réplicateur, sur une connexion prise au pool ;
+        /// une erreur est journalisée. Rend faux en cas d'erreur.
+        /// </summary>
+        public bool Executer(string Titre, Action<ContexteReplicateur> Traitement, RepSession Session = null)
+        {
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, Titre);
+            IDbConnection Connexion = null;
+            try
+            {
+                Connexion = Daemon.SqlPool.GetConnection(Traitment);
+                Traitement(new ContexteReplicateur(Traitment, Environnement(Session), Connexion));
+                return true;
+            }
+            catch (Exception Except)
+            {
+                Logs.Error(Except, "{0}", Titre);
+                return false;
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
+        }
+        #endregion
+
         #region Connexions
         protected override void OnConnect(VNWSession Session)
         {
@@ -139,7 +219,9 @@ namespace RepDaemon
         protected override void OnDisconnect(VNWSession Session)
         {
             RepSession S = Session.Tag as RepSession;
-            if (S != null) S.AnnulerTransactions(Daemon.SqlPool);
+            if (S == null) return;
+            S.AnnulerTransactions(Daemon.SqlPool);
+            FermerSessionWeb(S);
         }
         #endregion
 
@@ -209,6 +291,16 @@ namespace RepDaemon
                     return Job(S, Data);
                 case "commit":
                     return Commit(S, Data.Trim());
+                case "enqueue":
+                    try
+                    {
+                        Daemon.EnqueueWork(SerializableXml<RepQueuedWork>.LoadFromXMLWithError(Data));
+                    }
+                    catch (Exception Except)
+                    {
+                        return Reponse(RepProtocol.SyntaxError, Except.Message);
+                    }
+                    return Reponse(RepProtocol.OK, "");
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -243,6 +335,7 @@ namespace RepDaemon
             if (!M.Success)
                 return Reponse(RepProtocol.SyntaxError, "Syntaxe : user login *poste*");
             S.Utilisateur = null;
+            FermerSessionWeb(S);
             S.Login = M.Groups["login"].Value;
             S.Poste = M.Groups["poste"].Value;
             S.Defi = VNWAuthChallengeResponse.NewRandom(24);
@@ -311,6 +404,7 @@ namespace RepDaemon
             U.Rights = S.Utilisateur.Rights;
             U.UsedToken = S.Token.ToXml();
             U.macHash = S.Poste;
+            U.WebSessionId = OuvrirSessionWeb(S);
             return U;
         }
 

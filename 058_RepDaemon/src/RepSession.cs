@@ -30,6 +30,8 @@ namespace RepDaemon
         public RepConfig.Utilisateur Utilisateur;
         public Rights Rights = new Rights(false);
         public Token Token;
+        /// <summary>La session web ouverte pour l'utilisateur identifié</summary>
+        public EmbeddedHttpServer.Core.VirtualSession SessionWeb;
         public readonly Dictionary<string, TransactionOuverte> Transactions = new Dictionary<string, TransactionOuverte>();
 
         /// <summary>

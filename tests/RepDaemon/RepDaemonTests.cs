@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -138,6 +139,25 @@ namespace Magasin.Tests.RepDaemon
             Assert.Contains("colonne_absente", Reponse.Data);
             Assert.Equal(501, Envoyer(VNWPacket.BuildQuery("COMMIT", Nom))[0].iResponse); // La transaction a été annulée
             Assert.Equal(0, Compter(Libelle));
+        }
+
+        [Fact]
+        public void Fichier_EnvoyeEtRelu_SurLePortDuService()
+        {
+            Assert.Equal(250, Connecter("caisse", "secret"));
+            RepConnectedUser U = RepConnectedUser.LoadFromXML(Envoyer(VNWPacket.BuildQuery("userinfos"))[0].Data);
+            HttpClient Anonyme = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort };
+            WebException Refus = Assert.Throws<WebException>(() => Anonyme.DownloadString("/core/api/Files.GetTmpFilename"));
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Refus.Response).StatusCode);
+
+            HttpClient WC = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort, PolarisSessionID = U.WebSessionId };
+            string Nom = WC.DownloadString("/core/api/Files.GetTmpFilename");
+            byte[] Contenu = Encoding.UTF8.GetBytes("contenu envoyé");
+            string Md5 = WC.Upload(null, "/core/api/Files.Upload?file=" + Nom + "&startAt=0&expectedSize=" + Contenu.Length, new MemoryStream(Contenu), Contenu.Length);
+            Assert.Equal(BitConverter.ToString(MD5.Create().ComputeHash(Contenu)).Replace("-", "").ToLower(), Md5);
+            HttpClient.DownloadedFile F = WC.Download(null, "/core/api/Files.Download?file=" + Nom, Path.Combine(_Dossier, "relu"));
+            Assert.Equal(Contenu, File.ReadAllBytes(F.LocalFilename));
+            Assert.Equal(403, (int)((HttpWebResponse)Assert.Throws<WebException>(() => WC.DownloadString("/core/api/Files.FileSize?file=../repdconf.xml")).Response).StatusCode);
         }
     }
 }

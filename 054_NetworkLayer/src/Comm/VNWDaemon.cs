@@ -115,6 +115,7 @@ namespace NetworkLayer.Comm
 					break; // Ecoute arrêtée
 				}
 				Tcp.NoDelay = true;
+				if (AcceptOther(Tcp)) continue; // Connexion prise par un autre protocole du port
 				VNWSession Session = new VNWSession(this);
 				Session.Closed += Session_Closed;
 				lock (_Sessions) _Sessions.Add(Session);
@@ -261,6 +262,12 @@ namespace NetworkLayer.Comm
 			}
 			return VNWPacket.BuildAnswer((int)RepProtocol.OK, "");
 		}
+
+		/// <summary>
+		/// Une connexion vient d'être acceptée, avant qu'elle ne devienne une session : vrai si le service la
+		/// prend en charge autrement (un autre protocole sur le même port)
+		/// </summary>
+		protected virtual bool AcceptOther(TcpClient Tcp) { return false; }
 
 		/// <summary>
 		/// Une connexion vient d'être acceptée
