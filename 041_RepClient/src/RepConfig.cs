@@ -35,8 +35,10 @@ namespace RepClient
         public string CertificateFile = "";
         /// <summary>Zone d'échange des fichiers du service</summary>
         public string ZonePath = "";
-        /// <summary>Fichier de la licence tenue par le service</summary>
+        /// <summary>Répertoire des fichiers de licence du service (server-keys.xml)</summary>
         public string LicencePath = "";
+        /// <summary>Serveur de licences que le service interroge au démarrage ("" : aucun)</summary>
+        public string LicenceServerURL = "";
         public string NoMagasin = "";
         public int NUR = 0;
         public Utilisateur[] Users = new Utilisateur[0];

@@ -66,10 +66,34 @@ namespace RepDaemon
             Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
-            string Fichier = string.IsNullOrEmpty(Config.LicencePath) ? null : Path.Combine(Dossier, Config.LicencePath);
-            LicenceString = Fichier != null && File.Exists(Fichier) ? File.ReadAllText(Fichier) : AucuneLicence;
+            LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
             InitWeb();
+        }
+
+        /// <summary>
+        /// Demande la licence du service à son serveur de licences (LicenceServerURL), pour ce poste et ce NUR ;
+        /// rend le texte reçu, ou l'absence de licence quand il refuse ou ne répond pas.
+        /// </summary>
+        private string DemanderLicence()
+        {
+            if (string.IsNullOrEmpty(Config.LicenceServerURL)) return AucuneLicence;
+            try
+            {
+                using (WebClient WC = new WebClient())
+                {
+                    WC.QueryString["computer"] = IOLicenceKeeper.GetComputerID();
+                    WC.QueryString["nur"] = Config.NUR.ToString();
+                    string Texte = WC.DownloadString(Config.LicenceServerURL);
+                    IOLicence.IOLicence.CreateLicenceFromString(Texte);
+                    return Texte;
+                }
+            }
+            catch (Exception Except)
+            {
+                Logs.Warning(Except, "Aucune licence délivrée par {0}", Config.LicenceServerURL);
+                return AucuneLicence;
+            }
         }
 
         #region Démarrage / arrêt
