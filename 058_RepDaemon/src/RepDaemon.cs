@@ -15,6 +15,7 @@ using LoadResources;
 using logger;
 using norroZo.IMail;
 using RepCommon;
+using RepDaemon.Utilitaires;
 using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using RepClient;
@@ -325,6 +326,8 @@ namespace RepDaemon
                         return Reponse(RepProtocol.SyntaxError, Except.Message);
                     }
                     return Reponse(RepProtocol.OK, "");
+                case "util":
+                    return Utilitaire(S, Data.Trim());
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -484,6 +487,58 @@ namespace RepDaemon
                 Logs.Error(Except, "Lot d'instructions rejeté");
                 return Reponse(RepProtocol.InternalError, Except.Message);
             }
+        }
+
+        /// <summary>
+        /// Les utilitaires techniques (IUtilitaires) du programme qui se lancent sans fenêtre de choix
+        /// </summary>
+        public static Type[] Utilitaires()
+        {
+            List<Type> Types = new List<Type>();
+            foreach (System.Reflection.Assembly A in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] Tous;
+                try { Tous = A.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException Except) { Tous = Except.Types; }
+                foreach (Type T in Tous)
+                    if (T != null && !T.IsAbstract && typeof(IUtilitaires).IsAssignableFrom(T) && T.GetConstructor(Type.EmptyTypes) != null
+                        && T.GetMethod("OnUserInterfaceLaunch").DeclaringType == typeof(IUtilitaires))
+                        Types.Add(T);
+            }
+            return Types.ToArray();
+        }
+
+        /// <summary>
+        /// « UTIL » : la liste des utilitaires (libellés) ; « UTIL libellé » : le lance, pour un administrateur.
+        /// </summary>
+        private VNWPacket[] Utilitaire(RepSession S, string Libelle)
+        {
+            List<string> Libelles = new List<string>();
+            foreach (Type T in Utilitaires())
+            {
+                IUtilitaires U = (IUtilitaires)Activator.CreateInstance(T);
+                if (Libelle == "")
+                {
+                    Libelles.Add(U.ToString());
+                    continue;
+                }
+                if (U.ToString() != Libelle) continue;
+                if (S.Utilisateur.ProfilToken != TokenKind.Administrator)
+                    return Reponse(RepProtocol.AccessDenied, "Réservé aux administrateurs");
+                try
+                {
+                    U.Execute(new ProgressTraitment(Logs, Libelle), Config, Daemon.Licence);
+                }
+                catch (Exception Except)
+                {
+                    Logs.Error(Except, "{0}", Libelle);
+                    return Reponse(RepProtocol.InternalError, Except.Message);
+                }
+                return Reponse(RepProtocol.OK, "");
+            }
+            if (Libelle != "")
+                return Reponse(RepProtocol.SyntaxError, "Utilitaire inconnu : " + Libelle);
+            return Donnees(Libelles.ToArray());
         }
 
         private VNWPacket[] Commit(RepSession S, string Nom)

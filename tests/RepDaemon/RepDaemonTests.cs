@@ -159,5 +159,15 @@ namespace Magasin.Tests.RepDaemon
             Assert.Equal(Contenu, File.ReadAllBytes(F.LocalFilename));
             Assert.Equal(403, (int)((HttpWebResponse)Assert.Throws<WebException>(() => WC.DownloadString("/core/api/Files.FileSize?file=../repdconf.xml")).Response).StatusCode);
         }
+
+        [Fact]
+        public void Utilitaire_ReserveAuxAdministrateurs()
+        {
+            Assert.Equal(250, Connecter("caisse", "secret"));
+            List<VNWPacket> Liste = Envoyer(VNWPacket.BuildQuery("UTIL"));
+            string Libelle = new TechUtils.Utilitaires.ExtentionPg_trgm().ToString();
+            Assert.Contains(Liste, p => p.Data == Libelle);
+            Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("UTIL " + Libelle))[0].iResponse);
+        }
     }
 }
