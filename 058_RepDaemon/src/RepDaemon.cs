@@ -306,6 +306,8 @@ namespace RepDaemon
             }
             if (S.Utilisateur == null)
                 return Reponse(RepProtocol.AccessDenied, "Utilisateur non identifié");
+            if ((Session.EndPointCaps.ProtocolFlags & VNWCapabilities.PacketOptions.SUPPORT_ANNOUNCE) != 0)
+                Session.SendMsg(VNWPacket.BuildAnswer((int)RepProtocol.Ack, "")); // Le client attendra la réponse sans limite
             switch (Query.Query.ToLower())
             {
                 case "userinfos":
