@@ -7,11 +7,15 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Serialization;
 
 using IOLicence;
 using LoadResources;
 using logger;
+using norroZo.IMail;
+using RepCommon;
+using RepDaemon.Utilitaires;
 using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using RepClient;
@@ -60,20 +64,37 @@ namespace RepDaemon
             ListenPort = Config.ListenPort;
             if (!string.IsNullOrEmpty(Config.CertificateFile))
                 Certificate = new X509Certificate2(Path.Combine(Dossier, Config.CertificateFile), "", X509KeyStorageFlags.Exportable);
-            Daemon = new ReplicationDaemon(new SqlConnectionsPool(ConnectionString(Config.SQLServerURL)));
+            Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
-            string Fichier = string.IsNullOrEmpty(Config.LicencePath) ? null : Path.Combine(Dossier, Config.LicencePath);
-            LicenceString = Fichier != null && File.Exists(Fichier) ? File.ReadAllText(Fichier) : AucuneLicence;
+            LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
+            InitWeb();
         }
 
         /// <summary>
-        /// Chaîne de connexion Npgsql d'une adresse de base « pgsql://utilisateur:mdp@hôte:port/base »
+        /// Demande la licence du service à son serveur de licences (LicenceServerURL), pour ce poste et ce NUR ;
+        /// rend le texte reçu, ou l'absence de licence quand il refuse ou ne répond pas.
         /// </summary>
-        public static string ConnectionString(VNWURL Url)
+        private string DemanderLicence()
         {
-            return string.Format("Host={0};Port={1};Username={2};Password={3};Database={4}", Url.Host, Url.Port == 0 ? 5432 : Url.Port, Url.User, Url.Password, Url.Path);
+            if (string.IsNullOrEmpty(Config.LicenceServerURL)) return AucuneLicence;
+            try
+            {
+                using (WebClient WC = new WebClient())
+                {
+                    WC.QueryString["computer"] = IOLicenceKeeper.GetComputerID();
+                    WC.QueryString["nur"] = Config.NUR.ToString();
+                    string Texte = WC.DownloadString(Config.LicenceServerURL);
+                    IOLicence.IOLicence.CreateLicenceFromString(Texte);
+                    return Texte;
+                }
+            }
+            catch (Exception Except)
+            {
+                Logs.Warning(Except, "Aucune licence délivrée par {0}", Config.LicenceServerURL);
+                return AucuneLicence;
+            }
         }
 
         #region Démarrage / arrêt
@@ -83,6 +104,7 @@ namespace RepDaemon
             {
                 Directory.CreateDirectory(Daemon.Config.ZonePath);
                 AppliquerSchema();
+                _Travaux = new Timer(delegate (object Etat) { ExecuterTravaux(); }, null, 1000, 1000);
             }
             catch (Exception Except)
             {
@@ -93,6 +115,7 @@ namespace RepDaemon
             if (!base.Start())
             {
                 Logs.Error(LastStartError, "Écoute sur {0}:{1}", ListenAddress, ListenPort);
+                ArreterTravaux();
                 return false;
             }
             Logs.Info("Service de réplication à l'écoute sur {0}:{1}", ListenAddress, LocalPort);
@@ -101,7 +124,9 @@ namespace RepDaemon
 
         public override void Stop()
         {
+            ArreterTravaux();
             base.Stop();
+            _Http.Stop();
             Logs.Info("Service de réplication arrêté");
         }
 
@@ -130,6 +155,86 @@ namespace RepDaemon
         }
         #endregion
 
+        #region Travaux en file
+        /// <summary>Délai avant un nouvel essai d'un travail en échec, et nombre d'essais</summary>
+        public static TimeSpan DelaiNouvelEssai = TimeSpan.FromMinutes(5);
+        public const int EssaisMax = 10;
+
+        private Timer _Travaux;
+        private int _TravauxEnCours;
+
+        static RepDaemon()
+        {
+            SerializableXml<RepQueuedWork>.AddInheritance(typeof(UMessage));
+        }
+
+        private void ArreterTravaux()
+        {
+            Timer T = _Travaux;
+            _Travaux = null;
+            if (T != null) T.Dispose();
+        }
+
+        /// <summary>
+        /// Exécute les travaux en file dont la date est venue (un passage à la fois). Un message remis en partie
+        /// est remis en file pour ses destinataires en échec, jusqu'à EssaisMax essais.
+        /// </summary>
+        public void ExecuterTravaux()
+        {
+            if (Interlocked.Exchange(ref _TravauxEnCours, 1) == 1) return;
+            try
+            {
+                foreach (RepQueuedWork Travail in Daemon.DequeueWorks(DateTime.Now))
+                {
+                    UMessage Message = Travail as UMessage;
+                    if (Message == null)
+                    {
+                        Logs.Error("Travail en file non pris en charge : {0}", Travail.GetType().Name);
+                        continue;
+                    }
+                    List<string> Echecs = null;
+                    Executer("Message « " + Message.Subject + " »", delegate (ContexteReplicateur Ctx) { Echecs = Message.Process(Ctx); });
+                    if (Echecs != null && Echecs.Count == 0) continue;
+                    if (Echecs != null) Message.Recipients = Echecs;
+                    if (++Message.Tries < EssaisMax)
+                    {
+                        Message.ExecutionDate = DateTime.Now + DelaiNouvelEssai;
+                        Daemon.EnqueueWork(Message);
+                    }
+                }
+            }
+            finally
+            {
+                _TravauxEnCours = 0;
+            }
+        }
+
+        /// <summary>
+        /// Exécute un traitement du service dans un contexte du réplicateur, sur une connexion prise au pool ;
+        /// une erreur est journalisée. Rend faux en cas d'erreur.
+        /// </summary>
+        public bool Executer(string Titre, Action<ContexteReplicateur> Traitement, RepSession Session = null)
+        {
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, Titre);
+            IDbConnection Connexion = null;
+            try
+            {
+                Connexion = Daemon.SqlPool.GetConnection(Traitment);
+                Traitement(new ContexteReplicateur(Traitment, Environnement(Session), Connexion));
+                return true;
+            }
+            catch (Exception Except)
+            {
+                Logs.Error(Except, "{0}", Titre);
+                return false;
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
+        }
+        #endregion
+
         #region Connexions
         protected override void OnConnect(VNWSession Session)
         {
@@ -139,7 +244,9 @@ namespace RepDaemon
         protected override void OnDisconnect(VNWSession Session)
         {
             RepSession S = Session.Tag as RepSession;
-            if (S != null) S.AnnulerTransactions(Daemon.SqlPool);
+            if (S == null) return;
+            S.AnnulerTransactions(Daemon.SqlPool);
+            FermerSessionWeb(S);
         }
         #endregion
 
@@ -199,6 +306,8 @@ namespace RepDaemon
             }
             if (S.Utilisateur == null)
                 return Reponse(RepProtocol.AccessDenied, "Utilisateur non identifié");
+            if ((Session.EndPointCaps.ProtocolFlags & VNWCapabilities.PacketOptions.SUPPORT_ANNOUNCE) != 0)
+                Session.SendMsg(VNWPacket.BuildAnswer((int)RepProtocol.Ack, "")); // Le client attendra la réponse sans limite
             switch (Query.Query.ToLower())
             {
                 case "userinfos":
@@ -209,6 +318,18 @@ namespace RepDaemon
                     return Job(S, Data);
                 case "commit":
                     return Commit(S, Data.Trim());
+                case "enqueue":
+                    try
+                    {
+                        Daemon.EnqueueWork(SerializableXml<RepQueuedWork>.LoadFromXMLWithError(Data));
+                    }
+                    catch (Exception Except)
+                    {
+                        return Reponse(RepProtocol.SyntaxError, Except.Message);
+                    }
+                    return Reponse(RepProtocol.OK, "");
+                case "util":
+                    return Utilitaire(S, Data.Trim());
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -243,6 +364,7 @@ namespace RepDaemon
             if (!M.Success)
                 return Reponse(RepProtocol.SyntaxError, "Syntaxe : user login *poste*");
             S.Utilisateur = null;
+            FermerSessionWeb(S);
             S.Login = M.Groups["login"].Value;
             S.Poste = M.Groups["poste"].Value;
             S.Defi = VNWAuthChallengeResponse.NewRandom(24);
@@ -311,6 +433,7 @@ namespace RepDaemon
             U.Rights = S.Utilisateur.Rights;
             U.UsedToken = S.Token.ToXml();
             U.macHash = S.Poste;
+            U.WebSessionId = OuvrirSessionWeb(S);
             return U;
         }
 
@@ -366,6 +489,58 @@ namespace RepDaemon
                 Logs.Error(Except, "Lot d'instructions rejeté");
                 return Reponse(RepProtocol.InternalError, Except.Message);
             }
+        }
+
+        /// <summary>
+        /// Les utilitaires techniques (IUtilitaires) du programme qui se lancent sans fenêtre de choix
+        /// </summary>
+        public static Type[] Utilitaires()
+        {
+            List<Type> Types = new List<Type>();
+            foreach (System.Reflection.Assembly A in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] Tous;
+                try { Tous = A.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException Except) { Tous = Except.Types; }
+                foreach (Type T in Tous)
+                    if (T != null && !T.IsAbstract && typeof(IUtilitaires).IsAssignableFrom(T) && T.GetConstructor(Type.EmptyTypes) != null
+                        && T.GetMethod("OnUserInterfaceLaunch").DeclaringType == typeof(IUtilitaires))
+                        Types.Add(T);
+            }
+            return Types.ToArray();
+        }
+
+        /// <summary>
+        /// « UTIL » : la liste des utilitaires (libellés) ; « UTIL libellé » : le lance, pour un administrateur.
+        /// </summary>
+        private VNWPacket[] Utilitaire(RepSession S, string Libelle)
+        {
+            List<string> Libelles = new List<string>();
+            foreach (Type T in Utilitaires())
+            {
+                IUtilitaires U = (IUtilitaires)Activator.CreateInstance(T);
+                if (Libelle == "")
+                {
+                    Libelles.Add(U.ToString());
+                    continue;
+                }
+                if (U.ToString() != Libelle) continue;
+                if (S.Utilisateur.ProfilToken != TokenKind.Administrator)
+                    return Reponse(RepProtocol.AccessDenied, "Réservé aux administrateurs");
+                try
+                {
+                    U.Execute(new ProgressTraitment(Logs, Libelle), Config, Daemon.Licence);
+                }
+                catch (Exception Except)
+                {
+                    Logs.Error(Except, "{0}", Libelle);
+                    return Reponse(RepProtocol.InternalError, Except.Message);
+                }
+                return Reponse(RepProtocol.OK, "");
+            }
+            if (Libelle != "")
+                return Reponse(RepProtocol.SyntaxError, "Utilitaire inconnu : " + Libelle);
+            return Donnees(Libelles.ToArray());
         }
 
         private VNWPacket[] Commit(RepSession S, string Nom)
