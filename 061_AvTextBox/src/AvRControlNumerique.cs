@@ -29,11 +29,17 @@ namespace AvTextBox
         }
 
         /// <summary>
+        /// Plus petite et plus grande valeurs acceptées.
+        /// </summary>
+        public decimal Minimum { get; set; } = decimal.MinValue;
+        public decimal Maximum { get; set; } = decimal.MaxValue;
+
+        /// <summary>
         /// Borne les valeurs acceptées (les dérivés la resserrent).
         /// </summary>
         protected virtual bool Accepte(decimal Valeur)
         {
-            return true;
+            return Valeur >= Minimum && Valeur <= Maximum;
         }
 
         public bool OnValidating()

@@ -67,9 +67,15 @@ namespace DesignProgress
         /// </summary>
         public object[] ContextDatas
         {
-            get { return ContextData; }
-            set { ContextData = value; }
+            get { return base.ContextData; }
+            set { base.ContextData = value; }
         }
+
+        /// <summary>
+        /// Donnée libre que le lanceur, le travail et TraitmentComplete se passent (vue comme
+        /// ProgressTraitment, ContextData est ContextDatas).
+        /// </summary>
+        public new object ContextData;
 
         /// <summary>
         /// Données rendues par le travail à TraitmentComplete.
