@@ -10,7 +10,7 @@ namespace Browse
     /// Liste de consultation : un clic sur un en-tête trie les lignes sur cette colonne
     /// (un second clic inverse l'ordre), si DoitOnTrier le permet.
     /// </summary>
-    public class Browse : BListView
+    public partial class Browse : BListView
     {
         private int _ColonneTri = -1;
         private bool _Croissant = true;

@@ -1,7 +1,11 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 using MelnoBex;
+using RepCommon;
+using TemplateObjet.API;
 
 namespace Listes
 {
@@ -79,5 +83,41 @@ namespace Listes
         /// </summary>
         [DefaultValue(ColumnInputType.AUCUN)]
         public ColumnInputType TypeSaisie { get; set; } = ColumnInputType.AUCUN;
+
+        /// <summary>
+        /// Expression SQL lue pour la colonne par une liste de consultation (vide : aucune).
+        /// </summary>
+        [DefaultValue("")]
+        public string ChampSQL { get; set; } = "";
+
+        /// <summary>
+        /// Écriture des valeurs de la colonne.
+        /// </summary>
+        [DefaultValue(ColumnCasing.All)]
+        public ColumnCasing FormatChamp { get; set; } = ColumnCasing.All;
+
+        /// <summary>
+        /// Texte affiché pour une valeur de la colonne, selon FormatChamp.
+        /// </summary>
+        public virtual string Formate(object Valeur)
+        {
+            if (Valeur == null || Valeur is DBNull) return "";
+            CultureInfo c = CultureInfo.CurrentCulture;
+            decimal d = 0;
+            bool nombre = !(Valeur is bool);
+            try { d = Convert.ToDecimal(Valeur, c); } catch (Exception) { nombre = false; }
+            int decimales = global::Parametre.CurrentUser.Params.Comportement.TailleDecimal;
+            switch (FormatChamp)
+            {
+                case ColumnCasing.EN_MAJUSCULE: return Convert.ToString(Valeur, c).ToUpper(c);
+                case ColumnCasing.CamelCase: return FormatString.UcWords(Convert.ToString(Valeur, c).ToLower(c));
+                case ColumnCasing.Style: return FormatString.Style(Convert.ToString(Valeur, c));
+                case ColumnCasing.Entier: return nombre ? Math.Round(d).ToString("n0", c) : Convert.ToString(Valeur, c);
+                case ColumnCasing.Decimalcomma: return nombre ? d.ToString("n" + decimales, c) : Convert.ToString(Valeur, c);
+                case ColumnCasing.MONETAIRE: return nombre ? d.ToString("c" + decimales, c) : Convert.ToString(Valeur, c);
+                case ColumnCasing.StringMetrique: return nombre ? Math.Round(d, 4).ToString("0.####", c) : Convert.ToString(Valeur, c);
+                default: return Convert.ToString(Valeur, c);
+            }
+        }
     }
 }

@@ -24,6 +24,15 @@ namespace Listes
             this.donnee = donnee;
         }
 
+        /// <summary>
+        /// Autre nom de donnee.
+        /// </summary>
+        public object Donnees
+        {
+            get { return donnee; }
+            set { donnee = value; }
+        }
+
         public override string ToString()
         {
             return donnee == null ? "" : System.Convert.ToString(donnee);

@@ -73,7 +73,7 @@ namespace Listes
                 BColumnHeader col = Liste.Columns[c] as BColumnHeader;
                 int p = col != null ? col.PosIndex : c;
                 BDonnee d = p < data.Length ? data[p] : null;
-                Texte(c, d == null ? "" : d.ToString());
+                Texte(c, d == null ? "" : col != null ? col.Formate(d.donnee) : d.ToString());
                 ListViewSubItem si = SubItems[c];
                 si.Font = col != null && col.ColFont != null ? col.ColFont : Liste.Font;
                 si.ForeColor = col != null && !col.ColForeColor.IsEmpty ? col.ColForeColor : Liste.ForeColor;

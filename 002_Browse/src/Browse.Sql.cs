@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Text;
+using System.Windows.Forms;
+using DesignProgress;
+using Listes;
+using LoadResources;
+using RepGestionSQL;
+
+namespace Browse
+{
+    /// <summary>
+    /// Liste lue en base : chaque ligne de
+    /// SELECT (ChampSQL de chaque colonne), SqlChampDeReference, SqlAddColSelect FROM SqlAddTable WHERE SqlAddWhere
+    /// donne ses cellules (une par colonne), sa référence (ChampDeReference) puis ses données
+    /// supplémentaires (GetCustomData). Les boutons BCreer, BModifier, BSupprimer, BSelect lèvent
+    /// les événements du même nom ; sans gestionnaire, TypeFormSaisie nomme la fiche ouverte.
+    /// </summary>
+    public partial class Browse
+    {
+        private Control _BCreer, _BModifier, _BSupprimer, _BSelect, _BLien;
+        private int _NbCustom;
+
+        /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public ISqlConnectionsPool SqlPool { get; set; }
+
+        [DefaultValue("")] public string SqlAddTable { get; set; } = "";
+        [DefaultValue("")] public string SqlAddWhere { get; set; } = "";
+        [DefaultValue("")] public string SqlAddColSelect { get; set; } = "";
+        [DefaultValue("")] public string SqlChampDeReference { get; set; } = "";
+        /// <summary>Condition de liaison ajoutée à SqlAddWhere.</summary>
+        [DefaultValue("")] public string SQLLien { get; set; } = "";
+        /// <summary>Type (nom complet) de la fiche IBrowseRecordFormTemplate ouverte par les boutons.</summary>
+        [DefaultValue("")] public string TypeFormSaisie { get; set; } = "";
+
+        /// <summary>Vrai : la liste prend le focus après chaque lecture.</summary>
+        [DefaultValue(false)] public bool ActiveFocus { get; set; }
+        /// <summary>Vrai : la liste prend le focus quand la souris y entre.</summary>
+        [DefaultValue(false)] public bool AutoFocus { get; set; }
+        /// <summary>Vrai : un double clic ouvre la ligne (EventModification).</summary>
+        [DefaultValue(true)] public bool ActiveLecture { get; set; } = true;
+        /// <summary>Vrai : une seule ligne sélectionnée à la fois.</summary>
+        [DefaultValue(false)] public bool MonoLecture { get => !MultiSelect; set => MultiSelect = !value; }
+        /// <summary>Vrai : les en-têtes sont traduits.</summary>
+        [DefaultValue(true)] public bool SupportLocalization { get; set; } = true;
+        /// <summary>Vrai : les lignes sont groupées sur le texte de leur colonne TreeColumn.</summary>
+        [DefaultValue(false)] public bool ActiveGroupeBy { get; set; }
+        [DefaultValue(0)] public int SelectNiveauTree { get; set; }
+        [DefaultValue(null)] public BColumnHeader TreeColumn { get; set; }
+        [DefaultValue(null)] public Control[] LinkedTabForms { get; set; }
+        public Color ColorTotal { get; set; } = SystemColors.WindowText;
+        public Color ColorFondTotal { get; set; } = SystemColors.Window;
+        public Color ColorPreSelectFond { get; set; } = SystemColors.Window;
+        [DefaultValue(20)] public int TailleHeader { get; set; } = 20;
+        [DefaultValue(20)] public int TailleSupHeader { get; set; } = 20;
+
+        /// <summary>Hauteur des lignes, en points.</summary>
+        [DefaultValue(18)]
+        public int Tailleligne
+        {
+            get { return SmallImageList != null ? SmallImageList.ImageSize.Height : 18; }
+            set
+            {
+                if (SmallImageList == null) SmallImageList = new ImageList();
+                SmallImageList.ImageSize = new Size(1, Math.Max(1, Math.Min(256, value)));
+            }
+        }
+
+        public event EventHandler<BrowseEventDataArgs> EventCreation, EventModification, EventSuppression, EventSelection, EventLien;
+
+        /// <summary>Levé quand la liste vient d'être vidée, avant la lecture de ses lignes.</summary>
+        public event EventHandler ApresGenerationList;
+
+        /// <summary>Levé quand toutes les lignes sont en place (totaux compris).</summary>
+        public event EventHandler<EventBrowseArgs> ApresConstructionListe;
+
+        [DefaultValue(null)] public Control BCreer { get => _BCreer; set => Bouton(ref _BCreer, value, (s, e) => Creer()); }
+        [DefaultValue(null)] public Control BModifier { get => _BModifier; set => Bouton(ref _BModifier, value, (s, e) => Modifier()); }
+        [DefaultValue(null)] public Control BSupprimer { get => _BSupprimer; set => Bouton(ref _BSupprimer, value, (s, e) => Supprimer()); }
+        [DefaultValue(null)] public Control BSelect { get => _BSelect; set => Bouton(ref _BSelect, value, (s, e) => Leve(EventSelection, ChampDeReference)); }
+        [DefaultValue(null)] public Control BLien { get => _BLien; set => Bouton(ref _BLien, value, (s, e) => Leve(EventLien, ChampDeReference)); }
+
+        private static void Bouton(ref Control Champ, Control Valeur, EventHandler Clic)
+        {
+            Champ = Valeur;
+            if (Valeur != null) Valeur.Click += Clic;
+        }
+
+        private bool Leve(EventHandler<BrowseEventDataArgs> Ev, object Reference)
+        {
+            if (Ev == null) return false;
+            BrowseEventDataArgs a = new BrowseEventDataArgs(Reference);
+            Ev(this, a);
+            return true;
+        }
+
+        /// <summary>Nouvelle fiche : EventCreation, sinon la fiche TypeFormSaisie en création.</summary>
+        public void Creer()
+        {
+            if (!Leve(EventCreation, null)) OuvreFiche(null);
+        }
+
+        /// <summary>Fiche de la ligne sélectionnée : EventModification, sinon la fiche TypeFormSaisie.</summary>
+        public void Modifier()
+        {
+            if (!SelectValide()) return;
+            if (!Leve(EventModification, ChampDeReference)) OuvreFiche(ChampDeReference);
+        }
+
+        /// <summary>Suppression des lignes sélectionnées : EventSuppression, sinon la fiche TypeFormSaisie les supprime.</summary>
+        public void Supprimer()
+        {
+            if (!SelectValide()) return;
+            if (Leve(EventSuppression, ChampDeReference) || TypeFormSaisie == "") return;
+            List<object> refs = new List<object>();
+            foreach (int i in SelectedIndices) refs.Add(GetChampDeReference(i));
+            IBrowseRecordFormTemplate fiche = CreeFiche();
+            fiche.CreateRecordWindow(FindForm());
+            fiche.DeleteRecord(refs.ToArray(), new object[refs.Count], (s, e) => GeneListe());
+        }
+
+        private IBrowseRecordFormTemplate CreeFiche()
+        {
+            Type t = null;
+            foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+                if ((t = a.GetType(TypeFormSaisie)) != null) break;
+            if (t == null) throw new InvalidOperationException(LoadPack.Translate("Fiche inconnue : ") + TypeFormSaisie);
+            return (IBrowseRecordFormTemplate)Activator.CreateInstance(t);
+        }
+
+        private void OuvreFiche(object Reference)
+        {
+            if (TypeFormSaisie == "") return;
+            IBrowseRecordFormTemplate fiche = CreeFiche();
+            fiche.CreateRecordWindow(FindForm()).FormClosed += (s, e) => { if (fiche.GetIfRecordValidated()) GeneListe(); };
+            fiche.LoadData(Reference);
+        }
+
+        protected override void OnDoubleClick(EventArgs e)
+        {
+            base.OnDoubleClick(e);
+            if (ActiveLecture) Modifier();
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            base.OnMouseEnter(e);
+            if (AutoFocus && !Focused) Focus();
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (SupportLocalization)
+                foreach (ColumnHeader c in Columns) c.Text = LoadPack.Translate(c.Text);
+        }
+
+        /// <summary>Requête de la liste.</summary>
+        public string GetSqlQuery()
+        {
+            StringBuilder sql = new StringBuilder("SELECT ");
+            foreach (ColumnHeader c in Columns)
+            {
+                BColumnHeader b = c as BColumnHeader;
+                sql.Append(b != null && !string.IsNullOrEmpty(b.ChampSQL) ? b.ChampSQL : "NULL").Append(", ");
+            }
+            sql.Append(string.IsNullOrEmpty(SqlChampDeReference) ? "NULL" : SqlChampDeReference);
+            if (!string.IsNullOrEmpty(SqlAddColSelect)) sql.Append(", ").Append(SqlAddColSelect);
+            sql.Append(" FROM ").Append(SqlAddTable);
+            string where = string.Join(" AND ", Array.FindAll(new[] { SqlAddWhere, SQLLien }, w => !string.IsNullOrEmpty(w)));
+            if (where != "") sql.Append(" WHERE ").Append(where);
+            List<string> tri = new List<string>();
+            foreach (ColumnHeader c in Columns)
+            {
+                BrowseColumnHeader b = c as BrowseColumnHeader;
+                if (b != null && b.AutoTrie && !string.IsNullOrEmpty(b.ChampSQL)) tri.Add(b.ChampSQL);
+            }
+            if (tri.Count > 0) sql.Append(" ORDER BY ").Append(string.Join(", ", tri));
+            return sql.ToString();
+        }
+
+        /// <summary>Lit les lignes (en fond) puis les affiche.</summary>
+        public void GeneListe()
+        {
+            Traitment t = new Traitment(LoadPack.Translate("Lecture de la liste..."));
+            List<object[]> lignes = null;
+            t.TraitmentProc += (Source, Stats) => lignes = Lit(Source);
+            t.TraitmentComplete += (Traitment Source, Exception Erreur, ref bool Traitee) => { if (Erreur == null && !IsDisposed) Affiche(lignes); };
+            t.BeginExecute(FindForm());
+        }
+
+        /// <summary>Lit et affiche les lignes sur le fil appelant.</summary>
+        public void GeneListeNonThread()
+        {
+            Affiche(Lit(null));
+        }
+
+        private List<object[]> Lit(TemplateObjet.ProgressTraitment Source)
+        {
+            List<object[]> lignes = new List<object[]>();
+            if (string.IsNullOrEmpty(SqlAddTable)) return lignes;
+            if (SqlPool == null) throw new InvalidOperationException(LoadPack.Translate("Liste sans base de données"));
+            SQLDirectReader r = new SQLDirectReader(SqlPool, GetSqlQuery());
+            r.DatasTraitment += (Reader, Res) =>
+            {
+                while (Res.DataReader.Read())
+                {
+                    Reader.CancelCheck();
+                    object[] v = new object[Res.DataReader.FieldCount];
+                    Res.DataReader.GetValues(v);
+                    for (int i = 0; i < v.Length; i++) if (v[i] is DBNull) v[i] = null;
+                    lignes.Add(v);
+                }
+            };
+            r.Execute(Source);
+            return lignes;
+        }
+
+        private void Affiche(List<object[]> Lignes)
+        {
+            object selection = SelectValide() ? ChampDeReference : null;
+            BeginUpdate();
+            try
+            {
+                Items.Clear();
+                Groups.Clear();
+                if (ApresGenerationList != null) ApresGenerationList(this, EventArgs.Empty);
+                int n = Columns.Count + 1;
+                _NbCustom = 0;
+                BListViewItem total = donneeTotal;
+                foreach (BDonnee d in total.data) { d.Decimal = 0; d.donnee = null; }
+                foreach (object[] v in Lignes)
+                {
+                    _NbCustom = Math.Max(0, v.Length - n);
+                    BListViewItem l = new BListViewItem(v);
+                    for (int c = 0; c < Columns.Count; c++)
+                    {
+                        BrowseColumnHeader b = Columns[c] as BrowseColumnHeader;
+                        if (b != null && b.AutoGt && v[c] != null && !(v[c] is string))
+                            total.data[c].Decimal += Convert.ToDecimal(v[c]);
+                    }
+                    l.MiseAJour(this);
+                    Items.Add(l);
+                    if (ActiveGroupeBy && TreeColumn != null && TreeColumn.Index >= 0)
+                    {
+                        string g = l.SubItems[TreeColumn.Index].Text;
+                        l.Group = Groups[g] ?? Groups.Add(g, g);
+                    }
+                }
+                for (int c = 0; c < Columns.Count; c++)
+                {
+                    BrowseColumnHeader b = Columns[c] as BrowseColumnHeader;
+                    if (b != null && b.AutoGt) total.data[c].donnee = total.data[c].Decimal;
+                }
+            }
+            finally
+            {
+                EndUpdate();
+            }
+            if (selection != null) SelectReference = selection;
+            if (ApresConstructionListe != null) ApresConstructionListe(this, new EventBrowseArgs(Items.Count));
+            if (ActiveFocus && CanFocus) Focus();
+        }
+
+        /// <summary>Donnée supplémentaire Index (dans l'ordre de SqlAddColSelect) de la ligne.</summary>
+        public object GetCustomData(int Ligne, int Index)
+        {
+            BListViewItem l = Items[Ligne];
+            int p = Columns.Count + 1 + Index;
+            return p < l.data.Length ? l.data[p].donnee : null;
+        }
+
+        /// <summary>Donnée supplémentaire Index de la ligne sélectionnée (null sans sélection).</summary>
+        public object GetCustomData(int Index)
+        {
+            return SelectValide() ? GetCustomData(SelectedIndices[0], Index) : null;
+        }
+
+        /// <summary>Référence de la ligne sélectionnée ; l'affecter sélectionne la ligne de cette référence.</summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public object SelectReference
+        {
+            get { return ChampDeReference; }
+            set
+            {
+                for (int i = 0; i < Items.Count; i++)
+                    if (Equals(Convert.ToString(GetChampDeReference(i)), Convert.ToString(value)))
+                    {
+                        Selected = i;
+                        return;
+                    }
+                Selected = -1;
+            }
+        }
+    }
+}
