@@ -6,8 +6,6 @@ using VReport;
 using VReport.Configuration;
 using VReport.ReportDatas;
 using VReport.Constantes;
-using TemplateObjet.LoadResources;
-using RepGestionBase.Utilitaire.General;
 
 namespace EditionsSpec.Etiquettes
 {

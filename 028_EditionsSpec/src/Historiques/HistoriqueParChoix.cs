@@ -1,9 +1,6 @@
 using System.ComponentModel;
 using RepGestionSQL;
 using LoadResources;
-using RepGestionBase.DataEntity;
-using TemplateObjet.LoadResources;
-using RepGestionBase.Utilitaire.General;
 
 namespace EditionsSpec.Historiques
 {

@@ -1,0 +1,28 @@
+using System;
+using System.Reflection;
+
+namespace EditionsSpec.Etiquettes
+{
+    /// <summary>
+    /// Donne, sur une valeur d'énumération de tri des étiquettes, les expressions SQL du ORDER BY.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+    public class SortEtiquettesAttribute : Attribute
+    {
+        public readonly string[] SQLFieldToSort;
+
+        public SortEtiquettesAttribute(params string[] SQLFieldToSort)
+        {
+            this.SQLFieldToSort = SQLFieldToSort;
+        }
+
+        /// <summary>
+        /// Attribut porté par la valeur d'énumération donnée, null si elle n'en porte pas.
+        /// </summary>
+        public static SortEtiquettesAttribute ReturnAttribute(Enum Valeur)
+        {
+            FieldInfo fi = Valeur.GetType().GetField(Valeur.ToString());
+            return fi == null ? null : (SortEtiquettesAttribute)GetCustomAttribute(fi, typeof(SortEtiquettesAttribute));
+        }
+    }
+}

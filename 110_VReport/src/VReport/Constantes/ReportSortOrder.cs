@@ -1,0 +1,8 @@
+namespace VReport.Constantes
+{
+    public enum ReportSortOrder
+    {
+        soAscent,
+        soDescent
+    }
+}
