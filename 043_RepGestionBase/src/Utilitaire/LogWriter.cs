@@ -1,5 +1,3 @@
-// EN ATTENTE : ce fichier rejoint 043_RepGestionBase/src/Utilitaire/ dès que MAJGeneric.cs (qui porte LigneWriter /
-// LigneWriters) compile, c'est-à-dire dès que RepCommon.ConditionCode (partie « core ») existe. Il n'est pas compilé ici.
 using System;
 using System.Data;
 using RepCommon;
