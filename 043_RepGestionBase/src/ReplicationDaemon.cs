@@ -18,6 +18,8 @@ namespace RepGestionBase
         {
             public string ZonePath;
             public string TmpPath;
+            /// <summary>Mandataire des accès réseau du service (null : aucun)</summary>
+            public NetworkLayer.Utilitaires.VNWURL Proxy;
         }
 
         public readonly ISqlConnectionsPool SqlPool;
@@ -31,6 +33,16 @@ namespace RepGestionBase
         public ReplicationDaemon(ISqlConnectionsPool SqlPool)
         {
             this.SqlPool = SqlPool;
+        }
+
+        /// <summary>
+        /// Un nouveau nom de fichier temporaire dans le dossier temporaire du service (créé au besoin).
+        /// </summary>
+        public string GetNewTmpFilename()
+        {
+            string Dossier = string.IsNullOrEmpty(Config.TmpPath) ? System.IO.Path.GetTempPath() : Config.TmpPath;
+            System.IO.Directory.CreateDirectory(Dossier);
+            return System.IO.Path.Combine(Dossier, Guid.NewGuid().ToString("N") + ".tmp");
         }
 
         /// <summary>

@@ -87,6 +87,22 @@ namespace RepGestionBase.Utilitaire
         }
 
         /// <summary>
+        /// Le journal en HTML : un tableau des lignes (date, nature, message), précédé du titre et du niveau du
+        /// journal quand Complet.
+        /// </summary>
+        public string GenerationHtml(TemplateObjet.ParamsControl.IParamsValues UserParam, bool Complet)
+        {
+            System.Text.StringBuilder Html = new System.Text.StringBuilder();
+            if (Complet)
+                Html.AppendFormat("<h1>{0}</h1>\n<p>{1:G} - {2}</p>\n", System.Net.WebUtility.HtmlEncode(Libelle ?? ""), DateTime, NiveauErreur);
+            Html.AppendLine("<table>");
+            foreach (LigneWriter Ligne in LigneWriters)
+                Html.AppendFormat("<tr class=\"{1}\"><td>{0:G}</td><td>{1}</td><td>{2}</td></tr>\n", Ligne.DateTime, Ligne.Typeligne, Ligne.ToStringForHtml(UserParam));
+            Html.AppendLine("</table>");
+            return Html.ToString();
+        }
+
+        /// <summary>
         /// Relit un journal écrit (en-tête et lignes) sur la connexion.
         /// </summary>
         public static LogWriter Read(ProgressTraitment Traitment, IDbConnection SqlConnection, InfoTables Schema, string No_LogApplicatif)

@@ -341,11 +341,12 @@ namespace RepGestionBase.Utilitaire
             switch (TypeMessage)
             {
                 // Angular messages are already in display form and are returned raw. Every other
-                // type is deserialized from XML as a MsgSerialliseur first.
+                // type is deserialized from XML as a MsgSerialliseur first; plain text is shown as text.
                 case TypeMessage.Angular:
                     return this.Donnees;
                 default:
-                    return TemplateObjet.SerializableXml<MsgSerialliseur>.LoadFromXML(Donnees).ToStringForHtml(UserParam);
+                    MsgSerialliseur Msg = TemplateObjet.SerializableXml<MsgSerialliseur>.LoadFromXML(Donnees);
+                    return Msg != null ? Msg.ToStringForHtml(UserParam) : System.Net.WebUtility.HtmlEncode(Donnees ?? "");
             }
         }
     }
