@@ -21,6 +21,8 @@ namespace RepGestionBase.Replication
         public Operation Operation;
         public RepCommon.Constantes.JobTypes JobType;
         public OperationWay Way;
+        /// <summary>La transaction ouverte sur le service où le travail s'applique (vide : aucune)</summary>
+        public string NomDeTransation = "";
 
         public RepJob(Operation Operation, RepCommon.Constantes.JobTypes JobType, OperationWay Way)
         {
