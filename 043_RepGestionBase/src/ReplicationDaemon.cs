@@ -20,7 +20,13 @@ namespace RepGestionBase
             public string TmpPath;
             /// <summary>Mandataire des accès réseau du service (null : aucun)</summary>
             public NetworkLayer.Utilitaires.VNWURL Proxy;
+            /// <summary>Magasin et numéro (NUR) du réplicateur</summary>
+            public string NoMagasin = "";
+            public int NUR;
         }
+
+        /// <summary>Droits des profils des utilisateurs du service (no_profil : droits)</summary>
+        public readonly Dictionary<string, global::IOLicence.Rights> DroitsProfils = new Dictionary<string, global::IOLicence.Rights>();
 
         public readonly ISqlConnectionsPool SqlPool;
         public readonly DaemonConfig Config = new DaemonConfig();
@@ -33,6 +39,45 @@ namespace RepGestionBase
         public ReplicationDaemon(ISqlConnectionsPool SqlPool)
         {
             this.SqlPool = SqlPool;
+        }
+
+        /// <summary>
+        /// Environnement des travaux du service lui-même : son magasin, son NUR, tous les droits.
+        /// </summary>
+        public RepEnvironment CreateEnvironment()
+        {
+            return new RepEnvironment(this, null, Config.NoMagasin) { NUR = Config.NUR, Rights = new global::IOLicence.Rights(true) };
+        }
+
+        /// <summary>
+        /// Environnement d'un travail exécuté pour un profil : le magasin du profil (celui du service s'il n'en a
+        /// pas) et les droits de ce profil (aucun s'il n'est pas un utilisateur du service).
+        /// </summary>
+        public RepEnvironment CreateEnvironment(TemplateObjet.ProgressTraitment Traitment, System.Data.IDbConnection SqlConnection, string No_Profil)
+        {
+            string NoMagasin = null;
+            SQLDirectReader Reader = new SQLDirectReader(SqlConnection);
+            Reader.RawTraitement += r =>
+            {
+                System.Data.IDbCommand Command = r.CreateCommand("SELECT no_magasin FROM profil WHERE no_profil = @profil");
+                try
+                {
+                    System.Data.IDbDataParameter P = Command.CreateParameter();
+                    P.ParameterName = "profil";
+                    P.Value = Convert.ToInt64(No_Profil);
+                    Command.Parameters.Add(P);
+                    object V = Command.ExecuteScalar();
+                    if (V != null && !(V is DBNull)) NoMagasin = Convert.ToString(V);
+                }
+                finally
+                {
+                    r.CloseCommand(Command);
+                }
+            };
+            Reader.Execute(Traitment);
+            global::IOLicence.Rights Droits;
+            if (!DroitsProfils.TryGetValue(No_Profil, out Droits)) Droits = new global::IOLicence.Rights(false);
+            return new RepEnvironment(this, null, NoMagasin ?? Config.NoMagasin) { NUR = Config.NUR, Rights = Droits };
         }
 
         /// <summary>

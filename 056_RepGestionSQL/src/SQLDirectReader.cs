@@ -143,6 +143,14 @@ namespace RepGestionSQL
         }
 
         /// <summary>
+        /// Exécute la lecture hors traitement, ContextDatas étant remis aux traitements.
+        /// </summary>
+        public void Execute(params object[] ContextDatas)
+        {
+            Execute((ProgressTraitment)null, ContextDatas);
+        }
+
+        /// <summary>
         /// Exécute la lecture pour une fenêtre : curseur d'attente sur la fenêtre le temps de la lecture.
         /// </summary>
         public void Execute(Form Owner, params object[] ContextDatas)

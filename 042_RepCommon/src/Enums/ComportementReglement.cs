@@ -11,6 +11,8 @@ namespace RepCommon
         Aucun = 0,
         AjouterCadeauxSelonLeReglement = 0x1,
         DemandeDateDif = 0x2,
+        /// <summary>Le règlement porte une date différée</summary>
+        Code = DemandeDateDif,
         DemandeLibelle = 0x4,
         DemandeMontantDevise = 0x8,
         DemandeTauxChange = 0x10,
@@ -29,6 +31,10 @@ namespace RepCommon
         SaisieDevise = 0x20000,
         CalculerPointLors_de_Echange = 0x40000,
         ForceAll = ForceCreditMax | ForceCreditMin,
+        /// <summary>Devise étrangère : rendu en monnaie du magasin (bits hors du type)</summary>
+        EtrangerRendu = 0x8000000,
+        /// <summary>Devise étrangère : montant engagé dans la devise du règlement</summary>
+        EtrangerEngager = 0x10000000,
         MasqueType = 0x7F80000,
         MasqueTypeReglement = MasqueType,
         GeneraCompReg = MasqueType,

@@ -108,12 +108,14 @@ CREATE TABLE IF NOT EXISTS paramchauto (no_paramchauto bigserial PRIMARY KEY, li
 CREATE TABLE IF NOT EXISTS paramchautomagasin (no_magasin bigint, no_paramchauto bigint);
 CREATE TABLE IF NOT EXISTS params_base (params_key text, params_value text);
 CREATE TABLE IF NOT EXISTS params_magasin (no_magasin bigint, params_key text, params_value text);
+CREATE TABLE IF NOT EXISTS operations (no_operations bigserial PRIMARY KEY, date timestamp, flag integer, data text);
 CREATE TABLE IF NOT EXISTS parites (no_parites bigserial PRIMARY KEY, date_debut timestamp, date_fin timestamp, date_validite timestamp, flag bigint, no_monnaies bigint, parite numeric);
 CREATE TABLE IF NOT EXISTS pays (no_pays bigserial PRIMARY KEY, codeiso text, pays varchar, province varchar);
 CREATE TABLE IF NOT EXISTS photo (no_photo bigserial PRIMARY KEY, data text, md5 text, size integer);
 CREATE TABLE IF NOT EXISTS piece_jointe (no_piece_jointe bigserial PRIMARY KEY, total_block integer);
 CREATE TABLE IF NOT EXISTS piece_jointe_data (no_piece_jointe bigint, ordre integer);
 CREATE TABLE IF NOT EXISTS piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint, no_piece_jointe bigint, nom text);
+CREATE TABLE IF NOT EXISTS planachat (no_planachat bigserial PRIMARY KEY, no_magasin bigint, no_critmod bigint, no_collection bigint, date timestamp, no_ligmvt bigint, no_ligcde bigint, no_libtaille bigint, type integer, qte integer, pa numeric);
 CREATE TABLE IF NOT EXISTS planguelte (no_planguelte bigserial PRIMARY KEY, datefin timestamp);
 CREATE TABLE IF NOT EXISTS prixcode (no_prixcode bigserial PRIMARY KEY, code text, date timestamp, maj integer, no_collection bigint, no_entprixbar bigint, pv numeric, quarantaine integer);
 CREATE TABLE IF NOT EXISTS profil (no_profil bigserial PRIMARY KEY, no_sequencephoto bigint, quarantaine integer, no_magasin bigint, datafilters text, utilisateur text);

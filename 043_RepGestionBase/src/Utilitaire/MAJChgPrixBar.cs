@@ -541,7 +541,7 @@ namespace RepGestionBase.Utilitaire
                 _EnteteCB.No_Magasin = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_magasin"));
                 // A null collection falls back to the user's default collection.
                 if (SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection")) == null)
-                    _EnteteCB.No_Collection = _Environment.UserParams.Comportement.CollectionDefaut;
+                    _EnteteCB.No_Collection = _Environment.UserParams.Comportement.CollectionDefaut.ToString();
                 else
                     _EnteteCB.No_Collection = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection"));
                 _EnteteCB.Libelle = Libelle;

@@ -77,7 +77,7 @@ namespace RepGestionBase.Utilitaire
 		protected override NoReturns Run()
 		{
 			// Initialisation du log
-			_LogWriter = new LogWriter(LoadPack.Translate("Mise à jour du fichier réception"), RepCommon.TypeLogApplicatif.InvRec, _Environment.Daemon.SqlPool.BaseSchema);
+			_LogWriter = new LogWriter(LoadPack.Translate("Mise à jour du fichier réception"), TypeLogApplicatif.InvRec, _Environment.Daemon.SqlPool.BaseSchema);
 			_LogWriter.DateTime = DateTime.Now;
 			
 			#region Construction des requêtes
@@ -185,7 +185,7 @@ namespace RepGestionBase.Utilitaire
 							// A missing collection on the header falls back to the user's default
 							// collection.
 							if (SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection")) == null) {
-								_EnteteCB.No_Collection = _Environment.UserParams.Comportement.CollectionDefaut;
+								_EnteteCB.No_Collection = _Environment.UserParams.Comportement.CollectionDefaut.ToString();
 							} else {
 								_EnteteCB.No_Collection = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection"));
 							}

@@ -569,7 +569,7 @@ namespace RepGestionBase.Utilitaire
 
             // A missing collection falls back to the user's default collection.
             if (SqlDataResult.DataReader.IsDBNull(SqlDataResult.DataReader.GetOrdinal("e_no_collection")))
-              this._EnteteCB.No_Collection = this._Environment.UserParams.Comportement.CollectionDefaut ;
+              this._EnteteCB.No_Collection = this._Environment.UserParams.Comportement.CollectionDefaut.ToString() ;
             else
               this._EnteteCB.No_Collection = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection"));
 

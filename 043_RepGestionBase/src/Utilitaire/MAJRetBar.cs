@@ -195,7 +195,7 @@ namespace RepGestionBase.Utilitaire
                             this._EnteteCB.Date = SqlDataResult.DataReader.GetDateTime(SqlDataResult.DataReader.GetOrdinal("e_date"));
                             this._EnteteCB.No_Magasin = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_magasin"));
                             if (SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection")) == null)
-                            { this._EnteteCB.No_Collection = this._Environment.UserParams.Comportement.CollectionDefaut; }
+                            { this._EnteteCB.No_Collection = this._Environment.UserParams.Comportement.CollectionDefaut.ToString(); }
                             else
                             { this._EnteteCB.No_Collection = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("e_no_collection")); }
                             this._EnteteCB.Libelle = Libelle;
