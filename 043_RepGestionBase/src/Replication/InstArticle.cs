@@ -30,6 +30,8 @@ namespace RepGestionBase.Replication
 
         protected override int Ecrire(ContexteApplication Contexte)
         {
+            // La clé reçue de l'instruction mère (no_ligmvt...) n'est pas une colonne de l'article.
+            Fields.RemoveAll(F => F.Name.Trim().StartsWith("no_", StringComparison.OrdinalIgnoreCase) && Array.IndexOf(_Cles, F.Name.Trim().ToLower()) < 0);
             if (_Deviner)
             {
                 Contexte.Commande();
