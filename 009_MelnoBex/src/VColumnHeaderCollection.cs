@@ -67,9 +67,31 @@ namespace MelnoBex
                     v.StateImageIndex = -1;
                     base.RemoveAt(index);
                     base.Insert(index, v);
+                    Relie();
                 }
                 return v;
             }
+        }
+
+        // Sous Mono, une collection créée pour la liste garde sa propre suite de colonnes : les
+        // colonnes ajoutées ici sont alors reportées dans celle de la liste (affichage, Index).
+        public override int Add(ColumnHeader value) { int i = base.Add(value); Relie(); return i; }
+        public override void AddRange(ColumnHeader[] values) { base.AddRange(values); Relie(); }
+        public override void Remove(ColumnHeader column) { base.Remove(column); Relie(); }
+        public override void RemoveAt(int index) { base.RemoveAt(index); Relie(); }
+        public override void Clear() { base.Clear(); Relie(); }
+
+        private void Relie()
+        {
+            ListView.ColumnHeaderCollection reelles = _Owner.Columns;
+            if (ReferenceEquals(reelles, this)) return;
+            bool pareilles = reelles.Count == Count;
+            for (int i = 0; pareilles && i < Count; i++)
+                pareilles = ReferenceEquals(reelles[i], base[i]);
+            if (pareilles) return;
+            reelles.Clear();
+            for (int i = 0; i < Count; i++)
+                reelles.Add(base[i]);
         }
     }
 }
