@@ -21,7 +21,6 @@ namespace Browse
     public partial class Browse
     {
         private Control _BCreer, _BModifier, _BSupprimer, _BSelect, _BLien;
-        private int _NbCustom;
 
         /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -186,19 +185,20 @@ namespace Browse
         public void GeneListe()
         {
             Traitment t = new Traitment(LoadPack.Translate("Lecture de la liste..."));
-            List<object[]> lignes = null;
-            t.TraitmentProc += (Source, Stats) => lignes = Lit(Source);
-            t.TraitmentComplete += (Traitment Source, Exception Erreur, ref bool Traitee) => { if (Erreur == null && !IsDisposed) Affiche(lignes); };
+            object donnees = null;
+            t.TraitmentProc += (Source, Stats) => donnees = LitDonnees(Source);
+            t.TraitmentComplete += (Traitment Source, Exception Erreur, ref bool Traitee) => { if (Erreur == null && !IsDisposed) Affiche(donnees); };
             t.BeginExecute(FindForm());
         }
 
         /// <summary>Lit et affiche les lignes sur le fil appelant.</summary>
         public void GeneListeNonThread()
         {
-            Affiche(Lit(null));
+            Affiche(LitDonnees(null));
         }
 
-        private List<object[]> Lit(TemplateObjet.ProgressTraitment Source)
+        /// <summary>Lit les données des lignes (hors du fil de l'interface) : ici, les lignes de la requête.</summary>
+        protected virtual object LitDonnees(TemplateObjet.ProgressTraitment Source)
         {
             List<object[]> lignes = new List<object[]>();
             if (string.IsNullOrEmpty(SqlAddTable)) return lignes;
@@ -219,7 +219,14 @@ namespace Browse
             return lignes;
         }
 
-        private void Affiche(List<object[]> Lignes)
+        /// <summary>Lignes à afficher pour les données lues.</summary>
+        protected virtual IEnumerable<BListViewItem> ConstruitLignes(object Donnees)
+        {
+            foreach (object[] v in (List<object[]>)Donnees)
+                yield return new BListViewItem(v);
+        }
+
+        private void Affiche(object Donnees)
         {
             object selection = SelectValide() ? ChampDeReference : null;
             BeginUpdate();
@@ -228,19 +235,16 @@ namespace Browse
                 Items.Clear();
                 Groups.Clear();
                 if (ApresGenerationList != null) ApresGenerationList(this, EventArgs.Empty);
-                int n = Columns.Count + 1;
-                _NbCustom = 0;
                 BListViewItem total = donneeTotal;
                 foreach (BDonnee d in total.data) { d.Decimal = 0; d.donnee = null; }
-                foreach (object[] v in Lignes)
+                foreach (BListViewItem l in ConstruitLignes(Donnees))
                 {
-                    _NbCustom = Math.Max(0, v.Length - n);
-                    BListViewItem l = new BListViewItem(v);
-                    for (int c = 0; c < Columns.Count; c++)
+                    for (int c = 0; c < Columns.Count && c < l.data.Length; c++)
                     {
                         BrowseColumnHeader b = Columns[c] as BrowseColumnHeader;
-                        if (b != null && b.AutoGt && v[c] != null && !(v[c] is string))
-                            total.data[c].Decimal += Convert.ToDecimal(v[c]);
+                        object v = l.data[c].donnee;
+                        if (b != null && b.AutoGt && v != null && !(v is string))
+                            total.data[c].Decimal += Convert.ToDecimal(v);
                     }
                     l.MiseAJour(this);
                     Items.Add(l);
@@ -287,11 +291,14 @@ namespace Browse
             set
             {
                 for (int i = 0; i < Items.Count; i++)
-                    if (Equals(Convert.ToString(GetChampDeReference(i)), Convert.ToString(value)))
+                {
+                    object r = GetChampDeReference(i);
+                    if (Equals(r, value) || (r is IConvertible && value is IConvertible && Convert.ToString(r) == Convert.ToString(value)))
                     {
                         Selected = i;
                         return;
                     }
+                }
                 Selected = -1;
             }
         }

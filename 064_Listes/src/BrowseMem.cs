@@ -31,6 +31,16 @@ namespace Listes
         }
 
         /// <summary>
+        /// Remplit de nouveau la ligne de l'objet Donnee et la réaffiche.
+        /// </summary>
+        public void OnAppelLigneParLigne(List<T> Liste, T Donnee, BListViewItem Ligne)
+        {
+            if (AppelLigneParLigne != null)
+                AppelLigneParLigne(Liste, Donnee, Ligne);
+            Ligne.MiseAJour(this);
+        }
+
+        /// <summary>
         /// Reconstruit une ligne par objet ; sans AppelLigneParLigne, la première cellule montre
         /// l'objet et la case de référence le porte.
         /// </summary>
