@@ -13,7 +13,7 @@ namespace Listes
     /// Colonne d'une liste : la cellule qu'elle affiche (PosIndex), son écriture (ColFont,
     /// ColForeColor), sa saisie (ColonneEdit, TypeSaisie) et sa case à cocher.
     /// </summary>
-    public class BColumnHeader : VColumnHeader
+    public class BColumnHeader : VColumnHeader, IDonneeTransform
     {
         private int _PosIndex = -1;
         private ListView _ListView;
@@ -97,10 +97,27 @@ namespace Listes
         public ColumnCasing FormatChamp { get; set; } = ColumnCasing.All;
 
         /// <summary>
-        /// Texte affiché pour une valeur de la colonne, selon FormatChamp.
+        /// Écriture propre à la colonne : reçoit la donnée de la cellule (ses éléments si c'est un
+        /// tableau) et rend le texte affiché, à la place de FormatChamp.
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public ProcedureFormatage.PTransform procStyle { get; set; }
+
+        /// <summary>
+        /// Réglages d'affichage de la colonne passés à procStyle.
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public object ContextAffichage { get; set; }
+
+        /// <summary>
+        /// Texte affiché pour une valeur de la colonne : procStyle, sinon FormatChamp.
         /// </summary>
         public virtual string Formate(object Valeur)
         {
+            if (procStyle != null)
+                return procStyle(global::Parametre.CurrentUser.Params, this, Valeur as object[] ?? new[] { Valeur }) ?? "";
+            if (Valeur is object[])
+                Valeur = ((object[])Valeur).Length > 0 ? ((object[])Valeur)[0] : null;
             if (Valeur == null || Valeur is DBNull) return "";
             CultureInfo c = CultureInfo.CurrentCulture;
             decimal d = 0;
