@@ -176,6 +176,16 @@ namespace Filters
             Invalidate();
         }
 
+        /// <summary>Catégories qui portent sur une table de la dernière requête.</summary>
+        public List<FilterCategory> CategoriesDeLaRequete()
+        {
+            List<FilterCategory> r = new List<FilterCategory>();
+            foreach (FilterCategory c in _Categories.Values)
+                if (!_Impossibles.Contains(c.Name) && Array.Exists(c.Champs, tc => _Alias.ContainsKey(tc.Key)))
+                    r.Add(c);
+            return r;
+        }
+
         /// <summary>Condition SQL des filtres sur les tables de la dernière requête ("" : aucune).</summary>
         public string SQLFilter
         {
