@@ -188,6 +188,7 @@ namespace Listes
             editeur.Bounds = new Rectangle(x, r.Top, Columns[c].Width, Math.Max(r.Height, editeur.Height));
             if (_EditeursBranches.Add(editeur))
             {
+                editeur.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Tab) e.IsInputKey = true; };
                 editeur.KeyDown += Editeur_KeyDown;
                 editeur.Leave += (s, e) => ValideCase();
             }
@@ -213,7 +214,42 @@ namespace Listes
                 e.Handled = true;
                 AnnuleSaisie();
             }
+            else if (e.KeyCode == Keys.Tab && !e.Shift)
+            {
+                e.Handled = e.SuppressKeyPress = true;
+                int l = _SaisieLigne, c = ColonneDePos(_SaisieColonne);
+                TabPress = true;
+                try
+                {
+                    if (!ValideCase())
+                        return;
+                }
+                finally
+                {
+                    TabPress = false;
+                }
+                // La saisie passe à la colonne saisissable suivante, sinon à la première de la ligne
+                // suivante, sauf si la validation a mené le focus ailleurs.
+                if (!ContainsFocus)
+                    return;
+                for (int i = l * Columns.Count + c + 1; i < Items.Count * Columns.Count; i++)
+                {
+                    BColumnHeader col = Columns[i % Columns.Count] as BColumnHeader;
+                    if (col != null && col.ColonneEdit && ControlSaisies[col.TypeSaisie] is Control)
+                    {
+                        EditCase(i / Columns.Count, col.PosIndex);
+                        return;
+                    }
+                }
+            }
         }
+
+        /// <summary>
+        /// Vrai pendant la validation d'une saisie quittée par Tab (ValideChampSaisie peut alors
+        /// faire sortir de la liste).
+        /// </summary>
+        [Browsable(false)]
+        public bool TabPress { get; private set; }
 
         /// <summary>
         /// Valide la saisie en cours : si le contrôle l'accepte, la cellule reçoit la donnée,
