@@ -9,7 +9,6 @@ using evroBex;
 using TemplateObjet.ParamsControl.TypeParametre;
 using Port.Params;
 using VReport;
-using VReport.ExportOption;
 using LoadResources;
 using logger;
 
