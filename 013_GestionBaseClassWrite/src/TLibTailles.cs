@@ -13,7 +13,7 @@ namespace GestionBase.ClassWrite
 	{
 		internal string _I_No_LibTaille = "";
 		internal string _C_Libelle = "";
-		internal string _C_No_Grille_Taille = "%nil%";
+		internal string _C_No_Grille_Taille = "";
 		internal int _C_Ordre;
 
 		public string No_LibTaille

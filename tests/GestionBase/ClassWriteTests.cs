@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using global::GestionBase.ClassWrite;
+using global::RepGestionBase;
+using global::RepGestionBase.Replication;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using TemplateObjet;
+using Xunit;
+
+namespace Magasin.Tests.GestionBase
+{
+    public class ClassWriteTests
+    {
+        /// <summary>
+        /// Le schéma du programme (043_RepGestionBase/src/Schema/magasin.sql).
+        /// </summary>
+        private static string SchemaMagasin()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
+                dir = Path.GetDirectoryName(dir);
+            return File.ReadAllText(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
+        }
+
+        private static void Lire(BaseDeTest b, Action<SQLDirectReader> Lecture)
+        {
+            var reader = new SQLDirectReader(new SqlConnectionsPool(b.ConnectionString));
+            reader.RawTraitement += r => Lecture(r);
+            reader.Execute();
+        }
+
+        private static NoReturns Appliquer(BaseDeTest b, Instructions Instructions)
+        {
+            var op = new Operation();
+            op.Instructions.Add(Instructions);
+            return op.TraitementOperation(new ProgressTraitment(null, "test"), new RepEnvironment(new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString)), null, "1"), null);
+        }
+
+        [Fact]
+        public void Lecture_ColonnesJointuresEtListeFille()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (5, NULL);" +
+                "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 0, 0), (11, 5, 1, 1, 0), (12, 5, 2, 0, 0), (13, 5, 1, 0, 1);" +
+                "INSERT INTO tauxtaxe (no_taxe, date, taux, quarantaine) VALUES (10, '2020-01-01', 0.196, 0), (10, '2024-01-01', 0.2, 0), (10, '2030-01-01', 0.25, 0), (11, '2020-01-01', 0.055, 0);"))
+            {
+                LGroupe_Taxe groupe = null;
+                Lire(b, r => groupe = LGroupe_Taxe.CreateOnGroupe_Taxe("5", "1", new DateTime(2026, 6, 1), r));
+
+                Assert.True(groupe.ReadOk());
+                Assert.Equal("5", groupe.No_Interne);
+                // Une colonne NULL se lit "%nil%".
+                Assert.Equal("%nil%", groupe.Libelle);
+                // Liste fille : les taxes du groupe pour le pays, hors quarantaine, chacune avec son taux du jour (jointure).
+                Assert.Equal(2, groupe.Taxes.Count);
+                Assert.Equal(0.2m, groupe.Taxes[0].TauxTaxe.Taux);
+                Assert.Equal(0.055m, groupe.Taxes[1].TauxTaxe.Taux);
+                Assert.Equal(120m, groupe.CalculTTC(100m, 2));
+                Assert.Equal(94.79m, groupe.CalculHT(100m, 2));
+            }
+        }
+
+        [Fact]
+        public void Ecriture_InstructionsAppliqueesPuisRelues()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin()))
+            {
+                var grille = new TGrille_Taille { Libelle = "Adulte" };
+                grille.LibTailles.Add(new TLibTaille { Libelle = "S", Ordre = 1 });
+                grille.LibTailles.Add(new TLibTaille { Libelle = "M", Ordre = 2 });
+
+                Instructions insts = grille.InstructionWrite();
+                // Une insertion de la grille, ses tailles en instructions filles (elles reçoivent sa clé).
+                var insert = Assert.IsType<InstructionInsert>(Assert.Single(insts));
+                Assert.Equal("grille_taille", insert.Table);
+                Assert.Equal(2, insert.Instructions.Count);
+                Assert.Equal("libtaille", insert.Instructions[0].Table);
+
+                string no = Appliquer(b, insts).ReturnNo_Interne("grille_taille");
+
+                TGrille_Taille relue = null;
+                Lire(b, r => relue = TGrille_Taille.CreateGrille_Taille(no, r));
+                Assert.Equal("adulte", relue.Libelle);
+                Assert.Equal(2, relue.LibTailles.Count);
+                Assert.Equal("M", relue.LibTailles[1].Libelle);
+                Assert.Equal(no, relue.LibTailles[1].No_Grille_Taille);
+                // Rien n'a changé depuis la lecture : rien à écrire.
+                Assert.Empty(relue.InstructionWrite());
+
+                // Une valeur changée donne une mise à jour de la ligne lue, sous sa clé.
+                relue.Libelle = "Enfant";
+                var update = Assert.IsType<InstructionUpdate>(Assert.Single(relue.InstructionWrite()));
+                Appliquer(b, new Instructions { update });
+                Assert.Equal("enfant|2", b.Scalaire("SELECT g.libelle || '|' || count(l.*) FROM grille_taille AS g JOIN libtaille AS l USING (no_grille_taille) WHERE g.no_grille_taille = " + no + " GROUP BY g.libelle"));
+            }
+        }
+
+        [Fact]
+        public void Copie_ProfondeSaufNonClone()
+        {
+            var grille = new TGrille_Taille { Libelle = "Enfant" };
+            grille.LibTailles.Add(new TLibTaille { Libelle = "8 ans" });
+            var copie = (TGrille_Taille)grille.Clone();
+            copie.LibTailles[0].Libelle = "10 ans";
+            Assert.Equal("8 ans", grille.LibTailles[0].Libelle);
+            Assert.NotSame(grille.LibTailles, copie.LibTailles);
+        }
+    }
+}
