@@ -3,7 +3,6 @@ using RepGestionSQL;
 using TemplateObjet;
 using System.Collections.Generic;
 using System.Data;
-using RepGestionSQL._exceptions;
 
 namespace InfosReaders
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TemplateObjet;
 using RepGestionSQL;
 using System.Data;
-using RepGestionSQL._exceptions;
 using RepGestionBase;
 using GestionBase.ClassWrite;
 

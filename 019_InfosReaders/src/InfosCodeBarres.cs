@@ -1,8 +1,5 @@
 using RepGestionSQL;
 using TemplateObjet;
-using RepGestionSQL._exceptions;
-using RepCommon.DataInfos;
-using RepGestionSQL._types;
 
 namespace InfosReaders
 {

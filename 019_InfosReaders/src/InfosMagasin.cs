@@ -3,15 +3,10 @@ using TemplateObjet;
 using System.Collections.Generic;
 using System.Data;
 using TemplateObjet.API;
-using RepGestionSQL._exceptions;
-using RepGestionSQL._types;
 using System.Runtime.CompilerServices;
 using Filters;
 using RepCommon;
-using TemplateObjet.Utils;
 using RepGestionBase;
-using RepGestionBase._base;
-using RepGestionBase.Alim.Magasin;
 
 namespace InfosReaders
 {

@@ -35,6 +35,7 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal int _C_Stock;
         internal decimal _C_Taxe1;
         internal decimal _C_Taxe2;
+        internal int _C_Qrev;
 
         protected AArticle()
         {
@@ -67,5 +68,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         public int Stock { get { return _C_Stock; } set { Change(ref _C_Stock, value); } }
         public decimal Taxe1 { get { return _C_Taxe1; } set { Change(ref _C_Taxe1, value); } }
         public decimal Taxe2 { get { return _C_Taxe2; } set { Change(ref _C_Taxe2, value); } }
+        public int Qrev { get { return _C_Qrev; } set { Change(ref _C_Qrev, value); } }
     }
 }

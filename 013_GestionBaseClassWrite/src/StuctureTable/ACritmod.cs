@@ -9,8 +9,6 @@ namespace GestionBase.ClassWrite.StuctureTable
     public abstract class ACritmod : TClassWrite
     {
         internal string _I_No_CritMod = "";
-        internal int _C_A;
-        internal string _C_Code;
         internal string _C_Libelle;
         internal string _C_No_Collection = "%nil%";
         internal string _C_No_Modele;
@@ -29,8 +27,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         }
 
         public string No_Critmod { get { return _I_No_CritMod; } }
-        public int A { get { return _C_A; } set { Change(ref _C_A, value); } }
-        public string Code { get { return _C_Code; } set { Change(ref _C_Code, value); } }
         public string Libelle { get { return _C_Libelle; } set { Change(ref _C_Libelle, value); } }
         public string No_Collection { get { return _C_No_Collection; } set { Change(ref _C_No_Collection, value); } }
         public string No_Modele { get { return _C_No_Modele; } set { Change(ref _C_No_Modele, value); } }

@@ -14,7 +14,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_AA3;
         internal bool _C_Chef;
         internal string _C_Cle;
-        internal string _C_Code_Modele;
         internal string _C_Crit1;
         internal string _C_Crit2;
         internal string _C_Crit3;
@@ -23,7 +22,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_JJ1;
         internal string _C_JJ2;
         internal string _C_JJ3;
-        internal string _C_Libelle;
         internal string _C_Mail;
         internal string _C_Memo;
         internal string _C_MM1;
@@ -31,8 +29,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_MM3;
         internal string _C_MotDePasse;
         internal string _C_No_FamilleClient = "%nil%";
-        internal string _C_No_Modele = "%nil%";
-        internal string _C_No_MvtMagasin = "%nil%";
         internal string _C_Nom;
         internal string _C_Prenom;
         internal TypeQuarantaine _C_Quarantaine;
@@ -50,7 +46,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         public string AA3 { get { return _C_AA3; } set { Change(ref _C_AA3, value); } }
         public bool Chef { get { return _C_Chef; } set { Change(ref _C_Chef, value); } }
         public string Cle { get { return _C_Cle; } set { Change(ref _C_Cle, value); } }
-        public string Code_Modele { get { return _C_Code_Modele; } set { Change(ref _C_Code_Modele, value); } }
         public string Crit1 { get { return _C_Crit1; } set { Change(ref _C_Crit1, value); } }
         public string Crit2 { get { return _C_Crit2; } set { Change(ref _C_Crit2, value); } }
         public string Crit3 { get { return _C_Crit3; } set { Change(ref _C_Crit3, value); } }
@@ -59,7 +54,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         public string JJ1 { get { return _C_JJ1; } set { Change(ref _C_JJ1, value); } }
         public string JJ2 { get { return _C_JJ2; } set { Change(ref _C_JJ2, value); } }
         public string JJ3 { get { return _C_JJ3; } set { Change(ref _C_JJ3, value); } }
-        public string Libelle { get { return _C_Libelle; } set { Change(ref _C_Libelle, value); } }
         public string Mail { get { return _C_Mail; } set { Change(ref _C_Mail, value); } }
         public string Memo { get { return _C_Memo; } set { Change(ref _C_Memo, value); } }
         public string MM1 { get { return _C_MM1; } set { Change(ref _C_MM1, value); } }
@@ -67,8 +61,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         public string MM3 { get { return _C_MM3; } set { Change(ref _C_MM3, value); } }
         public string MotDePasse { get { return _C_MotDePasse; } set { Change(ref _C_MotDePasse, value); } }
         public string No_FamilleClient { get { return _C_No_FamilleClient; } set { Change(ref _C_No_FamilleClient, value); } }
-        public string No_Modele { get { return _C_No_Modele; } set { Change(ref _C_No_Modele, value); } }
-        public string No_MvtMagasin { get { return _C_No_MvtMagasin; } set { Change(ref _C_No_MvtMagasin, value); } }
         public string Nom { get { return _C_Nom; } set { Change(ref _C_Nom, value); } }
         public string Prenom { get { return _C_Prenom; } set { Change(ref _C_Prenom, value); } }
         public TypeQuarantaine Quarantaine { get { return _C_Quarantaine; } set { Change(ref _C_Quarantaine, value); } }

@@ -12,7 +12,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_Code_Modele;
         internal int _C_Flag;
         internal string _C_Libelle;
-        internal string _C_No_Categorie = "%nil%";
         internal string _C_No_Groupe_Taxe = "%nil%";
         internal string _C_No_Marque = "%nil%";
         internal string _C_No_Sous_Famille = "%nil%";
@@ -22,6 +21,8 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_No_Categorie3 = "%nil%";
         internal string _C_No_Categorie4 = "%nil%";
         internal string _C_No_Saison = "%nil%";
+        internal int _C_Tailleenvente;
+        internal int _C_Unite;
 
         protected AModele()
         {
@@ -31,7 +32,6 @@ namespace GestionBase.ClassWrite.StuctureTable
         public string Code_Modele { get { return _C_Code_Modele; } set { Change(ref _C_Code_Modele, value); } }
         public int Flag { get { return _C_Flag; } set { Change(ref _C_Flag, value); } }
         public string Libelle { get { return _C_Libelle; } set { Change(ref _C_Libelle, value); } }
-        public string No_Categorie { get { return _C_No_Categorie; } set { Change(ref _C_No_Categorie, value); } }
         public string No_Groupe_Taxe { get { return _C_No_Groupe_Taxe; } set { Change(ref _C_No_Groupe_Taxe, value); } }
         public string No_Marque { get { return _C_No_Marque; } set { Change(ref _C_No_Marque, value); } }
         public string No_Sous_Famille { get { return _C_No_Sous_Famille; } set { Change(ref _C_No_Sous_Famille, value); } }
@@ -41,5 +41,7 @@ namespace GestionBase.ClassWrite.StuctureTable
         public virtual string No_Categorie3 { get { return _C_No_Categorie3; } set { Change(ref _C_No_Categorie3, value); } }
         public virtual string No_Categorie4 { get { return _C_No_Categorie4; } set { Change(ref _C_No_Categorie4, value); } }
         public string No_Saison { get { return _C_No_Saison; } set { Change(ref _C_No_Saison, value); } }
+        public int Tailleenvente { get { return _C_Tailleenvente; } set { Change(ref _C_Tailleenvente, value); } }
+        public int Unite { get { return _C_Unite; } set { Change(ref _C_Unite, value); } }
     }
 }
