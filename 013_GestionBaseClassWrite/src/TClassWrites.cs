@@ -248,7 +248,7 @@ namespace GestionBase.ClassWrite
             return (T)_Elements.Find(e => e.No_Interne == No_Interne);
         }
 
-        public new IEnumerator<T> GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
             foreach (TClassWrite Element in _Elements.ToArray()) yield return (T)Element;
         }
