@@ -1,4 +1,5 @@
 using GestionBase.ClassWrite.StuctureTable;
+using RepCommon;
 
 namespace GestionBase.ClassWrite
 {
@@ -16,6 +17,15 @@ namespace GestionBase.ClassWrite
 		public TCartes Cartes
 		{
 			get { return _Cartes; }
+		}
+
+		/// <summary>
+		/// Mailing du membre : bits 0 à 2 de flag.
+		/// </summary>
+		public TypeMailingMembre TypeMailingMembre
+		{
+			get { return (TypeMailingMembre)(_C_Flag & 7); }
+			set { Change(ref _C_Flag, (_C_Flag & ~7) | (int)value); }
 		}
 
 		/// <summary>

@@ -24,6 +24,11 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal int _C_Tailleenvente;
         internal int _C_Unite;
 
+        /// <summary>
+        /// Type du modèle : bits 0 à 3 de flag.
+        /// </summary>
+        public TypeModeles TypeModeles { get { return (TypeModeles)(_C_Flag & 15); } set { Change(ref _C_Flag, (_C_Flag & ~15) | (int)value); } }
+
         protected AModele()
         {
         }

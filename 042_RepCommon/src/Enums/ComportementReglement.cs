@@ -4,6 +4,7 @@ namespace RepCommon
     /// Comportement d'un règlement. Bits 19 à 26 (MasqueType, 0x7F80000) : le type, numéroté de 1 à 255 ; bits 0 à 18 :
     /// les options (FlagRemise 0x1000 marque une remise, RemiseRepartie 0x800 une remise répartie sur les lignes).
     /// Les types de remise portent FlagRemise ; la remise globale (RemiseSurVente, 0x580000) ne le porte pas.
+    /// Bits 27 à 30 (0x78000000) : la catégorie (Validation...).
     /// </summary>
     [System.Flags]
     public enum ComportementReglement
@@ -32,10 +33,18 @@ namespace RepCommon
         MasqueType = 0x7F80000,
         MasqueTypeReglement = MasqueType,
         GeneraCompReg = MasqueType,
+        ReglementMask = MasqueType,
+        fMask = MasqueType,
+        Validation = (1 << 27),
+        SelectionClient = (2 << 27),
+        ZoomDecimal = (3 << 27),
         Espece = (1 << 19),
+        fEspeces = Espece,
         Cheque = (2 << 19),
+        fCheque = Cheque,
         CHEQUE = Cheque,
         Carte = (3 << 19),
+        fCarte = Carte,
         Devise = (4 << 19),
         BonCadeau = (5 << 19),
         ChequeCadeaux = BonCadeau,
@@ -121,6 +130,9 @@ namespace RepCommon
         UtiliserToutePointEnExc = (73 << 19),
         TPEActif = (74 << 19),
         FactDiff = (75 << 19),
-        FactDiff1 = (76 << 19)
+        FactDiff1 = (76 << 19),
+        Promotion = (77 << 19) | FlagRemise,
+        AUTO = Promotion,
+        Online = (78 << 19)
     }
 }
