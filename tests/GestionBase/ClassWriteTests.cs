@@ -97,6 +97,29 @@ namespace Magasin.Tests.GestionBase
         }
 
         [Fact]
+        public void Liste_EcritLesElementsChangesEtAjoutes()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO gestioncaisse (no_entvte, no_monnaies, fondcaisse, remiseespece) VALUES (7, 3, 100, 0), (7, 4, 50, 0), (8, 3, 10, 0);"))
+            {
+                LGestionCaisses caisses = null;
+                Lire(b, r => caisses = LGestionCaisses.CreateGestionCaissesOnEntVte("7", r));
+                Assert.Equal(2, caisses.Count);
+                Assert.Empty(caisses.InstructionWrite());
+
+                caisses[1].RemiseEspece = 20m;
+                caisses.Add(new LGestionCaisse { No_EntVte = "7", No_Monnaies = "5", FondCaisse = 30m });
+                Instructions insts = caisses.InstructionWrite();
+                // La ligne inchangée ne s'écrit pas ; la modifiée par sa clé, la nouvelle en insertion.
+                Assert.Equal(2, insts.Count);
+                Assert.Equal("2", Assert.IsType<InstructionUpdate>(insts[0]).No_Interne.Value);
+                Assert.IsType<InstructionInsert>(insts[1]);
+                Appliquer(b, insts);
+                Assert.Equal("1:100:0,2:50:20,4:30:0", b.Scalaire("SELECT string_agg(no_gestioncaisse || ':' || fondcaisse::int || ':' || remiseespece::int, ',' ORDER BY no_gestioncaisse) FROM gestioncaisse WHERE no_entvte = 7"));
+            }
+        }
+
+        [Fact]
         public void Copie_ProfondeSaufNonClone()
         {
             var grille = new TGrille_Taille { Libelle = "Enfant" };
