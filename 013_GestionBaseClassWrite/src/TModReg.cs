@@ -34,6 +34,10 @@ namespace GestionBase.ClassWrite
 		/// Profil qui a saisi le règlement (repris dans le journal du débit).
 		/// </summary>
 		public string No_Profil = "";
+		/// <summary>
+		/// Gain de fidélité (Fidelisa) consommé par ce règlement.
+		/// </summary>
+		public norroZo.Utilitaire.FidelisaApi.Gain Gain = null;
 
 		public string No_ModReg { get { return _I_No_ModReg; } }
 		public string No_LigVte { get { return _C_No_LigVte; } set { Change(ref _C_No_LigVte, value); } }
