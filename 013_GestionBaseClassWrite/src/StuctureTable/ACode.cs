@@ -18,6 +18,6 @@ namespace GestionBase.ClassWrite.StuctureTable
 
         public string No_Code { get { return _I_No_Code; } }
         public string Code { get { return _C_Code; } set { Change(ref _C_Code, value); } }
-        public int Type { get { return _C_Type; } set { Change(ref _C_Type, value); } }
+        public TTypeDeCode Type { get { return (TTypeDeCode)_C_Type; } set { Change(ref _C_Type, (int)value); } }
     }
 }

@@ -1,11 +1,11 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Type d'un gencod d'article (colonne code.type).
+    /// Type d'un gencod d'article (colonne code.type, cf. TTypeDeCode).
     /// </summary>
     public enum TypeGencode
     {
-        EAN13 = 0,
+        EAN13 = 1,
         EAN8DorvoRix = 9
     }
 }

@@ -1,0 +1,23 @@
+using global::RepCommon;
+using Magasin.Tests.RepGestionSQL;
+using Xunit;
+
+namespace Magasin.Tests.Core
+{
+    public class ConditionCodeTests
+    {
+        [Fact]
+        public void ChaqueConditionRetientSesTypesDeCode()
+        {
+            using (var b = new BaseDeTest("CREATE TABLE code (no_code bigserial PRIMARY KEY, code text, type int);" +
+                "INSERT INTO code (code, type) SELECT 'c' || t, t FROM generate_series(0, 12) AS t;"))
+            {
+                System.Func<string, object> Types = Condition => b.Scalaire("SELECT string_agg(c.type::text, ',' ORDER BY c.type) FROM code AS c WHERE " + Condition);
+                Assert.Equal("0,1,2,9,10", Types(ConditionCode.RetourWhereArticle("c")));
+                Assert.Equal("3,4,8", Types(ConditionCode.RetourWhereClient("c")));
+                Assert.Equal("5", Types(ConditionCode.RetourWhereBon("c")));
+                Assert.Equal("11", Types(ConditionCode.RetourWhereCarteInterne("c")));
+            }
+        }
+    }
+}
