@@ -6,6 +6,7 @@ using Parametre;
 using System.Drawing;
 
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionBase;
 using RepGestionBase.Replication;
 
