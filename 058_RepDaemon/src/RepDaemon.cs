@@ -14,6 +14,7 @@ using IOLicence;
 using LoadResources;
 using logger;
 using norroZo.IMail;
+using PlugIns;
 using RepCommon;
 using RepDaemon.Utilitaires;
 using NetworkLayer.Comm;
@@ -44,6 +45,9 @@ namespace RepDaemon
         /// <summary>Texte de la licence tenue par le service</summary>
         public readonly string LicenceString;
         public readonly ULog Logs = ULog.AppLog.CreateLogOperation("Réplication");
+        /// <summary>Les tâches planifiées et leur fichier (repdcron.xml à côté de la configuration)</summary>
+        public readonly TachesPlanifiees Taches;
+        public readonly string FichierTaches;
 
         /// <summary>Version du protocole servie (celle des clients RepStream)</summary>
         public const int ProtocolVersion = 3;
@@ -69,6 +73,8 @@ namespace RepDaemon
             Daemon.Config.TmpPath = TmpPath;
             LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
+            FichierTaches = Path.Combine(Dossier, "repdcron.xml");
+            Taches = TachesPlanifiees.Charger(FichierTaches);
             InitWeb();
         }
 
@@ -328,6 +334,8 @@ namespace RepDaemon
                         return Reponse(RepProtocol.SyntaxError, Except.Message);
                     }
                     return Reponse(RepProtocol.OK, "");
+                case "cron":
+                    return Cron(S, Data.Trim());
                 case "util":
                     return Utilitaire(S, Data.Trim());
                 case "rollback":
@@ -489,6 +497,51 @@ namespace RepDaemon
                 Logs.Error(Except, "Lot d'instructions rejeté");
                 return Reponse(RepProtocol.InternalError, Except.Message);
             }
+        }
+
+        /// <summary>
+        /// Les tâches des plug-ins couverts par la licence du service et permises à l'utilisateur
+        /// </summary>
+        public PluginCronTache[] TachesPermises(Rights Droits)
+        {
+            return Array.ConvertAll(PluginManager.DefaultManager.GetEntriesByType(typeof(PluginCronTache), Daemon.Licence, Droits), e => (PluginCronTache)e);
+        }
+
+        /// <summary>
+        /// « CRON LIST » : les tâches permises (titres) ; « CRON GET » : les tâches enregistrées (XML) ;
+        /// « CRON SAVE xml » : enregistre une tâche permise, ses arguments et son horaire.
+        /// </summary>
+        private VNWPacket[] Cron(RepSession S, string Data)
+        {
+            int Sp = Data.IndexOf(' ');
+            string Verbe = (Sp < 0 ? Data : Data.Substring(0, Sp)).ToUpper(), Arg = Sp < 0 ? "" : Data.Substring(Sp + 1).Trim();
+            switch (Verbe)
+            {
+                case "LIST":
+                    return Donnees(Array.ConvertAll(TachesPermises(S.Rights), e => e.Title));
+                case "GET":
+                    lock (Taches) return Donnees(Taches.ToXml());
+                case "SAVE":
+                    TachePlanifiee Tache;
+                    try
+                    {
+                        Tache = TachePlanifiee.LoadFromXMLWithError(Arg);
+                    }
+                    catch (Exception Except)
+                    {
+                        return Reponse(RepProtocol.SyntaxError, Except.Message);
+                    }
+                    if (Array.Find(TachesPermises(S.Rights), e => e.Title == Tache.Nom) == null)
+                        return Reponse(RepProtocol.AccessDenied, "Tâche non permise : " + Tache.Nom);
+                    Tache.Replanifier(DateTime.Now);
+                    lock (Taches)
+                    {
+                        Taches.Enregistrer(Tache);
+                        Taches.SaveToXmlFile(FichierTaches);
+                    }
+                    return Reponse(RepProtocol.OK, "");
+            }
+            return Reponse(RepProtocol.SyntaxError, "Syntaxe : CRON LIST|GET|SAVE xml");
         }
 
         /// <summary>
