@@ -408,7 +408,7 @@ namespace RepDaemon
                 if (M.Success)
                     Accepte = Defi != null && M.Groups["r"].Value == VNWAuthChallengeResponse.GetResponse("_" + Empreinte, Defi);
                 else if (Data.StartsWith("maintenance-access "))
-                    Accepte = U.ProfilToken == TokenKind.Administrator && Md5(Data.Substring("maintenance-access ".Length)) == Empreinte;
+                    Accepte = U.ProfilToken == TokenKind.Administrator && Md5(new MemoryStream(Encoding.UTF8.GetBytes(Data.Substring("maintenance-access ".Length)))) == Empreinte;
             }
             if (!Accepte)
             {
@@ -421,14 +421,13 @@ namespace RepDaemon
             return Reponse(RepProtocol.OK, "");
         }
 
-        private static string Md5(string Texte)
+        /// <summary>
+        /// Empreinte MD5 en hexadécimal minuscule (celle des mots de passe et des fichiers reçus)
+        /// </summary>
+        private static string Md5(Stream Contenu)
         {
             using (MD5 H = MD5.Create())
-            {
-                StringBuilder SB = new StringBuilder();
-                foreach (byte b in H.ComputeHash(Encoding.UTF8.GetBytes(Texte))) SB.Append(b.ToString("x2"));
-                return SB.ToString();
-            }
+                return BitConverter.ToString(H.ComputeHash(Contenu)).Replace("-", "").ToLowerInvariant();
         }
 
         public RepConnectedUser UserInfos(RepSession S)

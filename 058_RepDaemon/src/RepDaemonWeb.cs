@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -125,8 +124,7 @@ namespace RepDaemon
                 Sortie.Seek(Debut, SeekOrigin.Begin);
                 Request.InputStream.CopyTo(Sortie);
                 Sortie.Seek(0, SeekOrigin.Begin);
-                using (MD5 H = MD5.Create())
-                    Response.Write(BitConverter.ToString(H.ComputeHash(Sortie)).Replace("-", "").ToLowerInvariant());
+                Response.Write(Md5(Sortie));
             }
         }
 
