@@ -14,7 +14,6 @@ using TemplateObjet.ParamsControl;
 using TemplateObjet.API;
 
 using LoadResources;
-using LoadResources.Config;
 
 using Filters.Extractor;
 using Filters;
