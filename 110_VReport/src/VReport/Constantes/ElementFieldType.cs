@@ -13,5 +13,13 @@ namespace VReport.Constantes
         Date = 3,
         DateTime = 4,
         Time = 5,
+        /// <summary>Date ramenée à sa quinzaine.</summary>
+        DateQuinzaine = 6,
+        /// <summary>Heure au format ISO (HH:mm:ss).</summary>
+        TimeISO = 7,
+        /// <summary>Identifiant d'une séquence de photos.</summary>
+        Photo = 8,
+        /// <summary>Champ technique, jamais affiché.</summary>
+        System = 9,
     }
 }
