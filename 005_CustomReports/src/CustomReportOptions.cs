@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using TemplateObjet;
 using TemplateObjet.API;
-using TemplateObjet.Interfaces;
 using Filters.Data;
 using System.Xml.Serialization;
 

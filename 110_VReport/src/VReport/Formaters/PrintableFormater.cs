@@ -107,6 +107,15 @@ namespace VReport.Formaters
             _Y += h;
         }
 
+        /// <summary>Place l'image du fichier, sur la hauteur donnée, à gauche de la ligne.</summary>
+        protected void Image(string Fichier, float Hauteur)
+        {
+            if (GetReportOption("listing-mode") != 1 && _Y + Hauteur > PageSize.Height - Margins.Bottom - 20 && _Y > Margins.Top)
+                NouvellePage();
+            _Page.Items.Add(new FormatedItem { Rect = new RectangleF(Margins.Left, _Y, Hauteur, Hauteur), ImagePath = Fichier });
+            _Y += Hauteur + 2;
+        }
+
         protected void Espace(float Hauteur)
         {
             _Y += Hauteur;

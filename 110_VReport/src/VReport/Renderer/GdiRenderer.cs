@@ -14,6 +14,11 @@ namespace VReport.Renderer
             foreach (FormatedItem it in Page.Items)
             {
                 RectangleF r = new RectangleF(it.Rect.X * Echelle, it.Rect.Y * Echelle, it.Rect.Width * Echelle, it.Rect.Height * Echelle);
+                if (it.ImagePath != null)
+                {
+                    using (Image img = Image.FromFile(it.ImagePath)) g.DrawImage(img, r);
+                    continue;
+                }
                 if (it.Text == null)
                 {
                     using (Pen p = new Pen(it.Color, Echelle / 2))

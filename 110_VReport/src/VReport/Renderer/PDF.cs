@@ -59,7 +59,9 @@ namespace VReport.Renderer
                         {
                             XRect r = new XRect(it.Rect.X, it.Rect.Y, it.Rect.Width, it.Rect.Height);
                             XColor c = XColor.FromArgb(it.Color.ToArgb());
-                            if (it.Text == null)
+                            if (it.ImagePath != null)
+                                using (XImage img = XImage.FromFile(it.ImagePath)) g.DrawImage(img, r);
+                            else if (it.Text == null)
                                 g.DrawLine(new XPen(c, 0.5), r.Left, r.Bottom, r.Right, r.Bottom);
                             else if (it.Text != "")
                                 g.DrawString(it.Text, new XFont("Arial", it.FontSize, it.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular), new XSolidBrush(c), r,
