@@ -107,7 +107,7 @@ namespace CustomReports
                     if (niveaux.Length > 0)
                     {
                         CustomReportDataGroup.Column cle = Data.GetColumn(niveaux[n].EntityField);
-                        change |= cle == null || !object.Equals(row[cle.Index], precedente[cle.Index]);
+                        if (!change) change = cle == null || !object.Equals(row[cle.Index], precedente[cle.Index]);
                         if (!change || !Montrer(lg, Data, row, n)) continue;
                     }
                     bool dernier = n == cols.Count - 1;
