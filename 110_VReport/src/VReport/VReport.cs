@@ -40,6 +40,12 @@ namespace VReport
             _Name[Culture] = Name;
         }
 
+        /// <summary>Nom de l'édition dans la culture courante.</summary>
+        public void SetName(string Name)
+        {
+            _Name[CultureInfo.CurrentCulture] = Name;
+        }
+
         public string GetName(CultureInfo Culture)
         {
             return _Name.IsEmpty ? ToString() : _Name[Culture];

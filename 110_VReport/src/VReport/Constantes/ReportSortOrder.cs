@@ -2,7 +2,9 @@ namespace VReport.Constantes
 {
     public enum ReportSortOrder
     {
-        soAscent,
-        soDescent
+        soAscent = 0,
+        Ascending = 0,
+        soDescent = 1,
+        Descending = 1
     }
 }
