@@ -91,5 +91,37 @@ namespace Magasin.Tests.Reports
                 finally { File.Delete(fichier); }
             }
         }
+            /// <summary>Ventes par magasin puis par vendeur, lignes de données sans base.</summary>
+        private class VentesVendeurs : global::VReport.VReport
+        {
+            public VentesVendeurs() : base(new ParamsValues()) { }
+
+            protected override DataSet OnBuild(ISqlConnectionsPool SQLLink, ProgressTraitment BuildTraitment, CultureInfo RenderCulture)
+            {
+                SetName(RenderCulture, "Ventes");
+                LevelsDesc.Add(new LevelParameter { Order = 0, ProvideTotal = true });
+                LevelsDesc.Add(new LevelParameter { Order = 1 });
+                ColumnsDesc.Add(new ColumnParameter { Type = ElementFieldType.ftCurrency });
+                DataSet ds = new DataSet(BuildTraitment, SQLLink, this, RenderCulture);
+                ds.AddData(new object[] { "Sud", "Paul", 5m });
+                ds.AddData(new object[] { "Nord", "Anne", 10m });
+                ds.AddData(new object[] { "Nord", "Marc", 2.5m });
+                ds.AddData(new object[] { "Nord", "Anne", 1m });
+                return ds;
+            }
+        }
+
+        [Fact]
+        public void DeuxNiveaux_SommesImbriquees_EnModeListing()
+        {
+            var f = (PrintableFormater)new VentesVendeurs().Build(null, new ProgressTraitment(null, "test"), Fr);
+            f.SetReportOption("listing-mode", 1);
+            var pages = f.GetPages();
+            Assert.Single(pages);
+            string texte = string.Join(" ", pages[0].Items.Where(i => !string.IsNullOrEmpty(i.Text)).Select(i => i.Text));
+            // Nord (13,50 = Anne 11 + Marc 2,5) avant Sud, chaque vendeur sous son magasin, puis le total.
+            Assert.Contains("Nord 13,50   Anne 11,00   Marc 2,50 Sud 5,00   Paul 5,00 Total 18,50", texte);
+            Assert.Throws<ArgumentException>(() => new DataSet(null, null, new VentesVendeurs(), Fr).AddData(new object[] { "Nord", 1m }));
+        }
     }
 }
