@@ -41,8 +41,10 @@ namespace VReport.Configuration
                 else
                 {
                     object a = x.GetValue(d.Field), b = y.GetValue(d.Field);
+                    decimal da, db;
                     if (a == null || b == null) cmp = (a == null ? 0 : 1) - (b == null ? 0 : 1);
-                    else cmp = Convert.ToDecimal(a, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture));
+                    else if (DataSet.Nombre(a, out da) && DataSet.Nombre(b, out db)) cmp = da.CompareTo(db);
+                    else cmp = Comparer<object>.Default.Compare(a, b);
                 }
                 if (cmp != 0) return d.Order == ReportSortOrder.soDescent ? -cmp : cmp;
             }

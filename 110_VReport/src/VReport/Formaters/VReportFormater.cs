@@ -45,7 +45,8 @@ namespace VReport.Formaters
                 case ElementFieldType.DateTime: return Convert.ToDateTime(Valeur).ToString("g", Culture);
                 case ElementFieldType.Time: return Convert.ToDateTime(Valeur).ToString("t", Culture);
                 default:
-                    if (Colonne.ClearZeros && Valeur is IConvertible && !(Valeur is string) && Convert.ToDecimal(Valeur, CultureInfo.InvariantCulture) == 0) return "";
+                    decimal n;
+                    if (Colonne.ClearZeros && DataSet.Nombre(Valeur, out n) && n == 0) return "";
                     return Convert.ToString(Valeur, Culture);
             }
         }

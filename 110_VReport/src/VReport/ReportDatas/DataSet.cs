@@ -87,9 +87,20 @@ namespace VReport.ReportDatas
             {
                 object v = Valeurs[i] is DBNull ? null : Valeurs[i];
                 if (v == null && !Columns[i].DataAreDiff) continue;
+                decimal a, b;
                 if (Ligne.Values[i] == null) Ligne.Values[i] = v ?? 0m;
-                else if (v != null) Ligne.Values[i] = Convert.ToDecimal(Ligne.Values[i], CultureInfo.InvariantCulture) + Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+                // Les nombres s'additionnent ; une autre valeur (texte, date) garde la première lue.
+                else if (Nombre(Ligne.Values[i], out a) && Nombre(v, out b)) Ligne.Values[i] = a + b;
             }
+        }
+
+        /// <summary>Vrai quand la valeur est un nombre (entier ou décimal), rendu dans Valeur.</summary>
+        public static bool Nombre(object o, out decimal Valeur)
+        {
+            Valeur = 0;
+            if (o == null || o is string || o is DateTime || o is bool || o is char || !(o is IConvertible)) return false;
+            Valeur = Convert.ToDecimal(o, CultureInfo.InvariantCulture);
+            return true;
         }
 
         private static string Cle(object o)

@@ -76,7 +76,8 @@ namespace ManagedReports.DataConnectors
             Champs = Desc.Fields.Where(f => f != null && (f.RequestId == "*" || f.RequestId == From.Id || (string.IsNullOrEmpty(f.RequestId) && premiere))).ToList();
             bool fenetres = Champs.Any(f => f.WindowedBy != null && f.WindowedBy.Length > 0);
             List<string> select = new List<string> { From.EntityField };
-            List<string> groupe = new List<string> { From.EntityField };
+            // Regroupement par position des colonnes non agrégées (une constante y est admise).
+            List<string> groupe = new List<string> { "1" };
             bool agrege = false;
             foreach (ConnectorDesc.Field f in Champs)
             {
@@ -90,7 +91,7 @@ namespace ManagedReports.DataConnectors
                     }
                     else agrege = true;
                 }
-                else groupe.Add(expr);
+                else groupe.Add((select.Count + 1).ToString(CultureInfo.InvariantCulture));
                 select.Add(expr);
             }
             StringBuilder sql = new StringBuilder("SELECT ");
@@ -98,7 +99,7 @@ namespace ManagedReports.DataConnectors
             sql.Append(string.Join(", ", select.Select((s, i) => s + " AS c" + i)));
             sql.Append(" FROM ").Append(From.Join);
             if (!string.IsNullOrEmpty(From.Where)) sql.Append(" WHERE ").Append(From.Where);
-            if (agrege) sql.Append(" GROUP BY ").Append(string.Join(", ", groupe.Distinct()));
+            if (agrege) sql.Append(" GROUP BY ").Append(string.Join(", ", groupe));
             List<string> tri = new List<string>();
             if (Desc.SortBy != null)
                 foreach (ConnectorDesc.SortingField s in Desc.SortBy)
