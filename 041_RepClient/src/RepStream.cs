@@ -1449,6 +1449,7 @@ namespace RepClient
 
         public void EnqueueWork(ProgressTraitment QueueTraitment, RepQueuedWork Work, DateTime executionDate=default(DateTime))
         {
+            if (executionDate != default(DateTime)) Work.ExecutionDate = executionDate;
             VNWPacket Pkt = VNWPacket.BuildQuery("ENQUEUE", Work.ToXml());
             RepMessage Answer = this.Send(QueueTraitment, Pkt);
             if (Answer.AnswerCode != RepProtocol.OK)

@@ -72,6 +72,16 @@ namespace TemplateObjet
             }
         }
 
+        public static T LoadFromXML(TextReader Reader)
+        {
+            return LoadFromXML(Reader.ReadToEnd());
+        }
+
+        public void SaveAsXML(TextWriter Writer)
+        {
+            Writer.Write(ToXml());
+        }
+
         public static T LoadFromXmlFileWithError(string FileName)
         {
             return LoadFromXMLWithError(File.ReadAllText(FileName, Encoding.UTF8));

@@ -1,0 +1,45 @@
+// Ecrit pour RepStream (041) par la partie réseau, en attendant celui du cœur (TemplateObjet) : à remplacer
+// par le sien s'il arrive.
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace TemplateObjet
+{
+    /// <summary>
+    /// Empreintes MD5 : HexaHash rend l'empreinte des données en hexadécimal minuscule.
+    /// </summary>
+    public static class Md5Hash
+    {
+        public static byte[] Hash(byte[] Data)
+        {
+            using (MD5 H = MD5.Create()) return H.ComputeHash(Data);
+        }
+
+        /// <summary>L'empreinte du contenu du fichier</summary>
+        public static byte[] Hash(string Filename)
+        {
+            using (MD5 H = MD5.Create())
+            using (Stream S = File.Open(Filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return H.ComputeHash(S);
+        }
+
+        /// <summary>0x0a, 0xff donnent « 0aff » (« 0a-ff » avec Separated)</summary>
+        public static string FormatHash(byte[] Hash, bool Separated = false)
+        {
+            StringBuilder SB = new StringBuilder();
+            foreach (byte b in Hash)
+            {
+                if (Separated && SB.Length > 0) SB.Append('-');
+                SB.Append(b.ToString("x2"));
+            }
+            return SB.ToString();
+        }
+
+        public static string HexaHash(byte[] Data)
+        {
+            return FormatHash(Hash(Data));
+        }
+    }
+}
