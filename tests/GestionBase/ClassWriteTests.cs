@@ -120,6 +120,25 @@ namespace Magasin.Tests.GestionBase
         }
 
         [Fact]
+        public void JointureAbsente_EtNilEcritNull()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin()))
+            {
+                // "%nil%" part en NULL ; relue, la sous-famille n'a pas de groupe de taxes joint.
+                var sf = new VSous_Famille { Libelle = "chemises", No_Groupe_Taxe = "%nil%" };
+                string no = Appliquer(b, sf.InstructionWrite()).ReturnNo_Interne("sous_famille");
+                Assert.Equal(1L, System.Convert.ToInt64(b.Scalaire("SELECT count(*) FROM sous_famille WHERE no_groupe_taxe IS NULL AND no_sous_famille = " + no)));
+
+                VSous_Famille relue = null;
+                Lire(b, r => relue = VSous_Famille.CreateToSousFamille(no, "1", DateTime.Today, r));
+                Assert.True(relue.ReadOk());
+                Assert.Equal("%nil%", relue.No_Groupe_Taxe);
+                Assert.False(relue.Groupe_Taxe.ReadOk());
+                Assert.Equal(0, relue.Groupe_Taxe.Taxes.Count);
+            }
+        }
+
+        [Fact]
         public void Copie_ProfondeSaufNonClone()
         {
             var grille = new TGrille_Taille { Libelle = "Enfant" };
