@@ -295,7 +295,8 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
-        /// Ajoute les colonnes à écrire (toutes sauf la clé et les [NonWrited]) ; "%nil%" part en NULL.
+        /// Ajoute les colonnes à écrire (toutes sauf la clé et les [NonWrited]) ; "%nil%" part en NULL, une clé
+        /// étrangère vide sans valeur.
         /// </summary>
         public virtual void AutoFields(Fields Fields)
         {
@@ -306,6 +307,8 @@ namespace GestionBase.ClassWrite
                 if (P.NonEcrits.Contains(Champ.FieldInfo)) continue;
                 object V = Champ.FieldInfo.GetValue(this);
                 if ((V is string && (string)V == "%nil%") || (V is DateTime && (DateTime)V == DateTime.MinValue)) V = DBNull.Value;
+                // Une clé étrangère laissée vide part sans valeur : la clé de l'instruction mère la remplit, sinon NULL.
+                else if (V is string && (string)V == "" && Champ.Name.StartsWith("no_")) V = null;
                 else if (V is string && Champ.Upper) V = ((string)V).ToUpper();
                 else if (V is Enum) V = Convert.ToInt64(V);
                 Fields.Add(new Field(Champ.Name, V));

@@ -108,13 +108,15 @@ namespace Magasin.Tests.GestionBase
                 Assert.Empty(caisses.InstructionWrite());
 
                 caisses[1].RemiseEspece = 20m;
-                caisses.Add(new LGestionCaisse { No_EntVte = "7", No_Monnaies = "5", FondCaisse = 30m });
+                caisses.Add(new LGestionCaisse { No_EntVte = "7", FondCaisse = 30m });
                 Instructions insts = caisses.InstructionWrite();
                 // La ligne inchangée ne s'écrit pas ; la modifiée par sa clé, la nouvelle en insertion.
                 Assert.Equal(2, insts.Count);
                 Assert.Equal("2", Assert.IsType<InstructionUpdate>(insts[0]).No_Interne.Value);
                 Assert.IsType<InstructionInsert>(insts[1]);
                 Appliquer(b, insts);
+                // Sa monnaie laissée vide part en NULL.
+                Assert.Equal(1L, Convert.ToInt64(b.Scalaire("SELECT count(*) FROM gestioncaisse WHERE no_gestioncaisse = 4 AND no_monnaies IS NULL")));
                 Assert.Equal("1:100:0,2:50:20,4:30:0", b.Scalaire("SELECT string_agg(no_gestioncaisse || ':' || fondcaisse::int || ':' || remiseespece::int, ',' ORDER BY no_gestioncaisse) FROM gestioncaisse WHERE no_entvte = 7"));
             }
         }
