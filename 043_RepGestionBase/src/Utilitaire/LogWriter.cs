@@ -1,5 +1,3 @@
-// EN ATTENTE : ce fichier rejoint 043_RepGestionBase/src/Utilitaire/ dès que MAJGeneric.cs (qui porte LigneWriter /
-// LigneWriters) compile, c'est-à-dire dès que RepCommon.ConditionCode (partie « core ») existe. Il n'est pas compilé ici.
 using System;
 using System.Data;
 using RepCommon;
@@ -86,6 +84,22 @@ namespace RepGestionBase.Utilitaire
                 Entete.Instructions.Add(new InstructionInsert(TableLignes, Champs));
             }
             return new Instructions { Entete };
+        }
+
+        /// <summary>
+        /// Le journal en HTML : un tableau des lignes (date, nature, message), précédé du titre et du niveau du
+        /// journal quand Complet.
+        /// </summary>
+        public string GenerationHtml(TemplateObjet.ParamsControl.IParamsValues UserParam, bool Complet)
+        {
+            System.Text.StringBuilder Html = new System.Text.StringBuilder();
+            if (Complet)
+                Html.AppendFormat("<h1>{0}</h1>\n<p>{1:G} - {2}</p>\n", System.Net.WebUtility.HtmlEncode(Libelle ?? ""), DateTime, NiveauErreur);
+            Html.AppendLine("<table>");
+            foreach (LigneWriter Ligne in LigneWriters)
+                Html.AppendFormat("<tr class=\"{1}\"><td>{0:G}</td><td>{1}</td><td>{2}</td></tr>\n", Ligne.DateTime, Ligne.Typeligne, Ligne.ToStringForHtml(UserParam));
+            Html.AppendLine("</table>");
+            return Html.ToString();
         }
 
         /// <summary>
