@@ -19,6 +19,15 @@ namespace MelnoBex.Templates
         CronTab,
         See,
         Clone,
-        Restauration
+        Restauration,
+        /// <summary>Bouton sans modèle : son texte et son image restent ceux donnés.</summary>
+        Standard,
+        /// <summary>Bouton sans modèle, comme Standard.</summary>
+        Sexie = Standard,
+        // Autres noms des modèles ci-dessus.
+        Ok = OK,
+        Valider = OK,
+        Annuler = Cancel,
+        Selectionner = Select
     }
 }
