@@ -9,11 +9,8 @@ export MONO_IOMAP=all
 # Les tests de fenêtres veulent un écran X : xvfb-run en donne un quand il n'y en a pas.
 XVFB=""
 [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && XVFB="xvfb-run -a"
-# Les tests de fenêtres demandent un écran : un écran virtuel quand il n'y en a pas.
-XVFB=""
-[ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && XVFB="xvfb-run -a"
 out=$(mktemp)
-$XVFB $XVFB mono "$RUNNER" tests/bin/Debug/net48/Magasin.Tests.dll -parallel none "$@" 2>&1 | tee "$out"
+$XVFB mono "$RUNNER" tests/bin/Debug/net48/Magasin.Tests.dll -parallel none "$@" 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 total=$(grep -oE 'Total: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+')
 failed=$(grep -oE 'Failed: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+')
