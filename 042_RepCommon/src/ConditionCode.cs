@@ -1,46 +1,49 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Conditions SQL sur la colonne type de la table code, selon ce que le code désigne
-    /// (valeurs de TTypeDeCode) ; Alias est l'alias de la table code dans la requête.
+    /// Conditions SQL sur le type d'un code (table code, sous l'alias donné) selon ce qu'il désigne (cf. TTypeDeCode).
     /// </summary>
     public static class ConditionCode
     {
-        private static string Where(string Alias, params TTypeDeCode[] Types)
+        private static string Types(string Alias, params TTypeDeCode[] Types)
         {
-            string[] Valeurs = new string[Types.Length];
-            for (int i = 0; i < Types.Length; i++) Valeurs[i] = ((int)Types[i]).ToString();
-            return string.Format("{0}.type IN({1})", Alias, string.Join(",", Valeurs));
+            var Conditions = new string[Types.Length];
+            for (int i = 0; i < Types.Length; i++) Conditions[i] = string.Format("{0}.type = {1}", Alias, (int)Types[i]);
+            return "(" + string.Join(" OR ", Conditions) + ")";
         }
 
-        /// <summary>Codes d'article (EAN13, UCC, GS1-128 et ses extensions)</summary>
+        /// <summary>
+        /// Codes d'articles : référence interne, EAN13, UPC, gencods doublons (9) et étendus.
+        /// </summary>
         public static string RetourWhereArticle(string Alias)
         {
-            return Where(Alias, TTypeDeCode.ARTICLE, TTypeDeCode.SupUCC, TTypeDeCode.GS1_128, TTypeDeCode.EAN128_Extend, TTypeDeCode.EAN133_BarcodeType1);
+            return string.Format("({0}.type <= {1} OR {0}.type = {2} OR {0}.type = {3})", Alias, (int)TTypeDeCode.SupUCC, (int)TypeGencode.EAN8DorvoRix, (int)TTypeDeCode.EAN128_Extend);
         }
 
-        /// <summary>Codes barres de bons (et des codes internes)</summary>
-        public static string RetourWhereBon(string Alias)
-        {
-            return Where(Alias, TTypeDeCode.CodeBarres_Bon);
-        }
-
-        /// <summary>Codes de vendeurs : codes barres internes</summary>
-        public static string RetourWhereVendeur(string Alias)
-        {
-            return Where(Alias, TTypeDeCode.CodeBarre);
-        }
-
-        /// <summary>Codes de clients : cartes de fidélité, cartes membres, cartes prépayées</summary>
+        /// <summary>
+        /// Codes de cartes de fidélité (clients).
+        /// </summary>
         public static string RetourWhereClient(string Alias)
         {
-            return Where(Alias, TTypeDeCode.CarteFidelite, TTypeDeCode.CodeBarres_Membre, TTypeDeCode.CodeBar_SuperCodeCarteUniquement, TTypeDeCode.CartePrePayee);
+            return Types(Alias, TTypeDeCode.CarteFidelite, TTypeDeCode.CodeBarres_Cartes, TTypeDeCode.CodeBar_SuperCodeCarteUniquement);
         }
 
-        /// <summary>Cartes internes (prépayées) seulement</summary>
+        public static string RetourWhereBon(string Alias)
+        {
+            return Types(Alias, TTypeDeCode.Bon);
+        }
+
+        public static string RetourWhereVendeur(string Alias)
+        {
+            return Types(Alias, TTypeDeCode.Vendeur);
+        }
+
+        /// <summary>
+        /// Codes de cartes prépayées (cartes internes).
+        /// </summary>
         public static string RetourWhereCarteInterne(string Alias)
         {
-            return Where(Alias, TTypeDeCode.CartePrePayee);
+            return Types(Alias, TTypeDeCode.GS1_128);
         }
     }
 }

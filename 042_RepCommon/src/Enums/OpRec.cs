@@ -1,7 +1,7 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Nature d'une réception (colonne flag de entmvt) : normale, avoir, substitution.
+    /// Nature d'une réception (colonne flag de son entête) : normale, avoir ou substitution.
     /// </summary>
     public enum OpRec
     {
