@@ -159,7 +159,7 @@ namespace LienSGBDM
                 {
 					RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, ReturnNameFile(), Instructions, RepPriorities, JobTypes, No_Magasins, Differee);
 					// 250 is the only success code. Any other answer is raised as a RepException.
-					if (Answer.AnswerCode != 250)
+					if ((int)Answer.AnswerCode != 250)
 					{
 						throw new RepGestionBase.RepException(Answer);
 					}
@@ -197,7 +197,7 @@ namespace LienSGBDM
                 {
                     Job.NomDeTransation=ReturnNameFile();
                     RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, Job);
-                    if (Answer.AnswerCode != 250)
+                    if ((int)Answer.AnswerCode != 250)
                     {
                         throw new RepGestionBase.RepException(Answer);
                     }
@@ -269,7 +269,7 @@ namespace LienSGBDM
                             {
                                 RepStream.StopInterceptNotice(_ContexteTransaction.TransactionName, _NetworkNoticeHandler);
                             }
-                            if (Answer != null && Answer.AnswerCode != 250)
+                            if (Answer != null && (int)Answer.AnswerCode != 250)
                             {
                                 // The server reports a user cancel only through this French text
                                 // in StrErr, which is mapped to CancelException so callers can
@@ -337,7 +337,7 @@ namespace LienSGBDM
 						Contenu.SetEncryption(VNWCrypting.None);
 
 						RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-						if (Answer.AnswerCode != 250)
+						if ((int)Answer.AnswerCode != 250)
 						{
 							throw new RepGestionBase.RepException(Answer);
 						}
@@ -371,7 +371,7 @@ namespace LienSGBDM
                         Contenu.SetEncryption(VNWCrypting.None);
 
                         RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-                        if (Answer.AnswerCode != 250)
+                        if ((int)Answer.AnswerCode != 250)
                         {
                             throw new RepGestionBase.RepException(Answer);
                         }

@@ -22,6 +22,15 @@ namespace RepMetier
         public JobTypes JobTypes = JobTypes.Standard;
         public bool TransactionClient = true;
         public ContexteMetier ContexteMetier;
+        private logger.ULog _Logs;
+
+        /// <summary>
+        /// Journal de l'objet métier : celui de son contexte, à défaut le sien (nommé d'après sa classe).
+        /// </summary>
+        public logger.ULog Logs
+        {
+            get { return ContexteMetier != null ? ContexteMetier.Logs : _Logs ?? (_Logs = new logger.ULog(GetType().Name)); }
+        }
         private ChampWhere[] _Wheres = new ChampWhere[0];
 
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresLoad;
