@@ -159,7 +159,7 @@ namespace TemplateRecord
             }
 
             RepClient.RepMessage reponse = SGBDM.SendToReplicateur(DeleteTraitment, GetOpPriority(), instructions, No_Magasins);
-            if (reponse.AnswerCode != 250)
+            if ((int)reponse.AnswerCode != 250)
                 throw new RepGestionBase.RepException(reponse);
         }
         /// <summary>
@@ -475,7 +475,7 @@ namespace TemplateRecord
                     ;
             }
             var reponse = SGBDM.SendToReplicateur(DeleteTraitment, metier.GetRepPriorities(),instructions, No_Magasins);
-            if (reponse.AnswerCode != 250)
+            if ((int)reponse.AnswerCode != 250)
                 throw new RepGestionBase.RepException(reponse);
         }
         #endregion

@@ -67,6 +67,39 @@ namespace RepMetier
             return _Tables().Exists(t => t.IsModification || t._Supprimee);
         }
 
+        /// <summary>
+        /// Vrai si une valeur de l'objet a été changée (une ligne créée ne compte que si elle a reçu une valeur).
+        /// </summary>
+        public bool IsChanged()
+        {
+            return _Tables().Exists(t => t.IsModification);
+        }
+
+        /// <summary>
+        /// Référence de l'objet : la clé de sa première table racine ("" tant qu'elle n'est pas écrite).
+        /// </summary>
+        public virtual string RetourRef()
+        {
+            TClassTable Racine = _Racines(ContexteMetier)[0];
+            return Convert.ToString(Racine[Racine.Comportement.NomNo_Interne]);
+        }
+
+        public virtual RepPriorities GetRepPriorities()
+        {
+            return RepPriorities;
+        }
+
+        /// <summary>
+        /// Suppression de l'enregistrement No_Interne de la première table racine : mis dans l'état de quarantaine
+        /// donné, effacé avec TypeQuarantaine.PAS.
+        /// </summary>
+        public virtual Instruction InstructionDelete(string No_Interne, TypeQuarantaine Quarantaine)
+        {
+            string Table = _Racines(ContexteMetier)[0].Ref.Table;
+            if (Quarantaine == TypeQuarantaine.PAS) return new InstructionDelete(Table, No_Interne);
+            return new InstructionUpdate(Table, new Field("quarantaine", (int)Quarantaine), No_Interne);
+        }
+
         private TClassTable[] _Racines(ContexteMetier Contexte)
         {
             if (ClassTables == null) ClassTables = NewClass(null, new ContexteCMetier(this, Contexte));
