@@ -23,6 +23,22 @@ namespace RepGestionBase.Replication
         {
         }
 
+        /// <summary>
+        /// Erreur : comme InstructionDeleteWithCondition, faux laisse le lot continuer quand la mise à jour échoue
+        /// ou ne touche aucune ligne.
+        /// </summary>
+        public InstructionUpdateWithCondition(string Table, IEnumerable<Field> Fields, string Where, bool Erreur)
+            : this(Table, Fields, Where)
+        {
+            this.Erreur = Erreur;
+        }
+
+        public InstructionUpdateWithCondition(string Table, Field Field, string Where, Field Condition, bool Erreur)
+            : this(Table, new[] { Field }, Where, Condition)
+        {
+            this.Erreur = Erreur;
+        }
+
         protected override bool ZeroEstErreur
         {
             get { return true; }
