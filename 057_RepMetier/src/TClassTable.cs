@@ -139,6 +139,19 @@ namespace RepMetier
             return (TClassTables)Filles.Find(f => f is TClassTables && _Nommee(f, Table));
         }
 
+        /// <summary>
+        /// Met Fille (table d'un autre objet, gardée telle quelle) à la place de la table fille nommée, ou l'ajoute ;
+        /// la ligne prend sa clé quand elle porte cette colonne.
+        /// </summary>
+        public void SetTable(string Table, TClassTable Fille)
+        {
+            int i = Filles.FindIndex(f => _Nommee(f, Table));
+            if (i >= 0) Filles[i] = Fille;
+            else Filles.Add(Fille);
+            string Cle = Fille.Comportement.NomNo_Interne;
+            if (_Valeurs.ContainsKey(Cle) && Fille[Cle] != null) this[Cle] = Fille[Cle];
+        }
+
         private static bool _Nommee(TClassTable T, string Table)
         {
             return string.Equals(T.Ref.Table, Table, StringComparison.OrdinalIgnoreCase) || string.Equals(T.Comportement.Alias, Table, StringComparison.OrdinalIgnoreCase);
