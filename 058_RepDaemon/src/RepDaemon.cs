@@ -14,6 +14,7 @@ using IOLicence;
 using LoadResources;
 using logger;
 using norroZo.IMail;
+using norroZo.Utilitaire;
 using PlugIns;
 using RepCommon;
 using RepDaemon.Utilitaires;
@@ -190,6 +191,7 @@ namespace RepDaemon
             if (Interlocked.Exchange(ref _TravauxEnCours, 1) == 1) return;
             try
             {
+                ExecuterTachesDues(DateTime.Now);
                 foreach (RepQueuedWork Travail in Daemon.DequeueWorks(DateTime.Now))
                 {
                     UMessage Message = Travail as UMessage;
@@ -213,6 +215,50 @@ namespace RepDaemon
             {
                 _TravauxEnCours = 0;
             }
+        }
+
+        /// <summary>
+        /// Lance les tâches planifiées dont l'heure est venue et que la licence du service couvre
+        /// </summary>
+        private void ExecuterTachesDues(DateTime Maintenant)
+        {
+            List<TachePlanifiee> Dues;
+            lock (Taches) Dues = Taches.Taches.FindAll(t => t.EstDue(Maintenant));
+            if (Dues.Count == 0) return;
+            PluginEntry[] Couvertes = PluginManager.DefaultManager.GetEntriesByType(typeof(PluginCronTache), Daemon.Licence);
+            foreach (TachePlanifiee Tache in Dues)
+            {
+                lock (Taches) Tache.Replanifier(Maintenant);
+                PluginCronTache Entree = (PluginCronTache)Array.Find(Couvertes, e => e.Title == Tache.Nom);
+                if (Entree == null) Logs.Warning("Tâche «{0}» non couverte par la licence du service", Tache.Nom);
+                else ExecuterTache(Entree, Tache);
+            }
+        }
+
+        /// <summary>
+        /// Exécute la tâche d'un plug-in avec ses arguments enregistrés, dans un contexte du service (le contrôle
+        /// de licence et de droits est fait par qui la lance) ; prévient les clients du début et de la fin
+        /// (MSGCRON, MSGCRONEND), garde la date et le résultat. Rend vrai si la tâche a réussi.
+        /// </summary>
+        public bool ExecuterTache(PluginCronTache Entree, TachePlanifiee Tache)
+        {
+            Broadcast("MSGCRON", Entree.Title);
+            CronTache.CronTacheRunOutArgs Resultat = null;
+            CronTache Instance = (CronTache)Entree.Launch(null);
+            Instance.NoProfil = Tache.NoProfil.ToString();
+            Instance.LastExecution = Tache.DerniereExecution;
+            Executer(LoadPack.StringFormat("Tâche automatisée {0}", Entree.Title), delegate (ContexteReplicateur Ctx)
+            {
+                Resultat = Instance.Execute(Ctx, Tache.Args, Tache.Destinataires);
+            });
+            lock (Taches)
+            {
+                Tache.DerniereExecution = Instance.LastExecution;
+                Tache.DernierResultat = Resultat == null ? "Erreur" : Resultat.Message;
+                if (Taches.Trouver(Tache.Nom) == Tache) Taches.SaveToXmlFile(FichierTaches);
+            }
+            Broadcast("MSGCRONEND", Entree.Title);
+            return Resultat != null && !Resultat.IsError;
         }
 
         /// <summary>
@@ -333,6 +379,10 @@ namespace RepDaemon
                     {
                         return Reponse(RepProtocol.SyntaxError, Except.Message);
                     }
+                    return Reponse(RepProtocol.OK, "");
+                case "logs": // Journaux d'un poste, repris dans celui du service
+                    foreach (string Ligne in Data.Split('\n'))
+                        if (Ligne != "") Logs.Info("[{0} {1}] {2}", S.Login, S.Poste, Ligne);
                     return Reponse(RepProtocol.OK, "");
                 case "cron":
                     return Cron(S, Data.Trim());
@@ -508,7 +558,8 @@ namespace RepDaemon
 
         /// <summary>
         /// « CRON LIST » : les tâches permises (titres) ; « CRON GET » : les tâches enregistrées (XML) ;
-        /// « CRON SAVE xml » : enregistre une tâche permise, ses arguments et son horaire.
+        /// « CRON SAVE xml » : enregistre une tâche permise, ses arguments et son horaire ; « CRON RUN titre » : la
+        /// lance tout de suite, avec ses arguments enregistrés.
         /// </summary>
         private VNWPacket[] Cron(RepSession S, string Data)
         {
@@ -539,8 +590,17 @@ namespace RepDaemon
                         Taches.SaveToXmlFile(FichierTaches);
                     }
                     return Reponse(RepProtocol.OK, "");
+                case "RUN":
+                    PluginCronTache Entree = Array.Find(TachesPermises(S.Rights), e => e.Title == Arg);
+                    if (Entree == null)
+                        return Reponse(RepProtocol.AccessDenied, "Tâche non permise : " + Arg);
+                    TachePlanifiee Enregistree;
+                    lock (Taches) Enregistree = Taches.Trouver(Arg);
+                    if (!ExecuterTache(Entree, Enregistree ?? new TachePlanifiee { Nom = Arg, NoProfil = S.Utilisateur.No_Profil }))
+                        return Reponse(RepProtocol.InternalError, LoadPack.StringFormat("La tâche «{0}» s'est terminée en erreur", Arg));
+                    return Reponse(RepProtocol.OK, "");
             }
-            return Reponse(RepProtocol.SyntaxError, "Syntaxe : CRON LIST|GET|SAVE xml");
+            return Reponse(RepProtocol.SyntaxError, "Syntaxe : CRON LIST|GET|SAVE xml|RUN titre");
         }
 
         /// <summary>

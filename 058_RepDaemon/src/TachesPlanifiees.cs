@@ -16,6 +16,8 @@ namespace RepDaemon
         public string Nom = "";
         public string Args = "";
         public int NoProfil = 0;
+        /// <summary>Destinataires du compte rendu (adresses séparées par « ; »)</summary>
+        public string Destinataires = "";
         public int Periode = 0;
         public DateTime Prochaine = DateTime.MinValue;
         public bool Active = true;

@@ -169,5 +169,37 @@ namespace Magasin.Tests.RepDaemon
             Assert.Contains(Liste, p => p.Data == Libelle);
             Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("UTIL " + Libelle))[0].iResponse);
         }
+
+        public class ArgsEssai : TemplateObjet.SerializableXml<ArgsEssai>
+        {
+            public string Libelle = "";
+        }
+
+        /// <summary>Tâche d'essai : insère une catégorie du libellé de ses arguments</summary>
+        public class TacheEssai : global::norroZo.Utilitaire.CronTacheWithArgs<ArgsEssai>
+        {
+            protected override void Run(global::RepGestionBase.ContexteReplicateur ctx, CronTacheRunOutArgs OutArgs)
+            {
+                ctx.SendToReplicateur(new Instructions(new Instruction[] { new InstructionInsert("categorie1", new Field("libelle", _Configuration.Libelle)) }));
+            }
+        }
+
+        public class PluginEssai : PlugIns.Plugin
+        {
+            protected override string GetName() { return "Essai"; }
+            protected override PlugIns.PluginEntry[] GetEntries() { return new PlugIns.PluginEntry[] { new PlugIns.PluginCronTache("Tâche d'essai", typeof(TacheEssai), "") }; }
+        }
+
+        [Fact]
+        public void Tache_RefuseeSansLicence_LanceeDerriereLeControle()
+        {
+            Assert.Equal(250, Connecter("caisse", "secret"));
+            Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("CRON RUN Tâche d'essai"))[0].iResponse); // Aucune licence ne couvre le plug-in
+
+            string Libelle = Guid.NewGuid().ToString("N");
+            PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Tâche d'essai");
+            Assert.True(_Service.ExecuterTache(Entree, new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new ArgsEssai { Libelle = Libelle }.ToXml() }));
+            Assert.Equal(1, Compter(Libelle));
+        }
     }
 }
