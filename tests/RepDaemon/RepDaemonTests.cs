@@ -112,19 +112,27 @@ namespace Magasin.Tests.RepDaemon
         }
 
         [Fact]
-        public void Lot_AppliqueEnBase_Rend250EtLaCle()
+        public void Lot_EnvoyeParRepStream_AppliqueEnBase_Rend250EtLaCle()
         {
-            Assert.Equal(250, Connecter("caisse", "secret"));
-            RepConnectedUser U = RepConnectedUser.LoadFromXML(Envoyer(VNWPacket.BuildQuery("userinfos"))[0].Data);
-            Assert.Equal(TokenKind.Supervision, U.ProfilToken);
-
-            string Libelle = Guid.NewGuid().ToString("N");
-            InstructionInsert Insert = new InstructionInsert("categorie1", new Field("libelle", Libelle));
-            VNWPacket Reponse = Envoyer(global::RepDaemon.RepJobSerialiseur.BuildQuery("", Lot(Insert)))[0];
-            Assert.Equal(250, Reponse.iResponse);
-            NoReturns Retours = TemplateObjet.SerializableXml<NoReturns>.LoadFromXML(Reponse.Data);
-            Assert.NotEqual("", Retours.ReturnNo_Interne(Insert));
-            Assert.Equal(1, Compter(Libelle));
+            RepStream R = new RepStream();
+            TemplateObjet.ProgressTraitment Pt = new TemplateObjet.ProgressTraitment(null, "Essai");
+            for (int i = 0; i < 5; i++) Pt.Stats.AddStep(new TemplateObjet.ProgressStep()); // Les étapes de la connexion
+            R.Open(Pt, "127.0.0.1", "caisse", "secret", new OpenConfig(), _Service.LocalPort);
+            try
+            {
+                Assert.Equal(TokenKind.Supervision, R.CurrentUser.ProfilToken);
+                string Libelle = Guid.NewGuid().ToString("N");
+                InstructionInsert Insert = new InstructionInsert("categorie1", new Field("libelle", Libelle));
+                RepMessage Reponse = R.Send(Pt, global::RepDaemon.RepJobSerialiseur.BuildQuery("", Lot(Insert)));
+                Assert.Equal(250, (int)Reponse.AnswerCode);
+                NoReturns Retours = TemplateObjet.SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr);
+                Assert.NotEqual("", Retours.ReturnNo_Interne(Insert));
+                Assert.Equal(1, Compter(Libelle));
+            }
+            finally
+            {
+                R.Close();
+            }
         }
 
         [Fact]
