@@ -1,31 +1,31 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
+using logger;
 using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using Npgsql;
 using RepClient;
 using RepCommon.Constantes;
 using RepGestionBase.Replication;
+using TemplateObjet;
 using Xunit;
 
 namespace Magasin.Tests.RepDaemon
 {
     /// <summary>
     /// Le service démarré sur un port libre de 127.0.0.1, avec la base MAGASIN_DB, un certificat fait par openssl
-    /// et un utilisateur « caisse » (mot de passe « secret »). Le client parle comme RepStream.
+    /// et un utilisateur « caisse » (mot de passe « secret ») ; le client est RepStream.
     /// </summary>
     public class RepDaemonTests : IDisposable
     {
         private readonly string _Dossier = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly global::RepDaemon.RepDaemon _Service;
-        private readonly VNWClient _Client = new VNWClient();
+        private readonly RepStream _Client = new RepStream();
+        private readonly ProgressTraitment _Pt = new ProgressTraitment(null, "Essai");
 
         public RepDaemonTests()
         {
@@ -38,7 +38,7 @@ namespace Magasin.Tests.RepDaemon
             Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision } };
             _Service = new global::RepDaemon.RepDaemon(Path.Combine(_Dossier, "repdconf.xml"), Config);
             Assert.True(_Service.Start(), Convert.ToString(_Service.LastStartError));
-            _Client.Open("127.0.0.1", _Service.LocalPort);
+            for (int i = 0; i < 5; i++) _Pt.Stats.AddStep(new ProgressStep()); // Les étapes de la connexion
         }
 
         public void Dispose()
@@ -54,38 +54,19 @@ namespace Magasin.Tests.RepDaemon
             using (Process P = Process.Start(Psi)) { P.StandardError.ReadToEnd(); P.WaitForExit(); }
         }
 
-        /// <summary>
-        /// Envoie la requête ; rend les paquets de la réponse jusqu'au code final (le dernier).
-        /// </summary>
-        private List<VNWPacket> Envoyer(VNWPacket Requete)
+        private void Connecter(string MotDePasse)
         {
-            _Client.SendMsg(Requete);
-            List<VNWPacket> R = new List<VNWPacket>();
-            do R.Add(_Client.WaitNewMsg(20000)); while (R[R.Count - 1].iResponse <= 200);
-            return R;
+            _Client.Open(_Pt, "127.0.0.1", "caisse", MotDePasse, new OpenConfig(), _Service.LocalPort);
         }
 
-        /// <summary>
-        /// La connexion de RepStream : service identifié par son certificat, clef de session, défi du mot de passe.
-        /// Rend le code de réponse à « pass ».
-        /// </summary>
-        private int Connecter(string Login, string MotDePasse)
+        private RepMessage Envoyer(VNWPacket Requete)
         {
-            Assert.Equal(250, Envoyer(VNWPacket.BuildQuery("hello", "3"))[1].iResponse);
-            RepServerInfos Infos = RepServerInfos.LoadFromXML(Envoyer(VNWPacket.BuildQuery("serverinfos"))[0].Data);
-            RSA Cle = (RSA)X509Utils.LoadFromPEM(Infos.PEMCertificate).PublicKey.Key;
-            string Defi = "", Attendu = "";
-            VNWAuthChallengeResponse.GenerateChallenge(Cle, ref Defi, ref Attendu);
-            Assert.Equal(Attendu, Envoyer(VNWPacket.BuildQuery("checkkey", Defi))[0].Data);
-            _Client.EndPointCaps.GenerateKey();
-            Assert.Equal(250, Envoyer(VNWPacket.BuildQuery("deskey", "#(DES) " + Convert.ToBase64String(Cle.Encrypt(_Client.EndPointCaps.CryptProvider.Key, RSAEncryptionPadding.Pkcs1))))[0].iResponse);
-            VNWPacket Pkt = VNWPacket.BuildQuery("user", Login + " *PC:TEST*");
-            Pkt.SetEncryption(VNWCrypting.CryptData);
-            string DefiMdp = Regex.Match(Envoyer(Pkt)[0].Data, "<(.*)>").Groups[1].Value;
-            string Md5 = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(MotDePasse))).Replace("-", "").ToLower();
-            Pkt = VNWPacket.BuildQuery("pass", "challenge " + VNWAuthChallengeResponse.GetResponse("_" + Md5, DefiMdp));
-            Pkt.SetEncryption(VNWCrypting.CryptData);
-            return Envoyer(Pkt)[0].iResponse;
+            return _Client.Send(_Pt, Requete);
+        }
+
+        private RepMessage Envoyer(string NomTransaction, params Instruction[] Instructions)
+        {
+            return Envoyer(global::RepDaemon.RepJobSerialiseur.BuildQuery(NomTransaction, new RepJob(new Operation { Instructions = new Instructions(Instructions) }, JobTypes.Standard, RepJob.OperationWay.Normal)));
         }
 
         private static long Compter(string Libelle)
@@ -99,66 +80,49 @@ namespace Magasin.Tests.RepDaemon
             }
         }
 
-        private static RepJob Lot(params Instruction[] Instructions)
-        {
-            return new RepJob(new Operation { Instructions = new Instructions(Instructions) }, JobTypes.Standard, RepJob.OperationWay.Normal);
-        }
-
         [Fact]
         public void Connexion_MauvaisMotDePasse_Refusee()
         {
-            Assert.Equal(530, Connecter("caisse", "faux"));
-            Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("userinfos"))[0].iResponse);
+            Assert.Equal(33554464, Assert.Throws<UEG_Exception>(() => Connecter("faux")).UError.IdErr); // Réponse 530 à « pass »
+            Assert.Null(_Client.CurrentUser);
         }
 
         [Fact]
-        public void Lot_EnvoyeParRepStream_AppliqueEnBase_Rend250EtLaCle()
+        public void Lot_AppliqueEnBase_Rend250EtLaCle()
         {
-            RepStream R = new RepStream();
-            TemplateObjet.ProgressTraitment Pt = new TemplateObjet.ProgressTraitment(null, "Essai");
-            for (int i = 0; i < 5; i++) Pt.Stats.AddStep(new TemplateObjet.ProgressStep()); // Les étapes de la connexion
-            R.Open(Pt, "127.0.0.1", "caisse", "secret", new OpenConfig(), _Service.LocalPort);
-            try
-            {
-                Assert.Equal(TokenKind.Supervision, R.CurrentUser.ProfilToken);
-                string Libelle = Guid.NewGuid().ToString("N");
-                InstructionInsert Insert = new InstructionInsert("categorie1", new Field("libelle", Libelle));
-                RepMessage Reponse = R.Send(Pt, global::RepDaemon.RepJobSerialiseur.BuildQuery("", Lot(Insert)));
-                Assert.Equal(250, (int)Reponse.AnswerCode);
-                NoReturns Retours = TemplateObjet.SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr);
-                Assert.NotEqual("", Retours.ReturnNo_Interne(Insert));
-                Assert.Equal(1, Compter(Libelle));
-            }
-            finally
-            {
-                R.Close();
-            }
+            Connecter("secret");
+            Assert.Equal(TokenKind.Supervision, _Client.CurrentUser.ProfilToken);
+            string Libelle = Guid.NewGuid().ToString("N");
+            InstructionInsert Insert = new InstructionInsert("categorie1", new Field("libelle", Libelle));
+            RepMessage Reponse = Envoyer("", Insert);
+            Assert.Equal(250, (int)Reponse.AnswerCode);
+            Assert.NotEqual("", SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr).ReturnNo_Interne(Insert));
+            Assert.Equal(1, Compter(Libelle));
         }
 
         [Fact]
         public void Lot_EnEchec_AnnuleDansSaTransaction()
         {
-            Assert.Equal(250, Connecter("caisse", "secret"));
-            string Nom = Envoyer(VNWPacket.BuildQuery("TRANSACTION", ""))[0].Data;
+            Connecter("secret");
+            string Nom = Envoyer(VNWPacket.BuildQuery("TRANSACTION", "")).StrErr;
             string Libelle = Guid.NewGuid().ToString("N");
-            Assert.Equal(250, Envoyer(global::RepDaemon.RepJobSerialiseur.BuildQuery(Nom, Lot(new InstructionInsert("categorie1", new Field("libelle", Libelle)))))[0].iResponse);
-            VNWPacket Reponse = Envoyer(global::RepDaemon.RepJobSerialiseur.BuildQuery(Nom, Lot(new InstructionInsert("categorie1", new Field("colonne_absente", 1)))))[0];
-            Assert.Equal(550, Reponse.iResponse);
-            Assert.Contains("colonne_absente", Reponse.Data);
-            Assert.Equal(501, Envoyer(VNWPacket.BuildQuery("COMMIT", Nom))[0].iResponse); // La transaction a été annulée
+            Assert.Equal(250, (int)Envoyer(Nom, new InstructionInsert("categorie1", new Field("libelle", Libelle))).AnswerCode);
+            RepMessage Reponse = Envoyer(Nom, new InstructionInsert("categorie1", new Field("colonne_absente", 1)));
+            Assert.Equal(550, (int)Reponse.AnswerCode);
+            Assert.Contains("colonne_absente", Reponse.StrErr);
+            Assert.Equal(501, (int)Envoyer(VNWPacket.BuildQuery("COMMIT", Nom)).AnswerCode); // La transaction a été annulée
             Assert.Equal(0, Compter(Libelle));
         }
 
         [Fact]
         public void Fichier_EnvoyeEtRelu_SurLePortDuService()
         {
-            Assert.Equal(250, Connecter("caisse", "secret"));
-            RepConnectedUser U = RepConnectedUser.LoadFromXML(Envoyer(VNWPacket.BuildQuery("userinfos"))[0].Data);
+            Connecter("secret");
             HttpClient Anonyme = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort };
             WebException Refus = Assert.Throws<WebException>(() => Anonyme.DownloadString("/core/api/Files.GetTmpFilename"));
             Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Refus.Response).StatusCode);
 
-            HttpClient WC = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort, PolarisSessionID = U.WebSessionId };
+            HttpClient WC = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort, PolarisSessionID = _Client.CurrentUser.WebSessionId };
             string Nom = WC.DownloadString("/core/api/Files.GetTmpFilename");
             byte[] Contenu = Encoding.UTF8.GetBytes("contenu envoyé");
             string Md5 = WC.Upload(null, "/core/api/Files.Upload?file=" + Nom + "&startAt=0&expectedSize=" + Contenu.Length, new MemoryStream(Contenu), Contenu.Length);
@@ -171,14 +135,13 @@ namespace Magasin.Tests.RepDaemon
         [Fact]
         public void Utilitaire_ReserveAuxAdministrateurs()
         {
-            Assert.Equal(250, Connecter("caisse", "secret"));
-            List<VNWPacket> Liste = Envoyer(VNWPacket.BuildQuery("UTIL"));
+            Connecter("secret");
             string Libelle = new TechUtils.Utilitaires.ExtentionPg_trgm().ToString();
-            Assert.Contains(Liste, p => p.Data == Libelle);
-            Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("UTIL " + Libelle))[0].iResponse);
+            Assert.Contains(Libelle, Envoyer(VNWPacket.BuildQuery("UTIL")).StringDatas);
+            Assert.Equal(530, (int)Envoyer(VNWPacket.BuildQuery("UTIL " + Libelle)).AnswerCode);
         }
 
-        public class ArgsEssai : TemplateObjet.SerializableXml<ArgsEssai>
+        public class ArgsEssai : SerializableXml<ArgsEssai>
         {
             public string Libelle = "";
         }
@@ -201,8 +164,8 @@ namespace Magasin.Tests.RepDaemon
         [Fact]
         public void Tache_RefuseeSansLicence_LanceeDerriereLeControle()
         {
-            Assert.Equal(250, Connecter("caisse", "secret"));
-            Assert.Equal(530, Envoyer(VNWPacket.BuildQuery("CRON RUN Tâche d'essai"))[0].iResponse); // Aucune licence ne couvre le plug-in
+            Connecter("secret");
+            Assert.Equal(530, (int)Envoyer(VNWPacket.BuildQuery("CRON RUN Tâche d'essai")).AnswerCode); // Aucune licence ne couvre le plug-in
 
             string Libelle = Guid.NewGuid().ToString("N");
             PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Tâche d'essai");
