@@ -13,8 +13,8 @@ namespace RepDaemon
     /// Forme d'un travail (RepJob) sur le lien de réplication : la requête « JOB », avec pour données le nom de la
     /// transaction ("-" hors transaction), un espace, puis le travail sérialisé (binaire, base64). Toutes les
     /// valeurs sont gardées, y compris l'identifiant des instructions, que les NoReturns rendus rappellent.
-    /// Les classes du modèle (RepGestionBase.Replication) ne sont pas marquées [Serializable] : leurs champs
-    /// sont pris par réflexion.
+    /// Les classes de la bibliothèque (le modèle RepGestionBase.Replication, les instructions des métiers) ne sont
+    /// pas marquées [Serializable] : leurs champs sont pris par réflexion.
     /// </summary>
     public static class RepJobSerialiseur
     {
@@ -49,7 +49,7 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// Prend en charge les types du modèle de réplication qui ne sont pas sérialisables d'eux-mêmes.
+        /// Prend en charge les types de la bibliothèque qui ne sont pas sérialisables d'eux-mêmes.
         /// </summary>
         private class Selecteur : ISurrogateSelector, ISerializationSurrogate
         {
@@ -61,7 +61,7 @@ namespace RepDaemon
             public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
             {
                 selector = this;
-                if (!type.IsSerializable && type.Namespace != null && type.Namespace.StartsWith("RepGestionBase"))
+                if (!type.IsSerializable && type.Assembly == typeof(RepJob).Assembly)
                     return this;
                 selector = null;
                 return null;
