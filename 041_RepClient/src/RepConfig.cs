@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using NetworkLayer.Utilitaires;
 
 namespace RepClient
@@ -42,5 +44,21 @@ namespace RepClient
         public string NoMagasin = "";
         public int NUR = 0;
         public Utilisateur[] Users = new Utilisateur[0];
+        /// <summary>Service maître (tête de réseau) ; faux pour un service secondaire</summary>
+        public bool IsMasterRep = true;
+        /// <summary>Adresses des services maîtres d'un service secondaire ("hôte[:port]", séparées par « ; »)</summary>
+        public string MasterAddresses = "";
+
+        public VNWURL[] GetMasterAddressesList()
+        {
+            List<VNWURL> Adresses = new List<VNWURL>();
+            foreach (string H in MasterAddresses.Split(new char[] { ';', ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                VNWURL U = VNWURL.FromString(H.Contains("://") ? H : "vnw://" + H);
+                if (U.Port == 0) U.Port = (ushort)RepStream.DefaultPort;
+                Adresses.Add(U);
+            }
+            return Adresses.ToArray();
+        }
     }
 }

@@ -72,6 +72,7 @@ namespace RepDaemon
             Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
+            Daemon.IsTLR = Config.IsMasterRep;
             LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
             FichierTaches = Path.Combine(Dossier, "repdcron.xml");
