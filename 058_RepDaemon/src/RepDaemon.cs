@@ -212,6 +212,10 @@ namespace RepDaemon
                     }
                 }
             }
+            catch (Exception Except)
+            {
+                Logs.Error(Except, "Travaux du service");
+            }
             finally
             {
                 _TravauxEnCours = 0;
@@ -245,16 +249,16 @@ namespace RepDaemon
         {
             Broadcast("MSGCRON", Entree.Title);
             CronTache.CronTacheRunOutArgs Resultat = null;
-            CronTache Instance = (CronTache)Entree.Launch(null);
-            Instance.NoProfil = Tache.NoProfil.ToString();
-            Instance.LastExecution = Tache.DerniereExecution;
             Executer(LoadPack.StringFormat("Tâche automatisée {0}", Entree.Title), delegate (ContexteReplicateur Ctx)
             {
+                CronTache Instance = (CronTache)Entree.Launch(null);
+                Instance.NoProfil = Tache.NoProfil.ToString();
+                Instance.LastExecution = Tache.DerniereExecution;
                 Resultat = Instance.Execute(Ctx, Tache.Args, Tache.Destinataires);
+                Tache.DerniereExecution = Instance.LastExecution;
             });
             lock (Taches)
             {
-                Tache.DerniereExecution = Instance.LastExecution;
                 Tache.DernierResultat = Resultat == null ? "Erreur" : Resultat.Message;
                 if (Taches.Trouver(Tache.Nom) == Tache) Taches.SaveToXmlFile(FichierTaches);
             }
@@ -266,14 +270,14 @@ namespace RepDaemon
         /// Exécute un traitement du service dans un contexte du réplicateur, sur une connexion prise au pool ;
         /// une erreur est journalisée. Rend faux en cas d'erreur.
         /// </summary>
-        public bool Executer(string Titre, Action<ContexteReplicateur> Traitement, RepSession Session = null)
+        public bool Executer(string Titre, Action<ContexteReplicateur> Traitement)
         {
             ProgressTraitment Traitment = new ProgressTraitment(Logs, Titre);
             IDbConnection Connexion = null;
             try
             {
                 Connexion = Daemon.SqlPool.GetConnection(Traitment);
-                Traitement(new ContexteReplicateur(Traitment, Environnement(Session), Connexion));
+                Traitement(new ContexteReplicateur(Traitment, Environnement(null), Connexion));
                 return true;
             }
             catch (Exception Except)
@@ -431,7 +435,7 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// « register n° [force] » : la caisse que le poste demande, jetée à la connexion suivante.
+        /// « register n° [force] » : la caisse que le poste demande, portée par son jeton une fois identifié.
         /// </summary>
         private VNWPacket[] Register(RepSession S, string Data)
         {
