@@ -22,6 +22,15 @@ namespace RepMetier
         public JobTypes JobTypes = JobTypes.Standard;
         public bool TransactionClient = true;
         public ContexteMetier ContexteMetier;
+        private logger.ULog _Logs;
+
+        /// <summary>
+        /// Journal de l'objet métier : celui de son contexte, à défaut le sien (nommé d'après sa classe).
+        /// </summary>
+        public logger.ULog Logs
+        {
+            get { return ContexteMetier != null ? ContexteMetier.Logs : _Logs ?? (_Logs = new logger.ULog(GetType().Name)); }
+        }
         private ChampWhere[] _Wheres = new ChampWhere[0];
 
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresLoad;
@@ -56,6 +65,39 @@ namespace RepMetier
         public bool IsModification()
         {
             return _Tables().Exists(t => t.IsModification || t._Supprimee);
+        }
+
+        /// <summary>
+        /// Vrai si une valeur de l'objet a été changée (une ligne créée ne compte que si elle a reçu une valeur).
+        /// </summary>
+        public bool IsChanged()
+        {
+            return _Tables().Exists(t => t.IsModification);
+        }
+
+        /// <summary>
+        /// Référence de l'objet : la clé de sa première table racine ("" tant qu'elle n'est pas écrite).
+        /// </summary>
+        public virtual string RetourRef()
+        {
+            TClassTable Racine = _Racines(ContexteMetier)[0];
+            return Convert.ToString(Racine[Racine.Comportement.NomNo_Interne]);
+        }
+
+        public virtual RepPriorities GetRepPriorities()
+        {
+            return RepPriorities;
+        }
+
+        /// <summary>
+        /// Suppression de l'enregistrement No_Interne de la première table racine : mis dans l'état de quarantaine
+        /// donné, effacé avec TypeQuarantaine.PAS.
+        /// </summary>
+        public virtual Instruction InstructionDelete(string No_Interne, TypeQuarantaine Quarantaine)
+        {
+            string Table = _Racines(ContexteMetier)[0].Ref.Table;
+            if (Quarantaine == TypeQuarantaine.PAS) return new InstructionDelete(Table, No_Interne);
+            return new InstructionUpdate(Table, new Field("quarantaine", (int)Quarantaine), No_Interne);
         }
 
         private TClassTable[] _Racines(ContexteMetier Contexte)
