@@ -66,7 +66,9 @@ namespace Magasin.Tests.Core
             s.ChangeToStep(1, 4);
             s.CurrentNbMade += 2;
             Assert.Equal(75, dernier);
-            Assert.Throws<ArgumentOutOfRangeException>(() => s.ChangeToStep(2, 1));
+            s.ChangeToStep(2, 1);
+            Assert.Equal(3, s.Count);
+            Assert.Equal(66, dernier);
         }
     }
 }

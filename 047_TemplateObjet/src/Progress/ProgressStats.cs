@@ -35,12 +35,14 @@ namespace TemplateObjet
             Invalidate();
         }
 
-        /// <summary>Passe à l'étape Index (les précédentes sont finies) avec NbToDo éléments à faire.</summary>
+        /// <summary>Passe à l'étape Index (les précédentes sont finies) avec NbToDo éléments à faire ; les étapes
+        /// qui n'ont pas été ajoutées jusqu'à Index le sont, sans titre.</summary>
         public void ChangeToStep(int Index, long NbToDo)
         {
             lock (_Steps)
             {
-                if (Index < 0 || Index >= _Steps.Count) throw new ArgumentOutOfRangeException("Index");
+                if (Index < 0) throw new ArgumentOutOfRangeException("Index");
+                while (_Steps.Count <= Index) _Steps.Add(new ProgressStep());
                 for (int i = 0; i < Index; i++) _Steps[i].NbMade = _Steps[i].NbToDo;
                 _CurrentStep = Index;
                 _Steps[Index].NbToDo = NbToDo;
