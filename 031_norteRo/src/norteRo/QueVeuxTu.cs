@@ -5,7 +5,6 @@ using RepGestionBase;
 using RepGestionSQL;
 using RepCommon;
 using TemplateObjet.API;
-using RepClient.Frm;
 using GestionBase;
 using TemplateObjet;
 using System.Collections.Generic;
@@ -50,7 +49,7 @@ namespace norteRo
         public string CEstMoiQueTuRecherche { get { return _CEstMoiQueTuRecherche; } }
 
         [Flags]
-        public enum TAction
+        public enum TAction : long
         {
             Indeterminer = 0,
             Retour = 1,
@@ -79,6 +78,34 @@ namespace norteRo
             Mvt = 1 << 24,
             VenteEnPoint = 1 << 25,
             CommandeCaisse = 1 << 26,
+            VentePoint = VenteEnPoint,
+            Promotion = Promo,
+            RegAutoMontant = AutoReg,
+            RegAutoPourcentage = AutoRemiseP100,
+            Solde_P100 = SoldeP100,
+            Solde_P100_Defectueux = DefectueP100,
+            Offert = 1L << 32,
+            Vente_Gratuite = 1L << 33,
+            SoldeMarqueSol = 1L << 34,
+            SoldeMarqueIndispo = 1L << 35,
+            SoldeMarqueIndispoAdp = 1L << 36,
+            SoldeDefectueux = 1L << 37,
+            Solde_Defectueux = SoldeDefectueux,
+            SoldeAutre = 1L << 38,
+            SoldePrix = 1L << 39,
+            SoldeGlobal = 1L << 40,
+            SoldeReporting = 1L << 41,
+            Solde_P100reprise = 1L << 42,
+            Solde_PVS = 1L << 43,
+            Solde_Reprise_100 = 1L << 44,
+            Solde_Reporte_100 = 1L << 45,
+            nSortieCdeClient = 1L << 46,
+            Rabbit = 1L << 47,
+            SmartPanier = 1L << 48,
+            MouchardDiffusion = 1L << 49,
+            MouchardPanier = 1L << 50,
+            ArticleMagasin = 1L << 51,
+            CodeMachine = 1L << 52,
         }
 
         public RepCommon.SystemeMetrique SystemeMetrique
@@ -125,6 +152,10 @@ namespace norteRo
             CarteInterne,
             [System.ComponentModel.Description("Mouvement")]
             Mouvement,
+            [System.ComponentModel.Description("Inconnu")]
+            Inconnu,
+            [System.ComponentModel.Description("Sous-Famille")]
+            SousFamille = Sous_famille,
 
         }
 

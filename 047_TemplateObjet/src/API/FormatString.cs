@@ -101,6 +101,12 @@ namespace TemplateObjet.API
             return !string.IsNullOrEmpty(Texte) && Texte.All(c => c >= '0' && c <= '9');
         }
 
+        public static bool IsInt64(string Texte)
+        {
+            long l;
+            return long.TryParse(Texte, NumberStyles.Integer, CultureInfo.InvariantCulture, out l);
+        }
+
         public static bool IsInt(string Texte)
         {
             int i;

@@ -11,7 +11,6 @@ using RepGestionSQL;
 using RepCommon;
 using TemplateObjet;
 using LoadResources;
-using TemplateObjet.Donnees;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionBase.Utilitaire;

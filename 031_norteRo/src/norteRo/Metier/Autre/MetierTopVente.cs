@@ -4,7 +4,6 @@ using RepMetier;
 using RepCommon.Constantes;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using TemplateObjet.Donnees;
 using TemplateObjet.ParamsControl;
 using RepCommon;
 using TemplateObjet;

@@ -1,0 +1,27 @@
+using System;
+using System.Globalization;
+
+namespace RepCommon
+{
+    /// <summary>
+    /// Conversions des quantités vendues selon le système métrique du modèle.
+    /// Écrit par la partie norteRo pour QueVeuxTu (les enums racine de RepCommon sont à la partie modèle).
+    /// </summary>
+    public static class ConvertionMetrique
+    {
+        /// <summary>
+        /// Quantité saisie (« 1,5 » ou « 1.5 ») ramenée en quantité entière : en sous-unités
+        /// (valeur x Taille) au système métrique, arrondie à l'unité à la pièce. Un texte qui n'est pas
+        /// un nombre donne 0.
+        /// </summary>
+        public static int NormalisationValeur(string Valeur, SystemeMetrique Systeme, int Taille)
+        {
+            decimal v;
+            if (!decimal.TryParse((Valeur ?? "").Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out v))
+                return 0;
+            if (Systeme == SystemeMetrique.SM)
+                v *= Taille < 1 ? 1 : Taille;
+            return (int)Math.Round(v, MidpointRounding.AwayFromZero);
+        }
+    }
+}

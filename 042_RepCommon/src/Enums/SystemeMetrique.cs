@@ -1,0 +1,17 @@
+namespace RepCommon
+{
+    /// <summary>
+    /// Unité de vente d'un modèle (colonne modele.unite) : à la pièce, ou au système métrique (poids,
+    /// longueur, volume), la quantité étant alors gardée en sous-unités (TailleEnVente sous-unités font
+    /// une unité de vente).
+    /// Écrit par la partie norteRo pour QueVeuxTu (les enums racine de RepCommon sont à la partie modèle).
+    /// </summary>
+    public enum SystemeMetrique
+    {
+        Unite = 0,
+        Unit = Unite,
+        Piece = Unite,
+        Aucun = Unite,
+        SM = 1
+    }
+}
