@@ -15,12 +15,9 @@ using RepGestionSQL;
 using GestionBase.ClassWrite;
 using RepGestionBase.Replication;
 using TemplateObjet;
-using Object_norroZo;
 using IOLicence;
 
 using norroZo.Utilitaire;
-using norroZo.TChargementDynamiqueRes;
-using norroZo.TChargementDynamiqueReplic;
 using System.Drawing;
 
 using LoadResources;

@@ -1,4 +1,3 @@
-using GestionBase.Entites;
 using IOLicence;
 using norteRo.Utilitaire.Inventaires;
 using RepGestionBase.Replication;

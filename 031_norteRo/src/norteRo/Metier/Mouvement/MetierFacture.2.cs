@@ -56,7 +56,7 @@ namespace norteRo.Metier.Mouvement
             /// <param name="Parent">Le parent. Toutes les tables doivent utiliser le table group pour l'enregistrement.</param>
             /// <param name="ContexteCMetier">Le context du metier.</param>
             /// <returns>La liste des TClassTable</returns>
-            protected override TClassTable[] NewClass(TClassTable Parent, CMetier.ContexteCMetier ContexteCMetier)
+            protected override TClassTable[] NewClass(TClassTable Parent, ContexteCMetier ContexteCMetier)
             {
                 // The action rows are kept as a collection under the parent so that several
                 // actions can be recorded together.

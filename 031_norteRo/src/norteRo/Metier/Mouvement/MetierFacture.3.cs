@@ -7,7 +7,6 @@ using RepMetier;
 using RepCommon;
 using RepCommon.Constantes;
 using logger;
-using RepMetier.ParamsControl;
 using LoadResources;
 using System.ComponentModel;
 using RepGestionSQL;

@@ -8,14 +8,10 @@ using RepClient;
 using GestionBase;
 using RepGestionBase;
 using RepGestionSQL;
-using RepClient.BD;
 using RepGestionBase.Utilitaire;
 using RepGestionBase.Replication;
 using TemplateObjet;
 using InfosReaders;
-using norteRo.Metier.Mouvement.MvtStock;
-using norteRo.ParametrageEntite;
-using CP = RepCommon.CommonPack;
 
 
 namespace norteRo.Metier.Mouvement

@@ -2,23 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using norroZo.Metier.Connut;
 using RepGestionBase;
 using TemplateObjet.API;
 using RepMetier;
 using RepGestionSQL;
 using norroZo;
 using TemplateObjet.ParamsControl;
-using RepGestionBase.Check;
 using RepCommon;
-using RepGestionBase.Metier;
-using RepCommon.FiltersDef;
-using RepCommon.ResultsDef;
-using RepCommon.ResultsDef.WriterResults;
 using RepGestionBase.Replication;
-using RepGestionBase.Financier;
-using norteRo.Metier.Article;
-using RepMetier.Etat.Service;
 
 namespace norteRo.Metier.Mouvement
 {

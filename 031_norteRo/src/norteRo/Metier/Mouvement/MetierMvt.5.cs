@@ -5,23 +5,14 @@ using System.Text;
 using logger;
 using LoadResources;
 using RepCommon;
-using RepCommon.Collections;
 using RepCommon.Constantes;
-using RepCommon.Exceptions;
 using RepGestionBase;
-using RepGestionBase.Field;
-using RepGestionBase.Metier.Constantes;
 using RepGestionBase.Replication;
 using RepGestionBase.Utilitaire;
 using RepMetier;
-using RepMetier.Collections;
 using TemplateObjet;
-using TemplateObjet.Job;
 using TemplateObjet.ParamsControl;
 using norteRo.Metier.BaseSetup;
-using RepGestionBase.Collections;
-using RepCommon.Collections.Filter;
-using RepGestionBase.Metier.Migration;
 
 namespace norteRo.Metier.Mouvement
 {

@@ -4,19 +4,13 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using RepGestionBase;
-using RepGestionBase.RepCollection;
 using RepMetier;
-using TemplateObjet.GestionVisu;
 
 using RepGestionBase.Utilitaire;
 using RepGestionSQL;
 using Npgsql;
 using RepGestionBase.Replication;
-using norteRo.Systeme;
-using TemplateObjet.ComponentCustom;
-using TemplateObjet.ControlChamp;
 using RepCommon;
-using RepGestionBase.Window.Tag;
 using TemplateObjet.ParamsControl;
 
 namespace norteRo.Metier.Mouvement

@@ -5,7 +5,6 @@ using RepMetier;
 using System.Data;
 using RepCommon;
 using RepGestionBase;
-using norroZos.SGBDM;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
 using RepGestionBase.Replication;
@@ -529,7 +528,7 @@ namespace norteRo.Metier.Mouvement
             private object[] _ModCrit;
             private object[] _Taille;
             private string _Erreur;
-            private Utilitaire.Typeligne _Typeligne;
+            private RepGestionBase.Utilitaire.Typeligne _Typeligne;
             private int _Qte;
             private string _Collection;
             private long _Code_Bon;
@@ -549,7 +548,7 @@ namespace norteRo.Metier.Mouvement
                 get { return this._Erreur; }
             }
 
-            public Utilitaire.Typeligne Typeligne
+            public RepGestionBase.Utilitaire.Typeligne Typeligne
             {
                 get { return this._Typeligne; }
             }
@@ -569,7 +568,7 @@ namespace norteRo.Metier.Mouvement
                 get { return this._Code_Bon; }
             }
 
-            public MetierDiff(object[] ModCrit, object[] Taille, string Erreur, Utilitaire.Typeligne Typeligne, int Qte, string Collection, long Code_Bon)
+            public MetierDiff(object[] ModCrit, object[] Taille, string Erreur, RepGestionBase.Utilitaire.Typeligne Typeligne, int Qte, string Collection, long Code_Bon)
             {
                 this._ModCrit = ModCrit;
                 this._Taille = Taille;
@@ -587,7 +586,7 @@ namespace norteRo.Metier.Mouvement
         public class MetierAction : CMetier
         {
 
-            protected override TClassTable[] NewClass(TClassTable Parent, CMetier.ContexteCMetier ContexteCMetier)
+            protected override TClassTable[] NewClass(TClassTable Parent, ContexteCMetier ContexteCMetier)
             {
                 // A single table on mvtmagasin, used only to read and write the action flag.
                 return new TClassTable[] { new TClassTables(Parent, new Ref_Action(), ContexteCMetier) };

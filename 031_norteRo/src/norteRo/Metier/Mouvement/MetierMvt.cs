@@ -12,14 +12,7 @@ using RepCommon;
 using Npgsql;
 using RepGestionSQL;
 using RepGestionBase.Replication;
-using RepGestionBase.MvtMagasin;
-using RepGestionBase.Types;
-using RepGestionBase.Metier.DetailsMag;
-using RepGestionBase.Metier.Commande;
-using norteRo.Metier.Code;
 using norteRo.Metier.Mouvement;
-using RepGestionBase.Metier;
-using norroZo.Metier;
 
 namespace norteRo.Metier.Mouvement
 {

@@ -84,7 +84,7 @@ namespace norteRo.Utilitaire.Inventaires
         /// Declares the root table set. Ref_Invent hangs the invmagasin child tables under each
         /// inventory row.
         /// </summary>
-        protected override TClassTable[] NewClass(TClassTable Parent, CContexteCMetier ContexteCMetier)
+        protected override TClassTable[] NewClass(TClassTable Parent, ContexteCMetier ContexteCMetier)
         {
             _Inventaires = new TClassTables(Parent, new Ref_Invent(), ContexteCMetier);
             return new TClassTable[] { _Inventaires };
