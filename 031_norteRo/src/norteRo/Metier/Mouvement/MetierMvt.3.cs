@@ -420,7 +420,7 @@ namespace norteRo.Metier.Mouvement
         /// <summary>
         /// Evenement de changement de paramètre.
         /// </summary>
-        public event EventHandler<EventArgData> EvChangedParametre;
+        public event EventHandler<TemplateRecord.Block.EventArgData> EvChangedParametre;
         #endregion
     }
 }
