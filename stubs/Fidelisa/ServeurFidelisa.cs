@@ -1,6 +1,6 @@
 // Stand-in : le service de fidélité Fidelisa, en mémoire, sur 127.0.0.1 (JSON sur HTTP, clé « Bearer »).
 //   mono Fidelisa.exe <port> <clé>
-// Clients : POST /customers, PUT|GET /customers/{uuid}, GET /customers/{uuid}/cards|gains.
+// Pays : GET /countries. Clients : GET /customers?updated_since=&page=&per_page=, POST /customers, PUT|GET /customers/{uuid}, GET /customers/{uuid}/cards|gains.
 // Cartes : POST /cards (création), GET /cards/{numéro}, POST /cards/{numéro}/points {points, label}.
 using System;
 using System.Collections.Generic;
@@ -20,6 +20,8 @@ namespace Stubs.Fidelisa
         public readonly Dictionary<string, Dictionary<string, object>> Clients = new Dictionary<string, Dictionary<string, object>>();
         public readonly Dictionary<string, Dictionary<string, object>> Cartes = new Dictionary<string, Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> Gains = new List<Dictionary<string, object>>();
+        /// <summary>Codes ISO des pays du service, identifiants 1, 2...</summary>
+        public readonly List<string> Pays = new List<string> { "FR", "BE", "CH", "ES", "IT", "DE" };
         private readonly HttpListener _Ecoute = new HttpListener();
         private readonly JavaScriptSerializer _Json = new JavaScriptSerializer();
 
@@ -73,6 +75,15 @@ namespace Stubs.Fidelisa
                     Corps = _Json.Deserialize<Dictionary<string, object>>(R.ReadToEnd());
             string Maintenant = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
             Dictionary<string, object> Trouve;
+            if (P[0] == "countries")
+                return Pays.Select((c, i) => new Dictionary<string, object> { { "id", i + 1 }, { "code", c } }).ToList();
+            if (P[0] == "customers" && P.Length == 1 && Requete.HttpMethod == "GET")
+            {
+                string Depuis = (Requete.QueryString["updated_since"] ?? "").Replace("T", " ").TrimEnd('Z');
+                int Page = int.Parse(Requete.QueryString["page"] ?? "1"), Taille = int.Parse(Requete.QueryString["per_page"] ?? "500");
+                var Modifies = Clients.Values.Where(c => string.CompareOrdinal((string)c["updated_at"], Depuis) >= 0).OrderBy(c => (string)c["updated_at"]).ToList();
+                return new Dictionary<string, object> { { "customers", Modifies.Skip((Page - 1) * Taille).Take(Taille).ToList() }, { "total_pages", (Modifies.Count + Taille - 1) / Taille } };
+            }
             if (P[0] == "customers")
             {
                 if (P.Length == 1 && Requete.HttpMethod == "POST")

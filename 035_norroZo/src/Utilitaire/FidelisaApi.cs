@@ -39,7 +39,7 @@ namespace norroZo.Utilitaire
             [DataMember] public int? birth_day;
             [DataMember] public int? birth_month;
             [DataMember] public int? birth_year;
-            [DataMember] public bool disallow_message;
+            [DataMember] public bool? disallow_message;
             [DataMember] public string note;
             [DataMember] public bool replace_points;
             [DataMember] public int? points;
@@ -72,7 +72,18 @@ namespace norroZo.Utilitaire
         public class Customers
         {
             [DataMember] public List<customer> customers = new List<customer>();
+            [DataMember] public int total_pages;
         }
+
+        [DataContract]
+        public class country
+        {
+            [DataMember] public int id;
+            [DataMember] public string code;
+        }
+
+        /// <summary>Clients par page lus du service</summary>
+        public const int ClientsParPage = 500;
 
         /// <summary>Avantage acquis par un client (bon d'achat, remise)</summary>
         [DataContract]
@@ -94,6 +105,11 @@ namespace norroZo.Utilitaire
         private readonly ContexteMetier _Contexte;
         private readonly string _URL;
         private readonly string _Cle;
+
+        private List<country> _Pays = new List<country>();
+        private readonly Dictionary<long, string> _CodesIso = new Dictionary<long, string>();
+        private int _Page;
+        private Customers _PremierePage;
 
         public FidelisaApi(ContexteMetier Contexte)
         {
@@ -153,6 +169,7 @@ namespace norroZo.Utilitaire
         public customer PostClient(ContexteMetier Contexte, long No_Membre)
         {
             customer Client = null;
+            if (_Pays.Count == 0) InfoPays(Contexte);
             Contexte.SQLReader(delegate (SQLDirectReader Reader)
             {
                 IDbCommand Command = Reader.CreateCommand(
@@ -174,7 +191,7 @@ namespace norroZo.Utilitaire
                             Client = new customer
                             {
                                 last_name = Texte(0), first_name = Texte(1), address1 = Texte(2), address2 = Texte(3), zipcode = Texte(4), city = Texte(5),
-                                country = Texte(6), country_id = R.IsDBNull(16) ? (int?)null : Convert.ToInt32(R.GetValue(16)), gender = GetGenre(Entier(7) ?? 0),
+                                country = Texte(6), country_id = R.IsDBNull(16) ? (int?)null : GetCountry_Id(Convert.ToInt64(R.GetValue(16))), gender = GetGenre(Entier(7) ?? 0),
                                 phone = Texte(8), email = Texte(9), birth_day = Entier(10), birth_month = Entier(11), birth_year = Entier(12),
                                 disallow_message = Convert.ToInt32(R.GetValue(13)) != 0, note = Texte(14), replace_points = false,
                                 uuid = R.IsDBNull(15) ? null : R.GetString(15), third_id = No_Membre.ToString()
@@ -294,6 +311,126 @@ namespace norroZo.Utilitaire
             string Code = _CodeCarte(Contexte, No_Carte);
             if (string.IsNullOrEmpty(Code)) throw new InvalidOperationException(LoadResources.LoadPack.StringFormat("La carte {0} n'a pas de code", No_Carte));
             _Appel<string>("POST", "/cards/" + _Echappe(Code) + "/points", new Mouvement { points = Points, label = Libelle });
+        }
+        #endregion
+
+        #region Pays
+        /// <summary>
+        /// Charge les pays du service (identifiant, code ISO) et ceux de la base (no_pays, codeiso), pour GetPays,
+        /// GetCountry et GetCountry_Id.
+        /// </summary>
+        public void InfoPays(ContexteMetier Contexte)
+        {
+            _Pays = _Appel<List<country>>("GET", "/countries", null) ?? new List<country>();
+            _CodesIso.Clear();
+            Contexte.SQLReader(delegate (SQLDirectReader Reader)
+            {
+                IDbCommand Command = Reader.CreateCommand("SELECT no_pays, codeiso FROM pays WHERE codeiso IS NOT NULL");
+                try
+                {
+                    using (IDataReader R = Command.ExecuteReader())
+                        while (R.Read()) _CodesIso[Convert.ToInt64(R.GetValue(0))] = R.GetString(1).Trim().ToUpper();
+                }
+                finally
+                {
+                    Reader.CloseCommand(Command);
+                }
+            });
+        }
+
+        /// <summary>no_pays du pays d'identifiant Fidelisa country_id (0 s'il n'est pas connu)</summary>
+        public long GetPays(int? country_id)
+        {
+            country Pays = _Pays.Find(p => p.id == country_id);
+            if (Pays == null) return 0;
+            foreach (KeyValuePair<long, string> P in _CodesIso)
+                if (P.Value == (Pays.code ?? "").Trim().ToUpper()) return P.Key;
+            return 0;
+        }
+
+        /// <summary>Code ISO du pays no_pays ("" s'il n'est pas connu)</summary>
+        public string GetCountry(long No_Pays)
+        {
+            string Code;
+            return _CodesIso.TryGetValue(No_Pays, out Code) ? Code : "";
+        }
+
+        /// <summary>Identifiant Fidelisa du pays no_pays (null s'il n'est pas connu)</summary>
+        public int? GetCountry_Id(long No_Pays)
+        {
+            string Code = GetCountry(No_Pays);
+            country Pays = _Pays.Find(p => (p.code ?? "").Trim().ToUpper() == Code);
+            return Pays == null ? (int?)null : Pays.id;
+        }
+        #endregion
+
+        #region Pages de clients
+        private Customers _LirePage(DateTime Depuis, int Page)
+        {
+            return _Appel<Customers>("GET", string.Format("/customers?updated_since={0}&page={1}&per_page={2}", _Echappe(Depuis.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ")), Page, ClientsParPage), null)
+                ?? new Customers();
+        }
+
+        /// <summary>
+        /// Commence la lecture des clients modifiés depuis Depuis ; rend le nombre de pages, que GetClientsPage
+        /// rend ensuite une à une.
+        /// </summary>
+        public int GetClientsInitPage(DateTime Depuis)
+        {
+            _PremierePage = _LirePage(Depuis, 1);
+            _Page = 0;
+            return _PremierePage.total_pages;
+        }
+
+        public Customers GetClientsPage(DateTime Depuis)
+        {
+            _Page++;
+            if (_Page == 1 && _PremierePage != null) return _PremierePage;
+            return _LirePage(Depuis, _Page);
+        }
+        #endregion
+
+        #region Codes des cartes
+        /// <summary>
+        /// Porte au client Fidelisa les cartes du membre (leurs codes, points et types) qu'il n'a pas encore sur le
+        /// service ; Cards : les cartes qu'il y a déjà.
+        /// </summary>
+        public void AffectationDuCodeCodeBarres(ContexteMetier Contexte, Cards Cards, long No_Membre, customer Client)
+        {
+            HashSet<string> Connues = new HashSet<string>();
+            foreach (card C in Cards.cards) Connues.Add((C.card_number ?? "").Trim().TrimStart('0'));
+            List<card> Nouvelles = new List<card>();
+            Contexte.SQLReader(delegate (SQLDirectReader Reader)
+            {
+                IDbCommand Command = Reader.CreateCommand(
+                    "SELECT c.code, COALESCE(ca.n_point, 0), COALESCE(t.libelle, ''), ca.date_validite FROM carte AS ca JOIN codecarte AS cc ON (cc.no_carte = ca.no_carte) " +
+                    "JOIN code AS c ON (c.no_code = cc.no_code) LEFT JOIN typecarte AS t ON (t.no_typecarte = ca.no_typecarte) WHERE ca.no_membre = @membre AND COALESCE(ca.quarantaine, 0) = 0");
+                try
+                {
+                    IDbDataParameter P = Command.CreateParameter();
+                    P.ParameterName = "membre";
+                    P.Value = No_Membre;
+                    Command.Parameters.Add(P);
+                    using (IDataReader R = Command.ExecuteReader())
+                        while (R.Read())
+                        {
+                            string Numero = R.GetString(0).Trim();
+                            if (Numero.TrimStart('0') == "" || Connues.Contains(Numero.TrimStart('0'))) continue;
+                            Nouvelles.Add(new card { card_number = Numero, points = Convert.ToInt32(R.GetValue(1)), title = R.GetString(2),
+                                expired_at = R.IsDBNull(3) ? "" : R.GetDateTime(3).ToString("yyyy-MM-dd"), customer_uuid = Client.uuid });
+                        }
+                }
+                finally
+                {
+                    Reader.CloseCommand(Command);
+                }
+            });
+            foreach (card C in Nouvelles) _Appel<card>("POST", "/cards", C);
+        }
+
+        public void AffectationDuCodeCodeBarres(ContexteMetier Contexte, long No_Membre, customer Client)
+        {
+            AffectationDuCodeCodeBarres(Contexte, GetClientCards(Client.uuid), No_Membre, Client);
         }
         #endregion
     }

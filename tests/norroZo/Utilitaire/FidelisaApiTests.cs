@@ -51,7 +51,8 @@ namespace Magasin.Tests.norroZo.Utilitaire
 
                     Assert.Equal(cree.uuid, maj.uuid);
                     var client = serveur.Clients.Values.Single();
-                    Assert.Equal("Durand|F|1980|1|Lyon|True", string.Join("|", client["last_name"], client["gender"], client["birth_year"], client["third_id"], client["city"], client["disallow_message"]));
+                    Assert.Equal("Durand|F|1980|1|Lyon|True|FR|1", string.Join("|", client["last_name"], client["gender"], client["birth_year"], client["third_id"], client["city"], client["disallow_message"],
+                        client["country"], client["country_id"]));
                     Assert.Equal(cree.uuid, b.Scalaire("SELECT string_agg(cle, ',') FROM cachemembre WHERE no_membre = 1"));
 
                     serveur.AjouterCarte("2900001", "Or", 40, cree.uuid);
