@@ -28,6 +28,8 @@ namespace RepDaemon.Utilitaires
 
         public RepConfig Configuration = new RepConfig();
         public global::IOLicence.IOLicence Licence;
+        /// <summary>Environnement du service qui lance l'utilitaire (son NUR) ; null hors du service</summary>
+        public RepGestionBase.RepEnvironment LicenceEnvironment;
         protected IDbConnection SqlConnection;
         protected InfoTables Schema;
         private ProgressTraitment _Traitment;
@@ -88,6 +90,29 @@ namespace RepDaemon.Utilitaires
             Command.CommandText = Query;
             Command.CommandTimeout = 0;
             return Command;
+        }
+
+        /// <summary>
+        /// S'assure que le service de réplication de la configuration ne tourne pas (rien n'écoute sur son port) :
+        /// sinon l'utilitaire est arrêté par une exception.
+        /// </summary>
+        protected void AssureRepIsNotOnline(ProgressTraitment Traitment)
+        {
+            Log(LoadResources.LoadPack.Translate("Vérification de l'arrêt du service de réplication"), LogType.Step);
+            string Hote = string.IsNullOrEmpty(Configuration.ListenAddress) || Configuration.ListenAddress == "0.0.0.0" ? "127.0.0.1" : Configuration.ListenAddress;
+            bool EnLigne = false;
+            using (System.Net.Sockets.TcpClient Client = new System.Net.Sockets.TcpClient())
+            {
+                try
+                {
+                    EnLigne = Client.ConnectAsync(Hote, Configuration.ListenPort).Wait(2000) && Client.Connected;
+                }
+                catch (AggregateException)
+                {
+                }
+            }
+            if (EnLigne)
+                throw new InvalidOperationException(LoadResources.LoadPack.StringFormat("Le service de réplication écoute encore sur {0}:{1} : arrêtez-le avant de lancer cet utilitaire.", Hote, Configuration.ListenPort));
         }
 
         protected void CancelCheck()
