@@ -3,7 +3,6 @@ using System;
 using RepGestionBase.Replication;
 using TemplateObjet;
 using RepGestionSQL;
-using torbeZo.Xml;
 using RepCommon;
 using RepGestionBase;
 

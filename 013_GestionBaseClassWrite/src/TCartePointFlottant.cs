@@ -2,7 +2,6 @@ using System;
 using TemplateObjet;
 using RepGestionSQL;
 using RepGestionBase.Replication;
-using torbeZo.Xml;
 using RepCommon;
 
 namespace GestionBase.ClassWrite

@@ -1,9 +1,7 @@
 using RepCommon.Constantes;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using RepGestionSQL.Connections.Struct;
 using RepMetier;
-using TemplateObjet.Tools;
 using TemplateObjet;
 using RepCommon;
 

@@ -51,7 +51,21 @@ namespace torbeZo
         [Description("Prolonger la date de validité à chaque vente")]
         RelativeVente = 2,
         [Description("Date précise dans l'année")]
-        Fix = 3
+        Fix = 3,
+        // Noms des cartes prépayées (OptionCP.TypeValidite).
+        ADateDuJourPlus = RelativeCreation,
+        Depart = RelativeCreation,
+        ADateDeVente = RelativeVente,
+        Vente = RelativeVente,
+        Auto = Fix,
+        Date = Fix,
+        // Noms des cartes client (TOptionCarte.Validite).
+        ProlongementDate = RelativeVente,
+        Consecutif = RelativeVente,
+        PeriodiqueConsecutif = RelativeCreation,
+        FixATerme = Fix,
+        [Description("Date calculée à chaque passage (script)")]
+        ChiffreExterne = 4
     }
 
     public enum Declancheur
@@ -81,7 +95,10 @@ namespace torbeZo
         [Description("Pourcentage du débit en cours")]
         PourcentageDebit = 2,
         [Description("Selon les articles achetés")]
-        SelonArticle = 3
+        SelonArticle = 3,
+        Pourcentage = PourcentageDebit,
+        [Description("Bon d'achat")]
+        Bon = 4
     }
 
     public enum CalculChAuto
@@ -92,6 +109,12 @@ namespace torbeZo
       AvecSolde = 1,
       [Description("Ne pas tenir compte des articles soldés ou en promotions pour le calcul des bons")]
       SansSoldeMontant= 2,
+      [Description("Total du ticket")]
+      TotTicket = 3,
+      [Description("Total hors taxes")]
+      TotHT = 4,
+      [Description("Total remises déduites")]
+      TotRisT = 5,
     }
 
     /// <summary>

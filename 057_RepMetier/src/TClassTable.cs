@@ -139,6 +139,15 @@ namespace RepMetier
             return (TClassTables)Filles.Find(f => f is TClassTables && _Nommee(f, Table));
         }
 
+        /// <summary>
+        /// Met Fille à la place de la table fille simple nommée (ajoutée s'il n'y en a pas). (Ajout branche model2 pour 025.)
+        /// </summary>
+        public void SetTable(string Table, TClassTable Fille)
+        {
+            int i = Filles.FindIndex(f => !(f is TClassTables) && _Nommee(f, Table));
+            if (i < 0) Filles.Add(Fille); else Filles[i] = Fille;
+        }
+
         private static bool _Nommee(TClassTable T, string Table)
         {
             return string.Equals(T.Ref.Table, Table, StringComparison.OrdinalIgnoreCase) || string.Equals(T.Comportement.Alias, Table, StringComparison.OrdinalIgnoreCase);

@@ -17,11 +17,11 @@ namespace RepGestionBase.Replication
         }
 
         /// <summary>
-        /// Valeur effective au moment de l'application (les champs magiques la prennent du lot).
+        /// Valeur effective au moment de l'application (les champs magiques la prennent du lot) ; "%nil%" vaut NULL.
         /// </summary>
         public virtual object GetValue(ContexteApplication Contexte)
         {
-            return Value;
+            return Value as string == "%nil%" ? null : Value;
         }
 
         /// <summary>

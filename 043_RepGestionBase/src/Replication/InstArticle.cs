@@ -22,6 +22,11 @@ namespace RepGestionBase.Replication
         {
         }
 
+        public InstArticle(Fields Fields)
+            : this(Fields.ToArray())
+        {
+        }
+
         public InstArticle(string No_Critmod, string No_Magasin, string No_LibTaille)
             : base("article", _Cles, new Field("no_critmod", No_Critmod), new Field("no_magasin", No_Magasin), new Field("no_libtaille", No_LibTaille))
         {

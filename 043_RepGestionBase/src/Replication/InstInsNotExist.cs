@@ -12,6 +12,11 @@ namespace RepGestionBase.Replication
         {
         }
 
+        public InstInsNotExist(string Table, params Field[] Fields)
+            : this(Table, (IEnumerable<Field>)Fields)
+        {
+        }
+
         public InstInsNotExist(string Table, IEnumerable<Field> Fields, IEnumerable<AutoCalCul> AutoCalCuls)
             : base(Table, Fields, AutoCalCuls == null ? null : new List<AutoCalCul>(AutoCalCuls).ToArray())
         {

@@ -46,8 +46,10 @@ namespace RepGestionBase.Replication
             }
             for (int i = 0; i < AutoCalCuls.Count; i++)
             {
-                Colonnes.Add(AutoCalCuls[i].Champ);
-                Valeurs.Add(Contexte.Parametre(Calcules[i]));
+                // Une colonne calculée déjà parmi les champs prend la valeur calculée.
+                int Place = Colonnes.IndexOf(AutoCalCuls[i].Champ);
+                if (Place < 0) { Colonnes.Add(AutoCalCuls[i].Champ); Valeurs.Add(Contexte.Parametre(Calcules[i])); }
+                else Valeurs[Place] = Contexte.Parametre(Calcules[i]);
             }
             StringBuilder Sql = new StringBuilder("INSERT INTO ").Append(_Table);
             if (Colonnes.Count == 0) Sql.Append(" DEFAULT VALUES");

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+namespace torbeZo
+{
+    /// <summary>
+    /// Carte à points : paliers, montants et pourcentages sont des couples {seuil, valeur}.
+    /// </summary>
+    [Serializable]
+    public class TPoint : TDeclancheur
+    {
+        /// <summary>Points donnés à la création de la carte.</summary>
+        public int PointDefaut;
+        public bool ResetPoint;
+        /// <summary>Les points ne valent que NMoisPointFlottant mois.</summary>
+        public bool PointFlottant;
+        public int NMoisPointFlottant;
+        public bool VenteEnPoint;
+        public decimal APoint;
+        public int PointMin;
+        public int CptMin;
+        public bool VenteUniquePoint;
+        public List<List<decimal>> Paliers = new List<List<decimal>>();
+        public bool Montant;
+        public bool Pourcentage;
+        public List<List<decimal>> ListMontant = new List<List<decimal>>();
+        public List<List<decimal>> ListPourcentage = new List<List<decimal>>();
+    }
+}
