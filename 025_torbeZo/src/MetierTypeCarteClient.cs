@@ -23,7 +23,11 @@ namespace torbeZo
         [Description("Carte à points")]
         CartePoint = 2,
         [Description("Carte avec une remise automatique en caisse")]
-        CarteRemise = 3
+        CarteRemise = 3,
+        Fidelite = CarteFidelite,
+        Point = CartePoint,
+        Remise = CarteRemise,
+        RBCarte = CarteRemise
     }
 
     public enum Avantage
@@ -39,7 +43,12 @@ namespace torbeZo
         [Description("Montant fixe")]
         Montant = 4,
         [Description("Selon les articles achetés")]
-        SelonArticle = 5
+        SelonArticle = 5,
+        Message = TypeMessage,
+        RBRemise = PourcentageTotal,
+        RBRemiseFixe = PourcentageDebit,
+        CadeauMontant = Montant,
+        CadeauxAccord = SelonArticle
     }
 
     public enum Validite
@@ -83,7 +92,11 @@ namespace torbeZo
         [Description("Sur le nombre d'articles du débit en cours")]
         ArticleDebit = 5,
         [Description("Gestion extérieure")]
-        GestionExterieur = 6
+        GestionExterieur = 6,
+        Montant = MontantCumule,
+        Express = MontantDebit,
+        NombreArticle = ArticleCumule,
+        Quantite = ArticleDebit
     }
 
     public enum TypeChAuto

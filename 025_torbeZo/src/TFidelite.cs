@@ -14,5 +14,15 @@ namespace torbeZo
         public List<decimal> ListPourcentage = new List<decimal>();
         public List<decimal> ListMontant = new List<decimal>();
         public string MessageTicket = "";
+
+        /// <summary>
+        /// Le plus haut des NbPalier paliers dont le seuil est atteint par Valeur, -1 si aucun.
+        /// </summary>
+        public int ReturnPalier(decimal Valeur)
+        {
+            for (int i = Math.Min(NbPalier, Paliers.Count) - 1; i >= 0; i--)
+                if (Paliers[i] <= Valeur) return i;
+            return -1;
+        }
     }
 }

@@ -25,5 +25,15 @@ namespace torbeZo
         public bool Pourcentage;
         public List<List<decimal>> ListMontant = new List<List<decimal>>();
         public List<List<decimal>> ListPourcentage = new List<List<decimal>>();
+
+        /// <summary>
+        /// Le plus haut des NbPalier paliers dont le seuil (premier nombre) est atteint par Valeur, -1 si aucun.
+        /// </summary>
+        public int ReturnPalier(decimal Valeur)
+        {
+            for (int i = Math.Min(NbPalier, Paliers.Count) - 1; i >= 0; i--)
+                if (Paliers[i].Count > 0 && Paliers[i][0] <= Valeur) return i;
+            return -1;
+        }
     }
 }

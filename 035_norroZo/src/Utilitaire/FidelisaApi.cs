@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
@@ -56,14 +57,14 @@ namespace norroZo.Utilitaire
             [DataMember] public string uuid;
             [DataMember] public string code;
             [DataMember] public string customer_id;
-            [DataMember] public decimal? discount;
-            [DataMember] public decimal? price;
+            [DataMember] public string discount;
+            [DataMember] public string price;
         }
 
         [DataContract]
         public class Gains
         {
-            [DataMember(Name = "gains")] public Gain[] Gain = new Gain[0];
+            [DataMember(Name = "gains")] public List<Gain> Gain = new List<Gain>();
         }
 
         private readonly string _Url;

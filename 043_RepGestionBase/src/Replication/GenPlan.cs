@@ -18,6 +18,11 @@ namespace RepGestionBase.Replication
             this.Type = Type;
         }
 
+        public GenPlan(Field Magasin, Field Critmod, Field Collection, Field Date, List<InstPlantAchat.NiveauTaille> Niveaux, InstPlantAchat.TypeMouvement Type)
+            : this(new[] { Magasin, Critmod, Collection, Date }, Niveaux, Type)
+        {
+        }
+
         protected override int Ecrire(ContexteApplication Contexte)
         {
             foreach (InstPlantAchat.NiveauTaille Niveau in Niveaux)

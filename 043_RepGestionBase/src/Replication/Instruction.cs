@@ -14,7 +14,7 @@ namespace RepGestionBase.Replication
     {
         private static long _DernierId;
 
-        public readonly long IdInsttruction = Interlocked.Increment(ref _DernierId);
+        public readonly uint IdInsttruction = (uint)Interlocked.Increment(ref _DernierId);
         public MagicNumber MagicNumber = MagicNumber.CreateMagic();
         public readonly List<long> Liens = new List<long>();
         public Instructions Instructions = new Instructions();

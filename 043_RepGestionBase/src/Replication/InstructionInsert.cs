@@ -7,14 +7,9 @@ namespace RepGestionBase.Replication
     /// INSERT d'une ligne ; la clé reçue (no_&lt;table&gt;) est rendue dans NoReturns et portée aux instructions liées.
     /// AutoCalCuls : colonnes calculées en base à l'insertion.
     /// </summary>
-    public class InstructionInsert : Instruction
+    public class InstructionInsert : InstructionIU
     {
         public List<AutoCalCul> AutoCalCuls = new List<AutoCalCul>();
-
-        /// <summary>
-        /// Vrai : l'insertion réécrit aussi la ligne maître (l'instruction mère), pour qu'elle soit reprise avec elle.
-        /// </summary>
-        public bool ForceUpdateMaster;
 
         public InstructionInsert(string Table, params Field[] Fields)
             : base(Table, Fields)

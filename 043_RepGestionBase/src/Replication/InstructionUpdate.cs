@@ -6,7 +6,7 @@ namespace RepGestionBase.Replication
     /// UPDATE de la ligne de clé No_Interne (no_&lt;table&gt;) ; No_Interne peut être un MagicField (clé d'une ligne
     /// insérée plus tôt dans le lot). Ne toucher aucune ligne est un échec (sauf Erreur faux).
     /// </summary>
-    public class InstructionUpdate : Instruction
+    public class InstructionUpdate : InstructionIU
     {
         public Field No_Interne;
 
@@ -35,8 +35,7 @@ namespace RepGestionBase.Replication
         {
             if (Fields.Count == 0) return 1;
             Contexte.Commande();
-            List<string> Sets = new List<string>();
-            foreach (Field F in Fields) Sets.Add(F.UpdateSQL(Contexte));
+            List<string> Sets = Affectations(Contexte);
             return Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", _Table, string.Join(", ", Sets), NoInterneColonne, Contexte.Parametre(No_Interne.GetValue(Contexte))));
         }
     }

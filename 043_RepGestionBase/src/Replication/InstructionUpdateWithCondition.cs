@@ -6,7 +6,7 @@ namespace RepGestionBase.Replication
     /// UPDATE des lignes répondant à une condition SQL dont {0}, {1}... sont les valeurs des champs Conditions
     /// (passées en paramètres). Ne toucher aucune ligne est un échec (sauf Erreur faux).
     /// </summary>
-    public class InstructionUpdateWithCondition : Instruction
+    public class InstructionUpdateWithCondition : InstructionIU
     {
         public string Where;
         public Field[] Conditions;
@@ -23,6 +23,14 @@ namespace RepGestionBase.Replication
         {
         }
 
+        /// <summary>
+        /// Mise à jour des lignes dont la colonne du dernier champ vaut sa valeur, par les champs qui le précèdent.
+        /// </summary>
+        public InstructionUpdateWithCondition(string Table, params Field[] Fields)
+            : this(Table, new List<Field>(Fields).GetRange(0, Fields.Length - 1), Fields[Fields.Length - 1].Name + " = {0}", Fields[Fields.Length - 1])
+        {
+        }
+
         protected override bool ZeroEstErreur
         {
             get { return true; }
@@ -31,8 +39,7 @@ namespace RepGestionBase.Replication
         protected override int Ecrire(ContexteApplication Contexte)
         {
             Contexte.Commande();
-            List<string> Sets = new List<string>();
-            foreach (Field F in Fields) Sets.Add(F.UpdateSQL(Contexte));
+            List<string> Sets = Affectations(Contexte);
             return Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2}", _Table, string.Join(", ", Sets), Condition(Contexte, Where, Conditions)));
         }
     }

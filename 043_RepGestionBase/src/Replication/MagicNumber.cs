@@ -8,18 +8,18 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class MagicNumber : IComparable<MagicNumber>
     {
-        private static long _Dernier = DateTime.Now.Ticks;
+        private static long _Dernier = (uint)DateTime.Now.Ticks;
 
-        public readonly long Magic;
+        public readonly uint Magic;
 
-        public MagicNumber(long Magic)
+        public MagicNumber(uint Magic)
         {
             this.Magic = Magic;
         }
 
         public static MagicNumber CreateMagic()
         {
-            return new MagicNumber(Interlocked.Increment(ref _Dernier));
+            return new MagicNumber((uint)Interlocked.Increment(ref _Dernier));
         }
 
         public int CompareTo(MagicNumber Autre)
