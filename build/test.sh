@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 dotnet build Magasin.slnx -c Debug -v q -nologo || exit 1
 RUNNER=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export MONO_IOMAP=all
-# Les tests de fenêtres demandent un écran : un écran virtuel quand il n'y en a pas.
+# Les tests de fenêtres veulent un écran X : xvfb-run en donne un quand il n'y en a pas.
 XVFB=""
 [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && XVFB="xvfb-run -a"
 out=$(mktemp)
