@@ -46,7 +46,7 @@ namespace RepGestionBase.Replication
             lock (_DateMaj)
                 if (_DateMaj.TryGetValue(Table, out Avec)) return Avec;
             Contexte.Commande();
-            Avec = Contexte.ExecuteRetour(string.Format("SELECT count(*) AS n FROM information_schema.columns WHERE table_name = {0} AND column_name = 't_lastmaj'", Contexte.Parametre(Table)), "n") != "0";
+            Avec = Contexte.ExecuteRetour(string.Format("SELECT count(*) AS n FROM information_schema.columns WHERE table_schema = current_schema() AND table_name = {0} AND column_name = 't_lastmaj'", Contexte.Parametre(Table)), "n") != "0";
             Contexte.Commande();
             lock (_DateMaj) _DateMaj[Table] = Avec;
             return Avec;
