@@ -64,6 +64,20 @@ namespace norteRo.Metier.Mouvement
                 this.No_MvtMagasin = No_MvtMagasin;
             }
 
+            /// <summary>
+            /// Le mouvement lié (no_mvtmagasin lu avec la ligne), en MagicField sans Tag : magasin et type sont
+            /// relus de la base à l'écriture du lien ; vide sans mouvement.
+            /// </summary>
+            public List<MagicField> No_MvtMagasinsLien
+            {
+                get
+                {
+                    List<MagicField> Retour = new List<MagicField>();
+                    if (No_MvtMagasin != null) Retour.Add(new MagicField("no_mvtmagasin", No_MvtMagasin.Value));
+                    return Retour;
+                }
+            }
+
             /// <summary>La quantité qui reste à passer : demandée moins déjà mise à jour.</summary>
             public int Qte()
             {
