@@ -168,5 +168,52 @@ namespace norteRo.Metier.Mouvement
                 return No_MagasinLien != null && No_Depot != null && No_Depot.Value == Convert.ToInt64(No_MagasinLien) && No_Monnaies == No_MonnaiesLien;
             }
         }
+        /// <summary>Une entête mvtmagasin mise à jour : sa collection, son code et son numéro (pour le journal).</summary>
+        public class EnteteInfo
+        {
+            public long No_Collection;
+            public long Code_Ent;
+            public long No_MvtMagasin;
+
+            public EnteteInfo(long No_Collection, long Code_Ent, long No_MvtMagasin)
+            {
+                this.No_Collection = No_Collection;
+                this.Code_Ent = Code_Ent;
+                this.No_MvtMagasin = No_MvtMagasin;
+            }
+        }
+
+        /// <summary>Une taille demandée par un magasin dans un transfert : quantité commandée et quantité livrée.</summary>
+        public class TransfertInfo
+        {
+            public long No_CritMod;
+            public long No_LibTaille;
+            public int Ordre;
+            public long No_MagasinDemande;
+            public int Qt_Cde;
+            public int Qt_Liv;
+        }
+
+        /// <summary>
+        /// Une taille d'une commande fournisseur (detcde) encore ouverte : quantité restant à recevoir (QteCde),
+        /// prix, magasin et ligne de commande ; qteLiv est la part que le transfert lui livre.
+        /// </summary>
+        public class CdeArt
+        {
+            public long no_entcde;
+            public long no_ligcde;
+            public long No_DetCde;
+            public long no_critmod;
+            public long No_LibTaille;
+            public int Order;
+            public long No_Magasin;
+            public int QteCde;
+            public int qteLiv;
+            public decimal PA_HC;
+            public decimal PA;
+            public decimal PV;
+            public bool PM;
+            public long no_groupe_taxe;
+        }
     }
 }

@@ -126,5 +126,27 @@ namespace norteRo.Metier.Mouvement
             FixePv = 2,
             FixePvDepot = 4
         }
+        /// <summary>Sens d'une entête mvtmagasin (colonne sens) : entrée de stock, sortie, ou ni l'un ni l'autre.</summary>
+        public enum SensMvt
+        {
+            Aucun = 0,
+            Credit = 1,
+            Debit = -1
+        }
+
+        /// <summary>Codes d'erreur de ListCheckData (texte par DescriptionError).</summary>
+        public enum ErreurSaveData
+        {
+            ErreurCodeNoMagasinEmission = 1,
+            ErreurCodeNoMagasinReception = 2,
+            ErreurCodeNoMagasin = 3,
+            ErreurCodeNoMembre = 4,
+            ErreurCodeNoCollection = 5,
+            ErreurCodeDateErrone = 6,
+            ErreurCodeNoCde = 7,
+            ErreurCodeNoMagReception = 8,
+            ErreurAucunFournisseur = 9,
+            ErreurCodePolitiquePrixCession = 10
+        }
     }
 }
