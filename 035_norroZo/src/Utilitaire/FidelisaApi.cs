@@ -92,8 +92,8 @@ namespace norroZo.Utilitaire
             [DataMember] public string uuid;
             [DataMember] public string customer_id;
             [DataMember] public string code;
-            [DataMember] public decimal discount;
-            [DataMember] public decimal price;
+            [DataMember] public string discount;
+            [DataMember] public string price;
         }
 
         [DataContract]

@@ -7,14 +7,9 @@ namespace RepGestionBase.Replication
     /// INSERT d'une ligne ; la clé reçue (no_&lt;table&gt;) est rendue dans NoReturns et portée aux instructions liées.
     /// AutoCalCuls : colonnes calculées en base à l'insertion.
     /// </summary>
-    public class InstructionInsert : Instruction
+    public class InstructionInsert : InstructionIU
     {
         public List<AutoCalCul> AutoCalCuls = new List<AutoCalCul>();
-
-        /// <summary>
-        /// Vrai : l'insertion réécrit aussi la ligne maître (l'instruction mère), pour qu'elle soit reprise avec elle.
-        /// </summary>
-        public bool ForceUpdateMaster;
 
         public InstructionInsert(string Table, params Field[] Fields)
             : base(Table, Fields)
@@ -46,8 +41,10 @@ namespace RepGestionBase.Replication
             }
             for (int i = 0; i < AutoCalCuls.Count; i++)
             {
-                Colonnes.Add(AutoCalCuls[i].Champ);
-                Valeurs.Add(Contexte.Parametre(Calcules[i]));
+                // Une colonne calculée déjà parmi les champs prend la valeur calculée.
+                int Place = Colonnes.IndexOf(AutoCalCuls[i].Champ);
+                if (Place < 0) { Colonnes.Add(AutoCalCuls[i].Champ); Valeurs.Add(Contexte.Parametre(Calcules[i])); }
+                else Valeurs[Place] = Contexte.Parametre(Calcules[i]);
             }
             StringBuilder Sql = new StringBuilder("INSERT INTO ").Append(_Table);
             if (Colonnes.Count == 0) Sql.Append(" DEFAULT VALUES");
