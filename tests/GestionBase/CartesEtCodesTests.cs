@@ -104,5 +104,35 @@ namespace Magasin.Tests.GestionBase
                 Assert.Equal("1|2000-01-01", b.Scalaire("SELECT flag || '|' || t_lastmaj::date FROM carte"));
             }
         }
+        [Fact]
+        public void ReportsDeVente_CarteArticleCompteClientEtBon()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO familleclient (no_familleclient, t_totalavoir) VALUES (1, 5);" +
+                "INSERT INTO membre (no_membre, no_familleclient) VALUES (1, 1);" +
+                "INSERT INTO carte (no_carte, no_membre, n_point, total_vente, total_passage) VALUES (1, 1, 10, 100, 4);" +
+                "INSERT INTO entvte (no_entvte, date_vte) VALUES (1, '2026-03-10'), (2, '2026-05-17');" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, maj) VALUES (1, 1, 1, 0), (2, 2, 1, 0);" +
+                "INSERT INTO reglement (no_reglement, flag) VALUES (1, " + (int)RepCommon.ComportementReglement.AvoirAAvoir + "), (2, 0);" +
+                "INSERT INTO modreg (no_ligvte, no_reglement, rg, quarantaine) VALUES (2, 1, 20, 0), (2, 2, 50, 0), (2, 1, 7, 1);" +
+                "INSERT INTO cartepointflottant (no_carte, point, pointconso, datecreation, quarantaine) VALUES (1, 4, 1, '2026-02-03', 0), (1, 50, 0, '2026-01-31', 0);" +
+                "INSERT INTO article (no_article, qvt, qvs) VALUES (1, 3, NULL);" +
+                "INSERT INTO detvte (no_detvte, no_article, qt_vte, pv, pvt, date_vte, maj) VALUES (1, 1, 2, 10, 15, '2026-05-17', 0);" +
+                "INSERT INTO bon (no_bon, n_retour) VALUES (1, NULL);"))
+            {
+                var carte = new InstMajCarte("1") { TotalArticle = 2, TotalPassage = 1, TotalVente = 15m, Date_Vte = new DateTime(2026, 5, 17), PointFlottant = true, NMoisPointFlottant = 3,
+                    ModifDateValidite = true, NBJour = 30, No_LigVteExcud = "2" };
+                Appliquer(b, new Instructions { carte, new InstMajClient("2"), new InstMajDetvte("1"), new InstMajBon("1") });
+
+                // Points flottants valides depuis le 1er février ; validité : 30 jours après la dernière autre vente.
+                Assert.Equal("3|115|5|2026-05-17 00:00:00|2026-04-09", b.Scalaire("SELECT n_point || '|' || total_vente::int || '|' || total_passage || '|' || date_passage || '|' || date_validite::date FROM carte"));
+                // Seul l'avoir non supprimé compte ; la vente reportée ne l'est plus une seconde fois.
+                Appliquer(b, new Instructions { new InstMajClient("2") });
+                Assert.Equal("25|2", b.Scalaire("SELECT (SELECT t_totalavoir::int FROM familleclient) || '|' || (SELECT maj FROM ligvte WHERE no_ligvte = 2)"));
+                // Vendu en promotion (15 sous 2 x 10) : qvt et qvs.
+                Assert.Equal("5|2|1|2026-05-17", b.Scalaire("SELECT a.qvt || '|' || a.qvs || '|' || d.maj || '|' || a.derniere_date_vte::date FROM article AS a, detvte AS d"));
+                Assert.Equal(1, b.Scalaire("SELECT n_retour FROM bon"));
+            }
+        }
     }
 }
