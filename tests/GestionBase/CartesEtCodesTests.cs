@@ -134,5 +134,27 @@ namespace Magasin.Tests.GestionBase
                 Assert.Equal(1, b.Scalaire("SELECT n_retour FROM bon"));
             }
         }
+        [Fact]
+        public void Monnaies_Gencods_EtCommandeClient()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, stock) VALUES (1, 7, 2, 1, 10), (2, 7, 2, 2, 0), (3, 8, 2, 1, 5);" +
+                "INSERT INTO pamonnaies (no_article, no_monnaies, pa, pamp) VALUES (1, 4, 8, 8);" +
+                "INSERT INTO ligvtecdecli (no_ligvte, no_si_entcdecli) VALUES (1, 9);"))
+            {
+                var gencods = new Fields { new Field("code", "12345670"), new Field("type", 9) };
+                Appliquer(b, new Instructions {
+                    // Entrée de 10 pièces à 10 : (8 x 10 + 10 x 10) / 20 ; sans stock, le prix d'entrée.
+                    new InstMajPAMP_M("7", "2", "4", 10m, 10),
+                    new InstMajPrix_M("7", "2", 0m, 12m, "4"),
+                    new InstDoublon(gencods, "7", "1"), new InstDoublon(new Fields { new Field("code", "12345670"), new Field("type", 9) }, "8", "1"),
+                    new InstGencod(new Fields { new Field("code", "3000000000017"), new Field("type", 1) }, "7", "2"),
+                    new InstMajCdeCli("9", "5") });
+                Assert.Equal("1:9:12,2:10:12", b.Scalaire("SELECT string_agg(no_article || ':' || pamp::int || ':' || pa::int, ',' ORDER BY no_article) FROM pamonnaies WHERE no_monnaies = 4"));
+                // Le gencod partagé n'est écrit qu'une fois, lié aux deux modèles.
+                Assert.Equal("1|2|3", b.Scalaire("SELECT (SELECT count(*) FROM code WHERE code = '12345670') || '|' || (SELECT count(*) FROM critcode AS c JOIN code USING(no_code) WHERE code = '12345670') || '|' || (SELECT count(*) FROM critcode)"));
+                Assert.Equal("5", b.Scalaire("SELECT string_agg(no_ligvte::text, ',') FROM ligvtecdecli WHERE no_si_entcdecli = 9"));
+            }
+        }
     }
 }
