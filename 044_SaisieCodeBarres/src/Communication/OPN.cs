@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO.Ports;
 
-using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionBase.Replication;
 using LienSGBDM;
 
