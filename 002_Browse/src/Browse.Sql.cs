@@ -22,9 +22,14 @@ namespace Browse
     {
         private Control _BCreer, _BModifier, _BSupprimer, _BSelect, _BLien;
 
-        /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
+        /// <summary>Base lue (par défaut celle du poste, LienSGBDM.SGBDM.ListeConnexions).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public ISqlConnectionsPool SqlPool { get; set; }
+        public ISqlConnectionsPool SqlPool
+        {
+            get { return _SqlPool ?? LienSGBDM.SGBDM.ListeConnexions; }
+            set { _SqlPool = value; }
+        }
+        private ISqlConnectionsPool _SqlPool;
 
         [DefaultValue("")] public string SqlAddTable { get; set; } = "";
         [DefaultValue("")] public string SqlAddWhere { get; set; } = "";
@@ -202,7 +207,6 @@ namespace Browse
         {
             List<object[]> lignes = new List<object[]>();
             if (string.IsNullOrEmpty(SqlAddTable)) return lignes;
-            if (SqlPool == null) throw new InvalidOperationException(LoadPack.Translate("Liste sans base de données"));
             SQLDirectReader r = new SQLDirectReader(SqlPool, GetSqlQuery());
             r.DatasTraitment += (Reader, Res) =>
             {

@@ -39,9 +39,14 @@ namespace AvControl
             _Liste.ItemCheck += (s, e) => { if (!_Change) BeginInvoke((Action)Signale); };
         }
 
-        /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
+        /// <summary>Base lue (par défaut celle du poste, LienSGBDM.SGBDM.ListeConnexions).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public ISqlConnectionsPool SqlPool { get; set; }
+        public ISqlConnectionsPool SqlPool
+        {
+            get { return _SqlPool ?? LienSGBDM.SGBDM.ListeConnexions; }
+            set { _SqlPool = value; }
+        }
+        private ISqlConnectionsPool _SqlPool;
 
         /// <summary>Filtre qui borne les magasins proposés (null : le filtre de session).</summary>
         [DefaultValue(null)]
@@ -56,7 +61,7 @@ namespace AvControl
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            if (!DesignMode && SqlPool != null) Charge();
+            if (!DesignMode) Charge();
         }
 
         /// <summary>Relit les magasins proposés, en gardant la sélection.</summary>
@@ -89,8 +94,8 @@ namespace AvControl
         /// <summary>Coche tous les magasins proposés.</summary>
         public void SelectTousMagasin()
         {
-            if (!_Lu && SqlPool != null) Charge();
-            IncludeListMags(_Lu ? new List<string>(_Numeros) : new List<string>());
+            if (!_Lu) Charge();
+            IncludeListMags(new List<string>(_Numeros));
         }
 
         /// <summary>Coche exactement les magasins de Mags (no_magasin).</summary>

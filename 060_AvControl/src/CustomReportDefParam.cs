@@ -23,9 +23,14 @@ namespace AvControl
             DropDownStyle = ComboBoxStyle.DropDownList;
         }
 
-        /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
+        /// <summary>Base lue (par défaut celle du poste, LienSGBDM.SGBDM.ListeConnexions).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public ISqlConnectionsPool SqlPool { get; set; }
+        public ISqlConnectionsPool SqlPool
+        {
+            get { return _SqlPool ?? LienSGBDM.SGBDM.ListeConnexions; }
+            set { _SqlPool = value; }
+        }
+        private ISqlConnectionsPool _SqlPool;
 
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public string SelectedUID
@@ -41,7 +46,7 @@ namespace AvControl
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            if (!DesignMode && SqlPool != null) Charge();
+            if (!DesignMode) Charge();
         }
 
         /// <summary>Relit les formats proposés, en gardant le choix.</summary>

@@ -50,9 +50,14 @@ namespace AvTextBox
             _Texte.TextChanged += (s, e) => { if (_Erreur != null) { _Erreur.Close(); _Erreur = null; } };
         }
 
-        /// <summary>Base lue (LienSGBDM.SGBDM.ListeConnexions pour le poste).</summary>
+        /// <summary>Base lue (par défaut celle du poste, LienSGBDM.SGBDM.ListeConnexions).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public ISqlConnectionsPool SqlPool { get; set; }
+        public ISqlConnectionsPool SqlPool
+        {
+            get { return _SqlPool ?? LienSGBDM.SGBDM.ListeConnexions; }
+            set { _SqlPool = value; }
+        }
+        private ISqlConnectionsPool _SqlPool;
 
         [DefaultValue(table.Vendeur)]
         public table TableToUse { get; set; }
@@ -72,7 +77,7 @@ namespace AvTextBox
             set
             {
                 _Choix = value ?? "";
-                List<string[]> l = _Choix == "" || SqlPool == null ? new List<string[]>() : Cherche(null, _Choix);
+                List<string[]> l = _Choix == "" ? new List<string[]>() : Cherche(null, _Choix);
                 _Texte.Text = l.Count > 0 ? l[0][1] : "";
             }
         }
@@ -113,7 +118,7 @@ namespace AvTextBox
         /// <summary>Vrai si le choix désigne un enregistrement existant ; sinon, Afficher le signale.</summary>
         public bool CheckMustExist(bool Afficher)
         {
-            bool ok = _Choix != "" && SqlPool != null && Cherche(null, _Choix).Count > 0;
+            bool ok = _Choix != "" && Cherche(null, _Choix).Count > 0;
             if (!ok && Afficher && _Erreur == null)
                 _Erreur = new VCtrlHotSpot(this, 150994945);
             return ok;
@@ -135,7 +140,6 @@ namespace AvTextBox
         // Lignes (numéro, libellé) de la table : celle du numéro, ou celles dont le libellé commence par Texte.
         private List<string[]> Cherche(string Texte, string Numero)
         {
-            if (SqlPool == null) throw new InvalidOperationException(LoadPack.Translate("Recherche sans base de données"));
             string[] t = _Tables[TableToUse];
             string sql = string.Format("SELECT {1}, {2} FROM {0} WHERE COALESCE(quarantaine, 0) = 0 AND ", t[0], t[1], t[2])
                 + (Numero != null ? t[1] + "::text = @n" : "(" + t[2] + " ILIKE @t || '%' OR " + t[1] + "::text = @t) AND " + t[1] + "::text <> @i")
