@@ -25,11 +25,11 @@ namespace Listes
         }
 
         /// <summary>
-        /// Autre nom de donnee.
+        /// Les valeurs de la cellule : donnee si c'est un tableau, sinon donnee seule dans un tableau.
         /// </summary>
         public object Donnees
         {
-            get { return donnee; }
+            get { return donnee as object[] ?? new[] { donnee }; }
             set { donnee = value; }
         }
 
