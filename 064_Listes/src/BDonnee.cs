@@ -33,6 +33,14 @@ namespace Listes
             set { donnee = value; }
         }
 
+        /// <summary>
+        /// Texte brut de la cellule.
+        /// </summary>
+        public string Text
+        {
+            get { return ToString(); }
+        }
+
         public override string ToString()
         {
             return donnee == null ? "" : System.Convert.ToString(donnee);
