@@ -104,7 +104,7 @@ namespace RepGestionBase
         /// <summary>
         /// Filtre de l'utilisateur du contexte (son filtre de profil imposé), à appliquer aux requêtes.
         /// </summary>
-        public Filters.FilterComponent CreateFilter()
+        public Filters.UserFilterComponent CreateFilter()
         {
             return new Filters.UserFilterComponent(this, UserParam == null ? "" : UserParam.XmlFilter);
         }

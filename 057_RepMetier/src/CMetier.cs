@@ -33,6 +33,11 @@ namespace RepMetier
         }
         private ChampWhere[] _Wheres = new ChampWhere[0];
 
+        /// <summary>
+        /// Vrai (par défaut) : Load refuse une condition qui ne nomme aucune table de l'objet ; faux : elle est ignorée.
+        /// </summary>
+        public bool IsControleWhere = true;
+
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresLoad;
         public event EventHandler<MetierEventArgs> EvMiseAjourVariable;
         public event EventHandler<ContexteMetierForLoadEventArgs> EvAvantSauvegarde;
@@ -130,6 +135,10 @@ namespace RepMetier
             ContexteMetier = Contexte;
             _Wheres = Wheres ?? new ChampWhere[0];
             ClassTables = NewClass(null, new ContexteCMetier(this, Contexte));
+            if (IsControleWhere)
+                foreach (ChampWhere W in _Wheres)
+                    if (!_Tables().Exists(t => string.Equals(W.Table, t.Comportement.Alias, StringComparison.OrdinalIgnoreCase) || string.Equals(W.Table, t.Ref.Table, StringComparison.OrdinalIgnoreCase)))
+                        throw new InvalidOperationException(string.Format("La condition de chargement porte sur {0}, qui n'est pas une table de {1}", W.Table, GetType().Name));
             InfoTables Schema = Contexte.Pool.BaseSchema;
             Contexte.SQLReader(delegate(SQLDirectReader Reader)
             {
@@ -232,11 +241,8 @@ namespace RepMetier
             if (EvMiseAjourVariable != null) EvMiseAjourVariable(this, new MetierEventArgs(Contexte));
             if (EvAvantSauvegarde != null) EvAvantSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte));
 
-            InfoTables Schema = Contexte.Pool.BaseSchema;
-            Instructions Liste = new Instructions();
-            Dictionary<Instruction, List<Instruction>> Conteneurs = new Dictionary<Instruction, List<Instruction>>();
-            Dictionary<TClassTable, Instruction> Ecrites = new Dictionary<TClassTable, Instruction>();
-            foreach (TClassTable Racine in _Racines(Contexte)) _Ecrire(Racine, null, Liste, Conteneurs, Ecrites, Schema);
+            Dictionary<TClassTable, Instruction> Ecrites;
+            Instructions Liste = _Instructions(Contexte, out Ecrites);
 
             NoReturns Retours = new NoReturns();
             if (Liste.Count > 0)
@@ -244,7 +250,7 @@ namespace RepMetier
                 if (TransactionClient) Contexte.Transaction();
                 try
                 {
-                    Retours = Contexte.SendToReplicateur(Liste, RepPriorities, JobTypes);
+                    Retours = _Envoyer(Contexte, Liste, null, RepPriorities, JobTypes, false);
                     if (TransactionClient) Contexte.Commit();
                 }
                 catch
@@ -253,6 +259,42 @@ namespace RepMetier
                     throw;
                 }
             }
+            _Reprendre(Ecrites, Retours);
+            if (Reload) _Relire(Contexte);
+            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte, Retours));
+            return Retours;
+        }
+
+        /// <summary>
+        /// Relit l'objet par les clés de ses racines (si toutes en ont une).
+        /// </summary>
+        private void _Relire(ContexteMetier Contexte)
+        {
+            List<ChampWhere> Cles = new List<ChampWhere>();
+            foreach (TClassTable R in ClassTables)
+                if (!(R is TClassTables) && R.IsPrimaryKey)
+                    Cles.Add(new ChampWhere(R.Comportement.Alias, string.Format("{0}.{1} = {2}", R.Comportement.Alias, R.Comportement.NomNo_Interne, Convert.ToInt64(R[R.Comportement.NomNo_Interne]))));
+            if (Cles.Count == ClassTables.Length) Load(Contexte, Cles.ToArray());
+        }
+
+        /// <summary>
+        /// Instructions qui écrivent les changements de l'objet ; Ecrites : l'instruction de chaque ligne écrite.
+        /// </summary>
+        private Instructions _Instructions(ContexteMetier Contexte, out Dictionary<TClassTable, Instruction> Ecrites)
+        {
+            InfoTables Schema = Contexte.Pool.BaseSchema;
+            Instructions Liste = new Instructions();
+            Dictionary<Instruction, List<Instruction>> Conteneurs = new Dictionary<Instruction, List<Instruction>>();
+            Ecrites = new Dictionary<TClassTable, Instruction>();
+            foreach (TClassTable Racine in _Racines(Contexte)) _Ecrire(Racine, null, Liste, Conteneurs, Ecrites, Schema);
+            return Liste;
+        }
+
+        /// <summary>
+        /// Les lignes créées prennent les clés reçues ; plus rien n'est à écrire.
+        /// </summary>
+        private void _Reprendre(Dictionary<TClassTable, Instruction> Ecrites, NoReturns Retours)
+        {
             foreach (KeyValuePair<TClassTable, Instruction> E in Ecrites)
             {
                 string Cle = E.Value is InstructionInsert ? Retours.ReturnNo_Interne(E.Value) : "";
@@ -260,15 +302,26 @@ namespace RepMetier
                 if (Cle != "") E.Key._Valeurs[E.Key.Comportement.NomNo_Interne] = long.TryParse(Cle, out N) ? (object)N : Cle;
             }
             foreach (TClassTable T in _Tables()) T._Modifiees.Clear();
-            if (Reload)
+        }
+
+        /// <summary>
+        /// Envoie Liste au réplicateur par lots de TailleBlockInstructions instructions (toutes d'un coup à 0) ; un lot
+        /// n'est pas coupé entre une instruction et celles qui reçoivent sa clé (Liens).
+        /// </summary>
+        private NoReturns _Envoyer(ContexteMetier Contexte, List<Instruction> Liste, string[] No_Magasins, RepPriorities Priorite, JobTypes Type, bool Differee, int Taille = -1)
+        {
+            if (Taille < 0) Taille = TailleBlockInstructions;
+            NoReturns Retours = new NoReturns();
+            Instructions Lot = new Instructions();
+            for (int i = 0; i < Liste.Count; i++)
             {
-                List<ChampWhere> Cles = new List<ChampWhere>();
-                foreach (TClassTable R in ClassTables)
-                    if (!(R is TClassTables) && R.IsPrimaryKey)
-                        Cles.Add(new ChampWhere(R.Comportement.Alias, string.Format("{0}.{1} = {2}", R.Comportement.Alias, R.Comportement.NomNo_Interne, Convert.ToInt64(R[R.Comportement.NomNo_Interne]))));
-                if (Cles.Count == ClassTables.Length) Load(Contexte, Cles.ToArray());
+                Lot.Add(Liste[i]);
+                if (i == Liste.Count - 1 || (Taille > 0 && Lot.Count >= Taille && Liste[i].Liens.Count == 0))
+                {
+                    Retours.Add(Contexte.SendToReplicateur(Lot, Priorite, Type, No_Magasins, Differee));
+                    Lot = new Instructions();
+                }
             }
-            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte, Retours));
             return Retours;
         }
 
@@ -350,6 +403,137 @@ namespace RepMetier
                 }
             }
             foreach (TClassTable F in T.Filles) _Ecrire(F, T, Liste, Conteneurs, Ecrites, Schema);
+        }
+        #endregion
+
+        #region Sauvegarde par blocs dans une transaction
+        /// <summary>
+        /// Nombre d'instructions au plus par envoi au réplicateur (0 : tout en un envoi).
+        /// </summary>
+        public int TailleBlockInstructions = 0;
+
+        /// <summary>
+        /// Transaction du contexte ouverte par BeginTransation (EvCloture : levé à sa validation), null hors transaction.
+        /// </summary>
+        public ContexteTransaction InterContexteTransaction;
+        private bool _RelireApresCommit;
+
+        /// <summary>
+        /// Ouvre (ou reprend) la transaction du contexte : BlockSauvegarde et SauvegardeParBlock y écrivent, Commit valide
+        /// le tout, RollBack l'annule. Reload : l'objet est relu de la base après la validation.
+        /// </summary>
+        public CMetier BeginTransation(ContexteMetier Contexte, bool Reload)
+        {
+            ContexteMetier = Contexte;
+            InterContexteTransaction = Contexte.Transaction();
+            _RelireApresCommit = Reload;
+            return this;
+        }
+
+        /// <summary>
+        /// Écrit tout de suite les changements de l'objet (sans contrôles ni événements de sauvegarde) ; les lignes créées
+        /// prennent leur clé, que les instructions suivantes reprennent par GetMagicField.
+        /// </summary>
+        public NoReturns BlockSauvegarde()
+        {
+            Dictionary<TClassTable, Instruction> Ecrites;
+            Instructions Liste = _Instructions(ContexteMetier, out Ecrites);
+            NoReturns Retours = Liste.Count > 0 ? _Envoyer(ContexteMetier, Liste, null, RepPriorities, JobTypes, false) : new NoReturns();
+            _Reprendre(Ecrites, Retours);
+            return Retours;
+        }
+
+        /// <summary>
+        /// Envoie Liste au réplicateur par lots de Taille instructions, vers les magasins No_Magasins ; priorité et type de
+        /// travail de l'objet s'ils ne sont pas donnés.
+        /// </summary>
+        public NoReturns SauvegardeParBlock(int Taille, Instructions Liste, string[] No_Magasins = null, RepPriorities? Priorite = null, JobTypes? Type = null, bool Differee = false)
+        {
+            return _Envoyer(ContexteMetier, Liste, No_Magasins, Priorite ?? RepPriorities, Type ?? JobTypes, Differee, Taille);
+        }
+
+        /// <summary>
+        /// Valide la transaction ouverte par BeginTransation (au dernier Commit d'une transaction reprise).
+        /// </summary>
+        public NoReturns Commit()
+        {
+            NoReturns Retours = ContexteMetier.Commit();
+            if (!ContexteMetier.IsTransaction)
+            {
+                InterContexteTransaction = null;
+                if (_RelireApresCommit) _Relire(ContexteMetier);
+            }
+            return Retours;
+        }
+
+        /// <summary>
+        /// Annule la transaction ouverte par BeginTransation (sans effet si elle est déjà close).
+        /// </summary>
+        public void RollBack()
+        {
+            if (InterContexteTransaction == null) return;
+            InterContexteTransaction = null;
+            if (ContexteMetier.IsTransaction) ContexteMetier.RollBack();
+        }
+        #endregion
+
+        #region Suppressions en masse
+        /// <summary>
+        /// Vrai si la ligne No_Interne de Table existe, donc peut être supprimée.
+        /// </summary>
+        public static bool IsDeleteMasseSQL(ContexteMetier Contexte, string Table, long No_Interne)
+        {
+            bool Existe = false;
+            Contexte.SQLReader(delegate(SQLDirectReader Reader)
+            {
+                IDbCommand Command = Reader.CreateCommand(string.Format("SELECT 1 FROM {0} WHERE no_{0} = @no", Table));
+                try
+                {
+                    IDbDataParameter P = Command.CreateParameter();
+                    P.ParameterName = "no";
+                    P.Value = No_Interne;
+                    Command.Parameters.Add(P);
+                    using (IDataReader R = Command.ExecuteReader()) Existe = R.Read();
+                }
+                finally
+                {
+                    Reader.CloseCommand(Command);
+                }
+            });
+            return Existe;
+        }
+
+        /// <summary>
+        /// Supprime la ligne No_Interne de Table.
+        /// </summary>
+        public static NoReturns DeleteMasseSQL(ContexteMetier Contexte, string Table, long No_Interne)
+        {
+            return Contexte.SendToReplicateur(new InstructionDelete(Table, No_Interne));
+        }
+
+        /// <summary>
+        /// Supprime de Table les lignes que Sql sélectionne : par leurs clés (première colonne, par paquets de 2000), ou,
+        /// Condition donnée, une à une par la condition formée des colonnes Colonnes de chaque ligne ({0}, {1}...).
+        /// </summary>
+        public static NoReturns DeleteMasseSQL(ContexteMetier Contexte, string Sql, string Table, string Condition = null, params string[] Colonnes)
+        {
+            Instructions Liste = new Instructions();
+            List<string> Cles = new List<string>();
+            Contexte.SQLReader(Sql, delegate(SQLReaderResult Resultat)
+            {
+                IDataReader R = Resultat.DataReader;
+                if (Condition == null)
+                {
+                    Cles.Add(Convert.ToString(R.GetValue(0)));
+                    if (Cles.Count < 2000) return;
+                    Liste.Add(new InstructionDeleteMasse(Table, Cles));
+                    Cles = new List<string>();
+                    return;
+                }
+                Liste.Add(new InstructionDeleteWithCondition(Table, Condition, Array.ConvertAll(Colonnes, c => new Field(c, R.GetValue(R.GetOrdinal(c))))));
+            });
+            if (Cles.Count > 0) Liste.Add(new InstructionDeleteMasse(Table, Cles));
+            return Liste.Count > 0 ? Contexte.SendToReplicateur(Liste) : new NoReturns();
         }
         #endregion
     }

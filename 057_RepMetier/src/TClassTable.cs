@@ -66,6 +66,14 @@ namespace RepMetier
             get { if (i != 0) throw new ArgumentOutOfRangeException("i"); return this; }
         }
 
+        /// <summary>
+        /// Donne à la colonne sa valeur de départ, comme lue : elle n'est pas marquée changée (une ligne créée l'écrit).
+        /// </summary>
+        public void SetLecture(string Colonne, object Valeur)
+        {
+            _Valeurs[Colonne] = Valeur;
+        }
+
         public virtual int Count
         {
             get { return 1; }
