@@ -402,6 +402,13 @@ namespace RepMetier
                     Ecrites[T] = I;
                 }
             }
+            List<Instruction> Lot;
+            if (I == null || !Conteneurs.TryGetValue(I, out Lot))
+            {
+                Instruction IM;
+                Lot = Mere != null && Ecrites.TryGetValue(Mere, out IM) ? IM.Instructions : Liste;
+            }
+            T.OnConstructionInstructions(Lot);
             foreach (TClassTable F in T.Filles) _Ecrire(F, T, Liste, Conteneurs, Ecrites, Schema);
         }
         #endregion

@@ -23,6 +23,16 @@ namespace RepMetier
         internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal bool _Supprimee;
 
+        /// <summary>
+        /// Levé à la sauvegarde quand les instructions de la ligne sont placées, avec la liste où elles sont.
+        /// </summary>
+        public event EventHandler<EventArgsInstructions> EvConstructionInstructions;
+
+        internal void OnConstructionInstructions(List<Instruction> Instructions)
+        {
+            if (EvConstructionInstructions != null) EvConstructionInstructions(this, new EventArgsInstructions(this, Instructions));
+        }
+
         public TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
             : this(Parent, Ref, ContexteCMetier, true)
         {

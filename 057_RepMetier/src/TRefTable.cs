@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using RepGestionBase.Replication;
 
 namespace RepMetier
 {
@@ -25,6 +27,22 @@ namespace RepMetier
         {
             this.ClassTable = ClassTable;
             this.Champs = Champs;
+        }
+    }
+
+    /// <summary>
+    /// Instructions du lot où est placée l'instruction d'une ligne à la sauvegarde (celles de sa ligne mère, ou le lot) :
+    /// EvConstructionInstructions peut y ajouter les siennes.
+    /// </summary>
+    public class EventArgsInstructions : EventArgs
+    {
+        public readonly TClassTable ClassTable;
+        public readonly List<Instruction> Instructions;
+
+        public EventArgsInstructions(TClassTable ClassTable, List<Instruction> Instructions)
+        {
+            this.ClassTable = ClassTable;
+            this.Instructions = Instructions;
         }
     }
 

@@ -106,7 +106,7 @@ namespace norteRo.Metier.Autre
     {
       MetierTopVente cvd = new MetierTopVente();
       // Loads only the header whose date equals Date, formatted as an SQL date literal.
-      cvd.Load(Contexte, new ChampWhere("topventeent", string.Format("topventeent.date = {0}", StringSQL.FormatSQLDate(Date)), "", ""));
+      cvd.Load(Contexte, new ChampWhere("topventeent", string.Format("topventeent.date = '{0}'", StringSQL.FormatSQLDate(Date)), "", ""));
       return cvd;
     }
 
