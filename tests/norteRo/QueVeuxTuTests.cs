@@ -11,7 +11,7 @@ namespace Magasin.Tests.norteRo
     /// <summary>La lecture des codes saisis ou scannés en caisse (QueVeuxTu.Rechercher) sur le schéma du magasin.</summary>
     public class QueVeuxTuTests
     {
-        private static string Schema()
+        internal static string Schema()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
