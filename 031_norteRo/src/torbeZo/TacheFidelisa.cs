@@ -11,6 +11,7 @@ using logger;
 using NpgsqlTypes;
 using RepGestionBase;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionSQL;
 using GestionBase.ClassWrite;
 using RepGestionBase.Replication;
@@ -391,8 +392,8 @@ namespace torbeZo
                                     {
                                         erreur.AppendLine(LoadPack.StringFormat("Erreur sur le code {0}", card.card_number));
                                     }
-                                    dcarte.Add(notypecarte, carte);
-                                    if (card.expired_at != "%nil%")
+                                    else dcarte.Add(notypecarte, carte);
+                                    if (card.expired_at != "")
                                     {
                                         carte.Date_Validite = StringSQL.FromSQLDateTime(card.expired_at).Date;
                                     }
@@ -613,7 +614,7 @@ namespace torbeZo
             query.Append("LEFT JOIN adresses AS ad USING(no_adresses) ");
             query.Append("LEFT JOIN codecarte AS cc USING(no_carte) ");
             query.Append("LEFT JOIN code AS c USING(no_code) ");
-            query.AppendFormat("WHERE m.no_membre is not null and ca.no_carte is not null AND m.no_membre = {0}", no_membre);
+            query.AppendFormat("WHERE m.no_membre is not null and ca.no_carte is not null AND m.no_membre = {0} ", no_membre);
             query.Append("GROUP BY m.ident, m.nom, m.prenom, m.tel1, m.tel2, m.sexe, m.jj1, m.jj2, m.jj3, m.mm1, m.mm2, m.mm3, m.aa1, m.aa2, m.aa3, m.mail, m.motdepasse,m.flag & 1, m.crit1, m.crit2, m.crit3, m.mail, m.motdepasse, ad.adresse1, ad.adresse2, ad.adresse3, ad.code_postal, ad.ville, ad.tel1, ad.fax, ad.no_pays, fc.date_create, ");
             query.Append(ReadDate());
             Directory.CreateDirectory(Path.Combine(ctx.RepEnvironment.Daemon.Config.ZonePath, "LogClient"));
