@@ -23,6 +23,16 @@ namespace RepMetier
         internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal bool _Supprimee;
 
+        /// <summary>
+        /// Levé à la sauvegarde quand les instructions de la ligne sont placées, avec la liste où elles sont.
+        /// </summary>
+        public event EventHandler<EventArgsInstructions> EvConstructionInstructions;
+
+        internal void OnConstructionInstructions(List<Instruction> Instructions)
+        {
+            if (EvConstructionInstructions != null) EvConstructionInstructions(this, new EventArgsInstructions(this, Instructions));
+        }
+
         public TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
             : this(Parent, Ref, ContexteCMetier, true)
         {
@@ -64,6 +74,14 @@ namespace RepMetier
         public virtual TClassTable this[int i]
         {
             get { if (i != 0) throw new ArgumentOutOfRangeException("i"); return this; }
+        }
+
+        /// <summary>
+        /// Donne à la colonne sa valeur de départ, comme lue : elle n'est pas marquée changée (une ligne créée l'écrit).
+        /// </summary>
+        public void SetLecture(string Colonne, object Valeur)
+        {
+            _Valeurs[Colonne] = Valeur;
         }
 
         public virtual int Count
