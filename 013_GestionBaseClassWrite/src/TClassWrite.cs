@@ -295,6 +295,14 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
+        /// Vrai si une valeur de l'enregistrement a changé.
+        /// </summary>
+        public bool IsGetModif()
+        {
+            return _Modifier;
+        }
+
+        /// <summary>
         /// Ajoute les colonnes à écrire (toutes sauf la clé et les [NonWrited]) ; "%nil%" part en NULL, une clé
         /// étrangère vide sans valeur.
         /// </summary>

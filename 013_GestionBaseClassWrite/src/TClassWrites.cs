@@ -81,6 +81,11 @@ namespace GestionBase.ClassWrite
             _Elements.Clear();
         }
 
+        public void RemoveClassWrite(TClassWrite ClassWrite)
+        {
+            _Elements.Remove(ClassWrite);
+        }
+
         public void RemoveAt(int Index)
         {
             _Elements.RemoveAt(Index);

@@ -82,6 +82,18 @@ namespace TemplateObjet
             Writer.Write(ToXml());
         }
 
+        public static T LoadFromXML(Stream Flux)
+        {
+            return LoadFromXML(new StreamReader(Flux, Encoding.UTF8));
+        }
+
+        public void SaveAsXML(Stream Flux)
+        {
+            StreamWriter Writer = new StreamWriter(Flux, new UTF8Encoding(false));
+            SaveAsXML(Writer);
+            Writer.Flush();
+        }
+
         public static T LoadFromXmlFileWithError(string FileName)
         {
             return LoadFromXMLWithError(File.ReadAllText(FileName, Encoding.UTF8));

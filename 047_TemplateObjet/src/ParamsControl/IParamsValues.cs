@@ -13,6 +13,7 @@ namespace TemplateObjet.ParamsControl
         string GetString(string Key);
         bool GetBool(string Key);
         int GetInt(string Key);
+        int GetInt32(string Key);
         DateTime GetDateTime(string Key);
         T Get<T>(string Key, T Default);
 

@@ -86,6 +86,7 @@ namespace TemplateObjet.ParamsControl
 
         public bool GetBool(string Key) { return Get(Key, false); }
         public int GetInt(string Key) { return Get(Key, 0); }
+        public int GetInt32(string Key) { return GetInt(Key); }
         public DateTime GetDateTime(string Key) { return Get(Key, DateTime.MinValue); }
     }
 }

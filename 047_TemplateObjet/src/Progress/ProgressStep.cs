@@ -14,6 +14,8 @@ namespace TemplateObjet
 
         public ProgressStep() : this("", "", false) { }
 
+        public ProgressStep(string Title, string Description) : this(Title, Description, false) { }
+
         public ProgressStep(string Title, string Description, bool Quantifiable)
         {
             this.Title = Title;
