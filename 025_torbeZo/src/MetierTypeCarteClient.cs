@@ -23,7 +23,11 @@ namespace torbeZo
         [Description("Carte à points")]
         CartePoint = 2,
         [Description("Carte avec une remise automatique en caisse")]
-        CarteRemise = 3
+        CarteRemise = 3,
+        Fidelite = CarteFidelite,
+        Point = CartePoint,
+        Remise = CarteRemise,
+        RBCarte = CarteRemise
     }
 
     public enum Avantage
@@ -39,7 +43,12 @@ namespace torbeZo
         [Description("Montant fixe")]
         Montant = 4,
         [Description("Selon les articles achetés")]
-        SelonArticle = 5
+        SelonArticle = 5,
+        Message = TypeMessage,
+        RBRemise = PourcentageTotal,
+        RBRemiseFixe = PourcentageDebit,
+        CadeauMontant = Montant,
+        CadeauxAccord = SelonArticle
     }
 
     public enum Validite
@@ -51,7 +60,21 @@ namespace torbeZo
         [Description("Prolonger la date de validité à chaque vente")]
         RelativeVente = 2,
         [Description("Date précise dans l'année")]
-        Fix = 3
+        Fix = 3,
+        // Noms des cartes prépayées (OptionCP.TypeValidite).
+        ADateDuJourPlus = RelativeCreation,
+        Depart = RelativeCreation,
+        ADateDeVente = RelativeVente,
+        Vente = RelativeVente,
+        Auto = Fix,
+        Date = Fix,
+        // Noms des cartes client (TOptionCarte.Validite).
+        ProlongementDate = RelativeVente,
+        Consecutif = RelativeVente,
+        PeriodiqueConsecutif = RelativeCreation,
+        FixATerme = Fix,
+        [Description("Date calculée à chaque passage (script)")]
+        ChiffreExterne = 4
     }
 
     public enum Declancheur
@@ -69,7 +92,11 @@ namespace torbeZo
         [Description("Sur le nombre d'articles du débit en cours")]
         ArticleDebit = 5,
         [Description("Gestion extérieure")]
-        GestionExterieur = 6
+        GestionExterieur = 6,
+        Montant = MontantCumule,
+        Express = MontantDebit,
+        NombreArticle = ArticleCumule,
+        Quantite = ArticleDebit
     }
 
     public enum TypeChAuto
@@ -81,7 +108,10 @@ namespace torbeZo
         [Description("Pourcentage du débit en cours")]
         PourcentageDebit = 2,
         [Description("Selon les articles achetés")]
-        SelonArticle = 3
+        SelonArticle = 3,
+        Pourcentage = PourcentageDebit,
+        [Description("Bon d'achat")]
+        Bon = 4
     }
 
     public enum CalculChAuto
@@ -92,6 +122,12 @@ namespace torbeZo
       AvecSolde = 1,
       [Description("Ne pas tenir compte des articles soldés ou en promotions pour le calcul des bons")]
       SansSoldeMontant= 2,
+      [Description("Total du ticket")]
+      TotTicket = 3,
+      [Description("Total hors taxes")]
+      TotHT = 4,
+      [Description("Total remises déduites")]
+      TotRisT = 5,
     }
 
     /// <summary>

@@ -23,6 +23,16 @@ namespace RepMetier
         internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal bool _Supprimee;
 
+        /// <summary>
+        /// Levé à la sauvegarde quand les instructions de la ligne sont placées, avec la liste où elles sont.
+        /// </summary>
+        public event EventHandler<EventArgsInstructions> EvConstructionInstructions;
+
+        internal void OnConstructionInstructions(List<Instruction> Instructions)
+        {
+            if (EvConstructionInstructions != null) EvConstructionInstructions(this, new EventArgsInstructions(this, Instructions));
+        }
+
         public TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
             : this(Parent, Ref, ContexteCMetier, true)
         {
@@ -64,6 +74,14 @@ namespace RepMetier
         public virtual TClassTable this[int i]
         {
             get { if (i != 0) throw new ArgumentOutOfRangeException("i"); return this; }
+        }
+
+        /// <summary>
+        /// Donne à la colonne sa valeur de départ, comme lue : elle n'est pas marquée changée (une ligne créée l'écrit).
+        /// </summary>
+        public void SetLecture(string Colonne, object Valeur)
+        {
+            _Valeurs[Colonne] = Valeur;
         }
 
         public virtual int Count
@@ -137,6 +155,19 @@ namespace RepMetier
         public TClassTables GetTables(string Table)
         {
             return (TClassTables)Filles.Find(f => f is TClassTables && _Nommee(f, Table));
+        }
+
+        /// <summary>
+        /// Met Fille (table d'un autre objet, gardée telle quelle) à la place de la table fille nommée, ou l'ajoute ;
+        /// la ligne prend sa clé quand elle porte cette colonne.
+        /// </summary>
+        public void SetTable(string Table, TClassTable Fille)
+        {
+            int i = Filles.FindIndex(f => _Nommee(f, Table));
+            if (i >= 0) Filles[i] = Fille;
+            else Filles.Add(Fille);
+            string Cle = Fille.Comportement.NomNo_Interne;
+            if (_Valeurs.ContainsKey(Cle) && Fille[Cle] != null) this[Cle] = Fille[Cle];
         }
 
         private static bool _Nommee(TClassTable T, string Table)

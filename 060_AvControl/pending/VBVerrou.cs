@@ -1,0 +1,29 @@
+using System.Windows.Forms;
+using IOLicence;
+using RepGestionBase.Utilitaire.MessageLog;
+using TemplateObjet;
+
+namespace AvControl
+{
+    // Hors de la compilation tant que RepGestionBase.Utilitaire.MessageLog.MsgLogin n'existe pas.
+    public static partial class VBVerrou
+    {
+        public static bool Autorisation(CSTRights Droit, CSTRights DroitAutorisation, Form Owner, MsgLogin Msg, TemplateDelegateP<object> Valide, params object[] Args)
+        {
+            return Autorisation(Droit, DroitAutorisation, Owner, Msg, Valide, null, Args);
+        }
+
+        public static bool Autorisation(CSTRights Droit, CSTRights DroitAutorisation, Form Owner, MsgLogin Msg, TemplateDelegateP<object> Valide, TemplateDelegateP<object> Annule, params object[] Args)
+        {
+            string profil = Verifie(Droit, DroitAutorisation, Owner);
+            if (profil == null)
+            {
+                if (Annule != null) Annule(Args);
+                return false;
+            }
+            if (Msg != null) Msg.No_Profil = profil;
+            if (Valide != null) Valide(Args);
+            return true;
+        }
+    }
+}
