@@ -6,15 +6,24 @@ namespace Browse
 {
     /// <summary>
     /// Liste d'une collection d'enregistrements en mémoire (ClassWrites) : une ligne par
-    /// enregistrement, qui en est la référence (ChampDeReference), remplie par AppelLigneParLigne.
-    /// Sans ClassWrites, c'est une liste lue en base.
+    /// enregistrement (que ControleLigneParLigne peut écarter), qui en est la référence
+    /// (ChampDeReference), remplie par AppelLigneParLigne. Sans ClassWrites, c'est une liste lue en base.
     /// </summary>
     public class BrowseClassWrites : ListeAvecBouton
     {
         public delegate void TAppelLigneParLigne(TClassWrites ClassWrites, TClassWrite ClassWrite, BListViewItem Ligne);
 
+        public delegate void TControleLigneParLigne(TClassWrites ClassWrites, TClassWrite ClassWrite, ref bool AfficherLigne);
+        public delegate void TAction(TClassWrites ClassWrites);
+
         /// <summary>Remplit les cellules d'une ligne à partir de son enregistrement.</summary>
         public TAppelLigneParLigne AppelLigneParLigne;
+
+        /// <summary>Décide si un enregistrement a sa ligne (AfficherLigne à faux : pas de ligne).</summary>
+        public TControleLigneParLigne ControleLigneParLigne;
+
+        /// <summary>Traitement des enregistrements, avant chaque construction des lignes.</summary>
+        public TAction Action;
 
         /// <summary>Enregistrements affichés (GeneListe les relit).</summary>
         public TClassWrites ClassWrites { get; set; }
@@ -32,8 +41,12 @@ namespace Browse
                 foreach (BListViewItem l in base.ConstruitLignes(Donnees)) yield return l;
                 yield break;
             }
+            if (Action != null) Action(cws);
             foreach (TClassWrite cw in cws)
             {
+                bool afficher = true;
+                if (ControleLigneParLigne != null) ControleLigneParLigne(cws, cw, ref afficher);
+                if (!afficher) continue;
                 BListViewItem ligne = NouvelleLigne();
                 ligne.data[Columns.Count].donnee = cw;
                 if (AppelLigneParLigne != null) AppelLigneParLigne(cws, cw, ligne);

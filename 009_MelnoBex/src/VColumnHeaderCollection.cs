@@ -59,39 +59,35 @@ namespace MelnoBex
         {
             get
             {
-                ColumnHeader c = base[index];
+                ColumnHeader c = Reelles[index];
                 VColumnHeader v = c as VColumnHeader;
                 if (v == null)
                 {
                     v = new VColumnHeader { Text = c.Text, Width = c.Width, TextAlign = c.TextAlign, Name = c.Name, Tag = c.Tag };
                     v.StateImageIndex = -1;
-                    base.RemoveAt(index);
-                    base.Insert(index, v);
-                    Relie();
+                    Reelles.RemoveAt(index);
+                    Reelles.Insert(index, v);
                 }
                 return v;
             }
         }
 
-        // Sous Mono, une collection créée pour la liste garde sa propre suite de colonnes : les
-        // colonnes ajoutées ici sont alors reportées dans celle de la liste (affichage, Index).
-        public override int Add(ColumnHeader value) { int i = base.Add(value); Relie(); return i; }
-        public override void AddRange(ColumnHeader[] values) { base.AddRange(values); Relie(); }
-        public override void Remove(ColumnHeader column) { base.Remove(column); Relie(); }
-        public override void RemoveAt(int index) { base.RemoveAt(index); Relie(); }
-        public override void Clear() { base.Clear(); Relie(); }
-
-        private void Relie()
+        // Tout passe par la collection de la liste elle-même : sous Mono, une collection créée
+        // pour la liste garderait sa propre suite de colonnes, que la liste n'afficherait pas.
+        private ListView.ColumnHeaderCollection Reelles
         {
-            ListView.ColumnHeaderCollection reelles = _Owner.Columns;
-            if (ReferenceEquals(reelles, this)) return;
-            bool pareilles = reelles.Count == Count;
-            for (int i = 0; pareilles && i < Count; i++)
-                pareilles = ReferenceEquals(reelles[i], base[i]);
-            if (pareilles) return;
-            reelles.Clear();
-            for (int i = 0; i < Count; i++)
-                reelles.Add(base[i]);
+            get { return _Owner.Columns; }
         }
+
+        public new int Count { get { return Reelles.Count; } }
+        public override int Add(ColumnHeader value) { return Reelles.Add(value); }
+        public override void AddRange(ColumnHeader[] values) { Reelles.AddRange(values); }
+        public new void Insert(int index, ColumnHeader value) { Reelles.Insert(index, value); }
+        public override void Remove(ColumnHeader column) { Reelles.Remove(column); }
+        public override void RemoveAt(int index) { Reelles.RemoveAt(index); }
+        public override void Clear() { Reelles.Clear(); }
+        public new int IndexOf(ColumnHeader value) { return Reelles.IndexOf(value); }
+        public new bool Contains(ColumnHeader value) { return Reelles.Contains(value); }
+        public new System.Collections.IEnumerator GetEnumerator() { return Reelles.GetEnumerator(); }
     }
 }

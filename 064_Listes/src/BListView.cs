@@ -26,6 +26,52 @@ namespace Listes
         /// </summary>
         public event EventHandler<EventArgsCheckBox> EvCheckBoxChange;
 
+        /// <summary>
+        /// Avant la saisie d'une cellule : CanEditLine puis EvColonneEdit peuvent la refuser (Valide à
+        /// faux) ; SelectEdit suit l'ouverture de la saisie ; ValideEdit suit sa validation.
+        /// </summary>
+        public event PEdit CanEditLine, EvColonneEdit, SelectEdit, ValideEdit;
+
+        /// <summary>
+        /// Faux : aucune cellule ne se saisit.
+        /// </summary>
+        [DefaultValue(true)]
+        public bool CaseEditActivate { get; set; } = true;
+
+        /// <summary>
+        /// Menu contextuel de la liste.
+        /// </summary>
+        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public VContextMenu MBrowse
+        {
+            get
+            {
+                VContextMenu m = ContextMenu as VContextMenu;
+                if (m == null)
+                    ContextMenu = m = new VContextMenu();
+                return m;
+            }
+        }
+
+        /// <summary>
+        /// Ouvre la saisie de la première cellule saisissable de la ligne sélectionnée (ou de la première).
+        /// </summary>
+        public void EditPremiereCase()
+        {
+            int l = Selected >= 0 ? Selected : 0;
+            if (l >= Items.Count)
+                return;
+            for (int c = 0; c < Columns.Count; c++)
+            {
+                BColumnHeader col = Columns[c];
+                if (col != null && col.ColonneEdit && ControlSaisies[col.TypeSaisie] is Control)
+                {
+                    EditCase(l, col.PosIndex);
+                    return;
+                }
+            }
+        }
+
         private readonly BListViewItemCollection _Items;
         private readonly ControlSaisieCollection _ControlSaisies = new ControlSaisieCollection();
         private readonly List<BStyle> _StyleCase = new List<BStyle>();
@@ -34,9 +80,12 @@ namespace Listes
         private IControlSaisie _Saisie;
         private int _SaisieLigne = -1, _SaisieColonne = -1;
 
+        private readonly BColumnHeaderCollection _Columns;
+
         public BListView()
         {
             _Items = new BListViewItemCollection(this);
+            _Columns = new BColumnHeaderCollection(this);
             View = View.Details;
             FullRowSelect = true;
         }
@@ -44,6 +93,12 @@ namespace Listes
         public new BListViewItemCollection Items
         {
             get { return _Items; }
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
+        public new BColumnHeaderCollection Columns
+        {
+            get { return _Columns; }
         }
 
         /// <summary>
@@ -175,8 +230,16 @@ namespace Listes
             BColumnHeader col = Columns[c] as BColumnHeader;
             IControlSaisie saisie = col != null && col.ColonneEdit ? ControlSaisies[col.TypeSaisie] : null;
             Control editeur = saisie as Control;
-            if (editeur == null)
+            if (editeur == null || !CaseEditActivate)
                 return;
+            foreach (PEdit controle in new[] { CanEditLine, EvColonneEdit })
+            {
+                EventArgsEdit a = new EventArgsEdit(Ligne, c, saisie);
+                if (controle != null)
+                    controle(this, a);
+                if (!a.Valide)
+                    return;
+            }
             ColSelect = PosIndex;
             Selected = Ligne;
             BListViewItem l = Items[Ligne];
@@ -200,6 +263,8 @@ namespace Listes
             editeur.Visible = true;
             editeur.BringToFront();
             editeur.Focus();
+            if (SelectEdit != null)
+                SelectEdit(this, new EventArgsEdit(Ligne, c, saisie));
         }
 
         private void Editeur_KeyDown(object sender, KeyEventArgs e)
@@ -266,8 +331,11 @@ namespace Listes
             FermeSaisie();
             if (l < Items.Count && c < Items[l].data.Length)
                 Items[l].data[c].donnee = saisie.Donnee;
+            EventArgsEdit fin = new EventArgsEdit(l, ColonneDePos(c), saisie);
             if (ValideChampSaisie != null)
-                ValideChampSaisie(this, new EventArgsEdit(l, ColonneDePos(c), saisie));
+                ValideChampSaisie(this, fin);
+            if (ValideEdit != null)
+                ValideEdit(this, fin);
             if (l < Items.Count)
                 Items[l].MiseAJour(this);
             return true;

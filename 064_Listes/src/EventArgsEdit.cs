@@ -15,6 +15,11 @@ namespace Listes
         /// </summary>
         public readonly AvControl.IControlSaisie ControlSaisie;
 
+        /// <summary>
+        /// Mis à faux par un gestionnaire (CanEditLine, EvColonneEdit) pour refuser la saisie.
+        /// </summary>
+        public bool Valide = true;
+
         public EventArgsEdit(int Ligne, int Colonne, AvControl.IControlSaisie ControlSaisie)
         {
             this.Ligne = Ligne;
