@@ -44,7 +44,17 @@ namespace RepMetier
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresSauvegarde;
 
         protected CMetier(List<PluginMetier> PluginMetiers = null)
+            : this(true, PluginMetiers)
         {
+        }
+
+        /// <summary>
+        /// Construire : les tables de l'objet sont construites tout de suite (NewClass), vides, prêtes à recevoir des
+        /// lignes ; sans, l'objet les construit lui-même quand ses réglages sont posés (ou au premier Load).
+        /// </summary>
+        protected CMetier(bool Construire, List<PluginMetier> PluginMetiers = null)
+        {
+            if (Construire) ClassTables = NewClass(null, new ContexteCMetier(this, null));
             if (PluginMetiers != null)
                 foreach (PluginMetier Plugin in PluginMetiers) Plugin.Initialise(this);
         }
@@ -60,6 +70,14 @@ namespace RepMetier
         public virtual List<int> ListCheckData(IParamsValues IParamsValues)
         {
             return new List<int>();
+        }
+
+        /// <summary>
+        /// Texte d'un code d'erreur de ListCheckData (les objets donnent le leur, ce texte-ci pour les autres codes).
+        /// </summary>
+        public virtual string DescriptionError(int Error)
+        {
+            return LoadResources.LoadPack.StringFormat("Erreur de saisie n° {0}", Error);
         }
 
         public bool IsCreation()
@@ -224,22 +242,27 @@ namespace RepMetier
         #endregion
 
         #region Sauvegarde
-        public NoReturns Sauvegarde()
+        /// <summary>
+        /// Prépare la sauvegarde : les variables de l'objet sont reportées dans ses tables (EvMiseAjourVariable), puis
+        /// EvAvantSauvegarde complète les lignes.
+        /// </summary>
+        public void OnAvantSauvegarde(ContexteMetier Contexte)
         {
-            return Sauvegarde(ContexteMetier);
+            ContexteMetier = Contexte;
+            if (EvMiseAjourVariable != null) EvMiseAjourVariable(this, new MetierEventArgs(Contexte));
+            if (EvAvantSauvegarde != null) EvAvantSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte));
         }
 
         /// <summary>
-        /// Envoie les changements au réplicateur et reprend les clés des lignes créées ; Reload : relit ensuite l'objet par
-        /// les clés de ses racines.
+        /// Envoie les changements au réplicateur et reprend les clés des lignes créées (les clés reçues sont passées à
+        /// EvApresSauvegarde) ; Reload : relit ensuite l'objet par les clés de ses racines.
         /// </summary>
-        public NoReturns Sauvegarde(ContexteMetier Contexte, bool Reload = true)
+        public virtual void Sauvegarde(ContexteMetier Contexte, bool Reload = true)
         {
             ContexteMetier = Contexte;
             List<int> Erreurs = ListCheckData(Contexte.UserParam);
-            if (Erreurs.Count > 0) throw new InvalidOperationException("Saisie refusée, erreurs " + string.Join(", ", Erreurs));
-            if (EvMiseAjourVariable != null) EvMiseAjourVariable(this, new MetierEventArgs(Contexte));
-            if (EvAvantSauvegarde != null) EvAvantSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte));
+            if (Erreurs.Count > 0) throw new InvalidOperationException(string.Join(Environment.NewLine, Erreurs.ConvertAll(DescriptionError)));
+            OnAvantSauvegarde(Contexte);
 
             Dictionary<TClassTable, Instruction> Ecrites;
             Instructions Liste = _Instructions(Contexte, out Ecrites);
@@ -262,7 +285,6 @@ namespace RepMetier
             _Reprendre(Ecrites, Retours);
             if (Reload) _Relire(Contexte);
             if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte, Retours));
-            return Retours;
         }
 
         /// <summary>
@@ -371,7 +393,7 @@ namespace RepMetier
                 Fields Champs = new Fields();
                 foreach (KeyValuePair<string, object> V in T._Valeurs)
                     if ((Creation || T._Modifiees.Contains(V.Key)) && !string.Equals(V.Key, Cle, StringComparison.OrdinalIgnoreCase)
-                        && T.Comportement.Ecrite(V.Key) && Info.Champs.ReturnPos(V.Key) != -1)
+                        && T.Comportement.Ecrite(V.Key, Creation) && Info.Champs.ReturnPos(V.Key) != -1)
                         Champs.Add(new Field(V.Key, V.Value));
                 if (Creation && (Champs.Count > 0 || T.Filles.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs) { MagicNumber = T.MagicNumber };
                 else if (!Creation && Champs.Count > 0) I = new InstructionUpdate(T.Ref.Table, Champs, T[Cle]);
@@ -412,6 +434,31 @@ namespace RepMetier
             foreach (TClassTable F in T.Filles) _Ecrire(F, T, Liste, Conteneurs, Ecrites, Schema);
         }
         #endregion
+
+        /// <summary>
+        /// Fait de l'objet une copie à créer : ses lignes perdent leur clé et toutes leurs valeurs seront écrites ; les
+        /// lignes supprimées sont retirées. Une table fille dont la mère porte la clé (fiche liée) reste telle quelle.
+        /// </summary>
+        public virtual void CloneNew()
+        {
+            foreach (TClassTable Racine in _Racines(ContexteMetier)) _Cloner(Racine);
+        }
+
+        private static void _Cloner(TClassTable T)
+        {
+            if (T is TClassTables)
+            {
+                ((TClassTables)T)._Lignes.RemoveAll(l => l._Supprimee);
+                foreach (TClassTable L in T) _Cloner(L);
+                return;
+            }
+            if (T.Parent != null && T.Parent._Valeurs.ContainsKey(T.Comportement.NomNo_Interne)) return;
+            T._Valeurs.Remove(T.Comportement.NomNo_Interne);
+            T._Modifiees.Clear();
+            foreach (string Colonne in T._Valeurs.Keys) T._Modifiees.Add(Colonne);
+            T.MagicNumber = MagicNumber.CreateMagic();
+            foreach (TClassTable F in T.Filles) _Cloner(F);
+        }
 
         #region Sauvegarde par blocs dans une transaction
         /// <summary>

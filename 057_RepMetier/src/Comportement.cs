@@ -48,9 +48,13 @@ namespace RepMetier
             return (GetTypeRW(Colonne) & TypeRW.Read) != 0;
         }
 
-        public bool Ecrite(string Colonne)
+        /// <summary>
+        /// Vrai si la colonne s'écrit : toujours en Write, à la création de la ligne seulement en Insertion.
+        /// </summary>
+        public bool Ecrite(string Colonne, bool Creation)
         {
-            return GetTypeRW(Colonne) == TypeRW.Write;
+            TypeRW T = GetTypeRW(Colonne);
+            return T == TypeRW.Write || (Creation && T == TypeRW.Insertion);
         }
     }
 }

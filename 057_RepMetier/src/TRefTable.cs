@@ -5,32 +5,6 @@ using RepGestionBase.Replication;
 namespace RepMetier
 {
     /// <summary>
-    /// Une table lue au construction d'un objet métier : EvConstruction y ajoute ses tables filles, EvAddNewClassTable
-    /// prépare une ligne ajoutée.
-    /// </summary>
-    public class EventArgsConstruction : EventArgs
-    {
-        public readonly TClassTable Parent;
-
-        public EventArgsConstruction(TClassTable Parent)
-        {
-            this.Parent = Parent;
-        }
-    }
-
-    public class EventArgsAddNewClassTable : EventArgs
-    {
-        public readonly TClassTable ClassTable;
-        public readonly object Champs;
-
-        public EventArgsAddNewClassTable(TClassTable ClassTable, object Champs)
-        {
-            this.ClassTable = ClassTable;
-            this.Champs = Champs;
-        }
-    }
-
-    /// <summary>
     /// Instructions du lot où est placée l'instruction d'une ligne à la sauvegarde (celles de sa ligne mère, ou le lot) :
     /// EvConstructionInstructions peut y ajouter les siennes.
     /// </summary>
@@ -52,6 +26,32 @@ namespace RepMetier
     /// </summary>
     public class TRefTable
     {
+        /// <summary>
+        /// Une table lue au construction d'un objet métier : EvConstruction y ajoute ses tables filles, EvAddNewClassTable
+        /// prépare une ligne ajoutée.
+        /// </summary>
+        public class EventArgsConstruction : EventArgs
+        {
+            public readonly TClassTable Parent;
+
+            public EventArgsConstruction(TClassTable Parent)
+            {
+                this.Parent = Parent;
+            }
+        }
+
+        public class EventArgsAddNewClassTable : EventArgs
+        {
+            public readonly TClassTable ClassTable;
+            public readonly object Champs;
+
+            public EventArgsAddNewClassTable(TClassTable ClassTable, object Champs)
+            {
+                this.ClassTable = ClassTable;
+                this.Champs = Champs;
+            }
+        }
+
         public readonly string Table;
         public TypeRW TypeRW;
         public TypeInsWrite TypeInsWrite = TypeInsWrite.Simple;

@@ -1,26 +1,34 @@
 namespace RepMetier
 {
     /// <summary>
-    /// Accès d'une table ou d'une colonne d'un objet métier : ni lue ni écrite (NA), lue (Read / RO), écrite
-    /// (Write, lue aussi), lue et écrite (ReadWrite / RW).
+    /// Accès d'une table ou d'une colonne d'un objet métier : ni lue ni écrite (NA / None), lue (Read / RO / Lecture),
+    /// lue et écrite (Write / ReadWrite / RW / Ecriture / Insert), lue et écrite seulement quand la ligne est créée
+    /// (Insertion).
     /// </summary>
     public enum TypeRW
     {
         NA = 0,
+        None = 0,
         Read = 1,
         RO = 1,
+        Lecture = 1,
         Write = 3,
         ReadWrite = 3,
-        RW = 3
+        RW = 3,
+        Ecriture = 3,
+        Insert = 3,
+        Insertion = 5
     }
 
     /// <summary>
-    /// Écriture des lignes d'une table fille : une à une (Simple), ou toutes réécrites (Multiple : les lignes
-    /// existantes de la mère sont supprimées puis celles gardées réinsérées, comme pour une table de liaison).
+    /// Écriture des lignes d'une table fille : une à une (Simple / Write), ou toutes réécrites (Multiple / InsDel : les
+    /// lignes existantes de la mère sont supprimées puis celles gardées réinsérées, comme pour une table de liaison).
     /// </summary>
     public enum TypeInsWrite
     {
         Simple = 0,
-        Multiple = 1
+        Write = 0,
+        Multiple = 1,
+        InsDel = 1
     }
 }

@@ -13,6 +13,7 @@ namespace norteRo.Metier.BaseSetup
         protected TClassTable _Fiche;
 
         protected MetierFiche(string Table)
+            : base(false)
         {
             _Table = Table;
         }
