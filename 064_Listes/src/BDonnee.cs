@@ -25,12 +25,20 @@ namespace Listes
         }
 
         /// <summary>
-        /// Autre nom de donnee.
+        /// Les valeurs de la cellule : donnee si c'est un tableau, sinon donnee seule dans un tableau.
         /// </summary>
         public object Donnees
         {
-            get { return donnee; }
+            get { return donnee as object[] ?? new[] { donnee }; }
             set { donnee = value; }
+        }
+
+        /// <summary>
+        /// Texte brut de la cellule.
+        /// </summary>
+        public string Text
+        {
+            get { return ToString(); }
         }
 
         public override string ToString()
