@@ -40,8 +40,30 @@ namespace RepMetier
 
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresLoad;
         public event EventHandler<MetierEventArgs> EvMiseAjourVariable;
-        public event EventHandler<ContexteMetierForLoadEventArgs> EvAvantSauvegarde;
-        public event EventHandler<ContexteMetierForLoadEventArgs> EvApresSauvegarde;
+        public event EventHandler<ContexteMetierEventArgs> EvAvantSauvegarde;
+        public event EventHandler<ContexteMetierEventArgs> EvApresSauvegarde;
+
+        /// <summary>
+        /// Événement de sauvegarde : le contexte, et après l'envoi les clés reçues.
+        /// </summary>
+        public class ContexteMetierEventArgs : MetierEventArgs
+        {
+            public ContexteMetierEventArgs(ContexteMetier ContexteMetier, NoReturns NoReturns = null)
+                : base(ContexteMetier, NoReturns)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Événement de chargement : le contexte du Load.
+        /// </summary>
+        public class ContexteMetierForLoadEventArgs : ContexteMetierEventArgs
+        {
+            public ContexteMetierForLoadEventArgs(ContexteMetier ContexteMetier)
+                : base(ContexteMetier)
+            {
+            }
+        }
 
         protected CMetier(List<PluginMetier> PluginMetiers = null)
             : this(true, PluginMetiers)
@@ -250,7 +272,7 @@ namespace RepMetier
         {
             ContexteMetier = Contexte;
             if (EvMiseAjourVariable != null) EvMiseAjourVariable(this, new MetierEventArgs(Contexte));
-            if (EvAvantSauvegarde != null) EvAvantSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte));
+            if (EvAvantSauvegarde != null) EvAvantSauvegarde(this, new ContexteMetierEventArgs(Contexte));
         }
 
         /// <summary>
@@ -284,7 +306,7 @@ namespace RepMetier
             }
             _Reprendre(Ecrites, Retours);
             if (Reload) _Relire(Contexte);
-            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte, Retours));
+            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierEventArgs(Contexte, Retours));
         }
 
         /// <summary>
@@ -395,7 +417,7 @@ namespace RepMetier
                     if ((Creation || T._Modifiees.Contains(V.Key)) && !string.Equals(V.Key, Cle, StringComparison.OrdinalIgnoreCase)
                         && T.Comportement.Ecrite(V.Key, Creation) && Info.Champs.ReturnPos(V.Key) != -1)
                         Champs.Add(new Field(V.Key, V.Value));
-                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs) { MagicNumber = T.MagicNumber };
+                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber };
                 else if (!Creation && Champs.Count > 0) I = new InstructionUpdate(T.Ref.Table, Champs, T[Cle]);
             }
             if (I != null)

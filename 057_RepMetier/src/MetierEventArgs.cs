@@ -18,12 +18,4 @@ namespace RepMetier
             this.NoReturns = NoReturns;
         }
     }
-
-    public class ContexteMetierForLoadEventArgs : MetierEventArgs
-    {
-        public ContexteMetierForLoadEventArgs(ContexteMetier ContexteMetier, NoReturns NoReturns = null)
-            : base(ContexteMetier, NoReturns)
-        {
-        }
-    }
 }

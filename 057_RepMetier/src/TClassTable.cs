@@ -22,6 +22,15 @@ namespace RepMetier
         internal readonly Dictionary<string, object> _Valeurs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal bool _Supprimee;
+        internal readonly List<AutoCalCul> _AutoCalculs = new List<AutoCalCul>();
+
+        /// <summary>
+        /// Colonne calculée en base quand la ligne est insérée (compteur AutoCode...).
+        /// </summary>
+        public void AddAutoCalcul(AutoCalCul AutoCalcul)
+        {
+            _AutoCalculs.Add(AutoCalcul);
+        }
 
         /// <summary>
         /// Levé à la sauvegarde quand les instructions de la ligne sont placées, avec la liste où elles sont.
@@ -84,6 +93,14 @@ namespace RepMetier
             _Valeurs[Colonne] = Valeur;
         }
 
+        /// <summary>
+        /// La ligne de MagicNumber Magic (une table simple : elle-même), null si aucune.
+        /// </summary>
+        public virtual TClassTable this[MagicNumber Magic]
+        {
+            get { return MagicNumber.Magic == Magic.Magic ? this : null; }
+        }
+
         public virtual int Count
         {
             get { return 1; }
@@ -116,11 +133,11 @@ namespace RepMetier
         }
 
         /// <summary>
-        /// Les lignes marquées supprimées.
+        /// Vrai si la ligne est marquée supprimée.
         /// </summary>
-        public virtual List<TClassTable> A_Supprimer
+        public bool A_Supprimer
         {
-            get { return _Supprimee ? new List<TClassTable> { this } : new List<TClassTable>(); }
+            get { return _Supprimee; }
         }
 
         /// <summary>
@@ -136,9 +153,9 @@ namespace RepMetier
             _Supprimee = false;
         }
 
-        public List<string> GetModifiedFields()
+        public HashSet<string> GetModifiedFields()
         {
-            return new List<string>(_Modifiees);
+            return new HashSet<string>(_Modifiees, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

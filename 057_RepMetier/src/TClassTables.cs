@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using RepGestionBase.Replication;
 
 namespace RepMetier
 {
@@ -29,9 +30,9 @@ namespace RepMetier
             get { return _Lignes.FindAll(l => !l._Supprimee); }
         }
 
-        public override List<TClassTable> A_Supprimer
+        public override TClassTable this[MagicNumber Magic]
         {
-            get { return _Lignes.FindAll(l => l._Supprimee); }
+            get { return _Lignes.Find(l => l.MagicNumber.Magic == Magic.Magic); }
         }
 
         /// <summary>
