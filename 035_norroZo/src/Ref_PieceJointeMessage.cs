@@ -1,7 +1,5 @@
-using MetaData;
 using RepMetier;
 using RepCommon;
-using Systeme;
 
 namespace norroZo
 {
