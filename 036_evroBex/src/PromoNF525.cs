@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 
 namespace evroBex
 {

@@ -57,6 +57,30 @@ namespace RepMetier
             return new List<int>();
         }
 
+        /// <summary>
+        /// Texte d'un code d'erreur de ListCheckData (les objets donnent le leur, sinon le code seul).
+        /// </summary>
+        public virtual string DescriptionError(int Error)
+        {
+            return LoadResources.LoadPack.StringFormat("Erreur de saisie {0}", Error);
+        }
+
+        /// <summary>
+        /// Fait de l'objet chargé une copie à créer : chaque ligne (sauf les tables liées en lecture seule) perd sa clé et
+        /// toutes ses valeurs seront écrites à la sauvegarde, sous un nouveau numéro magique.
+        /// </summary>
+        public virtual void CloneNew()
+        {
+            foreach (TClassTable T in _Tables())
+            {
+                if (T.Ref.TypeRW == TypeRW.Read) continue;
+                T._Valeurs.Remove(T.Comportement.NomNo_Interne);
+                T._Modifiees.Clear();
+                foreach (string Colonne in T._Valeurs.Keys) T._Modifiees.Add(Colonne);
+                T.MagicNumber = MagicNumber.CreateMagic();
+            }
+        }
+
         public bool IsCreation()
         {
             return _Tables().Exists(t => t.IsCreation);
@@ -215,16 +239,22 @@ namespace RepMetier
         #endregion
 
         #region Sauvegarde
+        /// <summary>
+        /// Réponse du réplicateur à la dernière sauvegarde.
+        /// </summary>
+        public NoReturns Retours = new NoReturns();
+
         public NoReturns Sauvegarde()
         {
-            return Sauvegarde(ContexteMetier);
+            Sauvegarde(ContexteMetier);
+            return Retours;
         }
 
         /// <summary>
         /// Envoie les changements au réplicateur et reprend les clés des lignes créées ; Reload : relit ensuite l'objet par
         /// les clés de ses racines.
         /// </summary>
-        public NoReturns Sauvegarde(ContexteMetier Contexte, bool Reload = true)
+        public virtual void Sauvegarde(ContexteMetier Contexte, bool Reload = true)
         {
             ContexteMetier = Contexte;
             List<int> Erreurs = ListCheckData(Contexte.UserParam);
@@ -238,7 +268,7 @@ namespace RepMetier
             Dictionary<TClassTable, Instruction> Ecrites = new Dictionary<TClassTable, Instruction>();
             foreach (TClassTable Racine in _Racines(Contexte)) _Ecrire(Racine, null, Liste, Conteneurs, Ecrites, Schema);
 
-            NoReturns Retours = new NoReturns();
+            Retours = new NoReturns();
             if (Liste.Count > 0)
             {
                 if (TransactionClient) Contexte.Transaction();
@@ -269,7 +299,6 @@ namespace RepMetier
                 if (Cles.Count == ClassTables.Length) Load(Contexte, Cles.ToArray());
             }
             if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierForLoadEventArgs(Contexte, Retours));
-            return Retours;
         }
 
         private void _Ecrire(TClassTable T, TClassTable Mere, List<Instruction> Liste, Dictionary<Instruction, List<Instruction>> Conteneurs,
@@ -318,9 +347,9 @@ namespace RepMetier
                 Fields Champs = new Fields();
                 foreach (KeyValuePair<string, object> V in T._Valeurs)
                     if ((Creation || T._Modifiees.Contains(V.Key)) && !string.Equals(V.Key, Cle, StringComparison.OrdinalIgnoreCase)
-                        && T.Comportement.Ecrite(V.Key) && Info.Champs.ReturnPos(V.Key) != -1)
+                        && (Creation ? T.Comportement.EcriteALaCreation(V.Key) : T.Comportement.Ecrite(V.Key)) && Info.Champs.ReturnPos(V.Key) != -1)
                         Champs.Add(new Field(V.Key, V.Value));
-                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs) { MagicNumber = T.MagicNumber };
+                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0 || T.AutoCalCuls.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs, T.AutoCalCuls.ToArray()) { MagicNumber = T.MagicNumber };
                 else if (!Creation && Champs.Count > 0) I = new InstructionUpdate(T.Ref.Table, Champs, T[Cle]);
             }
             if (I != null)

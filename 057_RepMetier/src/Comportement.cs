@@ -52,5 +52,14 @@ namespace RepMetier
         {
             return GetTypeRW(Colonne) == TypeRW.Write;
         }
+
+        /// <summary>
+        /// Vrai si la colonne est écrite à la création de la ligne (Write ou Insertion).
+        /// </summary>
+        public bool EcriteALaCreation(string Colonne)
+        {
+            TypeRW T = GetTypeRW(Colonne);
+            return T == TypeRW.Write || T == TypeRW.Insertion;
+        }
     }
 }

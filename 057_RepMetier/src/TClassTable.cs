@@ -11,7 +11,7 @@ namespace RepMetier
     /// sauvegarde. Sans clé (no_&lt;table&gt;), la ligne est à créer (IsCreation).
     /// Une table fille est liée à sa mère par la clé de l'une portée par l'autre.
     /// </summary>
-    public class TClassTable : IEnumerable<TClassTable>
+    public partial class TClassTable : IEnumerable<TClassTable>
     {
         public readonly TRefTable Ref;
         public readonly TClassTable Parent;

@@ -7,11 +7,14 @@ namespace RepMetier
     public enum TypeRW
     {
         NA = 0,
+        None = 0,
         Read = 1,
         RO = 1,
         Write = 3,
         ReadWrite = 3,
-        RW = 3
+        RW = 3,
+        /// <summary>Lue, et écrite seulement quand la ligne est créée (jamais mise à jour).</summary>
+        Insertion = 5
     }
 
     /// <summary>
@@ -21,6 +24,9 @@ namespace RepMetier
     public enum TypeInsWrite
     {
         Simple = 0,
-        Multiple = 1
+        Write = 0,
+        Multiple = 1,
+        /// <summary>Lignes insérées ou supprimées, jamais mises à jour : réécrites comme Multiple.</summary>
+        InsDel = 1
     }
 }

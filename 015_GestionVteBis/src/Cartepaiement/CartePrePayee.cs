@@ -9,7 +9,7 @@ using TemplateObjet;
 using System.Data;
 using torbeZo;
 using norteRo;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using evroBex;
 using LoadResources;
 using System.Windows.Forms;
