@@ -88,6 +88,12 @@ namespace AvForm
         /// <summary>
         /// Affiche la fenêtre pour son propriétaire : fille MDI si le propriétaire est un conteneur MDI.
         /// </summary>
+        public void ShowOwned(Form Proprietaire)
+        {
+            Owner = Proprietaire;
+            ShowOwned();
+        }
+
         public void ShowOwned()
         {
             if (Owner != null && Owner.IsMdiContainer)
