@@ -27,7 +27,8 @@ namespace torbeZo
         Fidelite = CarteFidelite,
         Point = CartePoint,
         Remise = CarteRemise,
-        RBCarte = CarteRemise
+        RBCarte = CarteRemise,
+        Remise_Percentage_TTC = CarteRemise
     }
 
     public enum Avantage
@@ -48,7 +49,11 @@ namespace torbeZo
         RBRemise = PourcentageTotal,
         RBRemiseFixe = PourcentageDebit,
         CadeauMontant = Montant,
-        CadeauxAccord = SelonArticle
+        CadeauxAccord = SelonArticle,
+        Remise_Percentage_TTC = PourcentageTotal,
+        Cadeau_Percentage = PourcentageDebit,
+        Cadeau_Montant = Montant,
+        Cadeau_Montant_Cadeau = SelonArticle
     }
 
     public enum Validite
@@ -96,7 +101,16 @@ namespace torbeZo
         Montant = MontantCumule,
         Express = MontantDebit,
         NombreArticle = ArticleCumule,
-        Quantite = ArticleDebit
+        Quantite = ArticleDebit,
+        [Description("Chaque année, à la date de la carte")]
+        Annuel = 7,
+        [Description("À la date anniversaire du client")]
+        Vente_Anniversaire = 8,
+        Article_TTC = Passage,
+        Article = ArticleCumule,
+        MonoMagasin = ArticleDebit,
+        Point = MontantCumule,
+        CumulPoint = MontantDebit
     }
 
     public enum TypeChAuto
