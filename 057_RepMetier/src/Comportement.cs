@@ -48,18 +48,13 @@ namespace RepMetier
             return (GetTypeRW(Colonne) & TypeRW.Read) != 0;
         }
 
-        public bool Ecrite(string Colonne)
-        {
-            return GetTypeRW(Colonne) == TypeRW.Write;
-        }
-
         /// <summary>
-        /// Vrai si la colonne est écrite à la création de la ligne (Write ou Insertion).
+        /// Vrai si la colonne s'écrit : toujours en Write, à la création de la ligne seulement en Insertion.
         /// </summary>
-        public bool EcriteALaCreation(string Colonne)
+        public bool Ecrite(string Colonne, bool Creation)
         {
             TypeRW T = GetTypeRW(Colonne);
-            return T == TypeRW.Write || T == TypeRW.Insertion;
+            return T == TypeRW.Write || (Creation && T == TypeRW.Insertion);
         }
     }
 }

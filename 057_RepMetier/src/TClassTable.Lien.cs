@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using RepGestionBase.Replication;
 
@@ -5,29 +6,35 @@ namespace RepMetier
 {
     public partial class TClassTable
     {
-        private readonly List<AutoCalCul> _AutoCalCuls = new List<AutoCalCul>();
-
         /// <summary>
-        /// Colonnes calculées en base à l'insertion de la ligne (numéro, code barres...).
+        /// Colonnes calculées en base à l'insertion de la ligne (AddAutoCalcul les ajoute).
         /// </summary>
         public List<AutoCalCul> AutoCalCuls
         {
-            get { return _AutoCalCuls; }
-        }
-
-        public void AddAutoCalcul(AutoCalCul AutoCalCul)
-        {
-            _AutoCalCuls.Add(AutoCalCul);
+            get { return _AutoCalculs; }
         }
 
         /// <summary>
         /// Remplace cette table fille par Cible (ligne d'un autre objet, gardée telle quelle) sous sa ligne mère, celle
-        /// du contexte de lecture si la table n'en a pas ; la mère prend la clé de Cible.
+        /// du contexte de lecture si la table n'en a pas ; la mère prend la clé de Cible dès qu'elle en a une.
         /// </summary>
         public void LienTClassTable(ContexteDeLecture ContexteDeLecture, TClassTable Cible)
         {
             TClassTable Mere = Parent ?? ContexteDeLecture.Ligne;
+            string Cle = Cible.Comportement.NomNo_Interne;
             Mere.SetTable(Ref.Table, Cible);
+            if (Cible[Cle] != null) Mere[Cle] = Cible[Cle];
+        }
+
+        /// <summary>
+        /// Lie la table à la première table racine de l'objet Metier ; helasverifierpk : l'objet doit être déjà écrit.
+        /// </summary>
+        public void LienTClassTable(ContexteDeLecture ContexteDeLecture, CMetier Metier, bool helasverifierpk = false)
+        {
+            TClassTable Cible = Metier.ClassTables[0];
+            if (helasverifierpk && !Cible.IsPrimaryKey)
+                throw new InvalidOperationException(string.Format("La ligne de {0} à lier n'est pas enregistrée", Cible.Ref.Table));
+            LienTClassTable(ContexteDeLecture, Cible);
         }
     }
 
