@@ -139,6 +139,52 @@ namespace RepCommon
         FactDiff1 = (76 << 19),
         Promotion = (77 << 19) | FlagRemise,
         AUTO = Promotion,
-        Online = (78 << 19)
+        Online = (78 << 19),
+
+        // Noms du modèle de vente NF525 (evroBex, Ventes). Le type est sous TYPE_REGLEMENT (0x07F80000, comme dans le
+        // SQL « flag & 133693440 ») ; les options reprennent les bits de même sens ci-dessus, sinon les bits 29 à 31.
+        TYPE_REGLEMENT = MasqueType,
+        MONNAIE = Espece,
+        BP_CR_BA_RC_IC_CHEQUE = Cheque,
+        BP_CB = Carte,
+        BP_CADEAUX = BonCadeau,
+        AVOIR = AvoirAAvoir,
+        CREDIT = EncaissementCredit,
+        COMPTANT = ACOMPTECLIENT,
+        BRUT = Arrhes,
+        BP_CARTE_BONUS = CarteFidelite,
+        BP_CARTE_PPAYER = CarteInterne,
+        BP_DETAXE = Detaxe,
+        BP_JCONSOC = TICKETRESTAURANT,
+        TROP_PERCU = SurPlus,
+        BP_REMISE_BON_AVOIR = BonRachatValide,
+        RENDU_MONNAIE = MonnaieRendue,
+        BP_CARTE_PPAYER_CREA = CarteInterne2,
+        CARTE_REMISE = RemiseCP,
+        REMISE_APRES_TOTAL = RemiseCommercialsurVente,
+        /// <summary>Bon émis par le règlement (montant sortant, positif)</summary>
+        OUT = BonSortie,
+        DATE_DIF = DemandeDateDif,
+        EditSpecReglementDate = DemandeDateDif,
+        DEVISE = DemandeMontantDevise,
+        BP_DEVISE = SaisieDevise,
+        BP_REMISE_MANUELLE = FlagRemise,
+        BP_REMISE_AUTO = RemiseRepartie,
+        EditSpecReglementFlottantTaux = DemandeTauxChange,
+        EditSpecReglementFlottantRemise = DemandeTauxRemise,
+        EditSpecReglementFlottantDetaxe = MettreEnDetaxe,
+        SaisieTexte = DemandeLibelle,
+        SaisieMontant = ModifierLeReglement,
+        /// <summary>Devise étrangère transférée : le montant est engagé dans la devise du règlement</summary>
+        EtranserTransfert = EtrangerEngager,
+        /// <summary>Rendu au client (cash-back)</summary>
+        CashBackMask = EtrangerRendu,
+        /// <summary>Montant du règlement pris en négatif</summary>
+        IN = (1 << 29),
+        SIGNE_MOINS = IN,
+        /// <summary>Un seul règlement de ce type par débit</summary>
+        UNIQUE = (1 << 30),
+        /// <summary>Remise manuelle annulable (effacement)</summary>
+        BP_BACK_SPACE = unchecked((int)0x80000000)
     }
 }
