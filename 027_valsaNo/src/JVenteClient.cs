@@ -4,30 +4,17 @@ using System.Data;
 using System.Data.Common;
 using System.Text;
 
-using Objets.BaseObjet;
-using Objets.Printing;
-using Objets.Import;
-using Objets.Vente;
-using Objets.Inventaire;
-using Objets.Magasin;
-using Objets.Stocks;
-using Objets.Achats;
-using Objets.General;
 
 using RepCommon;
 using TemplateObjet.ParamsControl;
-using norroZoCommande;
 
 using IOLicence;
 
-using Objets.Calcul;
 
 using TemplateObjet.API;
 
 using EnumsCommon;
 
-using StylesParams;
-using GenericTools;
 using LoadResources;
 
 namespace valsaNo

@@ -66,7 +66,7 @@ namespace valsaNo
 				// --------------------------------------------------------------
 				// On créé un fichier temporaire de sortie de l'exercice:
 				// --------------------------------------------------------------
-				string NomFichOut=((NetworkLayer.Comm.VNWDaemon)ctx.Daemon).GetNewTmpFilename() ;
+				string NomFichOut=ctx.Daemon.GetNewTmpFilename() ;
 				try
 				{
 					// L'objet capable d'écrire dans le fichier:

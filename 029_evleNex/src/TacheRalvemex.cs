@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using RepGestionBase;
 using TemplateObjet;
+using ParamsControl = TemplateObjet.ParamsControl;
 using NetworkLayer.Utilitaires;
 using IOLicence;
 using norroZo.Utilitaire;

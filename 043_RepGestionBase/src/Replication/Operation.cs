@@ -9,7 +9,7 @@ namespace RepGestionBase.Replication
     /// Un travail du réplicateur : un lot d'instructions, les magasins concernés et sa priorité.
     /// TraitementOperation l'applique en base en une transaction : tout ou rien.
     /// </summary>
-    public class Operation
+    public partial class Operation
     {
         public Instructions Instructions = new Instructions();
         public string[] No_Magasins = new string[0];
