@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using global::RepCommon;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using NetworkLayer.Utilitaires;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+using valsaNo;
+using Xunit;
+
+namespace Magasin.Tests.Cron
+{
+    public class ExportComptaTests
+    {
+        internal static string SchemaMagasin()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
+                dir = Path.GetDirectoryName(dir);
+            return File.ReadAllText(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
+        }
+
+        /// <summary>Un contexte de tâche sur une base de test remplie par Donnees.</summary>
+        internal static void AvecContexte(string Donnees, Action<ContexteReplicateur, BaseDeTest> Action)
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() + Donnees))
+            {
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                daemon.Config.TmpPath = Path.Combine(Path.GetTempPath(), "cron-" + Guid.NewGuid().ToString("N"));
+                var pt = new ProgressTraitment(null, "cron");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try { Action(new ContexteReplicateur(pt, new RepEnvironment(daemon, new ParamsValues(), "1"), conn), b); }
+                finally { daemon.SqlPool.Delock(conn); }
+            }
+        }
+
+        [Fact]
+        public void JournalDesFrais_FormatNormal_FichierDeposeEtBonMarqueComptabilise()
+        {
+            const string donnees =
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, quarantaine) VALUES (1, 7, 1, 0);" +
+                "INSERT INTO fournisseur (no_fournisseur) VALUES (3);" +
+                "INSERT INTO collection (no_collection, libelle, quarantaine) VALUES (1, 'Hiver', 0);" +
+                "INSERT INTO entmvt (no_entmvt, code_ent, compta, date_ent, maj, no_magasin, no_fournisseur, no_collection, frais, quarantaine) VALUES (9, 42, false, '2026-03-05', 2, 1, 3, 1, 12.5, 0);" +
+                "INSERT INTO entmvt (no_entmvt, code_ent, compta, date_ent, maj, no_magasin, no_fournisseur, no_collection, frais, quarantaine) VALUES (10, 43, true, '2026-03-05', 2, 1, 3, 1, 4, 0);" +
+                "INSERT INTO cpt_compte (compte, libelle, lien, no_fournisseur, no_magasin, quarantaine) VALUES ('401f', 'Fourn', 2, 3, 1, 0), ('6241', 'Transport', 6, null, 1, 0), ('MAG7', 'Mag', 0, null, 1, 0);";
+            string dossier = Path.Combine(Path.GetTempPath(), "compta-" + Guid.NewGuid().ToString("N"));
+            AvecContexte(donnees, (ctx, b) =>
+            {
+                var args = new CronArgsCompta { URL = new VNWURL { Path = dossier }, Format = FormatCompta.Normal, ListJournaux = new List<JournauxCompta> { JournauxCompta.frais }, ListeMagasin = new List<long> { 1 } };
+                var res = new TacheCompta().Execute(ctx, args.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+
+                string[] fichiers = Directory.GetFiles(dossier, "Compta-*.csv");
+                Assert.Single(fichiers);
+                string[] lignes = File.ReadAllLines(fichiers[0]);
+                // Le bon déjà comptabilisé (10) n'est pas relu : une écriture, fournisseur au crédit, frais au débit.
+                Assert.Equal(2, lignes.Length);
+                Assert.StartsWith("FRAIS;05/03/2026;5;;", lignes[0]);
+                Assert.Contains(";401F;0;12.50;7;Hiver;", lignes[0]);
+                Assert.Contains(";6241;12.50;0;7;Hiver;", lignes[1]);
+                Assert.EndsWith(";MAG7", lignes[1]);
+                Assert.Equal(true, b.Scalaire("SELECT compta FROM entmvt WHERE no_entmvt = 9"));
+            });
+            Directory.Delete(dossier, true);
+        }
+    }
+}
