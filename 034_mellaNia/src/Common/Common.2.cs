@@ -20,6 +20,10 @@ namespace mellaNia.Common {
         Espace = 4,
         [Description("Tube")]
         Tube = 5,
+        /// <summary>Autres noms des appelants : point-virgule (Point, AvCSV), virgule entre guillemets (QVirg).</summary>
+        Point = PointVirgule,
+        AvCSV = PointVirgule,
+        QVirg = Virgule,
     }
 
     /// <summary>
