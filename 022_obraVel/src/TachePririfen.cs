@@ -4,7 +4,6 @@ using System.Text;
 using IOLicence;
 using TemplateObjet;
 using TemplateObjet.API;
-using GestionBase.Temp;
 using norroZo.Utilitaire;
 using mellaNia;
 
