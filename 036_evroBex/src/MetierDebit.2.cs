@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using logger;
 using IOLicence;
-using SQLExpress;
 using RepCommon;
 using RepMetier;
 using RepGestionBase;

@@ -7,11 +7,11 @@ using cPa = Parametre.CurrentUser;
 using cFS = TemplateObjet.API.FormatString;
 using System.Globalization;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepMetier;
 using RepGestionBase;
 using RepGestionSQL;
 using IOLicence;
-using SQLExpress;
 using C = RepCommon.ComportementReglement;
 using logger;
 using TemplateObjet.ParamsControl;
@@ -21,8 +21,8 @@ using System.Reflection.Emit;
 using torbeZo;
 using norteRo;
 using norteRo.Metier.Vente;
-using norteRo.Metier.Articles;
-using RepMetier.Compilations;
+//TMPusing norteRo.Metier.Articles;
+//TMPusing RepMetier.Compilations;
 
 namespace evroBex
 {
