@@ -21,8 +21,6 @@ using System.Reflection.Emit;
 using torbeZo;
 using norteRo;
 using norteRo.Metier.Vente;
-//TMPusing norteRo.Metier.Articles;
-//TMPusing RepMetier.Compilations;
 
 namespace evroBex
 {
