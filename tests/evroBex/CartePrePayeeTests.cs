@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using global::evroBex;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using global::RepMetier;
+using global::torbeZo;
+using Magasin.Tests.RepGestionSQL;
+using TemplateObjet;
+using Xunit;
+
+namespace Magasin.Tests.evroBex
+{
+    public class CartePrePayeeTests
+    {
+        private static string SchemaMagasin()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
+                dir = Path.GetDirectoryName(dir);
+            return File.ReadAllText(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
+        }
+
+        private static void AvecContexte(BaseDeTest b, Action<ContexteMetier> Action)
+        {
+            var pool = new SqlConnectionsPool(b.ConnectionString);
+            var env = new RepEnvironment(new ReplicationDaemon(pool), null, "1");
+            var pt = new ProgressTraitment(null, "test");
+            var conn = pool.GetConnection(pt);
+            try { Action(new ContexteReplicateur(pt, env, conn)); }
+            finally { pool.Delock(conn); }
+        }
+
+        [Fact]
+        public void ParametreEtCarte_EnregistresPuisRelus()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() + "INSERT INTO magasin (no_magasin, no_monnaies) VALUES (1, 1), (2, 1);"))
+                AvecContexte(b, ctx =>
+                {
+                    MetierCPParam p = MetierCPParam.CreateFromCPParam(ctx);
+                    p.SetCPParamLibelle("Carte 50");
+                    p.SetCPParamNoCritMod(7);
+                    p.OptionCP.TypeValidite = Validite.Vente;
+                    p.OptionCP.NombreDeJour = 30;
+                    p.OptionCP.FormatCode = "27<id>______<key>";
+                    p.OptionCP.ValeurMax = true;
+                    p.OptionCP.MaxValue = 100;
+                    p.SetMagasin(new List<long> { 1 });
+                    p.Sauvegarde(ctx);
+
+                    MetierCPParam relu = MetierCPParam.LoadFromCPParam(ctx, p.GetCPParamNoCPParam());
+                    Assert.True(relu.IsMagasin(1));
+                    Assert.False(relu.IsMagasin(2));
+                    Assert.Equal(30, relu.OptionCP.NombreDeJour);
+
+                    var carte = new MetierCPCarte();
+                    carte.SetMetierCPParam(relu);
+                    carte.SetCPCarteDateEmit(new DateTime(2026, 3, 10));
+                    // Plafonnée à la valeur maximale des paramètres.
+                    carte.SetCPCarteValeur(150);
+                    carte.Sauvegarde(ctx);
+
+                    MetierCPCarte lue = MetierCPCarte.LoadFromCPCarte(ctx, (long)carte.GetCPCarteNoCPCarte());
+                    Assert.Equal(100m, lue.GetCPCarteValeur());
+                    Assert.Equal(new DateTime(2026, 4, 9), lue.GetCPCarteDateValidite());
+                    Assert.Equal(p.GetCPParamNoCPParam(), lue.GetCPCarteNoCPParam());
+                    Assert.StartsWith("27", lue.GetCodeCode());
+                    Assert.True(lue.IsMagasin(1));
+                });
+        }
+    }
+}
