@@ -42,6 +42,8 @@ namespace RepMetier
         public event EventHandler<MetierEventArgs> EvMiseAjourVariable;
         public event EventHandler<ContexteMetierEventArgs> EvAvantSauvegarde;
         public event EventHandler<ContexteMetierEventArgs> EvApresSauvegarde;
+        public event EventHandler<ContexteMetierNoReturnsEnTransactionEventArgs> EvAvantSauvegardeBlock;
+        public event EventHandler<ContexteMetierNoReturnsEnTransactionEventArgs> EvApresSauvegardeAvantCommit;
 
         /// <summary>
         /// Événement de sauvegarde : le contexte, et après l'envoi les clés reçues.
@@ -51,6 +53,21 @@ namespace RepMetier
             public ContexteMetierEventArgs(ContexteMetier ContexteMetier, NoReturns NoReturns = null)
                 : base(ContexteMetier, NoReturns)
             {
+            }
+        }
+
+        /// <summary>
+        /// Événement d'une écriture dans la transaction : les clés reçues (les handlers y ajoutent celles de leurs envois)
+        /// et les réglages de l'envoi (ContexteDeSauvegarde).
+        /// </summary>
+        public class ContexteMetierNoReturnsEnTransactionEventArgs : ContexteMetierEventArgs
+        {
+            public readonly ContexteDeSauvegarde ContexteDeSauvegarde;
+
+            public ContexteMetierNoReturnsEnTransactionEventArgs(ContexteMetier ContexteMetier, NoReturns NoReturns, ContexteDeSauvegarde ContexteDeSauvegarde)
+                : base(ContexteMetier, NoReturns)
+            {
+                this.ContexteDeSauvegarde = ContexteDeSauvegarde;
             }
         }
 
@@ -182,7 +199,7 @@ namespace RepMetier
             InfoTables Schema = Contexte.Pool.BaseSchema;
             Contexte.SQLReader(delegate(SQLDirectReader Reader)
             {
-                foreach (TClassTable Racine in ClassTables) _Charger(Reader, Racine, Schema);
+                foreach (TClassTable Racine in ClassTables) _Charger(Reader, Racine, Schema, _Wheres, true);
             });
             if (EvApresLoad != null) EvApresLoad(this, new ContexteMetierForLoadEventArgs(Contexte));
         }
@@ -204,7 +221,23 @@ namespace RepMetier
                 && _Info(Schema, Mere.Ref.Table).Champs.ReturnPos(Fille.Comportement.NomNo_Interne) != -1;
         }
 
-        private void _Charger(SQLDirectReader Reader, TClassTable T, InfoTables Schema)
+        /// <summary>
+        /// Lit la table T seule (et ses filles) avec la condition donnée pour elle, sans passer par le lien à sa mère ;
+        /// une ligne trouvée que la mère désigne par sa clé lui donne cette clé.
+        /// </summary>
+        internal static void Lire(ContexteMetier Contexte, TClassTable T, ChampWhere[] Wheres)
+        {
+            InfoTables Schema = Contexte.Pool.BaseSchema;
+            Contexte.SQLReader(delegate(SQLDirectReader Reader)
+            {
+                _Charger(Reader, T, Schema, Wheres ?? new ChampWhere[0], false);
+            });
+            TClassTable Mere = T.Parent;
+            if (Mere != null && !(T is TClassTables) && T.IsPrimaryKey && _MerePorteCle(Schema, T, Mere))
+                Mere[T.Comportement.NomNo_Interne] = T[T.Comportement.NomNo_Interne];
+        }
+
+        private static void _Charger(SQLDirectReader Reader, TClassTable T, InfoTables Schema, ChampWhere[] Wheres, bool ParLien)
         {
             Reader.CancelCheck();
             InfoTable Info = _Info(Schema, T.Ref.Table);
@@ -214,7 +247,7 @@ namespace RepMetier
             try
             {
                 TClassTable Mere = T.Parent;
-                if (Mere != null)
+                if (Mere != null && ParLien)
                 {
                     string Lien = _MerePorteCle(Schema, T, Mere) ? T.Comportement.NomNo_Interne : Mere.Comportement.NomNo_Interne;
                     if (Lien == Mere.Comportement.NomNo_Interne && Info.Champs.ReturnPos(Lien) == -1)
@@ -227,7 +260,7 @@ namespace RepMetier
                     Command.Parameters.Add(P);
                     Where.Add(string.Format("{0}.{1} = @lien", Alias, Lien));
                 }
-                ChampWhere Cw = Array.Find(_Wheres, w => string.Equals(w.Table, Alias, StringComparison.OrdinalIgnoreCase) || string.Equals(w.Table, T.Ref.Table, StringComparison.OrdinalIgnoreCase));
+                ChampWhere Cw = Array.Find(Wheres, w => string.Equals(w.Table, Alias, StringComparison.OrdinalIgnoreCase) || string.Equals(w.Table, T.Ref.Table, StringComparison.OrdinalIgnoreCase));
                 if (Cw != null && !string.IsNullOrEmpty(Cw.Where)) Where.Add("(" + Cw.Where + ")");
                 Command.CommandText = string.Format("SELECT {0}.* FROM {1} AS {0}{2}{3}{4}", Alias, T.Ref.Table, Cw != null && !string.IsNullOrEmpty(Cw.Jointure) ? " " + Cw.Jointure : "",
                     Where.Count > 0 ? " WHERE " + string.Join(" AND ", Where) : "", Cw != null && !string.IsNullOrEmpty(Cw.OrderBy) ? " ORDER BY " + Cw.OrderBy : "");
@@ -247,13 +280,13 @@ namespace RepMetier
                     {
                         TClassTable L = Tables.NouvelleLigne();
                         L.Remplir(Ligne);
-                        foreach (TClassTable F in L.Filles) _Charger(Reader, F, Schema);
+                        foreach (TClassTable F in L.Filles) _Charger(Reader, F, Schema, Wheres, true);
                     }
                 }
                 else if (Lignes.Count > 0)
                 {
                     T.Remplir(Lignes[0]);
-                    foreach (TClassTable F in T.Filles) _Charger(Reader, F, Schema);
+                    foreach (TClassTable F in T.Filles) _Charger(Reader, F, Schema, Wheres, true);
                 }
             }
             finally
@@ -286,27 +319,38 @@ namespace RepMetier
             if (Erreurs.Count > 0) throw new InvalidOperationException(string.Join(Environment.NewLine, Erreurs.ConvertAll(DescriptionError)));
             OnAvantSauvegarde(Contexte);
 
-            Dictionary<TClassTable, Instruction> Ecrites;
-            Instructions Liste = _Instructions(Contexte, out Ecrites);
-
-            NoReturns Retours = new NoReturns();
-            if (Liste.Count > 0)
+            NoReturns Retours;
+            if (TransactionClient) Contexte.Transaction();
+            try
             {
-                if (TransactionClient) Contexte.Transaction();
-                try
-                {
-                    Retours = _Envoyer(Contexte, Liste, null, RepPriorities, JobTypes, false);
-                    if (TransactionClient) Contexte.Commit();
-                }
-                catch
-                {
-                    if (TransactionClient) Contexte.RollBack();
-                    throw;
-                }
+                Retours = _SauverBloc(Contexte);
+                if (TransactionClient) Contexte.Commit();
             }
-            _Reprendre(Ecrites, Retours);
+            catch
+            {
+                if (TransactionClient) Contexte.RollBack();
+                throw;
+            }
             if (Reload) _Relire(Contexte);
             if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierEventArgs(Contexte, Retours));
+        }
+
+        /// <summary>
+        /// Écrit les changements de l'objet (dans la transaction en cours s'il y en a une) : EvAvantSauvegardeBlock peut
+        /// choisir les magasins destinataires ou écrire d'autres choses avant, EvApresSauvegardeAvantCommit après ; les
+        /// lignes créées prennent leur clé.
+        /// </summary>
+        private NoReturns _SauverBloc(ContexteMetier Contexte)
+        {
+            NoReturns Retours = new NoReturns();
+            ContexteMetierNoReturnsEnTransactionEventArgs E = new ContexteMetierNoReturnsEnTransactionEventArgs(Contexte, Retours, new ContexteDeSauvegarde());
+            if (EvAvantSauvegardeBlock != null) EvAvantSauvegardeBlock(this, E);
+            Dictionary<TClassTable, Instruction> Ecrites;
+            Instructions Liste = _Instructions(Contexte, out Ecrites);
+            if (Liste.Count > 0) Retours.Add(_Envoyer(Contexte, Liste, E.ContexteDeSauvegarde.No_Magasins, RepPriorities, JobTypes, false));
+            if (EvApresSauvegardeAvantCommit != null) EvApresSauvegardeAvantCommit(this, E);
+            _Reprendre(Ecrites, Retours);
+            return Retours;
         }
 
         /// <summary>
@@ -512,11 +556,7 @@ namespace RepMetier
         /// </summary>
         public NoReturns BlockSauvegarde()
         {
-            Dictionary<TClassTable, Instruction> Ecrites;
-            Instructions Liste = _Instructions(ContexteMetier, out Ecrites);
-            NoReturns Retours = Liste.Count > 0 ? _Envoyer(ContexteMetier, Liste, null, RepPriorities, JobTypes, false) : new NoReturns();
-            _Reprendre(Ecrites, Retours);
-            return Retours;
+            return _SauverBloc(ContexteMetier);
         }
 
         /// <summary>

@@ -34,8 +34,8 @@ namespace RepMetier
         /// </summary>
         public void SetAction(string No, bool Action)
         {
-            foreach (TClassTable Ligne in ClassTables[0])
-                if (System.Convert.ToString(Ligne[Ligne.Comportement.NomNo_Interne]) == No) Ligne["action"] = Action;
+            TClassTable Ligne = ClassTables[0].GetNo(No);
+            if (Ligne != null) Ligne["action"] = Action;
         }
 
         public override List<int> ListCheckData(IParamsValues IParamsValues)

@@ -159,6 +159,24 @@ namespace RepMetier
         }
 
         /// <summary>
+        /// Lit cette table (et ses filles) de la base avec la condition donnée pour elle.
+        /// </summary>
+        public void Read(RepGestionBase.ContexteMetier Contexte, params ChampWhere[] Wheres)
+        {
+            CMetier.Lire(Contexte, this, Wheres);
+        }
+
+        /// <summary>
+        /// La ligne de clé No (une table simple : elle-même si c'est sa clé), null si aucune.
+        /// </summary>
+        public TClassTable GetNo(string No)
+        {
+            foreach (TClassTable Ligne in this)
+                if (Convert.ToString(Ligne[Ligne.Comportement.NomNo_Interne]) == No) return Ligne;
+            return null;
+        }
+
+        /// <summary>
         /// La table fille simple nommée (nom ou alias), ou null.
         /// </summary>
         public TClassTable GetTable(string Table)
