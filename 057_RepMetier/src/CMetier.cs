@@ -348,8 +348,8 @@ namespace RepMetier
             Dictionary<TClassTable, Instruction> Ecrites;
             Instructions Liste = _Instructions(Contexte, out Ecrites);
             if (Liste.Count > 0) Retours.Add(_Envoyer(Contexte, Liste, E.ContexteDeSauvegarde.No_Magasins, RepPriorities, JobTypes, false));
-            if (EvApresSauvegardeAvantCommit != null) EvApresSauvegardeAvantCommit(this, E);
             _Reprendre(Ecrites, Retours);
+            if (EvApresSauvegardeAvantCommit != null) EvApresSauvegardeAvantCommit(this, E);
             return Retours;
         }
 

@@ -28,6 +28,46 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void MAJInvBar_AppliqueLeFichierScanneALInventaire()
+        {
+            // Magasin 1, inventaire 1 (modèle 10 inventorié), fichier 5 : un code de l'article 100 (3 scannés, 1 déjà
+            // appliqué), un code de taille sans article au magasin (4 scannés), un code inconnu.
+            string Donnees =
+                "INSERT INTO magasin (no_magasin, code_magasin) VALUES (1, 7);" +
+                "INSERT INTO invent (no_invent, libelle, newformat) VALUES (1, 'inv', true);" +
+                "INSERT INTO invmagasin (no_invmagasin, no_invent, no_magasin) VALUES (11, 1, 1);" +
+                "INSERT INTO invnewcritmod (no_critmod, no_invent) VALUES (10, 1);" +
+                "INSERT INTO code (no_code, code, type) VALUES (30, '3012345678901', 0), (31, '3012345678918', 0);" +
+                "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (30, 10, 20), (31, 10, 21);" +
+                "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin) VALUES (100, 10, 20, 1);" +
+                "INSERT INTO invnewarticle (no_article, no_invmagasin, qsi) VALUES (100, 11, 1);" +
+                "INSERT INTO entinvbar (no_entinvbar, libelle, no_invent, no_magasin) VALUES (5, 'scan', 1, 1);" +
+                "INSERT INTO invcode (no_entinvbar, code, qte_d, qte_m, quarantaine, maj) VALUES " +
+                "(5, '3012345678901', 3, 1, 0, 0), (5, '3012345678918', 4, 0, 0, 0), (5, '999', 2, 0, 0, 0);";
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var maj = new global::RepGestionBase.Utilitaire.MAJInvBar();
+                    maj.InitTraitment(pt, new RepEnvironment(new ReplicationDaemon(pool), null, "1"), conn, System.Globalization.CultureInfo.InvariantCulture, "5 off");
+                    maj.Execute();
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+                Assert.Equal("20:3,21:4|3,4", b.Scalaire(
+                    "SELECT string_agg(a.no_libtaille || ':' || ia.qsi, ',' ORDER BY a.no_libtaille) || '|' || " +
+                    "(SELECT string_agg(qte_m::text, ',' ORDER BY no_invcode) FROM invcode WHERE code <> '999') " +
+                    "FROM invnewarticle ia JOIN article a USING (no_article) WHERE ia.no_invmagasin = 11 AND a.no_magasin = 1 AND a.pa IS NULL"));
+                Assert.Contains("999", (string)b.Scalaire("SELECT string_agg(message, ' ') FROM lignelogapplicatif"));
+            }
+        }
+
+        [Fact]
         public void MasseDelete_EffaceLInventaireEtSesLignesSeulement()
         {
             // Inventaires 1 (à effacer) et 2 (gardé), chacun avec un magasin, une ligne article, un modèle et une ancienne ligne.

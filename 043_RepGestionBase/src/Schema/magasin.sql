@@ -52,7 +52,7 @@ CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY
 CREATE TABLE IF NOT EXISTS groupe_taxe (no_groupe_taxe bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS historique (no_historique bigserial PRIMARY KEY, date timestamp);
 CREATE TABLE IF NOT EXISTS invarticle (no_invarticle bigserial PRIMARY KEY, newformat boolean, pamp numeric, percentprepa integer, state integer, no_invent bigint, no_article bigint, qsr integer, qsb integer, qsi integer, decote numeric);
-CREATE TABLE IF NOT EXISTS invcode (no_invcode bigserial PRIMARY KEY, code text, qte_d integer, qte_m integer, quarantaine integer, no_entinvbar bigint);
+CREATE TABLE IF NOT EXISTS invcode (no_invcode bigserial PRIMARY KEY, code text, qte_d integer, qte_m integer, quarantaine integer, no_entinvbar bigint, maj integer);
 CREATE TABLE IF NOT EXISTS invcritmod (no_invcritmod bigserial PRIMARY KEY, no_invent bigint, no_critmod bigint);
 CREATE TABLE IF NOT EXISTS invent (no_invent bigserial PRIMARY KEY, date timestamp, filtre text, libelle text, newformat boolean, no_entmvt bigint, no_monnaies bigint, priv boolean, state integer, stat integer);
 CREATE TABLE IF NOT EXISTS invmagasin (no_invmagasin bigserial PRIMARY KEY, no_invent bigint, no_magasin bigint, percentprepa integer, date_derniere_prepa timestamp);
