@@ -23,5 +23,15 @@ namespace RepCommon
                 v *= Taille < 1 ? 1 : Taille;
             return (int)Math.Round(v, MidpointRounding.AwayFromZero);
         }
+
+        /// <summary>
+        /// Quantité vendue telle qu'affichée : au système métrique, les sous-unités ramenées à l'unité (Qte / Taille,
+        /// « 1,5 » pour 15 et une taille de 10), sinon le nombre de pièces.
+        /// </summary>
+        public static string AfficheQte(SystemeMetrique Systeme, int Qte, int Taille)
+        {
+            if (Systeme != SystemeMetrique.SM || Taille <= 1) return Qte.ToString(CultureInfo.CurrentCulture);
+            return ((decimal)Qte / Taille).ToString("0.###", CultureInfo.CurrentCulture);
+        }
     }
 }

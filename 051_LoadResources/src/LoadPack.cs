@@ -104,6 +104,14 @@ namespace LoadResources
             return StringLangFormat(CurrentCulture, Format, Args);
         }
 
+        /// <summary>
+        /// Texte traduit, mis en forme selon Provider (séparateurs, symbole monétaire...).
+        /// </summary>
+        public static string StringFormat(IFormatProvider Provider, string Format, params object[] Args)
+        {
+            return string.Format(Provider, Translate(Format), Args);
+        }
+
         public static string StringLangFormat(CultureInfo Culture, string Format, params object[] Args)
         {
             Culture = Culture ?? CurrentCulture;

@@ -50,6 +50,11 @@ namespace TemplateObjet.API
             return string.Join(" ", Textes.Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()));
         }
 
+        public static string SansChaineVide(System.Collections.Generic.IEnumerable<string> Textes)
+        {
+            return SansChaineVide(Textes.ToArray());
+        }
+
         /// <summary>
         /// Ajoute Texte (sans ses blancs) à Sb, précédé d'un espace si Sb n'est pas vide ni en fin de
         /// ligne. Un texte vide laisse Sb tel quel (null reste null).
