@@ -61,6 +61,7 @@ namespace TemplateObjet.ParamsControl
         public string EvtClient2 { get { return Get(LoadResources.LoadPack.Translate("Evènement 2")); } }
 
         public ParamCodeBarres ParamCodeBarres { get { return new ParamCodeBarres(Values); } }
+        public ParamsOptionVente OptionVente { get { return new ParamsOptionVente(Values); } }
     }
 
     /// <summary>Réglages de lecture des codes barres (paramètres du poste).</summary>
