@@ -12,17 +12,20 @@ using Xunit;
 
 namespace Magasin.Tests.evroBex
 {
-    public class CartePrePayeeTests
+    internal static class TestsSchema
     {
-        private static string SchemaMagasin()
+        internal static string Magasin()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
                 dir = Path.GetDirectoryName(dir);
             return File.ReadAllText(Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
         }
+    }
 
-        private static void AvecContexte(BaseDeTest b, Action<ContexteMetier> Action)
+    public class CartePrePayeeTests
+    {
+        internal static void AvecContexte(BaseDeTest b, Action<ContexteMetier> Action)
         {
             var pool = new SqlConnectionsPool(b.ConnectionString);
             var env = new RepEnvironment(new ReplicationDaemon(pool), null, "1");
@@ -35,7 +38,7 @@ namespace Magasin.Tests.evroBex
         [Fact]
         public void ParametreEtCarte_EnregistresPuisRelus()
         {
-            using (var b = new BaseDeTest(SchemaMagasin() + "INSERT INTO magasin (no_magasin, no_monnaies) VALUES (1, 1), (2, 1);"))
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + "INSERT INTO magasin (no_magasin, no_monnaies) VALUES (1, 1), (2, 1);"))
                 AvecContexte(b, ctx =>
                 {
                     MetierCPParam p = MetierCPParam.CreateFromCPParam(ctx);
