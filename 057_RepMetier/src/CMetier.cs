@@ -343,7 +343,7 @@ namespace RepMetier
         private NoReturns _SauverBloc(ContexteMetier Contexte)
         {
             NoReturns Retours = new NoReturns();
-            ContexteMetierNoReturnsEnTransactionEventArgs E = new ContexteMetierNoReturnsEnTransactionEventArgs(Contexte, Retours, new ContexteDeSauvegarde());
+            ContexteMetierNoReturnsEnTransactionEventArgs E = new ContexteMetierNoReturnsEnTransactionEventArgs(Contexte, Retours, new ContexteDeSauvegarde(Contexte));
             if (EvAvantSauvegardeBlock != null) EvAvantSauvegardeBlock(this, E);
             Dictionary<TClassTable, Instruction> Ecrites;
             Instructions Liste = _Instructions(Contexte, out Ecrites);
@@ -363,6 +363,16 @@ namespace RepMetier
                 if (!(R is TClassTables) && R.IsPrimaryKey)
                     Cles.Add(new ChampWhere(R.Comportement.Alias, string.Format("{0}.{1} = {2}", R.Comportement.Alias, R.Comportement.NomNo_Interne, Convert.ToInt64(R[R.Comportement.NomNo_Interne]))));
             if (Cles.Count == ClassTables.Length) Load(Contexte, Cles.ToArray());
+        }
+
+        /// <summary>
+        /// Instructions qui écrivent les changements de la table T (et de ses filles), hors de toute sauvegarde de son objet.
+        /// </summary>
+        internal static Instructions Instructions(TClassTable T, ContexteMetier Contexte)
+        {
+            Instructions Liste = new Instructions();
+            _Ecrire(T, null, Liste, new Dictionary<Instruction, List<Instruction>>(), new Dictionary<TClassTable, Instruction>(), Contexte.Pool.BaseSchema);
+            return Liste;
         }
 
         /// <summary>
@@ -400,20 +410,12 @@ namespace RepMetier
         {
             if (Taille < 0) Taille = TailleBlockInstructions;
             NoReturns Retours = new NoReturns();
-            Instructions Lot = new Instructions();
-            for (int i = 0; i < Liste.Count; i++)
-            {
-                Lot.Add(Liste[i]);
-                if (i == Liste.Count - 1 || (Taille > 0 && Lot.Count >= Taille && Liste[i].Liens.Count == 0))
-                {
-                    Retours.Add(Contexte.SendToReplicateur(Lot, Priorite, Type, No_Magasins, Differee));
-                    Lot = new Instructions();
-                }
-            }
+            foreach (BlockInstructions.InformationBlock Bloc in new BlockInstructions(Liste, Taille))
+                Retours.Add(Contexte.SendToReplicateur(Bloc.GetInstuctions(), Priorite, Type, No_Magasins, Differee));
             return Retours;
         }
 
-        private void _Ecrire(TClassTable T, TClassTable Mere, List<Instruction> Liste, Dictionary<Instruction, List<Instruction>> Conteneurs,
+        private static void _Ecrire(TClassTable T, TClassTable Mere, List<Instruction> Liste, Dictionary<Instruction, List<Instruction>> Conteneurs,
             Dictionary<TClassTable, Instruction> Ecrites, InfoTables Schema)
         {
             if (!(T is TClassTables)) { _EcrireLigne(T, Mere, false, Liste, Conteneurs, Ecrites, Schema); return; }
@@ -440,7 +442,7 @@ namespace RepMetier
             Conteneurs[I] = Dans;
         }
 
-        private void _EcrireLigne(TClassTable T, TClassTable Mere, bool Reinserer, List<Instruction> Liste, Dictionary<Instruction, List<Instruction>> Conteneurs,
+        private static void _EcrireLigne(TClassTable T, TClassTable Mere, bool Reinserer, List<Instruction> Liste, Dictionary<Instruction, List<Instruction>> Conteneurs,
             Dictionary<TClassTable, Instruction> Ecrites, InfoTables Schema)
         {
             InfoTable Info = _Info(Schema, T.Ref.Table);
@@ -460,8 +462,10 @@ namespace RepMetier
                 foreach (KeyValuePair<string, object> V in T._Valeurs)
                     if ((Creation || T._Modifiees.Contains(V.Key)) && !string.Equals(V.Key, Cle, StringComparison.OrdinalIgnoreCase)
                         && T.Comportement.Ecrite(V.Key, Creation) && Info.Champs.ReturnPos(V.Key) != -1)
-                        Champs.Add(new Field(V.Key, V.Value));
-                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0)) I = new InstructionInsert(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber };
+                        Champs.Add(T._Pointeurs.ContainsKey(V.Key) ? T._Pointeurs[V.Key]() : new Field(V.Key, V.Value));
+                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0))
+                    I = T.Ref.TypeInsWrite == TypeInsWrite.MAJ ? new InstInsToUpdate(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber }
+                        : new InstructionInsert(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber };
                 else if (!Creation && Champs.Count > 0) I = new InstructionUpdate(T.Ref.Table, Champs, T[Cle]);
             }
             if (I != null)

@@ -23,6 +23,7 @@ namespace RepMetier
         internal readonly HashSet<string> _Modifiees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal bool _Supprimee;
         internal readonly List<AutoCalCul> _AutoCalculs = new List<AutoCalCul>();
+        internal readonly Dictionary<string, Func<Field>> _Pointeurs = new Dictionary<string, Func<Field>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Colonne calculée en base quand la ligne est insérée (compteur AutoCode...).
@@ -44,6 +45,14 @@ namespace RepMetier
 
         public TClassTable(TClassTable Parent, TRefTable Ref, ContexteCMetier ContexteCMetier = null)
             : this(Parent, Ref, ContexteCMetier, true)
+        {
+        }
+
+        /// <summary>
+        /// Ligne seule (sans mère) d'un objet : écrite par Write.
+        /// </summary>
+        public TClassTable(TRefTable Ref, ContexteCMetier ContexteCMetier)
+            : this(null, Ref, ContexteCMetier, true)
         {
         }
 
@@ -208,6 +217,61 @@ namespace RepMetier
         private static bool _Nommee(TClassTable T, string Table)
         {
             return string.Equals(T.Ref.Table, Table, StringComparison.OrdinalIgnoreCase) || string.Equals(T.Comportement.Alias, Table, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// La colonne vaudra le champ donné à l'écriture (la clé d'une ligne encore à insérer, par son MagicNumber).
+        /// </summary>
+        public void SetChampDonnee(string Colonne, Field Champ)
+        {
+            MagicField M = Champ as MagicField;
+            _Pointer(Colonne, Champ.Value, () => new MagicField(Colonne, Convert.ToString(Champ.Value), M == null ? null : M.GetMagicNumber()));
+        }
+
+        /// <summary>
+        /// Champ qui donne la valeur de la colonne à l'écriture : celui qu'elle reprend (SetChampDonnee, SetPointeurMemoire),
+        /// sinon sa valeur ou, pour la clé, celle que recevra la ligne.
+        /// </summary>
+        public Field GetChampDonnee(string Colonne)
+        {
+            Func<Field> Pointeur;
+            return _Pointeurs.TryGetValue(Colonne, out Pointeur) ? Pointeur() : GetMagicField(Colonne);
+        }
+
+        /// <summary>
+        /// La colonne vaudra, à l'écriture, la colonne ColonneSource de la ligne Source (sa clé une fois insérée).
+        /// </summary>
+        public void SetPointeurMemoire(TClassTable Source, string Colonne, string ColonneSource)
+        {
+            _Pointer(Colonne, Source[ColonneSource], () =>
+            {
+                MagicField M = Source.GetMagicField(ColonneSource);
+                return new MagicField(Colonne, M.Value, M.GetMagicNumber());
+            });
+        }
+
+        private void _Pointer(string Colonne, object Valeur, Func<Field> Pointeur)
+        {
+            _Pointeurs[Colonne] = Pointeur;
+            _Valeurs[Colonne] = Valeur;
+            _Modifiees.Add(Colonne);
+        }
+
+        /// <summary>
+        /// Instructions qui écrivent la ligne (et ses filles), en un bloc ou par blocs de TailleBlockInstructions de son
+        /// objet ; l'appelant les envoie.
+        /// </summary>
+        public BlockInstructions Write(ContexteDeSauvegarde ContexteDeSauvegarde)
+        {
+            int Taille = ContexteCMetier != null && ContexteCMetier.Metier != null ? ContexteCMetier.Metier.TailleBlockInstructions : 0;
+            return new BlockInstructions(CMetier.Instructions(this, ContexteDeSauvegarde.ContexteMetier), Taille);
+        }
+
+        /// <summary>
+        /// Range les lignes (une table simple n'a que la sienne).
+        /// </summary>
+        public virtual void Sort(IComparer<TClassTable> Comparer)
+        {
         }
 
         /// <summary>

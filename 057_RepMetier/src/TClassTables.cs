@@ -30,6 +30,11 @@ namespace RepMetier
             get { return _Lignes.FindAll(l => !l._Supprimee); }
         }
 
+        public override void Sort(IComparer<TClassTable> Comparer)
+        {
+            _Lignes.Sort(Comparer);
+        }
+
         public override TClassTable this[MagicNumber Magic]
         {
             get { return _Lignes.Find(l => l.MagicNumber.Magic == Magic.Magic); }

@@ -22,13 +22,15 @@ namespace RepMetier
 
     /// <summary>
     /// Écriture des lignes d'une table fille : une à une (Simple / Write), ou toutes réécrites (Multiple / InsDel : les
-    /// lignes existantes de la mère sont supprimées puis celles gardées réinsérées, comme pour une table de liaison).
+    /// lignes existantes de la mère sont supprimées puis celles gardées réinsérées, comme pour une table de liaison), ou
+    /// mises à jour (MAJ : une ligne à créer qui existe déjà avec les mêmes valeurs est reprise au lieu d'être insérée).
     /// </summary>
     public enum TypeInsWrite
     {
         Simple = 0,
         Write = 0,
         Multiple = 1,
-        InsDel = 1
+        InsDel = 1,
+        MAJ = 2
     }
 }
