@@ -320,15 +320,17 @@ namespace RepMetier
             OnAvantSauvegarde(Contexte);
 
             NoReturns Retours;
-            if (TransactionClient) Contexte.Transaction();
+            // Une transaction n'est ouverte que s'il y a quelque chose à écrire.
+            bool Transaction = TransactionClient && (EvAvantSauvegardeBlock != null || EvApresSauvegardeAvantCommit != null || IsCreation() || IsModification());
+            if (Transaction) Contexte.Transaction();
             try
             {
                 Retours = _SauverBloc(Contexte);
-                if (TransactionClient) Contexte.Commit();
+                if (Transaction) Contexte.Commit();
             }
             catch
             {
-                if (TransactionClient) Contexte.RollBack();
+                if (Transaction) Contexte.RollBack();
                 throw;
             }
             if (Reload) _Relire(Contexte);
