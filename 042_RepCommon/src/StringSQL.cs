@@ -76,6 +76,15 @@ namespace RepCommon
             return _Liste(Valeurs, true);
         }
 
+        /// <summary>
+        /// Liste IN : toutes les valeurs entre apostrophes si Cote, entourée de parenthèses si Parentheses.
+        /// </summary>
+        public static string GenerationIN(IEnumerable Valeurs, bool Cote, bool Parentheses)
+        {
+            string Liste = _Liste(Valeurs, Cote);
+            return Parentheses ? "(" + Liste + ")" : Liste;
+        }
+
         private static string _Liste(IEnumerable Valeurs, bool Cote)
         {
             if (Valeurs is string) Valeurs = ((string)Valeurs).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

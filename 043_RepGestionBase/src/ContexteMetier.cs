@@ -82,6 +82,14 @@ namespace RepGestionBase
         }
 
         /// <summary>
+        /// Exécute Sql (instruction sans lecture de lignes) sur la base du contexte.
+        /// </summary>
+        public void SQLReader(string Sql)
+        {
+            new SQLDirectReader(Pool, Sql).Execute(ProgressTraitment);
+        }
+
+        /// <summary>
         /// Lit Sql et passe le lecteur ouvert à Traitement.
         /// </summary>
         public void SQLReader(string Sql, SQLDirectReader.DataTraitmentEventHandler Traitement)

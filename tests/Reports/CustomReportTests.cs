@@ -16,7 +16,6 @@ namespace Magasin.Tests.Reports
 {
     /// <summary>
     /// Facture personnalisée construite sur la base de test, une page par identifiant, rendue en PDF et relue.
-    /// (Compilé avec CustomReport.cs : voir ReportsAttente dans Tests.csproj.)
     /// </summary>
     public class CustomReportTests
     {
