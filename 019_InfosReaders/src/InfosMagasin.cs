@@ -248,7 +248,7 @@ namespace InfosReaders
 
         #endregion
 
-        public static InfosMagasins CreateFromBase(ProgressTraitment loadingTraitment, ISqlConnectionsPool sqlPool, FilterComponent forcedFilter)
+        public static InfosMagasins CreateFromBase(ProgressTraitment loadingTraitment, ISqlConnectionsPool sqlPool, FilterComponent forcedFilter = null)
         {
             return CreateFromBase(loadingTraitment, new SQLDirectReader(sqlPool, _GetQuery(forcedFilter, null)));
         }

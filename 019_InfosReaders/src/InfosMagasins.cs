@@ -1,5 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
+using Filters;
+using RepGestionSQL;
 
 namespace InfosReaders
 {
@@ -39,6 +41,26 @@ namespace InfosReaders
                 if (M != null) Res.Add(M);
             }
             return Res.ToArray();
+        }
+
+        /// <summary>
+        /// Les monnaies (sans doublon) des magasins de la lecture que retient le filtre (filtre de session et de la
+        /// demande, lus sur la table magasin : le filtre est posé sur « FROM magasin AS mag »).
+        /// </summary>
+        public InfosMonnaie[] GetSelectedMonnaies(FilterComponent Filtre)
+        {
+            Filtre.FilterQuery(" FROM magasin AS mag");
+            var Nos = new HashSet<string>();
+            if (Filtre.SQLFilter != "")
+                new SQLDirectReader(Filtre.Pool, "SELECT mag.no_magasin FROM magasin AS mag WHERE " + Filtre.SQLFilter).OnData((Reader, Resultat) =>
+                {
+                    while (Resultat.DataReader.Read()) Nos.Add(Resultat.DataReader.GetString(0));
+                }).Execute();
+            var Monnaies = new List<InfosMonnaie>();
+            foreach (InfosMagasin M in _Magasins)
+                if ((Filtre.SQLFilter == "" || Nos.Contains(M.NoMagasin)) && M.Monnaie.NoMonnaie != "" && !Monnaies.Contains(M.Monnaie))
+                    Monnaies.Add(M.Monnaie);
+            return Monnaies.ToArray();
         }
 
         public IEnumerator<InfosMagasin> GetEnumerator() { return _Magasins.GetEnumerator(); }

@@ -15,6 +15,7 @@ namespace InfosReaders
 
         public string NoMonnaie { get { return _NoMonnaie; } }
         public string Libelle { get { return _Libelle; } }
+        public string Nom { get { return _Libelle; } }
         public string Symbole { get { return _Symbole; } }
         public string CodeInt { get { return _CodeInt; } }
 
