@@ -141,6 +141,19 @@ namespace RepCommon
         AUTO = Promotion,
         Online = (78 << 19),
 
+        // Noms des éditions de caisse (EditionsSpec.ZCaisse) : types 80 à 83 et 128 (bit 26, sans type plus bas).
+        /// <summary>Élément ajouté ; avec fRbRemise (type 81, qui le contient) : règlement différé de remise (RGDIF)</summary>
+        fAdditionElt = (80 << 19),
+        fRbRemise = (81 << 19),
+        /// <summary>Frais de caisse</summary>
+        fFraisCaisse = (82 << 19),
+        /// <summary>Remise d'espèces aveugle (types à partir de 128)</summary>
+        fRiseEspeceAveugle = (128 << 19),
+        /// <summary>Remise de caisse en espèces (type 83 marqué remise ; aucun autre type ne contient ses bits)</summary>
+        fRemiseEspece = (83 << 19) | FlagRemise,
+        /// <summary>Devise éclatée : montant dans la monnaie du pays d'origine</summary>
+        fPaysOrigine = EtrangerEngager,
+
         // Noms du modèle de vente NF525 (evroBex, Ventes). Le type est sous TYPE_REGLEMENT (0x07F80000, comme dans le
         // SQL « flag & 133693440 ») ; les options reprennent les bits de même sens ci-dessus, sinon les bits 29 à 31.
         TYPE_REGLEMENT = MasqueType,
