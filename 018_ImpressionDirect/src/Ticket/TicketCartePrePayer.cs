@@ -9,7 +9,6 @@ using TemplateObjet.API;
 using logger;
 using Port;
 using GestionBase.ClassWrite;
-using Parametrage;
 using LoadResources;
 
 
