@@ -22,9 +22,26 @@ namespace AvControl
         /// </summary>
         public static string Verifie(CSTRights Droit, CSTRights DroitAutorisation, Form Owner)
         {
+            string profil, login;
+            CSTRights utilise;
+            return Verifie(Droit, DroitAutorisation, Owner, out profil, out login, out utilise) ? profil : null;
+        }
+
+        /// <summary>
+        /// Vrai si l'action est autorisée : Profil et Login de qui l'autorise, Utilise le droit retenu.
+        /// </summary>
+        internal static bool Verifie(CSTRights Droit, CSTRights DroitAutorisation, Form Owner, out string Profil, out string Login, out CSTRights Utilise)
+        {
             RepStream poste = SGBDM.Replicateur;
+            Utilise = Droit;
             if (poste.CurrentRights != null && poste.CurrentRights[Droit])
-                return poste.CurrentUser.No_Profil.ToString();
+            {
+                Profil = poste.CurrentUser.No_Profil.ToString();
+                Login = poste.CurrentUser.Login;
+                return true;
+            }
+            Profil = Login = null;
+            Utilise = DroitAutorisation;
             using (FenetreVerrou f = new FenetreVerrou())
             {
                 while (f.ShowDialog(Owner) == DialogResult.OK)
@@ -33,11 +50,15 @@ namespace AvControl
                     if (responsable == null)
                         continue;
                     if (Rights.FromString(responsable.Rights, false)[DroitAutorisation])
-                        return responsable.No_Profil.ToString();
+                    {
+                        Profil = responsable.No_Profil.ToString();
+                        Login = responsable.Login;
+                        return true;
+                    }
                     f.Erreur = LoadPack.Translate("Ce profil n'a pas le droit d'autoriser cette action.");
                 }
             }
-            return null;
+            return false;
         }
 
         // Ouvre une session du responsable sur le service du poste, le temps de lire ses droits.

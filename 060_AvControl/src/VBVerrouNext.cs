@@ -1,0 +1,35 @@
+using System;
+using System.Windows.Forms;
+using IOLicence;
+using LienSGBDM;
+using RepMetier.MsgLog;
+
+namespace AvControl
+{
+    /// <summary>
+    /// Verrou d'une action soumise à un droit (comme VBVerrou) dont l'usage est inscrit au journal
+    /// d'audit : Msg reçoit qui l'a autorisée (utilisateur, profil, droit retenu) puis est écrit.
+    /// </summary>
+    public static class VBVerrouNext
+    {
+        public static bool Autorisation(ContexteFrontEnd Contexte, CSTRights Droit, CSTRights DroitAutorisation, Form Owner, UMsgLogCSTRights Msg, Action Valide, Action Annule = null)
+        {
+            string profil, login;
+            CSTRights utilise;
+            if (!VBVerrou.Verifie(Droit, DroitAutorisation, Owner, out profil, out login, out utilise))
+            {
+                if (Annule != null) Annule();
+                return false;
+            }
+            if (Msg != null)
+            {
+                Msg.Username = login ?? (Contexte != null && Contexte.UserParam != null ? Contexte.UserParam.Username : "");
+                Msg.No_Profil = profil;
+                Msg.Droit = utilise;
+                Msg.InsertLog();
+            }
+            if (Valide != null) Valide();
+            return true;
+        }
+    }
+}
