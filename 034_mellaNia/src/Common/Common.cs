@@ -6,13 +6,10 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
-using Sparks.icat.managerView.UserDesktop;
 using System.Data.OleDb;
-using csUtilitaires;
 
 namespace mellaNia.Common
 {
-    using norroZo.Parametres;
 	#region Common
 
 	/// <summary>
