@@ -20,6 +20,7 @@ using LoadResources;
 using IOLicence;
 using RepGestionSQL;
 using RepCommon;
+using RepCommon.Constantes;
 
 namespace mellaNia.TacheCron
 {
