@@ -1,4 +1,4 @@
-namespace melnoZo.GestionCompter
+namespace melnoZo
 {
     /// <summary>
     /// Sens compté par un capteur : entrées, sorties, ou les deux (le passage compte alors double).
