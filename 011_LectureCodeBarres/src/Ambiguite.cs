@@ -7,7 +7,7 @@ using System.Drawing;
 using AvForm;
 using norteRo;
 using RepCommon;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 
 namespace LectureCodeBarres
 {

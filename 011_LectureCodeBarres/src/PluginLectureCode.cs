@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
 using PlugIns.Addons;
-using LienSGBDM.SGBDM;
+using static LienSGBDM.SGBDM;
 
 namespace LectureCodeBarres
 {

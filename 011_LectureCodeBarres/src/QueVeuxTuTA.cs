@@ -1,15 +1,13 @@
 using System;
 using System.Windows.Forms;
-using norteRo.QueVeuxTu;
+using norteRo;
+using static norteRo.QueVeuxTu;
 using RepGestionBase;
 using DesignProgress;
 using TemplateObjet;
 using RepClient;
-using LienSGBDM.Compilation;
-using RepCommon.DBField;
-using TemplateObjet.Base;
 using MelnoBex;
-using LienSGBDM.SGBDM;
+using static LienSGBDM.SGBDM;
 using LienSGBDM;
 using PlugIns;
 using PlugIns.Addons;

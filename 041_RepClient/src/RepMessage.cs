@@ -11,7 +11,7 @@ namespace RepClient
 	/// This wraps a replicator answer. The last packet carries the answer code; the packets before
 	/// it carry the data.
 	/// </summary>
-	public class RepMessage
+	public partial class RepMessage
 	{
 		public readonly RepProtocol AnswerCode;
 		public readonly string StrErr="";

@@ -1,0 +1,23 @@
+// Écrit par l'aide "screens" (issue 15) pour 003 et 011 : LienSGBDM.UIs n'avait pas de propriétaire.
+using System.ComponentModel;
+
+namespace LienSGBDM.UIs
+{
+    /// <summary>
+    /// Zone de saisie liée à une colonne (Champs) du schéma de la base
+    /// </summary>
+    public class SchemaTextBox : MelnoBex.VTextBox
+    {
+        private string _Champs = "";
+
+        /// <summary>
+        /// Nom de la colonne saisie
+        /// </summary>
+        [Description("Nom de la colonne saisie"), Category("Comportement"), Browsable(true)]
+        public string Champs
+        {
+            get { return _Champs; }
+            set { _Champs = value ?? ""; }
+        }
+    }
+}
