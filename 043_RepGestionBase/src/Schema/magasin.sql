@@ -113,7 +113,7 @@ CREATE TABLE IF NOT EXISTS parites (no_parites bigserial PRIMARY KEY, date_debut
 CREATE TABLE IF NOT EXISTS pays (no_pays bigserial PRIMARY KEY, codeiso text, pays varchar, province varchar);
 CREATE TABLE IF NOT EXISTS photo (no_photo bigserial PRIMARY KEY, data text, md5 text, size integer);
 CREATE TABLE IF NOT EXISTS piece_jointe (no_piece_jointe bigserial PRIMARY KEY, total_block integer);
-CREATE TABLE IF NOT EXISTS piece_jointe_data (no_piece_jointe bigint, ordre integer);
+CREATE TABLE IF NOT EXISTS piece_jointe_data (no_piece_jointe bigint, ordre integer, data bytea);
 CREATE TABLE IF NOT EXISTS piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint, no_piece_jointe bigint, nom text);
 CREATE TABLE IF NOT EXISTS planachat (no_planachat bigserial PRIMARY KEY, no_magasin bigint, no_critmod bigint, no_collection bigint, date timestamp, no_ligmvt bigint, no_ligcde bigint, no_libtaille bigint, type integer, qte integer, pa numeric);
 CREATE TABLE IF NOT EXISTS planguelte (no_planguelte bigserial PRIMARY KEY, datefin timestamp);
