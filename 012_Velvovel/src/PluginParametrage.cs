@@ -11,7 +11,7 @@ namespace Velvovel
     public class PluginParametrage : PlugIns.Plugin
     {
 
-        public override void SetParamsList(ParamsControl.ParamsSet Params)
+        public override void SetParamsList(ParamsSet Params)
         {
             Params.AddCategory(new ParamCategory("Magasins", "MarketPlaceVelvovel", 0, LoadPack.Translate("MarketPlace Velvovel")));
 
