@@ -5,8 +5,6 @@ using LibMetier = RepMetier;
 using System.Threading;
 
 using Metier = norteRo.Metier.Mouvement.MetierFacture;
-using LienSGBDDataTable = LienSGBDM.DataTableFE;
-using LienSQLRow = LienSGBDM.FEDataRow;
 
 
 namespace Factures.Facturation
