@@ -41,6 +41,14 @@ namespace GestionBase.ClassWrite
         /// cloned, so both collections share the same objects. Every item in the second source must
         /// be a TSelecteur or the cast throws.
         /// </summary>
+        /// <summary>
+        /// Remplace les sélecteurs par ceux de ClassWrites (carte à points : les seuls cadeaux).
+        /// </summary>
+        public void Implementation(TClassWrites ClassWrites)
+        {
+            Implementation(ClassWrites, new TSelecteurs());
+        }
+
         public void Implementation(TClassWrites ClassWrites1, TClassWrites ClassWrites2)
         {
             Clear();

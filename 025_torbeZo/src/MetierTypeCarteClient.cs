@@ -53,7 +53,17 @@ namespace torbeZo
         Remise_Percentage_TTC = PourcentageTotal,
         Cadeau_Percentage = PourcentageDebit,
         Cadeau_Montant = Montant,
-        Cadeau_Montant_Cadeau = SelonArticle
+        Cadeau_Montant_Cadeau = SelonArticle,
+        // Noms de la fiche type de carte (003 ParamTypeCarteModif).
+        Pourcentage100 = PourcentageTotal,
+        Pourcentage = PourcentageDebit,
+        Sur_Article = SelonArticle,
+        Bonpromotion = PourcentageTotal,
+        Cadeaux = PourcentageDebit,
+        MontantFix = Montant,
+        ArticleRemise = SelonArticle,
+        PointsConvertis = PourcentageTotal,
+        PointsCadeaux = PourcentageDebit
     }
 
     public enum Validite
@@ -78,6 +88,10 @@ namespace torbeZo
         Consecutif = RelativeVente,
         PeriodiqueConsecutif = RelativeCreation,
         FixATerme = Fix,
+        // Noms de la fiche type de carte (003 ParamTypeCarteModif).
+        Absolu = Fix,
+        Relatif = RelativeCreation,
+        FixRelatif = RelativeVente,
         [Description("Date calculée à chaque passage (script)")]
         ChiffreExterne = 4
     }
@@ -110,7 +124,10 @@ namespace torbeZo
         Article = ArticleCumule,
         MonoMagasin = ArticleDebit,
         Point = MontantCumule,
-        CumulPoint = MontantDebit
+        CumulPoint = MontantDebit,
+        // Noms de la fiche type de carte (003 ParamTypeCarteModif).
+        Pas_de_partage = Aucun,
+        Solde = MontantDebit
     }
 
     public enum TypeChAuto

@@ -5,7 +5,6 @@ using RepGestionBase;
 using RepCommon;
 using TemplateRecord;
 using RepClient;
-using Templates;
 using AvControl;
 using VReport;
 using LoadResources;
