@@ -156,7 +156,9 @@ namespace Clients.Carte
 			ClientSize = new Size(760, 560);
 			Name = "ParamTypeCarteModif";
 
-			// Ecouteurs
+			// Ecouteurs ; chaque liste part sur la première valeur de son énumération.
+			foreach (AvComboBoxEnum Liste in new AvComboBoxEnum[] { avTypeCarte, avValidite, avFideliteDeclancheur, avFideliteAvantage, avPointDeclancheur })
+				Liste.SelectedIndex = 0;
 			avTypeCarte.DataChanged += avTypeCarte_DataChanged;
 			foreach (AvComboBoxEnum Liste in new AvComboBoxEnum[] { avValidite, avFideliteDeclancheur, avFideliteAvantage, avPointDeclancheur })
 				Liste.DataChanged += _DataChanged;
