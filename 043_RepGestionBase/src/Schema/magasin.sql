@@ -52,7 +52,7 @@ CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY
 CREATE TABLE IF NOT EXISTS groupe_taxe (no_groupe_taxe bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS historique (no_historique bigserial PRIMARY KEY, date timestamp);
 CREATE TABLE IF NOT EXISTS invarticle (no_invarticle bigserial PRIMARY KEY, newformat boolean, pamp numeric, percentprepa integer, state integer, no_invent bigint, no_article bigint, qsr integer, qsb integer, qsi integer, decote numeric);
-CREATE TABLE IF NOT EXISTS invcode (no_invcode bigserial PRIMARY KEY, code text, qte_d integer, qte_m integer, quarantaine integer, no_entinvbar bigint);
+CREATE TABLE IF NOT EXISTS invcode (no_invcode bigserial PRIMARY KEY, code text, qte_d integer, qte_m integer, quarantaine integer, no_entinvbar bigint, maj integer);
 CREATE TABLE IF NOT EXISTS invcritmod (no_invcritmod bigserial PRIMARY KEY, no_invent bigint, no_critmod bigint);
 CREATE TABLE IF NOT EXISTS invent (no_invent bigserial PRIMARY KEY, date timestamp, filtre text, libelle text, newformat boolean, no_entmvt bigint, no_monnaies bigint, priv boolean, state integer, stat integer);
 CREATE TABLE IF NOT EXISTS invmagasin (no_invmagasin bigserial PRIMARY KEY, no_invent bigint, no_magasin bigint, percentprepa integer, date_derniere_prepa timestamp);
@@ -153,6 +153,7 @@ CREATE TABLE IF NOT EXISTS soldeprix (no_soldeprix bigserial PRIMARY KEY, no_art
 CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, code_rfs text, libelle text, no_famille bigint, no_groupe_taxe bigint, quarantaine integer);
 CREATE TABLE IF NOT EXISTS tauxtaxe (no_tauxtaxe bigserial PRIMARY KEY, date timestamp, date_debut timestamp, date_fin timestamp, no_taxe bigint, quarantaine integer, taux numeric);
 CREATE TABLE IF NOT EXISTS taxe (no_taxe bigserial PRIMARY KEY, no_groupe_taxe bigint, no_pays bigint, ordre integer, quarantaine integer);
+CREATE TABLE IF NOT EXISTS ticketservice (no_ticketservice bigserial PRIMARY KEY, no_critmod bigint, titre text, textticket text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS thememodele (no_modele bigint, no_theme bigint);
 CREATE TABLE IF NOT EXISTS topvente (no_topvente bigserial PRIMARY KEY, no_topventeent bigint, description text, info1 text, info2 text, position integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS topventeent (no_topventeent bigserial PRIMARY KEY, date date, quarantaine integer);
