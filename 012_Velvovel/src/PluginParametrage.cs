@@ -4,6 +4,8 @@ using LoadResources;
 using AvForm;
 using TemplateObjet.ParamsControl;
 using Parametre;
+using PlugIns;
+using IOLicence;
 
 
 namespace Velvovel
