@@ -26,6 +26,7 @@ using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using TemplateObjet;
+using TemplateObjet.ParamsControl;
 
 namespace RepDaemon
 {
@@ -393,6 +394,8 @@ namespace RepDaemon
                     return Cron(S, Data.Trim());
                 case "util":
                     return Utilitaire(S, Data.Trim());
+                case "cmd":
+                    return Commande(S, Data.Trim());
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -500,11 +503,17 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// Environnement d'un travail fait pour l'utilisateur de la session
+        /// Environnement d'un travail fait pour l'utilisateur de la session (sans session : le service, sans droits)
         /// </summary>
         public RepEnvironment Environnement(RepSession S)
         {
-            RepEnvironment Env = new RepEnvironment(Daemon, null, Config.NoMagasin);
+            ParamsValues Params = new ParamsValues { No_Magasin = Config.NoMagasin, Licence = Daemon.Licence };
+            if (S != null)
+            {
+                Params.Username = S.Login;
+                Params.No_Profil = S.Utilisateur.No_Profil.ToString();
+            }
+            RepEnvironment Env = new RepEnvironment(Daemon, Params, Config.NoMagasin);
             Env.NUR = Config.NUR;
             if (S != null) Env.Rights = S.Rights;
             return Env;
@@ -613,18 +622,63 @@ namespace RepDaemon
         /// </summary>
         public static Type[] Utilitaires()
         {
-            List<Type> Types = new List<Type>();
+            return Array.FindAll(Types(typeof(IUtilitaires)), T => T.GetMethod("OnUserInterfaceLaunch").DeclaringType == typeof(IUtilitaires));
+        }
+
+        /// <summary>
+        /// Les classes concrètes des assemblages chargés qui dérivent de Base, avec un constructeur sans argument
+        /// </summary>
+        public static Type[] Types(Type Base)
+        {
+            List<Type> Trouves = new List<Type>();
             foreach (System.Reflection.Assembly A in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type[] Tous;
                 try { Tous = A.GetTypes(); }
                 catch (System.Reflection.ReflectionTypeLoadException Except) { Tous = Except.Types; }
                 foreach (Type T in Tous)
-                    if (T != null && !T.IsAbstract && typeof(IUtilitaires).IsAssignableFrom(T) && T.GetConstructor(Type.EmptyTypes) != null
-                        && T.GetMethod("OnUserInterfaceLaunch").DeclaringType == typeof(IUtilitaires))
-                        Types.Add(T);
+                    if (T != null && T.IsClass && !T.IsAbstract && Base.IsAssignableFrom(T) && T.GetConstructor(Type.EmptyTypes) != null)
+                        Trouves.Add(T);
             }
-            return Types.ToArray();
+            return Trouves.ToArray();
+        }
+
+        /// <summary>
+        /// « CMD type arguments » : une commande d'extension (ICmdPlugin, par le nom complet de son type), pour un
+        /// utilisateur qui a les droits qu'elle demande ; exécutée dans une transaction, elle rend les numéros créés.
+        /// </summary>
+        private VNWPacket[] Commande(RepSession S, string Data)
+        {
+            string[] A = Data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Type Type = A.Length == 0 ? null : Array.Find(Types(typeof(ICmdPlugin)), T => T.FullName == A[0]);
+            if (Type == null)
+                return Reponse(RepProtocol.SyntaxError, "Commande inconnue : " + Data);
+            ICmdPlugin Cmd = (ICmdPlugin)Activator.CreateInstance(Type);
+            if (!S.Rights[Cmd.NeedRights()])
+                return Reponse(RepProtocol.AccessDenied, LoadPack.StringFormat("Droits insuffisants pour «{0}»", Cmd.GetTraitmentName()));
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, Cmd.GetTraitmentName());
+            IDbConnection Connexion = null;
+            try
+            {
+                Connexion = Daemon.SqlPool.GetConnection(Traitment);
+                using (IDbTransaction Transaction = Connexion.BeginTransaction())
+                {
+                    string[] Arguments = new string[A.Length - 1];
+                    Array.Copy(A, 1, Arguments, 0, Arguments.Length);
+                    NoReturns Retours = Cmd.Run(Traitment, Environnement(S), Connexion, LoadPack.CurrentCulture, Arguments);
+                    Transaction.Commit();
+                    return Reponse(RepProtocol.OK, NoReturnsXml(Retours));
+                }
+            }
+            catch (Exception Except)
+            {
+                Logs.Error(Except, "{0}", Cmd.GetTraitmentName());
+                return Reponse(RepProtocol.InternalError, Except.Message);
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
         }
 
         /// <summary>

@@ -35,7 +35,8 @@ namespace Magasin.Tests.RepDaemon
             NpgsqlConnectionStringBuilder Db = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("MAGASIN_DB"));
             RepConfig Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, CertificateFile = "s.pfx", NoMagasin = "1", NUR = 1 };
             Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
-            Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision } };
+            Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision },
+                new RepConfig.Utilisateur { Login = "gerant", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 2, ProfilToken = TokenKind.Supervision, Rights = "Historique" } };
             _Service = new global::RepDaemon.RepDaemon(Path.Combine(_Dossier, "repdconf.xml"), Config);
             Assert.True(_Service.Start(), Convert.ToString(_Service.LastStartError));
             for (int i = 0; i < 5; i++) _Pt.Stats.AddStep(new ProgressStep()); // Les étapes de la connexion
@@ -54,9 +55,9 @@ namespace Magasin.Tests.RepDaemon
             using (Process P = Process.Start(Psi)) { P.StandardError.ReadToEnd(); P.WaitForExit(); }
         }
 
-        private void Connecter(string MotDePasse)
+        private void Connecter(string MotDePasse, string Login = "caisse")
         {
-            _Client.Open(_Pt, "127.0.0.1", "caisse", MotDePasse, new OpenConfig(), _Service.LocalPort);
+            _Client.Open(_Pt, "127.0.0.1", Login, MotDePasse, new OpenConfig(), _Service.LocalPort);
         }
 
         private RepMessage Envoyer(VNWPacket Requete)
@@ -170,6 +171,34 @@ namespace Magasin.Tests.RepDaemon
             string Libelle = Guid.NewGuid().ToString("N");
             PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Tâche d'essai");
             Assert.True(_Service.ExecuterTache(Entree, new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new ArgsEssai { Libelle = Libelle }.ToXml() }));
+            Assert.Equal(1, Compter(Libelle));
+        }
+
+        /// <summary>Commande d'essai : insère une catégorie du libellé donné, pour qui a le droit Historique</summary>
+        public class CmdEssai : global::RepGestionBase.ICmdPlugin
+        {
+            public string GetTraitmentName() { return "Essai"; }
+            public global::IOLicence.CSTRights NeedRights() { return global::IOLicence.CSTRights.Historique; }
+            public NoReturns Run(ProgressTraitment OperationTraitment, global::RepGestionBase.RepEnvironment Environment, System.Data.IDbConnection SqlConnection, System.Globalization.CultureInfo SlotCulture, params string[] Arg)
+            {
+                Operation Op = new Operation();
+                Op.Instructions.Add(new InstructionInsert("categorie1", new Field("libelle", Arg[0])));
+                return Op.TraitementOperation(OperationTraitment, Environment, SqlConnection);
+            }
+        }
+
+        [Fact]
+        public void Commande_SelonLesDroitsDeLUtilisateur()
+        {
+            string Libelle = Guid.NewGuid().ToString("N");
+            VNWPacket Cmd = VNWPacket.BuildQuery("CMD " + typeof(CmdEssai).FullName + " " + Libelle);
+            Connecter("secret");
+            Assert.Equal(530, (int)Envoyer(Cmd).AnswerCode);
+            _Client.Close();
+            Connecter("secret", "gerant");
+            RepMessage Reponse = Envoyer(Cmd);
+            Assert.Equal(250, (int)Reponse.AnswerCode);
+            Assert.NotEqual("", SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr).ReturnNo_Interne("categorie1"));
             Assert.Equal(1, Compter(Libelle));
         }
     }
