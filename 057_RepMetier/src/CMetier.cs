@@ -15,7 +15,7 @@ namespace RepMetier
     /// (ChampWhere) et les clés qui lient chaque table fille à sa mère ; Sauvegarde envoie au réplicateur les lignes
     /// créées, changées ou supprimées, en un lot, et reprend les clés reçues.
     /// </summary>
-    public abstract class CMetier
+    public abstract partial class CMetier
     {
         public TClassTable[] ClassTables;
         public RepPriorities RepPriorities = RepPriorities.Normal;
@@ -41,7 +41,7 @@ namespace RepMetier
         public event EventHandler<ContexteMetierForLoadEventArgs> EvApresLoad;
         public event EventHandler<MetierEventArgs> EvMiseAjourVariable;
         public event EventHandler<ContexteMetierEventArgs> EvAvantSauvegarde;
-        public event EventHandler<ContexteMetierEventArgs> EvApresSauvegarde;
+        public event EventHandler<ContexteMetierNoReturnsEventArgs> EvApresSauvegarde;
         public event EventHandler<ContexteMetierNoReturnsEnTransactionEventArgs> EvAvantSauvegardeBlock;
         public event EventHandler<ContexteMetierNoReturnsEnTransactionEventArgs> EvApresSauvegardeAvantCommit;
 
@@ -334,7 +334,7 @@ namespace RepMetier
                 throw;
             }
             if (Reload) _Relire(Contexte);
-            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierEventArgs(Contexte, Retours));
+            if (EvApresSauvegarde != null) EvApresSauvegarde(this, new ContexteMetierNoReturnsEventArgs(Contexte, Retours));
         }
 
         /// <summary>
@@ -347,6 +347,7 @@ namespace RepMetier
             NoReturns Retours = new NoReturns();
             ContexteMetierNoReturnsEnTransactionEventArgs E = new ContexteMetierNoReturnsEnTransactionEventArgs(Contexte, Retours, new ContexteDeSauvegarde(Contexte));
             if (EvAvantSauvegardeBlock != null) EvAvantSauvegardeBlock(this, E);
+            if (SegmentationMagasin && E.ContexteDeSauvegarde.No_Magasins == null) E.ContexteDeSauvegarde.SetMagasin(Contexte.RepNoMagasin);
             Dictionary<TClassTable, Instruction> Ecrites;
             Instructions Liste = _Instructions(Contexte, out Ecrites);
             if (Liste.Count > 0) Retours.Add(_Envoyer(Contexte, Liste, E.ContexteDeSauvegarde.No_Magasins, RepPriorities, JobTypes, false));

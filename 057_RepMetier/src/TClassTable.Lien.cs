@@ -6,6 +6,17 @@ namespace RepMetier
 {
     public partial class TClassTable
     {
+        private Dictionary<string, object> _Lues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Valeur de la colonne telle que lue en base (null pour une ligne créée ou une colonne non lue).
+        /// </summary>
+        public object GetOldValue(string Colonne)
+        {
+            object V;
+            return _Lues.TryGetValue(Colonne, out V) ? V : null;
+        }
+
         /// <summary>
         /// Colonnes calculées en base à l'insertion de la ligne (AddAutoCalcul les ajoute).
         /// </summary>

@@ -62,6 +62,7 @@ namespace RepMetier
             this.Parent = Parent;
             this.ContexteCMetier = ContexteCMetier ?? (Parent == null ? null : Parent.ContexteCMetier);
             Comportement = new Comportement(Ref.Table, Ref.TypeRW);
+            if (Ref.Alias != null) Comportement.Alias = Ref.Alias;
             if (Inscrite && Parent != null) Parent.Filles.Add(this);
             if (!(this is TClassTables)) Ref.OnConstruction(this);
         }
@@ -288,6 +289,7 @@ namespace RepMetier
         /// </summary>
         internal void Remplir(IDictionary<string, object> Valeurs)
         {
+            _Lues = new Dictionary<string, object>(Valeurs, StringComparer.OrdinalIgnoreCase);
             _Valeurs.Clear();
             foreach (KeyValuePair<string, object> V in Valeurs)
                 if (Comportement.Lue(V.Key) || string.Equals(V.Key, Comportement.NomNo_Interne, StringComparison.OrdinalIgnoreCase))

@@ -15,6 +15,23 @@ namespace RepMetier
         {
         }
 
+        /// <summary>
+        /// Liste sans ligne mère (toutes les lignes de la table, lues par Read).
+        /// </summary>
+        public TClassTables(TRefTable Ref, ContexteCMetier ContexteCMetier)
+            : this(null, Ref, ContexteCMetier)
+        {
+        }
+
+        /// <summary>
+        /// Retire la ligne : enregistrée, elle est marquée supprimée (écrite à la sauvegarde) ; créée, elle est ôtée.
+        /// </summary>
+        public void Remove(TClassTable Ligne)
+        {
+            if (Ligne.IsPrimaryKey) Ligne.Delete();
+            else _Lignes.Remove(Ligne);
+        }
+
         public override TClassTable this[int i]
         {
             get { return _Lignes[i]; }

@@ -59,6 +59,17 @@ namespace RepMetier
         public event EventHandler<EventArgsConstruction> EvConstruction;
         public event EventHandler<EventArgsAddNewClassTable> EvAddNewClassTable;
 
+        /// <summary>
+        /// Nom de la table dans les conditions de chargement quand elle est liée plusieurs fois (null : son nom).
+        /// </summary>
+        public readonly string Alias;
+
+        public TRefTable(string Table, string Alias, TypeRW TypeRW = TypeRW.ReadWrite)
+            : this(Table, TypeRW)
+        {
+            this.Alias = Alias;
+        }
+
         public TRefTable(string Table, TypeRW TypeRW = TypeRW.ReadWrite)
         {
             this.Table = Table;
