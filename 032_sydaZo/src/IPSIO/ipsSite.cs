@@ -113,7 +113,7 @@ namespace sydaZo.IPSIO
                 });
             }
 
-            if (psWebService.Configuration._SpecificConfig.Options.HasFlag(PrestaShopSpecificConfigOptions.DispatchProductsInCategories))
+            if (psWebService.Configuration._SpecificConfig.Options.HasFlag(PrestaShopSyncOptions.DispatchProductsInCategories))
             {
                 maps.Add("categories", Path.GetTempFileName());
                 using (StreamWriter outputMapFile = new StreamWriter(maps["categories"]))

@@ -109,6 +109,24 @@ namespace sydaZo.PrestaShop
         SyncFamille = 1048576,
         ExportInfos = 2097152,
         NoStockSync = 4194304,
+        /// <summary>
+        /// Autres noms employés par les appelants pour les mêmes options.
+        /// </summary>
+        SynchroniseTags = ManageTags,
+        SyncCategories = ManageCategories,
+        ManageProductActivationByStock = AutoActiveOnStock,
+        Photos = ManagePhotos,
+        ExportPromotionalPricesUntilEndOfSale = SyncPromos,
+        NoPriceSync = DontManagePrice,
+        SyncExtendedInfosToMarque = ExportInfos,
+        /// <summary>
+        /// Prix d'achat envoyé sur les déclinaisons.
+        /// </summary>
+        SyncPurchasePrice = 8388608,
+        PA = SyncPurchasePrice,
+        OnlyUseEANToSync = 16777216,
+        SyncDirectNiveauJumeleToProduct = 33554432,
+        DispatchProductsInCategories = 67108864,
     }
 }
 #endregion

@@ -93,7 +93,7 @@ namespace sydaZo.PrestaShop.Cron
                             ctx.Logs.Error(ex, "Erreur lors de la synchronisation des stocks et des prix");
                         }
 
-                        if (Host.Configuration._SpecificConfig.Options.HasFlag(PrestaShopSpecificConfigOptions.ExportPromotionalPricesUntilEndOfSale))
+                        if (Host.Configuration._SpecificConfig.Options.HasFlag(PrestaShopSyncOptions.ExportPromotionalPricesUntilEndOfSale))
                         {
                             try
                             {
