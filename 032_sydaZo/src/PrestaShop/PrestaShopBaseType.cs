@@ -8,7 +8,9 @@ namespace sydaZo.PrestaShop
 	/// </summary>
 	public abstract class PrestaShopBaseType
 	{
-		public bool HasBeenModified { get; protected set; }
+		protected bool _HasBeenModified;
+
+		public virtual bool HasBeenModified { get { return _HasBeenModified; } }
 
 		public abstract void WriteTo(PrestaShopWebService webService, PrestaShopAttribute attribute, XmlWriter xmlWriter);
 
@@ -25,7 +27,7 @@ namespace sydaZo.PrestaShop
 		public T Value
 		{
 			get { return _Value; }
-			set { if (!Equals(_Value, value)) { _Value = value; HasBeenModified = true; } }
+			set { if (!Equals(_Value, value)) { _Value = value; _HasBeenModified = true; } }
 		}
 
 		/// <summary>
@@ -43,7 +45,7 @@ namespace sydaZo.PrestaShop
 		public override void LoadFrom(PrestaShopWebService webService, PrestaShopAttribute attribute, XmlNode node)
 		{
 			_Value = Parse(node.InnerText);
-			HasBeenModified = false;
+			_HasBeenModified = false;
 		}
 
 		public override string ToString() { return StringValue; }

@@ -24,7 +24,7 @@ namespace sydaZo.PrestaShop.Types
 		{
 			if (GetValue(langID) == value && _Values.ContainsKey(langID)) return;
 			_Values[langID] = value;
-			HasBeenModified = true;
+			_HasBeenModified = true;
 		}
 
 		public override void WriteTo(PrestaShopWebService webService, PrestaShopAttribute attribute, XmlWriter xmlWriter)
@@ -47,7 +47,7 @@ namespace sydaZo.PrestaShop.Types
 				if (child.NodeType != XmlNodeType.Element || child.Attributes["id"] == null) continue;
 				if (int.TryParse(child.Attributes["id"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out id)) _Values[id] = child.InnerText;
 			}
-			HasBeenModified = false;
+			_HasBeenModified = false;
 		}
 	}
 }
