@@ -67,5 +67,22 @@ namespace Magasin.Tests.Cron
             });
             Directory.Delete(dossier, true);
         }
+            [Fact]
+        public void CompteManquant_TacheEnErreur_RienDeposeNiMarque()
+        {
+            const string donnees =
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, quarantaine) VALUES (1, 7, 1, 0);" +
+                "INSERT INTO entmvt (no_entmvt, code_ent, compta, date_ent, maj, no_magasin, frais, quarantaine) VALUES (9, 42, false, '2026-03-05', 2, 1, 12.5, 0);";
+            string dossier = Path.Combine(Path.GetTempPath(), "compta-" + Guid.NewGuid().ToString("N"));
+            AvecContexte(donnees, (ctx, b) =>
+            {
+                var args = new CronArgsCompta { URL = new VNWURL { Path = dossier }, ListJournaux = new List<JournauxCompta> { JournauxCompta.frais }, ListeMagasin = new List<long> { 1 } };
+                var res = new TacheCompta().Execute(ctx, args.ToXml(), "");
+                Assert.True(res.IsError);
+                Assert.Contains("Erreur sur le compte fournisseur", res.Message);
+                Assert.False(Directory.Exists(dossier) && Directory.GetFiles(dossier).Length > 0);
+                Assert.Equal(false, b.Scalaire("SELECT compta FROM entmvt WHERE no_entmvt = 9"));
+            });
+        }
     }
 }
