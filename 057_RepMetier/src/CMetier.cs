@@ -485,7 +485,9 @@ namespace RepMetier
                         Conteneurs[IM] = Liste;
                     }
                     List<Instruction> Dans = IM != null ? Conteneurs[IM] : Liste;
-                    Dans.Insert(IM != null ? Dans.IndexOf(IM) : Dans.Count, I);
+                    // Sous l'instruction d'une autre ligne, une insertion recevrait la clé de celle-ci : elle s'écrit en tête du lot.
+                    if (Dans != Liste && I is InstructionInsert) Dans = Liste;
+                    Dans.Insert(IM != null ? Math.Max(0, Dans.IndexOf(IM)) : Dans.Count, I);
                     Conteneurs[I] = Dans;
                     if (IM != null && I is InstructionInsert) I.Liens.Add(IM.IdInsttruction);
                 }

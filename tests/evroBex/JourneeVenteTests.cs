@@ -1,0 +1,65 @@
+using System;
+using global::evroBex;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using global::norteRo;
+using Magasin.Tests.RepGestionSQL;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+using Xunit;
+
+namespace Magasin.Tests.evroBex
+{
+    public class JourneeVenteTests
+    {
+        private const string Donnees =
+            "INSERT INTO profil (no_profil, utilisateur, quarantaine) VALUES (1, 'caisse', 0);" +
+            "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
+            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, quarantaine, code_magasin) VALUES (1, 'Lille', 1, 1, 0, 1);" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES');" +
+            "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (3, 12, 'Durand', 'Léa', 0);" +
+            "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (1, 'TVA');" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 0, 0);" +
+            "INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, date_debut, date_fin, taux, quarantaine) VALUES (1, 1, '2020-01-01', '2100-01-01', 0.2, 0);" +
+            "INSERT INTO sous_famille (no_sous_famille, libelle) VALUES (8, 'Pulls');" +
+            "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, unite, tailleenvente, no_sous_famille, no_groupe_taxe) VALUES (1, 'M1', 'Pull', 0, 0, 1, 8, 1);" +
+            "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine, no_collection) VALUES (2, 'Rouge', 1, 0, 1);" +
+            "INSERT INTO libtaille (no_libtaille, libelle) VALUES (4, 'M');" +
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, quarantaine, no_magasin, pva) VALUES (5, 2, 4, 0, 1, 15);" +
+            "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
+            "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);";
+
+        [Fact]
+        public void JourneeOuverte_TicketAvecLigneEtReglement_EnregistrePuisRelu()
+        {
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var env = new RepEnvironment(new ReplicationDaemon(pool), new ParamsValues { No_Profil = "1" }, "1");
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    MetierJourneeVente jour = MetierJourneeVente.CreateMetierJourneeVente(ctx, new DateTime(2026, 3, 10), 1, 2);
+                    jour.Sauvegarde(ctx);
+                    Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM entvte WHERE caisse = 2 AND date_vte = '2026-03-10'"));
+
+                    MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                    ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 2, 15m);
+                    ticket.AddModReg("ES", 30m);
+                    ticket.Sauvegarde(ctx);
+
+                    MetierDebit relu = jour.LoadDebit(ctx, (long)ticket.GetLigVteNoLigVte());
+                    Assert.Single(relu.GetDetVtes());
+                    Assert.Equal(30m, relu.GetDetVtes()[0].PVT);
+                    Assert.Equal(30m, relu.GetTotalReg());
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+            }
+        }
+    }
+}
