@@ -2922,7 +2922,7 @@ namespace evroBex
             {
                 get { return _DetVte["remiseauto"] != null ? (decimal)_DetVte["remiseauto"] : 0; }
 
-                set { _DetVte["remiseauto"] = value; }
+                set { _DetVte["remiseauto"] = value < 0 ? 0 : value; }
             }
             /// <summary>
             /// The reduction rate implied by total plus automatic discount against the full price.

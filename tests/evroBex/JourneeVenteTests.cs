@@ -29,6 +29,50 @@ namespace Magasin.Tests.evroBex
             "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
             "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);";
 
+        // Deux articles du plan de lots du magasin : 10 % de remise, portée par un règlement de remise automatique.
+        private const string Promotion =
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, 40374272, 'Remise promo', 'RU', 1, 0, 'ru');" +
+            "INSERT INTO lotplan (no_lotplan, libelle) VALUES (1, 'Printemps');" +
+            "INSERT INTO lotplanmagasin (no_lotplan, no_magasin) VALUES (1, 1);" +
+            "INSERT INTO promogroup (no_promogroup, pourcentage, libelle, vterfs, solde, isnonlimite, isfixe, pvfixe, isdernier, isroundeuro, no_lotplan) VALUES (1, 0.1, 'Duo', false, false, false, false, 0, false, false, 1);" +
+            "INSERT INTO promounite (no_promounite, filtrexml, no_promogroup, qte, quarantaine) VALUES (1, '', 1, 2, 0);";
+
+        private static void AvecJournee(string Sql, Action<BaseDeTest, ContexteMetier, MetierJourneeVente> Action)
+        {
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees + Sql))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var env = new RepEnvironment(new ReplicationDaemon(pool), new ParamsValues { No_Profil = "1" }, "1");
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    MetierJourneeVente jour = MetierJourneeVente.CreateMetierJourneeVente(ctx, new DateTime(2026, 3, 10), 1, 2);
+                    jour.Sauvegarde(ctx);
+                    Action(b, ctx, jour);
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
+        public void Promotion_DeuxArticles_RemiseAutomatique()
+        {
+            AvecJournee(Promotion, (b, ctx, jour) =>
+            {
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                // Comme à l'écran : la quantité changée relance les promotions de la journée.
+                ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 1, 15m).SetFacteur(2);
+                MetierDebit.ModReg remise = ticket.RechercherRemise(RepCommon.ComportementReglement.AUTO);
+                Assert.NotNull(remise);
+                Assert.Equal(3m, Math.Abs(remise.Rg));
+            });
+        }
+
         [Fact]
         public void JourneeOuverte_TicketAvecLigneEtReglement_EnregistrePuisRelu()
         {
