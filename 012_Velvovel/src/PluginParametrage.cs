@@ -4,6 +4,8 @@ using LoadResources;
 using AvForm;
 using TemplateObjet.ParamsControl;
 using Parametre;
+using PlugIns;
+using IOLicence;
 
 
 namespace Velvovel
@@ -11,7 +13,7 @@ namespace Velvovel
     public class PluginParametrage : PlugIns.Plugin
     {
 
-        public override void SetParamsList(ParamsControl.ParamsSet Params)
+        public override void SetParamsList(ParamsSet Params)
         {
             Params.AddCategory(new ParamCategory("Magasins", "MarketPlaceVelvovel", 0, LoadPack.Translate("MarketPlace Velvovel")));
 
