@@ -8,6 +8,12 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class NoReturns : List<NoReturn>
     {
+        /// <summary>La liste des clés elle-même (ajout d'une clé construite à part).</summary>
+        public List<NoReturn> ListReturn
+        {
+            get { return this; }
+        }
+
         public void Add(NoReturns Autres)
         {
             if (Autres != null) AddRange(Autres);

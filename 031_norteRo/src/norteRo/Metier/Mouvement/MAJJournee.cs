@@ -497,7 +497,7 @@ namespace norteRo.Metier.Mouvement
                 ret.NomTable = "logapplicatif";
                 try
                 {
-                    ret.No_Interne = System.Convert.ToInt64(this._LogWriter.No_LogApplicatif);
+                    ret.No_Interne = System.Convert.ToInt64(this._LogWriter.No_LogApplicatif).ToString();
                     rets.ListReturn.Add(ret);
                 }
                 catch
@@ -934,7 +934,7 @@ namespace norteRo.Metier.Mouvement
                                             MetierLigneTra.No_MagasinR = No_Magasin;
                                             MetierLigneTra.No_CritMod = No_CritMod;
                                             MetierLigneTra.DateTra = this._ParameCaisse.DateDeb;
-                                            MetierLigneTra.No_Collection = this._Environment.UserParams.LocalComportement.CollectionDefaut;
+                                            MetierLigneTra.No_Collection = this._Environment.UserParams.LocalComportement.CollectionDefaut.ToString();
                                             dicLignes.Add(MagIndex, MetierLigneTra);
                                         }
                                         MetierMvt.LigneTra.CTailles Tailles = new MetierMvt.LigneTra.CTailles(Ordre);
