@@ -47,6 +47,48 @@ namespace RepGestionBase
             return SendToReplicateur(new RepJob(Op, JobTypes, RepJob.OperationWay.Local));
         }
 
+        /// <summary>
+        /// Journal applicatif (logapplicatif, type TacheCron) d'un traitement : ce que le journal du contexte reçoit
+        /// jusqu'à la fin du bloc using y est écrit par le réplicateur. Etape : le libellé ouvre une étape du journal ;
+        /// Journal : écrire le logapplicatif ; SurErreurSeulement : seulement s'il y a eu avertissement ou erreur ;
+        /// Differee : envoi différé ; No_Magasins : magasins de l'envoi.
+        /// </summary>
+        public IDisposable UseLog(string Libelle, bool Etape, bool Journal, bool SurErreurSeulement, bool Differee, string[] No_Magasins)
+        {
+            int Debut = Logs.Entries.Length;
+            IDisposable Step = Etape ? Logs.DoAndLog(Libelle) : null;
+            return new FinLog(delegate
+            {
+                if (Step != null) Step.Dispose();
+                if (!Journal) return;
+                logger.ULog.Entry[] Entries = Logs.Entries;
+                Utilitaire.LogWriter Writer = new Utilitaire.LogWriter(Libelle, Utilitaire.TypeLogApplicatif.TacheCron, Daemon.SqlPool.BaseSchema);
+                bool Alerte = false;
+                for (int i = Math.Min(Debut, Entries.Length); i < Entries.Length; i++)
+                {
+                    logger.ULog.Entry E = Entries[i];
+                    Utilitaire.Typeligne Niveau = E.Niveau == logger.ULog.Niveau.Error ? Utilitaire.Typeligne.Erreur
+                        : E.Niveau == logger.ULog.Niveau.Warning ? Utilitaire.Typeligne.Attention : Utilitaire.Typeligne.Log;
+                    Alerte |= Niveau != Utilitaire.Typeligne.Log;
+                    Writer.Add(E.Message, Niveau);
+                }
+                if (!SurErreurSeulement || Alerte)
+                    SendToReplicateur(Writer.InstructionsWrite(), RepPriorities.Normal, JobTypes.Standard, No_Magasins, Differee);
+            });
+        }
+
+        private class FinLog : IDisposable
+        {
+            private Action _Fin;
+            public FinLog(Action Fin) { _Fin = Fin; }
+            public void Dispose()
+            {
+                Action Fin = _Fin;
+                _Fin = null;
+                if (Fin != null) Fin();
+            }
+        }
+
         public override NoReturns SendToReplicateur(RepJob Job)
         {
             lock (_Mutex)
