@@ -20,6 +20,19 @@ namespace GestionBase.ClassWrite
 		}
 
 		/// <summary>
+		/// Vrai : le mot de passe (motdepasse) est écrit avec le membre. Faux (par défaut) : il ne l'est qu'à la
+		/// création du membre, une mise à jour n'écrase pas celui que le client a choisi.
+		/// </summary>
+		public bool ModifMotDePasse;
+
+		public override void AutoFields(RepGestionBase.Replication.Fields Fields)
+		{
+			base.AutoFields(Fields);
+			if (!ModifMotDePasse && No_Interne.Length > 0)
+				Fields.RemoveAll(f => f.Name == "motdepasse");
+		}
+
+		/// <summary>
 		/// Mailing du membre : bits 0 à 2 de flag.
 		/// </summary>
 		public TypeMailingMembre TypeMailingMembre
