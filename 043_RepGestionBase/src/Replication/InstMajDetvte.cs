@@ -73,8 +73,9 @@ namespace RepGestionBase.Replication
                 Contexte.Commande();
                 Contexte.Execute(string.Format("UPDATE detvte SET no_sous_famille = {1} WHERE no_detvte = {0} AND no_sous_famille IS NULL", Contexte.Parametre(Cle), Contexte.Parametre(No_Sous_Famille)));
             }
+            // Ligne retenue pour la correction : l'instruction a abouti (la ligne sera rejouée), le lot continue.
             if (_StuctureCorrection != null && _StuctureCorrection.Actif && _ACreer(Contexte, Cle))
-                return 0;
+                return 1;
             Contexte.Commande();
             string Ligne = Contexte.Parametre(Cle), Signe = Negatif ? "-" : "";
             Contexte.Execute(string.Format(

@@ -1,0 +1,59 @@
+using System;
+using global::RepGestionBase;
+using global::RepGestionBase.Replication;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using norteRo.Metier.Mouvement;
+using TemplateObjet;
+using Xunit;
+
+namespace Magasin.Tests.norteRo
+{
+    /// <summary>Périodes de la facturation automatique (MetierFacture) et correction de la mise à jour de journée (InstMajDetvte).</summary>
+    public class FacturationEtMajJourneeTests
+    {
+        [Fact]
+        public void PeriodesDeFacturation_SemaineEtMoisClos()
+        {
+            // Lundi 14/12 avec facturation le lundi : la semaine close finit le lundi 7 au soir, pas le jour même.
+            var s = MetierFacture.GetDatesWithIntervaleFacturation(MetierFacture.IntervaleFacturation.Hebdomadaire, new DateTime(2026, 12, 14, 10, 0, 0), DayOfWeek.Monday, 1);
+            Assert.Equal(new DateTime(2026, 11, 30), s.Item1);
+            Assert.Equal(new DateTime(2026, 12, 7, 23, 59, 59), s.Item2);
+            // Le 3 mars avec facturation le 5 : le mois clos va du 6 janvier au 5 février.
+            var m = MetierFacture.GetDatesWithIntervaleFacturation(MetierFacture.IntervaleFacturation.Mensuelle, new DateTime(2026, 3, 3), DayOfWeek.Monday, 5);
+            Assert.Equal(new DateTime(2026, 1, 6), m.Item1);
+            Assert.Equal(new DateTime(2026, 2, 5, 23, 59, 59), m.Item2);
+        }
+
+        [Fact]
+        public void MajDetvte_CodeSansArticleRetenuPourCreation()
+        {
+            // Ligne 1 : code du modèle 10 taille 20 sans article au magasin 1 ; ligne 2 : article 100 existant.
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() +
+                "INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (1, 1, '2026-05-17');" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte) VALUES (1, 1);" +
+                "INSERT INTO code (no_code, code, type) VALUES (30, '3012345678901', 0);" +
+                "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (30, 10, 20);" +
+                "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, qvt) VALUES (100, 11, 20, 1, 0);" +
+                "INSERT INTO detvte (no_detvte, no_ligvte, code, qt_vte, pv, pvt, date_vte, maj) VALUES " +
+                "(1, 1, '3012345678901', 2, 10, 20, '2026-05-17', 0), (2, 1, NULL, 1, 5, 5, '2026-05-17', 0);" +
+                "UPDATE detvte SET no_article = 100 WHERE no_detvte = 2;"))
+            {
+                var correction = new InstMajDetvte.StuctureCorrection();
+                var i1 = new InstMajDetvte("1") { _StuctureCorrection = correction };
+                var i2 = new InstMajDetvte("2") { _StuctureCorrection = correction };
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try { new Operation { Instructions = new Instructions { i1, i2 } }.TraitementOperation(pt, null, conn); }
+                finally { pool.Delock(conn); }
+
+                InstMajDetvte.InfoCode info = correction.ListCodeACreer["10-20-1"];
+                Assert.Equal(2, info.Qte);
+                Assert.Same(i1, Assert.Single(correction.ListARemettreAJour["1"]));
+                // La ligne retenue n'est pas reportée ; l'autre l'est.
+                Assert.Equal("0|1|1", b.Scalaire("SELECT string_agg(maj::text, '|' ORDER BY no_detvte) || '|' || (SELECT qvt FROM article) FROM detvte"));
+            }
+        }
+    }
+}
