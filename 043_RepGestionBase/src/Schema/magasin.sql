@@ -82,7 +82,8 @@ CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 t
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
-CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_externe text);
+CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_interne bigint, no_externe text);
+CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text);
 CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 text, aa2 text, aa3 text, chef boolean, cle text, crit1 text, crit2 text, crit3 text, flag integer, ident text, jj1 text, jj2 text, jj3 text, mail text, memo text, mm1 text, mm2 text, mm3 text, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe text, t_lastmaj timestamp, tel1 text, tel2 text);
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer);
