@@ -128,7 +128,7 @@ CREATE TABLE IF NOT EXISTS reccode (no_reccode bigserial PRIMARY KEY, code text,
 CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
-CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar);
+CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS selecteur (no_selecteur bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_typecarte bigint, paramselecteur varchar, quarantaine integer, type integer);
 CREATE TABLE IF NOT EXISTS selecteurchauto (no_selecteurchauto bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_paramchauto bigint, paramselecteur varchar, quarantaine integer, type integer);
 CREATE TABLE IF NOT EXISTS sequencephoto (no_sequencephoto bigserial PRIMARY KEY, quarantaine integer);
