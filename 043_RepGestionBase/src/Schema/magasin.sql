@@ -82,7 +82,8 @@ CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 t
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
-CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_externe text);
+CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_interne bigint, no_externe text);
+CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text);
 CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 text, crit2 text, crit3 text, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer);
@@ -127,7 +128,7 @@ CREATE TABLE IF NOT EXISTS reccode (no_reccode bigserial PRIMARY KEY, code text,
 CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
-CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar);
+CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS selecteur (no_selecteur bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_typecarte bigint, paramselecteur varchar, quarantaine integer, type integer);
 CREATE TABLE IF NOT EXISTS selecteurchauto (no_selecteurchauto bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_paramchauto bigint, paramselecteur varchar, quarantaine integer, type integer);
 CREATE TABLE IF NOT EXISTS sequencephoto (no_sequencephoto bigserial PRIMARY KEY, quarantaine integer);
@@ -143,7 +144,7 @@ CREATE TABLE IF NOT EXISTS si_famille (no_famille bigint, no_si_site bigint, sma
 CREATE TABLE IF NOT EXISTS si_marque (no_marque bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_modele (no_modele bigint, no_si_site bigint, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_rayon (no_rayon bigint, no_si_site bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text);
+CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text);
 CREATE TABLE IF NOT EXISTS si_sous_famille (no_si_site bigint, no_sous_famille bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque text, quarantaine integer, siret text, tel1 text, ville text);
