@@ -20,5 +20,19 @@ namespace Filters
             : this(Contexte.Pool, Contexte.UserParam, XMLSession, Query)
         {
         }
+
+        /// <summary>
+        /// Vrai : la condition est recalculée à chaque lecture de SQLFilter, les périodes relatives suivant la date du jour.
+        /// </summary>
+        public bool ActifDynamique;
+
+        public new string SQLFilter
+        {
+            get
+            {
+                if (ActifDynamique) Invalidate();
+                return base.SQLFilter;
+            }
+        }
     }
 }

@@ -10,6 +10,11 @@ namespace RepCommon
         public int Taille;
         public bool Nullable;
 
+        public string Nom
+        {
+            get { return Name; }
+        }
+
         public DescriptionChamp(string Name, string Type, int Taille = 0, bool Nullable = true)
         {
             this.Name = Name;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace RepCommon
 {
     /// <summary>
@@ -8,6 +10,10 @@ namespace RepCommon
         public string Table;
         public TypeTable TypeTable;
         public readonly DescriptionChamps Champs = new DescriptionChamps();
+        /// <summary>Clés étrangères des tables filles vers celle-ci.</summary>
+        public readonly List<DescriptionRelation> RelationDescendante = new List<DescriptionRelation>();
+        /// <summary>Clés étrangères de celle-ci vers ses tables mères.</summary>
+        public readonly List<DescriptionRelation> RelationMontante = new List<DescriptionRelation>();
 
         public InfoTable(string Table, TypeTable TypeTable)
         {

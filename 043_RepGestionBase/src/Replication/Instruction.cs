@@ -22,6 +22,7 @@ namespace RepGestionBase.Replication
         public bool Erreur = true;
         protected string _Table;
         protected Instruction _Mere;
+        private ContexteApplication _Contexte;
 
         protected Instruction(string Table, IEnumerable<Field> Fields)
         {
@@ -64,11 +65,26 @@ namespace RepGestionBase.Replication
         }
 
         /// <summary>
+        /// Clé interne (colonne Colonne de Table) désignée par Valeur : la clé reçue à l'insertion quand Valeur est
+        /// le MagicNumber d'une ligne insérée dans le lot (Contexte, à défaut celui où l'instruction s'applique),
+        /// sinon Valeur elle-même.
+        /// </summary>
+        public string _ReturnRNoInterne(string Colonne, string Valeur, string Table, ContexteApplication Contexte)
+        {
+            Contexte = Contexte ?? _Contexte;
+            uint Magic;
+            string Cle;
+            if (Contexte != null && uint.TryParse(Valeur, out Magic) && Contexte.Magics.TryGetValue(Magic, out Cle)) return Cle;
+            return Valeur;
+        }
+
+        /// <summary>
         /// Applique l'instruction (puis ses filles) dans le contexte.
         /// </summary>
         public void Appliquer(ContexteApplication Contexte, Instruction Parent)
         {
             _Mere = Parent;
+            _Contexte = Contexte;
             if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction))
                 Completer(new Field(Parent.NoInterneColonne, Contexte.Cles[Parent.IdInsttruction]));
             int Lignes = Ecrire(Contexte);

@@ -17,6 +17,14 @@ namespace RepGestionBase.Replication
         public int NombreJours;
 
         /// <summary>
+        /// Traitement, environnement et connexion de l'application en cours (TraitementOperation), pour les
+        /// extensions (IInstructionPlugin) appelées pendant celle-ci.
+        /// </summary>
+        public ProgressTraitment OperationProgressTraitment { get; private set; }
+        public RepEnvironment Environment { get; private set; }
+        public IDbConnection SqlConnection { get; private set; }
+
+        /// <summary>
         /// Applique le lot sur SqlConnection (à défaut, une connexion du pool du réplicateur de Environment) et
         /// rend les clés reçues par les insertions. Hors transaction, le lot a la sienne, annulée en cas d'échec ;
         /// dans une transaction déjà ouverte, l'échec est laissé à celle-ci.
@@ -25,6 +33,9 @@ namespace RepGestionBase.Replication
         {
             bool Pris = SqlConnection == null;
             if (Pris) SqlConnection = Environment.Daemon.SqlPool.GetConnection(Traitment);
+            OperationProgressTraitment = Traitment;
+            this.Environment = Environment;
+            this.SqlConnection = SqlConnection;
             try
             {
                 IDbTransaction Transaction = null;
