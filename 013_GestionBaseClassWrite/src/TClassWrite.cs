@@ -295,6 +295,14 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
+        /// Marque l'enregistrement à écrire même si rien n'y a changé.
+        /// </summary>
+        public void ForceNew()
+        {
+            _Modifier = true;
+        }
+
+        /// <summary>
         /// Vrai si une valeur de l'enregistrement a changé.
         /// </summary>
         public bool IsGetModif()

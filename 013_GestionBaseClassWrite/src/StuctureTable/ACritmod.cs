@@ -27,6 +27,14 @@ namespace GestionBase.ClassWrite.StuctureTable
         }
 
         public string No_Critmod { get { return _I_No_CritMod; } }
+
+        /// <summary>
+        /// Clé du critère en base ("" : un critère à insérer).
+        /// </summary>
+        public void SetNoInterne(string No_Interne)
+        {
+            _I_No_CritMod = No_Interne;
+        }
         public string Libelle { get { return _C_Libelle; } set { Change(ref _C_Libelle, value); } }
         public string No_Collection { get { return _C_No_Collection; } set { Change(ref _C_No_Collection, value); } }
         public string No_Modele { get { return _C_No_Modele; } set { Change(ref _C_No_Modele, value); } }

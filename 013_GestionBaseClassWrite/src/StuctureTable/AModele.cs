@@ -23,6 +23,8 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal string _C_No_Saison = "%nil%";
         internal int _C_Tailleenvente;
         internal int _C_Unite;
+        internal string _C_No_Etiquette = "%nil%";
+        internal string _C_No_Grille_Taille = "%nil%";
 
         /// <summary>
         /// Type du modèle : bits 0 à 3 de flag.
@@ -48,5 +50,15 @@ namespace GestionBase.ClassWrite.StuctureTable
         public string No_Saison { get { return _C_No_Saison; } set { Change(ref _C_No_Saison, value); } }
         public int Tailleenvente { get { return _C_Tailleenvente; } set { Change(ref _C_Tailleenvente, value); } }
         public int Unite { get { return _C_Unite; } set { Change(ref _C_Unite, value); } }
+        public string No_Etiquette { get { return _C_No_Etiquette; } set { Change(ref _C_No_Etiquette, value); } }
+        public string No_Grille_Taille { get { return _C_No_Grille_Taille; } set { Change(ref _C_No_Grille_Taille, value); } }
+
+        /// <summary>
+        /// Clé du modèle en base ("" : un modèle à insérer).
+        /// </summary>
+        public void SetNoInterne(string No_Interne)
+        {
+            _I_No_Modele = No_Interne;
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GestionBase.ClassWrite;
 using GestionBase.ClassWrite.StuctureTable;
+using GestionBase.ClassWrite.Jointures;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 

@@ -73,7 +73,7 @@ CREATE TABLE IF NOT EXISTS listesequencephoto (index integer, no_photo bigint, n
 CREATE TABLE IF NOT EXISTS logapplicatif (no_logapplicatif bigserial PRIMARY KEY, libelle varchar, date date, no_magasin bigint, caisse integer, type integer, niveau integer, flag integer);
 CREATE TABLE IF NOT EXISTS lignelogapplicatif (no_lignelogapplicatif bigserial PRIMARY KEY, no_logapplicatif bigint, datetime timestamp, type integer, typeligne integer, typemessage integer, refsolution bigint, message text);
 CREATE TABLE IF NOT EXISTS internaldata (type integer, valeur text);
-CREATE TABLE IF NOT EXISTS lot (no_lot bigserial PRIMARY KEY, no_lotplan bigint);
+CREATE TABLE IF NOT EXISTS lot (no_lot bigserial PRIMARY KEY, no_critmod bigint, no_lotplan bigint, qte integer);
 CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, no_critmod bigint, no_libtaille bigint, no_lotprix bigint, qte integer);
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
 CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint);
@@ -86,7 +86,7 @@ CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRI
 CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text);
 CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 text, crit2 text, crit3 text, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
-CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer);
+CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer, no_etiquette bigint, no_grille_taille bigint);
 CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif timestamp, no_bon bigint, no_ligvte bigint, no_reglement bigint, quarantaine integer, rg numeric, valeurdevise numeric, verroutpe boolean, no_sientcdecli bigint, no_cp_carte bigint);
 CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int varchar, flag bigint, nom varchar, symbole varchar, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtcde (no_mvtcde bigserial PRIMARY KEY, no_mvtent bigint, no_entcde bigint, no_magasinrec bigint, coefpa numeric);
