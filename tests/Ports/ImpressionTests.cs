@@ -21,12 +21,10 @@ namespace Magasin.Tests.Ports
         {
             using (var p = new Peripherique<ImprimanteEscPos>("imprimante", c => new ImprimanteEscPos(c)))
             {
-                // Modules chargés par leur nom, comme TOptionPort.TestImpressionTicket / OpenTiroirCode.
-                AssemblyPort modules = ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie];
-                IEditPort ticket = Module(modules.TestImpressionTicket);
-                ticket.Port = p.PortPoste();
-                ticket.Print(null);
-                IEditPort tiroir = Module(modules.Tiroir);
+                // Le réglage du poste nomme le port ; TOptionPort charge le module par son nom.
+                new TOptionFichier { Chemin = p.Paire.CotePoste }.TestImpressionTicket(null);
+                // Module du tiroir chargé par son nom, comme TOptionPort.OpenTiroirCode.
+                IEditPort tiroir = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Fichier].Tiroir);
                 tiroir.Port = p.PortPoste();
                 tiroir.Print(null, null);
 
@@ -80,9 +78,7 @@ namespace Magasin.Tests.Ports
         {
             using (var p = new Peripherique<ImprimanteEscPos>("cheque", c => new ImprimanteEscPos(c)))
             {
-                IEditPort cheque = Module(ParamPort.OptionPort.Assembly[(int)TypePortParam.Serie].Cheque);
-                cheque.Port = p.PortPoste();
-                cheque.Print(null, new OptionCheque { Montant = 280.71m, OrdreCheque = "SARL DUPONT", Ville = "LYON", Date = new System.DateTime(2026, 12, 13) });
+                new TOptionFichier { Chemin = p.Paire.CotePoste }.PrintCheque(null, new OptionCheque { Montant = 280.71m, OrdreCheque = "SARL DUPONT", Ville = "LYON", Date = new System.DateTime(2026, 12, 13) });
 
                 Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Count > 0);
                 string page = Assert.Single(p.Appareil.Lignes);
