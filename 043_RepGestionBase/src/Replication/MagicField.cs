@@ -14,6 +14,20 @@ namespace RepGestionBase.Replication
             _Magic = Magic;
         }
 
+        public MagicField(string Name, object Value, uint Magic)
+            : this(Name, Value, new MagicNumber(Magic))
+        {
+        }
+
+        /// <summary>Données portées avec le champ par son appelant (ex. magasin et type de la ligne repérée).</summary>
+        public object Tag;
+
+        /// <summary>Le numéro du MagicNumber de la ligne repérée (0 sans MagicNumber).</summary>
+        public uint MagicID
+        {
+            get { return _Magic == null ? 0 : _Magic.Magic; }
+        }
+
         public MagicNumber GetMagicNumber()
         {
             return _Magic;
