@@ -74,6 +74,19 @@ namespace GestionBase.ClassWrite
 		}
 
 		/// <summary>
+		/// Remet les entêtes de la liste à l'état d'un enregistrement tout juste lu (lu, sans changement) : une fois
+		/// l'entête écrite et son numéro reçu (SetNoInterne), les écritures suivantes n'envoient que les lignes.
+		/// </summary>
+		public void ForceNew()
+		{
+			foreach (REntMvt EntMvt in this)
+			{
+				EntMvt._ReadOk = true;
+				EntMvt._Modifier = false;
+			}
+		}
+
+		/// <summary>
 		/// Links each line insert after the first to the first one's slot-1 auto-calculation, the
 		/// ligmulti value set up in ALigMvt.
 		/// </summary>
