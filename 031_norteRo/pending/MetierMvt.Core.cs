@@ -101,6 +101,15 @@ namespace norteRo.Metier.Mouvement
                 ((TClassTable)_MvtEnt.GetTables("mvtmagasin"))[MagicMagasin]["tag"] = Tag;
         }
 
+        /// <summary>
+        /// Clé d'une entête magasin dans _DicMvtMagasin : magasin, sens et magasin lié (vide sans lien), une entête
+        /// par combinaison.
+        /// </summary>
+        private static string _CleMag(long No_Magasin, int Sens, object No_MagasinLien)
+        {
+            return string.Format("{0}-{1}-{2}", No_Magasin, Sens, No_MagasinLien ?? "");
+        }
+
         #region Ref_MvtLig
         // Classe pour la gestion de la table mvtlig : une ligne par modèle (critmod), ses détails par taille
         private class Ref_MvtLig : TRefTable
