@@ -51,6 +51,22 @@ namespace norteRo.Metier.Mouvement
             _MvtEnt["politiquedesaisie"] = (int)PolitiqueDeSaisie;
         }
 
+        /// <summary>La collection du document : celle de l'entête et de chacune de ses entêtes magasin.</summary>
+        public void SetMvtEntNoCollection(long No_Collection)
+        {
+            _MvtEnt["no_collection"] = No_Collection;
+            foreach (TClassTable MvtMagasin in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
+                MvtMagasin["no_collection"] = No_Collection;
+        }
+
+        /// <summary>La date de valeur du document (le jour), portée par chacune de ses entêtes magasin.</summary>
+        public void SetMvtEntDateValeur(DateTime DateValeur)
+        {
+            _DateValeur = DateValeur.Date;
+            foreach (TClassTable MvtMagasin in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
+                MvtMagasin["datevaleur"] = _DateValeur;
+        }
+
         /// <summary>Le type réel du document ; écrit dans mvtent.optionent à la sauvegarde.</summary>
         public void SetMvtEntTypeEntConfiguration(TypeRealMvt TypeRealMvt)
         {
