@@ -26,6 +26,39 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void FactureDeVente_NumeroCreeUneFoisPuisRendu()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() +
+                "INSERT INTO societe (no_societe, nom, adresse1, code_postal, ville, quarantaine) VALUES (1, 'SOC', '1 rue', '75001', 'Paris', 0);" +
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, nom, quarantaine) VALUES (1, 7, 1, 'MAG', 0);" +
+                "INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (1, 1, '2026-05-17');" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, flag) VALUES (1, 1, 0), (2, 1, 0);" +
+                "INSERT INTO detvte (no_detvte, no_ligvte, qt_vte, pv, pvt, quarantaine) VALUES (1, 1, 1, 10, 10, 0), (2, 2, 1, 5, 5, 0);"))
+            {
+                var param = new TemplateObjet.ParamsControl.ParamsValues();
+                param.SetValue("FactCliMode", (int)MetierFacture.ModeFacturationMembre.Societe);
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
+                    string n1 = MetierFacture.CreateOrReturnNoFacture(ctx, "1", "Durand", "2 rue Haute", "", "", "Lyon", "69001", "FR", "", false);
+                    Assert.False(string.IsNullOrEmpty(n1));
+                    // La même vente rend la même facture ; une autre vente prend le numéro suivant de l'année.
+                    Assert.Equal(n1, MetierFacture.CreateOrReturnNoFacture(ctx, "1", "Durand", "2 rue Haute", "", "", "Lyon", "69001", "FR", "", false));
+                    string n2 = MetierFacture.CreateOrReturnNoFacture(ctx, "2", "Martin", "", "", "", "Lyon", "69001", "FR", "", false);
+                    Assert.NotEqual(n1, n2);
+                    Assert.Equal("1,2|1,2", b.Scalaire("SELECT string_agg(codefacture::text, ',' ORDER BY no_facture) || '|' || (SELECT string_agg(no_ligvte::text, ',' ORDER BY no_ligvte) FROM ligvtefacture) FROM facture"));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void MajDetvte_CodeSansArticleRetenuPourCreation()
         {
             // Ligne 1 : code du modèle 10 taille 20 sans article au magasin 1 ; ligne 2 : article 100 existant.
