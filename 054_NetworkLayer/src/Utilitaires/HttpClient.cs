@@ -91,6 +91,17 @@ namespace NetworkLayer.Utilitaires
 			}
 		}
 
+		/// <summary>
+		/// Requête HEAD (identifiants et session du client) : la réponse, à fermer ; WebException si le
+		/// serveur répond une erreur (404 compris).
+		/// </summary>
+		public WebResponse Head(string Url)
+		{
+			HttpWebRequest R = GetWebRequest(Url);
+			R.Method = "HEAD";
+			return R.GetResponse();
+		}
+
 		private static bool IsFatal(WebException Except)
 		{
 			HttpWebResponse H = Except.Response as HttpWebResponse;
