@@ -42,7 +42,7 @@ CREATE TABLE IF NOT EXISTS enttrabar (no_enttrabar bigserial PRIMARY KEY, coef_p
 CREATE TABLE IF NOT EXISTS entvte (no_entvte bigserial PRIMARY KEY, caisse smallint, cloture boolean, compta boolean, controle text, date_vte date, findejournee boolean, libelle text, n_detail integer, n_maj integer, no_magasin bigint, quarantaine integer, fondcaisse numeric);
 CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS facture (no_facture bigserial PRIMARY KEY, annee text, codefacture bigint, datecreation timestamp, dateimpression timestamp, no_familleclient bigint, no_magasin bigint, no_magasine bigint, no_membre bigint, no_societe bigint, no_societee bigint, nolien bigint, t_annulation boolean, t_nolien bigint, ac_nom text, ac_raisonsociale text, ac_adresse1 text, ac_adresse2 text, ac_adresse3 text, ac_code_poste text, ac_ville text, ac_pays text, vd_nom text, vd_raisonsociale text, vd_adresse1 text, vd_adresse2 text, vd_adresse3 text, vd_code_poste text, vd_ville text, vd_pays text, dateexigibilite timestamp, note text, t_pvht numeric, t_pvttc numeric, no_last_facture bigint, t_no_new_facture bigint);
-CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon bigint);
+CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon bigint, libelle text);
 CREATE TABLE IF NOT EXISTS familleclient (no_familleclient bigserial PRIMARY KEY, date_create timestamp, flag integer, no_adresses bigint, no_magasin bigint, no_secteurcom bigint, quarantaine integer, t_lastmaj timestamp, t_totalacompte numeric, t_totalarrhes numeric, t_totalavoir numeric, t_totalboncad numeric, t_totalchcad numeric, t_totalcredit numeric);
 CREATE TABLE IF NOT EXISTS filecontrol (md5 text, size integer, type integer);
 CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigserial PRIMARY KEY);
@@ -125,6 +125,7 @@ CREATE TABLE IF NOT EXISTS promounite (no_promounite bigserial PRIMARY KEY, filt
 CREATE TABLE IF NOT EXISTS re_client (no_membre bigint, champ text);
 CREATE TABLE IF NOT EXISTS re_critmod (no_critmod bigint, champ text);
 CREATE TABLE IF NOT EXISTS reccode (no_reccode bigserial PRIMARY KEY, code text, maj integer, no_entrecbar bigint, pa numeric, pv numeric, qte_d integer, qte_m integer, quarantaine integer);
+CREATE TABLE IF NOT EXISTS rayon (no_rayon bigserial PRIMARY KEY, libelle text);
 CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
