@@ -3,15 +3,17 @@ using sydaZo.PrestaShop.Types;
 namespace sydaZo.PrestaShop.Objects
 {
 	/// <summary>
-	/// Associations d'un produit : ses déclinaisons et ses images.
+	/// Associations d'un produit : ses catégories, ses déclinaisons et ses images.
 	/// </summary>
 	public class ProductAssociations : PrestaShopAssociations
 	{
+		public readonly PrestaShopIDList CategoriesID;
 		public readonly PrestaShopIDList CombinationsID;
 		public readonly PrestaShopIDList ImagesID;
 
 		public ProductAssociations()
 		{
+			CategoriesID = Declare("categories", "category");
 			CombinationsID = Declare("combinations", "combination");
 			ImagesID = Declare("images", "image");
 		}

@@ -20,6 +20,26 @@ namespace sydaZo.PrestaShop.Objects
 		public PrestaShopFloat BasePrice { get { return _BasePrice; } }
 		private PrestaShopFloat _BasePrice = new PrestaShopFloat();
 
+		[PrestaShopAttribute("name")]
+		public PrestaShopLocalizedString Name { get { return _Name; } }
+		private PrestaShopLocalizedString _Name = new PrestaShopLocalizedString();
+
+		[PrestaShopAttribute("link_rewrite")]
+		public PrestaShopLocalizedString LinkRewrite { get { return _LinkRewrite; } }
+		private PrestaShopLocalizedString _LinkRewrite = new PrestaShopLocalizedString();
+
+		[PrestaShopAttribute("reference")]
+		public PrestaShopString Reference { get { return _Reference; } }
+		private PrestaShopString _Reference = new PrestaShopString();
+
+		[PrestaShopAttribute("id_manufacturer")]
+		public PrestaShopString ManufacturerID { get { return _ManufacturerID; } }
+		private PrestaShopString _ManufacturerID = new PrestaShopString();
+
+		[PrestaShopAttribute("id_category_default")]
+		public PrestaShopString DefaultCategoryID { get { return _DefaultCategoryID; } }
+		private PrestaShopString _DefaultCategoryID = new PrestaShopString();
+
 		[PrestaShopAttribute("associations")]
 		public ProductAssociations Associations { get { return _Associations; } }
 		private ProductAssociations _Associations = new ProductAssociations();
