@@ -1555,7 +1555,7 @@ namespace sydaZo.PrestaShop
             debit.No_EntVte = null;
             // Reuses the till header for this shop, till and day. If there is none, a new header
             // is created and the sale is nested inside it when sent.
-            _Ctx.SQLReader(string.Format("SELECT no_entvte FROM entvte WHERE no_magasin = '{0}' AND caisse = '{1}' AND date_vte = '{2}'", Configuration.NoMagasinRef, FormatString.SqlEscape(Configuration.CodeCaisse), StringSQL.FormatSQLDate(orderDate)), delegate(SQLReaderResult result)
+            _Ctx.SQLReader(string.Format("SELECT no_entvte FROM entvte WHERE no_magasin = '{0}' AND caisse = '{1}' AND date_vte = '{2}'", Configuration.NoMagasinRef, FormatString.SqlEscape(Configuration.CodeCaisse.ToString()), StringSQL.FormatSQLDate(orderDate)), delegate(SQLReaderResult result)
             {
                 debit.No_EntVte = result.DataReader.GetString(0);
             });

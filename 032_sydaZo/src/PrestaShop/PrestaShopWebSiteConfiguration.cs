@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LoadResources;
 using RepCommon;
 using RepGestionBase;
 using RepGestionBase.Replication;
@@ -27,8 +28,8 @@ namespace sydaZo.PrestaShop
 		public readonly PrestaShopXmlConfig _SpecificConfig;
 		public PrestaShopXmlConfig Config { get { return _SpecificConfig; } }
 		public long NoMagasinRef;
-		public string CodeMagasinRef;
-		public string CodeCaisse;
+		public int CodeMagasinRef;
+		public int CodeCaisse;
 		public long NoPaysMagRef;
 		public bool Inited;
 		public readonly RFS RFS_Divers = new RFS(), RFS_FraisDePort = new RFS(), RFS_Emballage = new RFS();
@@ -56,9 +57,9 @@ namespace sydaZo.PrestaShop
 					var dr = r.DataReader;
 					found = true;
 					NoMagasinRef = dr.IsDBNull(0) ? 0 : dr.GetInt64(0);
-					CodeCaisse = dr.IsDBNull(1) ? "" : Convert.ToString(dr.GetValue(1));
+					CodeCaisse = dr.IsDBNull(1) ? 0 : Convert.ToInt32(dr.GetValue(1));
 					xml = dr.IsDBNull(2) ? null : dr.GetString(2);
-					CodeMagasinRef = dr.IsDBNull(3) ? "" : Convert.ToString(dr.GetValue(3));
+					CodeMagasinRef = dr.IsDBNull(3) ? 0 : Convert.ToInt32(dr.GetValue(3));
 					NoPaysMagRef = dr.IsDBNull(4) ? 0 : dr.GetInt64(4);
 				});
 			if (!found) throw new LException("Le site internet n°{0} n'existe pas", noSite);
