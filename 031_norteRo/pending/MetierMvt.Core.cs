@@ -51,6 +51,22 @@ namespace norteRo.Metier.Mouvement
             _MvtEnt["politiquedesaisie"] = (int)PolitiqueDeSaisie;
         }
 
+        /// <summary>La collection du document : celle de l'entête et de chacune de ses entêtes magasin.</summary>
+        public void SetMvtEntNoCollection(long No_Collection)
+        {
+            _MvtEnt["no_collection"] = No_Collection;
+            foreach (TClassTable MvtMagasin in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
+                MvtMagasin["no_collection"] = No_Collection;
+        }
+
+        /// <summary>La date de valeur du document (le jour), portée par chacune de ses entêtes magasin.</summary>
+        public void SetMvtEntDateValeur(DateTime DateValeur)
+        {
+            _DateValeur = DateValeur.Date;
+            foreach (TClassTable MvtMagasin in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
+                MvtMagasin["datevaleur"] = _DateValeur;
+        }
+
         /// <summary>Le type réel du document ; écrit dans mvtent.optionent à la sauvegarde.</summary>
         public void SetMvtEntTypeEntConfiguration(TypeRealMvt TypeRealMvt)
         {
@@ -99,6 +115,15 @@ namespace norteRo.Metier.Mouvement
         {
             if (Tag != null)
                 ((TClassTable)_MvtEnt.GetTables("mvtmagasin"))[MagicMagasin]["tag"] = Tag;
+        }
+
+        /// <summary>
+        /// Clé d'une entête magasin dans _DicMvtMagasin : magasin, sens et magasin lié (vide sans lien), une entête
+        /// par combinaison.
+        /// </summary>
+        private static string _CleMag(long No_Magasin, int Sens, object No_MagasinLien)
+        {
+            return string.Format("{0}-{1}-{2}", No_Magasin, Sens, No_MagasinLien ?? "");
         }
 
         #region Ref_MvtLig
