@@ -6,6 +6,7 @@ using TemplateObjet;
 using TemplateObjet.API;
 using norroZo.Utilitaire;
 using mellaNia;
+using EDI = mellaNia.EDI;
 
 namespace obraVel
 {

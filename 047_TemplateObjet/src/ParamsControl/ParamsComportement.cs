@@ -23,7 +23,7 @@ namespace TemplateObjet.ParamsControl
         public DateTime DateFinSolde { get { return Get(DateTime.MinValue); } }
         public long CollectionDefaut { get { return Get(0L); } }
         public long MonnaieDefaut { get { return Get(0L); } }
-        public long PaysDefaut { get { return Get(0L); } }
+        public string PaysDefaut { get { return Get(""); } }
         public long TaxeDefault { get { return Get(0L); } }
         public bool AllowRetourNegatif { get { return Get(false); } }
         public bool AutoriserSoldeCarteZero { get { return Get(false); } }
