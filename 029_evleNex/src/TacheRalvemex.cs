@@ -5,8 +5,6 @@ using ParamsControl = TemplateObjet.ParamsControl;
 using NetworkLayer.Utilitaires;
 using IOLicence;
 using norroZo.Utilitaire;
-using norteRo.ServiceLocal;
-using mellaNia.ServiceLocal;
 
 
 namespace evleNex

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using NetworkLayer.Utilitaires;
 using RepCommon;
-using RepGestionSQL.Service;
 using RepGestionBase;
 using norroZo.Utilitaire;
 using TemplateObjet;

@@ -12,11 +12,9 @@ using System.Data;
 using logger;
 
 using Microsoft.Win32;
-using RepGestionBase.Replication.Traitements;
 using System.Collections.Generic;
 using TemplateObjet;
 using System.Data.SqlClient;
-using GestionBase.Replication;
 using System.Data.Common;
 using norteRo.Metier.Mouvement;
 using System.Xml.Serialization;

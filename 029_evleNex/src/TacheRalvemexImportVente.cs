@@ -6,7 +6,6 @@ using norroZo.Utilitaire;
 using GestionBase.ClassWrite;
 using RepGestionSQL;
 using NetworkLayer.Utilitaires;
-using NetworkLayer.Definition;
 using TemplateObjet;
 using System.IO;
 using RepCommon;

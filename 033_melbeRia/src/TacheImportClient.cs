@@ -7,7 +7,6 @@ using System.Globalization;
 
 using ICSharpCode.SharpZipLib.Zip;
 
-using RepClient.Replication;
 
 using RepCommon;
 using RepCommon.Constantes;
@@ -16,11 +15,9 @@ using RepGestionBase;
 using RepGestionBase.Replication;
 
 using RepGestionSQL;
-using RepGestionSQL.Concrete;
 
 using mellaNia;
 using mellaNia.Common;
-using mellaNia.Prestacom;
 using mellaNia.EDI;
 
 using torbeZo;

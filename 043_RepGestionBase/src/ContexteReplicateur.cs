@@ -36,6 +36,12 @@ namespace RepGestionBase
             get { return RepEnvironment.Daemon; }
         }
 
+        /// <summary>Un nouveau fichier temporaire du service (ReplicationDaemon.GetNewTmpFilename)</summary>
+        public string GetTempFilename()
+        {
+            return RepEnvironment.Daemon.GetNewTmpFilename();
+        }
+
         public override IDbConnection SqlConnection
         {
             get { return _SqlConnection; }

@@ -15,6 +15,9 @@ namespace RepGestionBase
         public string NoMagasin;
         public int NUR;
 
+        /// <summary>Identifiant de la licence du service</summary>
+        public string LicenceID { get { return Daemon.Licence.LicenceID; } }
+
         public RepEnvironment(ReplicationDaemon Daemon, IParamsValues UserParams, string NoMagasin)
         {
             this.Daemon = Daemon;

@@ -49,6 +49,9 @@ namespace RepGestionBase
             return new RepEnvironment(this, null, Config.NoMagasin) { NUR = Config.NUR, Rights = new global::IOLicence.Rights(true) };
         }
 
+        /// <summary>Environnement du service lui-même (son NUR, sa licence), vu des tâches qu'il lance</summary>
+        public RepEnvironment Environment { get { return CreateEnvironment(); } }
+
         /// <summary>
         /// Environnement d'un travail exécuté pour un profil : le magasin du profil (celui du service s'il n'en a
         /// pas) et les droits de ce profil (aucun s'il n'est pas un utilisateur du service).
