@@ -12,5 +12,11 @@ namespace TemplateObjet
                 File.SetAttributes(f, FileAttributes.Normal);
             Directory.Delete(Dossier, true);
         }
+
+        /// <summary>Supprime le dossier et tout son contenu (DeleteDossier(string))</summary>
+        public static void DeleteDossier(DirectoryInfo Dossier)
+        {
+            DeleteDossier(Dossier.FullName);
+        }
     }
 }

@@ -153,6 +153,18 @@ namespace NetworkLayer.Utilitaires
 		}
 
 		/// <summary>
+		/// Les noms des fichiers du dossier URL.Path qui répondent au masque (* et ?, sans
+		/// distinction de casse ; comme sous Windows, « .* » final admet aussi un nom sans extension)
+		/// </summary>
+		public string[] GetFileList(ProgressTraitment Traitment, string Masque)
+		{
+			string Motif = System.Text.RegularExpressions.Regex.Escape(Masque).Replace("\\*", ".*").Replace("\\?", ".");
+			if (Motif.EndsWith("\\..*")) Motif = Motif.Substring(0, Motif.Length - 4) + "(\\..*)?";
+			System.Text.RegularExpressions.Regex R = new System.Text.RegularExpressions.Regex("^" + Motif + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return Array.FindAll(GetFileList(Traitment), n => R.IsMatch(n));
+		}
+
+		/// <summary>
 		/// Télécharge le fichier distant vers LocalFile, par un fichier temporaire ; avec
 		/// ResumePoint, un transfert interrompu reprend à la taille déjà reçue.
 		/// </summary>
