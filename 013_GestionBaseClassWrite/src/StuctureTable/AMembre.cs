@@ -14,9 +14,9 @@ namespace GestionBase.ClassWrite.StuctureTable
         internal int _C_AA3;
         internal bool _C_Chef;
         internal string _C_Cle;
-        internal string _C_Crit1;
-        internal string _C_Crit2;
-        internal string _C_Crit3;
+        internal int _C_Crit1;
+        internal int _C_Crit2;
+        internal int _C_Crit3;
         internal int _C_Flag;
         internal string _C_Ident;
         internal int _C_JJ1;
@@ -46,9 +46,9 @@ namespace GestionBase.ClassWrite.StuctureTable
         public int AA3 { get { return _C_AA3; } set { Change(ref _C_AA3, value); } }
         public bool Chef { get { return _C_Chef; } set { Change(ref _C_Chef, value); } }
         public string Cle { get { return _C_Cle; } set { Change(ref _C_Cle, value); } }
-        public string Crit1 { get { return _C_Crit1; } set { Change(ref _C_Crit1, value); } }
-        public string Crit2 { get { return _C_Crit2; } set { Change(ref _C_Crit2, value); } }
-        public string Crit3 { get { return _C_Crit3; } set { Change(ref _C_Crit3, value); } }
+        public int Crit1 { get { return _C_Crit1; } set { Change(ref _C_Crit1, value); } }
+        public int Crit2 { get { return _C_Crit2; } set { Change(ref _C_Crit2, value); } }
+        public int Crit3 { get { return _C_Crit3; } set { Change(ref _C_Crit3, value); } }
         public int Flag { get { return _C_Flag; } set { Change(ref _C_Flag, value); } }
         public string Ident { get { return _C_Ident; } set { Change(ref _C_Ident, value); } }
         public int JJ1 { get { return _C_JJ1; } set { Change(ref _C_JJ1, value); } }

@@ -39,6 +39,12 @@ namespace RepGestionBase.Replication
             this.Erreur = Erreur;
         }
 
+        public InstructionUpdateWithCondition(string Table, IEnumerable<Field> Fields, string Where, Field[] Conditions, bool Erreur)
+            : this(Table, Fields, Where, Conditions)
+        {
+            this.Erreur = Erreur;
+        }
+
         /// <summary>
         /// Mise à jour des lignes dont la colonne du dernier champ vaut sa valeur, par les champs qui le précèdent.
         /// </summary>
