@@ -28,6 +28,7 @@ using GestionBase.ClassWrite.StuctureTable;
 using norroZo.Utilitaire;
 using NetworkLayer.Utilitaires;
 using IOLicence;
+using TemplateObjet;
 
 namespace melbeRia
 {
