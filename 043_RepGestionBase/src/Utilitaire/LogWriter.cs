@@ -77,13 +77,33 @@ namespace RepGestionBase.Utilitaire
             else
                 Entete = new InstructionUpdate(TableEntete, new[] { new Field("niveau", (int)NiveauErreur) }, No_LogApplicatif);
             foreach (LigneWriter Ligne in LigneWriters)
-            {
-                Fields Champs = new Fields { new Field("typeligne", (int)Ligne.Typeligne), new Field("datetime", Ligne.DateTime), new Field("refsolution", Ligne.RefSolution),
-                    new Field("typemessage", (int)Ligne.TypeMessage), new Field("message", Ligne.Donnees) };
-                if (!string.IsNullOrEmpty(No_LogApplicatif)) Champs.Add(new Field("no_logapplicatif", No_LogApplicatif));
-                Entete.Instructions.Add(new InstructionInsert(TableLignes, Champs));
-            }
+                Entete.Instructions.Add(_InsertLigne(Ligne, No_LogApplicatif));
             return new Instructions { Entete };
+        }
+
+        private static InstructionInsert _InsertLigne(LigneWriter Ligne, string No_LogApplicatif)
+        {
+            Fields Champs = new Fields { new Field("typeligne", (int)Ligne.Typeligne), new Field("datetime", Ligne.DateTime), new Field("refsolution", Ligne.RefSolution),
+                new Field("typemessage", (int)Ligne.TypeMessage), new Field("message", Ligne.Donnees) };
+            if (!string.IsNullOrEmpty(No_LogApplicatif)) Champs.Add(new Field("no_logapplicatif", No_LogApplicatif));
+            return new InstructionInsert(TableLignes, Champs);
+        }
+
+        /// <summary>Niveau d'erreur du journal, tel que l'en-tête le range dans sa colonne flag</summary>
+        public int Flag
+        {
+            get { return (int)NiveauErreur; }
+        }
+
+        /// <summary>
+        /// Ajoute à Liste l'insertion des lignes ajoutées depuis le dernier envoi dans le journal No_LogApplicatif
+        /// déjà écrit, puis les retire (une ligne n'est insérée qu'une fois).
+        /// </summary>
+        public void InsertLigne(Instructions Liste, string No_LogApplicatif)
+        {
+            foreach (LigneWriter Ligne in LigneWriters)
+                Liste.Add(_InsertLigne(Ligne, No_LogApplicatif));
+            LigneWriters.Clear();
         }
 
         /// <summary>
