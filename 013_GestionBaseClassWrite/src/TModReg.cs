@@ -66,5 +66,14 @@ namespace GestionBase.ClassWrite
 			_Reglement = Reglement;
 			No_Reglement = Reglement.No_Interne;
 		}
+
+		/// <summary>
+		/// Prend le bon repris par le règlement (null : aucun) : son numéro devient celui du règlement.
+		/// </summary>
+		public void SetBonRetour(TBon Bon)
+		{
+			_BonRetour = Bon ?? new TBon();
+			No_Bon = Bon == null ? "%nil%" : Bon.No_Interne;
+		}
 	}
 }
