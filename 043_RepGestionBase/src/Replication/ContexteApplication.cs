@@ -22,6 +22,7 @@ namespace RepGestionBase.Replication
         public readonly Dictionary<long, object> AutoCalculs = new Dictionary<long, object>();
         private IDbCommand _Command;
         private int _Savepoint;
+        private readonly Dictionary<string, HashSet<string>> _Colonnes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
         public ContexteApplication(ProgressTraitment Traitment, IDbConnection Connection)
         {
@@ -42,6 +43,30 @@ namespace RepGestionBase.Replication
             Param.Value = Valeur ?? DBNull.Value;
             _Command.Parameters.Add(Param);
             return "@" + Param.ParameterName;
+        }
+
+        /// <summary>
+        /// Vrai si la table porte la colonne (colonnes lues du catalogue, une fois par table).
+        /// </summary>
+        public bool AColonne(string Table, string Colonne)
+        {
+            HashSet<string> Colonnes;
+            if (!_Colonnes.TryGetValue(Table, out Colonnes))
+            {
+                Colonnes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (IDbCommand Command = Connection.CreateCommand())
+                {
+                    Command.CommandText = "SELECT column_name FROM information_schema.columns WHERE table_name = @t AND table_schema = ANY (current_schemas(true))";
+                    IDbDataParameter Param = Command.CreateParameter();
+                    Param.ParameterName = "t";
+                    Param.Value = Table.ToLower();
+                    Command.Parameters.Add(Param);
+                    using (IDataReader Reader = Command.ExecuteReader())
+                        while (Reader.Read()) Colonnes.Add(Reader.GetString(0));
+                }
+                _Colonnes[Table] = Colonnes;
+            }
+            return Colonnes.Contains(Colonne);
         }
 
         /// <summary>

@@ -6,8 +6,8 @@ namespace RepGestionBase.Replication
 {
     /// <summary>
     /// Une écriture d'un lot envoyé au réplicateur, sur une table. Ses instructions filles (Instructions)
-    /// s'appliquent après elle ; une fille qui insère reçoit la clé de sa mère (no_&lt;table mère&gt;) si elle
-    /// ne la porte pas ou la laisse vide. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
+    /// s'appliquent après elle ; une fille qui insère reçoit la clé de sa mère (no_&lt;table mère&gt;) si sa table
+    /// a cette colonne et qu'elle ne la porte pas ou la laisse vide. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
     /// Erreur faux : un échec (ou aucune ligne touchée) n'arrête pas le lot.
     /// </summary>
     public abstract class Instruction
@@ -85,7 +85,8 @@ namespace RepGestionBase.Replication
         {
             _Mere = Parent;
             _Contexte = Contexte;
-            if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction))
+            if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction)
+                && Contexte.AColonne(_Table, Parent.NoInterneColonne))
                 Completer(new Field(Parent.NoInterneColonne, Contexte.Cles[Parent.IdInsttruction]));
             int Lignes = Ecrire(Contexte);
             if (Lignes == 0 && Erreur && ZeroEstErreur)
