@@ -63,6 +63,12 @@ namespace DesignProgress
         public bool ShowProgression = true;
 
         /// <summary>
+        /// Vrai : la fenêtre lanceuse est désactivée (plus de saisie) pendant le travail, puis réactivée.
+        /// </summary>
+        public bool DeactiveLesSaisie = true;
+        private bool _SaisiesDesactivees;
+
+        /// <summary>
         /// Données passées à BeginExecute.
         /// </summary>
         public object[] ContextDatas
@@ -160,6 +166,9 @@ namespace DesignProgress
             _MainForm = MainForm;
             this.ContextDatas = ContextDatas;
             _Contexte = SynchronizationContext.Current;
+            _SaisiesDesactivees = DeactiveLesSaisie && MainForm != null && MainForm.Enabled;
+            if (_SaisiesDesactivees)
+                MainForm.Enabled = false;
 
             if (ShowProgression && QuietTime >= 0)
                 ThreadPool.RegisterWaitForSingleObject(_Fini, (s, Expire) => { if (Expire) VersInterface(AfficheFenetre); }, null, QuietTime, true);
@@ -240,6 +249,9 @@ namespace DesignProgress
         {
             _EnCours = false;
             CloseProgressWindow();
+            if (_SaisiesDesactivees && !_MainForm.IsDisposed)
+                _MainForm.Enabled = true;
+            _SaisiesDesactivees = false;
             bool Traitee = false;
             TraitmentCompleteEventHandler h = TraitmentComplete;
             if (h != null)
