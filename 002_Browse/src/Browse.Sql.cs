@@ -15,12 +15,11 @@ namespace Browse
     /// Liste lue en base : chaque ligne de
     /// SELECT (ChampSQL de chaque colonne), SqlChampDeReference, SqlAddColSelect FROM SqlAddTable WHERE SqlAddWhere
     /// donne ses cellules (une par colonne), sa référence (ChampDeReference) puis ses données
-    /// supplémentaires (GetCustomData). Les boutons BCreer, BModifier, BSupprimer, BSelect lèvent
-    /// les événements du même nom ; sans gestionnaire, TypeFormSaisie nomme la fiche ouverte.
+    /// supplémentaires (GetCustomData). Boutons, fiche TypeFormSaisie : voir BListView.
     /// </summary>
     public partial class Browse
     {
-        private Control _BCreer, _BModifier, _BSupprimer, _BSelect, _BLien;
+        private Control _BLien;
 
         /// <summary>Base lue (par défaut celle du poste, LienSGBDM.SGBDM.ListeConnexions).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -37,8 +36,6 @@ namespace Browse
         [DefaultValue("")] public string SqlChampDeReference { get; set; } = "";
         /// <summary>Condition de liaison ajoutée à SqlAddWhere.</summary>
         [DefaultValue("")] public string SQLLien { get; set; } = "";
-        /// <summary>Type (nom complet) de la fiche IBrowseRecordFormTemplate ouverte par les boutons.</summary>
-        [DefaultValue("")] public string TypeFormSaisie { get; set; } = "";
 
         /// <summary>Vrai : la liste prend le focus après chaque lecture.</summary>
         [DefaultValue(false)] public bool ActiveFocus { get; set; }
@@ -52,28 +49,8 @@ namespace Browse
         [DefaultValue(true)] public bool SupportLocalization { get; set; } = true;
         /// <summary>Vrai : les lignes sont groupées sur le texte de leur colonne TreeColumn.</summary>
         [DefaultValue(false)] public bool ActiveGroupeBy { get; set; }
-        [DefaultValue(0)] public int SelectNiveauTree { get; set; }
-        [DefaultValue(null)] public BColumnHeader TreeColumn { get; set; }
         [DefaultValue(null)] public Control[] LinkedTabForms { get; set; }
-        public Color ColorTotal { get; set; } = SystemColors.WindowText;
-        public Color ColorFondTotal { get; set; } = SystemColors.Window;
-        public Color ColorPreSelectFond { get; set; } = SystemColors.Window;
-        [DefaultValue(20)] public int TailleHeader { get; set; } = 20;
-        [DefaultValue(20)] public int TailleSupHeader { get; set; } = 20;
-
-        /// <summary>Hauteur des lignes, en points.</summary>
-        [DefaultValue(18)]
-        public int Tailleligne
-        {
-            get { return SmallImageList != null ? SmallImageList.ImageSize.Height : 18; }
-            set
-            {
-                if (SmallImageList == null) SmallImageList = new ImageList();
-                SmallImageList.ImageSize = new Size(1, Math.Max(1, Math.Min(256, value)));
-            }
-        }
-
-        public event EventHandler<BrowseEventDataArgs> EventCreation, EventModification, EventSuppression, EventSelection, EventLien;
+        public event EventHandler<BrowseEventDataArgs> EventLien;
 
         /// <summary>Levé quand la liste vient d'être vidée, avant la lecture de ses lignes.</summary>
         public event EventHandler ApresGenerationList;
@@ -81,67 +58,7 @@ namespace Browse
         /// <summary>Levé quand toutes les lignes sont en place (totaux compris).</summary>
         public event EventHandler<EventBrowseArgs> ApresConstructionListe;
 
-        [DefaultValue(null)] public Control BCreer { get => _BCreer; set => Bouton(ref _BCreer, value, (s, e) => Creer()); }
-        [DefaultValue(null)] public Control BModifier { get => _BModifier; set => Bouton(ref _BModifier, value, (s, e) => Modifier()); }
-        [DefaultValue(null)] public Control BSupprimer { get => _BSupprimer; set => Bouton(ref _BSupprimer, value, (s, e) => Supprimer()); }
-        [DefaultValue(null)] public Control BSelect { get => _BSelect; set => Bouton(ref _BSelect, value, (s, e) => Leve(EventSelection, ChampDeReference)); }
         [DefaultValue(null)] public Control BLien { get => _BLien; set => Bouton(ref _BLien, value, (s, e) => Leve(EventLien, ChampDeReference)); }
-
-        private static void Bouton(ref Control Champ, Control Valeur, EventHandler Clic)
-        {
-            Champ = Valeur;
-            if (Valeur != null) Valeur.Click += Clic;
-        }
-
-        private bool Leve(EventHandler<BrowseEventDataArgs> Ev, object Reference)
-        {
-            if (Ev == null) return false;
-            BrowseEventDataArgs a = new BrowseEventDataArgs(Reference);
-            Ev(this, a);
-            return true;
-        }
-
-        /// <summary>Nouvelle fiche : EventCreation, sinon la fiche TypeFormSaisie en création.</summary>
-        public void Creer()
-        {
-            if (!Leve(EventCreation, null)) OuvreFiche(null);
-        }
-
-        /// <summary>Fiche de la ligne sélectionnée : EventModification, sinon la fiche TypeFormSaisie.</summary>
-        public void Modifier()
-        {
-            if (!SelectValide()) return;
-            if (!Leve(EventModification, ChampDeReference)) OuvreFiche(ChampDeReference);
-        }
-
-        /// <summary>Suppression des lignes sélectionnées : EventSuppression, sinon la fiche TypeFormSaisie les supprime.</summary>
-        public void Supprimer()
-        {
-            if (!SelectValide()) return;
-            if (Leve(EventSuppression, ChampDeReference) || TypeFormSaisie == "") return;
-            List<object> refs = new List<object>();
-            foreach (int i in SelectedIndices) refs.Add(GetChampDeReference(i));
-            IBrowseRecordFormTemplate fiche = CreeFiche();
-            fiche.CreateRecordWindow(FindForm());
-            fiche.DeleteRecord(refs.ToArray(), new object[refs.Count], (s, e) => GeneListe());
-        }
-
-        private IBrowseRecordFormTemplate CreeFiche()
-        {
-            Type t = null;
-            foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-                if ((t = a.GetType(TypeFormSaisie)) != null) break;
-            if (t == null) throw new InvalidOperationException(LoadPack.Translate("Fiche inconnue : ") + TypeFormSaisie);
-            return (IBrowseRecordFormTemplate)Activator.CreateInstance(t);
-        }
-
-        private void OuvreFiche(object Reference)
-        {
-            if (TypeFormSaisie == "") return;
-            IBrowseRecordFormTemplate fiche = CreeFiche();
-            fiche.CreateRecordWindow(FindForm()).FormClosed += (s, e) => { if (fiche.GetIfRecordValidated()) GeneListe(); };
-            fiche.LoadData(Reference);
-        }
 
         protected override void OnDoubleClick(EventArgs e)
         {
@@ -187,7 +104,7 @@ namespace Browse
         }
 
         /// <summary>Lit les lignes (en fond) puis les affiche.</summary>
-        public void GeneListe()
+        public override void GeneListe()
         {
             Traitment t = new Traitment(LoadPack.Translate("Lecture de la liste..."));
             object donnees = null;

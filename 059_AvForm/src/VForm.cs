@@ -86,6 +86,14 @@ namespace AvForm
         }
 
         /// <summary>
+        /// Passe le focus au contrôle suivant dans l'ordre de tabulation (comme la touche Tab).
+        /// </summary>
+        public bool ProcessTabKey()
+        {
+            return ProcessTabKey(true);
+        }
+
+        /// <summary>
         /// Affiche la fenêtre pour son propriétaire : fille MDI si le propriétaire est un conteneur MDI.
         /// </summary>
         public void ShowOwned(Form Proprietaire)

@@ -51,6 +51,12 @@ namespace Listes
         public Color ColForeColor { get; set; } = Color.Empty;
 
         /// <summary>
+        /// Bulle d'aide montrée quand la souris passe sur la colonne.
+        /// </summary>
+        [DefaultValue(null)]
+        public string InfoToolTip { get; set; }
+
+        /// <summary>
         /// Police des cellules sélectionnées.
         /// </summary>
         public Font SFont { get; set; }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using AvControl;
+using LoadResources;
 using MelnoBex;
 
 namespace Listes
@@ -128,7 +129,11 @@ namespace Listes
             get
             {
                 if (_DonneeTotal == null || _DonneeTotal.data.Length < Columns.Count + 1)
+                {
                     _DonneeTotal = NouvelleLigne();
+                    _DonneeTotal.ForeColor = ColorTotal;
+                    _DonneeTotal.BackColor = ColorFondTotal;
+                }
                 return _DonneeTotal;
             }
         }
@@ -358,6 +363,175 @@ namespace Listes
             if (editeur != null)
                 editeur.Visible = false;
             Focus();
+        }
+
+        /// <summary>
+        /// Type (nom complet) de la fiche IBrowseRecordFormTemplate ouverte par les boutons.
+        /// </summary>
+        [DefaultValue("")] public string TypeFormSaisie { get; set; } = "";
+        [DefaultValue(0)] public int SelectNiveauTree { get; set; }
+        [DefaultValue(null)] public BColumnHeader TreeColumn { get; set; }
+        [DefaultValue(20)] public int TailleHeader { get; set; } = 20;
+        [DefaultValue(20)] public int TailleSupHeader { get; set; } = 20;
+
+        /// <summary>
+        /// Couleurs d'écriture et de fond de la ligne des totaux (donneeTotal).
+        /// </summary>
+        public Color ColorTotal
+        {
+            get { return _ColorTotal; }
+            set { _ColorTotal = value; if (_DonneeTotal != null) _DonneeTotal.ForeColor = value; }
+        }
+        public Color ColorFondTotal
+        {
+            get { return _ColorFondTotal; }
+            set { _ColorFondTotal = value; if (_DonneeTotal != null) _DonneeTotal.BackColor = value; }
+        }
+        private Color _ColorTotal = SystemColors.WindowText, _ColorFondTotal = SystemColors.Window;
+
+        /// <summary>
+        /// Fond de la ligne sous la souris.
+        /// </summary>
+        public Color ColorPreSelectFond { get; set; } = SystemColors.Window;
+
+        /// <summary>Hauteur des lignes, en points.</summary>
+        [DefaultValue(18)]
+        public int Tailleligne
+        {
+            get { return SmallImageList != null ? SmallImageList.ImageSize.Height : 18; }
+            set
+            {
+                if (SmallImageList == null) SmallImageList = new ImageList();
+                SmallImageList.ImageSize = new Size(1, Math.Max(1, Math.Min(256, value)));
+            }
+        }
+
+        private Control _BCreer, _BModifier, _BSupprimer, _BSelect, _BClone;
+
+        /// <summary>
+        /// Boutons reliés à la liste : sans gestionnaire de l'événement du même nom, Créer,
+        /// Modifier, Cloner et Supprimer passent par la fiche TypeFormSaisie.
+        /// </summary>
+        public event EventHandler<BrowseEventDataArgs> EventCreation, EventModification, EventSuppression, EventSelection, EventClone;
+
+        [DefaultValue(null)] public Control BCreer { get => _BCreer; set => Bouton(ref _BCreer, value, (s, e) => Creer()); }
+        [DefaultValue(null)] public Control BModifier { get => _BModifier; set => Bouton(ref _BModifier, value, (s, e) => Modifier()); }
+        [DefaultValue(null)] public Control BSupprimer { get => _BSupprimer; set => Bouton(ref _BSupprimer, value, (s, e) => Supprimer()); }
+        [DefaultValue(null)] public Control BSelect { get => _BSelect; set => Bouton(ref _BSelect, value, (s, e) => Leve(EventSelection, ChampDeReference)); }
+        [DefaultValue(null)] public Control BClone { get => _BClone; set => Bouton(ref _BClone, value, (s, e) => Cloner()); }
+
+        protected static void Bouton(ref Control Champ, Control Valeur, EventHandler Clic)
+        {
+            Champ = Valeur;
+            if (Valeur != null) Valeur.Click += Clic;
+        }
+
+        protected bool Leve(EventHandler<BrowseEventDataArgs> Ev, object Reference)
+        {
+            if (Ev == null) return false;
+            BrowseEventDataArgs a = new BrowseEventDataArgs(Reference);
+            Ev(this, a);
+            return true;
+        }
+
+        /// <summary>Nouvelle fiche : EventCreation, sinon la fiche TypeFormSaisie en création.</summary>
+        public void Creer()
+        {
+            if (!Leve(EventCreation, null)) OuvreFiche(null, false);
+        }
+
+        /// <summary>Fiche de la ligne sélectionnée : EventModification, sinon la fiche TypeFormSaisie.</summary>
+        public void Modifier()
+        {
+            if (!SelectValide()) return;
+            if (!Leve(EventModification, ChampDeReference)) OuvreFiche(ChampDeReference, false);
+        }
+
+        /// <summary>Nouvelle fiche copiée de la ligne sélectionnée : EventClone, sinon la fiche TypeFormSaisie.</summary>
+        public void Cloner()
+        {
+            if (!SelectValide()) return;
+            if (!Leve(EventClone, ChampDeReference)) OuvreFiche(ChampDeReference, true);
+        }
+
+        /// <summary>Suppression des lignes sélectionnées : EventSuppression, sinon la fiche TypeFormSaisie les supprime.</summary>
+        public void Supprimer()
+        {
+            if (!SelectValide()) return;
+            if (Leve(EventSuppression, ChampDeReference) || TypeFormSaisie == "") return;
+            List<object> refs = new List<object>();
+            foreach (int i in SelectedIndices) refs.Add(GetChampDeReference(i));
+            IBrowseRecordFormTemplate fiche = CreeFiche();
+            fiche.CreateRecordWindow(FindForm());
+            fiche.DeleteRecord(refs.ToArray(), new object[refs.Count], (s, e) => GeneListe());
+        }
+
+        private IBrowseRecordFormTemplate CreeFiche()
+        {
+            Type t = null;
+            foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+                if ((t = a.GetType(TypeFormSaisie)) != null) break;
+            if (t == null) throw new InvalidOperationException(LoadPack.Translate("Fiche inconnue : ") + TypeFormSaisie);
+            return (IBrowseRecordFormTemplate)Activator.CreateInstance(t);
+        }
+
+        private void OuvreFiche(object Reference, bool Clone)
+        {
+            if (TypeFormSaisie == "") return;
+            IBrowseRecordFormTemplate fiche = CreeFiche();
+            fiche.CreateRecordWindow(FindForm()).FormClosed += (s, e) => { if (fiche.GetIfRecordValidated()) GeneListe(); };
+            fiche.LoadData(Reference, Clone);
+        }
+
+        /// <summary>
+        /// Régénère les lignes (après une fiche validée) : ici, chaque ligne est réécrite depuis ses données.
+        /// </summary>
+        public virtual void GeneListe()
+        {
+            foreach (BListViewItem l in Items)
+                l.MiseAJour(this);
+        }
+
+        private readonly ToolTip _InfoBulle = new ToolTip();
+        private ListViewItem _LignePreSelect;
+        private Color _FondPreSelect;
+        private string _InfoAffichee;
+
+        /// <summary>
+        /// La ligne sous la souris prend le fond ColorPreSelectFond ; la colonne sous la souris
+        /// montre son InfoToolTip.
+        /// </summary>
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            ListViewHitTestInfo h = HitTest(e.Location);
+            if (h.Item != _LignePreSelect)
+            {
+                if (_LignePreSelect != null && _LignePreSelect.ListView == this)
+                    _LignePreSelect.BackColor = _FondPreSelect;
+                _LignePreSelect = h.Item;
+                if (h.Item != null)
+                {
+                    _FondPreSelect = h.Item.BackColor;
+                    h.Item.BackColor = ColorPreSelectFond;
+                }
+            }
+            int c = h.Item != null && h.SubItem != null ? h.Item.SubItems.IndexOf(h.SubItem) : -1;
+            BColumnHeader col = c >= 0 && c < Columns.Count ? Columns[c] : null;
+            string info = col != null ? col.InfoToolTip : null;
+            if (info != _InfoAffichee)
+            {
+                _InfoAffichee = info;
+                _InfoBulle.SetToolTip(this, info ?? "");
+            }
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            base.OnMouseLeave(e);
+            if (_LignePreSelect != null && _LignePreSelect.ListView == this)
+                _LignePreSelect.BackColor = _FondPreSelect;
+            _LignePreSelect = null;
         }
 
         protected override void OnMouseUp(MouseEventArgs e)

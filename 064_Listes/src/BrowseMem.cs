@@ -44,7 +44,7 @@ namespace Listes
         /// Reconstruit une ligne par objet ; sans AppelLigneParLigne, la première cellule montre
         /// l'objet et la case de référence le porte.
         /// </summary>
-        public void GeneListe()
+        public override void GeneListe()
         {
             BeginUpdate();
             try
