@@ -326,6 +326,12 @@ namespace TemplateRecord
         #endregion
         #region propriétés publiques
         public RepMetier.CMetier Metier { get { return _CMetier; } }
+
+        /// <summary>Référence de l'enregistrement posée par un bloc après sa sauvegarde.</summary>
+        public void SetNo(string No)
+        {
+            _Reference = No;
+        }
         #endregion
 
         #region événements

@@ -1,3 +1,5 @@
+using System;
+
 namespace TemplateRecord.Block
 {
     /// <summary>
@@ -6,5 +8,15 @@ namespace TemplateRecord.Block
     public interface IGetMetier
     {
         RepMetier.CMetier Metier { get; }
+
+        /// <summary>
+        /// Levé quand l'objet métier est posé (création) ou relu (modification).
+        /// </summary>
+        event EventHandler<EventArgData> EvMetierInit;
+
+        /// <summary>
+        /// Pose la référence de l'enregistrement (numéro donné par la sauvegarde).
+        /// </summary>
+        void SetNo(string No);
     }
 }
