@@ -132,5 +132,30 @@ namespace Magasin.Tests.UI
                 Assert.IsType<CancelException>(r.Erreur);
             }
         }
+
+        // La fenêtre lanceuse n'accepte plus de saisie pendant le travail, sauf si DeactiveLesSaisie est faux.
+        [Fact]
+        public void Fenetre_lanceuse_desactivee_pendant_le_travail()
+        {
+            using (System.Windows.Forms.Form f = new System.Windows.Forms.Form())
+            {
+                f.Show();
+                foreach (bool desactive in new[] { true, false })
+                {
+                    bool pendant = !desactive, fini = false;
+                    Traitment t = new Traitment((Traitment Source) => pendant = f.Enabled) { QuietTime = -1, DeactiveLesSaisie = desactive };
+                    t.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) => fini = true;
+                    t.BeginExecute(f);
+                    for (int i = 0; i < 1000 && !fini; i++)
+                    {
+                        System.Windows.Forms.Application.DoEvents();
+                        Thread.Sleep(10);
+                    }
+                    Assert.True(fini);
+                    Assert.Equal(!desactive, pendant);
+                    Assert.True(f.Enabled);
+                }
+            }
+        }
     }
 }
