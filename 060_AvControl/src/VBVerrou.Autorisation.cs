@@ -5,7 +5,6 @@ using TemplateObjet;
 
 namespace AvControl
 {
-    // Hors de la compilation tant que RepGestionBase.Utilitaire.MessageLog.MsgLogin n'existe pas.
     public static partial class VBVerrou
     {
         public static bool Autorisation(CSTRights Droit, CSTRights DroitAutorisation, Form Owner, MsgLogin Msg, TemplateDelegateP<object> Valide, params object[] Args)
