@@ -9,7 +9,7 @@ using logger;
 using LoadResources;
 using ImpressionDirect.Afficheur;
 using System.Globalization;
-using LienSGBDM.SGBDM;
+using static LienSGBDM.SGBDM;
 using quaveZa;
 using RepGestionBase.Utilitaire.MessageLog;
 using AvSaisie.Lieur;
@@ -21,7 +21,6 @@ using ImpressionDirect;
 using Port;
 using RepCommon;
 using DesignProgress;
-using AvSaisie.Outil;
 using AvControl;
 using GestionVteBis.TicketService;
 
@@ -403,7 +402,7 @@ namespace Ventes
                 ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Clear();
             }
             // A display counts as present only when a port exists and its type is not None.
-            return ImpressionDirect.ParamIDirect.OptionIDirect.PortAfficheur != null && ImpressionDirect.ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != TypePort.None;
+            return ImpressionDirect.ParamIDirect.OptionIDirect.PortAfficheur != null && ImpressionDirect.ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != TypeDePort.Aucun;
         }
 
         #endregion

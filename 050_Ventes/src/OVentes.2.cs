@@ -764,7 +764,7 @@ namespace Ventes
 			_AddTotal();
 			// Tab on a total or defective cell of the last line leaves the list and sends focus
 			// back to search.
-			if (Ligne == ((System.Collections.ArrayList)((Listes.BListView)liste).Items).Count - 1 && ((Listes.BListView)liste).TabPress)
+			if (Ligne == ((Listes.BListView)liste).Items.Count - 1 && ((Listes.BListView)liste).TabPress)
 			{
 				if (colonne == _FenetreVente.PVT || colonne == _FenetreVente.Defectueux)
 				{

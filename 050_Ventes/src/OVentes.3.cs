@@ -18,13 +18,7 @@ using RepMetier;
 using norroZo.Parametres;
 using norroZo.Parametres.Buisness;
 using AvSaisie;
-using AvSaisie.BonProduction;
-using AvSaisie.Carnet;
-using AvSaisie.ModePaiement;
-using AvSaisie.CarnetFidelite;
-using AvSaisie.CarnetMetier;
 using AvSaisie.Lieur;
-using AvSaisie.Cartepaiement;
 using GestionBase.Magasin;
 using GestionBase.Caisse;
 using GestionBase.Users;
@@ -62,7 +56,6 @@ using InfosReaders;
 using AvForm;
 using Port;
 using Avance;
-using AvMessageBox;
 
 namespace Ventes
 {

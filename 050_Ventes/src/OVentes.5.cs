@@ -8,7 +8,7 @@ using LectureCodeBarres;
 using Ventes;
 using norteRo;
 using norteRo.SGBD;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using quaveZa;
 using AvSaisie.Lieur;
 using AvForm;

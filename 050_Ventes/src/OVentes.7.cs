@@ -35,7 +35,7 @@ using LoadResources;
 using LienSGBDM;
 using VBVerrou = AvControl.VBVerrou;
 using Pj = LoadResources.LoadPack;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using RepClient;
 using System.Linq;
 #endregion

@@ -11,7 +11,6 @@ using AvForm;
 using AvSaisie;
 using AvTextBox;
 using AvControl;
-using AvSaisie.Agregateurs;
 using LectureCodeBarres;
 using logger;
 using TemplateObjet;

@@ -23,7 +23,7 @@ using quaveZa;
 using ImpressionDirect.Afficheur;
 using LienSGBDM.LoadResources;
 using GestionVteBis.Cartepaiement;
-using norteRo.Metier.Vente.MetierTicketService;
+using static norteRo.Metier.Vente.MetierTicketService;
 using LoadResources = LienSGBDM.LoadResources.LoadResources;
 using ComportementReglement = RepCommon.ComportementReglement;
 
@@ -94,7 +94,7 @@ namespace Ventes
                 InfoVente.ReglementRGC = ((object[])Source.ContextReturnDatas)[12] as TReglement;
                 InfoVente.ReglementAC = ((object[])Source.ContextReturnDatas)[13] as TReglement;
                 InfoVente.ReglementAR = ((object[])Source.ContextReturnDatas)[14] as TReglement;
-                InfoVente.MetierTicketServiceGestionVente = ((object[])Source.ContextReturnDatas)[15] as GestionVente;
+                InfoVente.MetierTicketServiceGestionVente = ((object[])Source.ContextReturnDatas)[15] as norteRo.Metier.Vente.MetierTicketService.GestionVente;
 
 
                 _FenetreVente.SetOVentes(this);

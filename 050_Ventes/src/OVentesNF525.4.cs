@@ -27,7 +27,6 @@ using CreditLimite;
 using Ventes.Statistiques;
 using Ventes.GestionVente;
 using ProtConcert;
-using ProtConcert.CommunicationTpe;
 using ProtConcertTPE;
 using LienSGBDM;
 using LoadResources;

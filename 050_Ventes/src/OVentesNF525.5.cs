@@ -5,9 +5,7 @@ using System.Collections.Generic;
 
 using AvControl;
 using AvForm;
-using AvForm.Liste;
 using AvSaisie;
-using AvSaisie.Lance;
 using AvSaisie.Lieur;
 
 using TemplateObjet;

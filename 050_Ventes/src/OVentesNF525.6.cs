@@ -401,7 +401,7 @@ namespace Ventes
                         // locks the payment; any other status leaves the payment list for editing.
                         if (eTPE.CodeTpe == ProtConcert.StatTpe.ACCEPTE || eTPE.CodeTpe == ProtConcert.StatTpe.REFUSE)
                         {
-                            ((ProtConcert.CommunicationTpe)sender).CloseFrom();
+                            ((ProtConcert.CommunicationTpe)s1).CloseFrom();
                             modreg.ActiveVerrouTPE();
                             _ReCalculTotalReg(true);
                             _FenetreVente.ControlRecherche.Focus();

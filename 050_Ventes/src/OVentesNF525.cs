@@ -13,7 +13,7 @@ using torbeZo;
 using evroBex;
 using evroBex.MsgLog;
 using RepCommon;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using RepMetier;
 using IOLicence;
 using AvTextBox;
@@ -32,8 +32,6 @@ using Ventes.GestionVente;
 using AvControl;
 using ImpressionDirect.Afficheur;
 using RepMetier.MsgLog;
-using ImpressionDirect.ParamIDirect;
-using ImpressionDirect.Imprimante;
 using PlugIns;
 using RepClient.EditForm;
 using GestionVte;
@@ -477,7 +475,7 @@ namespace Ventes
                 GestionAfficheur.AfficheurEnCours.QueueVente.Clear();
             }
             return (ParamIDirect.OptionIDirect.PortAfficheur != null &&
-                                                ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != TypeClient.Aucun);
+                                                ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != Port.TypeDePort.Aucun);
         }
         #endregion MetierDebit
 

@@ -22,10 +22,7 @@ using ProtConcert;
 using AvForm;
 using QueVeuxTu = norteRo.QueVeuxTu;
 using QueVeuxTuTA = LectureCodeBarres.QueVeuxTuTA;
-using RetourFiche = Listes.RetourFiche;
 using TAction = norteRo.QueVeuxTu.TAction;
-using TTarif = torbeZo.QueVeuxTu.TTarif;
-using TVdueSur = norteRo.QueVeuxTu.TVdueSur;
 using ChampDeBase = RepGestionBase.ChampDeBase;
 using Write = quaveZa.Write;
 

@@ -14,7 +14,6 @@ using AvSaisie.Lieur;
 using PlugIns;
 using DesignProgress;
 using Browse;
-using Browse.Rapport;
 using Port;
 using CustomReports;
 using System.Data.SqlClient;

@@ -16,15 +16,14 @@ using TemplateObjet.API;
 using RepGestionSQL;
 using RepGestionBase.Utilitaire.MessageLog;
 using GestionBase;
-using ImpressionDirect.ParamIDirect;
-using LienSGBDM.SGBDM;
+using static ImpressionDirect.ParamIDirect;
+using static LienSGBDM.SGBDM;
 using RepGestionBase.Replication;
 using logger;
 using DesignProgress;
 using RepCommon.ProcedureFormatage;
 using TemplateObjet.ParamsControl;
 using GestionBase.Hasard;
-using AvForm.FormFlottante;
 using TemplateRecord;
 
 namespace Ventes.GestionVente
