@@ -10,45 +10,30 @@ using Browse;
 using Clients;
 using Clients.ListeClient;
 using DesignProgress;
-using Entrepot;
-using EventControl;
 using Filters;
 using GestionBase;
 using GestionBase.ClassWrite;
 using GestionBase.ClassWrite.StuctureTable;
-using GestionBase.Licence;
-using GestionPointeuse;
 using GestionVte;
 using GestionVte.Lot;
-using Help;
-using Outils;
 using RepClient;
 using RepCommon;
-using RepCommon.Licences;
-using RepCommon.Licences.V3;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionBase.Utilitaire;
 using RepGestionBase.Utilitaire.MessageLog;
 using RepGestionSQL;
-using RepJournalCaisse;
 using RepMetier;
-using Templates;
 using TemplateObjet;
 using TemplateRecord;
-using TiLulu;
-using TiLulu.Controles;
-using TiLulu.Inventaires;
 using Ventes.GestionVente;
 using Ventes;
 using Ventes.Fid;
-using Infos;
 
 using LienSGBDM;
 
 using AvSaisie.Lieur;
 
-using Vega=GestionStockCarte;
 
 using evroBex;
 

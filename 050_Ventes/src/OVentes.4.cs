@@ -7,14 +7,11 @@ using System.Windows.Forms;
 
 using DesignProgress;
 using Listes;
-using Templates;
 using Ventes.GestionVente;
 using GestionVteBis;
 using GestionVteBis.Cartepaiement;
 using GestionVteBis.Reservation;
-using GestionBaseTemplates.Facturier;
 using GestionBase.ClassWrite;
-using RepCommon.TicketDialogue;
 using torbeZo;
 using RepCommon;
 using LoadResources;

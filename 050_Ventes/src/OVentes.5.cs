@@ -7,7 +7,6 @@ using LectureCodeBarres;
 
 using Ventes;
 using norteRo;
-using norteRo.SGBD;
 using static norteRo.QueVeuxTu;
 using quaveZa;
 using AvSaisie.Lieur;

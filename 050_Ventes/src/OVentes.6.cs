@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using GestionBase;
-using GestionBase.Services;
 using RepMetier;
-using RepMetier.Statistiques;
 using AvForm;
 using Listes;
 using RepCommon;
@@ -21,10 +19,8 @@ using quaveZa;
 using LectureCodeBarres;
 using RepGestionBase.Utilitaire.MessageLog;
 using AvSaisie.Lieur;
-using Templates;
 using GestionBase.ClassWrite.StuctureTable;
 using norroZo;
-using AvControl.Controles;
 using AvSaisie;
 
 namespace Ventes

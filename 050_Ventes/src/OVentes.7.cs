@@ -8,21 +8,18 @@ using AvSaisie;
 
 using logger;
 
-using Norvimex.Eltaro.Fwk;
 
 using TemplateObjet;
+using DesignProgress;
 using RepCommon;
 
 using RepGestionBase;
 using RepGestionSQL;
 using RepMetier;
-using RepMetier.DataAccess;
-using RepGestionBase.Schema;
 
 using GestionBase.ClassWrite;
 using GestionBase.ClassWrite.StuctureTable;
 
-using ReglementsTiroir;
 
 using GestionVteBis.Cartepaiement;
 

@@ -9,7 +9,6 @@ using logger;
 using MelnoBex;
 using evroBex;
 using quaveZa;
-using torbeZo.Classe;
 using torbeZo;
 using TemplateRecord;
 using AvSaisie.Lieur;

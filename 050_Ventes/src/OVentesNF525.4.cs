@@ -9,9 +9,6 @@ using RepGestionSQL;
 using RepMetier;
 using RepMetier.MsgLog;
 using Clients;
-using Velvovel;
-using Garant.JokerBonus;
-using Garant.ListeAchatKdo;
 using Parametre;
 using GestionVte;
 using GestionVteBis;
@@ -21,9 +18,7 @@ using GestionVteBis.Reservation;
 using evroBex;
 using quaveZa;
 using sydaZo;
-using LecturesCodeBarres;
 using RepCommon;
-using CreditLimite;
 using Ventes.Statistiques;
 using Ventes.GestionVente;
 using ProtConcert;
@@ -38,9 +33,6 @@ using IOLicence;
 using logger;
 
 using InfosReaders;
-using InfosReaders.Readers;
-using Scanner;
-using Framework.Tools;
 
 namespace Ventes
 {

@@ -12,7 +12,6 @@ using TemplateObjet;
 using DesignProgress;
 using GestionBase;
 using GestionBase.ClassWrite;
-using GestionBase.Config;
 
 using RepMetier;
 using RepClient;
@@ -21,14 +20,12 @@ using RepGestionBase;
 using RepGestionBase.Utilitaire.MessageLog;
 
 using LienSGBDM;
-using LienSGBDM.Impressions.VReporter;
 
 using Listes;
 using LectureCodeBarres;
 using norroZo;
 using torbeZo;
 using quaveZa;
-using piu_EditionsSpec;
 using norteRo;
 using evroBex;
 using evroBex.Aff;

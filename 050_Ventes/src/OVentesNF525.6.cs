@@ -9,7 +9,6 @@ using System.Threading;
 using AvSaisie;
 using AvSaisie.Lieur;
 using Listes;
-using VegaWindowsControl;
 using ImpressionDirect;
 using RepCommon;
 using RepGestionBase;
@@ -28,7 +27,6 @@ using evroBex;
 using sydaZo.GestionCdes;
 using ProtConcert;
 using DesignProgress;
-using SqlGestionStandard;
 
 using VReport;
 using VReport.Formaters;

@@ -16,7 +16,6 @@ using IOLicence;
 using AvForm;
 using AvSaisie.Lieur;
 using norroZo;
-using Velvovel;
 using DesignProgress;
 using ExtractionWindow;
 using RepClient;
@@ -29,8 +28,6 @@ using LoadResources;
 using LienSGBDM;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using GestionBase.ClassRead;
-using GestionBase.DataBaseCrypto;
 
 namespace Ventes
 {

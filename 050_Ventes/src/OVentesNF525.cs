@@ -23,7 +23,6 @@ using TemplateObjet;
 using System.Threading;
 using ImpressionDirect;
 using Listes;
-using norteRo.AffichageGrille;
 using GestionVte.Paiement;
 using RepGestionSQL;
 using System.Diagnostics;
@@ -37,10 +36,7 @@ using RepClient.EditForm;
 using GestionVte;
 using GestionVte.Error;
 using LienSGBDM;
-using RepClient.MetierClient;
 using Ventes.HtmlFormat;
-using RepGestionSQL.ClassesInfo;
-using RepGestionSQL.ClassesInfo.Requete;
 using GestionVte.Tactile;
 
 namespace Ventes

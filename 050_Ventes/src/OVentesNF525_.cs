@@ -23,8 +23,6 @@ using AvForm;
 using QueVeuxTu = norteRo.QueVeuxTu;
 using QueVeuxTuTA = LectureCodeBarres.QueVeuxTuTA;
 using TAction = norteRo.QueVeuxTu.TAction;
-using ChampDeBase = RepGestionBase.ChampDeBase;
-using Write = quaveZa.Write;
 
 namespace Ventes {
     public partial class OVentesNF525 : AvSaisie.Lieur.IOVentesNF525{

@@ -21,9 +21,7 @@ using static LienSGBDM.SGBDM;
 using RepGestionBase.Replication;
 using logger;
 using DesignProgress;
-using RepCommon.ProcedureFormatage;
 using TemplateObjet.ParamsControl;
-using GestionBase.Hasard;
 using TemplateRecord;
 
 namespace Ventes.GestionVente
