@@ -35,7 +35,6 @@ using quaveZa;
 using norteRo;
 using GestionBase.ClassWrite.StuctureTable;
 using Ventes.HtmlFormat;
-using Ventes.Listes;
 using Ventes.Modif_Billet;
 using logger;
 using System.Net.Sockets;

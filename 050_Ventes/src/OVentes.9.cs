@@ -50,7 +50,7 @@ using Parametre;
 
 namespace Ventes
 {
-    public partial class OVentes : Lieur.IOVentes
+    public partial class OVentes : AvSaisie.Lieur.IOVentes
     {
         private void initdebitvendeur(string nom)
         {

@@ -21,10 +21,8 @@ using torbeZo;
 
 using quaveZa;
 using ImpressionDirect.Afficheur;
-using LienSGBDM.LoadResources;
 using GestionVteBis.Cartepaiement;
 using static norteRo.Metier.Vente.MetierTicketService;
-using LoadResources = LienSGBDM.LoadResources.LoadResources;
 using ComportementReglement = RepCommon.ComportementReglement;
 
 namespace Ventes
