@@ -15,6 +15,7 @@ using RepGestionBase.Utilitaire.MessageLog;
 using AvSaisie.Lieur;
 using IOLicence;
 using TemplateObjet;
+using RepClient;
 using LienSGBDM.Impressions;
 using System.Threading;
 using ImpressionDirect;

@@ -15,6 +15,7 @@ using AvSaisie.Lieur;
 using ImpressionDirect;
 using ImpressionDirect.Afficheur;
 using IOLicence;
+using RepClient;
 using LienSGBDM;
 using RepGestionBase;
 using RepMetier;

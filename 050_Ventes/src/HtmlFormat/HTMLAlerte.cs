@@ -6,6 +6,7 @@ using GestionBase.ClassWrite;
 using Parametre;
 using RepCommon;
 using TemplateObjet;
+using API = TemplateObjet.API;
 using evroBex;
 using LoadResources;
 using torbeZo;
