@@ -11,7 +11,6 @@ using AvForm;
 using AvSaisie;
 using AvTextBox;
 using AvControl;
-using AvSaisie.Agregateurs;
 using LectureCodeBarres;
 using logger;
 using TemplateObjet;
@@ -22,9 +21,7 @@ using LoadResources;
 using RepClient;
 using RepGestionSQL;
 using RepMetier;
-using RepMetier.Virgul;
 using RepCommon;
-using RepCommon.AnaliseSQL;
 using RepGestionBase;
 using RepGestionBase.Utilitaire;
 using Listes;
@@ -53,7 +50,7 @@ using Parametre;
 
 namespace Ventes
 {
-    public partial class OVentes : Lieur.IOVentes
+    public partial class OVentes : AvSaisie.Lieur.IOVentes
     {
         private void initdebitvendeur(string nom)
         {

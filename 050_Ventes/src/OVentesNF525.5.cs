@@ -5,16 +5,13 @@ using System.Collections.Generic;
 
 using AvControl;
 using AvForm;
-using AvForm.Liste;
 using AvSaisie;
-using AvSaisie.Lance;
 using AvSaisie.Lieur;
 
 using TemplateObjet;
 using DesignProgress;
 using GestionBase;
 using GestionBase.ClassWrite;
-using GestionBase.Config;
 
 using RepMetier;
 using RepClient;
@@ -23,14 +20,12 @@ using RepGestionBase;
 using RepGestionBase.Utilitaire.MessageLog;
 
 using LienSGBDM;
-using LienSGBDM.Impressions.VReporter;
 
 using Listes;
 using LectureCodeBarres;
 using norroZo;
 using torbeZo;
 using quaveZa;
-using piu_EditionsSpec;
 using norteRo;
 using evroBex;
 using evroBex.Aff;

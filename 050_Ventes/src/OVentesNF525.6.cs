@@ -9,7 +9,6 @@ using System.Threading;
 using AvSaisie;
 using AvSaisie.Lieur;
 using Listes;
-using VegaWindowsControl;
 using ImpressionDirect;
 using RepCommon;
 using RepGestionBase;
@@ -28,7 +27,6 @@ using evroBex;
 using sydaZo.GestionCdes;
 using ProtConcert;
 using DesignProgress;
-using SqlGestionStandard;
 
 using VReport;
 using VReport.Formaters;
@@ -401,7 +399,7 @@ namespace Ventes
                         // locks the payment; any other status leaves the payment list for editing.
                         if (eTPE.CodeTpe == ProtConcert.StatTpe.ACCEPTE || eTPE.CodeTpe == ProtConcert.StatTpe.REFUSE)
                         {
-                            ((ProtConcert.CommunicationTpe)sender).CloseFrom();
+                            ((ProtConcert.CommunicationTpe)s1).CloseFrom();
                             modreg.ActiveVerrouTPE();
                             _ReCalculTotalReg(true);
                             _FenetreVente.ControlRecherche.Focus();

@@ -16,12 +16,9 @@ using IOLicence;
 using AvForm;
 using AvSaisie.Lieur;
 using norroZo;
-using Browse.BrObjetClasse;
-using Velvovel;
 using DesignProgress;
 using ExtractionWindow;
 using RepClient;
-using DesignProgress.MTraitment;
 using RepGestionSQL;
 using GestionBase;
 using sydaZo;
@@ -31,8 +28,6 @@ using LoadResources;
 using LienSGBDM;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using GestionBase.ClassRead;
-using GestionBase.DataBaseCrypto;
 
 namespace Ventes
 {

@@ -13,7 +13,7 @@ using torbeZo;
 using evroBex;
 using evroBex.MsgLog;
 using RepCommon;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using RepMetier;
 using IOLicence;
 using AvTextBox;
@@ -23,7 +23,6 @@ using TemplateObjet;
 using System.Threading;
 using ImpressionDirect;
 using Listes;
-using norteRo.AffichageGrille;
 using GestionVte.Paiement;
 using RepGestionSQL;
 using System.Diagnostics;
@@ -32,17 +31,12 @@ using Ventes.GestionVente;
 using AvControl;
 using ImpressionDirect.Afficheur;
 using RepMetier.MsgLog;
-using ImpressionDirect.ParamIDirect;
-using ImpressionDirect.Imprimante;
 using PlugIns;
 using RepClient.EditForm;
 using GestionVte;
 using GestionVte.Error;
 using LienSGBDM;
-using RepClient.MetierClient;
 using Ventes.HtmlFormat;
-using RepGestionSQL.ClassesInfo;
-using RepGestionSQL.ClassesInfo.Requete;
 using GestionVte.Tactile;
 
 namespace Ventes
@@ -477,7 +471,7 @@ namespace Ventes
                 GestionAfficheur.AfficheurEnCours.QueueVente.Clear();
             }
             return (ParamIDirect.OptionIDirect.PortAfficheur != null &&
-                                                ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != TypeClient.Aucun);
+                                                ParamIDirect.OptionIDirect.PortAfficheur.TypeDePort != Port.TypeDePort.Aucun);
         }
         #endregion MetierDebit
 
