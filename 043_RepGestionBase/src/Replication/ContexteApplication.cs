@@ -56,7 +56,7 @@ namespace RepGestionBase.Replication
                 Colonnes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 using (IDbCommand Command = Connection.CreateCommand())
                 {
-                    Command.CommandText = "SELECT column_name FROM information_schema.columns WHERE table_name = @t AND table_schema = ANY (current_schemas(true))";
+                    Command.CommandText = "SELECT column_name FROM information_schema.columns WHERE table_name = @t AND table_schema = current_schema()";
                     IDbDataParameter Param = Command.CreateParameter();
                     Param.ParameterName = "t";
                     Param.Value = Table.ToLower();

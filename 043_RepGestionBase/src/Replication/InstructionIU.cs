@@ -11,8 +11,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public abstract class InstructionIU : Instruction
     {
-        private static readonly Dictionary<string, bool> _DateMaj = new Dictionary<string, bool>();
-
         public bool ForceUpdateMaster;
         public bool MAJUpdate = true;
 
@@ -26,8 +24,7 @@ namespace RepGestionBase.Replication
         /// </summary>
         protected List<string> Affectations(ContexteApplication Contexte)
         {
-            // DateMaj passe avant les paramètres : sa lecture prend une commande à elle et en rouvre une.
-            bool Dater = MAJUpdate && Fields.ReturnObject("t_lastmaj") == null && DateMaj(Contexte);
+            bool Dater = MAJUpdate && Fields.ReturnObject("t_lastmaj") == null && Contexte.AColonne(_Table.Trim(), "t_lastmaj");
             List<string> Sets = new List<string>();
             foreach (Field F in Fields) Sets.Add(Affectation(Contexte, F));
             if (Dater) Sets.Add("t_lastmaj = now()");
@@ -37,19 +34,6 @@ namespace RepGestionBase.Replication
         protected virtual string Affectation(ContexteApplication Contexte, Field F)
         {
             return F.UpdateSQL(Contexte);
-        }
-
-        private bool DateMaj(ContexteApplication Contexte)
-        {
-            string Table = _Table.Trim().ToLowerInvariant();
-            bool Avec;
-            lock (_DateMaj)
-                if (_DateMaj.TryGetValue(Table, out Avec)) return Avec;
-            Contexte.Commande();
-            Avec = Contexte.ExecuteRetour(string.Format("SELECT count(*) AS n FROM information_schema.columns WHERE table_schema = current_schema() AND table_name = {0} AND column_name = 't_lastmaj'", Contexte.Parametre(Table)), "n") != "0";
-            Contexte.Commande();
-            lock (_DateMaj) _DateMaj[Table] = Avec;
-            return Avec;
         }
     }
 }
