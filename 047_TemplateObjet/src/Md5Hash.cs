@@ -1,5 +1,3 @@
-// Ecrit pour RepStream (041) par la partie réseau, en attendant celui du cœur (TemplateObjet) : à remplacer
-// par le sien s'il arrive.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -17,12 +15,17 @@ namespace TemplateObjet
             using (MD5 H = MD5.Create()) return H.ComputeHash(Data);
         }
 
+        /// <summary>L'empreinte de ce qui reste à lire du flux</summary>
+        public static byte[] Hash(Stream Contenu)
+        {
+            using (MD5 H = MD5.Create()) return H.ComputeHash(Contenu);
+        }
+
         /// <summary>L'empreinte du contenu du fichier</summary>
         public static byte[] Hash(string Filename)
         {
-            using (MD5 H = MD5.Create())
             using (Stream S = File.Open(Filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return H.ComputeHash(S);
+                return Hash(S);
         }
 
         /// <summary>0x0a, 0xff donnent « 0aff » (« 0a-ff » avec Separated)</summary>

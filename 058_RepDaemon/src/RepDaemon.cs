@@ -466,7 +466,7 @@ namespace RepDaemon
                 if (M.Success)
                     Accepte = Defi != null && M.Groups["r"].Value == VNWAuthChallengeResponse.GetResponse("_" + Empreinte, Defi);
                 else if (Data.StartsWith("maintenance-access "))
-                    Accepte = U.ProfilToken == TokenKind.Administrator && Md5(new MemoryStream(Encoding.UTF8.GetBytes(Data.Substring("maintenance-access ".Length)))) == Empreinte;
+                    Accepte = U.ProfilToken == TokenKind.Administrator && Md5Hash.HexaHash(Encoding.UTF8.GetBytes(Data.Substring("maintenance-access ".Length))) == Empreinte;
             }
             if (!Accepte)
             {
@@ -477,15 +477,6 @@ namespace RepDaemon
             S.Rights = Rights.FromString(U.Rights, false);
             S.Token = new Token { Kind = S.Caisse > 0 ? TokenKind.CAISSE : U.ProfilToken, NoMagasin = Config.NoMagasin, CodeCaisse = S.Caisse };
             return Reponse(RepProtocol.OK, "");
-        }
-
-        /// <summary>
-        /// Empreinte MD5 en hexadécimal minuscule (celle des mots de passe et des fichiers reçus)
-        /// </summary>
-        private static string Md5(Stream Contenu)
-        {
-            using (MD5 H = MD5.Create())
-                return BitConverter.ToString(H.ComputeHash(Contenu)).Replace("-", "").ToLowerInvariant();
         }
 
         public RepConnectedUser UserInfos(RepSession S)

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 
 using EmbeddedHttpServer;
 using EmbeddedHttpServer.Core;
+using TemplateObjet;
 
 namespace RepDaemon
 {
@@ -124,7 +125,7 @@ namespace RepDaemon
                 Sortie.Seek(Debut, SeekOrigin.Begin);
                 Request.InputStream.CopyTo(Sortie);
                 Sortie.Seek(0, SeekOrigin.Begin);
-                Response.Write(Md5(Sortie));
+                Response.Write(Md5Hash.FormatHash(Md5Hash.Hash(Sortie)));
             }
         }
 
