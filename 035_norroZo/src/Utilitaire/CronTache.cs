@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
-using ICSharpCode.SharpZipLib.Zip;
 using LoadResources;
 using NetworkLayer.Utilitaires;
 using norroZo.IMail;
@@ -152,15 +151,9 @@ namespace norroZo.Utilitaire
                 if (Compresser && Fichiers.Length > 0)
                 {
                     Archive = ctx.Daemon.GetNewTmpFilename();
-                    using (ZipOutputStream Zip = new ZipOutputStream(File.Create(Archive)))
-                    {
-                        for (int i = 0; i < Fichiers.Length; i++)
-                        {
-                            Zip.PutNextEntry(new ZipEntry(Noms[i]) { DateTime = DateTime.Now });
-                            using (FileStream Source = File.OpenRead(Fichiers[i])) Source.CopyTo(Zip);
-                            Zip.CloseEntry();
-                        }
-                    }
+                    using (FileStream Flux = File.Create(Archive))
+                    using (ZipSecurizedArchive Zip = new ZipSecurizedArchive(Flux))
+                        for (int i = 0; i < Fichiers.Length; i++) Zip.AddFile(Fichiers[i], Noms[i]);
                     Fichiers = new string[] { Archive };
                     Noms = new string[] { Path.GetFileNameWithoutExtension(Noms[0]) + ".zip" };
                 }
