@@ -235,6 +235,15 @@ namespace GestionBase.ClassWrite
             return _Elements.Remove(Element);
         }
 
+        /// <summary>
+        /// Remplace les éléments par ceux de Source (les mêmes objets) ; ceux lus et absents de Source sont retirés.
+        /// </summary>
+        public void Implementation(TClassWrites<T> Source)
+        {
+            _Elements.Clear();
+            foreach (T Element in Source) _Elements.Add(Element);
+        }
+
         public int IndexOf(T Element)
         {
             return _Elements.IndexOf(Element);

@@ -287,7 +287,7 @@ namespace GestionVte.Lot
                 RepMessage repMessage = LienSGBDM.SGBDM.SendToReplicateur(Source, instructions);
                 // Any reply code other than 250 is treated as failure. The RepException reaches
                 // the completion handler as Error, so the lists are not refreshed.
-                if (repMessage.AnswerCode != 250)
+                if ((int)repMessage.AnswerCode != 250)
                 {
                     throw new RepException(repMessage);
                 }
@@ -408,7 +408,7 @@ namespace GestionVte.Lot
             if (instructions.Count > 0)
             {
                 RepMessage repMessage = LienSGBDM.SGBDM.SendToReplicateur(Source, instructions);
-                if (repMessage.AnswerCode != 250)
+                if ((int)repMessage.AnswerCode != 250)
                 {
                     throw new RepException(repMessage);
                 }
@@ -688,7 +688,7 @@ namespace GestionVte.Lot
             e.Cancel = true;
         }
 
-        protected override bool ContainHasBeenModified()
+        public override bool ContainHasBeenModified()
         {
             // The unsaved-changes test depends on the active tab. The model tab counts any listed
             // model as a change.

@@ -5,7 +5,6 @@ using LienSGBDM;
 using TemplateObjet;
 using RepClient;
 using RepGestionBase;
-using RepGestionBase.Datas;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using TemplateRecord;

@@ -128,7 +128,7 @@ namespace TemplateRecord
         }
 
         /// <summary>Vrai : l'écran diffère de l'enregistrement.</summary>
-        public virtual bool ContainHasBeenModified()
+        public override bool ContainHasBeenModified()
         {
             return false;
         }

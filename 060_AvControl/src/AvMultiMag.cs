@@ -22,7 +22,7 @@ namespace AvControl
         private bool _Lu, _Change;
         private VCtrlHotSpot _Erreur;
 
-        /// <summary>Levé quand la sélection change.</summary>
+        /// <summary>Levé quand l'utilisateur change la sélection (pas par IncludeListMags).</summary>
         public event EventHandler EvChangeSelection;
 
         public AvMultiMag()
@@ -30,8 +30,8 @@ namespace AvControl
             FlowLayoutPanel barre = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
             Button tous = new Button { Text = LoadPack.Translate("Tous"), AutoSize = true };
             Button aucun = new Button { Text = LoadPack.Translate("Aucun"), AutoSize = true };
-            tous.Click += (s, e) => SelectTousMagasin();
-            aucun.Click += (s, e) => IncludeListMags(new List<string>());
+            tous.Click += (s, e) => { SelectTousMagasin(); Signale(); };
+            aucun.Click += (s, e) => { IncludeListMags(new List<string>()); Signale(); };
             barre.Controls.Add(tous);
             barre.Controls.Add(aucun);
             Controls.Add(_Liste);
@@ -68,11 +68,11 @@ namespace AvControl
         public void Charge()
         {
             List<string> selection = GetListMags();
-            string sql = "SELECT no_magasin, code, nom FROM magasin";
+            string sql = "SELECT no_magasin, code_magasin, nom FROM magasin";
             FilterComponent filtre = LiaisonFiltre ?? new ExtractionWindow.FrontEndFilterComponent();
             filtre.FilterQuery(sql);
             string condition = filtre.SQLFilter;
-            sql += " WHERE COALESCE(magasin.quarantaine, 0) = 0" + (condition != "" ? " AND " + condition : "") + " ORDER BY code, nom";
+            sql += " WHERE COALESCE(magasin.quarantaine, 0) = 0" + (condition != "" ? " AND " + condition : "") + " ORDER BY code_magasin, nom";
             List<string[]> lignes = new List<string[]>();
             new SQLDirectReader(SqlPool, sql).OnData((r, res) =>
             {
@@ -106,7 +106,7 @@ namespace AvControl
             for (int i = 0; i < _Numeros.Count; i++)
                 _Liste.SetItemChecked(i, _Attente.Contains(_Numeros[i]));
             _Change = false;
-            Signale();
+            if (_Erreur != null) { _Erreur.Close(); _Erreur = null; }
         }
 
         /// <summary>No_magasin des magasins cochés.</summary>

@@ -459,8 +459,10 @@ namespace GestionVte.Lot.ClassWrites
                                             EntMvtDest.Libelle = LoadResources.LoadPack.Translate("Transfert du stock des modèles dans les lots");
                                             EntMvts.Add(EntMvtDest);
                                             DicEnt.Add(DSQ.No_Magasin, EntMvtDest);
-                                            DicLot[i].EntMvts.Add(DSQ.No_Magasin, DicEnt[DSQ.No_Magasin]);
                                         }
+                                        // Chaque lot porte l'entête de son magasin, même créé pour un lot précédent.
+                                        if (!DicLot[i].EntMvts.ContainsKey(DSQ.No_Magasin))
+                                            DicLot[i].EntMvts.Add(DSQ.No_Magasin, DicEnt[DSQ.No_Magasin]);
                                         // Each lot has one credit line per shop, which receives
                                         // the bundles made.
                                         if (!DicLot[i]._DicMvtCredits.ContainsKey(DSQ.No_Magasin))

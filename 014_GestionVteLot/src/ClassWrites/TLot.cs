@@ -63,6 +63,9 @@ namespace GestionVte.Lot.ClassWrites
             Retour.Add(base.InstructionWrite());
             if (_Modele.CritMod.Instruction != null && Instruction != null)
                 _Modele.CritMod.Instruction.Liens.Add(Instruction.IdInsttruction);
+            // Les prix (et leurs composants) sous le lot, qui leur donne sa clé.
+            if (Instruction != null) Instruction.Instructions.Add(_LotPrixs.InstructionWrite());
+            else Retour.Add(_LotPrixs.InstructionWrite());
             foreach (PLigMvts Lignes in new PLigMvts[] { _LigMvtCredits, _LigMvtDebs })
             {
                 Retour.Add(Lignes.InstructionWrite());

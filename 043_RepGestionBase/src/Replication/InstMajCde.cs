@@ -3,7 +3,7 @@ namespace RepGestionBase.Replication
     /// <summary>
     /// Mise à jour des quantités d'un détail de commande (detcde) : livrée (qt_liv) et annulée (qt_ann), ajoutées
     /// aux quantités du détail si Cumul, remplaçant celles-ci sinon ; Date_Liv, si donnée, devient la date de
-    /// livraison de la ligne de commande.
+    /// livraison de la ligne de commande. Sans détail de commande (No_DetCde vide), rien n'est écrit.
     /// </summary>
     public class InstMajCde : Instruction
     {
@@ -17,6 +17,9 @@ namespace RepGestionBase.Replication
 
         protected override int Ecrire(ContexteApplication Contexte)
         {
+            // Un détail de mouvement sans ligne de commande (no_detcde vide) ne met aucune commande à jour.
+            if (string.IsNullOrEmpty(System.Convert.ToString(this["no_detcde"])))
+                return 0;
             Contexte.Commande();
             string No = Contexte.Parametre(this["no_detcde"]);
             int Lignes = Contexte.Execute(string.Format(Cumul
