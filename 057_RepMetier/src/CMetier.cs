@@ -401,6 +401,7 @@ namespace RepMetier
                 string Cle = E.Value is InstructionInsert ? Retours.ReturnNo_Interne(E.Value) : "";
                 long N;
                 if (Cle != "") E.Key._Valeurs[E.Key.Comportement.NomNo_Interne] = long.TryParse(Cle, out N) ? (object)N : Cle;
+                if (Cle != "") E.Key.MagicNumber.Cle = Cle;
             }
             foreach (TClassTable T in _Tables()) T._Modifiees.Clear();
         }

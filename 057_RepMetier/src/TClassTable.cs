@@ -296,6 +296,7 @@ namespace RepMetier
                     _Valeurs[V.Key] = V.Value;
             _Modifiees.Clear();
             _Supprimee = false;
+            if (this[Comportement.NomNo_Interne] != null) MagicNumber.Cle = Convert.ToString(this[Comportement.NomNo_Interne]);
         }
 
         public virtual IEnumerator<TClassTable> GetEnumerator()

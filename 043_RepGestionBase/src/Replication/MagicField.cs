@@ -37,6 +37,7 @@ namespace RepGestionBase.Replication
         {
             string Cle;
             if (_Magic != null && Contexte != null && Contexte.Magics.TryGetValue(_Magic.Magic, out Cle)) return Cle;
+            if (_Magic != null && _Magic.Cle != null) return _Magic.Cle;
             return (Value is string && (string)Value == "") ? null : Value;
         }
     }

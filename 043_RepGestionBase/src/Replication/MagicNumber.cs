@@ -12,6 +12,9 @@ namespace RepGestionBase.Replication
 
         public readonly uint Magic;
 
+        /// <summary>La clé de la ligne repérée une fois écrite ou lue (null avant) : les envois suivants la désignent par elle.</summary>
+        public string Cle;
+
         public MagicNumber(uint Magic)
         {
             this.Magic = Magic;

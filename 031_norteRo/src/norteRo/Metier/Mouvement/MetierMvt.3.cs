@@ -9,6 +9,7 @@ using RepGestionSQL;
 using norroZo;
 using TemplateObjet.ParamsControl;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionBase.Replication;
 
 namespace norteRo.Metier.Mouvement

@@ -8,6 +8,7 @@ using TemplateObjet.ParamsControl.TypeParametre;
 using RepGestionSQL;
 using LoadResources;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 
 
 namespace norteRo.Metier.Mouvement
@@ -313,7 +314,7 @@ namespace norteRo.Metier.Mouvement
                             Int64 no_mvtmagasin;
                             // A value that is not numeric has no row to look up, so typerealmvt
                             // stays Aucune.
-                            if (Int64.TryParse(Lien.Value, out no_mvtmagasin))
+                            if (Int64.TryParse(Convert.ToString(Lien.Value), out no_mvtmagasin))
                             {
                                 e.ContexteMetier.SQLReader(String.Format("SELECT no_magasin, typeent FROM mvtmagasin WHERE no_mvtmagasin = {0}",
                                                                      no_mvtmagasin), data =>

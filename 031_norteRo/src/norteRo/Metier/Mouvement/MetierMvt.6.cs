@@ -52,12 +52,13 @@ namespace norteRo.Metier.Mouvement
 
             // This is a partial cover. Everything left is moved and the ordered quantity shrinks
             // by that amount. For example, with an ordered quantity of 5 and qtetotal 3, mvt is 3
-            // and taillecde.Qte becomes 2. qtetotal is not reset here.
+            // and taillecde.Qte becomes 2. qtetotal is then spent, so the next lines get nothing.
             if (Math.Abs(qtetotal) > 0)
             {
                 mvt = qtetotal;
                 mvtcde = qtetotal;
                 taillecde.Qte -= qtetotal;
+                qtetotal = 0;
                 // Without Reliquat, the unserved part is recorded in a. With Reliquat, a stays 0,
                 // so the unserved part remains pending on the order.
                 if (!Reliquat)

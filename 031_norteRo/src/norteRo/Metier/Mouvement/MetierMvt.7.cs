@@ -4,6 +4,7 @@ using System.Linq;
 using RepMetier;
 using System.Data;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionBase;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;

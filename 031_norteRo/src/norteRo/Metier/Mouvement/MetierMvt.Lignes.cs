@@ -98,7 +98,7 @@ namespace norteRo.Metier.Mouvement
             public DateTime DateTra = DateTime.Today;
             public decimal Coef_Pa = 1;
             public TypeUniversalMvt TypeUniversalMvt = TypeUniversalMvt.Aucun;
-            public string No_MvtMagasin = "";
+            public long No_MvtMagasin;
             public int PolitiquePrixBoutique;
             public int PolitiquePrixCession;
             public bool Pm;
