@@ -941,6 +941,7 @@ namespace GestionBase.ClassWrite {
             }
 
             Inst.Add(TmpInst);
+            if (InstructionsToRender != null && Instruction != null) Instruction.Instructions.AddRange(InstructionsToRender);
 
             // With NoMAj set, the "maj" column is removed from the update so an edit does not
             // change the row's update state.

@@ -8,7 +8,7 @@ namespace GestionBase.ClassWrite
 	/// Règlement d'une ligne de vente (table modreg) : montant (Rg), mode de règlement joint, bon repris (BonRetour,
 	/// lu par no_bon), bon émis (BonEmit, chargé à part) et carte prépayée débitée (CP_Carte, lue par no_cp_carte).
 	/// </summary>
-	public class TModReg : TClassWrite
+	public partial class TModReg : TClassWrite
 	{
 		internal string _I_No_ModReg = "";
 		internal string _C_No_LigVte = "";

@@ -12,7 +12,6 @@ using LoadResources;
 using sydaZo.Parametrage;
 
 using norroZo.IMail;
-using norroZo.Secure;
 
 using RepCommon;
 using RepGestionBase;
@@ -406,8 +405,8 @@ WHERE cc.no_libtaille = '{0}' AND cc.no_critmod = '{1}' AND ""type"" = 0 ORDER B
 		}
 		/// <summary>Ajoute à la vente les frais de ports le cas échéant</summary>
 		private decimal _AddFraisDePort(SQLDirectReader Reader, IParamsValues UserParams)
-		{	if(Commande.TotalFraisDePortTTC == 0 && Transporteur != null && Transporteur.NoSousFamille != null
-				&& Transporteur.NoSousFamille != "") return 0;
+		{	if(Commande.TotalFraisDePortTTC == 0 || Transporteur == null || Transporteur.NoSousFamille == null
+				|| Transporteur.NoSousFamille == "") return 0;
 
 			TDetVte detvte = new TDetVte(); _Debit.DetVtes.Add(detvte);
 			VSous_Famille sousfam = VSous_Famille.CreateToSousFamille(Transporteur.NoSousFamille,

@@ -16,7 +16,7 @@ namespace norroZo
 		/// une adresse seule), « ftp://… » (pftp, ftps, pftps), « file://… », « sms:numéro ».
 		/// </summary>
 		[Serializable]
-		public class UMessage : RepQueuedWork
+		public partial class UMessage : RepQueuedWork
 		{
 			public string Subject = "";
 			public string BigBody = "";

@@ -33,6 +33,7 @@ namespace norroZo
 					Mail.Body = Message.BigBody;
 					Mail.BodyEncoding = Message.Encoding;
 					Mail.IsBodyHtml = Message.BigBodyIsHTML;
+					foreach (RepGestionBase.Utilitaire.IMessage.UMessageAttachment Piece in Message.Attachments) Mail.Attachments.Add(Piece.ToMailAttachment());
 					Client.Send(Mail);
 				}
 			}

@@ -87,7 +87,7 @@ CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMA
 CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 integer, crit2 integer, crit3 integer, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer, no_etiquette bigint, no_grille_taille bigint);
-CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif timestamp, no_bon bigint, no_ligvte bigint, no_reglement bigint, quarantaine integer, rg numeric, valeurdevise numeric, verroutpe boolean, no_sientcdecli bigint, no_cp_carte bigint);
+CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif timestamp, no_bon bigint, no_ligvte bigint, no_reglement bigint, quarantaine integer, rg numeric, valeurdevise numeric, verroutpe boolean, no_sientcdecli bigint, no_cp_carte bigint, date_reg timestamp, transacid text);
 CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int varchar, flag bigint, nom varchar, symbole varchar, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtcde (no_mvtcde bigserial PRIMARY KEY, no_mvtent bigint, no_entcde bigint, no_magasinrec bigint, coefpa numeric);
 CREATE TABLE IF NOT EXISTS mvtcode (code text, maj integer, no_entmvtbar bigint, qte_m integer, quarantaine integer);
@@ -140,14 +140,16 @@ CREATE TABLE IF NOT EXISTS si_categorie4 (no_categorie4 bigint, no_si_site bigin
 CREATE TABLE IF NOT EXISTS si_colis (no_si_colis bigserial PRIMARY KEY, date_envoi timestamp, date_recu timestamp, id_colis text, no_adresses bigint, no_ligvte bigint, no_profil bigint, no_si_entcdecli bigint, no_si_transporteur bigint);
 CREATE TABLE IF NOT EXISTS si_colisdet (no_si_colisdet bigserial PRIMARY KEY, no_profil bigint, no_si_colis bigint, no_si_detcdecli bigint, qte_liv integer);
 CREATE TABLE IF NOT EXISTS si_critmod (no_critmod bigint, no_si_site bigint, published integer, t_lastmodif timestamp);
-CREATE TABLE IF NOT EXISTS si_entcdecli (no_si_entcdecli bigserial PRIMARY KEY, date_cde timestamp, etat text);
+CREATE TABLE IF NOT EXISTS si_entcdecli (no_si_entcdecli bigserial PRIMARY KEY, date_cde timestamp, etat text, type_cde integer, date_annulation timestamp, no_si_site bigint, no_membre bigint, no_adresses bigint, frais_port numeric, remise numeric, quarantaine integer);
+CREATE TABLE IF NOT EXISTS si_ligcdecli (no_si_ligcdecli bigserial PRIMARY KEY, no_si_entcdecli bigint, no_critmod bigint);
+CREATE TABLE IF NOT EXISTS si_detcdecli (no_si_detcdecli bigserial PRIMARY KEY, no_si_ligcdecli bigint, no_libtaille bigint, qte integer, pvuttc numeric, pvuttc_normal numeric, taxe1 numeric, taxe2 numeric);
 CREATE TABLE IF NOT EXISTS si_famille (no_famille bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_marque (no_marque bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_modele (no_modele bigint, no_si_site bigint, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_rayon (no_rayon bigint, no_si_site bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text);
+CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text, no_vendeur bigint, no_profil bigint, no_typecarte bigint);
 CREATE TABLE IF NOT EXISTS si_sous_famille (no_si_site bigint, no_sous_famille bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY);
+CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY, libelle text, no_sous_famille bigint);
 CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque text, quarantaine integer, siret text, tel1 text, ville text);
 CREATE TABLE IF NOT EXISTS soldeentete (no_soldeentete bigserial PRIMARY KEY, code text, internet boolean, quarantaine integer, t_lastmodif timestamp, promo boolean DEFAULT false, date_fin timestamp);
 CREATE TABLE IF NOT EXISTS soldemagasin (no_soldemagasin bigserial PRIMARY KEY, date1 timestamp, date2 timestamp, date3 timestamp, date4 timestamp, date5 timestamp, date6 timestamp, date_fin timestamp, no_soldeentete bigint, quarantaine integer, t_lastmodif timestamp, no_magasin bigint, maj integer);
