@@ -12,7 +12,6 @@ using RepGestionBase;
 using NetworkLayer.Utilitaires;
 using logger;
 using System.Net;
-using RepCommon.Utilitaires;
 using System.Data;
 using NetworkLayer;
 using RepGestionSQL;

@@ -1580,7 +1580,7 @@ namespace sydaZo.PrestaShop
                     throw new LException("Vendeur non trouvé !");
                 debit.SetVendeur(vendeur);
             };
-            ((ProgressTraitment)doVte).Execute();
+            doVte.Execute();
 
             if ((object)clientInfos != null)
             {
@@ -1646,7 +1646,7 @@ namespace sydaZo.PrestaShop
                         taxeNormale = Configuration.RFS_Divers.TauxTaxe;
                     }
                 };
-                ((ProgressTraitment)articleReader).Execute();
+                articleReader.Execute();
 
                 newDetVte.QT_Vte = detail.ProductQty.Value;
                 decimal tauxPrestaShop = 1;
@@ -1689,7 +1689,7 @@ namespace sydaZo.PrestaShop
                 {
                     detVte.SetSousFamille(VSous_Famille.CreateToSousFamille(Configuration.RFS_FraisDePort.No.ToString(), Configuration.NoPaysMagRef.ToString(), orderDate, reader));
                 };
-                ((ProgressTraitment)doVte).Execute();
+                doVte.Execute();
                 detVte.QT_Vte = 1;
                 detVte.PV = order.TotalShipping.Value;
                 detVte.PVT = order.TotalShipping.Value;
@@ -1715,7 +1715,7 @@ namespace sydaZo.PrestaShop
                 {
                     detVte.SetSousFamille(VSous_Famille.CreateToSousFamille(Configuration.RFS_Emballage.No.ToString(), Configuration.NoPaysMagRef.ToString(), orderDate, reader));
                 };
-                ((ProgressTraitment)doVte).Execute();
+                doVte.Execute();
                 detVte.QT_Vte = 1;
                 detaxe += DealWithTaxes(detVte, Configuration.RFS_Emballage.TauxTaxe, 1 + order.ShipTauxTaxe.Value / 100, order.TotalWrapping.Value, order.TotalWrapping.Value);
                 detVte.PAMP = detVte.PVS;
@@ -1746,7 +1746,7 @@ namespace sydaZo.PrestaShop
                 {
                     new_reg.SetReglement(TReglement.CreateOnReglement(Configuration.GetNoReglementFor(_Ctx, "detaxe", true, true).ToString(), date_regl, reader));
                 };
-                ((ProgressTraitment)doVte).Execute();
+                doVte.Execute();
                 ((TClassWrites<TModReg>)debit.ModRegs).Add(new_reg);
                 totalRegle += detaxe;
             }
@@ -1772,7 +1772,7 @@ namespace sydaZo.PrestaShop
             {
                 new_reg.SetReglement(TReglement.CreateOnReglement(no_typeref.ToString(), date_regl, reader));
             };
-            ((ProgressTraitment)doVte).Execute();
+            doVte.Execute();
             totalRegle += totalPaid;
             ((TClassWrites<TModReg>)debit.ModRegs).Add(new_reg);
 
@@ -1789,7 +1789,7 @@ namespace sydaZo.PrestaShop
                 {
                     new_reg.SetReglement(TReglement.CreateOnReglement(Configuration.GetNoReglementFor(_Ctx, "voucher", true, false).ToString(), date_regl, reader));
                 };
-                ((ProgressTraitment)doVte).Execute();
+                doVte.Execute();
                 totalRegle += order.TotalDiscounts.Value;
                 ((TClassWrites<TModReg>)debit.ModRegs).Add(new_reg);
             }
@@ -1816,7 +1816,7 @@ namespace sydaZo.PrestaShop
                     {
                         new_reg.SetReglement(TReglement.CreateOnReglement(Configuration.GetNoReglementFor(_Ctx, "remise_caisse", true, true).ToString(), date_regl, reader));
                     };
-                    ((ProgressTraitment)doVte).Execute();
+                    doVte.Execute();
                     ((TClassWrites<TModReg>)debit.ModRegs).Add(new_reg);
                 }
                 else
@@ -1828,7 +1828,7 @@ namespace sydaZo.PrestaShop
                     {
                         detVte.SetSousFamille(VSous_Famille.CreateToSousFamille(Configuration.RFS_Divers.No.ToString(), Configuration.NoPaysMagRef.ToString(), orderDate, reader));
                     };
-                    ((ProgressTraitment)doVte).Execute();
+                    doVte.Execute();
                     detVte.QT_Vte = 1;
                     detVte.PV = totalRegle - totalTTC;
                     detVte.PVS = detVte.PV;

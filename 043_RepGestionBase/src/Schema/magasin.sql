@@ -158,6 +158,7 @@ CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS tauxtaxe (no_tauxtaxe bigserial PRIMARY KEY, date timestamp, date_debut timestamp, date_fin timestamp, no_taxe bigint, quarantaine integer, taux numeric);
 CREATE TABLE IF NOT EXISTS taxe (no_taxe bigserial PRIMARY KEY, no_groupe_taxe bigint, no_pays bigint, ordre integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS ticketservice (no_ticketservice bigserial PRIMARY KEY, no_critmod bigint, titre text, textticket text, quarantaine integer);
+CREATE TABLE IF NOT EXISTS theme (no_theme bigserial PRIMARY KEY, libelle text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS thememodele (no_modele bigint, no_theme bigint);
 CREATE TABLE IF NOT EXISTS topvente (no_topvente bigserial PRIMARY KEY, no_topventeent bigint, description text, info1 text, info2 text, position integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS topventeent (no_topventeent bigserial PRIMARY KEY, date date, quarantaine integer);
