@@ -29,6 +29,18 @@ namespace CustomReports
 
         public bool IsEmpty { get { return _Rendus.All(r => r.Item1.IsEmpty); } }
 
+        /// <summary>
+        /// Imprime l'édition sur l'imprimante Windows nommée ; rien n'est imprimé si ce nom ne désigne
+        /// pas une imprimante installée.
+        /// </summary>
+        public void Print(string NomImprimante)
+        {
+            VReport.Renderer.PrintDocument doc = new VReport.Renderer.PrintDocument(this);
+            doc.WindowsDocument.PrinterSettings.PrinterName = NomImprimante;
+            if (doc.WindowsDocument.PrinterSettings.IsValid)
+                doc.WindowsDocument.Print();
+        }
+
         private static bool Visible(CustomReportDataGroup.Column c)
         {
             return c != null && c.Type != ElementFieldType.System && !c.Field.UID.StartsWith("{ENTITE}") && !c.Field.UID.StartsWith("{NIVEAU}");

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace MelnoBex
@@ -26,5 +27,34 @@ namespace MelnoBex
         /// </summary>
         [DefaultValue("")]
         public string ThemeName { get; set; } = "";
+
+        /// <summary>
+        /// Couleurs d'une ligne sur deux de la liste, quand elle est dessinée par le contrôle
+        /// (DrawMode.OwnerDrawFixed) ; la ligne choisie garde les couleurs de sélection.
+        /// </summary>
+        [Category("Couleurs lignes")]
+        public Color BackColor_ligne1 { get; set; } = SystemColors.Window;
+        [Category("Couleurs lignes")]
+        public Color BackColor_ligne2 { get; set; } = SystemColors.Window;
+        [Category("Couleurs lignes")]
+        public Color ForeColor_ligne1 { get; set; } = SystemColors.WindowText;
+        [Category("Couleurs lignes")]
+        public Color ForeColor_ligne2 { get; set; } = SystemColors.WindowText;
+
+        protected override void OnDrawItem(DrawItemEventArgs e)
+        {
+            if (e.Index >= 0 && (e.State & DrawItemState.Selected) == 0)
+            {
+                bool paire = (e.Index & 1) == 0;
+                e = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index, e.State,
+                    paire ? ForeColor_ligne1 : ForeColor_ligne2, paire ? BackColor_ligne1 : BackColor_ligne2);
+            }
+            e.DrawBackground();
+            if (e.Index >= 0)
+                using (Brush b = new SolidBrush(e.ForeColor))
+                    e.Graphics.DrawString(GetItemText(Items[e.Index]), e.Font, b, e.Bounds);
+            e.DrawFocusRectangle();
+            base.OnDrawItem(e);
+        }
     }
 }

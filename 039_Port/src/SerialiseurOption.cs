@@ -6,8 +6,8 @@ namespace Port
     /// Réglage de port rangé en XML avec l'objet qui l'emploie : le genre de port (série, USB,
     /// imprimante Windows, fichier) est gardé avec ses valeurs.
     /// </summary>
-    [XmlInclude(typeof(TOptionSerie)), XmlInclude(typeof(TOptionUSB)), XmlInclude(typeof(TOptionPrinterDriver)), XmlInclude(typeof(TOptionFichier))]
-    public class SerialiseurOption
+    [XmlInclude(typeof(TOptionSerie)), XmlInclude(typeof(TOptionUSB)), XmlInclude(typeof(TOptionFichier))]
+    public partial class SerialiseurOption
     {
         public TOptionPort OptionPort = new TOptionPort();
 

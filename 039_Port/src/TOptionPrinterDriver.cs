@@ -507,7 +507,7 @@ namespace Port
             var rep = new CustomReport(Source, rep_name);
             var opt = new CustomReportOptions();
             _SetParamsBar(Params.OptionsEdition, ref opt);
-            rep.BuildAndRender(Source, null, opt, null, Params.No_Entetes.ToArray()).Print(PrinterName);
+            rep.BuildAndRender(Source, null, opt, null, Params.No_Entetes.ConvertAll(n => n.ToString()).ToArray()).Print(PrinterName);
         }
 
         /// <summary>
@@ -582,7 +582,7 @@ namespace Port
             var rep = new CustomReport(Source, "TRANSFERT_TICKET_DEFAUT");
             var opt = new CustomReportOptions();
             _SetParamsBar(OptionSaisieBarre.OptionsEdition, ref opt);
-            rep.BuildAndRender(Source, null, opt, null, OptionSaisieBarre.No_Entetes.ToArray()).Print(PrinterName);
+            rep.BuildAndRender(Source, null, opt, null, OptionSaisieBarre.No_Entetes.ConvertAll(n => n.ToString()).ToArray()).Print(PrinterName);
         }
     }
 }

@@ -119,7 +119,7 @@ namespace TemplateObjet.API
         }
 
         /// <summary>Code barre pour l'affichage : un EAN13 est groupé (Ean13.FormatEan), un autre code est rendu tel quel.</summary>
-        public static string FormatageCodeBarre(string Code)
+        public static string FormatageCodeBarre(this string Code)
         {
             if (Code == null) return "";
             Code = Code.Trim();
