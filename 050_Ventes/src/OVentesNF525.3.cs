@@ -15,7 +15,6 @@ using GestionBase;
 using ImpressionDirect;
 using ImpressionDirect.Afficheur;
 using ImpressionDirect.Ticket;
-using ImpressionDirect.Codification;
 using RepCommon;
 using RepGestionBase;
 using NetworkLayer;
@@ -33,8 +32,6 @@ using RepMetier.MsgLog;
 using RepClient;
 using RepGestionSQL;
 using TemplateObjet;
-using LienSGBDM.CronoLog;
-using RepMetier.MsgLog.Modeler;
 using GestionVte;
 
 namespace Ventes

@@ -28,8 +28,6 @@ using torbeZo;
 using quaveZa;
 using norteRo;
 using evroBex;
-using evroBex.Aff;
-using evroBex.CP;
 using IOLicence;
 using logger;
 

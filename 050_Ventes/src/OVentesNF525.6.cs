@@ -32,7 +32,6 @@ using VReport;
 using VReport.Formaters;
 using CustomReports;
 using ManagedReports.Elements;
-using VReportInterop;
 using LienSGBDM;
 
 namespace Ventes

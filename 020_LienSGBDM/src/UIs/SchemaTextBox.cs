@@ -19,5 +19,19 @@ namespace LienSGBDM.UIs
             get { return _Champs; }
             set { _Champs = value ?? ""; }
         }
+
+        /// <summary>
+        /// Table dont la colonne est saisie : sa taille limite la saisie
+        /// </summary>
+        [Description("Table dont la colonne est saisie"), Category("Comportement"), Browsable(true)]
+        public FileSchema FileSchema { get; set; }
+
+        protected override void OnCreateControl()
+        {
+            base.OnCreateControl();
+            if (DesignMode || FileSchema == null || _Champs == "") return;
+            RepCommon.DescriptionChamp Champ = FileSchema.Champ(_Champs);
+            if (Champ != null && Champ.Taille > 0) MaxLength = Champ.Taille;
+        }
     }
 }
