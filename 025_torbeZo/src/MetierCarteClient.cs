@@ -167,6 +167,12 @@ namespace torbeZo
             return Membre == null ? "" : Convert.ToString(Membre[Colonne]);
         }
 
+        private int _MembreEntier(string Colonne)
+        {
+            TClassTable Membre = _Carte.GetTable("membre");
+            return Membre == null ? 0 : _Val(Membre[Colonne], 0);
+        }
+
         public bool IsMembre() { return _Carte["no_membre"] != null; }
         public long? GetCarteClientNoCarte() { return _Carte["no_carte"] == null ? (long?)null : Convert.ToInt64(_Carte["no_carte"]); }
         public long? GetCarteClientNoMembre() { return _Carte["no_membre"] == null ? (long?)null : Convert.ToInt64(_Carte["no_membre"]); }
@@ -196,6 +202,14 @@ namespace torbeZo
         public string GetMembreTel() { return _Membre("tel1"); }
         public string GetMembreJJ() { return _Membre("jj1"); }
         public string GetMembreMM() { return _Membre("mm1"); }
+        public string GetMembreTel1() { return _Membre("tel1"); }
+        public string GetMembreTel2() { return _Membre("tel2"); }
+        public int GetMembreJJ1() { return _MembreEntier("jj1"); }
+        public int GetMembreMM1() { return _MembreEntier("mm1"); }
+        public int GetMembreJJ2() { return _MembreEntier("jj2"); }
+        public int GetMembreMM2() { return _MembreEntier("mm2"); }
+        public int GetMembreJJ3() { return _MembreEntier("jj3"); }
+        public int GetMembreMM3() { return _MembreEntier("mm3"); }
 
         /// <summary>
         /// Solde de points à la date : les points de la carte plus le reste (points - consommés) des points flottants

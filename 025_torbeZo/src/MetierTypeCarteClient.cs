@@ -25,6 +25,8 @@ namespace torbeZo
         [Description("Carte avec une remise automatique en caisse")]
         CarteRemise = 3,
         Fidelite = CarteFidelite,
+        fidelite = CarteFidelite,
+        Roulette = CarteRemise,
         Point = CartePoint,
         Remise = CarteRemise,
         RBCarte = CarteRemise,

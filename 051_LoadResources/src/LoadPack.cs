@@ -81,7 +81,7 @@ namespace LoadResources
             }
         }
 
-        public static string Translate(string Text)
+        public static string Translate(this string Text)
         {
             return Translate(CurrentCulture, Text);
         }

@@ -13,7 +13,7 @@ namespace TemplateObjet.API
         private static CultureInfo Culture { get { return LoadResources.LoadPack.CurrentCulture; } }
 
         /// <summary>Libellé : première lettre en majuscule, le reste en minuscules (null donne "").</summary>
-        public static string Style(string Texte)
+        public static string Style(this string Texte)
         {
             if (string.IsNullOrEmpty(Texte)) return "";
             Texte = Texte.Trim().ToLower(Culture);
@@ -101,7 +101,7 @@ namespace TemplateObjet.API
         }
 
         /// <summary>Vrai si le texte n'est fait que de chiffres (et n'est pas vide).</summary>
-        public static bool IsNumeric(string Texte)
+        public static bool IsNumeric(this string Texte)
         {
             return !string.IsNullOrEmpty(Texte) && Texte.All(c => c >= '0' && c <= '9');
         }

@@ -197,7 +197,7 @@ namespace Ventes.HtmlFormat
 				html.AddBody(EnumDescription.ReturnDescription(eCarte.DateValide));
 				html.ThFin();
 				html.Td(eCarte.DateValide.ToString(), 2);
-				html.AddBody(Carte.GetCarteClientDateValidite().Value.ToString("d"));
+				html.AddBody(Carte.GetCarteClientDateValidite().ToString("d"));
 				html.TdFin();
 				html.TrFin();
 			}
@@ -324,7 +324,7 @@ namespace Ventes.HtmlFormat
 				html.AddBody(EnumDescription.ReturnDescription(eCarte.DateDernier));
 				html.ThFin();
 				html.Td(eCarte.DateDernier.ToString(), 2);
-				html.AddBody(Carte.GetCarteClientDatePassage().Value.ToString("d"));
+				html.AddBody(Carte.GetCarteClientDatePassage().ToString("d"));
 				html.TdFin();
 				html.TrFin();
 			}
