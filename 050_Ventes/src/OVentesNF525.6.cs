@@ -389,7 +389,7 @@ namespace Ventes
             {
                 // PE/PD payments go through the card terminal when one is in use. The second
                 // character of the code is passed as the terminal mode.
-                if ((modreg.Mr == "PE" || modreg.Mr == "PD") && _DeTPE)
+                if ((modreg.Mr == "PE" || modreg.Mr == "PD") && OptionTPE.OptionTpe.Actif)
                 {
                     ProtConcert.CommunicationTpe Com = new ProtConcert.CommunicationTpe((IWin32Window)_FenetreVente.GetForm());
                     Com.Traitment(delegate (object s1, EventArgsTPE eTPE)

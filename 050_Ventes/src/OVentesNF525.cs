@@ -409,6 +409,29 @@ namespace Ventes
                 , delegate { return; });
         }
 
+        /// <summary>
+        /// Valide le débit : fermeture puis écriture par le réplicateur sur un fil de travail ; une fois
+        /// écrit, IOVente.Print imprime et ouvre le débit suivant. En cas d'erreur la saisie est rendue.
+        /// </summary>
+        private void _ValidationDebit(MetierDebit MetierDebit)
+        {
+            _VerrouSaisie(true);
+            Traitment TraitmentFt = new Traitment();
+            TraitmentFt.TraitmentProc += delegate (Traitment Source, ProgressStats Stats)
+            {
+                ContexteFrontEnd Contexte = new ContexteFrontEnd(Source);
+                MetierDebit.Cloture(Contexte);
+                MetierDebit.Sauvegarde(Contexte);
+            };
+            TraitmentFt.Canceling += TraitmentFt_Canceling;
+            TraitmentFt.TraitmentComplete += delegate (Traitment Source, Exception Error, ref bool ExceptionHandled)
+            {
+                _VerrouSaisie(false);
+                if (Error == null) ((IOVente)this).Print();
+            };
+            TraitmentFt.BeginExecute(_FenetreVente.GetForm());
+        }
+
         void TraitmentFt_Canceling(object sender, EventArgs e)
         {
             // Unlocking is posted to the form's thread, because the cancel event may be raised

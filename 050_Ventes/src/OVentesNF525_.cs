@@ -471,7 +471,7 @@ namespace Ventes {
             // by it.
             SendKeys.Flush();
             queVeuxTu.P100 = p100;
-            queVeuxTu.Rechercher(control, fv, Recherche);
+            queVeuxTu.Rechercher(control, _ApresRechercheCode, Recherche);
         }
         private void _CodeBarresInexistant(QueVeuxTu queVeuxTu) {
             // With the refuse option set, an unknown barcode only shows a hint on the search box;
