@@ -7,7 +7,6 @@ using AvSaisie;
 using AvSaisie.Champs;
 
 using Parametre;
-using Parametre.API;
 
 namespace Ventes
 {

@@ -13,13 +13,10 @@ using GestionBase;
 using GestionBase.ClassWrite;
 using GestionBase.ClassWrite.StuctureTable;
 using GestionVte;
-using GestionVte.Lot.Lot;
 using GestionVte.Lot.GestionPromo;
-using GestionVte.Lot.Lot.FIDElio;
 using GestionVteBis.Cartepaiement;
 
 using LienSGBDM;
-using LienSGBDM.MetaDonneSql;
 using Listes;
 using ProtConcert;
 using RepClient;
@@ -35,7 +32,6 @@ using quaveZa;
 using norteRo;
 using GestionBase.ClassWrite.StuctureTable;
 using Ventes.HtmlFormat;
-using Ventes.Modif_Billet;
 using logger;
 using System.Net.Sockets;
 

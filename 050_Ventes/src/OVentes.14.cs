@@ -8,7 +8,6 @@ using AvTextBox;
 using AvSaisie;
 using Browse;
 using Clients;
-using Clients.ListeClient;
 using DesignProgress;
 using Filters;
 using GestionBase;
@@ -28,7 +27,6 @@ using TemplateObjet;
 using TemplateRecord;
 using Ventes.GestionVente;
 using Ventes;
-using Ventes.Fid;
 
 using LienSGBDM;
 

@@ -15,8 +15,6 @@ using RepGestionBase;
 using RepCommon;
 using RepClient;
 using RepMetier;
-using norroZo.Parametres;
-using norroZo.Parametres.Buisness;
 using AvSaisie;
 using AvSaisie.Lieur;
 using GestionBase.ClassWrite;

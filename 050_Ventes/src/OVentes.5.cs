@@ -12,7 +12,6 @@ using quaveZa;
 using AvSaisie.Lieur;
 using AvForm;
 using ImpressionDirect;
-using ImpressionDirect.HtmlImpression.Templates;
 using DesignProgress;
 using TemplateObjet;
 using LienSGBDM;

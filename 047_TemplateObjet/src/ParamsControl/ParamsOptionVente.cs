@@ -7,10 +7,11 @@ namespace TemplateObjet.ParamsControl
     /// limites de remise et de solde (en %), ouverture du tiroir, détaxe, devises, fond de caisse, promotions, colonnes
     /// affichées (TypeAffichageVte, un bit par colonne).
     /// </summary>
-    public class ParamsOptionVente
+    public partial class ParamsOptionVente
     {
-        private readonly IParamsValues _Values;
+        protected readonly IParamsValues _Values;
         public ParamsOptionVente(IParamsValues Values) { _Values = Values; }
+        protected ParamsOptionVente(ParamsOptionVente Source) : this(Source._Values) { }
 
         private T Get<T>(T Default, [CallerMemberName] string Name = "") { return _Values.Get("ParamsVente" + Name, Default); }
 

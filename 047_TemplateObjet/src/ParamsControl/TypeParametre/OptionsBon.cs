@@ -16,5 +16,7 @@ namespace TemplateObjet.ParamsControl.TypeParametre
         public string Titre = "";
         public string TextDebutTicket = "";
         public string TextFinTicket = "";
+        /// <summary>Durée de validité du bon émis, en jours (0 : sans date de validité).</summary>
+        public int NombreJours = 0;
     }
 }
