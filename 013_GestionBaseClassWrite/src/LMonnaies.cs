@@ -125,6 +125,13 @@ namespace GestionBase.ClassWrite
 		{
 			return ToConvert(Convert.ToDecimal(Montant), Monnaies, Round);
 		}
+
+		/// <summary>Montant de la monnaie Monnaies converti dans celle-ci, en texte avec son symbole (« 12,50 $ »).</summary>
+		public string ToTran(decimal Montant, LMonnaies Monnaies)
+		{
+			int Decimales = Parametre.CurrentUser.Params.Comportement.TailleDecimal;
+			return ToConvert(Montant, Monnaies, Decimales).ToString("n" + Decimales) + " " + Symbole;
+		}
 	}
 
 	public class LParites : TClassWrite

@@ -217,6 +217,8 @@ namespace GestionBase.ClassWrite {
                 this.Code_Magasin = Code_Magasin;
                 this.No_Profil = No_Profil;
             }
+            public TInfoEntete(DateTime Date_Vte, string No_Magasin, int Caisse, int Code_Magasin, int No_Profil)
+                : this(Date_Vte, No_Magasin, Caisse, Code_Magasin, No_Profil.ToString()) { }
         }
 
         public class TOptionMaj {

@@ -28,6 +28,11 @@ namespace RepCommon
         /// Quantité vendue telle qu'affichée : au système métrique, les sous-unités ramenées à l'unité (Qte / Taille,
         /// « 1,5 » pour 15 et une taille de 10), sinon le nombre de pièces.
         /// </summary>
+        public static string AfficheQte(SystemeMetrique Systeme, decimal Qte, int Taille)
+        {
+            return AfficheQte(Systeme, (int)Qte, Taille);
+        }
+
         public static string AfficheQte(SystemeMetrique Systeme, int Qte, int Taille)
         {
             if (Systeme != SystemeMetrique.SM || Taille <= 1) return Qte.ToString(CultureInfo.CurrentCulture);

@@ -36,7 +36,7 @@ namespace Ventes
         event EventHandler<ProcessCmdKeyEventArgs> EventProcessCmdKey;
 
         VTextBox ControlRecherche { get; }
-        VTextBox ControlNDebit { get; }
+        SaisieNDebit ControlNDebit { get; }
         VTextBox ControlNote { get; }
         AvRechFile ControlCaissier { get; }
         Control ControlMdp { get; }

@@ -61,8 +61,18 @@ namespace Ventes
         /// <summary>Plus petit nombre de points à partir duquel la carte donne un avantage.</summary>
         public int MinPoint = int.MaxValue;
 
+        /// <summary>Note du débit reliée à la gestion des notes : connectée dès le début de la vente.</summary>
+        public bool LinkGestionNote = false;
+        public readonly GestionNoteVente GestionNote = new GestionNoteVente();
+
         /// <summary>Signal sonore de l'écran de vente.</summary>
         public readonly SignalVente SoundApp = new SignalVente();
+    }
+
+    /// <summary>Lien de la note du débit avec la gestion des notes.</summary>
+    public class GestionNoteVente
+    {
+        public bool Connected;
     }
 
     /// <summary>Signaux sonores de l'écran de vente.</summary>

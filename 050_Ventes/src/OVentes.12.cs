@@ -598,7 +598,7 @@ namespace Ventes
 				tmpPromo.Load(Source);
 				((object[])Source.ContextReturnDatas)[9] = tmpPromo;
 				};
-			Tr.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(RunComplete);
+			Tr.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(OVentesFormLoad);
 			Tr.BeginExecute(_Owner);
 			}
 

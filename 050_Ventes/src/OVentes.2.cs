@@ -1,3 +1,6 @@
+using System;
+using AvSaisie;
+
 namespace Ventes
 {
 	public partial class OVentes : AvSaisie.Lieur.IOVentes
@@ -106,7 +109,7 @@ namespace Ventes
 			GestionBase.ClassWrite.TLigVte ligvte=null;
 
 			DesignProgress.Traitment traitment = new DesignProgress.Traitment();
-			traitment.TraitmentProc += delegate {
+			traitment.TraitmentProc += (DesignProgress.Traitment.TraitmentEventHandler)delegate {
 			ligvte=GestionVte.CMain.PCVente.LigVtes.RechercherVTI(Demande);
 			if (ligvte == null)
 			{
@@ -158,7 +161,7 @@ namespace Ventes
 			long max = 0;
 
 			DesignProgress.Traitment traitment = new DesignProgress.Traitment();
-			traitment.TraitmentProc += delegate
+			traitment.TraitmentProc += (DesignProgress.Traitment.TraitmentEventHandler)delegate
 			{
 				if (Parametre.CurrentDB.RemotePC)
 				{
@@ -182,7 +185,7 @@ namespace Ventes
 					if (_DebitEncours == null)
 					{
 						AddDebitVente(RepCommon.TypDebit.VTI);
-						_DebitEncours = (GestionBase.ClassWrite.TLigVte)_FenetreVente.ListDetvte.AppelLigVte;
+						// _DebitEncours est le débit qu'AddDebitVente vient d'ouvrir.
 
 						// The new number is saved as the last one before the remote VTI copy is
 						// created, so a later InitNewDebit finds this header.
@@ -210,12 +213,12 @@ namespace Ventes
 			GestionBase.ClassWrite.TVendeur Vendeur = null;
 
 			DesignProgress.Traitment traitment = new DesignProgress.Traitment();
-			traitment.TraitmentProc += delegate {
+			traitment.TraitmentProc += (DesignProgress.Traitment.TraitmentEventHandler)delegate {
 
 				if (((AvControl.IControlSaisie)_FenetreVente.ControlCaissier).OnValidating())
 				{
 					// The password is element 0 of the object array held by the password control.
-					GestionBase.ClassWrite.VVendeur vendeur = ((Listes.BListView)_FenetreVente.ControlCaissier).GetChampDeReference((GestionBase.ClassWrite.VVendeur)(object)_FenetreVente.ControlCaissier.Choix);
+					GestionBase.ClassWrite.VVendeur vendeur = GestionBase.ClassWrite.VVendeur.CreateOnNo_Vendeur(_FenetreVente.ControlCaissier.Choix);
 					System.String Mdp = ((object[])((AvControl.IControlSaisie)_FenetreVente.ControlMdp).Donnee)[0].ToString();
 
 					switch (vendeur.VerifVendeurMdp(Mdp))
@@ -244,21 +247,21 @@ namespace Ventes
 			traitment.TraitmentComplete += delegate {
 				// This event refreshes the displayed total amount, converted to the sale currency,
 				// on the form thread. It is registered with the form before its first Execute.
-				Gen_Com.Evenement.GEven updateevent = new Gen_Com.Evenement.GEven(Ventes.CVentes.Thread.Parametre, (o) => TemplateObjet.API.ExBaseRemote.BeginInvokeForm(_FenetreVente.GetForm(), () => _FenetreVente.TotalMontant = InfoVente.SDMonnaie.ToTran(0, InfoVente.Monnaie)));
+				Action updateevent = () => TemplateObjet.API.ExBaseRemote.BeginInvokeForm(_FenetreVente.GetForm(), () => _FenetreVente.TotalMontant = InfoVente.SDMonnaie.ToTran(0, InfoVente.Monnaie));
 
 				_FenetreVente.TotalDebit = StringTotal();
 
 				// The ticket identifier, when present, is appended to the first menu item's text
 				// on a new line.
-				if (Vente.RetreiveLigVte().ID_Ticket != "")
+				if (_DebitEncours != null && _DebitEncours.N_Debit != "")
 				{
-					((AvForm.AFrameVierge)((AvForm.BForm)_FenetreVente.GetForm()).DataForm1).MenuPrincipale.Menus[0].Items[0].Text += "\n" + Vente.RetreiveLigVte().ID_Ticket;
+					_FenetreVente.Titre += "\n" + _DebitEncours.N_Debit;
 				}
 				if (InfoVente.LinkGestionNote)
 					InfoVente.GestionNote.Connected = true;
 
-				TemplateObjet.API.ExBase.AddForm(updateevent, _FenetreVente.GetForm());
-				updateevent.Execute();
+				_FenetreVente.GetForm().Activated += delegate { updateevent(); };
+				updateevent();
 
 			};
 			traitment.BeginExecute((System.Windows.Forms.Form)_FenetreVente.GetForm(), new object[0]);

@@ -681,7 +681,7 @@ namespace Ventes
                                         Reader.Execute(Source);
                                         Source.ContextReturnData = Reader.ContextReturnData;
                                     };
-            Tt.TraitmentComplete += delegate(Traitment Source, System.Data.DataSet Result, System.ComponentModel.AsyncCompletedEventArgs e1)
+            Tt.TraitmentComplete += delegate(Traitment Source, Exception Error, ref bool ExceptionHandled)
                                         {
                                             if (!_FenetreVente.SplitContainerDroite.Panel2Collapsed && _FenetreVente.TactileDroite != null && _TactileDeDroite != null)
                                             {

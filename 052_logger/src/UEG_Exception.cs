@@ -12,6 +12,7 @@ namespace logger
 
         public UEG_Exception(int IdErr, params object[] Args) : this(null, IdErr, Args) { }
 
+        public UEG_Exception(long IdErr, params object[] Args) : this(null, checked((int)IdErr), Args) { }
         public UEG_Exception(Enum IdErr, params object[] Args) : this(null, Convert.ToInt32(IdErr), Args) { }
 
         public UEG_Exception(string Message) : this(null, 0, Message) { }

@@ -81,6 +81,8 @@ namespace Listes
                 BStyle s = d != null && d.Apparence >= 0 && d.Apparence < Liste.StyleCase.Count ? Liste.StyleCase[d.Apparence] : null;
                 if (s != null)
                 {
+                    if (c == 0 && s.ImageIndex >= 0)
+                        ImageIndex = s.ImageIndex;
                     if (!s.BackColor.IsEmpty)
                         si.BackColor = s.BackColor;
                     if (!s.EcritureStyleDefaut)

@@ -21,6 +21,17 @@ namespace Listes
         public Color BackColor = Color.Empty;
         public Font Font;
 
+        /// <summary>Icône de la ligne (index dans SmallImageList de la liste), posée par une cellule de la
+        /// première colonne ; -1 : aucune.</summary>
+        public int ImageIndex = -1;
+        /// <summary>Réglages du dessin de la cellule (cadre, icône du pack, sélection) gardés avec le style.</summary>
+        public Color CadreColor = Color.Empty;
+        public Image IconPackImg;
+        public int IconSize = 16;
+        public Color SelectBackColor = Color.Empty;
+        public Color SelectForeColor = Color.Empty;
+        public Font SelectFont;
+
         public BStyle()
         {
         }

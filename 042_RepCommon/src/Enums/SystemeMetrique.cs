@@ -12,6 +12,7 @@ namespace RepCommon
         Unit = Unite,
         Piece = Unite,
         Aucun = Unite,
+        SM_Unitaire = Unite,
         SM = 1
     }
 }

@@ -164,7 +164,7 @@ CREATE TABLE IF NOT EXISTS topventeent (no_topventeent bigserial PRIMARY KEY, da
 CREATE TABLE IF NOT EXISTS tracode (no_tracode bigserial PRIMARY KEY, code text, no_enttrabar bigint, no_magasin bigint, no_magasinlien bigint, qte_d integer, qte_m integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS tralienbar (no_enttrabar bigint, no_mvtmagasin bigint);
 CREATE TABLE IF NOT EXISTS typecarte (no_typecarte bigserial PRIMARY KEY, format_def_uid varchar, libelle varchar, paramobject text, quarantaine integer);
-CREATE TABLE IF NOT EXISTS vendeur (no_vendeur bigserial PRIMARY KEY, code_vendeur integer, no_code bigint, nom varchar, prenom varchar, quarantaine integer);
+CREATE TABLE IF NOT EXISTS vendeur (no_vendeur bigserial PRIMARY KEY, code_vendeur integer, no_code bigint, nom varchar, prenom varchar, quarantaine integer, mdp text);
 CREATE EXTENSION IF NOT EXISTS unaccent;
 CREATE EXTENSION IF NOT EXISTS fuzzystrmatch;
 CREATE OR REPLACE AGGREGATE array_accum (anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');

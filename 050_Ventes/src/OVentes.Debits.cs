@@ -1,0 +1,55 @@
+using GestionBase.ClassWrite;
+using LienSGBDM;
+using RepCommon;
+
+namespace Ventes
+{
+    /// <summary>Ouverture et reprise des débits (appelées par InitNewDebit et _Demande).</summary>
+    public partial class OVentes
+    {
+        /// <summary>
+        /// Ouvre un débit vide de la journée et le montre ; un débit VTI est suivi par le poste
+        /// (GestionVte.CMain) tant qu'il est en cours.
+        /// </summary>
+        private void AddDebitVente(TypDebit Type)
+        {
+            _DebitEncours = new TLigVte(new TLigVte.TInfoEntete(InfoVente.Date_Vte, InfoVente.No_Magasin, InfoVente.Caisse, InfoVente.Code_Magasin, SGBDM.Replicateur.CurrentUser.No_Profil),
+                new TLigVte.TOptionMaj(InfoVente.OptionsVente.MajAuto, InfoVente.OptionsVente.Negatif, Parametre.CurrentUser.Params.Comportement.RbRemise,
+                    Parametre.CurrentUser.Params.Comportement.DateDActivation, Parametre.CurrentUser.Params.Comportement.TailleDecimal));
+            _DebitEncours.No_EntVte = InfoVente.No_EntVte;
+            _DebitEncours.CompteurAZero();
+            _DebitEncours.CarteActive = true;
+            if (Type == TypDebit.VTI)
+                GestionVte.CMain.PCVente.LigVtes.Ajouter(_DebitEncours);
+            _Promo.SetDebit(_DebitEncours);
+            Lieur(_DebitEncours);
+            _FenetreVente.ListDetvte.ClassWrites = _DebitEncours.DetVtes;
+            _FenetreVente.ListReglement.ClassWrites = _DebitEncours.ModRegs;
+            _FenetreVente.ListDetvte.GeneListeNonThread();
+            _FenetreVente.ListReglement.GeneListeNonThread();
+        }
+
+        /// <summary>Poste distant : rapatrie le débit en cours N_Debit de la caisse tenu par le poste central.</summary>
+        private void RetreiveVTI(int Caisse, long N_Debit)
+        {
+            TLigVte LigVte = ClassRemote.AClassDBLM.Remoting?.RetreiveVTI(Caisse, N_Debit);
+            if (LigVte != null)
+                GestionVte.CMain.PCVente.LigVtes.Ajouter(LigVte);
+        }
+
+        /// <summary>Reprend le débit en cours demandé ; introuvable (débit d'un poste distant non rapatrié), un débit neuf est ouvert.</summary>
+        private void ControlRunOver(TLigVte LigVte, long Demande)
+        {
+            if (LigVte == null)
+            {
+                InitNewDebit("");
+                return;
+            }
+            _DebitEncours = LigVte;
+            _Promo.SetDebit(LigVte);
+            Lieur(LigVte);
+            _RepriseDebit(LigVte);
+            AfficheDebit(LigVte);
+        }
+    }
+}
