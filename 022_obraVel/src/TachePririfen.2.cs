@@ -11,6 +11,7 @@ using RepGestionBase;
 using RepGestionSQL;
 using NetworkLayer;
 using RepCommon;
+using TypeBon = RepCommon.TType_Bon;
 using GestionBase;
 
 using norroZo;

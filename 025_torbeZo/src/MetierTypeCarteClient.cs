@@ -28,7 +28,9 @@ namespace torbeZo
         Point = CartePoint,
         Remise = CarteRemise,
         RBCarte = CarteRemise,
-        Remise_Percentage_TTC = CarteRemise
+        Remise_Percentage_TTC = CarteRemise,
+        // Carte client à remise (p_rem) échangée entre licences (033 TacheImportClient).
+        TCarteClient = CarteRemise
     }
 
     public enum Avantage

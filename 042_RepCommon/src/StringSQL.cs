@@ -14,7 +14,7 @@ namespace RepCommon
     {
         private static readonly string[] _FormatsDate = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddTHH:mm:ss" };
 
-        public static string FormatSQLDate(DateTime Date)
+        public static string FormatSQLDate(this DateTime Date)
         {
             return Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }

@@ -19,6 +19,8 @@ namespace RepCommon
         Moyen_Paiement = 7,
         Reduction = 8,
         COUPON = Reduction,
+        // Bon de fidélité du partenaire reçu en règlement (022 TachePririfen ; 029 les crée en Reduction).
+        DemiBon = Reduction,
         BonAval = 9,
         FACTURE = 10,
         MONNAIE = 11

@@ -95,13 +95,13 @@ namespace RepGestionBase.Replication
         }
 
         /// <summary>
-        /// Donne sa valeur à un champ de lien : ajouté s'il manque, rempli s'il est vide ("" ou null).
+        /// Donne sa valeur à un champ de lien : ajouté s'il manque, rempli s'il est vide ("", "%nil%" ou null).
         /// </summary>
         public void Completer(Field Lien)
         {
             Field F = Fields.ReturnObject(Lien.Name);
             if (F == null) Fields.Add(Lien);
-            else if (!(F is MagicField) && (F.Value == null || (F.Value is string && (string)F.Value == ""))) Fields[Fields.IndexOf(F)] = Lien;
+            else if (!(F is MagicField) && (F.Value == null || F.Value is DBNull || (F.Value is string && ((string)F.Value == "" || (string)F.Value == "%nil%")))) Fields[Fields.IndexOf(F)] = Lien;
         }
 
         /// <summary>

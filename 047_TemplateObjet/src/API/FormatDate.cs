@@ -23,7 +23,7 @@ namespace TemplateObjet.API
         /// Date lue « jour mois année » : séparée par / - . ou espace, ou collée (jjmmaa, jjmmaaaa).
         /// L'année est prise telle qu'écrite (« 85 » donne l'an 85).
         /// </summary>
-        public static DateTime GetDate(string Texte)
+        public static DateTime GetDate(this string Texte)
         {
             string t = (Texte ?? "").Trim();
             string[] p = t.Split(new[] { '/', '-', '.', ' ' }, StringSplitOptions.RemoveEmptyEntries);
