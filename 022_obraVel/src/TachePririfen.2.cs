@@ -98,8 +98,8 @@ namespace obraVel
                     sqlArticle.Append("LEFT JOIN marque AS ma ON(ma.no_marque = m.no_marque) ");
                     sqlArticle.Append("LEFT JOIN libtaille AS lt ON(lt.no_libtaille = a.no_libtaille) ");
                     sqlArticle.Append("LEFT JOIN critcode AS cc ON(a.no_critmod = cc.no_critmod AND a.no_libtaille = cc.no_libtaille) ");
-                    sqlArticle.AppendFormat("LEFT JOIN code AS c1 ON(cc.no_code = c1.no_code AND c1.type = '{0}') ", (byte)CodeBase.EGenreCode.EAN8);
-                    sqlArticle.AppendFormat("LEFT JOIN code AS c2 ON(cc.no_code = c2.no_code AND c2.type = '{0}') ", (byte)CodeBase.EGenreCode.EAN13);
+                    sqlArticle.AppendFormat("LEFT JOIN code AS c1 ON(cc.no_code = c1.no_code AND c1.type = '{0}') ", (byte)TypeGencode.EAN8DorvoRix);
+                    sqlArticle.AppendFormat("LEFT JOIN code AS c2 ON(cc.no_code = c2.no_code AND c2.type = '{0}') ", (byte)TypeGencode.EAN13);
                     // Only articles of the configured stores whose brand is linked to the
                     // configured supplier are exported.
                     sqlArticle.AppendFormat("WHERE a.no_magasin IN({0}) AND m.no_marque IN(SELECT no_marque FROM lienfourmarque WHERE no_fournisseur = '{1}') ", StringSQL.GenerationIN(base._Configuration.ListeMagasin), EchapperSQL(base._Configuration.No_Fournisseur));

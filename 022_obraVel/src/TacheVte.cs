@@ -17,6 +17,7 @@ using RepGestionSQL;
 using GestionBase.ClassWrite;
 using NetworkLayer.Utilitaires;
 using RepCommon;
+using TTypeCode = RepCommon.Constantes.TypeCode;
 using TemplateObjet;
 
 namespace obraVel

@@ -14,6 +14,7 @@ using RepGestionSQL;
 using NetworkLayer.Comm;
 using TemplateObjet.API;
 using RepGestionBase.Utilitaire;
+using LogLevel = RepGestionBase.Utilitaire.Typeligne;
 using LoadResources;
 using Port;
 

@@ -9,6 +9,7 @@ using NetworkLayer.Utilitaires;
 using TemplateObjet;
 using System.IO;
 using RepCommon;
+using TypeCode = RepCommon.Constantes.TypeCode;
 using LoadResources;
 using RepGestionBase.Replication;
 using mellaNia.EDI;

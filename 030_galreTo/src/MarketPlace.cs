@@ -16,6 +16,7 @@ using GestionBase.ClassWrite;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepCommon;
+using Constantes = RepCommon.Constantes;
 using RepGestionSQL;
 using TemplateObjet;
 using NetworkLayer.Utilitaires;
