@@ -189,6 +189,11 @@ namespace norteRo.Metier.Mouvement
             [FieldAttribute("no_familleclient")][Description("Factures clubs / familles")] Famille = 1,
             [FieldAttribute("no_societe")][Description("Factures société")] Societe = 2,
             [FieldAttribute("no_magasin")][Description("Factures magasins")] Magasin = 3,
+            // Client saisi à la main (sans fiche) : même valeur que Client, une facture relue sans destinataire est de ce type.
+            [FieldAttribute("no_membre")][Description("Factures clients")] AutreClient = Client,
+            // Destinataires saisis (adresse tapée, sans fiche) : particulier de passage, personne morale identifiée par un document.
+            [Description("Factures particuliers de passage")] PassagerParticulier = 4,
+            [Description("Factures personnes morales identifiées")] PersonneMoraleAuSensFacturederDocumentIdentifiée = 5,
         }
 
         public class FieldAttribute : Attribute
@@ -330,6 +335,10 @@ namespace norteRo.Metier.Mouvement
                             break;
                         case TypeRecepteurFacture.Societe:
                             this.SetAcFromSociete(e.ContexteMetier, this.GetFactureNoSociete().ToString());
+                            break;
+                        // Destinataire saisi : pas de fiche d'où reprendre l'adresse.
+                        case TypeRecepteurFacture.PassagerParticulier:
+                        case TypeRecepteurFacture.PersonneMoraleAuSensFacturederDocumentIdentifiée:
                             break;
                         default:
                             throw new NotImplementedException();
