@@ -11,8 +11,5 @@ namespace Browse
     {
         [DefaultValue(false)]
         public bool AutoGt { get; set; }
-
-        [DefaultValue(false)]
-        public bool AutoTrie { get; set; }
     }
 }

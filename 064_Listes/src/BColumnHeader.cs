@@ -19,6 +19,12 @@ namespace Listes
         private ListView _ListView;
 
         /// <summary>
+        /// La liste de consultation (Browse) trie sur cette colonne au premier affichage.
+        /// </summary>
+        [DefaultValue(false)]
+        public bool AutoTrie { get; set; }
+
+        /// <summary>
         /// Indice de la cellule affichée dans cette colonne (par défaut, l'indice de la colonne).
         /// </summary>
         [DefaultValue(-1)]

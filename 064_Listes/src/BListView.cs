@@ -369,6 +369,21 @@ namespace Listes
         /// Type (nom complet) de la fiche IBrowseRecordFormTemplate ouverte par les boutons.
         /// </summary>
         [DefaultValue("")] public string TypeFormSaisie { get; set; } = "";
+
+        /// <summary>
+        /// La fiche ouverte par les boutons reste au-dessus de la fenêtre de la liste.
+        /// </summary>
+        [DefaultValue(false)] public bool FenetrePop { get; set; }
+
+        /// <summary>
+        /// Style plat : la liste est sans bordure.
+        /// </summary>
+        [DefaultValue(false)]
+        public bool Metro
+        {
+            get { return BorderStyle == BorderStyle.None; }
+            set { BorderStyle = value ? BorderStyle.None : BorderStyle.Fixed3D; }
+        }
         [DefaultValue(0)] public int SelectNiveauTree { get; set; }
         [DefaultValue(null)] public BColumnHeader TreeColumn { get; set; }
         [DefaultValue(20)] public int TailleHeader { get; set; } = 20;
@@ -479,7 +494,10 @@ namespace Listes
         {
             if (TypeFormSaisie == "") return;
             IBrowseRecordFormTemplate fiche = CreeFiche();
-            fiche.CreateRecordWindow(FindForm()).FormClosed += (s, e) => { if (fiche.GetIfRecordValidated()) GeneListe(); };
+            Form f = fiche.CreateRecordWindow(FindForm());
+            if (FenetrePop)
+                f.Owner = FindForm();
+            f.FormClosed += (s, e) => { if (fiche.GetIfRecordValidated()) GeneListe(); };
             fiche.LoadData(Reference, Clone);
         }
 

@@ -15,6 +15,13 @@ namespace Listes
         /// </summary>
         public event TAppelLigneParLigne AppelLigneParLigne;
 
+        public delegate void TControleLigneParLigne(List<T> Liste, T DonneeDansListe, ref bool AfficherLigne);
+
+        /// <summary>
+        /// Dit si l'objet donne une ligne (AfficherLigne à faux : il est laissé).
+        /// </summary>
+        public event TControleLigneParLigne ControleLigneParLigne;
+
         private List<T> _Liste;
 
         /// <summary>
@@ -44,6 +51,14 @@ namespace Listes
         /// Reconstruit une ligne par objet ; sans AppelLigneParLigne, la première cellule montre
         /// l'objet et la case de référence le porte.
         /// </summary>
+        /// <summary>
+        /// Reconstruit la liste sur le fil appelant.
+        /// </summary>
+        public void GeneListeNonThread()
+        {
+            GeneListe();
+        }
+
         public override void GeneListe()
         {
             BeginUpdate();
@@ -54,6 +69,11 @@ namespace Listes
                     return;
                 foreach (T d in _Liste)
                 {
+                    bool Afficher = true;
+                    if (ControleLigneParLigne != null)
+                        ControleLigneParLigne(_Liste, d, ref Afficher);
+                    if (!Afficher)
+                        continue;
                     BListViewItem ligne = NouvelleLigne();
                     if (AppelLigneParLigne != null)
                         AppelLigneParLigne(_Liste, d, ligne);

@@ -2,6 +2,7 @@
 //   mono Fidelisa.exe <port> <clé>
 // Pays : GET /countries. Clients : GET /customers?updated_since=&page=&per_page=, POST /customers, PUT|GET /customers/{uuid}, GET /customers/{uuid}/cards|gains.
 // Cartes : POST /cards (création), GET /cards/{numéro}, POST /cards/{numéro}/points {points, label}.
+// Messages de l'application mobile : POST /messages {body, customers}, gardés dans Messages.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,7 @@ namespace Stubs.Fidelisa
         public readonly Dictionary<string, Dictionary<string, object>> Clients = new Dictionary<string, Dictionary<string, object>>();
         public readonly Dictionary<string, Dictionary<string, object>> Cartes = new Dictionary<string, Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> Gains = new List<Dictionary<string, object>>();
+        public readonly List<Dictionary<string, object>> Messages = new List<Dictionary<string, object>>();
         /// <summary>Codes ISO des pays du service, identifiants 1, 2...</summary>
         public readonly List<string> Pays = new List<string> { "FR", "BE", "CH", "ES", "IT", "DE" };
         private readonly HttpListener _Ecoute = new HttpListener();
@@ -106,6 +108,11 @@ namespace Stubs.Fidelisa
                     if (P[2] == "cards") return new Dictionary<string, object> { { "cards", Cartes.Values.Where(c => (string)c["customer_uuid"] == P[1]).ToList() } };
                     if (P[2] == "gains") return new Dictionary<string, object> { { "Gain", Gains.Where(g => (string)g["customer_id"] == P[1]).ToList() } };
                 }
+            }
+            else if (P[0] == "messages" && P.Length == 1 && Requete.HttpMethod == "POST")
+            {
+                Messages.Add(Corps);
+                return Corps;
             }
             else if (P[0] == "cards")
             {

@@ -314,6 +314,21 @@ namespace norroZo.Utilitaire
         }
         #endregion
 
+        #region Messages
+        [DataContract]
+        private class Message
+        {
+            [DataMember] public string body;
+            [DataMember] public List<string> customers;
+        }
+
+        /// <summary>Poste un message sur l'application mobile des clients donnés (leurs uuid)</summary>
+        public void PostMessage(string Corps, List<string> Clients)
+        {
+            _Appel<string>("POST", "/messages", new Message { body = Corps, customers = Clients });
+        }
+        #endregion
+
         #region Pays
         /// <summary>
         /// Charge les pays du service (identifiant, code ISO) et ceux de la base (no_pays, codeiso), pour GetPays,

@@ -78,6 +78,7 @@ CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
 CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS lotprix (no_lotprix bigserial PRIMARY KEY, no_article bigint, no_lot bigint, pv numeric);
+CREATE TABLE IF NOT EXISTS mailing (no_mailing bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_depot bigint, code_magasin integer, code_postal text, fax text, mail1 text, no_cp_param bigint, no_double_monnaie bigint, no_monnaies bigint, no_pays bigint, no_societe bigint, nom text, quarantaine integer, t_nomsociete text, t_symbole text, tel1 text, ville text, web1 text, jourouverture integer);
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);

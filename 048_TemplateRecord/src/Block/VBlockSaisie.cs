@@ -20,14 +20,50 @@ namespace TemplateRecord.Block
         /// </summary>
         public event EventHandler EvReAffectation;
 
+        /// <summary>
+        /// Levé quand l'objet métier de la fiche est posé, avant EvReAffectation.
+        /// </summary>
+        public event EventHandler<EventArgData> EvMetierInit;
+
+        /// <summary>
+        /// Levé quand un bouton de la fiche est pressé (OnBoutonAction) : le bloc peut changer l'action.
+        /// </summary>
+        public event EventHandler<EventArgBoutonAction> EvBoutonAction;
+
+        /// <summary>
+        /// Levé quand le bloc est retiré de son panneau.
+        /// </summary>
+        public event EventHandler EvRemouvePanel;
+
+        /// <summary>
+        /// L'action du bouton pressé, telle que les blocs l'ont laissée.
+        /// </summary>
+        public BoutonAction OnBoutonAction(BoutonAction Action)
+        {
+            EventArgBoutonAction e = new EventArgBoutonAction(Action);
+            if (EvBoutonAction != null)
+                EvBoutonAction(this, e);
+            return e.BoutonAction;
+        }
+
         public RepMetier.CMetier Metier
         {
             get { return _GetMetier != null ? _GetMetier.Metier : null; }
         }
 
+        private bool _Pose;
+
         protected override void OnParentChanged(EventArgs e)
         {
             base.OnParentChanged(e);
+            if (Parent != null)
+                _Pose = true;
+            else if (_Pose)
+            {
+                _Pose = false;
+                if (EvRemouvePanel != null)
+                    EvRemouvePanel(this, EventArgs.Empty);
+            }
             Rattache();
         }
 
@@ -60,6 +96,8 @@ namespace TemplateRecord.Block
 
         private void MetierInit(object sender, EventArgData e)
         {
+            if (EvMetierInit != null)
+                EvMetierInit(this, e);
             if (EvReAffectation != null)
                 EvReAffectation(this, EventArgs.Empty);
         }
