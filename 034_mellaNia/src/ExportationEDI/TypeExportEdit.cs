@@ -16,5 +16,9 @@ namespace mellaNia.ExportationEDI {
         SlsrptVFEurope,
         [Description("Inventaire VF Europe (Invrpt)")]
         Invrpt_35VFEurope,
+        [Description("Commande (Orders)")]
+        Commande,
+        [Description("Facture (Invoic)")]
+        Facture,
     }
 }

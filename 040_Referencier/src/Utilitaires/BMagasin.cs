@@ -14,7 +14,6 @@ using ElneVel;
 using Referencier.TableRef;
 using AvForm.VirtualForms;
 using AvForm;
-using Mouvements.Utilitaires;
 using mellaNia.TacheCron;
 using mellaNia;
 using LienSGBDM;

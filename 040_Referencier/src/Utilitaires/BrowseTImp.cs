@@ -12,7 +12,7 @@ using AvTextBox;
 using GestionBase;
 using System.Drawing;
 using ElneVel;
-using mellaNia.TacheCron.CronArgsImportation;
+using static mellaNia.TacheCron.CronArgsImportation;
 using TemplateObjet;
 using TemplateRecord;
 using LienSGBDM;

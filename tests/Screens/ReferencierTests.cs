@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Linq;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using mellaNia.Common;
+using Referencier.EDI;
+using Referencier.Importateur;
+using Referencier.TableRef;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+using Xunit;
+
+namespace Magasin.Tests.Screens
+{
+    /// <summary>
+    /// Référencier : fenêtre de mappage lue de la base, importation d'un fichier de mappage, analyseur EDI.
+    /// </summary>
+    public class ReferencierTests
+    {
+        private const string Donnees =
+            "INSERT INTO marque (no_marque, nom) VALUES (1, 'Adidas'), (2, 'Nike'), (3, 'Puma');" +
+            "INSERT INTO param_referencier (no_param_referencier, libelle, quarantaine) VALUES (1, 'Grossiste A', 0), (2, 'Grossiste B', 0);" +
+            "INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'AD01', 1), (2, 'NK', 2);";
+
+        [Fact]
+        public void MappageMarque_ListeLueDeLaBasePourLeReferencierChoisi()
+        {
+            using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Donnees))
+            using (var f = new RefMarque { SqlPool = new SqlConnectionsPool(b.ConnectionString) })
+            {
+                f.Show();
+                f.Referencier = 1;
+                var liste = (global::Browse.Browse)f.Controls["browse1"];
+                System.Func<string> Lignes = () => string.Join("|", Enumerable.Range(0, liste.Items.Count).Select(i => liste.Items[i].Text + ":" + liste.Items[i].SubItems[1].Text));
+                Assert.Equal("Adidas:AD01|Nike:|Puma:", Lignes());
+                Assert.Equal("Grossiste A", ((AvTextBox.AvRechFile)f.Controls["avReferencier"]).Text);
+                // Un autre référencier a ses propres codes.
+                f.Referencier = 2;
+                Assert.Equal("Adidas:|Nike:NK|Puma:", Lignes());
+            }
+        }
+
+        [Fact]
+        public void ImportationMappage_LibellesConnusMappesEtInconnusRendus()
+        {
+            using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Donnees))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var pt = new ProgressTraitment(null, "import");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(new ReplicationDaemon(pool), new ParamsValues(), "1"), conn);
+                    // Adidas change de code, la casse du libellé ne compte pas ; Reebok est inconnue ; une ligne sans code est laissée.
+                    var inconnus = InterfaceImportation.Importe(ctx, 1, TImp.Marque, new[] { "AD02;adidas", "PU;Puma", "RB;Reebok", ";Nike" }, TSeparateur.PointVirgule);
+                    Assert.Equal(new[] { "Reebok" }, inconnus);
+                    Assert.Equal("AD02:1,NK:2,PU:3", b.Scalaire("SELECT string_agg(code_marque || ':' || no_marque, ',' ORDER BY code_marque) FROM ref_marque"));
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnalyseurEDI_SeparateursDeLUNAEtLiberation()
+        {
+            var una = new mellaNia.EDI.UNA();
+            var segments = ParametrageEDI.Segments("UNA:+.? '\r\nUNH+1+PRICAT:D:96A'\r\nFTX+AAA+++Prix ?+10?' net'", una);
+            Assert.Equal(2, segments.Count);
+            Assert.Equal(new[] { "PRICAT", "D", "96A" }, segments[0][2]);
+            // Le caractère de libération garde le séparateur et l'apostrophe dans le texte.
+            Assert.Equal("Prix +10' net", segments[1][4][0]);
+        }
+    }
+}
