@@ -487,6 +487,18 @@ namespace evroBex
         }
 
         /// <summary>
+        /// Tickets mis en attente par le vendeur donné (par tous les vendeurs sans numéro).
+        /// </summary>
+        public List<MetierDebit> GetDebitsPause(long? No_Vendeur)
+        {
+            List<MetierDebit> Debits = new List<MetierDebit>();
+            foreach (KeyValuePair<long, HashSet<MetierDebit>> Vendeur in _DicVendeurDebitPause)
+                if (No_Vendeur == null || Vendeur.Key == No_Vendeur.Value)
+                    Debits.AddRange(Vendeur.Value);
+            return Debits;
+        }
+
+        /// <summary>
         /// Undoes DebitPause. The seller's entry is removed once its last ticket is taken back, so
         /// an empty set never remains.
         /// </summary>

@@ -16,6 +16,7 @@ using ImpressionDirect;
 using ImpressionDirect.Afficheur;
 using ImpressionDirect.Ticket;
 using RepCommon;
+using IOLicence;
 using RepGestionBase;
 using NetworkLayer;
 using LienSGBDM;

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Threading;
 
 using TemplateObjet;
+using AvSaisie;
 using RepGestionBase;
 using RepGestionSQL;
 using RepMetier;

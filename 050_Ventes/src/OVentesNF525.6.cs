@@ -33,6 +33,7 @@ using VReport.Formaters;
 using CustomReports;
 using ManagedReports.Elements;
 using LienSGBDM;
+using Impressions = LienSGBDM.Impressions;
 
 namespace Ventes
 {

@@ -31,5 +31,18 @@ namespace AvControl
             if (Valide != null) Valide();
             return true;
         }
+
+        /// <summary>
+        /// Plusieurs droits à la suite (par exemple ceux qu'exige un débit) : chacun est vérifié et
+        /// inscrit comme ci-dessus ; Valide n'est appelé que si tous sont accordés, sinon Annule.
+        /// </summary>
+        public static bool Autorisation(ContexteFrontEnd Contexte, System.Collections.Generic.List<QDroit> Droits, Form Owner, UMsgLogCSTRights Msg, Action Valide, Action Annule = null)
+        {
+            foreach (QDroit Droit in Droits)
+                if (!Autorisation(Contexte, Droit.Droit, Droit.Question, Owner, Msg, null, Annule))
+                    return false;
+            if (Valide != null) Valide();
+            return true;
+        }
     }
 }
