@@ -238,20 +238,20 @@ namespace Ventes
 								// un nouveau Thread => si phrase inutile ajouté dans Progresstraitment => pas d'affichage de la fenêtre DesignProgress
 								// SI la fenêtre ne s'affiche pas, le Format8000 n'est pas reçu (normal) => la lecture de la carte est fausse et
 								// salade dans DesignProgress => très critique.
-								traitmentForm.TraitmentProc += (object traitmentSender, TraitmentEventArgs traitmentEvent) =>
+								traitmentForm.TraitmentProc += (Traitment traitmentSource, ProgressStats traitmentStats) =>
 								{
 									// Le port est prealablement initialisé dans le Cursor => event ResultInit
 									CartesCadeaux readerCarte = new CartesCadeaux();
-									readerCarte.SetTraces(traitmentEvent.Traitment.ReaderTrace);
+									readerCarte.SetTraces(null);
 
 									String noCarte = readerCarte.NoCarteFormat8000(OptionTpe.OptionTpe.TpePort,
 										OptionTpe.OptionTpe.VitesseSLE46);
 
-									traitmentEvent.ReturnValue = noCarte.Trim().TrimStart('0');
+									traitmentSource.ContextReturnData = noCarte.Trim().TrimStart('0');
 								};
-								traitmentForm.TraitmentComplete += (object traitmentSender, TraitmentCompleteEventArgs traitmentEvent) =>
+								traitmentForm.TraitmentComplete += (Traitment traitmentSource, Exception traitmentError, ref bool traitmentHandled) =>
 								{
-									String noCarte = traitmentEvent.ReturnValue != null ? traitmentEvent.ReturnValue.ToString() : null;
+									String noCarte = traitmentSource.ContextReturnData != null ? traitmentSource.ContextReturnData.ToString() : null;
 									bool cont = true;
 									if (noCarte != null)
 									{

@@ -197,6 +197,15 @@ namespace DesignProgress
             Termine(Erreur);
         }
 
+        /// <summary>
+        /// Exécute le travail sur le fil appelant pour la fenêtre lanceuse MainForm, puis lève TraitmentComplete.
+        /// </summary>
+        public void Execute(Form MainForm)
+        {
+            _MainForm = MainForm;
+            Execute();
+        }
+
         private Exception Travail()
         {
             try

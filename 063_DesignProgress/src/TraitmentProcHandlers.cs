@@ -5,8 +5,9 @@ using TemplateObjet;
 namespace DesignProgress
 {
     /// <summary>
-    /// Procédures d'un traitement ; on y ajoute (+=) des gestionnaires à deux formes,
-    /// (Traitment, ProgressStats) ou (Traitment).
+    /// Procédures d'un traitement ; on y ajoute (+=) des gestionnaires à trois formes,
+    /// (Traitment, ProgressStats), (Traitment) ou (Traitment, Exception, ref bool) : cette dernière,
+    /// celle d'une fin de traitement, est appelée sans erreur.
     /// </summary>
     public sealed class TraitmentProcHandlers
     {
@@ -41,6 +42,11 @@ namespace DesignProgress
             return De(h).Avec(d, true);
         }
 
+        public static TraitmentProcHandlers operator +(TraitmentProcHandlers h, Traitment.TraitmentCompleteEventHandler d)
+        {
+            return De(h).Avec(d, true);
+        }
+
         public static TraitmentProcHandlers operator -(TraitmentProcHandlers h, Traitment.TraitmentEventHandler d)
         {
             return De(h).Avec(d, false);
@@ -64,8 +70,12 @@ namespace DesignProgress
             foreach (Delegate d in _Handlers)
             {
                 Traitment.TraitmentEventHandler complet = d as Traitment.TraitmentEventHandler;
+                Traitment.TraitmentCompleteEventHandler fin = d as Traitment.TraitmentCompleteEventHandler;
+                bool Traitee = false;
                 if (complet != null)
                     complet(Source, Stats);
+                else if (fin != null)
+                    fin(Source, null, ref Traitee);
                 else
                     ((Traitment.TraitmentSimpleEventHandler)d)(Source);
             }

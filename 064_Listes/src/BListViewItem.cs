@@ -79,6 +79,8 @@ namespace Listes
                 si.ForeColor = col != null && !col.ColForeColor.IsEmpty ? col.ColForeColor : Liste.ForeColor;
                 si.BackColor = Liste.BackColor;
                 BStyle s = d != null && d.Apparence >= 0 && d.Apparence < Liste.StyleCase.Count ? Liste.StyleCase[d.Apparence] : null;
+                if (s != null && c == 0 && s.ImageIndex >= 0)
+                    ImageIndex = s.ImageIndex;
                 if (s != null)
                 {
                     if (!s.BackColor.IsEmpty)

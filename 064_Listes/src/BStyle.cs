@@ -21,6 +21,22 @@ namespace Listes
         public Color BackColor = Color.Empty;
         public Font Font;
 
+        /// <summary>
+        /// Image (place dans SmallImageList de la liste, -1 : aucune) montrée en tête de la ligne
+        /// quand la première colonne prend ce style ; IconPackImg, IconSize : image du pack d'icônes.
+        /// </summary>
+        public int ImageIndex = -1;
+        public string IconPackImg;
+        public int IconSize = 16;
+
+        /// <summary>
+        /// Cadre et apparence de la cellule sélectionnée.
+        /// </summary>
+        public Color CadreColor = Color.Empty;
+        public Color SelectBackColor = Color.Empty;
+        public Color SelectForeColor = Color.Empty;
+        public Font SelectFont;
+
         public BStyle()
         {
         }
