@@ -132,7 +132,7 @@ namespace norteRo.Metier.Mouvement
                     // keyed by no_magasin and gives code_magasin, which is the number shown in the
                     // log.
                     Sql = string.Format("SELECT code_magasin, no_magasin FROM magasin WHERE no_magasin IN({0})", this._IN);
-                    dr = this._CreateCommande(Sql).ExecuteReader();
+                    dr = new SQLDataReader(this._CreateCommande(Sql).ExecuteReader());
                     string MAGS = string.Empty;
                     while (dr.Read())
                     {
@@ -573,7 +573,7 @@ namespace norteRo.Metier.Mouvement
                 IDataReader dr = null;
                 try
                 {
-                    dr = cmd.ExecuteReader();
+                    dr = new SQLDataReader(cmd.ExecuteReader());
                     while (dr.Read())
                     {
                         // Column 1 set: links both the article and the critmod. Only column 2 set:
@@ -623,7 +623,7 @@ namespace norteRo.Metier.Mouvement
                 IDataReader dr = null;
                 try
                 {
-                    dr = this._CreateCommande(Sql).ExecuteReader();
+                    dr = new SQLDataReader(this._CreateCommande(Sql).ExecuteReader());
                     while (dr.Read())
                     {
                         InstMajDetvte Inst = new InstMajDetvte(dr.GetString(0));
@@ -673,7 +673,7 @@ namespace norteRo.Metier.Mouvement
                 IDataReader dr = null;
                 try
                 {
-                    dr = this._CreateCommande(Sql).ExecuteReader();
+                    dr = new SQLDataReader(this._CreateCommande(Sql).ExecuteReader());
                     while (dr.Read())
                     {
                         InstMajClient Inst = new InstMajClient(dr.GetString(0));
@@ -713,7 +713,7 @@ namespace norteRo.Metier.Mouvement
                 IDataReader dr = null;
                 try
                 {
-                    dr = this._CreateCommande(Sql).ExecuteReader();
+                    dr = new SQLDataReader(this._CreateCommande(Sql).ExecuteReader());
 
                     while (dr.Read())
                     {
@@ -1096,7 +1096,7 @@ namespace norteRo.Metier.Mouvement
                 List<_Buffer> _ListBuffer = new List<_Buffer>();
                 // Every row is buffered and the reader closed before any operation is sent,
                 // because the connection cannot run other commands while a reader is open.
-                dr = cmd.ExecuteReader();
+                dr = new SQLDataReader(cmd.ExecuteReader());
                 try
                 {
                     while (dr.Read())
@@ -1223,7 +1223,7 @@ namespace norteRo.Metier.Mouvement
                                             // text is changed before it runs again.
                                             this._SqlConnection.CreateCommand();
                                             cmd.CommandText = Sql;
-                                            dr = cmd.ExecuteReader();
+                                            dr = new SQLDataReader(cmd.ExecuteReader());
                                             while (dr.Read())
                                             {
                                                 this._LogWriter.Add(LoadResources.LoadPack.StringFormat("Création de l'ajustement {0} dans la collection [(COL {1})]", ProcedureFormatage.PCode(this._Environment.UserParams, null, dr.GetInt64(0)), dr.GetString(1)), Typeligne.Log); ;
@@ -1361,7 +1361,7 @@ namespace norteRo.Metier.Mouvement
                 IDataReader dr = null;
                 try
                 {
-                    dr = cmd.ExecuteReader();
+                    dr = new SQLDataReader(cmd.ExecuteReader());
                     while (dr.Read())
                     {
                         // The controle value comes from the database function controlevente,

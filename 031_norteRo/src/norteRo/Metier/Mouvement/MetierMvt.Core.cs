@@ -146,14 +146,16 @@ namespace norteRo.Metier.Mouvement
         }
 
         /// <summary>
-        /// Le sous-type du document : son type réel en est tiré (16 bits hauts) ; un document qui n'a pas encore de
-        /// politique de prix de cession prend le prix moyen pondéré.
+        /// Le sous-type du document : son type réel en est tiré (16 bits hauts) ; un document qui n'a pas encore ses
+        /// politiques prend le prix de cession au prix moyen pondéré, ni prix boutique ni saisie particulière.
         /// </summary>
         public void SetMvtEntSousType(TypeUniversalMvt TypeUniversalMvt, ContexteMetier ContexteMetier)
         {
             _SousType = TypeUniversalMvt;
             _TypeRealMvtConfiguration = (TypeRealMvt)((int)TypeUniversalMvt >> 16);
             if (_MvtEnt["politiqueprixcession"] == null) SetMvtEntPolitiquePrixCession(PolitiquePrixCession.Pamp, ContexteMetier);
+            if (_MvtEnt["politiqueprixboutique"] == null) SetMvtEntPolitiquePrixBoutique(PolitiquePrixBoutique.Aucune);
+            if (_MvtEnt["politiquedesaisie"] == null) SetMvtEntPolitiqueDeSaisie(PolitiqueDeSaisie.Aucune);
         }
 
         public TypeUniversalMvt GetMvtEntSousTypeConfiguration()

@@ -99,8 +99,9 @@ namespace norteRo.Metier.Mouvement
             public decimal Coef_Pa = 1;
             public TypeUniversalMvt TypeUniversalMvt = TypeUniversalMvt.Aucun;
             public long No_MvtMagasin;
-            public int PolitiquePrixBoutique;
-            public int PolitiquePrixCession;
+            /// <summary>Politiques de prix du bon (-1 : la ligne n'en impose pas, le bon garde les siennes).</summary>
+            public int PolitiquePrixBoutique = -1;
+            public int PolitiquePrixCession = -1;
             public bool Pm;
             public string TagTra;
             /// <summary>Ligne liée (le mouvement de l'autre sens) : ses entêtes reçoivent les numéros de celle-ci.</summary>
