@@ -87,10 +87,9 @@ namespace Magasin.Tests.norteRo
                     var log = new LogWriter("essai", TypeLogApplicatif.Mouvement, ctx.Pool.BaseSchema);
                     MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 2) } }, new Dictionary<string, MetierMvt>(), "Essai", 1,
                         MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.Aucune, null, log);
-                    // Le dépôt a sorti les 2 pièces ; la boutique les a en transit, sans stock tant que la réception n'est pas validée.
-                    Assert.Equal("1:2:2|2:0:2", b.Scalaire("SELECT string_agg(mm.no_magasin || ':' || mm.maj || ':' || d.qt_mvt, '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+                    // Le dépôt a sorti les 2 pièces ; la réception les attend (rien de reçu, pas de stock) jusqu'à sa mise à jour.
+                    Assert.Equal("1:2:2:2|2:0:2:0", b.Scalaire("SELECT string_agg(concat_ws(':', mm.no_magasin, mm.maj, d.qt_cde, d.qt_mvt), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
                     Assert.Equal("3|0", b.Scalaire("SELECT string_agg(stock::text, '|' ORDER BY no_article) FROM article WHERE no_article IN (100, 200)"));
-                    Assert.Equal(2L, b.Scalaire("SELECT sum(qte) FROM _view_histo_receptransit"));
                 });
         }
 
@@ -128,8 +127,63 @@ namespace Magasin.Tests.norteRo
 
                     Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message = 'Quantité(s) demandé(s) 4 pour le code barres inconnue 999'"));
                     // Les 3 pièces lues partent du dépôt (magasin lié du bon repéré) vers la boutique.
-                    Assert.Equal("1:3|2:3", b.Scalaire("SELECT string_agg(mm.no_magasin || ':' || d.qt_mvt, '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig) WHERE mm.no_mvtmagasin > 100"));
+                    Assert.Equal("1:3|2:3", b.Scalaire("SELECT string_agg(mm.no_magasin || ':' || d.qt_cde, '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig) WHERE mm.no_mvtmagasin > 100"));
                     Assert.Equal("2|1", b.Scalaire("SELECT stock || '|' || (SELECT count(*) FROM logapplicatif) FROM article WHERE no_article = 100"));
+                });
+        }
+
+        [Fact]
+        public void AnnulationReliquat_CommandeInterneSoldeeEtJournalisee()
+        {
+            // Commande interne du dépôt pour la boutique : 5 M commandées, 2 déjà transférées.
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
+                "INSERT INTO mvtent (no_mvtent, libelle, politiqueprixcession, politiqueprixboutique) VALUES (7, 'CI', 2, 0);" +
+                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 0, 0, 5, '2026-05-17');" +
+                "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod, code_ligne) VALUES (71, 70, 10, 1);" +
+                "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_cde, qt_mvt, qt_mvtcde, qt_a, pcf, paht, pvttc, pvht, manuel, tarification) VALUES (72, 71, 100, 5, 2, 2, 0, 7, 6, 20, 6, 0, 0);"))
+                AvecContexte(b, ctx =>
+                {
+                    MetierMvt.AnnulationReliquat(ctx, 70);
+                    Assert.Equal("5|2|3", b.Scalaire("SELECT qt_cde || '|' || qt_mvtcde || '|' || qt_a FROM mvtdet WHERE no_mvtdet = 72"));
+                    Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%quantité annulée : 3'"));
+                });
+        }
+
+        [Fact]
+        public void MiseTransfert_CommandeInterneServieParUnTransfert()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
+                "INSERT INTO mvtent (no_mvtent, libelle, politiqueprixcession, politiqueprixboutique) VALUES (7, 'CI', 2, 0);" +
+                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 0, 0, 5, '2026-05-17');" +
+                "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod, code_ligne) VALUES (71, 70, 10, 1);" +
+                "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_cde, qt_mvt, qt_mvtcde, qt_a, pcf, paht, pvttc, pvht, manuel, tarification) VALUES (72, 71, 100, 5, 2, 2, 0, 7, 6, 20, 6, 0, 0);" +
+                "SELECT setval('mvtmagasin_no_mvtmagasin_seq', 100); SELECT setval('mvtent_no_mvtent_seq', 100); SELECT setval('mvtdet_no_mvtdet_seq', 100); SELECT setval('mvtlig_no_mvtlig_seq', 100);"))
+                AvecContexte(b, ctx =>
+                {
+                    var retours = new global::RepGestionBase.Replication.NoReturns();
+                    MetierMvt.MiseTransfert(ctx, new List<long> { 70 }, new DateTime(2026, 5, 18), 1, "Servie", 1, false, new List<long>(), ref retours);
+                    // Les 3 restant dus partent en transfert (émission validée, réception attendue), liés à la commande soldée.
+                    Assert.Equal("72:5|1,-1,2:3|2,1,0:3", b.Scalaire("SELECT string_agg(CASE WHEN d.no_mvtdet = 72 THEN '72:' || d.qt_mvtcde ELSE concat_ws(',', mm.no_magasin, mm.sens, mm.maj) || ':' || d.qt_cde END, '|' ORDER BY d.no_mvtdet) FROM mvtdet AS d JOIN mvtlig USING (no_mvtlig) JOIN mvtmagasin AS mm USING (no_mvtmagasin)"));
+                    Assert.Equal("1,2", b.Scalaire("SELECT string_agg(mm.no_magasin::text, ',' ORDER BY mm.no_magasin) FROM mvtmagasinlien AS l JOIN mvtmagasin AS mm ON (mm.no_mvtmagasin = l.no_mvtmagasinvers) WHERE l.no_mvtmagasinref = 70"));
+                    Assert.Equal(2, b.Scalaire("SELECT stock FROM article WHERE no_article = 100"));
+                });
+        }
+
+        [Fact]
+        public void MiseTransfert_ReceptionEnTransitRecueEtValidee()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees))
+                AvecContexte(b, ctx =>
+                {
+                    var log = new LogWriter("essai", TypeLogApplicatif.Mouvement, ctx.Pool.BaseSchema);
+                    MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 2) } }, new Dictionary<string, MetierMvt>(), "Essai", 1,
+                        MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.Aucune, null, log);
+                    var retours = new global::RepGestionBase.Replication.NoReturns();
+                    MetierMvt.MiseTransfert(ctx, new List<long> { Convert.ToInt64(b.Scalaire("SELECT no_mvtmagasin FROM mvtmagasin WHERE typeent = 128")) }, null, 1, "Reçu", 1, false, new List<long>(), ref retours);
+                    // La réception reçoit les 2 pièces attendues, entre en stock et passe mise à jour ; rien en surplus.
+                    Assert.Equal("1,2:0:2:0|2,2:0:2:2", b.Scalaire("SELECT string_agg(mm.no_magasin || ',' || mm.maj || ':' || concat_ws(':', d.qt_cde, d.qt_mvt, d.qt_mvtcde), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+                    Assert.Equal("3|2", b.Scalaire("SELECT string_agg(stock::text, '|' ORDER BY no_article) FROM article WHERE no_article IN (100, 200)"));
+                    Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%quantité en plus%'"));
                 });
         }
 

@@ -177,8 +177,8 @@ namespace norteRo.Metier.Mouvement
                     LigneTra.Coef_Pa = Coef_Pa;
                     LigneTra.No_Collection = SqlDataResult.DataReader.GetInt64(12).ToString();
                     LigneTra.No_MvtMagasin = No_MvtMagasin;
-                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(15);
-                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(15);
                     LigneTra.Pm = SqlDataResult.DataReader.GetBoolean(18);
                     LigneTra.DateTra = (DateValidite == null ? SqlDataResult.DataReader.GetDateTime(21) : (DateTime)DateValidite);
                     dicCde[clé].Add(No_MvtMagasin, LigneTra);
@@ -414,10 +414,10 @@ namespace norteRo.Metier.Mouvement
                             {
                                 // MagicField refers to the id the new movement will get. It is
                                 // resolved only when the instructions run.
-                                DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinId.Magic), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
+                                DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinId), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
                                 if (MvtMagasinDependantId != null)
                                 {
-                                    DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinDependantId.Magic), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
+                                    DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinDependantId), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
                                 }
                             }
                         }

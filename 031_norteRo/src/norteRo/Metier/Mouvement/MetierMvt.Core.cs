@@ -44,10 +44,14 @@ namespace norteRo.Metier.Mouvement
             get { return _MvtEnt.ContexteCMetier; }
         }
 
-        /// <summary>Construit les tables du document (l'entête et ses filles vides).</summary>
+        /// <summary>
+        /// Construit les tables du document (l'entête et ses filles vides) ; les chargements posent des conditions sur
+        /// ses listes filles (mvtmagasin), vides avant lecture : elles ne sont pas contrôlées.
+        /// </summary>
         private void NewMetier()
         {
             ClassTables = NewClass(null, new ContexteCMetier(this, ContexteMetier));
+            IsControleWhere = false;
             EvApresSauvegardeAvantCommit += (sender, e) =>
             {
                 // Les articles créés avec les détails prennent leur clé.
@@ -519,10 +523,11 @@ namespace norteRo.Metier.Mouvement
 
         #region Validation
         /// <summary>
-        /// Valide le document : les détails de ses entêtes encore non mises à jour passent leur quantité demandée en
-        /// quantité mouvementée (si elle ne l'est pas déjà), et les entêtes sortie ou entrée de stock mettent à jour le
-        /// stock de leurs articles (sens de l'entête) et passent à l'état mis à jour (maj 2). Une réception de transfert
-        /// reste en transit (maj 0) sauf pour un transfert direct. Recharger : le document est relu ensuite.
+        /// Valide le document : ses entêtes de sortie ou d'entrée de stock encore non mises à jour passent la quantité
+        /// demandée de leurs détails en quantité mouvementée (si elle ne l'est pas déjà), mettent à jour le stock de
+        /// leurs articles (sens de l'entête) et passent à l'état mis à jour (maj 2). Une réception de transfert reste en
+        /// attente (maj 0, rien de reçu) tant que son émission n'est pas validée, sauf pour un transfert direct.
+        /// Recharger : le document est relu ensuite.
         /// </summary>
         public void SetValideMvt(ContexteMetier Contexte, bool Recharger)
         {
@@ -532,20 +537,21 @@ namespace norteRo.Metier.Mouvement
             bool Direct = _MvtEnt["politiquedesaisie"] != null && (PolitiqueDeSaisie)Convert.ToInt32(_MvtEnt["politiquedesaisie"]) == PolitiqueDeSaisie.TransfertDirect;
             Dictionary<long, Instructions> ParMagasin = new Dictionary<long, Instructions>();
             HashSet<long> Validees = new HashSet<long>();
-            _Lire(Contexte, "SELECT mm.no_mvtmagasin, mm.no_magasin, COALESCE(mm.sens, 0), mm.typeent, d.no_mvtdet, d.no_article, COALESCE(d.qt_cde, 0), COALESCE(d.qt_mvt, 0) " +
+            _Lire(Contexte, "SELECT mm.no_mvtmagasin, mm.no_magasin, COALESCE(mm.sens, 0), mm.typeent, d.no_mvtdet, d.no_article, COALESCE(d.qt_cde, 0), COALESCE(d.qt_mvt, 0), " +
+                "EXISTS (SELECT 1 FROM mvtmagasin AS e WHERE e.no_mvtent = mm.no_mvtent AND e.no_magasin = mm.no_magasinlien AND e.no_magasinlien = mm.no_magasin AND e.sens = -mm.sens AND e.maj = 2) " +
                 "FROM mvtmagasin AS mm LEFT JOIN mvtlig AS l ON (l.no_mvtmagasin = mm.no_mvtmagasin) LEFT JOIN mvtdet AS d ON (d.no_mvtlig = l.no_mvtlig) " +
                 "WHERE mm.no_mvtmagasin = ANY(@p0) AND COALESCE(mm.maj, 0) = 0", R =>
             {
                 long No_Magasin = R.GetInt64(1);
                 int Sens = R.GetInt32(2);
-                bool Stock = Sens != 0 && (Direct || (TypeRealMvt)R.GetInt32(3) != TypeRealMvt.ReceptionStock);
+                bool Stock = Sens != 0 && (Direct || R.GetBoolean(8) || (TypeRealMvt)R.GetInt32(3) != TypeRealMvt.ReceptionStock);
                 if (!ParMagasin.ContainsKey(No_Magasin)) ParMagasin.Add(No_Magasin, new Instructions());
                 if (Stock && Validees.Add(R.GetInt64(0)))
                     ParMagasin[No_Magasin].Add(new InstructionUpdate("mvtmagasin", new Field("maj", (int)OpMaj.Modification), R.GetInt64(0)));
-                if (R.IsDBNull(4)) return;
+                if (!Stock || R.IsDBNull(4)) return;
                 int Qte = R.GetInt32(7) != 0 ? R.GetInt32(7) : R.GetInt32(6);
                 if (R.GetInt32(7) == 0 && Qte != 0) ParMagasin[No_Magasin].Add(new InstructionUpdate("mvtdet", new Field("qt_mvt", Qte), R.GetInt64(4)));
-                if (Stock && Qte != 0 && !R.IsDBNull(5)) ParMagasin[No_Magasin].Add(new InstMajArticle(R.GetInt64(5), false, new Field("stock", Sens * Qte)));
+                if (Qte != 0 && !R.IsDBNull(5)) ParMagasin[No_Magasin].Add(new InstMajArticle(R.GetInt64(5), false, new Field("stock", Sens * Qte)));
             }, No_MvtMagasins.ToArray());
             Contexte.Transaction();
             try

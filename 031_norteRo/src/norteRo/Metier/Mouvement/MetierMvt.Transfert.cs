@@ -189,7 +189,7 @@ namespace norteRo.Metier.Mouvement
         /// Met à jour par les lignes lues (DicLignes, par critmod, émetteur et récepteur) les commandes internes (Cde) ou
         /// les réceptions de transfert Bons : chaque quantité lue est répartie sur les détails des bons de même critmod
         /// et taille (CalculMiseAJour) ; la part servie d'une commande devient un transfert créé (CreateTransfert), celle
-        /// d'une réception s'ajoute à son mouvement (AjoutTailleTranfert). Ce qui ne trouve aucun bon va dans
+        /// d'une réception s'ajoute à son mouvement (AjoutTailleTranfert), validé à la clôture. Ce qui ne trouve aucun bon va dans
         /// DicModeleErreur. Les bons reçoivent les quantités passées sur commande (qt_mvtcde) et annulées (qt_a).
         /// </summary>
         private static void ImportationTransfertAJourX(ContexteMetier ContexteMetier, Dictionary<string, LigneTra> DicLignes, Dictionary<string, MetierMvt> DicMetierMvt, string Libelle, decimal Coef_Pa, List<long> Bons, bool Reliquat, bool Preparation, DateTime? DateValidite, Instructions ListInsPlus, LogWriter LogWriter, bool Cde, Dictionary<string, RefErreur> DicModeleErreur)
@@ -272,7 +272,13 @@ namespace norteRo.Metier.Mouvement
             foreach (KeyValuePair<string, Instructions> Elt in DicIns)
                 ContexteMetier.SendToReplicateur(Elt.Value, RepCommon.Constantes.RepPriorities.Echange, RepCommon.Constantes.JobTypes.Standard, Elt.Key.Split('-'));
             if (ListInsPlus != null && ListInsPlus.Count > 0) ContexteMetier.SendToReplicateur(ListInsPlus);
-            foreach (MetierMvt Mvt in DicMetierMvt.Values) Mvt.Commit();
+            foreach (MetierMvt Mvt in DicMetierMvt.Values)
+            {
+                // Une réception mise à jour est validée à la clôture (ses quantités reçues entrent en stock).
+                MetierMvt Recu = Mvt;
+                if (!Cde) Recu.InterContexteTransaction.EvCloture += (sender, e) => Recu.SetValideMvt(ContexteMetier, false);
+                Mvt.Commit();
+            }
         }
 
         /// <summary>Une quantité lue qu'aucun bon ne prend (par critmod, taille et magasins).</summary>
