@@ -79,6 +79,7 @@ CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
 CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS lotprix (no_lotprix bigserial PRIMARY KEY, no_article bigint, no_lot bigint, pv numeric);
+CREATE TABLE IF NOT EXISTS mailing (no_mailing bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_depot bigint, code_magasin integer, code_postal text, fax text, mail1 text, no_cp_param bigint, no_double_monnaie bigint, no_monnaies bigint, no_pays bigint, no_societe bigint, nom text, quarantaine integer, t_nomsociete text, t_symbole text, tel1 text, ville text, web1 text, jourouverture integer);
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
@@ -107,6 +108,20 @@ CREATE TABLE IF NOT EXISTS niveau4 (no_niveau4 bigserial PRIMARY KEY, libelle va
 CREATE TABLE IF NOT EXISTS objectif (no_objectif bigserial PRIMARY KEY, ca_prev numeric, date_vte timestamp, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS objectifs_vendeur (no_objectifs_vendeur bigserial PRIMARY KEY, no_vendeur bigint, date_vte date);
 CREATE TABLE IF NOT EXISTS pamonnaies (no_pamonnaies bigserial PRIMARY KEY, no_article bigint, no_monnaies bigint, pa numeric, pa_hc numeric, pamp numeric);
+CREATE TABLE IF NOT EXISTS param_referencier (no_param_referencier bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie1 (no_ref_categorie1 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie1 text, no_categorie1 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie2 (no_ref_categorie2 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie2 text, no_categorie2 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie3 (no_ref_categorie3 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie3 text, no_categorie3 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie4 (no_ref_categorie4 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie4 text, no_categorie4 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_collection (no_ref_collection bigserial PRIMARY KEY, no_param_referencier bigint, code_collection text, no_collection bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_magasin (no_ref_magasin bigserial PRIMARY KEY, no_param_referencier bigint, code_magasin text, no_magasin bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_marque (no_ref_marque bigserial PRIMARY KEY, no_param_referencier bigint, code_marque text, no_marque bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau1 (no_ref_niveau1 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau1 text, no_niveau1 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau2 (no_ref_niveau2 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau2 text, no_niveau2 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau3 (no_ref_niveau3 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau3 text, no_niveau3 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau4 (no_ref_niveau4 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau4 text, no_niveau4 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_saison (no_ref_saison bigserial PRIMARY KEY, no_param_referencier bigint, code_saison text, no_saison bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_sous_famille (no_ref_sous_famille bigserial PRIMARY KEY, no_param_referencier bigint, code_sous_famille text, no_sous_famille bigint, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS paramchauto (no_paramchauto bigserial PRIMARY KEY, libelle varchar, paramobject text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS paramchautomagasin (no_magasin bigint, no_paramchauto bigint);
 CREATE TABLE IF NOT EXISTS params_base (params_key text, params_value text);
