@@ -42,6 +42,7 @@ namespace GestionBase.ClassWrite
 			// A new family always starts with one member, and that member is the head.
 			Nouveau.Membres.Add(TMembre.CreateMembre());
 			Nouveau.Membres[0].Chef = true;
+			Nouveau.Membres[0].No_FamilleClient = "";
 
 			return Nouveau;
 		}

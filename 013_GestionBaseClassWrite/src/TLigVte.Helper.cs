@@ -11,5 +11,15 @@ namespace GestionBase.ClassWrite
         [NonWrited]
         [NonReaded]
         public Instructions InstructionsToRender = null;
+
+        /// <summary>
+        /// Un débit sans numéro (N_Debit vide : vente en attente, vente internet) s'écrit avec n_debit NULL.
+        /// </summary>
+        public override void AutoFields(Fields Fields)
+        {
+            base.AutoFields(Fields);
+            Field f = Fields.ReturnObject("n_debit");
+            if (f != null && f.Value as string == "") Fields[Fields.IndexOf(f)] = new Field("n_debit", System.DBNull.Value);
+        }
     }
 }

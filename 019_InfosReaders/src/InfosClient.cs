@@ -166,7 +166,7 @@ namespace InfosReaders
                 {
                     no_familleclient = data.DataReader.GetString(data.DataReader.GetOrdinal("no_familleclient"));
                 });
-            if (no_familleclient != "")
+            if (!string.IsNullOrEmpty(no_familleclient))
                 return LCartes.CreateToFamilleClient(no_familleclient, ContexteMetier);
             return null;
         }
