@@ -1,10 +1,9 @@
 using System;
 using System.Net.Mail;
 using System.Windows.Forms;
-using Templates;
 using TemplateObjet;
 using TemplateRecord;
-using logger.ULog;
+using logger;
 using RepGestionBase;
 using RepGestionSQL;
 using LienSGBDM;
@@ -18,10 +17,7 @@ using VReport;
 using Filters;
 using ManagedReports;
 using System.Security.Cryptography.X509Certificates;
-using sydaZo.WebReference;
 
-using sydaZo.GestionArticles;
-using sydaZo.GestionCours;
 using sydaZo.GestionSites;
 using sydaZo.GestionCdes;
 using Clients;
@@ -69,7 +65,7 @@ namespace iCatalog.ManageWebsites
 						sydaZo.IPSIO.ipsSite.ConvertURL2PrestaShop(new LienSGBDM.ContexteFrontEnd(src), System.Convert.ToInt32(_Reference), NoPrestaShop);
 
 					};
-					FormProgressWeb.TraitmentComplete += delegate(DesignProgress.Traitment trt)
+					FormProgressWeb.TraitmentComplete += delegate(DesignProgress.Traitment trt, Exception ex, ref bool handled)
 					{
 					};
 					FormProgressWeb.BeginExecute(this.FindForm(), new object[] { });

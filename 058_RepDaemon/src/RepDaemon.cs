@@ -74,6 +74,7 @@ namespace RepDaemon
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
             Daemon.IsTLR = Config.IsMasterRep;
+            Daemon.Diffuseur = Diffuser;
             LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
             FichierTaches = Path.Combine(Dossier, "repdcron.xml");
@@ -134,6 +135,7 @@ namespace RepDaemon
         public override void Stop()
         {
             ArreterTravaux();
+            Daemon.StopGeneralTraitment();
             base.Stop();
             _Http.Stop();
             Logs.Info("Service de réplication arrêté");

@@ -18,7 +18,7 @@ namespace AvTextBox
     public class AvRechFile : UserControl
     {
         /// <summary>Tables où chercher.</summary>
-        public enum table { Vendeur, ModeReglement, filecondition, param_referencier }
+        public enum table { Vendeur, ModeReglement, filecondition, param_referencier, SiteInternet }
 
         // Table, numéro, libellé de chaque table.
         private static readonly Dictionary<table, string[]> _Tables = new Dictionary<table, string[]>
@@ -27,6 +27,7 @@ namespace AvTextBox
             { table.ModeReglement, new[] { "reglement", "no_reglement", "COALESCE(libelle, '')" } },
             { table.filecondition, new[] { "sous_famille", "no_sous_famille", "TRIM(COALESCE(code_rfs, '') || ' ' || COALESCE(libelle, ''))" } },
             { table.param_referencier, new[] { "param_referencier", "no_param_referencier", "COALESCE(libelle, '')" } },
+            { table.SiteInternet, new[] { "si_site", "no_si_site", "COALESCE(main_domain_name, '')" } },
         };
 
         private readonly TextBox _Texte = new TextBox { Dock = DockStyle.Fill };

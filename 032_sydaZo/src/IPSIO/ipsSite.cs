@@ -237,7 +237,7 @@ namespace sydaZo.IPSIO
                         hashString.AppendFormat("{0:X02}", b);
                     }
 
-                    HttpWebRequest httpWebReq = httpClient.GetWebRequest(psURL + string.Format("ips.php?map={0}&hash={1}&gzip", kv.Key, hashString), null);
+                    HttpWebRequest httpWebReq = httpClient.GetWebRequest(psURL + string.Format("ips.php?map={0}&hash={1}&gzip", kv.Key, hashString));
                     httpWebReq.Method = "PUT";
 
                     // Send map data

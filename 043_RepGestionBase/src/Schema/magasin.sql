@@ -147,7 +147,7 @@ CREATE TABLE IF NOT EXISTS si_famille (no_famille bigint, no_si_site bigint, sma
 CREATE TABLE IF NOT EXISTS si_marque (no_marque bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_modele (no_modele bigint, no_si_site bigint, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_rayon (no_rayon bigint, no_si_site bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text, no_vendeur bigint, no_profil bigint, no_typecarte bigint);
+CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text, no_vendeur bigint, no_profil bigint, no_typecarte bigint, payconfig text);
 CREATE TABLE IF NOT EXISTS si_sous_famille (no_si_site bigint, no_sous_famille bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY, libelle text, no_sous_famille bigint);
 CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque text, quarantaine integer, siret text, tel1 text, ville text);
