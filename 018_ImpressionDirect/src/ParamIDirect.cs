@@ -65,6 +65,13 @@ namespace ImpressionDirect
             public int NbLigneDebut;
             /// <summary>Afficheur client branché derrière l'imprimante (ESC = n).</summary>
             public bool AvecPRN;
+            /// <summary>
+            /// Messages qui défilent sur l'afficheur client hors vente ([DATE], [HEURE] remplacés),
+            /// temps de chaque pas (ms) et sens du défilement.
+            /// </summary>
+            public string[] MessagesAfficheur = new string[0];
+            public int DefilementAfficheur = 3000;
+            public Parametrage.Controls.Afficheur.TypeGestionLigne GestionLigneAfficheur;
 
             /// <summary>Bon sur la station chèque imprimé en travers.</summary>
             public bool ChVertical;

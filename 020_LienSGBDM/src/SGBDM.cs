@@ -23,6 +23,14 @@ namespace LienSGBDM
         /// <summary>Les connexions du programme à sa base</summary>
         public static SqlConnectionsPool ListeConnexions = new SqlConnectionsPool();
 
+        private static InfosReaders.InfosMagasins _Magasins;
+
+        /// <summary>Les magasins de la base, lus à la première demande</summary>
+        public static InfosReaders.InfosMagasins Magasins
+        {
+            get { return _Magasins ?? (_Magasins = InfosReaders.InfosMagasin.CreateFromBase(null, ListeConnexions)); }
+        }
+
         #region Envois au réplicateur
         /// <summary>
         /// Envoie un lot d'instructions au service, dans la transaction nommée (vide : hors transaction). Un

@@ -33,5 +33,15 @@ namespace RepCommon
             if (Systeme != SystemeMetrique.SM || Taille <= 1) return Qte.ToString(CultureInfo.CurrentCulture);
             return ((decimal)Qte / Taille).ToString("0.###", CultureInfo.CurrentCulture);
         }
+
+        /// <summary>
+        /// Quantité et prix unitaire, « 2 x 5,00 € » : au système métrique, la quantité ramenée à l'unité et le prix
+        /// de l'unité (PV est le prix d'une sous-unité), « 1,5 x 12,00 € » pour 1500 g à 0,012 € avec une taille de 1000.
+        /// </summary>
+        public static string AfficheQtePV(NumberFormatInfo Format, SystemeMetrique Systeme, int Qte, int Taille, decimal PV)
+        {
+            if (Systeme == SystemeMetrique.SM && Taille > 1) PV *= Taille;
+            return AfficheQte(Systeme, Qte, Taille) + string.Format(Format, " x {0:c}", PV);
+        }
     }
 }

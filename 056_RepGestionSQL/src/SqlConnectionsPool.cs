@@ -146,6 +146,33 @@ namespace RepGestionSQL
             SetInternalDataValue(Traitment, SqlConnection, InternalDataTypes.BDDTag, Tag);
         }
 
+        /// <summary>
+        /// Règle le planificateur de la connexion pour une requête à beaucoup de jointures : Options 0x01 fixe
+        /// join_collapse_limit à JoinLimite, 0x10 fixe from_collapse_limit à FromLimite (8 par défaut dans PostgreSQL).
+        /// RestaureOptimisation remet les valeurs par défaut.
+        /// </summary>
+        public void SetOptimisation(IDbConnection Connection, int Options, int JoinLimite, int FromLimite)
+        {
+            string Sql = "";
+            if ((Options & 0x01) != 0) Sql += string.Format("SET join_collapse_limit = {0};", JoinLimite);
+            if ((Options & 0x10) != 0) Sql += string.Format("SET from_collapse_limit = {0};", FromLimite);
+            if (Sql == "") return;
+            using (IDbCommand Command = Connection.CreateCommand())
+            {
+                Command.CommandText = Sql;
+                Command.ExecuteNonQuery();
+            }
+        }
+
+        public void RestaureOptimisation(IDbConnection Connection)
+        {
+            using (IDbCommand Command = Connection.CreateCommand())
+            {
+                Command.CommandText = "RESET join_collapse_limit; RESET from_collapse_limit";
+                Command.ExecuteNonQuery();
+            }
+        }
+
         public void Delock(IDbConnection Connection)
         {
             if (Connection == null) return;

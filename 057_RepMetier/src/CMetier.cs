@@ -466,7 +466,9 @@ namespace RepMetier
                     if ((Creation || T._Modifiees.Contains(V.Key)) && !string.Equals(V.Key, Cle, StringComparison.OrdinalIgnoreCase)
                         && T.Comportement.Ecrite(V.Key, Creation) && Info.Champs.ReturnPos(V.Key) != -1)
                         Champs.Add(T._Pointeurs.ContainsKey(V.Key) ? T._Pointeurs[V.Key]() : new Field(V.Key, V.Value));
-                if (Creation && (Champs.Count > 0 || T.Filles.Count > 0))
+                // Une fiche liée que la mère désigne (ligvte -> carte) n'est créée que si elle a des valeurs : vide, la mère
+                // ne la désigne pas (ticket sans carte).
+                if (Creation && (Champs.Count > 0 || (T.Filles.Count > 0 && !(Mere != null && _MerePorteCle(Schema, T, Mere)))))
                     I = T.Ref.TypeInsWrite == TypeInsWrite.MAJ ? new InstInsToUpdate(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber }
                         : new InstructionInsert(T.Ref.Table, Champs, T._AutoCalculs.ToArray()) { MagicNumber = T.MagicNumber };
                 else if (!Creation && Champs.Count > 0) I = new InstructionUpdate(T.Ref.Table, Champs, T[Cle]);

@@ -136,6 +136,46 @@ namespace Magasin.Tests.Ports
         }
 
         [Fact]
+        public void Afficheur_HorsVente_FaitDefilerLesMessages_PuisMontreLaVente()
+        {
+            var o = ParamIDirect.OptionIDirect;
+            o.MessagesAfficheur = new[] { "BIENVENUE", "SOLDES -50%", "A BIENTOT" };
+            o.DefilementAfficheur = 200;
+            try
+            {
+                using (var p = new Peripherique<AfficheurClient>("defile", c => new AfficheurClient(c)))
+                {
+                    var gestion = new GestionAfficheur();
+                    gestion.Demarre(p.PortPoste());
+                    try
+                    {
+                        // Un pas de défilement par tour : la ligne suivante monte en haut, la dernière est suivie d'un blanc.
+                        Peripherique<AfficheurClient>.Attend(() => p.Appareil.Affichage.Historique.Count >= 6);
+                        Assert.Equal(new[] { "1:BIENVENUE", "2:SOLDES -50%", "1:SOLDES -50%", "2:A BIENTOT", "1:A BIENTOT", "2:" },
+                            p.Appareil.Affichage.Historique.Take(6).Select(l => l.TrimEnd()));
+
+                        gestion.ModeVente = true;
+                        gestion.QueueVente.Enqueue(new DonneeVente { Text = "JEAN BRUT", Qte = 1, Prix = 49m, PrixTotal = 49m, Symbole = "€" });
+                        Peripherique<AfficheurClient>.Attend(() => p.Appareil.Affichage.Ligne1.StartsWith("JEAN"));
+                        int n = p.Appareil.Affichage.Historique.Count;
+                        System.Threading.Thread.Sleep(600);
+                        // En vente, plus rien ne défile.
+                        Assert.Equal(n, p.Appareil.Affichage.Historique.Count);
+                    }
+                    finally
+                    {
+                        gestion.Arrete();
+                    }
+                }
+            }
+            finally
+            {
+                o.MessagesAfficheur = new string[0];
+                o.DefilementAfficheur = 3000;
+            }
+        }
+
+        [Fact]
         public void AfficheurDerriereLImprimante_BasculeEtRevient()
         {
             using (var p = new Peripherique<ImprimanteEscPos>("prn-afficheur", c => new ImprimanteEscPos(c)))

@@ -48,8 +48,8 @@ namespace GestionBase.ClassWrite.StuctureTable
         public virtual string No_Categorie3 { get { return _C_No_Categorie3; } set { Change(ref _C_No_Categorie3, value); } }
         public virtual string No_Categorie4 { get { return _C_No_Categorie4; } set { Change(ref _C_No_Categorie4, value); } }
         public string No_Saison { get { return _C_No_Saison; } set { Change(ref _C_No_Saison, value); } }
-        public int Tailleenvente { get { return _C_Tailleenvente; } set { Change(ref _C_Tailleenvente, value); } }
-        public int Unite { get { return _C_Unite; } set { Change(ref _C_Unite, value); } }
+        public int TailleEnVente { get { return _C_Tailleenvente; } set { Change(ref _C_Tailleenvente, value); } }
+        public SystemeMetrique Unite { get { return (SystemeMetrique)_C_Unite; } set { Change(ref _C_Unite, (int)value); } }
         public string No_Etiquette { get { return _C_No_Etiquette; } set { Change(ref _C_No_Etiquette, value); } }
         public string No_Grille_Taille { get { return _C_No_Grille_Taille; } set { Change(ref _C_No_Grille_Taille, value); } }
 

@@ -61,7 +61,7 @@ namespace GestionVteBis.TicketService
         {
             if (MetierTicketService == null) return;
             vTitre.Text = MetierTicketService.InfoService.Titre;
-            vMessage.Text = MetierTicketService.InfoService.TextTicket;
+            vMessage.Lines = MetierTicketService.InfoService.TextTicket;
         }
 
         public string[] Message

@@ -42,7 +42,8 @@ namespace ImpressionDirect.Afficheur
     }
 
     /// <summary>
-    /// Pilote de l'afficheur client du poste : un fil montre les lignes de vente mises en file.
+    /// Pilote de l'afficheur client du poste : un fil montre les lignes de vente mises en file et,
+    /// hors vente, fait défiler les messages du poste (ParamIDirect.OptionIDirect.MessagesAfficheur).
     /// Monitor est le verrou partagé avec les impressions (afficheur chaîné derrière l'imprimante).
     /// </summary>
     public class GestionAfficheur
@@ -55,6 +56,8 @@ namespace ImpressionDirect.Afficheur
         public readonly FileDonneeVente QueueVente = new FileDonneeVente();
 
         readonly AutoResetEvent _Reveil = new AutoResetEvent(false);
+        readonly AfficheurScroll _Scroll = new AfficheurScroll();
+        bool _Messages, _Defile;
         Thread _Fil;
         volatile bool _Arret;
 
@@ -74,6 +77,11 @@ namespace ImpressionDirect.Afficheur
             afficheur.Open();
             afficheur.InitAfficheur();
             afficheur.Close();
+            ParamIDirect.Options o = ParamIDirect.OptionIDirect;
+            _Messages = o.MessagesAfficheur != null && o.MessagesAfficheur.Length > 0;
+            if (_Messages)
+                _Scroll.Init(o.MessagesAfficheur, o.DefilementAfficheur, o.GestionLigneAfficheur);
+            _Defile = false;
             _Fil = new Thread(delegate () { Boucle(afficheur); }) { IsBackground = true, Name = "Afficheur client" };
             _Fil.Start();
         }
@@ -111,6 +119,28 @@ namespace ImpressionDirect.Afficheur
                         Afficheur.Close();
                     }
                     continue;
+                }
+                if (ModeVente)
+                    _Defile = false;
+                else if (_Messages)
+                {
+                    // Retour hors vente : les messages reprennent au premier.
+                    if (!_Defile)
+                        _Scroll.ReInit();
+                    _Defile = true;
+                    Afficheur.Open();
+                    try
+                    {
+                        _Scroll.Run(Afficheur);
+                    }
+                    catch (Exception ex)
+                    {
+                        LoadResources.LoadPack.AddErrorMessage(ex);
+                    }
+                    finally
+                    {
+                        Afficheur.Close();
+                    }
                 }
                 _Reveil.WaitOne(AfficheurUneLigne.Delay);
             }

@@ -8,8 +8,8 @@ using RepCommon;
 using ImpressionDirect.BandeCaisse;
 using Parametre;
 using LoadResources;
-
-
+using TypeRegl = RepCommon.ComportementReglement;
+using ComportementRegl = RepCommon.ComportementReglement;
 using logger;
 
 namespace ImpressionDirect.BandeCaisse

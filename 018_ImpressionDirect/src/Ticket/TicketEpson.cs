@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Port;
-
+using System.Linq;
 using System.IO;
 using GestionBase.ClassWrite;
 using System.Globalization;
@@ -320,7 +320,7 @@ namespace ImpressionDirect.Ticket
                             // configured precision. With 2 decimals, 1.2345 prints as 1.23, which
                             // differs from the price, so 1.2345 is printed. The precision is put
                             // back after the line.
-                            if (Convert.ToDecimal(DetVte.PV.ToString("n", _NumberFormatInfo)) != DetVte.PV)
+                            if (Convert.ToDecimal(DetVte.PV.ToString("n", _NumberFormatInfo), _NumberFormatInfo) != DetVte.PV)
                                 _NumberFormatInfo.CurrencyDecimalDigits = 4;
                             else
                                 _NumberFormatInfo.CurrencyDecimalDigits = Parametre.CurrentUser.Params.Comportement.TailleDecimal;
@@ -544,7 +544,7 @@ namespace ImpressionDirect.Ticket
                             MessageCarte = MessageCarte.Replace(LoadResources.LoadPack.Translate("<MontantVentes>"), "{2:c}");
                             MessageCarte = MessageCarte.Replace(LoadResources.LoadPack.Translate("<PourcentageRemise>"), "{3:p}");
                             MessageCarte = MessageCarte.Replace(LoadResources.LoadPack.Translate("<NombresPoints>"), "{4}");
-                            MessageCarte = string.Format(_NumberFormatInfo, MessageCarte, MetierDebit.MetierCarteClient.GetCarteClientNPassage(), MetierDebit.MetierCarteClient.GetCarteClientNArticle(), MetierDebit.MetierCarteClient.GetCarteClientVente(), MetierDebit.MetierCarteClient.GetCarteClientPRemise() / 100, MetierDebit.MetierCarteClient.GetPointFlottants());
+                            MessageCarte = string.Format(_NumberFormatInfo, MessageCarte, MetierDebit.MetierCarteClient.GetCarteClientNPassage(), MetierDebit.MetierCarteClient.GetCarteClientNArticle(), MetierDebit.MetierCarteClient.GetCarteClientVente(), MetierDebit.MetierCarteClient.GetCarteClientPRemise() / 100, MetierDebit.MetierCarteClient.GetPointFlottantRestant(MetierDebit.MetierJourneeVente.GetEntVteDateVte()));
                             this.WriteLn(MessageCarte.Trim());
                         }
                     }
@@ -681,7 +681,7 @@ namespace ImpressionDirect.Ticket
 					if (SansPrix == false)
 					{
 
-						if (Convert.ToDecimal(DetVte.PV.ToString("n", _NumberFormatInfo)) != DetVte.PV)
+						if (Convert.ToDecimal(DetVte.PV.ToString("n", _NumberFormatInfo), _NumberFormatInfo) != DetVte.PV)
 							_NumberFormatInfo.CurrencyDecimalDigits = 4;
 						else
 							_NumberFormatInfo.CurrencyDecimalDigits = Parametre.CurrentUser.Params.Comportement.TailleDecimal;
@@ -1717,7 +1717,7 @@ namespace ImpressionDirect.Ticket
 
 			Tampon = new Ligne(ParamIDirect.OptionIDirect.InformationEpson.HauteurLigneNormal);
 			Tampon.Add(CodePos.FontBNormal);
-			Tampon.Add(FormatString.Centre(_InfoTicket.Nom, ParamIDirect.OptionIDirect.InformationEpson.LargeurTicket.PoliceB));
+			Tampon.Add(FormatString.Centre(_InfoTicket.SocieteNom, ParamIDirect.OptionIDirect.InformationEpson.LargeurTicket.PoliceB));
 			Tampon.Add(CodePos.SautLigne);
 			_Ligne.Add(Tampon);
 

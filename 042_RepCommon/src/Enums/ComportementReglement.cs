@@ -154,6 +154,14 @@ namespace RepCommon
         /// <summary>Devise éclatée : montant dans la monnaie du pays d'origine</summary>
         fPaysOrigine = EtrangerEngager,
 
+        // Noms de la bande caisse (ImpressionDirect) : le type sous CodeAvoir / TypeReglement, l'avoir, la remise
+        // client récupérée (avoir client) ; le bit 64 marque un règlement différé (comme dans OComptes).
+        CodeAvoir = MasqueType,
+        TypeReglement = MasqueType,
+        mrAvoir = AvoirAAvoir,
+        mrAvoirClient = RecuperationRemise,
+        ModifDiffre = 0x40,
+
         // Noms du modèle de vente NF525 (evroBex, Ventes). Le type est sous TYPE_REGLEMENT (0x07F80000, comme dans le
         // SQL « flag & 133693440 ») ; les options reprennent les bits de même sens ci-dessus, sinon les bits 29 à 31.
         TYPE_REGLEMENT = MasqueType,

@@ -14,7 +14,8 @@ namespace norteRo.Metier.Vente
         public class TInfoService
         {
             public string Titre = "";
-            public string TextTicket = "";
+            /// <summary>Le texte, ligne par ligne.</summary>
+            public string[] TextTicket = new string[0];
         }
 
         private TClassTable _TicketService;
@@ -34,7 +35,8 @@ namespace norteRo.Metier.Vente
         private void _Lecture()
         {
             InfoService.Titre = Convert.ToString(_TicketService["titre"] ?? "");
-            InfoService.TextTicket = Convert.ToString(_TicketService["textticket"] ?? "");
+            string Texte = Convert.ToString(_TicketService["textticket"] ?? "").Replace("\r\n", "\n");
+            InfoService.TextTicket = Texte == "" ? new string[0] : Texte.Split('\n');
         }
 
         public static MetierTicketService LoadFromTicketService(ContexteMetier Contexte, long No_TicketService)

@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using global::evroBex;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using global::norteRo;
+using ImpressionDirect.Ticket;
+using Magasin.Tests.RepGestionSQL;
+using Port;
+using Stubs.Devices;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+using Xunit;
+
+namespace Magasin.Tests.Ports
+{
+    /// <summary>Tickets de vente enregistrés en base, imprimés sur l'imprimante ESC/POS simulée.</summary>
+    public class TicketVenteTests
+    {
+        private const string Donnees =
+            "INSERT INTO profil (no_profil, utilisateur, quarantaine) VALUES (1, 'caisse', 0);" +
+            "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
+            "INSERT INTO pays (no_pays, pays, province) VALUES (1, 'France', '');" +
+            "INSERT INTO societe (no_societe, nom, siret, code_naf) VALUES (1, 'SARL Nord Mode', '12345678900011', '4771Z');" +
+            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
+            "VALUES (1, 'Lille Centre', '3 rue Nationale', '', '', '59000', 'LILLE', '0320000000', '', '', '', '€', 'SARL Nord Mode', 1, 1, 1, 0, 1);" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES');" +
+            "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (3, 12, 'Durand', 'Léa', 0);" +
+            "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (1, 'TVA');" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 0, 0);" +
+            "INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, date_debut, date_fin, taux, quarantaine) VALUES (1, 1, '2020-01-01', '2100-01-01', 0.2, 0);" +
+            "INSERT INTO sous_famille (no_sous_famille, libelle) VALUES (8, 'Pulls');" +
+            "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, unite, tailleenvente, no_sous_famille, no_groupe_taxe) VALUES (1, 'M1', 'Pull', 0, 0, 1, 8, 1);" +
+            "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine, no_collection) VALUES (2, 'Rouge', 1, 0, 1);" +
+            "INSERT INTO libtaille (no_libtaille, libelle) VALUES (4, 'M');" +
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, quarantaine, no_magasin, pva) VALUES (5, 2, 4, 0, 1, 15);" +
+            "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
+            "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);";
+
+        [Fact]
+        public void TicketDeVente_EnteteLigneTotalReglement_PuisCoupe()
+        {
+            TicketEpson.AnnuleBufferEntete();
+            using (var b = new BaseDeTest(Magasin.Tests.evroBex.TestsSchema.Magasin() + Donnees))
+            using (var p = new Peripherique<ImprimanteEscPos>("vente", c => new ImprimanteEscPos(c)))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var env = new RepEnvironment(new ReplicationDaemon(pool), new ParamsValues { No_Profil = "1" }, "1");
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    MetierJourneeVente jour = MetierJourneeVente.CreateMetierJourneeVente(ctx, new DateTime(2026, 3, 10), 1, 2);
+                    jour.Sauvegarde(ctx);
+                    MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                    ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 2, 15m);
+                    ticket.AddModReg("ES", 30m);
+                    ticket.Sauvegarde(ctx);
+
+                    // Le réglage du poste nomme le port ; le module ticket est chargé par son nom.
+                    new TOptionFichier { Chemin = p.Paire.CotePoste }.PrintTicket(ctx, ticket.GetLigVteNoLigVte(), false);
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+
+                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Coupes > 0);
+                var lignes = p.Appareil.Lignes.Select(l => l.Substring("ticket: ".Length).Trim()).ToList();
+                Assert.Equal("LILLE CENTRE", lignes[0]);
+                // Entête : la société du magasin, puis son Siret et son code NAF.
+                Assert.Equal(new[] { "SARL Nord Mode", "Siret : 12345678900011", "Code NAF : 4771Z" }, lignes.Skip(5).Take(3));
+                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[9]);
+                Assert.Equal("[2 000000 000053]                                30,00 €", lignes[11]);
+                Assert.Equal("2 x 15,00 €", lignes[12]);
+                Assert.Equal("TOTAL                30,00 €", lignes[14]);
+                Assert.Contains(lignes, l => l.StartsWith("Es-esp") && l.EndsWith("30,00 €"));
+                Assert.Contains("Nombre d'articles : 2", lignes);
+                Assert.Equal(1, p.Appareil.Coupes);
+
+                byte[] recu = p.Appareil.Recu;
+                // ESC @, page PC858, station ticket ; la coupe GS V 1 termine le ticket.
+                Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 19, 0x1B, 0x63, 0x30, 0x02 }, recu.Take(9));
+                Assert.Equal(new byte[] { 0x1D, 0x56, 0x01 }, recu.Skip(recu.Length - 3));
+                // Le ticket est compté sur la ligne de vente.
+                Assert.Equal(1, Convert.ToInt32(b.Scalaire("SELECT ticket FROM ligvte")));
+            }
+        }
+    }
+}
