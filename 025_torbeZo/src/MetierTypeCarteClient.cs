@@ -25,10 +25,14 @@ namespace torbeZo
         [Description("Carte avec une remise automatique en caisse")]
         CarteRemise = 3,
         Fidelite = CarteFidelite,
+        fidelite = CarteFidelite,
+        Roulette = CarteRemise,
         Point = CartePoint,
         Remise = CarteRemise,
         RBCarte = CarteRemise,
-        Remise_Percentage_TTC = CarteRemise
+        Remise_Percentage_TTC = CarteRemise,
+        // Carte client à remise (p_rem) échangée entre licences (033 TacheImportClient).
+        TCarteClient = CarteRemise
     }
 
     public enum Avantage

@@ -11,7 +11,6 @@ using AvForm;
 using RepGestionBase;
 using torbeZo;
 using evroBex;
-using evroBex.MsgLog;
 using RepCommon;
 using static norteRo.QueVeuxTu;
 using RepMetier;
@@ -23,7 +22,6 @@ using TemplateObjet;
 using System.Threading;
 using ImpressionDirect;
 using Listes;
-using GestionVte.Paiement;
 using RepGestionSQL;
 using System.Diagnostics;
 using DesignProgress;
@@ -32,9 +30,7 @@ using AvControl;
 using ImpressionDirect.Afficheur;
 using RepMetier.MsgLog;
 using PlugIns;
-using RepClient.EditForm;
 using GestionVte;
-using GestionVte.Error;
 using LienSGBDM;
 using Ventes.HtmlFormat;
 using GestionVte.Tactile;
@@ -411,6 +407,29 @@ namespace Ventes
                     _ValidationDebit(metierdebit);
                 }
                 , delegate { return; });
+        }
+
+        /// <summary>
+        /// Valide le débit : fermeture puis écriture par le réplicateur sur un fil de travail ; une fois
+        /// écrit, IOVente.Print imprime et ouvre le débit suivant. En cas d'erreur la saisie est rendue.
+        /// </summary>
+        private void _ValidationDebit(MetierDebit MetierDebit)
+        {
+            _VerrouSaisie(true);
+            Traitment TraitmentFt = new Traitment();
+            TraitmentFt.TraitmentProc += delegate (Traitment Source, ProgressStats Stats)
+            {
+                ContexteFrontEnd Contexte = new ContexteFrontEnd(Source);
+                MetierDebit.Cloture(Contexte);
+                MetierDebit.Sauvegarde(Contexte);
+            };
+            TraitmentFt.Canceling += TraitmentFt_Canceling;
+            TraitmentFt.TraitmentComplete += delegate (Traitment Source, Exception Error, ref bool ExceptionHandled)
+            {
+                _VerrouSaisie(false);
+                if (Error == null) ((IOVente)this).Print();
+            };
+            TraitmentFt.BeginExecute(_FenetreVente.GetForm());
         }
 
         void TraitmentFt_Canceling(object sender, EventArgs e)

@@ -1,5 +1,5 @@
 -- Schéma de la base magasin (tables, fonctions et vues dont les traitements ont besoin), appliqué à chaque démarrage.
-CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1 varchar, adresse2 varchar, adresse3 varchar, code_postal varchar, fax varchar, libelle varchar, memo varchar, no_membre bigint, no_pays bigint, raisonsociale varchar, t_lastmaj timestamp, tel1 varchar, typeadresse integer, ville varchar, flag integer);
+CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1 varchar(50), adresse2 varchar(50), adresse3 varchar(50), code_postal varchar(10), fax varchar(20), libelle varchar, memo varchar, no_membre bigint, no_pays bigint, raisonsociale varchar, t_lastmaj timestamp, tel1 varchar(20), typeadresse integer, ville varchar(50), flag integer);
 CREATE TABLE IF NOT EXISTS article (no_article bigserial PRIMARY KEY, derniere_date_vte timestamp, no_critmod bigint, no_libtaille bigint, no_magasin bigint, pa numeric, pa_hc numeric, pamp numeric, premier_pa numeric, premiere_date_vte timestamp, pv2 numeric, pva numeric, pvb numeric, pvc numeric, pvd numeric, pve numeric, pvf numeric, qlv integer, qsm integer, qtraem integer, quarantaine integer, qvs integer, qvt integer, std integer, stock integer, t_lastmodif timestamp, taxe1 numeric, taxe2 numeric, qrev integer);
 CREATE TABLE IF NOT EXISTS bon (no_bon bigserial PRIMARY KEY, date_emis timestamp, date_retour timestamp, date_validite timestamp, flag integer, libelle varchar, montant numeric, n_retour integer, no_code bigint, no_ligvte bigint, no_membre bigint, no_modreg bigint, no_monnaies bigint, no_si_entcdecli bigint, quarantaine integer, type_bon integer);
 CREATE TABLE IF NOT EXISTS cachemembre (cle text, no_membre bigint);
@@ -84,7 +84,7 @@ CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisse
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_interne bigint, no_externe text);
 CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text);
-CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 integer, crit2 integer, crit3 integer, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
+CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 integer, crit2 integer, crit3 integer, flag integer, ident varchar(50), jj1 integer, jj2 integer, jj3 integer, mail varchar(100), memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse varchar(50), no_familleclient bigint, nom varchar(50), prenom varchar(50), quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 varchar(20), tel2 varchar(20));
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer, no_etiquette bigint, no_grille_taille bigint);
 CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif timestamp, no_bon bigint, no_ligvte bigint, no_reglement bigint, quarantaine integer, rg numeric, valeurdevise numeric, verroutpe boolean, no_sientcdecli bigint, no_cp_carte bigint, date_reg timestamp, transacid text);
@@ -158,13 +158,14 @@ CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS tauxtaxe (no_tauxtaxe bigserial PRIMARY KEY, date timestamp, date_debut timestamp, date_fin timestamp, no_taxe bigint, quarantaine integer, taux numeric);
 CREATE TABLE IF NOT EXISTS taxe (no_taxe bigserial PRIMARY KEY, no_groupe_taxe bigint, no_pays bigint, ordre integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS ticketservice (no_ticketservice bigserial PRIMARY KEY, no_critmod bigint, titre text, textticket text, quarantaine integer);
+CREATE TABLE IF NOT EXISTS theme (no_theme bigserial PRIMARY KEY, libelle text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS thememodele (no_modele bigint, no_theme bigint);
 CREATE TABLE IF NOT EXISTS topvente (no_topvente bigserial PRIMARY KEY, no_topventeent bigint, description text, info1 text, info2 text, position integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS topventeent (no_topventeent bigserial PRIMARY KEY, date date, quarantaine integer);
 CREATE TABLE IF NOT EXISTS tracode (no_tracode bigserial PRIMARY KEY, code text, no_enttrabar bigint, no_magasin bigint, no_magasinlien bigint, qte_d integer, qte_m integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS tralienbar (no_enttrabar bigint, no_mvtmagasin bigint);
 CREATE TABLE IF NOT EXISTS typecarte (no_typecarte bigserial PRIMARY KEY, format_def_uid varchar, libelle varchar, paramobject text, quarantaine integer);
-CREATE TABLE IF NOT EXISTS vendeur (no_vendeur bigserial PRIMARY KEY, code_vendeur integer, no_code bigint, nom varchar, prenom varchar, quarantaine integer);
+CREATE TABLE IF NOT EXISTS vendeur (no_vendeur bigserial PRIMARY KEY, code_vendeur integer, no_code bigint, nom varchar, prenom varchar, quarantaine integer, mdp text);
 CREATE EXTENSION IF NOT EXISTS unaccent;
 CREATE EXTENSION IF NOT EXISTS fuzzystrmatch;
 CREATE OR REPLACE AGGREGATE array_accum (anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
