@@ -7,6 +7,7 @@ using global::norteRo;
 using ImpressionDirect.Ticket;
 using Magasin.Tests.RepGestionSQL;
 using Port;
+using System.Collections.Generic;
 using Stubs.Devices;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
@@ -25,6 +26,8 @@ namespace Magasin.Tests.Ports
             "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
             "VALUES (1, 'Lille Centre', '3 rue Nationale', '', '', '59000', 'LILLE', '0320000000', '', '', '', '€', 'SARL Nord Mode', 1, 1, 1, 0, 1);" +
             "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES');" +
+            // Chèque différé : type chèque (2 << 19) et bit 64.
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, 1048640, 'Chèque différé', 'CHQ DIF', 1, 0, 'CD');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (3, 12, 'Durand', 'Léa', 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (1, 'TVA');" +
             "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 0, 0);" +
@@ -37,10 +40,15 @@ namespace Magasin.Tests.Ports
             "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
             "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);";
 
-        [Fact]
-        public void TicketDeVente_EnteteLigneTotalReglement_PuisCoupe()
+        /// <summary>Une vente de 2 pulls à 15 € enregistrée en base, puis Imprime(contexte, ticket, port du poste).</summary>
+        private static void AvecVente(Action<MetierDebit> Reglements, Action<ContexteMetier, MetierDebit, TOptionPort> Imprime, Action<BaseDeTest, ImprimanteEscPos> Verifie)
         {
             TicketEpson.AnnuleBufferEntete();
+            // Le poste tourne dans la culture de ses libellés (fr-FR), comme une caisse française.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = LoadResources.LoadPack.CurrentCulture;
+            try
+            {
             using (var b = new BaseDeTest(Magasin.Tests.evroBex.TestsSchema.Magasin() + Donnees))
             using (var p = new Peripherique<ImprimanteEscPos>("vente", c => new ImprimanteEscPos(c)))
             {
@@ -55,19 +63,36 @@ namespace Magasin.Tests.Ports
                     jour.Sauvegarde(ctx);
                     MetierDebit ticket = jour.CreateDebit(ctx, 3);
                     ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 2, 15m);
-                    ticket.AddModReg("ES", 30m);
+                    Reglements(ticket);
                     ticket.Sauvegarde(ctx);
-
-                    // Le réglage du poste nomme le port ; le module ticket est chargé par son nom.
-                    new TOptionFichier { Chemin = p.Paire.CotePoste }.PrintTicket(ctx, ticket.GetLigVteNoLigVte(), false);
+                    // Le réglage du poste nomme le port ; le module est chargé par son nom.
+                    Imprime(ctx, jour.LoadDebit(ctx, (long)ticket.GetLigVteNoLigVte()), new TOptionFichier { Chemin = p.Paire.CotePoste });
                 }
                 finally
                 {
                     pool.Delock(conn);
                 }
+                Verifie(b, p.Appareil);
+            }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
 
-                Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Coupes > 0);
-                var lignes = p.Appareil.Lignes.Select(l => l.Substring("ticket: ".Length).Trim()).ToList();
+        private static System.Collections.Generic.List<string> Lignes(ImprimanteEscPos Imprimante, string Station)
+        {
+            return Imprimante.Lignes.Select(l => l.Substring(Station.Length + 2).Trim()).ToList();
+        }
+
+        [Fact]
+        public void TicketDeVente_EnteteLigneTotalReglement_PuisCoupe()
+        {
+            AvecVente(t => t.AddModReg("ES", 30m), (ctx, t, port) => port.PrintTicket(ctx, t.GetLigVteNoLigVte(), false), (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
+                var lignes = Lignes(imprimante, "ticket");
                 Assert.Equal("LILLE CENTRE", lignes[0]);
                 // Entête : la société du magasin, puis son Siret et son code NAF.
                 Assert.Equal(new[] { "SARL Nord Mode", "Siret : 12345678900011", "Code NAF : 4771Z" }, lignes.Skip(5).Take(3));
@@ -77,15 +102,39 @@ namespace Magasin.Tests.Ports
                 Assert.Equal("TOTAL                30,00 €", lignes[14]);
                 Assert.Contains(lignes, l => l.StartsWith("Es-esp") && l.EndsWith("30,00 €"));
                 Assert.Contains("Nombre d'articles : 2", lignes);
-                Assert.Equal(1, p.Appareil.Coupes);
+                Assert.Equal(1, imprimante.Coupes);
 
-                byte[] recu = p.Appareil.Recu;
+                byte[] recu = imprimante.Recu;
                 // ESC @, page PC858, station ticket ; la coupe GS V 1 termine le ticket.
                 Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 19, 0x1B, 0x63, 0x30, 0x02 }, recu.Take(9));
                 Assert.Equal(new byte[] { 0x1D, 0x56, 0x01 }, recu.Skip(recu.Length - 3));
                 // Le ticket est compté sur la ligne de vente.
                 Assert.Equal(1, Convert.ToInt32(b.Scalaire("SELECT ticket FROM ligvte")));
-            }
+                // Vente sans carte : aucune carte n'est créée pour elle.
+                Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM carte"));
+            });
+        }
+
+        [Fact]
+        public void BandeCaisse_ReglementDiffere_ImprimeSaDate()
+        {
+            AvecVente(t =>
+            {
+                t.AddModReg("ES", 10m);
+                t.AddModReg("CD", 20m).Date_Dif = new DateTime(2026, 4, 15);
+            }, (ctx, t, port) => port.PrintBandeCaisse(ctx, t), (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Lignes.Count >= 8);
+                var lignes = Lignes(imprimante, "bande");
+                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[1]);
+                Assert.Contains(lignes, l => l.StartsWith("TOTAL") && l.EndsWith("30,00"));
+                int cheque = lignes.FindIndex(l => l.StartsWith("Cd-chq dif"));
+                Assert.True(cheque > 0, string.Join("|", lignes));
+                Assert.EndsWith("20,00", lignes[cheque]);
+                // Le règlement différé est suivi de sa date, le comptant non.
+                Assert.Equal("15/04/2026", lignes[cheque + 1]);
+                Assert.DoesNotMatch(@"^\d\d/", lignes[lignes.FindIndex(l => l.StartsWith("Es-esp")) + 1]);
+            });
         }
     }
 }
