@@ -38,7 +38,8 @@ namespace Magasin.Tests.Ports
             "INSERT INTO libtaille (no_libtaille, libelle) VALUES (4, 'M');" +
             "INSERT INTO article (no_article, no_critmod, no_libtaille, quarantaine, no_magasin, pva) VALUES (5, 2, 4, 0, 1, 15);" +
             "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
-            "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);";
+            "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);" +
+            "INSERT INTO ticketservice (no_ticketservice, no_critmod, titre, textticket, quarantaine) VALUES (7, 2, 'RETOUCHE', E'Ourlet du pull\\r\\nA retirer sous 8 jours', 0);";
 
         /// <summary>Une vente de 2 pulls à 15 € enregistrée en base, puis Imprime(contexte, ticket, port du poste).</summary>
         private static void AvecVente(Action<MetierDebit> Reglements, Action<ContexteMetier, MetierDebit, TOptionPort> Imprime, Action<BaseDeTest, ImprimanteEscPos> Verifie)
@@ -134,6 +135,44 @@ namespace Magasin.Tests.Ports
                 // Le règlement différé est suivi de sa date, le comptant non.
                 Assert.Equal("15/04/2026", lignes[cheque + 1]);
                 Assert.DoesNotMatch(@"^\d\d/", lignes[lignes.FindIndex(l => l.StartsWith("Es-esp")) + 1]);
+            });
+        }
+
+        [Fact]
+        public void TicketDeService_TitreTexteLigneALigneDateEtMessage()
+        {
+            AvecVente(t => t.AddModReg("ES", 30m), (ctx, t, port) =>
+            {
+                var service = global::norteRo.Metier.Vente.MetierTicketService.LoadFromTicketService(ctx, 7);
+                port.TicketService(ctx, service, t, new[] { "Client pressé" }, new DateTime(2026, 3, 17));
+            }, (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
+                var lignes = Lignes(imprimante, "ticket");
+                int titre = lignes.IndexOf("RETOUCHE");
+                Assert.True(titre > 0, string.Join("|", lignes));
+                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[titre + 2]);
+                // Le texte du ticket de service, une ligne imprimée par ligne saisie.
+                Assert.Equal(new[] { "Ourlet du pull", "A retirer sous 8 jours" }, lignes.Skip(titre + 3).Take(2));
+                Assert.Contains("Livraison prévisionnelle au 17/03/2026", lignes);
+                Assert.Contains("Client pressé", lignes);
+            });
+        }
+
+        [Fact]
+        public void BonDeChequeDiffere_MontantEtDate_PuisCoupe()
+        {
+            AvecVente(t =>
+            {
+                t.AddModReg("ES", 10m);
+                t.AddModReg("CD", 20m).Date_Dif = new DateTime(2026, 4, 15);
+            }, (ctx, t, port) => port.PrintBonCD(ctx, t.GetNotRemises().Single(m => m.Type_Reg == "CD")), (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
+                var lignes = Lignes(imprimante, "ticket");
+                Assert.Equal("Bon de chèque différé", lignes[0]);
+                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[3]);
+                Assert.Equal("20,00 € 15/04/2026", lignes[4]);
             });
         }
     }
