@@ -149,7 +149,6 @@ namespace RepGestionSQL
         /// <summary>
         /// Règle le planificateur de la connexion pour une requête à beaucoup de jointures : Options 0x01 fixe
         /// join_collapse_limit à JoinLimite, 0x10 fixe from_collapse_limit à FromLimite (8 par défaut dans PostgreSQL).
-        /// RestaureOptimisation remet les valeurs par défaut.
         /// </summary>
         public void SetOptimisation(IDbConnection Connection, int Options, int JoinLimite, int FromLimite)
         {
@@ -157,6 +156,22 @@ namespace RepGestionSQL
             if ((Options & 0x01) != 0) Sql += string.Format("SET join_collapse_limit = {0};", JoinLimite);
             if ((Options & 0x10) != 0) Sql += string.Format("SET from_collapse_limit = {0};", FromLimite);
             if (Sql == "") return;
+            _Executer(Connection, Sql);
+        }
+
+        /// <summary>
+        /// Remet les valeurs par défaut du planificateur. Appelée pendant la lecture (son résultat encore ouvert), la
+        /// remise se fait quand la connexion est rendue (Delock).
+        /// </summary>
+        public void RestaureOptimisation(IDbConnection Connection)
+        {
+            lock (_Verrou) _ARestaurer.Add(Connection);
+        }
+
+        private readonly System.Collections.Generic.HashSet<IDbConnection> _ARestaurer = new System.Collections.Generic.HashSet<IDbConnection>();
+
+        private static void _Executer(IDbConnection Connection, string Sql)
+        {
             using (IDbCommand Command = Connection.CreateCommand())
             {
                 Command.CommandText = Sql;
@@ -164,19 +179,16 @@ namespace RepGestionSQL
             }
         }
 
-        public void RestaureOptimisation(IDbConnection Connection)
-        {
-            using (IDbCommand Command = Connection.CreateCommand())
-            {
-                Command.CommandText = "RESET join_collapse_limit; RESET from_collapse_limit";
-                Command.ExecuteNonQuery();
-            }
-        }
-
         public void Delock(IDbConnection Connection)
         {
             if (Connection == null) return;
-            try { Connection.Dispose(); }
+            bool Restaurer;
+            lock (_Verrou) Restaurer = _ARestaurer.Remove(Connection);
+            try
+            {
+                try { if (Restaurer && Connection.State == ConnectionState.Open) _Executer(Connection, "RESET join_collapse_limit; RESET from_collapse_limit"); }
+                finally { Connection.Dispose(); }
+            }
             finally { _Rendre(); }
         }
 
