@@ -134,7 +134,7 @@ namespace melnoZo
                         {
                             if (regexmask.IsMatch(item.Name.ToLower()) && !compterFile.ContainsKey(item.Name.ToLower()))
                             {
-                                compterFile.Add(item.Name.ToLower(), "");
+                                compterFile.Add(item.Name.ToLower(), item.Name);
                                 Message(LoadPack.StringFormat("Copie du fichier : {0}", item));
                                 item.CopyTo(dossierTemporaire.TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar + item.Name.ToLower(), true);
                             }
@@ -247,9 +247,8 @@ namespace melnoZo
                         _OptionCompter.URL.Path = _OptionCompter.URL.Path.Replace('/', Path.DirectorySeparatorChar).TrimEnd(new char[] { Path.DirectorySeparatorChar });
                         foreach (string item in compterFile.Keys)
                         {
-                            // Deletion uses the lower-case key, so on a case-sensitive file system
-                            // a mixed-case source file is not found by this name.
-                            File.Delete(_OptionCompter.URL.Path.TrimEnd(new char[] {Path.DirectorySeparatorChar}) + Path.DirectorySeparatorChar + item);
+                            // La suppression prend le nom d'origine gardé en valeur (la clé est en minuscules).
+                            File.Delete(_OptionCompter.URL.Path.TrimEnd(new char[] {Path.DirectorySeparatorChar}) + Path.DirectorySeparatorChar + compterFile[item]);
                         }
                     }
                 }
