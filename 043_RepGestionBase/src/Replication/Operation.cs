@@ -27,11 +27,13 @@ namespace RepGestionBase.Replication
         /// <summary>
         /// Applique le lot sur SqlConnection (à défaut, une connexion du pool du réplicateur de Environment) et
         /// rend les clés reçues par les insertions. Hors transaction, le lot a la sienne, annulée en cas d'échec ;
-        /// dans une transaction déjà ouverte, l'échec est laissé à celle-ci.
+        /// dans une transaction déjà ouverte, l'échec est laissé à celle-ci. Une connexion occupée par une lecture en
+        /// cours (écriture faite pendant le parcours d'un lecteur) laisse la place à une connexion du pool, comme le
+        /// réplicateur écrit sur la sienne.
         /// </summary>
         public NoReturns TraitementOperation(ProgressTraitment Traitment, RepEnvironment Environment, IDbConnection SqlConnection)
         {
-            bool Pris = SqlConnection == null;
+            bool Pris = SqlConnection == null || (SqlConnection is Npgsql.NpgsqlConnection && (((Npgsql.NpgsqlConnection)SqlConnection).FullState & (ConnectionState.Executing | ConnectionState.Fetching)) != 0);
             if (Pris) SqlConnection = Environment.Daemon.SqlPool.GetConnection(Traitment);
             OperationProgressTraitment = Traitment;
             this.Environment = Environment;
