@@ -15,8 +15,8 @@ using GestionBase;
 using ImpressionDirect;
 using ImpressionDirect.Afficheur;
 using ImpressionDirect.Ticket;
-using ImpressionDirect.Codification;
 using RepCommon;
+using IOLicence;
 using RepGestionBase;
 using NetworkLayer;
 using LienSGBDM;
@@ -33,8 +33,6 @@ using RepMetier.MsgLog;
 using RepClient;
 using RepGestionSQL;
 using TemplateObjet;
-using LienSGBDM.CronoLog;
-using RepMetier.MsgLog.Modeler;
 using GestionVte;
 
 namespace Ventes
