@@ -16,7 +16,10 @@ namespace GestionBase.ClassWrite
     {
         public enum TOptionCarte
         {
-            Inconnue, Oui, Non
+            Inconnue, Oui, Non,
+            Defaut = Inconnue,
+            autoriseLeDéclenchementDUnCadeauSurLigne = Oui,
+            interdisLeDéclenchementDUnCadeauSurLigne = Non
         }
 
         internal int _C_QT_Vte = 0;

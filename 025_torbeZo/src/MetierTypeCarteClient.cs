@@ -30,7 +30,8 @@ namespace torbeZo
         Point = CartePoint,
         Remise = CarteRemise,
         RBCarte = CarteRemise,
-        Remise_Percentage_TTC = CarteRemise
+        Remise_Percentage_TTC = CarteRemise,
+        Cadeau = CarteFidelite
     }
 
     public enum Avantage
@@ -65,7 +66,13 @@ namespace torbeZo
         MontantFix = Montant,
         ArticleRemise = SelonArticle,
         PointsConvertis = PourcentageTotal,
-        PointsCadeaux = PourcentageDebit
+        PointsCadeaux = PourcentageDebit,
+        // Noms de l'écran de vente (050 OVentes).
+        Gratuité = SelonArticle,
+        ParArticle = SelonArticle,
+        CarteSaisonAvecControleArticle = SelonArticle,
+        Remise = PourcentageTotal,
+        FORFAIT = Montant
     }
 
     public enum Validite

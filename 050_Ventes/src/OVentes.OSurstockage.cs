@@ -227,7 +227,7 @@ namespace Ventes
                 // This loop must come after every edit box has been added. A box added later would
                 // not get the LostFocus handler.
                 for (int i = 0; i < _FenetreVente.ListDetvte.ControlSaisies.Count; i++)
-                    _FenetreVente.ListDetvte.ControlSaisies[i].LostFocus += ListDetvte_LostFocus;
+                    ((Control)_FenetreVente.ListDetvte.ControlSaisies[i]).LostFocus += ListDetvte_LostFocus;
 
                 _FenetreVente.ListDetvte.SmallImageList = _ImageList;
                 _FenetreVente.ListDetvte.StyleCase.Add(_bErr);

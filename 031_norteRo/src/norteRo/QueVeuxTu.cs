@@ -106,6 +106,14 @@ namespace norteRo
             MouchardPanier = 1L << 50,
             ArticleMagasin = 1L << 51,
             CodeMachine = 1L << 52,
+            /// <summary>Article vendu sans contrôle de stock.</summary>
+            NoStock = 1L << 53,
+            // Noms de l'écran de vente (050 OVentes).
+            Gratuit = Vente_Gratuite,
+            PrixNul = Offert,
+            Points = VenteEnPoint,
+            Quantite = Multiplicateur,
+            Technical = CodeMachine,
         }
 
         public RepCommon.SystemeMetrique SystemeMetrique

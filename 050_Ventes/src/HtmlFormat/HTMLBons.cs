@@ -10,7 +10,7 @@ namespace Ventes.HtmlFormat
     /// Les bons du client encore utilisables : code, type, montant et date de validité ; un bon
     /// périmé à la date de la vente est signalé (classe "perime").
     /// </summary>
-    class HTMLBons
+    partial class HTMLBons
     {
         public void AddCSS(List<string> CSS)
         {
