@@ -495,7 +495,7 @@ namespace GestionBase.ClassWrite {
 			Reset = true;
 		}
 		
-		public int GetNPoint(DateTime DVente, TLigVte DebitAvant) {
+		public int GetNPoint(DateTime DVente, TLigVte DebitAvant = null) {
 
 			TPoint option = (TypeCarte.OptionCarte as TPoint);
 			if (option == null || option.PointFlottant==false) {

@@ -56,6 +56,12 @@ namespace GestionBase.ClassWrite
         decimal remiseAuto = 0;
         public bool Promo = false;        
         public DonneeCarteInterne DonneeCarteInterne = null;
+        /// <summary>Carte pré-payée que la ligne vend ou recharge (celle de DonneeCarteInterne).</summary>
+        public string No_CP_Carte
+        {
+            get { return DonneeCarteInterne == null ? "" : DonneeCarteInterne.No_CP_Carte; }
+            set { (DonneeCarteInterne ?? (DonneeCarteInterne = new DonneeCarteInterne())).No_CP_Carte = value; }
+        }
         public string No_Profil = "";
 
         [NonWrited]

@@ -8,7 +8,7 @@ namespace GestionBase.ClassWrite
 	/// Mode de règlement : son comportement (flag, cf. ComportementReglement), ses libellés et sa monnaie, lue avec
 	/// la parité valable à la date de vente.
 	/// </summary>
-	public class TReglement : TClassWrite
+	public partial class TReglement : TClassWrite
 	{
 		internal string _I_No_Reglement = "";
 		internal int _C_Flag;

@@ -88,7 +88,7 @@ namespace Ventes
                         {
                             api = new Utilitaire.FidelisaApi(ct);
                         }
-                        api.PostClient(ct, Convert.ToInt64(ligvte.Carte.No_Membre), InfoVente.Carte.Card.expired_at);
+                        api.PostClient(ct, Convert.ToInt64(ligvte.Carte.No_Membre));
                     }
                 }
                 //gain consommé lors de cette vente

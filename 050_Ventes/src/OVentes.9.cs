@@ -555,9 +555,7 @@ namespace Ventes
                                             Bon.Type_Bon = TType_Bon.AVOIR;
                                             break;
 
-                                        case (ComportementReglement.RECEPTION | ComportementReglement.CHEQUE):
-                                            Bon.Type_Bon = TType_Bon.COUPON;
-                                            break;
+                                        // RECEPTION | CHEQUE vaut RECEPTION (type numéroté) : un seul cas.
                                         case (ComportementReglement.RECEPTION):
                                             Bon.Type_Bon = TType_Bon.MONNAIE;
                                             break;

@@ -1,6 +1,6 @@
 // Stand-in : le service de fidélité Fidelisa, en mémoire, sur 127.0.0.1 (JSON sur HTTP, clé « Bearer »).
 //   mono Fidelisa.exe <port> <clé>
-// Pays : GET /countries. Clients : GET /customers?updated_since=&page=&per_page=, POST /customers, PUT|GET /customers/{uuid}, GET /customers/{uuid}/cards|gains.
+// Pays : GET /countries. Clients : GET /customers?updated_since=&page=&per_page=, POST /customers, PUT|GET /customers/{uuid}, GET /customers/{uuid}/cards|gains, DELETE /customers/{uuid}/gains/{uuid du gain} (gain consommé).
 // Cartes : POST /cards (création), GET /cards/{numéro}, POST /cards/{numéro}/points {points, label}.
 using System;
 using System.Collections.Generic;
@@ -104,6 +104,11 @@ namespace Stubs.Fidelisa
                     }
                     if (P.Length == 2) return Trouve;
                     if (P[2] == "cards") return new Dictionary<string, object> { { "cards", Cartes.Values.Where(c => (string)c["customer_uuid"] == P[1]).ToList() } };
+                    if (P[2] == "gains" && P.Length == 4 && Requete.HttpMethod == "DELETE")
+                    {
+                        Gains.RemoveAll(g => (string)g["customer_id"] == P[1] && (string)g["uuid"] == P[3]);
+                        return new Dictionary<string, object>();
+                    }
                     if (P[2] == "gains") return new Dictionary<string, object> { { "Gain", Gains.Where(g => (string)g["customer_id"] == P[1]).ToList() } };
                 }
             }

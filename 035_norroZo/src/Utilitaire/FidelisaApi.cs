@@ -305,12 +305,19 @@ namespace norroZo.Utilitaire
             [DataMember] public string label;
         }
 
-        /// <summary>Ajoute (ou retire, négatif) des points à la carte sur le service</summary>
-        public void PostPoint(ContexteMetier Contexte, long No_Carte, int Points, string Libelle)
+        /// <summary>Ajoute (ou retire, négatif) des points à la carte sur le service ; vrai une fois le mouvement enregistré</summary>
+        public bool PostPoint(ContexteMetier Contexte, long No_Carte, int Points, string Libelle)
         {
             string Code = _CodeCarte(Contexte, No_Carte);
             if (string.IsNullOrEmpty(Code)) throw new InvalidOperationException(LoadResources.LoadPack.StringFormat("La carte {0} n'a pas de code", No_Carte));
             _Appel<string>("POST", "/cards/" + _Echappe(Code) + "/points", new Mouvement { points = Points, label = Libelle });
+            return true;
+        }
+
+        /// <summary>Consomme (retire) le gain Uuid du client sur le service : il a servi de règlement</summary>
+        public void ConsommationGain(string Customer_Id, string Uuid)
+        {
+            _Appel<string>("DELETE", "/customers/" + _Echappe(Customer_Id) + "/gains/" + _Echappe(Uuid), null);
         }
         #endregion
 

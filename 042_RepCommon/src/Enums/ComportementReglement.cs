@@ -58,7 +58,7 @@ namespace RepCommon
         Bon = BonEmis,
         GENERATE_BON = BonEmis,
         AvoirAAvoir = (7 << 19),
-        UtilisationAvoir = AvoirAAvoir,
+        UtilisationAvoir = (30 << 19),
         EncaissementCredit = (8 << 19),
         Differe = EncaissementCredit,
         ACOMPTECLIENT = (9 << 19),
