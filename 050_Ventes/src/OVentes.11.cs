@@ -44,7 +44,7 @@ namespace Ventes
                     Port.OptionVente optionVente = new Port.OptionVente();
                     optionVente.Date_Vte = InfoVente.Date_Vte;
                     optionVente.Caisse = InfoVente.Caisse;
-                    optionVente.Code_Magasin = InfoVente.Code_Magasin;
+                    optionVente.Code_Magasin = InfoVente.Code_Magasin.ToString();
                     optionVente.NomMagasin = InfoVente.NomMagasin;
                     optionVente.VilleMagasin = InfoVente.VilleMagasin;
                     optionVente.NomSociete = InfoVente.NomSociete;
@@ -73,7 +73,7 @@ namespace Ventes
                     optionVente.Devise = null;
 
                     optionVente.N_Debit = Convert.ToInt64(ligvte.N_Debit);
-                    optionVente.Code_Vendeur = ligvte.Vendeur.Code_Vendeur;
+                    optionVente.Code_Vendeur = ligvte.Vendeur.Code_Vendeur.ToString();
 
                     //IMPRESSION QUITTANCE SERVICE
                     foreach (GestionBase.ClassWrite.TDetVte detvte in ligvte.DetVtes)
@@ -95,7 +95,7 @@ namespace Ventes
                                     impressionservice.ShowDialog(this._FenetreVente.GetForm());
                                     if (impressionservice.DialogResult == DialogResult.OK)
                                     {
-                                        String message = impressionservice.Message;
+                                        String message = String.Join("\n", impressionservice.Message);
                                         DateTime? dateprevisionnel = impressionservice.DatePrevisionnel;
                                         int nombredecopy = impressionservice.NombreDeCopy;
                                         AutoResetEvent[] _autoEvents = new AutoResetEvent[] { new AutoResetEvent(false) };

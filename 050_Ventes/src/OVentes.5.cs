@@ -937,7 +937,7 @@ namespace Ventes
                     // which can be null.
                     VSous_Famille SsFamInf = (VSous_Famille)Source.ContextReturnData;
 
-                    _AjouterInfoAprèsAjoutSsFamille(SsFamInf);
+                    AjoutSousFamilleComplete(Source, Error, ref ExceptionHandled);
                 }
             };
 

@@ -856,7 +856,7 @@ namespace Ventes
                 Reader.Execute(Source);
                 Source.ContextReturnData = Reader.ContextReturnData;
             };
-            Trait.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(BonProcess_TraitmentComplete);
+            Trait.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(ValidationChequeComplete);
             Trait.BeginExecute(_FenetreVente.GetForm(), No_Bon, this.InfoVente.Date_Vte);
         }
 

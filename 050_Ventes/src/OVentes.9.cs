@@ -435,7 +435,7 @@ namespace Ventes
 
                     if (EnModif)
                     {
-                        tfinvente.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(hx);
+                        tfinvente.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(FermetureSaisieComplete);
                     }
                     else
                     {
@@ -555,10 +555,8 @@ namespace Ventes
                                             Bon.Type_Bon = TType_Bon.AVOIR;
                                             break;
 
-                                        // RECEPTION | CHEQUE vaut RECEPTION (type numéroté) : un seul cas.
-                                        case (ComportementReglement.RECEPTION):
-                                            Bon.Type_Bon = TType_Bon.MONNAIE;
-                                            break;
+                                        // RECEPTION | CHEQUE et RECEPTION valent RECEPTION | REMBOURSEMENT
+                                        // (le type est un numéro) : le premier cas les prend (COUPON, MONNAIE).
                                         case (ComportementReglement.RECEPTION | ComportementReglement.RECEPTION_SUR_FACTURE):
                                             Bon.Type_Bon = TType_Bon.FACTURE;
                                             break;

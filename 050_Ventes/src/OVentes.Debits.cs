@@ -1,6 +1,8 @@
 using GestionBase.ClassWrite;
 using LienSGBDM;
+using DesignProgress;
 using RepCommon;
+using static norteRo.QueVeuxTu;
 
 namespace Ventes
 {
@@ -50,6 +52,38 @@ namespace Ventes
             Lieur(LigVte);
             _RepriseDebit(LigVte);
             AfficheDebit(LigVte);
+        }
+    
+        /// <summary>
+        /// Ajoute au débit la ligne de l'article (critère, taille, code) : lecture de sa tarification
+        /// et de son critère puis ligne posée (AjoutArticle).
+        /// </summary>
+        private void _AjouterInfoAprèsAjout(string No_Critmod, string No_LibTaille, string Code, TAction action, int qte, decimal pv, decimal pvs_a, decimal pvs_p, object pTag)
+        {
+            AjoutArticle Ajout = new AjoutArticle { action = action, qte = qte, pv = pv, pvs_a = pvs_a, pvs_p = pvs_p, pTag = pTag, oVentes = this };
+            Traitment Process = new Traitment();
+            Process.TraitmentProc += Ajout.ChargeArticle;
+            Process.TraitmentComplete += Ajout.ArticleCharge;
+            Process.BeginExecute(_FenetreVente.GetForm(), No_Critmod, No_LibTaille, Code, action);
+        }
+
+        /// <summary>
+        /// Ajoute le règlement No_Reglement (montant, pourcentage) s'il est permis (ChargementReglement) ;
+        /// appelé directement ou après l'autorisation d'un responsable.
+        /// </summary>
+        private void _AddReglement(params object[] Parametre)
+        {
+            ChargementReglement Chargement = new ChargementReglement
+            {
+                No_Reglement = (string)Parametre[0],
+                Montant = Parametre.Length > 1 ? (decimal)Parametre[1] : 0m,
+                Pourcentage = Parametre.Length > 2 ? (decimal)Parametre[2] : 0m,
+                oVentes = this
+            };
+            Traitment Process = new Traitment();
+            Process.TraitmentProc += Chargement.ChargeReglement;
+            Process.TraitmentComplete += Chargement.ReglementCharge;
+            Process.BeginExecute(_FenetreVente.GetForm());
         }
     }
 }

@@ -14,6 +14,8 @@ namespace AvSaisie.Lieur
         void Run(string No_EntVte, Form Owner, DateTime DateVte, int Code_Magasin, string No_Magasin, int Caisse, ListeAvecBouton Liste);
         void Run(string No_EntVte, Form Owner, DateTime DateVte, int Code_Magasin, string No_Magasin, int Caisse, ListeAvecBouton Liste, string No_LigVte);
         void PluginRun(string No_EntVte, Form Owner, DateTime DateVte, int Code_Magasin, string No_Magasin, int Caisse, ListeAvecBouton Liste, string No_LigVte);
+        /// <summary>Ouvre un nouveau débit (la fenêtre le demande après un code caissier refusé).</summary>
+        void InitNewDebit(string No_Caissier = "");
     }
 
     /// <summary>
