@@ -21,6 +21,7 @@ using RepCommon;
 using Ventes.GestionVente;
 using ProtConcert;
 using ProtConcertTPE;
+using GestionVteBis.Reservation;
 using LienSGBDM;
 using LoadResources;
 using TemplateObjet.API;
@@ -358,6 +359,38 @@ namespace Ventes
 			}
 		}
 
+		/// <summary>
+		/// Message de fidélité rendu par la liste des réservations.
+		/// </summary>
+		private void ShowMessage(string Message)
+		{
+			MessageBox.Show(_FenetreVente.GetForm(), Message, LoadPack.Translate("Fidélité"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+		}
+
+		/// <summary>
+		/// Réponse du TPE au règlement par carte : une transaction menée à son terme (exécutée ou
+		/// datée abandonnée) ferme la fenêtre du TPE et verrouille le règlement sélectionné ; sinon
+		/// la saisie revient à la liste des règlements.
+		/// </summary>
+		private void ReponseTpe(object sender, EventArgsTPE e)
+		{
+			if (e.CodeTpe == StatTpe.Exec || e.CodeTpe == StatTpe.DatAb)
+			{
+				((CommunicationTpe)sender).CloseFrom();
+				MetierDebit.ModReg modreg = _FenetreVente.ListReglement.ChampDeReference as MetierDebit.ModReg;
+				if (modreg != null)
+					modreg.ActiveVerrouTPE();
+				_ReCalculTotalReg(true);
+				_FenetreVente.ControlRecherche.Focus();
+				_ControleFT(true);
+			}
+			else
+			{
+				_FenetreVente.ListReglement.Focus();
+				_FenetreVente.ListReglement.Invalidate();
+			}
+		}
+
 		private void ListReglement_SelectEdit(object sender, EventArgsEdit e)
 		{
 			BReglementVente liste = _FenetreVente.ListReglement;
@@ -657,13 +690,7 @@ namespace Ventes
 					};
 					// Picking a reservation starts a background process whose completion handler
 					// loads it.
-					lr.OnSelect += delegate (object source, BrowseEventDataArgs e)
-					{
-						Traitment traitment = new Traitment();
-						traitment.TraitmentProc += ReservationSelection_TraitmentProc;
-						traitment.TraitmentComplete += ReservationSelection_TraitmentComplete;
-						traitment.BeginExecute(_FenetreVente.GetForm());
-					};
+					lr.OnSelect += ImportCommande;
 					lr.ShowOwned(_FenetreVente.GetForm());
 					return true;
 

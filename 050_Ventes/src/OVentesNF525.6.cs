@@ -34,6 +34,7 @@ using CustomReports;
 using ManagedReports.Elements;
 using LienSGBDM;
 using Impressions = LienSGBDM.Impressions;
+using TypeCommande = RepCommon.TypeCdeClient;
 
 namespace Ventes
 {
@@ -255,6 +256,7 @@ namespace Ventes
             t.Execute(_FenetreVente.GetForm());
         }   
 
+#if NF525_ONEDIT // seconde version, non branchée, de ListDetvte_ValideEdit / ListReglement_ValideEdit (OVentesNF525.3/.4) : hors compilation
         /// <summary>
         /// Fills the editor with the current value when a cell is opened, then sets the handler
         /// that applies the new value once the edit is confirmed.
@@ -489,6 +491,16 @@ namespace Ventes
                 }
             }
         }
+#endif
+
+        /// <summary>
+        /// Erreur de l'édition de la facture : inscrite au journal ; la vente continue.
+        /// </summary>
+        private bool errorHandling(Exception Erreur)
+        {
+            logger.ULog.AppLog.Error(Erreur);
+            return true;
+        }
 
         public void AddInfoCartePrePayee(MetierDebit.ModReg modreg, MetierDebit.DetVte detvte)
         {
@@ -507,8 +519,15 @@ namespace Ventes
         public void Reservation_OnClick(object source, EventArgs args)
         {
             GestionVteBis.Reservation.ListeReservation lr = new GestionVteBis.Reservation.ListeReservation("RES", (TypeCommande)((MetierDebit)_MetierDebit).GetTypeVte());            
-            lr.ApresParentReactive += delegate (object sender, EventArgs e)
-            {
+            lr.ApresParentReactive += delegate (object sender, EventArgs e) { _AfficheListeReservation(lr); };
+            lr.ShowDialog();
+        }
+
+        /// <summary>
+        /// Pièce choisie dans la liste des réservations : acompte ou arrhes d'une commande, devis imprimé.
+        /// </summary>
+        private void _AfficheListeReservation(GestionVteBis.Reservation.ListeReservation lr)
+        {
                 if (lr.DialogResult == DialogResult.OK)
                 {                    
                     if (lr.TypeCommande == TypeCdeClient.COMMANDE || lr.TypeCommande == TypeCdeClient.ACOMPTE)
@@ -565,8 +584,6 @@ namespace Ventes
                         }, null, null);
                     }
                 }
-            };
-            lr.ShowDialog();
         }
 
         public void ImportCommande(object source, BrowseEventDataArgs e)
@@ -641,8 +658,9 @@ namespace Ventes
                         }
                     }
                 };
-                reader.Execute(source);
+                reader.Execute(Source);
             });
+            t.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) => new bi { pw = this, ccs = ccs, dic = dic }.ValiderCommandes(Source, Error, ref ExceptionHandled);
             t.Execute(_FenetreVente.GetForm());
         }
     }

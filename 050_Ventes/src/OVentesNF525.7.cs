@@ -38,6 +38,10 @@ namespace Ventes
 	{
 		private sealed partial class bi
 		{
+			internal OVentesNF525 pw;
+			internal CommandeClient[] ccs;
+			internal Dictionary<string, string> dic;
+
 			internal void ValiderCommandes(Traitment Source, Exception Error, ref bool ExceptionHandled)
 			{
 				if (Error == null)
@@ -233,7 +237,7 @@ namespace Ventes
 						{
 							DetVte.NoMAJ = false;
 							DetVte.MAJ = OpMaj.e;
-							DetVte.QT_Vte = 0L;
+							DetVte.QT_Vte = 0;
 							DetVte.PVT = decimal.Zero;
 							DetVte.Quarantaine = TypeQuarantaine.EnQuarantaine;
 						}
@@ -256,7 +260,7 @@ namespace Ventes
 						// Any answer from the replicator other than Success stops the whole loop.
 						// Lines already sent stay cancelled and the remaining ones are not
 						// attempted.
-						if (reponse.AnswerCode != MessageReplicatorAnswer.Success)
+						if (reponse.AnswerCode != RepMessage.AnswerStatus.Ok)
 						{
 							throw new RepGestionBase.RepException(reponse);
 						}

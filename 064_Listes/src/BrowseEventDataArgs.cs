@@ -10,6 +10,8 @@ namespace Listes
     {
         public object Reference;
         public object BrowseContext;
+        /// <summary>Références des lignes choisies (cochées) quand l'action en porte plusieurs.</summary>
+        public object ChampsDeSelection;
 
         public BrowseEventDataArgs(object Reference)
         {

@@ -204,7 +204,7 @@ namespace Ventes.GestionVente
 
                 // A refused update stops the treatment here, before any ticket or report is
                 // printed for a day that is not locked.
-                if (MsgRetour.AnswerCode != RepClient.RepMessage.RepAnswers.Ok)
+                if (MsgRetour.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 {
                     throw new RepException(MsgRetour);
                 }

@@ -425,7 +425,7 @@ namespace Ventes.GestionVente
                 {
                     Port.OptionVente _TypeOption = new Port.OptionVente();
                     _TypeOption.Caisse = _Msg.Caisse;
-                    _TypeOption.Code_Magasin = _Msg.CodeMagasin;
+                    _TypeOption.Code_Magasin = _Msg.CodeMagasin.ToString();
                     _TypeOption.Date_Vte = _Msg.Date;
 
                     if (_Msg.Msg is MsgLogin.MsgRemiseBanque)
