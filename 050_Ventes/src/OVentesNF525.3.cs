@@ -458,7 +458,7 @@ namespace Ventes
                         // item, resets the editor, deletes the line and rejects the edit.
                         if (valeur.ToString().ToUpper() == Abandon || (valeur is object[] && ((object[])valeur).Length > 1 && ((object[])valeur)[1].ToString().ToUpper() == Abandon))// textbox ou combo
                         {
-                            ((detvte.ControlSaisies[header.TypeSaisie] as iDefaut).Defaut());
+                            (detvte.ControlSaisies[header.TypeSaisie] as iDefaut).Defaut();
                             SuppressionDetVte();
                             e.Valide = false;
                             return;

@@ -22,6 +22,7 @@ using Ventes.GestionVente;
 using ProtConcert;
 using ProtConcertTPE;
 using GestionVteBis.Reservation;
+using EnumReglement = RepCommon.ComportementReglement;
 using LienSGBDM;
 using LoadResources;
 using TemplateObjet.API;
@@ -799,9 +800,7 @@ namespace Ventes
 						pc.AllCaisse = false;
 						// The closing covers only this store and this till for the current sale
 						// date.
-						VerifieEtCloture(_FenetreVente.GetForm(), pc, (sender, e) =>
-						{
-						});
+						VerifieEtCloture(_FenetreVente.GetForm(), pc, Traitement_TraitmentComplete);
 						return true;
 					}
 					break;

@@ -105,10 +105,10 @@ namespace Ventes
 				_FenetreVente.GetForm(),
 				_MetierJourneeVente.GetUMsgLogEntVte(),
 				delegate() {
-					// Sortie is false when leaving the screen: the sale is dropped, any queued
+					// Sortie is true when leaving the screen: the sale is dropped, any queued
 					// customer-display lines are cleared, and the form closes instead of starting
 					// a new sale.
-					if( !Sortie )
+					if( Sortie )
 					{
 						_MetierDebit = null;
 						
@@ -683,77 +683,12 @@ namespace Ventes
 			RepCommon.ParameCaisse ParameCaisse,
 			Traitment.TraitmentCompleteEventHandler CompleteEventHandler)
 		{
-			long
-				count = 0,
-				controle = 0;
-
-			List<InfoDebit>
-				listdebitAttente = new List<InfoDebit>();
-
-			Traitment traitment = new Traitment();
-
-			traitment.TraitmentProc +=
-
-				delegate(Traitment Source, Exception Error, ref bool ExceptionHandled)
-				{
-					listdebitAttente.Clear();
-
-					ContexteFrontEnd c = new ContexteFrontEnd(Source);
-					// Lists open sales whose status is not 'N' and whose number is above
-					// ID_AttenteCaisse, newest first; the join on Station gives the till and shop
-					// code of each one.
-					c.SQLReader(
-						"SELECT DISTINCT No_LigVte, A_StatutVolDebit, EntVte.[No_Magasin], " +
-						"DATE_VTE, PAYS_LIV, Station.Caisse, Station.Code_Magasin " +
-						"FROM PO_EntVte as EntVte " +
-						"INNER JOIN [Station] as Station "+
-						"ON Station.No_Magasin = EntVte.No_Magasin " +
-						"WHERE A_StatutVolDebit <> 'N' AND No_LigVte > " + MetierPointVente.ID_AttenteCaisse +
-						" ORDER BY No_LigVte DESC",
-					delegate(Traitment
-						Segment,
-						RepGestionSQL.SQLReaderResult
-							data)
-						{
-							// RecordsAffected is read before the rows; it is not used to decide
-							// anything below.
-							count = data.DataReader.RecordsAffected;
-							while (data.DataReader.Read())
-							{
-								InfoDebit
-									infodebit = new InfoDebit();
-
-								infodebit.No_LigVte
-									= data.DataReader.GetString(0);
-								infodebit.No_Magasin
-									= data.DataReader.GetString(2);
-								infodebit.Date_Vte
-									= data.DataReader.GetDateTime(3);
-								infodebit.No_Pays
-									= data.DataReader.GetString(4);
-								infodebit.Caisse
-									= data.DataReader.GetInt32(5);
-								infodebit.Code_Magasin
-									= data.DataReader.GetInt32(6);
-
-								listdebitAttente.Add(infodebit);
-							}
-							data.DataReader.Close();
-						}
-						);
-
-					// With no open sales the traitment is cancelled through CancelGeneric, so the
-					// completion handler sees an error and the closing form is not shown.
-					if( listdebitAttente.Count == 0 )
-					{
-						throw new ExceptionDesignProgress(
-							ExceptionDesignProgress.ExceptionDesignProgressType.
-								CancelGeneric);
-					}
-				};
-			traitment.TraitmentComplete
-
-				+= CompleteEventHandler;
+			// Débits en attente de la période lus dans la base par ChargementDebitsAttente (OVentesNF525.7),
+			// qui propose de les annuler avant de laisser la clôture continuer.
+			ChargementDebitsAttente Chargement = new ChargementDebitsAttente { ParameCaisse = ParameCaisse, Control = Control,
+				CompleteEventHandler = CompleteEventHandler, listdebitAttente = new List<InfoDebit>() };
+			Traitment traitment = new Traitment(Chargement.Charger);
+			traitment.TraitmentComplete += Chargement.Terminer;
 
 			traitment.BeginExecute(Control.FindForm(),
 				new object[] {ParameCaisse});
@@ -778,25 +713,8 @@ namespace Ventes
 			Traitment.TraitmentComplete
 				+= CompleteEventHandler;
 
-			Traitment.TraitmentProc +=
-				delegate(Traitment Source,
-					Exception Error,
-					ref bool ExceptionHandled)
-				{
-					MetierJourneeVente MetierJourneeVente
-						= (MetierJourneeVente
-						) ((ProgressTraitment) Source).ContextReturnData;
-					// Loops for as long as AddFinJournee returns true; the callback it receives
-					// starts this whole routine again with the same five parameters, so those must
-					// stay in the same order.
-					while( AddFinJournee(
-						MetierJourneeVente, login => _ApresValisationAnnulation(
-							Parametres[0],
-							Parametres[1],
-							Parametres[2],
-							Parametres[3],
-							Parametres[4]))) ;
-				};
+			// Les débits en attente (Parametres[3]) sont annulés par AnnulationDebitsAttente (OVentesNF525.7).
+			Traitment.TraitmentProc += new AnnulationDebitsAttente { Parametres = Parametres, msgLogin = msgLogin }.Annuler;
 
 			Traitment.BeginExecute(Control.FindForm(),
 				new object[]

@@ -35,6 +35,7 @@ using ManagedReports.Elements;
 using LienSGBDM;
 using Impressions = LienSGBDM.Impressions;
 using TypeCommande = RepCommon.TypeCdeClient;
+using TypeReglementValues = RepCommon.ComportementReglement;
 
 namespace Ventes
 {
@@ -506,7 +507,7 @@ namespace Ventes
         {
             GestionVteBis.Cartepaiement.AddInfoCarteNF525 aic = new GestionVteBis.Cartepaiement.AddInfoCarteNF525(modreg);
             // The card info is validated only when its dialog closes with OK.
-            aic.FormClosed += (object sender, EventArgs e) =>
+            aic.FormClosed += (object sender, FormClosedEventArgs e) =>
             {
                 if (aic.DialogResult == DialogResult.OK)
                 {

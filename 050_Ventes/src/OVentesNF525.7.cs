@@ -72,7 +72,7 @@ namespace Ventes
 									// The key is "product-size", for example "120-3", and it must
 									// exist in dic, or the indexer throws.
 									string zomberoide = $"{lcc.Produit.NoCritmod}-{dlcc.Taille.NoLibTaille}";
-									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), dic[zomberoide], norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc);
+									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), dic[zomberoide], norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, (TypeQuarantaine)0);
 								}
 							}
 						}

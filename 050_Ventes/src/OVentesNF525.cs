@@ -234,7 +234,7 @@ namespace Ventes
                                 {
                                     // The order command is resolved on the database connection. A
                                     // null result adds no payment.
-                                    RetourRegAuto retourRegAutoCmd = (RetourRegAuto)QtuCmdGestionPerso.QTACtionPerso(c, ret.CodeCommande);
+                                    RetourRegAuto retourRegAutoCmd = (RetourRegAuto)QtuCmdGestionPerso.QTACtionPerso(c, ret.Commande);
                                     if (retourRegAutoCmd != null)
                                     {
                                         if (retourRegAutoCmd.ModifiableSVP)

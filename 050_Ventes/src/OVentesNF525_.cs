@@ -23,6 +23,7 @@ using AvForm;
 using QueVeuxTu = norteRo.QueVeuxTu;
 using QueVeuxTuTA = LectureCodeBarres.QueVeuxTuTA;
 using TAction = norteRo.QueVeuxTu.TAction;
+using TypeReglement = RepCommon.ComportementReglement;
 
 namespace Ventes {
     public partial class OVentesNF525 : AvSaisie.Lieur.IOVentesNF525{

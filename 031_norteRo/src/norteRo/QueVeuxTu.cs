@@ -326,6 +326,8 @@ namespace norteRo
             public string CodeReglement = "";
             public decimal Montant;
             public decimal Pourcentage;
+            /// <summary>Le règlement ajouté reste modifiable à la caisse.</summary>
+            public bool ModifiableSVP;
         }
 
         public class RetourCommandeCaisse : RetourAction
