@@ -1,41 +1,36 @@
-// Écrit par l'aide "ventes2" (issue 16) pour 050 (RBAvengle, OVentes).
+using System;
 using System.Windows.Forms;
 using RepCommon;
 
 namespace Listes
 {
-    /// <summary>
-    /// Écriture imposée d'une colonne : texte tel quel, texte sans espaces autour, montant.
-    /// </summary>
+    /// <summary>Format imposé à l'affichage d'une colonne.</summary>
     public enum FormatHeaderType
     {
-        String = 0,
+        /// <summary>Texte sans les blancs de tête et de fin (Format : texte montré pour une valeur vide).</summary>
         String_Trim,
+        /// <summary>Montant, aligné à droite.</summary>
         MONETAIRE,
     }
 
+    /// <summary>Impose à une colonne l'affichage de ses valeurs (son procStyle ou son écriture).</summary>
     public static class AutoFormat
     {
-        /// <summary>
-        /// Impose à la colonne l'écriture Format (un montant est aligné à droite) ; Nom, le nom de
-        /// ce format, est gardé dans Tag de la colonne.
-        /// </summary>
-        public static void ForceFormat(BColumnHeader Colonne, FormatHeaderType Format, string Nom)
+        public static void ForceFormat(BColumnHeader Colonne, FormatHeaderType Type, string Format)
         {
-            Colonne.Tag = Nom;
-            Colonne.procStyle = null;
-            switch (Format)
+            switch (Type)
             {
+                case FormatHeaderType.String_Trim:
+                    Colonne.procStyle = (UserParams, Transform, Valeurs) =>
+                    {
+                        string Texte = Valeurs == null || Valeurs.Length == 0 ? "" : Convert.ToString(Valeurs[0]).Trim();
+                        return Texte == "" ? Format : Texte;
+                    };
+                    break;
                 case FormatHeaderType.MONETAIRE:
+                    Colonne.procStyle = null;
                     Colonne.FormatChamp = ColumnCasing.MONETAIRE;
                     Colonne.TextAlign = HorizontalAlignment.Right;
-                    break;
-                case FormatHeaderType.String_Trim:
-                    Colonne.FormatChamp = ColumnCasing.All;
-                    Colonne.procStyle = (UserParam, Colonne2, Valeurs) => Valeurs.Length > 0 && Valeurs[0] != null ? System.Convert.ToString(Valeurs[0]).Trim() : "";
-                    break;
-                default:
-                    Colonne.FormatChamp = ColumnCasing.All;
                     break;
             }
         }
