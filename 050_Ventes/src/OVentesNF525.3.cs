@@ -207,7 +207,7 @@ namespace Ventes
                 // Only editors present at this point get the focus-loss handler. Editors added
                 // later would not trigger the list reset.
                 for (int i = 0; i < _FenetreVente.ListDetvte.ControlSaisies.Count; i++)
-                    _FenetreVente.ListDetvte.ControlSaisies[i].LostFocus += ListDetvte_LostFocus;
+                    ((Control)_FenetreVente.ListDetvte.ControlSaisies[i]).LostFocus += ListDetvte_LostFocus;
 
                 _FenetreVente.ListDetvte.SmallImageList = _ImageList;
                 _FenetreVente.ListDetvte.StyleCase.Add(_bErr);
