@@ -31,6 +31,8 @@ namespace torbeZo
         Remise = CarteRemise,
         RBCarte = CarteRemise,
         Remise_Percentage_TTC = CarteRemise,
+        // Carte client à remise (p_rem) échangée entre licences (033 TacheImportClient).
+        TCarteClient = CarteRemise,
         Cadeau = CarteFidelite
     }
 

@@ -1,5 +1,5 @@
 -- Schéma de la base magasin (tables, fonctions et vues dont les traitements ont besoin), appliqué à chaque démarrage.
-CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1 varchar, adresse2 varchar, adresse3 varchar, code_postal varchar, fax varchar, libelle varchar, memo varchar, no_membre bigint, no_pays bigint, raisonsociale varchar, t_lastmaj timestamp, tel1 varchar, typeadresse integer, ville varchar, flag integer);
+CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1 varchar(50), adresse2 varchar(50), adresse3 varchar(50), code_postal varchar(10), fax varchar(20), libelle varchar, memo varchar, no_membre bigint, no_pays bigint, raisonsociale varchar, t_lastmaj timestamp, tel1 varchar(20), typeadresse integer, ville varchar(50), flag integer);
 CREATE TABLE IF NOT EXISTS article (no_article bigserial PRIMARY KEY, derniere_date_vte timestamp, no_critmod bigint, no_libtaille bigint, no_magasin bigint, pa numeric, pa_hc numeric, pamp numeric, premier_pa numeric, premiere_date_vte timestamp, pv2 numeric, pva numeric, pvb numeric, pvc numeric, pvd numeric, pve numeric, pvf numeric, qlv integer, qsm integer, qtraem integer, quarantaine integer, qvs integer, qvt integer, std integer, stock integer, t_lastmodif timestamp, taxe1 numeric, taxe2 numeric, qrev integer);
 CREATE TABLE IF NOT EXISTS bon (no_bon bigserial PRIMARY KEY, date_emis timestamp, date_retour timestamp, date_validite timestamp, flag integer, libelle varchar, montant numeric, n_retour integer, no_code bigint, no_ligvte bigint, no_membre bigint, no_modreg bigint, no_monnaies bigint, no_si_entcdecli bigint, quarantaine integer, type_bon integer);
 CREATE TABLE IF NOT EXISTS cachemembre (cle text, no_membre bigint);
@@ -78,13 +78,14 @@ CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
 CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS lotprix (no_lotprix bigserial PRIMARY KEY, no_article bigint, no_lot bigint, pv numeric);
+CREATE TABLE IF NOT EXISTS mailing (no_mailing bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_depot bigint, code_magasin integer, code_postal text, fax text, mail1 text, no_cp_param bigint, no_double_monnaie bigint, no_monnaies bigint, no_pays bigint, no_societe bigint, nom text, quarantaine integer, t_nomsociete text, t_symbole text, tel1 text, ville text, web1 text, jourouverture integer);
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint, no_interne bigint, no_externe text);
 CREATE TABLE IF NOT EXISTS mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text);
-CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 integer, crit2 integer, crit3 integer, flag integer, ident text, jj1 integer, jj2 integer, jj3 integer, mail text, memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse text, no_familleclient bigint, nom text, prenom text, quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 text, tel2 text);
+CREATE TABLE IF NOT EXISTS membre (no_membre bigserial PRIMARY KEY, aa1 integer, aa2 integer, aa3 integer, chef boolean, cle text, crit1 integer, crit2 integer, crit3 integer, flag integer, ident varchar(50), jj1 integer, jj2 integer, jj3 integer, mail varchar(100), memo text, mm1 integer, mm2 integer, mm3 integer, motdepasse varchar(50), no_familleclient bigint, nom varchar(50), prenom varchar(50), quarantaine integer, sexe integer, t_lastmaj timestamp, tel1 varchar(20), tel2 varchar(20));
 CREATE TABLE IF NOT EXISTS membrenotdouble (no_membre bigint, no_membredouble bigint);
 CREATE TABLE IF NOT EXISTS modele (no_modele bigserial PRIMARY KEY, code_modele text, flag integer, libelle text, no_groupe_taxe bigint, no_marque bigint, no_sous_famille bigint, quarantaine integer, t_lastmodif timestamp, no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint, no_saison bigint, tailleenvente integer, unite integer, no_etiquette bigint, no_grille_taille bigint);
 CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif timestamp, no_bon bigint, no_ligvte bigint, no_reglement bigint, quarantaine integer, rg numeric, valeurdevise numeric, verroutpe boolean, no_sientcdecli bigint, no_cp_carte bigint, date_reg timestamp, transacid text);
@@ -105,6 +106,20 @@ CREATE TABLE IF NOT EXISTS niveau4 (no_niveau4 bigserial PRIMARY KEY, libelle va
 CREATE TABLE IF NOT EXISTS objectif (no_objectif bigserial PRIMARY KEY, ca_prev numeric, date_vte timestamp, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS objectifs_vendeur (no_objectifs_vendeur bigserial PRIMARY KEY, no_vendeur bigint, date_vte date);
 CREATE TABLE IF NOT EXISTS pamonnaies (no_pamonnaies bigserial PRIMARY KEY, no_article bigint, no_monnaies bigint, pa numeric, pa_hc numeric, pamp numeric);
+CREATE TABLE IF NOT EXISTS param_referencier (no_param_referencier bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie1 (no_ref_categorie1 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie1 text, no_categorie1 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie2 (no_ref_categorie2 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie2 text, no_categorie2 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie3 (no_ref_categorie3 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie3 text, no_categorie3 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_categorie4 (no_ref_categorie4 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie4 text, no_categorie4 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_collection (no_ref_collection bigserial PRIMARY KEY, no_param_referencier bigint, code_collection text, no_collection bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_magasin (no_ref_magasin bigserial PRIMARY KEY, no_param_referencier bigint, code_magasin text, no_magasin bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_marque (no_ref_marque bigserial PRIMARY KEY, no_param_referencier bigint, code_marque text, no_marque bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau1 (no_ref_niveau1 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau1 text, no_niveau1 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau2 (no_ref_niveau2 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau2 text, no_niveau2 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau3 (no_ref_niveau3 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau3 text, no_niveau3 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_niveau4 (no_ref_niveau4 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau4 text, no_niveau4 bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_saison (no_ref_saison bigserial PRIMARY KEY, no_param_referencier bigint, code_saison text, no_saison bigint, t_lastmaj timestamp);
+CREATE TABLE IF NOT EXISTS ref_sous_famille (no_ref_sous_famille bigserial PRIMARY KEY, no_param_referencier bigint, code_sous_famille text, no_sous_famille bigint, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS paramchauto (no_paramchauto bigserial PRIMARY KEY, libelle varchar, paramobject text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS paramchautomagasin (no_magasin bigint, no_paramchauto bigint);
 CREATE TABLE IF NOT EXISTS params_base (params_key text, params_value text);
@@ -158,6 +173,7 @@ CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, 
 CREATE TABLE IF NOT EXISTS tauxtaxe (no_tauxtaxe bigserial PRIMARY KEY, date timestamp, date_debut timestamp, date_fin timestamp, no_taxe bigint, quarantaine integer, taux numeric);
 CREATE TABLE IF NOT EXISTS taxe (no_taxe bigserial PRIMARY KEY, no_groupe_taxe bigint, no_pays bigint, ordre integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS ticketservice (no_ticketservice bigserial PRIMARY KEY, no_critmod bigint, titre text, textticket text, quarantaine integer);
+CREATE TABLE IF NOT EXISTS theme (no_theme bigserial PRIMARY KEY, libelle text, quarantaine integer);
 CREATE TABLE IF NOT EXISTS thememodele (no_modele bigint, no_theme bigint);
 CREATE TABLE IF NOT EXISTS topvente (no_topvente bigserial PRIMARY KEY, no_topventeent bigint, description text, info1 text, info2 text, position integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS topventeent (no_topventeent bigserial PRIMARY KEY, date date, quarantaine integer);
