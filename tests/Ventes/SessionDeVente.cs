@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using LienSGBDM;
+using NetworkLayer.Utilitaires;
+using Npgsql;
+using RepClient;
+using SQL = global::RepGestionSQL;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+
+namespace Magasin.Tests.Ventes
+{
+    /// <summary>
+    /// Session d'un poste de vente comme l'ouvre le front end : le service de réplication démarré sur
+    /// MAGASIN_DB (port libre de 127.0.0.1), SGBDM.Replicateur connecté en « caisse » (droits Rights),
+    /// SGBDM.ListeConnexions sur la même base, l'utilisateur posé dans Parametre.CurrentUser.
+    /// </summary>
+    public sealed class SessionDeVente : IDisposable
+    {
+        private readonly string _Dossier = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly global::RepDaemon.RepDaemon _Service;
+        private readonly SQL.ISqlConnectionsPool _Pool;
+        public readonly string Base = Environment.GetEnvironmentVariable("MAGASIN_DB");
+
+        public SessionDeVente(string Rights = "")
+        {
+            Directory.CreateDirectory(_Dossier);
+            Openssl("req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /CN=localhost");
+            Openssl("pkcs12 -export -in c.pem -inkey k.pem -out s.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            NpgsqlConnectionStringBuilder Db = new NpgsqlConnectionStringBuilder(Base);
+            RepConfig Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, CertificateFile = "s.pfx", NoMagasin = "1", NUR = 1 };
+            Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
+            Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision, Rights = Rights } };
+            _Service = new global::RepDaemon.RepDaemon(Path.Combine(_Dossier, "repdconf.xml"), Config);
+            if (!_Service.Start()) throw new InvalidOperationException(Convert.ToString(_Service.LastStartError));
+            _Pool = SGBDM.ListeConnexions;
+            SGBDM.ListeConnexions = new SQL.SqlConnectionsPool(Base);
+            ProgressTraitment Connexion = new ProgressTraitment(null, "Connexion");
+            for (int i = 0; i < 5; i++) Connexion.Stats.AddStep(new ProgressStep());
+            SGBDM.Replicateur.Open(Connexion, "127.0.0.1", "caisse", "secret", new OpenConfig(), _Service.LocalPort);
+            Parametre.CurrentUser.Connect(new ParamsValues { Username = "caisse", No_Profil = "1", No_Magasin = SGBDM.Replicateur.CurrentService.NoMagasin });
+        }
+
+        private void Openssl(string Args)
+        {
+            ProcessStartInfo Psi = new ProcessStartInfo("openssl", Args) { WorkingDirectory = _Dossier, UseShellExecute = false, RedirectStandardError = true };
+            using (Process P = Process.Start(Psi)) { P.StandardError.ReadToEnd(); P.WaitForExit(); }
+        }
+
+        /// <summary>Exécute des instructions SQL sur la base de la session.</summary>
+        public void Sql(string Instructions)
+        {
+            using (NpgsqlConnection C = new NpgsqlConnection(Base))
+            using (NpgsqlCommand Cmd = new NpgsqlCommand(Instructions, C))
+            {
+                C.Open();
+                Cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Fait tourner la boucle des fenêtres jusqu'à Condition (10 s au plus).</summary>
+        public static bool Attendre(Func<bool> Condition)
+        {
+            for (int i = 0; i < 400 && !Condition(); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+            return Condition();
+        }
+
+        public void Dispose()
+        {
+            SGBDM.Replicateur.Close();
+            SGBDM.ListeConnexions = (SQL.SqlConnectionsPool)_Pool;
+            _Service.Stop();
+            Directory.Delete(_Dossier, true);
+        }
+    }
+}
