@@ -29,27 +29,30 @@ namespace MelnoBex
         public string ThemeName { get; set; } = "";
 
         /// <summary>
-        /// Couleurs des lignes paires (1) et impaires (2) de la liste déroulante, dessinée par le
-        /// contrôle (DrawMode OwnerDrawFixed).
+        /// Couleurs d'une ligne sur deux de la liste, quand elle est dessinée par le contrôle
+        /// (DrawMode.OwnerDrawFixed) ; la ligne choisie garde les couleurs de sélection.
         /// </summary>
+        [Category("Couleurs lignes")]
         public Color BackColor_ligne1 { get; set; } = SystemColors.Window;
+        [Category("Couleurs lignes")]
         public Color BackColor_ligne2 { get; set; } = SystemColors.Window;
+        [Category("Couleurs lignes")]
         public Color ForeColor_ligne1 { get; set; } = SystemColors.WindowText;
+        [Category("Couleurs lignes")]
         public Color ForeColor_ligne2 { get; set; } = SystemColors.WindowText;
 
         protected override void OnDrawItem(DrawItemEventArgs e)
         {
-            if (e.Index < 0)
+            if (e.Index >= 0 && (e.State & DrawItemState.Selected) == 0)
             {
-                base.OnDrawItem(e);
-                return;
+                bool paire = (e.Index & 1) == 0;
+                e = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index, e.State,
+                    paire ? ForeColor_ligne1 : ForeColor_ligne2, paire ? BackColor_ligne1 : BackColor_ligne2);
             }
-            bool Choisie = (e.State & DrawItemState.Selected) != 0;
-            Color Fond = Choisie ? SystemColors.Highlight : ((e.Index & 1) == 0 ? BackColor_ligne1 : BackColor_ligne2);
-            Color Texte = Choisie ? SystemColors.HighlightText : ((e.Index & 1) == 0 ? ForeColor_ligne1 : ForeColor_ligne2);
-            using (SolidBrush Pinceau = new SolidBrush(Fond))
-                e.Graphics.FillRectangle(Pinceau, e.Bounds);
-            TextRenderer.DrawText(e.Graphics, GetItemText(Items[e.Index]), e.Font, e.Bounds, Texte, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
+            e.DrawBackground();
+            if (e.Index >= 0)
+                using (Brush b = new SolidBrush(e.ForeColor))
+                    e.Graphics.DrawString(GetItemText(Items[e.Index]), e.Font, b, e.Bounds);
             e.DrawFocusRectangle();
             base.OnDrawItem(e);
         }

@@ -217,6 +217,8 @@ namespace GestionBase.ClassWrite {
                 this.Code_Magasin = Code_Magasin;
                 this.No_Profil = No_Profil;
             }
+            public TInfoEntete(DateTime Date_Vte, string No_Magasin, int Caisse, int Code_Magasin, int No_Profil)
+                : this(Date_Vte, No_Magasin, Caisse, Code_Magasin, No_Profil.ToString()) { }
         }
 
         public class TOptionMaj {
@@ -941,6 +943,7 @@ namespace GestionBase.ClassWrite {
             }
 
             Inst.Add(TmpInst);
+            if (InstructionsToRender != null && Instruction != null) Instruction.Instructions.AddRange(InstructionsToRender);
 
             // With NoMAj set, the "maj" column is removed from the update so an edit does not
             // change the row's update state.
