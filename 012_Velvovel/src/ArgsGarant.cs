@@ -183,17 +183,17 @@ namespace Velvovel
             if (vLogin.Text == "")
             {
                 error = true;
-                new VCtrlHotSpot(vAdresse, 150994945);                
+                new VCtrlHotSpot(vLogin, 150994945);                
             }
             if (vPW.Text == "")
             {
                 error = true;
-                new VCtrlHotSpot(vAdresse, 150994945);                
+                new VCtrlHotSpot(vPW, 150994945);                
             }
             if (vCode_ad.Text == "")
             {
                 error = true;
-                new VCtrlHotSpot(vAdresse, 150994945);                
+                new VCtrlHotSpot(vCode_ad, 150994945);                
             }
 
             // Any failed check returns an empty string before anything is copied into

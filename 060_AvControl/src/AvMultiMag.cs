@@ -68,11 +68,11 @@ namespace AvControl
         public void Charge()
         {
             List<string> selection = GetListMags();
-            string sql = "SELECT no_magasin, code, nom FROM magasin";
+            string sql = "SELECT no_magasin, code_magasin, nom FROM magasin";
             FilterComponent filtre = LiaisonFiltre ?? new ExtractionWindow.FrontEndFilterComponent();
             filtre.FilterQuery(sql);
             string condition = filtre.SQLFilter;
-            sql += " WHERE COALESCE(magasin.quarantaine, 0) = 0" + (condition != "" ? " AND " + condition : "") + " ORDER BY code, nom";
+            sql += " WHERE COALESCE(magasin.quarantaine, 0) = 0" + (condition != "" ? " AND " + condition : "") + " ORDER BY code_magasin, nom";
             List<string[]> lignes = new List<string[]>();
             new SQLDirectReader(SqlPool, sql).OnData((r, res) =>
             {

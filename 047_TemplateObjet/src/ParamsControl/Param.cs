@@ -44,6 +44,9 @@ namespace TemplateObjet.ParamsControl
 
         public ParamCategory(string Parent, string Key, string Title, string Icon) : this(Parent, Key, 0, Title, Icon) { }
 
+        /// <summary>Catégorie sans icône.</summary>
+        public ParamCategory(string Parent, string Key, int Order, string Title) : this(Parent, Key, Order, Title, "") { }
+
         public ParamCategory(string Parent, string Key, int Order, string Title, string Icon)
         {
             this.Parent = Parent;
