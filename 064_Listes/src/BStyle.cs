@@ -21,13 +21,18 @@ namespace Listes
         public Color BackColor = Color.Empty;
         public Font Font;
 
-        /// <summary>Icône de la ligne (index dans SmallImageList de la liste), posée par une cellule de la
-        /// première colonne ; -1 : aucune.</summary>
+        /// <summary>
+        /// Image (place dans SmallImageList de la liste, -1 : aucune) montrée en tête de la ligne
+        /// quand la première colonne prend ce style ; IconPackImg, IconSize : image du pack d'icônes.
+        /// </summary>
         public int ImageIndex = -1;
-        /// <summary>Réglages du dessin de la cellule (cadre, icône du pack, sélection) gardés avec le style.</summary>
-        public Color CadreColor = Color.Empty;
-        public Image IconPackImg;
+        public string IconPackImg;
         public int IconSize = 16;
+
+        /// <summary>
+        /// Cadre et apparence de la cellule sélectionnée.
+        /// </summary>
+        public Color CadreColor = Color.Empty;
         public Color SelectBackColor = Color.Empty;
         public Color SelectForeColor = Color.Empty;
         public Font SelectFont;
