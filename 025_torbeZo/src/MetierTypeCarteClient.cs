@@ -25,10 +25,15 @@ namespace torbeZo
         [Description("Carte avec une remise automatique en caisse")]
         CarteRemise = 3,
         Fidelite = CarteFidelite,
+        fidelite = CarteFidelite,
+        Roulette = CarteRemise,
         Point = CartePoint,
         Remise = CarteRemise,
         RBCarte = CarteRemise,
-        Remise_Percentage_TTC = CarteRemise
+        Remise_Percentage_TTC = CarteRemise,
+        // Carte client à remise (p_rem) échangée entre licences (033 TacheImportClient).
+        TCarteClient = CarteRemise,
+        Cadeau = CarteFidelite
     }
 
     public enum Avantage
@@ -63,7 +68,13 @@ namespace torbeZo
         MontantFix = Montant,
         ArticleRemise = SelonArticle,
         PointsConvertis = PourcentageTotal,
-        PointsCadeaux = PourcentageDebit
+        PointsCadeaux = PourcentageDebit,
+        // Noms de l'écran de vente (050 OVentes).
+        Gratuité = SelonArticle,
+        ParArticle = SelonArticle,
+        CarteSaisonAvecControleArticle = SelonArticle,
+        Remise = PourcentageTotal,
+        FORFAIT = Montant
     }
 
     public enum Validite

@@ -28,10 +28,25 @@ namespace RepCommon
         /// Quantité vendue telle qu'affichée : au système métrique, les sous-unités ramenées à l'unité (Qte / Taille,
         /// « 1,5 » pour 15 et une taille de 10), sinon le nombre de pièces.
         /// </summary>
+        public static string AfficheQte(SystemeMetrique Systeme, decimal Qte, int Taille)
+        {
+            return AfficheQte(Systeme, (int)Qte, Taille);
+        }
+
         public static string AfficheQte(SystemeMetrique Systeme, int Qte, int Taille)
         {
             if (Systeme != SystemeMetrique.SM || Taille <= 1) return Qte.ToString(CultureInfo.CurrentCulture);
             return ((decimal)Qte / Taille).ToString("0.###", CultureInfo.CurrentCulture);
+        }
+
+        /// <summary>
+        /// Quantité et prix unitaire, « 2 x 5,00 € » : au système métrique, la quantité ramenée à l'unité et le prix
+        /// de l'unité (PV est le prix d'une sous-unité), « 1,5 x 12,00 € » pour 1500 g à 0,012 € avec une taille de 1000.
+        /// </summary>
+        public static string AfficheQtePV(NumberFormatInfo Format, SystemeMetrique Systeme, int Qte, int Taille, decimal PV)
+        {
+            if (Systeme == SystemeMetrique.SM && Taille > 1) PV *= Taille;
+            return AfficheQte(Systeme, Qte, Taille) + string.Format(Format, " x {0:c}", PV);
         }
     }
 }

@@ -12,7 +12,6 @@ using quaveZa;
 using AvSaisie.Lieur;
 using AvForm;
 using ImpressionDirect;
-using ImpressionDirect.HtmlImpression.Templates;
 using DesignProgress;
 using TemplateObjet;
 using LienSGBDM;
@@ -938,7 +937,7 @@ namespace Ventes
                     // which can be null.
                     VSous_Famille SsFamInf = (VSous_Famille)Source.ContextReturnData;
 
-                    _AjouterInfoAprèsAjoutSsFamille(SsFamInf);
+                    AjoutSousFamilleComplete(Source, Error, ref ExceptionHandled);
                 }
             };
 

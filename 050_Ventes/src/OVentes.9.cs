@@ -33,15 +33,6 @@ using GestionVte.Lot.GestionPromo;
 using ImpressionDirect.Afficheur;
 using CustomReports;
 using VReport;
-using VReport.Designer;
-using VReport.Designer.String;
-using VReport.Designer.Result;
-using VReport.ParamsControl.Standard;
-using VReport.ParamsControl.Standard.Formules.ParamArticle;
-using VReport.ParamsControl.Standard.Elements;
-using VReport.ParamsControl.Standard.Elements.Columns;
-using VReport.ParamsControl.Standard.Elements.Lines;
-using VReport.Designer.Link;
 using torbeZo;
 using quaveZa;
 using IOLicence;
@@ -444,7 +435,7 @@ namespace Ventes
 
                     if (EnModif)
                     {
-                        tfinvente.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(hx);
+                        tfinvente.TraitmentComplete += new Traitment.TraitmentCompleteEventHandler(FermetureSaisieComplete);
                     }
                     else
                     {
@@ -564,12 +555,8 @@ namespace Ventes
                                             Bon.Type_Bon = TType_Bon.AVOIR;
                                             break;
 
-                                        case (ComportementReglement.RECEPTION | ComportementReglement.CHEQUE):
-                                            Bon.Type_Bon = TType_Bon.COUPON;
-                                            break;
-                                        case (ComportementReglement.RECEPTION):
-                                            Bon.Type_Bon = TType_Bon.MONNAIE;
-                                            break;
+                                        // RECEPTION | CHEQUE et RECEPTION valent RECEPTION | REMBOURSEMENT
+                                        // (le type est un numéro) : le premier cas les prend (COUPON, MONNAIE).
                                         case (ComportementReglement.RECEPTION | ComportementReglement.RECEPTION_SUR_FACTURE):
                                             Bon.Type_Bon = TType_Bon.FACTURE;
                                             break;

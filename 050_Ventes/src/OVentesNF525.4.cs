@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Threading;
 
 using TemplateObjet;
+using AvSaisie;
 using RepGestionBase;
 using RepGestionSQL;
 using RepMetier;
@@ -13,16 +14,15 @@ using Parametre;
 using GestionVte;
 using GestionVteBis;
 using GestionVteBis.Cartepaiement;
-using GestionVteBis.Kdo;
-using GestionVteBis.Reservation;
 using evroBex;
 using quaveZa;
 using sydaZo;
 using RepCommon;
-using Ventes.Statistiques;
 using Ventes.GestionVente;
 using ProtConcert;
 using ProtConcertTPE;
+using GestionVteBis.Reservation;
+using EnumReglement = RepCommon.ComportementReglement;
 using LienSGBDM;
 using LoadResources;
 using TemplateObjet.API;
@@ -240,20 +240,20 @@ namespace Ventes
 								// un nouveau Thread => si phrase inutile ajouté dans Progresstraitment => pas d'affichage de la fenêtre DesignProgress
 								// SI la fenêtre ne s'affiche pas, le Format8000 n'est pas reçu (normal) => la lecture de la carte est fausse et
 								// salade dans DesignProgress => très critique.
-								traitmentForm.TraitmentProc += (object traitmentSender, TraitmentEventArgs traitmentEvent) =>
+								traitmentForm.TraitmentProc += (Traitment traitmentSource, ProgressStats traitmentStats) =>
 								{
 									// Le port est prealablement initialisé dans le Cursor => event ResultInit
 									CartesCadeaux readerCarte = new CartesCadeaux();
-									readerCarte.SetTraces(traitmentEvent.Traitment.ReaderTrace);
+									readerCarte.SetTraces(null);
 
 									String noCarte = readerCarte.NoCarteFormat8000(OptionTpe.OptionTpe.TpePort,
 										OptionTpe.OptionTpe.VitesseSLE46);
 
-									traitmentEvent.ReturnValue = noCarte.Trim().TrimStart('0');
+									traitmentSource.ContextReturnData = noCarte.Trim().TrimStart('0');
 								};
-								traitmentForm.TraitmentComplete += (object traitmentSender, TraitmentCompleteEventArgs traitmentEvent) =>
+								traitmentForm.TraitmentComplete += (Traitment traitmentSource, Exception traitmentError, ref bool traitmentHandled) =>
 								{
-									String noCarte = traitmentEvent.ReturnValue != null ? traitmentEvent.ReturnValue.ToString() : null;
+									String noCarte = traitmentSource.ContextReturnData != null ? traitmentSource.ContextReturnData.ToString() : null;
 									bool cont = true;
 									if (noCarte != null)
 									{
@@ -357,6 +357,38 @@ namespace Ventes
 				{
 					e.Valide = false;
 				}
+			}
+		}
+
+		/// <summary>
+		/// Message de fidélité rendu par la liste des réservations.
+		/// </summary>
+		private void ShowMessage(string Message)
+		{
+			MessageBox.Show(_FenetreVente.GetForm(), Message, LoadPack.Translate("Fidélité"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+		}
+
+		/// <summary>
+		/// Réponse du TPE au règlement par carte : une transaction menée à son terme (exécutée ou
+		/// datée abandonnée) ferme la fenêtre du TPE et verrouille le règlement sélectionné ; sinon
+		/// la saisie revient à la liste des règlements.
+		/// </summary>
+		private void ReponseTpe(object sender, EventArgsTPE e)
+		{
+			if (e.CodeTpe == StatTpe.Exec || e.CodeTpe == StatTpe.DatAb)
+			{
+				((CommunicationTpe)sender).CloseFrom();
+				MetierDebit.ModReg modreg = _FenetreVente.ListReglement.ChampDeReference as MetierDebit.ModReg;
+				if (modreg != null)
+					modreg.ActiveVerrouTPE();
+				_ReCalculTotalReg(true);
+				_FenetreVente.ControlRecherche.Focus();
+				_ControleFT(true);
+			}
+			else
+			{
+				_FenetreVente.ListReglement.Focus();
+				_FenetreVente.ListReglement.Invalidate();
 			}
 		}
 
@@ -659,13 +691,7 @@ namespace Ventes
 					};
 					// Picking a reservation starts a background process whose completion handler
 					// loads it.
-					lr.OnSelect += delegate (object source, BrowseEventDataArgs e)
-					{
-						Traitment traitment = new Traitment();
-						traitment.TraitmentProc += ReservationSelection_TraitmentProc;
-						traitment.TraitmentComplete += ReservationSelection_TraitmentComplete;
-						traitment.BeginExecute(_FenetreVente.GetForm());
-					};
+					lr.OnSelect += ImportCommande;
 					lr.ShowOwned(_FenetreVente.GetForm());
 					return true;
 
@@ -774,9 +800,7 @@ namespace Ventes
 						pc.AllCaisse = false;
 						// The closing covers only this store and this till for the current sale
 						// date.
-						VerifieEtCloture(_FenetreVente.GetForm(), pc, (sender, e) =>
-						{
-						});
+						VerifieEtCloture(_FenetreVente.GetForm(), pc, Traitement_TraitmentComplete);
 						return true;
 					}
 					break;

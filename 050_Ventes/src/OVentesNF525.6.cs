@@ -32,8 +32,10 @@ using VReport;
 using VReport.Formaters;
 using CustomReports;
 using ManagedReports.Elements;
-using VReportInterop;
 using LienSGBDM;
+using Impressions = LienSGBDM.Impressions;
+using TypeCommande = RepCommon.TypeCdeClient;
+using TypeReglementValues = RepCommon.ComportementReglement;
 
 namespace Ventes
 {
@@ -255,6 +257,7 @@ namespace Ventes
             t.Execute(_FenetreVente.GetForm());
         }   
 
+#if NF525_ONEDIT // seconde version, non branchée, de ListDetvte_ValideEdit / ListReglement_ValideEdit (OVentesNF525.3/.4) : hors compilation
         /// <summary>
         /// Fills the editor with the current value when a cell is opened, then sets the handler
         /// that applies the new value once the edit is confirmed.
@@ -390,7 +393,7 @@ namespace Ventes
             {
                 // PE/PD payments go through the card terminal when one is in use. The second
                 // character of the code is passed as the terminal mode.
-                if ((modreg.Mr == "PE" || modreg.Mr == "PD") && _DeTPE)
+                if ((modreg.Mr == "PE" || modreg.Mr == "PD") && OptionTPE.OptionTpe.Actif)
                 {
                     ProtConcert.CommunicationTpe Com = new ProtConcert.CommunicationTpe((IWin32Window)_FenetreVente.GetForm());
                     Com.Traitment(delegate (object s1, EventArgsTPE eTPE)
@@ -489,12 +492,22 @@ namespace Ventes
                 }
             }
         }
+#endif
+
+        /// <summary>
+        /// Erreur de l'édition de la facture : inscrite au journal ; la vente continue.
+        /// </summary>
+        private bool errorHandling(Exception Erreur)
+        {
+            logger.ULog.AppLog.Error(Erreur);
+            return true;
+        }
 
         public void AddInfoCartePrePayee(MetierDebit.ModReg modreg, MetierDebit.DetVte detvte)
         {
             GestionVteBis.Cartepaiement.AddInfoCarteNF525 aic = new GestionVteBis.Cartepaiement.AddInfoCarteNF525(modreg);
             // The card info is validated only when its dialog closes with OK.
-            aic.FormClosed += (object sender, EventArgs e) =>
+            aic.FormClosed += (object sender, FormClosedEventArgs e) =>
             {
                 if (aic.DialogResult == DialogResult.OK)
                 {
@@ -507,8 +520,15 @@ namespace Ventes
         public void Reservation_OnClick(object source, EventArgs args)
         {
             GestionVteBis.Reservation.ListeReservation lr = new GestionVteBis.Reservation.ListeReservation("RES", (TypeCommande)((MetierDebit)_MetierDebit).GetTypeVte());            
-            lr.ApresParentReactive += delegate (object sender, EventArgs e)
-            {
+            lr.ApresParentReactive += delegate (object sender, EventArgs e) { _AfficheListeReservation(lr); };
+            lr.ShowDialog();
+        }
+
+        /// <summary>
+        /// Pièce choisie dans la liste des réservations : acompte ou arrhes d'une commande, devis imprimé.
+        /// </summary>
+        private void _AfficheListeReservation(GestionVteBis.Reservation.ListeReservation lr)
+        {
                 if (lr.DialogResult == DialogResult.OK)
                 {                    
                     if (lr.TypeCommande == TypeCdeClient.COMMANDE || lr.TypeCommande == TypeCdeClient.ACOMPTE)
@@ -565,8 +585,6 @@ namespace Ventes
                         }, null, null);
                     }
                 }
-            };
-            lr.ShowDialog();
         }
 
         public void ImportCommande(object source, BrowseEventDataArgs e)
@@ -641,8 +659,9 @@ namespace Ventes
                         }
                     }
                 };
-                reader.Execute(source);
+                reader.Execute(Source);
             });
+            t.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) => new bi { pw = this, ccs = ccs, dic = dic }.ValiderCommandes(Source, Error, ref ExceptionHandled);
             t.Execute(_FenetreVente.GetForm());
         }
     }

@@ -23,6 +23,7 @@ using AvForm;
 using QueVeuxTu = norteRo.QueVeuxTu;
 using QueVeuxTuTA = LectureCodeBarres.QueVeuxTuTA;
 using TAction = norteRo.QueVeuxTu.TAction;
+using TypeReglement = RepCommon.ComportementReglement;
 
 namespace Ventes {
     public partial class OVentesNF525 : AvSaisie.Lieur.IOVentesNF525{
@@ -471,7 +472,7 @@ namespace Ventes {
             // by it.
             SendKeys.Flush();
             queVeuxTu.P100 = p100;
-            queVeuxTu.Rechercher(control, fv, Recherche);
+            queVeuxTu.Rechercher(control, _ApresRechercheCode, Recherche);
         }
         private void _CodeBarresInexistant(QueVeuxTu queVeuxTu) {
             // With the refuse option set, an unknown barcode only shows a hint on the search box;

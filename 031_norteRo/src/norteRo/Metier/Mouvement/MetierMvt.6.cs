@@ -52,12 +52,13 @@ namespace norteRo.Metier.Mouvement
 
             // This is a partial cover. Everything left is moved and the ordered quantity shrinks
             // by that amount. For example, with an ordered quantity of 5 and qtetotal 3, mvt is 3
-            // and taillecde.Qte becomes 2. qtetotal is not reset here.
+            // and taillecde.Qte becomes 2. qtetotal is then spent, so the next lines get nothing.
             if (Math.Abs(qtetotal) > 0)
             {
                 mvt = qtetotal;
                 mvtcde = qtetotal;
                 taillecde.Qte -= qtetotal;
+                qtetotal = 0;
                 // Without Reliquat, the unserved part is recorded in a. With Reliquat, a stays 0,
                 // so the unserved part remains pending on the order.
                 if (!Reliquat)
@@ -176,8 +177,8 @@ namespace norteRo.Metier.Mouvement
                     LigneTra.Coef_Pa = Coef_Pa;
                     LigneTra.No_Collection = SqlDataResult.DataReader.GetInt64(12).ToString();
                     LigneTra.No_MvtMagasin = No_MvtMagasin;
-                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(15);
-                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(15);
                     LigneTra.Pm = SqlDataResult.DataReader.GetBoolean(18);
                     LigneTra.DateTra = (DateValidite == null ? SqlDataResult.DataReader.GetDateTime(21) : (DateTime)DateValidite);
                     dicCde[clé].Add(No_MvtMagasin, LigneTra);
@@ -413,10 +414,10 @@ namespace norteRo.Metier.Mouvement
                             {
                                 // MagicField refers to the id the new movement will get. It is
                                 // resolved only when the instructions run.
-                                DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinId.Magic), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
+                                DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinId), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
                                 if (MvtMagasinDependantId != null)
                                 {
-                                    DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinDependantId.Magic), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
+                                    DicInsParmagasin[cléMagasin].Add(new InstInsertLienMagic("mvtmagasinlien", new Field[] { new MagicField("no_mvtmagasinvers", "", MvtMagasinDependantId), new Field("no_mvtmagasinref", No_MvtMagasinRef) }));
                                 }
                             }
                         }

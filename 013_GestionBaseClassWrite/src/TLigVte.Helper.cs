@@ -1,0 +1,25 @@
+using RepGestionBase.Replication;
+
+namespace GestionBase.ClassWrite
+{
+    public partial class TLigVte
+    {
+        /// <summary>
+        /// Instructions écrites avec la vente, filles de son instruction (une insertion y reçoit no_ligvte) :
+        /// le colis expédié qu'elle facture, par exemple.
+        /// </summary>
+        [NonWrited]
+        [NonReaded]
+        public Instructions InstructionsToRender = null;
+
+        /// <summary>
+        /// Un débit sans numéro (N_Debit vide : vente en attente, vente internet) s'écrit avec n_debit NULL.
+        /// </summary>
+        public override void AutoFields(Fields Fields)
+        {
+            base.AutoFields(Fields);
+            Field f = Fields.ReturnObject("n_debit");
+            if (f != null && f.Value as string == "") Fields[Fields.IndexOf(f)] = new Field("n_debit", System.DBNull.Value);
+        }
+    }
+}
