@@ -23,7 +23,7 @@ namespace Magasin.Tests.EditionsSpec
 
         // Une journée de la caisse 2 du magasin de Lille : deux tickets (un pull à 30, un retour à -10), réglés en
         // espèces et par carte, et le fond de caisse.
-        private const string Journee =
+        internal const string Journee =
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
             "INSERT INTO magasin (no_magasin, nom, code_magasin, no_monnaies, no_pays, quarantaine) VALUES (1, 'Lille', 1, 1, 1, 0);" +
             "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES'), (2, 2097152, 'Carte', 'CB', 1, 0, 'CB');" +

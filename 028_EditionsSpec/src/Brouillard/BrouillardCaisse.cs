@@ -60,6 +60,7 @@ namespace EditionsSpec.Brouillard
             LevelsDesc.Add(rubrique);
             ColumnsDesc.Add(new ColumnParameter { UID = "NOMBRE", Order = 0, ClearZeros = true });
             ColumnsDesc.Add(new ColumnParameter { UID = "MONTANT", Order = 1, Type = ElementFieldType.ftCurrency, ClearZeros = true });
+            // Ordre d'affichage (texte : une page garde celui de sa première rubrique).
             ColumnsDesc.Add(new ColumnParameter { UID = "ORDRE", Order = 2, Visible = false });
             ColumnsDesc[0].Title[RenderCulture] = LoadPack.Translate(RenderCulture, "Nombre");
             ColumnsDesc[1].Title[RenderCulture] = LoadPack.Translate(RenderCulture, "Montant");
@@ -82,7 +83,7 @@ namespace EditionsSpec.Brouillard
         {
             int ligne = 0;
             Action<string, decimal, decimal> ajoute = (Libelle, Nombre, Montant) =>
-                Ds.AddData(new object[] { Titre, LoadPack.Translate(Culture, Libelle), Nombre, Montant, Ordre * 1000m + ++ligne });
+                Ds.AddData(new object[] { Titre, LoadPack.Translate(Culture, Libelle), Nombre, Montant, (Ordre * 1000 + ++ligne).ToString("000000") });
             Action<string, IEnumerable<ZCaisse.InfoRemiseBanque>> liste = (Libelle, L) => { if (L.Any()) ajoute(Libelle, L.Count(), L.Sum(x => x.Montant)); };
             if (A(BOptions.VENTES_EDITION))
             {
@@ -93,11 +94,11 @@ namespace EditionsSpec.Brouillard
                 ajoute("Tickets", R.NbDebits, 0);
                 if (R.NombreDefectueux != 0) ajoute("Défectueux", R.NombreDefectueux, R.ListDefectueux.Sum(d => d.Amount));
                 foreach (ZCaisse.InfoReglement reg in R.Reglements.Values.OrderBy(x => x.Libelle))
-                    Ds.AddData(new object[] { Titre, reg.Libelle, (decimal)(reg.EnPlus - reg.EnMoins), reg.Montant, Ordre * 1000m + ++ligne });
+                    Ds.AddData(new object[] { Titre, reg.Libelle, (decimal)(reg.EnPlus - reg.EnMoins), reg.Montant, (Ordre * 1000 + ++ligne).ToString("000000") });
             }
             if (A(BOptions.REGLEMENTS))
                 foreach (ZCaisse.InfoRemiseBanque d in R.ListeRGDIF)
-                    Ds.AddData(new object[] { Titre, LoadPack.StringLangFormat(Culture, "Règlement différé au {0}", d.DateRemise.ToString("d", Culture)), 1m, d.Montant, Ordre * 1000m + ++ligne });
+                    Ds.AddData(new object[] { Titre, LoadPack.StringLangFormat(Culture, "Règlement différé au {0}", d.DateRemise.ToString("d", Culture)), 1m, d.Montant, (Ordre * 1000 + ++ligne).ToString("000000") });
             if (A(BOptions.BONS_EDITION))
             {
                 foreach (var b in new[] { Tuple.Create("Avoirs émis", R.ListAvoir), Tuple.Create("Acomptes émis", R.ListAcompte), Tuple.Create("Arrhes émises", R.ListArrhes) })
