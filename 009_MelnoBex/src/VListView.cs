@@ -500,6 +500,15 @@ namespace MelnoBex
 		/// </summary>
 		private void ipaint(ref Message message)
 		{
+			// Sous Mono (pas de user32) : WM_PAINT suit le tracé de WinForms, une touche redemande un tracé.
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				if (message.Msg == 0x0f)
+					base.WndProc(ref message);
+				else
+					Invalidate();
+				return;
+			}
 			Win32.PAINTSTRUCT paint = new Win32.PAINTSTRUCT();
 			// Without BeginPaint the window stays invalid and WM_PAINT would be sent again.
 			Win32.BeginPaint(message.HWnd, ref paint);

@@ -29,8 +29,18 @@ namespace Magasin.Tests.Screens
             using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Donnees))
             using (var f = new RefMarque { SqlPool = new SqlConnectionsPool(b.ConnectionString) })
             {
+                // La liste se dessine sous Mono (sans user32) : aucune erreur pendant le tracé.
+                System.Exception trace = null;
+                System.Threading.ThreadExceptionEventHandler h = (s, e) => trace = e.Exception;
+                System.Windows.Forms.Application.ThreadException += h;
                 f.Show();
                 f.Referencier = 1;
+                try
+                {
+                    for (int i = 0; i < 10; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                }
+                finally { System.Windows.Forms.Application.ThreadException -= h; }
+                Assert.Null(trace);
                 var liste = (global::Browse.Browse)f.Controls["browse1"];
                 System.Func<string> Lignes = () => string.Join("|", Enumerable.Range(0, liste.Items.Count).Select(i => liste.Items[i].Text + ":" + liste.Items[i].SubItems[1].Text));
                 Assert.Equal("Adidas:AD01|Nike:|Puma:", Lignes());
