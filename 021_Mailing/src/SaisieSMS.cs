@@ -12,7 +12,8 @@ namespace Mailing
 {
     /// <summary>
     /// Onglet SMS du mailing : le texte (avec ses balises #Champ#), gardé dans les paramètres du mailing,
-    /// et « Envoyer », qui enregistre le mailing puis met en file un SMS par client.
+    /// et « Envoyer » (droit d'envoi des messages du mailing), qui enregistre le mailing puis met en file un SMS
+    /// par client.
     /// </summary>
     public class SaisieSMS : VUserControl
     {
@@ -57,6 +58,12 @@ namespace Mailing
         {
             if (_MetierMailing == null || vTextBoxSMS.Text.Trim() == "")
                 return;
+            // Même droit que l'envoi du message mobile (« poster des SMS/MessageMobile »).
+            if (!SGBDM.Replicateur.CurrentRights.ContainsAll(new IOLicence.CSTRights[] { IOLicence.CSTRights.RIGHT_MAILING_MOBILE_MESSAGE_ENVOI }))
+            {
+                MessageBox.Show(FindForm(), LoadPack.Translate("Vous n'avez pas le droit de poster des SMS/MessageMobile."), LoadPack.Translate("Droits"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             string Texte = vTextBoxSMS.Text;
             int Nombre = 0;
             Traitment Envoi = new Traitment();
