@@ -1,6 +1,7 @@
 -- Schéma de la base magasin (tables, fonctions et vues dont les traitements ont besoin), appliqué à chaque démarrage.
 CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1 varchar(50), adresse2 varchar(50), adresse3 varchar(50), code_postal varchar(10), fax varchar(20), libelle varchar, memo varchar, no_membre bigint, no_pays bigint, raisonsociale varchar, t_lastmaj timestamp, tel1 varchar(20), typeadresse integer, ville varchar(50), flag integer);
 CREATE TABLE IF NOT EXISTS article (no_article bigserial PRIMARY KEY, derniere_date_vte timestamp, no_critmod bigint, no_libtaille bigint, no_magasin bigint, pa numeric, pa_hc numeric, pamp numeric, premier_pa numeric, premiere_date_vte timestamp, pv2 numeric, pva numeric, pvb numeric, pvc numeric, pvd numeric, pve numeric, pvf numeric, qlv integer, qsm integer, qtraem integer, quarantaine integer, qvs integer, qvt integer, std integer, stock integer, t_lastmodif timestamp, taxe1 numeric, taxe2 numeric, qrev integer);
+ALTER TABLE article ALTER COLUMN stock SET DEFAULT 0, ALTER COLUMN qvt SET DEFAULT 0, ALTER COLUMN qvs SET DEFAULT 0, ALTER COLUMN qlv SET DEFAULT 0, ALTER COLUMN std SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS bon (no_bon bigserial PRIMARY KEY, date_emis timestamp, date_retour timestamp, date_validite timestamp, flag integer, libelle varchar, montant numeric, n_retour integer, no_code bigint, no_ligvte bigint, no_membre bigint, no_modreg bigint, no_monnaies bigint, no_si_entcdecli bigint, quarantaine integer, type_bon integer);
 CREATE TABLE IF NOT EXISTS cachemembre (cle text, no_membre bigint);
 CREATE TABLE IF NOT EXISTS caisses_log (machash text, tiroir integer, datetiroir timestamp);
@@ -93,6 +94,7 @@ CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int
 CREATE TABLE IF NOT EXISTS mvtcde (no_mvtcde bigserial PRIMARY KEY, no_mvtent bigint, no_entcde bigint, no_magasinrec bigint, coefpa numeric);
 CREATE TABLE IF NOT EXISTS mvtcode (code text, maj integer, no_entmvtbar bigint, qte_m integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtdet (no_mvtdet bigserial PRIMARY KEY, manuel integer, no_article bigint, no_mvtlig bigint, paht numeric, pcf numeric, pvht numeric, pvttc numeric, qt_a integer, qt_cde integer, qt_mvt integer, qt_mvtcde integer, t_sens integer, t_taxe1 numeric, t_taxe2 numeric, tarification integer);
+ALTER TABLE mvtdet ALTER COLUMN pcf SET DEFAULT 0, ALTER COLUMN paht SET DEFAULT 0, ALTER COLUMN pvht SET DEFAULT 0, ALTER COLUMN pvttc SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS mvtent (no_mvtent bigserial PRIMARY KEY, code_ent bigint, date_ent date, libelle text, no_collection bigint, no_familleclient bigint, no_membre bigint, politiqueprixboutique integer, politiqueprixcession integer, textinfo text, politiquedesaisie integer, optionent integer, frais numeric, coef_pa numeric, parite numeric, multi boolean, tarification integer, autocoef boolean);
 CREATE TABLE IF NOT EXISTS mvtlig (no_mvtlig bigserial PRIMARY KEY, code_ligne bigint, no_critmod bigint, no_mvtmagasin bigint);
 CREATE TABLE IF NOT EXISTS mvtmagasin (no_mvtmagasin bigserial PRIMARY KEY, annulation boolean, code_ent bigint, coef_pa numeric, datevaleur date, maj integer, no_collection bigint, no_magasin bigint, no_magasinlien bigint, no_mvtent bigint, sens integer, soustype integer, t_qt_a integer, t_qt_cde integer, t_qt_mvt integer, t_qt_mvtcde integer, tag text, typeent integer, flag integer, anciencode text, action boolean);
@@ -162,7 +164,7 @@ CREATE TABLE IF NOT EXISTS si_famille (no_famille bigint, no_si_site bigint, sma
 CREATE TABLE IF NOT EXISTS si_marque (no_marque bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_modele (no_modele bigint, no_si_site bigint, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_rayon (no_rayon bigint, no_si_site bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text, no_vendeur bigint, no_profil bigint, no_typecarte bigint);
+CREATE TABLE IF NOT EXISTS si_site (no_si_site bigserial PRIMARY KEY, no_magasin bigint, caisse smallint, quarantaine integer, main_domain_name text, config text, no_vendeur bigint, no_profil bigint, no_typecarte bigint, payconfig text);
 CREATE TABLE IF NOT EXISTS si_sous_famille (no_si_site bigint, no_sous_famille bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_transporteur (no_si_transporteur bigserial PRIMARY KEY, libelle text, no_sous_famille bigint);
 CREATE TABLE IF NOT EXISTS societe (no_societe bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_naf text, code_postal text, mail1 text, no_pays bigint, no_sequencephoto bigint, nom text, ordrecheque text, quarantaine integer, siret text, tel1 text, ville text);
