@@ -41,6 +41,11 @@ namespace RepClient
         public string LicencePath = "";
         /// <summary>Serveur de licences que le service interroge au démarrage ("" : aucun)</summary>
         public string LicenceServerURL = "";
+        /// <summary>Serveur de courriel du service (smtp://utilisateur:motdepasse@hôte:port, smtps pour TLS) et expéditeur de ses messages</summary>
+        public VNWURL MailServerURL = new VNWURL();
+        public string MailFrom = "";
+        /// <summary>Passerelle HTTP des SMS du service</summary>
+        public VNWURL SmsGatewayURL = new VNWURL();
         public string NoMagasin = "";
         public int NUR = 0;
         public Utilisateur[] Users = new Utilisateur[0];

@@ -73,6 +73,9 @@ namespace RepDaemon
             Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
+            norroZo.IMail.UMessageMAIL.Server = Config.MailServerURL;
+            norroZo.IMail.UMessageMAIL.From = Config.MailFrom;
+            norroZo.IMail.UMessageSMS.Gateway = Config.SmsGatewayURL;
             Daemon.IsTLR = Config.IsMasterRep;
             Daemon.Diffuseur = Diffuser;
             LicenceString = DemanderLicence();
