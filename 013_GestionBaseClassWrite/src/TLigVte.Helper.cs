@@ -5,12 +5,20 @@ namespace GestionBase.ClassWrite
     public partial class TLigVte
     {
         /// <summary>
-        /// Instructions écrites avec la vente, filles de son instruction (une insertion y reçoit no_ligvte) :
-        /// le colis expédié qu'elle facture, par exemple.
+        /// Instructions écrites avec la vente, filles de son instruction (une insertion comme une mise à jour y
+        /// reçoit no_ligvte) : le colis expédié qu'elle facture, par exemple.
         /// </summary>
         [NonWrited]
         [NonReaded]
         public Instructions InstructionsToRender = null;
+
+        private void RendreInstructions()
+        {
+            if (InstructionsToRender == null || Instruction == null) return;
+            foreach (Instruction i in InstructionsToRender)
+                if (i is InstructionUpdate) i.Completer(Instruction.GetMagicField("no_ligvte"));
+            Instruction.Instructions.AddRange(InstructionsToRender);
+        }
 
         /// <summary>
         /// Un débit sans numéro (N_Debit vide : vente en attente, vente internet) s'écrit avec n_debit NULL.

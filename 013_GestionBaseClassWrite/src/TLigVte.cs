@@ -943,7 +943,7 @@ namespace GestionBase.ClassWrite {
             }
 
             Inst.Add(TmpInst);
-            if (InstructionsToRender != null && Instruction != null) Instruction.Instructions.AddRange(InstructionsToRender);
+            RendreInstructions();
 
             // With NoMAj set, the "maj" column is removed from the update so an edit does not
             // change the row's update state.

@@ -152,7 +152,7 @@ CREATE TABLE IF NOT EXISTS si_categorie1 (no_categorie1 bigint, no_si_site bigin
 CREATE TABLE IF NOT EXISTS si_categorie2 (no_categorie2 bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_categorie3 (no_categorie3 bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_categorie4 (no_categorie4 bigint, no_si_site bigint, smart_url text);
-CREATE TABLE IF NOT EXISTS si_colis (no_si_colis bigserial PRIMARY KEY, date_envoi timestamp, date_recu timestamp, id_colis text, no_adresses bigint, no_ligvte bigint, no_profil bigint, no_si_entcdecli bigint, no_si_transporteur bigint);
+CREATE TABLE IF NOT EXISTS si_colis (no_si_colis bigserial PRIMARY KEY, date_envoi text, date_recu text, id_colis text, no_adresses bigint, no_ligvte bigint, no_profil bigint, no_si_entcdecli bigint, no_si_transporteur bigint);
 CREATE TABLE IF NOT EXISTS si_colisdet (no_si_colisdet bigserial PRIMARY KEY, no_profil bigint, no_si_colis bigint, no_si_detcdecli bigint, qte_liv integer);
 CREATE TABLE IF NOT EXISTS si_critmod (no_critmod bigint, no_si_site bigint, published integer, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_entcdecli (no_si_entcdecli bigserial PRIMARY KEY, date_cde timestamp, etat text, type_cde integer, date_annulation timestamp, no_si_site bigint, no_membre bigint, no_adresses bigint, frais_port numeric, remise numeric, quarantaine integer);
