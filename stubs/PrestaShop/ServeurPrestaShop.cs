@@ -6,6 +6,9 @@
 // [min,max] ou >[v], sort=[champ_ASC|DESC], limit=début,nombre), GET|HEAD|PUT|DELETE ressource/id, POST
 // (corps XML brut ou champ de formulaire « xml ») : l'objet reçu est rangé avec un nouvel id et renvoyé.
 // Une ressource inconnue répond 404 avec le message d'erreur PHP affiché.
+// Module de redirection IPS : PUT /ips.php?map=<nom>&hash=<SHA256>&gzip, corps compressé (deflate) ; l'empreinte
+// est celle de « Polaris » + hôte du site IPS + phrase de la licence + contenu (PhraseIPS, HoteIPS) ; la table
+// reçue (« ancien nouveau » par ligne) est rangée dans CartesIPS, une empreinte fausse répond 403.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -33,6 +36,10 @@ namespace Stubs.PrestaShop
         public string Version = "1.6.1.24";
         /// <summary>Objets rangés : ressource, puis id, puis élément (&lt;product&gt;&lt;id&gt;...).</summary>
         public readonly Dictionary<string, SortedDictionary<int, XmlElement>> Donnees = new Dictionary<string, SortedDictionary<int, XmlElement>>();
+        /// <summary>Tables de redirection IPS reçues : nom (products, manufacturers, categories), puis ancien -&gt; nouveau.</summary>
+        public readonly Dictionary<string, Dictionary<string, string>> CartesIPS = new Dictionary<string, Dictionary<string, string>>();
+        /// <summary>Hôte du site IPS et phrase de la licence qui signent les tables envoyées.</summary>
+        public string HoteIPS = "", PhraseIPS = "";
         /// <summary>Requêtes reçues : « VERBE chemin?requête ».</summary>
         public readonly List<string> Journal = new List<string>();
         private readonly XmlDocument _Doc = new XmlDocument();
@@ -43,6 +50,9 @@ namespace Stubs.PrestaShop
             this.Cle = Cle;
             Url = "http://127.0.0.1:" + Port + "/api/";
             foreach (var r in Ressources) Donnees[r] = new SortedDictionary<int, XmlElement>();
+            // Comme une boutique neuve : la racine et l'accueil du catalogue.
+            Ajouter("categories", "<category><id_parent>0</id_parent><level_depth>0</level_depth><active>1</active><name><language id=\"1\">Racine</language></name><link_rewrite><language id=\"1\">racine</language></link_rewrite></category>");
+            Ajouter("categories", "<category><id_parent>1</id_parent><level_depth>1</level_depth><active>1</active><name><language id=\"1\">Accueil</language></name><link_rewrite><language id=\"1\">accueil</language></link_rewrite></category>");
             _Ecoute.Prefixes.Add("http://127.0.0.1:" + Port + "/");
             _Ecoute.Start();
             new Thread(Boucle) { IsBackground = true }.Start();
@@ -80,7 +90,54 @@ namespace Stubs.PrestaShop
             if (id == null) { id = _Doc.CreateElement("id"); e.PrependChild(id); }
             id.InnerText = Id.ToString(CultureInfo.InvariantCulture);
             table[Id] = e;
+            Deriver(Ressource, e, Id);
             return Id;
+        }
+
+        /// <summary>
+        /// Ce que la boutique calcule elle-même : la profondeur d'une catégorie (celle de sa mère plus un), le stock
+        /// (stock_availables, à 0) d'un nouveau produit ou d'une nouvelle déclinaison, et la liste des déclinaisons
+        /// dans les associations de leur produit.
+        /// </summary>
+        private void Deriver(string Ressource, XmlElement e, int Id)
+        {
+            if (Ressource == "categories" && e["id_parent"] != null)
+            {
+                XmlElement mere;
+                int idMere;
+                if (int.TryParse(e["id_parent"].InnerText, out idMere) && Donnees[Ressource].TryGetValue(idMere, out mere) && mere["level_depth"] != null)
+                {
+                    var p = e["level_depth"] ?? (XmlElement)e.AppendChild(_Doc.CreateElement("level_depth"));
+                    p.InnerText = (int.Parse(mere["level_depth"].InnerText) + 1).ToString(CultureInfo.InvariantCulture);
+                }
+            }
+            if (Ressource != "products" && Ressource != "combinations") return;
+            string produit = Ressource == "products" ? Id.ToString(CultureInfo.InvariantCulture) : Champ(e, "id_product");
+            string decli = Ressource == "products" ? "0" : Id.ToString(CultureInfo.InvariantCulture);
+            if (!Donnees["stock_availables"].Values.Any(x => Champ(x, "id_product") == produit && Champ(x, "id_product_attribute") == decli))
+            {
+                var d = new XmlDocument();
+                d.LoadXml("<stock_available><id_product>" + produit + "</id_product><id_product_attribute>" + decli + "</id_product_attribute><id_shop>1</id_shop><id_shop_group>0</id_shop_group><quantity>0</quantity><depends_on_stock>0</depends_on_stock><out_of_stock>2</out_of_stock></stock_available>");
+                Ranger("stock_availables", d.DocumentElement, 0);
+            }
+            XmlElement prod;
+            int idProduit;
+            if (Ressource == "combinations" && int.TryParse(produit, out idProduit) && Donnees["products"].TryGetValue(idProduit, out prod)) Associer(prod, idProduit);
+            if (Ressource == "products") Associer(e, Id);
+        }
+
+        /// <summary>Les déclinaisons du produit, reportées dans ses associations</summary>
+        private void Associer(XmlElement Produit, int Id)
+        {
+            var a = Produit["associations"] ?? (XmlElement)Produit.AppendChild(_Doc.CreateElement("associations"));
+            var c = a["combinations"];
+            if (c != null) a.RemoveChild(c);
+            c = (XmlElement)a.AppendChild(_Doc.CreateElement("combinations"));
+            foreach (var kv in Donnees["combinations"].Where(x => Champ(x.Value, "id_product") == Id.ToString(CultureInfo.InvariantCulture)))
+            {
+                var x = (XmlElement)c.AppendChild(_Doc.CreateElement("combination"));
+                x.AppendChild(_Doc.CreateElement("id")).InnerText = kv.Key.ToString(CultureInfo.InvariantCulture);
+            }
         }
 
         private void Boucle()
@@ -127,6 +184,7 @@ namespace Stubs.PrestaShop
         {
             Journal.Add(Req.HttpMethod + " " + Req.Url.PathAndQuery);
             Corps = null;
+            if (Req.Url.AbsolutePath == "/ips.php") return CarteIPS(Req, out Corps);
             if (!Autorise(Req)) { Corps = Erreur(17, "401 Unauthorized"); return 401; }
             var morceaux = Req.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (morceaux.Count > 0 && morceaux[0] == "api") morceaux.RemoveAt(0);
@@ -177,6 +235,32 @@ namespace Stubs.PrestaShop
             }
             Corps = Erreur(31, "Method not supported");
             return 405;
+        }
+
+        /// <summary>Reçoit une table de redirection IPS : contrôle son empreinte, puis la range.</summary>
+        private int CarteIPS(HttpListenerRequest Req, out string Corps)
+        {
+            Corps = "";
+            if (Req.HttpMethod != "PUT" || string.IsNullOrEmpty(Req.QueryString["map"])) return 405;
+            byte[] contenu;
+            using (var z = new System.IO.Compression.DeflateStream(Req.InputStream, System.IO.Compression.CompressionMode.Decompress))
+            using (var m = new MemoryStream()) { z.CopyTo(m); contenu = m.ToArray(); }
+            byte[] entete = Encoding.ASCII.GetBytes("Polaris" + HoteIPS + PhraseIPS);
+            byte[] tout = new byte[entete.Length + contenu.Length];
+            Buffer.BlockCopy(entete, 0, tout, 0, entete.Length);
+            Buffer.BlockCopy(contenu, 0, tout, entete.Length, contenu.Length);
+            string empreinte;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                empreinte = string.Concat(sha.ComputeHash(tout).Select(b => b.ToString("X2")));
+            if (!string.Equals(empreinte, Req.QueryString["hash"], StringComparison.OrdinalIgnoreCase)) { Corps = "Bad hash"; return 403; }
+            var carte = new Dictionary<string, string>();
+            foreach (var ligne in Encoding.UTF8.GetString(contenu).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var i = ligne.IndexOf(' ');
+                if (i > 0) carte[ligne.Substring(0, i)] = ligne.Substring(i + 1);
+            }
+            CartesIPS[Req.QueryString["map"]] = carte;
+            return 200;
         }
 
         private static string Envelopper(string Xml)

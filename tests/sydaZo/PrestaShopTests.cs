@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
 using global::RepGestionBase;
+using global::RepGestionBase.Replication;
 using global::RepGestionSQL;
 using Magasin.Tests.RepGestionSQL;
 using Stubs.PrestaShop;
 using sydaZo.PrestaShop;
+using sydaZo.PrestaShop.Cron;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
 using Xunit;
@@ -13,6 +15,29 @@ namespace Magasin.Tests.sydaZo
 {
     public class PrestaShopTests
     {
+        /// <summary>
+        /// Contexte d'un poste : chaque lecture prend sa connexion au pool (lectures imbriquées possibles),
+        /// les écritures passent par le contexte du service.
+        /// </summary>
+        private sealed class ContexteDuPoste : ContexteMetier
+        {
+            private readonly ContexteReplicateur _Service;
+            public ContexteDuPoste(ContexteReplicateur Service)
+                : base(Service.ProgressTraitment, Service.RepEnvironment.Daemon.SqlPool, Service.UserParam, Service.Rights, false, "1", 0, Service.IOLicence, 0, false, false, 0, false, "")
+            { _Service = Service; }
+            public override NoReturns SendToReplicateur(global::RepGestionBase.Replication.Instructions i, RepCommon.Constantes.RepPriorities p = RepCommon.Constantes.RepPriorities.Normal, RepCommon.Constantes.JobTypes j = RepCommon.Constantes.JobTypes.Standard, string[] m = null, bool d = false) { return _Service.SendToReplicateur(i, p, j, m, d); }
+            public override NoReturns SendToReplicateur(global::RepGestionBase.Replication.RepJob Job) { return _Service.SendToReplicateur(Job); }
+            public override string SendFilesToReplicateur(string f, string t = null) { return _Service.SendFilesToReplicateur(f, t); }
+            public override string SendFilesToReplicateur(System.IO.Stream f, string t = null) { return _Service.SendFilesToReplicateur(f, t); }
+            public override void EnqueueWork(RepCommon.RepQueuedWork w, DateTime d = default(DateTime)) { _Service.EnqueueWork(w, d); }
+            public override bool IsTransaction { get { return false; } }
+            public override ContexteTransaction Transaction() { return _Service.Transaction(); }
+            public override NoReturns Commit() { return _Service.Commit(); }
+            public override void RollBack() { _Service.RollBack(); }
+            public override ContexteMetier LockContexteMetier() { return this; }
+            public override void UnLock() { }
+        }
+
         /// <summary>Un magasin (1, caisse 9), un modèle « Pull » rouge en taille M publié sur le site 1, TVA 20 %.</summary>
         private const string Catalogue =
             "INSERT INTO pays (no_pays, codeiso, pays) VALUES (1, 'FR', 'France');" +
@@ -31,7 +56,7 @@ namespace Magasin.Tests.sydaZo
             "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1);" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, quarantaine) VALUES (1, 1, 'Web', 0);";
 
-        private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action)
+        private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action, string Licence = "<licence id='t'></licence>")
         {
             int port = new Random().Next(20000, 40000);
             using (var serveur = new ServeurPrestaShop(port, "CLE"))
@@ -40,7 +65,7 @@ namespace Magasin.Tests.sydaZo
                 using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Catalogue + Donnees
                     + "INSERT INTO si_site (no_si_site, no_magasin, caisse, quarantaine, config) VALUES (1, 1, 9, 0, '" + config.ToXml().Replace("'", "''") + "');"))
                 {
-                    var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                    var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString)) { Licence = global::IOLicence.IOLicence.CreateLicenceFromString(Licence) };
                     var pt = new ProgressTraitment(null, "prestashop");
                     var conn = daemon.SqlPool.GetConnection(pt);
                     try { Action(new ContexteReplicateur(pt, new RepEnvironment(daemon, new ParamsValues(), "1"), conn), serveur, b); }
@@ -54,7 +79,7 @@ namespace Magasin.Tests.sydaZo
         {
             AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
             {
-                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1), null, true);
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
                 ws.SyncProducts();
                 Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
                 Assert.Single(serveur.Donnees["products"]);
@@ -98,7 +123,7 @@ namespace Magasin.Tests.sydaZo
                 config._SpecificConfig.ImportOrderState = "2";
                 config._SpecificConfig.ImportedOrderState = "4";
                 config._SpecificConfig.Reglements.Add(new PrestaShopReglement { Nom = "Carte", NoReglement = 5 });
-                var ws = new PrestaShopWebService(ctx, config, null, true);
+                var ws = new PrestaShopWebService(ctx, config);
                 ws.ImportSales();
                 Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM ligvte"));
 
@@ -115,6 +140,40 @@ namespace Magasin.Tests.sydaZo
                 // Relancée, l'importation ne reprend pas la commande déjà passée en vente.
                 ws.ImportSales();
                 Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM ligvte"));
+            });
+        }
+
+        [Fact]
+        public void SiteIPS_AdressesConvertiesVersPrestaShop_TablesSigneesRecues()
+        {
+            // Le site IPS 2 publie le modèle et nomme sa marque « laine-et-cie » ; le site PrestaShop 1 a reçu le catalogue.
+            AvecSite("INSERT INTO si_site (no_si_site, quarantaine, main_domain_name) VALUES (2, 0, 'http://ips.example/');" +
+                "INSERT INTO si_critmod (no_critmod, no_si_site, published) VALUES (1, 2, 1);" +
+                "INSERT INTO si_marque (no_marque, no_si_site, smart_url) VALUES (1, 2, 'laine-et-cie');",
+                PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1)).SyncProducts();
+                var poste = new ContexteDuPoste(ctx);
+                serveur.HoteIPS = "ips.example";
+                serveur.PhraseIPS = "phrase";
+                global::sydaZo.IPSIO.ipsSite.ConvertURL2PrestaShop(poste, 2, 1);
+                Assert.Equal("1", serveur.CartesIPS["products"]["1"]);
+                Assert.Equal("1", serveur.CartesIPS["manufacturers"]["laine-et-cie"]);
+
+                // Signée d'une autre phrase, la table est refusée par le site.
+                serveur.PhraseIPS = "autre";
+                Assert.ThrowsAny<Exception>(() => global::sydaZo.IPSIO.ipsSite.ConvertURL2PrestaShop(poste, 2, 1));
+            }, "<licence id='t' passphrase='phrase'></licence>");
+        }
+
+        [Fact]
+        public void TacheCron_SansOptionPontPrestaShop_RefuseSansContacterLeSite()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var res = new PrestaShopCron().Execute(ctx, new PrestaShopCronArgs { No_Site = 1 }.ToXml(), "");
+                Assert.True(res.IsError);
+                Assert.Empty(serveur.Journal);
             });
         }
     }
