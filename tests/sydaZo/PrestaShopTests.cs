@@ -51,7 +51,7 @@ namespace Magasin.Tests.sydaZo
             "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine, t_lastmodif) VALUES (1, 'Rouge', 1, 0, now());" +
             "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (1, 1, 1, now());" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (1, 'M', 1);" +
-            "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pva, stock, quarantaine) VALUES (1, 1, 1, 1, 59.9, 5, 0);" +
+            "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pa, pva, stock, qrev, quarantaine, t_lastmodif) VALUES (1, 1, 1, 1, 20, 59.9, 5, 0, 0, now());" +
             "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1);" +
             "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1);" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, quarantaine) VALUES (1, 1, 'Web', 0);";
@@ -174,6 +174,20 @@ namespace Magasin.Tests.sydaZo
                 var res = new PrestaShopCron().Execute(ctx, new PrestaShopCronArgs { No_Site = 1 }.ToXml(), "");
                 Assert.True(res.IsError);
                 Assert.Empty(serveur.Journal);
+            });
+        }
+
+        [Fact]
+        public void Stock_EnvoyeSurLaDeclinaison()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncProducts();
+                ws.SyncStocks();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                var stock = serveur.Donnees["stock_availables"].Values.Single(x => x["id_product_attribute"].InnerText == "1");
+                Assert.Equal("5", stock["quantity"].InnerText);
             });
         }
     }
