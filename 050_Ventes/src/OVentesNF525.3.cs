@@ -207,7 +207,7 @@ namespace Ventes
                 // Only editors present at this point get the focus-loss handler. Editors added
                 // later would not trigger the list reset.
                 for (int i = 0; i < _FenetreVente.ListDetvte.ControlSaisies.Count; i++)
-                    _FenetreVente.ListDetvte.ControlSaisies[i].LostFocus += ListDetvte_LostFocus;
+                    ((Control)_FenetreVente.ListDetvte.ControlSaisies[i]).LostFocus += ListDetvte_LostFocus;
 
                 _FenetreVente.ListDetvte.SmallImageList = _ImageList;
                 _FenetreVente.ListDetvte.StyleCase.Add(_bErr);
@@ -458,7 +458,7 @@ namespace Ventes
                         // item, resets the editor, deletes the line and rejects the edit.
                         if (valeur.ToString().ToUpper() == Abandon || (valeur is object[] && ((object[])valeur).Length > 1 && ((object[])valeur)[1].ToString().ToUpper() == Abandon))// textbox ou combo
                         {
-                            ((detvte.ControlSaisies[header.TypeSaisie] as iDefaut).Defaut());
+                            (detvte.ControlSaisies[header.TypeSaisie] as iDefaut).Defaut();
                             SuppressionDetVte();
                             e.Valide = false;
                             return;
