@@ -32,7 +32,8 @@ namespace torbeZo
         RBCarte = CarteRemise,
         Remise_Percentage_TTC = CarteRemise,
         // Carte client à remise (p_rem) échangée entre licences (033 TacheImportClient).
-        TCarteClient = CarteRemise
+        TCarteClient = CarteRemise,
+        Cadeau = CarteFidelite
     }
 
     public enum Avantage
@@ -67,7 +68,13 @@ namespace torbeZo
         MontantFix = Montant,
         ArticleRemise = SelonArticle,
         PointsConvertis = PourcentageTotal,
-        PointsCadeaux = PourcentageDebit
+        PointsCadeaux = PourcentageDebit,
+        // Noms de l'écran de vente (050 OVentes).
+        Gratuité = SelonArticle,
+        ParArticle = SelonArticle,
+        CarteSaisonAvecControleArticle = SelonArticle,
+        Remise = PourcentageTotal,
+        FORFAIT = Montant
     }
 
     public enum Validite

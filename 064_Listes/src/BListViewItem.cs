@@ -83,8 +83,6 @@ namespace Listes
                     ImageIndex = s.ImageIndex;
                 if (s != null)
                 {
-                    if (c == 0 && s.ImageIndex >= 0)
-                        ImageIndex = s.ImageIndex;
                     if (!s.BackColor.IsEmpty)
                         si.BackColor = s.BackColor;
                     if (!s.EcritureStyleDefaut)
