@@ -12,7 +12,6 @@ using LoadResources;
 using norroZo.IMail;
 using NetworkLayer.Utilitaires;
 using RepGestionBase.Utilitaire;
-using RepGestionBase.Comm;
 using mellaNia.ExportationEDI;
 
 namespace mellaNia.TacheCron

@@ -1,0 +1,55 @@
+using System;
+using System.Data;
+using RepGestionBase;
+using RepGestionBase.Replication;
+using RepGestionBase.Utilitaire;
+using TemplateObjet;
+
+namespace mellaNia.Utilitaire
+{
+    /// <summary>
+    /// Liaison d'un import ou d'un export avec le réplicateur : son journal (LogWriter), écrit par WriteLog
+    /// dans logapplicatif (numéro gardé dans _No_LogApplicatif), et les exceptions qu'il y note.
+    /// </summary>
+    public class IEReplicateur
+    {
+        protected readonly ProgressTraitment _Traitment;
+        protected readonly IDbConnection _SqlConnection;
+        protected readonly RepEnvironment _RepEnvironment;
+        protected readonly string _No_Param_Referencier;
+
+        public LogWriter LogWriter;
+        public string _No_LogApplicatif = "";
+
+        public IEReplicateur(ProgressTraitment Traitment, IDbConnection SqlConnection, RepEnvironment RepEnvironment, string No_Param_Referencier)
+        {
+            _Traitment = Traitment;
+            _SqlConnection = SqlConnection;
+            _RepEnvironment = RepEnvironment;
+            _No_Param_Referencier = No_Param_Referencier;
+        }
+
+        /// <summary>
+        /// Note l'exception (et ses causes) au journal comme erreur.
+        /// </summary>
+        public void WriteException(Exception Ex)
+        {
+            for (; Ex != null; Ex = Ex.InnerException)
+                LogWriter.Add(Ex.Message, Typeligne.Erreur);
+        }
+
+        /// <summary>
+        /// Ecrit le journal par le réplicateur : l'en-tête la première fois, puis les lignes ajoutées depuis.
+        /// </summary>
+        public void WriteLog(ProgressTraitment Traitment)
+        {
+            Operation Op = new Operation();
+            Op.Instructions.Add(LogWriter.InstructionsWrite());
+            NoReturns Retours = Op.TraitementOperation(Traitment ?? _Traitment, _RepEnvironment, _SqlConnection);
+            if (string.IsNullOrEmpty(LogWriter.No_LogApplicatif))
+                LogWriter.No_LogApplicatif = Retours.ReturnNo_Interne(LogWriter.TableEntete);
+            LogWriter.LigneWriters.Clear();
+            _No_LogApplicatif = LogWriter.No_LogApplicatif;
+        }
+    }
+}
