@@ -28,6 +28,23 @@ namespace Browse
         /// <summary>Enregistrements affichés (GeneListe les relit).</summary>
         public TClassWrites ClassWrites { get; set; }
 
+        /// <summary>
+        /// Ajoute l'enregistrement aux enregistrements affichés puis régénère la liste ; Selection : sa
+        /// ligne est sélectionnée et la saisie de la colonne ColSelect (si elle est donnée) s'ouvre.
+        /// </summary>
+        public void AddLigne(TClassWrite ClassWrite, bool Selection, int ColSelect = -1)
+        {
+            if (ClassWrites != null && !ClassWrites._Elements.Contains(ClassWrite))
+                ClassWrites.AddClassWrite(ClassWrite);
+            if (Selection)
+            {
+                ActiveFocus = true;
+                if (ColSelect >= 0) this.ColSelect = ColSelect;
+            }
+            GeneListeNonThread();
+            if (Selection) SelectReference = ClassWrite;
+        }
+
         protected override object LitDonnees(TemplateObjet.ProgressTraitment Source)
         {
             return ClassWrites ?? base.LitDonnees(Source);

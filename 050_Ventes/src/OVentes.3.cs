@@ -429,7 +429,7 @@ namespace Ventes
                             // field.
                             if (TemplateObjet.API.Ean13.Numeric(code_carte) && TemplateObjet.API.Ean13.VerificationKey(code_carte))
                             {
-                                TCarte_cp carte = null;
+                                TCP_Carte carte = null;
                                 Traitment traitement = new Traitment();
                                 // The card lookup runs through Traitment and the handler returns
                                 // right away. Totals, the displayed amount and the focus are only

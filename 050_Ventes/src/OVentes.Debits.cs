@@ -85,5 +85,25 @@ namespace Ventes
             Process.TraitmentComplete += Chargement.ReglementCharge;
             Process.BeginExecute(_FenetreVente.GetForm());
         }
+    
+        /// <summary>Fin de la mise en attente d'un panier vendeur : la saisie, verrouillée pendant l'enregistrement, est rendue.</summary>
+        private void CloseTheDroit()
+        {
+            _VerrouSaisie(false);
+        }
+
+        /// <summary>Le débit mis en attente quitte l'écran : il n'est plus suivi, l'afficheur et les listes sont vidés.</summary>
+        private void FormerVente()
+        {
+            if (_DebitEncours != null)
+                GestionVte.CMain.PCVente.LigVtes.Retirer(_DebitEncours);
+            _DebitEncours = null;
+            if (ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Count > 0)
+                ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Clear();
+            _FenetreVente.ListDetvte.ClassWrites = null;
+            _FenetreVente.ListReglement.ClassWrites = null;
+            _FenetreVente.ListDetvte.GeneListeNonThread();
+            _FenetreVente.ListReglement.GeneListeNonThread();
+        }
     }
 }

@@ -44,6 +44,28 @@ namespace TemplateObjet.ParamsControl
         public Arrondi ArrondiRemise { get { return _Values.GetValue("ParamsArrondiRemise") as Arrondi ?? new Arrondi(); } }
         public Arrondi ArrondiSolde { get { return _Values.GetValue("ParamsArrondiSolde") as Arrondi ?? new Arrondi(); } }
 
+        /// <summary>Remise en banque proposée à la fin de journée ; EnAveugle : saisie en aveugle (les montants attendus
+        /// ne sont pas montrés), ErreurAveugle essais permis avant que l'écart soit accepté et journalisé.</summary>
+        public bool GestionRemiseBanque { get { return Get(false); } }
+        public bool EnAveugle { get { return Get(false); } }
+        public int ErreurAveugle { get { return Get(3); } }
+
+        /// <summary>Sorties de la fin de journée : ticket Z (avec la remise en banque, les bons, la remise espèces),
+        /// brouillard de caisse (détail des règlements, clients, lignes classées en A4, vendeurs, documents
+        /// comptables), feuille de journée, ouverture du tiroir.</summary>
+        public bool SortieZ { get { return Get(true); } }
+        public bool SortieBanque { get { return Get(false); } }
+        public bool Bons { get { return Get(false); } }
+        public bool RemiseEs { get { return Get(false); } }
+        public bool SortieBouillard { get { return Get(false); } }
+        public bool Detailcaisse { get { return Get(false); } }
+        public bool ClientBrouillard { get { return Get(false); } }
+        public bool ZA4 { get { return Get(false); } }
+        public bool DetailVendeur { get { return Get(false); } }
+        public bool DocComptable { get { return Get(false); } }
+        public bool SortieFeuilleJournee { get { return Get(false); } }
+        public bool OpenTiroirFin { get { return Get(false); } }
+
         /// <summary>Options d'impression du type de bon donné (paramètre « ParamsOptionsBon » + type).</summary>
         public OptionsBon SelectParamBon(System.Enum Type_Bon)
         {
