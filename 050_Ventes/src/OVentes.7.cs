@@ -35,6 +35,8 @@ using Pj = LoadResources.LoadPack;
 using static norteRo.QueVeuxTu;
 using RepClient;
 using System.Linq;
+using torbeZo;
+using IOLicence;
 #endregion
 
 namespace Ventes

@@ -26,6 +26,37 @@ namespace Magasin.Tests.norroZo.Utilitaire
             "INSERT INTO code VALUES (10, '2900001 ', 3); INSERT INTO codecarte VALUES (7, 10);";
 
         [Fact]
+        public void GainConsomme_RetireDuClient()
+        {
+            int port = new Random().Next(20000, 40000);
+            using (var serveur = new ServeurFidelisa(port, "secret"))
+            using (var b = new BaseDeTest(Schema + "INSERT INTO cachemembre VALUES ('c-1', 1);"))
+            {
+                var param = new ParamsValues();
+                param.SetValue("FidelisaURL", serveur.Url + "/");
+                param.SetValue("FidelisaCle", "secret");
+                serveur.Gains.Add(new System.Collections.Generic.Dictionary<string, object> { { "uuid", "g-1" }, { "customer_id", "c-1" }, { "code", "BON5" }, { "discount", "5" }, { "price", "0" } });
+                serveur.Gains.Add(new System.Collections.Generic.Dictionary<string, object> { { "uuid", "g-2" }, { "customer_id", "c-1" }, { "code", "BON10" }, { "discount", "10" }, { "price", "0" } });
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                var pt = new ProgressTraitment(null, "fidelisa");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
+                    var api = new FidelisaApi(ctx);
+                    var gain = api.GetGains(ctx, 1).Gain.Single(g => g.code == "BON5");
+                    // Le gain pris en règlement à la validation du débit (OVentes.10) est consommé sur le service.
+                    api.ConsommationGain(gain.customer_id, gain.uuid);
+                    Assert.Equal("BON10", string.Join(",", api.GetGains(ctx, 1).Gain.Select(g => g.code)));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void Membre_EnvoyeCreePuisMisAJour_PointsLusEtPortes()
         {
             int port = new Random().Next(20000, 40000);
