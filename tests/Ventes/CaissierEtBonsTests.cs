@@ -15,6 +15,14 @@ namespace Magasin.Tests.Ventes
     /// </summary>
     public class CaissierEtBonsTests
     {
+        private static string SchemaMagasin()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!System.IO.File.Exists(System.IO.Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql")))
+                dir = System.IO.Path.GetDirectoryName(dir);
+            return System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "043_RepGestionBase", "src", "Schema", "magasin.sql"));
+        }
+
         [Fact]
         public void Caissier_MotDePasseEtEtat()
         {
@@ -43,11 +51,7 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void BonsDuClient_ValablesALaDateDansLaMonnaie()
         {
-            using (var b = new BaseDeTest(
-                "CREATE TABLE bon (no_bon bigserial PRIMARY KEY, no_membre bigint, no_ligvte bigint, no_code bigint, no_monnaies bigint, date_emis timestamp, date_retour timestamp," +
-                " montant numeric, type_bon integer, date_validite timestamp, no_modreg bigint, n_retour integer, flag integer, libelle text, quarantaine integer, no_si_entcdecli bigint);" +
-                "CREATE TABLE code (no_code bigserial PRIMARY KEY, code varchar, type integer);" +
-                "CREATE TABLE monnaies (no_monnaies bigserial PRIMARY KEY, libelle text, symbole text);" +
+            using (var b = new BaseDeTest(SchemaMagasin() +
                 "INSERT INTO bon (no_bon, no_membre, no_monnaies, montant, type_bon, date_validite, n_retour) VALUES" +
                 " (1, 5, 1, 10, 0, '2026-12-31', 0), (2, 5, 1, 20, 0, '2026-01-01', 0), (3, 5, 1, 30, 0, NULL, 0), (4, 5, 1, 40, 0, NULL, 1), (5, 5, 2, 50, 0, NULL, 0), (6, 6, 1, 60, 0, NULL, 0);"))
             {

@@ -35,6 +35,7 @@ namespace Magasin.Tests.norroZo.Utilitaire
                 var param = new ParamsValues();
                 param.SetValue("FidelisaURL", serveur.Url + "/");
                 param.SetValue("FidelisaCle", "secret");
+                serveur.Clients["c-1"] = new System.Collections.Generic.Dictionary<string, object> { { "uuid", "c-1" }, { "last_name", "Durand" }, { "updated_at", "2026-12-13 10:00:00" } };
                 serveur.Gains.Add(new System.Collections.Generic.Dictionary<string, object> { { "uuid", "g-1" }, { "customer_id", "c-1" }, { "code", "BON5" }, { "discount", "5" }, { "price", "0" } });
                 serveur.Gains.Add(new System.Collections.Generic.Dictionary<string, object> { { "uuid", "g-2" }, { "customer_id", "c-1" }, { "code", "BON10" }, { "discount", "10" }, { "price", "0" } });
                 var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
