@@ -157,7 +157,7 @@ namespace Ventes.GestionVente
 
         protected override string GetSQLTableName()
         {
-            return "remisaveugle";
+            return "remiseaveugle";
         }
 
         protected override string GetTitleOnCreate()
@@ -208,7 +208,7 @@ namespace Ventes.GestionVente
 
             }
             else
-                Condition = !Condition;
+                Condition = true;
 
             return Condition;
         }
