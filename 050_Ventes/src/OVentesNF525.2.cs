@@ -203,7 +203,7 @@ namespace Ventes
 
                 this._FenetreVente.ListDetvte.GeneListeNonThread();
                 this._FenetreVente.ListReglement.GeneListeNonThread();
-                _PhaseDeVente = PhaseDeVente.EnAttente;
+                _PhaseDeVente = PhaseDeVente.Aucun;
                 if (_FenetreVente.Diaporama != null)
                     _FenetreVente.Diaporama.NoDiaporama = 0;
 
