@@ -116,6 +116,7 @@ namespace Ventes
 						{
 							ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Clear();
 						}
+						_PhaseDeVente = PhaseDeVente.Null;
 						_FenetreVente.GetForm().Close();
 						return;
 					}
