@@ -500,6 +500,12 @@ namespace MelnoBex
 		/// </summary>
 		private void ipaint(ref Message message)
 		{
+			// Sous mono (user32 absent) la liste est dessinée par son propre WM_PAINT ; après une touche, elle est invalidée.
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				if (message.Msg == 0x0f) base.WndProc(ref message); else Invalidate();
+				return;
+			}
 			Win32.PAINTSTRUCT paint = new Win32.PAINTSTRUCT();
 			// Without BeginPaint the window stays invalid and WM_PAINT would be sent again.
 			Win32.BeginPaint(message.HWnd, ref paint);

@@ -23,8 +23,7 @@ namespace Magasin.Tests.Ventes
                 {
                     var liste = (global::Listes.BListView)stats.Controls[0];
                     stats.DataContextChange(new DateTime(2026, 3, 10), "97", 2);
-                    // Lecture est ce que lance l'affichage de la fenêtre (Shown).
-                    typeof(global::Ventes.Statistiques.Utilitaires).GetMethod("Lecture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(stats, null);
+                    stats.Show();
                     Assert.True(SessionDeVente.Attendre(() => liste.Items.Count > 0));
                     // Nombre, total, panier moyen, puis chaque règlement (par libellé).
                     Assert.Equal(new object[] { 2m, 40m, 20m, 20m, 20m }, new object[] { liste.Items[0].data[1].donnee, liste.Items[1].data[1].donnee,
