@@ -19,6 +19,7 @@ using TemplateRecord;
 using VReport;
 using AvControl;
 using LoadResources;
+using Impressions = LienSGBDM.Impressions;
 using Filters;
 
 namespace Ventes.GestionVente
@@ -189,7 +190,7 @@ namespace Ventes.GestionVente
                     }
                 };
 
-                ((ProgressTraitment)SqlReader).Execute(Source);
+                SqlReader.Execute(Source);
 
                 Field[] fields = new Field[]{
                             new Field("findejournee",true),
