@@ -29,7 +29,7 @@ namespace Magasin.Tests.GestionVteLot
 
         // Un magasin, un pull (critère, taille M) en stock, sa taxe.
         private const string Donnees =
-            "DELETE FROM magasin WHERE no_magasin = 910005; DELETE FROM article WHERE no_article = 910004 OR no_critmod = 910002;" +
+            "DELETE FROM magasin WHERE no_magasin = 910005; DELETE FROM article WHERE no_article IN (910004, 910014) OR no_critmod IN (910002, 910012);" +
             "INSERT INTO magasin (no_magasin, nom, code_magasin, no_pays, no_monnaies, quarantaine) VALUES (910005, 'Lot Lille', 91, 1, 1, 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (910006, 'TVA lots') ON CONFLICT DO NOTHING;" +
             "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (910007, 910006, 1, 0, 0) ON CONFLICT DO NOTHING;" +
@@ -37,7 +37,11 @@ namespace Magasin.Tests.GestionVteLot
             "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, no_groupe_taxe) VALUES (910001, 'PULLLOT', 'Pull', 0, 910006) ON CONFLICT DO NOTHING;" +
             "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine) VALUES (910002, 'Rouge', 910001, 0) ON CONFLICT DO NOTHING;" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (910003, 'M', 1) ON CONFLICT DO NOTHING;" +
-            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa, pa_hc, pamp, pva, stock, quarantaine) VALUES (910004, 910002, 910003, 910005, 5, 4, 5, 15, 10, 0);";
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa, pa_hc, pamp, pva, stock, quarantaine) VALUES (910004, 910002, 910003, 910005, 5, 4, 5, 15, 10, 0);" +
+            // Un bonnet, pour un lot composé avec le pull.
+            "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, no_groupe_taxe) VALUES (910011, 'BONNET', 'Bonnet', 0, 910006) ON CONFLICT DO NOTHING;" +
+            "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine) VALUES (910012, 'Gris', 910011, 0) ON CONFLICT DO NOTHING;" +
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa, pa_hc, pamp, pva, stock, quarantaine) VALUES (910014, 910012, 910003, 910005, 3, 2, 3, 10, 5, 0);";
 
         // Sous mono, VListView (009) peint par BeginPaint de user32, absent : l'erreur de peinture est écartée.
         private static void PeintureIgnoree(object s, System.Threading.ThreadExceptionEventArgs e) { }
@@ -157,5 +161,38 @@ namespace Magasin.Tests.GestionVteLot
                 Assert.Equal("-6|-3|1|3", Executer("SELECT string_agg(d.qt_liv::text, '|' ORDER BY d.qt_liv) " + Lignes));
             }
         }
-    }
+    
+        [Fact]
+        public void LotDeModeles_PullEtBonnet_EnregistrePuisRelu()
+        {
+            string Libelle = "Plan " + Guid.NewGuid().ToString("N");
+            using (Form f = (Form)Activator.CreateInstance(TFenetre, true))
+            {
+                f.Show();
+                Application.DoEvents();
+                Champ<TextBox>(f, "vLibelle").Text = Libelle;
+                Champ<AvControl.AvMultiMag>(f, "avMultiMag1").IncludeListMags(new List<string> { "910005" });
+                Champ<TabControl>(f, "vTabSaisie").SelectedIndex = 1;
+                Appel(f, "_AddModeleLot", "910002");
+                Appel(f, "_AddModeleLot", "910012");
+                Assert.Equal("PULLLOT+BONNET", Champ<global::GestionVte.Lot.ChampModele>(f, "champModele1").avModele.Text);
+                var grille = Champ<global::GestionVte.Lot.BrowseSaisieQte>(f, "vListeQuantiteLot");
+                Assert.Equal(2, grille.Liste[0].DonneeArticle.Count);
+                foreach (var c in new[] { Tuple.Create(5, 2m), Tuple.Create(7, 22m) })
+                {
+                    grille.EditCase(0, c.Item1);
+                    ((TextBox)grille.ControlSaisies[0]).Text = c.Item2.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                    Assert.True(grille.ValideCase());
+                }
+                Assert.Equal(false, Appel(f, "Enregistrement", false));
+                Attendre(() => Champ<string>(f, "_No_Interne") != "" && f.Enabled);
+                string Plan = Champ<string>(f, "_No_Interne");
+                // Un lot d'une unité, au prix saisi, composé du pull et du bonnet ; la saisie est vidée.
+                Assert.Equal("1:22.00:pulllot+bonnet:910002,910012", Executer("SELECT lo.qte || ':' || round(lp.pv, 2) || ':' || m.code_modele || ':' || " +
+                    "(SELECT string_agg(lc.no_critmod::text, ',' ORDER BY lc.no_critmod) FROM lotcomposant lc WHERE lc.no_lotprix = lp.no_lotprix) FROM lot lo " +
+                    "JOIN lotprix lp ON lp.no_lot = lo.no_lot JOIN critmod c ON c.no_critmod = lo.no_critmod JOIN modele m ON m.no_modele = c.no_modele WHERE lo.no_lotplan = " + Plan));
+                Assert.Empty(Champ<global::GestionVte.Lot.ListeModeleLot>(f, "vListModeleLot").Liste);
+            }
+        }
+}
 }
