@@ -183,7 +183,7 @@ namespace GestionVte.Lot
                 {
                     l.NewPv = v;
                     if (_AutoQteMax && l.NewQte == 0)
-                        l.NewQte = s.DonneeArticle.Count == 0 ? 0 : s.DonneeArticle.Min(a => StockDe(s, a) / Math.Max(1, a.Qte * QteLot));
+                        l.NewQte = s.DonneeArticle.Count == 0 ? 0 : s.DonneeArticle.Min(a => StockDe(s) / Math.Max(1, a.Qte * QteLot));
                 }
                 Items[i].data[ColNewQte].donnee = (decimal)l.NewQte;
                 Items[i].data[ColNewPv].donnee = l.NewPv;
@@ -192,7 +192,8 @@ namespace GestionVte.Lot
             Modification = true;
         }
 
-        private int StockDe(DonneeSaisieQte s, DonneeArticle a)
+        /// <summary>Stock de l'article de la ligne, lu avec le critère (0 pour une ligne de l'appelant).</summary>
+        private int StockDe(DonneeSaisieQte s)
         {
             object[] infos;
             return _Infos.TryGetValue(s, out infos) && infos[2] is int ? (int)infos[2] : 0;
