@@ -17,7 +17,9 @@ CREATE TABLE IF NOT EXISTS code (no_code bigserial PRIMARY KEY, code varchar, ty
 CREATE TABLE IF NOT EXISTS code_postal (no_code_postal bigserial PRIMARY KEY, code_poste text, lat numeric, lng numeric, no_pays bigint, ville text);
 CREATE TABLE IF NOT EXISTS codecarte (no_carte bigint, no_code bigint);
 CREATE TABLE IF NOT EXISTS collection (no_collection bigserial PRIMARY KEY, libelle varchar, date_debut date, quarantaine integer);
-CREATE TABLE IF NOT EXISTS compterpassage (no_compterpassage bigserial PRIMARY KEY, heure timestamp, date timestamp, idcapteur integer, passage integer, no_magasin bigint, idmachine text, sens integer DEFAULT 0);
+CREATE TABLE IF NOT EXISTS compterpassage (no_compterpassage bigserial PRIMARY KEY, heure timestamp, date timestamp, idcapteur integer, passage integer, no_magasin bigint, idmachine text);
+-- Sens du passage (0 entrée, 1 sortie ; les lignes des compteurs qui ne le donnent pas comptent comme entrées).
+ALTER TABLE compterpassage ADD COLUMN IF NOT EXISTS sens integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cp_carte (no_cp_carte bigserial PRIMARY KEY, code varchar, date_depart timestamp, date_emit timestamp, date_passage timestamp, date_validite timestamp, no_code bigint, no_cp_param bigint, no_membre bigint, valeur numeric, vendue boolean, verrou boolean);
 CREATE TABLE IF NOT EXISTS cp_magasin (no_cp_param bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS cp_param (no_cp_param bigserial PRIMARY KEY, libelle varchar, no_critmod bigint, paramobject text, quarantaine integer);
@@ -189,10 +191,10 @@ CREATE OR REPLACE AGGREGATE array_accum (anycompatible) (SFUNC = array_append, S
 CREATE OR REPLACE FUNCTION sdiv(a numeric, b numeric) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN b IS NULL OR b = 0 THEN 0 ELSE a / b END $$;
 CREATE OR REPLACE FUNCTION addstr(a text, sep text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN a IS NULL OR a = '' THEN b WHEN b IS NULL OR b = '' THEN a ELSE a || sep || b END $$;
 CREATE OR REPLACE FUNCTION addstr(a bigint, sep text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT addstr(a::text, sep, b) $$;
--- UPPER d'une date, d'un horodatage ou d'un nombre : son texte (EditionsSpec.ZCaisse lit ainsi date_vte et les numéros).
+-- UPPER d'une clé ou d'une date (requêtes du brouillard de caisse) : son texte.
+CREATE OR REPLACE FUNCTION upper(a bigint) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a::text $$;
 CREATE OR REPLACE FUNCTION upper(a date) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a::text $$;
 CREATE OR REPLACE FUNCTION upper(a timestamp) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a::text $$;
-CREATE OR REPLACE FUNCTION upper(a bigint) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a::text $$;
 CREATE OR REPLACE FUNCTION _soldeetapes(p_article bigint, p_date date, p_solde boolean, p_promo boolean, p_actif boolean) RETURNS TABLE(no_soldemagasin bigint, dt date, p numeric) LANGUAGE sql STABLE AS $$ SELECT sm.no_soldemagasin, s.dt::date, s.p FROM soldeprix AS sp JOIN soldemagasin AS sm ON (sm.no_soldemagasin = sp.no_soldemagasin) JOIN soldeentete AS se ON (se.no_soldeentete = sm.no_soldeentete) JOIN article AS a ON (a.no_article = sp.no_article AND a.no_magasin = sm.no_magasin) CROSS JOIN LATERAL (VALUES (sm.date1, sp.pvs1, sp.p1), (sm.date2, sp.pvs2, sp.p2), (sm.date3, sp.pvs3, sp.p3), (sm.date4, sp.pvs4, sp.p4), (sm.date5, sp.pvs5, sp.p5), (sm.date6, sp.pvs6, sp.p6)) AS e(dt, pvs, taux) CROSS JOIN LATERAL (SELECT e.dt, COALESCE(NULLIF(e.pvs, 0), ROUND(a.pva * (1 - e.taux), 2)) AS p) AS s WHERE sp.no_article = p_article AND (NOT p_actif OR (sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0)) AND ((p_solde AND NOT COALESCE(se.promo, false)) OR (p_promo AND COALESCE(se.promo, false))) AND s.dt IS NOT NULL AND s.p > 0 AND (sm.date_fin IS NULL OR sm.date_fin::date >= p_date) $$;
 CREATE OR REPLACE FUNCTION returnsolde(p_article bigint, p_date date, p_solde boolean, p_promo boolean, p_readfull boolean, p_actif boolean, p_filtre text) RETURNS numeric LANGUAGE sql STABLE AS $$ SELECT COALESCE(MIN(c.p), 0) FROM (SELECT DISTINCT ON (e.no_soldemagasin) e.p FROM _soldeetapes(p_article, p_date, p_solde, p_promo, p_actif) AS e WHERE e.dt <= p_date ORDER BY e.no_soldemagasin, e.dt DESC) AS c $$;
 CREATE OR REPLACE FUNCTION returnprochainsolde(p_article bigint, p_date date, p_solde boolean, p_promo boolean, p_readfull boolean, p_actif boolean) RETURNS numeric LANGUAGE sql STABLE AS $$ SELECT COALESCE((SELECT e.p FROM _soldeetapes(p_article, p_date, p_solde, p_promo, p_actif) AS e WHERE e.dt > p_date ORDER BY e.dt, e.p LIMIT 1), 0) $$;
