@@ -44,9 +44,9 @@ namespace Magasin.Tests.EditionsSpec
                 edt.Filters = FilterComponent.CreateForEntvte(pool, new ParamsValues(), jour, jour, false, 2, 2, new List<string> { "1" });
                 var f = (global::VReport.Formaters.VReportFormater)edt.Build(pool, new ProgressTraitment(null, "test"), Fr);
 
-                // Une page pour la caisse, puis le total : ventes, retours et règlements.
-                Assert.Equal(2, f.Datas.Lines.Count);
-                var page = f.Datas.Lines[0].Children.ToDictionary(l => l.Libelle, l => l.Values);
+                // Une seule page, celle de la caisse (pas de total pour une page) : ventes, retours et règlements.
+                Assert.Equal(1, f.Datas.Lines.Count);
+                var page = f.Datas.Lines[0].Children.SelectMany(p => p.Children).ToDictionary(l => l.Libelle, l => l.Values);
                 Assert.Equal(30m, page["Ventes"][1]);
                 Assert.Equal(-10m, Convert.ToDecimal(page["Retours"][1]));
                 Assert.Equal(30m, page["ESP"][1]);

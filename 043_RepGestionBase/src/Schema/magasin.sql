@@ -18,7 +18,8 @@ CREATE TABLE IF NOT EXISTS code_postal (no_code_postal bigserial PRIMARY KEY, co
 CREATE TABLE IF NOT EXISTS codecarte (no_carte bigint, no_code bigint);
 CREATE TABLE IF NOT EXISTS collection (no_collection bigserial PRIMARY KEY, libelle varchar, date_debut date, quarantaine integer);
 CREATE TABLE IF NOT EXISTS compterpassage (no_compterpassage bigserial PRIMARY KEY, heure timestamp, date timestamp, idcapteur integer, passage integer, no_magasin bigint, idmachine text);
-ALTER TABLE compterpassage ADD COLUMN IF NOT EXISTS sens integer;
+-- Sens du passage (0 entrée, 1 sortie ; les lignes des compteurs qui ne le donnent pas comptent comme entrées).
+ALTER TABLE compterpassage ADD COLUMN IF NOT EXISTS sens integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cp_carte (no_cp_carte bigserial PRIMARY KEY, code varchar, date_depart timestamp, date_emit timestamp, date_passage timestamp, date_validite timestamp, no_code bigint, no_cp_param bigint, no_membre bigint, valeur numeric, vendue boolean, verrou boolean);
 CREATE TABLE IF NOT EXISTS cp_magasin (no_cp_param bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS cp_param (no_cp_param bigserial PRIMARY KEY, libelle varchar, no_critmod bigint, paramobject text, quarantaine integer);

@@ -1,31 +1,40 @@
 using System;
+using TemplateObjet;
 
 namespace RepGestionBase.Utilitaire.TacheCron
 {
     /// <summary>
-    /// Réglages du brouillard de caisse (EditionsSpec.Brouillard.BrouillardCaisse) : les rubriques à éditer.
+    /// Réglages du brouillard de caisse (EditionsSpec.Brouillard.BrouillardCaisse) : les parties éditées.
     /// </summary>
-    public class CronArgsBrouillard
+    public class CronArgsBrouillard : SerializableXml<CronArgsBrouillard>
     {
+        /// <summary>
+        /// Parties du brouillard. Sans option, il donne pour chaque journée, magasin et caisse les encaissements
+        /// par mode de règlement et l'état de la caisse (fond de caisse, espèces, frais de caisse).
+        /// </summary>
         [Flags]
         public enum BrouillardOptions
         {
-            /// <summary>Ventes, retours, soldes, promotions, tickets et règlements encaissés.</summary>
+            /// <summary>Ventes : tickets, ventes, retours, soldes, promotions, remises caisse, défectueux, passages</summary>
             VENTES_EDITION = 1,
-            /// <summary>Bons émis : avoirs, acomptes, arrhes.</summary>
+            /// <summary>Bons émis : avoirs, acomptes et arrhes</summary>
             BONS_EDITION = 2,
-            /// <summary>Remise en banque des cartes et des chèques.</summary>
+            /// <summary>Remise en banque : chèques, cartes et règlements différés échus</summary>
             REMISE_BANQUE_EDITION = 4,
-            /// <summary>Remise des espèces, fond de caisse et remises à l'aveugle.</summary>
+            /// <summary>Remise d'espèces : fonds de caisse et remises par monnaie, remises aveugles</summary>
             REMISE_ESPECES_EDITION = 8,
-            /// <summary>Ventes éditées sans ticket définitif (journal).</summary>
+            /// <summary>Édition non définitive (ticket X) : les journées non clôturées sont éditées, marquées comme telles</summary>
             VENT_EDT_NON_DEF_TICJ = 16,
-            /// <summary>Détail des règlements : règlements différés et leur date.</summary>
+            /// <summary>Détail des règlements, ticket par ticket</summary>
             REGLEMENTS = 32,
+            /// <summary>Ventes par client (carte)</summary>
             CLIENTS = 64,
+            /// <summary>Lignes de vente classées par sous-famille</summary>
             LIGNES_CLASSES = 128,
+            /// <summary>Ventes par vendeur</summary>
             VENDEURS = 256,
-            DOCS_COMPTABLES = 512
+            /// <summary>Documents comptables : factures émises sur les tickets</summary>
+            DOCS_COMPTABLES = 512,
         }
     }
 }
