@@ -67,7 +67,7 @@ namespace EditionsSpec.Etiquettes
             // FormatException before any query runs.
             SQLDirectReader etiqLoadingDirectReader = new SQLDirectReader(sqlPool,
                 string.Format(CultureInfo.InvariantCulture, "SELECT {0} FROM etiquette AS e WHERE e.no_etiquette = {1}", Etiquettes.SqlFields("e"), long.Parse(No_Etiquette.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture)));
-            etiqLoadingDirectReader.OnData +=
+            etiqLoadingDirectReader.DatasTraitment +=
                 delegate(SQLDirectReader reader, SQLReaderResult result)
                 {
                     // If several rows match, the last one read is kept.

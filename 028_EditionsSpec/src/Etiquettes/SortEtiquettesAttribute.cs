@@ -26,3 +26,23 @@ namespace EditionsSpec.Etiquettes
         }
     }
 }
+
+namespace EditionsSpec.Etiquettes
+{
+    /// <summary>Tri sur une seule expression : la première de l'attribut SortEtiquettes.</summary>
+    public class SortEtiquettesSimpleAttribute
+    {
+        public readonly string SQLFieldToSort;
+
+        private SortEtiquettesSimpleAttribute(string SQLFieldToSort)
+        {
+            this.SQLFieldToSort = SQLFieldToSort;
+        }
+
+        public static SortEtiquettesSimpleAttribute ReturnAttribute(System.Enum Valeur)
+        {
+            SortEtiquettesAttribute a = SortEtiquettesAttribute.ReturnAttribute(Valeur);
+            return a == null ? null : new SortEtiquettesSimpleAttribute(a.SQLFieldToSort[0]);
+        }
+    }
+}

@@ -7,7 +7,7 @@ namespace VReport.Configuration
     /// appliqué ; SortDescription trie les lignes (par libellé sinon) ; ProvideTotal ajoute une
     /// ligne de total.
     /// </summary>
-    public class LevelParameter : ElementParameter
+    public partial class LevelParameter : ElementParameter
     {
         public string LibRequest = "";
         public bool ProvideTotal;

@@ -25,5 +25,18 @@ namespace VReport.Configuration
         }
 
         public bool IsEmpty { get { return _Textes.Count == 0; } }
+
+        /// <summary>Texte de la culture courante ; un texte seul devient celui de toutes les cultures.</summary>
+        public static implicit operator string(MultiLangString Texte)
+        {
+            return Texte == null ? null : Texte[CultureInfo.CurrentCulture];
+        }
+
+        public static implicit operator MultiLangString(string Texte)
+        {
+            MultiLangString m = new MultiLangString();
+            if (Texte != null) m[null] = Texte;
+            return m;
+        }
     }
 }

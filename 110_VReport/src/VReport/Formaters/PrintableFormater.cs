@@ -11,7 +11,7 @@ namespace VReport.Formaters
     /// "listing-mode" (1 : une seule bande continue, sans saut de page ni pied de page, comme un
     /// ticket).
     /// </summary>
-    public abstract class PrintableFormater : IPrintableFormater
+    public abstract partial class PrintableFormater : IPrintableFormater
     {
         private readonly Dictionary<string, int> _Options = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private List<FormatedPage> _Pages;

@@ -14,7 +14,7 @@ namespace VReport.ReportDatas
     /// regroupe les lignes de même clé en sommant leurs valeurs, lit les libellés des clés, filtre,
     /// colore et trie selon les niveaux, et calcule le total.
     /// </summary>
-    public class DataSet
+    public partial class DataSet
     {
         private readonly List<object[]> _Rows = new List<object[]>();
         private readonly ProgressTraitment _Traitment;

@@ -14,8 +14,17 @@ namespace ManagedReports.Elements
     {
         [XmlAttribute("uid")]
         public string UID = "";
+        /// <summary>Titre par langue (le titre du catalogue vaut pour toutes).</summary>
+        [XmlIgnore]
+        public VReport.Configuration.MultiLangString Title = "";
         [XmlAttribute("titre")]
-        public string Title = "";
+        public string TitreXml { get { return Title; } set { Title = value; } }
+        /// <summary>Requête de la quarantaine propre à l'élément ("(none)" : aucune).</summary>
+        [XmlAttribute("quarantaine")]
+        public string QuaRequest;
+        /// <summary>Requêtes des libellés des lignes (SELECT clé, code, libellé).</summary>
+        [XmlElement("libs")]
+        public EMSQLQuery[] SQLGetRowLibs;
         [XmlAttribute("type")]
         public ElementFieldType Type = ElementFieldType.ftDef;
         [XmlAttribute("agregat")]

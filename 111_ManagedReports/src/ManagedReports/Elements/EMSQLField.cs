@@ -24,6 +24,25 @@ namespace ManagedReports.Elements
             this.SQLField = SQLField;
         }
 
+        private static readonly System.Text.RegularExpressions.Regex _Tables = new System.Text.RegularExpressions.Regex(@"\b([A-Za-z_]\w*)\.[A-Za-z_]");
+
+        /// <summary>
+        /// Tables que l'expression nomme (table.colonne ; avec une sous-requête, SQLForceTable seule), et SQLForceTable.
+        /// </summary>
+        [XmlIgnore]
+        public string[] NeededTables
+        {
+            get
+            {
+                System.Collections.Generic.List<string> t = new System.Collections.Generic.List<string>();
+                if (!string.IsNullOrEmpty(SQLForceTable)) t.Add(SQLForceTable.ToLowerInvariant());
+                if (string.IsNullOrEmpty(SQLSubSelect))
+                    foreach (System.Text.RegularExpressions.Match m in _Tables.Matches(SQLField ?? ""))
+                        if (!t.Contains(m.Groups[1].Value.ToLowerInvariant())) t.Add(m.Groups[1].Value.ToLowerInvariant());
+                return t.ToArray();
+            }
+        }
+
         /// <summary>Expression à placer dans la requête.</summary>
         public string Expression
         {
