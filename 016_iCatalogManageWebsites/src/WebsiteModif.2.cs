@@ -12,6 +12,8 @@ namespace iCatalog.ManageWebsites
 	{
 		private SiteExtendedConfig _SiteExtendedConfig = new SiteExtendedConfig();
 		private PayConfig _PayConfig = new PayConfig();
+		/// <summary>Réglages tels que lus, remis en XML : inchangés, la colonne garde son texte</summary>
+		private string _ConfigLue, _PayConfigLue;
 
 		public WebsiteModif()
 		{
@@ -25,6 +27,7 @@ namespace iCatalog.ManageWebsites
 			base.OnOpeningCreation();
 			_SiteExtendedConfig = new SiteExtendedConfig();
 			_PayConfig = new PayConfig();
+			_ConfigLue = _PayConfigLue = null;
 			Afficher();
 		}
 
@@ -33,6 +36,8 @@ namespace iCatalog.ManageWebsites
 		{
 			_SiteExtendedConfig = Lire<SiteExtendedConfig>(Valeur("config"));
 			_PayConfig = Lire<PayConfig>(Valeur("payconfig"));
+			_ConfigLue = _SiteExtendedConfig.ToXml();
+			_PayConfigLue = _PayConfig.ToXml();
 			Afficher();
 		}
 
@@ -54,8 +59,9 @@ namespace iCatalog.ManageWebsites
 		protected override void Implementation(Fields Champs)
 		{
 			Champs.Add(new Field("main_domain_name", vTextBoxDomainName.Text.Trim()));
-			Champs.Add(new Field("config", _SiteExtendedConfig.ToXml()));
-			Champs.Add(new Field("payconfig", _PayConfig.ToXml()));
+			string config = _SiteExtendedConfig.ToXml(), payconfig = _PayConfig.ToXml();
+			Champs.Add(new Field("config", config == _ConfigLue ? Valeur("config") : config));
+			Champs.Add(new Field("payconfig", payconfig == _PayConfigLue ? Valeur("payconfig") : payconfig));
 			if (IsInCreation) Champs.Add(new Field("quarantaine", 0));
 		}
 	}
