@@ -126,6 +126,19 @@ namespace Stubs.PrestaShop
             if (Ressource == "products") Associer(e, Id);
         }
 
+        /// <summary>Un produit ou une déclinaison supprimé emporte son stock ; une déclinaison quitte les associations de son produit.</summary>
+        private void Oublier(string Ressource, XmlElement e, int Id)
+        {
+            if (Ressource != "products" && Ressource != "combinations") return;
+            string produit = Ressource == "products" ? Id.ToString(CultureInfo.InvariantCulture) : Champ(e, "id_product");
+            string decli = Ressource == "products" ? null : Id.ToString(CultureInfo.InvariantCulture);
+            foreach (var k in Donnees["stock_availables"].Where(x => Champ(x.Value, "id_product") == produit && (decli == null || Champ(x.Value, "id_product_attribute") == decli)).Select(x => x.Key).ToList())
+                Donnees["stock_availables"].Remove(k);
+            XmlElement prod;
+            int idProduit;
+            if (decli != null && int.TryParse(produit, out idProduit) && Donnees["products"].TryGetValue(idProduit, out prod)) Associer(prod, idProduit);
+        }
+
         /// <summary>Les déclinaisons du produit, reportées dans ses associations</summary>
         private void Associer(XmlElement Produit, int Id)
         {
@@ -150,6 +163,7 @@ namespace Stubs.PrestaShop
                 var rep = Ctx.Response;
                 try
                 {
+                    rep.KeepAlive = false;
                     rep.AddHeader("PSWS-Version", Version);
                     string corps;
                     int code;
@@ -229,7 +243,8 @@ namespace Stubs.PrestaShop
                     Corps = Envelopper(table[id].OuterXml);
                     return Req.HttpMethod == "POST" ? 201 : 200;
                 case "DELETE":
-                    if (!table.Remove(id)) { Corps = Erreur(87, "There is no " + ressource + " with this id"); return 404; }
+                    if (!table.TryGetValue(id, out e) || !table.Remove(id)) { Corps = Erreur(87, "There is no " + ressource + " with this id"); return 404; }
+                    Oublier(ressource, e, id);
                     Corps = "";
                     return 200;
             }

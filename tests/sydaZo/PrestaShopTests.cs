@@ -52,8 +52,8 @@ namespace Magasin.Tests.sydaZo
             "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (1, 1, 1, now());" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (1, 'M', 1);" +
             "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pa, pva, stock, qrev, quarantaine, t_lastmodif) VALUES (1, 1, 1, 1, 20, 59.9, 5, 0, 0, now());" +
-            "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1);" +
-            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1);" +
+            "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1), (2, '2000000000015', 0);" +
+            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1), (2, 1, 1);" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, quarantaine) VALUES (1, 1, 'Web', 0);";
 
         private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action, string Licence = "<licence id='t'></licence>")
@@ -188,6 +188,23 @@ namespace Magasin.Tests.sydaZo
                 Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
                 var stock = serveur.Donnees["stock_availables"].Values.Single(x => x["id_product_attribute"].InnerText == "1");
                 Assert.Equal("5", stock["quantity"].InnerText);
+            });
+        }
+
+        [Fact]
+        public void DeclinaisonDepubliee_RetireeDeLaBoutique()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncProducts();
+                Assert.Single(serveur.Donnees["combinations"]);
+                b.Scalaire("UPDATE si_critmod SET published = 0, t_lastmodif = now() + interval '1 minute'");
+                ws.Depublication();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                // Sa dernière déclinaison partie, le produit l'est aussi.
+                Assert.Empty(serveur.Donnees["combinations"]);
+                Assert.Empty(serveur.Donnees["products"]);
             });
         }
     }

@@ -61,6 +61,7 @@ namespace NetworkLayer.Utilitaires
 		public HttpWebRequest GetWebRequest(string Url)
 		{
 			HttpWebRequest R = (HttpWebRequest)GetWebRequest(BuildUri(Url));
+			R.Method = "GET"; // sous Mono, la requête reprendrait le verbe du dernier envoi du client (DELETE, PUT...)
 			if (Credentials != null) R.Credentials = Credentials;
 			foreach (string K in Headers.AllKeys) R.Headers[K] = Headers[K];
 			return R;
