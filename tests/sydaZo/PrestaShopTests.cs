@@ -207,5 +207,24 @@ namespace Magasin.Tests.sydaZo
                 Assert.Empty(serveur.Donnees["products"]);
             });
         }
+
+        [Fact]
+        public void ClientDuSite_Importe_PuisSaModificationRenvoyee()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                serveur.Ajouter("customers", "<customer><id_gender>2</id_gender><lastname>Durand</lastname><firstname>Ana</firstname><email>ana@example.org</email><newsletter>1</newsletter><active>1</active><date_upd>" + DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss") + "</date_upd></customer>");
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncClients();
+                Assert.Equal("Durand|ana@example.org|1", b.Scalaire("SELECT m.nom || '|' || m.mail || '|' || f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient)"));
+
+                // Le nom changé en caisse repart (en capitales) vers le client de la boutique, sans en créer un autre.
+                b.Scalaire("UPDATE membre SET nom = 'Martin', t_lastmaj = now() + interval '1 minute'");
+                ws.SyncClients();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                Assert.Single(serveur.Donnees["customers"]);
+                Assert.Equal("MARTIN", serveur.Lire("customers", 1, "lastname"));
+            });
+        }
     }
 }
