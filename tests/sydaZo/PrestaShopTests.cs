@@ -226,5 +226,23 @@ namespace Magasin.Tests.sydaZo
                 Assert.Equal("MARTIN", serveur.Lire("customers", 1, "lastname"));
             });
         }
+
+        [Fact]
+        public void SoldeInternet_PaliersEnvoyesEnPrixSpecifiques()
+        {
+            // Solde internet du magasin : -20 % dès hier, -40 % dans 3 jours, jusqu'à dans 10 jours.
+            AvecSite("INSERT INTO soldeentete (no_soldeentete, code, internet, quarantaine, t_lastmodif) VALUES (1, '', true, 0, now());" +
+                "INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin, quarantaine, t_lastmodif) VALUES (1, 1, 1, current_date - 1, current_date + 3, current_date + 10, 0, now());" +
+                "INSERT INTO soldeprix (no_soldeprix, no_soldemagasin, no_article, p1, p2, p3, p4, p5, p6, quarantaine, t_lastmodif) VALUES (1, 1, 1, 0.2, 0.4, 0, 0, 0, 0, 0, now());",
+                PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncProducts();
+                ws.SyncPromos();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                Assert.Equal(new[] { "1|1|percentage", "1|1|percentage" }, serveur.Donnees["specific_prices"].Values.Select(p => p["id_product"].InnerText + "|" + p["id_product_attribute"].InnerText + "|" + p["reduction_type"].InnerText).ToArray());
+                Assert.Equal(new[] { 0.2m, 0.4m }, serveur.Donnees["specific_prices"].Values.Select(p => decimal.Parse(p["reduction"].InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
+            });
+        }
     }
 }
