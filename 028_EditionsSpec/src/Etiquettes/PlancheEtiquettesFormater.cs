@@ -65,6 +65,7 @@ namespace EditionsSpec.Etiquettes
         {
             float x = Planche.MargeGauche + (Position % Planche.NbColonnes) * (Planche.Largeur + Planche.EspaceColonnes);
             float y = Planche.MargeHaut + (Position / Planche.NbColonnes) * (Planche.Hauteur + Planche.EspaceLignes);
+            // Marquee : traits de coupe au haut et au bas de l'étiquette.
             if (Marquee)
                 foreach (RectangleF bord in new[] { new RectangleF(x, y - Planche.Hauteur, Planche.Largeur, Planche.Hauteur), new RectangleF(x, y, Planche.Largeur, Planche.Hauteur) })
                     Poser(new FormatedItem { Rect = Points(bord), Text = null, Color = Color.LightGray });
