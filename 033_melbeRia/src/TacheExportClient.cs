@@ -66,7 +66,7 @@ namespace melbeRia
             // Rows are exported when any related timestamp is at or after three days before the
             // last execution. This overlap means a customer can appear in several consecutive
             // exports.
-            DateTime DepartDate = this.LastExecution.AddDays(-3);
+            DateTime DepartDate = this.LastExecution == DateTime.MinValue ? DateTime.MinValue : this.LastExecution.AddDays(-3); // premier passage : tout
             OutArgs.IsError = false;
             List<string> files = new List<string>();
 

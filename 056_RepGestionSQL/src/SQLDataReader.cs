@@ -44,7 +44,10 @@ namespace RepGestionSQL
         public DateTime GetDateTime(int i) { return Convert.ToDateTime(_Valeur(i), CultureInfo.InvariantCulture); }
         public Guid GetGuid(int i) { object v = _Valeur(i); return v is Guid ? (Guid)v : new Guid(Convert.ToString(v)); }
 
-        public object GetValue(int i) { return _Reader.GetValue(i); }
+        /// <summary>
+        /// La valeur de la colonne ; un tableau de dates vient en NpgsqlDate[] (comme le lisent les exports de clients).
+        /// </summary>
+        public object GetValue(int i) { return _Reader is System.Data.Common.DbDataReader && _Reader.GetDataTypeName(i) == "date[]" && !_Reader.IsDBNull(i) ? ((System.Data.Common.DbDataReader)_Reader).GetProviderSpecificValue(i) : _Reader.GetValue(i); }
         public int GetValues(object[] values) { return _Reader.GetValues(values); }
         public bool IsDBNull(int i) { return _Reader.IsDBNull(i); }
         public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length) { return _Reader.GetBytes(i, fieldOffset, buffer, bufferoffset, length); }

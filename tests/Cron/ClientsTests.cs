@@ -44,5 +44,32 @@ namespace Magasin.Tests.Cron
             });
             Directory.Delete(dossier, true);
         }
+        [Fact]
+        public void ExportClients_CartesDuFormatSupporte_FichierDeCetteLicence()
+        {
+            string dossier = Path.Combine(Path.GetTempPath(), "clients-" + Guid.NewGuid().ToString("N"));
+            ExportComptaTests.AvecContexte(
+                "INSERT INTO adresses (no_adresses, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, no_pays, t_lastmaj) VALUES (1, '1 rue Haute', '', '', '75001', 'paris', '', '', 1, '2026-05-01');" +
+                "INSERT INTO familleclient (no_familleclient, no_adresses, date_create, t_lastmaj) VALUES (1, 1, '2020-01-02', '2026-05-01');" +
+                "INSERT INTO membre (no_membre, no_familleclient, ident, nom, prenom, tel1, tel2, sexe, jj1, jj2, jj3, mm1, mm2, mm3, aa1, aa2, aa3, crit1, crit2, crit3, mail, motdepasse, flag, quarantaine, t_lastmaj) " +
+                "VALUES (1, 1, 'id1', 'DUPONT; fils', 'Marie', '0601020304', '', 2, 1, 2, 3, 4, 5, 6, 1980, 1981, 1982, 0, 0, 0, 'marie@exemple.fr', 'abc', 1, 0, '2026-05-04 10:00:00');" +
+                "INSERT INTO carte (no_carte, no_membre, no_typecarte, p_rem, date_emit, quarantaine, t_lastmaj) VALUES (7, 1, 5, 10, '2020-01-02', 0, '2026-05-01'), (8, 1, 5, 0, '2020-01-02', 0, '2026-05-01');" +
+                "INSERT INTO code (no_code, code, type) VALUES (1, '9999000000028', 3), (2, '1234000000028', 3);" +
+                "INSERT INTO codecarte (no_carte, no_code) VALUES (7, 1), (8, 2);", (ctx, b) =>
+            {
+                ctx.RepEnvironment.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1' name='essai'></licence>");
+                ctx.RepEnvironment.Daemon.Config.ZonePath = dossier;
+                var res = new TacheExportClient().Execute(ctx, new CronArgsExportClient { URL = new VNWURL { Path = dossier } }.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                string[] lignes;
+                // Le fichier part compressé (ClientPrivateL1.zip), comme l'importation des autres licences le relit.
+                using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Assert.Single(Directory.GetFiles(dossier, "ClientPrivateL1.zip"))))
+                using (var r = new StreamReader(zip.GetInputStream(zip.GetEntry("ClientPrivateL1.Txt"))))
+                    lignes = r.ReadToEnd().TrimEnd().Split('\n');
+                Assert.Equal(new[] { "id1;DUPONT, fils;Marie;0601020304;;2;1;2;3;4;5;6;1980;1981;1982;0;0;0;marie@exemple.fr;abc;1;" +
+                    "1 rue Haute;;;75001;paris;;;1;2020-01-02;;;;%nil%;2020-01-02;10;9999000000028;7;2026-05-04 10:00:00" }, lignes);
+            });
+            Directory.Delete(dossier, true);
+        }
     }
 }
