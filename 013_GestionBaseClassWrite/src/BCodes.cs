@@ -26,6 +26,8 @@ namespace GestionBase.ClassWrite
 			};
 
 			_C_Type = (int)TTypeDeCode.CodeBarre;
+			// Un code neuf s'écrit avec son bon, son numéro calculé à l'écriture ; un code lu ne l'est que modifié.
+			_Modifier = true;
 		}
 	}
 

@@ -79,6 +79,9 @@ namespace GestionBase.ClassWrite
 			Instructions v_Instructions;
 
 			v_Instructions = new Instructions();
+			// Code vierge jamais écrit (carte neuve laissée vide) : pas de lien.
+			if ((_I_No_Code == null || _I_No_Code == "" || _I_No_Code == "%nil%") && _Code.Instruction == null)
+				return v_Instructions;
 			// On crée le lien des deux côtés
 			InstInsLien oInstruction = new InsCodeLienClient(new Field[] { new Field("No_Carte", _C_No_Carte), new Field("No_Code", _I_No_Code) });
 			// On informe le code que l'on lui a associé un lien si nécessaire

@@ -42,11 +42,13 @@ namespace GestionBase.ClassWrite
 		}
 
 		/// <summary>
-		/// Nouveau membre, hors quarantaine, à écrire.
+		/// Nouveau membre, hors quarantaine, à écrire, avec une carte vierge (un code) que les importations
+		/// remplissent (Cartes[0].CodeCartes[0]) ; restée vierge, elle n'est pas écrite.
 		/// </summary>
 		public static TMembre CreateMembre()
 		{
 			var Membre = new TMembre();
+			Membre.Cartes.Add(TCarte.CreateCarte());
 			Membre.Quarantaine = RepCommon.TypeQuarantaine.Aucune;
 			Membre._Modifier = true;
 			return Membre;

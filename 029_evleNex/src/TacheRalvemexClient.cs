@@ -270,7 +270,7 @@ namespace evleNex
                 if (sujet== string.Empty)
                     sujet = LoadResources.LoadPack.Translate("Exportation de données Polaris terminée");
 
-                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", sujet, sb.ToString(), listFileTemp.ToArray(), listFileName.ToArray(), true, false);
+                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", sujet, sb.ToString(), listFileTemp.ToArray(), listFileName.ToArray(), _Configuration.Compression, false);
             }
             finally
             {

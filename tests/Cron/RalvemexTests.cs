@@ -103,5 +103,34 @@ namespace Magasin.Tests.Cron
             });
             Directory.Delete(dossier, true);
         }
+        [Fact]
+        public void Clients_PointsEnBons_ExportesPuisImportesDansUneAutreBase()
+        {
+            string dossier = Path.Combine(Path.GetTempPath(), "ralvemex-" + Guid.NewGuid().ToString("N"));
+            ExportComptaTests.AvecContexte(PririfenTests.Catalogue +
+                "INSERT INTO pays (no_pays, pays, province) VALUES (1, 'france', '');" +
+                "INSERT INTO adresses (no_adresses, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, no_pays) VALUES (1, '1 rue Haute', '', '', '75001', 'paris', '', '', 1);" +
+                "INSERT INTO familleclient (no_familleclient, no_adresses, date_create, no_magasin) VALUES (1, 1, '2020-01-02', 1);" +
+                "INSERT INTO membre (no_membre, no_familleclient, ident, nom, prenom, tel1, tel2, sexe, jj1, mm1, aa1, mail, motdepasse, quarantaine) VALUES (1, 1, 'id1', 'dupont', 'marie', '0601020304', '', 2, 1, 4, 1980, 'marie@exemple.fr', 'abc', 0);" +
+                "INSERT INTO carte (no_carte, no_membre, no_typecarte, n_point, date_emit, quarantaine) VALUES (7, 1, 5, 120, '2020-01-02', 0);" +
+                "INSERT INTO code (no_code, code, type) VALUES (1001, '990000000017', 3);" +
+                "INSERT INTO codecarte (no_carte, no_code) VALUES (7, 1001);", (ctx, b) =>
+            {
+                var res = new TacheRalvemexClient().Execute(ctx, new CronArgsRalvemexClient { URL = new VNWURL { Path = dossier } }.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                // 120 points : deux bons de 50, il en reste 20 sur la carte.
+                Assert.Equal("20|2|100", b.Scalaire("SELECT (SELECT n_point FROM carte) || '|' || count(*) || '|' || sum(montant)::int FROM bon"));
+                Assert.Equal("980000000012,980000000029", b.Scalaire("SELECT string_agg(c.code, ',' ORDER BY c.code) FROM bon JOIN code c USING (no_code)"));
+            });
+            ExportComptaTests.AvecContexte(PririfenTests.Catalogue + "INSERT INTO pays (no_pays, pays, province) VALUES (1, 'france', '');", (ctx, b) =>
+            {
+                var res = new TacheRalvemexImportClient().Execute(ctx, new CronArgsRalvemexImportClient { URL = new VNWURL { Path = dossier }, No_Magasin = "1", No_Type_Carte = "5" }.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                // Le client, sa carte à points et ses deux bons de 50 dans la base qui les reçoit.
+                Assert.Equal("dupont marie@exemple.fr|20|980000000012 50,980000000029 50", b.Scalaire("SELECT (SELECT string_agg(nom || ' ' || mail, ',') FROM membre) || '|' || (SELECT string_agg(n_point::text, ',') FROM carte) || '|' || " +
+                    "(SELECT string_agg(c.code || ' ' || b.montant::int, ',' ORDER BY c.code) FROM bon b JOIN code c USING (no_code))"));
+            });
+            Directory.Delete(dossier, true);
+        }
     }
 }

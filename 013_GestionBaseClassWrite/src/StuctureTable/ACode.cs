@@ -9,7 +9,7 @@ namespace GestionBase.ClassWrite.StuctureTable
     public abstract class ACode : TClassWrite
     {
         internal string _I_No_Code = "";
-        internal string _C_Code;
+        internal string _C_Code = ""; // vide : le code est calculé à l'écriture (AutoCodeBarres)
         internal int _C_Type;
 
         protected ACode()
