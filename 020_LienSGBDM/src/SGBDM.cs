@@ -15,7 +15,7 @@ namespace LienSGBDM
     /// connexions à la base (ListeConnexions), l'envoi des écritures au service, et les travaux lancés depuis une
     /// fenêtre (Action).
     /// </summary>
-    public static class SGBDM
+    public static partial class SGBDM
     {
         /// <summary>Le lien ouvert avec le service de réplication</summary>
         public static RepStream Replicateur = new RepStream();

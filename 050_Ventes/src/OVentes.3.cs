@@ -434,7 +434,7 @@ namespace Ventes
                                 // The card lookup runs through Traitment and the handler returns
                                 // right away. Totals, the displayed amount and the focus are only
                                 // updated when TraitmentComplete fires.
-                                traitement.TraitmentProc += delegate(Traitment trt, Object[] parms)
+                                traitement.TraitmentProc += delegate(Traitment trt, ProgressStats parms)
                                 {
                                     _CartePrePayee.CarteParNo_AvecDBSynchro(code_carte, delegate(GChoixCarte c)
                                     {
@@ -456,7 +456,7 @@ namespace Ventes
                                         });
                                     });
                                 };
-                                traitement.TraitmentComplete += delegate(Traitment trt)
+                                traitement.TraitmentComplete += delegate(Traitment trt, Exception Error, ref bool ExceptionHandled)
                                 {
                                     _ReCalculTotalReg();
                                     _ControleFT(true);

@@ -633,119 +633,18 @@ namespace Ventes
         #region Process
         public static void VerifieEtCloture(Control Control, ParameCaisse ParameCaisse, DesignProgress.Traitment.TraitmentCompleteEventHandler CompleteEventHandler)
         {
-            List<InfoDebit> listdebitAttente = new List<InfoDebit>();
-            long count = 0;
-            long controle = 0;
-
+            // Lecture des journées de la période et des débits en attente de clôture (VerificationDebits) ;
+            // le chargement par la bibliothèque d'un autre produit (RalrifenConnect) n'existe pas ici.
+            VerificationDebits Verification = new VerificationDebits { ParameCaisse = ParameCaisse, Control = Control, CompleteEventHandler = CompleteEventHandler, listdebitAttente = new List<InfoDebit>() };
             Traitment Process = new Traitment();
-            Process.TraitmentProc += (Source, Stats) =>
-            {
-                RepGestionBase.ContexteMetier SourceContexte = new LienSGBDM.ContexteFrontEnd(Source);
-
-                // The till comes from the ParameCaisse passed as the first context item by
-                // BeginExecute below.
-                string No_Caisse = ((ParameCaisse)((object[])Source.ContextData)[0]).No_Caisse;
-                string No_Magasin = ParamVente.IdMagasin;
-                RepGestionBase.Profil GestionVte = (RepGestionBase.Profil)SGBDM.DependanceMetier.AppGestionnaires.GetInstanceOf("RalrifenConnect.Lib.Product.Profil.dll", "Profil.GestionProfil");
-                RepGestionBase.ApplicationService ApplService = GestionVte.DebitAttenteApp;
-                //inutile a la majorit des cas (evite le RefreshUser si idem)
-                if (ApplService.CurrentUser.No_Profil != No_Magasin + No_Caisse)
-                {
-                    ApplService.SetUser(No_Magasin + No_Caisse);
-                }
-
-                TVerrouSortie itemOutVerr = new TVerrouSortie(SourceContexte.InfoUser.Entete.Date, SGBDM.Replicateur.CurrentService.NoMagasin, No_Caisse);
-                ArrayList NoNDebit = GestionVte.GetDebitAttente(itemOutVerr);
-
-                // Each held sale found for this till and date is fully loaded, and only its
-                // summary is kept for the deletion pass.
-                for (int i = 0; i < NoNDebit.Count; i++)
-                {
-                    //generation des debits en attente au moyen du NoLigdebit
-                    TLigVte Item = TLigVte.CreateOnLigVte(((TInfosTicket)NoNDebit[i]).No_LigVte,
-                                                        SourceContexte.InfoUser.Entete.No_Pays,
-                                                        new TLigVte.TInfoEntete(SourceContexte.InfoUser.Entete.Date,
-                                                                                No_Magasin,
-                                                                                No_Caisse,
-                                                                                SourceContexte.InfoUser.Entete.Code_Magasin,
-                                                                                ApplService.CurrentUser.No_Profil),
-                                                        new TLigVte.TOptionMaj(ParamVente.OptionVente.MajAuto,
-                                                                                ParamVente.OptionVente.Negatif,
-                                                                                Parametre.CurrentUser.Params.Comportement.RbRemise,
-                                                                                Parametre.CurrentUser.Params.Comportement.DateDActivation,
-                                                                                Parametre.CurrentUser.Params.Comportement.TailleDecimal),
-                                                        SourceContexte);
-
-                    listdebitAttente.Add(Item.GetInfoDebit());
-                }
-
-                // The progress length and position are both set to the number found, so the load
-                // pass ends at 100%.
-                Source.ProgressValue.LenProcess = Source.ProgressValue.Item = listdebitAttente.Count;
-            };
-
-            Process.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) =>
-            {
-                if (Error == null)
-                {
-
-                    //verification automatique de presence de débit en attente
-                    _ApresValisationAnnulation(listdebitAttente.Count,
-                                               Control,
-                                               CompleteEventHandler,
-                                                new Traitment.TraitmentEventHandler((Source2, Stats) =>
-                                                {
-                                                    // The second pass uses the summaries collected by
-                                                    // the first. Each one is rebuilt and written as a
-                                                    // cancelled local deletion with automatic update
-                                                    // off.
-                                                    foreach (InfoDebit item in listdebitAttente)
-                                                    {
-                                                        Traitment.IncrementItem(Source2);
-                                                        TLigVte LigVte = TLigVte.CreateToLigVte(item);
-                                                        LigVte.OptionMaj.MajAuto = false;
-                                                        LigVte.DebitEnAttente = false;
-                                                        LigVte.Annulation = true;
-                                                        LigVte.NoMAj = false;
-                                                        LigVte.MAJ = OpMaj.SupprLocale;
-
-                                                        #region tranfert vers le serveur
-                                                        // transfert vers le serveur
-                                                        RepGestionBase.Replication.Instructions Inst = LigVte.InstructionWrite();
-
-                                                        RepClient.RepMessage res = SGBDM.SendToReplicateur(Source, Inst, new string[] { SGBDM.Replicateur.CurrentService.NoMagasin });
-
-                                                        // The first sale the replicator refuses stops the
-                                                        // loop, and the remaining held sales are not
-                                                        // cleared.
-                                                        if (res.AnswerCode != RepClient.RepMessage.TAnsw.OkMsg)
-                                                        {
-                                                            throw new RepGestionBase.RepException(res);
-                                                        }
-                                                        #endregion
-                                                        controle++;
-                                                    }
-                                                }),
-                                               new MsgLogin());
-                }
-                else
-                {
-                    // If loading fails, no held sale is deleted and only an error message is
-                    // shown.
-                    PromptMsg.Message.Show(Source.MainForm,
-                        PromptMsg.TypeMessage.Important,
-                        PromptMsg.TypeMessage.Important0,
-                        LoadResources.LoadPack.Translate("Erreur lors de la récupération des débits en attente"),
-                        LoadResources.LoadPack.Translate("Récupération des débits"),
-                        null);
-                }
-            };
+            Process.TraitmentProc += Verification.LectureDebits;
+            Process.TraitmentComplete += Verification.ApresLectureDebits;
             Process.BeginExecute(Control.FindForm(), ParameCaisse);
         }
 
         /// <summary>
-        /// Parameter positions: 0 is the count as an int, 1 is the control whose form owns the
-        /// process, 2 is the completion handler, 3 is a process handler and 4 is the MsgLogin.
+        /// Parameter positions (VerificationDebits): 0 is the ParameCaisse, 1 is the control whose form
+        /// owns the process, 2 is the completion handler, 3 the held sales (List of InfoDebit) and 4 the MsgLogin.
         /// </summary>
         static void _ApresValisationAnnulation(params object[] Parametres)
         {
@@ -755,10 +654,12 @@ namespace Ventes
 
             Traitment Process = new Traitment();
             Process.TraitmentComplete += CompleteEventHandler;
+            // Les débits en attente trouvés (Parametres[3]) sont annulés par le réplicateur.
+            Process.TraitmentProc += new AnnulationDebits { Parametres = Parametres, msgLogin = msgLogin }.AnnuleDebitsEnAttente;
             Process.TraitmentProc += new Traitment.TraitmentEventHandler((Source, Stats) =>
                 {
                     // The warning is shown only when at least one held sale was found.
-                    if ((int)Parametres[0] > 0)
+                    if (((List<InfoDebit>)Parametres[3]).Count > 0)
                     {
                         MessageBox.Show(Source.MainForm,
                             LoadResources.LoadPack.Translate("Des débits en attente ont été détectés dans cette caisse. \n \n Ils seront tous supprimés sur le profil : " + msgLogin.No_Profil),
@@ -859,18 +760,9 @@ namespace Ventes
             decimal pvs_a = 0;
 
             Traitment Process = new Traitment();
-            Process.TraitmentProc += (Source, Stats) =>
-            {
-                SQLCommandes SQLCom = new SQLCommandes(SQLDBCSTNIL);
-                // The criterion is quoted through SQLString rather than inserted raw.
-                SQLCom.Sql("SELECT PUB_SPECIAUX_P, PUB_SPECIAUX_A FROM NOMENCLATURE WHERE No_Critmod=" + QueVeuxTu.SQLString(No_Critmod));
-                if (SQLCom.SqlExec()
-                    && SQLCom.SqlFirst())
-                {
-                    pvs_p = SQLCom.SqlReadeurByName.Reader.SqlDecimal(0);
-                    pvs_a = SQLCom.SqlReadeurByName.Reader.SqlDecimal(1);
-                }
-            };
+            // La base n'a pas de table NOMENCLATURE (prix spéciaux d'une autre base) : les deux prix restent à 0,
+            // les prix soldés sont lus avec la tarification de l'article (AjoutArticle).
+            Process.TraitmentProc += (Source, Stats) => { };
 
             Process.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) =>
             {
@@ -946,49 +838,10 @@ namespace Ventes
 
         public void AddReglement(string No_Reglement, decimal Montant = 0, decimal Pourcentage = 0)
         {
-            TReglement Reglement = null;
-
-            Traitment Proc = new Traitment();
-            Proc.TraitmentProc += (Source, Stats) =>
-                {
-                    // VerifieInfos can refuse the payment mode with a VerrouAlertException, which
-                    // the completion handler turns into a manager authorisation request.
-                    Reglement = (TReglement)TReglement.CreateReglement(No_Reglement, InfoVente.Caisse)
-                                            .VerifieInfos(No_Reglement);
-                };
-
-            Proc.TraitmentComplete += (Traitment Source, Exception Error, ref bool ExceptionHandled) =>
-                {
-                    if (Error != null)
-                    {
-                        // Only the lock alert leads to authorisation. Any other error adds
-                        // nothing.
-                        if (Error is VerrouAlertException)
-                        {
-                            VerrouAlertException ExpArgs = new VerrouAlertException();
-                            ExpArgs.MessageLog = new MsgLogin();
-                            ExpArgs.MessageLog.Caisse = InfoVente.Caisse;
-                            ExpArgs.MessageLog.CodeMagasin = InfoVente.Code_Magasin;
-                            ExpArgs.MessageLog.Date = InfoVente.Date_Vte;
-                            ExpArgs.MessageLog.Nofication = true;
-                            // When the payment mode points to another one, AddReglement is called
-                            // again with that id and with the default amount and percentage.
-                            ExpArgs.BonMultipleEvent += (ExpSrc, ExpEtArgs) =>
-                            {
-                                AddReglement(ExpEtArgs.No_Reglement.No_TPReglement);
-                            };
-
-                            AvControl.VBVerrou.Autorisation(CSTRights.ValidationReglementManager, CSTRights.ValidationReglementManagerAut, _FenetreVente.GetForm(), ExpArgs, _AddReglement, _CancelVente, No_Reglement, Montant, Pourcentage);
-                        }
-                    }
-                    else
-                    {
-                        // Without an error, the payment is added with the amount and percentage
-                        // given by the caller.
-                        _AddReglement(No_Reglement, Montant, Pourcentage);
-                    }
-                };
-            Proc.BeginExecute(_FenetreVente.GetForm());
+            // La vérification d'un autre produit (TReglement.CreateReglement(..).VerifieInfos, VerrouAlertException)
+            // n'existe pas ici : le mode de règlement est lu puis contrôlé (droits, autorisation d'un
+            // responsable) par _AddReglement (ChargementReglement, _AutoriseReglement).
+            _AddReglement(No_Reglement, Montant, Pourcentage);
         }
         #endregion
     }

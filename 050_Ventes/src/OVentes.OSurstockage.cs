@@ -44,10 +44,13 @@ namespace Ventes
         }
 
         /// <summary>
-        /// Remise de carte d'une sous-famille : valeur, prix (pourcentage) et quantité cumulée.
+        /// Pairs a decimal value with a type code, where -1 means no type ; remiseValeur, remisePrix
+        /// et remiseDonnee : remise de carte d'une sous-famille (valeur, pourcentage, quantité cumulée).
         /// </summary>
         private class TypeSA
         {
+            public decimal Donnee;
+            public int type = -1;
             public decimal remiseValeur;
             public decimal remisePrix;
             public decimal remiseDonnee;
