@@ -603,12 +603,8 @@ namespace Ventes
                             ChangeAutoReg(ri.Montant, ri.Pourcentage, ri.CodeReglement, ri.Action);
                             break;
                         case QueVeuxTu.TAction.CodeMachine:
-                            QueVeuxTu.RetourCommandeCaisse rcc = (QueVeuxTu.RetourCommandeCaisse)Params;
-                            SGBDM.Action(_FenetreVente.GetForm(),
-                                  c => SGBDM.ValiderMonnaieMagasin(rcc.Valeur, c, false, false),
-                                  s => s.ContextFrom.AffichageEventHandler(Rc.Inf.MsgV_Monnaie_Lue, s, AfficheurProgress.TypeAffichage.ActionSupplémentaire),
-                                  null
-                                  );
+                            // Code machine : la validation de la monnaie du magasin par le code lu vient d'un autre
+                            // produit (SGBDM.ValiderMonnaieMagasin, AfficheurProgress) et n'existe pas ici.
                             break;
                     }
                     break;
