@@ -178,51 +178,17 @@ namespace Ventes
                 // thrown and nothing is added.
                 if (_CartePrePayee.DicParam.ContainsKey(CarteInterne.No_CP_Param))
                 {
-                    int no_critmod = _CartePrePayee.DicParam[CarteInterne.No_CP_Param].No_Critmod;
+                    // L'article de la carte (au prix de la carte) est cherché puis ajouté avec la carte
+                    // (ArticleCarteInterne) ; la lecture d'un autre produit (TSelectReader, GestionTR, Analyse) n'existe pas ici.
+                    ArticleCarteInterne Recherche = new ArticleCarteInterne
+                    {
+                        no_critmod = _CartePrePayee.DicParam[CarteInterne.No_CP_Param].No_Critmod,
+                        carte = new CarteInterneContexte { CarteInterne = CarteInterne, oVentes = this }
+                    };
                     Traitment IA = new Traitment();
-                    IA.TraitmentProc += delegate(Traitment Source, ProgressStats Stats)
-                    {
-                        // Runs off the UI thread. It reads the article codes tied to the card's
-                        // criterion, whose number is passed in as ContextData.
-                        TSelectReader ts = SGBDM.ListeConnexions.CreateReaderSelect(Source.ContextData, int.MaxValue);
-
-                        TBaseSelect<TCritcode> ListeCrit = ts.Read<TCritcode>(delegate(TReadCursor<TCritcode> tr)
-                        {
-                            return new TCritcode(tr.Reader);
-                        },
-                        TCritcode.StructNilTable.No_critmod,
-                        TCritmod.GetSChamps(TCritcode.StructNilTable.No_critmod));
-
-                        Source.ContextReturnData = ListeCrit;
-
-                        ts.ExecuteRead();
-
-                        ts.Dispose();
-                    };
-                    IA.TraitmentComplete += delegate(Traitment Source, Exception Error, ref bool ExceptionHandled)
-                    {
-
-                        // Runs once the read is done. Each valid code is added with a quantity of
-                        // 1 to the set of articles for the sale.
-                        GestionTR tr = new GestionTR();
-                        TBaseSelect<TCritcode> Liste = (TBaseSelect<TCritcode>)Source.ContextReturnData;
-                        foreach (TCritcode critcode in Liste)
-                        {
-                            if (critcode.No_Code.ToString() != String.Empty && critcode.No_Code != TCode.StructNilTable.No_code)
-                                tr.AjouteArticle(critcode.No_Code, 1);
-                        }
-                        // The line count is taken before Analyse so that only the lines Analyse
-                        // appends get the card number. Lines that already existed keep their own.
-                        int nb_lignes = _DebitEncours.DetVtes.Count;
-                        ReglementsTiroir.Resultat ResConnect = _DebitEncours.Analyse(tr, 0);
-                        for (int index = _DebitEncours.DetVtes.Count - 1; index >= nb_lignes; --index)
-                            _DebitEncours.DetVtes[index].No_CP_Carte = CarteInterne.No_CP_Carte;
-
-                        // The payment is added only after the card's article lines are in the
-                        // sale, so _TotalDebit includes them.
-                        _AddReglementCarteInterne(CarteInterne);
-                    };
-                    IA.BeginExecute(_FenetreVente.GetForm(), no_critmod);
+                    IA.TraitmentProc += Recherche.RechercheArticle;
+                    IA.TraitmentComplete += Recherche.ArticleTrouve;
+                    IA.BeginExecute(_FenetreVente.GetForm());
                 }
                 else throw new UEG_Exception(16777363);
             }
@@ -678,124 +644,21 @@ namespace Ventes
                         if (Filter != "")
                             querie += " AND " + Filter;
 
-                        Dictionary<string, TypeSA> listSA = new Dictionary<string, TypeSA>();
-                        List<string> listecode = new List<string>();
-                        // The store number is read on the UI thread and captured for the
-                        // background job.
-                        var no_magasin = this.InfoVente.No_Magasin;
-
+                        // Codes de la carte et remises par code (ControleCarteCodes), puis _ListeControleCarte sur
+                        // les lignes ; la lecture par les curseurs d'un autre produit (TSelectReader,
+                        // VenteApplicable, FilterRemise) n'existe pas ici.
+                        ControleCarteCodes Controle = new ControleCarteCodes
+                        {
+                            querie = querie,
+                            listecode = new List<string>(),
+                            Carte = ListCarte,
+                            listSA = new Dictionary<string, TypeSA>(),
+                            no_magasin = this.InfoVente.No_Magasin,
+                            listeCritContexte = new ListeCritContexte { listeCrit = listeCrit, oVentes = this }
+                        };
                         Traitment DWait = new Traitment();
-                        DWait.TraitmentProc += delegate(Traitment Source, ProgressStats Stats)
-                        {
-                            TSelectReader ts = SGBDM.ListeConnexions.CreateReaderSelect(querie, int.MaxValue);
-
-                            
-                            TBaseSelect<DbData> sData = ts.Read<DbData>(delegate(TReadCursor<DbData> tr)
-                            {
-                                string code = Convert.ToString(tr.Reader.Fields[0].Value);
-                                return new DbData(code, tr.Reader);
-                            }, "code");
-
-                            ts.ExecuteRead();
-
-                            foreach (DbData dbData in sData)
-                                if (dbData.Result != null)
-                                    listecode.Add(dbData.Key.ToString());
-
-                            ts.Dispose();
-
-                            // Discounts are computed per returned code. Sub-family lines collect
-                            // their amounts in listSA, while article lines get them directly
-                            // through _MajInfoCarte.
-                            if (listecode.Count > 0)
-                            {
-                                foreach (DbData dbData in sData)
-                                {
-                                    if (dbData.Result != null)
-                                    {
-                                        // ContextReturnData stays non-null whenever a code was
-                                        // handled. It becomes null only in the branch below for
-                                        // no-benefit cards, and completion checks for that to
-                                        // cancel bonuses.
-                                        Source.ContextReturnData = dbData.Key.ToString();
-                                        decimal ResultatMontant = 0;
-                                        decimal ResultatPourcentage = 0;
-                                        decimal ResultatQuantite = 0;
-                                        TDetVte dv = this.InfoVente.Carte.TypeCarte.VenteApplicable(dbData.Result, ListCarte,
-                                                        ref ResultatMontant, ref ResultatPourcentage, ref ResultatQuantite,
-                                                        no_magasin, this.InfoVente.Date_Vte);
-
-                                        if (dv != null)
-                                        {
-                                            if (dv.Code == null || dv.Code == "" || dv.Code == "%nil%")
-                                            {
-                                                listSA[dv.No_Sous_Famille] = new TypeSA()
-                                                {
-                                                    remiseValeur = ResultatMontant,
-                                                    remisePrix = ResultatPourcentage
-                                                };
-                                            }
-                                            else
-                                                dv._MajInfoCarte(ResultatMontant, ResultatPourcentage);
-
-                                            // A quantity condition is checked against the
-                                            // quantities already recorded for this sale. The line
-                                            // counts only when its code matches and the sold
-                                            // quantity reaches the threshold, or when both values
-                                            // are negative, as on returns.
-                                            if (ResultatQuantite > 0)
-                                            {
-                                                var requeteQte = "SELECT code, quantite FROM ligvte WHERE no_vente = " + this.InfoVente.Vte.No_Interne + " AND code IN (" + listecode.Join(",") + ") AND quantite <> 0";
-                                                TSelectReader ts2 = SGBDM.ListeConnexions.CreateReaderSelect(requeteQte);
-                                                TBaseSelect<DbData> sDataQte = ts2.Read<DbData>(delegate(TReadCursor<DbData> tr)
-                                                {
-                                                    string code = Convert.ToString(tr.Reader.Fields[0].Value);
-                                                    decimal quantitevente = Convert.ToDecimal(tr.Reader.Fields[1].Value);
-                                                    TDetVte dv2 = this.InfoVente.Carte.TypeCarte.VenteApplicable(dbData.Result, ListCarte,
-                                                            ref ResultatMontant, ref ResultatPourcentage, ref ResultatQuantite,
-                                                            no_magasin, this.InfoVente.Date_Vte);
-                                                    if (dv2 != null && String.Compare(dv2.Reference, code) == 0 &&
-                                                        ((ResultatQuantite < 0 && quantitevente < 0) || quantitevente >= ResultatQuantite))
-                                                    {
-                                                        // Quantities are added up per sub-family, because
-                                                        // several codes can fall in the same one.
-                                                        if (listSA.ContainsKey(dv2.No_Sous_Famille))
-                                                            listSA[dv2.No_Sous_Famille].remiseDonnee += ResultatQuantite;
-                                                        else
-                                                            listSA.Add(dv2.No_Sous_Famille,
-                                                            new TypeSA()
-                                                            {
-                                                                remiseDonnee = ResultatQuantite
-                                                            });
-                                                    }
-                                                    return new DbData(dv2, tr.Reader);
-                                                });
-                                                ts2.ExecuteRead();
-
-                                                ts2.Dispose();
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            else if (this.InfoVente.Carte.TypeCarte.OptionCarte is TSansAvantage)
-                                Source.ContextReturnData = null;
-                        };
-                        // For each sub-family, the card type's value and price options are
-                        // overwritten before FilterRemise, so each call sees that sub-family's
-                        // figures.
-                        DWait.TraitmentComplete += delegate(Traitment Source, Exception Error, ref bool ExceptionHandled)
-                        {
-                            if (Source.ContextReturnData == null && this.InfoVente.Carte.TypeCarte.OptionCarte is TSansAvantage)
-                                _DebitEncours.AnnuleBonnusCarte();
-                            foreach (KeyValuePair<string, TypeSA> nType in listSA)
-                            {
-                                ((TOptionRemiseBase)this.InfoVente.Carte.TypeCarte.OptionCarte).OptionValeur = nType.Value.remiseValeur;
-                                ((TOptionRemiseBase)this.InfoVente.Carte.TypeCarte.OptionCarte).OptionPrix = nType.Value.remisePrix;
-                                FilterRemise(ListCarte, nType.Value.remiseDonnee,
-                                    this.InfoVente.Carte.TypeCarte.OptionCarte.Filtre, String.Empty);
-                            }
-                        };
+                        DWait.TraitmentProc += Controle.ChargeCodes;
+                        DWait.TraitmentComplete += Controle.CodesCharges;
                         DWait.BeginExecute(_FenetreVente.GetForm());
                     }
                     // Runs on its own, separate from the criterion job above. Both can be pending
@@ -809,35 +672,15 @@ namespace Ventes
                         if (Filter != "")
                             querie += " AND " + Filter;
 
-                        List<string> listeSFam = null;
-
+                        // Sous-familles de la carte (ControleCarteSousFamilles), puis _ListeControleCarte.
+                        ControleCarteSousFamilles Controle = new ControleCarteSousFamilles
+                        {
+                            querie = querie,
+                            listeCritContexte = new ListeCritContexte { listeCrit = listSFam, oVentes = this }
+                        };
                         Traitment DWait = new Traitment();
-
-                        DWait.TraitmentProc += delegate(Traitment Source, ProgressStats Stats)
-                        {
-                            TSelectReader ts = SGBDM.ListeConnexions.CreateReaderSelect(querie);
-
-                            TBaseSelect<string> ListeCode = ts.Read<String>(delegate(TReadCursor<String> tr)
-                            {
-                                return Convert.ToString(tr.Reader.Fields[0].Value);
-                            },
-                            "no_sous_famille");
-
-                            ts.ExecuteRead();
-
-                            listeSFam = ListeCode.ToList<string>();
-
-                            ts.Dispose();
-                        };
-                        // A no-benefit card with no matching sub-family cancels card bonuses
-                        // before the filter is applied.
-                        DWait.TraitmentComplete += delegate(Traitment Source, Exception Error, ref bool ExceptionHandled)
-                        {
-                            if (listeSFam.Count == 0 && this.InfoVente.Carte.TypeCarte.OptionCarte is TSansAvantage)
-                                _DebitEncours.AnnuleBonnusCarte();
-                            // Filtrage des remises.
-                            FilterRemise(this.InfoVente.Carte, 0, this.InfoVente.Carte.TypeCarte.OptionCarte.Filtre, listeSFam);
-                        };
+                        DWait.TraitmentProc += Controle.ChargeSousFamilles;
+                        DWait.TraitmentComplete += Controle.SousFamillesChargees;
                         DWait.BeginExecute(_FenetreVente.GetForm());
                     }
                 }
