@@ -143,7 +143,7 @@ CREATE TABLE IF NOT EXISTS re_client (no_membre bigint, champ text);
 CREATE TABLE IF NOT EXISTS re_critmod (no_critmod bigint, champ text);
 CREATE TABLE IF NOT EXISTS reccode (no_reccode bigserial PRIMARY KEY, code text, maj integer, no_entrecbar bigint, pa numeric, pv numeric, qte_d integer, qte_m integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS rayon (no_rayon bigserial PRIMARY KEY, libelle text);
-CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text);
+CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text, remiseaveugle boolean);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
 CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar, t_lastmodif timestamp);
