@@ -13,9 +13,10 @@ namespace Magasin.Tests.Ventes
     public class ListeDebitAttenteTests
     {
         // Journée 9711 (caisse 7 du magasin 97) : un ticket en attente (flag 1), un ticket clos, un ticket en attente annulé.
-        internal const string Journee =
+        internal const string Retrait =
             "DELETE FROM ligvte WHERE no_entvte = 9711; DELETE FROM entvte WHERE no_entvte = 9711; DELETE FROM vendeur WHERE no_vendeur = 9703;" +
-            "DELETE FROM magasin WHERE no_magasin = 97; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM profil WHERE no_profil = 1;" +
+            "DELETE FROM magasin WHERE no_magasin = 97; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM profil WHERE no_profil = 1;";
+        internal const string Journee = Retrait +
             "INSERT INTO profil (no_profil, utilisateur, quarantaine) VALUES (1, 'caisse', 0);" +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, quarantaine, code_magasin) VALUES (97, 'Lille', 97, 1, 0, 97);" +
@@ -25,7 +26,7 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void DebitEnregistreEnAttente_Choisi_RenduParSonNumero()
         {
-            using (var s = new SessionDeVente())
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
             {
                 s.Sql(Journee +
                     "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, no_vendeur, vente, libelle, flag, annulation) VALUES " +

@@ -14,10 +14,11 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void CommandesOuvertesDuClient_ChoixRendSonTotal()
         {
-            using (var s = new SessionDeVente())
+            const string Retrait = "DELETE FROM si_detcdecli WHERE no_si_ligcdecli BETWEEN 9741 AND 9743; DELETE FROM si_ligcdecli WHERE no_si_entcdecli BETWEEN 9731 AND 9733;" +
+                "DELETE FROM si_entcdecli WHERE no_si_entcdecli BETWEEN 9731 AND 9733; DELETE FROM membre WHERE no_membre IN (9751, 9752);";
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
             {
-                s.Sql("DELETE FROM si_detcdecli WHERE no_si_ligcdecli BETWEEN 9741 AND 9743; DELETE FROM si_ligcdecli WHERE no_si_entcdecli BETWEEN 9731 AND 9733;" +
-                    "DELETE FROM si_entcdecli WHERE no_si_entcdecli BETWEEN 9731 AND 9733; DELETE FROM membre WHERE no_membre IN (9751, 9752);" +
+                s.Sql(Retrait +
                     "INSERT INTO membre (no_membre, nom, prenom) VALUES (9751, 'Martin', 'Paul'), (9752, 'Petit', 'Anne');" +
                     // Commande ouverte du client 9751 (2 x 15 + 5 de port - 3 de remise), une commande annulée avant la vente, une commande d'un autre client.
                     "INSERT INTO si_entcdecli (no_si_entcdecli, date_cde, type_cde, no_membre, frais_port, remise, quarantaine, date_annulation) VALUES " +

@@ -22,6 +22,8 @@ namespace Magasin.Tests.Ventes
         private readonly global::RepDaemon.RepDaemon _Service;
         private readonly SQL.ISqlConnectionsPool _Pool;
         public readonly string Base = Environment.GetEnvironmentVariable("MAGASIN_DB");
+        /// <summary>Instructions SQL qui retirent à la fin les lignes que le test a posées (la base est partagée).</summary>
+        public string Nettoyage = "";
 
         public SessionDeVente(string Rights = "")
         {
@@ -68,6 +70,7 @@ namespace Magasin.Tests.Ventes
 
         public void Dispose()
         {
+            if (Nettoyage != "") Sql(Nettoyage);
             SGBDM.Replicateur.Close();
             SGBDM.ListeConnexions = (SQL.SqlConnectionsPool)_Pool;
             _Service.Stop();

@@ -11,11 +11,12 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void JourneeDeLaCaisse_SansTicketsAnnulesNiEnAttente()
         {
-            using (var s = new SessionDeVente())
+            const string Retrait = "DELETE FROM modreg WHERE no_ligvte BETWEEN 9701 AND 9705; DELETE FROM ligvte WHERE no_ligvte BETWEEN 9701 AND 9705; DELETE FROM entvte WHERE no_entvte IN (9701, 9702); DELETE FROM reglement WHERE no_reglement IN (9701, 9702);";
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
             {
-                s.Sql("DELETE FROM modreg WHERE no_ligvte BETWEEN 9701 AND 9705; DELETE FROM ligvte WHERE no_ligvte BETWEEN 9701 AND 9705; DELETE FROM entvte WHERE no_entvte IN (9701, 9702); DELETE FROM reglement WHERE no_reglement IN (9701, 9702);" +
+                s.Sql(Retrait +
                     "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin) VALUES (9701, '2026-03-10', 2, 97), (9702, '2026-03-10', 3, 97);" +
-                    "INSERT INTO reglement (no_reglement, libelle, type_reg) VALUES (9701, 'Espèces', 'es'), (9702, 'Carte', 'cb');" +
+                    "INSERT INTO reglement (no_reglement, libelle, type_reg) VALUES (9701, 'Espèces', 'es97'), (9702, 'Carte', 'cb97');" +
                     // Deux tickets comptés ; un annulé, un en attente, un d'une autre caisse.
                     "INSERT INTO ligvte (no_ligvte, no_entvte, vente, annulation, flag) VALUES (9701, 9701, 30, false, 0), (9702, 9701, 10, false, 0), (9703, 9701, 99, true, 0), (9704, 9701, 50, false, 1), (9705, 9702, 70, false, 0);" +
                     "INSERT INTO modreg (no_ligvte, no_reglement, rg) VALUES (9701, 9701, 20), (9701, 9702, 10), (9702, 9702, 10), (9703, 9701, 99), (9704, 9701, 50), (9705, 9701, 70);");
