@@ -44,12 +44,16 @@ namespace Ventes
         }
 
         /// <summary>
-        /// Pairs a decimal value with a type code, where -1 means no type.
+        /// Pairs a decimal value with a type code, where -1 means no type ; remiseValeur, remisePrix
+        /// et remiseDonnee : remise de carte d'une sous-famille (valeur, pourcentage, quantité cumulée).
         /// </summary>
         private class TypeSA
         {
             public decimal Donnee;
             public int type = -1;
+            public decimal remiseValeur;
+            public decimal remisePrix;
+            public decimal remiseDonnee;
         }
 
         /// <summary>
