@@ -500,10 +500,13 @@ namespace MelnoBex
 		/// </summary>
 		private void ipaint(ref Message message)
 		{
-			// Sous mono (user32 absent) la liste est dessinée par son propre WM_PAINT ; après une touche, elle est invalidée.
+			// Sous Mono (pas de user32) : WM_PAINT suit le tracé de WinForms, une touche redemande un tracé.
 			if (Environment.OSVersion.Platform == PlatformID.Unix)
 			{
-				if (message.Msg == 0x0f) base.WndProc(ref message); else Invalidate();
+				if (message.Msg == 0x0f)
+					base.WndProc(ref message);
+				else
+					Invalidate();
 				return;
 			}
 			Win32.PAINTSTRUCT paint = new Win32.PAINTSTRUCT();
