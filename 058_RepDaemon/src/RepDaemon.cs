@@ -73,7 +73,11 @@ namespace RepDaemon
             Daemon = new ReplicationDaemon(new SqlConnectionsPool(Config.SQLServerURL));
             Daemon.Config.ZonePath = string.IsNullOrEmpty(Config.ZonePath) ? Path.Combine(TmpPath, "zone") : Path.Combine(Dossier, Config.ZonePath);
             Daemon.Config.TmpPath = TmpPath;
+            norroZo.IMail.UMessageMAIL.Server = Config.MailServerURL;
+            norroZo.IMail.UMessageMAIL.From = Config.MailFrom;
+            norroZo.IMail.UMessageSMS.Gateway = Config.SmsGatewayURL;
             Daemon.IsTLR = Config.IsMasterRep;
+            Daemon.Diffuseur = Diffuser;
             LicenceString = DemanderLicence();
             Daemon.Licence = IOLicence.IOLicence.CreateLicenceFromString(LicenceString);
             FichierTaches = Path.Combine(Dossier, "repdcron.xml");
@@ -134,6 +138,7 @@ namespace RepDaemon
         public override void Stop()
         {
             ArreterTravaux();
+            Daemon.StopGeneralTraitment();
             base.Stop();
             _Http.Stop();
             Logs.Info("Service de réplication arrêté");
