@@ -13,6 +13,12 @@ namespace GestionBase.ClassWrite
 		[NonReaded]
 		public bool CreationCarte;
 
+		/// <summary>Valeur du titre réglé (carte pré-payée lue) ; null sans titre.</summary>
+		public decimal? ValeurTicketResto
+		{
+			get { return _CP_Carte != null && _CP_Carte.ReadOk() ? _CP_Carte.Valeur : (decimal?)null; }
+		}
+
 		/// <summary>Prend la carte pré-payée réglée : son numéro devient celui du règlement.</summary>
 		public void SetCP_Carte(TCP_Carte Carte)
 		{

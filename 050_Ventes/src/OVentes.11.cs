@@ -100,7 +100,13 @@ namespace Ventes
                                         int nombredecopy = impressionservice.NombreDeCopy;
                                         AutoResetEvent[] _autoEvents = new AutoResetEvent[] { new AutoResetEvent(false) };
                                         Traitment ticketservicetraitment = new Traitment();
-                                        ticketservicetraitment.TraitmentProc += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
+                                        ticketservicetraitment.TraitmentProc += (Source2, Stats2) =>
+                                        {
+                                            for (int copie = 0; copie < Math.Max(1, nombredecopy); copie++)
+                                                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.TicketService(new LienSGBDM.ContexteFrontEnd(Source2),
+                                                    InfoVente.MetierTicketServiceGestionVente.GetMetierTicketService(Convert.ToInt64(detvte.No_Critmod)), ligvte, optionVente, impressionservice.Message, dateprevisionnel);
+                                        };
+                                        ticketservicetraitment.TraitmentComplete += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
                                         {
                                             logger.UEG_Exception uegex = Error2 as logger.UEG_Exception;
                                             // IdErr 16777379 is the printer-not-found case for the
@@ -111,7 +117,7 @@ namespace Ventes
                                             if (uegex == null || uegex.UError.IdErr != 16777379) //Pas d'alerte si l'imprimante n'a pas été trouvée
                                             {
                                                 LienSGBDM.UI.Outil.Issue.AvertissementLog(Error2, uegex != null ? uegex.UError.ErrorDescription : null);
-                                                if (Error2 is RepGestionSQL.ServiceException)
+                                                if (Error2 is RepGestionBase.RepException)
                                                 {
                                                     MessageBox.Show(LoadPack.Translate("Rechargement du ticket de service en tâche de fond, veuillez contacter votre administrateur si le problème persiste."), LoadPack.Translate("Warning Service"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                                 }
@@ -165,14 +171,10 @@ namespace Ventes
                                     optionCheque.Ville = optionVente.VilleMagasin;
 
                                     Traitment chequetraitment = new Traitment();
-                                    chequetraitment.TraitmentProc += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
+                                    chequetraitment.TraitmentProc += (Source2, Stats2) => ImpressionDirect.ParamIDirect.OptionIDirect.PortCheque.PrintCheque(new LienSGBDM.ContexteFrontEnd(Source2), optionCheque);
+                                    chequetraitment.TraitmentComplete += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
                                     {
-                                        if (Error2 == null)
-                                        {
-                                            ((Returner)Source2.Returner).CenterTop();
-                                            ((Returner)Source2.Returner).DisplayDialog();
-                                        }
-                                        else
+                                        if (Error2 != null)
                                         {
                                             logger.UEG_Exception uegex = Error2 as logger.UEG_Exception;
                                             // IdErr 16777378 is treated as printer not found for
@@ -206,14 +208,10 @@ namespace Ventes
                                 {
                                     var autoEvents2 = new[] { new AutoResetEvent(false) };
                                     Traitment acompteatraitment = new Traitment();
-                                    acompteatraitment.TraitmentProc += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
+                                    acompteatraitment.TraitmentProc += (Source2, Stats2) => ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.PrintBonCD(new LienSGBDM.ContexteFrontEnd(Source2), modreg, optionVente, ligvte.Carte);
+                                    acompteatraitment.TraitmentComplete += delegate(Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
                                     {
-                                        if (Error2 == null)
-                                        {
-                                            ((Returner)Source2.Returner).CenterTop();
-                                            ((Returner)Source2.Returner).DisplayDialog();
-                                        }
-                                        else
+                                        if (Error2 != null)
                                         {
                                             LienSGBDM.UI.Outil.Issue.AvertissementLog(Error2);
                                         }
@@ -246,7 +244,25 @@ namespace Ventes
                     }
 
                     Traitment Traitment2 = new Traitment();
-                    Traitment2.TraitmentProc += delegate (Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
+                    // Ticket (et duplicata en mode 3) sauf en facture, puis tiroir si l'option le demande.
+                    Traitment2.TraitmentProc += (Source2, Stats2) =>
+                    {
+                        object[] Donnees = Source2.ContextDatas;
+                        TLigVte LigVteTicket = (TLigVte)Donnees[0];
+                        Port.OptionVente OptionTicket = (Port.OptionVente)Donnees[1];
+                        int Mode = (int)Donnees[2];
+                        LienSGBDM.ContexteFrontEnd Contexte = new LienSGBDM.ContexteFrontEnd(Source2);
+                        if (Mode == 1 || Mode == 3 || Mode == 4 || (Mode == 2 && !this._FenetreVente.CanFacture))
+                            ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.PrintTicket(Contexte, LigVteTicket, OptionTicket);
+                        if (Mode == 3)
+                        {
+                            OptionTicket.Duplicata = true;
+                            ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.PrintTicket(Contexte, LigVteTicket, OptionTicket);
+                        }
+                        if (InfoVente.OptionsVente.OpenTiroir)
+                            ImpressionDirect.ParamIDirect.OptionIDirect.PortTiroir.OpenTiroir(Contexte);
+                    };
+                    Traitment2.TraitmentComplete += delegate (Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
                     {
                         if (Error2 != null)
                         {
@@ -272,7 +288,20 @@ namespace Ventes
                             AutoResetEvent[] autoEvents2 = new[] { new AutoResetEvent(false) };
 
                             Traitment cpcartetraitment = new Traitment();
-                            cpcartetraitment.TraitmentProc += delegate (Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
+                            cpcartetraitment.TraitmentProc += (Source2, Stats2) =>
+                            {
+                                LienSGBDM.ContexteFrontEnd Contexte = new LienSGBDM.ContexteFrontEnd(Source2);
+                                foreach (string No_CP_Carte in listecarte)
+                                {
+                                    TCP_Carte Carte = null;
+                                    RepGestionSQL.SQLDirectReader Lecture = new RepGestionSQL.SQLDirectReader(LienSGBDM.SGBDM.ListeConnexions);
+                                    Lecture.RawTraitement += Reader => Carte = TCP_Carte.CreateCP_Carte(No_CP_Carte, Reader);
+                                    Lecture.Execute(Source2);
+                                    if (Carte != null && Carte.ReadOk())
+                                        ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.TicketCartePrePayer(Contexte, Carte, ligvte, optionVente);
+                                }
+                            };
+                            cpcartetraitment.TraitmentComplete += delegate (Traitment Source2, Exception Error2, ref bool ExceptionHandled2)
                             {
                                 // The handler only signals; errors from the card ticket job are
                                 // neither logged nor shown.
@@ -288,28 +317,18 @@ namespace Ventes
                     // invoicing.
                     if (this._FenetreVente.Ticket == 2 && this._FenetreVente.CanFacture)
                     {
-                            VReporter.LoadPrintEnvAndLaunch(this._FenetreVente.GetForm(), (tag) =>
+                            // Facture du débit (numéro créé ou repris) rendue par ses éditions, comme l'écran NF525 ;
+                            // l'éditeur d'un autre produit (AvFormsEditors, ReportReturner) n'existe pas ici.
+                            VReporter.LoadPrintEnvAndLaunch(this._FenetreVente.GetForm(), (ctx) =>
                             {
-                                Traitment _FacTraitmentReportReturn = new Traitment();
-                                _FacTraitmentReportReturn.TraitmentProc += delegate(Traitment Source3, Exception Error3, ref bool ExceptionHandled3)
-                                {
-                                    if (Error3 == null)
-                                    {
-                                        TemplateRecord.AvFormsEditors.Editor IEdit = (TemplateRecord.AvFormsEditors.Editor)((ReportReturner)Source3.Returner).OutParameters[0];
-                                        (IEdit.Returner as EditorReturner).CenterTop();
-                                        (IEdit.Returner as EditorReturner).DisplayDialog();
-                                    }
-                                    else if (Error3 != null)
-                                    {
-                                        logger.UEG_Exception awerrorex = Error3 as logger.UEG_Exception;
-                                        if (awerrorex == null || awerrorex.UError.IdErr != 16777378) //Pas d'alerte si l'imprimante n'a pas été trouvée
-                                        {
-                                            LienSGBDM.UI.Outil.Issue.AvertissementLog(Error3, awerrorex != null ? awerrorex.UError.ErrorDescription : null);
-                                        }
-                                    }
-                                };
-
-                                _FacTraitmentReportReturn.BeginExecute(this._FenetreVente.GetForm(), new object[] { tag, null, null, null });
+                                string NoFacture = norteRo.Metier.Mouvement.MetierFacture.CreateOrReturnNoFacture(ctx, ligvte.No_Interne, true, null, null, null, null, null, null, null, null, null);
+                                if (NoFacture == null) return null;
+                                CustomReports.CustomReport[] Factures = norteRo.Metier.Mouvement.MetierFacture.GetFacturesReports(ctx, new string[] { NoFacture }, null);
+                                if (Factures == null || Factures.Length == 0) return null;
+                                CustomReports.CustomReportFormater Formater = new CustomReports.CustomReportFormater();
+                                foreach (CustomReports.CustomReport Facture in Factures)
+                                    Facture.RenderInto(ctx, Formater);
+                                return Formater;
                             },
                                 null, e =>
                                 {

@@ -436,25 +436,14 @@ namespace Ventes
                                 // updated when TraitmentComplete fires.
                                 traitement.TraitmentProc += delegate(Traitment trt, ProgressStats parms)
                                 {
-                                    _CartePrePayee.CarteParNo_AvecDBSynchro(code_carte, delegate(GChoixCarte c)
-                                    {
-                                         carte = c.Carte;
-                                         // Désactivation du changement sacraliser de carte
-                                         if (carte!=null && carte.Rests.HasValue && carte.Rests.Value <= 0 && !Parametre.CurrentUser.Params.Comportement.AutoriserSoldeCarteZero)
-                                         {
-                                             MessageBox.Show(_FenetreVente.GetForm(),String.Format(Picto.TranslateCarte.Get("La carte sélectionnée a un solde zéro et n'est donc pas disponible !\nAutorisez le solde zéro sur la carte (csv) ou sur les paramètres caisse."),""), Picto.TranslateCarte.Get("Sélection de carte"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                                             c.BoutonValider.Element.SetClic();
-                                         }
-                                         else
-                                             c.Fermer();
-                                    }, delegate(GChoixCarte c)
-                                    {
-                                        _CartePrePayee.ModifierCarte(c.Carte, null, delegate(GSaisieCarte c2)
-                                        {
-                                            carte = c.Carte;
-                                            c2.Fermer();
-                                        });
-                                    });
+                                    // La carte est lue par son code (le choix par les fenêtres d'un autre produit,
+                                    // GChoixCarte/GSaisieCarte, n'existe pas ici) ; une carte à solde nul n'est prise que si
+                                    // les paramètres de caisse le permettent.
+                                    RepGestionSQL.SQLDirectReader Lecture = new RepGestionSQL.SQLDirectReader(LienSGBDM.SGBDM.ListeConnexions);
+                                    Lecture.RawTraitement += Reader => carte = TCP_Carte.CreateCP_CarteCode(code_carte, Reader);
+                                    Lecture.Execute(trt);
+                                    if (carte != null && carte.ReadOk() && (carte.Valeur > 0 || Parametre.CurrentUser.Params.Comportement.AutoriserSoldeCarteZero))
+                                        mRg.SetCP_Carte(carte);
                                 };
                                 traitement.TraitmentComplete += delegate(Traitment trt, Exception Error, ref bool ExceptionHandled)
                                 {

@@ -371,22 +371,10 @@ namespace Ventes
         public void ChangeAutoReg(decimal montant, decimal Pourcentage, string CodeReg, norteRo.QueVeuxTu.TAction Action)
         {
             Traitment t = new Traitment();
-            string no_reglement = "";
-            t.TraitmentProc += delegate(Traitment Source)
-            {
-                DBaseLog _DbaseLog = ((ContexteFrontEnd)Source.ContextFrom).DbaseLog;
-                // "%pour%" and "%mont%" are reserved codes that resolve to the default payment.
-                // Any other code is looked up by name, with single quotes doubled to keep the SQL
-                // literal intact.
-                if (CodeReg == "%pour%" || CodeReg == "%mont%")
-                {
-                    no_reglement = _DbaseLog.GetOneDecimal("dbo.NoReglementDefaut('" + CodeReg + "')").ToString();
-                }
-                else
-                {
-                    no_reglement = _DbaseLog.GetOneDecimal("dbo.F_V_REGLEMENT('" + (CodeReg ?? "").Replace("'", "''") + "')").ToString();
-                }
-            };
+            // Le règlement est cherché par son code (ReglementParType) ; les fonctions SQL Server d'un autre
+            // produit (dbo.NoReglementDefaut, dbo.F_V_REGLEMENT) n'existent pas ici.
+            ReglementParType Recherche = new ReglementParType { CodeReg = CodeReg, montant = montant, Pourcentage = Pourcentage, oVentes = this };
+            t.TraitmentProc += Recherche.RechercheReglement;
             // The payment is added only when the lookup ran without error. On failure nothing is
             // added.
             t.TraitmentComplete += delegate(Traitment Source, System.Exception Error, ref bool ExceptionHandled)
@@ -395,7 +383,7 @@ namespace Ventes
                 {
                     // no_reglement is written by the background procedure and read here once it
                     // has completed.
-                    AddReglement(no_reglement, montant, Pourcentage);
+                    AddReglement(Recherche.no_reglement, montant, Pourcentage);
                 }
             };
             t.BeginExecute(_FenetreVente.GetForm());
