@@ -16,7 +16,8 @@ namespace Magasin.Tests.Ventes
         internal const string Retrait =
             "DELETE FROM ligvte WHERE no_entvte = 9711; DELETE FROM entvte WHERE no_entvte = 9711; DELETE FROM vendeur WHERE no_vendeur = 9703;" +
             "DELETE FROM magasin WHERE no_magasin = 97; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM profil WHERE no_profil = 1;";
-        internal const string Journee = Retrait +
+        // Une journée de vente lit tous les magasins avec leur monnaie : ceux qu'un autre test a laissés sans monnaie sont retirés.
+        internal const string Journee = Retrait + "DELETE FROM magasin WHERE no_monnaies IS NULL;" +
             "INSERT INTO profil (no_profil, utilisateur, quarantaine) VALUES (1, 'caisse', 0);" +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, quarantaine, code_magasin) VALUES (97, 'Lille', 97, 1, 0, 97);" +
