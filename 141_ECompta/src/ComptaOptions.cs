@@ -17,7 +17,7 @@ namespace ECompta
     {
         private readonly TextBox _URL = new TextBox { Name = "URL" }, _EmailAddress = new TextBox { Name = "EmailAddress" }, _EmailSubject = new TextBox { Name = "EmailSubject" },
             _Extension = new TextBox { Name = "Extension" }, _FormatDate = new TextBox { Name = "FormatDate" }, _Monnaies = new TextBox { Name = "Monnaies" }, _ListeMagasin = new TextBox { Name = "ListeMagasin" };
-        private readonly ComboBox _Format = new ComboBox { Name = "Format", DropDownStyle = ComboBoxStyle.DropDownList, DataSource = Enum.GetValues(typeof(FormatCompta)) };
+        private readonly ComboBox _Format = new ComboBox { Name = "Format", DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly CheckedListBox _Journaux = new CheckedListBox { Name = "ListJournaux", Height = 100 };
         private readonly CheckBox _UTF8 = new CheckBox { Name = "UTF8" }, _Entete = new CheckBox { Name = "Entete" }, _EntVte = new CheckBox { Name = "EntVte" },
             _RemiseReg = new CheckBox { Name = "RemiseReg" }, _IncludeFCJRegl = new CheckBox { Name = "IncludeFCJRegl" }, _ForceExport = new CheckBox { Name = "ForceExport" };
@@ -29,6 +29,9 @@ namespace ECompta
         public ComptaOptions()
         {
             TableLayoutPanel Grille = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
+            // Valeurs posées ici (pas de DataSource, lié seulement à l'affichage) : le format lu avant reste choisi
+            foreach (object f in Enum.GetValues(typeof(FormatCompta)))
+                _Format.Items.Add(f);
             foreach (JournauxCompta j in _ListeJournaux)
                 _Journaux.Items.Add(Enum.GetName(typeof(JournauxCompta), j));
             Ajouter(Grille, "Envoi (ftp://... ou dossier)", _URL);

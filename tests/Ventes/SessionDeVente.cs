@@ -23,6 +23,9 @@ namespace Magasin.Tests.Ventes
         private readonly SQL.ISqlConnectionsPool _Pool;
         public readonly string Base = Environment.GetEnvironmentVariable("MAGASIN_DB");
 
+        /// <summary>Le service de la session (sa licence : Service.Daemon.Licence).</summary>
+        public global::RepDaemon.RepDaemon Service { get { return _Service; } }
+
         public SessionDeVente(string Rights = "")
         {
             Directory.CreateDirectory(_Dossier);

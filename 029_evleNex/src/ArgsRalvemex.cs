@@ -1,0 +1,12 @@
+using AvForm.VirtualForms;
+using evleNex;
+
+namespace Ralvemex
+{
+    /// <summary>
+    /// Réglage de la tâche « PL-P8-02122-0232 exportation SED » (CronArgsRalvemex), nommé par l'entrée du plug-in.
+    /// </summary>
+    public class ArgsRalvemex : CronConfControl<CronArgsRalvemex>
+    {
+    }
+}
