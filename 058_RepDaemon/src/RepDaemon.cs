@@ -131,6 +131,7 @@ namespace RepDaemon
                 ArreterTravaux();
                 return false;
             }
+            if (Daemon.IsTLR) _SitesIPS = sydaZo.IPSIO.ipsSite.StartSites(Daemon); // Sites iCatalog : le service principal les écoute
             Logs.Info("Service de réplication à l'écoute sur {0}:{1}", ListenAddress, LocalPort);
             return true;
         }
@@ -139,6 +140,7 @@ namespace RepDaemon
         {
             ArreterTravaux();
             Daemon.StopGeneralTraitment();
+            sydaZo.IPSIO.ipsSite.StopSites(_SitesIPS);
             base.Stop();
             _Http.Stop();
             Logs.Info("Service de réplication arrêté");

@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
+using NetworkLayer.Utilitaires;
+using Npgsql;
+using RepClient;
+using sydaZo.GestionSites;
 using Stubs.IPS;
 using sydaZo.Importation.Requests;
 using sydaZo.IPSIO;
@@ -60,6 +65,55 @@ namespace Magasin.Tests.sydaZo
                 Assert.Single(serveur.Lots);
                 Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM membre"));
             });
+        }
+
+        /// <summary>
+        /// Le service principal démarré sur une base qui tient un site iCatalog (si_site.config : son adresse, sa clé)
+        /// écoute ce site de lui-même : la demande en attente devient un membre, le lot est confirmé ; l'arrêt du
+        /// service arrête l'écoute.
+        /// </summary>
+        [Fact]
+        public void ServiceDemarre_EcouteLesSitesDeLaBase()
+        {
+            string Base = Environment.GetEnvironmentVariable("MAGASIN_DB"), Mail = Guid.NewGuid().ToString("N") + "@example.org";
+            Action<string> Sql = s => { using (var c = new NpgsqlConnection(Base)) using (var cmd = new NpgsqlCommand(s, c)) { c.Open(); cmd.ExecuteNonQuery(); } };
+            var Db = new NpgsqlConnectionStringBuilder(Base);
+            var Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, NoMagasin = "1", NUR = 1, IsMasterRep = true };
+            Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
+            var Service = new global::RepDaemon.RepDaemon(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "repdconf.xml"), Config);
+            Service.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
+            using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+            {
+                var msg = new SOAPMsg();
+                msg.Requests.Add(new SOAPRequestMembre { Nom = "Durand", Prenom = "Ana", Mail = Mail });
+                serveur.Lots.Add(msg.ToXml());
+                serveur.Ferme = true;
+                Service.AppliquerSchema();
+                Sql("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) SELECT 1, 7, 0 WHERE NOT EXISTS (SELECT 1 FROM magasin WHERE no_magasin = 1);" +
+                    "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name, config) VALUES (9032, 1, 0, 'ips.example', '" +
+                    new SiteExtendedConfig { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1" }.ToXml().Replace("'", "''") + "');");
+                try
+                {
+                    Assert.True(Service.Start(), Convert.ToString(Service.LastStartError));
+                    var chrono = Stopwatch.StartNew();
+                    while (serveur.Confirmes.Count == 0 && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                    chrono.Restart();
+                    Service.Stop();
+                    Assert.True(chrono.ElapsedMilliseconds < 10000); // L'attente du site fermé cesse avec le service
+                    Assert.Equal("L0", Assert.Single(serveur.Confirmes));
+                    using (var b = new NpgsqlConnection(Base))
+                    using (var cmd = new NpgsqlCommand("SELECT f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient) WHERE m.mail = @mail", b))
+                    {
+                        b.Open();
+                        cmd.Parameters.AddWithValue("mail", Mail);
+                        Assert.Equal(1L, Convert.ToInt64(cmd.ExecuteScalar()));
+                    }
+                }
+                finally
+                {
+                    Sql("DELETE FROM si_site WHERE no_si_site = 9032;");
+                }
+            }
         }
     }
 }

@@ -237,7 +237,7 @@ namespace sydaZo.IPSIO
             }
             // Attente avant nouvelle écoute en l'absence de données
             _Logs.DoChange("attente données à importer");
-            Thread.Sleep(1000 * 30);
+            _Traitment.CancelableSleep(1000 * 30);
 
             return null;
         }

@@ -20,7 +20,7 @@ using IOLicence;
 
 namespace sydaZo.IPSIO
 {
-	public class ipsSite
+	public partial class ipsSite
 	{
         public bool ReloadRevisions = true;
         public string SiteName = "";
