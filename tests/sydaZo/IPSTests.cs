@@ -89,8 +89,8 @@ namespace Magasin.Tests.sydaZo
                 serveur.Lots.Add(msg.ToXml());
                 serveur.Ferme = true;
                 Service.AppliquerSchema();
-                Sql("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) SELECT 1, 7, 0 WHERE NOT EXISTS (SELECT 1 FROM magasin WHERE no_magasin = 1);" +
-                    "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name, config) VALUES (9032, 1, 0, 'ips.example', '" +
+                Sql("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) VALUES (9032, 9032, 1);" +
+                    "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name, config) VALUES (9032, 9032, 0, 'ips.example', '" +
                     new SiteExtendedConfig { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1" }.ToXml().Replace("'", "''") + "');");
                 try
                 {
@@ -106,12 +106,13 @@ namespace Magasin.Tests.sydaZo
                     {
                         b.Open();
                         cmd.Parameters.AddWithValue("mail", Mail);
-                        Assert.Equal(1L, Convert.ToInt64(cmd.ExecuteScalar()));
+                        Assert.Equal(9032L, Convert.ToInt64(cmd.ExecuteScalar()));
                     }
                 }
                 finally
                 {
-                    Sql("DELETE FROM si_site WHERE no_si_site = 9032;");
+                    Sql("DELETE FROM membre WHERE no_familleclient IN (SELECT no_familleclient FROM familleclient WHERE no_magasin = 9032);" +
+                        "DELETE FROM familleclient WHERE no_magasin = 9032; DELETE FROM si_site WHERE no_si_site = 9032; DELETE FROM magasin WHERE no_magasin = 9032;");
                 }
             }
         }
