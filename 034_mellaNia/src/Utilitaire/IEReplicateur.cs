@@ -11,7 +11,7 @@ namespace mellaNia.Utilitaire
     /// Liaison d'un import ou d'un export avec le réplicateur : son journal (LogWriter), écrit par WriteLog
     /// dans logapplicatif (numéro gardé dans _No_LogApplicatif), et les exceptions qu'il y note.
     /// </summary>
-    public class IEReplicateur
+    public class IEReplicateur : IExtracteur
     {
         protected readonly ProgressTraitment _Traitment;
         protected readonly IDbConnection _SqlConnection;
@@ -19,6 +19,7 @@ namespace mellaNia.Utilitaire
         protected readonly string _No_Param_Referencier;
 
         public LogWriter LogWriter;
+        private Common.OptionImp _OptionImp;
         public string _No_LogApplicatif = "";
 
         public IEReplicateur(ProgressTraitment Traitment, IDbConnection SqlConnection, RepEnvironment RepEnvironment, string No_Param_Referencier)
@@ -27,6 +28,23 @@ namespace mellaNia.Utilitaire
             _SqlConnection = SqlConnection;
             _RepEnvironment = RepEnvironment;
             _No_Param_Referencier = No_Param_Referencier;
+        }
+
+        LogWriter IExtracteur.LogWriter
+        {
+            get { return LogWriter; }
+        }
+
+        /// <summary>Options d'importation du référencier (param_referencier.params), lues une fois.</summary>
+        public Common.OptionImp OptionImp
+        {
+            get { return _OptionImp ?? (_OptionImp = Common.OptionImp.Charger(_SqlConnection, _No_Param_Referencier)); }
+        }
+
+        /// <summary>Contexte du réplicateur sur la connexion de l'importation.</summary>
+        public ContexteMetier CreateContexteMetier()
+        {
+            return new ContexteReplicateur(_Traitment, _RepEnvironment, _SqlConnection);
         }
 
         /// <summary>
