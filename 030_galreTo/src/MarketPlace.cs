@@ -966,7 +966,7 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
                                         detvte.No_Article = data.DataReader.GetString(2);
                                  });
 
-                            if (detvte.No_Critmod == "")
+                            if (detvte.No_Critmod == "" || detvte.No_Critmod == "%nil%")
                             {
                                 _ULog.Error("Impossible d'importer le commande : {0}, un référence {1} est inconnue", vente.id, detail.code_ean);
                                 canceled = true;

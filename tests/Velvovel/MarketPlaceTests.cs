@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using global::RepGestionBase;
+using global::RepGestionSQL;
+using Magasin.Tests.RepGestionSQL;
+using Stubs.Velvovel;
+using TemplateObjet;
+using Xunit;
+
+namespace Magasin.Tests.Velvovel
+{
+    /// <summary>Client de la marketplace (galreTo.MarketPlace) contre la marketplace de remplacement (stubs/Velvovel).</summary>
+    public class MarketPlaceTests
+    {
+        // Magasin 7 (no 1), modèle PULL taxé à 20 %, EAN 3012345678901 ; règlement 50 ; sous-famille de port 60 ; vendeur 70.
+        private const string Donnees =
+            "INSERT INTO pays (no_pays, pays) VALUES (1, 'FRANCE');" +
+            "INSERT INTO magasin (no_magasin, code_magasin, nom, no_pays, quarantaine) VALUES (1, 7, 'BOUTIQUE', 1, 0);" +
+            "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (5, 'TVA');" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 0, 0);" +
+            "INSERT INTO tauxtaxe (no_taxe, date, taux, quarantaine) VALUES (10, '2020-01-01', 0.2, 0);" +
+            "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine, unite) VALUES (5, 'PULL', 'Pull', 5, 0, 0);" +
+            "INSERT INTO critmod (no_critmod, libelle, no_modele, pm, quarantaine) VALUES (10, 'ROUGE', 5, false, 0);" +
+            "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (20, 'M', 2);" +
+            "INSERT INTO code (no_code, code, type) VALUES (30, '3012345678901', 1);" +
+            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (30, 10, 20);" +
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pa, pa_hc, pamp, pva, qvt, qvs) VALUES (100, 10, 20, 1, 5, 8, 7, 6, 20, 0, 0);" +
+            "INSERT INTO reglement (no_reglement, libelle, quarantaine) VALUES (50, 'CB WEB', 0);" +
+            "INSERT INTO sous_famille (no_sous_famille, libelle, quarantaine) VALUES (60, 'PORT', 0);" +
+            "SELECT setval('article_no_article_seq', 1000);";
+
+        private static Dictionary<string, object> Commande(string Id, string Statut, string Total, params object[] Details)
+        {
+            return new Dictionary<string, object> { { "id", Id }, { "statut", Statut }, { "exportee", "0" }, { "total", Total }, { "date", "2026-05-17" },
+                { "code_magasin", "7" }, { "details", new List<object>(Details) } };
+        }
+
+        private static Dictionary<string, object> Detail(string Ean, int Qte, string Pvu, string Pvt)
+        {
+            return new Dictionary<string, object> { { "code_ean", Ean }, { "qte", Qte }, { "pvuttc", Pvu }, { "pvttc", Pvt } };
+        }
+
+        private static galreTo.AdherentSync Adherent(ServeurVelvovel s)
+        {
+            return new galreTo.AdherentSync { URL = s.Url + "/", UserName = "adh", Password = "pw", Caisse = 99, No_Reglement = 50, No_Port = 60, No_Vendeur = 70,
+                Magasins = new List<string> { "1" } };
+        }
+
+        [Fact]
+        public void ImportationCommande_VenteDuJourPortEtCommandeMarqueeExportee()
+        {
+            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees))
+            {
+                // Commande 501 : 2 pulls à 20 € réglés 45 € (5 € de port) ; 502 : une référence inconnue, laissée ; 503 : encore proposée.
+                s.Commandes.Add(Commande("501", "ENVOYEE", "45.00", Detail("3012345678901", 2, "20.00", "40.00")));
+                s.Commandes.Add(Commande("502", "RECUE", "10.00", Detail("9999999999999", 1, "10.00", "10.00")));
+                s.Commandes.Add(Commande("503", "PROPOSEE", "10.00", Detail("3012345678901", 1, "10.00", "10.00")));
+                var param = new TemplateObjet.ParamsControl.ParamsValues();
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
+                    var market = new galreTo.MarketPlace(logger.ULog.AppLog, Adherent(s));
+                    Assert.Equal(1, market.CountCommandesEnCours());
+                    market.ImportationCommande(ctx);
+
+                    // Une journée de la caisse 99 ; la vente porte la commande, ses 2 pulls et le port de 5 € ; réglée 45 €.
+                    Assert.Equal("99|2026-05-17|MarketPlace : 501", b.Scalaire("SELECT e.caisse || '|' || e.date_vte || '|' || l.libelle FROM entvte AS e JOIN ligvte AS l USING (no_entvte)"));
+                    Assert.Equal("2:40.00:10|1:5.00:", b.Scalaire("SELECT string_agg(qt_vte || ':' || round(pvt, 2) || ':' || COALESCE(no_critmod::text, ''), '|' ORDER BY no_detvte) FROM detvte"));
+                    Assert.Equal(45m, Convert.ToDecimal(b.Scalaire("SELECT sum(rg) FROM modreg")));
+                    // La mise à jour de journée a porté les 2 pièces vendues à l'article.
+                    Assert.Equal(2, Convert.ToInt32(b.Scalaire("SELECT qvt FROM article WHERE no_article = 100")));
+                    Assert.Equal("1|0|0", string.Join("|", s.Commandes.ConvertAll(c => (string)c["exportee"])));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+    }
+}
