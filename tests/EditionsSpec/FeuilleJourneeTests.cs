@@ -15,11 +15,22 @@ namespace Magasin.Tests.EditionsSpec
 {
     public class FeuilleJourneeTests
     {
+        // Une journée de la caisse 2 du magasin de Lille : deux tickets (un pull à 30, un retour à -10), réglés en
+        // espèces et par carte, et le fond de caisse.
+        private const string Journee =
+            "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
+            "INSERT INTO magasin (no_magasin, nom, code_magasin, no_monnaies, no_pays, quarantaine) VALUES (1, 'Lille', 1, 1, 1, 0);" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES'), (2, 2097152, 'Carte', 'CB', 1, 0, 'CB');" +
+            "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, findejournee, controle, quarantaine, fondcaisse) VALUES (10, 1, 2, '2026-03-10', true, '', 0, 150);" +
+            "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, typevente) VALUES (100, 10, 1, 0), (101, 10, 2, 0);" +
+            "INSERT INTO detvte (no_detvte, no_ligvte, qt_vte, pv, pvt, date_vte, statutvte, quarantaine) VALUES (1000, 100, 1, 30, 30, '2026-03-10', 0, 0), (1001, 101, -1, 10, -10, '2026-03-10', 0, 0);" +
+            "INSERT INTO modreg (no_modreg, no_ligvte, no_reglement, rg, valeurdevise, date_dif, quarantaine) VALUES (2000, 100, 1, 30, 0, '2026-03-10', 0), (2001, 101, 2, -10, 0, '2026-03-10', 0);";
+
         /// <summary>La journée du brouillard, plus une ligne soldée et une ligne annulée : chaque sorte a sa ligne.</summary>
         [Fact]
         public void Feuille_LignesParSorte()
         {
-            using (var b = new BaseDeTest(TestsSchema.Magasin() + BrouillardCaisseTests.Journee +
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + Journee +
                 "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, typevente, annulation) VALUES (102, 10, 3, 0, false), (103, 10, 4, 0, true);" +
                 "INSERT INTO detvte (no_detvte, no_ligvte, qt_vte, pv, pvt, date_vte, statutvte, quarantaine) VALUES (1002, 102, 2, 20, 32, '2026-03-10', 2, 0), (1003, 103, 1, 5, 5, '2026-03-10', 0, 0);"))
             {
