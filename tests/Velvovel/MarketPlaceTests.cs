@@ -81,5 +81,42 @@ namespace Magasin.Tests.Velvovel
                 }
             }
         }
+            [Fact]
+        public void Pastille_CommandesProposeesSinonNC()
+        {
+            int port = new Random().Next(20000, 40000);
+            var avant = global::Parametre.CurrentUser.Params as TemplateObjet.ParamsControl.ParamsValues;
+            string recu = null;
+            PlugIns.PluginEntry.CustomInfosEventHandler h = (e, a) => recu = a.TextInfos;
+            var calcul = typeof(global::Velvovel.PluginParametrage).GetMethod("Calcul", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var entree = global::Velvovel.IVelvovelPlugin.VelvovelEntry;
+            entree.CustomInfos += h;
+            try
+            {
+                // Sans login admin, la clé du magasin sert de login, sans mot de passe.
+                var valeurs = new TemplateObjet.ParamsControl.ParamsValues();
+                valeurs.SetValue("ParamsAdresseServeur", "http://127.0.0.1:" + port);
+                valeurs.SetValue("ParamsKeyMagasin", "cle");
+                valeurs.SetValue("ParamsLogin", "");
+                valeurs.SetValue("ParamsPW", "");
+                global::Parametre.CurrentUser.Connect(valeurs);
+                using (var s = new ServeurVelvovel(port, "cle", ""))
+                {
+                    s.Commandes.Add(Commande("1", "PROPOSEE", "10"));
+                    s.Commandes.Add(Commande("2", "PRISE_EN_CHARGE", "10"));
+                    s.Commandes.Add(Commande("3", "ENVOYEE", "10"));
+                    calcul.Invoke(null, null);
+                    Assert.Equal("2", recu);
+                }
+                // Marketplace injoignable : la pastille dit NC.
+                calcul.Invoke(null, null);
+                Assert.Equal("NC", recu);
+            }
+            finally
+            {
+                entree.CustomInfos -= h;
+                global::Parametre.CurrentUser.Connect(avant);
+            }
+        }
     }
 }
