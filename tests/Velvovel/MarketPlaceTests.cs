@@ -82,6 +82,49 @@ namespace Magasin.Tests.Velvovel
             }
         }
             [Fact]
+        public void Referencier_ModeleCreeParSesCodesLeCodeConnuLaisse()
+        {
+            // Marque ACME codée « AC » par le référencier 1 ; sous-famille de code RFS PULL (TVA 5) ; le PULL existe déjà.
+            const string Ref = "INSERT INTO param_referencier (no_param_referencier, libelle) VALUES (1, 'Garant');" +
+                "INSERT INTO marque (no_marque, nom) VALUES (3, 'ACME');" +
+                "INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'AC', 3);" +
+                "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (4, 'PULL', 'Pulls', 5, 0);";
+            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Ref))
+            {
+                string fin = ";\"\";\"\";\"\";\"\"";
+                s.Referencier = "\"Gencod\";\"Code modele\";\"Niveau1\";\"Niveau2\";\"Niveau3\";\"Niveau4\";\"Code RFS\";\"Sous-famille\";\"Collection\";\"Saison\";\"Marque\";\"Taille\";\"PA\";\"PV\";\"Categorie1\";\"Categorie2\";\"Categorie3\";\"Categorie4\"\n" +
+                    "\"3099999999999\";\"JUPE\";\"\";\"\";\"\";\"\";\"PULL\";\"\";\"\";\"\";\"AC\";\"L\";1250;\"2999\"" + fin + "\n" +
+                    "\"3012345678901\";\"PULL\";\"\";\"\";\"\";\"\";\"PULL\";\"\";\"\";\"\";\"AC\";\"M\";800;\"2000\"" + fin + "\n" +
+                    "\"3088888888888\";\"JUPE\";\"\";\"\";\"\";\"\";\"PULL\";\"\";\"\";\"\";\"AC\";\"M\";1250;\"2999\"" + fin + "\n";
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                daemon.Config.TmpPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "velvovel-" + Guid.NewGuid().ToString("N")) + "/";
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, new TemplateObjet.ParamsControl.ParamsValues(), "1"), conn);
+                    var adherent = Adherent(s);
+                    adherent.No_Param_Referencier = "1";
+                    new galreTo.MarketPlace(logger.ULog.AppLog, adherent).GetReferencier(ctx);
+
+                    // Un modèle JUPE (marque par le code du référencier, sous-famille par le code RFS et sa TVA), une seule déclinaison.
+                    Assert.Equal("3|4|5|1", b.Scalaire("SELECT m.no_marque || '|' || m.no_sous_famille || '|' || m.no_groupe_taxe || '|' || (SELECT count(*) FROM critmod AS c WHERE c.no_modele = m.no_modele) FROM modele AS m WHERE code_modele = 'JUPE'"));
+                    // Ses deux codes (taille L créée, M reprise) et leurs articles au magasin 1, prix en centièmes ; le code connu n'est pas repris.
+                    Assert.Equal("3088888888888:M:12.50:29.99|3099999999999:L:12.50:29.99", b.Scalaire(
+                        "SELECT string_agg(co.code || ':' || lt.libelle || ':' || round(a.pa_hc, 2) || ':' || round(a.pva, 2), '|' ORDER BY co.code) FROM code AS co JOIN critcode AS cc USING (no_code) " +
+                        "JOIN critmod AS c USING (no_critmod) JOIN modele AS m USING (no_modele) JOIN libtaille AS lt USING (no_libtaille) " +
+                        "JOIN article AS a ON (a.no_critmod = cc.no_critmod AND a.no_libtaille = cc.no_libtaille AND a.no_magasin = 1) WHERE m.code_modele = 'JUPE'"));
+                    Assert.Equal(3L, b.Scalaire("SELECT count(*) FROM code"));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void Pastille_CommandesProposeesSinonNC()
         {
             int port = new Random().Next(20000, 40000);
