@@ -23,6 +23,8 @@ namespace Stubs.Velvovel
         public readonly List<Dictionary<string, object>> Magasins = new List<Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> Societes = new List<Dictionary<string, object>>();
         public readonly List<string> Stock = new List<string>();
+        /// <summary>Login de chaque connexion acceptée.</summary>
+        public readonly List<string> Connexions = new List<string>();
         public string Referencier = "";
         private readonly string _Login, _MotDePasse;
         private readonly HashSet<string> _Sessions = new HashSet<string>();
@@ -88,6 +90,7 @@ namespace Stubs.Velvovel
                 if (Q["login"] != _Login || (Q["password"] ?? "") != _MotDePasse) return "KO";
                 string Session = Guid.NewGuid().ToString("N");
                 _Sessions.Add(Session);
+                Connexions.Add(Q["login"]);
                 Ctx.Response.Headers.Add("Set-Cookie", "session=" + Session + "; Path=/");
                 return "OK";
             }

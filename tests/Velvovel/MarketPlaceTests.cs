@@ -125,6 +125,33 @@ namespace Magasin.Tests.Velvovel
         }
 
         [Fact]
+        public void Fenetre_OuvreLesCommandesConnecteeAvecLeLoginAdmin()
+        {
+            var avant = global::Parametre.CurrentUser.Params as TemplateObjet.ParamsControl.ParamsValues;
+            try
+            {
+                var valeurs = new TemplateObjet.ParamsControl.ParamsValues();
+                int port = new Random().Next(20000, 40000);
+                valeurs.SetValue("ParamsAdresseServeur", "http://127.0.0.1:" + port + "/");
+                valeurs.SetValue("ParamsKeyMagasin", "cle mag");
+                valeurs.SetValue("ParamsLogin", "admin");
+                valeurs.SetValue("ParamsPW", "pw");
+                global::Parametre.CurrentUser.Connect(valeurs);
+                using (var s = new ServeurVelvovel(port, "admin", "pw"))
+                using (var f = new global::Velvovel.WebVelvovel())
+                {
+                    // Avec un login admin, la fenêtre se connecte avec lui (la clé du magasin ne sert pas).
+                    f.Show();
+                    Assert.Equal(new[] { "admin" }, s.Connexions);
+                }
+            }
+            finally
+            {
+                global::Parametre.CurrentUser.Connect(avant);
+            }
+        }
+
+        [Fact]
         public void Pastille_CommandesProposeesSinonNC()
         {
             int port = new Random().Next(20000, 40000);
