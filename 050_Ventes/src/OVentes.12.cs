@@ -521,7 +521,7 @@ namespace Ventes
 						// is an error; its code is upper-cased into FinTransaction.
 						SQLDirectReader DirectReader = new SQLDirectReader(iReader.SQLConnection,
 							string.Format("SELECT type_reg FROM reglement WHERE (flag & {0}) = '{1}'",
-							(int) ComportementReglement.Reglement_TypeOperation,
+							(int) ComportementReglement.MasqueType,
 							(int) ComportementReglement.FinTransaction));
 						DirectReader.DatasTraitment += delegate (SQLDirectReader _iReader, SQLReaderResult SqlDataResult)
 						{

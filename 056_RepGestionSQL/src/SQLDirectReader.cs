@@ -174,8 +174,9 @@ namespace RepGestionSQL
         public void Execute(ProgressTraitment Source, params object[] ContextDatas)
         {
             _Source = Source;
-            this.ContextDatas = ContextDatas ?? new object[0];
             if (Source is SQLDirectReader && this.ContextData == null) this.ContextData = ((SQLDirectReader)Source).ContextData;
+            // Sans données passées, ContextDatas est le tableau posé dans ContextData (les données du traitement repris).
+            this.ContextDatas = ContextDatas != null && ContextDatas.Length > 0 ? ContextDatas : (this.ContextData as object[] ?? new object[0]);
             CancelCheck();
 
             bool Pris = false;

@@ -79,14 +79,24 @@ namespace DesignProgress
 
         /// <summary>
         /// Donnée libre que le lanceur, le travail et TraitmentComplete se passent (vue comme
-        /// ProgressTraitment, ContextData est ContextDatas).
+        /// ProgressTraitment, ContextData est ContextDatas) ; non posée, ce sont les données de BeginExecute.
         /// </summary>
-        public new object ContextData;
+        public new object ContextData
+        {
+            get { return _ContextData ?? ContextDatas; }
+            set { _ContextData = value; }
+        }
+        private object _ContextData;
 
         /// <summary>
-        /// Données rendues par le travail à TraitmentComplete.
+        /// Données rendues par le travail à TraitmentComplete : ContextReturnData vu comme un tableau
+        /// (le travail pose l'un ou l'autre, TraitmentComplete lit l'un ou l'autre).
         /// </summary>
-        public object[] ContextReturnDatas;
+        public object[] ContextReturnDatas
+        {
+            get { return ContextReturnData as object[]; }
+            set { ContextReturnData = value; }
+        }
 
         /// <summary>
         /// Compteur d'éléments traités (Item sur LenProcess), affiché par la fenêtre de progression.

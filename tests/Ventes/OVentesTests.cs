@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using LienSGBDM;
+using TemplateObjet.ParamsControl;
+using Xunit;
+
+namespace Magasin.Tests.Ventes
+{
+    /// <summary>
+    /// Écran de vente OVentes tel que StandardVentes le mène : la journée chargée (entête, magasin,
+    /// monnaie, taxe, règlements spéciaux dont la fin de transaction), l'écran ouvert, un débit neuf
+    /// commencé par le caissier imposé. Compilé quand OVentes sort de la liste (il attend FinJournee).
+    /// </summary>
+    public class OVentesTests
+    {
+        private const string Retrait =
+            "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611); DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611);" +
+            "DELETE FROM ligvte WHERE no_entvte = 9611; DELETE FROM entvte WHERE no_entvte = 9611; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
+            "DELETE FROM magasin WHERE no_magasin = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
+            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
+            "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
+            "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601;";
+        private const string Journee = Retrait +
+            "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (96, 'Euro', 'EUR', 0);" +
+            "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (96, 'Maison', 'Maison', 0);" +
+            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
+            "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
+            "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'ES', 'Espèces', 524288, 96, 0), (9602, 'FT', 'Fin', 34603008, 96, 0);" +
+            "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine) VALUES (9601, 'PULL', 'Pull', 96, 0);" +
+            "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
+            "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
+            "INSERT INTO code (no_code, code, type) VALUES (9601, '3000000000017', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9601, 9601, 9601);" +
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 96, 25, 5);" +
+            "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 96, false, false, 0);";
+
+        [Fact]
+        public void Ecran_JourneeChargeeEtVenteCommencee()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            {
+                s.Sql(Journee);
+                // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
+                AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
+                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
+                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
+                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
+                AvForm.WindowsManager.Manager.MainWindow = proprietaire;
+                var poigneeProprietaire = proprietaire.Handle;
+                var ventes = new global::Ventes.OVentes();
+                ventes.Run("9611", proprietaire, DateTime.Today, 96, "96", 0);
+                global::Ventes.StandardVentes fenetre = null;
+                Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
+                var tab = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
+                var msg = Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+                tab.Invoke(fenetre.ControlNDebit, new object[] { msg, Keys.Tab });
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+
+            }
+        }
+    }
+}
