@@ -40,7 +40,7 @@ namespace Magasin.Tests.FrontEnd
         {
             PluginCronTache[] Taches = PluginManager.DefaultManager.GetAllEntries().OfType<PluginCronTache>()
                 .Where(e => e.Owner.GetType().Assembly == typeof(FenetreTache).Assembly).ToArray();
-            Assert.Contains(Taches, e => e.Title == "Compteurs de passages");
+            Assert.True(Taches.Length >= 16, Taches.Length + " tâches");
             foreach (PluginCronTache Tache in Taches)
             {
                 Type Reglage = Type.GetType(Tache.ArgsTypeName, false);
