@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using global::RepGestionBase;
 using global::RepGestionSQL;
 using Magasin.Tests.RepGestionSQL;
@@ -148,6 +149,40 @@ namespace Magasin.Tests.Velvovel
             finally
             {
                 global::Parametre.CurrentUser.Connect(avant);
+            }
+        }
+
+        [Fact]
+        public void MagasinsSocieteEtStock_PubliesSurLaMarketPlace()
+        {
+            const string Fiches = "INSERT INTO societe (no_societe, nom, siret, mail1, tel1, adresse1, adresse2, adresse3, code_postal, ville, no_pays) VALUES (2, 'SOC', '123', 'a@b.fr', '01', '1 rue', '', '', '75001', 'Paris', 1);" +
+                "UPDATE magasin SET no_societe = 2, mail1 = 'm@b.fr', tel1 = '02', adresse1 = '3 place', adresse2 = '', adresse3 = '', code_postal = '69001', ville = 'Lyon' WHERE no_magasin = 1;" +
+                "UPDATE article SET t_lastmodif = '2026-05-01' WHERE no_article = 100;";
+            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Fiches))
+            {
+                s.Societes.Add(new Dictionary<string, object> { { "id", "40" }, { "code_adherent", "A1" }, { "nom", "ancien" } });
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, new TemplateObjet.ParamsControl.ParamsValues(), "1"), conn);
+                    var adherent = Adherent(s);
+                    adherent.Code_Adherent = "A1";
+                    var market = new galreTo.MarketPlace(logger.ULog.AppLog, adherent);
+                    market.GestionMagasin(ctx);
+                    market.SendStock(ctx);
+
+                    // Le magasin 7, inconnu de la marketplace, y est créé dans la société de l'adhérent ; la société prend la fiche de la base.
+                    Assert.Equal("7|40|BOUTIQUE|Lyon|FRANCE", string.Join("|", new[] { "code_externe", "societe_id", "nom", "ville", "pays" }.Select(k => (string)s.Magasins.Single()[k])));
+                    Assert.Equal("SOC|123|Paris", string.Join("|", new[] { "nom", "siret", "ville" }.Select(k => (string)s.Societes.Single()[k])));
+                    Assert.Equal(new[] { "7;3012345678901;5" }, s.Stock);
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
             }
         }
 
