@@ -187,6 +187,51 @@ namespace Magasin.Tests.Velvovel
         }
 
         [Fact]
+        public void CommandesFournisseurs_FichierDuMois()
+        {
+            // Le PULL M complet (niveaux, catégories, collection, saison, marque, sous-famille) commandé ce mois-ci.
+            string mois = DateTime.Now.ToString("yyyy-MM-") + "01";
+            string Fiches = "INSERT INTO marque (no_marque, nom) VALUES (3, 'ACME');" +
+                "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, quarantaine) VALUES (4, 'R1', 'Pulls', 0);" +
+                "INSERT INTO saison (no_saison, libelle) VALUES (6, 'HIVER');" +
+                "INSERT INTO collection (no_collection, libelle) VALUES (8, 'C26');" +
+                "INSERT INTO niveau1 (no_niveau1, libelle) VALUES (1, 'N1'); INSERT INTO niveau2 (no_niveau2, libelle) VALUES (1, 'N2');" +
+                "INSERT INTO niveau3 (no_niveau3, libelle) VALUES (1, 'N3'); INSERT INTO niveau4 (no_niveau4, libelle) VALUES (1, 'N4');" +
+                "INSERT INTO categorie1 (no_categorie1, libelle) VALUES (1, 'K1'); INSERT INTO categorie2 (no_categorie2, libelle) VALUES (1, 'K2');" +
+                "INSERT INTO categorie3 (no_categorie3, libelle) VALUES (1, 'K3'); INSERT INTO categorie4 (no_categorie4, libelle) VALUES (1, 'K4');" +
+                "UPDATE modele SET no_marque = 3, no_sous_famille = 4, no_categorie1 = 1, no_categorie2 = 1, no_categorie3 = 1, no_categorie4 = 1;" +
+                "UPDATE critmod SET no_saison = 6, no_collection = 8, no_niveau1 = 1, no_niveau2 = 1, no_niveau3 = 1, no_niveau4 = 1;" +
+                "INSERT INTO entcde (no_entcde, date_ent) VALUES (1, '" + mois + "');" +
+                "INSERT INTO ligcde (no_ligcde, no_entcde, no_critmod) VALUES (1, 1, 10);" +
+                "INSERT INTO detcde (no_detcde, no_ligcde, no_article, qt_cde, qt_ann) VALUES (1, 1, 100, 3, 0);";
+            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Fiches))
+            {
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                daemon.Config.TmpPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "velvovel-" + Guid.NewGuid().ToString("N")) + "/";
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, new TemplateObjet.ParamsControl.ParamsValues(), "1"), conn);
+                    var adherent = Adherent(s);
+                    adherent.Code_Adherent = "A1";
+                    string fichier = new galreTo.MarketPlace(logger.ULog.AppLog, adherent).SetCdeFour(ctx);
+
+                    // L'en-tête puis l'article commandé, prix en centièmes.
+                    Assert.Equal(new[] {
+                        "\"Gencod\";\"Code modele\";\"Niveau1\";\"Niveau2\";\"Niveau3\";\"Niveau4\";\"Code RFS\";\"Sous-famille\";\"Collection du modele\";\"Saison\";\"Marque\";\"Taille\";PA;PV;\"Categorie1\";\"Categorie2\";\"Categorie3\";\"Categorie4\"",
+                        "\"3012345678901\";\"PULL\";\"N1\";\"N2\";\"N3\";\"N4\";\"R1\";\"Pulls\";\"C26\";\"HIVER\";\"ACME\";\"M\";700;2000;\"K1\";\"K2\";\"K3\";\"K4\"" },
+                        System.IO.File.ReadAllLines(fichier));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void Pastille_CommandesProposeesSinonNC()
         {
             int port = new Random().Next(20000, 40000);
