@@ -125,7 +125,7 @@ namespace Magasin.Tests.Ports
                 t.AddModReg("CD", 20m).Date_Dif = new DateTime(2026, 4, 15);
             }, (ctx, t, port) => port.PrintBandeCaisse(ctx, t), (b, imprimante) =>
             {
-                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Lignes.Count >= 8);
+                Peripherique<ImprimanteEscPos>.Attend(() => Lignes(imprimante, "bande").Contains("15/04/2026"));
                 var lignes = Lignes(imprimante, "bande");
                 Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[1]);
                 Assert.Contains(lignes, l => l.StartsWith("TOTAL") && l.EndsWith("30,00"));
