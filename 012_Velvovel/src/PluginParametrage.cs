@@ -67,7 +67,8 @@ namespace Velvovel
             string category = LoadPack.Translate("&Ventes") + "|";
             PlugIns.PluginEntry[] entries = new PlugIns.PluginEntry[]
 		        {
-				    new VFormPluginEntry("", category + LoadPack.Translate("&MarketPlace Velvovel"), "rss32", typeof(WebVelvovel), CSTRights.Plugin.Menu,CSTRights.Menu.OpenShortcut)
+				    new VFormPluginEntry("", category + LoadPack.Translate("&MarketPlace Velvovel"), "rss32", typeof(WebVelvovel), CSTRights.Plugin.Menu,CSTRights.Menu.OpenShortcut),
+				    new PlugIns.PluginCronTache(LoadPack.Translate("Synchronisation MarketPlace Velvovel"), typeof(galreTo.TacheGarant), "Velvovel.ArgsGarant, Velvovel", LoadPack.Translate("Import - Export"), CSTRights.Traitement)
                 }; 
 
             return entries;

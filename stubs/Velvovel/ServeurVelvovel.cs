@@ -1,5 +1,5 @@
 // Stand-in : la marketplace Velvovel (module marketplacegarant), en mémoire, sur 127.0.0.1 (HTTP, réponses JSON ou texte).
-//   mono Velvovel.exe <port> <login> <mot de passe>
+//   mono VelvovelStandIn.exe <port> <login> <mot de passe>
 // Sous /module/marketplacegarant/ : api_Connexion?login=&password= (« OK » et un cookie de session, sinon « KO »),
 // api_RechercheCommande?filtreStatut=[=A,=B]&filtreExportee==0 ({results:[...]}), api_ImportationCdeOk?id_commande= (exportee=1),
 // api_RechercheMagasin?filtreCodeExterne==N, api_CreationMagasin, api_ModificationMagasin, api_RechercheSociete?filtreCodeAdherent==X,

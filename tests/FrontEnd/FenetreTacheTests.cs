@@ -51,6 +51,7 @@ namespace Magasin.Tests.FrontEnd
                     f.Controls.Add((Control)c);
                     c.LoadFromString("");
                     f.Show();
+                    if (c is global::Velvovel.ArgsGarant) continue; // Sans identifiants, il refuse l'enregistrement (ArgsGarantTests).
                     string Args = c.SaveToString();
                     Assert.NotEqual("", Args);
                     c.LoadFromString(Args);

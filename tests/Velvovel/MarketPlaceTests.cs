@@ -66,7 +66,11 @@ namespace Magasin.Tests.Velvovel
                     var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
                     var market = new galreTo.MarketPlace(logger.ULog.AppLog, Adherent(s));
                     Assert.Equal(1, market.CountCommandesEnCours());
-                    market.ImportationCommande(ctx);
+                    // Par la tâche planifiée de la synchronisation, comme le service la lance.
+                    var args = new galreTo.CronArgsGarant { AdherentSync = Adherent(s) };
+                    args.AdherentSync.ImportationRef = args.AdherentSync.ExportationCde = false;
+                    var res = new galreTo.TacheGarant().Execute(ctx, args.ToXml(), "");
+                    Assert.False(res.IsError, res.Message);
 
                     // Une journée de la caisse 99 ; la vente porte la commande, ses 2 pulls et le port de 5 € ; réglée 45 €.
                     Assert.Equal("99|2026-05-17|MarketPlace : 501", b.Scalaire("SELECT e.caisse || '|' || e.date_vte || '|' || l.libelle FROM entvte AS e JOIN ligvte AS l USING (no_entvte)"));
