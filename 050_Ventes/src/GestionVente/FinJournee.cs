@@ -240,7 +240,7 @@ namespace Ventes.GestionVente
                     BrouillardCaisse.Filters = FilterComponent.CreateForEntvte(SGBDM.ListeConnexions, Parametre.CurrentUser.Params,
                         _InfoVente.Date_Vte, _InfoVente.Date_Vte, false, _InfoVente.Caisse, _InfoVente.Caisse, listmag);
 
-                    Impressions.VReporter.BuildAndPreview(WindowsManager.Manager.MainWindow, BrouillardCaisse, LoadPack.CurrentCulture);
+                    Impressions.VReporter.BuildAndPreview(WindowsManager.Manager.MainWindow as VForm, BrouillardCaisse, LoadPack.CurrentCulture);
                 }
 
                 if (ParamVente.OptionVente.SortieFeuilleJournee)
@@ -250,7 +250,7 @@ namespace Ventes.GestionVente
                     FeuilleJournee.Filter = FilterComponent.CreateForEntvte(SGBDM.ListeConnexions, Parametre.CurrentUser.Params,
                         _InfoVente.Date_Vte, _InfoVente.Date_Vte, false, _InfoVente.Caisse, _InfoVente.Caisse, listmag);
 
-                    Impressions.VReporter.BuildAndPreview(WindowsManager.Manager.MainWindow, FeuilleJournee, LoadPack.CurrentCulture);
+                    Impressions.VReporter.BuildAndPreview(WindowsManager.Manager.MainWindow as VForm, FeuilleJournee, LoadPack.CurrentCulture);
                 }
 
                 // The drawer opens last, only after every configured printout has gone through
