@@ -25,6 +25,9 @@ namespace Magasin.Tests.Ventes
         /// <summary>Instructions SQL qui retirent à la fin les lignes que le test a posées (la base est partagée).</summary>
         public string Nettoyage = "";
 
+        /// <summary>Le service de la session (sa licence : Service.Daemon.Licence).</summary>
+        public global::RepDaemon.RepDaemon Service { get { return _Service; } }
+
         public SessionDeVente(string Rights = "")
         {
             Directory.CreateDirectory(_Dossier);

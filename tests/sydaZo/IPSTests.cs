@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using NetworkLayer.Utilitaires;
+using Npgsql;
+using RepClient;
+using sydaZo.GestionSites;
+using Stubs.IPS;
+using sydaZo.Importation.Requests;
+using sydaZo.IPSIO;
+using Xunit;
+
+namespace Magasin.Tests.sydaZo
+{
+    public class IPSTests
+    {
+        /// <summary>
+        /// Le service écoute le site IPS 2 (magasin 1) signé de la clé donnée ; le site garde la création d'un client.
+        /// Rend le stand-in une fois l'écoute arrêtée (dès que Fini le dit, 20 s au plus).
+        /// </summary>
+        private static void Ecouter(string Cle, Func<ServeurIPS, bool> Fini, Action<ServeurIPS, Magasin.Tests.RepGestionSQL.BaseDeTest> Verifier)
+        {
+            Cron.ExportComptaTests.AvecContexte("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) VALUES (1, 7, 0);" +
+                "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name) VALUES (2, 1, 0, 'ips.example');", (ctx, b) =>
+            {
+                var daemon = ctx.RepEnvironment.Daemon;
+                daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
+                using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+                {
+                    var msg = new SOAPMsg();
+                    msg.Requests.Add(new SOAPRequestMembre { Nom = "Durand", Prenom = "Ana", Mail = "ana@example.org" });
+                    serveur.Lots.Add(msg.ToXml());
+                    serveur.Ferme = true;
+                    var site = new ipsSite(daemon) { URL = serveur.Url, SignImportKey = Cle, AuthID = "A1", NoSiSite = "2", InternalName = "ips", SiteName = "Boutique" };
+                    var ecoute = new ipsPopFromServer(daemon, site);
+                    ecoute.Start();
+                    var chrono = Stopwatch.StartNew();
+                    while (!Fini(serveur) && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                    daemon.StopGeneralTraitment();
+                    ecoute.Stop();
+                    Verifier(serveur, b);
+                }
+            });
+        }
+
+        [Fact]
+        public void DemandeDuSite_ImporteePuisConfirmee()
+        {
+            Ecouter("cle", s => s.Confirmes.Count > 0, (serveur, b) =>
+            {
+                Assert.Equal("L0", Assert.Single(serveur.Confirmes));
+                Assert.Empty(serveur.Lots);
+                // Le client devient un membre, dans une famille du magasin du site.
+                Assert.Equal("Durand|ana@example.org|1", b.Scalaire("SELECT m.nom || '|' || m.mail || '|' || f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient)"));
+            });
+        }
+
+        [Fact]
+        public void JetonFaux_RienNestImporte()
+        {
+            Ecouter("autre", s => s.Journal.Contains("refus"), (serveur, b) =>
+            {
+                Assert.DoesNotContain("pop", serveur.Journal);
+                Assert.Single(serveur.Lots);
+                Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM membre"));
+            });
+        }
+
+        /// <summary>
+        /// Le service principal démarré sur une base qui tient un site iCatalog (si_site.config : son adresse, sa clé)
+        /// écoute ce site de lui-même : la demande en attente devient un membre, le lot est confirmé ; l'arrêt du
+        /// service arrête l'écoute.
+        /// </summary>
+        [Fact]
+        public void ServiceDemarre_EcouteLesSitesDeLaBase()
+        {
+            string Base = Environment.GetEnvironmentVariable("MAGASIN_DB"), Mail = Guid.NewGuid().ToString("N") + "@example.org";
+            Action<string> Sql = s => { using (var c = new NpgsqlConnection(Base)) using (var cmd = new NpgsqlCommand(s, c)) { c.Open(); cmd.ExecuteNonQuery(); } };
+            var Db = new NpgsqlConnectionStringBuilder(Base);
+            var Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, NoMagasin = "1", NUR = 1, IsMasterRep = true };
+            Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
+            var Service = new global::RepDaemon.RepDaemon(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "repdconf.xml"), Config);
+            Service.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
+            using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+            {
+                var msg = new SOAPMsg();
+                msg.Requests.Add(new SOAPRequestMembre { Nom = "Durand", Prenom = "Ana", Mail = Mail });
+                serveur.Lots.Add(msg.ToXml());
+                serveur.Ferme = true;
+                Service.AppliquerSchema();
+                Sql("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) VALUES (9032, 9032, 1);" +
+                    "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name, config) VALUES (9032, 9032, 0, 'ips.example', '" +
+                    new SiteExtendedConfig { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1" }.ToXml().Replace("'", "''") + "');");
+                try
+                {
+                    Assert.True(Service.Start(), Convert.ToString(Service.LastStartError));
+                    var chrono = Stopwatch.StartNew();
+                    while (serveur.Confirmes.Count == 0 && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                    chrono.Restart();
+                    Service.Stop();
+                    Assert.True(chrono.ElapsedMilliseconds < 10000); // L'attente du site fermé cesse avec le service
+                    Assert.Equal("L0", Assert.Single(serveur.Confirmes));
+                    using (var b = new NpgsqlConnection(Base))
+                    using (var cmd = new NpgsqlCommand("SELECT f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient) WHERE m.mail = @mail", b))
+                    {
+                        b.Open();
+                        cmd.Parameters.AddWithValue("mail", Mail);
+                        Assert.Equal(9032L, Convert.ToInt64(cmd.ExecuteScalar()));
+                    }
+                }
+                finally
+                {
+                    Sql("DELETE FROM membre WHERE no_familleclient IN (SELECT no_familleclient FROM familleclient WHERE no_magasin = 9032);" +
+                        "DELETE FROM familleclient WHERE no_magasin = 9032; DELETE FROM si_site WHERE no_si_site = 9032; DELETE FROM magasin WHERE no_magasin = 9032;");
+                }
+            }
+        }
+    }
+}
