@@ -75,7 +75,7 @@ namespace Listes
 
         private readonly BListViewItemCollection _Items;
         private readonly ControlSaisieCollection _ControlSaisies = new ControlSaisieCollection();
-        private readonly List<BStyle> _StyleCase = new List<BStyle>();
+        private readonly BStyleCollection _StyleCase = new BStyleCollection();
         private readonly HashSet<Control> _EditeursBranches = new HashSet<Control>();
         private BListViewItem _DonneeTotal;
         private IControlSaisie _Saisie;
@@ -115,7 +115,7 @@ namespace Listes
         /// Styles de cellules (BDonnee.Apparence est une place dans cette liste).
         /// </summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public List<BStyle> StyleCase
+        public BStyleCollection StyleCase
         {
             get { return _StyleCase; }
         }

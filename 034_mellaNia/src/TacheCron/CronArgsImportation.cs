@@ -20,6 +20,8 @@ namespace mellaNia.TacheCron
     {
         public class ImportFile
         {
+            /// <summary>Types d'import que la liste des fichiers nomme : EDI_SIPARG, que TImp ne nomme pas, prend son premier bit libre.</summary>
+            public static class TypeImport { public const mellaNia.Common.TImp EDI_SIPARG = (mellaNia.Common.TImp)(1L << 32); }
             public mellaNia.Common.TImp TImp;
             public string TypeFile = "";
         }
