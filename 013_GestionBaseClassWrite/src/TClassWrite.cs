@@ -369,6 +369,20 @@ namespace GestionBase.ClassWrite
         /// Ajoute les instructions des listes filles (champs TClassWrites non [NonWrited]) : sous l'instruction de
         /// l'enregistrement, qui leur donne sa clé, ou à la suite quand il n'a rien à écrire.
         /// </summary>
+        /// <summary>
+        /// Vrai si une liste fille écrite a quelque chose à écrire (un enregistrement modifié plus bas).
+        /// </summary>
+        internal bool ListesAEcrire()
+        {
+            Plan P = PlanDe(GetType());
+            foreach (FieldInfo f in P.Listes)
+            {
+                var L = f.GetValue(this) as TClassWrites;
+                if (L != null && !P.NonEcrits.Contains(f) && L.IsCreateInstruction()) return true;
+            }
+            return false;
+        }
+
         protected internal void InsertList(Instructions Instructions)
         {
             Plan P = PlanDe(GetType());

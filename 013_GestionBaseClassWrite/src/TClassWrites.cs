@@ -160,13 +160,13 @@ namespace GestionBase.ClassWrite
 
         #region Ecriture
         /// <summary>
-        /// Vrai si un élément a changé, ou si des éléments ont été ajoutés ou retirés depuis la lecture.
+        /// Vrai si un élément (ou une de ses listes filles) a changé, ou si des éléments ont été ajoutés ou retirés depuis la lecture.
         /// </summary>
         public virtual bool IsCreateInstruction()
         {
             if (_Elements.Count != Initiaux.Count) return true;
             foreach (TClassWrite Element in _Elements)
-                if (Element.IsCreateInstruction() || !Initiaux.Contains(Element)) return true;
+                if (Element.IsCreateInstruction() || Element.ListesAEcrire() || !Initiaux.Contains(Element)) return true;
             return false;
         }
 

@@ -92,5 +92,34 @@ namespace Magasin.Tests.Cron
             });
             Directory.Delete(dossier, true);
         }
+        [Fact]
+        public void ImportClients_FichierDuMagasin_MembreCreePuisPointsMisAJour()
+        {
+            string dossier = Path.Combine(Path.GetTempPath(), "pririfen-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dossier);
+            string entete = "x;carte;civilite;nom;prenom;naissance;adresse1;adresse2;cp;ville;a;b;c;points\n";
+            File.WriteAllText(Path.Combine(dossier, "client12345_0305.csv"), entete + "x;000990000000017;MME;Durand;Anne;12/04/85;2 rue Basse;;69001;Lyon;;;;40\n");
+            File.WriteAllText(Path.Combine(dossier, "client99999_0305.csv"), entete + "x;000990000000024;MR;Autre;Paul;01/01/1970;;;;;;;;5\n");
+            var args = new CronArgsPririfenClient { URL = new VNWURL { Path = dossier },
+                MappingMagasin = new List<CronArgsPririfen.MapMagasin> { new CronArgsPririfen.MapMagasin { No_Magasin = "1", Mapping = "12345" } } };
+            ExportComptaTests.AvecContexte(PririfenTests.Catalogue, (ctx, b) =>
+            {
+                ctx.RepEnvironment.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1' name='essai'></licence>");
+                var res = new TachePririfenClient().Execute(ctx, args.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                // Seul le fichier du magasin 12345 est lu ; la carte reçoit le type par défaut et les points.
+                Assert.Equal("Durand Anne mme 12/4/1985 1|990000000017 16384 40", b.Scalaire(
+                    "SELECT (SELECT string_agg(m.nom || ' ' || m.prenom || ' ' || m.ident || ' ' || m.jj1 || '/' || m.mm1 || '/' || m.aa1 || ' ' || f.no_magasin, ',') FROM membre m JOIN familleclient f USING (no_familleclient)) || '|' || " +
+                    "(SELECT string_agg(co.code || ' ' || c.no_typecarte || ' ' || c.n_point, ',') FROM carte c JOIN codecarte USING (no_carte) JOIN code co USING (no_code))"));
+
+                // Le même client relu : ses points sont mis à jour, pas de second membre.
+                File.WriteAllText(Path.Combine(dossier, "client12345_0306.csv"), entete + "x;990000000017;MME;Durand;Anne;12/04/85;2 rue Basse;;69001;Lyon;;;;75\n");
+                File.Delete(Path.Combine(dossier, "client12345_0305.csv"));
+                res = new TachePririfenClient().Execute(ctx, args.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                Assert.Equal("1|75", b.Scalaire("SELECT (SELECT count(*) FROM membre) || '|' || (SELECT string_agg(n_point::text, ',') FROM carte)"));
+            });
+            Directory.Delete(dossier, true);
+        }
     }
 }
