@@ -52,8 +52,8 @@ namespace Magasin.Tests.sydaZo
             "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (1, 1, 1, now());" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (1, 'M', 1);" +
             "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pa, pva, stock, qrev, quarantaine, t_lastmodif) VALUES (1, 1, 1, 1, 20, 59.9, 5, 0, 0, now());" +
-            "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1);" +
-            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1);" +
+            "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1), (2, '2000000000015', 0);" +
+            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1), (2, 1, 1);" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, quarantaine) VALUES (1, 1, 'Web', 0);";
 
         private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action, string Licence = "<licence id='t'></licence>")
@@ -188,6 +188,60 @@ namespace Magasin.Tests.sydaZo
                 Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
                 var stock = serveur.Donnees["stock_availables"].Values.Single(x => x["id_product_attribute"].InnerText == "1");
                 Assert.Equal("5", stock["quantity"].InnerText);
+            });
+        }
+
+        [Fact]
+        public void DeclinaisonDepubliee_RetireeDeLaBoutique()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncProducts();
+                Assert.Single(serveur.Donnees["combinations"]);
+                b.Scalaire("UPDATE si_critmod SET published = 0, t_lastmodif = now() + interval '1 minute'");
+                ws.Depublication();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                // Sa dernière déclinaison partie, le produit l'est aussi.
+                Assert.Empty(serveur.Donnees["combinations"]);
+                Assert.Empty(serveur.Donnees["products"]);
+            });
+        }
+
+        [Fact]
+        public void ClientDuSite_Importe_PuisSaModificationRenvoyee()
+        {
+            AvecSite("", PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                serveur.Ajouter("customers", "<customer><id_gender>2</id_gender><lastname>Durand</lastname><firstname>Ana</firstname><email>ana@example.org</email><newsletter>1</newsletter><active>1</active><date_upd>" + DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss") + "</date_upd></customer>");
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncClients();
+                Assert.Equal("Durand|ana@example.org|1", b.Scalaire("SELECT m.nom || '|' || m.mail || '|' || f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient)"));
+
+                // Le nom changé en caisse repart (en capitales) vers le client de la boutique, sans en créer un autre.
+                b.Scalaire("UPDATE membre SET nom = 'Martin', t_lastmaj = now() + interval '1 minute'");
+                ws.SyncClients();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                Assert.Single(serveur.Donnees["customers"]);
+                Assert.Equal("MARTIN", serveur.Lire("customers", 1, "lastname"));
+            });
+        }
+
+        [Fact]
+        public void SoldeInternet_PaliersEnvoyesEnPrixSpecifiques()
+        {
+            // Solde internet du magasin : -20 % dès hier, -40 % dans 3 jours, jusqu'à dans 10 jours.
+            AvecSite("INSERT INTO soldeentete (no_soldeentete, code, internet, quarantaine, t_lastmodif) VALUES (1, '', true, 0, now());" +
+                "INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin, quarantaine, t_lastmodif) VALUES (1, 1, 1, current_date - 1, current_date + 3, current_date + 10, 0, now());" +
+                "INSERT INTO soldeprix (no_soldeprix, no_soldemagasin, no_article, p1, p2, p3, p4, p5, p6, quarantaine, t_lastmodif) VALUES (1, 1, 1, 0.2, 0.4, 0, 0, 0, 0, 0, now());",
+                PrestaShopCatalogMethod.Strict, (ctx, serveur, b) =>
+            {
+                var ws = new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, 1));
+                ws.SyncProducts();
+                ws.SyncPromos();
+                Assert.False(ctx.Logs.HasErrors, string.Join("\n", ctx.Logs.Entries.Select(e => e.ToString())));
+                Assert.Equal(new[] { "1|1|percentage", "1|1|percentage" }, serveur.Donnees["specific_prices"].Values.Select(p => p["id_product"].InnerText + "|" + p["id_product_attribute"].InnerText + "|" + p["reduction_type"].InnerText).ToArray());
+                Assert.Equal(new[] { 0.2m, 0.4m }, serveur.Donnees["specific_prices"].Values.Select(p => decimal.Parse(p["reduction"].InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
             });
         }
     }
