@@ -473,13 +473,13 @@ namespace Ventes
                             if (header == _FenetreVente.ListDetvte.Qte)
                             {
                                 // The quantity is applied only after the quantity right is
-                                // granted. Refusal calls AnnulerAction. It returns early without
+                                // granted. Refusal redisplays the unchanged line. It returns early without
                                 // the common redisplay.
                                 int qte = Convert.ToInt32(((object[])valeur)[0]);
                                 VBVerrouNext.Autorisation(new ContexteFrontEnd(new DesignProgress.Traitment()), CSTRights.Vente.MODIFQTEVTE, CSTRights.Vente.MODIFQTEVTE_2, _FenetreVente.GetForm(), _MetierJourneeVente.GetUMsgLogEntVte(), () =>
                                 {
                                     ligVte.QT_Vte = qte;
-                                }, () => ligVte.AnnulerAction());
+                                }, () => AfficheDetail(_FenetreVente.ListDetvte, e.Ligne, header));
                                 return;
                             }
                             else if (header == _FenetreVente.ListDetvte.RemSolde)
@@ -507,7 +507,7 @@ namespace Ventes
                                         {
                                             ligVte.PV = pvu;
                                             AfficheDetail(_FenetreVente.ListDetvte, e.Ligne, _FenetreVente.ListDetvte.PVU);
-                                        }, () => ligVte.AnnulerAction());
+                                        }, () => AfficheDetail(_FenetreVente.ListDetvte, e.Ligne, header));
                                     }
                                 }
                             }
@@ -529,7 +529,7 @@ namespace Ventes
                                     {
                                         ligVte.PVT = pvt;
                                         AfficheDetail(_FenetreVente.ListDetvte, e.Ligne, _FenetreVente.ListDetvte.PVT);
-                                    }, () => ligVte.AnnulerAction());
+                                    }, () => AfficheDetail(_FenetreVente.ListDetvte, e.Ligne, header));
                                 }
                             }
                             else if (header == _FenetreVente.ListDetvte.Statut)

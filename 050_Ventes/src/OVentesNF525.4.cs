@@ -232,7 +232,9 @@ namespace Ventes
 						{
 							if (Ean13.Numeric(code) && Ean13.VerificationKey(code))
 							{
+#if CARTE_PROVINCE
 								NoCarteProvince carte = null;
+#endif
 								var traitmentForm = new Traitment();
 								// Attention la gestion de DesignProgress dépend beaucoup de son contexte de Thread.Sleep donc ne pas mettre des valeurs
 								// aléatoires à la place des Thread.Sleep.
@@ -260,6 +262,8 @@ namespace Ventes
 										// The first three characters of the read card number are
 										// compared with the province codification; a number
 										// shorter than three characters makes Substring throw.
+// Carte cadeau de province : la disposition de son numéro (code province, type, montant, chrono) n'est pas connue, branche laissée hors compilation.
+#if CARTE_PROVINCE
 										if (noCarte.Substring(0, 3) == V_CodeProvince.NoCodification.ToString())
 										{
 											// c'est une carte cadeau de Province
@@ -294,6 +298,7 @@ namespace Ventes
 										}
 										if (carte != null)
 											carte.Dispose();
+#endif
 									}
 									if (cont)
 									{

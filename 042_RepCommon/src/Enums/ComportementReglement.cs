@@ -198,6 +198,32 @@ namespace RepCommon
         EditSpecReglementFlottantDetaxe = MettreEnDetaxe,
         SaisieTexte = DemandeLibelle,
         SaisieMontant = ModifierLeReglement,
+        // Noms du contrôleur de vente NF525 (OVentesNF525) : types repris des types de même sens, sinon numéros libres 84 à 89 ;
+        // options : alias des bits de même sens (CarteOuPort, FinJournee, MontantSameEuro : aucun bit de même sens, bit le plus proche).
+        CDebit = Carte,
+        ValeurClient = UtilisationAvoir,
+        Deposit = Arrhes,
+        ChequeKdo = ChequeCadeaux,
+        BONAVOIR = AvoirAAvoir,
+        TICKETRESTO = TICKETRESTAURANT,
+        CARTEINTER = CarteInterne,
+        CreditVendeur = (84 << 19),
+        CD_CEE = (85 << 19),
+        CD_CNAV = (86 << 19),
+        CD_CNS = (87 << 19),
+        ChGesteTiers = (88 << 19),
+        CBVerrou = (89 << 19),
+        EditSpecReglementLibelleVente2 = DemandeLibelle,
+        EditSpecReglementMontantSupplementaire = DemandeMontantDevise,
+        EditSpecReglementCarteOuPort = CalculerPointLors_de_Echange,
+        EditSpecReglementFinJournee = ImpSuspendu,
+        EditSpecReglementMontantSameEuro = RenduMonnaiTitre,
+        /// <summary>Bon à encaisser : règlement différé (bit 64)</summary>
+        BON_A_ENCAISSER = ModifDiffre,
+        /// <summary>Remise automatique : aucune saisie de pourcentage</summary>
+        RAZPourcentage = RemiseRepartie,
+        SaisieReference = DemandeLibelle,
+        SaisieRechercheAuto = DemandeLibelle,
         /// <summary>Devise étrangère transférée : le montant est engagé dans la devise du règlement</summary>
         EtranserTransfert = EtrangerEngager,
         /// <summary>Rendu au client (cash-back)</summary>

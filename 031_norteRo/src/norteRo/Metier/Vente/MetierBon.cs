@@ -72,6 +72,9 @@ namespace norteRo.Metier.Vente
         /// <summary>Sans date, le bon n'échoit pas (DateTime.MaxValue).</summary>
         public DateTime GetBonDateValidite() { return _Val(_Bon["date_validite"], DateTime.MaxValue); }
         public TypeQuarantaine GetBonQuarantaine() { return (TypeQuarantaine)_Val(_Bon["quarantaine"], 0); }
+        /// <summary>Membre du bon (null : bon sans client) et date de son dernier retour (null : jamais retourné).</summary>
+        public long? GetBonNoMembre() { return _Bon["no_membre"] == null ? (long?)null : _Val(_Bon["no_membre"], 0L); }
+        public DateTime? GetBonDateRetour() { return _Bon["date_retour"] == null ? (DateTime?)null : _Val(_Bon["date_retour"], DateTime.MinValue); }
         public TType_Bon GetBonTypeBon() { return (TType_Bon)_Val(_Bon["type_bon"], 0); }
 
         /// <summary>
