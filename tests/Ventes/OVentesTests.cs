@@ -35,31 +35,58 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 96, 25, 5);" +
             "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 96, false, false, 0);";
 
+        private static readonly System.Reflection.MethodInfo _Tab = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        /// <summary>Tab frappé dans un champ de l'écran.</summary>
+        private static void Tab(MelnoBex.VTextBox Champ)
+        {
+            _Tab.Invoke(Champ, new object[] { Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero), Keys.Tab });
+        }
+
+        /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
+        private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
+        {
+            s.Sql(Journee);
+            // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
+            AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
+            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
+            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
+            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
+            AvForm.WindowsManager.Manager.MainWindow = proprietaire;
+            var poigneeProprietaire = proprietaire.Handle;
+            new global::Ventes.OVentes().Run("9611", proprietaire, DateTime.Today, 96, "96", 0);
+            global::Ventes.StandardVentes fenetre = null;
+            Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
+            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
+            Tab(fenetre.ControlNDebit);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            return fenetre;
+        }
+
         [Fact]
         public void Ecran_JourneeChargeeEtVenteCommencee()
         {
             using (var s = new SessionDeVente { Nettoyage = Retrait })
             using (var proprietaire = new Form())
-            {
-                s.Sql(Journee);
-                // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
-                AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
-                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
-                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
-                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
-                AvForm.WindowsManager.Manager.MainWindow = proprietaire;
-                var poigneeProprietaire = proprietaire.Handle;
-                var ventes = new global::Ventes.OVentes();
-                ventes.Run("9611", proprietaire, DateTime.Today, 96, "96", 0);
-                global::Ventes.StandardVentes fenetre = null;
-                Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
-                var tab = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
-                var msg = Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
-                tab.Invoke(fenetre.ControlNDebit, new object[] { msg, Keys.Tab });
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            using (var fenetre = VenteCommencee(s, proprietaire))
+                Assert.Equal(0, fenetre.ListDetvte.Items.Count);
+        }
 
+        [Fact]
+        public void Scan_ArticleSurLeTicket()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = VenteCommencee(s, proprietaire))
+            {
+                // Code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.
+                fenetre.ValeurRecherche = "3000000000017";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+                var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
+                Assert.Equal(25m, ligne.PV);
+                Assert.Equal("9603", ligne.No_Vendeur);
             }
         }
     }
