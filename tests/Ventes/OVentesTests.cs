@@ -27,7 +27,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'ES', 'Espèces', 524288, 96, 0), (9602, 'FT', 'Fin', 34603008, 96, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 34603008, 96, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine) VALUES (9601, 'PULL', 'Pull', 96, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
@@ -87,6 +87,26 @@ namespace Magasin.Tests.Ventes
                 var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
                 Assert.Equal(25m, ligne.PV);
                 Assert.Equal("9603", ligne.No_Vendeur);
+            }
+        }
+
+        [Fact]
+        public void Reglement_EspecesSurLeTicket()
+        {
+            using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = VenteCommencee(s, proprietaire))
+            {
+                fenetre.ValeurRecherche = "3000000000017";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+                // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
+                fenetre.ValeurRecherche = "G*ES";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
+                Assert.Equal("9601", reglement.No_Reglement);
+                Assert.Equal(25m, reglement.Rg);
             }
         }
     }
