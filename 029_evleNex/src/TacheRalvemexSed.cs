@@ -56,17 +56,7 @@ namespace evleNex
                         "SELECT 'WEB' || e.no_si_entcdecli, :transport, e.date_cde, (SELECT MIN(co.code) FROM critcode AS cc JOIN code AS co ON(co.no_code = cc.no_code) WHERE cc.no_critmod = l.no_critmod AND cc.no_libtaille = d.no_libtaille AND co.type IN(1, 2)), d.qte FROM si_entcdecli AS e JOIN si_ligcdecli AS l ON(l.no_si_entcdecli = e.no_si_entcdecli) JOIN si_detcdecli AS d ON(d.no_si_ligcdecli = l.no_si_ligcdecli) " +
                         "WHERE e.no_si_site = :site AND e.date_cde >= :debut AND e.quarantaine = 0 AND d.qte <> 0 ORDER BY e.no_si_entcdecli, d.no_si_detcdecli");
 
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine("<p class=\"hello\">");
-                sb.AppendLine(LoadResources.LoadPack.Translate("Bonjour,"));
-                sb.AppendLine("</p>");
-                sb.AppendLine("<p>");
-                sb.AppendLine(LoadResources.LoadPack.StringFormat("Vous recevez ce message car vous êtes marqué comme étant le destinataire d'une tâche automatisée {0} consistant à produire un export de données.", LoadResources.LoadPack.ProductName));
-                sb.AppendLine("</p>");
-                string sujet = _Configuration.EmailSubject;
-                if (sujet == string.Empty)
-                    sujet = LoadResources.LoadPack.Translate("Exportation de données Polaris terminée");
-                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", sujet, sb.ToString(), Fichiers.ToArray(), Noms.ToArray(), _Configuration.Compression, false);
+                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", Sujet(_Configuration.EmailSubject), CorpsMessage(), Fichiers.ToArray(), Noms.ToArray(), _Configuration.Compression, false);
             }
             finally
             {
@@ -158,6 +148,25 @@ namespace evleNex
         {
             Texte = (Texte ?? "").Replace('\r', ' ').Replace('\n', ' ');
             return Texte.Length > Largeur ? Texte.Substring(0, Largeur) : Texte.PadRight(Largeur);
+        }
+
+        /// <summary>Corps HTML du courriel qui accompagne les fichiers exportés.</summary>
+        internal static string CorpsMessage()
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("<p class=\"hello\">");
+            sb.AppendLine(LoadResources.LoadPack.Translate("Bonjour,"));
+            sb.AppendLine("</p>");
+            sb.AppendLine("<p>");
+            sb.AppendLine(LoadResources.LoadPack.StringFormat("Vous recevez ce message car vous êtes marqué comme étant le destinataire d'une tâche automatisée {0} consistant à produire un export de données.", LoadResources.LoadPack.ProductName));
+            sb.AppendLine("</p>");
+            return sb.ToString();
+        }
+
+        /// <summary>Le sujet réglé, sinon celui par défaut.</summary>
+        internal static string Sujet(string Configure)
+        {
+            return Configure == string.Empty ? LoadResources.LoadPack.Translate("Exportation de données Polaris terminée") : Configure;
         }
     }
 }

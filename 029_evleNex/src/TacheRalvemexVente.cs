@@ -84,17 +84,7 @@ namespace evleNex
                     listFileName.Add(string.Format("ventes{0:0000}_{1:yyyyMMdd}.csv", Code_Magasin, DateTime.Today));
                 }
 
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine("<p class=\"hello\">");
-                sb.AppendLine(LoadResources.LoadPack.Translate("Bonjour,"));
-                sb.AppendLine("</p>");
-                sb.AppendLine("<p>");
-                sb.AppendLine(LoadResources.LoadPack.StringFormat("Vous recevez ce message car vous êtes marqué comme étant le destinataire d'une tâche automatisée {0} consistant à produire un export de données.", LoadResources.LoadPack.ProductName));
-                sb.AppendLine("</p>");
-                string sujet = _Configuration.EmailSubject;
-                if (sujet == string.Empty)
-                    sujet = LoadResources.LoadPack.Translate("Exportation de données Polaris terminée");
-                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", sujet, sb.ToString(), listFileTemp.ToArray(), listFileName.ToArray(), _Configuration.Compression, false);
+                SendFiles(ctx, _Configuration.URL, _Configuration.EmailAddress, CronTacheBase.NoProfil, "", TacheRalvemex.Sujet(_Configuration.EmailSubject), TacheRalvemex.CorpsMessage(), listFileTemp.ToArray(), listFileName.ToArray(), _Configuration.Compression, false);
             }
             finally
             {
