@@ -79,12 +79,12 @@ namespace DesignProgress
 
         /// <summary>
         /// Donnée libre que le lanceur, le travail et TraitmentComplete se passent (vue comme
-        /// ProgressTraitment, ContextData est ContextDatas) ; non posée, ce sont les données de BeginExecute.
+        /// ProgressTraitment, ContextData est ContextDatas ; un tableau posé ici l'est aussi là) ; non posée, ce sont les données de BeginExecute.
         /// </summary>
         public new object ContextData
         {
             get { return _ContextData ?? ContextDatas; }
-            set { _ContextData = value; }
+            set { _ContextData = value; if (value is object[]) base.ContextData = (object[])value; }
         }
         private object _ContextData;
 
@@ -174,7 +174,8 @@ namespace DesignProgress
             _EnCours = true;
             _Fini.Reset();
             _MainForm = MainForm;
-            this.ContextDatas = ContextDatas;
+            // Sans données, le tableau déjà posé dans ContextData reste celui du travail.
+            if (ContextDatas.Length > 0 || !(_ContextData is object[])) this.ContextDatas = ContextDatas;
             _Contexte = SynchronizationContext.Current;
             _SaisiesDesactivees = DeactiveLesSaisie && MainForm != null && MainForm.Enabled;
             if (_SaisiesDesactivees)

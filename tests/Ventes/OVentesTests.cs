@@ -27,7 +27,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 34603008, 96, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine) VALUES (9601, 'PULL', 'Pull', 96, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
@@ -107,6 +107,28 @@ namespace Magasin.Tests.Ventes
                 var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
                 Assert.Equal("9601", reglement.No_Reglement);
                 Assert.Equal(25m, reglement.Rg);
+            }
+        }
+
+        [Fact]
+        public void Validation_TicketEcritEnBase()
+        {
+            using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = VenteCommencee(s, proprietaire))
+            {
+                fenetre.ValeurRecherche = "3000000000017";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+                fenetre.ValeurRecherche = "G*ES";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
+                fenetre.ValeurRecherche = "FT";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == "1"), "ticket écrit");
+                Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611)"));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "écran rendu pour le débit suivant");
             }
         }
     }

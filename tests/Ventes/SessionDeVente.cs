@@ -64,6 +64,17 @@ namespace Magasin.Tests.Ventes
             }
         }
 
+        /// <summary>La première valeur que rend la requête, en texte ("" sans ligne).</summary>
+        public string Valeur(string Requete)
+        {
+            using (NpgsqlConnection C = new NpgsqlConnection(Base))
+            using (NpgsqlCommand Cmd = new NpgsqlCommand(Requete, C))
+            {
+                C.Open();
+                return Convert.ToString(Cmd.ExecuteScalar());
+            }
+        }
+
         /// <summary>Fait tourner la boucle des fenêtres jusqu'à Condition (10 s au plus).</summary>
         public static bool Attendre(Func<bool> Condition)
         {

@@ -21,7 +21,8 @@ namespace RepCommon
         ForceCreditMax = 0x40,
         ForceCreditMin = 0x80,
         BonSortie = 0x100,
-        ImpSuspendu = 0x200,
+        /// <summary>Impression suspendue : action seule, catégorie 2 (F11 comme SelectionClient)</summary>
+        ImpSuspendu = SelectionClient,
         RemiseRepartie = 0x800,
         FlagRemise = 0x1000,
         MettreEnDetaxe = 0x400,
@@ -31,7 +32,8 @@ namespace RepCommon
         RenduMonnaiTitre = 0x10000,
         SaisieDevise = 0x20000,
         CalculerPointLors_de_Echange = 0x40000,
-        ForceAll = ForceCreditMax | ForceCreditMin,
+        /// <summary>Les actions seules (fin de vente, impression suspendue, encaissement) : la catégorie, bits 27 à 30</summary>
+        ForceAll = 0x78000000,
         /// <summary>Devise étrangère : rendu en monnaie du magasin (bits hors du type)</summary>
         EtrangerRendu = 0x8000000,
         /// <summary>Devise étrangère : montant engagé dans la devise du règlement</summary>
@@ -72,7 +74,8 @@ namespace RepCommon
         VRCP = CarteInterne,
         EnCours = (14 << 19),
         FondDeCaisse = (15 << 19),
-        Encaissement = (16 << 19),
+        /// <summary>Encaissement : action seule, catégorie 3 (F9 comme ZoomDecimal)</summary>
+        Encaissement = ZoomDecimal,
         EncaissementDebit = (17 << 19),
         REMBOURSEMENT = (18 << 19),
         Remboursement = REMBOURSEMENT,
@@ -110,7 +113,8 @@ namespace RepCommon
         CaisseDebitMax = (49 << 19),
         CaisseDebitMin = (50 << 19),
         FinDechange = (51 << 19),
-        FinDechangement = FinDechange,
+        /// <summary>Fin de vente : action seule, catégorie Validation (portée par le règlement de fin de transaction)</summary>
+        FinDechangement = Validation,
         RecuperationRemise = (52 << 19),
         Remise = (53 << 19) | FlagRemise,
         RemiseArticle = (54 << 19) | FlagRemise,
@@ -128,7 +132,8 @@ namespace RepCommon
         Reglement_TypeOperation = (65 << 19),
         FinTransaction = (66 << 19),
         RTarticle = (67 << 19),
-        EspecePlus = (68 << 19),
+        /// <summary>La famille du règlement : le type</summary>
+        EspecePlus = MasqueType,
         CBSaisie = (69 << 19),
         CBTelecommande = (70 << 19),
         CB_CBAccompagat = (71 << 19),
@@ -216,7 +221,7 @@ namespace RepCommon
         EditSpecReglementLibelleVente2 = DemandeLibelle,
         EditSpecReglementMontantSupplementaire = DemandeMontantDevise,
         EditSpecReglementCarteOuPort = CalculerPointLors_de_Echange,
-        EditSpecReglementFinJournee = ImpSuspendu,
+        EditSpecReglementFinJournee = 0x200,
         EditSpecReglementMontantSameEuro = RenduMonnaiTitre,
         /// <summary>Bon à encaisser : règlement différé (bit 64)</summary>
         BON_A_ENCAISSER = ModifDiffre,
