@@ -46,7 +46,7 @@ namespace evleNex
                 if (_Configuration.ExportTranfert)
                     _Documents(ctx, Fichiers, Noms, "TRA", "ralvemexcpttra", Debut,
                         "SELECT m.tag, lpad(COALESCE(md.code_magasin, 0)::text, 4, '0'), m.datevaleur, " + string.Format(CodeBarre, "l") + ", d.qt_mvt FROM mvtmagasin AS m JOIN mvtlig AS l ON(l.no_mvtmagasin = m.no_mvtmagasin) JOIN mvtdet AS d ON(d.no_mvtlig = l.no_mvtlig) JOIN article AS a ON(a.no_article = d.no_article) LEFT JOIN magasin AS md ON(md.no_magasin = m.no_magasinlien) " +
-                        "WHERE m.no_magasin = :mag AND m.typeent = 34 AND m.sens = -1 AND m.datevaleur >= :debut AND COALESCE(m.tag, '') <> '' AND d.qt_mvt <> 0 ORDER BY m.tag, l.code_ligne, d.no_mvtdet");
+                        "WHERE m.no_magasin = :mag AND m.typeent = " + (int)norteRo.Metier.Mouvement.MetierMvt.TypeRealMvt.Transfert + " AND m.sens = -1 AND m.datevaleur >= :debut AND COALESCE(m.tag, '') <> '' AND d.qt_mvt <> 0 ORDER BY m.tag, l.code_ligne, d.no_mvtdet");
                 if (_Configuration.ExportCde)
                     _Documents(ctx, Fichiers, Noms, "CDE", "ralvemexcptcde", Debut,
                         "SELECT 'CDE' || e.code_ent, COALESCE(e.no_fournisseur, 0)::text, e.date_ent, " + string.Format(CodeBarre, "l") + ", d.qt_cde FROM entcde AS e JOIN ligcde AS l ON(l.no_entcde = e.no_entcde) JOIN detcde AS d ON(d.no_ligcde = l.no_ligcde) JOIN article AS a ON(a.no_article = d.no_article) " +

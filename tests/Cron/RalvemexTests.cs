@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using evleNex;
 using NetworkLayer.Utilitaires;
+using global::norteRo.Metier.Mouvement;
 using Xunit;
 
 namespace Magasin.Tests.Cron
@@ -49,7 +50,7 @@ namespace Magasin.Tests.Cron
         internal const string Transfert =
             "INSERT INTO magasin (no_magasin, code_magasin, no_pays, no_societe, nom, quarantaine) VALUES (2, 8, 1, 1, 'DEPOT', 0);" +
             "INSERT INTO mvtent (no_mvtent, code_ent, date_ent) VALUES (1, 41, CURRENT_DATE);" +
-            "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, typeent, sens, datevaleur, tag, maj) VALUES (1, 1, 1, 2, 34, -1, CURRENT_DATE, 'tag41', 0), (2, 1, 2, 1, 34, 1, CURRENT_DATE, 'tag41r', 0);" +
+            "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, typeent, sens, datevaleur, tag, maj) VALUES (1, 1, 1, 2, 1, -1, CURRENT_DATE, 'tag41', 0), (2, 1, 2, 1, 128, 1, CURRENT_DATE, 'tag41r', 0);" +
             "INSERT INTO mvtlig (no_mvtlig, code_ligne, no_critmod, no_mvtmagasin) VALUES (1, 1, 11, 1), (2, 1, 11, 2);" +
             "INSERT INTO mvtdet (no_mvtdet, no_article, no_mvtlig, qt_mvt) VALUES (1, 100, 1, 3), (2, 100, 2, 0);";
 
@@ -100,6 +101,44 @@ namespace Magasin.Tests.Cron
                 Assert.DoesNotContain("autre.txt", res.Message);
                 Assert.Equal("1:3,2:0", b.Scalaire("SELECT string_agg(no_mvtdet || ':' || qt_mvt, ',' ORDER BY no_mvtdet) FROM mvtdet"));
                 Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM filecontrol"));
+            });
+            Directory.Delete(dossier, true);
+        }
+        [Fact]
+        public void ImportRetourTransfert_RetourDuTagTransfereUneFois()
+        {
+            string dossier = Path.Combine(Path.GetTempPath(), "dx-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dossier);
+            // Le logisticien renvoie 2 des 3 pièces du transfert repéré tag41 (un code inconnu en plus).
+            File.WriteAllLines(Path.Combine(dossier, "dx0001.txt"), new[] {
+                "EOESOC  " + "tag41".PadRight(20) + "0007" + "0008".PadRight(22) + DateTime.Today.ToString("yyyyMMdd"),
+                "EOLSOC  " + "tag41".PadRight(20) + "0000001" + "3012345678901".PadRight(16) + "000000002",
+                "EOLSOC  " + "tag41".PadRight(20) + "0000002" + "999".PadRight(16) + "000000001",
+                "F000000004" });
+            ExportComptaTests.AvecContexte(PririfenTests.Catalogue +
+                "INSERT INTO magasin (no_magasin, code_magasin, no_pays, no_societe, nom, quarantaine) VALUES (2, 8, 1, 1, 'DEPOT', 0);" +
+                "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (20, 'M', 2);" +
+                "UPDATE article SET pa = 8, pa_hc = 7, pamp = 6, pva = 20, qvs = 0;", (ctx, b) =>
+            {
+                // Le transfert direct du magasin 1 vers le dépôt, écrit par MetierMvt ; son émission porte le repère.
+                var ligne = new MetierMvt.LigneTra { No_CritMod = "11", No_MagasinE = "1", No_MagasinR = "2", No_Collection = "1", DateTra = DateTime.Today };
+                ligne.Tailles.Add("2", new MetierMvt.LigneTra.CTailles(2) { Qte = 3, No_LibTaille = 20 });
+                MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", ligne } }, new Dictionary<string, MetierMvt>(), "Transfert", 1,
+                    MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.TransfertDirect);
+                b.Scalaire("UPDATE mvtmagasin SET tag = 'tag41' WHERE sens = -1");
+
+                var args = new CronArgsRalvemexImport { URL = new VNWURL { Path = dossier } }.ToXml();
+                var res = new TacheRalvemexImport().Execute(ctx, args, "");
+                Assert.False(res.IsError, res.Message);
+                // Les 2 pièces repartent du dépôt vers le magasin 1 par un nouveau transfert : sorties au dépôt, attendues au magasin.
+                Assert.Equal("2,-1:2/2|1,1:2/0", b.Scalaire("SELECT string_agg(mm.no_magasin || ',' || mm.sens || ':' || d.qt_cde || '/' || d.qt_mvt, '|' ORDER BY mm.no_mvtmagasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig) WHERE mm.no_mvtent > (SELECT min(no_mvtent) FROM mvtent)"));
+                Assert.Equal("2|1", b.Scalaire("SELECT stock || '|' || (SELECT stock FROM article WHERE no_magasin = 2) FROM article WHERE no_article = 100"));
+                Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%code barres inconnue 999'"));
+
+                // Le même fichier, noté traité, est ignoré au passage suivant.
+                res = new TacheRalvemexImport().Execute(ctx, args, "");
+                Assert.False(res.IsError, res.Message);
+                Assert.Equal("1|2", b.Scalaire("SELECT (SELECT count(*) FROM filecontrol) || '|' || (SELECT count(*) FROM mvtent)"));
             });
             Directory.Delete(dossier, true);
         }

@@ -48,7 +48,8 @@ namespace norteRo.Metier.Mouvement
             [Description("Vitrine")] Vitrine = 31,
             [Description("Recalcul")] Recalcul = 32,
             [Description("Tarification")] Tarification = 33,
-            [Description("Transfert")] Transfert = 34,
+            // L'émission d'un transfert (sens -1), celle dont le repère (tag) revient du logisticien (029).
+            [Description("Transfert")] Transfert = EmissionStock,
             // Valeur que lisent les vues _view_histo_trareception/_receptransit du schéma.
             [Description("Réception de stock")] ReceptionStock = 128
         }
