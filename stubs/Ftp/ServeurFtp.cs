@@ -1,7 +1,7 @@
 // Stand-in : le serveur FTP où les tâches automatisées déposent et prennent leurs fichiers
 // (NetworkLayer.Utilitaires.FtpClient : ftp actif, pftp passif), sur 127.0.0.1.
 //   mono ServeurFtp.exe <port> <dossier> [utilisateur motdepasse]
-// FubarDev.FtpServer sert le dossier (racine « / ») à un seul compte ; sans compte, l'accès anonyme.
+// FubarDev.FtpServer sert le dossier (racine « / ») à un seul compte ; sans compte, « anonymous » avec tout mot de passe.
 // Pas de TLS : les adresses ftps/pftps ne le joignent pas.
 using System;
 using System.IO;
@@ -21,7 +21,7 @@ namespace Stubs.Ftp
         private readonly ServiceProvider _Services;
         private readonly IFtpServerHost _Hote;
 
-        /// <summary>Le seul compte admis (utilisateur et mot de passe donnés)</summary>
+        /// <summary>Le seul compte admis (utilisateur et mot de passe donnés ; mot de passe nul : tout mot de passe)</summary>
         private sealed class Compte : IMembershipProvider
         {
             private readonly string _Utilisateur, _MotDePasse;
@@ -34,7 +34,7 @@ namespace Stubs.Ftp
 
             public Task<MemberValidationResult> ValidateUserAsync(string Utilisateur, string MotDePasse)
             {
-                if (Utilisateur != _Utilisateur || MotDePasse != _MotDePasse)
+                if (Utilisateur != _Utilisateur || (_MotDePasse != null && MotDePasse != _MotDePasse))
                     return Task.FromResult(new MemberValidationResult(MemberValidationStatus.InvalidLogin));
                 return Task.FromResult(new MemberValidationResult(MemberValidationStatus.AuthenticatedUser,
                     new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, Utilisateur) }, "ftp"))));
@@ -49,12 +49,8 @@ namespace Stubs.Ftp
             Services.AddLogging();
             Services.Configure<DotNetFileSystemOptions>(o => o.RootPath = this.Dossier);
             Services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = Port; });
-            Services.AddFtpServer(b =>
-            {
-                b.UseDotNetFileSystem().UseSingleRoot();
-                if (string.IsNullOrEmpty(Utilisateur)) b.EnableAnonymousAuthentication();
-            });
-            if (!string.IsNullOrEmpty(Utilisateur)) Services.AddSingleton<IMembershipProvider>(new Compte(Utilisateur, MotDePasse ?? ""));
+            Services.AddFtpServer(b => b.UseDotNetFileSystem().UseSingleRoot());
+            Services.AddSingleton<IMembershipProvider>(string.IsNullOrEmpty(Utilisateur) ? new Compte("anonymous", null) : new Compte(Utilisateur, MotDePasse ?? ""));
             _Services = Services.BuildServiceProvider();
             _Hote = _Services.GetRequiredService<IFtpServerHost>();
             _Hote.StartAsync(CancellationToken.None).Wait();
