@@ -8,10 +8,12 @@ namespace mellaNia.Common
     /// <summary>
     /// Options d'importation d'un référencier (OptionImportion), lues de param_referencier.params, une par ligne
     /// « Nom=valeur » (nom du membre de OptionImportion). Une option absente prend sa valeur par défaut.
+    /// Les mêmes lignes donnent la disposition des fichiers, « Type.Champ=place » (TImp, ChampDImportation), voir Position.
     /// </summary>
     public class OptionImp
     {
         private readonly Dictionary<OptionImportion, string> _Valeurs = new Dictionary<OptionImportion, string>();
+        private readonly Dictionary<string, string> _Places = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public OptionImp(string Params)
         {
@@ -21,6 +23,8 @@ namespace mellaNia.Common
                 OptionImportion Option;
                 if (i > 0 && Enum.TryParse(Ligne.Substring(0, i).Trim(), out Option))
                     _Valeurs[Option] = Ligne.Substring(i + 1).Trim();
+                else if (i > 0)
+                    _Places[Ligne.Substring(0, i).Trim()] = Ligne.Substring(i + 1).Trim();
             }
         }
 
@@ -44,6 +48,15 @@ namespace mellaNia.Common
         public string this[OptionImportion Option]
         {
             get { string V; return _Valeurs.TryGetValue(Option, out V) ? V : ""; }
+        }
+
+        /// <summary>
+        /// Place du champ dans les lignes des fichiers du type : « Vente.Qte=3 », 3e champ de la ligne coupée au
+        /// séparateur ; « Vente.Qte=12,5 », 5 caractères depuis le 12e (fichier à largeur fixe). "" : champ non lu.
+        /// </summary>
+        public string Position(TImp Type, ChampDImportation Champ)
+        {
+            string P; return _Places.TryGetValue(Type + "." + Champ, out P) ? P : "";
         }
 
         /// <summary>Séparateur des champs (point-virgule par défaut).</summary>

@@ -815,7 +815,7 @@ namespace mellaNia.Importateur
                                                         "LEFT JOIN modele AS m ON(m.no_modele = c.no_modele) " +
                                                         "LEFT JOIN article AS a ON(a.no_libtaille = cc.no_libtaille AND a.no_critmod = cc.no_critmod AND a.no_magasin = '{3}') " +
                                                 "WHERE co.code = '{0}' AND (co.type = '{1}' OR co.type = '{2}')",
-                                                Detail.Ean13.Replace("'", "''"), (int)RepCommon.TypeCode.CB, (int)RepCommon.TypeCode.AUTRE, EntVte.No_Magasin));
+                                                Detail.Ean13.Replace("'", "''"), (int)RepCommon.Constantes.TypeCode.CB, (int)RepCommon.Constantes.TypeCode.AUTRE, EntVte.No_Magasin));
                                             try
                                             {
                                                 using (IDataReader Record = Cn.ExecuteReader())

@@ -1,15 +1,19 @@
 using System;
 using System.Data;
+using norteRo.Metier.Mouvement;
+using RepCommon;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionBase.Utilitaire;
+using RepGestionSQL;
 using TemplateObjet;
 
 namespace mellaNia.Utilitaire
 {
     /// <summary>
     /// Liaison d'un import ou d'un export avec le réplicateur : son journal (LogWriter), écrit par WriteLog
-    /// dans logapplicatif (numéro gardé dans _No_LogApplicatif), et les exceptions qu'il y note.
+    /// dans logapplicatif (numéro gardé dans _No_LogApplicatif), et les exceptions qu'il y note. Ses lectures et
+    /// écritures se font sur la connexion du traitement, le réplicateur appliquant les envois sur place.
     /// </summary>
     public class IEReplicateur : IExtracteur
     {
@@ -45,6 +49,66 @@ namespace mellaNia.Utilitaire
         public ContexteMetier CreateContexteMetier()
         {
             return new ContexteReplicateur(_Traitment, _RepEnvironment, _SqlConnection);
+        }
+
+        public ContexteMetier CreateContexteMetier(ProgressTraitment Source)
+        {
+            return new ContexteReplicateur(Source, _RepEnvironment, _SqlConnection);
+        }
+
+        public InfoTables InfoTables
+        {
+            get { return _RepEnvironment.Daemon.SqlPool.BaseSchema; }
+        }
+
+        /// <summary>Le service n'a pas de fenêtre</summary>
+        public bool Graphique
+        {
+            get { return false; }
+        }
+
+        public string No_Profil { get; set; } = "";
+
+        public long ID
+        {
+            get { return _RepEnvironment.NUR; }
+        }
+
+        public string DonneeMoiLeNoDe(ProgressTraitment Source, string Sql)
+        {
+            string No = "";
+            SQLDirectReader Lecteur = new SQLDirectReader(_SqlConnection, Sql);
+            Lecteur.DatasTraitment += delegate (SQLDirectReader Reader, SQLReaderResult Resultat)
+            {
+                if (Resultat.DataReader.Read())
+                    No = Resultat.DataReader.IsDBNull(0) ? "%nil%" : Convert.ToString(Resultat.DataReader.GetValue(0), System.Globalization.CultureInfo.InvariantCulture);
+            };
+            Lecteur.Execute(Source);
+            return No;
+        }
+
+        public NoReturns SendToReplicateur(ProgressTraitment Source, Instruction Instruction)
+        {
+            return SendToReplicateur(Source, new Instructions { Instruction });
+        }
+
+        public NoReturns SendToReplicateur(ProgressTraitment Source, Instructions Instructions)
+        {
+            Operation Op = new Operation();
+            Op.Instructions.Add(Instructions);
+            return Op.TraitementOperation(Source, _RepEnvironment, _SqlConnection);
+        }
+
+        public NoReturns SendToReplicateur(ProgressTraitment Source, string Traitement, ParameCaisse Param)
+        {
+            if (Traitement != "MAJVTE")
+                throw new ArgumentException(Traitement);
+            return new MAJJournee(Source, _RepEnvironment, _SqlConnection, Param).MettreAJour();
+        }
+
+        public void Message(string Message)
+        {
+            LogWriter.Add(Message, Typeligne.Information);
         }
 
         /// <summary>
