@@ -115,7 +115,7 @@ namespace mellaNia.Importateur
             Common.InfoChamp entVte = _InfoImportation[Common.ChampDImportation.EntVte];
             if (entVte != null && entVte.Actif)
             {
-                if (entVte.Champ == _InfoImportation[Common.OptionImportion.TypeEntVte].String.ToLower())
+                if (entVte.Champ.ToLower() == _InfoImportation[Common.OptionImportion.TypeEntVte].String.ToLower())
                     _ImportEntete(Source, Ligne);
             }
             else
@@ -126,7 +126,7 @@ namespace mellaNia.Importateur
             Common.InfoChamp debVte = _InfoImportation[Common.ChampDImportation.DebVte];
             if (debVte != null && debVte.Actif)
             {
-                if (debVte.Champ == _InfoImportation[Common.OptionImportion.TypeDebVte].String.ToLower())
+                if (debVte.Champ.ToLower() == _InfoImportation[Common.OptionImportion.TypeDebVte].String.ToLower())
                     _ImportDebit(Source, Ligne);
             }
             else
@@ -137,7 +137,7 @@ namespace mellaNia.Importateur
             Common.InfoChamp detVte = _InfoImportation[Common.ChampDImportation.DetVte];
             if (detVte != null && detVte.Actif)
             {
-                if (detVte.Champ == _InfoImportation[Common.OptionImportion.TypeDetVte].String.ToLower())
+                if (detVte.Champ.ToLower() == _InfoImportation[Common.OptionImportion.TypeDetVte].String.ToLower())
                     _ImportDetail(Source, Ligne);
             }
             else
@@ -148,7 +148,7 @@ namespace mellaNia.Importateur
             Common.InfoChamp regVte = _InfoImportation[Common.ChampDImportation.RegVte];
             if (regVte != null && regVte.Actif)
             {
-                if (regVte.Champ == _InfoImportation[Common.OptionImportion.TypeRegVte].String.ToLower())
+                if (regVte.Champ.ToLower() == _InfoImportation[Common.OptionImportion.TypeRegVte].String.ToLower())
                     _ImportReglement(Source, Ligne);
             }
             else
@@ -439,7 +439,7 @@ namespace mellaNia.Importateur
                 }
 
                 // The joined code must fit the column size of code_sous_famille.
-                if (ChampGroupe3.Length > cn.Taille)
+                if (cn.Taille > 0 && ChampGroupe3.Length > cn.Taille)
                     throw new UEG_Exception((int)ErrorIntegration.EF_SousFamilleTrop);
 
                 if (ChampGroupe3 != "")
