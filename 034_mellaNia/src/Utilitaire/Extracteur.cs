@@ -67,9 +67,9 @@ namespace mellaNia.Utilitaire
         public abstract void Enregistrement(ProgressTraitment Source);
 
         /// <summary>
-        /// Importe le fichier ; rend faux si rien n'est écrit à cause des lignes rejetées.
+        /// Importe le fichier : rien n'est écrit s'il a des lignes rejetées.
         /// </summary>
-        public bool Importation(ProgressTraitment Source, string Fichier)
+        public void Importation(ProgressTraitment Source, string Fichier)
         {
             _Fichier = Fichier;
             _InfoImportation = new Common.InfoImportation(_OptionImp, TypeImport);
@@ -99,7 +99,6 @@ namespace mellaNia.Utilitaire
             // En mode graphique, Fin enregistre elle-même.
             if (_ToBeContinue && !_IExtracteur.Graphique)
                 Enregistrement(Source);
-            return _ToBeContinue;
         }
 
         protected void MessageErr(string Message)
