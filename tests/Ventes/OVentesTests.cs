@@ -131,5 +131,28 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "écran rendu pour le débit suivant");
             }
         }
+
+        [Fact]
+        public void Annulation_DebitAnnuleEtJournalise()
+        {
+            using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait + "DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';" })
+            using (var proprietaire = new Form())
+            using (var fenetre = VenteCommencee(s, proprietaire))
+            using (var reponse = new Timer { Interval = 50 })
+            {
+                s.Sql("DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';");
+                fenetre.ValeurRecherche = "3000000000017";
+                Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+                // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
+                reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
+                reponse.Start();
+                var touche = Message.Create(fenetre.Handle, 0x100, (IntPtr)Keys.F11, IntPtr.Zero);
+                typeof(Form).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(fenetre, new object[] { touche, Keys.F11 });
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%3000000000017%'") == "1"), "débit annulé au journal");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "débit neuf");
+                Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611"));
+            }
+        }
     }
 }
