@@ -16,5 +16,17 @@ namespace RepMetier
         {
             get { return _Table; }
         }
+
+        /// <summary>Deux vues de la même ligne sont égales (les recherches rendent chaque fois une vue neuve).</summary>
+        public override bool Equals(object obj)
+        {
+            MetierData Autre = obj as MetierData;
+            return Autre != null && ReferenceEquals(Autre._Table, _Table);
+        }
+
+        public override int GetHashCode()
+        {
+            return _Table == null ? 0 : _Table.GetHashCode();
+        }
     }
 }
