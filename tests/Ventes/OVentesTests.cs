@@ -10,7 +10,7 @@ namespace Magasin.Tests.Ventes
     /// <summary>
     /// Écran de vente OVentes tel que StandardVentes le mène : la journée chargée (entête, magasin,
     /// monnaie, taxe, règlements spéciaux dont la fin de transaction), l'écran ouvert, un débit neuf
-    /// commencé par le caissier imposé. Compilé quand OVentes sort de la liste (il attend FinJournee).
+    /// commencé par le caissier imposé, un article scanné ; le débit est réglé puis écrit, ou annulé.
     /// </summary>
     public class OVentesTests
     {
@@ -20,7 +20,7 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM magasin WHERE no_magasin = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
-            "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601;";
+            "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601; DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (96, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (96, 'Maison', 'Maison', 0);" +
@@ -64,42 +64,27 @@ namespace Magasin.Tests.Ventes
             return fenetre;
         }
 
-        [Fact]
-        public void Ecran_JourneeChargeeEtVenteCommencee()
+        /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
+        private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, Form proprietaire)
         {
-            using (var s = new SessionDeVente { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
-            using (var fenetre = VenteCommencee(s, proprietaire))
-                Assert.Equal(0, fenetre.ListDetvte.Items.Count);
+            var fenetre = VenteCommencee(s, proprietaire);
+            Assert.Equal(0, fenetre.ListDetvte.Items.Count);
+            fenetre.ValeurRecherche = "3000000000017";
+            Tab(fenetre.ControlRecherche);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+            var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
+            Assert.Equal(25m, ligne.PV);
+            Assert.Equal("9603", ligne.No_Vendeur);
+            return fenetre;
         }
 
         [Fact]
-        public void Scan_ArticleSurLeTicket()
-        {
-            using (var s = new SessionDeVente { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
-            using (var fenetre = VenteCommencee(s, proprietaire))
-            {
-                // Code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.
-                fenetre.ValeurRecherche = "3000000000017";
-                Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
-                var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
-                Assert.Equal(25m, ligne.PV);
-                Assert.Equal("9603", ligne.No_Vendeur);
-            }
-        }
-
-        [Fact]
-        public void Reglement_EspecesSurLeTicket()
+        public void Reglement_PuisFinDeTransaction_TicketEcrit()
         {
             using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
-            using (var fenetre = VenteCommencee(s, proprietaire))
+            using (var fenetre = ArticleScanne(s, proprietaire))
             {
-                fenetre.ValeurRecherche = "3000000000017";
-                Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
                 // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
                 fenetre.ValeurRecherche = "G*ES";
                 Tab(fenetre.ControlRecherche);
@@ -107,22 +92,6 @@ namespace Magasin.Tests.Ventes
                 var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
                 Assert.Equal("9601", reglement.No_Reglement);
                 Assert.Equal(25m, reglement.Rg);
-            }
-        }
-
-        [Fact]
-        public void Validation_TicketEcritEnBase()
-        {
-            using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
-            using (var fenetre = VenteCommencee(s, proprietaire))
-            {
-                fenetre.ValeurRecherche = "3000000000017";
-                Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
-                fenetre.ValeurRecherche = "G*ES";
-                Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
                 fenetre.ValeurRecherche = "FT";
                 Tab(fenetre.ControlRecherche);
@@ -135,15 +104,11 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void Annulation_DebitAnnuleEtJournalise()
         {
-            using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait + "DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';" })
+            using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
-            using (var fenetre = VenteCommencee(s, proprietaire))
+            using (var fenetre = ArticleScanne(s, proprietaire))
             using (var reponse = new Timer { Interval = 50 })
             {
-                s.Sql("DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';");
-                fenetre.ValeurRecherche = "3000000000017";
-                Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
                 // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
                 reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
                 reponse.Start();
