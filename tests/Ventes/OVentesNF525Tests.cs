@@ -36,13 +36,11 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9701, 9701, 9701, 1, 25, 5);" +
             "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9711, CURRENT_DATE, 0, 1, false, false, 0);";
 
-        private static readonly System.Reflection.MethodInfo _Tab = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-
         /// <summary>Valeur tapée dans un champ de l'écran puis Tab.</summary>
         private static void Saisir(MelnoBex.VTextBox Champ, string Valeur)
         {
             if (Valeur != null) Champ.Text = Valeur;
-            _Tab.Invoke(Champ, new object[] { Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero), Keys.Tab });
+            SessionDeVente.Tab(Champ);
         }
 
         /// <summary>Le menu « vendre » ouvre l'écran NF525 sur la journée du jour, un débit neuf commence, un article est scanné.</summary>
@@ -86,12 +84,9 @@ namespace Magasin.Tests.Ventes
             using (var s = new SessionDeVente("vente_debit_gestion") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
-            using (var reponse = new Timer { Interval = 50 })
+            // F11, « Oui » à la question, droit du poste : le débit est abandonné sans rien écrire, un débit neuf s'ouvre.
+            using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F11))
             {
-                // F11, « Oui » à la question, droit du poste : le débit est abandonné sans rien écrire, un débit neuf s'ouvre.
-                reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
-                reponse.Start();
-                typeof(Form).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(fenetre, new object[] { Message.Create(fenetre.Handle, 0x100, (IntPtr)Keys.F11, IntPtr.Zero), Keys.F11 });
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled), "débit neuf");
                 Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711"));
             }

@@ -35,14 +35,6 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 96, 25, 5);" +
             "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 96, false, false, 0);";
 
-        private static readonly System.Reflection.MethodInfo _Tab = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-
-        /// <summary>Tab frappé dans un champ de l'écran.</summary>
-        private static void Tab(MelnoBex.VTextBox Champ)
-        {
-            _Tab.Invoke(Champ, new object[] { Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero), Keys.Tab });
-        }
-
         /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
         private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
         {
@@ -59,7 +51,7 @@ namespace Magasin.Tests.Ventes
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
             // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
-            Tab(fenetre.ControlNDebit);
+            SessionDeVente.Tab(fenetre.ControlNDebit);
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
             return fenetre;
         }
@@ -70,7 +62,7 @@ namespace Magasin.Tests.Ventes
             var fenetre = VenteCommencee(s, proprietaire);
             Assert.Equal(0, fenetre.ListDetvte.Items.Count);
             fenetre.ValeurRecherche = "3000000000017";
-            Tab(fenetre.ControlRecherche);
+            SessionDeVente.Tab(fenetre.ControlRecherche);
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
             var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
             Assert.Equal(25m, ligne.PV);
@@ -87,14 +79,14 @@ namespace Magasin.Tests.Ventes
             {
                 // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
                 fenetre.ValeurRecherche = "G*ES";
-                Tab(fenetre.ControlRecherche);
+                SessionDeVente.Tab(fenetre.ControlRecherche);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
                 Assert.Equal("9601", reglement.No_Reglement);
                 Assert.Equal(25m, reglement.Rg);
                 // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
                 fenetre.ValeurRecherche = "FT";
-                Tab(fenetre.ControlRecherche);
+                SessionDeVente.Tab(fenetre.ControlRecherche);
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == "1"), "ticket écrit");
                 Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611)"));
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "écran rendu pour le débit suivant");
@@ -107,13 +99,9 @@ namespace Magasin.Tests.Ventes
             using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
-            using (var reponse = new Timer { Interval = 50 })
+            // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
+            using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F11))
             {
-                // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
-                reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
-                reponse.Start();
-                var touche = Message.Create(fenetre.Handle, 0x100, (IntPtr)Keys.F11, IntPtr.Zero);
-                typeof(Form).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(fenetre, new object[] { touche, Keys.F11 });
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%3000000000017%'") == "1"), "débit annulé au journal");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "débit neuf");
                 Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611"));

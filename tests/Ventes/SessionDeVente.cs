@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using LienSGBDM;
 using NetworkLayer.Utilitaires;
 using Npgsql;
@@ -75,10 +77,32 @@ namespace Magasin.Tests.Ventes
             }
         }
 
+        private static readonly System.Reflection.MethodInfo _TabChamp = typeof(MelnoBex.VTextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        private static readonly System.Reflection.MethodInfo _ToucheFenetre = typeof(Form).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        /// <summary>Tab frappé dans un champ d'un écran de vente.</summary>
+        public static void Tab(MelnoBex.VTextBox Champ)
+        {
+            _TabChamp.Invoke(Champ, new object[] { Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero), Keys.Tab });
+        }
+
+        /// <summary>
+        /// Touche de commande frappée dans la fenêtre ; tant que le minuteur rendu vit, « Oui » répond aux questions
+        /// (MessageBox) qu'elle pose.
+        /// </summary>
+        public static IDisposable ToucheAvecOui(Form Fenetre, Keys Touche)
+        {
+            var Reponse = new Timer { Interval = 50 };
+            Reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
+            Reponse.Start();
+            _ToucheFenetre.Invoke(Fenetre, new object[] { Message.Create(Fenetre.Handle, 0x100, (IntPtr)Touche, IntPtr.Zero), Touche });
+            return Reponse;
+        }
+
         /// <summary>Fait tourner la boucle des fenêtres jusqu'à Condition (10 s au plus).</summary>
         public static bool Attendre(Func<bool> Condition)
         {
-            for (int i = 0; i < 400 && !Condition(); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+            for (int i = 0; i < 400 && !Condition(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
             return Condition();
         }
 
