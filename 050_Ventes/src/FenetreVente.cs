@@ -15,7 +15,7 @@ namespace Ventes
     /// à droite le panneau d'informations, les photos et l'impression voulue ; les claviers tactiles en bas et à droite.
     /// Les touches de commande vont au contrôleur (EventProcessCmdKey).
     /// </summary>
-    public abstract class FenetreVente : VForm
+    public abstract class FenetreVente : VForm, IFenetreVente
     {
         protected readonly SaisieNDebit _NDebit = new SaisieNDebit { Width = 90 };
         protected readonly Button _ListeDebit = new Button { Text = "...", Width = 30 };

@@ -19,27 +19,19 @@ namespace Ventes
     }
 
     /// <summary>
-    /// Fenêtre de vente telle que le contrôleur OVentes la pilote : zones de saisie (recherche,
-    /// numéro de débit, caissier, note), listes des lignes et des règlements avec leurs colonnes,
-    /// totaux, panneau d'informations, claviers tactiles et photos.
+    /// Ce que les deux contrôleurs de vente demandent l'un et l'autre à leur fenêtre (FenetreVente) : zones de saisie
+    /// (recherche, numéro de débit, caissier, note), totaux, panneau d'informations, claviers tactiles et photos.
     /// </summary>
-    public interface IVentes
+    public interface IFenetreVente
     {
-        void SetOVentes(IOVentes OVentes);
         VForm GetForm();
-        void ShowOwned(Form Owner);
         string Titre { get; set; }
-        /// <summary>Active les zones permises à l'étape donnée.</summary>
-        void ChangementDePhase(PhaseDeVente Phase);
-        /// <summary>Remet la fenêtre à blanc ; Relance : le contrôleur ouvre un nouveau débit.</summary>
-        void InitNewDebit(bool Relance);
         event EventHandler<ProcessCmdKeyEventArgs> EventProcessCmdKey;
 
         VTextBox ControlRecherche { get; }
         SaisieNDebit ControlNDebit { get; }
         VTextBox ControlNote { get; }
         AvRechFile ControlCaissier { get; }
-        Control ControlMdp { get; }
         CheckBox ActivationCarte { get; }
         Button RechercheParListeDebit { get; }
         string ValeurRecherche { get; set; }
@@ -47,6 +39,35 @@ namespace Ventes
         long ValeurNDebit { get; set; }
         string Note { get; set; }
         void SelectAllRecherche();
+
+        string TotalDebit { set; }
+        string InfoHtml { set; }
+        /// <summary>Impression à la validation : 0 aucune, 1 ticket, 2 facture (si CanFacture), 3 ticket et duplicata, 4 ticket cadeau.</summary>
+        int Ticket { get; }
+        bool CanFacture { get; set; }
+
+        bool Photo { get; }
+        Diaporama Diaporama { get; }
+        SplitContainer SplitContainerBas { get; }
+        SplitContainer SplitContainerDroite { get; }
+        ClavierTactile TactileBas { get; }
+        ClavierTactile TactileDroite { get; }
+    }
+
+    /// <summary>
+    /// Fenêtre de vente telle que le contrôleur OVentes la pilote : en plus, le mot de passe du caissier, les
+    /// listes des lignes et des règlements avec leurs colonnes, le montant.
+    /// </summary>
+    public interface IVentes : IFenetreVente
+    {
+        void SetOVentes(IOVentes OVentes);
+        void ShowOwned(Form Owner);
+        /// <summary>Active les zones permises à l'étape donnée.</summary>
+        void ChangementDePhase(PhaseDeVente Phase);
+        /// <summary>Remet la fenêtre à blanc ; Relance : le contrôleur ouvre un nouveau débit.</summary>
+        void InitNewDebit(bool Relance);
+
+        Control ControlMdp { get; }
 
         BrowseClassWrites ListDetvte { get; }
         BrowseClassWrites ListReglement { get; }
@@ -61,18 +82,6 @@ namespace Ventes
         BColumnHeader Montant { get; }
         BColumnHeader DonneeReg { get; }
 
-        string TotalDebit { set; }
         string TotalMontant { set; }
-        string InfoHtml { set; }
-        /// <summary>Impression à la validation : 0 aucune, 1 ticket, 2 facture (si CanFacture), 3 ticket et duplicata, 4 ticket cadeau.</summary>
-        int Ticket { get; }
-        bool CanFacture { get; set; }
-
-        bool Photo { get; }
-        Diaporama Diaporama { get; }
-        SplitContainer SplitContainerBas { get; }
-        SplitContainer SplitContainerDroite { get; }
-        ClavierTactile TactileBas { get; }
-        ClavierTactile TactileDroite { get; }
     }
 }
