@@ -45,10 +45,10 @@ namespace mellaNia.Utilitaire
             get { return _OptionImp ?? (_OptionImp = Common.OptionImp.Charger(_SqlConnection, _No_Param_Referencier)); }
         }
 
-        /// <summary>Contexte du réplicateur sur la connexion de l'importation.</summary>
+        /// <summary>Contexte du réplicateur sur la connexion de l'importation (suivi par son traitement, ou par Source).</summary>
         public ContexteMetier CreateContexteMetier()
         {
-            return new ContexteReplicateur(_Traitment, _RepEnvironment, _SqlConnection);
+            return CreateContexteMetier(_Traitment);
         }
 
         public ContexteMetier CreateContexteMetier(ProgressTraitment Source)
