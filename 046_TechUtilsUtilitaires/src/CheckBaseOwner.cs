@@ -89,7 +89,7 @@ namespace TechUtils.Utilitaires
             int nbErrors = 0;
             IDataReader infoQuery = CreateQuery(
                 string.Format(
-                    "SELECT f.oid::regprocedure, pg_get_userbyid(f.proowner) AS owner, f.proisagg AS aggregat " +
+                    "SELECT f.oid::regprocedure::text, pg_get_userbyid(f.proowner) AS owner, f.prokind = 'a' AS aggregat " +
                     "FROM pg_proc AS f " +
                     "LEFT JOIN pg_namespace ncf ON (ncf.oid = f.pronamespace) " +
                     "WHERE ncf.nspname::information_schema.sql_identifier = 'public' " +

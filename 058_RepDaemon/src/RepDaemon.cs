@@ -422,7 +422,7 @@ namespace RepDaemon
             Infos.IsMasterRep = Daemon.IsTLR;
             Infos.IsolatedMode = Daemon.IsIsolated;
             Infos.ProductRevision = LoadPack.ProductVersion.ToString();
-            Infos.PEMCertificate = Certificate == null ? "" : X509Utils.ToPEM(Certificate);
+            Infos.PEMCertificate = Certificate == null ? "" : Convert.ToBase64String(Certificate.RawData, Base64FormattingOptions.InsertLineBreaks);
             Infos.IsSureNetwork = IPAddress.IsLoopback(ListenAddress);
             Infos.LicenceString = LicenceString;
             return Infos;

@@ -13,10 +13,10 @@ using TemplateObjet.ParamsControl;
 namespace FrontEnd
 {
     /// <summary>
-    /// Démarrage du programme : réglages (frontend.exe.config : chaîne de connexion « Magasin » de la base, adresse
-    /// et identifiants du service de réplication host, port, user, pass ; les arguments host=… port=… user=… pass=…
-    /// les remplacent), connexion à la base et au service, utilisateur et licence de la session, plug-ins, fenêtre
-    /// principale.
+    /// Démarrage du programme : réglages (frontend.exe.config : chaîne de connexion « Magasin » de la base, réglages
+    /// du poste sous le nom de leur paramètre, dont le service de réplication et la connexion automatique ; host,
+    /// port, user, pass et les arguments nom=valeur les remplacent), connexion à la base et au service (ConnexionPoste),
+    /// utilisateur et licence de la session, plug-ins, fenêtre principale, surveillance du lien.
     /// </summary>
     public static class Program
     {
@@ -35,24 +35,24 @@ namespace FrontEnd
             foreach (string a in args)
                 if (a.IndexOf('=') > 0)
                     Reglages[a.Substring(0, a.IndexOf('='))] = a.Substring(a.IndexOf('=') + 1);
+            ConnexionPoste Lien;
             try
             {
                 ProgressTraitment Connexion = new ProgressTraitment(null, "Connexion");
                 IDbConnection Base = SGBDM.ListeConnexions.GetConnection(Connexion);
                 SGBDM.ListeConnexions.Delock(Base);
-                SGBDM.Replicateur.Open(Connexion, Reglages["host"], Reglages["user"] ?? "", Reglages["pass"] ?? "", new OpenConfig(), Convert.ToInt32(Reglages["port"] ?? "0"));
+                PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
+                Lien = new ConnexionPoste(Reglages);
+                Lien.Ouvrir(Connexion);
 
-                ParamsValues Utilisateur = new ParamsValues
-                {
-                    Username = SGBDM.Replicateur.CurrentUser.Login,
-                    No_Profil = SGBDM.Replicateur.CurrentUser.No_Profil.ToString(),
-                    No_Magasin = SGBDM.Replicateur.CurrentService.NoMagasin,
-                    Licence = SGBDM.Replicateur.CurrentLicence
-                };
+                ParamsValues Utilisateur = Lien.Poste;
+                Utilisateur.Username = SGBDM.Replicateur.CurrentUser.Login;
+                Utilisateur.No_Profil = SGBDM.Replicateur.CurrentUser.No_Profil.ToString();
+                Utilisateur.No_Magasin = SGBDM.Replicateur.CurrentService.NoMagasin;
+                Utilisateur.Licence = SGBDM.Replicateur.CurrentLicence;
                 Parametre.CurrentUser.Connect(Utilisateur);
                 PluginManager.CurrentLicence = SGBDM.Replicateur.CurrentLicence;
                 PluginManager.CurrentRights = SGBDM.Replicateur.CurrentRights;
-                PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
                 PluginManager.DefaultManager.ApplyParams(Utilisateur);
             }
             catch (Exception Except)
@@ -61,7 +61,9 @@ namespace FrontEnd
                 MessageBox.Show(Except.Message, "Connexion", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
-            Application.Run(new FenetrePrincipale());
+            FenetrePrincipale Fenetre = new FenetrePrincipale();
+            Lien.Surveiller();
+            Application.Run(Fenetre);
             SGBDM.Replicateur.Close();
             return 0;
         }

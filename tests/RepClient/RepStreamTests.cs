@@ -51,7 +51,7 @@ namespace Magasin.Tests.RepClient
                         RepServerInfos Infos = new RepServerInfos
                         {
                             HostName = "localhost", ListenPort = LocalPort, NUR = 7, NoMagasin = "1", ProductRevision = "4.0",
-                            PEMCertificate = X509Utils.ToPEM(Certificate),
+                            PEMCertificate = Convert.ToBase64String(Certificate.RawData),
                             LicenceString = "<licence id='L42' name='Essai' magasins='2'/>"
                         };
                         return Answer(Infos.ToXml());

@@ -52,6 +52,30 @@ namespace Magasin.Tests.Screens
         }
 
         [Fact]
+        public void MappageMarque_CodeSaisiDansLaListeEcritParLeService()
+        {
+            using (var s = new Ventes.SessionDeVente())
+            {
+                s.Sql("DELETE FROM ref_marque WHERE no_marque = 9101; INSERT INTO marque (no_marque, nom) VALUES (9101, 'Referencier 9101');" +
+                    "INSERT INTO param_referencier (no_param_referencier, libelle, quarantaine) VALUES (9101, 'Grossiste 9101', 0);");
+                s.Nettoyage = "DELETE FROM ref_marque WHERE no_marque = 9101; DELETE FROM marque WHERE no_marque = 9101; DELETE FROM param_referencier WHERE no_param_referencier = 9101;";
+                using (var f = new RefMarque())
+                {
+                    f.Show();
+                    f.Referencier = 9101;
+                    var liste = (global::Browse.Browse)f.Controls["browse1"];
+                    int ligne = Enumerable.Range(0, liste.Items.Count).Single(i => liste.Items[i].Text == "Referencier 9101");
+                    // La cellule du code s'ouvre sur son éditeur ; le code tapé est écrit dans ref_marque par le service.
+                    liste.EditCase(ligne, 1);
+                    var editeur = Assert.IsAssignableFrom<System.Windows.Forms.Control>(liste.ControlSaisies[0]);
+                    editeur.Text = "RF91";
+                    Assert.True(liste.ValideCase());
+                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9101 AND no_param_referencier = 9101") == "RF91"));
+                }
+            }
+        }
+
+        [Fact]
         public void ImportationMappage_LibellesConnusMappesEtInconnusRendus()
         {
             using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Donnees))

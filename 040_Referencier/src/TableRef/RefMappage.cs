@@ -33,6 +33,7 @@ namespace Referencier.TableRef
             avReferencier.AvValidated += (s, e) => GeneListe();
             browse1 = new Browse.Browse { Dock = DockStyle.Fill, Name = "browse1", SqlAddTable = Table + " AS t", SqlChampDeReference = "t.no_" + Table };
             _Code = new BrowseColumnHeader { Text = LoadPack.Translate("Code fournisseur"), Width = 150, ColonneEdit = true };
+            _Code.TypeSaisie = (ColumnInputType)browse1.ControlSaisies.Add(new AvSaisie.Champs.EditBoxVte());
             browse1.Columns.AddRange(new ColumnHeader[] { new BrowseColumnHeader { Text = LoadPack.Translate("Libellé"), ChampSQL = "COALESCE(t." + ChampLibelle + ", '')", AutoTrie = true, Width = 250 }, _Code });
             browse1.ValideChampSaisie += browse1_ValideChampSaisie;
             Controls.Add(browse1);

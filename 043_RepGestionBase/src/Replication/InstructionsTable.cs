@@ -19,7 +19,7 @@ namespace RepGestionBase.Replication
 
         public InstructionsTable(string Table, string Where)
         {
-            this.Table = Table;
+            this.Table = Table.Trim();
             this.Where = Where;
         }
 
@@ -44,7 +44,10 @@ namespace RepGestionBase.Replication
             using (IDbCommand Command = SqlConnection.CreateCommand())
             {
                 Command.CommandTimeout = 0;
-                Command.CommandText = string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1})", Table, Where);
+                // Une condition peut finir par son ORDER BY : il reste après la condition.
+                int Ordre = Where.LastIndexOf("ORDER BY", StringComparison.OrdinalIgnoreCase);
+                Command.CommandText = Ordre < 0 ? string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1})", Table, Where)
+                    : string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1}) {2}", Table, Where.Substring(0, Ordre), Where.Substring(Ordre));
                 using (IDataReader Reader = Command.ExecuteReader())
                     while (Reader.Read())
                     {

@@ -51,6 +51,7 @@ CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon b
 CREATE TABLE IF NOT EXISTS familleclient (no_familleclient bigserial PRIMARY KEY, date_create timestamp, flag integer, no_adresses bigint, no_magasin bigint, no_secteurcom bigint, quarantaine integer, t_lastmaj timestamp, t_totalacompte numeric, t_totalarrhes numeric, t_totalavoir numeric, t_totalboncad numeric, t_totalchcad numeric, t_totalcredit numeric);
 CREATE TABLE IF NOT EXISTS filecontrol (md5 text, size integer, type integer);
 CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigserial PRIMARY KEY);
+ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS nom text;
 CREATE TABLE IF NOT EXISTS gestioncaisse (no_gestioncaisse bigserial PRIMARY KEY, fondcaisse numeric, no_entvte bigint, no_monnaies bigint, remiseespece numeric, detailfc text, detailre text);
 CREATE TABLE IF NOT EXISTS grille_qte (no_grille_qte bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY, libelle varchar);

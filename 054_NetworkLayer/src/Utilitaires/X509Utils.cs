@@ -19,11 +19,6 @@ namespace NetworkLayer.Utilitaires
 			return new X509Certificate2(Convert.FromBase64String(Regex.Replace(B64, @"\s", "")));
 		}
 
-		public static string ToPEM(X509Certificate2 Certificate)
-		{
-			return "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(Certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
-		}
-
 		/// <summary>
 		/// Le nom d'hôte propriétaire du certificat (CN du sujet)
 		/// </summary>
