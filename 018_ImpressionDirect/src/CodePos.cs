@@ -279,5 +279,39 @@ namespace ImpressionDirect
             Command(SautLigne, Gauche);
         }
         #endregion
+
+        #region Lecture
+        /// <summary>
+        /// Lit Sql sur la base du contexte, ses valeurs passées en paramètres (nom, valeur, nom, valeur...), et
+        /// appelle Ligne pour chaque ligne lue (lecteur SQLDataReader : un texte NULL se lit null).
+        /// </summary>
+        protected static void LireSQL(RepGestionBase.ContexteMetier ContexteMetier, string Sql, Action<System.Data.IDataReader> Ligne, params object[] Parametres)
+        {
+            ContexteMetier.SQLReader((RepGestionSQL.SQLDirectReader Reader) =>
+            {
+                System.Data.IDbCommand cmd = Reader.CreateCommand(Sql);
+                try
+                {
+                    for (int i = 0; i + 1 < Parametres.Length; i += 2)
+                    {
+                        System.Data.IDbDataParameter p = cmd.CreateParameter();
+                        p.ParameterName = (string)Parametres[i];
+                        p.Value = Parametres[i + 1] ?? DBNull.Value;
+                        cmd.Parameters.Add(p);
+                    }
+                    using (System.Data.IDataReader r = cmd.ExecuteReader())
+                        while (r.Read())
+                        {
+                            Reader.CancelCheck();
+                            Ligne(r);
+                        }
+                }
+                finally
+                {
+                    Reader.CloseCommand(cmd);
+                }
+            });
+        }
+        #endregion
     }
 }

@@ -426,8 +426,7 @@ namespace Port
         /// <summary>
         /// The options built here are not passed to BuildAndRender; the template gets null. After
         /// printing on Bon support, bit 0 of Flag marks the voucher as printed, and the update is
-        /// replicated so it is not treated as unprinted again. Note that Flag = 1 also clears any
-        /// other bits.
+        /// replicated so it is not treated as unprinted again; the voucher's other bits are kept.
         /// </summary>
         public override void PrintBon(RepGestionBase.ContexteMetier Source, TBon Bon, TMembre Membre, TemplateObjet.ParamsControl.TypeParametre.OptionsBon OptionsBon, OptionVente OptionVente)
         {
@@ -437,7 +436,7 @@ namespace Port
             new CustomReport(Source, "BON_CAISSE_DEFAUT").BuildAndRender(Source, null, null, null, Bon.No_Interne).Print(PrinterName);
             if (((OptionsBon.Support == TemplateObjet.ParamsControl.TypeParametre.OptionsBon.TSupport.Bon) && ((Bon.Flag & 0x1) == 0)))
             {
-                Bon.Flag = 1;
+                Bon.Flag |= 1;
                 // mise a jour du bon
                 var I = Bon.InstructionWrite();
                 Source.SendToReplicateur(I, RepCommon.Constantes.RepPriorities.Synchro, RepCommon.Constantes.JobTypes.Web);

@@ -557,11 +557,11 @@ namespace ImpressionDirect.SaisieBar
         /// <param name="donnne">donnée d'entrée</param>
         public override void WriteLn(string donnne)
         {
-            // The line counter is never reset in this class. It counts every line written by this
-            // instance, and the cut fires only when the count equals SautFin exactly.
+            // The line counter is never reset in this class. In economy mode the previous ticket
+            // was left uncut: its cut fires once SautFin lines of this slip are printed.
             _CptCut++;
 
-            if (ParamIDirect.OptionIDirect.InformationEpson.SautFin == _CptCut)
+            if (ParamIDirect.OptionIDirect.Economique && ParamIDirect.OptionIDirect.InformationEpson.SautFin == _CptCut)
                 CutTicket();
 
             base.WriteLn(donnne);

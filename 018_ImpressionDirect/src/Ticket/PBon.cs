@@ -268,7 +268,7 @@ namespace ImpressionDirect.Ticket
                 //On marque le bon comme imprimée question qu'il ne soit pas reimprimé par erreur;
                 if((Bon.Flag & 1) == 0)
                 { //Le bon n'a jamais été imprimé
-                    Bon.Flag = 1;
+                    Bon.Flag |= 1;
 
                     Instructions Inst = Bon.InstructionWrite();
                     ContexteMetier.SendToReplicateur(Inst, RepPriorities.Priority_Single_Info, JobTypes.NewT, null, false);

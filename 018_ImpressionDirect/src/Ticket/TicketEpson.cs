@@ -1068,9 +1068,8 @@ namespace ImpressionDirect.Ticket
 				Symbole = "?";
 			Symbole = Symbole.Trim();
 
-			// A null Devise is not equal to 0, so it takes the foreign currency branch and formats
-			// as empty.
-			if (Devise == 0)
+			// A null Devise (a payment saved without a currency amount) is a single-currency payment.
+			if (Devise == null || Devise == 0)
 			{
 				// DateTime.MinValue is treated like no date, so a deferred-payment date prints
 				// only when it was really set.
@@ -1088,7 +1087,7 @@ namespace ImpressionDirect.Ticket
 				_NumberFormatInfoMoniae2.CurrencyGroupSeparator = "";
 				_NumberFormatInfoMoniae2.CurrencyDecimalDigits = Parametre.CurrentUser.Params.Comportement.TailleDecimal;
 				if (DataARemettre != null && DataARemettre != DateTime.MinValue)
-					this.WriteLn(string.Format("{0} {4} {2} {1}", FormatString.PadRight(libelle.ToString(), ParamIDirect.OptionIDirect.InformationEpson.LargeurTicket.PoliceB - 20 - 12 - Symbole.Length - _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfo, "{0:c}", Montant), 10 + _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfoMoniae2, "{0:c}", Devise), 10 + Symbole.Length), FormatString.PadLeft(string.Format("{0:d}", DataARemettre), 10)));
+					this.WriteLn(string.Format("{0} {3} {2} {1}", FormatString.PadRight(libelle.ToString(), ParamIDirect.OptionIDirect.InformationEpson.LargeurTicket.PoliceB - 20 - 12 - Symbole.Length - _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfo, "{0:c}", Montant), 10 + _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfoMoniae2, "{0:c}", Devise), 10 + Symbole.Length), FormatString.PadLeft(string.Format("{0:d}", DataARemettre), 10)));
 				else
 					this.WriteLn(string.Format("{0} {2} {1}", FormatString.PadRight(libelle.ToString(), ParamIDirect.OptionIDirect.InformationEpson.LargeurTicket.PoliceB - 20 - 2 - Symbole.Length - _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfo, "{0:c}", Montant), 10 + _Symbole.Length), FormatString.PadLeft(string.Format(_NumberFormatInfoMoniae2, "{0:c}", Devise), 10 + Symbole.Length)));
 			}
