@@ -45,6 +45,9 @@ namespace Magasin.Tests.Ports
         private static void AvecVente(Action<MetierDebit> Reglements, Action<ContexteMetier, MetierDebit, TOptionPort> Imprime, Action<BaseDeTest, ImprimanteEscPos> Verifie)
         {
             TicketEpson.AnnuleBufferEntete();
+            // L'entête du magasin est relu (un bon imprimé avant le garde sans sa société).
+            var info = typeof(TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            info.GetType().GetField("Lecture").SetValue(info, false);
             // Le poste tourne dans la culture de ses libellés (fr-FR), comme une caisse française.
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             System.Threading.Thread.CurrentThread.CurrentCulture = LoadResources.LoadPack.CurrentCulture;
@@ -113,6 +116,46 @@ namespace Magasin.Tests.Ports
                 Assert.Equal(1, Convert.ToInt32(b.Scalaire("SELECT ticket FROM ligvte")));
                 // Vente sans carte : aucune carte n'est créée pour elle.
                 Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM carte"));
+            });
+        }
+
+        [Fact]
+        public void TicketDeVente_ChequeDiffere_ImprimeSaDatePuisTvaEtPied()
+        {
+            AvecVente(t =>
+            {
+                t.AddModReg("ES", 10m);
+                t.AddModReg("CD", 20m).Date_Dif = new DateTime(2026, 4, 15);
+            }, (ctx, t, port) => port.PrintTicket(ctx, t.GetLigVteNoLigVte(), false), (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
+                var lignes = Lignes(imprimante, "ticket");
+                // Le chèque différé : libellé, date de remise puis montant, sur une ligne.
+                Assert.Contains(lignes, l => l.StartsWith("Cd-chq dif") && l.Contains("15/04/2026") && l.EndsWith("20,00 €"));
+                // Le ticket va jusqu'au bout : TVA, caissier, coupe.
+                Assert.Contains(lignes, l => l.StartsWith("TVA:"));
+                Assert.Contains(lignes, l => l.StartsWith("Vous avez été servi par"));
+                Assert.Equal(1, imprimante.Coupes);
+            });
+        }
+
+        [Fact]
+        public void BonSurTicket_MarqueImprime_SansPerdreSesAutresIndicateurs()
+        {
+            AvecVente(t => t.AddModReg("ES", 30m), (ctx, t, port) =>
+            {
+                ctx.SQLReader("INSERT INTO code (no_code, code, type) VALUES (60, '2700000000601', 0);" +
+                    "INSERT INTO bon (no_bon, montant, type_bon, flag, no_code, no_monnaies, quarantaine, date_emis) VALUES (50, 12.5, 0, 4, 60, 1, 0, '2026-03-10')");
+                var bon = new global::GestionBase.ClassWrite.TBon();
+                ctx.SQLReader(r => { bon.Traitment = r; bon.Read("bon.no_bon = 50"); });
+                port.PrintBon(ctx, bon, null, new TemplateObjet.ParamsControl.TypeParametre.OptionsBon { Titre = "AVOIR" },
+                    new OptionVente { No_Magasin = "1", Code_Magasin = "1", Caisse = 2, N_Debit = 1, Code_Vendeur = "12", Date_Vte = new DateTime(2026, 3, 10) });
+            }, (b, imprimante) =>
+            {
+                Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
+                Assert.Contains("AVOIR", Lignes(imprimante, "ticket"));
+                // Bit 1 : imprimé ; le bit 4 du bon reste.
+                Assert.Equal(5, Convert.ToInt32(b.Scalaire("SELECT flag FROM bon WHERE no_bon = 50")));
             });
         }
 

@@ -52,7 +52,9 @@ namespace Magasin.Tests.Ports
                     option.No_Entetes.Add(9);
                     new TOptionFichier { Chemin = p.Paire.CotePoste }.ImpressionTransfert(new Magasin.Tests.Reports.ContexteDeTest(LienSGBDM.SGBDM.ListeConnexions), option);
 
-                    Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Coupes > 0);
+                    Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Any(l => l.Contains("Reçu par")) && p.Appareil.Recu.Skip(p.Appareil.Recu.Length - 3).SequenceEqual(new byte[] { 0x1D, 0x56, 0x01 }));
+                    // Une seule coupe, après le pied (aucune dans l'entête du bon).
+                    Assert.Equal(1, p.Appareil.Coupes);
                     var lignes = p.Appareil.Lignes.Select(l => l.Substring("ticket: ".Length).Trim()).ToList();
                     Assert.Equal("PRÉPARATIONS DE TRANSFERTS", lignes[0]);
                     Assert.Equal("Date : 10/03/2026", lignes[2]);

@@ -31,15 +31,14 @@ namespace ImpressionDirect.Eltron
             try
             {
                 LireSQL(ContexteMetier,
-                    "SELECT b.type_bon, b.montant, c.code, m.nom, m.prenom, mo.symbole FROM bon AS b " +
+                    "SELECT b.type_bon, b.montant, c.code, m.nom, m.prenom FROM bon AS b " +
                     "LEFT JOIN code AS c ON (c.no_code = b.no_code) LEFT JOIN membre AS m ON (m.no_membre = b.no_membre) " +
-                    "LEFT JOIN monnaies AS mo ON (mo.no_monnaies = b.no_monnaies) " +
                     "WHERE b.no_bon = ANY(@bons) ORDER BY b.no_bon",
                     r =>
                     {
                         ParamIDirect.Options o = ParamIDirect.OptionIDirect;
-                        string bon = LoadPack.StringFormat("{0} {1:f} {2}", TemplateObjet.EnumDescription.ReturnDescription((RepCommon.TType_Bon)r.GetInt32(0)),
-                            r.IsDBNull(1) ? 0m : r.GetDecimal(1), (r.GetString(5) ?? "").Trim());
+                        string bon = LoadPack.StringFormat("{0} {1:f}", TemplateObjet.EnumDescription.ReturnDescription((RepCommon.TType_Bon)r.GetInt32(0)),
+                            r.IsDBNull(1) ? 0m : r.GetDecimal(1));
                         string client = RepCommon.ProcedureFormatage.PMembre(Parametre.CurrentUser.Params, null, r.GetString(3) ?? "", r.GetString(4) ?? "");
                         Write("N\nD15\n");
                         Write(string.Format("A{0},{1},2,3,1,1,N,\"{2}\"\n", o.EltronXCarte + 337, o.EltronYCarte + 155, FormatString.Max(bon.Trim(), 20)));
