@@ -676,10 +676,18 @@ namespace MelnoBex
         {
             get
             {
-                // Items that are not VMenuItem come back as null.
-                return base[index] as VMenuItem;
+                // Items that are not VMenuItem come back as null. Under Mono this collection keeps
+                // its own (empty) list: reads go to the menu's own items, as Add does.
+                return menu.MenuItems[index] as VMenuItem;
             }
         }
+
+        public new int Count { get { return menu.MenuItems.Count; } }
+        public new void Remove(MenuItem item) { menu.MenuItems.Remove(item); }
+        public new void RemoveAt(int index) { menu.MenuItems.RemoveAt(index); }
+        public new void Clear() { menu.MenuItems.Clear(); }
+        public new bool Contains(MenuItem value) { return menu.MenuItems.Contains(value); }
+        public new System.Collections.IEnumerator GetEnumerator() { return menu.MenuItems.GetEnumerator(); }
 
         public virtual void AddRange(VMenuItem[] menuItem)
         {

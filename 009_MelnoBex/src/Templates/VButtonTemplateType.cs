@@ -20,10 +20,10 @@ namespace MelnoBex.Templates
         See,
         Clone,
         Restauration,
-        /// <summary>Bouton sans modèle : son texte et son image restent ceux donnés.</summary>
-        Standard,
-        /// <summary>Bouton sans modèle, comme Standard.</summary>
-        Sexie = Standard,
+        /// <summary>Le bouton de validation d'une fenêtre de réglage (« &amp;Valider »).</summary>
+        Standard = OK,
+        /// <summary>Le bouton d'abandon d'une fenêtre de réglage (« &amp;Annuler »).</summary>
+        Sexie = Cancel,
         // Autres noms des modèles ci-dessus.
         Ok = OK,
         Valider = OK,

@@ -85,7 +85,7 @@ namespace TemplateObjet.ParamsControl
         public Color ParamsCouleurfond1 { get { return Get(SystemColors.Control); } }
         public Color ParamsCouleurfond2 { get { return Get(SystemColors.ControlLight); } }
         public Color ParamsCouleurText { get { return Get(SystemColors.ControlText); } }
-        public Color ParamsCouleurSaisie { get { return Get(SystemColors.Window); } }
+        public Color ParamsCouleurSaisie { get { return Get(SystemColors.WindowText); } }
         public Color ParamsCouleurTextMenu { get { return Get(SystemColors.MenuText); } }
         public Color ParamsCouleurSelecteMenu { get { return Get(SystemColors.Highlight); } }
         public Color ParamsCouleurFondMenu { get { return Get(SystemColors.Menu); } }
