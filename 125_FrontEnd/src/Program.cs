@@ -53,6 +53,10 @@ namespace FrontEnd
                 PluginManager.CurrentLicence = SGBDM.Replicateur.CurrentLicence;
                 PluginManager.CurrentRights = SGBDM.Replicateur.CurrentRights;
                 PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
+                // Les réglages du poste déclarés par les plug-ins (ports, TPE...) sont pris des réglages du programme.
+                foreach (string Cle in Reglages)
+                    if (ParamsSet.Global[Cle] != null && ParamsSet.Global[Cle].Location == ParamLocation.Poste)
+                        Utilisateur.SetValue(Cle, Reglages[Cle]);
                 PluginManager.DefaultManager.ApplyParams(Utilisateur);
             }
             catch (Exception Except)
@@ -62,6 +66,7 @@ namespace FrontEnd
                 return 1;
             }
             Application.Run(new FenetrePrincipale());
+            ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.Arrete();
             SGBDM.Replicateur.Close();
             return 0;
         }
