@@ -136,7 +136,7 @@ namespace ImpressionDirect.Z
             {
                 _Titre(LoadPack.Translate("REMISE EN BANQUE"));
                 foreach (ZCaisse.InfoRemiseBanque c in R.listeCheque)
-                    _Ligne(LoadPack.StringFormat("Chèque du {0:d}", c.DateRemise), 1, c.Montant);
+                    _Ligne(c.DateRemise == DateTime.MinValue ? LoadPack.Translate("Chèque") : LoadPack.StringFormat("Chèque du {0:d}", c.DateRemise), 1, c.Montant);
                 foreach (ZCaisse.InfoRemiseBanque c in R.ListeRGDIF)
                     _Ligne(LoadPack.StringFormat("Différé au {0:d}", c.DateRemise), 1, c.Montant);
                 _Ligne(LoadPack.Translate("Total chèques"), R.listeCheque.Count, R.listeCheque.Sum(c => c.Montant));
