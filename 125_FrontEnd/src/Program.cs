@@ -64,6 +64,7 @@ namespace FrontEnd
             FenetrePrincipale Fenetre = new FenetrePrincipale();
             Lien.Surveiller();
             Application.Run(Fenetre);
+            ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.Arrete();
             SGBDM.Replicateur.Close();
             return 0;
         }
