@@ -21,7 +21,7 @@ namespace FrontEnd
     /// quand le lien tombe sans que le programme l'ait fermé, propose de se reconnecter (ParamsRepAutoReconnect, le mot
     /// de passe gardé par le lien ou demandé selon ParamsRepAutoReconnectAskPassword) ; sinon le programme s'arrête.
     /// </summary>
-    public class ConnexionPoste : IMessageFilter
+    public class ConnexionPoste : IMessageFilter, IDisposable
     {
         public readonly ParamsValues Poste = new ParamsValues();
         private readonly NameValueCollection _Reglages;
@@ -62,13 +62,23 @@ namespace FrontEnd
         {
             _Fenetres = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
             Application.AddMessageFilter(this);
-            SGBDM.Replicateur.LinkStatusChange += delegate(RepStream Lien)
-            {
-                if (Lien.LinkState == RepLinkStatus.Disconnected && Lien.IsLinkHaveBeenBroken)
-                    _Fenetres.Post(delegate { Deconnecte(); }, null);
-            };
+            SGBDM.Replicateur.LinkStatusChange += Lien_Change;
             _Minuteur.Tick += delegate { VerifieInactivite(DateTime.Now); };
             _Minuteur.Start();
+        }
+
+        private void Lien_Change(RepStream Lien)
+        {
+            if (Lien.LinkState == RepLinkStatus.Disconnected && Lien.IsLinkHaveBeenBroken)
+                _Fenetres.Post(delegate { Deconnecte(); }, null);
+        }
+
+        /// <summary>Arrête la surveillance.</summary>
+        public void Dispose()
+        {
+            _Minuteur.Dispose();
+            Application.RemoveMessageFilter(this);
+            SGBDM.Replicateur.LinkStatusChange -= Lien_Change;
         }
 
         /// <summary>Clavier et souris comptent comme activité.</summary>

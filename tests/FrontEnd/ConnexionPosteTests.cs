@@ -22,24 +22,26 @@ namespace Magasin.Tests.FrontEnd
                 SGBDM.Replicateur.Close();
                 PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
                 // Les réglages du poste sous le nom de leurs paramètres, comme le fichier de réglages les donne.
-                var Poste = new ConnexionPoste(new NameValueCollection {
+                using (var Poste = new ConnexionPoste(new NameValueCollection {
                     { "ParamsRepLinkHost", "127.0.0.1" }, { "ParamsRepLinkPort", s.Service.LocalPort.ToString() },
                     { "ParamsAutoConnect", "true" }, { "ParamsAutoConnectProfil", "caisse" }, { "ParamsAutoConnectPassword", "secret" },
-                    { "IdleMaxTime", "5" }, { "ParamsRepAutoReconnect", "true" }, { "ParamsRepAutoReconnectAskPassword", "false" } });
-                Poste.Ouvrir(new TemplateObjet.ProgressTraitment(null, "Connexion"));
-                Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
-                Assert.True(SGBDM.Replicateur.DisableZipping);
-
-                Poste.Surveiller();
-                Assert.False(Poste.VerifieInactivite(DateTime.Now.AddMinutes(4)));
-                using (IDisposable Oui = Repondre(DialogResult.Yes))
+                    { "IdleMaxTime", "5" }, { "ParamsRepAutoReconnect", "true" }, { "ParamsRepAutoReconnectAskPassword", "false" } }))
                 {
-                    Assert.True(Poste.VerifieInactivite(DateTime.Now.AddMinutes(6)));
-                    Assert.Equal(RepBrokeReason.IdleTimeOut, SGBDM.Replicateur.BrokeReason);
-                    // La reconnexion proposée reprend le profil avec le mot de passe gardé par le lien.
-                    Assert.True(SessionDeVente.Attendre(() => (SGBDM.Replicateur.LinkState & RepLinkStatus.Authentificated) != 0));
+                    Poste.Ouvrir(new TemplateObjet.ProgressTraitment(null, "Connexion"));
+                    Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
+                    Assert.True(SGBDM.Replicateur.DisableZipping);
+
+                    Poste.Surveiller();
+                    Assert.False(Poste.VerifieInactivite(DateTime.Now.AddMinutes(4)));
+                    using (IDisposable Oui = Repondre(DialogResult.Yes))
+                    {
+                        Assert.True(Poste.VerifieInactivite(DateTime.Now.AddMinutes(6)));
+                        Assert.Equal(RepBrokeReason.IdleTimeOut, SGBDM.Replicateur.BrokeReason);
+                        // La reconnexion proposée reprend le profil avec le mot de passe gardé par le lien.
+                        Assert.True(SessionDeVente.Attendre(() => (SGBDM.Replicateur.LinkState & RepLinkStatus.Authentificated) != 0));
+                    }
+                    Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
                 }
-                Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
             }
         }
 
