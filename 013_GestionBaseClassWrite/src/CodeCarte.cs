@@ -79,7 +79,7 @@ namespace GestionBase.ClassWrite
 			Instructions v_Instructions;
 
 			v_Instructions = new Instructions();
-			// Code vierge jamais écrit (carte neuve laissée vide) : pas de lien.
+			// Code sans clé ni instruction (pas écrit par la carte) : pas de lien.
 			if ((_I_No_Code == null || _I_No_Code == "" || _I_No_Code == "%nil%") && _Code.Instruction == null)
 				return v_Instructions;
 			// On crée le lien des deux côtés

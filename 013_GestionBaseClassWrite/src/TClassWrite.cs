@@ -287,11 +287,11 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
-        /// Vrai si l'enregistrement a des changements à écrire.
+        /// Vrai si l'enregistrement a des changements à écrire, ou s'il est nouveau (clé vide) : il sera inséré.
         /// </summary>
         public virtual bool IsCreateInstruction()
         {
-            return _Modifier;
+            return _Modifier || No_Interne.Length == 0;
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace GestionBase.ClassWrite
 
         /// <summary>
         /// Rend l'insertion (No_Interne vide) ou la mise à jour de l'enregistrement, ses listes filles en instructions
-        /// filles ; rien si rien n'a changé (les listes filles sont alors rendues seules).
+        /// filles ; pas de mise à jour si rien n'a changé (les listes filles sont alors rendues seules).
         /// </summary>
         public virtual Instructions InstructionWrite()
         {
@@ -439,7 +439,11 @@ namespace GestionBase.ClassWrite
             private readonly HashSet<string> _Alias = new HashSet<string>();
             private readonly StringBuilder _From = new StringBuilder();
 
-            public void Ajouter(TClassWrite R, string Alias)
+            /// <summary>
+            /// Ajoute les colonnes de R et ses jointures ; JointureMere : la jointure qui joint R (null en tête). Sous une
+            /// jointure LEFT, une jointure RIGHT ou INNER perdrait les lignes qui n'ont pas R : elle se fait en LEFT.
+            /// </summary>
+            public void Ajouter(TClassWrite R, string Alias, string JointureMere = null)
             {
                 _Alias.Add(Alias.ToLower());
                 Plan P = PlanDe(R.GetType());
@@ -464,8 +468,9 @@ namespace GestionBase.ClassWrite
                     else if (R.NomCle != null && J.AColonne(R.NomCle)) Condition = JAlias + "." + R.NomCle + " = " + Alias + "." + R.NomCle;
                     if (!string.IsNullOrEmpty(J.AddOn)) Condition = (Condition == null ? "" : Condition + " AND ") + "(" + J.AddOn + ")";
                     if (Condition == null) continue;
-                    _From.AppendFormat(" {0} JOIN {1} AS {2} ON ({3})", J.Jointure, J.GetNameTable(), JAlias, Condition);
-                    Ajouter(J, JAlias);
+                    string Jointure = JointureMere != null && JointureMere.Trim().StartsWith("LEFT", StringComparison.OrdinalIgnoreCase) ? "LEFT" : J.Jointure;
+                    _From.AppendFormat(" {0} JOIN {1} AS {2} ON ({3})", Jointure, J.GetNameTable(), JAlias, Condition);
+                    Ajouter(J, JAlias, Jointure);
                 }
             }
 

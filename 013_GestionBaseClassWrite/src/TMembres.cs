@@ -42,8 +42,8 @@ namespace GestionBase.ClassWrite
 		}
 
 		/// <summary>
-		/// Nouveau membre, hors quarantaine, à écrire, avec une carte vierge (un code) que les importations
-		/// remplissent (Cartes[0].CodeCartes[0]) ; restée vierge, elle n'est pas écrite.
+		/// Nouveau membre, hors quarantaine, à écrire, avec une carte neuve (un code) que les importations
+		/// remplissent (Cartes[0].CodeCartes[0]) ; sans code donné, son code-barres est calculé à l'écriture.
 		/// </summary>
 		public static TMembre CreateMembre()
 		{

@@ -141,6 +141,46 @@ namespace Magasin.Tests.GestionBase
         }
 
         [Fact]
+        public void NouvelleCarte_EcriteAvecSonCodeBarres()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin()))
+            {
+                // Une carte neuve (clé vide) s'écrit sans qu'une valeur ait changé, avec son code-barres calculé et leur lien.
+                string no = Appliquer(b, TCarte.CreateCarte().InstructionWrite()).ReturnNo_Interne("carte");
+                Assert.False(string.IsNullOrEmpty(no));
+                Assert.Matches("^29[0-9]{11}$", (string)b.Scalaire("SELECT c.code FROM codecarte AS cc JOIN code AS c USING (no_code) WHERE cc.no_carte = " + no));
+            }
+        }
+
+        [Fact]
+        public void Reglements_SansCartePrepayee_Relus()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO cp_param (no_cp_param, libelle, quarantaine) VALUES (1, 'Carte 50', 0);" +
+                "INSERT INTO cp_carte (no_cp_carte, no_cp_param, valeur) VALUES (2, 1, 20);" +
+                "INSERT INTO modreg (no_modreg, no_ligvte, rg, no_cp_carte, quarantaine) VALUES (3, 9, 30, NULL, 0), (4, 9, 20, 2, 0);"))
+            {
+                // La carte prépayée (jointe en RIGHT à son paramètre) sous la jointure LEFT du règlement ne retire pas
+                // les règlements sans carte.
+                var reglements = new TModRegs();
+                Lire(b, r => { reglements.Traitment = r; reglements.Read("modreg.no_ligvte = 9"); });
+                Assert.Equal(2, reglements.Count);
+            }
+        }
+
+        [Fact]
+        public void NouveauModele_InsereSousSaCleMagique()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin()))
+            {
+                // La clé du modèle neuf part en MagicField vide : la base la donne.
+                var modele = new SModele { Code_Modele = "PULL", Libelle = "Pull" };
+                string no = Appliquer(b, modele.InstructionWrite()).ReturnNo_Interne("modele");
+                Assert.Equal("pull", b.Scalaire("SELECT code_modele FROM modele WHERE no_modele = " + no));
+            }
+        }
+
+        [Fact]
         public void Copie_ProfondeSaufNonClone()
         {
             var grille = new TGrille_Taille { Libelle = "Enfant" };

@@ -52,8 +52,8 @@ namespace Magasin.Tests.sydaZo
             "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (1, 1, 1, now());" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (1, 'M', 1);" +
             "INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pa, pva, stock, qrev, quarantaine, t_lastmodif) VALUES (1, 1, 1, 1, 20, 59.9, 5, 0, 0, now());" +
-            "INSERT INTO code (no_code, code, type) VALUES (1, '3000000000017', 1), (2, '2000000000015', 0);" +
-            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1), (2, 1, 1);" +
+            "INSERT INTO code (no_code, code, type) VALUES (901, '3000000000017', 1), (902, '2000000000015', 0);" +
+            "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (901, 1, 1), (902, 1, 1);" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, quarantaine) VALUES (1, 1, 'Web', 0);";
 
         private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action, string Licence = "<licence id='t'></licence>")

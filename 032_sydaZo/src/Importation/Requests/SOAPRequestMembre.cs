@@ -51,6 +51,8 @@ namespace sydaZo.Importation.Requests
 			{
 				famille.No_Magasin = SiteRequests.NoMagasinDuSite(ctx, IdSite).ToString();
 				famille.Date_Create = DateTime.Now;
+				// Un client du site n'a pas de carte : la carte neuve du membre n'est pas écrite.
+				membre.Cartes.Clear();
 			}
 			NoReturns retour = ctx.SendToReplicateur(famille.InstructionWrite());
 			if (string.IsNullOrEmpty(no)) no = retour.ReturnNo_Interne("membre");
