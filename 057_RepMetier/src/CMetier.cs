@@ -182,6 +182,29 @@ namespace RepMetier
             return Toutes;
         }
 
+        /// <summary>
+        /// Les tables que l'objet déclare, qu'elles aient des lignes ou non : une table à plusieurs lignes compte elle-même,
+        /// et ses filles sont celles d'une de ses lignes (une ligne construite à part, hors de la table, quand elle n'en a pas).
+        /// </summary>
+        private List<TClassTable> _TablesDeclarees()
+        {
+            List<TClassTable> Toutes = new List<TClassTable>();
+            Action<TClassTable> Ajouter = null;
+            Ajouter = t =>
+            {
+                Toutes.Add(t);
+                if (t is TClassTables)
+                {
+                    TClassTables Liste = (TClassTables)t;
+                    Ajouter(Liste.Count > 0 ? Liste[0] : new TClassTable(Liste.Parent, Liste.Ref, Liste.ContexteCMetier, false));
+                    return;
+                }
+                foreach (TClassTable f in t.Filles) Ajouter(f);
+            };
+            foreach (TClassTable r in _Racines(ContexteMetier)) Ajouter(r);
+            return Toutes;
+        }
+
         #region Chargement
         /// <summary>
         /// Charge l'objet : chaque table est lue avec la condition donnée pour elle (par nom ou alias) et, pour une fille,
@@ -194,7 +217,7 @@ namespace RepMetier
             ClassTables = NewClass(null, new ContexteCMetier(this, Contexte));
             if (IsControleWhere)
                 foreach (ChampWhere W in _Wheres)
-                    if (!_Tables().Exists(t => string.Equals(W.Table, t.Comportement.Alias, StringComparison.OrdinalIgnoreCase) || string.Equals(W.Table, t.Ref.Table, StringComparison.OrdinalIgnoreCase)))
+                    if (!_TablesDeclarees().Exists(t => string.Equals(W.Table, t.Comportement.Alias, StringComparison.OrdinalIgnoreCase) || string.Equals(W.Table, t.Ref.Table, StringComparison.OrdinalIgnoreCase)))
                         throw new InvalidOperationException(string.Format("La condition de chargement porte sur {0}, qui n'est pas une table de {1}", W.Table, GetType().Name));
             InfoTables Schema = Contexte.Pool.BaseSchema;
             Contexte.SQLReader(delegate(SQLDirectReader Reader)
@@ -514,8 +537,9 @@ namespace RepMetier
         #endregion
 
         /// <summary>
-        /// Fait de l'objet une copie à créer : ses lignes perdent leur clé et toutes leurs valeurs seront écrites ; les
-        /// lignes supprimées sont retirées. Une table fille dont la mère porte la clé (fiche liée) reste telle quelle.
+        /// Fait de l'objet une copie à créer : ses lignes perdent leur clé, et celle de leur mère qu'elles portent (elles
+        /// prendront la clé de la copie de leur mère), et toutes leurs valeurs seront écrites ; les lignes supprimées
+        /// sont retirées. Une table fille dont la mère porte la clé (fiche liée) reste telle quelle.
         /// </summary>
         public virtual void CloneNew()
         {
@@ -532,6 +556,7 @@ namespace RepMetier
             }
             if (T.Parent != null && T.Parent._Valeurs.ContainsKey(T.Comportement.NomNo_Interne)) return;
             T._Valeurs.Remove(T.Comportement.NomNo_Interne);
+            if (T.Parent != null) T._Valeurs.Remove(T.Parent.Comportement.NomNo_Interne);
             T._Modifiees.Clear();
             foreach (string Colonne in T._Valeurs.Keys) T._Modifiees.Add(Colonne);
             T.MagicNumber = MagicNumber.CreateMagic();

@@ -68,6 +68,23 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void LoadInvent_LitLInventaireDemandeEtSesMagasins()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() +
+                "INSERT INTO invent (no_invent, libelle, date) VALUES (1, 'mars', '2026-03-01'), (2, 'avril', '2026-04-01');" +
+                "INSERT INTO invmagasin (no_invmagasin, no_invent, no_magasin) VALUES (11, 1, 1), (12, 1, 2), (13, 2, 1);"))
+            {
+                // La condition porte sur la table racine, une liste : l'inventaire demandé est lu, avec ses magasins.
+                AvecContexte(b, ctx =>
+                {
+                    MetierInventaire Inv = MetierInventaire.LoadInvent(ctx, "1");
+                    Assert.Equal("mars", Inv.GetInventLibelle());
+                    Assert.Equal(2, Inv.ClassTables[0][0].GetTables("invmagasin").Count);
+                });
+            }
+        }
+
+        [Fact]
         public void MasseDelete_EffaceLInventaireEtSesLignesSeulement()
         {
             // Inventaires 1 (à effacer) et 2 (gardé), chacun avec un magasin, une ligne article, un modèle et une ancienne ligne.
