@@ -572,8 +572,7 @@ namespace evroBex
                     InfoMagasin.No_Monnaies = SqlDataResult.DataReader.GetInt64(5);
                     InfoMagasin.Symbole = SqlDataResult.DataReader.GetString(6);
                     // Depot and second currency are optional and stay null on DBNull. Pays,
-                    // symbole and ordrecheque have no check, so a NULL in them makes the read
-                    // throw.
+                    // symbole and ordrecheque have no check: a NULL reads as 0 or null.
                     if (!SqlDataResult.DataReader.IsDBNull(7))
                     {
                         InfoMagasin.No_MagasinDepot = SqlDataResult.DataReader.GetInt64(7);
@@ -1707,9 +1706,7 @@ namespace evroBex
             // expenses, each picked out by a flag pattern under the same mask.
             if (No_Monnaies == GetNoMonnaies())
             {
-                // sum() gives NULL when no rows match, and GetDecimal then fails. Any change to
-                // the filter must still be able to match at least one row, or the NULL must be
-                // handled.
+                // sum() gives NULL when no rows match, which GetDecimal reads as 0.
                 ContexteMetier.SQLReader(String.Format(@"SELECT sum(rg) FROM modreg 
 LEFT JOIN ligvte USING(no_ligvte)
 LEFT JOIN reglement as r USING(no_reglement) 

@@ -6,7 +6,8 @@ namespace RepGestionSQL
 {
     /// <summary>
     /// Lecteur remis aux traitements : les Get* convertissent la valeur de la colonne au type demandé
-    /// (GetString d'un entier rend son texte, GetString d'un NULL rend null).
+    /// (GetString d'un entier rend son texte, GetString d'un NULL rend null) ; un NULL lu par un Get* typé rend la
+    /// valeur par défaut du type (0, faux, DateTime.MinValue), comme une somme sans ligne.
     /// </summary>
     public class SQLDataReader : IDataReader
     {
@@ -20,8 +21,7 @@ namespace RepGestionSQL
         private object _Valeur(int i)
         {
             object v = _Reader.GetValue(i);
-            if (v == DBNull.Value) throw new InvalidCastException(string.Format("La colonne {0} ({1}) est NULL", i, _Reader.GetName(i)));
-            return v;
+            return v == DBNull.Value ? null : v;
         }
 
         public string GetString(int i)
@@ -32,7 +32,7 @@ namespace RepGestionSQL
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
-        public bool GetBoolean(int i) { object v = _Valeur(i); return v is string ? ((string)v == "1" || ((string)v).StartsWith("t", StringComparison.OrdinalIgnoreCase)) : Convert.ToBoolean(v, CultureInfo.InvariantCulture); }
+        public bool GetBoolean(int i) { object v = _Valeur(i); return v == null ? false : v is string ? ((string)v == "1" || ((string)v).StartsWith("t", StringComparison.OrdinalIgnoreCase)) : Convert.ToBoolean(v, CultureInfo.InvariantCulture); }
         public byte GetByte(int i) { return Convert.ToByte(_Valeur(i), CultureInfo.InvariantCulture); }
         public char GetChar(int i) { return Convert.ToChar(_Valeur(i), CultureInfo.InvariantCulture); }
         public short GetInt16(int i) { return Convert.ToInt16(_Valeur(i), CultureInfo.InvariantCulture); }
@@ -42,7 +42,7 @@ namespace RepGestionSQL
         public double GetDouble(int i) { return Convert.ToDouble(_Valeur(i), CultureInfo.InvariantCulture); }
         public decimal GetDecimal(int i) { return Convert.ToDecimal(_Valeur(i), CultureInfo.InvariantCulture); }
         public DateTime GetDateTime(int i) { return Convert.ToDateTime(_Valeur(i), CultureInfo.InvariantCulture); }
-        public Guid GetGuid(int i) { object v = _Valeur(i); return v is Guid ? (Guid)v : new Guid(Convert.ToString(v)); }
+        public Guid GetGuid(int i) { object v = _Valeur(i); return v == null ? Guid.Empty : v is Guid ? (Guid)v : new Guid(Convert.ToString(v)); }
 
         /// <summary>
         /// La valeur de la colonne ; un tableau de dates vient en NpgsqlDate[] (comme le lisent les exports de clients).

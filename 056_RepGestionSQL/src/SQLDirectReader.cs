@@ -223,7 +223,8 @@ namespace RepGestionSQL
         public IDbCommand CreateCommand(string Query)
         {
             if (_SQLConnection == null) throw new InvalidOperationException("Aucune connexion : la commande se crée pendant Execute");
-            IDbCommand Command = new SQLCommand(_SQLConnection.CreateCommand());
+            IDbCommand Command = _SQLConnection.CreateCommand();
+            if (!(Command is SQLCommand)) Command = new SQLCommand(Command);
             Command.CommandText = Query;
             if (QueryTimeOut >= 0) Command.CommandTimeout = QueryTimeOut / 1000;
             return Command;

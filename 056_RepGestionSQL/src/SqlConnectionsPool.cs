@@ -11,7 +11,8 @@ namespace RepGestionSQL
 {
     /// <summary>
     /// Pool des connexions PostgreSQL du programme : au plus MaxConcurrentConnect connexions prises à la fois ;
-    /// GetConnection attend une place (en suivant l'annulation du traitement), Delock ferme et rend la place.
+    /// GetConnection attend une place (en suivant l'annulation du traitement) et rend une SQLDbConnection, Delock ferme
+    /// et rend la place.
     /// </summary>
     public class SqlConnectionsPool : ISqlConnectionsPool
     {
@@ -108,7 +109,7 @@ namespace RepGestionSQL
                 if (string.IsNullOrEmpty(_ConnectionString)) throw new InvalidOperationException("Aucune base n'est donnée dans les réglages du programme");
                 NpgsqlConnection Connection = new NpgsqlConnection(_ConnectionString);
                 Connection.Open();
-                return Connection;
+                return new SQLDbConnection(Connection);
             }
             catch
             {

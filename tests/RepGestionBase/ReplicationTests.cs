@@ -23,6 +23,21 @@ namespace Magasin.Tests.RepGestionBase
         }
 
         [Fact]
+        public void Balai_EffaceLesLignesEnQuarantaine()
+        {
+            using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + "INSERT INTO monnaies (no_monnaies, nom, quarantaine) VALUES (1, 'Euro', 0), (2, 'Franc', 1);"))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var pt = new ProgressTraitment(new logger.ULog("balai"), "balai");
+                var conn = pool.GetConnection(pt);
+                try { new global::RepGestionBase.Utilitaire.Balai().Balayage(pt, conn, null, pool.BaseSchema); }
+                finally { pool.Delock(conn); }
+                // Les clés (bigint) des lignes en quarantaine, lues en texte sur la connexion du pool, sont effacées.
+                Assert.Equal("1", Convert.ToString(b.Scalaire("SELECT string_agg(no_monnaies::text, ',') FROM monnaies")));
+            }
+        }
+
+        [Fact]
         public void Lot_DevientSQLEtSApplique()
         {
             using (var b = new BaseDeTest(Schema + "INSERT INTO entmvt (no_collection, code_ent) VALUES (7, 4);"))

@@ -33,7 +33,8 @@ namespace RepGestionBase.Replication
         /// </summary>
         public NoReturns TraitementOperation(ProgressTraitment Traitment, RepEnvironment Environment, IDbConnection SqlConnection)
         {
-            bool Pris = SqlConnection == null || (SqlConnection is Npgsql.NpgsqlConnection && (((Npgsql.NpgsqlConnection)SqlConnection).FullState & (ConnectionState.Executing | ConnectionState.Fetching)) != 0);
+            IDbConnection Pilote = SqlConnection is RepGestionSQL.SQLDbConnection ? ((RepGestionSQL.SQLDbConnection)SqlConnection).Connection : SqlConnection;
+            bool Pris = SqlConnection == null || (Pilote is Npgsql.NpgsqlConnection && (((Npgsql.NpgsqlConnection)Pilote).FullState & (ConnectionState.Executing | ConnectionState.Fetching)) != 0);
             if (Pris) SqlConnection = Environment.Daemon.SqlPool.GetConnection(Traitment);
             OperationProgressTraitment = Traitment;
             this.Environment = Environment;

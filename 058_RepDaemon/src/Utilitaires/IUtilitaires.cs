@@ -71,7 +71,7 @@ namespace RepDaemon.Utilitaires
             SqlDeconnexion();
             NpgsqlConnection Connection = new NpgsqlConnection(new SqlConnectionsPool(Configuration.SQLServerURL).ConnectionString);
             Connection.Open();
-            SqlConnection = Connection;
+            SqlConnection = new SQLDbConnection(Connection);
             if (LireSchema) Schema = InfoTables.GetShema(SqlConnection);
         }
 
