@@ -30,12 +30,17 @@ namespace RepGestionBase.Replication
 
         protected override int Ecrire(ContexteApplication Contexte)
         {
+            // Une clé donnée en MagicField (ligne nouvelle que d'autres désignent par son MagicNumber) : l'insertion prend
+            // ce MagicNumber, et la base donne la clé quand le champ n'a pas de valeur.
+            MagicField CleMagic = Fields.Find(F => F is MagicField && string.Equals(F.Name.Trim(), NoInterneColonne, System.StringComparison.OrdinalIgnoreCase)) as MagicField;
+            if (CleMagic != null && CleMagic.GetMagicNumber() != null) MagicNumber = CleMagic.GetMagicNumber();
             List<object> Calcules = new List<object>();
             foreach (AutoCalCul Auto in AutoCalCuls) Calcules.Add(Auto.Valeur(Contexte, _Table, Fields));
             Contexte.Commande();
             List<string> Colonnes = new List<string>(), Valeurs = new List<string>();
             foreach (Field F in Fields)
             {
+                if (F == CleMagic && F.GetValue(Contexte) == null) continue;
                 Colonnes.Add(F.Name.Trim());
                 Valeurs.Add(F.InsertSQL(Contexte));
             }
