@@ -585,8 +585,8 @@ namespace GestionBase.ClassWrite
         /// <param name="Article">Article.</param>
         public void SetArticle(RArticle Article)
         {
-            // A null article throws. The number is copied from the article at this point; a number
-            // given to the article later is not picked up.
+            // A null article throws. The number is copied from the article at this point and again
+            // when the line is written (a new article gives its number through its instruction).
             _Article = Article;
             if (_C_No_Article != _Article.No_Interne)
             {
@@ -622,14 +622,21 @@ namespace GestionBase.ClassWrite
         {
             AutoClean();
             RepGestionBase.Replication.Instructions Res = new RepGestionBase.Replication.Instructions();
+            if (_Article != null && _C_No_Article != _Article.No_Interne)
+            {
+                _C_No_Article = _Article.No_Interne;
+                _Modifier = true;
+            }
             // The base write runs first so that Instruction is set before the article and currency
             // rows link to it.
             RepGestionBase.Replication.Instructions Inst2 = base.InstructionWrite();
             if (_Article != null)
             {
+                // Un article déjà rendu (sous son critère) n'est pas écrit une seconde fois : la ligne est liée à son instruction.
+                if (_Article.Instruction == null)
                 Res.Add(_Article.InstructionWrite());//Met en premier la création de l'article avant cet objet
                 // The article's instruction records this line's id in its Liens.
-                if (Res.Count > 0 && _Article.Instruction != null && Instruction != null)
+                if (_Article.Instruction != null && Instruction != null)
                     _Article.Instruction.Liens.Add(Instruction.IdInsttruction);
             }
             if (_PaMonnaies != null)

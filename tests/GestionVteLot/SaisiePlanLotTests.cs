@@ -159,6 +159,10 @@ namespace Magasin.Tests.GestionVteLot
                     "WHERE lo.no_lotplan = " + Plan + " AND e.flag_type = 11 AND e.no_magasin = 910005"));
                 Assert.Equal(0L, Executer("SELECT count(*) FROM ligmvt WHERE no_entmvt IS NULL AND no_critmod IN " + Lots));
                 Assert.Equal("-6|-3|1|3", Executer("SELECT string_agg(d.qt_liv::text, '|' ORDER BY d.qt_liv) " + Lignes));
+                // Les lignes côté lots portent l'article créé pour leur lot (son critère, la taille M) : un article par lot.
+                Assert.Equal("1:910003|3:910003", Executer("SELECT string_agg(d.qt_liv || ':' || a.no_libtaille, '|' ORDER BY d.qt_liv) FROM ligmvt l JOIN detmvt d ON d.no_ligmvt = l.no_ligmvt " +
+                    "JOIN article a ON a.no_article = d.no_article AND a.no_critmod = l.no_critmod WHERE l.no_critmod IN " + Lots));
+                Assert.Equal(2L, Executer("SELECT count(*) FROM article WHERE no_critmod IN " + Lots));
             }
         }
     
