@@ -67,6 +67,34 @@ namespace Magasin.Tests.Cron
             });
             Directory.Delete(dossier, true);
         }
+        [Fact]
+        public void JournalDesVentes_FormatNormal_EcrituresDuDebitEtJourneeComptabilisee()
+        {
+            const string donnees =
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, quarantaine) VALUES (1, 7, 1, 0);" +
+                "INSERT INTO entvte (no_entvte, caisse, cloture, compta, date_vte, no_magasin, quarantaine) VALUES (5, 2, true, false, '2026-03-05', 1, 0);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit) VALUES (6, 5, 16387);" +
+                "INSERT INTO detvte (no_detvte, no_ligvte, pvt, remise, taxe1, no_sous_famille, quarantaine) VALUES (7, 6, 12, 0, 1.2, 8, 0);" +
+                "INSERT INTO cpt_compte (no_cpt_compte, compte, libelle, lien, no_magasin, sens, quarantaine) VALUES (1, '411', 'Clients', 0, 1, 0, 0), (2, '44571', 'TVA', 3, 1, 0, 0), (3, '707', 'Ventes', 4, 1, 0, 0);" +
+                "INSERT INTO cpt_liencomptarfs (no_cpt_compte, no_sous_famille) VALUES (3, NULL);";
+            string dossier = Path.Combine(Path.GetTempPath(), "compta-" + Guid.NewGuid().ToString("N"));
+            AvecContexte(donnees, (ctx, b) =>
+            {
+                var args = new CronArgsCompta { URL = new VNWURL { Path = dossier }, Format = FormatCompta.Normal, ListJournaux = new List<JournauxCompta> { JournauxCompta.ventes }, ListeMagasin = new List<long> { 1 } };
+                var res = new TacheCompta().Execute(ctx, args.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                string[] lignes = File.ReadAllLines(Assert.Single(Directory.GetFiles(dossier, "Compta-*.csv")));
+                // Le débit : le client au débit de la vente, la TVA et le produit au crédit.
+                Assert.Equal(3, lignes.Length);
+                Assert.EndsWith(";411;0;12.00;7;2;3-000001;;;411", lignes[0]);
+                Assert.EndsWith(";44571;2.00;0;7;2;3-000001;;;411", lignes[1]);
+                Assert.EndsWith(";707;10.00;0;7;2;3-000001;;;411", lignes[2]);
+                // La journée (no_entvte bigint, lu en texte) est marquée comptabilisée.
+                Assert.Equal(true, b.Scalaire("SELECT compta FROM entvte WHERE no_entvte = 5"));
+            });
+            Directory.Delete(dossier, true);
+        }
+
             [Fact]
         public void CompteManquant_TacheEnErreur_RienDeposeNiMarque()
         {
