@@ -79,6 +79,43 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void VenteNF525_SupprimeeDeLaListe_TicketInverseAvecSesLignesEtReglements()
+        {
+            using (var s = new SessionDeVente("Vente_ReglementMonnaie,vente_debit_gestion") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            {
+                using (var fenetre = ArticleScanne(s, proprietaire))
+                {
+                    Saisir(fenetre.ControlRecherche, "G*ES");
+                    Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                    Saisir(fenetre.ControlRecherche, "FT");
+                    Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
+                }
+                string no = s.Valeur("SELECT no_ligvte FROM ligvte WHERE no_entvte = 9711");
+                // « Supprimer » dans la liste des ventes NF525, « Oui » à la question : le ticket inverse porte les lignes et
+                // règlements négatifs, le ticket d'origine garde les siens et est marqué annulé.
+                using (var liste = new global::Ventes.ListeVentesNF525())
+                {
+                    liste.Show(proprietaire);
+                    var lignes = liste.Controls.OfType<Listes.ListeAvecBouton>().Single();
+                    Assert.True(SessionDeVente.Attendre(() => lignes.Items.Count == 1), "ticket listé");
+                    lignes.Items[0].Selected = true;
+                    var oui = new Timer { Interval = 50 };
+                    oui.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
+                    oui.Start();
+                    using (oui)
+                    {
+                        lignes.Boutons.Items[2].PerformClick();
+                        Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "2"), "ticket inverse écrit");
+                    }
+                }
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT annulation FROM ligvte WHERE no_ligvte = " + no) == "True"), "ticket annulé");
+                Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte WHERE no_ligvte = " + no + ") || '|' || (SELECT sum(rg) FROM modreg WHERE no_ligvte = " + no + ")"));
+                Assert.Equal("-25|-25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte WHERE no_ligvte = l.no_ligvte) || '|' || (SELECT sum(rg) FROM modreg WHERE no_ligvte = l.no_ligvte) FROM ligvte AS l WHERE l.no_entvte = 9711 AND l.no_ligvte <> " + no));
+            }
+        }
+
+        [Fact]
         public void VenteNF525_Annulation_DebitAbandonne()
         {
             using (var s = new SessionDeVente("vente_debit_gestion") { Nettoyage = Retrait })

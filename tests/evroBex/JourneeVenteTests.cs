@@ -74,25 +74,6 @@ namespace Magasin.Tests.evroBex
         }
 
         [Fact]
-        public void TicketAnnule_TicketInverseAvecSesLignesEtReglements()
-        {
-            AvecJournee("", (b, ctx, jour) =>
-            {
-                MetierDebit ticket = jour.CreateDebit(ctx, 3);
-                ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 2, 15m);
-                ticket.AddModReg("ES", 30m);
-                ticket.Sauvegarde(ctx);
-                long no = (long)ticket.GetLigVteNoLigVte();
-
-                // Ce que fait « Supprimer » dans la liste des ventes NF525 : le ticket inverse porte les lignes et
-                // règlements négatifs, le ticket d'origine garde les siens et est marqué annulé.
-                MetierJourneeVente.AnnuleLigVte(ctx, no);
-                Assert.Equal("30|30|true", b.Scalaire("SELECT (SELECT sum(pvt) FROM detvte WHERE no_ligvte = l.no_ligvte) || '|' || (SELECT sum(rg) FROM modreg WHERE no_ligvte = l.no_ligvte) || '|' || l.annulation FROM ligvte AS l WHERE l.no_ligvte = " + no));
-                Assert.Equal("-30|-30", b.Scalaire("SELECT (SELECT sum(pvt) FROM detvte WHERE no_ligvte = l.no_ligvte) || '|' || (SELECT sum(rg) FROM modreg WHERE no_ligvte = l.no_ligvte) FROM ligvte AS l WHERE l.no_ligvte <> " + no));
-            });
-        }
-
-        [Fact]
         public void RemiseEnBanque_JourneeSansVente_RienEnCaisse()
         {
             // Les sommes des règlements d'une journée sans vente sont NULL : elles se lisent 0.
