@@ -634,7 +634,7 @@ namespace GestionBase.ClassWrite
             {
                 // Un article déjà rendu (sous son critère) n'est pas écrit une seconde fois : la ligne est liée à son instruction.
                 if (_Article.Instruction == null)
-                Res.Add(_Article.InstructionWrite());//Met en premier la création de l'article avant cet objet
+                    Res.Add(_Article.InstructionWrite());//Met en premier la création de l'article avant cet objet
                 // The article's instruction records this line's id in its Liens.
                 if (_Article.Instruction != null && Instruction != null)
                     _Article.Instruction.Liens.Add(Instruction.IdInsttruction);
