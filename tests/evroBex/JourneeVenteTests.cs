@@ -74,6 +74,25 @@ namespace Magasin.Tests.evroBex
         }
 
         [Fact]
+        public void RemiseEnBanque_JourneeSansVente_RienEnCaisse()
+        {
+            // Les sommes des règlements d'une journée sans vente sont NULL : elles se lisent 0.
+            AvecJournee("", (b, ctx, jour) => Assert.Equal(0m, jour.CalCulRemiseEnBanque(ctx).EspeseEnCaisse));
+        }
+
+        [Fact]
+        public void OuvertureDuTiroir_CompteeSurUnPosteNeuf()
+        {
+            AvecJournee("", (b, ctx, jour) =>
+            {
+                // Le poste n'a pas encore de ligne : la première ouverture la crée, la suivante la compte.
+                MetierJourneeVente.CptOpenTiroir(ctx);
+                MetierJourneeVente.CptOpenTiroir(ctx);
+                Assert.Equal("2", Convert.ToString(b.Scalaire("SELECT string_agg(tiroir::text, ',') FROM caisses_log")));
+            });
+        }
+
+        [Fact]
         public void JourneeOuverte_TicketAvecLigneEtReglement_EnregistrePuisRelu()
         {
             using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees))
