@@ -327,6 +327,9 @@ namespace GestionBase.ClassWrite
                 else if (V is string && (string)V == "" && Champ.Name.StartsWith("no_")) V = null;
                 else if (V is string && Champ.Upper) V = ((string)V).ToUpper();
                 else if (V is Enum) V = Convert.ToInt64(V);
+                // Les marqueurs « sans sentence » (levée 13, mise 12) s'écrivent comme l'état qu'ils nomment : 0 ou 1.
+                if (Champ.Name == "quarantaine" && V is int && (int)V == (int)RepCommon.TypeQuarantaine.UNQUARANTAINE_SANSSENTENCE) V = (int)RepCommon.TypeQuarantaine.Aucune;
+                else if (Champ.Name == "quarantaine" && V is int && (int)V == (int)RepCommon.TypeQuarantaine.QUARANTAINE_SANSSENTENCE) V = (int)RepCommon.TypeQuarantaine.Quarantaine;
                 Fields.Add(new Field(Champ.Name, V));
             }
         }

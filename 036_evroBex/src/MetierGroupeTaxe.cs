@@ -9,7 +9,7 @@ namespace evroBex
 {
     /// <summary>
     /// Un groupe de taxes (groupe_taxe) avec, pour chaque taxe (taxe : pays, ordre), ses taux datés (tauxtaxe). L'ordre
-    /// est le type de la taxe : Tva_0 la taxe principale, Tva_1 la seconde (fédérale). Le taux est une fraction.
+    /// est le type de la taxe : Tva_0 la taxe principale (1), TVA2 la seconde (fédérale, 10). Le taux est une fraction.
     /// </summary>
     public class MetierGroupeTaxe
     {
@@ -77,7 +77,7 @@ namespace evroBex
         /// </summary>
         public decimal CalculFederale(long No_Pays, DateTime Date, decimal PV, int Round)
         {
-            return _Calcul(TypeTaxe.Tva_1, No_Pays, Date, PV, Round);
+            return _Calcul(TypeTaxe.TVA2, No_Pays, Date, PV, Round);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Magasin.Tests.EditionsSpec
         private const string Journee =
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
             "INSERT INTO magasin (no_magasin, nom, code_magasin, no_monnaies, no_pays, quarantaine) VALUES (1, 'Lille', 1, 1, 1, 0);" +
-            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES'), (2, 2097152, 'Carte', 'CB', 1, 0, 'CB');" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 2097152, 'Espèces', 'ESP', 1, 0, 'ES'), (2, 1572864, 'Carte', 'CB', 1, 0, 'CB');" +
             "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, findejournee, controle, quarantaine, fondcaisse) VALUES (10, 1, 2, '2026-03-10', true, '', 0, 150);" +
             "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, typevente) VALUES (100, 10, 1, 0), (101, 10, 2, 0);" +
             "INSERT INTO detvte (no_detvte, no_ligvte, qt_vte, pv, pvt, date_vte, statutvte, quarantaine) VALUES (1000, 100, 1, 30, 30, '2026-03-10', 0, 0), (1001, 101, -1, 10, -10, '2026-03-10', 0, 0);" +

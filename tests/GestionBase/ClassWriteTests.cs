@@ -42,7 +42,7 @@ namespace Magasin.Tests.GestionBase
         {
             using (var b = new BaseDeTest(SchemaMagasin() +
                 "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (5, NULL);" +
-                "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 0, 0), (11, 5, 1, 1, 0), (12, 5, 2, 0, 0), (13, 5, 1, 0, 1);" +
+                "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 1, 0), (11, 5, 1, 10, 0), (12, 5, 2, 1, 0), (13, 5, 1, 1, 1);" +
                 "INSERT INTO tauxtaxe (no_taxe, date, taux, quarantaine) VALUES (10, '2020-01-01', 0.196, 0), (10, '2024-01-01', 0.2, 0), (10, '2030-01-01', 0.25, 0), (11, '2020-01-01', 0.055, 0);"))
             {
                 LGroupe_Taxe groupe = null;
@@ -56,8 +56,9 @@ namespace Magasin.Tests.GestionBase
                 Assert.Equal(2, groupe.Taxes.Count);
                 Assert.Equal(0.2m, groupe.Taxes[0].TauxTaxe.Taux);
                 Assert.Equal(0.055m, groupe.Taxes[1].TauxTaxe.Taux);
+                // Le HT et le TTC se calculent par la même taxe principale (ordre 1) : HT(TTC(100)) = 100.
                 Assert.Equal(120m, groupe.CalculTTC(100m, 2));
-                Assert.Equal(94.79m, groupe.CalculHT(100m, 2));
+                Assert.Equal(100m, groupe.CalculHT(120m, 2));
             }
         }
 

@@ -32,7 +32,7 @@ namespace Magasin.Tests.GestionVteLot
             "DELETE FROM magasin WHERE no_magasin = 910005; DELETE FROM article WHERE no_article IN (910004, 910014) OR no_critmod IN (910002, 910012);" +
             "INSERT INTO magasin (no_magasin, nom, code_magasin, no_pays, no_monnaies, quarantaine) VALUES (910005, 'Lot Lille', 91, 1, 1, 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (910006, 'TVA lots') ON CONFLICT DO NOTHING;" +
-            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (910007, 910006, 1, 0, 0) ON CONFLICT DO NOTHING;" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (910007, 910006, 1, 1, 0) ON CONFLICT DO NOTHING;" +
             "INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, date_debut, date_fin, taux, quarantaine) VALUES (910008, 910007, '2020-01-01', '2100-01-01', 0.2, 0) ON CONFLICT DO NOTHING;" +
             "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, no_groupe_taxe) VALUES (910001, 'PULLLOT', 'Pull', 0, 910006) ON CONFLICT DO NOTHING;" +
             "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine) VALUES (910002, 'Rouge', 910001, 0) ON CONFLICT DO NOTHING;" +

@@ -25,12 +25,12 @@ namespace Magasin.Tests.Ports
             "INSERT INTO societe (no_societe, nom, siret, code_naf) VALUES (1, 'SARL Nord Mode', '12345678900011', '4771Z');" +
             "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
             "VALUES (1, 'Lille Centre', '3 rue Nationale', '', '', '59000', 'LILLE', '0320000000', '', '', '', '€', 'SARL Nord Mode', 1, 1, 1, 0, 1);" +
-            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES');" +
-            // Chèque différé : type chèque (2 << 19) et bit 64.
-            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, 1048640, 'Chèque différé', 'CHQ DIF', 1, 0, 'CD');" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 2097152, 'Espèces', 'ESP', 1, 0, 'ES');" +
+            // Chèque différé : type chèque (1 << 19) et bit 64.
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, 524352, 'Chèque différé', 'CHQ DIF', 1, 0, 'CD');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (3, 12, 'Durand', 'Léa', 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (1, 'TVA');" +
-            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 0, 0);" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 1, 0);" +
             "INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, date_debut, date_fin, taux, quarantaine) VALUES (1, 1, '2020-01-01', '2100-01-01', 0.2, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, libelle) VALUES (8, 'Pulls');" +
             "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, unite, tailleenvente, no_sous_famille, no_groupe_taxe) VALUES (1, 'M1', 'Pull', 0, 0, 1, 8, 1);" +

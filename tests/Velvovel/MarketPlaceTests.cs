@@ -18,7 +18,7 @@ namespace Magasin.Tests.Velvovel
             "INSERT INTO pays (no_pays, pays) VALUES (1, 'FRANCE');" +
             "INSERT INTO magasin (no_magasin, code_magasin, nom, no_pays, quarantaine) VALUES (1, 7, 'BOUTIQUE', 1, 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (5, 'TVA');" +
-            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 0, 0);" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (10, 5, 1, 1, 0);" +
             "INSERT INTO tauxtaxe (no_taxe, date, taux, quarantaine) VALUES (10, '2020-01-01', 0.2, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine, unite) VALUES (5, 'PULL', 'Pull', 5, 0, 0);" +
             "INSERT INTO critmod (no_critmod, libelle, no_modele, pm, quarantaine) VALUES (10, 'ROUGE', 5, false, 0);" +

@@ -27,7 +27,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', 97, 1, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 524288, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 2097152, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (9701, 'PU', 'Pulls', 97, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9701, 'PULL', 'Pull', 97, 9701, 0, 1, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9701, 9701, 'Pull bleu', 0, 0);" +

@@ -27,7 +27,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 2097152, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine) VALUES (9601, 'PULL', 'Pull', 96, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +

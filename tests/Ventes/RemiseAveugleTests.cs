@@ -20,7 +20,7 @@ namespace Magasin.Tests.Ventes
             {
                 s.Sql(ListeDebitAttenteTests.Journee +
                     "DELETE FROM modreg WHERE no_ligvte = 9781; DELETE FROM remiseaveugle WHERE no_entvte = 9711; DELETE FROM reglement WHERE no_reglement = 9771;" +
-                    "INSERT INTO reglement (no_reglement, libelle, flag, remiseaveugle, quarantaine) VALUES (9771, 'Chèques', 1048576, true, 0);" +
+                    "INSERT INTO reglement (no_reglement, libelle, flag, remiseaveugle, quarantaine) VALUES (9771, 'Chèques', 524288, true, 0);" +
                     "UPDATE reglement SET type_reg = 'cq97' WHERE no_reglement = 9771;" +
                     "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, vente, flag, annulation) VALUES (9781, 9711, 1, 30, 0, false);" +
                     "INSERT INTO modreg (no_ligvte, no_reglement, rg) VALUES (9781, 9771, 30);");

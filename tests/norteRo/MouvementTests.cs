@@ -135,10 +135,10 @@ namespace Magasin.Tests.norteRo
         [Fact]
         public void AnnulationReliquat_CommandeInterneSoldeeEtJournalisee()
         {
-            // Commande interne du dépôt pour la boutique : 5 M commandées, 2 déjà transférées.
+            // Commande interne validée (maj 2) du dépôt pour la boutique : 5 M commandées, 2 déjà transférées.
             using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
                 "INSERT INTO mvtent (no_mvtent, libelle, politiqueprixcession, politiqueprixboutique) VALUES (7, 'CI', 2, 0);" +
-                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 0, 0, 5, '2026-05-17');" +
+                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 2, 0, 5, '2026-05-17');" +
                 "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod, code_ligne) VALUES (71, 70, 10, 1);" +
                 "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_cde, qt_mvt, qt_mvtcde, qt_a, pcf, paht, pvttc, pvht, manuel, tarification) VALUES (72, 71, 100, 5, 2, 2, 0, 7, 6, 20, 6, 0, 0);"))
                 AvecContexte(b, ctx =>
@@ -154,7 +154,7 @@ namespace Magasin.Tests.norteRo
         {
             using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
                 "INSERT INTO mvtent (no_mvtent, libelle, politiqueprixcession, politiqueprixboutique) VALUES (7, 'CI', 2, 0);" +
-                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 0, 0, 5, '2026-05-17');" +
+                "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, coef_pa, no_collection, typeent, soustype, maj, sens, code_ent, datevaleur) VALUES (70, 7, 1, 2, 1, 1, 6, 393217, 2, 0, 5, '2026-05-17');" +
                 "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod, code_ligne) VALUES (71, 70, 10, 1);" +
                 "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_cde, qt_mvt, qt_mvtcde, qt_a, pcf, paht, pvttc, pvht, manuel, tarification) VALUES (72, 71, 100, 5, 2, 2, 0, 7, 6, 20, 6, 0, 0);" +
                 "SELECT setval('mvtmagasin_no_mvtmagasin_seq', 100); SELECT setval('mvtent_no_mvtent_seq', 100); SELECT setval('mvtdet_no_mvtdet_seq', 100); SELECT setval('mvtlig_no_mvtlig_seq', 100);"))

@@ -1,7 +1,8 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Comportement d'un règlement. Bits 19 à 26 (MasqueType, 0x7F80000) : le type, numéroté de 1 à 255 ; bits 0 à 18 :
+    /// Comportement d'un règlement. Bits 19 à 26 (MasqueType, 0x7F80000) : le type, numéroté de 1 à 255 (1 chèque, 2 frais
+    /// de caisse, 3 carte, 4 espèces, 7 à 10 avoir, crédit, acompte et arrhes, comme les valeurs écrites du SQL) ; bits 0 à 18 :
     /// les options (FlagRemise 0x1000 marque une remise, RemiseRepartie 0x800 une remise répartie sur les lignes).
     /// Les types de remise portent FlagRemise ; la remise globale (RemiseSurVente, 0x580000) ne le porte pas.
     /// Bits 27 à 30 (0x78000000) : la catégorie (Validation...).
@@ -46,14 +47,14 @@ namespace RepCommon
         Validation = (1 << 27),
         SelectionClient = (2 << 27),
         ZoomDecimal = (3 << 27),
-        Espece = (1 << 19),
+        Espece = (4 << 19),
         fEspeces = Espece,
-        Cheque = (2 << 19),
+        Cheque = (1 << 19),
         fCheque = Cheque,
         CHEQUE = Cheque,
         Carte = (3 << 19),
         fCarte = Carte,
-        Devise = (4 << 19),
+        Devise = (79 << 19),
         BonCadeau = (5 << 19),
         ChequeCadeaux = BonCadeau,
         BonEmis = (6 << 19),
@@ -148,12 +149,12 @@ namespace RepCommon
         AUTO = Promotion,
         Online = (78 << 19),
 
-        // Noms des éditions de caisse (EditionsSpec.ZCaisse) : types 80 à 83 et 128 (bit 26, sans type plus bas).
+        // Noms des éditions de caisse (EditionsSpec.ZCaisse) : types 80, 81, 83, 128 (bit 26, sans type plus bas) et les frais (2).
         /// <summary>Élément ajouté ; avec fRbRemise (type 81, qui le contient) : règlement différé de remise (RGDIF)</summary>
         fAdditionElt = (80 << 19),
         fRbRemise = (81 << 19),
-        /// <summary>Frais de caisse</summary>
-        fFraisCaisse = (82 << 19),
+        /// <summary>Frais de caisse (type 2, comme « r.flag & 133693440 = 1048576 » des frais de la remise en banque)</summary>
+        fFraisCaisse = (2 << 19),
         /// <summary>Remise d'espèces aveugle (types à partir de 128)</summary>
         fRiseEspeceAveugle = (128 << 19),
         /// <summary>Remise de caisse en espèces (type 83 marqué remise ; aucun autre type ne contient ses bits)</summary>

@@ -1,7 +1,8 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Opération de mise à jour en attente sur une ligne (colonne maj) : Creation (0) n'en demande aucune.
+    /// Opération de mise à jour en attente sur une ligne (colonne maj) : Creation (0) n'en demande aucune ; une ligne
+    /// traitée (validée) vaut Valid (2, comme « maj = 2 » des bons validés).
     /// </summary>
     public enum OpMaj
     {
@@ -12,14 +13,14 @@ namespace RepCommon
         NoUpdate = Creation,
         Normal = Creation,
         Initial = Creation,
-        Valid = Creation,
-        Valide = Creation,
         Insert = 1,
         Creee = Insert,
         Modification = 2,
         Update = Modification,
         Maj = Modification,
         Modifie = Modification,
+        Valid = Modification,
+        Valide = Modification,
         Corrige = Modification,
         Suppression = 3,
         Supprimer = Suppression,

@@ -2,7 +2,8 @@ namespace RepCommon
 {
     /// <summary>
     /// Type d'un code barres (colonne code.type). Articles : 0 (référence interne), 1 (EAN13), 2 (UPC sans clé),
-    /// 9 et 10 ; cartes de fidélité : 3, 4 et 8 ; bons : 5 ; cartes prépayées : 11 (GS1-128) ; vendeurs : 12.
+    /// 9 et 10 ; cartes de fidélité : 4, 8 et 11 ; bons : 5 ; cartes prépayées : 11 (GS1-128, « c.type = 11 » de la
+    /// recherche d'une carte par son code), que PCode écrit sous le nom CarteFidelite ; vendeurs : 12.
     /// </summary>
     public enum TTypeDeCode
     {
@@ -11,7 +12,6 @@ namespace RepCommon
         EAN13 = ARTICLE,
         Ean13 = ARTICLE,
         SupUCC = 2,
-        CarteFidelite = 3,
         CodeBarres_Cartes = 4,
         CodeBarre = 5,
         Bon = CodeBarre,
@@ -21,6 +21,7 @@ namespace RepCommon
         CodeBar_SuperCodeCarteUniquement = 8,
         EAN128_Extend = 10,
         GS1_128 = 11,
+        CarteFidelite = GS1_128,
         Vendeur = 12
     }
 }

@@ -1,17 +1,19 @@
 namespace RepCommon
 {
     /// <summary>
-    /// Type de taxe (colonne taxe.type) : la taxe 1 est la TVA normale, la 2 la TVA réduite (restauration) ; HT/TTC.
+    /// Type de taxe (colonne taxe.ordre) : 1 la taxe principale (TVA normale, taxe1 des prix), 10 la seconde (TVA réduite,
+    /// restauration, taxe2), comme « ordre = 1 » et « ordre = 10 » des requêtes. Le HT et le TTC d'un prix se calculent
+    /// par la même taxe principale (Tva_0 = Tva_1).
     /// </summary>
     public enum TypeTaxe
     {
-        Tva_0 = 0,
-        TVA = Tva_0,
-        Normale = Tva_0,
-        Type_HT = Tva_0,
         Tva_1 = 1,
-        TVA2 = Tva_1,
-        Restauration = Tva_1,
-        Type_TTC = Tva_1
+        Tva_0 = Tva_1,
+        TVA = Tva_1,
+        Normale = Tva_1,
+        Type_HT = Tva_1,
+        TVA2 = 10,
+        Restauration = TVA2,
+        Type_TTC = TVA2
     }
 }

@@ -3,6 +3,8 @@ CREATE TABLE IF NOT EXISTS adresses (no_adresses bigserial PRIMARY KEY, adresse1
 CREATE TABLE IF NOT EXISTS article (no_article bigserial PRIMARY KEY, derniere_date_vte timestamp, no_critmod bigint, no_libtaille bigint, no_magasin bigint, pa numeric, pa_hc numeric, pamp numeric, premier_pa numeric, premiere_date_vte timestamp, pv2 numeric, pva numeric, pvb numeric, pvc numeric, pvd numeric, pve numeric, pvf numeric, qlv integer, qsm integer, qtraem integer, quarantaine integer, qvs integer, qvt integer, std integer, stock integer, t_lastmodif timestamp, taxe1 numeric, taxe2 numeric, qrev integer);
 ALTER TABLE article ALTER COLUMN stock SET DEFAULT 0, ALTER COLUMN qvt SET DEFAULT 0, ALTER COLUMN qvs SET DEFAULT 0, ALTER COLUMN qlv SET DEFAULT 0, ALTER COLUMN std SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS bon (no_bon bigserial PRIMARY KEY, date_emis timestamp, date_retour timestamp, date_validite timestamp, flag integer, libelle varchar, montant numeric, n_retour integer, no_code bigint, no_ligvte bigint, no_membre bigint, no_modreg bigint, no_monnaies bigint, no_si_entcdecli bigint, quarantaine integer, type_bon integer);
+-- Un bon écrit sans n_retour (TBon) n'est pas rendu : 0, comme le lit la liste des bons (n_retour = 0).
+ALTER TABLE bon ALTER COLUMN n_retour SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cachemembre (cle text, no_membre bigint);
 CREATE TABLE IF NOT EXISTS caisses_log (machash text, tiroir integer, datetiroir timestamp);
 CREATE TABLE IF NOT EXISTS carte (no_carte bigserial PRIMARY KEY, date_emit date, date_passage timestamp, date_validite date, flag integer, montant_cadeaux numeric, n_article integer, n_passage integer, n_point integer, no_membre bigint, no_typecarte bigint, p_rem numeric, quarantaine integer, t_lastmaj timestamp, total_article integer, total_passage integer, total_vente numeric, vente numeric);
@@ -18,11 +20,16 @@ CREATE TABLE IF NOT EXISTS code_postal (no_code_postal bigserial PRIMARY KEY, co
 CREATE TABLE IF NOT EXISTS codecarte (no_carte bigint, no_code bigint);
 CREATE TABLE IF NOT EXISTS collection (no_collection bigserial PRIMARY KEY, libelle varchar, date_debut date, quarantaine integer);
 CREATE TABLE IF NOT EXISTS compterpassage (no_compterpassage bigserial PRIMARY KEY, heure timestamp, date timestamp, idcapteur integer, passage integer, no_magasin bigint, idmachine text);
+-- quarantaine des tables que mettent en quarantaine la fin de saison (Clean) et les instructions de table (0 en service).
+ALTER TABLE compterpassage ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 -- Sens du passage (0 entrée, 1 sortie ; les lignes des compteurs qui ne le donnent pas comptent comme entrées).
 ALTER TABLE compterpassage ADD COLUMN IF NOT EXISTS sens integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cp_carte (no_cp_carte bigserial PRIMARY KEY, code varchar, date_depart timestamp, date_emit timestamp, date_passage timestamp, date_validite timestamp, no_code bigint, no_cp_param bigint, no_membre bigint, valeur numeric, vendue boolean, verrou boolean);
+ALTER TABLE cp_carte ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cp_magasin (no_cp_param bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS cp_param (no_cp_param bigserial PRIMARY KEY, libelle varchar, no_critmod bigint, paramobject text, quarantaine integer);
+-- Un paramètre de carte prépayée écrit sans quarantaine (MetierCPParam) est en service.
+ALTER TABLE cp_param ALTER COLUMN quarantaine SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS cpt_compte (no_cpt_compte bigserial PRIMARY KEY, compte text, libelle text, lien integer, no_familleclient bigint, no_fournisseur bigint, no_groupe_taxe bigint, no_magasin bigint, no_membre bigint, no_reglement bigint, no_societe bigint, quarantaine integer, sens integer);
 CREATE TABLE IF NOT EXISTS cpt_liencomptarfs (no_cpt_compte bigint, no_sous_famille bigint);
 CREATE TABLE IF NOT EXISTS critcode (no_code bigint, no_critmod bigint, no_libtaille bigint);
@@ -34,19 +41,30 @@ CREATE TABLE IF NOT EXISTS detcde (no_detcde bigserial PRIMARY KEY, metriquepv i
 CREATE TABLE IF NOT EXISTS detmvt (no_detmvt bigserial PRIMARY KEY, date timestamp, flag_type integer, metriquepv integer, metriqueqte integer, no_article bigint, no_collection bigint, no_libtaille bigint, no_ligmvt bigint, no_magasin bigint, pa numeric, pa2 numeric, pa_hc numeric, pa_hc2 numeric, premier_pa numeric, pv numeric, pv2 numeric, pva numeric, pvb numeric, pvc numeric, pvd numeric, pve numeric, pvf numeric, qt_liv integer, taxe1 numeric, taxe2 numeric);
 CREATE TABLE IF NOT EXISTS detvte (no_detvte bigserial PRIMARY KEY, code text, date_vte date, defectueux boolean, flag integer, heure timestamp, maj integer, no_article bigint, no_critmod bigint, no_ligvte bigint, no_sous_famille bigint, no_vendeur bigint, pamp numeric, pointcadeaux integer, pv numeric, pvt numeric, qt_vte integer, quarantaine integer, qvs integer, qvt integer, remise numeric, statutvte integer, taxe1 numeric, taxe2 numeric, pvs_a numeric, pvs_p numeric, issoldeauto boolean, pvsauto numeric, pvtht numeric, remiseauto numeric, typemc integer, messagedefectueux text, optioncartecomportement integer, qteres integer, no_collection bigint, no_libelleproduit bigint);
 CREATE TABLE IF NOT EXISTS entcde (no_entcde bigserial PRIMARY KEY, code_ent bigint, coef_pa numeric, date_ent timestamp, entmulti bigint, flag_type integer, libelle varchar, maj integer, multi boolean, no_collection bigint, no_double_monnaie bigint, no_fournisseur bigint, no_magasin bigint, pa numeric, parite numeric, patheo_ann numeric, pv numeric, pvht numeric, tag text);
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entinvbar (no_entinvbar bigserial PRIMARY KEY, libelle text, no_invent bigint, no_magasin bigint, date timestamp, no_collection bigint);
+ALTER TABLE entinvbar ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entmvt (no_entmvt bigserial PRIMARY KEY, code_ent bigint, coef_pa numeric, compta boolean, date_ent timestamp, entmulti bigint, flag integer, flag_type integer, frais numeric, libelle varchar, maj integer, multi boolean, no_collection bigint, no_double_monnaie bigint, no_entcde bigint, no_entech bigint, no_fournisseur bigint, no_magasin bigint, parite numeric, pvht numeric, quarantaine integer, qvs integer, qvt integer, tag text, pa numeric, pv numeric);
 CREATE TABLE IF NOT EXISTS entmvtbar (no_entmvtbar bigserial PRIMARY KEY, date timestamp, flag integer, libelle text, maj integer, no_collection bigint, no_magasin bigint);
+ALTER TABLE entmvtbar ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entplan (no_entplan bigserial PRIMARY KEY, no_collection bigint);
+ALTER TABLE entplan ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entprixbar (no_entprixbar bigserial PRIMARY KEY, date timestamp, flag integer, libelle text, maj integer, ndemarque integer, no_collection bigint, no_magasin bigint, no_soldeentete bigint);
+ALTER TABLE entprixbar ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entrecbar (no_entrecbar bigserial PRIMARY KEY, coef_pa numeric, date timestamp, flag integer, libelle text, no_collection bigint, no_magasin bigint);
+-- maj : état de la mise à jour du fichier (MAJRecBar) ; quarantaine : fichier écarté (fin de saison).
+ALTER TABLE entrecbar ADD COLUMN IF NOT EXISTS maj integer, ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entremisebanque (no_entremisebanque bigserial PRIMARY KEY, date timestamp);
+ALTER TABLE entremisebanque ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS enttrabar (no_enttrabar bigserial PRIMARY KEY, coef_pa numeric, libelle text, no_collection bigint, date timestamp, no_magasin bigint);
+ALTER TABLE enttrabar ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS entvte (no_entvte bigserial PRIMARY KEY, caisse smallint, cloture boolean DEFAULT false, compta boolean, controle text, date_vte date, findejournee boolean, libelle text, n_detail integer, n_maj integer, no_magasin bigint, quarantaine integer, fondcaisse numeric);
 CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 -- Modèles d'étiquettes : libellé et planche (XML de EditionsSpec.Etiquettes.Etiquettes).
 ALTER TABLE etiquette ADD COLUMN IF NOT EXISTS libelle text, ADD COLUMN IF NOT EXISTS format text;
 CREATE TABLE IF NOT EXISTS facture (no_facture bigserial PRIMARY KEY, annee integer, codefacture bigint, datecreation timestamp, dateimpression timestamp, no_familleclient bigint, no_magasin bigint, no_magasine bigint, no_membre bigint, no_societe bigint, no_societee bigint, nolien bigint, t_annulation boolean, t_nolien bigint, ac_nom text, ac_raisonsociale text, ac_adresse1 text, ac_adresse2 text, ac_adresse3 text, ac_code_poste text, ac_ville text, ac_pays text, vd_nom text, vd_raisonsociale text, vd_adresse1 text, vd_adresse2 text, vd_adresse3 text, vd_code_poste text, vd_ville text, vd_pays text, dateexigibilite timestamp, note text, t_pvht numeric, t_pvttc numeric, no_last_facture bigint, t_no_new_facture bigint);
+-- Type de la facture (MetierFacture.TypeFacture) et action demandée (MetierActionFacture).
+ALTER TABLE facture ADD COLUMN IF NOT EXISTS type integer, ADD COLUMN IF NOT EXISTS action boolean;
 CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon bigint, libelle text);
 CREATE TABLE IF NOT EXISTS familleclient (no_familleclient bigserial PRIMARY KEY, date_create timestamp, flag integer, no_adresses bigint, no_magasin bigint, no_secteurcom bigint, quarantaine integer, t_lastmaj timestamp, t_totalacompte numeric, t_totalarrhes numeric, t_totalavoir numeric, t_totalboncad numeric, t_totalchcad numeric, t_totalcredit numeric);
 CREATE TABLE IF NOT EXISTS filecontrol (md5 text, size integer, type integer);
@@ -56,10 +74,13 @@ CREATE TABLE IF NOT EXISTS grille_qte (no_grille_qte bigserial PRIMARY KEY, libe
 CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS groupe_taxe (no_groupe_taxe bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS historique (no_historique bigserial PRIMARY KEY, date timestamp);
+ALTER TABLE historique ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS invarticle (no_invarticle bigserial PRIMARY KEY, newformat boolean, pamp numeric, percentprepa integer, state integer, no_invent bigint, no_article bigint, qsr integer, qsb integer, qsi integer, decote numeric);
 CREATE TABLE IF NOT EXISTS invcode (no_invcode bigserial PRIMARY KEY, code text, qte_d integer, qte_m integer, quarantaine integer, no_entinvbar bigint, maj integer);
 CREATE TABLE IF NOT EXISTS invcritmod (no_invcritmod bigserial PRIMARY KEY, no_invent bigint, no_critmod bigint);
 CREATE TABLE IF NOT EXISTS invent (no_invent bigserial PRIMARY KEY, date timestamp, filtre text, libelle text, newformat boolean, no_entmvt bigint, no_monnaies bigint, priv boolean, state integer, stat integer);
+-- Avancement et date de la dernière préparation (MetierInventaire.PreparationInventaire).
+ALTER TABLE invent ADD COLUMN IF NOT EXISTS percentprepa integer, ADD COLUMN IF NOT EXISTS date_derniere_prepa timestamp;
 CREATE TABLE IF NOT EXISTS invmagasin (no_invmagasin bigserial PRIMARY KEY, no_invent bigint, no_magasin bigint, percentprepa integer, date_derniere_prepa timestamp);
 CREATE TABLE IF NOT EXISTS invnewarticle (decote numeric, no_article bigint, no_critmod bigint, no_invmagasin bigint, pamp numeric, percentprepa integer, qsb integer, qsi integer, qsr integer, qte_m integer, qtransit integer);
 CREATE TABLE IF NOT EXISTS invnewcritmod (no_critmod bigint, no_invent bigint);
@@ -76,11 +97,14 @@ CREATE TABLE IF NOT EXISTS ligvtefacture (no_facture bigint, no_ligvte bigint);
 CREATE TABLE IF NOT EXISTS liste_grille_qte (no_liste_grille_qte bigserial PRIMARY KEY, no_grille_qte bigint, ordre integer, qt_liv integer);
 CREATE TABLE IF NOT EXISTS listesequencephoto (index integer, no_photo bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS logapplicatif (no_logapplicatif bigserial PRIMARY KEY, libelle varchar, date date, no_magasin bigint, caisse integer, type integer, niveau integer, flag integer);
+ALTER TABLE logapplicatif ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS lignelogapplicatif (no_lignelogapplicatif bigserial PRIMARY KEY, no_logapplicatif bigint, datetime timestamp, type integer, typeligne integer, typemessage integer, refsolution bigint, message text);
 CREATE TABLE IF NOT EXISTS internaldata (type integer, valeur text);
 CREATE TABLE IF NOT EXISTS lot (no_lot bigserial PRIMARY KEY, no_critmod bigint, no_lotplan bigint, qte integer);
+ALTER TABLE lot ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant bigserial PRIMARY KEY, no_critmod bigint, no_libtaille bigint, no_lotprix bigint, qte integer);
 CREATE TABLE IF NOT EXISTS lotplan (no_lotplan bigserial PRIMARY KEY, datedebut timestamp, datefin timestamp, libelle varchar, maj integer);
+ALTER TABLE lotplan ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS lotprix (no_lotprix bigserial PRIMARY KEY, no_article bigint, no_lot bigint, pv numeric);
 CREATE TABLE IF NOT EXISTS mailing (no_mailing bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
@@ -97,9 +121,12 @@ CREATE TABLE IF NOT EXISTS modreg (no_modreg bigserial PRIMARY KEY, date_dif tim
 CREATE TABLE IF NOT EXISTS monnaies (no_monnaies bigserial PRIMARY KEY, code_int varchar, flag bigint, nom varchar, symbole varchar, quarantaine integer);
 CREATE TABLE IF NOT EXISTS mvtcde (no_mvtcde bigserial PRIMARY KEY, no_mvtent bigint, no_entcde bigint, no_magasinrec bigint, coefpa numeric);
 CREATE TABLE IF NOT EXISTS mvtcode (code text, maj integer, no_entmvtbar bigint, qte_m integer, quarantaine integer);
+-- Clé et quantité scannée d'un code du fichier de retour (MAJRetBar).
+ALTER TABLE mvtcode ADD COLUMN IF NOT EXISTS no_mvtcode bigserial PRIMARY KEY, ADD COLUMN IF NOT EXISTS qte_d integer;
 CREATE TABLE IF NOT EXISTS mvtdet (no_mvtdet bigserial PRIMARY KEY, manuel integer, no_article bigint, no_mvtlig bigint, paht numeric, pcf numeric, pvht numeric, pvttc numeric, qt_a integer, qt_cde integer, qt_mvt integer, qt_mvtcde integer, t_sens integer, t_taxe1 numeric, t_taxe2 numeric, tarification integer);
 ALTER TABLE mvtdet ALTER COLUMN pcf SET DEFAULT 0, ALTER COLUMN paht SET DEFAULT 0, ALTER COLUMN pvht SET DEFAULT 0, ALTER COLUMN pvttc SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS mvtent (no_mvtent bigserial PRIMARY KEY, code_ent bigint, date_ent date, libelle text, no_collection bigint, no_familleclient bigint, no_membre bigint, politiqueprixboutique integer, politiqueprixcession integer, textinfo text, politiquedesaisie integer, optionent integer, frais numeric, coef_pa numeric, parite numeric, multi boolean, tarification integer, autocoef boolean);
+ALTER TABLE mvtent ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS mvtlig (no_mvtlig bigserial PRIMARY KEY, code_ligne bigint, no_critmod bigint, no_mvtmagasin bigint);
 CREATE TABLE IF NOT EXISTS mvtmagasin (no_mvtmagasin bigserial PRIMARY KEY, annulation boolean, code_ent bigint, coef_pa numeric, datevaleur date, maj integer, no_collection bigint, no_magasin bigint, no_magasinlien bigint, no_mvtent bigint, sens integer, soustype integer, t_qt_a integer, t_qt_cde integer, t_qt_mvt integer, t_qt_mvtcde integer, tag text, typeent integer, flag integer, anciencode text, action boolean);
 CREATE TABLE IF NOT EXISTS mvtmagasinfacture (no_facture bigint, no_mvtmagasin bigint);
@@ -110,7 +137,9 @@ CREATE TABLE IF NOT EXISTS niveau2 (no_niveau2 bigserial PRIMARY KEY, libelle va
 CREATE TABLE IF NOT EXISTS niveau3 (no_niveau3 bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS niveau4 (no_niveau4 bigserial PRIMARY KEY, libelle varchar);
 CREATE TABLE IF NOT EXISTS objectif (no_objectif bigserial PRIMARY KEY, ca_prev numeric, date_vte timestamp, no_magasin bigint);
+ALTER TABLE objectif ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS objectifs_vendeur (no_objectifs_vendeur bigserial PRIMARY KEY, no_vendeur bigint, date_vte date);
+ALTER TABLE objectifs_vendeur ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS pamonnaies (no_pamonnaies bigserial PRIMARY KEY, no_article bigint, no_monnaies bigint, pa numeric, pa_hc numeric, pamp numeric);
 CREATE TABLE IF NOT EXISTS param_referencier (no_param_referencier bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS ref_categorie1 (no_ref_categorie1 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie1 text, no_categorie1 bigint, t_lastmaj timestamp);
@@ -134,14 +163,17 @@ CREATE TABLE IF NOT EXISTS operations (no_operations bigserial PRIMARY KEY, date
 CREATE TABLE IF NOT EXISTS parites (no_parites bigserial PRIMARY KEY, date_debut timestamp, date_fin timestamp, date_validite timestamp, flag bigint, no_monnaies bigint, parite numeric);
 CREATE TABLE IF NOT EXISTS pays (no_pays bigserial PRIMARY KEY, codeiso text, pays varchar, province varchar);
 CREATE TABLE IF NOT EXISTS photo (no_photo bigserial PRIMARY KEY, data text, md5 text, size integer);
+ALTER TABLE photo ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS piece_jointe (no_piece_jointe bigserial PRIMARY KEY, total_block integer);
 CREATE TABLE IF NOT EXISTS piece_jointe_data (no_piece_jointe bigint, ordre integer, data bytea);
 CREATE TABLE IF NOT EXISTS piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint, no_piece_jointe bigint, nom text);
 CREATE TABLE IF NOT EXISTS planachat (no_planachat bigserial PRIMARY KEY, no_magasin bigint, no_critmod bigint, no_collection bigint, date timestamp, no_ligmvt bigint, no_ligcde bigint, no_libtaille bigint, type integer, qte integer, pa numeric);
 CREATE TABLE IF NOT EXISTS planguelte (no_planguelte bigserial PRIMARY KEY, datefin timestamp);
+ALTER TABLE planguelte ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS prixcode (no_prixcode bigserial PRIMARY KEY, code text, date timestamp, maj integer, no_collection bigint, no_entprixbar bigint, pv numeric, quarantaine integer);
 CREATE TABLE IF NOT EXISTS profil (no_profil bigserial PRIMARY KEY, no_sequencephoto bigint, quarantaine integer, no_magasin bigint, datafilters text, utilisateur text);
 CREATE TABLE IF NOT EXISTS promogroup (no_promogroup bigserial PRIMARY KEY, isdernier boolean, isfixe boolean, isnonlimite boolean, isroundeuro boolean, libelle varchar, no_lotplan bigint, pourcentage numeric, pvfixe numeric, solde boolean, vterfs boolean);
+ALTER TABLE promogroup ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS promounite (no_promounite bigserial PRIMARY KEY, filtrexml varchar, no_promogroup bigint, qte integer, quarantaine integer);
 CREATE TABLE IF NOT EXISTS re_client (no_membre bigint, champ text);
 CREATE TABLE IF NOT EXISTS re_critmod (no_critmod bigint, champ text);
@@ -150,6 +182,7 @@ CREATE TABLE IF NOT EXISTS rayon (no_rayon bigserial PRIMARY KEY, libelle text);
 CREATE TABLE IF NOT EXISTS reglement (no_reglement bigserial PRIMARY KEY, flag integer, libelle text, libellecourt text, no_monnaies bigint, quarantaine integer, type_reg text, remiseaveugle boolean);
 CREATE TABLE IF NOT EXISTS remiseaveugle (no_remiseaveugle bigserial PRIMARY KEY, montant numeric, no_entvte bigint, no_reglement bigint);
 CREATE TABLE IF NOT EXISTS remisebanque (no_remisebanque bigserial PRIMARY KEY, date_vte date);
+ALTER TABLE remisebanque ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, libelle varchar, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS selecteur (no_selecteur bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_typecarte bigint, paramselecteur varchar, quarantaine integer, type integer);
 CREATE TABLE IF NOT EXISTS selecteurchauto (no_selecteurchauto bigserial PRIMARY KEY, arrondi varchar, donnee numeric, libelle varchar, no_paramchauto bigint, paramselecteur varchar, quarantaine integer, type integer);
@@ -159,6 +192,7 @@ CREATE TABLE IF NOT EXISTS si_categorie2 (no_categorie2 bigint, no_si_site bigin
 CREATE TABLE IF NOT EXISTS si_categorie3 (no_categorie3 bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_categorie4 (no_categorie4 bigint, no_si_site bigint, smart_url text);
 CREATE TABLE IF NOT EXISTS si_colis (no_si_colis bigserial PRIMARY KEY, date_envoi text, date_recu text, id_colis text, no_adresses bigint, no_ligvte bigint, no_profil bigint, no_si_entcdecli bigint, no_si_transporteur bigint);
+ALTER TABLE si_colis ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
 CREATE TABLE IF NOT EXISTS si_colisdet (no_si_colisdet bigserial PRIMARY KEY, no_profil bigint, no_si_colis bigint, no_si_detcdecli bigint, qte_liv integer);
 CREATE TABLE IF NOT EXISTS si_critmod (no_critmod bigint, no_si_site bigint, published integer, t_lastmodif timestamp);
 CREATE TABLE IF NOT EXISTS si_entcdecli (no_si_entcdecli bigserial PRIMARY KEY, date_cde timestamp, etat text, type_cde integer, date_annulation timestamp, no_si_site bigint, no_membre bigint, no_adresses bigint, frais_port numeric, remise numeric, quarantaine integer);
