@@ -74,6 +74,44 @@ namespace Magasin.Tests.evroBex
         }
 
         [Fact]
+        public void NouvelleJournee_FondDeCaisseAvecLesEspecesDeLaVeille()
+        {
+            // La veille (caisse 0 du magasin 1) : fond 100, remise en banque 50 ; 120 en espèces, 300 en carte, 10 de frais de caisse
+            // (les types des règlements comme le paramétrage les écrit).
+            string Veille = string.Format("UPDATE reglement SET flag = {0} WHERE no_reglement = 1;", (int)RepCommon.ComportementReglement.Espece) +
+                string.Format("INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (3, {0}, 'Carte', 'CB', 1, 0, 'CB'), (4, {1}, 'Frais', 'FR', 1, 0, 'FR');",
+                    (int)RepCommon.ComportementReglement.Carte, (int)RepCommon.ComportementReglement.fFraisCaisse) +
+                "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, quarantaine) VALUES (20, 1, 0, CURRENT_DATE - 1, 0);" +
+                "INSERT INTO gestioncaisse (no_entvte, no_monnaies, fondcaisse, remiseespece) VALUES (20, 1, 100, 50);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit) VALUES (200, 20, 1);" +
+                "INSERT INTO modreg (no_ligvte, no_reglement, rg, valeurdevise, quarantaine) VALUES (200, 1, 120, 0, 0), (200, 3, 300, 0, 0), (200, 4, 10, 0, 0);";
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees + Veille))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var param = new ParamsValues { No_Profil = "1" };
+                param.SetValue("ParamsVenteGestionFondCaisse", true);
+                var env = new RepEnvironment(new ReplicationDaemon(pool), param, "1");
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    // La remise en banque de la veille : ses espèces et ses frais de caisse.
+                    MetierJourneeVente.DonneesRemiseBanque veille = MetierJourneeVente.LoadEntVte(ctx, 20L).CalCulRemiseEnBanque(ctx);
+                    Assert.Equal("120|10", veille.TotalEspece + "|" + veille.TotalFraisDeCaisse);
+                    // La journée du jour, ouverte comme à la caisse : fond = 100 - 50 + 120 espèces.
+                    MetierJourneeVente jour = MetierJourneeVente.AutoCreateVente(ctx);
+                    jour.Sauvegarde(ctx);
+                    Assert.Equal(170m, b.Scalaire("SELECT g.fondcaisse FROM gestioncaisse g JOIN entvte e USING (no_entvte) WHERE e.date_vte = CURRENT_DATE AND g.no_monnaies = 1"));
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void JourneeOuverte_TicketAvecLigneEtReglement_EnregistrePuisRelu()
         {
             using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees))
