@@ -42,8 +42,9 @@ namespace Magasin.Tests.Cron
             {
                 var res = new TacheRalvemexImportVente().Execute(ctx, new CronArgsRalvemexImportVente { URL = new VNWURL { Path = dossier } }.ToXml(), "");
                 Assert.False(res.IsError, res.Message);
-                Assert.Equal("2|16385|21", b.Scalaire("SELECT e.caisse || '|' || l.n_debit || '|' || (SELECT sum(rg)::int FROM modreg) FROM entvte e JOIN ligvte l USING (no_entvte)"));
-                Assert.Equal("3012345678901 2 18 100|5 1 3 -", b.Scalaire("SELECT string_agg(COALESCE(code, no_sous_famille::text) || ' ' || qt_vte || ' ' || pvt::int || ' ' || COALESCE(no_article::text, '-'), '|' ORDER BY no_detvte) FROM detvte"));
+                // Les lignes importées (levées de quarantaine sans sentence) sont en service : vues des lecteurs « quarantaine = 0 ».
+                Assert.Equal("2|16385|21", b.Scalaire("SELECT e.caisse || '|' || l.n_debit || '|' || (SELECT sum(rg)::int FROM modreg WHERE quarantaine = 0) FROM entvte e JOIN ligvte l USING (no_entvte)"));
+                Assert.Equal("3012345678901 2 18 100|5 1 3 -", b.Scalaire("SELECT string_agg(COALESCE(code, no_sous_famille::text) || ' ' || qt_vte || ' ' || pvt::int || ' ' || COALESCE(no_article::text, '-'), '|' ORDER BY no_detvte) FROM detvte WHERE quarantaine = 0"));
             });
             Directory.Delete(dossier, true);
         }
