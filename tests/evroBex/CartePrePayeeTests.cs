@@ -70,6 +70,17 @@ namespace Magasin.Tests.evroBex
                     Assert.Equal(p.GetCPParamNoCPParam(), lue.GetCPCarteNoCPParam());
                     Assert.StartsWith("27", lue.GetCodeCode());
                     Assert.True(lue.IsMagasin(1));
+
+                    // Le paramètre, écrit sans quarantaine, est de ceux que la caisse propose (p.quarantaine = 0).
+                    Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM cp_param AS p WHERE p.quarantaine = 0"));
+                    // Une carte vendue à la caisse (TCP_Carte : son code est un PCode, écrit avec son type) se retrouve par son code.
+                    b.Scalaire(string.Format("INSERT INTO code (no_code, code, type) VALUES (50, '2700000000021', {0}); INSERT INTO cp_carte (no_cp_carte, no_code, no_cp_param, valeur) VALUES (60, 50, {1}, 40); SELECT 1",
+                        (int)new global::GestionBase.ClassWrite.PCode().Type, p.GetCPParamNoCPParam()));
+                    string code = "2700000000021";
+                    global::GestionBase.ClassWrite.TCP_Carte trouvee = null;
+                    ctx.SQLReader(delegate(SQLDirectReader Reader) { trouvee = global::GestionBase.ClassWrite.TCP_Carte.CreateCP_CarteCode(code, Reader); });
+                    Assert.NotNull(trouvee);
+                    Assert.Equal(40m, trouvee.Valeur);
                 });
         }
     }
