@@ -1,6 +1,7 @@
 using System;
 using global::evroBex;
 using global::RepGestionBase;
+using global::RepGestionBase.Replication;
 using global::RepGestionSQL;
 using global::norteRo;
 using Magasin.Tests.RepGestionSQL;
@@ -109,6 +110,26 @@ namespace Magasin.Tests.evroBex
                     pool.Delock(conn);
                 }
             }
+        }
+
+        [Fact]
+        public void ClientDuTicket_SesBonsEcritsParLeModeleListes()
+        {
+            // Le client 5 (sa carte 9) ; un bon de 15 émis pour lui le 1er mars, écrit comme le modèle d'écriture l'écrit (sans n_retour).
+            string Client =
+                "INSERT INTO typecarte (no_typecarte, libelle, quarantaine) VALUES (1, 'fidélité', 0);" +
+                "INSERT INTO membre (no_membre, nom, ident, quarantaine) VALUES (5, 'Martin', 'M5', 0);" +
+                "INSERT INTO carte (no_carte, no_membre, no_typecarte, quarantaine) VALUES (9, 5, 1, 0);";
+            AvecJournee(Client, (b, ctx, jour) =>
+            {
+                var bon = new global::GestionBase.ClassWrite.TBon { No_Membre = "5", No_Monnaies = "1", Montant = 15m, Date_Emis = new DateTime(2026, 3, 1), Libelle = "avoir" };
+                new Operation { Instructions = { bon.InstructionWrite() } }.TraitementOperation(ctx);
+
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                ticket.LoadFromCarteClient(ctx, No_Membre: 5);
+                MetierDebit.OBon lu = Assert.Single(ticket.LBons);
+                Assert.Equal(15m, lu.Montant);
+            });
         }
 
         [Fact]
