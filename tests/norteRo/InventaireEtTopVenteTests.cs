@@ -68,6 +68,44 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void PreparationInventaire_LignesDesArticlesEnStockEtInventairePret()
+        {
+            // Magasins 1 et 2 ; modèle PULL (critmod 10) : 5 en stock au magasin 1, rien au magasin 2.
+            string Donnees =
+                "INSERT INTO monnaies (no_monnaies, nom, quarantaine) VALUES (1, 'Euro', 0);" +
+                "INSERT INTO magasin (no_magasin, code_magasin, nom, ville, t_nomsociete, no_monnaies, quarantaine) VALUES (1, 7, 'LILLE', 'Lille', 'SOC', 1, 0), (2, 8, 'ARRAS', 'Arras', 'SOC', 1, 0);" +
+                "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine) VALUES (5, 'PULL', 'Pull', 0);" +
+                "INSERT INTO critmod (no_critmod, libelle, no_modele, quarantaine) VALUES (10, 'ROUGE', 5, 0);" +
+                "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pamp, qtraem) VALUES (100, 10, 20, 1, 5, 8, 0), (101, 10, 20, 2, 0, 8, 0);";
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var daemon = new ReplicationDaemon(pool) { IsTLR = true };
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, new TemplateObjet.ParamsControl.ParamsValues(), "1"), conn);
+                    MetierInventaire inv = MetierInventaire.CreateInvent();
+                    inv.SetInventLibelle("Inventaire de mars");
+                    inv.SetInventDate(new DateTime(2026, 3, 31));
+                    inv.SetInventFiltreXML("");
+                    inv.SetInventNoMonnaies(1);
+                    inv.SetInventState(InventaireStates.Creation);
+                    inv.PreparationInventaire(ctx);
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+                // L'inventaire est prêt (état 2, avancement écrit) ; une ligne pour l'article en stock, les deux magasins inscrits.
+                Assert.Equal("2|1,2|100:5:5", b.Scalaire(
+                    "SELECT i.state || '|' || (SELECT string_agg(no_magasin::text, ',' ORDER BY no_magasin) FROM invmagasin) || '|' || " +
+                    "(SELECT string_agg(no_article || ':' || qsr || ':' || qsb, ',') FROM invnewarticle) FROM invent i WHERE i.percentprepa IS NOT NULL"));
+            }
+        }
+
+        [Fact]
         public void MasseDelete_EffaceLInventaireEtSesLignesSeulement()
         {
             // Inventaires 1 (à effacer) et 2 (gardé), chacun avec un magasin, une ligne article, un modèle et une ancienne ligne.

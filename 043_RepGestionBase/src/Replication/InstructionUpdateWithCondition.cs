@@ -4,7 +4,8 @@ namespace RepGestionBase.Replication
 {
     /// <summary>
     /// UPDATE des lignes répondant à une condition SQL dont {0}, {1}... sont les valeurs des champs Conditions
-    /// (passées en paramètres). Ne toucher aucune ligne est un échec (sauf Erreur faux).
+    /// (passées en paramètres). Ne toucher aucune ligne n'est pas un échec : la condition peut n'en retenir aucune
+    /// (remise à zéro des lignes d'un magasin d'inventaire qui n'en a pas encore).
     /// </summary>
     public class InstructionUpdateWithCondition : InstructionIU
     {
@@ -24,8 +25,7 @@ namespace RepGestionBase.Replication
         }
 
         /// <summary>
-        /// Erreur : comme InstructionDeleteWithCondition, faux laisse le lot continuer quand la mise à jour échoue
-        /// ou ne touche aucune ligne.
+        /// Erreur : comme InstructionDeleteWithCondition, faux laisse le lot continuer quand la mise à jour échoue.
         /// </summary>
         public InstructionUpdateWithCondition(string Table, IEnumerable<Field> Fields, string Where, bool Erreur)
             : this(Table, Fields, Where)
@@ -51,11 +51,6 @@ namespace RepGestionBase.Replication
         public InstructionUpdateWithCondition(string Table, params Field[] Fields)
             : this(Table, new List<Field>(Fields).GetRange(0, Fields.Length - 1), Fields[Fields.Length - 1].Name + " = {0}", Fields[Fields.Length - 1])
         {
-        }
-
-        protected override bool ZeroEstErreur
-        {
-            get { return true; }
         }
 
         protected override int Ecrire(ContexteApplication Contexte)
