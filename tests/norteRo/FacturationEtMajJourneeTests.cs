@@ -50,6 +50,9 @@ namespace Magasin.Tests.norteRo
                     string n2 = MetierFacture.CreateOrReturnNoFacture(ctx, "2", "Martin", "", "", "", "Lyon", "69001", "FR", "", false);
                     Assert.NotEqual(n1, n2);
                     Assert.Equal("1,2|1,2", b.Scalaire("SELECT string_agg(codefacture::text, ',' ORDER BY no_facture) || '|' || (SELECT string_agg(no_ligvte::text, ',' ORDER BY no_ligvte) FROM ligvtefacture) FROM facture"));
+                    // Une facture de ventes est de type détail : le modèle d'impression qu'elle prend (GetFacturesReports).
+                    Assert.Equal(MetierFacture.TypeFacture.VteDetail, MetierFacture.LoadFromNoFacture(ctx, n1).GetFactureType());
+                    Assert.Equal(0, b.Scalaire("SELECT type FROM facture WHERE no_facture = " + n1));
                 }
                 finally
                 {
