@@ -44,7 +44,12 @@ namespace RepGestionBase.Replication
             using (IDbCommand Command = SqlConnection.CreateCommand())
             {
                 Command.CommandTimeout = 0;
-                Command.CommandText = string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1})", Table, Where);
+                // Un ORDER BY final de la condition (« date < '…' ORDER BY no_bon ») se place après elle.
+                int Ordre = Where.LastIndexOf("ORDER BY", StringComparison.OrdinalIgnoreCase);
+                if (Ordre < 0)
+                    Command.CommandText = string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1})", Table, Where);
+                else
+                    Command.CommandText = string.Format("SELECT no_{0} FROM {0} WHERE quarantaine = 0 AND ({1}) {2}", Table, Where.Substring(0, Ordre), Where.Substring(Ordre));
                 using (IDataReader Reader = Command.ExecuteReader())
                     while (Reader.Read())
                     {
