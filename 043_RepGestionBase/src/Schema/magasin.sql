@@ -97,7 +97,8 @@ CREATE TABLE IF NOT EXISTS ligvtefacture (no_facture bigint, no_ligvte bigint);
 CREATE TABLE IF NOT EXISTS liste_grille_qte (no_liste_grille_qte bigserial PRIMARY KEY, no_grille_qte bigint, ordre integer, qt_liv integer);
 CREATE TABLE IF NOT EXISTS listesequencephoto (index integer, no_photo bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS logapplicatif (no_logapplicatif bigserial PRIMARY KEY, libelle varchar, date date, no_magasin bigint, caisse integer, type integer, niveau integer, flag integer);
-ALTER TABLE logapplicatif ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0;
+-- datetime : le jour du journal comme le lit la fin de saison (Clean), celui qu'écrivent les journaux (date).
+ALTER TABLE logapplicatif ADD COLUMN IF NOT EXISTS quarantaine integer DEFAULT 0, ADD COLUMN IF NOT EXISTS datetime timestamp GENERATED ALWAYS AS (date) STORED;
 CREATE TABLE IF NOT EXISTS lignelogapplicatif (no_lignelogapplicatif bigserial PRIMARY KEY, no_logapplicatif bigint, datetime timestamp, type integer, typeligne integer, typemessage integer, refsolution bigint, message text);
 CREATE TABLE IF NOT EXISTS internaldata (type integer, valeur text);
 CREATE TABLE IF NOT EXISTS lot (no_lot bigserial PRIMARY KEY, no_critmod bigint, no_lotplan bigint, qte integer);
