@@ -58,7 +58,7 @@ namespace Magasin.Tests.RepGestionBase
             {
                 var op = new Operation();
                 op.Instructions.Add(new InstructionInsert("entmvt", new Field("libelle", "A")));
-                op.Instructions.Add(new InstructionUpdateWithCondition("article", new[] { new Field("pva", 1) }, "no_article = '{0}'", new Field("no_article", "42")));
+                op.Instructions.Add(new InstructionUpdate("article", new Field("pva", 1), "42"));
 
                 Assert.Throws<RepException>(() => op.TraitementOperation(new ProgressTraitment(null, "test"), Environnement(b), null));
                 Assert.Equal(0L, Convert.ToInt64(b.Scalaire("SELECT count(*) FROM entmvt")));
