@@ -1,6 +1,7 @@
 using System;
 using global::evroBex;
 using global::RepGestionBase;
+using global::RepGestionBase.Replication;
 using global::RepGestionSQL;
 using global::norteRo;
 using Magasin.Tests.RepGestionSQL;
@@ -16,10 +17,10 @@ namespace Magasin.Tests.evroBex
             "INSERT INTO profil (no_profil, utilisateur, quarantaine) VALUES (1, 'caisse', 0);" +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
             "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, quarantaine, code_magasin) VALUES (1, 'Lille', 1, 1, 0, 1);" +
-            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 524288, 'Espèces', 'ESP', 1, 0, 'ES');" +
+            "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 2097152, 'Espèces', 'ESP', 1, 0, 'ES');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (3, 12, 'Durand', 'Léa', 0);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (1, 'TVA');" +
-            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 0, 0);" +
+            "INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre, quarantaine) VALUES (1, 1, 1, 1, 0);" +
             "INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, date_debut, date_fin, taux, quarantaine) VALUES (1, 1, '2020-01-01', '2100-01-01', 0.2, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, libelle) VALUES (8, 'Pulls');" +
             "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine, unite, tailleenvente, no_sous_famille, no_groupe_taxe) VALUES (1, 'M1', 'Pull', 0, 0, 1, 8, 1);" +
@@ -89,6 +90,64 @@ namespace Magasin.Tests.evroBex
                 MetierJourneeVente.CptOpenTiroir(ctx);
                 MetierJourneeVente.CptOpenTiroir(ctx);
                 Assert.Equal("2", Convert.ToString(b.Scalaire("SELECT string_agg(tiroir::text, ',') FROM caisses_log")));
+            });
+        }
+
+        [Fact]
+        public void NouvelleJournee_FondDeCaisseAvecLesEspecesDeLaVeille()
+        {
+            // La veille (caisse 0 du magasin 1) : fond 100, remise en banque 50 ; 120 en espèces, 300 en carte, 10 de frais de caisse
+            // (les types des règlements comme le paramétrage les écrit).
+            string Veille = string.Format("UPDATE reglement SET flag = {0} WHERE no_reglement = 1;", (int)RepCommon.ComportementReglement.Espece) +
+                string.Format("INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (3, {0}, 'Carte', 'CB', 1, 0, 'CB'), (4, {1}, 'Frais', 'FR', 1, 0, 'FR');",
+                    (int)RepCommon.ComportementReglement.Carte, (int)RepCommon.ComportementReglement.fFraisCaisse) +
+                "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, quarantaine) VALUES (20, 1, 0, CURRENT_DATE - 1, 0);" +
+                "INSERT INTO gestioncaisse (no_entvte, no_monnaies, fondcaisse, remiseespece) VALUES (20, 1, 100, 50);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit) VALUES (200, 20, 1);" +
+                "INSERT INTO modreg (no_ligvte, no_reglement, rg, valeurdevise, quarantaine) VALUES (200, 1, 120, 0, 0), (200, 3, 300, 0, 0), (200, 4, 10, 0, 0);";
+            using (var b = new BaseDeTest(TestsSchema.Magasin() + Donnees + Veille))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var param = new ParamsValues { No_Profil = "1" };
+                param.SetValue("ParamsVenteGestionFondCaisse", true);
+                var env = new RepEnvironment(new ReplicationDaemon(pool), param, "1");
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, env, conn);
+                    // La remise en banque de la veille : ses espèces et ses frais de caisse.
+                    MetierJourneeVente.DonneesRemiseBanque veille = MetierJourneeVente.LoadEntVte(ctx, 20L).CalCulRemiseEnBanque(ctx);
+                    Assert.Equal("120|10", veille.TotalEspece + "|" + veille.TotalFraisDeCaisse);
+                    // La journée du jour, ouverte comme à la caisse : fond = 100 - 50 + 120 espèces.
+                    MetierJourneeVente jour = MetierJourneeVente.AutoCreateVente(ctx);
+                    jour.Sauvegarde(ctx);
+                    Assert.Equal(170m, b.Scalaire("SELECT g.fondcaisse FROM gestioncaisse g JOIN entvte e USING (no_entvte) WHERE e.date_vte = CURRENT_DATE AND g.no_monnaies = 1"));
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientDuTicket_SesBonsEcritsParLeModeleListes()
+        {
+            // Le client 5 (sa carte 9) ; un bon de 15 émis pour lui le 1er mars, écrit comme le modèle d'écriture l'écrit (sans n_retour).
+            string Client =
+                "INSERT INTO typecarte (no_typecarte, libelle, quarantaine) VALUES (1, 'fidélité', 0);" +
+                "INSERT INTO membre (no_membre, nom, ident, quarantaine) VALUES (5, 'Martin', 'M5', 0);" +
+                "INSERT INTO carte (no_carte, no_membre, no_typecarte, quarantaine) VALUES (9, 5, 1, 0);";
+            AvecJournee(Client, (b, ctx, jour) =>
+            {
+                var bon = new global::GestionBase.ClassWrite.TBon { No_Membre = "5", No_Monnaies = "1", Montant = 15m, Date_Emis = new DateTime(2026, 3, 1), Libelle = "avoir" };
+                new Operation { Instructions = { bon.InstructionWrite() } }.TraitementOperation(ctx);
+
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                ticket.LoadFromCarteClient(ctx, No_Membre: 5);
+                MetierDebit.OBon lu = Assert.Single(ticket.LBons);
+                Assert.Equal(15m, lu.Montant);
             });
         }
 
