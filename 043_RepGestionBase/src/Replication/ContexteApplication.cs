@@ -15,6 +15,8 @@ namespace RepGestionBase.Replication
     {
         public readonly IDbConnection Connection;
         public readonly ProgressTraitment Traitment;
+        /// <summary>L'opération appliquée (TraitementOperation), pour les instructions d'extension</summary>
+        public Operation Operation;
         public readonly NoReturns NoReturns = new NoReturns();
         public readonly Dictionary<long, string> Magics = new Dictionary<long, string>();
         public readonly Dictionary<long, string> Cles = new Dictionary<long, string>();

@@ -18,7 +18,7 @@ namespace RepGestionBase.Replication
 
         /// <summary>
         /// Traitement, environnement et connexion de l'application en cours (TraitementOperation), pour les
-        /// extensions (IInstructionPlugin) appelées pendant celle-ci.
+        /// extensions (IInstructionPlugin) appelées pendant celle-ci par leurs instructions (InstructionPlugin).
         /// </summary>
         public ProgressTraitment OperationProgressTraitment { get; private set; }
         public RepEnvironment Environment { get; private set; }
@@ -45,7 +45,7 @@ namespace RepGestionBase.Replication
                 catch (InvalidOperationException) { }
                 try
                 {
-                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection);
+                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection) { Operation = this };
                     Contexte.Appliquer(Instructions, null);
                     if (Transaction != null) Transaction.Commit();
                     return Contexte.NoReturns;
