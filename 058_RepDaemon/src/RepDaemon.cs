@@ -117,6 +117,7 @@ namespace RepDaemon
             {
                 Directory.CreateDirectory(Daemon.Config.ZonePath);
                 AppliquerSchema();
+                PluginManager Plugins = PluginManager.DefaultManager; // Initialise les plug-ins (gestionnaires de remise des messages...) avant les travaux
                 _Travaux = new Timer(delegate (object Etat) { ExecuterTravaux(); }, null, 1000, 1000);
             }
             catch (Exception Except)
@@ -403,6 +404,8 @@ namespace RepDaemon
                     return Utilitaire(S, Data.Trim());
                 case "cmd":
                     return Commande(S, Data.Trim());
+                case "ctrlcopy":
+                    return CopiePJ(Data.Trim());
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -506,6 +509,7 @@ namespace RepDaemon
         public RepEnvironment Environnement(RepSession S)
         {
             ParamsValues Params = new ParamsValues { No_Magasin = Config.NoMagasin, Licence = Daemon.Licence };
+            LireParametres(Params);
             if (S != null)
             {
                 Params.Username = S.Login;
@@ -515,6 +519,35 @@ namespace RepDaemon
             Env.NUR = Config.NUR;
             if (S != null) Env.Rights = S.Rights;
             return Env;
+        }
+
+        /// <summary>
+        /// Les paramètres gardés en base que lisent les travaux du service : ceux de la base (params_base), puis ceux
+        /// du magasin du service (params_magasin), qui les remplacent.
+        /// </summary>
+        private void LireParametres(ParamsValues Params)
+        {
+            IDbConnection Connexion = Daemon.SqlPool.GetConnection(null);
+            try
+            {
+                using (IDbCommand Cmd = Connexion.CreateCommand())
+                {
+                    Cmd.CommandText = "SELECT 0 AS ordre, params_key, params_value FROM params_base UNION ALL " +
+                        "SELECT 1, params_key, params_value FROM params_magasin WHERE no_magasin = @magasin ORDER BY ordre";
+                    IDbDataParameter Magasin = Cmd.CreateParameter();
+                    Magasin.ParameterName = "magasin";
+                    long NoMagasin;
+                    Magasin.Value = long.TryParse(Config.NoMagasin, out NoMagasin) ? NoMagasin : -1L;
+                    Cmd.Parameters.Add(Magasin);
+                    using (IDataReader R = Cmd.ExecuteReader())
+                        while (R.Read())
+                            if (!R.IsDBNull(1)) Params.SetValue(R.GetString(1), R.IsDBNull(2) ? null : R.GetString(2));
+                }
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
         }
 
         public static string NoReturnsXml(NoReturns Retours)

@@ -14,8 +14,8 @@ namespace RepDaemon
     /// <summary>
     /// Le côté HTTP du service, sur son port de réplication : les connexions qui commencent par une requête HTTP
     /// vont au serveur HTTP embarqué. « /core/api/ » sert RepStream (WebApi, DownloadFile, UploadFile,
-    /// DeleteFile) sur la zone d'échange du service ; hors ACL.SSL, il faut la session web donnée à la connexion
-    /// (userinfos : WebSessionId).
+    /// DeleteFile) sur la zone d'échange du service, « /ijournaux » ses journaux ; hors ACL.SSL, il faut la session
+    /// web donnée à la connexion (userinfos : WebSessionId).
     /// </summary>
     public partial class RepDaemon
     {
@@ -46,6 +46,26 @@ namespace RepDaemon
                 if (!File.Exists(F)) Response.StatusCode = 404;
                 else File.Delete(F);
             }));
+            _Http.Map("/ijournaux", Fichiers(Journal));
+        }
+
+        /// <summary>
+        /// « /ijournaux?journalid=… » (ou processid=…) : les lignes de ce journal dans le journal du service
+        /// (ULog.ReadJournal), en page HTML : date, niveau, message.
+        /// </summary>
+        private void Journal(HttpRequest Request, HttpResponse Response)
+        {
+            string Id = Request.QueryString["journalid"] ?? Request.QueryString["processid"] ?? "";
+            StringBuilder Page = new StringBuilder("<html><head><meta charset=\"utf-8\"><title>");
+            Page.Append(WebUtility.HtmlEncode(LoadResources.LoadPack.Translate("Journaux d'application"))).Append("</title></head><body><table>");
+            foreach (string Ligne in logger.ULog.ReadJournal(logger.ULog.AppLog.NomFichier, Id))
+            {
+                string[] Champs = Ligne.Split(new char[] { '\t' }, 4);
+                if (Champs.Length < 4) continue;
+                Page.AppendFormat("<tr class=\"{0}\"><td>{1}</td><td>{0}</td><td>{2}</td></tr>", WebUtility.HtmlEncode(Champs[1]), WebUtility.HtmlEncode(Champs[0]), WebUtility.HtmlEncode(Champs[3]));
+            }
+            Response.ContentType = "text/html; charset=utf-8";
+            Response.Write(Page.Append("</table></body></html>").ToString());
         }
 
         /// <summary>

@@ -21,7 +21,9 @@ namespace RepDaemon
         public int Periode = 0;
         public DateTime Prochaine = DateTime.MinValue;
         public bool Active = true;
-        public DateTime DerniereExecution = DateTime.MinValue;
+        /// <summary>Dernière exécution réussie ; une tâche jamais lancée part du 1er janvier 1900 (depuis toujours), d'où
+        /// les tâches comptent encore quelques jours en arrière (LastExecution.AddDays(-3))</summary>
+        public DateTime DerniereExecution = new DateTime(1900, 1, 1);
         public string DernierResultat = "";
 
         /// <summary>
