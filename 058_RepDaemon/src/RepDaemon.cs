@@ -24,6 +24,7 @@ using RepClient;
 using RepClient.RepMessaging;
 using RepGestionBase;
 using RepGestionBase.Replication;
+using RepGestionBase.Utilitaire;
 using RepGestionSQL;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
@@ -675,27 +676,36 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// « CMD type arguments » : une commande d'extension (ICmdPlugin, par le nom complet de son type), pour un
-        /// utilisateur qui a les droits qu'elle demande ; exécutée dans une transaction, elle rend les numéros créés.
+        /// « CMD type arguments » : une commande d'extension (ICmdPlugin) ou une mise à jour particulière (MAJGeneric,
+        /// qui reçoit ses arguments en une chaîne), par le nom complet de son type, pour un utilisateur qui a les
+        /// droits qu'elle demande ; elle rend les numéros créés. La commande est exécutée dans une transaction, la mise
+        /// à jour ouvre les siennes.
         /// </summary>
         private VNWPacket[] Commande(RepSession S, string Data)
         {
             string[] A = Data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            Type Type = A.Length == 0 ? null : Array.Find(Types(typeof(ICmdPlugin)), T => T.FullName == A[0]);
+            Type Type = A.Length == 0 ? null : Array.Find(Types(typeof(ICmdPlugin)), T => T.FullName == A[0]) ?? Array.Find(Types(typeof(MAJGeneric)), T => T.FullName == A[0]);
             if (Type == null)
                 return Reponse(RepProtocol.SyntaxError, "Commande inconnue : " + Data);
-            ICmdPlugin Cmd = (ICmdPlugin)Activator.CreateInstance(Type);
-            if (!S.Rights[Cmd.NeedRights()])
-                return Reponse(RepProtocol.AccessDenied, LoadPack.StringFormat("Droits insuffisants pour «{0}»", Cmd.GetTraitmentName()));
-            ProgressTraitment Traitment = new ProgressTraitment(Logs, Cmd.GetTraitmentName());
+            ICmdPlugin Cmd = Activator.CreateInstance(Type) as ICmdPlugin;
+            MAJGeneric Maj = Cmd == null ? (MAJGeneric)Activator.CreateInstance(Type) : null;
+            string Nom = Cmd != null ? Cmd.GetTraitmentName() : Maj.GetTraitmentName();
+            if (Cmd != null ? !S.Rights[Cmd.NeedRights()] : !Array.TrueForAll(Maj.NeedRights(), d => S.Rights[d]))
+                return Reponse(RepProtocol.AccessDenied, LoadPack.StringFormat("Droits insuffisants pour «{0}»", Nom));
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, Nom);
             IDbConnection Connexion = null;
             try
             {
                 Connexion = Daemon.SqlPool.GetConnection(Traitment);
+                string[] Arguments = new string[A.Length - 1];
+                Array.Copy(A, 1, Arguments, 0, Arguments.Length);
+                if (Maj != null) // La mise à jour ouvre elle-même ses transactions
+                {
+                    Maj.InitTraitment(Traitment, Environnement(S), Connexion, LoadPack.CurrentCulture, string.Join(" ", Arguments));
+                    return Reponse(RepProtocol.OK, NoReturnsXml(Maj.Execute()));
+                }
                 using (IDbTransaction Transaction = Connexion.BeginTransaction())
                 {
-                    string[] Arguments = new string[A.Length - 1];
-                    Array.Copy(A, 1, Arguments, 0, Arguments.Length);
                     NoReturns Retours = Cmd.Run(Traitment, Environnement(S), Connexion, LoadPack.CurrentCulture, Arguments);
                     Transaction.Commit();
                     return Reponse(RepProtocol.OK, NoReturnsXml(Retours));
@@ -703,7 +713,7 @@ namespace RepDaemon
             }
             catch (Exception Except)
             {
-                Logs.Error(Except, "{0}", Cmd.GetTraitmentName());
+                Logs.Error(Except, "{0}", Nom);
                 return Reponse(RepProtocol.InternalError, Except.Message);
             }
             finally
