@@ -36,7 +36,8 @@ namespace Magasin.Tests.RepDaemon
             RepConfig Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, CertificateFile = "s.pfx", NoMagasin = "1", NUR = 1 };
             Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
             Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision },
-                new RepConfig.Utilisateur { Login = "gerant", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 2, ProfilToken = TokenKind.Supervision, Rights = "Historique" } };
+                new RepConfig.Utilisateur { Login = "gerant", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 2, ProfilToken = TokenKind.Supervision, Rights = "Historique" },
+                new RepConfig.Utilisateur { Login = "stock", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 3, ProfilToken = TokenKind.Supervision, Rights = "droitInvGescom" } };
             _Service = new global::RepDaemon.RepDaemon(Path.Combine(_Dossier, "repdconf.xml"), Config);
             Assert.True(_Service.Start(), Convert.ToString(_Service.LastStartError));
             for (int i = 0; i < 5; i++) _Pt.Stats.AddStep(new ProgressStep()); // Les étapes de la connexion
@@ -78,6 +79,16 @@ namespace Magasin.Tests.RepDaemon
                 C.Open();
                 Cmd.Parameters.AddWithValue("l", Libelle);
                 return (long)Cmd.ExecuteScalar();
+            }
+        }
+
+        private static object Scalaire(string Sql)
+        {
+            using (NpgsqlConnection C = new NpgsqlConnection(Environment.GetEnvironmentVariable("MAGASIN_DB")))
+            using (NpgsqlCommand Cmd = new NpgsqlCommand(Sql, C))
+            {
+                C.Open();
+                return Cmd.ExecuteScalar();
             }
         }
 
@@ -200,6 +211,100 @@ namespace Magasin.Tests.RepDaemon
             Assert.Equal(250, (int)Reponse.AnswerCode);
             Assert.NotEqual("", SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr).ReturnNo_Interne("categorie1"));
             Assert.Equal(1, Compter(Libelle));
+        }
+
+        [Fact]
+        public void Journal_PageDuService_LuesParLaSessionWeb()
+        {
+            Connecter("secret");
+            // Journal.ViewJournal (020) ouvre cette page sur le service, dans la session web de l'utilisateur.
+            string Page = _Client.CreateWebClient().DownloadString("/ijournaux?journalid=" + Uri.EscapeDataString(_Service.Logs.CtxID));
+            Assert.Contains("coute sur 127.0.0.1:" + _Service.LocalPort, Page);
+            HttpClient Anonyme = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort };
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Assert.Throws<WebException>(() => Anonyme.DownloadString("/ijournaux?journalid=" + _Service.Logs.CtxID)).Response).StatusCode);
+        }
+
+        [Fact]
+        public void PieceJointe_Rapatriement_AvancementPuisEffacement()
+        {
+            Connecter("secret");
+            long No = (long)Scalaire("INSERT INTO piece_jointe (total_block) VALUES (2) RETURNING no_piece_jointe");
+            Scalaire("INSERT INTO piece_jointe_data (no_piece_jointe, ordre, data) VALUES (" + No + ", 0, '\\x01')");
+            // Les requêtes et la lecture des réponses de ListePJ et d'AttachmentStatusPoller (017).
+            Func<global::IMailer.PJProgression> Etat = () => SerializableXml<global::IMailer.PJProgression>.LoadFromXMLWithError(Envoyer(VNWPacket.BuildQuery("CTRLCOPY", "PJ STATUS 1")).StrErr);
+            Assert.Equal(250, (int)Envoyer(VNWPacket.BuildQuery("CTRLCOPY", "PJ COPY 1 " + No)).AnswerCode);
+            global::IMailer.PJAvancement PJ = Assert.Single(Etat().Progressions).PieceJointe;
+            Assert.Equal(new[] { 1, 2 }, new[] { PJ.NbBlockDone, PJ.NbBlockTotal });
+            Assert.Equal(250, (int)Envoyer(VNWPacket.BuildQuery("CTRLCOPY", "PJ PAUSE 1 " + No)).AnswerCode);
+            Assert.True(Assert.Single(Etat().Progressions).Pause);
+            Assert.Equal(250, (int)Envoyer(VNWPacket.BuildQuery("CTRLCOPY", "PJ CLEAR 1")).AnswerCode);
+            Assert.Single(Etat().Progressions); // En cours : gardé
+            Scalaire("INSERT INTO piece_jointe_data (no_piece_jointe, ordre, data) VALUES (" + No + ", 1, '\\x02')");
+            Assert.Equal(2, Assert.Single(Etat().Progressions).PieceJointe.NbBlockDone);
+            Assert.Equal(250, (int)Envoyer(VNWPacket.BuildQuery("CTRLCOPY", "PJ CLEAR 1")).AnswerCode);
+            Assert.Empty(Etat().Progressions);
+        }
+
+        [Fact]
+        public void MiseAJourParticuliere_ParSonTypeEtSesArguments_SelonLesDroits()
+        {
+            // Un fichier d'inventaire scanné (entinvbar/invcode) : 3 codes de l'article, déjà 1 à l'inventaire.
+            long N = new Random().Next(100000, 999999) * 10L;
+            string Code = "9" + N.ToString("D12");
+            Scalaire(string.Format("INSERT INTO magasin (no_magasin, code_magasin) VALUES ({0}, 7);" +
+                "INSERT INTO invent (no_invent, libelle, newformat) VALUES ({0}, 'inv', true);" +
+                "INSERT INTO invmagasin (no_invmagasin, no_invent, no_magasin) VALUES ({1}, {0}, {0});" +
+                "INSERT INTO invnewcritmod (no_critmod, no_invent) VALUES ({2}, {0});" +
+                "INSERT INTO code (no_code, code, type) VALUES ({3}, '{6}', 0);" +
+                "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES ({3}, {2}, {4});" +
+                "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin) VALUES ({5}, {2}, {4}, {0});" +
+                "INSERT INTO invnewarticle (no_article, no_invmagasin, qsi) VALUES ({5}, {1}, 1);" +
+                "INSERT INTO entinvbar (no_entinvbar, libelle, no_invent, no_magasin) VALUES ({0}, 'scan', {0}, {0});" +
+                "INSERT INTO invcode (no_entinvbar, code, qte_d, qte_m, quarantaine, maj) VALUES ({0}, '{6}', 3, 0, 0, 0);",
+                N, N + 1, N + 2, N + 3, N + 4, N + 5, Code));
+            VNWPacket Cmd = VNWPacket.BuildQuery("CMD RepGestionBase.Utilitaire.MAJInvBar " + N + " off");
+            Connecter("secret", "gerant");
+            Assert.Equal(530, (int)Envoyer(Cmd).AnswerCode); // Sans droitInvGescom
+            _Client.Close();
+            Connecter("secret", "stock");
+            Assert.Equal(250, (int)Envoyer(Cmd).AnswerCode);
+            Assert.Equal("4|3", Convert.ToString(Scalaire(string.Format("SELECT (SELECT qsi FROM invnewarticle WHERE no_article = {0}) || '|' || (SELECT qte_m FROM invcode WHERE no_entinvbar = {1})", N + 5, N))));
+        }
+
+        [Fact]
+        public void TacheJamaisLancee_ParametresDeLaBase_AtteintFidelisa()
+        {
+            using (var Fidelisa = new Stubs.Fidelisa.ServeurFidelisa(new Random().Next(20000, 40000), "cle-essai"))
+            {
+                string Nom = "Fidelisa" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                Fidelisa.Clients["c-" + Nom] = new System.Collections.Generic.Dictionary<string, object> { { "uuid", "c-" + Nom }, { "last_name", Nom }, { "first_name", "Ana" }, { "updated_at", "2026-12-13 10:00:00" } };
+                Fidelisa.AjouterCarte("29" + new Random().Next(10000000, 99999999), "Fidélité", 5, "c-" + Nom);
+                Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
+                    "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
+                try
+                {
+                    PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
+                    var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new global::torbeZo.CronArgsFidelisa().ToXml() };
+                    Assert.True(_Service.ExecuterTache(Entree, Tache), Tache.DernierResultat);
+                    Assert.Equal(1L, Scalaire("SELECT count(*) FROM membre WHERE nom = '" + Nom.ToUpper() + "' OR nom = '" + Nom + "'"));
+                }
+                finally
+                {
+                    Scalaire("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'");
+                }
+            }
+        }
+
+        [Fact]
+        public void InstructionDExtension_AppeleePendantLOperation()
+        {
+            Connecter("secret");
+            long Fournisseur = new Random().Next(100000, 999999) * 10L;
+            Scalaire("INSERT INTO entmvt (no_fournisseur, date_ent, flag_type, pa) VALUES (" + Fournisseur + ", '2026-03-10', 0, 1000)");
+            // La remise arrière (quaveZa.RemiseArriere.InsRemise) calculée par le réplicateur, sur sa connexion.
+            RepMessage Reponse = Envoyer("", new InstructionPlugin(new global::quaveZa.RemiseArriere.InsRemise(), Fournisseur.ToString(), new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 100m));
+            Assert.Equal(250, (int)Reponse.AnswerCode);
+            Assert.Equal(1L, Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%(FOURN " + Fournisseur + ")%'"));
         }
     }
 }
