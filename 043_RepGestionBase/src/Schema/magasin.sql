@@ -35,13 +35,16 @@ CREATE TABLE IF NOT EXISTS detmvt (no_detmvt bigserial PRIMARY KEY, date timesta
 CREATE TABLE IF NOT EXISTS detvte (no_detvte bigserial PRIMARY KEY, code text, date_vte date, defectueux boolean, flag integer, heure timestamp, maj integer, no_article bigint, no_critmod bigint, no_ligvte bigint, no_sous_famille bigint, no_vendeur bigint, pamp numeric, pointcadeaux integer, pv numeric, pvt numeric, qt_vte integer, quarantaine integer, qvs integer, qvt integer, remise numeric, statutvte integer, taxe1 numeric, taxe2 numeric, pvs_a numeric, pvs_p numeric, issoldeauto boolean, pvsauto numeric, pvtht numeric, remiseauto numeric, typemc integer, messagedefectueux text, optioncartecomportement integer, qteres integer, no_collection bigint, no_libelleproduit bigint);
 CREATE TABLE IF NOT EXISTS entcde (no_entcde bigserial PRIMARY KEY, code_ent bigint, coef_pa numeric, date_ent timestamp, entmulti bigint, flag_type integer, libelle varchar, maj integer, multi boolean, no_collection bigint, no_double_monnaie bigint, no_fournisseur bigint, no_magasin bigint, pa numeric, parite numeric, patheo_ann numeric, pv numeric, pvht numeric, tag text);
 CREATE TABLE IF NOT EXISTS entinvbar (no_entinvbar bigserial PRIMARY KEY, libelle text, no_invent bigint, no_magasin bigint, date timestamp, no_collection bigint);
+ALTER TABLE entinvbar ADD COLUMN IF NOT EXISTS maj integer;
 CREATE TABLE IF NOT EXISTS entmvt (no_entmvt bigserial PRIMARY KEY, code_ent bigint, coef_pa numeric, compta boolean, date_ent timestamp, entmulti bigint, flag integer, flag_type integer, frais numeric, libelle varchar, maj integer, multi boolean, no_collection bigint, no_double_monnaie bigint, no_entcde bigint, no_entech bigint, no_fournisseur bigint, no_magasin bigint, parite numeric, pvht numeric, quarantaine integer, qvs integer, qvt integer, tag text, pa numeric, pv numeric);
 CREATE TABLE IF NOT EXISTS entmvtbar (no_entmvtbar bigserial PRIMARY KEY, date timestamp, flag integer, libelle text, maj integer, no_collection bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS entplan (no_entplan bigserial PRIMARY KEY, no_collection bigint);
 CREATE TABLE IF NOT EXISTS entprixbar (no_entprixbar bigserial PRIMARY KEY, date timestamp, flag integer, libelle text, maj integer, ndemarque integer, no_collection bigint, no_magasin bigint, no_soldeentete bigint);
 CREATE TABLE IF NOT EXISTS entrecbar (no_entrecbar bigserial PRIMARY KEY, coef_pa numeric, date timestamp, flag integer, libelle text, no_collection bigint, no_magasin bigint);
+ALTER TABLE entrecbar ADD COLUMN IF NOT EXISTS maj integer;
 CREATE TABLE IF NOT EXISTS entremisebanque (no_entremisebanque bigserial PRIMARY KEY, date timestamp);
 CREATE TABLE IF NOT EXISTS enttrabar (no_enttrabar bigserial PRIMARY KEY, coef_pa numeric, libelle text, no_collection bigint, date timestamp, no_magasin bigint);
+ALTER TABLE enttrabar ADD COLUMN IF NOT EXISTS maj integer;
 CREATE TABLE IF NOT EXISTS entvte (no_entvte bigserial PRIMARY KEY, caisse smallint, cloture boolean DEFAULT false, compta boolean, controle text, date_vte date, findejournee boolean, libelle text, n_detail integer, n_maj integer, no_magasin bigint, quarantaine integer, fondcaisse numeric);
 CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 -- Modèles d'étiquettes : libellé et planche (XML de EditionsSpec.Etiquettes.Etiquettes).
