@@ -24,6 +24,7 @@ using RepClient;
 using RepClient.RepMessaging;
 using RepGestionBase;
 using RepGestionBase.Replication;
+using RepGestionBase.Utilitaire;
 using RepGestionSQL;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
@@ -117,6 +118,7 @@ namespace RepDaemon
             {
                 Directory.CreateDirectory(Daemon.Config.ZonePath);
                 AppliquerSchema();
+                PluginManager Plugins = PluginManager.DefaultManager; // Initialise les plug-ins (gestionnaires de remise des messages...) avant les travaux
                 _Travaux = new Timer(delegate (object Etat) { ExecuterTravaux(); }, null, 1000, 1000);
             }
             catch (Exception Except)
@@ -403,6 +405,8 @@ namespace RepDaemon
                     return Utilitaire(S, Data.Trim());
                 case "cmd":
                     return Commande(S, Data.Trim());
+                case "ctrlcopy":
+                    return CopiePJ(Data.Trim());
                 case "rollback":
                     if (!S.Fermer(Data.Trim(), false, Daemon.SqlPool))
                         return Reponse(RepProtocol.SyntaxError, "Transaction inconnue : " + Data);
@@ -506,6 +510,7 @@ namespace RepDaemon
         public RepEnvironment Environnement(RepSession S)
         {
             ParamsValues Params = new ParamsValues { No_Magasin = Config.NoMagasin, Licence = Daemon.Licence };
+            LireParametres(Params);
             if (S != null)
             {
                 Params.Username = S.Login;
@@ -515,6 +520,35 @@ namespace RepDaemon
             Env.NUR = Config.NUR;
             if (S != null) Env.Rights = S.Rights;
             return Env;
+        }
+
+        /// <summary>
+        /// Les paramètres gardés en base que lisent les travaux du service : ceux de la base (params_base), puis ceux
+        /// du magasin du service (params_magasin), qui les remplacent.
+        /// </summary>
+        private void LireParametres(ParamsValues Params)
+        {
+            IDbConnection Connexion = Daemon.SqlPool.GetConnection(null);
+            try
+            {
+                using (IDbCommand Cmd = Connexion.CreateCommand())
+                {
+                    Cmd.CommandText = "SELECT 0 AS ordre, params_key, params_value FROM params_base UNION ALL " +
+                        "SELECT 1, params_key, params_value FROM params_magasin WHERE no_magasin = @magasin ORDER BY ordre";
+                    IDbDataParameter Magasin = Cmd.CreateParameter();
+                    Magasin.ParameterName = "magasin";
+                    long NoMagasin;
+                    Magasin.Value = long.TryParse(Config.NoMagasin, out NoMagasin) ? NoMagasin : -1L;
+                    Cmd.Parameters.Add(Magasin);
+                    using (IDataReader R = Cmd.ExecuteReader())
+                        while (R.Read())
+                            if (!R.IsDBNull(1)) Params.SetValue(R.GetString(1), R.IsDBNull(2) ? null : R.GetString(2));
+                }
+            }
+            finally
+            {
+                Daemon.SqlPool.Delock(Connexion);
+            }
         }
 
         public static string NoReturnsXml(NoReturns Retours)
@@ -642,27 +676,36 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// « CMD type arguments » : une commande d'extension (ICmdPlugin, par le nom complet de son type), pour un
-        /// utilisateur qui a les droits qu'elle demande ; exécutée dans une transaction, elle rend les numéros créés.
+        /// « CMD type arguments » : une commande d'extension (ICmdPlugin) ou une mise à jour particulière (MAJGeneric,
+        /// qui reçoit ses arguments en une chaîne), par le nom complet de son type, pour un utilisateur qui a les
+        /// droits qu'elle demande ; elle rend les numéros créés. La commande est exécutée dans une transaction, la mise
+        /// à jour ouvre les siennes.
         /// </summary>
         private VNWPacket[] Commande(RepSession S, string Data)
         {
             string[] A = Data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            Type Type = A.Length == 0 ? null : Array.Find(Types(typeof(ICmdPlugin)), T => T.FullName == A[0]);
+            Type Type = A.Length == 0 ? null : Array.Find(Types(typeof(ICmdPlugin)), T => T.FullName == A[0]) ?? Array.Find(Types(typeof(MAJGeneric)), T => T.FullName == A[0]);
             if (Type == null)
                 return Reponse(RepProtocol.SyntaxError, "Commande inconnue : " + Data);
-            ICmdPlugin Cmd = (ICmdPlugin)Activator.CreateInstance(Type);
-            if (!S.Rights[Cmd.NeedRights()])
-                return Reponse(RepProtocol.AccessDenied, LoadPack.StringFormat("Droits insuffisants pour «{0}»", Cmd.GetTraitmentName()));
-            ProgressTraitment Traitment = new ProgressTraitment(Logs, Cmd.GetTraitmentName());
+            ICmdPlugin Cmd = Activator.CreateInstance(Type) as ICmdPlugin;
+            MAJGeneric Maj = Cmd == null ? (MAJGeneric)Activator.CreateInstance(Type) : null;
+            string Nom = Cmd != null ? Cmd.GetTraitmentName() : Maj.GetTraitmentName();
+            if (Cmd != null ? !S.Rights[Cmd.NeedRights()] : !Array.TrueForAll(Maj.NeedRights(), d => S.Rights[d]))
+                return Reponse(RepProtocol.AccessDenied, LoadPack.StringFormat("Droits insuffisants pour «{0}»", Nom));
+            ProgressTraitment Traitment = new ProgressTraitment(Logs, Nom);
             IDbConnection Connexion = null;
             try
             {
                 Connexion = Daemon.SqlPool.GetConnection(Traitment);
+                string[] Arguments = new string[A.Length - 1];
+                Array.Copy(A, 1, Arguments, 0, Arguments.Length);
+                if (Maj != null) // La mise à jour ouvre elle-même ses transactions
+                {
+                    Maj.InitTraitment(Traitment, Environnement(S), Connexion, LoadPack.CurrentCulture, string.Join(" ", Arguments));
+                    return Reponse(RepProtocol.OK, NoReturnsXml(Maj.Execute()));
+                }
                 using (IDbTransaction Transaction = Connexion.BeginTransaction())
                 {
-                    string[] Arguments = new string[A.Length - 1];
-                    Array.Copy(A, 1, Arguments, 0, Arguments.Length);
                     NoReturns Retours = Cmd.Run(Traitment, Environnement(S), Connexion, LoadPack.CurrentCulture, Arguments);
                     Transaction.Commit();
                     return Reponse(RepProtocol.OK, NoReturnsXml(Retours));
@@ -670,7 +713,7 @@ namespace RepDaemon
             }
             catch (Exception Except)
             {
-                Logs.Error(Except, "{0}", Cmd.GetTraitmentName());
+                Logs.Error(Except, "{0}", Nom);
                 return Reponse(RepProtocol.InternalError, Except.Message);
             }
             finally
