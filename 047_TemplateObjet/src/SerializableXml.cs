@@ -9,7 +9,8 @@ namespace TemplateObjet
 {
     /// <summary>
     /// Base des objets lus et écrits en XML (XmlSerializer). Les sous-classes enregistrées par
-    /// AddInheritance sont connues du sérialiseur : un membre de type T peut en porter une.
+    /// AddInheritance sont connues du sérialiseur : un membre de type T peut en porter une (celles que le
+    /// constructeur statique de T enregistre le sont avant toute lecture).
     /// LoadFromXML / LoadFromXmlFile rendent null sur un texte vide ou illisible (l'erreur va au
     /// journal) ; les variantes WithError lèvent l'erreur.
     /// </summary>
@@ -34,6 +35,8 @@ namespace TemplateObjet
         {
             get
             {
+                // Le constructeur statique de T enregistre ses sous-classes (AddInheritance) : il passe avant le sérialiseur
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(T).TypeHandle);
                 lock (_Inheritances)
                     return _Serializer ?? (_Serializer = new XmlSerializer(typeof(T), _Inheritances.ToArray()));
             }

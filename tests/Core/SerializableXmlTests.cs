@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using TemplateObjet;
 using Xunit;
 
@@ -14,8 +15,31 @@ namespace Magasin.Tests.Core
         public int No;
     }
 
+    /// <summary>Lot qui enregistre sa sous-classe dans son constructeur statique (comme SOAPMsg) ; lu ici seulement.</summary>
+    public class Lot : SerializableXml<Lot>
+    {
+        public List<Travail> Demandes = new List<Travail>();
+
+        static Lot()
+        {
+            AddInheritance(typeof(TravailMessage));
+        }
+    }
+
     public class SerializableXmlTests
     {
+        /// <summary>Un lot reçu en texte est lu avant que rien n'ait touché sa classe : ses sous-classes sont connues.</summary>
+        [Fact]
+        public void PremiereLecture_SousClassesDuConstructeurStatiqueConnues()
+        {
+            Lot lu = SerializableXml<Lot>.LoadFromXML("<Lot xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Demandes>" +
+                "<Travail xsi:type=\"TravailMessage\"><Nom>mail</Nom><No>7</No></Travail></Demandes></Lot>");
+
+            Assert.NotNull(lu);
+            Assert.Equal(7, Assert.IsType<TravailMessage>(Assert.Single(lu.Demandes)).No);
+        }
+
+
         [Fact]
         public void AllerRetourAvecSousClasseEnregistree()
         {
