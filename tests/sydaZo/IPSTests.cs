@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using NetworkLayer.Utilitaires;
 using Npgsql;
@@ -69,8 +70,9 @@ namespace Magasin.Tests.sydaZo
 
         /// <summary>
         /// Le service principal démarré sur une base qui tient un site iCatalog (si_site.config : son adresse, sa clé)
-        /// écoute ce site de lui-même : la demande en attente devient un membre, le lot est confirmé ; l'arrêt du
-        /// service arrête l'écoute.
+        /// écoute ce site de lui-même : la demande déposée sur le site (en texte, comme une visite) devient un membre dès
+        /// la première écoute, le lot est confirmé ; il pousse au site le modèle publié et son article (stock, prix) ;
+        /// l'arrêt du service arrête l'écoute et l'envoi.
         /// </summary>
         [Fact]
         public void ServiceDemarre_EcouteLesSitesDeLaBase()
@@ -84,23 +86,30 @@ namespace Magasin.Tests.sydaZo
             Service.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
             using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
             {
-                var msg = new SOAPMsg();
-                msg.Requests.Add(new SOAPRequestMembre { Nom = "Durand", Prenom = "Ana", Mail = Mail });
-                serveur.Lots.Add(msg.ToXml());
+                using (var visite = new System.Net.WebClient())
+                    visite.UploadString(serveur.Url + "lot", "<SOAPMsg xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Requests>" +
+                        "<SOAPRequest xsi:type=\"SOAPRequestMembre\"><Nom>Durand</Nom><Prenom>Ana</Prenom><Mail>" + Mail + "</Mail></SOAPRequest></Requests></SOAPMsg>");
                 serveur.Ferme = true;
                 Service.AppliquerSchema();
                 Sql("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) VALUES (9032, 9032, 1);" +
                     "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name, config) VALUES (9032, 9032, 0, 'ips.example', '" +
-                    new SiteExtendedConfig { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1" }.ToXml().Replace("'", "''") + "');");
+                    new SiteExtendedConfig { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1" }.ToXml().Replace("'", "''") + "');" +
+                    "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine) VALUES (9032, 'M9032', 'Robe', 0);" +
+                    "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9032, 9032, 'Rouge', 0);" +
+                    "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (9032, 9032, 1, now());" +
+                    "INSERT INTO article (no_article, no_critmod, no_magasin, stock, pva, quarantaine) VALUES (9032, 9032, 9032, 4, 19.90, 0);");
                 try
                 {
                     Assert.True(Service.Start(), Convert.ToString(Service.LastStartError));
                     var chrono = Stopwatch.StartNew();
-                    while (serveur.Confirmes.Count == 0 && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                    while ((serveur.Confirmes.Count == 0 || serveur.Pousses.Count < 2) && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
                     chrono.Restart();
                     Service.Stop();
                     Assert.True(chrono.ElapsedMilliseconds < 10000); // L'attente du site fermé cesse avec le service
                     Assert.Equal("L0", Assert.Single(serveur.Confirmes));
+                    Assert.Contains(serveur.Pousses, p => p.Contains("<no_critmod>9032</no_critmod><no_modele>9032</no_modele><code_modele>M9032</code_modele><libelle>Robe</libelle>"));
+                    Assert.Contains(serveur.Pousses, p => p.Contains("<no_article>9032</no_article><no_critmod>9032</no_critmod><stock>4</stock><pva>19.90</pva>"));
+                    Assert.Equal(new[] { "articles", "modeles" }, serveur.Revisions.Keys.OrderBy(k => k));
                     using (var b = new NpgsqlConnection(Base))
                     using (var cmd = new NpgsqlCommand("SELECT f.no_magasin FROM membre AS m JOIN familleclient AS f USING (no_familleclient) WHERE m.mail = @mail", b))
                     {
@@ -111,7 +120,9 @@ namespace Magasin.Tests.sydaZo
                 }
                 finally
                 {
-                    Sql("DELETE FROM membre WHERE no_familleclient IN (SELECT no_familleclient FROM familleclient WHERE no_magasin = 9032);" +
+                    Sql("DELETE FROM article WHERE no_article = 9032; DELETE FROM si_critmod WHERE no_si_site = 9032;" +
+                        "DELETE FROM critmod WHERE no_critmod = 9032; DELETE FROM modele WHERE no_modele = 9032;" +
+                        "DELETE FROM membre WHERE no_familleclient IN (SELECT no_familleclient FROM familleclient WHERE no_magasin = 9032);" +
                         "DELETE FROM familleclient WHERE no_magasin = 9032; DELETE FROM si_site WHERE no_si_site = 9032; DELETE FROM magasin WHERE no_magasin = 9032;");
                 }
             }

@@ -103,7 +103,8 @@ namespace sydaZo.IPSIO
         {
             _Ended = true;
 
-            if (_Thread == null)
+            Thread oldThread = _Thread;
+            if (oldThread == null)
                 return;
 
             WebClient oldWebClient = _WebClient;
@@ -111,7 +112,7 @@ namespace sydaZo.IPSIO
             if (oldWebClient != null)
                 oldWebClient.CancelAsync();
 
-            _Thread.Join();
+            oldThread.Join();
         }
 
         private void _Listen(string ConfirmTag)

@@ -8,9 +8,12 @@ namespace sydaZo.IPSIO
 {
 	public partial class ipsSite
 	{
+		/// <summary>L'envoi au site (service vers site) de ses pousseurs</summary>
+		public ipsPushToServer PUSH;
+
 		/// <summary>
-		/// Démarre l'écoute (POP) de chaque site iCatalog de la base : un si_site hors quarantaine dont les réglages
-		/// (SiteExtendedConfig) donnent l'adresse d'échange. Les écoutes tournent sur le traitement général du service.
+		/// Démarre l'écoute (POP) et l'envoi (PUSH) de chaque site iCatalog de la base : un si_site hors quarantaine dont
+		/// les réglages (SiteExtendedConfig) donnent l'adresse d'échange. Ils tournent sur le traitement général du service.
 		/// </summary>
 		public static List<ipsSite> StartSites(ReplicationDaemon Daemon)
 		{
@@ -45,16 +48,22 @@ namespace sydaZo.IPSIO
 			{
 				Site.POP = new ipsPopFromServer(Daemon, Site);
 				Site.POP.Start();
+				Site.PUSH = new ipsPushToServer(Daemon, Site);
+				Site.PUSH.Start();
 			}
 			return Sites;
 		}
 
-		/// <summary>Arrête les écoutes des sites (le traitement général du service est déjà annulé)</summary>
+		/// <summary>Arrête les écoutes et les envois des sites (le traitement général du service est déjà annulé)</summary>
 		public static void StopSites(List<ipsSite> Sites)
 		{
 			foreach (ipsSite Site in Sites)
+			{
 				if (Site.POP != null)
 					Site.POP.Stop();
+				if (Site.PUSH != null)
+					Site.PUSH.Stop();
+			}
 		}
 	}
 }

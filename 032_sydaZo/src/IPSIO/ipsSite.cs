@@ -396,7 +396,7 @@ namespace sydaZo.IPSIO
         /// <param name="SizeInBytes"></param>
         internal void InformTA(ProgressTraitment InformTraitment, ipsPushers.ipsPusher Pusher, int SizeInBytes)
         {
-            if ((DateTime.Now - _LastInformTADate).Seconds >= 0)
+            if ((DateTime.Now - _LastInformTADate).TotalSeconds >= 60)
             {
                 Daemon.OptionalBroadCast(InformTraitment, "IPSNOTICE",
                                                 string.Format("({0}) START_PUSH {1} ({2})",
