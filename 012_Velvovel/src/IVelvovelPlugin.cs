@@ -67,7 +67,7 @@ namespace Velvovel
         {
             foreach (Control item in parentForm.Controls)
             {
-                if (InsertMessageBubble(parentForm, item))
+                if (item is VToolStrip ? InsertMessageBubble(parentForm, item as VToolStrip) : InsertMessageBubble(parentForm, item))
                     return true;
             }
             return false;

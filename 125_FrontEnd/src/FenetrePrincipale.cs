@@ -26,6 +26,8 @@ namespace FrontEnd
     {
         public readonly VMainMenu MenuPrincipal = new VMainMenu();
         private readonly StatusBar _Etat = new StatusBar();
+        /// <summary>Barre d'outils des plug-ins : le bouton MarketPlace et sa pastille (Velvovel.IVelvovelPlugin)</summary>
+        public readonly VToolStrip BarreOutils = new VToolStrip { Dock = DockStyle.Top };
 
         public FenetrePrincipale()
             : this(PluginManager.DefaultManager.GetEntriesByType(typeof(PluginEntry), PluginManager.CurrentLicence, PluginManager.CurrentRights))
@@ -57,6 +59,9 @@ namespace FrontEnd
                 ? LoadPack.Translate("Aucune licence valide : les modules sous licence ne sont pas proposés.")
                 : LoadPack.Translate("Licence valide");
             Controls.Add(_Etat);
+            // Entrée MarketPlace permise : son bouton, avec la pastille des commandes en attente, sur la barre d'outils
+            Controls.Add(BarreOutils);
+            BarreOutils.Visible = Array.IndexOf(Entrees, Velvovel.IVelvovelPlugin.VelvovelEntry) >= 0 && Velvovel.IVelvovelPlugin.InsertMessageBubble(this);
             WindowsManager.Manager.MainWindow = this;
         }
 

@@ -241,7 +241,7 @@ namespace Magasin.Tests.Velvovel
             int port = new Random().Next(20000, 40000);
             var avant = global::Parametre.CurrentUser.Params as TemplateObjet.ParamsControl.ParamsValues;
             string recu = null;
-            PlugIns.PluginEntry.CustomInfosEventHandler h = (e, a) => recu = a.TextInfos;
+            PlugIns.PluginEntry.CustomInfosEventHandler h = (e, a) => recu = a == null ? null : a.TextInfos;
             var calcul = typeof(global::Velvovel.PluginParametrage).GetMethod("Calcul", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             var entree = global::Velvovel.IVelvovelPlugin.VelvovelEntry;
             entree.CustomInfos += h;
@@ -254,6 +254,9 @@ namespace Magasin.Tests.Velvovel
                 valeurs.SetValue("ParamsLogin", "");
                 valeurs.SetValue("ParamsPW", "");
                 global::Parametre.CurrentUser.Connect(valeurs);
+                // La fenêtre principale d'une session dont la licence porte le spécifique Velvovel montre la pastille.
+                var licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='2'><list name='Specifiques'><value>Velvovel</value></list></licence>");
+                using (var fenetre = new global::FrontEnd.FenetrePrincipale(PlugIns.PluginManager.DefaultManager.GetEntriesByType(typeof(PlugIns.PluginEntry), licence, new global::IOLicence.Rights(true))))
                 using (var s = new ServeurVelvovel(port, "cle", ""))
                 {
                     s.Commandes.Add(Commande("1", "PROPOSEE", "10"));
@@ -261,6 +264,9 @@ namespace Magasin.Tests.Velvovel
                     s.Commandes.Add(Commande("3", "ENVOYEE", "10"));
                     calcul.Invoke(null, null);
                     Assert.Equal("2", recu);
+                    fenetre.Show();
+                    Assert.True(fenetre.BarreOutils.Visible);
+                    Assert.Equal("2", Assert.IsType<MelnoBex.VToolStripButton>(fenetre.BarreOutils.Items[0]).PuceText);
                 }
                 // Marketplace injoignable : la pastille dit NC.
                 calcul.Invoke(null, null);
