@@ -1,5 +1,5 @@
 // Stand-in : le webservice d'une boutique PrestaShop, en mémoire, sur 127.0.0.1.
-//   mono PrestaShopStandIn.exe <port> <clé API> [version]
+//   mono PrestaShopStandIn.exe <port> <clé API> [version [<hôte du site IPS> [<phrase de la licence>]]]
 // Adresse du site : http://127.0.0.1:<port>/api/ ; la clé est l'utilisateur de l'authentification « Basic ».
 // Réponses : en-tête PSWS-Version ; GET api/ (ressources et droits, tous accordés) ; pour chaque ressource
 // (products, combinations, categories, orders, ...) GET liste (display=full|[champs], filter[champ]=[a|b] ou
@@ -7,7 +7,7 @@
 // (corps XML brut ou champ de formulaire « xml ») : l'objet reçu est rangé avec un nouvel id et renvoyé.
 // Une ressource inconnue répond 404 avec le message d'erreur PHP affiché.
 // Module de redirection IPS : PUT /ips.php?map=<nom>&hash=<SHA256>&gzip, corps compressé (deflate) ; l'empreinte
-// est celle de « Polaris » + hôte du site IPS + phrase de la licence + contenu (PhraseIPS, HoteIPS) ; la table
+// est celle de « Polaris » + hôte du site IPS + phrase de la licence + contenu (HoteIPS, PhraseIPS : la ligne de commande) ; la table
 // reçue (« ancien nouveau » par ligne) est rangée dans CartesIPS, une empreinte fausse répond 403.
 using System;
 using System.Collections.Generic;
@@ -366,6 +366,8 @@ namespace Stubs.PrestaShop
             using (var s = new ServeurPrestaShop(args.Length > 0 ? int.Parse(args[0]) : 8089, args.Length > 1 ? args[1] : "CLE"))
             {
                 if (args.Length > 2) s.Version = args[2];
+                if (args.Length > 3) s.HoteIPS = args[3];
+                if (args.Length > 4) s.PhraseIPS = args[4];
                 Console.WriteLine("PrestaShop (stand-in) : " + s.Url);
                 Thread.Sleep(Timeout.Infinite);
             }

@@ -1,5 +1,8 @@
 // Stand-in : la marketplace Velvovel (module marketplacegarant), en mémoire, sur 127.0.0.1 (HTTP, réponses JSON ou texte).
-//   mono VelvovelStandIn.exe <port> <login> <mot de passe>
+//   mono VelvovelStandIn.exe <port> <login> <mot de passe> [<fichier des commandes>]
+// Le fichier (JSON) donne les commandes de départ, un tableau d'objets tels que api_RechercheCommande les rend :
+// [{"id":"1","statut":"PROPOSEE","exportee":"0","total":"10.00","date":"2026-05-17","code_magasin":"7",
+//   "details":[{"code_ean":"3012345678901","qte":1,"pvuttc":"10.00","pvttc":"10.00"}]}].
 // Sous /module/marketplacegarant/ : api_Connexion?login=&password= (« OK » et un cookie de session, sinon « KO »),
 // api_RechercheCommande?filtreStatut=[=A,=B]&filtreExportee==0 ({results:[...]}), api_ImportationCdeOk?id_commande= (exportee=1),
 // api_RechercheMagasin?filtreCodeExterne==N, api_CreationMagasin, api_ModificationMagasin, api_RechercheSociete?filtreCodeAdherent==X,
@@ -142,8 +145,13 @@ namespace Stubs.Velvovel
     {
         static void Main(string[] args)
         {
-            using (new ServeurVelvovel(args.Length > 0 ? int.Parse(args[0]) : 3020, args.Length > 1 ? args[1] : "adherent", args.Length > 2 ? args[2] : ""))
+            using (var s = new ServeurVelvovel(args.Length > 0 ? int.Parse(args[0]) : 3020, args.Length > 1 ? args[1] : "adherent", args.Length > 2 ? args[2] : ""))
+            {
+                if (args.Length > 3)
+                    s.Commandes.AddRange(new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(args[3], Encoding.UTF8)));
+                Console.WriteLine("Velvovel (stand-in) : " + s.Url + " (" + s.Commandes.Count + " commande(s))");
                 Thread.Sleep(Timeout.Infinite);
+            }
         }
     }
 }

@@ -67,9 +67,9 @@ namespace sydaZo.IPSIO
 							}
 							catch (ipsPushToServer.RetryException ex)
 							{
-								// Une reprise suit tout de suite ; une deuxième de suite attend
+								// Une reprise suit tout de suite (nouveau challenge, puis révisions à recharger) ; une troisième de suite attend
 								_Site.P2S_Log.Info(ex.Message);
-								if (++Reprises > 1 && !_Ended)
+								if (++Reprises > 2 && !_Ended)
 									using (_Site.P2S_Log.Do("Attente 30secs")) _Traitment.CancelableSleep(30 * 1000);
 							}
 							catch (ipsPushToServer.PushException ex)
