@@ -69,6 +69,45 @@ namespace Magasin.Tests.sydaZo
         }
 
         /// <summary>
+        /// Un nouvel envoi au site (service redémarré) relit ses révisions : ce qu'il a reçu ne repart pas ; le modèle
+        /// retiré du site (si_critmod.published 0) et son article partent en suppressions.
+        /// </summary>
+        [Fact]
+        public void Envoi_DepuisLesRevisionsDuSite_RetraitEnSuppression()
+        {
+            Cron.ExportComptaTests.AvecContexte("INSERT INTO magasin (no_magasin, code_magasin, quarantaine) VALUES (1, 7, 0);" +
+                "INSERT INTO si_site (no_si_site, no_magasin, quarantaine, main_domain_name) VALUES (2, 1, 0, 'ips.example');" +
+                "INSERT INTO modele (no_modele, code_modele, libelle, quarantaine) VALUES (5, 'R1', 'Robe', 0), (6, 'J1', 'Jupe', 0);" +
+                "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (10, 5, '', 0), (11, 6, '', 0);" +
+                "INSERT INTO si_critmod (no_critmod, no_si_site, published, t_lastmodif) VALUES (10, 2, 1, '2026-01-01 10:00:00.123456'), (11, 2, 1, '2026-01-01 10:00:00.123456');" +
+                "INSERT INTO article (no_article, no_critmod, no_magasin, stock, pva, quarantaine) VALUES (20, 10, 1, 1, 10, 0), (21, 11, 1, 2, 20, 0);", (ctx, b) =>
+            {
+                var daemon = ctx.RepEnvironment.Daemon;
+                daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
+                using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+                {
+                    Action<int> Envoyer = n =>
+                    {
+                        var envoi = new ipsPushToServer(daemon, new ipsSite(daemon) { URL = serveur.Url, SignImportKey = "cle", AuthID = "A1", NoSiSite = "2", NoMagasin = "1", InternalName = "ips", SiteName = "Boutique" });
+                        envoi.Start();
+                        var chrono = Stopwatch.StartNew();
+                        while (serveur.Pousses.Count < n && chrono.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                        daemon.StopGeneralTraitment();
+                        envoi.Stop();
+                    };
+                    Envoyer(2);
+                    Assert.Contains("<no_critmod>10</no_critmod>", serveur.Pousses[0]);
+                    Assert.Contains("<no_critmod>11</no_critmod>", serveur.Pousses[0]);
+                    b.Scalaire("UPDATE si_critmod SET published = 0, t_lastmodif = '2026-02-01' WHERE no_critmod = 11");
+                    Envoyer(4);
+                    Assert.Equal(4, serveur.Pousses.Count);
+                    Assert.Equal("<Push Pousseur=\"modeles\"><Modifications /><Suppressions><Ligne><no_critmod>11</no_critmod></Ligne></Suppressions></Push>", serveur.Pousses[2]);
+                    Assert.Equal("<Push Pousseur=\"articles\"><Modifications /><Suppressions><Ligne><no_article>21</no_article></Ligne></Suppressions></Push>", serveur.Pousses[3]);
+                }
+            });
+        }
+
+        /// <summary>
         /// Le service principal démarré sur une base qui tient un site iCatalog (si_site.config : son adresse, sa clé)
         /// écoute ce site de lui-même : la demande déposée sur le site (en texte, comme une visite) devient un membre dès
         /// la première écoute, le lot est confirmé ; il pousse au site le modèle publié et son article (stock, prix) ;
