@@ -118,5 +118,26 @@ namespace Magasin.Tests.FrontEnd
                 }
             }
         }
+
+        [Fact]
+        public void Localisation_des_codes_postaux_offerte_puis_executee_par_le_service()
+        {
+            using (SessionDeVente Session = new SessionDeVente("Traitement"))
+            {
+                Session.Service.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='2'></licence>");
+                // Un code postal sans coordonnées ; le service de géocodage n'est pas joignable ici : rien n'est écrit.
+                Session.Nettoyage = "DELETE FROM code_postal WHERE no_code_postal = 930002; DELETE FROM pays WHERE no_pays = 930001;";
+                Session.Sql("INSERT INTO pays (no_pays, codeiso, pays) VALUES (930001, 'FRA', 'France'); INSERT INTO code_postal (no_code_postal, code_poste, ville, no_pays) VALUES (930002, '59000', 'Lille', 930001);");
+                string Journaux = "SELECT count(*) FROM logapplicatif WHERE libelle = 'Tâche automatisée TacheCronCoordonnees'";
+                int Avant = int.Parse(Session.Valeur(Journaux));
+
+                RepMessage Liste = SGBDM.Replicateur.Send(new ProgressTraitment(null, "Essai"), VNWPacket.BuildQuery("CRON", "LIST"));
+                Assert.Contains("Localisation des codes postaux", Liste.GetContentsStringReader().ReadToEnd());
+                RepMessage Reponse = SGBDM.Replicateur.Send(new ProgressTraitment(null, "Essai"), VNWPacket.BuildQuery("CRON", "RUN Localisation des codes postaux"));
+                Assert.Equal(global::RepClient.RepMessaging.RepProtocol.OK, Reponse.AnswerCode);
+                Assert.Equal(Avant + 1, int.Parse(Session.Valeur(Journaux)));
+                Assert.Equal("", Session.Valeur("SELECT lat FROM code_postal WHERE no_code_postal = 930002"));
+            }
+        }
     }
 }
