@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using LienSGBDM;
@@ -128,9 +129,13 @@ namespace Magasin.Tests.GestionVteLot
         public void PlanDeLots_SaisiParQuantite_EnregistrePuisRelu()
         {
             string Libelle = "Plan " + Guid.NewGuid().ToString("N");
-            using (Form f = (Form)Activator.CreateInstance(TFenetre, true))
+            // Ouverte par son entrée du menu des ventes, comme le programme la propose (licence et droits du test).
+            global::IOLicence.IOLicence Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='2'></licence>");
+            global::PlugIns.PluginEntry Entree = global::PlugIns.PluginManager.DefaultManager.GetEntriesByType(typeof(global::PlugIns.VFormPluginEntry), Licence,
+                global::IOLicence.Rights.FromString("Rights_Create,Rights_Modify", false)).Single(e => e.CallEntry == TFenetre);
+            Assert.Equal(new[] { "&Ventes", "Plan de &lots et promotions" }, Entree.Path);
+            using (Form f = (Form)Entree.Launch(null))
             {
-                f.Show();
                 Application.DoEvents();
                 Champ<TextBox>(f, "vLibelle").Text = Libelle;
                 Champ<AvControl.AvMultiMag>(f, "avMultiMag1").IncludeListMags(new List<string> { "910005" });
