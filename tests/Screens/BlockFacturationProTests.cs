@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Factures.Facturation;
@@ -28,8 +29,16 @@ namespace Magasin.Tests.Screens
         }
 
         [Fact]
-        public void FactureSociete_DestinataireIncompletRefusePuisComplete()
+        public void FactureSociete_DestinataireIncompletRefusePuisComplete_EnregistreeTelleQueSaisie()
         {
+            using (var Session = new global::Magasin.Tests.Ventes.SessionDeVente())
+            {
+            // Une vente à facturer ; la société émettrice. Le destinataire est saisi (pas de fiche société).
+            Session.Nettoyage = "DELETE FROM facture WHERE no_facture IN (SELECT no_facture FROM ligvtefacture WHERE no_ligvte = 930201); DELETE FROM ligvtefacture WHERE no_ligvte = 930201;" +
+                "DELETE FROM detvte WHERE no_ligvte = 930201; DELETE FROM ligvte WHERE no_ligvte = 930201; DELETE FROM entvte WHERE no_entvte = 930200; DELETE FROM societe WHERE no_societe = 930203; DELETE FROM pays WHERE no_pays = 930204;";
+            Session.Sql("INSERT INTO pays (no_pays, pays, codeiso) VALUES (930204, 'France', 'FRA'); INSERT INTO societe (no_societe, nom, adresse1, code_postal, ville, no_pays, quarantaine) VALUES (930203, 'SOC', '1 rue', '75001', 'Paris', 930204, 0);" +
+                "INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (930200, 1, current_date); INSERT INTO ligvte (no_ligvte, no_entvte, flag, maj) VALUES (930201, 930200, 0, 2);" +
+                "INSERT INTO detvte (no_ligvte, qt_vte, pv, pvt, quarantaine) VALUES (930201, 1, 10, 10, 0);");
             MetierFacture m = new MetierFacture();
             m.SetTypeRecepteurFacture(MetierFacture.TypeRecepteurFacture.Societe);
             using (FicheFacture f = new FicheFacture { Metier = m })
@@ -57,6 +66,21 @@ namespace Magasin.Tests.Screens
                 // Le destinataire est complet : plus de marque, il reste les autres erreurs.
                 Assert.False(b.CheckData());
                 Assert.Empty(Champ<List<AvForm.VCtrlHotSpot>>(p, "_Erreurs"));
+
+                // Échéance, émetteur et vente donnés : la facture s'enregistre avec le destinataire saisi, la fiche se ferme.
+                m.SetFactureDateExigibilite(DateTime.Today.AddDays(30));
+                m.SetFactureNoSocieteE(930203L);
+                Assert.NotNull(m.AddLigVte(new global::LienSGBDM.ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "Essai")), 930201));
+                // Une erreur d'enregistrement s'affiche (MessageBox) : elle est fermée et la fiche reste ouverte.
+                using (var Fermeture = new Timer { Interval = 50 })
+                {
+                    Fermeture.Tick += (o, e) => { foreach (Form Message in Application.OpenForms.OfType<Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToList()) Message.DialogResult = DialogResult.OK; };
+                    Fermeture.Start();
+                    b.Enregistrer();
+                    Assert.True(global::Magasin.Tests.Ventes.SessionDeVente.Attendre(() => f.IsDisposed));
+                }
+                Assert.Equal("sarl durand||69001|lyon|SOC", Session.Valeur("SELECT concat_ws('|', ac_raisonsociale, COALESCE(ac_nom, ''), ac_code_poste, ac_ville, vd_nom) FROM facture WHERE no_facture = (SELECT no_facture FROM ligvtefacture WHERE no_ligvte = 930201)"));
+            }
             }
         }
     }

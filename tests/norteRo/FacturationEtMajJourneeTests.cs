@@ -59,6 +59,53 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void FacturationAutomatique_VentesFactureesUneSeuleFois()
+        {
+            // Deux ventes sur la carte d'un client, il y a deux jours ; la première a été facturée en caisse.
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() +
+                "INSERT INTO pays (no_pays, pays, codeiso) VALUES (1, 'France', 'FRA');" +
+                "INSERT INTO societe (no_societe, nom, adresse1, code_postal, ville, no_pays, quarantaine) VALUES (1, 'SOC', '1 rue', '75001', 'Paris', 1, 0);" +
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, nom, no_pays, quarantaine) VALUES (1, 7, 1, 'MAG', 1, 0);" +
+                "INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays) VALUES (1, '2 rue Haute', '69001', 'Lyon', 1);" +
+                "INSERT INTO familleclient (no_familleclient, flag, no_adresses, quarantaine) VALUES (1, 0, 1, 0);" +
+                "INSERT INTO membre (no_membre, nom, prenom, no_familleclient, chef, quarantaine) VALUES (1, 'Durand', 'Paul', 1, true, 0);" +
+                "INSERT INTO carte (no_carte, no_membre, quarantaine) VALUES (1, 1, 0);" +
+                "INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (1, 1, current_date - 2);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, maj, flag) VALUES (1, 1, 1, 2, 0), (2, 1, 1, 2, 0);" +
+                "INSERT INTO detvte (no_detvte, no_ligvte, qt_vte, pv, pvt, quarantaine) VALUES (1, 1, 1, 10, 10, 0), (2, 2, 1, 5, 5, 0);"))
+            {
+                var param = new TemplateObjet.ParamsControl.ParamsValues();
+                param.SetValue("AutoFactDebit", true);
+                param.SetValue("FactDebitInterval", (int)MetierFacture.IntervaleFacturation.Journaliere);
+                param.SetValue("FactDebitDelay", 30);
+                param.SetValue("FactDebitOnlyCredit", false);
+                param.SetValue("FactCliMode", (int)MetierFacture.ModeFacturationMembre.Societe);
+                param.SetValue("FactDebitWeekStart", (int)DayOfWeek.Monday);
+                param.SetValue("FactDebitMonthStart", 1);
+                var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
+                var pt = new ProgressTraitment(null, "test");
+                var conn = daemon.SqlPool.GetConnection(pt);
+                try
+                {
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
+                    // La caisse demande la facture de la vente 1, puis la redemande : la même.
+                    string n1 = MetierFacture.CreateOrReturnNoFacture(ctx, "1", true);
+                    Assert.Equal(n1, MetierFacture.CreateOrReturnNoFacture(ctx, "1", true));
+
+                    // Deux passages : seule la vente 2 est facturée, une fois.
+                    MetierFacture.AutoCreateAllFactures(ctx);
+                    MetierFacture.AutoCreateAllFactures(ctx);
+                    Assert.Equal("1:" + n1 + "|2:", b.Scalaire("SELECT string_agg(lf.no_ligvte || ':' || CASE WHEN lf.no_facture = " + n1 + " THEN lf.no_facture::text ELSE '' END, '|' ORDER BY lf.no_ligvte) FROM ligvtefacture AS lf"));
+                    Assert.Equal(2L, b.Scalaire("SELECT count(*) FROM facture WHERE NOT t_annulation"));
+                }
+                finally
+                {
+                    daemon.SqlPool.Delock(conn);
+                }
+            }
+        }
+
+        [Fact]
         public void MajDetvte_CodeSansArticleRetenuPourCreation()
         {
             // Ligne 1 : code du modèle 10 taille 20 sans article au magasin 1 ; ligne 2 : article 100 existant.

@@ -47,6 +47,9 @@ CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 -- Modèles d'étiquettes : libellé et planche (XML de EditionsSpec.Etiquettes.Etiquettes).
 ALTER TABLE etiquette ADD COLUMN IF NOT EXISTS libelle text, ADD COLUMN IF NOT EXISTS format text;
 CREATE TABLE IF NOT EXISTS facture (no_facture bigserial PRIMARY KEY, annee integer, codefacture bigint, datecreation timestamp, dateimpression timestamp, no_familleclient bigint, no_magasin bigint, no_magasine bigint, no_membre bigint, no_societe bigint, no_societee bigint, nolien bigint, t_annulation boolean, t_nolien bigint, ac_nom text, ac_raisonsociale text, ac_adresse1 text, ac_adresse2 text, ac_adresse3 text, ac_code_poste text, ac_ville text, ac_pays text, vd_nom text, vd_raisonsociale text, vd_adresse1 text, vd_adresse2 text, vd_adresse3 text, vd_code_poste text, vd_ville text, vd_pays text, dateexigibilite timestamp, note text, t_pvht numeric, t_pvttc numeric, no_last_facture bigint, t_no_new_facture bigint);
+-- Une facture écrite n'est pas annulée : t_annulation faux (les recherches des factures en cours lisent t_annulation = false).
+ALTER TABLE facture ALTER COLUMN t_annulation SET DEFAULT false;
+UPDATE facture SET t_annulation = false WHERE t_annulation IS NULL;
 CREATE TABLE IF NOT EXISTS famille (no_famille bigserial PRIMARY KEY, no_rayon bigint, libelle text);
 CREATE TABLE IF NOT EXISTS familleclient (no_familleclient bigserial PRIMARY KEY, date_create timestamp, flag integer, no_adresses bigint, no_magasin bigint, no_secteurcom bigint, quarantaine integer, t_lastmaj timestamp, t_totalacompte numeric, t_totalarrhes numeric, t_totalavoir numeric, t_totalboncad numeric, t_totalchcad numeric, t_totalcredit numeric);
 CREATE TABLE IF NOT EXISTS filecontrol (md5 text, size integer, type integer);

@@ -309,9 +309,10 @@ namespace norteRo.Metier.Mouvement
                 else
                     throw new NotImplementedException();
 
-                // The buyer block is filled from the receiver only when name, postcode or city is
-                // empty. Addresses typed in by the caller are kept as given.
-                if (this._Facture["ac_nom"] == null || (string)this._Facture["ac_nom"] == "" ||
+                // The buyer block is filled from the receiver only when name (and raison sociale),
+                // postcode or city is empty. Addresses typed in by the caller are kept as given.
+                if ((this._Facture["ac_nom"] == null || (string)this._Facture["ac_nom"] == "") &&
+                    (this._Facture["ac_raisonsociale"] == null || (string)this._Facture["ac_raisonsociale"] == "") ||
                     this._Facture["ac_code_poste"] == null || (string)this._Facture["ac_code_poste"] == "" ||
                     this._Facture["ac_ville"] == null || (string)this._Facture["ac_ville"] == "")
                 {
