@@ -214,5 +214,31 @@ namespace Magasin.Tests.norteRo
                     Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE 'Création du transfert%'"));
                 });
         }
+
+        [Fact]
+        public void MiseAJourJournee_VenteSansArticleCouverteParAjustement_VenteCompteeUneFois()
+        {
+            // La boutique (2) a vendu 2 L, taille qu'elle n'a pas ; sans transfert, l'ajustement couvre le manque.
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
+                "INSERT INTO code (no_code, code, type) VALUES (30, '3012345678901', 0);" +
+                "INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (30, 10, 21);" +
+                "INSERT INTO entvte (no_entvte, no_magasin, date_vte, caisse, cloture, quarantaine, n_detail, n_maj) VALUES (1, 2, '2026-05-17', 1, false, 0, 1, 1);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, flag, maj) VALUES (1, 1, 0, 0);" +
+                "INSERT INTO detvte (no_detvte, no_ligvte, code, qt_vte, pv, pvt, date_vte, maj, quarantaine) VALUES (1, 1, '3012345678901', 2, 20, 40, '2026-05-17', 0, 0);" +
+                "UPDATE modele SET flag = 0;"))
+                AvecContexte(b, ctx =>
+                {
+                    var pc = new ParameCaisse
+                    {
+                        DateDeb = new DateTime(2026, 5, 17), DateFin = new DateTime(2026, 5, 17), ListMagasin = new List<string> { "2" },
+                        OptionAuto = ParameCaisse.TOptionAuto.Ajustement
+                    };
+                    new MAJJournee(ctx.ProgressTraitment, ctx.RepEnvironment, ctx.SqlConnection, pc).MettreAJour();
+
+                    // L'article L créé à la boutique compte la vente de 2 une fois ; l'ajustement apporte les 2 qui manquaient.
+                    Assert.Equal("2:2", b.Scalaire("SELECT a.qvt || ':' || (SELECT string_agg(d.qt_liv::text, ',') FROM detmvt AS d WHERE d.no_article = a.no_article) FROM article AS a WHERE a.no_libtaille = 21 AND a.no_magasin = 2"));
+                    Assert.Equal("1", b.Scalaire("SELECT maj::text FROM detvte"));
+                });
+        }
     }
 }

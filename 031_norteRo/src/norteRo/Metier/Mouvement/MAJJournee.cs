@@ -1136,56 +1136,12 @@ namespace norteRo.Metier.Mouvement
                     // Info.Qte.
                     if (Info.Qte >= 0)
                     {
-                        // qs starts as the missing stock. For example, Qte 4 and Stock 1 give 3.
+                        // qs is the missing stock. For example, Qte 4 and Stock 1 give 3. The sales
+                        // themselves (qvt, qvs) are counted once, by the second pass of the retained
+                        // lines, as after a transfer.
                         int qs = Info.Qte - _Buffer.Stock;
-                        int qvt = 0;
-                        int qvs = 0;
-                        // When fewer sales are recorded on the article than were sold, the
-                        // difference is put back. For example, QteVte 5 and Qvt 2 give qvt 3, so
-                        // qs 3 becomes 6. When qs was negative, it is replaced by qvt.
-                        if (_Buffer.Qvt < Info.QteVte)
-                        {
-                            if (Info.QteVte > 0)
-                            {
-                                //On remet les ventes identiques
-                                qvt = Info.QteVte - _Buffer.Qvt;
-                                if (qvt <= 0)
-                                {
-                                    //Remise à zero des anciennes valeurs
-                                    qvt = 0;
-                                }
-                                if (qs < 0)
-                                    qs = qvt;
-                                else
-                                    qs += qvt;
-                            }
-                        }
-                        // Same rule for qvs. The ventilated sales difference is added, and a
-                        // result of zero or less becomes 0.
-                        if (_Buffer.Qvs < Info.QteVts)
-                        {
-                            if (Info.QteVts > 0)
-                            {
-                                //On remet les ventes identiques
-                                qvs += Info.QteVts - _Buffer.Qvs;
-                                if (qvs <= 0)
-                                {
-                                    //Remise à zero des anciennes valeurs
-                                    qvs = 0;
-                                }
-                            }
-                        }
-                        // The article's sales counters are updated only when one of them changes.
-                        // These updates are sent after all the movements, in batches of 21.
-                        if (qvt != 0 || qvs != 0)
-                        {
-                            //Mise à jour du stock
-                            InstMajArticle _InstMajArticle = new InstMajArticle(Info.No_Article, false, new Field("qvt", qvt), new Field("qvs", qvs));
-                            Instructions.Add(_InstMajArticle);
-                        }
 
-                        // A movement line is created only when the shop is actually short after
-                        // the corrections above.
+                        // A movement line is created only when the shop is actually short.
                         if (qs > 0)
                         {
                             //Création du mouvement
