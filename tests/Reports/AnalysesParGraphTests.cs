@@ -65,5 +65,37 @@ namespace Magasin.Tests.Reports
                 finally { SGBDM.ListeConnexions = (SqlConnectionsPool)avant; }
             }
         }
+
+        /// <summary>
+        /// Fréquentation par année sans filtre de session (le cas du front end) : toutes les années, lignes vendues comptées.
+        /// </summary>
+        [Fact]
+        public void FrequentationAnnuel_SansFiltre_ParAnnee()
+        {
+            using (var b = new BaseDeTest(Schema() +
+                "INSERT INTO entvte (no_entvte, date_vte) VALUES (1, '2024-03-02'), (2, '2025-06-01'), (3, NULL);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte) VALUES (1, 1), (2, 2), (3, 2), (4, 3);" +
+                "INSERT INTO detvte (no_ligvte, pvt) VALUES (1, 10), (2, 5), (3, 7), (4, 1);"))
+            {
+                ISqlConnectionsPool avant = SGBDM.ListeConnexions;
+                SGBDM.ListeConnexions = new SqlConnectionsPool(b.ConnectionString);
+                try
+                {
+                    var graphe = new global::AnalysesParGraph.Frequentation.FrequentationAnnuel();
+                    // Une erreur de lecture s'affiche (MessageBox) : elle est fermée, le graphe reste vide.
+                    using (var Fermeture = new System.Windows.Forms.Timer { Interval = 50 })
+                    {
+                        Fermeture.Tick += (o, e) => { foreach (var Message in System.Windows.Forms.Application.OpenForms.OfType<System.Windows.Forms.Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToList()) Message.DialogResult = System.Windows.Forms.DialogResult.OK; };
+                        Fermeture.Start();
+                        graphe.Compute();
+                        for (int i = 0; i < 400 && !graphe.Stat.Series.Any(); i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(25); }
+                    }
+                    Serie s = graphe.Stat.Series.Single().Value;
+                    Assert.Equal(new[] { "2024", "2025" }, s.Select(p => p.Libelle).ToArray());
+                    Assert.Equal(new[] { 1m, 2m }, s.Select(p => p.Valeur).ToArray());
+                }
+                finally { SGBDM.ListeConnexions = (SqlConnectionsPool)avant; }
+            }
+        }
     }
 }

@@ -90,12 +90,11 @@ namespace AnalysesParGraph.Frequentation
 
 			this.frontEndFilterComponent1.FilterQuery(qr.Query);
 			
-			// There is no default here. If the filter is empty, the clause starts with AND from
-			// the next line.
+			// There is no default here: without a filter every year is read.
 			qr.WhereClause = this.frontEndFilterComponent1.SQLFilter;		
 
-			// This is always appended after the filter text.
-			qr.WhereClause += " AND e.date_vte IS NOT NULL";
+			// Appended after the filter text, joined by AND when there is one.
+			qr.WhereClause += (qr.WhereClause.Trim() != "" ? " AND " : "") + "e.date_vte IS NOT NULL";
 
 			return qr;
 		}		
