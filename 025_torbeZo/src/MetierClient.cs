@@ -222,7 +222,7 @@ namespace torbeZo
             }
 
             // Second column is cpt, the sum of all tolerances used, read back as indicemax.
-            Query.AppendFormat(" 0, {0}", cpt);
+            Query.AppendFormat(" 0, {0} ", cpt);
             Query.Append("FROM membre AS m ");
             Query.Append("LEFT JOIN familleclient AS fc USING(no_familleclient) ");
             Query.Append("LEFT JOIN adresses AS ad USING(no_adresses) ");
@@ -287,7 +287,7 @@ namespace torbeZo
         /// </summary>
         public static void CorrespondanceQuery(StringBuilder query, string Champ, string Chaine, int Tolerance)
         {
-            if (Chaine != "")
+            if (!string.IsNullOrEmpty(Chaine))
             {
                 // Single quotes are doubled so the value stays inside its SQL literal.
                 query.AppendFormat("(CASE WHEN {0} = '' THEN true ELSE levenshtein(unaccent('{1}'), unaccent(lower({0}))) <= {2} END)", Champ, Chaine.Replace("'", "''").ToLower(), Tolerance);
@@ -304,7 +304,7 @@ namespace torbeZo
         /// </summary>
         public static void CorrespondanceQueryDisantance(StringBuilder query, string Champ, string Chaine, int Tolerance, ref int Cpt)
         {
-            if (Chaine != "")
+            if (!string.IsNullOrEmpty(Chaine))
             {
                 query.AppendFormat("(CASE WHEN {0} = '' THEN {2} ELSE levenshtein(unaccent('{1}'), unaccent(lower({0}))) END)", Champ, Chaine.Replace("'", "''").ToLower(), Tolerance);
             }
@@ -526,8 +526,17 @@ namespace torbeZo
 			public Ref_Membre(TypeRW TypeRW) : base("membre")
 			{
                 this.TypeRW = TypeRW;
-                this.EvConstruction += (sender, e) => { };
+                this.EvConstruction += (sender, e) => { new TClassTables(e.Parent, new Ref_Carte(this.TypeRW)); };
             }
+		}
+
+		internal class Ref_Carte : TRefTable
+		{
+			public Ref_Carte(TypeRW TypeRW) : base("carte")
+			{
+                this.TypeRW = TypeRW;
+                this.EvConstruction += (sender, e) => { };
+			}
 		}
 
 		#endregion
