@@ -48,7 +48,10 @@ namespace Magasin.Tests.Reports
                 lg._Fields.Add(new ConnectorDesc.Field { UID = "{TOT}", Title = "Total facture", CustomElement = new EMSQLElement { UID = "{TOT}", Type = ElementFieldType.ftCurrency, Agregate = VReportAgregatMode.Agregate, SQLField = new EMSQLField("SUM(d.pvt)") } });
                 desc._Groups.Add(lg);
                 string xml = desc.ToXml();
-                var rep = new CustomReport(CustomReportDesc.LoadFromXML(xml));
+                // Rangé dans definitions sous son uid, nommé par le paramètre de l'édition (uid écrit en majuscules).
+                b.Scalaire("INSERT INTO definitions (def, quarantaine, enabled, category, uid) VALUES ('" + xml.Replace("'", "''") + "', 0, 1, 1, '{5f0c2b7e-1d2a-4c8e-9b41-7a6e3f0d9c12}')");
+                ((TemplateObjet.ParamsControl.ParamsValues)ctx.UserParam).SetValue(CustomReport.GetParamName("facture"), "{5F0C2B7E-1D2A-4C8E-9B41-7A6E3F0D9C12}");
+                var rep = new CustomReport(ctx, "facture");
                 var f = rep.BuildAndRender(ctx, new EMElementLibrary(), null, CultureInfo.GetCultureInfo("fr-FR"), "1", "2");
                 string fichier = Path.GetTempFileName();
                 new PDF(f).Render(null, null, fichier);

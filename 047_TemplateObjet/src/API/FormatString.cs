@@ -132,16 +132,10 @@ namespace TemplateObjet.API
             return (Texte ?? "").Replace("'", "''");
         }
 
-        /// <summary>Identifiant simple : minuscules sans accents, tout autre caractère que lettre ou chiffre devient « _ ».</summary>
+        /// <summary>Identifiant simple : l'uid sous la forme que la table definitions range, « {guid} » en minuscules, sans blancs autour.</summary>
         public static string SimpleUID(string Texte)
         {
-            StringBuilder sb = new StringBuilder();
-            foreach (char c in (Texte ?? "").Normalize(NormalizationForm.FormD))
-            {
-                if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
-                sb.Append(char.IsLetterOrDigit(c) && c < 128 ? char.ToLowerInvariant(c) : '_');
-            }
-            return sb.ToString();
+            return (Texte ?? "").Trim().ToLowerInvariant();
         }
 
         /// <summary>Les lignes du texte.</summary>
