@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using global::RepGestionSQL;
 using Magasin.Tests.Reports;
@@ -60,6 +61,21 @@ namespace Magasin.Tests.norteRo
                 Assert.Equal(QueVeuxTu.TAction.Indeterminer, q.Action);
                 Assert.Equal("a3012345678902", q.ChampRecherche);
                 Assert.Empty(q.Informations);
+            }
+        }
+
+        // Un nom tapé : deux clients Durand sans carte sont deux réponses (le choix du client s'ouvre).
+        [Fact]
+        public void NomDeDeuxClientsSansCarte_DeuxReponses()
+        {
+            using (var b = new BaseDeTest(Schema() +
+                "INSERT INTO membre (no_membre, nom, prenom, quarantaine) VALUES (1, 'Durand', 'Paul', 0), (2, 'Durand', 'Marie', 0), (3, 'Martin', 'Jean', 0);" +
+                "INSERT INTO re_client (no_membre, champ) VALUES (1, 'durand'), (1, 'paul'), (2, 'durand'), (2, 'marie'), (3, 'martin'), (3, 'jean');"))
+            {
+                var q = new QueVeuxTu { No_Magasin = 1 };
+                q.Rechercher(new ContexteDeTest(new SqlConnectionsPool(b.ConnectionString)), "durand");
+
+                Assert.Equal(new[] { "1", "2" }, q.Informations.Cast<QueVeuxTu.RetourClient>().Select(c => c.No_Membre).OrderBy(n => n).ToArray());
             }
         }
 

@@ -302,7 +302,7 @@ namespace norteRo
         {
             public override string Cle()
             {
-                return string.Format("{0}-{1}", (int)TypeInformation, No_Carte);
+                return string.Format("{0}-{1}-{2}", (int)TypeInformation, No_Carte, No_Membre);
             }
             public int Type = -1;
             public string No_Membre = "";
