@@ -90,8 +90,8 @@ namespace torbeZo
                     clientdouble.No_Membre = monmembre;
 
                     // Each row returned is another member matching every selected criterion within
-                    // tolerance; column 1 is the summed tolerance budget and column 2 the summed
-                    // Levenshtein distances.
+                    // tolerance; column 1 is the summed Levenshtein distances and column 2 the summed
+                    // tolerance budget.
                     ContexteMetier.SQLReader(CreateQuery(ContexteMetier, monmembre, RechercheCorrespondance), delegate(SQLReaderResult data)
                     {
                         ClientIndice clientindice = new ClientIndice();
@@ -102,10 +102,9 @@ namespace torbeZo
                         int indiceencours = data.DataReader.GetInt32(2);
 
 
-                        // Ratio of the budget to the distances: budget 17 over distance 20 gives
-                        // 0.85 and counts as a double, while distance 17 or less gives 1 or more
-                        // and is dropped. A distance sum of zero divides by zero as integers cast
-                        // to double and yields infinity, so exact matches are never kept.
+                        // Ratio of the distances to the budget: distance 21 over budget 35 gives
+                        // 0.6 and counts as a double, while a distance equal to the budget gives 1
+                        // and is dropped.
                         clientindice.Indice = ((double)indicemax / indiceencours);
 
                         if (clientindice.Indice < 1)
