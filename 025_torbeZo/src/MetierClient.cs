@@ -220,7 +220,7 @@ namespace torbeZo
                 Query.Append(" + ");
             }
 
-            // Second column is cpt, the sum of all tolerances used, read back as indicemax.
+            // Second column is cpt, the sum of all tolerances used, read back as indiceencours.
             Query.AppendFormat(" 0, {0} ", cpt);
             Query.Append("FROM membre AS m ");
             Query.Append("LEFT JOIN familleclient AS fc USING(no_familleclient) ");
