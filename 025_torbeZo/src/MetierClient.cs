@@ -90,8 +90,8 @@ namespace torbeZo
                     clientdouble.No_Membre = monmembre;
 
                     // Each row returned is another member matching every selected criterion within
-                    // tolerance; column 1 is the summed tolerance budget and column 2 the summed
-                    // Levenshtein distances.
+                    // tolerance; column 1 is the summed Levenshtein distances and column 2 the summed
+                    // tolerance budget.
                     ContexteMetier.SQLReader(CreateQuery(ContexteMetier, monmembre, RechercheCorrespondance), delegate(SQLReaderResult data)
                     {
                         ClientIndice clientindice = new ClientIndice();
@@ -102,10 +102,9 @@ namespace torbeZo
                         int indiceencours = data.DataReader.GetInt32(2);
 
 
-                        // Ratio of the budget to the distances: budget 17 over distance 20 gives
-                        // 0.85 and counts as a double, while distance 17 or less gives 1 or more
-                        // and is dropped. A distance sum of zero divides by zero as integers cast
-                        // to double and yields infinity, so exact matches are never kept.
+                        // Ratio of the distances to the budget: distance 21 over budget 35 gives
+                        // 0.6 and counts as a double, while a distance equal to the budget gives 1
+                        // and is dropped.
                         clientindice.Indice = ((double)indicemax / indiceencours);
 
                         if (clientindice.Indice < 1)
@@ -221,8 +220,8 @@ namespace torbeZo
                 Query.Append(" + ");
             }
 
-            // Second column is cpt, the sum of all tolerances used, read back as indicemax.
-            Query.AppendFormat(" 0, {0}", cpt);
+            // Second column is cpt, the sum of all tolerances used, read back as indiceencours.
+            Query.AppendFormat(" 0, {0} ", cpt);
             Query.Append("FROM membre AS m ");
             Query.Append("LEFT JOIN familleclient AS fc USING(no_familleclient) ");
             Query.Append("LEFT JOIN adresses AS ad USING(no_adresses) ");
@@ -287,7 +286,7 @@ namespace torbeZo
         /// </summary>
         public static void CorrespondanceQuery(StringBuilder query, string Champ, string Chaine, int Tolerance)
         {
-            if (Chaine != "")
+            if (!string.IsNullOrEmpty(Chaine))
             {
                 // Single quotes are doubled so the value stays inside its SQL literal.
                 query.AppendFormat("(CASE WHEN {0} = '' THEN true ELSE levenshtein(unaccent('{1}'), unaccent(lower({0}))) <= {2} END)", Champ, Chaine.Replace("'", "''").ToLower(), Tolerance);
@@ -304,7 +303,7 @@ namespace torbeZo
         /// </summary>
         public static void CorrespondanceQueryDisantance(StringBuilder query, string Champ, string Chaine, int Tolerance, ref int Cpt)
         {
-            if (Chaine != "")
+            if (!string.IsNullOrEmpty(Chaine))
             {
                 query.AppendFormat("(CASE WHEN {0} = '' THEN {2} ELSE levenshtein(unaccent('{1}'), unaccent(lower({0}))) END)", Champ, Chaine.Replace("'", "''").ToLower(), Tolerance);
             }
@@ -526,8 +525,17 @@ namespace torbeZo
 			public Ref_Membre(TypeRW TypeRW) : base("membre")
 			{
                 this.TypeRW = TypeRW;
-                this.EvConstruction += (sender, e) => { };
+                this.EvConstruction += (sender, e) => { new TClassTables(e.Parent, new Ref_Carte(this.TypeRW)); };
             }
+		}
+
+		internal class Ref_Carte : TRefTable
+		{
+			public Ref_Carte(TypeRW TypeRW) : base("carte")
+			{
+                this.TypeRW = TypeRW;
+                this.EvConstruction += (sender, e) => { };
+			}
 		}
 
 		#endregion
