@@ -13,9 +13,14 @@ namespace AvForm
         private readonly List<VForm> _Windows = new List<VForm>();
 
         /// <summary>
-        /// Fenêtre principale (null tant qu'elle n'existe pas).
+        /// Fenêtre principale (null tant qu'elle n'est pas affichée, et une fois fermée).
         /// </summary>
-        public Form MainWindow { get; set; }
+        public Form MainWindow
+        {
+            get { Form f = _MainWindow; return f != null && f.IsHandleCreated && !f.IsDisposed ? f : null; }
+            set { _MainWindow = value; }
+        }
+        private Form _MainWindow;
 
         /// <summary>
         /// Fenêtres ouvertes.
