@@ -14,8 +14,8 @@ namespace RepGestionSQL
             _Command = Command;
         }
 
-        public IDataReader ExecuteReader() { return new SQLDataReader(_Command.ExecuteReader()); }
-        public IDataReader ExecuteReader(CommandBehavior behavior) { return new SQLDataReader(_Command.ExecuteReader(behavior)); }
+        public IDataReader ExecuteReader() { return ExecuteReader(CommandBehavior.Default); }
+        public virtual IDataReader ExecuteReader(CommandBehavior behavior) { return new SQLDataReader(_Command.ExecuteReader(behavior)); }
         public int ExecuteNonQuery() { return _Command.ExecuteNonQuery(); }
         public object ExecuteScalar() { return _Command.ExecuteScalar(); }
         public void Prepare() { _Command.Prepare(); }

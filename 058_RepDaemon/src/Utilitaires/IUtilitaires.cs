@@ -93,30 +93,16 @@ namespace RepDaemon.Utilitaires
             return new CommandeLue(Command);
         }
 
-        private sealed class CommandeLue : IDbCommand
+        private sealed class CommandeLue : SQLCommand
         {
-            private readonly IDbCommand _Commande;
-            public CommandeLue(IDbCommand Commande) { _Commande = Commande; }
-            public IDataReader ExecuteReader() { return ExecuteReader(CommandBehavior.Default); }
-            public IDataReader ExecuteReader(CommandBehavior Behavior)
+            public CommandeLue(IDbCommand Commande) : base(Commande) { }
+
+            public override IDataReader ExecuteReader(CommandBehavior Behavior)
             {
                 DataTable Lignes = new DataTable();
-                using (IDataReader Lecteur = _Commande.ExecuteReader(Behavior)) Lignes.Load(Lecteur);
-                return Lignes.CreateDataReader();
+                using (IDataReader Lecteur = base.ExecuteReader(Behavior)) Lignes.Load(Lecteur);
+                return new SQLDataReader(Lignes.CreateDataReader());
             }
-            public int ExecuteNonQuery() { return _Commande.ExecuteNonQuery(); }
-            public object ExecuteScalar() { return _Commande.ExecuteScalar(); }
-            public void Cancel() { _Commande.Cancel(); }
-            public IDbDataParameter CreateParameter() { return _Commande.CreateParameter(); }
-            public void Prepare() { _Commande.Prepare(); }
-            public void Dispose() { _Commande.Dispose(); }
-            public string CommandText { get { return _Commande.CommandText; } set { _Commande.CommandText = value; } }
-            public int CommandTimeout { get { return _Commande.CommandTimeout; } set { _Commande.CommandTimeout = value; } }
-            public CommandType CommandType { get { return _Commande.CommandType; } set { _Commande.CommandType = value; } }
-            public IDbConnection Connection { get { return _Commande.Connection; } set { _Commande.Connection = value; } }
-            public IDataParameterCollection Parameters { get { return _Commande.Parameters; } }
-            public IDbTransaction Transaction { get { return _Commande.Transaction; } set { _Commande.Transaction = value; } }
-            public UpdateRowSource UpdatedRowSource { get { return _Commande.UpdatedRowSource; } set { _Commande.UpdatedRowSource = value; } }
         }
 
         /// <summary>
