@@ -410,8 +410,8 @@ namespace Ventes
         }
 
         /// <summary>
-        /// Valide le débit : fermeture puis écriture par le réplicateur sur un fil de travail ; une fois
-        /// écrit, IOVente.Print imprime et ouvre le débit suivant. En cas d'erreur la saisie est rendue.
+        /// Valide le débit : fermeture puis écriture par le réplicateur sur un fil de travail, relu ensuite (son
+        /// numéro est calculé par le réplicateur) ; une fois écrit, IOVente.Print imprime et ouvre le débit suivant. En cas d'erreur la saisie est rendue.
         /// </summary>
         private void _ValidationDebit(MetierDebit MetierDebit)
         {
@@ -421,7 +421,7 @@ namespace Ventes
             {
                 ContexteFrontEnd Contexte = new ContexteFrontEnd(Source);
                 MetierDebit.Cloture(Contexte);
-                MetierDebit.Sauvegarde(Contexte);
+                MetierDebit.Sauvegarde(Contexte, true);
             };
             TraitmentFt.Canceling += TraitmentFt_Canceling;
             TraitmentFt.TraitmentComplete += delegate (Traitment Source, Exception Error, ref bool ExceptionHandled)

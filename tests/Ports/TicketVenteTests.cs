@@ -97,7 +97,7 @@ namespace Magasin.Tests.Ports
                 Assert.Equal("LILLE CENTRE", lignes[0]);
                 // Entête : la société du magasin, puis son Siret et son code NAF.
                 Assert.Equal(new[] { "SARL Nord Mode", "Siret : 12345678900011", "Code NAF : 4771Z" }, lignes.Skip(5).Take(3));
-                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[9]);
+                Assert.StartsWith("V12M1C2D0-000001 10/03/2026", lignes[9]);
                 Assert.Equal("[2 000000 000053]                                30,00 €", lignes[11]);
                 Assert.Equal("2 x 15,00 €", lignes[12]);
                 Assert.Equal("TOTAL                30,00 €", lignes[14]);
@@ -127,7 +127,7 @@ namespace Magasin.Tests.Ports
             {
                 Peripherique<ImprimanteEscPos>.Attend(() => Lignes(imprimante, "bande").Contains("15/04/2026"));
                 var lignes = Lignes(imprimante, "bande");
-                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[1]);
+                Assert.StartsWith("V12M1C2D0-000001 10/03/2026", lignes[1]);
                 Assert.Contains(lignes, l => l.StartsWith("TOTAL") && l.EndsWith("30,00"));
                 int cheque = lignes.FindIndex(l => l.StartsWith("Cd-chq dif"));
                 Assert.True(cheque > 0, string.Join("|", lignes));
@@ -151,7 +151,7 @@ namespace Magasin.Tests.Ports
                 var lignes = Lignes(imprimante, "ticket");
                 int titre = lignes.IndexOf("RETOUCHE");
                 Assert.True(titre > 0, string.Join("|", lignes));
-                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[titre + 2]);
+                Assert.StartsWith("V12M1C2D0-000001 10/03/2026", lignes[titre + 2]);
                 // Le texte du ticket de service, une ligne imprimée par ligne saisie.
                 Assert.Equal(new[] { "Ourlet du pull", "A retirer sous 8 jours" }, lignes.Skip(titre + 3).Take(2));
                 Assert.Contains("Livraison prévisionnelle au 17/03/2026", lignes);
@@ -171,7 +171,7 @@ namespace Magasin.Tests.Ports
                 Peripherique<ImprimanteEscPos>.Attend(() => imprimante.Coupes > 0);
                 var lignes = Lignes(imprimante, "ticket");
                 Assert.Equal("Bon de chèque différé", lignes[0]);
-                Assert.StartsWith("V12M1C2D1-000000 10/03/2026", lignes[3]);
+                Assert.StartsWith("V12M1C2D0-000001 10/03/2026", lignes[3]);
                 Assert.Equal("20,00 € 15/04/2026", lignes[4]);
             });
         }

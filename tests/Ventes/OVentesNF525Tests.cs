@@ -17,14 +17,15 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE;" +
-            "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97;" +
+            "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702);" +
             "DELETE FROM code WHERE no_code = 9701; DELETE FROM critcode WHERE no_code = 9701; DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
             "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (97, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', 97, 1, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
+            "INSERT INTO pays (no_pays, pays, province) VALUES (97, 'France', '');" +
+            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, tel1, fax, mail1, web1, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', '', '', '', '62000', '', '', '', '', 97, 97, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 524288, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
@@ -64,17 +65,35 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
-        public void VenteNF525_ReglementPuisFinDeTransaction_TicketEcrit()
+        public void VenteNF525_ReglementPuisFinDeTransaction_TicketEcritNumeroteImprime()
         {
+            var port = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("nf525", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (var s = new SessionDeVente("Vente_ReglementMonnaie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
+            try
             {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                // Le numéro proposé est celui du service (NUR 1) : compteur 1 << 14, plus le NUR.
+                Assert.Equal(16385L, fenetre.ValeurNDebit);
                 Saisir(fenetre.ControlRecherche, "G*ES");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 Saisir(fenetre.ControlRecherche, "FT");
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
-                Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711)"));
+                Assert.Equal("25|25|16385", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT n_debit FROM ligvte WHERE no_entvte = 9711)"));
+                // Le ticket imprimé porte son numéro (NUR 1, compteur 1) et son total ; le débit suivant est le 2.
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), "ticket imprimé");
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("D1-000001"));
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("TOTAL") && l.Contains("25,00"));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ValeurNDebit == (2L << 14) + 1), "débit suivant");
+                // Le ticket est repris par son numéro.
+                Saisir(fenetre.ControlNDebit, "16385");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ticket repris par son numéro");
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = port;
             }
         }
 

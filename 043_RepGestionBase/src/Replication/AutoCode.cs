@@ -4,7 +4,8 @@ namespace RepGestionBase.Replication
 {
     /// <summary>
     /// Compteur par parent : Champ = 1 + le plus grand Champ des lignes de même Parent (et de même Parent2 si
-    /// donné), Condition ajoutant un filtre SQL si donnée.
+    /// donné), Condition ajoutant un filtre SQL si donnée. Un numéro de débit (n_debit) est propre au réplicateur qui
+    /// l'écrit : (compteur &lt;&lt; 14) + NUR, le compteur suivant le plus grand de ce NUR (MetierJourneeVente.CalculMaxDebit).
     /// </summary>
     public class AutoCode : AutoCalCul
     {
@@ -33,6 +34,11 @@ namespace RepGestionBase.Replication
             }
             if (!string.IsNullOrEmpty(Condition)) Where.Add("(" + Condition + ")");
             string Sql = string.Format("SELECT COALESCE(MAX({0}), 0) + 1 AS code FROM {1}", Champ, Table);
+            if (string.Equals(Champ, "n_debit", System.StringComparison.OrdinalIgnoreCase))
+            {
+                Where.Add(string.Format("({0} & {1}) = {2}", Champ, (1 << 14) - 1, Contexte.Parametre((long)Contexte.NUR)));
+                Sql = string.Format("SELECT COALESCE(MAX({0} & ~{1}), 0) + {2} AS code FROM {3}", Champ, (1 << 14) - 1, Contexte.Parametre((1L << 14) + Contexte.NUR), Table);
+            }
             if (Where.Count > 0) Sql += " WHERE " + string.Join(" AND ", Where);
             return long.Parse(Contexte.ExecuteRetour(Sql, "code"));
         }

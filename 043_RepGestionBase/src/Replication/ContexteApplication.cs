@@ -20,6 +20,8 @@ namespace RepGestionBase.Replication
         public readonly Dictionary<long, string> Cles = new Dictionary<long, string>();
         public readonly Dictionary<long, Fields> Liens = new Dictionary<long, Fields>();
         public readonly Dictionary<long, object> AutoCalculs = new Dictionary<long, object>();
+        /// <summary>Numéro du réplicateur qui applique le lot (les numéros de débit le portent).</summary>
+        public int NUR;
         private IDbCommand _Command;
         private int _Savepoint;
         private readonly Dictionary<string, HashSet<string>> _Colonnes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);

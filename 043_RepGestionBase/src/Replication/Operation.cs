@@ -45,7 +45,7 @@ namespace RepGestionBase.Replication
                 catch (InvalidOperationException) { }
                 try
                 {
-                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection);
+                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection) { NUR = Environment == null ? 0 : Environment.NUR };
                     Contexte.Appliquer(Instructions, null);
                     if (Transaction != null) Transaction.Commit();
                     return Contexte.NoReturns;
