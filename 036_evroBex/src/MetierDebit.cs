@@ -3535,6 +3535,8 @@ namespace evroBex
                     e.Parent.SetLecture("vente", 0m);
                     e.Parent.SetLecture("ouverture", DateTime.Now);
                     e.Parent.SetLecture("ticket", 0);
+                    // Numéro calculé par le réplicateur à l'écriture : 0 tant que le débit n'est pas écrit (débit en attente).
+                    e.Parent.SetLecture("n_debit", 0L);
                     // The print counter is written only at insertion; later increments go through
                     // CompteTicket.
                     e.Parent.Comportement.Force(TypeRW.Insertion, "ticket");

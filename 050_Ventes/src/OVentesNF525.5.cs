@@ -238,7 +238,12 @@ namespace Ventes
 
 		private void _DebitEnAttente()
 		{
-			InitNewDebit(null, null, false);
+			// Le débit en saisie est mis en attente (liste des débits en attente) avant d'ouvrir le suivant.
+			SGBDM.Action(_FenetreVente.GetForm(), c =>
+			{
+				if (_MetierDebit != null && _MetierDebit.IsSaisie())
+					_MetierDebit.Pause(c);
+			}, t => InitNewDebit(null, null, false));
 		}
 
 		public void RechercherDebit()

@@ -187,11 +187,11 @@ namespace RepMetier
         }
 
         /// <summary>
-        /// La table fille simple nommée (nom ou alias), ou null.
+        /// La table fille simple nommée (nom ou alias), sinon celle à plusieurs lignes de ce nom (Count : ses lignes), ou null.
         /// </summary>
         public TClassTable GetTable(string Table)
         {
-            return Filles.Find(f => !(f is TClassTables) && _Nommee(f, Table));
+            return Filles.Find(f => !(f is TClassTables) && _Nommee(f, Table)) ?? Filles.Find(f => _Nommee(f, Table));
         }
 
         /// <summary>

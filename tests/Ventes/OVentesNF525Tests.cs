@@ -98,6 +98,30 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void VenteNF525_F9_DebitEnAttentePuisRepris()
+        {
+            using (var s = new SessionDeVente("vente_debit_enattente_gestion") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            {
+                // F9 : le débit est mis en attente, un débit neuf s'ouvre.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F9))
+                    Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled), "débit neuf");
+                // La liste des débits en attente le montre avec son total ; choisi, il est repris.
+                fenetre.RechercheParListeDebit.PerformClick();
+                global::Ventes.GestionVente.ListeDebitAttenteNF525 liste = null;
+                Assert.True(SessionDeVente.Attendre(() => (liste = Application.OpenForms.OfType<global::Ventes.GestionVente.ListeDebitAttenteNF525>().FirstOrDefault()) != null), "liste des débits en attente");
+                var grille = (global::Listes.BListView)liste.Controls[0];
+                Assert.True(SessionDeVente.Attendre(() => grille.Items.Count == 1), "débit en attente listé");
+                Assert.Equal(25m, grille.Items[0].data[2].donnee);
+                grille.Selected = 0;
+                typeof(global::Ventes.GestionVente.ListeDebitAttenteNF525).GetMethod("Choisir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(liste, null);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "débit repris");
+                Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711"));
+            }
+        }
+
+        [Fact]
         public void VenteNF525_Annulation_DebitAbandonne()
         {
             using (var s = new SessionDeVente("vente_debit_gestion") { Nettoyage = Retrait })
