@@ -33,7 +33,7 @@ namespace Ventes
             Colonne("Caisse", "e.caisse", 60, ColumnCasing.Entier);
             Colonne("Débit", "l.n_debit", 90, ColumnCasing.Entier, true);
             Colonne("Caissier", "COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, '')", 160, ColumnCasing.Style);
-            Colonne("Total", "COALESCE(l.vente, 0)", 90, ColumnCasing.MONETAIRE);
+            Colonne("Total", "(SELECT COALESCE(sum(d.pvt), 0) FROM detvte AS d WHERE d.no_ligvte = l.no_ligvte AND COALESCE(d.quarantaine, 0) = 0)", 90, ColumnCasing.MONETAIRE);
             Colonne("Annulé", "CASE WHEN l.annulation THEN 'Oui' ELSE '' END", 70, ColumnCasing.All);
             Colonne("Libellé", "COALESCE(l.libelle, '')", 200, ColumnCasing.All);
             _Liste.EventCreation += (sender, e) => Vendre(null);
@@ -48,7 +48,7 @@ namespace Ventes
             _Liste.Columns.Add(new Browse.BrowseColumnHeader { Text = LoadPack.Translate(Titre), ChampSQL = Champ, Width = Largeur, FormatChamp = Format, AutoTrie = Tri });
         }
 
-        /// <summary>Écran de vente : sur la journée du jour (No_LigVte nul) ou sur la journée du ticket, recopié.</summary>
+        /// <summary>Écran de vente : sur la journée du jour (No_LigVte nul) ou sur la journée du ticket, recopié ; une journée close ou dont la fin de journée est faite est refusée.</summary>
         private void Vendre(long? No_LigVte)
         {
             MetierJourneeVente Journee = null;
@@ -62,7 +62,11 @@ namespace Ventes
                 }
                 else
                     Journee = MetierJourneeVente.LoadLigVte(c, No_LigVte.Value);
-            }, t => new OVentesNF525().PluginRun(this, Journee, _Liste, No_LigVte, No_LigVte != null));
+            }, t =>
+            {
+                if (!ListeVentes.VerificationCloture(Journee.IsCloture, Journee.IsFinDeJournee, this))
+                    new OVentesNF525().PluginRun(this, Journee, _Liste, No_LigVte, No_LigVte != null);
+            });
         }
 
         /// <summary>Annule le ticket enregistré par son ticket inverse, écrit par le réplicateur.</summary>

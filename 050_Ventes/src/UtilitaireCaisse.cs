@@ -33,7 +33,7 @@ namespace Ventes
         {
             if (InfoVente == null) return;
             SQLDirectReader Reader = new SQLDirectReader(SGBDM.ListeConnexions,
-                "SELECT l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), COALESCE(l.vente, 0), COALESCE(l.annulation, false), COALESCE(l.flag, 0), COALESCE(l.libelle, '')" +
+                "SELECT l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), (SELECT COALESCE(sum(d.pvt), 0) FROM detvte AS d WHERE d.no_ligvte = l.no_ligvte AND COALESCE(d.quarantaine, 0) = 0), COALESCE(l.annulation, false), COALESCE(l.flag, 0), COALESCE(l.libelle, '')" +
                 " FROM ligvte AS l LEFT JOIN vendeur AS v USING(no_vendeur) WHERE l.no_entvte = '" + InfoVente.No_EntVte.Replace("'", "''") + "' ORDER BY l.n_debit");
             Reader.DatasTraitment += (SQLDirectReader Sender, SQLReaderResult Result) =>
             {

@@ -14,7 +14,7 @@ namespace Magasin.Tests.Ventes
     {
         // Journée 9711 (caisse 7 du magasin 97) : un ticket en attente (flag 1), un ticket clos, un ticket en attente annulé.
         internal const string Retrait =
-            "DELETE FROM ligvte WHERE no_entvte = 9711; DELETE FROM entvte WHERE no_entvte = 9711; DELETE FROM vendeur WHERE no_vendeur = 9703;" +
+            "DELETE FROM detvte WHERE no_ligvte BETWEEN 9721 AND 9723; DELETE FROM ligvte WHERE no_entvte = 9711; DELETE FROM entvte WHERE no_entvte = 9711; DELETE FROM vendeur WHERE no_vendeur = 9703;" +
             "DELETE FROM magasin WHERE no_magasin = 97; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM profil WHERE no_profil = 1;";
         // Une journée de vente lit tous les magasins avec leur monnaie : ceux qu'un autre test a laissés sans monnaie sont retirés.
         internal const string Journee = Retrait + "DELETE FROM magasin WHERE no_monnaies IS NULL;" +
@@ -31,7 +31,9 @@ namespace Magasin.Tests.Ventes
             {
                 s.Sql(Journee +
                     "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, no_vendeur, vente, libelle, flag, annulation) VALUES " +
-                    "(9721, 9711, 101, 9703, 25, 'table 4', 1, false), (9722, 9711, 102, 9703, 40, '', 0, false), (9723, 9711, 103, 9703, 10, '', 1, true);");
+                    "(9721, 9711, 101, 9703, 0, 'table 4', 1, false), (9722, 9711, 102, 9703, 40, '', 0, false), (9723, 9711, 103, 9703, 10, '', 1, true);" +
+                    // Le total du ticket est celui de ses lignes (ligvte.vente : la fidélité).
+                    "INSERT INTO detvte (no_ligvte, pvt, quarantaine) VALUES (9721, 15, 0), (9721, 10, 0), (9721, 7, 1);");
                 MetierJourneeVente jour = MetierJourneeVente.LoadEntVte(new ContexteFrontEnd(new ProgressTraitment(null, "test")), "9711");
                 using (var liste = new global::Ventes.GestionVente.ListeDebitAttenteNF525(jour))
                 {

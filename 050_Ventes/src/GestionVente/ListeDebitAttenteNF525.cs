@@ -88,7 +88,7 @@ namespace Ventes.GestionVente
             if (_No_Vendeur == null)
                 SGBDM.Action(this, c => c.SQLReader(delegate (SQLDirectReader Reader)
                 {
-                    IDbCommand Command = Reader.CreateCommand("SELECT l.no_ligvte, l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), COALESCE(l.vente, 0), COALESCE(l.libelle, '') " +
+                    IDbCommand Command = Reader.CreateCommand("SELECT l.no_ligvte, l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), (SELECT COALESCE(sum(d.pvt), 0) FROM detvte AS d WHERE d.no_ligvte = l.no_ligvte AND COALESCE(d.quarantaine, 0) = 0), COALESCE(l.libelle, '') " +
                         "FROM ligvte l LEFT JOIN vendeur v ON (v.no_vendeur = l.no_vendeur) WHERE l.no_entvte = @entvte AND (l.flag & 1) = 1 AND l.annulation IS NOT TRUE ORDER BY l.n_debit");
                     IDbDataParameter P = Command.CreateParameter();
                     P.ParameterName = "entvte";
