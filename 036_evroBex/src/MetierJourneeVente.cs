@@ -1248,7 +1248,7 @@ namespace evroBex
         }
 
         /// <summary>
-        /// Reads the same cloture column as IsCloture.
+        /// Vrai une fois la fin de journée faite (F12 : findejournee).
         /// </summary>
         public bool IsFinDeJournee
         {
@@ -1258,7 +1258,7 @@ namespace evroBex
                 {
                     return false;
                 }
-                return (bool)_EntVte["cloture"];
+                return (bool)_EntVte["findejournee"];
             }
         }
 

@@ -11,7 +11,7 @@ namespace Ventes
     /// <summary>
     /// Lanceur caché de la vente NF525 (menu « Vendre NF525 ») : prend la journée de vente du jour
     /// pour cette caisse et ce magasin (créée et enregistrée si elle n'existe pas encore), refuse une
-    /// journée close, puis ouvre l'écran de vente, qui ferme ce lanceur en se fermant.
+    /// journée close ou dont la fin de journée est faite, puis ouvre l'écran de vente, qui ferme ce lanceur en se fermant.
     /// </summary>
     public class AutoVenteNF525 : VForm
     {
@@ -36,11 +36,8 @@ namespace Ventes
                     Journee.Sauvegarde(c);
             }, t =>
             {
-                if (Journee.IsCloture)
-                {
-                    MessageBox.Show(this, LoadPack.Translate("La journée de ventes est clôturée."), LoadPack.Translate("Attention"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                if (ListeVentes.VerificationCloture(Journee.IsCloture, Journee.IsFinDeJournee, this))
                     Close();
-                }
                 else
                     new OVentesNF525().PluginRun(this, Journee);
             }, Erreur =>

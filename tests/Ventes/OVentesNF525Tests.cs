@@ -122,6 +122,61 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void VenteNF525_FinDeJourneeFaite_JourneeRefusee()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            {
+                // F12 a écrit la fin de journée : « Vendre NF525 » prévient et n'ouvre pas l'écran de vente.
+                s.Sql(Journee + "UPDATE entvte SET findejournee = true WHERE no_entvte = 9711;");
+                string message = null;
+                var reponse = new Timer { Interval = 50 };
+                reponse.Tick += (o, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                    {
+                        message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
+                        f.DialogResult = DialogResult.OK;
+                    }
+                };
+                reponse.Start();
+                try
+                {
+                    AvForm.WindowsManager.Manager.MainWindow = proprietaire;
+                    var poigneeProprietaire = proprietaire.Handle;
+                    var lanceur = new global::Ventes.AutoVenteNF525();
+                    lanceur.Show(proprietaire);
+                    Assert.True(SessionDeVente.Attendre(() => lanceur.IsDisposed || !lanceur.Visible), "lanceur fermé");
+                    Assert.Equal("La fin de journée de cette journée de vente est faite.", message);
+                    Assert.Empty(Application.OpenForms.OfType<global::Ventes.StandardVentesNF525>());
+                }
+                finally
+                {
+                    reponse.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void ListeVentesNF525_TotalDuTicket()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            {
+                // Le total d'un ticket est celui de ses lignes (hors lignes retirées), ligvte.vente restant celui de la fidélité.
+                s.Sql(Journee + "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, no_vendeur, vente, flag) VALUES (9721, 9711, 16385, 9703, 0, 0);" +
+                    "INSERT INTO detvte (no_ligvte, no_article, pvt, qt_vte, quarantaine) VALUES (9721, 9701, 25, 1, 0), (9721, 9701, 99, 1, 1);");
+                using (var liste = new global::Ventes.ListeVentesNF525())
+                {
+                    var grille = liste.Controls.OfType<global::Listes.ListeAvecBouton>().Single();
+                    liste.Show();
+                    global::Listes.BListViewItem ligne = null;
+                    Assert.True(SessionDeVente.Attendre(() => (ligne = Enumerable.Range(0, grille.Items.Count).Select(i => grille.Items[i]).FirstOrDefault(l => Convert.ToString(l.data[2].donnee) == "16385")) != null), "ticket listé");
+                    Assert.Equal(25m, Convert.ToDecimal(ligne.data[4].donnee));
+                }
+            }
+        }
+
+        [Fact]
         public void VenteNF525_Annulation_DebitAbandonne()
         {
             using (var s = new SessionDeVente("vente_debit_gestion") { Nettoyage = Retrait })

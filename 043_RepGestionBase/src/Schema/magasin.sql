@@ -43,6 +43,8 @@ CREATE TABLE IF NOT EXISTS entrecbar (no_entrecbar bigserial PRIMARY KEY, coef_p
 CREATE TABLE IF NOT EXISTS entremisebanque (no_entremisebanque bigserial PRIMARY KEY, date timestamp);
 CREATE TABLE IF NOT EXISTS enttrabar (no_enttrabar bigserial PRIMARY KEY, coef_pa numeric, libelle text, no_collection bigint, date timestamp, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS entvte (no_entvte bigserial PRIMARY KEY, caisse smallint, cloture boolean DEFAULT false, compta boolean, controle text, date_vte date, findejournee boolean, libelle text, n_detail integer, n_maj integer, no_magasin bigint, quarantaine integer, fondcaisse numeric);
+-- Fin de journée faite (F12) : faux pour une journée ouverte, comme cloture (lu par MetierJourneeVente.IsFinDeJournee, AutoVente).
+ALTER TABLE entvte ALTER COLUMN findejournee SET DEFAULT false;
 CREATE TABLE IF NOT EXISTS etiquette (no_etiquette bigserial PRIMARY KEY);
 -- Modèles d'étiquettes : libellé et planche (XML de EditionsSpec.Etiquettes.Etiquettes).
 ALTER TABLE etiquette ADD COLUMN IF NOT EXISTS libelle text, ADD COLUMN IF NOT EXISTS format text;
