@@ -75,5 +75,16 @@ namespace GestionBase.ClassWrite
 			_BonRetour = Bon ?? new TBon();
 			No_Bon = Bon == null ? "%nil%" : Bon.No_Interne;
 		}
+
+		/// <summary>
+		/// Un règlement comptant (Date_Dif non donnée) s'écrit à la date 0001-01-01 et non NULL : ZCaisse et les
+		/// lectures des règlements différés lisent modreg.date_dif ainsi.
+		/// </summary>
+		public override void AutoFields(Fields Fields)
+		{
+			base.AutoFields(Fields);
+			Field DateDif = Fields.ReturnObject("date_dif");
+			if (DateDif != null && DateDif.Value == DBNull.Value) DateDif.Value = DateTime.MinValue;
+		}
 	}
 }

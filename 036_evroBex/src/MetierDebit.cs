@@ -3610,6 +3610,8 @@ namespace evroBex
 
                     e.Parent.SetLecture("quarantaine", 0);
                     e.Parent.SetLecture("rg", 0m);
+                    // Règlement comptant : date 0001-01-01 (lue ainsi par ZCaisse), une date donnée pour un différé.
+                    e.Parent.SetLecture("date_dif", DateTime.MinValue);
                 });
 
             }

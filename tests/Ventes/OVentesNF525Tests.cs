@@ -82,6 +82,8 @@ namespace Magasin.Tests.Ventes
                 Saisir(fenetre.ControlRecherche, "FT");
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
                 Assert.Equal("25|25|16385", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT n_debit FROM ligvte WHERE no_entvte = 9711)"));
+                // Règlement comptant : date_dif 0001-01-01 (lue ainsi par ZCaisse), jamais NULL.
+                Assert.Equal("0001-01-01", s.Valeur("SELECT string_agg(COALESCE(m.date_dif::date::text, 'NULL'), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
                 // Le ticket imprimé porte son numéro (NUR 1, compteur 1) et son total ; le débit suivant est le 2.
                 Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), "ticket imprimé");
                 Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("D1-000001"));
@@ -94,6 +96,9 @@ namespace Magasin.Tests.Ventes
             finally
             {
                 ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = port;
+                // L'entête lu (magasin 1 de ce test) est gardé par le module d'impression : il est oublié pour les tests suivants.
+                var entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                entete.SetValue(null, Activator.CreateInstance(entete.FieldType, true));
             }
         }
 
