@@ -123,6 +123,9 @@ namespace evroBex
                 set
                 {
                     _ModReg["metiercpcarte"] = value;
+                    // La carte s'écrit avec le ticket, dans sa transaction (table regcpcarte du règlement) ; le règlement prend sa clé.
+                    if (value != null)
+                        _ModReg.GetTable("cp_carte").LienTClassTable(ContexteDeLecture.ReBuildContexteDeLecture(_ModReg), value);
                 }
             }
 

@@ -463,6 +463,8 @@ namespace Ventes {
         public void Add(String Recherche, Control control, Decimal p100=0M){
             QueVeuxTuTA queVeuxTu = new QueVeuxTuTA();
             queVeuxTu.No_Magasin = _MetierJourneeVente.GetEntVteNoMagasin();
+            // Codes des cartes prépayées reconnus par leur code de reconnaissance (PluginCodeCarteInterne), comme OVentes.
+            queVeuxTu.ParamsPlug.AddRange(_MetierJourneeVente.ReturnParamPlug());
             if (_FenetreVente.ListDetvte.SelectValide()) {
                 var detvte = (MetierDebit.DetVte)_FenetreVente.ListDetvte.ChampDeReference;
                 queVeuxTu.SystemeMetrique = detvte.SystemeMetrique;

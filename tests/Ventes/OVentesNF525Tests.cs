@@ -19,8 +19,11 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE;" +
             "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702);" +
-            "DELETE FROM code WHERE no_code = 9701; DELETE FROM critcode WHERE no_code = 9701; DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
-            "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;";
+            "DELETE FROM code WHERE no_code IN (9701, 9702); DELETE FROM critcode WHERE no_code IN (9701, 9702); DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
+            "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;" +
+            "DELETE FROM code WHERE no_code IN (SELECT no_code FROM cp_carte WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702));" +
+            "DELETE FROM cp_carte WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702); DELETE FROM cp_magasin WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702);" +
+            "DELETE FROM cp_param WHERE no_critmod = 9702; DELETE FROM critmod WHERE no_critmod = 9702; DELETE FROM modele WHERE no_modele = 9702; DELETE FROM article WHERE no_article = 9702; DELETE FROM reglement WHERE no_reglement = 9703;";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (97, 'Maison', 'Maison', 0);" +
@@ -178,6 +181,54 @@ namespace Magasin.Tests.Ventes
                     Assert.True(SessionDeVente.Attendre(() => (ligne = Enumerable.Range(0, grille.Items.Count).Select(i => grille.Items[i]).FirstOrDefault(l => Convert.ToString(l.data[2].donnee) == "16385")) != null), "ticket listé");
                     Assert.Equal(25m, Convert.ToDecimal(ligne.data[4].donnee));
                 }
+            }
+        }
+
+        /// <summary>
+        /// Carte prépayée vendue à la caisse NF525 : la ligne de l'article carte passe sa valeur à un règlement « rgc »
+        /// négatif qui porte la carte (ce que fait l'écran à la validation de la carte), le ticket est écrit comme
+        /// _ValidationDebit l'écrit : la carte l'est avec lui, retrouvée par son code, sa clé sur le règlement.
+        /// </summary>
+        [Fact]
+        public void CartePrepayeeVendue_EcriteAvecLeTicket()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            {
+                s.Sql(Journee +
+                    "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9702, 'CARTE', 'Carte cadeau', 97, 9701, 0, 1, 0);" +
+                    "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9702, 9702, 'Carte 50', 0, 0);" +
+                    "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9702, 9702, 9701, 1, 50, 10);" +
+                    "INSERT INTO code (no_code, code, type) VALUES (9702, '3000000000031', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9702, 9702, 9701);" +
+                    "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9703, 'rgc', 'Carte prépayée', " + (int)RepCommon.ComportementReglement.BP_CARTE_PPAYER_CREA + ", 97, 0);");
+                var ctx = new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test"));
+                var param = global::evroBex.MetierCPParam.CreateFromCPParam(ctx);
+                param.SetCPParamLibelle("Carte 50");
+                param.SetCPParamNoCritMod(9702);
+                param.OptionCP.FormatCode = "27<id>______<key>";
+                param.SetMagasin(new System.Collections.Generic.List<long> { 1 });
+                param.Sauvegarde(ctx);
+                // Paramètre visible de la caisse (défaut de cp_param.quarantaine : issue « Valeurs et schéma »).
+                s.Sql("UPDATE cp_param SET quarantaine = 0 WHERE no_critmod = 9702;");
+
+                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "97");
+                var jour = global::evroBex.MetierJourneeVente.LoadEntVte(new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test")), "9711");
+                var ticket = jour.CreateDebit(ctx, 9703);
+                var ligne = ticket.AddDetail(ctx, 9702, global::norteRo.QueVeuxTu.TAction.Article, 1);
+                var carte = jour.GetCPCarte(ligne);
+                Assert.NotNull(carte);
+                carte.SetCPCarteValeur(ligne.PVT);
+                carte.SetCodeCode("CP97000042");
+                ligne.PV = 0m;
+                ligne.PVT = 0m;
+                var reglementCarte = ticket.AddModReg("rgc");
+                reglementCarte.MetierCPCarte = carte;
+                reglementCarte.Rg = -carte.GetCPCarteValeur();
+                ticket.AddModReg("es", 50m);
+                ticket.Cloture(ctx);
+                ticket.Sauvegarde(ctx, true);
+
+                Assert.Equal("50.00|-50.00|" + param.GetCPParamNoCPParam(), s.Valeur("SELECT cp.valeur::numeric(10,2) || '|' || m.rg::numeric(10,2) || '|' || cp.no_cp_param FROM code AS co JOIN cp_carte AS cp ON (cp.no_code = co.no_code) " +
+                    "JOIN modreg AS m ON (m.no_cp_carte = cp.no_cp_carte) JOIN ligvte AS l ON (l.no_ligvte = m.no_ligvte) WHERE co.code = 'CP97000042' AND l.no_entvte = 9711"));
             }
         }
 
