@@ -237,6 +237,9 @@ namespace Listes
             Control editeur = saisie as Control;
             if (editeur == null || !CaseEditActivate)
                 return;
+            // La ligne de la cellule est choisie avant les contrôles : CanEditLine lit la ligne choisie.
+            ColSelect = PosIndex;
+            Selected = Ligne;
             foreach (PEdit controle in new[] { CanEditLine, EvColonneEdit })
             {
                 EventArgsEdit a = new EventArgsEdit(Ligne, c, saisie);
@@ -245,8 +248,6 @@ namespace Listes
                 if (!a.Valide)
                     return;
             }
-            ColSelect = PosIndex;
-            Selected = Ligne;
             BListViewItem l = Items[Ligne];
             saisie.Donnee = PosIndex < l.data.Length ? l.data[PosIndex].donnee : null;
             Rectangle r = l.GetBounds(ItemBoundsPortion.Entire);

@@ -18,7 +18,7 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE;" +
             "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
-            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702);" +
+            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702, 9704);" +
             "DELETE FROM code WHERE no_code IN (9701, 9702); DELETE FROM critcode WHERE no_code IN (9701, 9702); DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
             "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;" +
             "DELETE FROM code WHERE no_code IN (SELECT no_code FROM cp_carte WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702));" +
@@ -31,7 +31,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, tel1, fax, mail1, web1, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', '', '', '', '62000', '', '', '', '', 97, 97, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 524288, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 524288, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0), (9704, 'cb', 'Carte bancaire', 1572864, 97, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (9701, 'PU', 'Pulls', 97, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9701, 'PULL', 'Pull', 97, 9701, 0, 1, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9701, 9701, 'Pull bleu', 0, 0);" +
@@ -229,6 +229,35 @@ namespace Magasin.Tests.Ventes
 
                 Assert.Equal("50.00|-50.00|" + param.GetCPParamNoCPParam(), s.Valeur("SELECT cp.valeur::numeric(10,2) || '|' || m.rg::numeric(10,2) || '|' || cp.no_cp_param FROM code AS co JOIN cp_carte AS cp ON (cp.no_code = co.no_code) " +
                     "JOIN modreg AS m ON (m.no_cp_carte = cp.no_cp_carte) JOIN ligvte AS l ON (l.no_ligvte = m.no_ligvte) WHERE co.code = 'CP97000042' AND l.no_entvte = 9711"));
+            }
+        }
+
+        [Fact]
+        public void VenteNF525_ReglementCarteBancaire_MontantPuisTab_TransactionAuTpe()
+        {
+            var option = ProtConcert.OptionTPE.OptionTpe;
+            using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-nf525", c => new Stubs.Devices.TpeConcert(c)))
+            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            try
+            {
+                // Le TPE du poste est actif, sur le port du stand-in.
+                ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
+                Saisir(fenetre.ControlRecherche, "G*CB");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                // Le montant de la carte est saisi puis Tab : la transaction part au TPE.
+                var liste = fenetre.ListReglement;
+                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).Visible), "montant en saisie");
+                var editeur = (Control)liste.ControlSaisies[liste.Montant.TypeSaisie];
+                editeur.Text = "25";
+                typeof(global::Listes.BListView).GetMethod("Editeur_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(liste, new object[] { editeur, new KeyEventArgs(Keys.Tab) });
+                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
+                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+            }
+            finally
+            {
+                ProtConcert.OptionTPE.OptionTpe = option;
             }
         }
 
