@@ -67,7 +67,7 @@ namespace Ventes.Statistiques
             List<object[]> Lignes = new List<object[]>();
             SGBDM.Action(this, c => c.SQLReader(delegate (SQLDirectReader Reader)
             {
-                using (IDataReader R = Commande(Reader, "SELECT count(*), COALESCE(sum(l.vente), 0) " + Tickets).ExecuteReader())
+                using (IDataReader R = Commande(Reader, "SELECT count(*), COALESCE(sum((SELECT sum(d.pvt) FROM detvte AS d WHERE d.no_ligvte = l.no_ligvte AND COALESCE(d.quarantaine, 0) = 0)), 0) " + Tickets).ExecuteReader())
                     if (R.Read())
                     {
                         long Nombre = R.GetInt64(0);
