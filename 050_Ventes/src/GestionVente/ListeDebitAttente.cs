@@ -48,7 +48,7 @@ namespace Ventes.GestionVente
 
         private void Remplir()
         {
-            string Requete = "SELECT l.no_ligvte, l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), COALESCE(l.vente, 0), COALESCE(l.libelle, '')" +
+            string Requete = "SELECT l.no_ligvte, l.n_debit, COALESCE(v.nom, '') || ' ' || COALESCE(v.prenom, ''), (SELECT COALESCE(sum(d.pvt), 0) FROM detvte AS d WHERE d.no_ligvte = l.no_ligvte AND COALESCE(d.quarantaine, 0) = 0), COALESCE(l.libelle, '')" +
                 " FROM ligvte AS l LEFT JOIN vendeur AS v USING(no_vendeur) WHERE l.no_entvte = '" + (No_EntVte ?? "").Replace("'", "''") + "'" +
                 " AND COALESCE(l.flag, 0) & " + (int)GestionBase.ClassWrite.TLigVte.Flag.DebitEnAttente + " <> 0 AND NOT COALESCE(l.annulation, false)" +
                 (_No_Vendeur.HasValue ? " AND l.no_vendeur = " + _No_Vendeur.Value : "") + " ORDER BY l.n_debit";
