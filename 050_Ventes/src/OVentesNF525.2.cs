@@ -56,16 +56,16 @@ namespace Ventes
             {
                 long myNDebit = _FenetreVente.ValeurNDebit;
 
-                // The ticket number packs two fields: the low 14 bits (mask 16383) hold a counter
-                // and the bits above hold a day value. For example, day 3 and counter 5 give (3 <<
-                // 14) | 5 = 49157.
+                // The ticket number packs two fields: the low 14 bits (mask 16383) hold the
+                // replicator's number (NUR) and the bits above its counter. For example, counter 3
+                // of NUR 5 gives (3 << 14) | 5 = 49157.
                 long increment = (this._MaxNDebit) & 16383L;
                 long newIncrement = myNDebit & 16383L;
                 long Date = this._MaxNDebit >> 14;
                 long DatePerso = myNDebit >> 14;
 
-                // Only a number from an earlier day or with a different counter reopens an
-                // existing ticket. A later day starts a new one, and an exact match with the
+                // Only a number with a lower counter or from another replicator reopens an
+                // existing ticket. A higher counter starts a new one, and an exact match with the
                 // current maximum starts the sale for a cashier.
                 if (DatePerso < Date || increment != newIncrement)
                 {
