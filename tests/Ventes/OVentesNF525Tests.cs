@@ -17,17 +17,21 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE;" +
-            "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97;" +
-            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702);" +
-            "DELETE FROM code WHERE no_code = 9701; DELETE FROM critcode WHERE no_code = 9701; DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
-            "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;";
+            "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
+            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702, 9704);" +
+            "DELETE FROM code WHERE no_code IN (9701, 9702); DELETE FROM critcode WHERE no_code IN (9701, 9702); DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
+            "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;" +
+            "DELETE FROM code WHERE no_code IN (SELECT no_code FROM cp_carte WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702));" +
+            "DELETE FROM cp_carte WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702); DELETE FROM cp_magasin WHERE no_cp_param IN (SELECT no_cp_param FROM cp_param WHERE no_critmod = 9702);" +
+            "DELETE FROM cp_param WHERE no_critmod = 9702; DELETE FROM critmod WHERE no_critmod = 9702; DELETE FROM modele WHERE no_modele = 9702; DELETE FROM article WHERE no_article = 9702; DELETE FROM reglement WHERE no_reglement = 9703;";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (97, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', 97, 1, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
+            "INSERT INTO pays (no_pays, pays, province) VALUES (97, 'France', '');" +
+            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, tel1, fax, mail1, web1, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', '', '', '', '62000', '', '', '', '', 97, 97, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 2097152, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 2097152, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0), (9704, 'cb', 'Carte bancaire', 1572864, 97, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (9701, 'PU', 'Pulls', 97, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9701, 'PULL', 'Pull', 97, 9701, 0, 1, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9701, 9701, 'Pull bleu', 0, 0);" +
@@ -64,17 +68,196 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
-        public void VenteNF525_ReglementPuisFinDeTransaction_TicketEcrit()
+        public void VenteNF525_ReglementPuisFinDeTransaction_TicketEcritNumeroteImprime()
         {
+            var port = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("nf525", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (var s = new SessionDeVente("Vente_ReglementMonnaie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
+            try
             {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                // Le numéro proposé est celui du service (NUR 1) : compteur 1 << 14, plus le NUR.
+                Assert.Equal(16385L, fenetre.ValeurNDebit);
                 Saisir(fenetre.ControlRecherche, "G*ES");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 Saisir(fenetre.ControlRecherche, "FT");
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
-                Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711)"));
+                Assert.Equal("25|25|16385", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711) || '|' || (SELECT n_debit FROM ligvte WHERE no_entvte = 9711)"));
+                // Règlement comptant : date_dif 0001-01-01 (lue ainsi par ZCaisse), jamais NULL.
+                Assert.Equal("0001-01-01", s.Valeur("SELECT string_agg(COALESCE(m.date_dif::date::text, 'NULL'), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+                // Le ticket imprimé porte son numéro (NUR 1, compteur 1) et son total ; le débit suivant est le 2.
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), "ticket imprimé");
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("D1-000001"));
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("TOTAL") && l.Contains("25,00"));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ValeurNDebit == (2L << 14) + 1), "débit suivant");
+                // Le ticket est repris par son numéro.
+                Saisir(fenetre.ControlNDebit, "16385");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ticket repris par son numéro");
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = port;
+                // L'entête lu (magasin 1 de ce test) est gardé par le module d'impression : il est oublié pour les tests suivants.
+                var entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                entete.SetValue(null, Activator.CreateInstance(entete.FieldType, true));
+            }
+        }
+
+        [Fact]
+        public void VenteNF525_F9_DebitEnAttentePuisRepris()
+        {
+            using (var s = new SessionDeVente("vente_debit_enattente_gestion") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            {
+                // F9 : le débit est mis en attente, un débit neuf s'ouvre.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F9))
+                    Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled), "débit neuf");
+                // La liste des débits en attente le montre avec son total ; choisi, il est repris.
+                fenetre.RechercheParListeDebit.PerformClick();
+                global::Ventes.GestionVente.ListeDebitAttenteNF525 liste = null;
+                Assert.True(SessionDeVente.Attendre(() => (liste = Application.OpenForms.OfType<global::Ventes.GestionVente.ListeDebitAttenteNF525>().FirstOrDefault()) != null), "liste des débits en attente");
+                var grille = (global::Listes.BListView)liste.Controls[0];
+                Assert.True(SessionDeVente.Attendre(() => grille.Items.Count == 1), "débit en attente listé");
+                Assert.Equal(25m, grille.Items[0].data[2].donnee);
+                grille.Selected = 0;
+                typeof(global::Ventes.GestionVente.ListeDebitAttenteNF525).GetMethod("Choisir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(liste, null);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "débit repris");
+                Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711"));
+            }
+        }
+
+        [Fact]
+        public void VenteNF525_FinDeJourneeFaite_JourneeRefusee()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            {
+                // F12 a écrit la fin de journée : « Vendre NF525 » prévient et n'ouvre pas l'écran de vente.
+                s.Sql(Journee + "UPDATE entvte SET findejournee = true WHERE no_entvte = 9711;");
+                string message = null;
+                var reponse = new Timer { Interval = 50 };
+                reponse.Tick += (o, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                    {
+                        message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
+                        f.DialogResult = DialogResult.OK;
+                    }
+                };
+                reponse.Start();
+                try
+                {
+                    AvForm.WindowsManager.Manager.MainWindow = proprietaire;
+                    var poigneeProprietaire = proprietaire.Handle;
+                    var lanceur = new global::Ventes.AutoVenteNF525();
+                    lanceur.Show(proprietaire);
+                    Assert.True(SessionDeVente.Attendre(() => lanceur.IsDisposed || !lanceur.Visible), "lanceur fermé");
+                    Assert.Equal("La fin de journée de cette journée de vente est faite.", message);
+                    Assert.Empty(Application.OpenForms.OfType<global::Ventes.StandardVentesNF525>());
+                }
+                finally
+                {
+                    reponse.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void ListeVentesNF525_TotalDuTicket()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            {
+                // Le total d'un ticket est celui de ses lignes (hors lignes retirées), ligvte.vente restant celui de la fidélité.
+                s.Sql(Journee + "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, no_vendeur, vente, flag) VALUES (9721, 9711, 16385, 9703, 0, 0);" +
+                    "INSERT INTO detvte (no_ligvte, no_article, pvt, qt_vte, quarantaine) VALUES (9721, 9701, 25, 1, 0), (9721, 9701, 99, 1, 1);");
+                using (var liste = new global::Ventes.ListeVentesNF525())
+                {
+                    var grille = liste.Controls.OfType<global::Listes.ListeAvecBouton>().Single();
+                    liste.Show();
+                    global::Listes.BListViewItem ligne = null;
+                    Assert.True(SessionDeVente.Attendre(() => (ligne = Enumerable.Range(0, grille.Items.Count).Select(i => grille.Items[i]).FirstOrDefault(l => Convert.ToString(l.data[2].donnee) == "16385")) != null), "ticket listé");
+                    Assert.Equal(25m, Convert.ToDecimal(ligne.data[4].donnee));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Carte prépayée vendue à la caisse NF525 : la ligne de l'article carte passe sa valeur à un règlement « rgc »
+        /// négatif qui porte la carte (ce que fait l'écran à la validation de la carte), le ticket est écrit comme
+        /// _ValidationDebit l'écrit : la carte l'est avec lui, retrouvée par son code, sa clé sur le règlement.
+        /// </summary>
+        [Fact]
+        public void CartePrepayeeVendue_EcriteAvecLeTicket()
+        {
+            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            {
+                s.Sql(Journee +
+                    "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9702, 'CARTE', 'Carte cadeau', 97, 9701, 0, 1, 0);" +
+                    "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9702, 9702, 'Carte 50', 0, 0);" +
+                    "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9702, 9702, 9701, 1, 50, 10);" +
+                    "INSERT INTO code (no_code, code, type) VALUES (9702, '3000000000031', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9702, 9702, 9701);" +
+                    "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9703, 'rgc', 'Carte prépayée', " + (int)RepCommon.ComportementReglement.BP_CARTE_PPAYER_CREA + ", 97, 0);");
+                var ctx = new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test"));
+                var param = global::evroBex.MetierCPParam.CreateFromCPParam(ctx);
+                param.SetCPParamLibelle("Carte 50");
+                param.SetCPParamNoCritMod(9702);
+                param.OptionCP.FormatCode = "27<id>______<key>";
+                param.SetMagasin(new System.Collections.Generic.List<long> { 1 });
+                param.Sauvegarde(ctx);
+                // Paramètre visible de la caisse (défaut de cp_param.quarantaine : issue « Valeurs et schéma »).
+                s.Sql("UPDATE cp_param SET quarantaine = 0 WHERE no_critmod = 9702;");
+
+                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "97");
+                var jour = global::evroBex.MetierJourneeVente.LoadEntVte(new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test")), "9711");
+                var ticket = jour.CreateDebit(ctx, 9703);
+                var ligne = ticket.AddDetail(ctx, 9702, global::norteRo.QueVeuxTu.TAction.Article, 1);
+                var carte = jour.GetCPCarte(ligne);
+                Assert.NotNull(carte);
+                carte.SetCPCarteValeur(ligne.PVT);
+                carte.SetCodeCode("CP97000042");
+                ligne.PV = 0m;
+                ligne.PVT = 0m;
+                var reglementCarte = ticket.AddModReg("rgc");
+                reglementCarte.MetierCPCarte = carte;
+                reglementCarte.Rg = -carte.GetCPCarteValeur();
+                ticket.AddModReg("es", 50m);
+                ticket.Cloture(ctx);
+                ticket.Sauvegarde(ctx, true);
+
+                Assert.Equal("50.00|-50.00|" + param.GetCPParamNoCPParam(), s.Valeur("SELECT cp.valeur::numeric(10,2) || '|' || m.rg::numeric(10,2) || '|' || cp.no_cp_param FROM code AS co JOIN cp_carte AS cp ON (cp.no_code = co.no_code) " +
+                    "JOIN modreg AS m ON (m.no_cp_carte = cp.no_cp_carte) JOIN ligvte AS l ON (l.no_ligvte = m.no_ligvte) WHERE co.code = 'CP97000042' AND l.no_entvte = 9711"));
+            }
+        }
+
+        [Fact]
+        public void VenteNF525_ReglementCarteBancaire_MontantPuisTab_TransactionAuTpe()
+        {
+            var option = ProtConcert.OptionTPE.OptionTpe;
+            using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-nf525", c => new Stubs.Devices.TpeConcert(c)))
+            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            try
+            {
+                // Le TPE du poste est actif, sur le port du stand-in.
+                ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
+                Saisir(fenetre.ControlRecherche, "G*CB");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                // Le montant de la carte est saisi puis Tab : la transaction part au TPE.
+                var liste = fenetre.ListReglement;
+                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).Visible), "montant en saisie");
+                var editeur = (Control)liste.ControlSaisies[liste.Montant.TypeSaisie];
+                editeur.Text = "25";
+                typeof(global::Listes.BListView).GetMethod("Editeur_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(liste, new object[] { editeur, new KeyEventArgs(Keys.Tab) });
+                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
+                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+            }
+            finally
+            {
+                ProtConcert.OptionTPE.OptionTpe = option;
             }
         }
 

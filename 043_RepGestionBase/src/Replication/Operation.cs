@@ -46,7 +46,7 @@ namespace RepGestionBase.Replication
                 catch (InvalidOperationException) { }
                 try
                 {
-                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection) { Operation = this };
+                    ContexteApplication Contexte = new ContexteApplication(Traitment, SqlConnection) { Operation = this, NUR = Environment == null ? 0 : Environment.NUR };
                     Contexte.Appliquer(Instructions, null);
                     if (Transaction != null) Transaction.Commit();
                     return Contexte.NoReturns;
