@@ -15,16 +15,17 @@ namespace Magasin.Tests.Ventes
     public class OVentesTests
     {
         private const string Retrait =
-            "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611); DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611);" +
-            "DELETE FROM ligvte WHERE no_entvte = 9611; DELETE FROM entvte WHERE no_entvte = 9611; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
-            "DELETE FROM magasin WHERE no_magasin = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
+            "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
+            "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
+            "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
+            "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
             "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601; DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (96, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (96, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
+            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (1, 'Arras', 96, 1, 96, 0, 1);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
@@ -32,8 +33,8 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
             "INSERT INTO code (no_code, code, type) VALUES (9601, '3000000000017', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9601, 9601, 9601);" +
-            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 96, 25, 5);" +
-            "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 96, false, false, 0);";
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 1, 25, 5);" +
+            "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 1, false, false, 0);";
 
         /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
         private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
@@ -46,7 +47,11 @@ namespace Magasin.Tests.Ventes
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
             AvForm.WindowsManager.Manager.MainWindow = proprietaire;
             var poigneeProprietaire = proprietaire.Handle;
-            new global::Ventes.OVentes().Run("9611", proprietaire, DateTime.Today, 96, "96", 0);
+            // Le menu « Ventes | Vendre », permis par la licence et les droits de la session, ouvre AutoVente :
+            // la journée du jour de la caisse est reprise et l'écran de vente s'ouvre dessus.
+            var licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='1'></licence>");
+            new PlugIns.PluginManager(typeof(global::Ventes.OVentes).Assembly).GetEntriesByType(typeof(PlugIns.VFormPluginEntry), licence, SGBDM.Replicateur.CurrentRights)
+                .Single(e => e.Title == "&Ventes|&Vendre").Launch(proprietaire);
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
@@ -73,7 +78,7 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void Reglement_PuisFinDeTransaction_TicketEcrit()
         {
-            using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
             {
@@ -96,7 +101,7 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void Annulation_DebitAnnuleEtJournalise()
         {
-            using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,AnnulationVenteProfilManager") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
             // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
