@@ -21,7 +21,8 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
-        /// Un débit sans numéro (N_Debit vide : vente en attente, vente internet) s'écrit avec n_debit NULL.
+        /// Un débit sans numéro (N_Debit vide) s'écrit avec n_debit NULL ; inséré, il reçoit le numéro que le
+        /// réplicateur calcule (AutoCode du constructeur).
         /// </summary>
         public override void AutoFields(Fields Fields)
         {

@@ -195,6 +195,24 @@ namespace Ventes
 				}
 				else
 					AddDebitVente(RepCommon.TypDebit.VTI);
+
+				// Retour à la saisie du numéro de débit, comme l'écran NF525 ; un caissier donné commence la vente.
+				_FenetreVente.InitNewDebit(false);
+				((Listes.BListView)_FenetreVente.ListDetvte).SaisieBox = false;
+				((Listes.BListView)_FenetreVente.ListReglement).SaisieBox = false;
+				_PhaseDeVente = PhaseDeVente.Attente;
+				_FenetreVente.ChangementDePhase(_PhaseDeVente);
+				if (No_Caissier != "")
+				{
+					((System.Windows.Forms.Control)_FenetreVente.ControlNDebit).Enabled = false;
+					_FenetreVente.RechercheParListeDebit.Enabled = false;
+					DebutDeLaVente(No_Caissier);
+				}
+				else
+				{
+					_FenetreVente.RechercheParListeDebit.Enabled = true;
+					((System.Windows.Forms.Control)_FenetreVente.ControlNDebit).Focus();
+				}
 			};
 			traitment.BeginExecute((System.Windows.Forms.Form)_FenetreVente.GetForm(), new object[0]);
 		}
@@ -250,8 +268,8 @@ namespace Ventes
 				Action updateevent = () => TemplateObjet.API.ExBaseRemote.BeginInvokeForm(_FenetreVente.GetForm(), () => _FenetreVente.TotalMontant = InfoVente.SDMonnaie.ToTran(0, InfoVente.Monnaie));
 
 				_FenetreVente.TotalDebit = StringTotal();
-				// Le caissier de la vente devient le vendeur des lignes (InfoVente.Vendeur).
-				ChangeVendeur(InfoVente.No_Caissier);
+				// Le caissier de la vente devient le vendeur des lignes (InfoVente.Vendeur) et le caissier du débit.
+				ChangeCaissier(InfoVente.No_Caissier);
 
 				// The ticket identifier, when present, is appended to the first menu item's text
 				// on a new line.

@@ -31,6 +31,24 @@ namespace Ventes
             _FenetreVente.ListReglement.GeneListeNonThread();
         }
 
+        /// <summary>
+        /// Le caissier qui commence la vente : lu comme le vendeur choisi (ChangeVendeur), il devient le vendeur des
+        /// lignes (InfoVente.Vendeur) et le caissier du débit en cours (ligvte.no_vendeur).
+        /// </summary>
+        private void ChangeCaissier(string No_Caissier)
+        {
+            Traitment Lecture = new Traitment();
+            Lecture.TraitmentProc += Traitment_TraitmentProc_ChangeVendeur;
+            Lecture.TraitmentComplete += (Traitment Source, System.Exception Error, ref bool ExceptionHandled) =>
+            {
+                Traitment_TraitmentCompleteChangeVendeur(Source, Error, ref ExceptionHandled);
+                if (Error == null && _DebitEncours != null)
+                    _DebitEncours.SetVendeur((LVendeur)InfoVente.Vendeur.Clone());
+            };
+            Lecture.ContextData = No_Caissier;
+            Lecture.BeginExecute(_FenetreVente.GetForm());
+        }
+
         /// <summary>Poste distant : rapatrie le débit en cours N_Debit de la caisse tenu par le poste central.</summary>
         private void RetreiveVTI(int Caisse, long N_Debit)
         {

@@ -18,14 +18,16 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
-            "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
+            "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM pays WHERE no_pays = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
             "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601; DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (96, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (96, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (1, 'Arras', 96, 1, 96, 0, 1);" +
+            "INSERT INTO pays (no_pays, pays, province) VALUES (96, 'France', '');" +
+            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
+            "VALUES (1, 'Arras', '', '', '', '62000', 'ARRAS', '', '', '', '', 'EUR', 'Maison', 96, 96, 96, 0, 1);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 524288, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
@@ -75,26 +77,57 @@ namespace Magasin.Tests.Ventes
             return fenetre;
         }
 
+        /// <summary>Le débit en cours réglé en espèces (« G* » + type) puis clos par le code de fin de transaction : le ticket est écrit.</summary>
+        private static void RegleEtValide(SessionDeVente s, global::Ventes.StandardVentes fenetre, int tickets)
+        {
+            // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
+            fenetre.ValeurRecherche = "G*ES";
+            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+            var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
+            Assert.Equal("9601", reglement.No_Reglement);
+            Assert.Equal(25m, reglement.Rg);
+            // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
+            fenetre.ValeurRecherche = "FT";
+            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == tickets.ToString()), "ticket écrit");
+        }
+
         [Fact]
         public void Reglement_PuisFinDeTransaction_TicketEcrit()
         {
+            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
+            try
             {
-                // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
-                fenetre.ValeurRecherche = "G*ES";
-                SessionDeVente.Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
-                Assert.Equal("9601", reglement.No_Reglement);
-                Assert.Equal(25m, reglement.Rg);
-                // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
-                fenetre.ValeurRecherche = "FT";
-                SessionDeVente.Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == "1"), "ticket écrit");
+                // Le ticket du poste sort sur l'imprimante ESC/POS simulée.
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                RegleEtValide(s, fenetre, 1);
                 Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611)"));
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "écran rendu pour le débit suivant");
+                // L'écran revient à la saisie du numéro de débit : un débit neuf commence et un second ticket est écrit.
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
+                SessionDeVente.Tab(fenetre.ControlNDebit);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "second débit commencé");
+                fenetre.ValeurRecherche = "3000000000017";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
+                RegleEtValide(s, fenetre, 2);
+                // Chaque ticket a reçu son numéro du service, croissant, et porte son caissier.
+                Assert.Equal("2|2|9603", s.Valeur("SELECT count(DISTINCT n_debit) || '|' || count(*) FILTER (WHERE no_vendeur = 9603) || '|' || min(no_vendeur) FROM ligvte WHERE no_entvte = 9611"));
+                Assert.Equal("1", s.Valeur("SELECT count(*) FROM ligvte a JOIN ligvte b ON b.no_entvte = a.no_entvte AND b.no_ligvte > a.no_ligvte AND b.n_debit > a.n_debit WHERE a.no_entvte = 9611"));
+                // Chacun est imprimé sous son numéro relu et le code de son caissier.
+                foreach (string n in s.Valeur("SELECT string_agg(n_debit::text, ',' ORDER BY no_ligvte) FROM ligvte WHERE no_entvte = 9611").Split(','))
+                {
+                    string entete = "V31M1C0D" + RepCommon.ProcedureFormatage.PCode(Parametre.CurrentUser.Params, null, long.Parse(n));
+                    Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
+                }
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
             }
         }
 
