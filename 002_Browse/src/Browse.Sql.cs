@@ -133,6 +133,8 @@ namespace Browse
                     object[] v = new object[Res.DataReader.FieldCount];
                     Res.DataReader.GetValues(v);
                     for (int i = 0; i < v.Length; i++) if (v[i] is DBNull) v[i] = null;
+                    // La référence d'une ligne est rendue en texte, comme les clés des enregistrements (No_Interne).
+                    if (Columns.Count < v.Length && v[Columns.Count] != null) v[Columns.Count] = Convert.ToString(v[Columns.Count], System.Globalization.CultureInfo.InvariantCulture);
                     lignes.Add(v);
                 }
             };

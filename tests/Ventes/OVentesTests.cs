@@ -41,6 +41,16 @@ namespace Magasin.Tests.Ventes
         /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
         private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
         {
+            var fenetre = EcranOuvert(s, proprietaire);
+            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
+            SessionDeVente.Tab(fenetre.ControlNDebit);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            return fenetre;
+        }
+
+        /// <summary>La journée chargée et l'écran ouvert par le menu, en attente d'un numéro de débit.</summary>
+        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, Form proprietaire)
+        {
             s.Sql(Journee);
             // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
             AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
@@ -57,9 +67,6 @@ namespace Magasin.Tests.Ventes
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
-            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
-            SessionDeVente.Tab(fenetre.ControlNDebit);
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
             return fenetre;
         }
 
@@ -143,6 +150,74 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%3000000000017%'") == "1"), "débit annulé au journal");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "débit neuf");
                 Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611"));
+            }
+        }
+
+
+        /// <summary>
+        /// La remise en banque de la journée (RemiseBanque) ouverte, le montant remis d'espèces saisi puis validé ; la fiche
+        /// se ferme une fois écrite.
+        /// </summary>
+        private static void RemiseSaisie(SessionDeVente s, decimal Montant)
+        {
+            global::Ventes.RemiseBanque fiche = null;
+            Assert.True(SessionDeVente.Attendre(() => (fiche = Application.OpenForms.OfType<global::Ventes.RemiseBanque>().FirstOrDefault()) != null), "remise en banque ouverte");
+            var liste = (global::Browse.Browse)typeof(global::Ventes.GestionVente.RBAvengle).GetField("browse1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(fiche);
+            Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 1), "règlements remis en banque listés");
+            liste.Items[0].data[1].donnee = Montant;
+            fiche.Enregistrer();
+            Assert.True(SessionDeVente.Attendre(() => fiche.IsDisposed || !fiche.Visible), "remise en banque écrite");
+        }
+
+        private const string Especes = "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, remiseaveugle, quarantaine) VALUES (9604, 'rb', 'Espèces remises', 2097152, true, 0);";
+        private const string RetraitRemise = Retrait + "DELETE FROM remiseaveugle WHERE no_entvte = 9611; DELETE FROM gestioncaisse WHERE no_entvte = 9611; DELETE FROM reglement WHERE no_reglement = 9604;" +
+            "DELETE FROM lignelogapplicatif WHERE no_logapplicatif IN (SELECT no_logapplicatif FROM logapplicatif WHERE no_magasin = 1 AND date = CURRENT_DATE);";
+
+        [Fact]
+        public void RemiseEnBanque_CtrlF12_RemiseEcriteJournaliseeEtImprimee()
+        {
+            var portBande = ImpressionDirect.ParamIDirect.OptionIDirect.PortBand;
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("bande", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (var proprietaire = new Form())
+            try
+            {
+                s.Sql(RetraitRemise + Especes);
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortBand = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                var fenetre = EcranOuvert(s, proprietaire);
+                // Ctrl+F12, sans débit en cours : la remise en banque de la journée, 120 remis en espèces.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12 | Keys.Control))
+                    RemiseSaisie(s, 120m);
+                Assert.Equal("120|120", s.Valeur("SELECT (SELECT montant FROM remiseaveugle WHERE no_entvte = 9611 AND no_reglement = 9604)::numeric(10,0) || '|' || (SELECT remiseespece FROM gestioncaisse WHERE no_entvte = 9611 AND no_monnaies = 96)::numeric(10,0)"));
+                Assert.NotEqual("0", s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE no_logapplicatif IN (SELECT no_logapplicatif FROM logapplicatif WHERE no_magasin = 1 AND date = CURRENT_DATE)"));
+                // Le bordereau de la remise sort sur l'imprimante de la bande.
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains("120,00"))), string.Join("|", imprimante.Appareil.Lignes));
+                fenetre.Kill();
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortBand = portBande;
+            }
+        }
+
+        [Fact]
+        public void FinDeJournee_F12_RemiseEnBanquePuisJourneeClose()
+        {
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            using (var proprietaire = new Form())
+            {
+                s.Sql(RetraitRemise + Especes);
+                var parametres = (ParamsValues)Parametre.CurrentUser.Params;
+                // Fin de journée avec remise en banque, sans ticket Z.
+                parametres.SetValue("ParamsVenteGestionRemiseBanque", true);
+                parametres.SetValue("ParamsVenteSortieZ", false);
+                var fenetre = EcranOuvert(s, proprietaire);
+                // F12, « OK » à l'avertissement : la remise en banque, puis la journée close et l'écran fermé.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12, DialogResult.OK))
+                    RemiseSaisie(s, 80m);
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT findejournee FROM entvte WHERE no_entvte = 9611") == "True"), "journée close");
+                Assert.Equal("80", s.Valeur("SELECT montant::numeric(10,0) FROM remiseaveugle WHERE no_entvte = 9611"));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.IsDisposed), "écran de vente fermé");
             }
         }
     }

@@ -87,13 +87,13 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>
-        /// Touche de commande frappée dans la fenêtre ; tant que le minuteur rendu vit, « Oui » répond aux questions
-        /// (MessageBox) qu'elle pose.
+        /// Touche de commande frappée dans la fenêtre ; tant que le minuteur rendu vit, « Oui » (ou Choix) répond aux
+        /// questions (MessageBox) qu'elle pose.
         /// </summary>
-        public static IDisposable ToucheAvecOui(Form Fenetre, Keys Touche)
+        public static IDisposable ToucheAvecOui(Form Fenetre, Keys Touche, DialogResult Choix = DialogResult.Yes)
         {
             var Reponse = new Timer { Interval = 50 };
-            Reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
+            Reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = Choix; };
             Reponse.Start();
             _ToucheFenetre.Invoke(Fenetre, new object[] { Message.Create(Fenetre.Handle, 0x100, (IntPtr)Touche, IntPtr.Zero), Touche });
             return Reponse;
