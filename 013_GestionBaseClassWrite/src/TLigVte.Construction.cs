@@ -22,8 +22,6 @@ namespace GestionBase.ClassWrite {
         public TLigVte(TInfoEntete InfoEntete, TOptionMaj OptionMaj) {
             _InfoEntete = InfoEntete;
             _OptionMaj = OptionMaj;
-            // Le numéro du débit (n_debit) est donné par le réplicateur à l'insertion, par journée de vente.
-            _AutoCalCul = new RepGestionBase.Replication.AutoCalCul[] { new RepGestionBase.Replication.AutoCode("n_debit", "no_entvte") };
         }
 
         /// <summary>

@@ -22,13 +22,16 @@ namespace GestionBase.ClassWrite
 
         /// <summary>
         /// Un débit sans numéro (N_Debit vide) s'écrit avec n_debit NULL ; inséré, il reçoit le numéro que le
-        /// réplicateur calcule (AutoCode du constructeur).
+        /// réplicateur calcule pour sa journée de vente (AutoCode, comme MetierDebit). Un numéro donné (débit importé)
+        /// reste le sien.
         /// </summary>
         public override void AutoFields(Fields Fields)
         {
             base.AutoFields(Fields);
             Field f = Fields.ReturnObject("n_debit");
-            if (f != null && f.Value as string == "") Fields[Fields.IndexOf(f)] = new Field("n_debit", System.DBNull.Value);
+            bool SansNumero = f != null && f.Value as string == "";
+            if (SansNumero) Fields[Fields.IndexOf(f)] = new Field("n_debit", System.DBNull.Value);
+            _AutoCalCul = SansNumero ? new AutoCalCul[] { new AutoCode("n_debit", "no_entvte") } : new AutoCalCul[0];
         }
     }
 }
