@@ -135,6 +135,9 @@ namespace Magasin.Tests.Ventes
             finally
             {
                 ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
+                // L'en-tête du magasin que le module du ticket garde pour le poste est oublié (les autres tests impriment leur magasin).
+                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                entete.GetType().GetField("Lecture").SetValue(entete, false);
             }
         }
 
