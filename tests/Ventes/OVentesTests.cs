@@ -38,8 +38,16 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 1, 25, 5);" +
             "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 1, false, false, 0);";
 
+        /// <summary>La fenêtre principale du front end, son menu fait des entrées que la licence et les droits de la session permettent.</summary>
+        private static global::FrontEnd.FenetrePrincipale MenuDuPoste()
+        {
+            var licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='1'></licence>");
+            return new global::FrontEnd.FenetrePrincipale(new PlugIns.PluginManager(typeof(global::Ventes.OVentes).Assembly)
+                .GetEntriesByType(typeof(PlugIns.PluginEntry), licence, SGBDM.Replicateur.CurrentRights));
+        }
+
         /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
-        private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             var fenetre = EcranOuvert(s, proprietaire);
             // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
@@ -49,7 +57,7 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>La journée chargée et l'écran ouvert par le menu, en attente d'un numéro de débit.</summary>
-        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             s.Sql(Journee);
             // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
@@ -57,13 +65,12 @@ namespace Magasin.Tests.Ventes
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
-            AvForm.WindowsManager.Manager.MainWindow = proprietaire;
             var poigneeProprietaire = proprietaire.Handle;
-            // Le menu « Ventes | Vendre », permis par la licence et les droits de la session, ouvre AutoVente :
-            // la journée du jour de la caisse est reprise et l'écran de vente s'ouvre dessus.
-            var licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='1'></licence>");
-            new PlugIns.PluginManager(typeof(global::Ventes.OVentes).Assembly).GetEntriesByType(typeof(PlugIns.VFormPluginEntry), licence, SGBDM.Replicateur.CurrentRights)
-                .Single(e => e.Title == "&Ventes|&Vendre").Launch(proprietaire);
+            // Le menu « Ventes | Vendre » ouvre AutoVente : la journée du jour de la caisse est reprise et l'écran de
+            // vente s'ouvre dessus.
+            Menu ventes = ((Menu)proprietaire.MenuPrincipal).MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Ventes");
+            MenuItem vendre = ventes.MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Vendre");
+            vendre.PerformClick();
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
@@ -71,7 +78,7 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
-        private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             var fenetre = VenteCommencee(s, proprietaire);
             Assert.Equal(0, fenetre.ListDetvte.Items.Count);
@@ -106,7 +113,7 @@ namespace Magasin.Tests.Ventes
             var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente", c => new Stubs.Devices.ImprimanteEscPos(c)))
-            using (var proprietaire = new Form())
+            using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
             try
             {
@@ -145,7 +152,7 @@ namespace Magasin.Tests.Ventes
         public void Annulation_DebitAnnuleEtJournalise()
         {
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,AnnulationVenteProfilManager") { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
+            using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
             // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
             using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F11))
@@ -182,7 +189,7 @@ namespace Magasin.Tests.Ventes
             var portBande = ImpressionDirect.ParamIDirect.OptionIDirect.PortBand;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("bande", c => new Stubs.Devices.ImprimanteEscPos(c)))
-            using (var proprietaire = new Form())
+            using (var proprietaire = MenuDuPoste())
             try
             {
                 s.Sql(RetraitRemise + Especes);
@@ -207,7 +214,7 @@ namespace Magasin.Tests.Ventes
         public void FinDeJournee_F12_RemiseEnBanquePuisJourneeClose()
         {
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
-            using (var proprietaire = new Form())
+            using (var proprietaire = MenuDuPoste())
             {
                 s.Sql(RetraitRemise + Especes);
                 var parametres = (ParamsValues)Parametre.CurrentUser.Params;
