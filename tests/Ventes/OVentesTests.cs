@@ -73,7 +73,8 @@ namespace Magasin.Tests.Ventes
             vendre.PerformClick();
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
+            // L'écran est prêt quand son premier débit est ouvert (ses lignes montrées), le numéro de débit attendu.
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.ClassWrites != null && fenetre.ControlNDebit.Enabled));
             return fenetre;
         }
 
