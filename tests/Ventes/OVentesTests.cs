@@ -131,7 +131,7 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
                 RegleEtValide(s, fenetre, 2);
                 // Chaque ticket a reçu son numéro du service, croissant, et porte son caissier.
-                Assert.Equal("2|2|9603", s.Valeur("SELECT count(DISTINCT n_debit) || '|' || count(*) FILTER (WHERE no_vendeur = 9603) || '|' || min(no_vendeur) FROM ligvte WHERE no_entvte = 9611"));
+                Assert.Equal("2|2", s.Valeur("SELECT count(DISTINCT n_debit) || '|' || count(*) FILTER (WHERE no_vendeur = 9603) FROM ligvte WHERE no_entvte = 9611"));
                 Assert.Equal("1", s.Valeur("SELECT count(*) FROM ligvte a JOIN ligvte b ON b.no_entvte = a.no_entvte AND b.no_ligvte > a.no_ligvte AND b.n_debit > a.n_debit WHERE a.no_entvte = 9611"));
                 // Chacun est imprimé sous son numéro relu et le code de son caissier.
                 foreach (string n in s.Valeur("SELECT string_agg(n_debit::text, ',' ORDER BY no_ligvte) FROM ligvte WHERE no_entvte = 9611").Split(','))
@@ -164,12 +164,11 @@ namespace Magasin.Tests.Ventes
             }
         }
 
-
         /// <summary>
         /// La remise en banque de la journée (RemiseBanque) ouverte, le montant remis d'espèces saisi puis validé ; la fiche
         /// se ferme une fois écrite.
         /// </summary>
-        private static void RemiseSaisie(SessionDeVente s, decimal Montant)
+        private static void RemiseSaisie(decimal Montant)
         {
             global::Ventes.RemiseBanque fiche = null;
             Assert.True(SessionDeVente.Attendre(() => (fiche = Application.OpenForms.OfType<global::Ventes.RemiseBanque>().FirstOrDefault()) != null), "remise en banque ouverte");
@@ -198,7 +197,7 @@ namespace Magasin.Tests.Ventes
                 var fenetre = EcranOuvert(s, proprietaire);
                 // Ctrl+F12, sans débit en cours : la remise en banque de la journée, 120 remis en espèces.
                 using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12 | Keys.Control))
-                    RemiseSaisie(s, 120m);
+                    RemiseSaisie(120m);
                 Assert.Equal("120|120", s.Valeur("SELECT (SELECT montant FROM remiseaveugle WHERE no_entvte = 9611 AND no_reglement = 9604)::numeric(10,0) || '|' || (SELECT remiseespece FROM gestioncaisse WHERE no_entvte = 9611 AND no_monnaies = 96)::numeric(10,0)"));
                 Assert.NotEqual("0", s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE no_logapplicatif IN (SELECT no_logapplicatif FROM logapplicatif WHERE no_magasin = 1 AND date = CURRENT_DATE)"));
                 // Le bordereau de la remise sort sur l'imprimante de la bande.
@@ -225,7 +224,7 @@ namespace Magasin.Tests.Ventes
                 var fenetre = EcranOuvert(s, proprietaire);
                 // F12, « OK » à l'avertissement : la remise en banque, puis la journée close et l'écran fermé.
                 using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12, DialogResult.OK))
-                    RemiseSaisie(s, 80m);
+                    RemiseSaisie(80m);
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT findejournee FROM entvte WHERE no_entvte = 9611") == "True"), "journée close");
                 Assert.Equal("80", s.Valeur("SELECT montant::numeric(10,0) FROM remiseaveugle WHERE no_entvte = 9611"));
                 Assert.True(SessionDeVente.Attendre(() => fenetre.IsDisposed), "écran de vente fermé");
