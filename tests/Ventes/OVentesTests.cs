@@ -15,16 +15,19 @@ namespace Magasin.Tests.Ventes
     public class OVentesTests
     {
         private const string Retrait =
-            "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611); DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte = 9611);" +
-            "DELETE FROM ligvte WHERE no_entvte = 9611; DELETE FROM entvte WHERE no_entvte = 9611; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
-            "DELETE FROM magasin WHERE no_magasin = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
+            "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
+            "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
+            "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
+            "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM pays WHERE no_pays = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
             "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601; DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';";
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (96, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (96, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) VALUES (96, 'Arras', 96, 1, 96, 0, 96);" +
+            "INSERT INTO pays (no_pays, pays, province) VALUES (96, 'France', '');" +
+            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
+            "VALUES (1, 'Arras', '', '', '', '62000', 'ARRAS', '', '', '', '', 'EUR', 'Maison', 96, 96, 96, 0, 1);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 2097152, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
@@ -32,11 +35,29 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
             "INSERT INTO code (no_code, code, type) VALUES (9601, '3000000000017', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9601, 9601, 9601);" +
-            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 96, 25, 5);" +
-            "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 96, false, false, 0);";
+            "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9601, 9601, 9601, 1, 25, 5);" +
+            "INSERT INTO entvte (no_entvte, date_vte, caisse, no_magasin, cloture, findejournee, quarantaine) VALUES (9611, CURRENT_DATE, 0, 1, false, false, 0);";
+
+        /// <summary>La fenêtre principale du front end, son menu fait des entrées que la licence et les droits de la session permettent.</summary>
+        private static global::FrontEnd.FenetrePrincipale MenuDuPoste()
+        {
+            var licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='t' magasins='1'></licence>");
+            return new global::FrontEnd.FenetrePrincipale(new PlugIns.PluginManager(typeof(global::Ventes.OVentes).Assembly)
+                .GetEntriesByType(typeof(PlugIns.PluginEntry), licence, SGBDM.Replicateur.CurrentRights));
+        }
 
         /// <summary>La journée chargée, l'écran ouvert et un débit neuf commencé par le caissier imposé.</summary>
-        private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
+        {
+            var fenetre = EcranOuvert(s, proprietaire);
+            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
+            SessionDeVente.Tab(fenetre.ControlNDebit);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            return fenetre;
+        }
+
+        /// <summary>La journée chargée et l'écran ouvert par le menu, en attente d'un numéro de débit.</summary>
+        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             s.Sql(Journee);
             // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
@@ -44,20 +65,21 @@ namespace Magasin.Tests.Ventes
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
-            AvForm.WindowsManager.Manager.MainWindow = proprietaire;
             var poigneeProprietaire = proprietaire.Handle;
-            new global::Ventes.OVentes().Run("9611", proprietaire, DateTime.Today, 96, "96", 0);
+            // Le menu « Ventes | Vendre » ouvre AutoVente : la journée du jour de la caisse est reprise et l'écran de
+            // vente s'ouvre dessus.
+            Menu ventes = ((Menu)proprietaire.MenuPrincipal).MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Ventes");
+            MenuItem vendre = ventes.MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Vendre");
+            vendre.PerformClick();
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled));
-            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
-            SessionDeVente.Tab(fenetre.ControlNDebit);
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            // L'écran est prêt quand son premier débit est ouvert (ses lignes montrées), le numéro de débit attendu.
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.ClassWrites != null && fenetre.ControlNDebit.Enabled));
             return fenetre;
         }
 
         /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
-        private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             var fenetre = VenteCommencee(s, proprietaire);
             Assert.Equal(0, fenetre.ListDetvte.Items.Count);
@@ -70,36 +92,70 @@ namespace Magasin.Tests.Ventes
             return fenetre;
         }
 
+        /// <summary>Le débit en cours réglé en espèces (« G* » + type) puis clos par le code de fin de transaction : le ticket est écrit.</summary>
+        private static void RegleEtValide(SessionDeVente s, global::Ventes.StandardVentes fenetre, int tickets)
+        {
+            // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
+            fenetre.ValeurRecherche = "G*ES";
+            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+            var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
+            Assert.Equal("9601", reglement.No_Reglement);
+            Assert.Equal(25m, reglement.Rg);
+            // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
+            fenetre.ValeurRecherche = "FT";
+            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == tickets.ToString()), "ticket écrit");
+        }
+
         [Fact]
         public void Reglement_PuisFinDeTransaction_TicketEcrit()
         {
-            using (var s = new SessionDeVente("WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
+            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
+            try
             {
-                // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
-                fenetre.ValeurRecherche = "G*ES";
-                SessionDeVente.Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
-                Assert.Equal("9601", reglement.No_Reglement);
-                Assert.Equal(25m, reglement.Rg);
-                // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
-                fenetre.ValeurRecherche = "FT";
-                SessionDeVente.Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == "1"), "ticket écrit");
+                // Le ticket du poste sort sur l'imprimante ESC/POS simulée.
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                RegleEtValide(s, fenetre, 1);
                 Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611)"));
                 // Règlement comptant : date_dif 0001-01-01 (lue ainsi par ZCaisse), jamais NULL.
                 Assert.Equal("0001-01-01", s.Valeur("SELECT string_agg(COALESCE(m.date_dif::date::text, 'NULL'), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611"));
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "écran rendu pour le débit suivant");
+                // L'écran revient à la saisie du numéro de débit : un débit neuf commence et un second ticket est écrit.
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
+                SessionDeVente.Tab(fenetre.ControlNDebit);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "second débit commencé");
+                fenetre.ValeurRecherche = "3000000000017";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
+                RegleEtValide(s, fenetre, 2);
+                // Chaque ticket a reçu son numéro du service, croissant, et porte son caissier.
+                Assert.Equal("2|2", s.Valeur("SELECT count(DISTINCT n_debit) || '|' || count(*) FILTER (WHERE no_vendeur = 9603) FROM ligvte WHERE no_entvte = 9611"));
+                Assert.Equal("1", s.Valeur("SELECT count(*) FROM ligvte a JOIN ligvte b ON b.no_entvte = a.no_entvte AND b.no_ligvte > a.no_ligvte AND b.n_debit > a.n_debit WHERE a.no_entvte = 9611"));
+                // Chacun est imprimé sous son numéro relu et le code de son caissier.
+                foreach (string n in s.Valeur("SELECT string_agg(n_debit::text, ',' ORDER BY no_ligvte) FROM ligvte WHERE no_entvte = 9611").Split(','))
+                {
+                    string entete = "V31M1C0D" + RepCommon.ProcedureFormatage.PCode(Parametre.CurrentUser.Params, null, long.Parse(n));
+                    Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
+                }
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
+                // L'en-tête du magasin que le module du ticket garde pour le poste est oublié (les autres tests impriment leur magasin).
+                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                entete.GetType().GetField("Lecture").SetValue(entete, false);
             }
         }
 
         [Fact]
         public void Annulation_DebitAnnuleEtJournalise()
         {
-            using (var s = new SessionDeVente("AnnulationVenteProfilManager") { Nettoyage = Retrait })
-            using (var proprietaire = new Form())
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,AnnulationVenteProfilManager") { Nettoyage = Retrait })
+            using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
             // F11, « Oui » à « Voulez-vous réellement annuler le débit ? » : le débit part au journal, l'écran repart à vide.
             using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F11))
@@ -107,6 +163,73 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%3000000000017%'") == "1"), "débit annulé au journal");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0), "débit neuf");
                 Assert.Equal("0", s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611"));
+            }
+        }
+
+        /// <summary>
+        /// La remise en banque de la journée (RemiseBanque) ouverte, le montant remis d'espèces saisi puis validé ; la fiche
+        /// se ferme une fois écrite.
+        /// </summary>
+        private static void RemiseSaisie(decimal Montant)
+        {
+            global::Ventes.RemiseBanque fiche = null;
+            Assert.True(SessionDeVente.Attendre(() => (fiche = Application.OpenForms.OfType<global::Ventes.RemiseBanque>().FirstOrDefault()) != null), "remise en banque ouverte");
+            var liste = (global::Browse.Browse)typeof(global::Ventes.GestionVente.RBAvengle).GetField("browse1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(fiche);
+            Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 1), "règlements remis en banque listés");
+            liste.Items[0].data[1].donnee = Montant;
+            fiche.Enregistrer();
+            Assert.True(SessionDeVente.Attendre(() => fiche.IsDisposed || !fiche.Visible), "remise en banque écrite");
+        }
+
+        private const string Especes = "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, remiseaveugle, quarantaine) VALUES (9604, 'rb', 'Espèces remises', 2097152, true, 0);";
+        private const string RetraitRemise = Retrait + "DELETE FROM remiseaveugle WHERE no_entvte = 9611; DELETE FROM gestioncaisse WHERE no_entvte = 9611; DELETE FROM reglement WHERE no_reglement = 9604;" +
+            "DELETE FROM lignelogapplicatif WHERE no_logapplicatif IN (SELECT no_logapplicatif FROM logapplicatif WHERE no_magasin = 1 AND date = CURRENT_DATE);";
+
+        [Fact]
+        public void RemiseEnBanque_CtrlF12_RemiseEcriteJournaliseeEtImprimee()
+        {
+            var portBande = ImpressionDirect.ParamIDirect.OptionIDirect.PortBand;
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("bande", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (var proprietaire = MenuDuPoste())
+            try
+            {
+                s.Sql(RetraitRemise + Especes);
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortBand = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                var fenetre = EcranOuvert(s, proprietaire);
+                // Ctrl+F12, sans débit en cours : la remise en banque de la journée, 120 remis en espèces.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12 | Keys.Control))
+                    RemiseSaisie(120m);
+                Assert.Equal("120|120", s.Valeur("SELECT (SELECT montant FROM remiseaveugle WHERE no_entvte = 9611 AND no_reglement = 9604)::numeric(10,0) || '|' || (SELECT remiseespece FROM gestioncaisse WHERE no_entvte = 9611 AND no_monnaies = 96)::numeric(10,0)"));
+                Assert.NotEqual("0", s.Valeur("SELECT count(*) FROM lignelogapplicatif WHERE no_logapplicatif IN (SELECT no_logapplicatif FROM logapplicatif WHERE no_magasin = 1 AND date = CURRENT_DATE)"));
+                // Le bordereau de la remise sort sur l'imprimante de la bande.
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains("120,00"))), string.Join("|", imprimante.Appareil.Lignes));
+                fenetre.Kill();
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortBand = portBande;
+            }
+        }
+
+        [Fact]
+        public void FinDeJournee_F12_RemiseEnBanquePuisJourneeClose()
+        {
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            using (var proprietaire = MenuDuPoste())
+            {
+                s.Sql(RetraitRemise + Especes);
+                var parametres = (ParamsValues)Parametre.CurrentUser.Params;
+                // Fin de journée avec remise en banque, sans ticket Z.
+                parametres.SetValue("ParamsVenteGestionRemiseBanque", true);
+                parametres.SetValue("ParamsVenteSortieZ", false);
+                var fenetre = EcranOuvert(s, proprietaire);
+                // F12, « OK » à l'avertissement : la remise en banque, puis la journée close et l'écran fermé.
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12, DialogResult.OK))
+                    RemiseSaisie(80m);
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT findejournee FROM entvte WHERE no_entvte = 9611") == "True"), "journée close");
+                Assert.Equal("80", s.Valeur("SELECT montant::numeric(10,0) FROM remiseaveugle WHERE no_entvte = 9611"));
+                Assert.True(SessionDeVente.Attendre(() => fenetre.IsDisposed), "écran de vente fermé");
             }
         }
     }
