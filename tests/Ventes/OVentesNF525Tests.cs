@@ -24,7 +24,7 @@ namespace Magasin.Tests.Ventes
         private const string Journee = Retrait +
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (97, 'Euro', 'EUR', 0);" +
             "INSERT INTO societe (no_societe, nom, ordrecheque, quarantaine) VALUES (97, 'Maison', 'Maison', 0);" +
-            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, ville, t_nomsociete, t_symbole) VALUES (1, 'Arras', 97, 1, 97, 0, 1, 'Arras', 'Maison', 'EUR');" +
+            "INSERT INTO magasin (no_magasin, nom, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, t_nomsociete, t_symbole) VALUES (1, 'Arras', 97, 1, 97, 0, 1, 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 2097152, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0);" +
@@ -43,7 +43,7 @@ namespace Magasin.Tests.Ventes
             SessionDeVente.Tab(Champ);
         }
 
-        /// <summary>Le menu « vendre » ouvre l'écran NF525 sur la journée du jour, un débit neuf commence, un article est scanné.</summary>
+        /// <summary>Le menu « vendre » ouvre l'écran NF525 sur la journée du jour (magasin sans ville : le titre s'en passe), un débit neuf commence, un article est scanné.</summary>
         private static global::Ventes.StandardVentesNF525 ArticleScanne(SessionDeVente s, Form proprietaire)
         {
             s.Sql(Journee);

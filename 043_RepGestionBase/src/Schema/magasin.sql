@@ -114,6 +114,9 @@ CREATE TABLE IF NOT EXISTS lotplanmagasin (no_lotplan bigint, no_magasin bigint)
 CREATE TABLE IF NOT EXISTS lotprix (no_lotprix bigserial PRIMARY KEY, no_article bigint, no_lot bigint, pv numeric);
 CREATE TABLE IF NOT EXISTS mailing (no_mailing bigserial PRIMARY KEY, libelle text, params text, quarantaine integer DEFAULT 0, t_lastmaj timestamp);
 CREATE TABLE IF NOT EXISTS magasin (no_magasin bigserial PRIMARY KEY, adresse1 text, adresse2 text, adresse3 text, code_depot bigint, code_magasin integer, code_postal text, fax text, mail1 text, no_cp_param bigint, no_double_monnaie bigint, no_monnaies bigint, no_pays bigint, no_societe bigint, nom text, quarantaine integer, t_nomsociete text, t_symbole text, tel1 text, ville text, web1 text, jourouverture integer);
+-- Nom, ville et société d'un magasin sont du texte, vide quand ils manquent (la journée de vente les lit en chaînes pour son titre).
+ALTER TABLE magasin ALTER COLUMN nom SET DEFAULT '', ALTER COLUMN ville SET DEFAULT '', ALTER COLUMN t_nomsociete SET DEFAULT '';
+UPDATE magasin SET nom = COALESCE(nom, ''), ville = COALESCE(ville, ''), t_nomsociete = COALESCE(t_nomsociete, '') WHERE nom IS NULL OR ville IS NULL OR t_nomsociete IS NULL;
 CREATE TABLE IF NOT EXISTS magasinphoto (no_magasin bigint, no_sequencephoto bigint);
 CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, no_fournisseur bigint, nom text);
 CREATE TABLE IF NOT EXISTS mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint, nom text);
