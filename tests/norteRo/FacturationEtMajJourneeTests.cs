@@ -109,6 +109,35 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void ActionFacture_DrapeauEcritSurLesFacturesChargees()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() +
+                "INSERT INTO facture (no_facture, codefacture, t_annulation, action) VALUES (1, 1, false, false), (2, 2, false, false), (3, 3, false, NULL);"))
+            {
+                var pool = new SqlConnectionsPool(b.ConnectionString);
+                var pt = new ProgressTraitment(null, "test");
+                var conn = pool.GetConnection(pt);
+                try
+                {
+                    // Les factures 1 et 3 sont chargées (condition sur la table racine, une liste) ; la 3 puis toutes prennent l'action.
+                    var ctx = new ContexteReplicateur(pt, new RepEnvironment(new ReplicationDaemon(pool), null, "1"), conn);
+                    var a = new MetierFacture.MetierActionFacture();
+                    a.Load(ctx, new System.Collections.Generic.List<string> { "1", "3" });
+                    a.SetAction("3", true);
+                    a.Sauvegarde(ctx);
+                    Assert.Equal("false,false,true", b.Scalaire("SELECT string_agg(action::text, ',' ORDER BY no_facture) FROM facture"));
+                    a.SetAction(true);
+                    a.Sauvegarde(ctx);
+                }
+                finally
+                {
+                    pool.Delock(conn);
+                }
+                Assert.Equal("true,false,true", b.Scalaire("SELECT string_agg(action::text, ',' ORDER BY no_facture) FROM facture"));
+            }
+        }
+
+        [Fact]
         public void MajDetvte_CodeSansArticleRetenuPourCreation()
         {
             // Ligne 1 : code du modèle 10 taille 20 sans article au magasin 1 ; ligne 2 : article 100 existant.
