@@ -30,7 +30,7 @@ namespace Magasin.Tests.Ventes
             "VALUES (1, 'Arras', '', '', '', '62000', 'ARRAS', '', '', '', '', 'EUR', 'Maison', 96, 96, 96, 0, 1);" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (96, 'Normal');" +
             "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9603, 31, 'Morel', 'Zoé', 0);" +
-            "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 2097152, 96, 0), (9602, 'ft', 'Fin', 168820736, 96, 0);" +
+            "INSERT INTO reglement (no_reglement, type_reg, libelle, libellecourt, flag, no_monnaies, quarantaine) VALUES (9601, 'es', 'Espèces', 'Esp', 2097152, 96, 0), (9602, 'ft', 'Fin', 'Fin', 168820736, 96, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, quarantaine) VALUES (9601, 'PULL', 'Pull', 96, 0);" +
             "INSERT INTO critmod (no_critmod, no_modele, libelle, quarantaine) VALUES (9601, 9601, 'Pull bleu', 0);" +
             "INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (9601, 'M', 1);" +
@@ -213,23 +213,46 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
-        public void FinDeJournee_F12_RemiseEnBanquePuisJourneeClose()
+        public void FinDeJournee_F12_RemiseEnBanquePuisJourneeCloseEtZ()
         {
-            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("z", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (var proprietaire = MenuDuPoste())
+            try
             {
                 s.Sql(RetraitRemise + Especes);
                 var parametres = (ParamsValues)Parametre.CurrentUser.Params;
-                // Fin de journée avec remise en banque, sans ticket Z.
+                // Fin de journée avec remise en banque et ticket Z (SortieZ, par défaut) sur l'imprimante ticket simulée.
                 parametres.SetValue("ParamsVenteGestionRemiseBanque", true);
-                parametres.SetValue("ParamsVenteSortieZ", false);
-                var fenetre = EcranOuvert(s, proprietaire);
-                // F12, « OK » à l'avertissement : la remise en banque, puis la journée close et l'écran fermé.
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                // Un ticket de 25 en espèces dans la journée, l'écran rendu à la saisie du numéro de débit.
+                var fenetre = ArticleScanne(s, proprietaire);
+                RegleEtValide(s, fenetre, 1);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Enabled && !fenetre.ListDetvte.SaisieBox), "écran rendu");
+                // F12, « OK » à l'avertissement : la remise en banque, puis la journée close, son Z imprimé et l'écran fermé.
                 using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F12, DialogResult.OK))
                     RemiseSaisie(80m);
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT findejournee FROM entvte WHERE no_entvte = 9611") == "True"), "journée close");
                 Assert.Equal("80", s.Valeur("SELECT montant::numeric(10,0) FROM remiseaveugle WHERE no_entvte = 9611"));
                 Assert.True(SessionDeVente.Attendre(() => fenetre.IsDisposed), "écran de vente fermé");
+                // Le Z de la caisse 0 du jour, après le ticket : la journée close, le ticket, ses espèces et la remise.
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains("Z DE CAISSE")) && imprimante.Appareil.Coupes == 2), string.Join("|", imprimante.Appareil.Lignes));
+                var z = imprimante.Appareil.Lignes.SkipWhile(l => !l.Contains("Z DE CAISSE")).Select(l => System.Text.RegularExpressions.Regex.Replace(l.Substring("ticket: ".Length).Trim(), " +", " ")).ToList();
+                Assert.Contains(LoadResources.LoadPack.StringFormat("Caisse 0 du {0:d}", DateTime.Today), z);
+                Assert.Contains("Journée clôturée", z);
+                Assert.Contains("Esp 1 25,00", z);
+                Assert.Contains("Espèces encaissées 1 25,00", z);
+                Assert.Contains("Remise d'espèces 80,00", z);
+                Assert.Contains("Tickets 1", z);
+                Assert.Contains("Ventes 1 25,00", z);
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
+                // L'en-tête du magasin que le module du ticket garde pour le poste est oublié.
+                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                entete.GetType().GetField("Lecture").SetValue(entete, false);
             }
         }
     }

@@ -98,6 +98,7 @@ CREATE TABLE IF NOT EXISTS lienrecbar (no_entcde bigint, no_entrecbar bigint);
 CREATE TABLE IF NOT EXISTS ligcde (no_ligcde bigserial PRIMARY KEY, code_ligne bigint, date_liv timestamp, ligmulti bigint, no_critmod bigint, no_entcde bigint);
 CREATE TABLE IF NOT EXISTS ligmvt (no_ligmvt bigserial PRIMARY KEY, code_ligne bigint, ligmulti bigint, no_critmod bigint, no_entmvt bigint, no_ligcde bigint, no_magasin bigint);
 CREATE TABLE IF NOT EXISTS ligvte (no_ligvte bigserial PRIMARY KEY, annulation boolean, code_postal varchar, flag integer, libelle varchar, maj integer, majcarte boolean, montantcadeaux numeric, n_article integer, n_debit bigint, n_passage integer, n_point integer, no_carte bigint, no_critmod bigint, no_entvte bigint, no_vendeur bigint, point integer, typevente integer, vente numeric, fidelite integer, no_vente bigint, code text, quantite integer, ouverture timestamp, fermeture timestamp, ticket integer, version bigint, autoannulation boolean, autoannule_no_ligvte bigint);
+ALTER TABLE ligvte ALTER COLUMN typevente SET DEFAULT 0;
 CREATE TABLE IF NOT EXISTS ligvtecdecli (no_ligvte bigint, no_si_entcdecli bigint);
 CREATE TABLE IF NOT EXISTS ligvtefacture (no_facture bigint, no_ligvte bigint);
 CREATE TABLE IF NOT EXISTS liste_grille_qte (no_liste_grille_qte bigserial PRIMARY KEY, no_grille_qte bigint, ordre integer, qt_liv integer);
