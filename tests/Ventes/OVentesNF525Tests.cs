@@ -48,9 +48,10 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>Le menu « vendre » ouvre l'écran NF525 sur la journée du jour (magasin sans ville : le titre s'en passe), un débit neuf commence, un article est scanné.</summary>
-        private static global::Ventes.StandardVentesNF525 ArticleScanne(SessionDeVente s, Form proprietaire)
+        private static global::Ventes.StandardVentesNF525 ArticleScanne(SessionDeVente s, Form proprietaire, Action Preparer = null)
         {
             s.Sql(Journee);
+            if (Preparer != null) Preparer();
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "97");
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
             ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9703");
@@ -185,50 +186,44 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>
-        /// Carte prépayée vendue à la caisse NF525 : la ligne de l'article carte passe sa valeur à un règlement « rgc »
-        /// négatif qui porte la carte (ce que fait l'écran à la validation de la carte), le ticket est écrit comme
-        /// _ValidationDebit l'écrit : la carte l'est avec lui, retrouvée par son code, sa clé sur le règlement.
+        /// Carte prépayée vendue à la caisse NF525 : son code tapé n'est rien en base ; la reconnaissance des cartes
+        /// (comportement de lecture de code du plug-in Ventes, sous la licence du service) y voit l'article de la carte
+        /// par son code de reconnaissance, la ligne passe sa valeur à un règlement « rgc » négatif qui porte la carte.
+        /// Le ticket réglé et écrit, la carte l'est avec lui, sa clé sur le règlement, et la recherche la trouve par son code.
         /// </summary>
         [Fact]
-        public void CartePrepayeeVendue_EcriteAvecLeTicket()
+        public void CartePrepayeeVendue_SaisieParSonCode_EcriteAvecLeTicket()
         {
-            using (var s = new SessionDeVente { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("Vente_ReglementMonnaie,Vente_ReglementCartePrePayerCreation,Vente_PrixUnitaire_Modifier", "<licence id='t' magasins='2'/>") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire, () =>
             {
-                s.Sql(Journee +
-                    "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9702, 'CARTE', 'Carte cadeau', 97, 9701, 0, 1, 0);" +
+                s.Sql("INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9702, 'CARTE', 'Carte cadeau', 97, 9701, 0, 1, 0);" +
                     "INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, quarantaine) VALUES (9702, 9702, 'Carte 50', 0, 0);" +
                     "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pva, stock) VALUES (9702, 9702, 9701, 1, 50, 10);" +
-                    "INSERT INTO code (no_code, code, type) VALUES (9702, '3000000000031', 0); INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (9702, 9702, 9701);" +
                     "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9703, 'rgc', 'Carte prépayée', " + (int)RepCommon.ComportementReglement.BP_CARTE_PPAYER_CREA + ", 97, 0);");
                 var ctx = new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test"));
                 var param = global::evroBex.MetierCPParam.CreateFromCPParam(ctx);
                 param.SetCPParamLibelle("Carte 50");
                 param.SetCPParamNoCritMod(9702);
                 param.OptionCP.FormatCode = "27<id>______<key>";
+                param.OptionCP.CodePre = true;
+                param.OptionCP.CodeDeReconnaissance = "27";
                 param.SetMagasin(new System.Collections.Generic.List<long> { 1 });
                 param.Sauvegarde(ctx);
-                // Paramètre visible de la caisse (défaut de cp_param.quarantaine : issue « Valeurs et schéma »).
-                s.Sql("UPDATE cp_param SET quarantaine = 0 WHERE no_critmod = 9702;");
-
-                ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "97");
-                var jour = global::evroBex.MetierJourneeVente.LoadEntVte(new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test")), "9711");
-                var ticket = jour.CreateDebit(ctx, 9703);
-                var ligne = ticket.AddDetail(ctx, 9702, global::norteRo.QueVeuxTu.TAction.Article, 1);
-                var carte = jour.GetCPCarte(ligne);
-                Assert.NotNull(carte);
-                carte.SetCPCarteValeur(ligne.PVT);
-                carte.SetCodeCode("CP97000042");
-                ligne.PV = 0m;
-                ligne.PVT = 0m;
-                var reglementCarte = ticket.AddModReg("rgc");
-                reglementCarte.MetierCPCarte = carte;
-                reglementCarte.Rg = -carte.GetCPCarteValeur();
-                ticket.AddModReg("es", 50m);
-                ticket.Cloture(ctx);
-                ticket.Sauvegarde(ctx, true);
-
-                Assert.Equal("50.00|-50.00|" + param.GetCPParamNoCPParam(), s.Valeur("SELECT cp.valeur::numeric(10,2) || '|' || m.rg::numeric(10,2) || '|' || cp.no_cp_param FROM code AS co JOIN cp_carte AS cp ON (cp.no_code = co.no_code) " +
-                    "JOIN modreg AS m ON (m.no_cp_carte = cp.no_cp_carte) JOIN ligvte AS l ON (l.no_ligvte = m.no_ligvte) WHERE co.code = 'CP97000042' AND l.no_entvte = 9711"));
+            }))
+            {
+                Saisir(fenetre.ControlRecherche, "27000042");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 2 && fenetre.ListReglement.Items.Count == 1), "carte vendue");
+                Saisir(fenetre.ControlRecherche, "G*ES");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 2), "règlement posé");
+                Saisir(fenetre.ControlRecherche, "FT");
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
+                Assert.Equal("50.00|-50.00", s.Valeur("SELECT cp.valeur::numeric(10,2) || '|' || m.rg::numeric(10,2) FROM code AS co JOIN cp_carte AS cp ON (cp.no_code = co.no_code) " +
+                    "JOIN modreg AS m ON (m.no_cp_carte = cp.no_cp_carte) JOIN ligvte AS l ON (l.no_ligvte = m.no_ligvte) WHERE co.code = '27000042' AND l.no_entvte = 9711"));
+                var recherche = new global::norteRo.QueVeuxTu { No_Magasin = 1 };
+                recherche.Rechercher(new ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "test")), "Y27000042");
+                Assert.Equal(50m, Assert.IsType<global::norteRo.QueVeuxTu.RetourCarteInterne>(Assert.Single(recherche.Informations)).Valeur);
             }
         }
 

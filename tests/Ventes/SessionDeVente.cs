@@ -30,7 +30,8 @@ namespace Magasin.Tests.Ventes
         /// <summary>Le service de la session (sa licence : Service.Daemon.Licence).</summary>
         public global::RepDaemon.RepDaemon Service { get { return _Service; } }
 
-        public SessionDeVente(string Rights = "")
+        /// <param name="Licence">La licence que le test donne au service (lue comme de son serveur de licences), sinon aucune.</param>
+        public SessionDeVente(string Rights = "", string Licence = null)
         {
             Directory.CreateDirectory(_Dossier);
             Openssl("req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /CN=localhost");
@@ -38,6 +39,11 @@ namespace Magasin.Tests.Ventes
             NpgsqlConnectionStringBuilder Db = new NpgsqlConnectionStringBuilder(Base);
             RepConfig Config = new RepConfig { ListenAddress = "127.0.0.1", ListenPort = 0, CertificateFile = "s.pfx", NoMagasin = "1", NUR = 1 };
             Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
+            if (Licence != null)
+            {
+                File.WriteAllText(Path.Combine(_Dossier, "licence.xml"), Licence);
+                Config.LicenceServerURL = new Uri(Path.Combine(_Dossier, "licence.xml")).AbsoluteUri;
+            }
             Config.Users = new[] { new RepConfig.Utilisateur { Login = "caisse", PasswordMD5 = "5ebe2294ecd0e0f08eab7690d2a6ee69", No_Profil = 1, ProfilToken = TokenKind.Supervision, Rights = Rights } };
             _Service = new global::RepDaemon.RepDaemon(Path.Combine(_Dossier, "repdconf.xml"), Config);
             if (!_Service.Start()) throw new InvalidOperationException(Convert.ToString(_Service.LastStartError));
