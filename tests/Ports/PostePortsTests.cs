@@ -60,7 +60,7 @@ namespace Magasin.Tests.Ports
                     string retrait = (string)test.GetField("Retrait", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
                     using (var s = new SessionDeVente("Vente_ReglementMonnaie") { Nettoyage = retrait })
                     using (var proprietaire = new Form())
-                    using ((Form)test.GetMethod("ArticleScanne", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { s, proprietaire }))
+                    using ((Form)test.GetMethod("ArticleScanne", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { s, proprietaire, null }))
                     {
                         Peripherique<AfficheurClient>.Attend(() => afficheur.Appareil.Affichage.Ligne1.StartsWith("Total du debit"));
                         var vus = afficheur.Appareil.Affichage.Historique.Select(l => l.Replace(',', '.')).ToList();
