@@ -31,6 +31,8 @@ namespace Magasin.Tests.FrontEnd
                     Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
                     Assert.True(SGBDM.Replicateur.DisableZipping);
 
+                    // Surveillé depuis le fil des fenêtres, comme au programme : la chute du lien y est traitée.
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     Poste.Surveiller();
                     Assert.False(Poste.VerifieInactivite(DateTime.Now.AddMinutes(4)));
                     using (IDisposable Oui = Repondre(DialogResult.Yes))
