@@ -244,5 +244,32 @@ namespace RepGestionSQL
             if (SqlDataResult.DataReader.Read() && !SqlDataResult.DataReader.IsDBNull(0))
                 Reader.ContextReturnData = SqlDataResult.DataReader.GetValue(0);
         }
+
+        /// <summary>
+        /// Lit Sql sur une connexion du pool, ses valeurs passées en paramètres (@p0, @p1...) : Ligne est appelée pour
+        /// chaque ligne lue (annulation suivie par Source).
+        /// </summary>
+        public static void Lire(ISqlConnectionsPool Pool, ProgressTraitment Source, string Sql, Action<IDataRecord> Ligne, params object[] Valeurs)
+        {
+            SQLDirectReader r = new SQLDirectReader(Pool);
+            r.RawTraitement += delegate (SQLDirectReader Reader)
+            {
+                IDbCommand c = Reader.CreateCommand(Sql);
+                try
+                {
+                    for (int i = 0; i < Valeurs.Length; i++)
+                    {
+                        IDbDataParameter p = c.CreateParameter();
+                        p.ParameterName = "p" + i;
+                        p.Value = Valeurs[i] ?? DBNull.Value;
+                        c.Parameters.Add(p);
+                    }
+                    using (IDataReader d = c.ExecuteReader())
+                        while (d.Read()) { Reader.CancelCheck(); Ligne(d); }
+                }
+                finally { Reader.CloseCommand(c); }
+            };
+            r.Execute(Source);
+        }
     }
 }

@@ -13,25 +13,7 @@ namespace GestionVte.Lot
     {
         public static void Lire(ProgressTraitment Source, string Sql, Action<IDataRecord> Ligne, params object[] Valeurs)
         {
-            SQLDirectReader r = new SQLDirectReader(LienSGBDM.SGBDM.ListeConnexions);
-            r.RawTraitement += delegate (SQLDirectReader Reader)
-            {
-                IDbCommand c = Reader.CreateCommand(Sql);
-                try
-                {
-                    for (int i = 0; i < Valeurs.Length; i++)
-                    {
-                        IDbDataParameter p = c.CreateParameter();
-                        p.ParameterName = "p" + i;
-                        p.Value = Valeurs[i] ?? DBNull.Value;
-                        c.Parameters.Add(p);
-                    }
-                    using (IDataReader d = c.ExecuteReader())
-                        while (d.Read()) { Reader.CancelCheck(); Ligne(d); }
-                }
-                finally { Reader.CloseCommand(c); }
-            };
-            r.Execute(Source);
+            SQLDirectReader.Lire(LienSGBDM.SGBDM.ListeConnexions, Source, Sql, Ligne, Valeurs);
         }
 
         /// <summary>Texte d'une colonne ("" pour NULL).</summary>

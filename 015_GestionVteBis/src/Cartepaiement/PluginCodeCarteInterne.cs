@@ -27,33 +27,16 @@ namespace GestionVteBis.Cartepaiement
                 {
                     QueVeuxTu.RetourArticle Carte = Recherche(Source.ChampRecherche, Plug);
                     if (Carte == null) continue;
-                    SQLDirectReader Lecteur = new SQLDirectReader(LienSGBDM.SGBDM.ListeConnexions);
-                    Lecteur.RawTraitement += delegate (SQLDirectReader Reader)
-                    {
-                        IDbCommand Cmd = Reader.CreateCommand("SELECT a.no_libtaille, COALESCE(lt.libelle, ''), COALESCE(a.stock, 0) FROM article AS a " +
-                            "LEFT JOIN libtaille AS lt ON (lt.no_libtaille = a.no_libtaille) WHERE a.no_magasin = @magasin AND a.no_critmod = @critmod ORDER BY a.pva");
-                        try
+                    SQLDirectReader.Lire(LienSGBDM.SGBDM.ListeConnexions, null, "SELECT a.no_libtaille, COALESCE(lt.libelle, ''), COALESCE(a.stock, 0) FROM article AS a " +
+                        "LEFT JOIN libtaille AS lt ON (lt.no_libtaille = a.no_libtaille) WHERE a.no_magasin = @p0 AND a.no_critmod = @p1 ORDER BY a.pva",
+                        delegate (IDataRecord Ligne)
                         {
-                            foreach (var Valeur in new[] { Tuple.Create("magasin", Source.No_Magasin), Tuple.Create("critmod", Carte.No_CritMod.Value) })
-                            {
-                                IDbDataParameter P = Cmd.CreateParameter();
-                                P.ParameterName = Valeur.Item1;
-                                P.Value = Valeur.Item2;
-                                Cmd.Parameters.Add(P);
-                            }
-                            using (IDataReader Ligne = Cmd.ExecuteReader())
-                                while (Ligne.Read())
-                                {
-                                    QueVeuxTu.RetourArticle Taille = Recherche(Source.ChampRecherche, Plug);
-                                    Taille.No_LibTaille = Convert.ToInt64(Ligne.GetValue(0));
-                                    Taille.LibelleTaille = Convert.ToString(Ligne.GetValue(1));
-                                    Taille.Stock = Convert.ToInt32(Ligne.GetValue(2));
-                                    Source.Informations.Add(Taille);
-                                }
-                        }
-                        finally { Reader.CloseCommand(Cmd); }
-                    };
-                    Lecteur.Execute();
+                            QueVeuxTu.RetourArticle Taille = Recherche(Source.ChampRecherche, Plug);
+                            Taille.No_LibTaille = Convert.ToInt64(Ligne.GetValue(0));
+                            Taille.LibelleTaille = Convert.ToString(Ligne.GetValue(1));
+                            Taille.Stock = Convert.ToInt32(Ligne.GetValue(2));
+                            Source.Informations.Add(Taille);
+                        }, Source.No_Magasin, Carte.No_CritMod.Value);
                     break;
                 }
             if (EvPlugIn != null)
