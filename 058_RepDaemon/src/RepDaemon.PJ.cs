@@ -1,10 +1,10 @@
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Xml.Serialization;
 using IMailer;
 using NetworkLayer.Comm;
 using RepClient.RepMessaging;
+using RepGestionSQL;
 
 namespace RepDaemon
 {
@@ -67,34 +67,15 @@ namespace RepDaemon
         /// </summary>
         private void Avancement(PJAvancement PJ)
         {
-            IDbConnection Connexion = Daemon.SqlPool.GetConnection(null);
-            try
-            {
-                using (IDbCommand Cmd = Connexion.CreateCommand())
+            long N;
+            PJ.Erreur = LoadResources.LoadPack.StringFormat("Pièce jointe {0} inconnue", PJ.No_PieceJointe);
+            SQLDirectReader.Lire(Daemon.SqlPool, null, "SELECT p.total_block, (SELECT count(*) FROM piece_jointe_data AS d WHERE d.no_piece_jointe = p.no_piece_jointe) FROM piece_jointe AS p WHERE p.no_piece_jointe = @p0",
+                R =>
                 {
-                    Cmd.CommandText = "SELECT p.total_block, (SELECT count(*) FROM piece_jointe_data AS d WHERE d.no_piece_jointe = p.no_piece_jointe) FROM piece_jointe AS p WHERE p.no_piece_jointe = @no";
-                    IDbDataParameter No = Cmd.CreateParameter();
-                    No.ParameterName = "no";
-                    long N;
-                    No.Value = long.TryParse(PJ.No_PieceJointe, out N) ? N : -1L;
-                    Cmd.Parameters.Add(No);
-                    using (IDataReader R = Cmd.ExecuteReader())
-                    {
-                        if (!R.Read())
-                        {
-                            PJ.Erreur = LoadResources.LoadPack.StringFormat("Pièce jointe {0} inconnue", PJ.No_PieceJointe);
-                            return;
-                        }
-                        PJ.NbBlockTotal = R.IsDBNull(0) ? 0 : R.GetInt32(0);
-                        PJ.NbBlockDone = (int)R.GetInt64(1);
-                        PJ.Erreur = "";
-                    }
-                }
-            }
-            finally
-            {
-                Daemon.SqlPool.Delock(Connexion);
-            }
+                    PJ.NbBlockTotal = R.IsDBNull(0) ? 0 : R.GetInt32(0);
+                    PJ.NbBlockDone = (int)R.GetInt64(1);
+                    PJ.Erreur = "";
+                }, long.TryParse(PJ.No_PieceJointe, out N) ? N : -1L);
         }
     }
 }

@@ -528,27 +528,11 @@ namespace RepDaemon
         /// </summary>
         private void LireParametres(ParamsValues Params)
         {
-            IDbConnection Connexion = Daemon.SqlPool.GetConnection(null);
-            try
-            {
-                using (IDbCommand Cmd = Connexion.CreateCommand())
-                {
-                    Cmd.CommandText = "SELECT 0 AS ordre, params_key, params_value FROM params_base UNION ALL " +
-                        "SELECT 1, params_key, params_value FROM params_magasin WHERE no_magasin = @magasin ORDER BY ordre";
-                    IDbDataParameter Magasin = Cmd.CreateParameter();
-                    Magasin.ParameterName = "magasin";
-                    long NoMagasin;
-                    Magasin.Value = long.TryParse(Config.NoMagasin, out NoMagasin) ? NoMagasin : -1L;
-                    Cmd.Parameters.Add(Magasin);
-                    using (IDataReader R = Cmd.ExecuteReader())
-                        while (R.Read())
-                            if (!R.IsDBNull(1)) Params.SetValue(R.GetString(1), R.IsDBNull(2) ? null : R.GetString(2));
-                }
-            }
-            finally
-            {
-                Daemon.SqlPool.Delock(Connexion);
-            }
+            long NoMagasin;
+            SQLDirectReader.Lire(Daemon.SqlPool, null, "SELECT 0 AS ordre, params_key, params_value FROM params_base UNION ALL " +
+                "SELECT 1, params_key, params_value FROM params_magasin WHERE no_magasin = @p0 ORDER BY ordre",
+                R => { if (!R.IsDBNull(1)) Params.SetValue(R.GetString(1), R.IsDBNull(2) ? null : R.GetString(2)); },
+                long.TryParse(Config.NoMagasin, out NoMagasin) ? NoMagasin : -1L);
         }
 
         public static string NoReturnsXml(NoReturns Retours)
