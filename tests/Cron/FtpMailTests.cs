@@ -22,15 +22,6 @@ namespace Magasin.Tests.Cron
     /// <summary>Les branches FTP et courriel des tâches, contre les stand-ins stubs/Ftp et stubs/Mail.</summary>
     public class FtpMailTests
     {
-        private static int PortLibre()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
-        }
-
         private static string Dossier(string Nom)
         {
             return Path.Combine(Path.GetTempPath(), Nom + "-" + Guid.NewGuid().ToString("N"));
@@ -51,7 +42,7 @@ namespace Magasin.Tests.Cron
         public void ExportSed_DeposeSurLeFtpPassif_EtEnvoyeEnPieceJointe()
         {
             string racine = Dossier("ftp"), boite = Dossier("mail");
-            int pf = PortLibre(), pm = PortLibre();
+            int pf = PortLibre.Donner(), pm = PortLibre.Donner();
             using (new ServeurFtp(pf, racine, "sed", "secret"))
             using (new ServeurMail(pm, boite))
                 AvecCourriel(pm, () => ExportComptaTests.AvecContexte(PririfenTests.Catalogue, (ctx, b) =>
@@ -87,7 +78,7 @@ namespace Magasin.Tests.Cron
             Directory.CreateDirectory(Path.Combine(racine, "ccx"));
             File.WriteAllText(Path.Combine(racine, "ccx", "Comptage1.txt"), "05/03/2026;10:00;1;12\n05/03/2026;11:00;1;7\n");
             File.WriteAllText(Path.Combine(racine, "ccx", "autre.csv"), "05/03/2026;12:00;1;99\n");
-            int pf = PortLibre();
+            int pf = PortLibre.Donner();
             using (new ServeurFtp(pf, racine, "ccx", "secret"))
                 ExportComptaTests.AvecContexte("", (ctx, b) =>
                 {
@@ -110,7 +101,7 @@ namespace Magasin.Tests.Cron
             File.WriteAllLines(Path.Combine(racine, "dx0001.txt"), new[] {
                 "EOESOC  " + "tag41".PadRight(20) + "0007" + "0008".PadRight(22) + DateTime.Today.ToString("yyyyMMdd"),
                 "F000000005" });
-            int pf = PortLibre(), pm = PortLibre();
+            int pf = PortLibre.Donner(), pm = PortLibre.Donner();
             using (new ServeurFtp(pf, racine, "sed", "secret"))
             using (new ServeurMail(pm, boite))
                 AvecCourriel(pm, () => ExportComptaTests.AvecContexte(PririfenTests.Catalogue + RalvemexTests.Transfert, (ctx, b) =>
@@ -130,7 +121,7 @@ namespace Magasin.Tests.Cron
         public void ExportEdi_MessageParCourriel_RemisParLeServiceAuServeurDeCourriel()
         {
             string boite = Dossier("mail");
-            int pm = PortLibre();
+            int pm = PortLibre.Donner();
             using (new ServeurMail(pm, boite))
                 AvecCourriel(pm, () => ExportComptaTests.AvecContexte(PririfenTests.Catalogue + "UPDATE modele SET no_marque = 9;", (ctx, b) =>
                 {

@@ -23,10 +23,7 @@ namespace Magasin.Tests.NetworkLayer
         /// </summary>
         private static string Servir(bool AccepteRange, Action<string> Client)
         {
-            TcpListener L = new TcpListener(IPAddress.Loopback, 0);
-            L.Start();
-            int Port = ((IPEndPoint)L.LocalEndpoint).Port;
-            L.Stop();
+            int Port = PortLibre.Donner();
             HttpListener H = new HttpListener();
             H.Prefixes.Add("http://127.0.0.1:" + Port + "/");
             H.Start();

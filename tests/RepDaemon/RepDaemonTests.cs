@@ -274,7 +274,7 @@ namespace Magasin.Tests.RepDaemon
         [Fact]
         public void TacheJamaisLancee_ParametresDeLaBase_AtteintFidelisa()
         {
-            using (var Fidelisa = new Stubs.Fidelisa.ServeurFidelisa(new Random().Next(20000, 40000), "cle-essai"))
+            using (var Fidelisa = new Stubs.Fidelisa.ServeurFidelisa(Magasin.Tests.PortLibre.Donner(), "cle-essai"))
             {
                 string Nom = "Fidelisa" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 Fidelisa.Clients["c-" + Nom] = new System.Collections.Generic.Dictionary<string, object> { { "uuid", "c-" + Nom }, { "last_name", Nom }, { "first_name", "Ana" }, { "updated_at", "2026-12-13 10:00:00" } };

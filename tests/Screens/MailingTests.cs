@@ -31,7 +31,7 @@ namespace Magasin.Tests.Screens
         public void MailingSMS_EnregistreRelu_PuisEnvoyeAuxClientsFiltres()
         {
             using (var b = new BaseDeTest(Cron.ExportComptaTests.SchemaMagasin() + Donnees))
-            using (var passerelle = new PasserelleSms(new Random().Next(20000, 40000)))
+            using (var passerelle = new PasserelleSms(Magasin.Tests.PortLibre.Donner()))
             {
                 var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
                 var pt = new ProgressTraitment(null, "mailing");

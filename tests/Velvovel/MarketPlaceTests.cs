@@ -50,7 +50,7 @@ namespace Magasin.Tests.Velvovel
         [Fact]
         public void ImportationCommande_VenteDuJourPortEtCommandeMarqueeExportee()
         {
-            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var s = new ServeurVelvovel(Magasin.Tests.PortLibre.Donner(), "adh", "pw"))
             using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees))
             {
                 // Commande 501 : 2 pulls à 20 € réglés 45 € (5 € de port) ; 502 : une référence inconnue, laissée ; 503 : encore proposée.
@@ -94,7 +94,7 @@ namespace Magasin.Tests.Velvovel
                 "INSERT INTO marque (no_marque, nom) VALUES (3, 'ACME');" +
                 "INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'AC', 3);" +
                 "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (4, 'PULL', 'Pulls', 5, 0);";
-            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var s = new ServeurVelvovel(Magasin.Tests.PortLibre.Donner(), "adh", "pw"))
             using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Ref))
             {
                 string fin = ";\"\";\"\";\"\";\"\"";
@@ -136,7 +136,7 @@ namespace Magasin.Tests.Velvovel
             try
             {
                 var valeurs = new TemplateObjet.ParamsControl.ParamsValues();
-                int port = new Random().Next(20000, 40000);
+                int port = Magasin.Tests.PortLibre.Donner();
                 valeurs.SetValue("ParamsAdresseServeur", "http://127.0.0.1:" + port + "/");
                 valeurs.SetValue("ParamsKeyMagasin", "cle mag");
                 valeurs.SetValue("ParamsLogin", "admin");
@@ -162,7 +162,7 @@ namespace Magasin.Tests.Velvovel
             const string Fiches = "INSERT INTO societe (no_societe, nom, siret, mail1, tel1, adresse1, adresse2, adresse3, code_postal, ville, no_pays) VALUES (2, 'SOC', '123', 'a@b.fr', '01', '1 rue', '', '', '75001', 'Paris', 1);" +
                 "UPDATE magasin SET no_societe = 2, mail1 = 'm@b.fr', tel1 = '02', adresse1 = '3 place', adresse2 = '', adresse3 = '', code_postal = '69001', ville = 'Lyon' WHERE no_magasin = 1;" +
                 "UPDATE article SET t_lastmodif = '2026-05-01' WHERE no_article = 100;";
-            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var s = new ServeurVelvovel(Magasin.Tests.PortLibre.Donner(), "adh", "pw"))
             using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Fiches))
             {
                 s.Societes.Add(new Dictionary<string, object> { { "id", "40" }, { "code_adherent", "A1" }, { "nom", "ancien" } });
@@ -208,7 +208,7 @@ namespace Magasin.Tests.Velvovel
                 "INSERT INTO entcde (no_entcde, date_ent) VALUES (1, '" + mois + "');" +
                 "INSERT INTO ligcde (no_ligcde, no_entcde, no_critmod) VALUES (1, 1, 10);" +
                 "INSERT INTO detcde (no_detcde, no_ligcde, no_article, qt_cde, qt_ann) VALUES (1, 1, 100, 3, 0);";
-            using (var s = new ServeurVelvovel(new Random().Next(20000, 40000), "adh", "pw"))
+            using (var s = new ServeurVelvovel(Magasin.Tests.PortLibre.Donner(), "adh", "pw"))
             using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Fiches))
             {
                 var daemon = new ReplicationDaemon(new SqlConnectionsPool(b.ConnectionString));
@@ -238,7 +238,7 @@ namespace Magasin.Tests.Velvovel
         [Fact]
         public void Pastille_CommandesProposeesSinonNC()
         {
-            int port = new Random().Next(20000, 40000);
+            int port = Magasin.Tests.PortLibre.Donner();
             var avant = global::Parametre.CurrentUser.Params as TemplateObjet.ParamsControl.ParamsValues;
             string recu = null;
             PlugIns.PluginEntry.CustomInfosEventHandler h = (e, a) => recu = a == null ? null : a.TextInfos;

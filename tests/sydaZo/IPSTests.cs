@@ -27,7 +27,7 @@ namespace Magasin.Tests.sydaZo
             {
                 var daemon = ctx.RepEnvironment.Daemon;
                 daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
-                using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+                using (var serveur = new ServeurIPS(Magasin.Tests.PortLibre.Donner(), "cle", "L1", "A1"))
                 {
                     var msg = new SOAPMsg();
                     msg.Requests.Add(new SOAPRequestMembre { Nom = "Durand", Prenom = "Ana", Mail = "ana@example.org" });
@@ -84,7 +84,7 @@ namespace Magasin.Tests.sydaZo
             {
                 var daemon = ctx.RepEnvironment.Daemon;
                 daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
-                using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+                using (var serveur = new ServeurIPS(Magasin.Tests.PortLibre.Donner(), "cle", "L1", "A1"))
                 {
                     Action<int> Envoyer = n =>
                     {
@@ -123,7 +123,7 @@ namespace Magasin.Tests.sydaZo
             Config.SQLServerURL = new VNWURL { Host = Db.Host, Port = (ushort)Db.Port, User = Db.Username, Password = Db.Password ?? "", Path = Db.Database };
             var Service = new global::RepDaemon.RepDaemon(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "repdconf.xml"), Config);
             Service.Daemon.Licence = global::IOLicence.IOLicence.CreateLicenceFromString("<licence id='L1'></licence>");
-            using (var serveur = new ServeurIPS(new Random().Next(20000, 40000), "cle", "L1", "A1"))
+            using (var serveur = new ServeurIPS(Magasin.Tests.PortLibre.Donner(), "cle", "L1", "A1"))
             {
                 using (var visite = new System.Net.WebClient())
                     visite.UploadString(serveur.Url + "lot", "<SOAPMsg xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Requests>" +

@@ -58,7 +58,7 @@ namespace Magasin.Tests.sydaZo
 
         private static void AvecSite(string Donnees, PrestaShopCatalogMethod Methode, Action<ContexteReplicateur, ServeurPrestaShop, BaseDeTest> Action, string Licence = "<licence id='t'></licence>")
         {
-            int port = new Random().Next(20000, 40000);
+            int port = Magasin.Tests.PortLibre.Donner();
             using (var serveur = new ServeurPrestaShop(port, "CLE"))
             {
                 var config = new PrestaShopXmlConfig { URL = "http://127.0.0.1:" + port + "/", APIKey = "CLE", CatalogMethod = Methode, NoVendeur = 1, NoSousFamilleFraisDePort = 2, NoSousFamilleDivers = 2, NoSousFamilleEmballage = 2 };

@@ -28,7 +28,7 @@ namespace Magasin.Tests.norroZo.Utilitaire
         [Fact]
         public void GainConsomme_RetireDuClient()
         {
-            int port = new Random().Next(20000, 40000);
+            int port = Magasin.Tests.PortLibre.Donner();
             using (var serveur = new ServeurFidelisa(port, "secret"))
             using (var b = new BaseDeTest(Schema + "INSERT INTO cachemembre VALUES ('c-1', 1);"))
             {
@@ -60,7 +60,7 @@ namespace Magasin.Tests.norroZo.Utilitaire
         [Fact]
         public void Membre_EnvoyeCreePuisMisAJour_PointsLusEtPortes()
         {
-            int port = new Random().Next(20000, 40000);
+            int port = Magasin.Tests.PortLibre.Donner();
             using (var serveur = new ServeurFidelisa(port, "secret"))
             using (var b = new BaseDeTest(Schema))
             {
