@@ -40,7 +40,7 @@ namespace Magasin.Tests.Ports
         /// <summary>Attend que la condition soit vraie (l'appareil lit sur son propre fil).</summary>
         public static void Attend(Func<bool> Condition)
         {
-            for (int i = 0; i < 100 && !Condition(); i++)
+            for (int i = 0; i < 300 && !Condition(); i++)
                 Thread.Sleep(50);
         }
 

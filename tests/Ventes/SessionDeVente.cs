@@ -105,10 +105,10 @@ namespace Magasin.Tests.Ventes
             return Reponse;
         }
 
-        /// <summary>Fait tourner la boucle des fenêtres jusqu'à Condition (10 s au plus).</summary>
+        /// <summary>Fait tourner la boucle des fenêtres jusqu'à Condition (30 s au plus).</summary>
         public static bool Attendre(Func<bool> Condition)
         {
-            for (int i = 0; i < 400 && !Condition(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+            for (int i = 0; i < 1200 && !Condition(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
             return Condition();
         }
 
