@@ -571,29 +571,10 @@ namespace norteRo.Metier.Mouvement
         }
         #endregion
 
-        /// <summary>Lit Sql (valeurs en paramètres @p0, @p1...) ligne à ligne.</summary>
-        private static void _Lire(ContexteMetier Contexte, string Sql, Action<IDataReader> Ligne, params object[] Valeurs)
+        /// <summary>Lit Sql (valeurs en paramètres @p0, @p1...) ligne à ligne, sur le pool du contexte.</summary>
+        private static void _Lire(ContexteMetier Contexte, string Sql, Action<IDataRecord> Ligne, params object[] Valeurs)
         {
-            Contexte.SQLReader(delegate(SQLDirectReader Reader)
-            {
-                IDbCommand Commande = Reader.CreateCommand(Sql);
-                try
-                {
-                    for (int i = 0; i < Valeurs.Length; i++)
-                    {
-                        IDbDataParameter P = Commande.CreateParameter();
-                        P.ParameterName = "p" + i;
-                        P.Value = Valeurs[i] ?? DBNull.Value;
-                        Commande.Parameters.Add(P);
-                    }
-                    using (IDataReader R = Commande.ExecuteReader())
-                        while (R.Read()) Ligne(R);
-                }
-                finally
-                {
-                    Reader.CloseCommand(Commande);
-                }
-            });
+            SQLDirectReader.Lire(Contexte.Pool, Contexte.ProgressTraitment, Sql, Ligne, Valeurs);
         }
 
         #region Ref_MvtLig
