@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AnalysesParGraph.CA;
 using global::RepGestionSQL;
 using LienSGBDM;
@@ -41,7 +40,7 @@ namespace Magasin.Tests.Reports
                 {
                     var graphe = new CAHoraire();
                     graphe.Compute();
-                    for (int i = 0; i < 400 && !graphe.Stat.Series.Any(); i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(25); }
+                    global::Magasin.Tests.Ventes.SessionDeVente.Attendre(() => graphe.Stat.Series.Any());
                     Serie s = graphe.Stat.Series.Single().Value;
                     // 10 h : 12 + 8 - 2 = 18 ; 15 h : 25 ; la vente d'hier (11 h) n'y est pas.
                     Assert.Equal(new[] { "10 h", "15 h" }, s.Select(p => p.Libelle).ToArray());
@@ -88,7 +87,7 @@ namespace Magasin.Tests.Reports
                         Fermeture.Tick += (o, e) => { foreach (var Message in System.Windows.Forms.Application.OpenForms.OfType<System.Windows.Forms.Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToList()) Message.DialogResult = System.Windows.Forms.DialogResult.OK; };
                         Fermeture.Start();
                         graphe.Compute();
-                        for (int i = 0; i < 400 && !graphe.Stat.Series.Any(); i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(25); }
+                        global::Magasin.Tests.Ventes.SessionDeVente.Attendre(() => graphe.Stat.Series.Any());
                     }
                     Serie s = graphe.Stat.Series.Single().Value;
                     Assert.Equal(new[] { "2024", "2025" }, s.Select(p => p.Libelle).ToArray());
