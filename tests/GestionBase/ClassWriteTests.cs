@@ -176,8 +176,29 @@ namespace Magasin.Tests.GestionBase
             {
                 // La clé du modèle neuf part en MagicField vide : la base la donne.
                 var modele = new SModele { Code_Modele = "PULL", Libelle = "Pull" };
+                // Ses deux critères s'écrivent sous la clé donnée au modèle.
+                modele.CritMods.Add(new SCritMod { Libelle = "rouge" });
+                modele.CritMods.Add(new SCritMod { Libelle = "bleu" });
                 string no = Appliquer(b, modele.InstructionWrite()).ReturnNo_Interne("modele");
                 Assert.Equal("pull", b.Scalaire("SELECT code_modele FROM modele WHERE no_modele = " + no));
+                Assert.Equal("bleu,rouge", b.Scalaire("SELECT string_agg(libelle, ',' ORDER BY libelle) FROM critmod WHERE no_modele = " + no));
+            }
+        }
+
+        [Fact]
+        public void ToClient_LeMembreFondeSaFamille()
+        {
+            using (var b = new BaseDeTest(SchemaMagasin() +
+                "INSERT INTO adresses (no_adresses, ville) VALUES (100, 'Lyon');" +
+                "INSERT INTO familleclient (no_familleclient, no_adresses, quarantaine) VALUES (100, 100, 0);" +
+                "INSERT INTO membre (no_membre, no_familleclient, nom, chef, quarantaine) VALUES (100, 100, 'A', true, 0), (101, 100, 'B', false, 0);"))
+            {
+                TFamilleClient famille = null;
+                Lire(b, r => famille = TFamilleClient.CreateFamilleClient("100", r));
+                // Le membre choisi (une mise à jour sous l'insertion de la famille) prend la clé de sa nouvelle famille.
+                string no = Appliquer(b, famille.ToClient("101")).ReturnNo_Interne("familleclient");
+                Assert.Equal("101:true", b.Scalaire("SELECT string_agg(no_membre || ':' || chef, ',') FROM membre WHERE no_familleclient = " + no));
+                Assert.Equal("100", b.Scalaire("SELECT string_agg(no_membre::text, ',') FROM membre WHERE no_familleclient = 100"));
             }
         }
 

@@ -7,7 +7,8 @@ namespace RepGestionBase.Replication
     /// <summary>
     /// Une écriture d'un lot envoyé au réplicateur, sur une table. Ses instructions filles (Instructions)
     /// s'appliquent après elle ; une fille qui insère reçoit la clé de sa mère (no_&lt;table mère&gt;) si sa table
-    /// a cette colonne et qu'elle ne la porte pas ou la laisse vide. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
+    /// a cette colonne et qu'elle ne la porte pas ou la laisse vide, une fille qui met à jour si elle la porte vide.
+    /// Un champ nommé deux fois n'est écrit qu'une fois : le dernier donné l'emporte. Liens : instructions du lot qui recevront la clé insérée par celle-ci.
     /// Erreur faux : un échec (ou aucune ligne touchée) n'arrête pas le lot.
     /// </summary>
     public abstract class Instruction
@@ -27,7 +28,12 @@ namespace RepGestionBase.Replication
         protected Instruction(string Table, IEnumerable<Field> Fields)
         {
             _Table = Table == null ? null : Table.Trim();
-            if (Fields != null) this.Fields.AddRange(Fields);
+            if (Fields != null)
+                foreach (Field F in Fields)
+                {
+                    this.Fields.Remove(this.Fields.ReturnObject(F.Name));
+                    this.Fields.Add(F);
+                }
         }
 
         public string NomTable
@@ -85,7 +91,7 @@ namespace RepGestionBase.Replication
         {
             _Mere = Parent;
             _Contexte = Contexte;
-            if (Parent != null && this is InstructionInsert && Contexte.Cles.ContainsKey(Parent.IdInsttruction)
+            if (Parent != null && (this is InstructionInsert || (this is InstructionUpdate && Fields.ReturnObject(Parent.NoInterneColonne) != null)) && Contexte.Cles.ContainsKey(Parent.IdInsttruction)
                 && Contexte.AColonne(_Table, Parent.NoInterneColonne))
                 Completer(new Field(Parent.NoInterneColonne, Contexte.Cles[Parent.IdInsttruction]));
             int Lignes = Ecrire(Contexte);
