@@ -281,12 +281,18 @@ namespace Magasin.Tests.RepDaemon
                 Fidelisa.AjouterCarte("29" + new Random().Next(10000000, 99999999), "Fidélité", 5, "c-" + Nom);
                 Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
                     "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
+                // Deux membres de même portable : l'ancien est fondu dans le récent (son bon passe au récent).
+                long N = new Random().Next(100000, 999999) * 10L;
+                Scalaire(string.Format("INSERT INTO familleclient (no_familleclient, date_create) VALUES ({0}, '2020-01-01'), ({1}, '2024-01-01');" +
+                    "INSERT INTO membre (no_membre, no_familleclient, nom, tel1, quarantaine) VALUES ({0}, {0}, 'ANCIEN', '060{0}', 0), ({1}, {1}, 'RECENT', '060{0}', 0);" +
+                    "INSERT INTO bon (no_bon, no_membre) VALUES ({0}, {0})", N, N + 1));
                 try
                 {
                     PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
                     var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new global::torbeZo.CronArgsFidelisa().ToXml() };
                     Assert.True(_Service.ExecuterTache(Entree, Tache), Tache.DernierResultat);
                     Assert.Equal(1L, Scalaire("SELECT count(*) FROM membre WHERE nom = '" + Nom.ToUpper() + "' OR nom = '" + Nom + "'"));
+                    Assert.Equal("1|" + (N + 1), Scalaire(string.Format("SELECT (SELECT quarantaine FROM membre WHERE no_membre = {0}) || '|' || (SELECT no_membre FROM bon WHERE no_bon = {0})", N)));
                 }
                 finally
                 {

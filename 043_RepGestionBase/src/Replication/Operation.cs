@@ -33,8 +33,7 @@ namespace RepGestionBase.Replication
         /// </summary>
         public NoReturns TraitementOperation(ProgressTraitment Traitment, RepEnvironment Environment, IDbConnection SqlConnection)
         {
-            IDbConnection Pilote = SqlConnection is RepGestionSQL.SQLDbConnection ? ((RepGestionSQL.SQLDbConnection)SqlConnection).Connection : SqlConnection;
-            bool Pris = SqlConnection == null || (Pilote is Npgsql.NpgsqlConnection && (((Npgsql.NpgsqlConnection)Pilote).FullState & (ConnectionState.Executing | ConnectionState.Fetching)) != 0);
+            bool Pris = SqlConnection == null || RepGestionSQL.SqlDirectConnection.Occupee(SqlConnection);
             if (Pris) SqlConnection = Environment.Daemon.SqlPool.GetConnection(Traitment);
             OperationProgressTraitment = Traitment;
             this.Environment = Environment;
