@@ -1,45 +1,38 @@
 using System;
-using System.Threading;
 using logger;
 
 namespace RepClient
 {
 	/// <summary>
-	/// Recopie les lignes d'un journal vers le service de réplication
+	/// Recopie vers le service de réplication les lignes des journaux du processus du journal donné (toutes ses
+	/// opérations : les traitements du poste), à mesure qu'elles sont écrites ; elles y gardent leur journal et leur processus
 	/// </summary>
 	public class LogsReplicator : IDisposable
 	{
-		public static int PollDelay = 5000;
-
 		private readonly ULog _Log;
 		private readonly LogsPipeline _Pipeline;
-		private int _Sent;
-		private Timer _Timer;
+		private bool _Libere;
 
 		public LogsReplicator(ULog Log, RepStream Replicateur)
 		{
 			_Log = Log;
-			_Sent = Log.Entries.Length; // Seules les nouvelles lignes partent
 			_Pipeline = new LogsPipeline(Replicateur);
-			_Timer = new Timer(delegate (object State) { Collect(); }, null, PollDelay, PollDelay);
+			ULog.LigneEcrite += Collect; // Seules les nouvelles lignes partent
 		}
 
-		private void Collect()
+		private void Collect(ULog Log, ULog.Entry Ligne)
 		{
-			lock (_Pipeline)
-			{
-				ULog.Entry[] Entries = _Log.Entries;
-				for (; _Sent < Entries.Length; _Sent++) _Pipeline.QueueLog(Entries[_Sent].ToString());
-			}
+			if (Log.CtxLogId == _Log.CtxLogId) _Pipeline.QueueLog(Ligne.ToString());
 		}
 
 		public void Dispose()
 		{
-			Timer T = _Timer;
-			_Timer = null;
-			if (T == null) return; // Déjà libéré
-			T.Dispose();
-			Collect();
+			ULog.LigneEcrite -= Collect;
+			lock (_Pipeline)
+			{
+				if (_Libere) return; // Déjà libéré
+				_Libere = true;
+			}
 			_Pipeline.Dispose();
 		}
 	}

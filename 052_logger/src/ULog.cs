@@ -11,7 +11,8 @@ namespace logger
     /// Journal d'application. Chaque ligne est gardée en mémoire (Entries) et ajoutée au fichier
     /// du journal racine (Repertoire/NomFichier), d'où ReadJournal la relit. Une opération
     /// (CreateLogOperation) a son propre identifiant CtxID et partage le CtxLogId du processus ;
-    /// avec Propagate, ses lignes sont aussi comptées dans le journal parent.
+    /// avec Propagate, ses lignes sont aussi comptées dans le journal parent. Chaque ligne écrite est
+    /// aussi remise à LigneEcrite (recopie des journaux d'un poste vers le service, LogsReplicator).
     /// </summary>
     public class ULog
     {
@@ -22,11 +23,12 @@ namespace logger
             public DateTime Date;
             public Niveau Niveau;
             public string CtxID;
+            public string CtxLogId;
             public string Message;
 
             public override string ToString()
             {
-                return string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}\t{3}", Date, Niveau, CtxID, Message.Replace("\r", "").Replace("\n", " | "));
+                return string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}\t{3}\t{4}", Date, Niveau, CtxID, CtxLogId, Message.Replace("\r", "").Replace("\n", " | "));
             }
         }
 
@@ -34,6 +36,9 @@ namespace logger
         public static string Repertoire = Path.Combine(Path.GetTempPath(), "Magasin", "logs");
 
         private static readonly object _FileLock = new object();
+
+        /// <summary>Levé après l'écriture de chaque ligne, dans tout journal.</summary>
+        public static event Action<ULog, Entry> LigneEcrite;
         private static ULog _AppLog;
         [ThreadStatic] private static ULog _ThreadLog;
 
@@ -117,23 +122,47 @@ namespace logger
 
         public void Write(Niveau Niveau, string Message)
         {
-            Entry entry = new Entry { Date = DateTime.Now, Niveau = Niveau, CtxID = CtxID, Message = Message };
+            Entry entry = new Entry { Date = DateTime.Now, Niveau = Niveau, CtxID = CtxID, CtxLogId = CtxLogId, Message = Message };
             lock (_Entries) _Entries.Add(entry);
             for (ULog log = this; log != null; log = log.Propagate ? log._Parent : null)
             {
                 if (Niveau == Niveau.Error) Interlocked.Increment(ref log._NbErrors);
                 if (Niveau == Niveau.Warning) Interlocked.Increment(ref log._NbWarnings);
             }
+            Ajouter(entry.ToString());
+            Action<ULog, Entry> Ecrite = LigneEcrite;
+            if (Ecrite != null) Ecrite(this, entry);
+        }
+
+        private void Ajouter(string Ligne)
+        {
             try
             {
                 lock (_FileLock)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(NomFichier));
-                    File.AppendAllText(NomFichier, entry + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(NomFichier, Ligne + Environment.NewLine, Encoding.UTF8);
                 }
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>
+        /// Ajoute au fichier du journal une ligne d'un journal d'un autre programme (Entry.ToString d'un poste) : elle
+        /// garde sa date, son niveau, son journal et son processus, Origine précède son message. Une ligne d'une autre
+        /// forme est écrite dans ce journal.
+        /// </summary>
+        public void Recopier(string Ligne, string Origine)
+        {
+            string[] Champs = Ligne.Split(new char[] { '\t' }, 5);
+            if (Champs.Length < 5)
+            {
+                Info(Origine + Ligne);
+                return;
+            }
+            Champs[4] = Origine + Champs[4];
+            Ajouter(string.Join("\t", Champs));
         }
 
         public void Debug(string Message, params object[] Args) { Write(Niveau.Debug, Format(Message, Args)); }
@@ -186,14 +215,14 @@ namespace logger
             }
         }
 
-        /// <summary>Relit dans le fichier du journal les lignes d'un journal (CtxID) ou, si Id est vide, toutes.</summary>
+        /// <summary>Relit dans le fichier du journal les lignes d'un journal (CtxID) ou d'un processus (CtxLogId) ou, si Id est vide, toutes.</summary>
         public static string[] ReadJournal(string NomFichier, string Id)
         {
             lock (_FileLock)
             {
                 if (!File.Exists(NomFichier)) return new string[0];
                 return File.ReadAllLines(NomFichier, Encoding.UTF8)
-                    .Where(l => string.IsNullOrEmpty(Id) || l.Split('\t').ElementAtOrDefault(2) == Id).ToArray();
+                    .Where(l => string.IsNullOrEmpty(Id) || l.Split('\t').Skip(2).Take(2).Contains(Id)).ToArray();
             }
         }
     }

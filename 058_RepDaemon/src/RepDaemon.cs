@@ -395,9 +395,9 @@ namespace RepDaemon
                         return Reponse(RepProtocol.SyntaxError, Except.Message);
                     }
                     return Reponse(RepProtocol.OK, "");
-                case "logs": // Journaux d'un poste, repris dans celui du service
+                case "logs": // Journaux d'un poste, repris dans celui du service sous leur journal et leur processus
                     foreach (string Ligne in Data.Split('\n'))
-                        if (Ligne != "") Logs.Info("[{0} {1}] {2}", S.Login, S.Poste, Ligne);
+                        if (Ligne != "") Logs.Recopier(Ligne, string.Format("[{0} {1}] ", S.Login, S.Poste));
                     return Reponse(RepProtocol.OK, "");
                 case "cron":
                     return Cron(S, Data.Trim());

@@ -50,8 +50,8 @@ namespace RepDaemon
         }
 
         /// <summary>
-        /// « /ijournaux?journalid=… » (ou processid=…) : les lignes de ce journal dans le journal du service
-        /// (ULog.ReadJournal), en page HTML : date, niveau, message.
+        /// « /ijournaux?journalid=… » (ou processid=…) : les lignes de ce journal (ou de ce processus) dans le journal du
+        /// service, les siennes et celles que les postes lui recopient (ULog.ReadJournal), en page HTML : date, niveau, message.
         /// </summary>
         private void Journal(HttpRequest Request, HttpResponse Response)
         {
@@ -60,9 +60,9 @@ namespace RepDaemon
             Page.Append(WebUtility.HtmlEncode(LoadResources.LoadPack.Translate("Journaux d'application"))).Append("</title></head><body><table>");
             foreach (string Ligne in logger.ULog.ReadJournal(logger.ULog.AppLog.NomFichier, Id))
             {
-                string[] Champs = Ligne.Split(new char[] { '\t' }, 4);
-                if (Champs.Length < 4) continue;
-                Page.AppendFormat("<tr class=\"{0}\"><td>{1}</td><td>{0}</td><td>{2}</td></tr>", WebUtility.HtmlEncode(Champs[1]), WebUtility.HtmlEncode(Champs[0]), WebUtility.HtmlEncode(Champs[3]));
+                string[] Champs = Ligne.Split(new char[] { '\t' }, 5);
+                if (Champs.Length < 5) continue;
+                Page.AppendFormat("<tr class=\"{0}\"><td>{1}</td><td>{0}</td><td>{2}</td></tr>", WebUtility.HtmlEncode(Champs[1]), WebUtility.HtmlEncode(Champs[0]), WebUtility.HtmlEncode(Champs[4]));
             }
             Response.ContentType = "text/html; charset=utf-8";
             Response.Write(Page.Append("</table></body></html>").ToString());

@@ -20,6 +20,7 @@ namespace FrontEnd
     /// profil resté IdleMaxTime minutes sans clavier ni souris (0 : jamais ; pas pendant un transfert de fichier), et,
     /// quand le lien tombe sans que le programme l'ait fermé, propose de se reconnecter (ParamsRepAutoReconnect, le mot
     /// de passe gardé par le lien ou demandé selon ParamsRepAutoReconnectAskPassword) ; sinon le programme s'arrête.
+    /// Le lien ouvert recopie au service les lignes des journaux du poste (StartReplicateLogs).
     /// </summary>
     public class ConnexionPoste : IMessageFilter, IDisposable
     {
@@ -53,6 +54,7 @@ namespace FrontEnd
             SGBDM.Replicateur.StorePassword = !Poste.GetBool("ParamsRepAutoReconnectAskPassword");
             SGBDM.Replicateur.Open(Traitment, Reglage("host", "ParamsRepLinkHost"), Reglage("user", "ParamsAutoConnectProfil", Auto),
                 Reglage("pass", "ParamsAutoConnectPassword", Auto), new OpenConfig(), Convert.ToInt32(Reglage("port", "ParamsRepLinkPort")));
+            SGBDM.Replicateur.StartReplicateLogs();
         }
 
         /// <summary>
@@ -120,6 +122,7 @@ namespace FrontEnd
                     {
                         SGBDM.Replicateur.Open(new ProgressTraitment(null, "Connexion"), SGBDM.Replicateur.Host, SGBDM.Replicateur.LastAuthentificatedUser.Login,
                             MotDePasse, new OpenConfig(), SGBDM.Replicateur.Port);
+                        SGBDM.Replicateur.StartReplicateLogs();
                         _DerniereAction = DateTime.Now;
                         return;
                     }

@@ -220,6 +220,16 @@ namespace Magasin.Tests.RepDaemon
             // Journal.ViewJournal (020) ouvre cette page sur le service, dans la session web de l'utilisateur.
             string Page = _Client.CreateWebClient().DownloadString("/ijournaux?journalid=" + Uri.EscapeDataString(_Service.Logs.CtxID));
             Assert.Contains("coute sur 127.0.0.1:" + _Service.LocalPort, Page);
+            // Les lignes d'un traitement du poste, recopiées au service (StartReplicateLogs, requête logs), s'y lisent sous
+            // leur journal et leur processus, marquées du poste.
+            _Client.StartReplicateLogs();
+            ULog Tache = new ProgressTraitment(null, "Tâche du poste").Logs;
+            string Ligne = Guid.NewGuid().ToString("N");
+            Tache.Info(Ligne);
+            _Client.Disconnect();
+            Connecter("secret");
+            Assert.Contains("] " + Ligne, _Client.CreateWebClient().DownloadString("/ijournaux?journalid=" + Tache.CtxID));
+            Assert.Contains("] " + Ligne, _Client.CreateWebClient().DownloadString("/ijournaux?processid=" + Tache.CtxLogId));
             HttpClient Anonyme = new HttpClient { BaseAddress = "http://127.0.0.1:" + _Service.LocalPort };
             Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Assert.Throws<WebException>(() => Anonyme.DownloadString("/ijournaux?journalid=" + _Service.Logs.CtxID)).Response).StatusCode);
         }
