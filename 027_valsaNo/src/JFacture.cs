@@ -212,15 +212,15 @@ namespace valsaNo
             {
                 case "1":
                     // For a supplier row, the sign decides the side. A positive total goes to
-                    // credit and a negative total (a credit note) goes to debit as a positive
-                    // amount.
+                    // credit (first amount column, "Crédit" of the header) and a negative total
+                    // (a credit note) goes to debit (second column) as a positive amount.
                     if (Montant < 0) // Facture fournisseur
                     {
-                        str.AppendFormat(_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", -Montant); // Montant débit
+                        str.AppendFormat(_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", -Montant); // Montant débit
                     }
                     else
                     {
-                        str.AppendFormat(_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", Montant); // Montant crédit
+                        str.AppendFormat(_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", Montant); // Montant crédit
                     }
                     break;
                 case "2":
@@ -229,11 +229,11 @@ namespace valsaNo
                     // document balances.
                     if (Montant < 0) // Créance client
                     {
-                        str.AppendFormat(_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", -Montant);// Montant crédit
+                        str.AppendFormat(_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", -Montant);// Montant crédit
                     }
                     else
                     {
-                        str.AppendFormat(_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", Montant); // Montant débit
+                        str.AppendFormat(_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", Montant); // Montant débit
                     }
                     break;
                 default:

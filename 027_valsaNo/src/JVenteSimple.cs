@@ -280,25 +280,25 @@ namespace valsaNo
 			unligne.Append(";");
 
 			decimal DebitOuCredit = Reader.GetDecimal(6);
-			// Sales rows (1, 2) put a positive amount in the credit column and a negative one in
-			// the debit column, and payments (3) do the reverse. For example, a product of 100
-			// with TailleDecimal 2 gives "0;100.00", a payment of 100 gives "100.00;0", and a
-			// negative amount is written as its absolute value.
+			// Sales rows (1, 2) put a positive amount in the credit column (the first, "Crédit" of
+			// the header) and a negative one in the debit column, and payments (3) do the reverse.
+			// For example, a product of 100 with TailleDecimal 2 gives "100.00;0", a payment of
+			// 100 gives "0;100.00", and a negative amount is written as its absolute value.
 			switch (TypeDepuisLaRequete)
 			{
 				case "1":
 				case "2":
 					if (DebitOuCredit >= 0)
-						unligne.AppendFormat((IFormatProvider)_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", DebitOuCredit);
+						unligne.AppendFormat((IFormatProvider)_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", DebitOuCredit);
 					else
-						unligne.AppendFormat((IFormatProvider)_Format, "{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", -DebitOuCredit);
+						unligne.AppendFormat((IFormatProvider)_Format, "0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", -DebitOuCredit);
 					break;
 
 				case "3":
 					if (DebitOuCredit < 0)
-						unligne.AppendFormat((IFormatProvider)_Format,"0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}",-DebitOuCredit);
+						unligne.AppendFormat((IFormatProvider)_Format,"{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0",-DebitOuCredit);
 					else
-						unligne.AppendFormat((IFormatProvider)_Format,"{0:n" + _Data.UserParam.Comportement.TailleDecimal + "};0", DebitOuCredit);
+						unligne.AppendFormat((IFormatProvider)_Format,"0;{0:n" + _Data.UserParam.Comportement.TailleDecimal + "}", DebitOuCredit);
 					break;
 			}
 			unligne.Append(";");

@@ -383,7 +383,7 @@ namespace melbeRia
 												{
 													TCodeCarte codec=new TCodeCarte();
 													codec.Code.Code=c;
-													codec.Code.Type=TTypeDeCode.CarteFidelite;
+													codec.Code.Type=TTypeDeCode.ARTICLE;
 													carte.CodeCartes.Add(codec);
 
 												}
@@ -435,7 +435,7 @@ namespace melbeRia
 												{
 													TCodeCarte codec=new TCodeCarte();
 													codec.Code.Code=c;
-													codec.Code.Type=TTypeDeCode.CarteFidelite;
+													codec.Code.Type=TTypeDeCode.ARTICLE;
 													carte.CodeCartes.Add(codec);
 		
 												}
@@ -460,7 +460,7 @@ namespace melbeRia
 													{
 														TCodeCarte codec=new TCodeCarte();
 														codec.Code.Code=c;
-														codec.Code.Type=TTypeDeCode.CarteFidelite;
+														codec.Code.Type=TTypeDeCode.ARTICLE;
 														codec.No_Carte=carte.No_Interne;
 														carte.CodeCartes.Add(codec);
 													}

@@ -21,13 +21,13 @@ namespace RepCommon
         }
 
         /// <summary>
-        /// Codes de cartes de fidélité (clients). CarteFidelite est aussi le type des cartes prépayées (GS1_128) : un code
+        /// Codes de cartes de fidélité (clients) : types 3, 4 et 8, la liste « '3','4','8' » de TacheFidelisa. Un code
         /// d'une carte prépayée (cp_carte) n'en est pas un.
         /// </summary>
         public static string RetourWhereClient(string Alias)
         {
             return string.Format("({0} AND NOT EXISTS (SELECT 1 FROM cp_carte AS cpc WHERE cpc.no_code = {1}.no_code))",
-                Types(Alias, TTypeDeCode.CarteFidelite, TTypeDeCode.CodeBarres_Cartes, TTypeDeCode.CodeBar_SuperCodeCarteUniquement), Alias);
+                Types(Alias, TTypeDeCode.ARTICLE, TTypeDeCode.CodeBarres_Cartes, TTypeDeCode.CodeBar_SuperCodeCarteUniquement), Alias);
         }
 
         public static string RetourWhereBon(string Alias)

@@ -17,7 +17,7 @@ namespace Magasin.Tests.Core
             {
                 System.Func<string, object> Types = Condition => b.Scalaire("SELECT string_agg(c.type::text, ',' ORDER BY c.type) FROM code AS c WHERE " + Condition);
                 Assert.Equal("0,1,2,9,10", Types(ConditionCode.RetourWhereArticle("c")));
-                Assert.Equal("4,8,11", Types(ConditionCode.RetourWhereClient("c")));
+                Assert.Equal("3,4,8", Types(ConditionCode.RetourWhereClient("c")));
                 Assert.Equal("5", Types(ConditionCode.RetourWhereBon("c")));
                 Assert.Equal("11,11", Types(ConditionCode.RetourWhereCarteInterne("c")));
             }

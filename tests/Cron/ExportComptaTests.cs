@@ -60,8 +60,9 @@ namespace Magasin.Tests.Cron
                 // Le bon déjà comptabilisé (10) n'est pas relu : une écriture, fournisseur au crédit, frais au débit.
                 Assert.Equal(2, lignes.Length);
                 Assert.StartsWith("FRAIS;05/03/2026;5;;", lignes[0]);
-                Assert.Contains(";401F;0;12.50;7;Hiver;", lignes[0]);
-                Assert.Contains(";6241;12.50;0;7;Hiver;", lignes[1]);
+                // En-tête « …;Compte;Crédit;Débit;… » : le fournisseur sous Crédit, les frais sous Débit.
+                Assert.Contains(";401F;12.50;0;7;Hiver;", lignes[0]);
+                Assert.Contains(";6241;0;12.50;7;Hiver;", lignes[1]);
                 Assert.EndsWith(";MAG7", lignes[1]);
                 Assert.Equal(true, b.Scalaire("SELECT compta FROM entmvt WHERE no_entmvt = 9"));
             });

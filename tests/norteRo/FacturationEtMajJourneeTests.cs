@@ -164,7 +164,7 @@ namespace Magasin.Tests.norteRo
                 Assert.Equal(2, info.Qte);
                 Assert.Same(i1, Assert.Single(correction.ListARemettreAJour["1"]));
                 // La ligne retenue n'est pas reportée ; l'autre l'est.
-                Assert.Equal("0|1|1", b.Scalaire("SELECT string_agg(maj::text, '|' ORDER BY no_detvte) || '|' || (SELECT qvt FROM article) FROM detvte"));
+                Assert.Equal("0|2|1", b.Scalaire("SELECT string_agg(maj::text, '|' ORDER BY no_detvte) || '|' || (SELECT qvt FROM article) FROM detvte"));
             }
         }
     }

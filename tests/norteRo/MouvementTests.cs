@@ -51,8 +51,8 @@ namespace Magasin.Tests.norteRo
                     MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", ligne } }, mvts, "Essai", 1,
                         MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.TransfertDirect, null, log);
 
-                    // Emission au dépôt (sortie) et réception à la boutique (entrée), validées, sous un même code.
-                    Assert.Equal("1,-1,1,2|2,1,128,2", b.Scalaire("SELECT string_agg(concat_ws(',', no_magasin, sens, typeent, maj), '|' ORDER BY no_magasin) FROM mvtmagasin"));
+                    // Emission au dépôt (sortie, envoyée : maj 5 que lit la facturation) et réception à la boutique (entrée), validées, sous un même code.
+                    Assert.Equal("1,-1,1,5|2,1,128,2", b.Scalaire("SELECT string_agg(concat_ws(',', no_magasin, sens, typeent, maj), '|' ORDER BY no_magasin) FROM mvtmagasin"));
                     Assert.Equal(1L, b.Scalaire("SELECT count(DISTINCT code_ent) FROM mvtmagasin WHERE code_ent IS NOT NULL"));
                     Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM mvtmagasinlien AS l JOIN mvtmagasin AS e ON (e.no_mvtmagasin = l.no_mvtmagasinref AND e.no_magasin = 1) JOIN mvtmagasin AS r ON (r.no_mvtmagasin = l.no_mvtmagasinvers AND r.no_magasin = 2)"));
                     // La boutique n'avait pas la taille L : son article est créé avec le détail, au stock transféré.
@@ -88,7 +88,7 @@ namespace Magasin.Tests.norteRo
                     MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 2) } }, new Dictionary<string, MetierMvt>(), "Essai", 1,
                         MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.Aucune, null, log);
                     // Le dépôt a sorti les 2 pièces ; la réception les attend (rien de reçu, pas de stock) jusqu'à sa mise à jour.
-                    Assert.Equal("1:2:2:2|2:0:2:0", b.Scalaire("SELECT string_agg(concat_ws(':', mm.no_magasin, mm.maj, d.qt_cde, d.qt_mvt), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+                    Assert.Equal("1:5:2:2|2:0:2:0", b.Scalaire("SELECT string_agg(concat_ws(':', mm.no_magasin, mm.maj, d.qt_cde, d.qt_mvt), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
                     Assert.Equal("3|0", b.Scalaire("SELECT string_agg(stock::text, '|' ORDER BY no_article) FROM article WHERE no_article IN (100, 200)"));
                 });
         }
@@ -163,7 +163,7 @@ namespace Magasin.Tests.norteRo
                     var retours = new global::RepGestionBase.Replication.NoReturns();
                     MetierMvt.MiseTransfert(ctx, new List<long> { 70 }, new DateTime(2026, 5, 18), 1, "Servie", 1, false, new List<long>(), ref retours);
                     // Les 3 restant dus partent en transfert (émission validée, réception attendue), liés à la commande soldée.
-                    Assert.Equal("72:5|1,-1,2:3|2,1,0:3", b.Scalaire("SELECT string_agg(CASE WHEN d.no_mvtdet = 72 THEN '72:' || d.qt_mvtcde ELSE concat_ws(',', mm.no_magasin, mm.sens, mm.maj) || ':' || d.qt_cde END, '|' ORDER BY d.no_mvtdet) FROM mvtdet AS d JOIN mvtlig USING (no_mvtlig) JOIN mvtmagasin AS mm USING (no_mvtmagasin)"));
+                    Assert.Equal("72:5|1,-1,5:3|2,1,0:3", b.Scalaire("SELECT string_agg(CASE WHEN d.no_mvtdet = 72 THEN '72:' || d.qt_mvtcde ELSE concat_ws(',', mm.no_magasin, mm.sens, mm.maj) || ':' || d.qt_cde END, '|' ORDER BY d.no_mvtdet) FROM mvtdet AS d JOIN mvtlig USING (no_mvtlig) JOIN mvtmagasin AS mm USING (no_mvtmagasin)"));
                     Assert.Equal("1,2", b.Scalaire("SELECT string_agg(mm.no_magasin::text, ',' ORDER BY mm.no_magasin) FROM mvtmagasinlien AS l JOIN mvtmagasin AS mm ON (mm.no_mvtmagasin = l.no_mvtmagasinvers) WHERE l.no_mvtmagasinref = 70"));
                     Assert.Equal(2, b.Scalaire("SELECT stock FROM article WHERE no_article = 100"));
                 });
@@ -181,7 +181,7 @@ namespace Magasin.Tests.norteRo
                     var retours = new global::RepGestionBase.Replication.NoReturns();
                     MetierMvt.MiseTransfert(ctx, new List<long> { Convert.ToInt64(b.Scalaire("SELECT no_mvtmagasin FROM mvtmagasin WHERE typeent = 128")) }, null, 1, "Reçu", 1, false, new List<long>(), ref retours);
                     // La réception reçoit les 2 pièces attendues, entre en stock et passe mise à jour ; rien en surplus.
-                    Assert.Equal("1,2:0:2:0|2,2:0:2:2", b.Scalaire("SELECT string_agg(mm.no_magasin || ',' || mm.maj || ':' || concat_ws(':', d.qt_cde, d.qt_mvt, d.qt_mvtcde), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+                    Assert.Equal("1,5:0:2:0|2,2:0:2:2", b.Scalaire("SELECT string_agg(mm.no_magasin || ',' || mm.maj || ':' || concat_ws(':', d.qt_cde, d.qt_mvt, d.qt_mvtcde), '|' ORDER BY mm.no_magasin) FROM mvtmagasin AS mm JOIN mvtlig USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
                     Assert.Equal("3|2", b.Scalaire("SELECT string_agg(stock::text, '|' ORDER BY no_article) FROM article WHERE no_article IN (100, 200)"));
                     Assert.Equal(0L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE '%quantité en plus%'"));
                 });
@@ -209,14 +209,14 @@ namespace Magasin.Tests.norteRo
                     Assert.NotNull(retours.ReturnNoReturn("logapplicatif"));
                     // L'article L créé à la boutique porte la vente et reçoit du dépôt le stock qui manquait.
                     Assert.Equal("2:2:2|1:1", b.Scalaire(
-                        "SELECT (SELECT a.no_magasin || ':' || a.stock || ':' || a.qvt FROM article AS a WHERE a.no_libtaille = 21 AND a.no_magasin = 2) || '|' || (SELECT stock || ':' || (SELECT count(*) FROM mvtmagasin WHERE typeent = 1 AND no_magasin = 1 AND maj = 2) FROM article WHERE no_article = 101)"));
-                    Assert.Equal("1|true", b.Scalaire("SELECT d.maj || '|' || e.cloture FROM detvte AS d, entvte AS e"));
+                        "SELECT (SELECT a.no_magasin || ':' || a.stock || ':' || a.qvt FROM article AS a WHERE a.no_libtaille = 21 AND a.no_magasin = 2) || '|' || (SELECT stock || ':' || (SELECT count(*) FROM mvtmagasin WHERE typeent = 1 AND no_magasin = 1 AND maj = 5) FROM article WHERE no_article = 101)"));
+                    Assert.Equal("2|true", b.Scalaire("SELECT d.maj || '|' || e.cloture FROM detvte AS d, entvte AS e"));
                     Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM lignelogapplicatif WHERE message LIKE 'Création du transfert%'"));
                 });
         }
 
         [Fact]
-        public void MiseAJourJournee_VenteSansArticleCouverteParAjustement_VenteCompteeUneFois()
+        public void MiseAJourJournee_VenteSansArticleCouverteParAjustement_VenteCompteeUneFoisMemePasseeDeuxFois()
         {
             // La boutique (2) a vendu 2 L, taille qu'elle n'a pas ; sans transfert, l'ajustement couvre le manque.
             using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +
@@ -233,11 +233,13 @@ namespace Magasin.Tests.norteRo
                         DateDeb = new DateTime(2026, 5, 17), DateFin = new DateTime(2026, 5, 17), ListMagasin = new List<string> { "2" },
                         OptionAuto = ParameCaisse.TOptionAuto.Ajustement
                     };
-                    new MAJJournee(ctx.ProgressTraitment, ctx.RepEnvironment, ctx.SqlConnection, pc).MettreAJour();
+                    // La même journée passée deux fois : le second passage ne reprend rien (ligne reportée, maj 2).
+                    for (int i = 0; i < 2; i++)
+                        new MAJJournee(ctx.ProgressTraitment, ctx.RepEnvironment, ctx.SqlConnection, pc).MettreAJour();
 
-                    // L'article L créé à la boutique compte la vente de 2 une fois ; l'ajustement apporte les 2 qui manquaient.
-                    Assert.Equal("2:2", b.Scalaire("SELECT a.qvt || ':' || (SELECT string_agg(d.qt_liv::text, ',') FROM detmvt AS d WHERE d.no_article = a.no_article) FROM article AS a WHERE a.no_libtaille = 21 AND a.no_magasin = 2"));
-                    Assert.Equal("1", b.Scalaire("SELECT maj::text FROM detvte"));
+                    // L'article L créé à la boutique compte la vente de 2 une fois ; l'ajustement apporte les 2 qui manquaient à son stock.
+                    Assert.Equal("2:2:2", b.Scalaire("SELECT a.qvt || ':' || (SELECT string_agg(d.qt_liv::text, ',') FROM detmvt AS d WHERE d.no_article = a.no_article) || ':' || a.stock FROM article AS a WHERE a.no_libtaille = 21 AND a.no_magasin = 2"));
+                    Assert.Equal("2", b.Scalaire("SELECT maj::text FROM detvte"));
                 });
         }
     }

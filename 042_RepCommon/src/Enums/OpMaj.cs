@@ -2,7 +2,8 @@ namespace RepCommon
 {
     /// <summary>
     /// Opération de mise à jour en attente sur une ligne (colonne maj) : Creation (0) n'en demande aucune ; une ligne
-    /// traitée (validée) vaut Valid (2, comme « maj = 2 » des bons validés).
+    /// traitée (validée) vaut Valid (2, comme « maj = 2 » des bons validés). Une ligne de vente reportée vaut Insert,
+    /// 2 aussi : « maj &lt;&gt; 2 » de MAJJournee, « d.maj = 2 » des remises arrière, « MAJ == Insert » d'un débit modifié.
     /// </summary>
     public enum OpMaj
     {
@@ -13,7 +14,7 @@ namespace RepCommon
         NoUpdate = Creation,
         Normal = Creation,
         Initial = Creation,
-        Insert = 1,
+        Insert = 2,
         Creee = Insert,
         Modification = 2,
         Update = Modification,

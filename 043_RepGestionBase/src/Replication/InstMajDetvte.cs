@@ -15,6 +15,8 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InstMajDetvte : InstructionUpdate
     {
+        /// <summary>Type des mouvements d'ajustement de la mise à jour de journée (entmvt.flag_type).</summary>
+        private const int FlagTypeAjustement = 132;
         public bool Negatif;
         /// <summary>Sous-famille donnée aux lignes qui n'en ont pas (correction automatique)</summary>
         public string No_Sous_Famille;
@@ -78,11 +80,15 @@ namespace RepGestionBase.Replication
                 return 1;
             Contexte.Commande();
             string Ligne = Contexte.Parametre(Cle), Signe = Negatif ? "-" : "";
+            // Ligne rejouée d'un article créé que l'ajustement de la journée a couvert : l'ajustement y a déjà remis ses
+            // ventes (qvt, qvs), elles ne sont pas comptées deux fois.
+            string Qte = _StuctureCorrection == null || _StuctureCorrection.Actif ? "d.qt_vte" : string.Format("CASE WHEN EXISTS (SELECT 1 FROM detmvt AS dm " +
+                "JOIN ligmvt AS lm ON(lm.no_ligmvt = dm.no_ligmvt) JOIN entmvt AS em ON(em.no_entmvt = lm.no_entmvt) WHERE dm.no_article = a.no_article AND em.flag_type = {0}) THEN 0 ELSE d.qt_vte END", FlagTypeAjustement);
             Contexte.Execute(string.Format(
-                "UPDATE article AS a SET qvt = COALESCE(a.qvt, 0) + {1}d.qt_vte, " +
-                "qvs = COALESCE(a.qvs, 0) + CASE WHEN abs(d.pv * d.qt_vte) > abs(d.pvt) THEN {1}d.qt_vte ELSE 0 END, " +
+                "UPDATE article AS a SET qvt = COALESCE(a.qvt, 0) + {1}{2}, " +
+                "qvs = COALESCE(a.qvs, 0) + CASE WHEN abs(d.pv * d.qt_vte) > abs(d.pvt) THEN {1}{2} ELSE 0 END, " +
                 "premiere_date_vte = LEAST(a.premiere_date_vte, d.date_vte), derniere_date_vte = GREATEST(a.derniere_date_vte, d.date_vte) " +
-                "FROM detvte AS d WHERE d.no_detvte = {0} AND a.no_article = d.no_article", Ligne, Signe));
+                "FROM detvte AS d WHERE d.no_detvte = {0} AND a.no_article = d.no_article", Ligne, Signe, Qte));
             Contexte.Commande();
             return Contexte.Execute(string.Format("UPDATE detvte SET maj = {1} WHERE no_detvte = {0}", Contexte.Parametre(Cle), Contexte.Parametre((int)RepCommon.OpMaj.Insert)));
         }

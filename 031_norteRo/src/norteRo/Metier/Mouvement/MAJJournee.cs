@@ -1136,12 +1136,52 @@ namespace norteRo.Metier.Mouvement
                     // Info.Qte.
                     if (Info.Qte >= 0)
                     {
-                        // qs is the missing stock. For example, Qte 4 and Stock 1 give 3. The sales
-                        // themselves (qvt, qvs) are counted once, by the second pass of the retained
-                        // lines, as after a transfer.
+                        // qs starts as the missing stock. For example, Qte 4 and Stock 1 give 3.
                         int qs = Info.Qte - _Buffer.Stock;
+                        int qvt = 0;
+                        int qvs = 0;
+                        // When fewer sales are recorded on the article than were sold, the
+                        // difference is put back. For example, QteVte 5 and Qvt 2 give qvt 3. A
+                        // posted sale does not lower the stock, so qs stays the missing stock.
+                        if (_Buffer.Qvt < Info.QteVte)
+                        {
+                            if (Info.QteVte > 0)
+                            {
+                                //On remet les ventes identiques
+                                qvt = Info.QteVte - _Buffer.Qvt;
+                                if (qvt <= 0)
+                                {
+                                    //Remise à zero des anciennes valeurs
+                                    qvt = 0;
+                                }
+                            }
+                        }
+                        // Same rule for qvs. The ventilated sales difference is added, and a
+                        // result of zero or less becomes 0.
+                        if (_Buffer.Qvs < Info.QteVts)
+                        {
+                            if (Info.QteVts > 0)
+                            {
+                                //On remet les ventes identiques
+                                qvs += Info.QteVts - _Buffer.Qvs;
+                                if (qvs <= 0)
+                                {
+                                    //Remise à zero des anciennes valeurs
+                                    qvs = 0;
+                                }
+                            }
+                        }
+                        // The article's sales counters are updated only when one of them changes.
+                        // These updates are sent after all the movements, in batches of 21.
+                        if (qvt != 0 || qvs != 0)
+                        {
+                            //Mise à jour du stock
+                            InstMajArticle _InstMajArticle = new InstMajArticle(Info.No_Article, false, new Field("qvt", qvt), new Field("qvs", qvs));
+                            Instructions.Add(_InstMajArticle);
+                        }
 
-                        // A movement line is created only when the shop is actually short.
+                        // A movement line is created only when the shop is actually short after
+                        // the corrections above.
                         if (qs > 0)
                         {
                             //Création du mouvement
@@ -1241,6 +1281,8 @@ namespace norteRo.Metier.Mouvement
                                     new Field("taxe1", _Buffer.Taxe1),
                                     new Field("taxe2", _Buffer.Taxe2)});
                             InstCritMod.Instructions.Add(Inst);
+                            // The movement brings its quantity into the article's stock, as a validated transfer does.
+                            InstCritMod.Instructions.Add(new InstMajArticle(_Buffer.No_Article, false, new Field("stock", qs)));
                         }
                     }
                 }

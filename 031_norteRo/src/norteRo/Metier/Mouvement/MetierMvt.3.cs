@@ -330,9 +330,9 @@ namespace norteRo.Metier.Mouvement
                             builder.Append("LEFT JOIN niveau4 AS n4 ON(c.no_niveau4 = n4.no_niveau4) ");
                             builder.Append("LEFT JOIN libtaille AS lt ON(a.no_libtaille = lt.no_libtaille) ");
                             // Rows are limited to this entry's codes, the adjusted type, the
-                            // entry's collection, rows whose maj equals 2, and articles whose
+                            // entry's collection, rows validated (maj 2, or 5 for a sent movement), and articles whose
                             // stock is below zero.
-                            builder.AppendFormat("WHERE mm.code_ent IN({0}) AND mm.typeent = {1} AND mm.maj = {2} AND a.stock < 0 AND mm.no_collection = {3} ", StringSQL.GenerationIN(item.GetListCodeEnt()), (int)typementree, 2, item.GetMvtEntNoCollection());
+                            builder.AppendFormat("WHERE mm.code_ent IN({0}) AND mm.typeent = {1} AND mm.maj IN ({2}, {4}) AND a.stock < 0 AND mm.no_collection = {3} ", StringSQL.GenerationIN(item.GetListCodeEnt()), (int)typementree, 2, item.GetMvtEntNoCollection(), (int)OpMaj.Envoyee);
                             builder.Append("ORDER BY  m.code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt.ordre");
                             // A separate flag is declared for each entry, so each movement with
                             // negative stock gets its own heading.

@@ -525,7 +525,8 @@ namespace norteRo.Metier.Mouvement
         /// <summary>
         /// Valide le document : ses entêtes de sortie ou d'entrée de stock encore non mises à jour passent la quantité
         /// demandée de leurs détails en quantité mouvementée (si elle ne l'est pas déjà), mettent à jour le stock de
-        /// leurs articles (sens de l'entête) et passent à l'état mis à jour (maj 2). Une réception de transfert reste en
+        /// leurs articles (sens de l'entête) et passent à l'état mis à jour (maj 2) ; une sortie envoyée (émission de
+        /// transfert, vente à un membre ou vente interne) à l'état envoyé (maj 5) que lit la facturation. Une réception de transfert reste en
         /// attente (maj 0, rien de reçu) tant que son émission n'est pas validée, sauf pour un transfert direct.
         /// Recharger : le document est relu ensuite.
         /// </summary>
@@ -536,9 +537,9 @@ namespace norteRo.Metier.Mouvement
             if (No_MvtMagasins.Count == 0) return;
             bool Direct = _MvtEnt["politiquedesaisie"] != null && (PolitiqueDeSaisie)Convert.ToInt32(_MvtEnt["politiquedesaisie"]) == PolitiqueDeSaisie.TransfertDirect;
             Dictionary<long, Instructions> ParMagasin = new Dictionary<long, Instructions>();
-            HashSet<long> Validees = new HashSet<long>();
+            Dictionary<long, OpMaj> Validees = new Dictionary<long, OpMaj>();
             _Lire(Contexte, "SELECT mm.no_mvtmagasin, mm.no_magasin, COALESCE(mm.sens, 0), mm.typeent, d.no_mvtdet, d.no_article, COALESCE(d.qt_cde, 0), COALESCE(d.qt_mvt, 0), " +
-                "EXISTS (SELECT 1 FROM mvtmagasin AS e WHERE e.no_mvtent = mm.no_mvtent AND e.no_magasin = mm.no_magasinlien AND e.no_magasinlien = mm.no_magasin AND e.sens = -mm.sens AND e.maj = 2) " +
+                "EXISTS (SELECT 1 FROM mvtmagasin AS e WHERE e.no_mvtent = mm.no_mvtent AND e.no_magasin = mm.no_magasinlien AND e.no_magasinlien = mm.no_magasin AND e.sens = -mm.sens AND e.maj IN (" + (int)OpMaj.Modification + ", " + (int)OpMaj.Envoyee + ")) " +
                 "FROM mvtmagasin AS mm LEFT JOIN mvtlig AS l ON (l.no_mvtmagasin = mm.no_mvtmagasin) LEFT JOIN mvtdet AS d ON (d.no_mvtlig = l.no_mvtlig) " +
                 "WHERE mm.no_mvtmagasin = ANY(@p0) AND COALESCE(mm.maj, 0) = 0", R =>
             {
@@ -546,8 +547,13 @@ namespace norteRo.Metier.Mouvement
                 int Sens = R.GetInt32(2);
                 bool Stock = Sens != 0 && (Direct || R.GetBoolean(8) || (TypeRealMvt)R.GetInt32(3) != TypeRealMvt.ReceptionStock);
                 if (!ParMagasin.ContainsKey(No_Magasin)) ParMagasin.Add(No_Magasin, new Instructions());
-                if (Stock && Validees.Add(R.GetInt64(0)))
-                    ParMagasin[No_Magasin].Add(new InstructionUpdate("mvtmagasin", new Field("maj", (int)OpMaj.Modification), R.GetInt64(0)));
+                TypeRealMvt Type = (TypeRealMvt)R.GetInt32(3);
+                OpMaj Etat = Type == TypeRealMvt.EmissionStock || Type == TypeRealMvt.VenteClient ? OpMaj.Envoyee : OpMaj.Modification;
+                if (Stock && !Validees.ContainsKey(R.GetInt64(0)))
+                {
+                    Validees.Add(R.GetInt64(0), Etat);
+                    ParMagasin[No_Magasin].Add(new InstructionUpdate("mvtmagasin", new Field("maj", (int)Etat), R.GetInt64(0)));
+                }
                 if (!Stock || R.IsDBNull(4)) return;
                 int Qte = R.GetInt32(7) != 0 ? R.GetInt32(7) : R.GetInt32(6);
                 if (R.GetInt32(7) == 0 && Qte != 0) ParMagasin[No_Magasin].Add(new InstructionUpdate("mvtdet", new Field("qt_mvt", Qte), R.GetInt64(4)));
@@ -566,7 +572,7 @@ namespace norteRo.Metier.Mouvement
                 throw;
             }
             foreach (TClassTable MvtMagasin in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
-                if (MvtMagasin["no_mvtmagasin"] != null && Validees.Contains((long)MvtMagasin["no_mvtmagasin"])) MvtMagasin.SetLecture("maj", (int)OpMaj.Modification);
+                if (MvtMagasin["no_mvtmagasin"] != null && Validees.ContainsKey((long)MvtMagasin["no_mvtmagasin"])) MvtMagasin.SetLecture("maj", (int)Validees[(long)MvtMagasin["no_mvtmagasin"]]);
             if (Recharger) Load(Contexte, new ChampWhere("mvtent", string.Format("mvtent.no_mvtent = {0}", GetMvtEntNoMvtEnt())));
         }
         #endregion
