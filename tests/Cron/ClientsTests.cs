@@ -34,7 +34,8 @@ namespace Magasin.Tests.Cron
 
                 Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM membre"));
                 Assert.Equal("DUPONT|1980|marie@exemple.fr|paris", b.Scalaire("SELECT m.nom || '|' || m.aa1 || '|' || m.mail || '|' || a.ville FROM membre m JOIN familleclient f USING (no_familleclient) JOIN adresses a ON a.no_adresses = f.no_adresses"));
-                Assert.Equal("5|10.00|9999000000028|2026-05-04 10:00:00", b.Scalaire("SELECT ca.no_typecarte || '|' || ca.p_rem || '|' || c.code || '|' || ca.t_lastmaj FROM carte ca JOIN codecarte USING (no_carte) JOIN code c USING (no_code)"));
+                // Le code de la carte importée est de type 3 (ARTICLE), un code de carte de fidélité.
+                Assert.Equal("5|10.00|9999000000028:3|2026-05-04 10:00:00", b.Scalaire("SELECT ca.no_typecarte || '|' || ca.p_rem || '|' || c.code || ':' || c.type || '|' || ca.t_lastmaj FROM carte ca JOIN codecarte USING (no_carte) JOIN code c USING (no_code)"));
 
                 // Une ligne qui n'est pas plus récente que la fiche n'y touche pas.
                 File.WriteAllText(Path.Combine(dossier, "ClientPrivateL2.Txt"), Ligne("DURAND", "9999000000028", "2026-05-04 10:00:00") + "\n");

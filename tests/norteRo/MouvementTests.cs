@@ -150,6 +150,24 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
+        public void FacturationAutomatique_TransfertValideVenduAUnMembreFacture()
+        {
+            using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees + "INSERT INTO membre (no_membre, nom, quarantaine) VALUES (4, 'Durand', 0);"))
+                AvecContexte(b, ctx =>
+                {
+                    // Un transfert direct du dépôt à la boutique, vendu au membre 4 : son émission validée est envoyée (maj 5).
+                    MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 2) } }, new Dictionary<string, MetierMvt>(), "Membre", 1,
+                        MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.TransfertDirect, null, new LogWriter("essai", TypeLogApplicatif.Mouvement, ctx.Pool.BaseSchema));
+                    b.Scalaire("UPDATE mvtent SET no_membre = 4");
+                    // La facturation automatique des ventes aux membres le facture, une fois.
+                    for (int i = 0; i < 2; i++)
+                        MetierFacture.AutoCreateFactTra(ctx, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), MetierFacture.ModeFacturationTra.Magasin, 30, true, false, false);
+                    Assert.Equal("4:1:2", b.Scalaire("SELECT string_agg(f.no_membre || ':' || mm.no_magasin || ':' || d.qt_mvt, '|') FROM facture AS f " +
+                        "JOIN mvtmagasinfacture USING (no_facture) JOIN mvtmagasin AS mm USING (no_mvtmagasin) JOIN mvtlig AS l USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+                });
+        }
+
+        [Fact]
         public void MiseTransfert_CommandeInterneServieParUnTransfert()
         {
             using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees +

@@ -64,18 +64,24 @@ namespace Magasin.Tests.norteRo
             }
         }
 
-        // Un nom tapé : deux clients Durand sans carte sont deux réponses (le choix du client s'ouvre).
+        // Un nom tapé : deux clients Durand sans carte sont deux réponses (le choix du client s'ouvre) ; le code d'une
+        // carte de type 3 (ARTICLE, les cartes importées) donne son client.
         [Fact]
-        public void NomDeDeuxClientsSansCarte_DeuxReponses()
+        public void NomDeDeuxClientsSansCarte_DeuxReponses_CarteDeType3TrouveeParSonCode()
         {
             using (var b = new BaseDeTest(Schema() +
                 "INSERT INTO membre (no_membre, nom, prenom, quarantaine) VALUES (1, 'Durand', 'Paul', 0), (2, 'Durand', 'Marie', 0), (3, 'Martin', 'Jean', 0);" +
-                "INSERT INTO re_client (no_membre, champ) VALUES (1, 'durand'), (1, 'paul'), (2, 'durand'), (2, 'marie'), (3, 'martin'), (3, 'jean');"))
+                "INSERT INTO re_client (no_membre, champ) VALUES (1, 'durand'), (1, 'paul'), (2, 'durand'), (2, 'marie'), (3, 'martin'), (3, 'jean');" +
+                "INSERT INTO carte (no_carte, no_membre, quarantaine) VALUES (9, 3, 0); INSERT INTO code (no_code, code, type) VALUES (50, '9999000000028', 3);" +
+                "INSERT INTO codecarte (no_code, no_carte) VALUES (50, 9);"))
             {
                 var q = new QueVeuxTu { No_Magasin = 1 };
                 q.Rechercher(new ContexteDeTest(new SqlConnectionsPool(b.ConnectionString)), "durand");
 
                 Assert.Equal(new[] { "1", "2" }, q.Informations.Cast<QueVeuxTu.RetourClient>().Select(c => c.No_Membre).OrderBy(n => n).ToArray());
+                q = new QueVeuxTu { No_Magasin = 1 };
+                q.Rechercher(new ContexteDeTest(new SqlConnectionsPool(b.ConnectionString)), "9999000000028");
+                Assert.Equal("3", Assert.Single(q.Informations.OfType<QueVeuxTu.RetourClient>()).No_Membre);
             }
         }
 
