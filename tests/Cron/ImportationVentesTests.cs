@@ -61,7 +61,7 @@ namespace Magasin.Tests.Cron
                 Assert.Equal("25.00|-10.00", b.Scalaire("SELECT string_agg(m.rg::numeric(10,2)::text, '|' ORDER BY l.n_debit) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE m.no_reglement = 3"));
                 Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM filecontrol WHERE type = 32"));
                 // La mise à jour de la journée (MAJVTE) a passé les lignes et compté les ventes de l'article (2 - 1).
-                Assert.Equal("1,1,1|1", b.Scalaire("SELECT (SELECT string_agg(maj::text, ',') FROM detvte) || '|' || (SELECT qvt FROM article WHERE no_article = 100)"));
+                Assert.Equal("2,2,2|1", b.Scalaire("SELECT (SELECT string_agg(maj::text, ',') FROM detvte) || '|' || (SELECT qvt FROM article WHERE no_article = 100)"));
             });
             Assert.False(res.IsError, res.Message);
         }

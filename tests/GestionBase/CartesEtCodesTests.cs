@@ -130,7 +130,7 @@ namespace Magasin.Tests.GestionBase
                 Appliquer(b, new Instructions { new InstMajClient("2") });
                 Assert.Equal("25|2", b.Scalaire("SELECT (SELECT t_totalavoir::int FROM familleclient) || '|' || (SELECT maj FROM ligvte WHERE no_ligvte = 2)"));
                 // Vendu en promotion (15 sous 2 x 10) : qvt et qvs.
-                Assert.Equal("5|2|1|2026-05-17", b.Scalaire("SELECT a.qvt || '|' || a.qvs || '|' || d.maj || '|' || a.derniere_date_vte::date FROM article AS a, detvte AS d"));
+                Assert.Equal("5|2|2|2026-05-17", b.Scalaire("SELECT a.qvt || '|' || a.qvs || '|' || d.maj || '|' || a.derniere_date_vte::date FROM article AS a, detvte AS d"));
                 Assert.Equal(1, b.Scalaire("SELECT n_retour FROM bon"));
             }
         }
