@@ -150,7 +150,7 @@ namespace Magasin.Tests.norteRo
         }
 
         [Fact]
-        public void FacturationAutomatique_TransfertValideVenduAUnMembreFacture()
+        public void FacturationAutomatique_TransfertValideVenduAUnMembreEtVenteInterneFactures()
         {
             using (var b = new BaseDeTest(QueVeuxTuTests.Schema() + Donnees + "INSERT INTO membre (no_membre, nom, quarantaine) VALUES (4, 'Durand', 0);"))
                 AvecContexte(b, ctx =>
@@ -164,6 +164,14 @@ namespace Magasin.Tests.norteRo
                         MetierFacture.AutoCreateFactTra(ctx, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), MetierFacture.ModeFacturationTra.Magasin, 30, true, false, false);
                     Assert.Equal("4:1:2", b.Scalaire("SELECT string_agg(f.no_membre || ':' || mm.no_magasin || ':' || d.qt_mvt, '|') FROM facture AS f " +
                         "JOIN mvtmagasinfacture USING (no_facture) JOIN mvtmagasin AS mm USING (no_mvtmagasin) JOIN mvtlig AS l USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig)"));
+
+                    // Une vente interne du dépôt à la boutique (sans journal : son contrôle demande un client) sort le stock du dépôt, envoyée ;
+                    // la facturation des ventes internes la facture à la boutique (facture de type 2).
+                    MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 1) } }, new Dictionary<string, MetierMvt>(), "Interne", 1,
+                        MetierMvt.TypeUniversalMvt.VteEnGros, MetierMvt.PolitiqueDeSaisie.Aucune);
+                    MetierFacture.AutoCreateFactTra(ctx, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), MetierFacture.ModeFacturationTra.Magasin, 30, false, true, true);
+                    Assert.Equal("2:2:1:-1,5,1|2", b.Scalaire("SELECT string_agg(f.type || ':' || f.no_magasin || ':' || f.no_magasine || ':' || mm.sens || ',' || mm.maj || ',' || d.qt_mvt, '|') || '|' || (SELECT stock FROM article WHERE no_article = 100) " +
+                        "FROM facture AS f JOIN mvtmagasinfacture USING (no_facture) JOIN mvtmagasin AS mm USING (no_mvtmagasin) JOIN mvtlig AS l USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig) WHERE f.no_membre IS NULL"));
                 });
         }
 

@@ -300,8 +300,8 @@ namespace norteRo.Metier.Mouvement
 
         /// <summary>
         /// Les entêtes d'un transfert d'Emetteur vers Recepteur : l'émission (sortie de stock chez l'émetteur) et, pour
-        /// un transfert, la réception (entrée chez le récepteur, null sinon) ; une commande interne n'a que son entête
-        /// chez l'émetteur.
+        /// un transfert, la réception (entrée chez le récepteur, null sinon) ; une vente sort le stock de l'émetteur (vers
+        /// le magasin lié, une vente interne) ; une commande interne n'a que son entête chez l'émetteur.
         /// </summary>
         public void AddEnteteTransfert(long No_MagasinEmetteur, long No_MagasinRecepteur, out MagicNumber MagicNumberEmetteur, out MagicNumber MagicNumberRecepteur)
         {
@@ -312,6 +312,9 @@ namespace norteRo.Metier.Mouvement
                 case TypeRealMvt.ReceptionStock:
                     MagicNumberEmetteur = _EnteteMagasin(No_MagasinEmetteur, SensMvt.Debit, No_MagasinRecepteur, TypeRealMvt.EmissionStock, _SousType).MagicNumber;
                     MagicNumberRecepteur = _EnteteMagasin(No_MagasinRecepteur, SensMvt.Credit, No_MagasinEmetteur, TypeRealMvt.ReceptionStock, _SousTypeReception(_SousType)).MagicNumber;
+                    break;
+                case TypeRealMvt.VenteClient:
+                    MagicNumberEmetteur = _EnteteMagasin(No_MagasinEmetteur, SensMvt.Debit, No_MagasinRecepteur, TypeRealMvt.VenteClient, _SousType).MagicNumber;
                     break;
                 default:
                     MagicNumberEmetteur = _EnteteMagasin(No_MagasinEmetteur, SensMvt.Aucun, No_MagasinRecepteur, _TypeRealMvtConfiguration, _SousType).MagicNumber;
