@@ -272,11 +272,20 @@ namespace Magasin.Tests.RepDaemon
         }
 
         [Fact]
-        public void TacheJamaisLancee_ParametresDeLaBase_AtteintFidelisa()
+        public void TacheJamaisLancee_ParametresDeLaBase_AtteintFidelisa_CarteImporteeEnvoyee()
         {
             using (var Fidelisa = new Stubs.Fidelisa.ServeurFidelisa(Magasin.Tests.PortLibre.Donner(), "cle-essai"))
             {
                 string Nom = "Fidelisa" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                // Un client d'une autre licence importé (033) : sa carte porte un code de type 3.
+                string Code = "9999" + new Random().Next(100000000, 999999999), Dossier = Path.Combine(Path.GetTempPath(), "clients-" + Nom);
+                Directory.CreateDirectory(Dossier);
+                File.WriteAllText(Path.Combine(Dossier, "ClientPrivateL2.Txt"), "ident1;IMP" + Nom + ";Marie;0601020304;;2;1;2;3;4;5;6;1980;1981;1982;0;0;0;imp@exemple.fr;1234567890123;1;" +
+                    "1 rue Haute;;;75001;Paris;;;1;2020-01-02;;;;%nil%;2020-01-02;10.00;" + Code + ";77;2026-05-04 10:00:00\n");
+                Scalaire("INSERT INTO typecarte (libelle, paramobject, quarantaine) VALUES ('club', '" + new global::torbeZo.SerialiseurOption(new global::torbeZo.TRemise { ActionCarte = global::torbeZo.TypeCarte.TCarteClient, FormatCode = "9999" }).ToXml().Replace("'", "''") + "', 0)");
+                PlugIns.PluginCronTache Import = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Importation des clients");
+                var TacheImport = new global::RepDaemon.TachePlanifiee { Nom = Import.Title, Args = new global::melbeRia.CronArgsImportClient { URL = new VNWURL { Path = Dossier } }.ToXml() };
+                Assert.True(_Service.ExecuterTache(Import, TacheImport), TacheImport.DernierResultat);
                 Fidelisa.Clients["c-" + Nom] = new System.Collections.Generic.Dictionary<string, object> { { "uuid", "c-" + Nom }, { "last_name", Nom }, { "first_name", "Ana" }, { "updated_at", "2026-12-13 10:00:00" } };
                 Fidelisa.AjouterCarte("29" + new Random().Next(10000000, 99999999), "Fidélité", 5, "c-" + Nom);
                 Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
@@ -287,6 +296,8 @@ namespace Magasin.Tests.RepDaemon
                     var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new global::torbeZo.CronArgsFidelisa().ToXml() };
                     Assert.True(_Service.ExecuterTache(Entree, Tache), Tache.DernierResultat);
                     Assert.Equal(1L, Scalaire("SELECT count(*) FROM membre WHERE nom = '" + Nom.ToUpper() + "' OR nom = '" + Nom + "'"));
+                    // Le client importé et sa carte sont envoyés à Fidelisa.
+                    Assert.Equal("imp@exemple.fr", Fidelisa.Clients[(string)Fidelisa.Cartes[Code]["customer_uuid"]]["email"] + "");
                 }
                 finally
                 {
