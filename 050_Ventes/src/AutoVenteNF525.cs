@@ -29,6 +29,11 @@ namespace Ventes
         private void Ouvrir()
         {
             MetierJourneeVente Journee = null;
+            Action<Exception> Refus = Erreur =>
+            {
+                MessageBox.Show(this, Erreur.Message, LoadPack.Translate("Erreur"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Close();
+            };
             SGBDM.Action(this, c =>
             {
                 Journee = MetierJourneeVente.AutoCreateVente(c);
@@ -36,15 +41,19 @@ namespace Ventes
                     Journee.Sauvegarde(c);
             }, t =>
             {
-                if (ListeVentes.VerificationCloture(Journee.IsCloture, Journee.IsFinDeJournee, this))
-                    Close();
-                else
-                    new OVentesNF525().PluginRun(this, Journee);
-            }, Erreur =>
-            {
-                MessageBox.Show(this, Erreur.Message, LoadPack.Translate("Erreur"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Close();
-            });
+                // L'écran refusé (options de la vente manquantes : la taxe par défaut) est montré comme une erreur de lecture.
+                try
+                {
+                    if (ListeVentes.VerificationCloture(Journee.IsCloture, Journee.IsFinDeJournee, this))
+                        Close();
+                    else
+                        new OVentesNF525().PluginRun(this, Journee);
+                }
+                catch (Exception Erreur)
+                {
+                    Refus(Erreur);
+                }
+            }, Refus);
         }
     }
 }

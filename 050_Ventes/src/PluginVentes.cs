@@ -1,6 +1,8 @@
+using System.Reflection;
 using IOLicence;
 using LoadResources;
 using PlugIns;
+using TemplateObjet.ParamsControl;
 
 namespace Ventes
 {
@@ -13,6 +15,24 @@ namespace Ventes
     /// </summary>
     public class PluginVentes : Plugin
     {
+        /// <summary>
+        /// Déclare les options de la vente au poste (ParamsOptionVente : « ParamsVente » + membre, les arrondis sous
+        /// « ParamsArrondi » + Remise/Solde), chacune avec la valeur par défaut que son membre lit : les réglages du poste les donnent.
+        /// </summary>
+        public override void SetParamsList(ParamsSet Params)
+        {
+            base.SetParamsList(Params);
+            Params.AddCategory(new ParamCategory("System", "ParamsVente", LoadPack.Translate("Options de la vente"), ""));
+            ParamsOptionVente Defauts = new ParamsOptionVente(new ParamsValues(new ParamsSet()));
+            foreach (PropertyInfo p in typeof(ParamsOptionVente).GetProperties())
+            {
+                System.Type t = p.PropertyType;
+                ParamType Type = t == typeof(bool) ? ParamType.Bool : t == typeof(decimal) ? ParamType.Decimal : t == typeof(int) ? ParamType.Integer : t == typeof(string) ? ParamType.Text : ParamType.Arrondi;
+                Params.AddParam(new Param("ParamsVente", Type == ParamType.Arrondi ? "ParamsArrondi" + p.Name.Substring("Arrondi".Length) : "ParamsVente" + p.Name,
+                    LoadPack.Translate(p.Name), Type, Type == ParamType.Arrondi ? null : p.GetValue(Defauts), ParamLocation.Poste));
+            }
+        }
+
         protected override string GetName()
         {
             return "Ventes";

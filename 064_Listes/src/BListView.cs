@@ -256,11 +256,7 @@ namespace Listes
                 x += Columns[i].Width;
             editeur.Bounds = new Rectangle(x, r.Top, Columns[c].Width, Math.Max(r.Height, editeur.Height));
             if (_EditeursBranches.Add(editeur))
-            {
-                editeur.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Tab) e.IsInputKey = true; };
-                editeur.KeyDown += Editeur_KeyDown;
                 editeur.Leave += (s, e) => ValideCase();
-            }
             _Saisie = saisie;
             _SaisieLigne = Ligne;
             _SaisieColonne = PosIndex;
@@ -271,6 +267,18 @@ namespace Listes
             editeur.Focus();
             if (SelectEdit != null)
                 SelectEdit(this, new EventArgsEdit(Ligne, c, saisie));
+        }
+
+        /// <summary>
+        /// Entrée, Échap et Tab frappés pendant une saisie vont à Editeur_KeyDown avant que la fenêtre ne s'en serve (Tab
+        /// déplacerait le focus) : ils passent ici depuis le contrôle qui a le focus, l'éditeur ou le champ d'un éditeur composé (EditBoxVte).
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            KeyEventArgs e = new KeyEventArgs(keyData);
+            if (_Saisie != null && (keyData == Keys.Enter || keyData == Keys.Escape || keyData == Keys.Tab))
+                Editeur_KeyDown(this, e);
+            return e.Handled || base.ProcessCmdKey(ref msg, keyData);
         }
 
         private void Editeur_KeyDown(object sender, KeyEventArgs e)

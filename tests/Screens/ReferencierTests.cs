@@ -65,12 +65,12 @@ namespace Magasin.Tests.Screens
                     f.Referencier = 9101;
                     var liste = (global::Browse.Browse)f.Controls["browse1"];
                     int ligne = Enumerable.Range(0, liste.Items.Count).Single(i => liste.Items[i].Text == "Referencier 9101");
-                    // La cellule du code s'ouvre sur son éditeur ; le code tapé est écrit dans ref_marque par le service.
-                    liste.EditCase(ligne, 1);
-                    var editeur = Assert.IsAssignableFrom<System.Windows.Forms.Control>(liste.ControlSaisies[0]);
-                    editeur.Text = "RF91";
-                    Assert.True(liste.ValideCase());
-                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9101 AND no_param_referencier = 9101") == "RF91"));
+                    // Un clic sur la cellule du code l'ouvre sur son éditeur ; le code tapé puis Entrée est écrit dans ref_marque par le service.
+                    var cellule = liste.Items[ligne].SubItems[1].Bounds;
+                    Ventes.SessionDeVente.Clic(liste, new System.Drawing.Point(cellule.X + 5, cellule.Y + cellule.Height / 2));
+                    Assert.True(Ventes.SessionDeVente.Attendre(() => ((System.Windows.Forms.Control)liste.ControlSaisies[0]).ContainsFocus), "code en saisie");
+                    Ventes.SessionDeVente.Frappe(f, System.Windows.Forms.Keys.R, System.Windows.Forms.Keys.F, System.Windows.Forms.Keys.D9, System.Windows.Forms.Keys.D1, System.Windows.Forms.Keys.Enter);
+                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9101 AND no_param_referencier = 9101") == "rf91"));
                 }
             }
         }

@@ -52,9 +52,8 @@ namespace Magasin.Tests.Ventes
         {
             s.Sql(Journee);
             if (Preparer != null) Preparer();
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "97");
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9703");
+            // Les options de la vente viennent des réglages du poste.
+            s.Poste("ParamsVenteTaxeVenteDefaut", "97", "ParamsVenteAutoCaissier", "true", "ParamsVenteNo_Caissier", "9703");
             AvForm.WindowsManager.Manager.MainWindow = proprietaire;
             var poigneeProprietaire = proprietaire.Handle;
             new global::Ventes.AutoVenteNF525().Show(proprietaire);
@@ -131,7 +130,7 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
-        public void VenteNF525_FinDeJourneeFaite_JourneeRefusee()
+        public void VenteNF525_FinDeJourneeFaiteOuPosteSansTaxe_EcranRefuseEtDit()
         {
             using (var s = new SessionDeVente { Nettoyage = Retrait })
             using (var proprietaire = new Form())
@@ -157,6 +156,14 @@ namespace Magasin.Tests.Ventes
                     lanceur.Show(proprietaire);
                     Assert.True(SessionDeVente.Attendre(() => lanceur.IsDisposed || !lanceur.Visible), "lanceur fermé");
                     Assert.Equal("La fin de journée de cette journée de vente est faite.", message);
+                    Assert.Empty(Application.OpenForms.OfType<global::Ventes.StandardVentesNF525>());
+                    // Journée ouverte, poste sans taxe par défaut : l'écran refusé le dit.
+                    s.Sql("UPDATE entvte SET findejournee = false WHERE no_entvte = 9711;");
+                    s.Poste();
+                    lanceur = new global::Ventes.AutoVenteNF525();
+                    lanceur.Show(proprietaire);
+                    Assert.True(SessionDeVente.Attendre(() => lanceur.IsDisposed || !lanceur.Visible), "lanceur fermé sans taxe");
+                    Assert.Contains("la taxe par défaut", message);
                     Assert.Empty(Application.OpenForms.OfType<global::Ventes.StandardVentesNF525>());
                 }
                 finally
@@ -241,12 +248,10 @@ namespace Magasin.Tests.Ventes
                 ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
                 Saisir(fenetre.ControlRecherche, "G*CB");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                // Le montant de la carte est saisi puis Tab : la transaction part au TPE.
+                // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE.
                 var liste = fenetre.ListReglement;
-                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).Visible), "montant en saisie");
-                var editeur = (Control)liste.ControlSaisies[liste.Montant.TypeSaisie];
-                editeur.Text = "25";
-                typeof(global::Listes.BListView).GetMethod("Editeur_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(liste, new object[] { editeur, new KeyEventArgs(Keys.Tab) });
+                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
                 Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
             }

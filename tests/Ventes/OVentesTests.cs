@@ -62,9 +62,8 @@ namespace Magasin.Tests.Ventes
             s.Sql(Journee);
             // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
             AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteTaxeVenteDefaut", "96");
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteAutoCaissier", true);
-            ((ParamsValues)Parametre.CurrentUser.Params).SetValue("ParamsVenteNo_Caissier", "9603");
+            // Les options de la vente viennent des réglages du poste.
+            s.Poste("ParamsVenteTaxeVenteDefaut", "96", "ParamsVenteAutoCaissier", "true", "ParamsVenteNo_Caissier", "9603");
             var poigneeProprietaire = proprietaire.Handle;
             // Le menu « Ventes | Vendre » ouvre AutoVente : la journée du jour de la caisse est reprise et l'écran de
             // vente s'ouvre dessus.
@@ -222,9 +221,8 @@ namespace Magasin.Tests.Ventes
             try
             {
                 s.Sql(RetraitRemise + Especes);
-                var parametres = (ParamsValues)Parametre.CurrentUser.Params;
                 // Fin de journée avec remise en banque et ticket Z (SortieZ, par défaut) sur l'imprimante ticket simulée.
-                parametres.SetValue("ParamsVenteGestionRemiseBanque", true);
+                s.Poste("ParamsVenteGestionRemiseBanque", "true");
                 ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
                 // Un ticket de 25 en espèces dans la journée, l'écran rendu à la saisie du numéro de débit.
                 var fenetre = ArticleScanne(s, proprietaire);

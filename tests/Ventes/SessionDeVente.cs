@@ -55,6 +55,25 @@ namespace Magasin.Tests.Ventes
             Parametre.CurrentUser.Connect(new ParamsValues { Username = "caisse", No_Profil = "1", No_Magasin = SGBDM.Replicateur.CurrentService.NoMagasin });
         }
 
+        private readonly System.Collections.Specialized.NameValueCollection _Reglages = new System.Collections.Specialized.NameValueCollection();
+
+        /// <summary>
+        /// L'utilisateur connecté avec les réglages du poste (nom du paramètre, valeur, ...; ajoutés à ceux déjà donnés) comme
+        /// le front end les prend (frontend.exe.config) : ConnexionPoste garde ceux que les plug-ins déclarent.
+        /// </summary>
+        public void Poste(params string[] Reglages)
+        {
+            PlugIns.PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
+            for (int i = 0; i < Reglages.Length; i += 2) _Reglages[Reglages[i]] = Reglages[i + 1];
+            using (var Lien = new global::FrontEnd.ConnexionPoste(_Reglages))
+            {
+                Lien.Poste.Username = "caisse";
+                Lien.Poste.No_Profil = "1";
+                Lien.Poste.No_Magasin = SGBDM.Replicateur.CurrentService.NoMagasin;
+                Parametre.CurrentUser.Connect(Lien.Poste);
+            }
+        }
+
         private void Openssl(string Args)
         {
             ProcessStartInfo Psi = new ProcessStartInfo("openssl", Args) { WorkingDirectory = _Dossier, UseShellExecute = false, RedirectStandardError = true };
@@ -90,6 +109,39 @@ namespace Magasin.Tests.Ventes
         public static void Tab(MelnoBex.VTextBox Champ)
         {
             _TabChamp.Invoke(Champ, new object[] { Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero), Keys.Tab });
+        }
+
+        private static readonly System.Reflection.MethodInfo _Poster = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")
+            .GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+            .First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4 && m.GetParameters()[0].ParameterType == typeof(IntPtr));
+
+        /// <summary>
+        /// Touches frappées au contrôle de la fenêtre qui a le focus, comme la boucle des fenêtres (Application.Run) les mène :
+        /// PreProcessControlMessage (PreviewKeyDown, touches de commande des parents, touches de dialogue), puis le message
+        /// WM_KEYDOWN posté à sa fenêtre (KeyDown, caractère) s'il reste à traiter.
+        /// </summary>
+        public static void Frappe(Control Fenetre, params Keys[] Touches)
+        {
+            Func<Control, Control> Focus = null;
+            Focus = c => c.Focused ? c : c.Controls.Cast<Control>().Select(Focus).FirstOrDefault(f => f != null);
+            foreach (Keys Touche in Touches)
+            {
+                Control Cible = Focus(Fenetre);
+                Message m = Message.Create(Cible.Handle, 0x100, (IntPtr)Touche, IntPtr.Zero);
+                if (Cible.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed)
+                    _Poster.Invoke(null, new object[] { Cible.Handle, Enum.ToObject(_Poster.GetParameters()[1].ParameterType, 0x100), (IntPtr)Touche, IntPtr.Zero });
+                Application.DoEvents();
+            }
+        }
+
+        /// <summary>Clic gauche au point P du contrôle : ses messages sont postés au contrôle qui est sous ce point.</summary>
+        public static void Clic(Control Controle, System.Drawing.Point P)
+        {
+            for (Control Enfant; (Enfant = Controle.GetChildAtPoint(P)) != null; Controle = Enfant)
+                P = Enfant.PointToClient(Controle.PointToScreen(P));
+            foreach (int Msg in new[] { 0x201, 0x202 })
+                _Poster.Invoke(null, new object[] { Controle.Handle, Enum.ToObject(_Poster.GetParameters()[1].ParameterType, Msg), (IntPtr)(Msg == 0x201 ? 1 : 0), (IntPtr)((P.Y << 16) | P.X) });
+            Application.DoEvents();
         }
 
         /// <summary>

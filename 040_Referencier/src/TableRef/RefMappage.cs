@@ -31,7 +31,7 @@ namespace Referencier.TableRef
             Size = new System.Drawing.Size(520, 480);
             avReferencier = new AvTextBox.AvRechFile { TableToUse = AvTextBox.AvRechFile.table.param_referencier, Dock = DockStyle.Top, Name = "avReferencier" };
             avReferencier.AvValidated += (s, e) => GeneListe();
-            browse1 = new Browse.Browse { Dock = DockStyle.Fill, Name = "browse1", SqlAddTable = Table + " AS t", SqlChampDeReference = "t.no_" + Table };
+            browse1 = new Browse.Browse { Dock = DockStyle.Fill, Name = "browse1", SqlAddTable = Table + " AS t", SqlChampDeReference = "t.no_" + Table, SaisieBox = true };
             _Code = new BrowseColumnHeader { Text = LoadPack.Translate("Code fournisseur"), Width = 150, ColonneEdit = true };
             _Code.TypeSaisie = (ColumnInputType)browse1.ControlSaisies.Add(new AvSaisie.Champs.EditBoxVte());
             browse1.Columns.AddRange(new ColumnHeader[] { new BrowseColumnHeader { Text = LoadPack.Translate("Libellé"), ChampSQL = "COALESCE(t." + ChampLibelle + ", '')", AutoTrie = true, Width = 250 }, _Code });
