@@ -6,7 +6,8 @@ namespace RepGestionSQL
 {
     /// <summary>
     /// Lecteur remis aux traitements : les Get* convertissent la valeur de la colonne au type demandé
-    /// (GetString d'un entier rend son texte, GetString d'un NULL rend null) ; un NULL lu par un Get* typé rend la
+    /// (GetString d'un entier rend son texte ; d'un NULL, "" pour une colonne de texte, que les appelants comparent à "",
+    /// null pour une autre) ; un NULL lu par un Get* typé rend la
     /// valeur par défaut du type (0, faux, DateTime.MinValue), comme une somme sans ligne.
     /// </summary>
     public class SQLDataReader : IDataReader
@@ -27,7 +28,7 @@ namespace RepGestionSQL
         public string GetString(int i)
         {
             object v = _Reader.GetValue(i);
-            if (v == DBNull.Value) return null;
+            if (v == DBNull.Value) return _Reader.GetFieldType(i) == typeof(string) ? "" : null;
             if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }

@@ -23,8 +23,9 @@ namespace Magasin.Tests.Ports
             "INSERT INTO monnaies (no_monnaies, nom, symbole, quarantaine) VALUES (1, 'Euro', 'EUR', 0);" +
             "INSERT INTO pays (no_pays, pays, province) VALUES (1, 'France', '');" +
             "INSERT INTO societe (no_societe, nom, siret, code_naf) VALUES (1, 'SARL Nord Mode', '12345678900011', '4771Z');" +
-            "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, ville, tel1, fax, mail1, web1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
-            "VALUES (1, 'Lille Centre', '3 rue Nationale', '', '', '59000', 'LILLE', '0320000000', '', '', '', '€', 'SARL Nord Mode', 1, 1, 1, 0, 1);" +
+            // Champs facultatifs du magasin (adresses 2 et 3, fax, mail, site) laissés NULL.
+            "INSERT INTO magasin (no_magasin, nom, adresse1, code_postal, ville, tel1, t_symbole, t_nomsociete, no_monnaies, no_pays, no_societe, quarantaine, code_magasin) " +
+            "VALUES (1, 'Lille Centre', '3 rue Nationale', '59000', 'LILLE', '0320000000', '€', 'SARL Nord Mode', 1, 1, 1, 0, 1);" +
             "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (1, 2097152, 'Espèces', 'ESP', 1, 0, 'ES');" +
             // Chèque différé : type chèque (1 << 19) et bit 64.
             "INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, 524352, 'Chèque différé', 'CHQ DIF', 1, 0, 'CD');" +

@@ -42,7 +42,7 @@ namespace Magasin.Tests.RepGestionSQL
 
                 Assert.True(connexionPrete);
                 Assert.Equal(new[] { 1, 2 }, uids);
-                Assert.Equal(new[] { "1:Nord:Lille", "2:Sud:NULL" }, lignes);
+                Assert.Equal(new[] { "1:Nord:Lille", "2:Sud:" }, lignes);
                 Assert.Equal(2, reader.ContextReturnData);
                 Assert.Equal("contexte", reader.ContextDatas[0]);
                 Assert.Null(reader.SQLConnection);

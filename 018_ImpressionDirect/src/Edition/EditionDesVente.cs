@@ -87,7 +87,7 @@ namespace ImpressionDirect.Edition
                             debits++;
                             WriteLn(LoadPack.StringFormat("Débit {0}", r.IsDBNull(4) ? "" : r.GetInt64(4).ToString()));
                         }
-                        string libelle = EditLibelle && r.GetString(6) != null ? FormatString.Style(r.GetString(6)) : (r.GetString(5) ?? "").Trim();
+                        string libelle = EditLibelle && r.GetString(6) != "" ? FormatString.Style(r.GetString(6)) : (r.GetString(5) ?? "").Trim();
                         int qte = r.IsDBNull(7) ? 0 : r.GetInt32(7);
                         decimal montant = r.IsDBNull(8) ? 0 : r.GetDecimal(8);
                         WriteLn(string.Format("  {0} {1} {2}", FormatString.PadRight(libelle, largeur - 2 - 5 - 12 - 2),
