@@ -151,6 +151,41 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void DebitEnAttente_F9_ReprisDeLaListe_RegleEcritEtImprime()
+        {
+            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,MiseEnAttenteProfilManager") { Nettoyage = Retrait })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("attente", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (var proprietaire = MenuDuPoste())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            try
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
+                // F9 : le débit est écrit en attente, l'écran repart sur un débit neuf (les messages qui suivent sont fermés).
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F9))
+                {
+                    Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611 AND flag & 1 <> 0") == "1" && fenetre.ListDetvte.Items.Count == 0), "débit en attente");
+                    // La liste des débits en attente le reprend ; réglé puis clos, il est écrit hors attente et son ticket imprimé jusqu'à la coupe.
+                    fenetre.RechercheParListeDebit.PerformClick();
+                    global::Ventes.GestionVente.ListeDebitAttente liste = null;
+                    Assert.True(SessionDeVente.Attendre(() => (liste = Application.OpenForms.OfType<global::Ventes.GestionVente.ListeDebitAttente>().FirstOrDefault()) != null), "liste des débits en attente");
+                    liste.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Valider").PerformClick();
+                    Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "débit repris");
+                    RegleEtValide(s, fenetre, 1);
+                    Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611 AND flag & 1 = 0") == "1"), "débit écrit hors attente");
+                    Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), string.Join("|", imprimante.Appareil.Lignes));
+                    Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("TOTAL") && l.Contains("25,00"));
+                }
+            }
+            finally
+            {
+                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
+                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                entete.GetType().GetField("Lecture").SetValue(entete, false);
+            }
+        }
+
+        [Fact]
         public void Annulation_DebitAnnuleEtJournalise()
         {
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,AnnulationVenteProfilManager") { Nettoyage = Retrait })

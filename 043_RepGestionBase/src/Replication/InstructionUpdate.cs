@@ -4,7 +4,8 @@ namespace RepGestionBase.Replication
 {
     /// <summary>
     /// UPDATE de la ligne de clé No_Interne (no_&lt;table&gt;) ; No_Interne peut être un MagicField (clé d'une ligne
-    /// insérée plus tôt dans le lot). Ne toucher aucune ligne est un échec (sauf Erreur faux).
+    /// insérée plus tôt dans le lot). Ne toucher aucune ligne est un échec (sauf Erreur faux). La clé d'une ligne qui
+    /// n'est pas déjà rendue par le lot est rendue dans NoReturns comme celle d'une insertion : l'objet écrit la garde (TLigVte.SetNoReturns).
     /// </summary>
     public class InstructionUpdate : InstructionIU
     {
@@ -36,7 +37,11 @@ namespace RepGestionBase.Replication
             if (Fields.Count == 0) return 1;
             Contexte.Commande();
             List<string> Sets = Affectations(Contexte);
-            return Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", _Table, string.Join(", ", Sets), NoInterneColonne, Contexte.Parametre(No_Interne.GetValue(Contexte))));
+            string Cle = System.Convert.ToString(No_Interne.GetValue(Contexte));
+            int Lignes = Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", _Table, string.Join(", ", Sets), NoInterneColonne, Contexte.Parametre(No_Interne.GetValue(Contexte))));
+            if (Lignes > 0 && Contexte.NoReturns.ReturnNo_Internes(NomTable).IndexOf(Cle) < 0)
+                Contexte.NoReturns.Add(new NoReturn(NomTable, Cle, IdInsttruction));
+            return Lignes;
         }
     }
 }

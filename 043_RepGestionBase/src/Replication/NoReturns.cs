@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RepGestionBase.Replication
 {
     /// <summary>
-    /// Les clés reçues par les insertions d'un ou plusieurs lots, dans l'ordre des insertions.
+    /// Les clés reçues par les insertions (et celles des lignes mises à jour) d'un ou plusieurs lots, dans l'ordre des instructions.
     /// </summary>
     public class NoReturns : List<NoReturn>
     {
