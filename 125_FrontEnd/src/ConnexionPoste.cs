@@ -16,7 +16,7 @@ namespace FrontEnd
     /// Le lien du poste avec le service de réplication selon les réglages du poste (paramètres des plug-ins que le
     /// fichier de réglages ou les arguments donnent sous leur nom) : adresse ParamsRepLinkHost, port ParamsRepLinkPort,
     /// compression ParamsRepLinkActivateZip, connexion automatique ParamsAutoConnect avec ParamsAutoConnectProfil et
-    /// ParamsAutoConnectPassword ; host, port, user et pass les remplacent. Le lien ouvert, Surveiller déconnecte le
+    /// ParamsAutoConnectPassword ; host, port, user et pass les remplacent ; sans profil, il est demandé avec son mot de passe. Le lien ouvert, Surveiller déconnecte le
     /// profil resté IdleMaxTime minutes sans clavier ni souris (0 : jamais ; pas pendant un transfert de fichier), et,
     /// quand le lien tombe sans que le programme l'ait fermé, propose de se reconnecter (ParamsRepAutoReconnect, le mot
     /// de passe gardé par le lien ou demandé selon ParamsRepAutoReconnectAskPassword) ; sinon le programme s'arrête.
@@ -49,10 +49,13 @@ namespace FrontEnd
         public void Ouvrir(ProgressTraitment Traitment)
         {
             bool Auto = Poste.GetBool("ParamsAutoConnect");
+            string Profil = Reglage("user", "ParamsAutoConnectProfil", Auto), MotDePasse = Reglage("pass", "ParamsAutoConnectPassword", Auto);
+            // Sans profil (ni connexion automatique ni user) : le profil et son mot de passe sont demandés.
+            if (Profil == "" && !DemandeConnexion(ref Profil, out MotDePasse))
+                throw new OperationCanceledException(LoadPack.Translate("Connexion annulée."));
             SGBDM.Replicateur.DisableZipping = !Poste.GetBool("ParamsRepLinkActivateZip");
             SGBDM.Replicateur.StorePassword = !Poste.GetBool("ParamsRepAutoReconnectAskPassword");
-            SGBDM.Replicateur.Open(Traitment, Reglage("host", "ParamsRepLinkHost"), Reglage("user", "ParamsAutoConnectProfil", Auto),
-                Reglage("pass", "ParamsAutoConnectPassword", Auto), new OpenConfig(), Convert.ToInt32(Reglage("port", "ParamsRepLinkPort")));
+            SGBDM.Replicateur.Open(Traitment, Reglage("host", "ParamsRepLinkHost"), Profil, MotDePasse, new OpenConfig(), Convert.ToInt32(Reglage("port", "ParamsRepLinkPort")));
         }
 
         /// <summary>
@@ -113,12 +116,12 @@ namespace FrontEnd
                 while (Poste.GetBool("ParamsRepAutoReconnect") && MessageBox.Show(LoadPack.StringFormat("{0}\nVoulez-vous vous reconnecter ?", Raison),
                     LoadPack.Translate("Connexion"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
-                    string MotDePasse = SGBDM.Replicateur.LastPassword;
-                    if (!SGBDM.Replicateur.StorePassword && !DemandeMotDePasse(out MotDePasse))
+                    string MotDePasse = SGBDM.Replicateur.LastPassword, Profil = SGBDM.Replicateur.LastAuthentificatedUser.Login;
+                    if (!SGBDM.Replicateur.StorePassword && !DemandeConnexion(ref Profil, out MotDePasse))
                         continue;
                     try
                     {
-                        SGBDM.Replicateur.Open(new ProgressTraitment(null, "Connexion"), SGBDM.Replicateur.Host, SGBDM.Replicateur.LastAuthentificatedUser.Login,
+                        SGBDM.Replicateur.Open(new ProgressTraitment(null, "Connexion"), SGBDM.Replicateur.Host, Profil,
                             MotDePasse, new OpenConfig(), SGBDM.Replicateur.Port);
                         _DerniereAction = DateTime.Now;
                         return;
@@ -136,16 +139,22 @@ namespace FrontEnd
             }
         }
 
-        private static bool DemandeMotDePasse(out string MotDePasse)
+        /// <summary>Demande le mot de passe du profil donné, ou le profil et son mot de passe quand Profil est vide.</summary>
+        private static bool DemandeConnexion(ref string Profil, out string MotDePasse)
         {
-            using (VForm Fenetre = new VForm { Text = LoadPack.Translate("Mot de passe"), ClientSize = new System.Drawing.Size(260, 70), StartPosition = FormStartPosition.CenterScreen })
+            bool AvecProfil = Profil == "";
+            using (VForm Fenetre = new VForm { Text = LoadPack.Translate(AvecProfil ? "Connexion" : "Mot de passe"), ClientSize = new System.Drawing.Size(260, AvecProfil ? 90 : 70), StartPosition = FormStartPosition.CenterScreen })
             {
+                TextBox Nom = new TextBox { Name = "Profil", Dock = DockStyle.Top, Visible = AvecProfil };
                 TextBox Saisie = new TextBox { Name = "MotDePasse", PasswordChar = '*', Dock = DockStyle.Top };
                 Button Valider = new Button { Text = LoadPack.Translate("Valider"), DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+                Fenetre.Controls.Add(Nom);
                 Fenetre.Controls.Add(Saisie);
                 Fenetre.Controls.Add(Valider);
                 Fenetre.AcceptButton = Valider;
                 MotDePasse = Fenetre.ShowDialog() == DialogResult.OK ? Saisie.Text : "";
+                if (AvecProfil)
+                    Profil = Nom.Text;
                 return Fenetre.DialogResult == DialogResult.OK;
             }
         }

@@ -47,6 +47,32 @@ namespace Magasin.Tests.FrontEnd
             }
         }
 
+        [Fact]
+        public void Sans_connexion_automatique_le_profil_et_son_mot_de_passe_sont_demandes()
+        {
+            using (var s = new SessionDeVente())
+            {
+                SGBDM.Replicateur.Close();
+                PluginManager.DefaultManager.SetParamsList(ParamsSet.Global);
+                using (var Poste = new ConnexionPoste(new NameValueCollection {
+                    { "ParamsRepLinkHost", "127.0.0.1" }, { "ParamsRepLinkPort", s.Service.LocalPort.ToString() }, { "ParamsAutoConnect", "false" } }))
+                using (var Saisie = new Timer { Interval = 50 })
+                {
+                    // La demande ouverte : profil, Tab, mot de passe, Entrée.
+                    Saisie.Tick += (o, e) =>
+                    {
+                        Form Demande = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Controls.Find("Profil", false).Any(c => c.Visible && c.Focused));
+                        if (Demande == null) return;
+                        Saisie.Stop();
+                        SessionDeVente.Frappe(Demande, Keys.C, Keys.A, Keys.I, Keys.S, Keys.S, Keys.E, Keys.Tab, Keys.S, Keys.E, Keys.C, Keys.R, Keys.E, Keys.T, Keys.Enter);
+                    };
+                    Saisie.Start();
+                    Poste.Ouvrir(new TemplateObjet.ProgressTraitment(null, "Connexion"));
+                }
+                Assert.Equal("caisse", SGBDM.Replicateur.CurrentUser.Login);
+            }
+        }
+
         /// <summary>Tant que le minuteur rendu vit, la réponse donnée ferme les questions (MessageBox) posées.</summary>
         private static IDisposable Repondre(DialogResult Reponse)
         {
