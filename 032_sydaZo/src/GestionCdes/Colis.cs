@@ -103,8 +103,8 @@ namespace sydaZo.GestionCdes
 			this.Transporteur = Transporteur;
 			_OriginData.NoTransporteur = Transporteur.NoTransporteur;
 			// A null date from the database becomes the "not set" marker.
-			_OriginData.DateEnvoi = DateEnvoi != null ? StringSQL.FromSQLDateTime(DateEnvoi) : new DateTime(2000, 1, 1);
-			_OriginData.DateReception = DateReception != null ? StringSQL.FromSQLDateTime(DateReception) : new DateTime(2000, 1, 1);
+			_OriginData.DateEnvoi = DateEnvoi != "" ? StringSQL.FromSQLDateTime(DateEnvoi) : new DateTime(2000, 1, 1);
+			_OriginData.DateReception = DateReception != "" ? StringSQL.FromSQLDateTime(DateReception) : new DateTime(2000, 1, 1);
 			// Current data starts as a copy of the loaded values. Sauvegarde writes only the
 			// fields whose current value differs from the original.
 			_CurrentData = (ColisData)AutoObject.StaticClone(_OriginData);
