@@ -51,7 +51,7 @@ namespace FrontEnd
             bool Auto = Poste.GetBool("ParamsAutoConnect");
             string Profil = Reglage("user", "ParamsAutoConnectProfil", Auto), MotDePasse = Reglage("pass", "ParamsAutoConnectPassword", Auto);
             // Sans profil (ni connexion automatique ni user) : le profil et son mot de passe sont demandés.
-            if (Profil == "" && !DemandeConnexion(ref Profil, out MotDePasse))
+            if (Profil == "" && (!DemandeConnexion(ref Profil, out MotDePasse) || Profil == ""))
                 throw new OperationCanceledException(LoadPack.Translate("Connexion annulée."));
             SGBDM.Replicateur.DisableZipping = !Poste.GetBool("ParamsRepLinkActivateZip");
             SGBDM.Replicateur.StorePassword = !Poste.GetBool("ParamsRepAutoReconnectAskPassword");
@@ -145,11 +145,12 @@ namespace FrontEnd
             bool AvecProfil = Profil == "";
             using (VForm Fenetre = new VForm { Text = LoadPack.Translate(AvecProfil ? "Connexion" : "Mot de passe"), ClientSize = new System.Drawing.Size(260, AvecProfil ? 90 : 70), StartPosition = FormStartPosition.CenterScreen })
             {
-                TextBox Nom = new TextBox { Name = "Profil", Dock = DockStyle.Top, Visible = AvecProfil };
-                TextBox Saisie = new TextBox { Name = "MotDePasse", PasswordChar = '*', Dock = DockStyle.Top };
-                Button Valider = new Button { Text = LoadPack.Translate("Valider"), DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-                Fenetre.Controls.Add(Nom);
+                // Le profil au-dessus du mot de passe (le dernier ancré en haut l'est le premier), saisi d'abord.
+                TextBox Nom = new TextBox { Name = "Profil", Dock = DockStyle.Top, Visible = AvecProfil, TabIndex = 0 };
+                TextBox Saisie = new TextBox { Name = "MotDePasse", PasswordChar = '*', Dock = DockStyle.Top, TabIndex = 1 };
+                Button Valider = new Button { Text = LoadPack.Translate("Valider"), DialogResult = DialogResult.OK, Dock = DockStyle.Bottom, TabIndex = 2 };
                 Fenetre.Controls.Add(Saisie);
+                Fenetre.Controls.Add(Nom);
                 Fenetre.Controls.Add(Valider);
                 Fenetre.AcceptButton = Valider;
                 MotDePasse = Fenetre.ShowDialog() == DialogResult.OK ? Saisie.Text : "";
