@@ -37,8 +37,9 @@ namespace RepGestionBase.Replication
             if (Fields.Count == 0) return 1;
             Contexte.Commande();
             List<string> Sets = Affectations(Contexte);
-            string Cle = System.Convert.ToString(No_Interne.GetValue(Contexte));
-            int Lignes = Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", _Table, string.Join(", ", Sets), NoInterneColonne, Contexte.Parametre(No_Interne.GetValue(Contexte))));
+            object Valeur = No_Interne.GetValue(Contexte);
+            string Cle = System.Convert.ToString(Valeur);
+            int Lignes = Contexte.Execute(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", _Table, string.Join(", ", Sets), NoInterneColonne, Contexte.Parametre(Valeur)));
             if (Lignes > 0 && Contexte.NoReturns.ReturnNo_Internes(NomTable).IndexOf(Cle) < 0)
                 Contexte.NoReturns.Add(new NoReturn(NomTable, Cle, IdInsttruction));
             return Lignes;

@@ -548,9 +548,9 @@ namespace norteRo.Metier.Mouvement
             {
                 long No_Magasin = R.GetInt64(1);
                 int Sens = R.GetInt32(2);
-                bool Stock = Sens != 0 && (Direct || R.GetBoolean(8) || (TypeRealMvt)R.GetInt32(3) != TypeRealMvt.ReceptionStock);
-                if (!ParMagasin.ContainsKey(No_Magasin)) ParMagasin.Add(No_Magasin, new Instructions());
                 TypeRealMvt Type = (TypeRealMvt)R.GetInt32(3);
+                bool Stock = Sens != 0 && (Direct || R.GetBoolean(8) || Type != TypeRealMvt.ReceptionStock);
+                if (!ParMagasin.ContainsKey(No_Magasin)) ParMagasin.Add(No_Magasin, new Instructions());
                 OpMaj Etat = Type == TypeRealMvt.EmissionStock || Type == TypeRealMvt.VenteClient ? OpMaj.Envoyee : OpMaj.Modification;
                 if (Stock && !Validees.ContainsKey(R.GetInt64(0)))
                 {
