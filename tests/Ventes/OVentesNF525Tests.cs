@@ -70,14 +70,12 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void VenteNF525_ReglementPuisFinDeTransaction_TicketEcritNumeroteImprime()
         {
-            var port = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("nf525", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (var s = new SessionDeVente("Vente_ReglementMonnaie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
-            try
+            using (new TicketSur(imprimante))
             {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
                 // Le numéro proposé est celui du service (NUR 1) : compteur 1 << 14, plus le NUR.
                 Assert.Equal(16385L, fenetre.ValeurNDebit);
                 Saisir(fenetre.ControlRecherche, "G*ES");
@@ -95,13 +93,6 @@ namespace Magasin.Tests.Ventes
                 // Le ticket est repris par son numéro.
                 Saisir(fenetre.ControlNDebit, "16385");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ticket repris par son numéro");
-            }
-            finally
-            {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = port;
-                // L'entête lu (magasin 1 de ce test) est gardé par le module d'impression : il est oublié pour les tests suivants.
-                var entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                entete.SetValue(null, Activator.CreateInstance(entete.FieldType, true));
             }
         }
 

@@ -110,15 +110,12 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void Reglement_PuisFinDeTransaction_TicketEcrit()
         {
-            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (new TicketSur(imprimante))
             using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
-            try
             {
-                // Le ticket du poste sort sur l'imprimante ESC/POS simulée.
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
                 RegleEtValide(s, fenetre, 1);
                 Assert.Equal("25|25", s.Valeur("SELECT (SELECT sum(pvt) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611) || '|' || (SELECT sum(rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611)"));
                 // Règlement comptant : date_dif 0001-01-01 (lue ainsi par ZCaisse), jamais NULL.
@@ -141,26 +138,17 @@ namespace Magasin.Tests.Ventes
                     Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
                 }
             }
-            finally
-            {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
-                // L'en-tête du magasin que le module du ticket garde pour le poste est oublié (les autres tests impriment leur magasin).
-                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                entete.GetType().GetField("Lecture").SetValue(entete, false);
-            }
         }
 
         [Fact]
         public void DebitEnAttente_F9_ReprisDeLaListe_RegleEcritEtImprime()
         {
-            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,MiseEnAttenteProfilManager") { Nettoyage = Retrait })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("attente", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (new TicketSur(imprimante))
             using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
-            try
             {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
                 // F9 : le débit est écrit en attente, l'écran repart sur un débit neuf (les messages qui suivent sont fermés).
                 using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F9))
                 {
@@ -176,12 +164,6 @@ namespace Magasin.Tests.Ventes
                     Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), string.Join("|", imprimante.Appareil.Lignes));
                     Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("TOTAL") && l.Contains("25,00"));
                 }
-            }
-            finally
-            {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
-                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                entete.GetType().GetField("Lecture").SetValue(entete, false);
             }
         }
 
@@ -249,16 +231,14 @@ namespace Magasin.Tests.Ventes
         [Fact]
         public void FinDeJournee_F12_RemiseEnBanquePuisJourneeCloseEtZ()
         {
-            var portTicket = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,VENTE_OUTILS_REMISEBANQUE_EDITION") { Nettoyage = RetraitRemise })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("z", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (new TicketSur(imprimante))
             using (var proprietaire = MenuDuPoste())
-            try
             {
                 s.Sql(RetraitRemise + Especes);
                 // Fin de journée avec remise en banque et ticket Z (SortieZ, par défaut) sur l'imprimante ticket simulée.
                 s.Poste("ParamsVenteGestionRemiseBanque", "true");
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = imprimante.Paire.CotePoste };
                 // Un ticket de 25 en espèces dans la journée, l'écran rendu à la saisie du numéro de débit.
                 var fenetre = ArticleScanne(s, proprietaire);
                 RegleEtValide(s, fenetre, 1);
@@ -279,13 +259,6 @@ namespace Magasin.Tests.Ventes
                 Assert.Contains("Remise d'espèces 80,00", z);
                 Assert.Contains("Tickets 1", z);
                 Assert.Contains("Ventes 1 25,00", z);
-            }
-            finally
-            {
-                ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = portTicket;
-                // L'en-tête du magasin que le module du ticket garde pour le poste est oublié.
-                object entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                entete.GetType().GetField("Lecture").SetValue(entete, false);
             }
         }
     }

@@ -173,4 +173,25 @@ namespace Magasin.Tests.Ventes
             Directory.Delete(_Dossier, true);
         }
     }
+
+    /// <summary>
+    /// Le ticket du poste sort sur l'imprimante ESC/POS simulée jusqu'au Dispose, qui rend le port d'origine et fait oublier au
+    /// module du ticket l'en-tête du magasin qu'il garde pour le poste (les autres tests impriment leur magasin).
+    /// </summary>
+    internal sealed class TicketSur : IDisposable
+    {
+        private readonly global::Port.TOptionPort _Port = ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket;
+
+        public TicketSur(Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos> Imprimante)
+        {
+            ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = new global::Port.TOptionFichier { Chemin = Imprimante.Paire.CotePoste };
+        }
+
+        public void Dispose()
+        {
+            ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket = _Port;
+            object Entete = typeof(ImpressionDirect.Ticket.TicketEpson).GetField("_InfoTicket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Entete.GetType().GetField("Lecture").SetValue(Entete, false);
+        }
+    }
 }
