@@ -223,7 +223,7 @@ namespace valsaNo
 
 		/// <summary>
 		/// Writes one semicolon line: journal, date, day of month, empty piece number, label,
-		/// account, debit;credit, shop, till, debit code, payment type, payment label and column
+		/// account, credit;debit (the header's order), shop, till, debit code, payment type, payment label and column
 		/// 10.
 		/// </summary>
 		protected override List<string> SQLWriteNormal(IDataReader Reader, string Journal)
