@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using global::RepGestionBase;
+using global::RepGestionBase.Replication;
 using global::RepGestionSQL;
 using Magasin.Tests.RepGestionSQL;
 using Stubs.Velvovel;
@@ -160,8 +161,7 @@ namespace Magasin.Tests.Velvovel
         public void MagasinsSocieteEtStock_PubliesSurLaMarketPlace()
         {
             const string Fiches = "INSERT INTO societe (no_societe, nom, siret, mail1, tel1, adresse1, adresse2, adresse3, code_postal, ville, no_pays) VALUES (2, 'SOC', '123', 'a@b.fr', '01', '1 rue', '', '', '75001', 'Paris', 1);" +
-                "UPDATE magasin SET no_societe = 2, mail1 = 'm@b.fr', tel1 = '02', adresse1 = '3 place', adresse2 = '', adresse3 = '', code_postal = '69001', ville = 'Lyon' WHERE no_magasin = 1;" +
-                "UPDATE article SET t_lastmodif = '2026-05-01' WHERE no_article = 100;";
+                "UPDATE magasin SET no_societe = 2, mail1 = 'm@b.fr', tel1 = '02', adresse1 = '3 place', adresse2 = '', adresse3 = '', code_postal = '69001', ville = 'Lyon' WHERE no_magasin = 1;";
             using (var s = new ServeurVelvovel(Magasin.Tests.PortLibre.Donner(), "adh", "pw"))
             using (var b = new BaseDeTest(global::Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Fiches))
             {
@@ -182,6 +182,11 @@ namespace Magasin.Tests.Velvovel
                     Assert.Equal("7|40|BOUTIQUE|Lyon|FRANCE", string.Join("|", new[] { "code_externe", "societe_id", "nom", "ville", "pays" }.Select(k => (string)s.Magasins.Single()[k])));
                     Assert.Equal("SOC|123|Paris", string.Join("|", new[] { "nom", "siret", "ville" }.Select(k => (string)s.Societes.Single()[k])));
                     Assert.Equal(new[] { "7;3012345678901;5" }, s.Stock);
+                    // Le stock sorti de 2 par le service (comme la validation d'un mouvement l'écrit) part au passage suivant.
+                    DateTime passe = Convert.ToDateTime(b.Scalaire("SELECT localtimestamp"));
+                    ctx.SendToReplicateur(new InstMajArticle(100L, false, new Field("stock", -2)));
+                    market.SendStock(ctx, passe);
+                    Assert.Equal(new[] { "7;3012345678901;5", "7;3012345678901;3" }, s.Stock);
                 }
                 finally
                 {
