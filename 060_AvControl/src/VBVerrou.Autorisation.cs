@@ -21,7 +21,10 @@ namespace AvControl
                 return false;
             }
             if (Msg != null) Msg.No_Profil = profil;
-            if (Valide != null) Valide(Args);
+            // L'action accordée suit le retour de l'appelant (postée à la boucle des fenêtres de Owner) : les
+            // appelants rendent la main (focus, retour de leur contrôle) en l'attendant après eux.
+            if (Valide != null && Owner != null && Owner.IsHandleCreated) Owner.BeginInvoke(Valide, new object[] { Args });
+            else if (Valide != null) Valide(Args);
             return true;
         }
     }

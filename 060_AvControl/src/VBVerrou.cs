@@ -10,7 +10,7 @@ namespace AvControl
 {
     /// <summary>
     /// Verrou d'une action soumise à un droit : si l'utilisateur du poste a le droit Droit,
-    /// l'action (Valide, avec Args) se fait aussitôt ; sinon un responsable s'identifie et, s'il a
+    /// l'action (Valide, avec Args) se fait dès le retour de l'appelant ; sinon un responsable s'identifie et, s'il a
     /// le droit DroitAutorisation, l'action se fait en son nom (Msg.No_Profil) ; un refus ou un
     /// abandon lance Annule. Rend vrai si l'action a été autorisée.
     /// </summary>
