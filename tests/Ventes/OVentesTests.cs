@@ -19,7 +19,7 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
             "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM pays WHERE no_pays = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
-            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602);" +
+            "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602, 9603);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
             "DELETE FROM article WHERE no_article = 9601; DELETE FROM libtaille WHERE no_libtaille = 9601; DELETE FROM lignelogapplicatif WHERE message LIKE '%3000000000017%';";
         private const string Journee = Retrait +
@@ -137,6 +137,45 @@ namespace Magasin.Tests.Ventes
                     string entete = "V31M1C0D" + RepCommon.ProcedureFormatage.PCode(Parametre.CurrentUser.Params, null, long.Parse(n));
                     Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
                 }
+            }
+        }
+
+        [Fact]
+        public void ReglementCarte_MontantPuisTab_TpePuisFinDeTransaction_TicketEcritEtImprime()
+        {
+            var option = ProtConcert.OptionTPE.OptionTpe;
+            using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-vente", c => new Stubs.Devices.TpeConcert(c)))
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle") { Nettoyage = Retrait })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente-tpe", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (new TicketSur(imprimante))
+            using (var proprietaire = MenuDuPoste())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            try
+            {
+                // La carte bancaire passe par le TPE du poste (comportement TPEActif), actif sur le port du stand-in.
+                s.Sql("INSERT INTO reglement (no_reglement, type_reg, libelle, libellecourt, flag, no_monnaies, quarantaine) VALUES (9603, 'cb', 'Carte bancaire', 'CB', " + (int)RepCommon.ComportementReglement.TPEActif + ", 96, 0);");
+                ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
+                fenetre.ValeurRecherche = "G*CB";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                // L'éditeur du montant proposé garde le focus : 25 tapé puis Tab part au TPE.
+                var liste = fenetre.ListReglement;
+                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
+                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+                // Sa réponse verrouille la ligne et propose la fin de transaction : FT écrit le ticket et l'imprime.
+                var reglement = liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
+                Assert.True(SessionDeVente.Attendre(() => reglement.VerrouTPE), "règlement verrouillé par le TPE");
+                fenetre.ValeurRecherche = "FT";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT string_agg(m.no_reglement || ':' || m.rg::numeric(10,2), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611") == "9603:25.00"), "ticket écrit");
+                Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), string.Join("|", imprimante.Appareil.Lignes));
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("Cb ") && l.Contains("25,00"));
+            }
+            finally
+            {
+                ProtConcert.OptionTPE.OptionTpe = option;
             }
         }
 

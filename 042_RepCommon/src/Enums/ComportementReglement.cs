@@ -142,7 +142,8 @@ namespace RepCommon
         TitreOnDinero = (72 << 19),
         UtiliserToutePointEnExc = (73 << 19),
         UtiliserToutePointEnExcédent = UtiliserToutePointEnExc,
-        TPEActif = (74 << 19),
+        /// <summary>Carte passée au TPE du poste : type libre sans bit commun avec EncaissementDebit (17) ni EncaissementCredit (8), que la vente teste en bits</summary>
+        TPEActif = (68 << 19),
         FactDiff = (75 << 19),
         FactDiff1 = (76 << 19),
         Promotion = (77 << 19) | FlagRemise,
