@@ -224,7 +224,8 @@ namespace RepMetier
             {
                 foreach (TClassTable Racine in ClassTables) _Charger(Reader, Racine, Schema, _Wheres, true);
             });
-            if (EvApresLoad != null) EvApresLoad(this, new ContexteMetierForLoadEventArgs(Contexte));
+            // Raised only for a loaded object: a list, or a row read (LoadNDebit then returns null).
+            if (EvApresLoad != null && Array.Exists(ClassTables, r => r is TClassTables || r.IsPrimaryKey)) EvApresLoad(this, new ContexteMetierForLoadEventArgs(Contexte));
         }
 
         private static InfoTable _Info(InfoTables Schema, string Table)

@@ -93,6 +93,18 @@ namespace Magasin.Tests.Ventes
                 // Le ticket est repris par son numéro.
                 Saisir(fenetre.ControlNDebit, "16385");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ticket repris par son numéro");
+                // Un numéro qu'aucun ticket du jour ne porte (NUR 2) : rien n'est repris, le champ revient au numéro suivant, sans message.
+                string message = null;
+                using (var reponse = new Timer { Interval = 50 })
+                {
+                    reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) { message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)); f.DialogResult = DialogResult.OK; } };
+                    reponse.Start();
+                    fenetre.ControlNDebit.SelectAll();
+                    SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D6, Keys.D3, Keys.D8, Keys.D6, Keys.Tab);
+                    Assert.True(SessionDeVente.Attendre(() => message != null || fenetre.ControlNDebit.Text == "32769"), "champ remis au débit suivant");
+                }
+                Assert.Null(message);
+                Assert.Equal(1, fenetre.ListDetvte.Items.Count);
             }
         }
 
