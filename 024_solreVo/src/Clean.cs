@@ -147,7 +147,7 @@ namespace solreVo
                                 Srdmod.DatasTraitment += delegate(SQLDirectReader Reader, SQLReaderResult SqlDataResult)
                                 {
 
-                                    String marqueComp = "";
+                                    String marqueComp = null;
                                     StringBuilder listArt = null;
 
                                     while (SqlDataResult.DataReader.Read())
