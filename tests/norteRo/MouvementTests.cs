@@ -159,7 +159,10 @@ namespace Magasin.Tests.norteRo
                     MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 2) } }, new Dictionary<string, MetierMvt>(), "Membre", 1,
                         MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.TransfertDirect, null, new LogWriter("essai", TypeLogApplicatif.Mouvement, ctx.Pool.BaseSchema));
                     b.Scalaire("UPDATE mvtent SET no_membre = 4");
-                    // La facturation automatique des ventes aux membres le facture, une fois.
+                    // Un transfert simple (sans membre), envoyé lui aussi : il n'est facturé à aucun membre.
+                    MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 1) } }, new Dictionary<string, MetierMvt>(), "Simple", 1,
+                        MetierMvt.TypeUniversalMvt.EmissionTra, MetierMvt.PolitiqueDeSaisie.TransfertDirect, null, new LogWriter("essai", TypeLogApplicatif.Mouvement, ctx.Pool.BaseSchema));
+                    // La facturation automatique des ventes aux membres facture le premier, une fois.
                     for (int i = 0; i < 2; i++)
                         MetierFacture.AutoCreateFactTra(ctx, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), MetierFacture.ModeFacturationTra.Magasin, 30, true, false, false);
                     Assert.Equal("4:1:2", b.Scalaire("SELECT string_agg(f.no_membre || ':' || mm.no_magasin || ':' || d.qt_mvt, '|') FROM facture AS f " +
@@ -170,7 +173,7 @@ namespace Magasin.Tests.norteRo
                     MetierMvt.ImportationTransfert(ctx, new Dictionary<string, MetierMvt.LigneTra> { { "l", Ligne("1", 1) } }, new Dictionary<string, MetierMvt>(), "Interne", 1,
                         MetierMvt.TypeUniversalMvt.VteEnGros, MetierMvt.PolitiqueDeSaisie.Aucune);
                     MetierFacture.AutoCreateFactTra(ctx, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), MetierFacture.ModeFacturationTra.Magasin, 30, false, true, true);
-                    Assert.Equal("2:2:1:-1,5,1|2", b.Scalaire("SELECT string_agg(f.type || ':' || f.no_magasin || ':' || f.no_magasine || ':' || mm.sens || ',' || mm.maj || ',' || d.qt_mvt, '|') || '|' || (SELECT stock FROM article WHERE no_article = 100) " +
+                    Assert.Equal("2:2:1:-1,5,1|1", b.Scalaire("SELECT string_agg(f.type || ':' || f.no_magasin || ':' || f.no_magasine || ':' || mm.sens || ',' || mm.maj || ',' || d.qt_mvt, '|') || '|' || (SELECT stock FROM article WHERE no_article = 100) " +
                         "FROM facture AS f JOIN mvtmagasinfacture USING (no_facture) JOIN mvtmagasin AS mm USING (no_mvtmagasin) JOIN mvtlig AS l USING (no_mvtmagasin) JOIN mvtdet AS d USING (no_mvtlig) WHERE f.no_membre IS NULL"));
                 });
         }

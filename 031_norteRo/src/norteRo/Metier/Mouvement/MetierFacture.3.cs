@@ -526,8 +526,8 @@ namespace norteRo.Metier.Mouvement
             {
                 long no_emet = SqlDataResult.DataReader.GetInt64(0);
                 long no_recept = SqlDataResult.DataReader.GetInt64(1);
-                // Pairs where both entities are the same are skipped, except for members.
-                if (no_emet != no_recept || Membre)
+                // Pairs where both entities are the same are skipped; for members, the movements sold to none.
+                if (Membre ? !SqlDataResult.DataReader.IsDBNull(0) : no_emet != no_recept)
                 {
                     Tuple<long, long> couple = new Tuple<long, long>(no_emet, no_recept);
                     int type = SqlDataResult.DataReader.GetInt32(3);
