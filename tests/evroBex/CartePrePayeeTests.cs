@@ -81,6 +81,13 @@ namespace Magasin.Tests.evroBex
                     ctx.SQLReader(delegate(SQLDirectReader Reader) { trouvee = global::GestionBase.ClassWrite.TCP_Carte.CreateCP_CarteCode(code, Reader); });
                     Assert.NotNull(trouvee);
                     Assert.Equal(40m, trouvee.Valeur);
+
+                    // Un paramètre du magasin sans options (paramobject NULL) : la caisse lit les deux, lui avec les options par défaut.
+                    b.Scalaire("INSERT INTO cp_param (no_cp_param, libelle, no_critmod, paramobject, quarantaine) VALUES (90, 'ancienne', 8, NULL, 0); INSERT INTO cp_magasin (no_cp_param, no_magasin) VALUES (90, 1); SELECT 1");
+                    var cartes = new global::GestionVteBis.Cartepaiement.CartePrePayeeFE(new ProgressTraitment(null, "caisse"), ctx.Pool, "1");
+                    Assert.Equal(2, cartes.DicParam.Count);
+                    Assert.Equal(30, cartes.DicCritModParam["7"].OptionCarte.NombreDeJour);
+                    Assert.Equal(new OptionCP().TypeValidite, cartes.DicCritModParam["8"].OptionCarte.TypeValidite);
                 });
         }
     }
