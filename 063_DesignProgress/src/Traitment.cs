@@ -34,7 +34,7 @@ namespace DesignProgress
 
         /// <summary>
         /// Levé sur le fil de l'interface à la fin du travail ; Error vaut null en cas de succès.
-        /// Une erreur laissée non traitée (ExceptionHandled faux) est affichée.
+        /// Une erreur laissée non traitée (ExceptionHandled faux) est affichée, comme celle que lève TraitmentComplete après BeginExecute.
         /// </summary>
         public event TraitmentCompleteEventHandler TraitmentComplete;
 
@@ -188,7 +188,7 @@ namespace DesignProgress
             {
                 Exception Erreur = Travail();
                 _Fini.Set();
-                VersInterface(() => Termine(Erreur));
+                VersInterface(() => Termine(Erreur, true));
             });
             t.IsBackground = true;
             t.Name = Title;
@@ -265,7 +265,8 @@ namespace DesignProgress
                 _Fenetre.Show();
         }
 
-        private void Termine(Exception Erreur)
+        /// <param name="Montre">Vrai après BeginExecute : une erreur levée par TraitmentComplete (BeginInvoke la garderait pour lui) est montrée.</param>
+        private void Termine(Exception Erreur, bool Montre = false)
         {
             _EnCours = false;
             CloseProgressWindow();
@@ -274,8 +275,16 @@ namespace DesignProgress
             _SaisiesDesactivees = false;
             bool Traitee = false;
             TraitmentCompleteEventHandler h = TraitmentComplete;
-            if (h != null)
-                h(this, Erreur, ref Traitee);
+            try
+            {
+                if (h != null)
+                    h(this, Erreur, ref Traitee);
+            }
+            catch (Exception Except) when (Montre)
+            {
+                Erreur = Except;
+                Traitee = false;
+            }
             if (Erreur != null && !Traitee && !(Erreur is CancelException))
                 MessageBox.Show(_MainForm, Erreur.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }

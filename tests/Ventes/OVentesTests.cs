@@ -141,6 +141,37 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void Vendre_PosteSansTaxe_ErreurMontree()
+        {
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture") { Nettoyage = Retrait })
+            using (var proprietaire = MenuDuPoste())
+            {
+                // Le poste sans taxe par défaut : l'écran de vente, construit à la fin de la lecture de la journée, refuse ; « Vendre » le dit.
+                s.Sql(Journee);
+                s.Poste();
+                string message = null;
+                using (var reponse = new Timer { Interval = 50 })
+                {
+                    reponse.Tick += (o, e) =>
+                    {
+                        foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                        {
+                            message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
+                            f.DialogResult = DialogResult.OK;
+                        }
+                    };
+                    reponse.Start();
+                    var poigneeProprietaire = proprietaire.Handle;
+                    Menu ventes = ((Menu)proprietaire.MenuPrincipal).MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Ventes");
+                    ventes.MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Vendre").PerformClick();
+                    Assert.True(SessionDeVente.Attendre(() => message != null), "erreur montrée");
+                }
+                Assert.Contains("la taxe par défaut", message);
+                Assert.Empty(Application.OpenForms.OfType<global::Ventes.StandardVentes>());
+            }
+        }
+
+        [Fact]
         public void DebitEnAttente_F9_ReprisDeLaListe_RegleEcritEtImprime()
         {
             using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,MiseEnAttenteProfilManager") { Nettoyage = Retrait })
