@@ -281,6 +281,17 @@ namespace Listes
             return e.Handled || base.ProcessCmdKey(ref msg, keyData);
         }
 
+        /// <summary>
+        /// Une saisie ouverte quand sa fenêtre était désactivée (par le traitement qui écrit la cellule quittée par Tab)
+        /// n'a pu prendre le focus : elle le prend quand la fenêtre revient, si la liste l'a.
+        /// </summary>
+        protected override void OnEnabledChanged(EventArgs e)
+        {
+            base.OnEnabledChanged(e);
+            if (Enabled && Focused && _Saisie is Control)
+                ((Control)_Saisie).Focus();
+        }
+
         private void Editeur_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Enter)

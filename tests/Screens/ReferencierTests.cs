@@ -56,21 +56,24 @@ namespace Magasin.Tests.Screens
         {
             using (var s = new Ventes.SessionDeVente())
             {
-                s.Sql("DELETE FROM ref_marque WHERE no_marque = 9101; INSERT INTO marque (no_marque, nom) VALUES (9101, 'Referencier 9101');" +
+                s.Sql("DELETE FROM ref_marque WHERE no_marque IN (9101, 9102); INSERT INTO marque (no_marque, nom) VALUES (9101, 'Referencier 9101'), (9102, 'Referencier 9102');" +
                     "INSERT INTO param_referencier (no_param_referencier, libelle, quarantaine) VALUES (9101, 'Grossiste 9101', 0);");
-                s.Nettoyage = "DELETE FROM ref_marque WHERE no_marque = 9101; DELETE FROM marque WHERE no_marque = 9101; DELETE FROM param_referencier WHERE no_param_referencier = 9101;";
+                s.Nettoyage = "DELETE FROM ref_marque WHERE no_marque IN (9101, 9102); DELETE FROM marque WHERE no_marque IN (9101, 9102); DELETE FROM param_referencier WHERE no_param_referencier = 9101;";
                 using (var f = new RefMarque())
                 {
                     f.Show();
                     f.Referencier = 9101;
                     var liste = (global::Browse.Browse)f.Controls["browse1"];
                     int ligne = Enumerable.Range(0, liste.Items.Count).Single(i => liste.Items[i].Text == "Referencier 9101");
-                    // Un clic sur la cellule du code l'ouvre sur son éditeur ; le code tapé puis Entrée est écrit dans ref_marque par le service.
+                    // Un clic sur la cellule du code l'ouvre sur son éditeur ; le code tapé puis Tab est écrit dans ref_marque par le service.
                     var cellule = liste.Items[ligne].SubItems[1].Bounds;
                     Ventes.SessionDeVente.Clic(liste, new System.Drawing.Point(cellule.X + 5, cellule.Y + cellule.Height / 2));
                     Assert.True(Ventes.SessionDeVente.Attendre(() => ((System.Windows.Forms.Control)liste.ControlSaisies[0]).ContainsFocus), "code en saisie");
-                    Ventes.SessionDeVente.Frappe(f, System.Windows.Forms.Keys.R, System.Windows.Forms.Keys.F, System.Windows.Forms.Keys.D9, System.Windows.Forms.Keys.D1, System.Windows.Forms.Keys.Enter);
-                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9101 AND no_param_referencier = 9101") == "rf91"));
+                    // Tab écrit le code et ouvre l'éditeur de la ligne suivante, qui a le clavier quand l'écriture a fini : le code tapé puis Entrée y est écrit aussi.
+                    Ventes.SessionDeVente.Frappe(f, System.Windows.Forms.Keys.T, System.Windows.Forms.Keys.B, System.Windows.Forms.Keys.OemMinus, System.Windows.Forms.Keys.D0, System.Windows.Forms.Keys.D1, System.Windows.Forms.Keys.Tab);
+                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9101 AND no_param_referencier = 9101") == "tb-01" && f.Enabled), "premier code écrit : " + s.Valeur("SELECT string_agg(no_marque || '=' || code_marque, ',') FROM ref_marque WHERE no_param_referencier = 9101"));
+                    Ventes.SessionDeVente.Frappe(f, System.Windows.Forms.Keys.R, System.Windows.Forms.Keys.F, System.Windows.Forms.Keys.D9, System.Windows.Forms.Keys.D2, System.Windows.Forms.Keys.Enter);
+                    Assert.True(Ventes.SessionDeVente.Attendre(() => s.Valeur("SELECT code_marque FROM ref_marque WHERE no_marque = 9102 AND no_param_referencier = 9101") == "rf92"), "second code écrit : " + s.Valeur("SELECT string_agg(no_marque || '=' || code_marque, ',') FROM ref_marque WHERE no_param_referencier = 9101"));
                 }
             }
         }
