@@ -265,7 +265,7 @@ namespace DesignProgress
                 _Fenetre.Show();
         }
 
-        /// <param name="Montre">Vrai après BeginExecute : une erreur levée par TraitmentComplete (BeginInvoke la garderait pour lui) est montrée.</param>
+        /// <param name="Montre">Vrai après BeginExecute : une erreur levée par TraitmentComplete (BeginInvoke la garderait pour lui) est montrée sur la fenêtre lanceuse encore ouverte.</param>
         private void Termine(Exception Erreur, bool Montre = false)
         {
             _EnCours = false;
@@ -280,7 +280,7 @@ namespace DesignProgress
                 if (h != null)
                     h(this, Erreur, ref Traitee);
             }
-            catch (Exception Except) when (Montre)
+            catch (Exception Except) when (Montre && _MainForm != null && !_MainForm.IsDisposed)
             {
                 Erreur = Except;
                 Traitee = false;
