@@ -72,10 +72,8 @@ namespace Magasin.Tests.Screens
                 m.SetFactureNoSocieteE(930203L);
                 Assert.NotNull(m.AddLigVte(new global::LienSGBDM.ContexteFrontEnd(new TemplateObjet.ProgressTraitment(null, "Essai")), 930201));
                 // Une erreur d'enregistrement s'affiche (MessageBox) : elle est fermée et la fiche reste ouverte.
-                using (var Fermeture = new Timer { Interval = 50 })
+                using (global::Magasin.Tests.Ventes.SessionDeVente.Reponses(DialogResult.OK))
                 {
-                    Fermeture.Tick += (o, e) => { foreach (Form Message in Application.OpenForms.OfType<Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToList()) Message.DialogResult = DialogResult.OK; };
-                    Fermeture.Start();
                     b.Enregistrer();
                     Assert.True(global::Magasin.Tests.Ventes.SessionDeVente.Attendre(() => f.IsDisposed));
                 }

@@ -95,10 +95,8 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ticket repris par son numéro");
                 // Un numéro qu'aucun ticket du jour ne porte (NUR 2) : rien n'est repris, le champ revient au numéro suivant, sans message.
                 string message = null;
-                using (var reponse = new Timer { Interval = 50 })
+                using (SessionDeVente.Reponses(DialogResult.OK, m => message = m))
                 {
-                    reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) { message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)); f.DialogResult = DialogResult.OK; } };
-                    reponse.Start();
                     fenetre.ControlNDebit.SelectAll();
                     SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D6, Keys.D3, Keys.D8, Keys.D6, Keys.Tab);
                     Assert.True(SessionDeVente.Attendre(() => message != null || fenetre.ControlNDebit.Text == "32769"), "champ remis au débit suivant");
@@ -141,16 +139,7 @@ namespace Magasin.Tests.Ventes
                 // F12 a écrit la fin de journée : « Vendre NF525 » prévient et n'ouvre pas l'écran de vente.
                 s.Sql(Journee + "UPDATE entvte SET findejournee = true WHERE no_entvte = 9711;");
                 string message = null;
-                var reponse = new Timer { Interval = 50 };
-                reponse.Tick += (o, e) =>
-                {
-                    foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                    {
-                        message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
-                        f.DialogResult = DialogResult.OK;
-                    }
-                };
-                reponse.Start();
+                IDisposable reponse = SessionDeVente.Reponses(DialogResult.OK, m => message = m);
                 try
                 {
                     AvForm.WindowsManager.Manager.MainWindow = proprietaire;
@@ -286,10 +275,7 @@ namespace Magasin.Tests.Ventes
                     var lignes = liste.Controls.OfType<Listes.ListeAvecBouton>().Single();
                     Assert.True(SessionDeVente.Attendre(() => lignes.Items.Count == 1), "ticket listé");
                     lignes.Items[0].Selected = true;
-                    var oui = new Timer { Interval = 50 };
-                    oui.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = DialogResult.Yes; };
-                    oui.Start();
-                    using (oui)
+                    using (SessionDeVente.Reponses(DialogResult.Yes))
                     {
                         lignes.Boutons.Items[2].PerformClick();
                         Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "2"), "ticket inverse écrit");

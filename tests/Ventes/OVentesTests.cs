@@ -189,17 +189,8 @@ namespace Magasin.Tests.Ventes
                 s.Sql(Journee);
                 s.Poste();
                 string message = null;
-                using (var reponse = new Timer { Interval = 50 })
+                using (SessionDeVente.Reponses(DialogResult.OK, m => message = m))
                 {
-                    reponse.Tick += (o, e) =>
-                    {
-                        foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                        {
-                            message = Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
-                            f.DialogResult = DialogResult.OK;
-                        }
-                    };
-                    reponse.Start();
                     var poigneeProprietaire = proprietaire.Handle;
                     Menu ventes = ((Menu)proprietaire.MenuPrincipal).MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Ventes");
                     ventes.MenuItems.Cast<MenuItem>().Single(m => m.Text == "&Vendre").PerformClick();

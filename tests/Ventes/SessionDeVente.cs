@@ -150,10 +150,24 @@ namespace Magasin.Tests.Ventes
         /// </summary>
         public static IDisposable ToucheAvecOui(Form Fenetre, Keys Touche, DialogResult Choix = DialogResult.Yes)
         {
-            var Reponse = new Timer { Interval = 50 };
-            Reponse.Tick += (o, e) => { foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.DialogResult = Choix; };
-            Reponse.Start();
+            IDisposable Reponse = Reponses(Choix);
             _ToucheFenetre.Invoke(Fenetre, new object[] { Message.Create(Fenetre.Handle, 0x100, (IntPtr)Touche, IntPtr.Zero), Touche });
+            return Reponse;
+        }
+
+        /// <summary>Tant que le minuteur rendu vit, chaque message (MessageBox) montré est lu (Lu) puis répondu par Choix.</summary>
+        public static IDisposable Reponses(DialogResult Choix, Action<string> Lu = null)
+        {
+            var Reponse = new Timer { Interval = 50 };
+            Reponse.Tick += (o, e) =>
+            {
+                foreach (Form f in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                {
+                    if (Lu != null) Lu(Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)));
+                    f.DialogResult = Choix;
+                }
+            };
+            Reponse.Start();
             return Reponse;
         }
 
