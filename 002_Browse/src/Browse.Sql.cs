@@ -151,7 +151,7 @@ namespace Browse
 
         private void Affiche(object Donnees)
         {
-            object selection = SelectValide() ? ChampDeReference : null;
+            object selection = _ReferenceVoulue ?? (SelectValide() ? ChampDeReference : null);
             BeginUpdate();
             try
             {
@@ -188,6 +188,7 @@ namespace Browse
                 EndUpdate();
             }
             if (selection != null) SelectReference = selection;
+            _ReferenceVoulue = null;
             if (ApresConstructionListe != null) ApresConstructionListe(this, new EventBrowseArgs(Items.Count));
             if (ActiveFocus && CanFocus) Focus();
         }
@@ -206,13 +207,19 @@ namespace Browse
             return SelectValide() ? GetCustomData(SelectedIndices[0], Index) : null;
         }
 
-        /// <summary>Référence de la ligne sélectionnée ; l'affecter sélectionne la ligne de cette référence.</summary>
+        private object _ReferenceVoulue;
+
+        /// <summary>
+        /// Référence de la ligne sélectionnée ; l'affecter sélectionne la ligne de cette référence, ou, si la liste
+        /// ne la tient pas encore, la ligne de cette référence à la prochaine construction.
+        /// </summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public object SelectReference
         {
             get { return ChampDeReference; }
             set
             {
+                _ReferenceVoulue = null;
                 for (int i = 0; i < Items.Count; i++)
                 {
                     object r = GetChampDeReference(i);
@@ -223,6 +230,7 @@ namespace Browse
                     }
                 }
                 Selected = -1;
+                _ReferenceVoulue = value;
             }
         }
     }

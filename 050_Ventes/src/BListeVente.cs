@@ -75,7 +75,7 @@ namespace Ventes
             if (ApresConstructionListe != null) ApresConstructionListe(this, new EventBrowseArgs(Items.Count));
             int Ligne = -1;
             for (int i = 0; SelectReference != null && i < Items.Count; i++)
-                if (ReferenceEquals(GetChampDeReference(i), SelectReference)) Ligne = i;
+                if (Equals(GetChampDeReference(i), SelectReference)) Ligne = i;
             if (Ligne >= 0) Selected = Ligne;
             if ((ActiveFocus || AutoFocus) && Items.Count > 0 && CanFocus)
             {

@@ -55,16 +55,17 @@ namespace Listes
         }
 
         /// <summary>
-        /// Ouvre la saisie de la première cellule saisissable de la ligne sélectionnée (ou de la première).
+        /// Ouvre la saisie de la cellule ColSelect, sinon de la première cellule saisissable, de la ligne sélectionnée (ou de la première).
         /// </summary>
         public void EditPremiereCase()
         {
             int l = Selected >= 0 ? Selected : 0;
             if (l >= Items.Count)
                 return;
-            for (int c = 0; c < Columns.Count; c++)
+            int s = ColonneDePos(ColSelect);
+            for (int c = -1; c < Columns.Count; c++)
             {
-                BColumnHeader col = Columns[c];
+                BColumnHeader col = c >= 0 ? Columns[c] : s >= 0 ? Columns[s] : null;
                 if (col != null && col.ColonneEdit && ControlSaisies[col.TypeSaisie] is Control)
                 {
                     EditCase(l, col.PosIndex);

@@ -231,7 +231,7 @@ namespace Magasin.Tests.Ventes
         {
             var option = ProtConcert.OptionTPE.OptionTpe;
             using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-nf525", c => new Stubs.Devices.TpeConcert(c)))
-            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire,Vente_ReglementMonnaie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
             try
@@ -242,10 +242,17 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE.
                 var liste = fenetre.ListReglement;
-                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
+                Func<bool> montantEnSaisie = () => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).ContainsFocus;
+                Assert.True(SessionDeVente.Attendre(montantEnSaisie), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D0, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
-                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+                Assert.Equal("00001000", tpe.Appareil.Demandes[0].Substring(2, 8));
+                // La carte verrouillée par le TPE, les espèces : leur ligne (le reste, 15) paraît, le montant en saisie sur elle ; 5 tapé + Tab va à elle.
+                Assert.True(SessionDeVente.Attendre(() => liste.Liste.Count == 1 && liste.Liste[0].IsVerrouTPE), "règlement verrouillé par le TPE");
+                Saisir(fenetre.ControlRecherche, "G*ES");
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2 && liste.Selected == 1 && montantEnSaisie()), "montant des espèces en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D5, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => liste.Liste[1].Rg == 5m), "montant tapé sur les espèces");
             }
             finally
             {

@@ -145,7 +145,7 @@ namespace Magasin.Tests.Ventes
         {
             var option = ProtConcert.OptionTPE.OptionTpe;
             using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-vente", c => new Stubs.Devices.TpeConcert(c)))
-            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle") { Nettoyage = Retrait })
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("vente-tpe", c => new Stubs.Devices.ImprimanteEscPos(c)))
             using (new TicketSur(imprimante))
             using (var proprietaire = MenuDuPoste())
@@ -158,20 +158,33 @@ namespace Magasin.Tests.Ventes
                 fenetre.ValeurRecherche = "G*CB";
                 SessionDeVente.Tab(fenetre.ControlRecherche);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                // L'éditeur du montant proposé garde le focus : 25 tapé puis Tab part au TPE.
+                // L'éditeur du montant proposé garde le focus : 10 tapé puis Tab part au TPE.
                 var liste = fenetre.ListReglement;
-                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
+                Func<bool> montantEnSaisie = () => liste.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus;
+                Assert.True(SessionDeVente.Attendre(montantEnSaisie), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D0, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
-                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
-                // Sa réponse verrouille la ligne et propose la fin de transaction : FT écrit le ticket et l'imprime.
+                Assert.Equal("00001000", tpe.Appareil.Demandes[0].Substring(2, 8));
+                // Sa réponse verrouille la ligne.
                 var reglement = liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
                 Assert.True(SessionDeVente.Attendre(() => reglement.VerrouTPE), "règlement verrouillé par le TPE");
+                // Un second règlement, en espèces : sa ligne (le reste, 15) paraît, le montant en saisie sur elle ; 5 tapé + Tab va à elle.
+                fenetre.ValeurRecherche = "G*ES";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2 && montantEnSaisie()), "montant du second règlement en saisie");
+                var especes = liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single(r => r != reglement);
+                Assert.Equal(1, liste.Selected);
+                SessionDeVente.Frappe(fenetre, Keys.D5, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => especes.Rg == 5m), "montant tapé sur le second règlement");
+                // Un troisième, du reste (10), puis FT : le ticket est écrit et imprimé.
+                fenetre.ValeurRecherche = "G*ES";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 3 && liste.Selected == 2 && montantEnSaisie()), "troisième règlement en saisie");
                 fenetre.ValeurRecherche = "FT";
                 SessionDeVente.Tab(fenetre.ControlRecherche);
-                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT string_agg(m.no_reglement || ':' || m.rg::numeric(10,2), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611") == "9603:25.00"), "ticket écrit");
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT string_agg(m.no_reglement || ':' || m.rg::numeric(10,2), ',' ORDER BY m.no_reglement, m.rg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611") == "9601:5.00,9601:10.00,9603:10.00"), "ticket écrit");
                 Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Coupes > 0), string.Join("|", imprimante.Appareil.Lignes));
-                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("Cb ") && l.Contains("25,00"));
+                Assert.Contains(imprimante.Appareil.Lignes, l => l.Contains("Cb ") && l.Contains("10,00"));
             }
             finally
             {
