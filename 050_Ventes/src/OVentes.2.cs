@@ -268,8 +268,9 @@ namespace Ventes
 				Action updateevent = () => TemplateObjet.API.ExBaseRemote.BeginInvokeForm(_FenetreVente.GetForm(), () => _FenetreVente.TotalMontant = InfoVente.SDMonnaie.ToTran(0, InfoVente.Monnaie));
 
 				_FenetreVente.TotalDebit = StringTotal();
-				// Le caissier de la vente devient le vendeur des lignes (InfoVente.Vendeur) et le caissier du débit.
-				ChangeCaissier(InfoVente.No_Caissier);
+				// Le caissier de la vente commencée (non refusé) devient le vendeur des lignes (InfoVente.Vendeur) et le caissier du débit.
+				if (_PhaseDeVente == PhaseDeVente.Vente)
+					ChangeCaissier(InfoVente.No_Caissier);
 
 				// The ticket identifier, when present, is appended to the first menu item's text
 				// on a new line.

@@ -18,10 +18,13 @@ namespace Ventes
         public bool OnValidating() { return Choix != ""; }
     }
 
-    /// <summary>Mot de passe du caissier (Donnee : { mot de passe }).</summary>
+    /// <summary>
+    /// Mot de passe du caissier (Donnee : { mot de passe }). Y entrer ne valide pas le caissier : sa validation, qui
+    /// commence la vente, attend qu'on quitte le mot de passe.
+    /// </summary>
     public class SaisieMdp : TextBox, IControlSaisie
     {
-        public SaisieMdp() { UseSystemPasswordChar = true; }
+        public SaisieMdp() { UseSystemPasswordChar = true; CausesValidation = false; }
         public object Donnee { get { return new object[] { Text }; } set { Text = value is object[] ? Convert.ToString(((object[])value)[0]) : Convert.ToString(value); } }
         public bool OnValidating() { return true; }
     }
@@ -41,6 +44,8 @@ namespace Ventes
         private readonly BrowseClassWrites _Reglement = new BrowseClassWrites { Dock = DockStyle.Bottom, Height = 140 };
         private readonly Label _TotalMontant = new Label { Dock = DockStyle.Bottom, Height = 20, TextAlign = ContentAlignment.MiddleRight };
         private readonly BColumnHeader _Vendeur, _Qte, _PVU, _PVT, _PVTHS, _RemSolde, _Statut, _Defectueux, _Montant, _DonneeReg;
+        // Contrôle de la phase que la fenêtre, désactivée par un traitement en cours, n'a pu mettre au clavier : il y va quand elle est rendue.
+        private Control _FocusPhase;
 
         public StandardVentes() : base(new SaisieCaissier { TableToUse = AvRechFile.table.Vendeur, Width = 200 })
         {
@@ -86,6 +91,21 @@ namespace Ventes
             _Note.Enabled = Vente;
             _Caissier.Enabled = Phase == PhaseDeVente.CodeCassier;
             _Mdp.Enabled = Phase == PhaseDeVente.CodeCassier;
+            if (Vente)
+            {
+                _NDebit.Enabled = false;
+                _ListeDebit.Enabled = false;
+            }
+            // Le clavier va à la recherche en vente, au numéro de débit en attente.
+            Control Clavier = Vente ? _Recherche : Phase == PhaseDeVente.Attente ? _NDebit : null;
+            _FocusPhase = Clavier != null && (InvokeRequired || !Clavier.Focus()) ? Clavier : null;
+        }
+
+        protected override void OnEnabledChanged(EventArgs e)
+        {
+            base.OnEnabledChanged(e);
+            if (Enabled && _FocusPhase != null && _FocusPhase.Focus())
+                _FocusPhase = null;
         }
 
         public void InitNewDebit(bool Relance)

@@ -31,7 +31,7 @@ namespace AvTextBox
         };
 
         private readonly TextBox _Texte = new TextBox { Dock = DockStyle.Fill };
-        private readonly Button _Bouton = new Button { Dock = DockStyle.Right, Width = 24, Text = "…" };
+        private readonly Button _Bouton = new Button { Dock = DockStyle.Right, Width = 24, Text = "…", TabStop = false };
         private string _Choix = "";
         private VCtrlHotSpot _Erreur;
 

@@ -17,7 +17,7 @@ namespace Magasin.Tests.Ventes
         private const string Retrait =
             "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
-            "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur = 9603;" +
+            "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE; DELETE FROM vendeur WHERE no_vendeur IN (9603, 9604);" +
             "DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM pays WHERE no_pays = 96; DELETE FROM monnaies WHERE no_monnaies = 96; DELETE FROM societe WHERE no_societe = 96;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 96; DELETE FROM reglement WHERE no_reglement IN (9601, 9602, 9603);" +
             "DELETE FROM code WHERE no_code = 9601; DELETE FROM critcode WHERE no_code = 9601; DELETE FROM critmod WHERE no_critmod = 9601; DELETE FROM modele WHERE no_modele = 9601;" +
@@ -50,20 +50,20 @@ namespace Magasin.Tests.Ventes
         private static global::Ventes.StandardVentes VenteCommencee(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             var fenetre = EcranOuvert(s, proprietaire);
-            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence.
-            SessionDeVente.Tab(fenetre.ControlNDebit);
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "vente commencée");
+            // Débit neuf (numéro vide + Tab), caissier imposé : la vente commence, le clavier à la recherche.
+            SessionDeVente.Frappe(fenetre, Keys.Tab);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused && !fenetre.ControlNDebit.Enabled), "vente commencée");
             return fenetre;
         }
 
         /// <summary>La journée chargée et l'écran ouvert par le menu, en attente d'un numéro de débit.</summary>
-        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
+        private static global::Ventes.StandardVentes EcranOuvert(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire, bool AutoCaissier = true)
         {
             s.Sql(Journee);
             // Comme le front end : les types nommés par leur assemblage d'origine (« Ventes.StandardVentes,Ventes »).
             AppDomain.CurrentDomain.AssemblyResolve += (o, e) => new System.Reflection.AssemblyName(e.Name).Name == "Ventes" ? typeof(global::Ventes.OVentes).Assembly : null;
             // Les options de la vente viennent des réglages du poste.
-            s.Poste("ParamsVenteTaxeVenteDefaut", "96", "ParamsVenteAutoCaissier", "true", "ParamsVenteNo_Caissier", "9603");
+            s.Poste("ParamsVenteTaxeVenteDefaut", "96", "ParamsVenteAutoCaissier", AutoCaissier ? "true" : "false", "ParamsVenteNo_Caissier", "9603");
             var poigneeProprietaire = proprietaire.Handle;
             // Le menu « Ventes | Vendre » ouvre AutoVente : la journée du jour de la caisse est reprise et l'écran de
             // vente s'ouvre dessus.
@@ -73,8 +73,14 @@ namespace Magasin.Tests.Ventes
             global::Ventes.StandardVentes fenetre = null;
             Assert.True(SessionDeVente.Attendre(() => (fenetre = Application.OpenForms.OfType<global::Ventes.StandardVentes>().FirstOrDefault()) != null));
             // L'écran est prêt quand son premier débit est ouvert (ses lignes montrées), le numéro de débit attendu.
-            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.ClassWrites != null && fenetre.ControlNDebit.Enabled));
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.ClassWrites != null && fenetre.ControlNDebit.Enabled && fenetre.ControlNDebit.Focused));
             return fenetre;
+        }
+
+        /// <summary>Texte (chiffres) tapé au contrôle qui a le focus, puis Fin (Tab par défaut).</summary>
+        private static void Tape(Form fenetre, string texte, Keys Fin = Keys.Tab)
+        {
+            SessionDeVente.Frappe(fenetre, texte.Select(c => (Keys)c).Concat(new[] { Fin }).ToArray());
         }
 
         /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
@@ -82,8 +88,7 @@ namespace Magasin.Tests.Ventes
         {
             var fenetre = VenteCommencee(s, proprietaire);
             Assert.Equal(0, fenetre.ListDetvte.Items.Count);
-            fenetre.ValeurRecherche = "3000000000017";
-            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Tape(fenetre, "3000000000017");
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
             var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
             Assert.Equal(25m, ligne.PV);
@@ -121,11 +126,10 @@ namespace Magasin.Tests.Ventes
                 // Règlement comptant : date_dif 0001-01-01 (lue ainsi par ZCaisse), jamais NULL.
                 Assert.Equal("0001-01-01", s.Valeur("SELECT string_agg(COALESCE(m.date_dif::date::text, 'NULL'), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611"));
                 // L'écran revient à la saisie du numéro de débit : un débit neuf commence et un second ticket est écrit.
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Enabled && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
-                SessionDeVente.Tab(fenetre.ControlNDebit);
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox), "second débit commencé");
-                fenetre.ValeurRecherche = "3000000000017";
-                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Focused && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
+                SessionDeVente.Frappe(fenetre, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused), "second débit commencé");
+                Tape(fenetre, "3000000000017");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
                 RegleEtValide(s, fenetre, 2);
                 // Chaque ticket a reçu son numéro du service, croissant, et porte son caissier.
@@ -137,6 +141,41 @@ namespace Magasin.Tests.Ventes
                     string entete = "V31M1C0D" + RepCommon.ProcedureFormatage.PCode(Parametre.CurrentUser.Params, null, long.Parse(n));
                     Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
                 }
+            }
+        }
+
+        [Fact]
+        public void CaissierEtMotDePasse_ParLeClavier_VenteCommencee()
+        {
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture") { Nettoyage = Retrait })
+            using (var proprietaire = MenuDuPoste())
+            using (var fenetre = EcranOuvert(s, proprietaire, false))
+            {
+                // Sans caissier imposé ; le caissier 32, son mot de passe 1234 enregistré en md5 (VVendeur.VerifVendeurMdp).
+                s.Sql("INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine, mdp) VALUES (9604, 32, 'Lenoir', 'Paul', 0, md5('1234'));");
+                string erreur = null;
+                using (SessionDeVente.Reponses(DialogResult.OK, m => erreur = m))
+                {
+                    foreach (string mdp in new[] { "4321", "1234" })
+                    {
+                        // Débit + Tab, le code du caissier cherché (Entrée), Tab au mot de passe, le mot de passe + Tab.
+                        SessionDeVente.Frappe(fenetre, Keys.Tab);
+                        Assert.True(SessionDeVente.Attendre(() => fenetre.ControlCaissier.ContainsFocus), "caissier");
+                        Tape(fenetre, "32", Keys.Enter);
+                        SessionDeVente.Frappe(fenetre, Keys.Tab);
+                        Assert.True(fenetre.ControlMdp.Focused, "mot de passe");
+                        Tape(fenetre, mdp);
+                        // Le faux est refusé : le débit repart à son numéro.
+                        if (mdp == "4321")
+                            Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Focused && !fenetre.ListDetvte.SaisieBox), "mot de passe refusé");
+                    }
+                    // Le bon commence la vente, sans message : le code tapé ensuite va à la recherche, la ligne au caissier.
+                    Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused), "vente commencée");
+                }
+                Assert.Null(erreur);
+                Tape(fenetre, "3000000000017");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
+                Assert.Equal("9604", fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single().No_Vendeur);
             }
         }
 
