@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -8,7 +9,8 @@ namespace ProtConcert
     /// <summary>
     /// Fenêtre "transaction en cours" montrée pendant l'échange avec le TPE. L'échange tourne sur
     /// un fil à part ; la réponse est rendue sur le fil de la fenêtre, avec la fenêtre pour
-    /// expéditeur : le gestionnaire la ferme par CloseFrom.
+    /// expéditeur : le gestionnaire la ferme par CloseFrom, ou la laisse montrer la réponse au
+    /// caissier, qui la ferme alors (Fermer, Entrée ou Échap).
     /// </summary>
     public partial class CommunicationTpe : Form
     {
@@ -43,6 +45,28 @@ namespace ProtConcert
         }
 
         /// <summary>
+        /// La réponse laissée à l'écran se ferme par le bouton Fermer (Entrée, Échap), qui prend le focus
+        /// puis le rend au contrôle du propriétaire qui l'avait (celui que le gestionnaire a choisi).
+        /// </summary>
+        void Fermable()
+        {
+            Control retour = Owner;
+            while (retour != null && !retour.Focused)
+                retour = retour.Controls.Cast<Control>().FirstOrDefault(c => c.ContainsFocus);
+            Button fermer = new Button() { Text = "Fermer", Dock = DockStyle.Bottom, Name = "Fermer" };
+            fermer.Click += delegate
+            {
+                Close();
+                if (retour != null)
+                    retour.Focus();
+            };
+            Controls.Add(fermer);
+            AcceptButton = CancelButton = fermer;
+            Activate();
+            fermer.Focus();
+        }
+
+        /// <summary>
         /// Montre la fenêtre et lance la transaction ; Reponse reçoit le résultat.
         /// </summary>
         public void Lance(ProtocoleConcert Protocole, int Caisse, decimal Montant, string Mode, string CodeMonnaie, string Prive, PEventTpe Reponse)
@@ -65,6 +89,8 @@ namespace ProtConcert
                         _Message.Text = e.Message;
                         if (Reponse != null)
                             Reponse(this, e);
+                        if (!IsDisposed)
+                            Fermable();
                     });
             });
             t.IsBackground = true;

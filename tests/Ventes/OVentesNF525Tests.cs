@@ -231,7 +231,7 @@ namespace Magasin.Tests.Ventes
         {
             var option = ProtConcert.OptionTPE.OptionTpe;
             using (var tpe = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.TpeConcert>("tpe-nf525", c => new Stubs.Devices.TpeConcert(c)))
-            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("Vente_ReglementCarteBancaire,Vente_ReglementMonnaie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
             try
@@ -240,12 +240,24 @@ namespace Magasin.Tests.Ventes
                 ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
                 Saisir(fenetre.ControlRecherche, "G*CB");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE.
+                // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE, qui refuse 1525.
                 var liste = fenetre.ListReglement;
                 Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D5, Keys.D2, Keys.D5, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
-                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+                Assert.Equal("00152500", tpe.Appareil.Demandes[0].Substring(2, 8));
+                // Le refus reste à l'écran, qui a le clavier : Entrée le ferme, la liste des règlements reprend le focus,
+                // Ctrl+N y supprime la carte ; réglé en espèces, le ticket est écrit.
+                ProtConcert.CommunicationTpe refus = null;
+                Assert.True(SessionDeVente.Attendre(() => (refus = Application.OpenForms.OfType<ProtConcert.CommunicationTpe>().FirstOrDefault(f => f.Controls["Message"].Text == "Transaction refusée")) != null), "refus montré");
+                SessionDeVente.Frappe(refus, Keys.Enter);
+                Assert.True(refus.IsDisposed && liste.Focused, "refus fermé");
+                SessionDeVente.Frappe(fenetre, Keys.Control | Keys.N);
+                Assert.Equal(0, liste.Items.Count);
+                Saisir(fenetre.ControlRecherche, "G*ES");
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 1), "espèces posées");
+                Saisir(fenetre.ControlRecherche, "FT");
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT string_agg(m.no_reglement || ':' || m.rg::numeric(10,2), ',') FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711") == "9701:25.00"), "ticket écrit");
             }
             finally
             {

@@ -158,12 +158,23 @@ namespace Magasin.Tests.Ventes
                 fenetre.ValeurRecherche = "G*CB";
                 SessionDeVente.Tab(fenetre.ControlRecherche);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                // L'éditeur du montant proposé garde le focus : 25 tapé puis Tab part au TPE.
+                // L'éditeur du montant proposé garde le focus : 1525 tapé puis Tab part au TPE, qui le refuse.
                 var liste = fenetre.ListReglement;
-                Assert.True(SessionDeVente.Attendre(() => liste.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D5, Keys.Tab);
-                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
-                Assert.Equal("00002500", tpe.Appareil.Demandes[0].Substring(2, 8));
+                Func<bool> enSaisie = () => liste.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).Visible && ((Control)liste.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus;
+                Assert.True(SessionDeVente.Attendre(enSaisie), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D5, Keys.D2, Keys.D5, Keys.Tab);
+                // Le refus reste à l'écran, qui a le clavier : Échap le ferme et rend le focus à la liste des règlements.
+                ProtConcert.CommunicationTpe refus = null;
+                Assert.True(SessionDeVente.Attendre(() => (refus = Application.OpenForms.OfType<ProtConcert.CommunicationTpe>().FirstOrDefault(f => f.Controls["Message"].Text == "Transaction refusée")) != null), "refus montré");
+                SessionDeVente.Frappe(refus, Keys.Escape);
+                Assert.True(refus.IsDisposed && liste.Focused, "refus fermé");
+                // Le montant cliqué se saisit de nouveau : effacé, 25 puis Tab part au TPE.
+                var cellule = liste.Items[0].SubItems[fenetre.Montant.Index].Bounds;
+                SessionDeVente.Clic(liste, new System.Drawing.Point(cellule.X + 5, cellule.Y + cellule.Height / 2));
+                Assert.True(SessionDeVente.Attendre(enSaisie), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, new[] { Keys.End }.Concat(Enumerable.Repeat(Keys.Back, 8)).Concat(new[] { Keys.D2, Keys.D5, Keys.Tab }).ToArray());
+                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 1), "demande reçue par le TPE");
+                Assert.Equal("00152500|00002500", string.Join("|", tpe.Appareil.Demandes.Select(d => d.Substring(2, 8))));
                 // Sa réponse verrouille la ligne et propose la fin de transaction : FT écrit le ticket et l'imprime.
                 var reglement = liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
                 Assert.True(SessionDeVente.Attendre(() => reglement.VerrouTPE), "règlement verrouillé par le TPE");

@@ -134,10 +134,10 @@ namespace Magasin.Tests.Ventes
             }
         }
 
-        /// <summary>Clic gauche au point P du contrôle : ses messages sont postés au contrôle qui est sous ce point.</summary>
+        /// <summary>Clic gauche au point P du contrôle : ses messages sont postés au contrôle visible qui est sous ce point.</summary>
         public static void Clic(Control Controle, System.Drawing.Point P)
         {
-            for (Control Enfant; (Enfant = Controle.GetChildAtPoint(P)) != null; Controle = Enfant)
+            for (Control Enfant; (Enfant = Controle.GetChildAtPoint(P, GetChildAtPointSkip.Invisible)) != null; Controle = Enfant)
                 P = Enfant.PointToClient(Controle.PointToScreen(P));
             foreach (int Msg in new[] { 0x201, 0x202 })
                 _Poster.Invoke(null, new object[] { Controle.Handle, Enum.ToObject(_Poster.GetParameters()[1].ParameterType, Msg), (IntPtr)(Msg == 0x201 ? 1 : 0), (IntPtr)((P.Y << 16) | P.X) });
