@@ -189,6 +189,7 @@ namespace Browse
             }
             if (selection != null) SelectReference = selection;
             _ReferenceVoulue = null;
+            CaseEditActivate = true;
             if (ApresConstructionListe != null) ApresConstructionListe(this, new EventBrowseArgs(Items.Count));
             if (ActiveFocus && CanFocus) Focus();
         }

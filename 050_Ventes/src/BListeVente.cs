@@ -82,6 +82,7 @@ namespace Ventes
                 Focus();
                 if (ActiveFocus) EditCase(Ligne >= 0 ? Ligne : Items.Count - 1, ColSelect);
             }
+            CaseEditActivate = true;
         }
 
         /// <summary>Régénère les lignes tout de suite, sur le fil de la fenêtre.</summary>

@@ -34,7 +34,8 @@ namespace Listes
         public event PEdit CanEditLine, EvColonneEdit, SelectEdit, ValideEdit;
 
         /// <summary>
-        /// Faux : aucune cellule ne se saisit.
+        /// Faux : aucune cellule ne se saisit jusqu'à la construction suivante de la liste (les suppressions le posent
+        /// avant de la reconstruire), qui le remet.
         /// </summary>
         [DefaultValue(true)]
         public bool CaseEditActivate { get; set; } = true;

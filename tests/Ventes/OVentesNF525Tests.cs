@@ -240,13 +240,24 @@ namespace Magasin.Tests.Ventes
                 ProtConcert.OptionTPE.OptionTpe = new ProtConcert.OptionTPE { Actif = true, TpePort = new global::Port.TOptionFichier { Chemin = tpe.Paire.CotePoste } };
                 Saisir(fenetre.ControlRecherche, "G*CB");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
-                // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE.
+                // Le montant de la carte est tapé dans son éditeur puis Tab : la transaction part au TPE, qui refuse 1525.
                 var liste = fenetre.ListReglement;
                 Func<bool> montantEnSaisie = () => liste.ControlSaisies[liste.Montant.TypeSaisie] is Control && ((Control)liste.ControlSaisies[liste.Montant.TypeSaisie]).ContainsFocus;
                 Assert.True(SessionDeVente.Attendre(montantEnSaisie), "montant en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D5, Keys.D2, Keys.D5, Keys.Tab);
+                // Le refus reste à l'écran, qui a le clavier : Entrée le ferme, la liste des règlements reprend le focus,
+                // Ctrl+N y supprime la carte ; une nouvelle carte se saisit, 10 tapé + Tab part au TPE.
+                ProtConcert.CommunicationTpe refus = null;
+                Assert.True(SessionDeVente.Attendre(() => (refus = Application.OpenForms.OfType<ProtConcert.CommunicationTpe>().FirstOrDefault(f => f.Controls["Message"].Text == "Transaction refusée")) != null), "refus montré");
+                SessionDeVente.Frappe(refus, Keys.Enter);
+                Assert.True(refus.IsDisposed && liste.Focused, "refus fermé");
+                SessionDeVente.Frappe(fenetre, Keys.Control | Keys.N);
+                Assert.Equal(0, liste.Items.Count);
+                Saisir(fenetre.ControlRecherche, "G*CB");
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 1 && montantEnSaisie()), "nouvelle carte en saisie");
                 SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D0, Keys.Tab);
-                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 0), "demande reçue par le TPE");
-                Assert.Equal("00001000", tpe.Appareil.Demandes[0].Substring(2, 8));
+                Assert.True(SessionDeVente.Attendre(() => tpe.Appareil.Demandes.Count > 1), "demande reçue par le TPE");
+                Assert.Equal("00152500|00001000", string.Join("|", tpe.Appareil.Demandes.Select(d => d.Substring(2, 8))));
                 // La carte verrouillée par le TPE, les espèces : leur ligne (le reste, 15) paraît, le montant en saisie sur elle ; 5 tapé + Tab va à elle.
                 Assert.True(SessionDeVente.Attendre(() => liste.Liste.Count == 1 && liste.Liste[0].IsVerrouTPE), "règlement verrouillé par le TPE");
                 Saisir(fenetre.ControlRecherche, "G*ES");
