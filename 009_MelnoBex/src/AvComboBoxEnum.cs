@@ -20,7 +20,7 @@ namespace MelnoBex
         }
 
         /// <summary>
-        /// Énumération proposée : l'affectation remplit la liste de ses valeurs.
+        /// Énumération proposée : l'affectation remplit la liste de ses valeurs, chacune une fois (un alias n'en ajoute pas).
         /// </summary>
         [DefaultValue(null)]
         public Type EnumType
@@ -32,7 +32,8 @@ namespace MelnoBex
                 Items.Clear();
                 if (value != null)
                     foreach (object v in Enum.GetValues(value))
-                        Items.Add(v);
+                        if (!Items.Contains(v))
+                            Items.Add(v);
             }
         }
 

@@ -2962,7 +2962,7 @@ namespace evroBex
             public bool Defectueux
             {
                 get { return (bool)_DetVte["defectueux"]; }
-                set { _DetVte["defectueux"] = false; }
+                set { _DetVte["defectueux"] = value; }
             }
 
             public bool IsArticle()

@@ -131,8 +131,8 @@ namespace Ventes
             Ligne.data[(int)IDS.PVTSM].donnee = Detvte.PVSD;
             evroBex.MetierDebit.Vendeur v = Detvte.GetVendeur();
             Ligne.data[(int)IDS.Vendeur].donnee = v == null ? null : v.GetAffichage();
-            Ligne.data[(int)IDS.Statut].donnee = Detvte.Statut;
-            Ligne.data[(int)IDS.Defectueux].donnee = Detvte.Defectueux;
+            Ligne.data[(int)IDS.Statut].donnee = new object[] { Detvte.Statut };
+            Ligne.data[(int)IDS.Defectueux].donnee = new object[] { Detvte.Defectueux ? CarteDefaut.Defectueux : CarteDefaut.BonEtat };
         }
 
         /// <summary>Sélectionne la ligne et ouvre la saisie de la colonne donnée.</summary>

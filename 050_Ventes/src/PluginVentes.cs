@@ -29,7 +29,7 @@ namespace Ventes
                 System.Type t = p.PropertyType;
                 ParamType Type = t == typeof(bool) ? ParamType.Bool : t == typeof(decimal) ? ParamType.Decimal : t == typeof(int) ? ParamType.Integer : t == typeof(string) ? ParamType.Text : ParamType.Arrondi;
                 Params.AddParam(new Param("ParamsVente", Type == ParamType.Arrondi ? "ParamsArrondi" + p.Name.Substring("Arrondi".Length) : "ParamsVente" + p.Name,
-                    LoadPack.Translate(p.Name), Type, Type == ParamType.Arrondi ? null : p.GetValue(Defauts), ParamLocation.Poste));
+                    LoadPack.Translate(p.Name), Type, p.GetValue(Defauts), ParamLocation.Poste));
             }
         }
 

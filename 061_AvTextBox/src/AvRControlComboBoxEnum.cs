@@ -5,7 +5,8 @@ using MelnoBex;
 namespace AvTextBox
 {
     /// <summary>
-    /// Saisie d'une valeur d'énumération dans une cellule de liste ; Donnee est la valeur choisie.
+    /// Saisie d'une valeur d'énumération dans une cellule de liste ; Donnee est la cellule des écrans de vente,
+    /// la valeur choisie dans un tableau (new object[] { valeur }).
     /// </summary>
     public class AvRControlComboBoxEnum : AvComboBoxEnum, IControlSaisie
     {
@@ -16,8 +17,12 @@ namespace AvTextBox
 
         public object Donnee
         {
-            get { return SelectedItem; }
-            set { SelectedItem = value == null || value is DBNull ? null : Enum.ToObject(EnumType, value); }
+            get { return new object[] { SelectedItem }; }
+            set
+            {
+                object v = value is object[] ? ((object[])value)[0] : value;
+                SelectedItem = v == null || v is DBNull ? null : Enum.ToObject(EnumType, v);
+            }
         }
 
         public bool OnValidating()

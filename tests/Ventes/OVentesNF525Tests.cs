@@ -107,6 +107,46 @@ namespace Magasin.Tests.Ventes
         }
 
         [Fact]
+        public void VenteNF525_LigneRemisee_StatutEtDefectueuxAuClavier_GardesEtEcritsAvecLeTicket()
+        {
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("nf525-statut", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (var s = new SessionDeVente("Vente_ReglementMonnaie,Vente_SoldeUnitaire_Saisie") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            using (new TicketSur(imprimante))
+            {
+                // Une seconde ligne ; un clic sur le total de la première, 20 puis Entrée : la ligne est remisée.
+                var liste = fenetre.ListDetvte;
+                Saisir(fenetre.ControlRecherche, "3000000000024");
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2), "seconde ligne");
+                Func<global::Listes.BColumnHeader, System.Drawing.Point> cellule = c => { var r = liste.Items[0].SubItems[c.Index].Bounds; return new System.Drawing.Point(r.X + 5, r.Y + r.Height / 2); };
+                SessionDeVente.Clic(liste, cellule(liste.PVT));
+                Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Enter);
+                // Un clic sur son statut : la saisie s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
+                SessionDeVente.Clic(liste, cellule(liste.Statut));
+                var statut = (ComboBox)liste.ControlSaisies[liste.Statut.TypeSaisie];
+                Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
+                Assert.Equal(RepCommon.StatutVte.SOLDE, statut.SelectedItem);
+                SessionDeVente.Frappe(fenetre, Keys.Down, Keys.Tab);
+                var defectueux = (ComboBox)liste.ControlSaisies[liste.Defectueux.TypeSaisie];
+                Assert.True(SessionDeVente.Attendre(() => defectueux.Focused), "défaut en saisie");
+                Assert.Equal(RepCommon.CarteDefaut.BonEtat, defectueux.SelectedItem);
+                Assert.Equal(RepCommon.StatutVte.DEBUT_SOLDE.ToString(), liste.Items[0].SubItems[liste.Statut.Index].Text);
+                // Bas puis Entrée : la ligne est défectueuse.
+                SessionDeVente.Frappe(fenetre, Keys.Down, Keys.Enter);
+                Assert.True(SessionDeVente.Attendre(() => liste.Liste.First().Defectueux), "ligne défectueuse");
+                Assert.Equal(RepCommon.CarteDefaut.Defectueux.ToString(), liste.Items[0].SubItems[liste.Defectueux.Index].Text);
+                // Le ticket écrit porte le statut et le défaut choisis.
+                Saisir(fenetre.ControlRecherche, "G*ES");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                Saisir(fenetre.ControlRecherche, "FT");
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
+                Assert.Equal("20.00|3|true,25.00|0|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+            }
+        }
+
+        [Fact]
         public void VenteNF525_F9_DebitEnAttentePuisRepris()
         {
             using (var s = new SessionDeVente("vente_debit_enattente_gestion") { Nettoyage = Retrait })

@@ -92,7 +92,7 @@ namespace Magasin.Tests.Ventes
         }
 
         /// <summary>Le débit en cours réglé en espèces (« G* » + type) puis clos par le code de fin de transaction : le ticket est écrit.</summary>
-        private static void RegleEtValide(SessionDeVente s, global::Ventes.StandardVentes fenetre, int tickets)
+        private static void RegleEtValide(SessionDeVente s, global::Ventes.StandardVentes fenetre, int tickets, decimal montant = 25m)
         {
             // « G* » + type de règlement : le règlement en espèces du reste dû paraît.
             fenetre.ValeurRecherche = "G*ES";
@@ -100,7 +100,7 @@ namespace Magasin.Tests.Ventes
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
             var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
             Assert.Equal("9601", reglement.No_Reglement);
-            Assert.Equal(25m, reglement.Rg);
+            Assert.Equal(montant, reglement.Rg);
             // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
             fenetre.ValeurRecherche = "FT";
             SessionDeVente.Tab(fenetre.ControlRecherche);
@@ -137,6 +137,55 @@ namespace Magasin.Tests.Ventes
                     string entete = "V31M1C0D" + RepCommon.ProcedureFormatage.PCode(Parametre.CurrentUser.Params, null, long.Parse(n));
                     Assert.True(SessionDeVente.Attendre(() => imprimante.Appareil.Lignes.Any(l => l.Contains(entete))), entete + " : " + string.Join("|", imprimante.Appareil.Lignes));
                 }
+            }
+        }
+
+        [Fact]
+        public void LigneRemisee_StatutEtDefectueuxAuClavier_GardesEtEcritsAvecLeTicket()
+        {
+            using (var s = new SessionDeVente("BrowseVente.Edit,BrowseVente.Lecture,WVente_Reglement_Controle,WVente_Espece_Controle,WVente_AvoirAAvoir_Controle") { Nettoyage = Retrait })
+            using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("statut", c => new Stubs.Devices.ImprimanteEscPos(c)))
+            using (new TicketSur(imprimante))
+            using (var proprietaire = MenuDuPoste())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            {
+                // Une seconde ligne ; un clic sur le total de la première, 20 puis Tab : la ligne remisée, la saisie passe à son statut, ouverte sur sa valeur.
+                var liste = fenetre.ListDetvte;
+                fenetre.ValeurRecherche = "3000000000017";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2), "seconde ligne");
+                var total = liste.Items[0].SubItems[fenetre.PVT.Index].Bounds;
+                SessionDeVente.Clic(liste, new System.Drawing.Point(total.X + 5, total.Y + total.Height / 2));
+                Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[fenetre.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Tab);
+                var statut = (ComboBox)liste.ControlSaisies[fenetre.Statut.TypeSaisie];
+                Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
+                Assert.Equal(RepCommon.StatutVte.MarqueUnivers, statut.SelectedItem);
+                // Haut puis Tab : le statut précédent est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
+                SessionDeVente.Frappe(fenetre, Keys.Up, Keys.Tab);
+                var defectueux = (ComboBox)liste.ControlSaisies[fenetre.Defectueux.TypeSaisie];
+                Assert.True(SessionDeVente.Attendre(() => defectueux.Focused), "défaut en saisie");
+                Assert.Equal(RepCommon.CarteDefaut.BonEtat, defectueux.SelectedItem);
+                Assert.Equal(RepCommon.StatutVte.MarqueSOL3.ToString(), liste.Items[0].SubItems[fenetre.Statut.Index].Text);
+                // Bas puis Entrée : la ligne défectueuse, son motif demandé, tapé puis validé (Tab, Tab : « Valider », Entrée).
+                var ligne = liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().First();
+                using (var motif = new Timer { Interval = 50 })
+                {
+                    motif.Tick += (o, e) =>
+                    {
+                        var demande = Application.OpenForms.OfType<global::Ventes.GestionVente.MessageDefectueux>().FirstOrDefault(f => f.ContainsFocus);
+                        if (demande == null) return;
+                        motif.Stop();
+                        SessionDeVente.Frappe(demande, Keys.T, Keys.A, Keys.C, Keys.H, Keys.E, Keys.Tab, Keys.Tab, Keys.Enter);
+                    };
+                    motif.Start();
+                    SessionDeVente.Frappe(fenetre, Keys.Down, Keys.Enter);
+                    Assert.True(SessionDeVente.Attendre(() => ligne.MessageDefectueux == "tache"), "motif saisi");
+                }
+                Assert.Equal(RepCommon.CarteDefaut.Defectueux.ToString(), liste.Items[0].SubItems[fenetre.Defectueux.Index].Text);
+                // Le ticket écrit porte le statut et le défaut choisis.
+                RegleEtValide(s, fenetre, 1, 45m);
+                Assert.Equal("20.00|8|true,25.00|0|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611"));
             }
         }
 
