@@ -139,7 +139,8 @@ namespace Ventes
 
     /// <summary>
     /// Saisie du vendeur d'une ligne par son code : rend { code, nom, prénom, no_vendeur } comme
-    /// LVendeur.CreateOnSaisie les attend (vendeur lu dans la table vendeur).
+    /// LVendeur.CreateOnSaisie les attend (vendeur lu dans la table vendeur), no_vendeur en long si la
+    /// cellule l'avait ainsi (MetierDebit.Vendeur de l'écran NF525).
     /// </summary>
     public class EditBoxVendeur : EditBoxVte
     {
@@ -169,7 +170,8 @@ namespace Ventes
             Reader.DatasTraitment += (RepGestionSQL.SQLDirectReader Sender, RepGestionSQL.SQLReaderResult Result) =>
             {
                 if (Result.DataReader.Read())
-                    Trouve = new object[] { Result.DataReader.GetInt32(0), Convert.ToString(Result.DataReader.GetValue(1)), Convert.ToString(Result.DataReader.GetValue(2)), Convert.ToString(Result.DataReader.GetValue(3)) };
+                    Trouve = new object[] { Result.DataReader.GetInt32(0), Convert.ToString(Result.DataReader.GetValue(1)), Convert.ToString(Result.DataReader.GetValue(2)),
+                        _Vendeur[3] is long ? Result.DataReader.GetValue(3) : Convert.ToString(Result.DataReader.GetValue(3)) };
             };
             Reader.Execute();
             if (Trouve == null)

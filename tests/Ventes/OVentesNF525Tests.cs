@@ -115,16 +115,17 @@ namespace Magasin.Tests.Ventes
             using (var fenetre = ArticleScanne(s, proprietaire))
             using (new TicketSur(imprimante))
             {
-                // Une seconde ligne ; un clic sur le total de la première, 20 puis Entrée : la ligne est remisée.
+                // Une seconde ligne ; un clic sur le total de la première, 20 puis Tab : la ligne est remisée, la saisie passe au vendeur, Tab à son statut.
                 var liste = fenetre.ListDetvte;
                 Saisir(fenetre.ControlRecherche, "3000000000024");
                 Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2), "seconde ligne");
                 Func<global::Listes.BColumnHeader, System.Drawing.Point> cellule = c => { var r = liste.Items[0].SubItems[c.Index].Bounds; return new System.Drawing.Point(r.X + 5, r.Y + r.Height / 2); };
                 SessionDeVente.Clic(liste, cellule(liste.PVT));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Enter);
-                // Un clic sur son statut : la saisie s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
-                SessionDeVente.Clic(liste, cellule(liste.Statut));
+                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.Vendeur.TypeSaisie]).ContainsFocus), "vendeur en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.Tab);
+                // Le statut s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
                 var statut = (ComboBox)liste.ControlSaisies[liste.Statut.TypeSaisie];
                 Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
                 Assert.Equal(RepCommon.StatutVte.SOLDE, statut.SelectedItem);
