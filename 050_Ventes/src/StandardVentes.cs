@@ -84,6 +84,12 @@ namespace Ventes
 
         public void ChangementDePhase(PhaseDeVente Phase)
         {
+            // Appelé aussi par le fil d'un Traitment (OVentes.DebutDeLaVente) : les contrôles changent sur le fil de l'interface.
+            if (InvokeRequired)
+            {
+                Invoke((Action)(() => ChangementDePhase(Phase)));
+                return;
+            }
             bool Vente = Phase == PhaseDeVente.Vente;
             _Recherche.Enabled = Vente;
             _Detail.Enabled = Vente;
@@ -98,7 +104,7 @@ namespace Ventes
             }
             // Le clavier va à la recherche en vente, au numéro de débit en attente.
             Control Clavier = Vente ? _Recherche : Phase == PhaseDeVente.Attente ? _NDebit : null;
-            _FocusPhase = Clavier != null && (InvokeRequired || !Clavier.Focus()) ? Clavier : null;
+            _FocusPhase = Clavier != null && !Clavier.Focus() ? Clavier : null;
         }
 
         protected override void OnEnabledChanged(EventArgs e)
@@ -110,6 +116,11 @@ namespace Ventes
 
         public void InitNewDebit(bool Relance)
         {
+            if (InvokeRequired)
+            {
+                Invoke((Action)(() => InitNewDebit(Relance)));
+                return;
+            }
             _Recherche.Text = "";
             _Note.Text = "";
             _Mdp.Text = "";
