@@ -29,10 +29,11 @@ namespace Velvovel
             timer = new System.Threading.Timer((s) =>
             {
                 // Before the main window exists the tick is skipped, so nothing is marshalled.
-                if (AvForm.WindowsManager.Manager.MainWindow == null)
+                var MainWindow = AvForm.WindowsManager.Manager.MainWindow;
+                if (MainWindow == null)
                     return;
 
-                AvForm.WindowsManager.Manager.MainWindow.BeginInvoke(new System.Threading.ThreadStart(Calcul));
+                MainWindow.BeginInvoke(new System.Threading.ThreadStart(Calcul));
             },
                    null, 4000, 1000 * 60 * 3);
         }
