@@ -33,6 +33,9 @@ namespace Ventes
         private readonly ClavierTactile _TactileBas = new ClavierTactile { Dock = DockStyle.Fill };
         private readonly ClavierTactile _TactileDroite = new ClavierTactile { Dock = DockStyle.Fill };
 
+        // Contrôle de la phase que la fenêtre, désactivée par un traitement en cours, n'a pu mettre au clavier : il y va quand elle est rendue.
+        private Control _FocusPhase;
+
         public event EventHandler<ProcessCmdKeyEventArgs> EventProcessCmdKey;
 
         protected FenetreVente(AvRechFile Caissier)
@@ -81,6 +84,20 @@ namespace Ventes
             _Bas.Panel2.Controls.Add(_TactileBas);
             Controls.Add(_Bas);
             Controls.Add(Haut);
+        }
+
+        /// <summary>Le clavier va à la recherche en vente, au numéro de débit en attente (aucun débit ouvert).</summary>
+        protected void ClavierDeLaPhase(PhaseDeVente Phase)
+        {
+            Control Clavier = Phase == PhaseDeVente.Vente ? _Recherche : Phase == PhaseDeVente.Attente ? (Control)_NDebit : null;
+            _FocusPhase = Clavier != null && !Clavier.Focus() ? Clavier : null;
+        }
+
+        protected override void OnEnabledChanged(EventArgs e)
+        {
+            base.OnEnabledChanged(e);
+            if (Enabled && _FocusPhase != null && _FocusPhase.Focus())
+                _FocusPhase = null;
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

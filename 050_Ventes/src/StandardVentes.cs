@@ -44,8 +44,6 @@ namespace Ventes
         private readonly BrowseClassWrites _Reglement = new BrowseClassWrites { Dock = DockStyle.Bottom, Height = 140 };
         private readonly Label _TotalMontant = new Label { Dock = DockStyle.Bottom, Height = 20, TextAlign = ContentAlignment.MiddleRight };
         private readonly BColumnHeader _Vendeur, _Qte, _PVU, _PVT, _PVTHS, _RemSolde, _Statut, _Defectueux, _Montant, _DonneeReg;
-        // Contrôle de la phase que la fenêtre, désactivée par un traitement en cours, n'a pu mettre au clavier : il y va quand elle est rendue.
-        private Control _FocusPhase;
 
         public StandardVentes() : base(new SaisieCaissier { TableToUse = AvRechFile.table.Vendeur, Width = 200 })
         {
@@ -102,16 +100,7 @@ namespace Ventes
                 _NDebit.Enabled = false;
                 _ListeDebit.Enabled = false;
             }
-            // Le clavier va à la recherche en vente, au numéro de débit en attente.
-            Control Clavier = Vente ? _Recherche : Phase == PhaseDeVente.Attente ? _NDebit : null;
-            _FocusPhase = Clavier != null && !Clavier.Focus() ? Clavier : null;
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            if (Enabled && _FocusPhase != null && _FocusPhase.Focus())
-                _FocusPhase = null;
+            ClavierDeLaPhase(Phase);
         }
 
         public void InitNewDebit(bool Relance)

@@ -32,6 +32,7 @@ namespace Ventes
             _Detail.Enabled = Vente;
             _Reglement.Enabled = Vente;
             _Note.Enabled = Vente;
+            ClavierDeLaPhase(Phase);
         }
 
         public void InitNewDebit(long NDebit)

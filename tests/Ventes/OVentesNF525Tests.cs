@@ -110,19 +110,19 @@ namespace Magasin.Tests.Ventes
         public void VenteNF525_LigneRemisee_StatutEtDefectueuxAuClavier_GardesEtEcritsAvecLeTicket()
         {
             using (var imprimante = new Magasin.Tests.Ports.Peripherique<Stubs.Devices.ImprimanteEscPos>("nf525-statut", c => new Stubs.Devices.ImprimanteEscPos(c)))
-            using (var s = new SessionDeVente("Vente_ReglementMonnaie,Vente_SoldeUnitaire_Saisie") { Nettoyage = Retrait })
+            using (var s = new SessionDeVente("Vente_ReglementMonnaie,Vente_ReglementCarteBancaire,INTERNE_Vente_ReglementBonCarteBancaire,Vente_SoldeUnitaire_Saisie") { Nettoyage = Retrait })
             using (var proprietaire = new Form())
             using (var fenetre = ArticleScanne(s, proprietaire))
             using (new TicketSur(imprimante))
             {
-                // Une seconde ligne ; un clic sur le total de la première, 20 puis Tab : la ligne est remisée, la saisie passe au vendeur, Tab à son statut.
+                // Une seconde ligne ; un clic sur le total de la première, 18.50 puis Tab : la ligne est remisée, la saisie passe au vendeur, Tab à son statut.
                 var liste = fenetre.ListDetvte;
                 Saisir(fenetre.ControlRecherche, "3000000000024");
                 Assert.True(SessionDeVente.Attendre(() => liste.Items.Count == 2), "seconde ligne");
-                Func<global::Listes.BColumnHeader, System.Drawing.Point> cellule = c => { var r = liste.Items[0].SubItems[c.Index].Bounds; return new System.Drawing.Point(r.X + 5, r.Y + r.Height / 2); };
-                SessionDeVente.Clic(liste, cellule(liste.PVT));
+                Func<int, global::Listes.BColumnHeader, System.Drawing.Point> cellule = (i, c) => { var r = liste.Items[i].SubItems[c.Index].Bounds; return new System.Drawing.Point(r.X + 5, r.Y + r.Height / 2); };
+                SessionDeVente.Clic(liste, cellule(0, liste.PVT));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Tab);
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D8, Keys.OemPeriod, Keys.D5, Keys.D0, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.Vendeur.TypeSaisie]).ContainsFocus), "vendeur en saisie");
                 SessionDeVente.Frappe(fenetre, Keys.Tab);
                 // Le statut s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
@@ -138,12 +138,57 @@ namespace Magasin.Tests.Ventes
                 SessionDeVente.Frappe(fenetre, Keys.Down, Keys.Enter);
                 Assert.True(SessionDeVente.Attendre(() => liste.Liste.First().Defectueux), "ligne défectueuse");
                 Assert.Equal(RepCommon.CarteDefaut.Defectueux.ToString(), liste.Items[0].SubItems[liste.Defectueux.Index].Text);
-                // Le ticket écrit porte le statut et le défaut choisis.
+                // 10 % de solde sur la seconde ligne : 22.50.
+                SessionDeVente.Clic(liste, cellule(1, liste.RemSolde));
+                Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.RemSolde.TypeSaisie]).ContainsFocus), "solde en saisie");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D0, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => liste.Liste.ElementAt(1).PVT == 22.50m), "ligne soldée");
+                // Espèces : 12.50 tapé + Tab, puis la carte (TPE inactif) sur le reste proposé + Tab ; le ticket écrit porte montants, statut et défaut.
+                var reglements = fenetre.ListReglement;
+                Func<bool> montantEnSaisie = () => ((Control)reglements.ControlSaisies[reglements.Montant.TypeSaisie]).ContainsFocus;
                 Saisir(fenetre.ControlRecherche, "G*ES");
-                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                Assert.True(SessionDeVente.Attendre(() => reglements.Items.Count == 1 && montantEnSaisie()), "règlement posé");
+                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D2, Keys.OemPeriod, Keys.D5, Keys.D0, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => reglements.Liste[0].Rg == 12.50m), "12.50 gardé");
+                Saisir(fenetre.ControlRecherche, "G*CB");
+                Assert.True(SessionDeVente.Attendre(() => reglements.Items.Count == 2 && reglements.Selected == 1 && montantEnSaisie()), "reste proposé");
+                SessionDeVente.Frappe(fenetre, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => !montantEnSaisie() && reglements.Liste[1].Rg == 28.50m), "reste gardé");
                 Saisir(fenetre.ControlRecherche, "FT");
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
-                Assert.Equal("20.00|3|true,25.00|0|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+                Assert.Equal("12.50,28.50", s.Valeur("SELECT string_agg(m.rg::numeric(10,2)::text, ',' ORDER BY m.no_modreg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+                Assert.Equal("18.50|3|true,22.50|2|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+            }
+        }
+
+        /// <summary>Débit neuf par les touches seules : le clavier est au débit, Tab commence la vente, un code + Tab ajoute sa ligne.</summary>
+        private static void DebitSuivantAuClavier(global::Ventes.StandardVentesNF525 fenetre)
+        {
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.ContainsFocus), "clavier au débit");
+            SessionDeVente.Frappe(fenetre, Keys.Tab);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.ContainsFocus), "vente commencée");
+            SessionDeVente.Frappe(fenetre, "3000000000024".Select(c => (Keys)c).Concat(new[] { Keys.Tab }).ToArray());
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne ajoutée");
+        }
+
+        [Fact]
+        public void VenteNF525_ApresF9F11EtFT_DebitSuivantAuClavier()
+        {
+            using (var s = new SessionDeVente("vente_debit_enattente_gestion,vente_debit_gestion,Vente_ReglementMonnaie") { Nettoyage = Retrait })
+            using (var proprietaire = new Form())
+            using (var fenetre = ArticleScanne(s, proprietaire))
+            {
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F9))
+                    DebitSuivantAuClavier(fenetre);
+                using (SessionDeVente.ToucheAvecOui(fenetre, Keys.F11))
+                    DebitSuivantAuClavier(fenetre);
+                // Espèces : le montant proposé + Tab, puis FT tapé dans la recherche.
+                Saisir(fenetre.ControlRecherche, "G*ES");
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
+                SessionDeVente.Frappe(fenetre, Keys.Tab);
+                Assert.True(SessionDeVente.Attendre(() => fenetre.ControlRecherche.ContainsFocus), "clavier à la recherche");
+                SessionDeVente.Frappe(fenetre, Keys.F, Keys.T, Keys.Tab);
+                DebitSuivantAuClavier(fenetre);
             }
         }
 

@@ -77,10 +77,10 @@ namespace Magasin.Tests.Ventes
             return fenetre;
         }
 
-        /// <summary>Texte (chiffres) tapé au contrôle qui a le focus, puis Fin (Tab par défaut).</summary>
+        /// <summary>Texte (chiffres, point décimal) tapé au contrôle qui a le focus, puis Fin (Tab par défaut).</summary>
         private static void Tape(Form fenetre, string texte, Keys Fin = Keys.Tab)
         {
-            SessionDeVente.Frappe(fenetre, texte.Select(c => (Keys)c).Concat(new[] { Fin }).ToArray());
+            SessionDeVente.Frappe(fenetre, texte.Select(c => c == '.' ? Keys.OemPeriod : (Keys)c).Concat(new[] { Fin }).ToArray());
         }
 
         /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
@@ -188,7 +188,7 @@ namespace Magasin.Tests.Ventes
             using (var proprietaire = MenuDuPoste())
             using (var fenetre = ArticleScanne(s, proprietaire))
             {
-                // Une seconde ligne ; un clic sur le total de la première, 20 puis Tab : la ligne remisée, la saisie passe à son statut, ouverte sur sa valeur.
+                // Une seconde ligne ; un clic sur le total de la première, 18.50 puis Tab : la ligne remisée, la saisie passe à son statut, ouverte sur sa valeur.
                 var liste = fenetre.ListDetvte;
                 fenetre.ValeurRecherche = "3000000000017";
                 SessionDeVente.Tab(fenetre.ControlRecherche);
@@ -196,7 +196,7 @@ namespace Magasin.Tests.Ventes
                 var total = liste.Items[0].SubItems[fenetre.PVT.Index].Bounds;
                 SessionDeVente.Clic(liste, new System.Drawing.Point(total.X + 5, total.Y + total.Height / 2));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[fenetre.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Tab);
+                Tape(fenetre, "18.50");
                 var statut = (ComboBox)liste.ControlSaisies[fenetre.Statut.TypeSaisie];
                 Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
                 Assert.Equal(RepCommon.StatutVte.MarqueUnivers, statut.SelectedItem);
@@ -222,9 +222,28 @@ namespace Magasin.Tests.Ventes
                     Assert.True(SessionDeVente.Attendre(() => ligne.MessageDefectueux == "tache"), "motif saisi");
                 }
                 Assert.Equal(RepCommon.CarteDefaut.Defectueux.ToString(), liste.Items[0].SubItems[fenetre.Defectueux.Index].Text);
-                // Le ticket écrit porte le statut et le défaut choisis.
-                RegleEtValide(s, fenetre, 1, 45m);
-                Assert.Equal("20.00|8|true,25.00|0|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611"));
+                // 10 % de solde sur la seconde ligne : 22.50.
+                var solde = liste.Items[1].SubItems[fenetre.RemSolde.Index].Bounds;
+                SessionDeVente.Clic(liste, new System.Drawing.Point(solde.X + 5, solde.Y + solde.Height / 2));
+                Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[fenetre.RemSolde.TypeSaisie]).ContainsFocus), "solde en saisie");
+                Tape(fenetre, "10");
+                Assert.True(SessionDeVente.Attendre(() => liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().ElementAt(1).PVT == 22.50m), "ligne soldée");
+                // Espèces : 12.50 tapé + Tab, puis le reste proposé + Tab ; le ticket écrit porte montants, statut et défaut.
+                var reglements = fenetre.ListReglement;
+                Func<bool> montantEnSaisie = () => reglements.ControlSaisies[fenetre.Montant.TypeSaisie] is Control && ((Control)reglements.ControlSaisies[fenetre.Montant.TypeSaisie]).Visible && ((Control)reglements.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus;
+                foreach (string montant in new[] { "12.50", "" })
+                {
+                    fenetre.ValeurRecherche = "G*ES";
+                    SessionDeVente.Tab(fenetre.ControlRecherche);
+                    Assert.True(SessionDeVente.Attendre(montantEnSaisie), "montant en saisie");
+                    Tape(fenetre, montant);
+                    Assert.True(SessionDeVente.Attendre(() => !montantEnSaisie()), "montant gardé");
+                }
+                Assert.Equal(new[] { 12.50m, 28.50m }, reglements.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Select(r => r.Rg));
+                fenetre.ValeurRecherche = "FT";
+                SessionDeVente.Tab(fenetre.ControlRecherche);
+                Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT string_agg(m.rg::numeric(10,2)::text, ',' ORDER BY m.no_modreg) FROM modreg m JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611") == "12.50,28.50"), "ticket écrit");
+                Assert.Equal("18.50|8|true,22.50|9|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9611"));
             }
         }
 

@@ -11,7 +11,7 @@ namespace TemplateObjet.API
     {
         public static bool Numeric(string Code)
         {
-            return FormatString.IsNumeric(Code);
+            return FormatString.IsDigits(Code);
         }
 
         /// <summary>Clé d'un code de 12 chiffres (les 12 premiers d'un EAN13).</summary>

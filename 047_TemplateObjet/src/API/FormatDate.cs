@@ -27,9 +27,9 @@ namespace TemplateObjet.API
         {
             string t = (Texte ?? "").Trim();
             string[] p = t.Split(new[] { '/', '-', '.', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (p.Length == 1 && (t.Length == 6 || t.Length == 8) && FormatString.IsNumeric(t))
+            if (p.Length == 1 && (t.Length == 6 || t.Length == 8) && FormatString.IsDigits(t))
                 p = new[] { t.Substring(0, 2), t.Substring(2, 2), t.Substring(4) };
-            if (p.Length != 3 || !p.All(FormatString.IsNumeric))
+            if (p.Length != 3 || !p.All(FormatString.IsDigits))
                 throw new FormatException(LoadResources.LoadPack.StringFormat("Date invalide : {0}", Texte));
             return new DateTime(int.Parse(p[2]), int.Parse(p[1]), int.Parse(p[0]));
         }

@@ -100,8 +100,15 @@ namespace TemplateObjet.API
             return Texte.Length <= Longueur ? Texte : Texte.Substring(0, Math.Max(0, Longueur - 1)) + "…";
         }
 
-        /// <summary>Vrai si le texte n'est fait que de chiffres (et n'est pas vide).</summary>
+        /// <summary>Vrai si le texte est un nombre écrit dans la culture courante (signe, décimales) : un montant saisi.</summary>
         public static bool IsNumeric(this string Texte)
+        {
+            double d;
+            return double.TryParse(Texte, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out d);
+        }
+
+        /// <summary>Vrai si le texte n'est fait que de chiffres (et n'est pas vide) : un code.</summary>
+        public static bool IsDigits(string Texte)
         {
             return !string.IsNullOrEmpty(Texte) && Texte.All(c => c >= '0' && c <= '9');
         }
@@ -123,7 +130,7 @@ namespace TemplateObjet.API
         {
             if (Code == null) return "";
             Code = Code.Trim();
-            return Code.Length == 13 && IsNumeric(Code) ? Ean13.FormatEan(Code) : Code;
+            return Code.Length == 13 && IsDigits(Code) ? Ean13.FormatEan(Code) : Code;
         }
 
         /// <summary>Texte pour une chaîne SQL entre apostrophes.</summary>
