@@ -485,6 +485,10 @@ namespace RepMetier
             }
             else
             {
+                // Une fiche liée dont l'appelant a posé la clé (detvte -> vendeur) la donne à la ligne qui la désigne.
+                foreach (TClassTable F in T.Filles)
+                    if (!(F is TClassTables) && F._Modifiees.Contains(F.Comportement.NomNo_Interne) && F.IsPrimaryKey && _MerePorteCle(Schema, F, T))
+                        T[F.Comportement.NomNo_Interne] = F[F.Comportement.NomNo_Interne];
                 bool Creation = T.IsCreation || Reinserer;
                 Fields Champs = new Fields();
                 foreach (KeyValuePair<string, object> V in T._Valeurs)

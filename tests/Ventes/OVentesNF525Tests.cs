@@ -17,7 +17,7 @@ namespace Magasin.Tests.Ventes
             "DELETE FROM modreg WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM detvte WHERE no_ligvte IN (SELECT no_ligvte FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE));" +
             "DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE); DELETE FROM entvte WHERE no_magasin = 1 AND date_vte = CURRENT_DATE;" +
-            "DELETE FROM vendeur WHERE no_vendeur = 9703; DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
+            "DELETE FROM vendeur WHERE no_vendeur IN (9703, 9704); DELETE FROM magasin WHERE no_magasin = 1; DELETE FROM monnaies WHERE no_monnaies = 97; DELETE FROM societe WHERE no_societe = 97; DELETE FROM pays WHERE no_pays = 97;" +
             "DELETE FROM groupe_taxe WHERE no_groupe_taxe = 97; DELETE FROM reglement WHERE no_reglement IN (9701, 9702, 9704);" +
             "DELETE FROM code WHERE no_code IN (9701, 9702); DELETE FROM critcode WHERE no_code IN (9701, 9702); DELETE FROM critmod WHERE no_critmod = 9701; DELETE FROM modele WHERE no_modele = 9701; DELETE FROM sous_famille WHERE no_sous_famille = 9701;" +
             "DELETE FROM article WHERE no_article = 9701; DELETE FROM libtaille WHERE no_libtaille = 9701;" +
@@ -30,7 +30,7 @@ namespace Magasin.Tests.Ventes
             "INSERT INTO pays (no_pays, pays, province) VALUES (97, 'France', '');" +
             "INSERT INTO magasin (no_magasin, nom, adresse1, adresse2, adresse3, code_postal, tel1, fax, mail1, web1, no_monnaies, no_pays, no_societe, quarantaine, code_magasin, t_nomsociete, t_symbole) VALUES (1, 'Arras', '', '', '', '62000', '', '', '', '', 97, 97, 97, 0, 1, 'Maison', 'EUR');" +
             "INSERT INTO groupe_taxe (no_groupe_taxe, libelle) VALUES (97, 'Normal');" +
-            "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0);" +
+            "INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, quarantaine) VALUES (9703, 31, 'Morel', 'Zoé', 0), (9704, 32, 'Lenoir', 'Paul', 0);" +
             "INSERT INTO reglement (no_reglement, type_reg, libelle, flag, no_monnaies, quarantaine) VALUES (9701, 'es', 'Espèces', 2097152, 97, 0), (9702, 'ft', 'Fin', 168820736, 97, 0), (9704, 'cb', 'Carte bancaire', 1572864, 97, 0);" +
             "INSERT INTO sous_famille (no_sous_famille, code_rfs, libelle, no_groupe_taxe, quarantaine) VALUES (9701, 'PU', 'Pulls', 97, 0);" +
             "INSERT INTO modele (no_modele, code_modele, libelle, no_groupe_taxe, no_sous_famille, unite, tailleenvente, quarantaine) VALUES (9701, 'PULL', 'Pull', 97, 9701, 0, 1, 0);" +
@@ -124,8 +124,8 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
                 SessionDeVente.Frappe(fenetre, Keys.D2, Keys.D0, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.Vendeur.TypeSaisie]).ContainsFocus), "vendeur en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.Tab);
-                // Le statut s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
+                SessionDeVente.Frappe(fenetre, Keys.D3, Keys.D2, Keys.Tab);
+                // 32 puis Tab : la ligne prend le vendeur 32, le statut s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
                 var statut = (ComboBox)liste.ControlSaisies[liste.Statut.TypeSaisie];
                 Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
                 Assert.Equal(RepCommon.StatutVte.SOLDE, statut.SelectedItem);
@@ -138,12 +138,12 @@ namespace Magasin.Tests.Ventes
                 SessionDeVente.Frappe(fenetre, Keys.Down, Keys.Enter);
                 Assert.True(SessionDeVente.Attendre(() => liste.Liste.First().Defectueux), "ligne défectueuse");
                 Assert.Equal(RepCommon.CarteDefaut.Defectueux.ToString(), liste.Items[0].SubItems[liste.Defectueux.Index].Text);
-                // Le ticket écrit porte le statut et le défaut choisis.
+                // Le ticket écrit porte le statut, le défaut et le vendeur choisis (celui du caissier sur la seconde ligne).
                 Saisir(fenetre.ControlRecherche, "G*ES");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 Saisir(fenetre.ControlRecherche, "FT");
                 Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9711") == "1"), "ticket écrit");
-                Assert.Equal("20.00|3|true,25.00|0|false", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux, ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
+                Assert.Equal("20.00|3|true|9704,25.00|0|false|9703", s.Valeur("SELECT string_agg(d.pvt::numeric(10,2) || '|' || d.statutvte || '|' || d.defectueux || '|' || COALESCE(d.no_vendeur::text, 'NULL'), ',' ORDER BY d.no_detvte) FROM detvte d JOIN ligvte l USING (no_ligvte) WHERE l.no_entvte = 9711"));
             }
         }
 
