@@ -106,9 +106,12 @@ namespace Magasin.Tests.Ventes
             var reglement = fenetre.ListReglement.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Single();
             Assert.Equal("9601", reglement.No_Reglement);
             Assert.Equal(montant, reglement.Rg);
+            // Le montant proposé, en saisie, est gardé par Tab : le clavier revient à la recherche.
+            Assert.True(SessionDeVente.Attendre(() => ((Control)fenetre.ListReglement.ControlSaisies[fenetre.Montant.TypeSaisie]).ContainsFocus), "montant en saisie");
+            SessionDeVente.Frappe(fenetre, Keys.Tab);
+            Assert.True(SessionDeVente.Attendre(() => fenetre.ControlRecherche.ContainsFocus), "clavier à la recherche");
             // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
-            fenetre.ValeurRecherche = "FT";
-            SessionDeVente.Tab(fenetre.ControlRecherche);
+            Tape(fenetre, "FT");
             Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == tickets.ToString()), "ticket écrit");
         }
 
