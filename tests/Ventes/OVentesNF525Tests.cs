@@ -122,9 +122,9 @@ namespace Magasin.Tests.Ventes
                 Func<int, global::Listes.BColumnHeader, System.Drawing.Point> cellule = (i, c) => { var r = liste.Items[i].SubItems[c.Index].Bounds; return new System.Drawing.Point(r.X + 5, r.Y + r.Height / 2); };
                 SessionDeVente.Clic(liste, cellule(0, liste.PVT));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D8, Keys.OemPeriod, Keys.D5, Keys.D0, Keys.Tab);
+                SessionDeVente.Tape(fenetre, "18.50");
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.Vendeur.TypeSaisie]).ContainsFocus), "vendeur en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D3, Keys.D2, Keys.Tab);
+                SessionDeVente.Tape(fenetre, "32");
                 // 32 puis Tab : la ligne prend le vendeur 32, le statut s'ouvre sur sa valeur ; Bas puis Tab, le statut suivant est gardé et montré, la saisie passe au défaut, ouverte sur « bon état ».
                 var statut = (ComboBox)liste.ControlSaisies[liste.Statut.TypeSaisie];
                 Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
@@ -141,14 +141,14 @@ namespace Magasin.Tests.Ventes
                 // 10 % de solde sur la seconde ligne : 22.50.
                 SessionDeVente.Clic(liste, cellule(1, liste.RemSolde));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[liste.RemSolde.TypeSaisie]).ContainsFocus), "solde en saisie");
-                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D0, Keys.Tab);
+                SessionDeVente.Tape(fenetre, "10");
                 Assert.True(SessionDeVente.Attendre(() => liste.Liste.ElementAt(1).PVT == 22.50m), "ligne soldée");
                 // Espèces : 12.50 tapé + Tab, puis la carte (TPE inactif) sur le reste proposé + Tab ; le ticket écrit porte montants, statut, défaut et vendeur (celui du caissier sur la seconde ligne).
                 var reglements = fenetre.ListReglement;
                 Func<bool> montantEnSaisie = () => ((Control)reglements.ControlSaisies[reglements.Montant.TypeSaisie]).ContainsFocus;
                 Saisir(fenetre.ControlRecherche, "G*ES");
                 Assert.True(SessionDeVente.Attendre(() => reglements.Items.Count == 1 && montantEnSaisie()), "règlement posé");
-                SessionDeVente.Frappe(fenetre, Keys.D1, Keys.D2, Keys.OemPeriod, Keys.D5, Keys.D0, Keys.Tab);
+                SessionDeVente.Tape(fenetre, "12.50");
                 Assert.True(SessionDeVente.Attendre(() => reglements.Liste[0].Rg == 12.50m), "12.50 gardé");
                 Saisir(fenetre.ControlRecherche, "G*CB");
                 Assert.True(SessionDeVente.Attendre(() => reglements.Items.Count == 2 && reglements.Selected == 1 && montantEnSaisie()), "reste proposé");
@@ -167,7 +167,7 @@ namespace Magasin.Tests.Ventes
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.ContainsFocus), "clavier au débit");
             SessionDeVente.Frappe(fenetre, Keys.Tab);
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.ContainsFocus), "vente commencée");
-            SessionDeVente.Frappe(fenetre, "3000000000024".Select(c => (Keys)c).Concat(new[] { Keys.Tab }).ToArray());
+            SessionDeVente.Tape(fenetre, "3000000000024");
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne ajoutée");
         }
 
@@ -187,7 +187,7 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListReglement.Items.Count == 1), "règlement posé");
                 SessionDeVente.Frappe(fenetre, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ControlRecherche.ContainsFocus), "clavier à la recherche");
-                SessionDeVente.Frappe(fenetre, Keys.F, Keys.T, Keys.Tab);
+                SessionDeVente.Tape(fenetre, "FT");
                 DebitSuivantAuClavier(fenetre);
             }
         }

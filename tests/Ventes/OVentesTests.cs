@@ -77,18 +77,12 @@ namespace Magasin.Tests.Ventes
             return fenetre;
         }
 
-        /// <summary>Texte (chiffres, point décimal) tapé au contrôle qui a le focus, puis Fin (Tab par défaut).</summary>
-        private static void Tape(Form fenetre, string texte, Keys Fin = Keys.Tab)
-        {
-            SessionDeVente.Frappe(fenetre, texte.Select(c => c == '.' ? Keys.OemPeriod : (Keys)c).Concat(new[] { Fin }).ToArray());
-        }
-
         /// <summary>La vente commencée, le code lu dans la recherche + Tab : la ligne de l'article paraît, au prix de l'article, le caissier en vendeur.</summary>
         private static global::Ventes.StandardVentes ArticleScanne(SessionDeVente s, global::FrontEnd.FenetrePrincipale proprietaire)
         {
             var fenetre = VenteCommencee(s, proprietaire);
             Assert.Equal(0, fenetre.ListDetvte.Items.Count);
-            Tape(fenetre, "3000000000017");
+            SessionDeVente.Tape(fenetre, "3000000000017");
             Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
             var ligne = fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single();
             Assert.Equal(25m, ligne.PV);
@@ -111,7 +105,7 @@ namespace Magasin.Tests.Ventes
             SessionDeVente.Frappe(fenetre, Keys.Tab);
             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlRecherche.ContainsFocus), "clavier à la recherche");
             // Le code de fin de transaction (type_reg du règlement « Validation ») clôt le débit : le ticket est écrit.
-            Tape(fenetre, "FT");
+            SessionDeVente.Tape(fenetre, "FT");
             Assert.True(SessionDeVente.Attendre(() => s.Valeur("SELECT count(*) FROM ligvte WHERE no_entvte = 9611") == tickets.ToString()), "ticket écrit");
         }
 
@@ -132,7 +126,7 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Focused && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
                 SessionDeVente.Frappe(fenetre, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused), "second débit commencé");
-                Tape(fenetre, "3000000000017");
+                SessionDeVente.Tape(fenetre, "3000000000017");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
                 RegleEtValide(s, fenetre, 2);
                 // Chaque ticket a reçu son numéro du service, croissant, et porte son caissier.
@@ -164,10 +158,10 @@ namespace Magasin.Tests.Ventes
                         // Débit + Tab, le code du caissier cherché (Entrée), Tab au mot de passe, le mot de passe + Tab.
                         SessionDeVente.Frappe(fenetre, Keys.Tab);
                         Assert.True(SessionDeVente.Attendre(() => fenetre.ControlCaissier.ContainsFocus), "caissier");
-                        Tape(fenetre, "32", Keys.Enter);
+                        SessionDeVente.Tape(fenetre, "32", Keys.Enter);
                         SessionDeVente.Frappe(fenetre, Keys.Tab);
                         Assert.True(fenetre.ControlMdp.Focused, "mot de passe");
-                        Tape(fenetre, mdp);
+                        SessionDeVente.Tape(fenetre, mdp);
                         // Le faux est refusé : le débit repart à son numéro.
                         if (mdp == "4321")
                             Assert.True(SessionDeVente.Attendre(() => fenetre.ControlNDebit.Focused && !fenetre.ListDetvte.SaisieBox), "mot de passe refusé");
@@ -176,7 +170,7 @@ namespace Magasin.Tests.Ventes
                     Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused), "vente commencée");
                 }
                 Assert.Null(erreur);
-                Tape(fenetre, "3000000000017");
+                SessionDeVente.Tape(fenetre, "3000000000017");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne scannée");
                 Assert.Equal("9604", fenetre.ListDetvte.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().Single().No_Vendeur);
             }
@@ -199,7 +193,7 @@ namespace Magasin.Tests.Ventes
                 var total = liste.Items[0].SubItems[fenetre.PVT.Index].Bounds;
                 SessionDeVente.Clic(liste, new System.Drawing.Point(total.X + 5, total.Y + total.Height / 2));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[fenetre.PVT.TypeSaisie]).ContainsFocus), "total en saisie");
-                Tape(fenetre, "18.50");
+                SessionDeVente.Tape(fenetre, "18.50");
                 var statut = (ComboBox)liste.ControlSaisies[fenetre.Statut.TypeSaisie];
                 Assert.True(SessionDeVente.Attendre(() => statut.Focused), "statut en saisie");
                 Assert.Equal(RepCommon.StatutVte.MarqueUnivers, statut.SelectedItem);
@@ -229,7 +223,7 @@ namespace Magasin.Tests.Ventes
                 var solde = liste.Items[1].SubItems[fenetre.RemSolde.Index].Bounds;
                 SessionDeVente.Clic(liste, new System.Drawing.Point(solde.X + 5, solde.Y + solde.Height / 2));
                 Assert.True(SessionDeVente.Attendre(() => ((Control)liste.ControlSaisies[fenetre.RemSolde.TypeSaisie]).ContainsFocus), "solde en saisie");
-                Tape(fenetre, "10");
+                SessionDeVente.Tape(fenetre, "10");
                 Assert.True(SessionDeVente.Attendre(() => liste.ClassWrites.OfType<global::GestionBase.ClassWrite.TDetVte>().ElementAt(1).PVT == 22.50m), "ligne soldée");
                 // Espèces : 12.50 tapé + Tab, puis le reste proposé + Tab ; le ticket écrit porte montants, statut et défaut.
                 var reglements = fenetre.ListReglement;
@@ -239,7 +233,7 @@ namespace Magasin.Tests.Ventes
                     fenetre.ValeurRecherche = "G*ES";
                     SessionDeVente.Tab(fenetre.ControlRecherche);
                     Assert.True(SessionDeVente.Attendre(montantEnSaisie), "montant en saisie");
-                    Tape(fenetre, montant);
+                    SessionDeVente.Tape(fenetre, montant);
                     Assert.True(SessionDeVente.Attendre(() => !montantEnSaisie()), "montant gardé");
                 }
                 Assert.Equal(new[] { 12.50m, 28.50m }, reglements.ClassWrites.OfType<global::GestionBase.ClassWrite.TModReg>().Select(r => r.Rg));

@@ -134,6 +134,12 @@ namespace Magasin.Tests.Ventes
             }
         }
 
+        /// <summary>Texte (chiffres, lettres capitales, point décimal) tapé au contrôle qui a le focus, puis Fin (Tab par défaut).</summary>
+        public static void Tape(Control Fenetre, string Texte, Keys Fin = Keys.Tab)
+        {
+            Frappe(Fenetre, Texte.Select(c => c == '.' ? Keys.OemPeriod : (Keys)c).Concat(new[] { Fin }).ToArray());
+        }
+
         /// <summary>Clic gauche au point P du contrôle : ses messages sont postés au contrôle visible qui est sous ce point.</summary>
         public static void Clic(Control Controle, System.Drawing.Point P)
         {
