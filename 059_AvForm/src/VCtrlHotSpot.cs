@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using logger;
 
@@ -23,7 +24,14 @@ namespace AvForm
             this.Erreur = Erreur;
             _Marque = new ErrorProvider { BlinkStyle = ErrorBlinkStyle.NeverBlink };
             _Marque.SetIconAlignment(Control, ErrorIconAlignment.MiddleRight);
+            // Un contrôle qui remplit son parent (la recherche des écrans de vente) n'a pas de place à sa droite :
+            // l'icône se met dans son bord droit, devant lui.
+            bool Dedans = Control.Parent != null && Control.Right + _Marque.Icon.Width > Control.Parent.ClientSize.Width;
+            if (Dedans)
+                _Marque.SetIconPadding(Control, -(_Marque.Icon.Width + 4));
             _Marque.SetError(Control, Erreur.ErrorDescription);
+            if (Dedans)
+                Control.Parent.Controls.OfType<Control>().Where(c => c.GetType().DeclaringType == typeof(ErrorProvider)).ToList().ForEach(c => c.BringToFront());
             Control.TextChanged += Control_Modifie;
             Control.Click += Control_Modifie;
             Control.Disposed += Control_Modifie;

@@ -1,4 +1,3 @@
-using System;
 using TemplateObjet.API;
 using Xunit;
 
@@ -21,7 +20,9 @@ namespace Magasin.Tests.Core
             Assert.False(Ean13.VerificationKey("4006381333932"));
             Assert.False(Ean13.VerificationKey("400638133393"));
             Assert.False(Ean13.VerificationKey("40063813339A1"));
-            Assert.Throws<ArgumentException>(() => Ean13.CalCulKey("12345"));
+            // Un code d'une autre longueur (saisi, scan à 12 chiffres, « 12. ») : la clé que ses chiffres attendraient.
+            Assert.Equal(8, Ean13.CalCulKey("1234"));
+            Assert.Equal(Ean13.CalCulKey("12"), Ean13.CalCulKey("12."));
         }
 
         [Fact]

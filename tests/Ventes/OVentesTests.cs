@@ -126,6 +126,15 @@ namespace Magasin.Tests.Ventes
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 0 && fenetre.ControlNDebit.Focused && !fenetre.ListDetvte.SaisieBox), "écran rendu pour le débit suivant");
                 SessionDeVente.Frappe(fenetre, Keys.Tab);
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.SaisieBox && fenetre.ControlRecherche.Focused), "second débit commencé");
+                // Un code numérique qui n'est pas un EAN13 : rien n'est ajouté, aucune boîte, le clavier reste à la recherche.
+                var boites = new System.Collections.Generic.List<string>();
+                using (SessionDeVente.Reponses(DialogResult.OK, boites.Add))
+                {
+                    SessionDeVente.Tape(fenetre, "12345");
+                    Assert.True(SessionDeVente.Attendre(() => boites.Count > 0 || fenetre.ControlRecherche.Enabled && fenetre.ControlRecherche.Focused), "clavier rendu à la recherche");
+                }
+                Assert.Empty(boites);
+                Assert.Equal(0, fenetre.ListDetvte.Items.Count);
                 SessionDeVente.Tape(fenetre, "3000000000017");
                 Assert.True(SessionDeVente.Attendre(() => fenetre.ListDetvte.Items.Count == 1), "ligne du second débit");
                 RegleEtValide(s, fenetre, 2);

@@ -4,7 +4,7 @@ using System.Linq;
 namespace TemplateObjet.API
 {
     /// <summary>
-    /// Codes EAN13 : clé de contrôle (modulo 10, poids 1 et 3 en partant de la gauche), vérification,
+    /// Codes EAN13 : clé de contrôle (modulo 10, poids 3 et 1 en partant de la droite), vérification,
     /// complément d'un code de 12 chiffres et mise en forme « 1 234567 890128 ».
     /// </summary>
     public static class Ean13
@@ -14,13 +14,15 @@ namespace TemplateObjet.API
             return FormatString.IsDigits(Code);
         }
 
-        /// <summary>Clé d'un code de 12 chiffres (les 12 premiers d'un EAN13).</summary>
+        /// <summary>Clé des chiffres d'un code (les 12 premiers d'un EAN13 ; un code lu d'une autre longueur donne la clé qu'il attendrait).</summary>
         public static int CalCulKey(string Code)
         {
-            if (Code == null || Code.Length != 12 || !Numeric(Code))
-                throw new ArgumentException(LoadResources.LoadPack.StringFormat("Code EAN13 sans clé invalide : {0}", Code));
-            int somme = 0;
-            for (int i = 0; i < 12; i++) somme += (Code[i] - '0') * (i % 2 == 0 ? 1 : 3);
+            int somme = 0, poids = 3;
+            foreach (char c in (Code ?? "").Reverse().Where(c => c >= '0' && c <= '9'))
+            {
+                somme += (c - '0') * poids;
+                poids = 4 - poids;
+            }
             return (10 - somme % 10) % 10;
         }
 
