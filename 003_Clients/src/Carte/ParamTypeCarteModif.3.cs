@@ -320,6 +320,7 @@ namespace Clients.Carte
                         vTabTypeCarte.TabPages.Remove(vFidelite);
                     if (vTabTypeCarte.TabPages.IndexOf(vTArrondi) >= 0)
                         vTabTypeCarte.TabPages.Remove(vTArrondi);
+                    vCheckdebitapresp.Enabled = true;
                     switch ((Declancheur)avPointDeclancheur.SelectedItem)
                     {
                         // Same trigger rules as the loyalty card. These branches also enable or
