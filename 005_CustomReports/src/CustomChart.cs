@@ -315,9 +315,9 @@ namespace CustomReports
                                     dt = new DateTime(dt.Year, dt.Month, dt.Day);
                                     break;
                                 // Moves back to the Monday of the same week. The time of day is
-                                // kept, so rows at different hours of the same week fall into
-                                // separate buckets.
+                                // dropped, so all rows of the same week fall into one bucket.
                                 case Charts.CCDateSmoothing.Weekly:
+                                    dt = new DateTime(dt.Year, dt.Month, dt.Day);
                                     while (dt.DayOfWeek != DayOfWeek.Monday)
                                     {
                                         dt = dt.AddDays(-1);
