@@ -358,7 +358,7 @@ namespace CustomReports {
                         if(_WorkReportDescription._OptionsDescription != null) {
                             found = false;
                             foreach(var option in _WorkReportDescription._OptionsDescription) {
-                                if(option._OptionId == balise) {
+                                if(option._OptionId.Equals(balise, StringComparison.InvariantCultureIgnoreCase)) {
                                     found = true;
                                     value = option._Title.Translate(args.Context.UserParam.ProfilCulture);
                                     break;
@@ -624,7 +624,9 @@ namespace CustomReports {
                                 "ORDER BY lsp.no_sequencephoto, lsp.index ASC"
                             ).OnData((SQLDirectReader sender, SQLReaderResult result) => {
                                 while(result.DataReader.Read()) {
-                                    _CatalogPhotos.StoreBased64Photo(result.DataReader.GetString(0), result.DataReader.GetString(1));
+                                    if(!result.DataReader.IsDBNull(1)) {
+                                        _CatalogPhotos.StoreBased64Photo(Convert.ToString(result.DataReader.GetValue(0)), result.DataReader.GetString(1));
+                                    }
                                 }
                             });
                         reader.Execute(ctx.ProgressTraitment);
