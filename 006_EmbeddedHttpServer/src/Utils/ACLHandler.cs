@@ -131,7 +131,7 @@ namespace EmbeddedHttpServer.Utils
                         // Lines are lowercased, so ids compare in lower case, and any first word
                         // other than "allow" acts as deny.
                         string[] aclTemp = texttemp.Split(new char[] { ' ' }, 4);
-                        if (aclTemp.Length > 2)
+                        if (aclTemp.Length > 3)
                         {
                             bool allowed = false;
                             if (aclTemp[0] == "allow")
