@@ -71,20 +71,20 @@ namespace EmbeddedHttpServer.Utils
             {
                 throw new ArgumentNullException("cidrNotationString");
             }
-            // Both zero forms keep an all-zero address with a prefix equal to the byte count: 16
-            // for IPv6, 4 for IPv4.
+            // Both zero forms keep an all-zero address with prefix 0, so each matches every
+            // address of its own family.
             if (cidrNotationString == "::0")
             {
                 this.Address = IPAddress.IPv6Any;
                 _Addr = this.Address.GetAddressBytes();
-                _PrefixLen = _Addr.Length;
+                _PrefixLen = 0;
                 return;
             }
             if (cidrNotationString == "0.0.0.0")
             {
                 this.Address = IPAddress.Any;
                 _Addr = this.Address.GetAddressBytes();
-                _PrefixLen = _Addr.Length;
+                _PrefixLen = 0;
                 return;
             }
             if (cidrNotationString == "none")
