@@ -15,5 +15,13 @@ namespace EmbeddedHttpServer.Utils
         {
             this.Flush();
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                this.Flush();
+            }
+        }
     }
 }
