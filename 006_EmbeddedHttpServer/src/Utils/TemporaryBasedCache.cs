@@ -12,7 +12,7 @@ namespace EmbeddedHttpServer.Utils
 
         public TemporaryBasedCache(int maxElements = 100)
         {
-            this._MaxNbElements = 100;
+            this._MaxNbElements = maxElements;
         }
 
         /// <summary>
@@ -28,8 +28,15 @@ namespace EmbeddedHttpServer.Utils
             }
             else
             {
+                if (createHandler == null)
+                {
+                    return result;
+                }
                 result = createHandler(key);
-                _Cache.TryAdd(key, result);
+                if (_Cache.Count < _MaxNbElements)
+                {
+                    _Cache.TryAdd(key, result);
+                }
                 return result;
             }
         }
