@@ -538,7 +538,10 @@ namespace update
                                 RepdZone += System.IO.Path.DirectorySeparatorChar.ToString();
 
                             foreach (string OneFile in Directory.GetFiles(Vars[0], "*.*", SearchOption.AllDirectories))
+                            {
+                                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(OneFile.Replace(Vars[0], RepdZone)));
                                 File.Copy(OneFile, OneFile.Replace(Vars[0], RepdZone), true);
+                            }
                         }
                     }
 
