@@ -74,7 +74,7 @@ namespace MelnoBex.Designers
 		{
 			// Only index 0 is valid, matching NumberOfInternalControlDesigners returning 1.
 			if (internalControlIndex == 0)
-				return designerHost.GetDesigner(_control_to_design as Control) as ControlDesigner;
+				return designerHost.GetDesigner(_control_to_design.GetNestedControl()) as ControlDesigner;
 			else
 				return null;
 		}
