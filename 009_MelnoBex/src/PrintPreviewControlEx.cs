@@ -63,6 +63,7 @@ namespace MelnoBex
     Size _virtualSize;
     double _zoom;
     private bool _Cancel;
+    private Thread _renderThread;
 
     public event EventHandler StartPageChanged
     {
@@ -348,13 +349,19 @@ namespace MelnoBex
         MyPreviewPrintController _controller = new MyPreviewPrintController();
         _controller.UseAntiAlias = this.UseAntiAlias;
         _document.PrintController = _controller;
-        // A cancel requested before the render started stops it here; CalculatePageInfo catches
-        // the exception and keeps it in _exceptionPrinting like any other failure.
-        if (_Cancel)
-          throw new CancelException(false);
-        _document.Print();
-        _pageInfo = _controller.GetPreviewPageInfo();
-        _document.PrintController = _tmp;
+        try
+        {
+          // A cancel requested before the render started stops it here; CalculatePageInfo catches
+          // the exception and keeps it in _exceptionPrinting like any other failure.
+          if (_Cancel)
+            throw new CancelException(false);
+          _document.Print();
+          _pageInfo = _controller.GetPreviewPageInfo();
+        }
+        finally
+        {
+          _document.PrintController = _tmp;
+        }
       }
       if ((_start != this.StartPage))
       {
@@ -479,7 +486,7 @@ namespace MelnoBex
           // The pending flag stops repeated paints from starting a second thread. An empty result
           // or a stored error returns earlier, so nothing is retried until InvalidatePreview
           // clears them.
-          if (!_pageInfoCalcPending)
+          if (!_pageInfoCalcPending && ((_renderThread == null) || !_renderThread.IsAlive))
           {
 
             _Cancel = false;
@@ -487,6 +494,7 @@ namespace MelnoBex
             _animTimer.Start();
 
             Thread th = new Thread(CalculatePageInfo);
+            _renderThread = th;
             th.Start();
           }
           return;
@@ -701,7 +709,10 @@ namespace MelnoBex
         this.Zoom += 0.10f;
       //zoom-
       else if (((int)msg.WParam == 109) && (Control.ModifierKeys == Keys.Control))
-        this.Zoom -= 0.10f;
+      {
+        if (this.Zoom - 0.10f > 0)
+          this.Zoom -= 0.10f;
+      }
       //taille réel
       else if (((int)msg.WParam == 96) && (Control.ModifierKeys == Keys.Control))
         this.Zoom = 1;//taille réel
