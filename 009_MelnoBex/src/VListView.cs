@@ -185,7 +185,9 @@ namespace MelnoBex
 						ControlStyles.OptimizedDoubleBuffer
 						, true);
 				else
-					SetStyle(0, true);
+					SetStyle(	ControlStyles.UserPaint|
+						ControlStyles.DoubleBuffer
+						, false);
 			}
 		}
 		[Description("Couleur d'écriture de la 1er ligne du browse")]
@@ -343,8 +345,13 @@ namespace MelnoBex
 
 						fnt = Items[i].Font;
 						//draw subitems aligned properly with the header bar
-						for (int j = 0; j < Items[i].SubItems.Count && j < Columns.Count; j++) 
+						for (int j = 0; j < Columns.Count; j++) 
 						{
+							if (((ListViewColumn)listViewCols[j]).Index >= Items[i].SubItems.Count)
+							{
+								iofcol += ((ListViewColumn)listViewCols[j]).Width;
+								continue;
+							}
 							// listViewCols is sorted by display order, so j walks columns left to
 							// right on screen while .Index picks the matching subitem; both lists
 							// must be rebuilt by ListViewSettings before this loop or the text
@@ -361,7 +368,7 @@ namespace MelnoBex
 									fmt.Alignment = StringAlignment.Far;
 									break;
 							}
-							if(Items[i].UseItemStyleForSubItems)
+							if(!Items[i].UseItemStyleForSubItems)
 							{
 								fnt = Items[i].SubItems[((ListViewColumn)listViewCols[j]).Index].Font;
 								if(Enabled == true)br.Color  = Items[i].SubItems[((ListViewColumn)listViewCols[j]).Index].ForeColor;
@@ -715,11 +722,19 @@ namespace MelnoBex
 				{
 					if (View == View.Details)
 					{
-						// Paint requests that arrive during key handling are dropped; the key
-						// handler has already painted.
-						if(testpaint == 0)
+						// The first paint request after key handling is validated without
+						// painting; the key handler has already painted. Under Mono (no user32)
+						// the key handler only invalidates, so WM_PAINT always paints.
+						if(testpaint == 0 || Environment.OSVersion.Platform == PlatformID.Unix)
 						{
 							ipaint(ref message);
+						}
+						else
+						{
+							Win32.PAINTSTRUCT paint = new Win32.PAINTSTRUCT();
+							Win32.BeginPaint(message.HWnd, ref paint);
+							Win32.EndPaint(message.HWnd, ref paint);
+							testpaint = 0;
 						}
 					}
 					else
