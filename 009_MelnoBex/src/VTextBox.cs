@@ -202,7 +202,7 @@ namespace MelnoBex
                 // receives a real font change and picks up the font again after UserPaint is
                 // switched off.
                 Font = DefaultFont;
-                Font = new Font(f.Name, f.Size);
+                Font = new Font(f.Name, f.Size, f.Style, f.Unit);
             }
         }
 
