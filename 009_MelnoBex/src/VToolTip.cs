@@ -187,6 +187,7 @@ namespace MelnoBex
                     // is 16/4 + 1 = 5 spaces.
                     int largeur = Convert.ToInt32(Math.Truncate((16 / Js.Width) + 1));
                     string Newtext = "";
+                    int reprise = 0;
                     // The loop stops five characters early so the five-character Substring never
                     // runs past the end; that tail is appended after the loop.
                     for (int i = 0; i < Math.Max(Text.Length - 5,0); i++)
@@ -204,9 +205,10 @@ namespace MelnoBex
                             ic.Rectangle = new Rectangle(x + 4, y * (int)Js.Height + 2, (int)(Js.Width * largeur), (int)Js.Height);
                             x += ic.Rectangle.Width;
                             Newtext += "".PadLeft(largeur);
-                            // Together with the loop increment this moves i two characters past
-                            // the '>', so the character just after the tag is skipped.
-                            i += index - i + 1;
+                            // Together with the loop increment this moves i to the character
+                            // just after the '>'.
+                            i = index;
+                            reprise = index + 1;
                             _Listicone.Add(ic);
                         }
                         else if (c == '\n')
@@ -225,7 +227,7 @@ namespace MelnoBex
                         }
                     }
                     if (Text.Length - 5 > 0)
-                        Newtext += Text.Substring(Text.Length - 5, 5);
+                        Newtext += Text.Substring(Math.Max(Text.Length - 5, reprise));
                     Text = Newtext;
                 }
                 _TextFinal = Text;
