@@ -23,8 +23,8 @@ namespace GestionBase.ClassWrite
 		{
 			foreach (TCarteMagasin carteMag in this)
 			{
-				// Compares against No_Interne, not No_Magasin; an empty list returns false.
-				if (carteMag.No_Interne == No_Magasin)
+				// Compares against No_Magasin; an empty list returns false.
+				if (carteMag.No_Magasin == No_Magasin)
 				{
 					return true;
 				}
