@@ -187,15 +187,15 @@ namespace GestionBase.ClassWrite
                                                                                    ARDetMvt.PA,
                                                                                    ARDetMvt.Qt_Liv));
 
-                            // The currency average receives QteModif here and not Qt_Liv, unlike
-                            // the main-currency update above.
+                            // The currency average receives Qt_Liv, like the main-currency update
+                            // above.
                             if (ARDetMvt.PaMonnaies != null && ARDetMvt.PaMonnaies.No_Interne != "")
                             {
                                 ARLigMvt.Instruction.Instructions.Add(new InstMajPAMP_M(ARLigMvt.No_Critmod,
                                                                                    No_Magasin, ARDetMvt.PaMonnaies.No_Monnaies,
                                                                                    ARDetMvt.No_LibTaille,
                                                                                    ARDetMvt.PaMonnaies.Pa_HC,
-                                                                                   ARDetMvt.QteModif));
+                                                                                   ARDetMvt.Qt_Liv));
                             }
                         }
                     }
@@ -236,11 +236,11 @@ namespace GestionBase.ClassWrite
 
                             if (PaMonnaies != null)
                             {
-                                // The currency reversal uses the positive OQteModifAll, whereas
-                                // the main-currency reversal above negates it.
+                                // The currency reversal negates OQteModifAll, like the
+                                // main-currency reversal above.
                                 ARLigMvt.Instruction.Instructions.Add(new InstMajPAMP_M(ARLigMvt.No_Critmod, No_Magasin, PaMonnaies.No_Monnaies,
                                                                                       PaMonnaies.PaModif,
-                                                                                      OQteModifAll));
+                                                                                      -OQteModifAll));
                             }
                         }
 
