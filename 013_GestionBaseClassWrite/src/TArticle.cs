@@ -36,8 +36,8 @@ namespace GestionBase.ClassWrite
         {
             Instructions Inst = new Instructions();
             // One update sets the purchase price of every article with this store and criteria
-            // record. PA.ToString uses the current culture.
-            Inst.Add(new InstructionUpdateWithCondition("article", new Field[]{new Field("pa", PA.ToString())}, 
+            // record. PA.ToString uses the invariant culture.
+            Inst.Add(new InstructionUpdateWithCondition("article", new Field[]{new Field("pa", PA.ToString(System.Globalization.CultureInfo.InvariantCulture))}, 
                             "no_magasin = '{0}' AND no_critmod = '{1}'", 
                             new Field("no_magasin", No_Magasin), 
                             new Field("no_critmod", No_Critmod)) { Erreur = false }); 
