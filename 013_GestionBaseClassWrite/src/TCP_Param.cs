@@ -56,8 +56,9 @@ namespace GestionBase.ClassWrite
 					_C_ParamObject = value;
 					_Modifier = true;
 					// Every change of the XML re-parses it, so OptionCarte always reflects the
-					// last ParamObject assigned.
-					_OptionCarte = torbeZo.OptionCPXml.LoadFromXML(_C_ParamObject).OptionCP;
+					// last ParamObject assigned, or default options when it cannot be parsed.
+					torbeZo.OptionCPXml option = torbeZo.OptionCPXml.LoadFromXML(_C_ParamObject);
+					_OptionCarte = option != null ? option.OptionCP : new torbeZo.OptionCP();
 				}
 			}
 		}
