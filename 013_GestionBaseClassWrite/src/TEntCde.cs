@@ -370,8 +370,8 @@ namespace GestionBase.ClassWrite
         {
             TEntCde EntCommande = new TEntCde();
             EntCommande.Traitment = Source;
-            // No_Magasin is concatenated without quotes, unlike the other readers.
-            EntCommande.Read("entcde.no_magasin = " + No_Magasin);
+            // No_Magasin is quoted and escaped, like the other readers.
+            EntCommande.Read(string.Format("entcde.no_magasin = '{0}'", (No_Magasin ?? "").Replace("'", "''")));
             return EntCommande;
         }
 
