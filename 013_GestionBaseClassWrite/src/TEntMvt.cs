@@ -46,8 +46,8 @@ namespace GestionBase.ClassWrite
         }
 
         /// <summary>
-        /// The instruction variables are declared outside the line loop, so a line that creates
-        /// none may still link the previous line's ones to its variant.
+        /// The instruction variables are declared outside the line loop and reset for each line,
+        /// so a line only links its own ones to its variant.
         /// </summary>
         public override Instructions InstructionWrite()
         {
@@ -60,6 +60,10 @@ namespace GestionBase.ClassWrite
             foreach (var LigMvts_loopVariable in LigMvts)
             {
                 var LigMvt = LigMvts_loopVariable;
+                InstPamp = null;
+                InstPamp_M = null;
+                InstPrix = null;
+                InstPrix_M = null;
                 // Pm variants are handled size by size; other variants are totalled over their
                 // sizes into a single cost and price update.
                 if (LigMvt._CritMod.Pm)
@@ -127,11 +131,11 @@ namespace GestionBase.ClassWrite
                                 LigMvt.Instruction.Instructions.Add(InstPamp);
                                 if (DetMvt.PaMonnaies != null && DetMvt.PaMonnaies.No_Interne != "")
                                 {
-                                    // The currency update gets the modified quantity here, not the
-                                    // delivered quantity used by the main cost update above.
+                                    // The currency update gets the delivered quantity, as the main
+                                    // cost update above does.
                                     InstPamp_M = new InstMajPAMP_M(LigMvt.No_Critmod, No_Magasin,
                                         DetMvt.PaMonnaies.No_Monnaies, DetMvt.No_LibTaille, DetMvt.PaMonnaies.Pa_HC,
-                                        DetMvt.QteModif);
+                                        DetMvt.Qt_Liv);
                                     LigMvt.Instruction.Instructions.Add(InstPamp_M);
                                 }
                             }
@@ -199,9 +203,9 @@ namespace GestionBase.ClassWrite
                     {
                         if (LigMvt.Instruction != null)
                         {
-                            // The backed-out main cost uses the negated quantity, but the currency
-                            // version here receives it unnegated.
-                            if (QteModif != 0)
+                            // The backed-out main cost and its currency version both use the
+                            // negated quantity.
+                            if (QteModif != 0 && _IsModifcationPamp())
                             {
                                 // Si on est sur une entré de stock la somme des qte diminue
                                 if (LigMvt.No_Critmod != "")
@@ -211,7 +215,7 @@ namespace GestionBase.ClassWrite
                                     if (MonnaiesModif != null)
                                     {
                                         LigMvt.Instruction.Instructions.Add(new InstMajPAMP_M(LigMvt.No_Critmod,
-                                            No_Magasin, MonnaiesModif.No_Monnaies, MonnaiesModif.PaModif, QteModif));
+                                            No_Magasin, MonnaiesModif.No_Monnaies, MonnaiesModif.PaModif, -QteModif));
                                     }
                                 }
                             }
