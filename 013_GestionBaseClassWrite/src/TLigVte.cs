@@ -308,8 +308,8 @@ namespace GestionBase.ClassWrite {
                         }
                     }
                 }
-                if (SansRemise) {
-                    // For card types flagged SansRemise, the summed gift base is turned into the
+                if (SansRemise && Carte.TypeCarte.OptionCarte.ActionCarte == TypeCarte.RBCarte) {
+                    // For rebate cards (RBCarte), the summed base is turned into the
                     // member's percentage. Example: base 200 with P_Rem 5 gives 10 before the
                     // card's rounding.
                     RemiseCadeauxAccord = Carte.TypeCarte.OptionCarte.Arrondi.Round(RemiseCadeauxAccord * Carte.P_Rem / 100, Round);
@@ -1300,7 +1300,7 @@ namespace GestionBase.ClassWrite {
                                                     RemiseAccord += Select.GetArrondi.Round(((DetVte.PVT - DetVte.Remise) - (_Promo ? DetVte.RemiseAuto : 0)) * Select.Donnee / 100, Rd);
                                                     break;
                                                 case TypeSelecteur.Unitaire:
-                                                    RemiseAccord += (DetVte.PVT - DetVte.RemiseAuto) * Select.Donnee;
+                                                    RemiseAccord += DetVte.QT_Vte * Select.Donnee;
                                                     break;
                                             }
                                         }
@@ -1560,7 +1560,7 @@ namespace GestionBase.ClassWrite {
                                     break;
                                 case Declancheur.Passage:
                                     decimal PassageInt = CarteN_Passage;
-                                    if (QteEnCour > 0 && MontantEnCour > 0 && Point.NoDebitEncours) {
+                                    if (QteDeb > 0 && MontantDeb > 0 && !Point.NoDebitEncours) {
                                         PassageInt++;
                                     }
                                     AncPalier = Point.ReturnPalier(PassageInt);
@@ -2293,6 +2293,8 @@ namespace GestionBase.ClassWrite {
             foreach (TDetVte DetVte in DetVtes) {
                 if (DetVte.OptionCarte != default(TDetVte.TOptionCarte)) { continue; }
                 if (DetVte.Quarantaine == TypeQuarantaine.Quarantaine) { continue; }
+                // Code-less items with a sub-family are left for the sub-family pass.
+                if (Listecode != null && ListeSFam == null && (DetVte.Code == null || DetVte.Code == "" || DetVte.Code == "%nil%") && DetVte.No_Sous_Famille != "%nil%") { continue; }
 
                 TypeSA type = null;
 
