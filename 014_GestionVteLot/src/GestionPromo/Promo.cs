@@ -512,6 +512,8 @@ namespace GestionVte.Lot.GestionPromo
 
             PromoEncours Possibilite = new PromoEncours(Promo);
 
+            Dictionary<PossibiliteGroup.Key, bool> DejaGroupe = new Dictionary<PossibiliteGroup.Key, bool>();
+
             foreach (PromoUnite Unite in Promo.PromoUnites)
             {
                 List<PossibiliteGroup.Indice> Indices = new List<PossibiliteGroup.Indice>();
@@ -551,13 +553,14 @@ namespace GestionVte.Lot.GestionPromo
 
                 foreach (PossibiliteGroup.Indice Indice in IndiceTriers)
                 {
-                    if (!DejaUtiliser.ContainsKey(Indice.Key))
+                    if (!DejaUtiliser.ContainsKey(Indice.Key) && !DejaGroupe.ContainsKey(Indice.Key))
                     {
                         if (Indices.Count <= i)
                         {
                             Indices.Add(new PossibiliteGroup.Indice());
                         }
                         Indices[i] = Indice;
+                        DejaGroupe[Indice.Key] = true;
                         i++;
 
                         if (!Unite.Parent.IsNonLimite && i == Unite.Qte)
