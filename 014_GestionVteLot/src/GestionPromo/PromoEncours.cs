@@ -30,9 +30,10 @@ namespace GestionVte.Lot.GestionPromo
 
         public void AddIndice(PossibiliteGroup.Indice[] Indices)
         {
-            // The minimum restarts with every call, but the total keeps adding up. After several
-            // calls, _MoinsChere only reflects the last batch.
-            _MoinsChere = decimal.MaxValue;
+            // The minimum starts fresh on the first call and, like the total, keeps adding up
+            // across calls.
+            if (this.Indices.Count == 0)
+                _MoinsChere = decimal.MaxValue;
 
             this.Indices.AddRange(Indices);
 
