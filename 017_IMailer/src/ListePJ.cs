@@ -107,7 +107,7 @@ namespace IMailer
                     {
                         if (Datas.DataReader.Read())
                         {
-                            if (Datas.DataReader.GetInt32(0) == Datas.DataReader.GetInt32(1))
+                            if (!Datas.DataReader.IsDBNull(1) && Datas.DataReader.GetInt32(0) == Datas.DataReader.GetInt32(1))
                                 res = true;
                         }
                     };
@@ -337,7 +337,7 @@ namespace IMailer
                     case AttachmentStatus.Download:
                         item.Status = AttachmentStatus.Paused;
                         cmd = "PAUSE";
-                        return;
+                        break;
                     case AttachmentStatus.Error:
                         return;
                     case AttachmentStatus.Paused:
@@ -582,7 +582,8 @@ namespace IMailer
                         curItem.Status = AttachmentStatus.Download;
                         if (!vTimer1.Enabled)
                             vTimer1.Start();
-                        return;
+                        i++;
+                        continue;
                     }
                     if (curItem.Status == AttachmentStatus.OK)
                         MetierMsg.DownloadAttachment(new LienSGBDM.ContexteFrontEnd(Source), curItem.Attachment, curItem.ChosenPath);
@@ -626,6 +627,7 @@ namespace IMailer
                     SelectedItems[i++] = curRecord;
                 }
             }
+            Array.Resize(ref SelectedItems, i);
 
             CustomDataObject dataObject = new CustomDataObject(SelectedItems);
             dataObject.SetData(NativeMethods.CFSTR_FILEDESCRIPTORW, null);
