@@ -86,7 +86,7 @@ namespace ImpressionDirect.Ticket
                     case TypeRegroupementTicket.RFS:
                         // Both sides need a readable sub-family before their labels are compared;
                         // a line that has one sorts after a line that has none.
-                        if (((ASous_Familles)det1.Sous_Famille).ReadOk() && det2.Critmod.ReadOk() && ((ASous_Familles)det2.Sous_Famille).ReadOk())
+                        if (((ASous_Familles)det1.Sous_Famille).ReadOk() && ((ASous_Familles)det2.Sous_Famille).ReadOk())
                             return ((ASous_Familles)det1.Sous_Famille).Libelle.CompareTo(((ASous_Familles)det2.Sous_Famille).Libelle);
                         else if (((ASous_Familles)det1.Sous_Famille).ReadOk())
                             return 1;
