@@ -137,12 +137,19 @@ namespace LienSGBDM
             // The stream is first copied to a temp file because uploads only take a path. When no
             // target name is given, a GUID name is used.
             var tempFile = System.IO.Path.GetTempFileName();
-            using (var stream_out = File.Create(tempFile))
+            try
             {
-                data.CopyTo(stream_out);
+                using (var stream_out = File.Create(tempFile))
+                {
+                    data.CopyTo(stream_out);
+                }
+                var result = SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
+                return result;
             }
-            var result = SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
-            return result;
+            finally
+            {
+                File.Delete(tempFile);
+            }
         }
         #endregion
 
