@@ -151,9 +151,10 @@ namespace LienSGBDM.Impressions
             // Builds synchronously on the caller's thread, using the given progress source instead
             // of opening a progress window.
             PrintDocument doc = new PrintDocument(args.Report.Build(SGBDM.ListeConnexions, Source, args.Render) as PrintableFormater);
-            // An empty name is assigned as is. Nothing is printed unless PrinterSettings.IsValid
+            // An empty name keeps the default printer. Nothing is printed unless PrinterSettings.IsValid
             // accepts the resulting printer, and nothing reports the skip.
-            doc.WindowsDocument.PrinterSettings.PrinterName = NomImprimante;
+            if (!string.IsNullOrEmpty(NomImprimante))
+                doc.WindowsDocument.PrinterSettings.PrinterName = NomImprimante;
             
 			if (doc.WindowsDocument.PrinterSettings.IsValid)
                 doc.WindowsDocument.Print();
@@ -179,7 +180,9 @@ namespace LienSGBDM.Impressions
             pf.SetReportOption("fax", 1);
             pf.SetReportOption("landscape", 0);    // 0: portrait
             PrintDocument doc = new PrintDocument(pf);
-            doc.WindowsDocument.PrinterSettings.PrinterName = NomImprimante;
+            // An empty name keeps the default printer.
+            if (!string.IsNullOrEmpty(NomImprimante))
+                doc.WindowsDocument.PrinterSettings.PrinterName = NomImprimante;
             // The bottom margin is zero, so consecutive ticket content is not padded at the end.
             doc.Formater.Margins = new VReport.Utilitaires.XMargins(15, 15, 0, 15);
             if (doc.WindowsDocument.PrinterSettings.IsValid)
