@@ -197,7 +197,7 @@ namespace obraVel
                             System.IFormatProvider culture = new System.Globalization.CultureInfo("en-GB", true);
                             // Comma decimals are turned into dots before parsing with en-GB. A
                             // parse failure stops the whole run through the outer catch.
-                            famille.Membres[0].Cartes[0].N_Point = Convert.ToInt32(buffer[13].Replace(',', '.'), culture);
+                            famille.Membres[0].Cartes[0].N_Point = Convert.ToInt32(Convert.ToDecimal(buffer[13].Replace(',', '.'), culture));
 
                             // An empty internal number means no member was found. A new family is
                             // then set up with the first mapped store in dictionary order, the
