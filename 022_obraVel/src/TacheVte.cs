@@ -143,9 +143,9 @@ namespace obraVel
                             zip.Password = null; ;
                             foreach(string key in ListFichier.Keys)
                                 {
-                                // The file is read through its lowercased name. This works on
-                                // Windows because file names there are case-insensitive.
-                                zip.AddFile(ImportPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + key.ToLower(), key);
+                                // The key is the name as listed in the folder, so the file is
+                                // read under that exact name.
+                                zip.AddFile(ImportPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + key, key);
                                 }
                             }
                         }
@@ -495,9 +495,10 @@ namespace obraVel
                                             modReg.ValeurDevise = decimal.Zero;
                                             modReg.Quarantaine = TypeQuarantaine.Ok;
 
-                                            // The payment is added to the list even when it was
-                                            // reused from it, so the list can hold it twice.
-                                            ligv.ModRegs.Add(modReg);
+                                            // The payment is added to the list only when it was
+                                            // not reused from it.
+                                            if(InModReg >= ligv.ModRegs.Count || ligv.ModRegs[InModReg] != modReg)
+                                                ligv.ModRegs.Add(modReg);
                                             modReg.No_LigVte = ligv.No_Interne;
                                             }
 
