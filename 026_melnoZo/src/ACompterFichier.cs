@@ -175,7 +175,7 @@ namespace melnoZo
                             // The archive holds the files as fetched, before decompression.
                             foreach (string item in compterFile.Keys)
                             {
-                                zip.AddFile(dossierTemporaire.TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar + item.ToLower(), item);
+                                zip.AddFile(dossierTemporaire.TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar + item, item);
                             }
                         }
                     }
