@@ -76,7 +76,7 @@ namespace valsaNo
             #endregion
 
             #region Facture Type 2 - Compte TVA
-            s.Append(" UNION ");
+            s.Append(" UNION ALL ");
             s.Append("SELECT ");
             s.Append("'2' As type, ");
             s.Append("e.date_ent, ");
@@ -117,7 +117,7 @@ namespace valsaNo
             #endregion
 
             #region Facture Type 3 - compte produit
-            s.Append(" UNION ");
+            s.Append(" UNION ALL ");
             s.Append("SELECT ");
             s.Append("'3' As type, ");
             s.Append("e.date_ent, ");
