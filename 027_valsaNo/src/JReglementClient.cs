@@ -106,7 +106,7 @@ namespace valsaNo
             Sb.Append("COALESCE((SELECT addstr(cc2_2.compte, '|', cc2_2.libelle) FROM cpt_compte AS cc2_2 WHERE me.no_familleclient = cc2_2.no_familleclient AND cc2_2.no_societe = m.no_societe AND cc2_2.quarantaine = 0), ");
             Sb.AppendFormat("COALESCE((SELECT addstr(cc3.compte, '|', cc3.libelle) FROM cpt_compte AS cc3 WHERE cc3.no_familleclient IS null AND cc3.no_membre IS null AND cc3.lien = {0} AND cc3.no_magasin = m.no_magasin AND cc3.quarantaine = 0), ", (int)TypeCompte.Client);
             Sb.AppendFormat("COALESCE((SELECT addstr(cc3_2.compte, '|', cc3_2.libelle) FROM cpt_compte AS cc3_2 WHERE cc3_2.no_familleclient IS null AND cc3_2.no_membre IS null AND cc3_2.lien = {0} AND cc3_2.no_societe = m.no_societe AND cc3_2.quarantaine = 0), ''))))))", (int)TypeCompte.Client);
-            Sb.Append(" UNION ");
+            Sb.Append(" UNION ALL ");
             
             Sb.Append("SELECT ");
             Sb.Append("'2' As type, ");
@@ -163,7 +163,7 @@ namespace valsaNo
             if (!_Data.CronArgsCompta.EntVte)
                 Sb.Append(") ORDER BY date_vte, code_magasin, caisse, n_debit, type");
             else
-                Sb.Append(") ORDER BY date_vte, code_magasin, caisse, type");
+                Sb.Append(") ORDER BY date_vte, code_magasin, caisse, no_entvte, type");
             return Sb.ToString();
         }
         /// <summary>
