@@ -216,8 +216,9 @@ namespace EditionsSpec.BalanceClients
         }
 
         /// <summary>
-        /// Adds one row per member for the period: the first SUM goes into the Débits column, the
-        /// second into the Crédits column, and their difference into the closing balance.
+        /// Adds one row per member for the period: the second SUM (all payments) goes into the
+        /// Débits column, the first into the Crédits column, and first minus second into the
+        /// closing balance, so a positive balance is a credit balance.
         /// </summary>
         private void GetDebitsAndCreditsPeriode(ProgressTraitment LoadTraitment, ISqlConnectionsPool SqlPool, DataSet dataSet)
         {
@@ -303,12 +304,13 @@ namespace EditionsSpec.BalanceClients
             // credit difference in the period rows.
             querySB.Append("- SUM(c.rg) FROM modreg AS c LEFT JOIN reglement as r USING(no_reglement) LEFT JOIN ligvte AS l USING(no_ligvte) LEFT JOIN entvte as e USING(no_entvte) LEFT JOIN carte AS ca USING(no_carte) LEFT JOIN membre as me USING(no_membre) LEFT JOIN magasin AS m ON (m.no_magasin = e.no_magasin) FULL JOIN bon as b USING(no_modreg)  WHERE (c.quarantaine = 0)");
             querySB.AppendFormat(" AND (e.date_vte < '{0}')", StringSQL.FormatSQLDate(_DateDeb));
+            querySB.Append(" AND ca.no_membre is not null");
             querySB.AppendFormat(" AND (r.type_reg <> 'rb' AND (r.flag & {0}) = 0)", 4096);
             var filter = new UserFilterComponent(SqlPool, UserParams, UserParams.XmlFilter);
             SafeFilter(filter);
-            // Date.Mouvement is blocked so the user's period does not restrict the history that
-            // makes up the opening balance.
-            filter.AddImpossibleExtraction(new[] { "Date.Mouvement" });
+            // Date.Mouvement and Date.Vte are blocked so the user's period does not restrict the
+            // history that makes up the opening balance.
+            filter.AddImpossibleExtraction(new[] { "Date.Mouvement", "Date.Vte" });
             filter.FilterQuery(querySB.ToString());
             filter.XMLFilter = _Args.Filter;
             filter.IncludeQuarantineDatas = Filters.Extractor.Filters.QuarantineState.Include;
