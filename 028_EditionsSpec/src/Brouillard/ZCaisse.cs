@@ -304,8 +304,8 @@ namespace EditionsSpec.Brouillard
             public Dictionary<string, InfoMagasin> Magasins = new Dictionary<string, InfoMagasin>();
 
             /// <summary>
-            /// Resets counters and lists. Reglements, listeMonnaie, Magasins, FinDeJournee,
-            /// Controle, oldno_ligvte, fontCaisse and remiseBanque are not reset here.
+            /// Resets counters and lists. Magasins, FinDeJournee, Controle, oldno_ligvte,
+            /// fontCaisse and remiseBanque are not reset here.
             /// </summary>
             public void Clear()
             {
@@ -332,6 +332,8 @@ namespace EditionsSpec.Brouillard
                 ListeRGDIF.Clear();
                 ListeGestionCaisse.Clear();
                 ListeRemiseAveugle.Clear();
+                Reglements.Clear();
+                listeMonnaie.Clear();
 
                 totalRemiseCaisse = 0;
                 totalEspece = 0;
@@ -1129,11 +1131,12 @@ namespace EditionsSpec.Brouillard
                                         }
                                         else
                                         {
-                                            // Any other row starts a new running cash balance.
+                                            // Any other row starts a new running cash balance,
+                                            // from its amount for a cash row, from zero otherwise.
                                             // oldno_ligvte and especedebit live on each
                                             // PageResult, so totals and detail pages track their
                                             // own sequence.
-                                            R.especedebit = 0;
+                                            R.especedebit = (reg_Flags & ComportementReglement.fMask) == ComportementReglement.fEspeces ? reg_Montant : 0;
 
                                             if (reg_Montant > 0)
                                             {
