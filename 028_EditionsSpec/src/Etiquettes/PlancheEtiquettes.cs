@@ -315,6 +315,7 @@ namespace EditionsSpec.Etiquettes
                     case TypeRealMvt.VpeEntree:
                     case TypeRealMvt.ReEntree:
                     case TypeRealMvt.InvEntree:
+                    case TypeRealMvt.PmDeclencher:
                         requetePost.SQLField.SQLField = "detmvt.no_detmvt"; break;
                     case TypeRealMvt.Commande:
                         requetePost.SQLField.SQLField = "detcde.no_detcde"; break;
@@ -458,9 +459,8 @@ namespace EditionsSpec.Etiquettes
                         omcLibIGetter = @"ADDSTR(TO_CHAR(mvtmagasin.code_ent, '99999999999'), '*', ADDSTR(TO_CHAR(mvtlig.code_ligne, '99999999999'), '*', (SELECT libelle FROM collection WHERE no_collection = mvtmagasin.no_collection)))";
                         break;
                 }
-                // This column UID has no braces, unlike the "{ETIQ_NO_ENTETE}" element created
-                // above.
-                report.Parametres.Columns.Add(new EMEditionColumn("ETIQ_NO_ENTETE"));
+                // This column refers to the "{ETIQ_NO_ENTETE}" element created above.
+                report.Parametres.Columns.Add(new EMEditionColumn("{ETIQ_NO_ENTETE}"));
                 report.Parametres.Columns[report.Parametres.Columns.Count - 1].Agregate = VReportAgregatMode.None;
             }
             // Fields are reindexed before being walked, and their UIDs may be swapped below for
