@@ -167,7 +167,9 @@ namespace evleNex
 
                             if (mail == "")
                             {
-                                string[] codescarte = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("codes")).Split(',');
+                                string[] codescarte = SqlDataResult.DataReader.IsDBNull(SqlDataResult.DataReader.GetOrdinal("codes"))
+                                    ? new string[0]
+                                    : SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("codes")).Split(',');
                                 string codecarte = "";
                                 foreach (string cod in codescarte)
                                     if (cod.Trim().PadLeft(13, '0').Substring(0, TacheRalvemexImportClient._CodeDeb.Length) == TacheRalvemexImportClient._CodeDeb)
