@@ -276,7 +276,10 @@ namespace evleNex
                                         ReaderPays.Execute((ctx as ContexteMetier).ProgressTraitment);
                                         
                                     }
-                                    Famille.Adresses.No_Pays = _Pays[cleMap];
+                                    // A pair with no country row leaves the address country as it is.
+                                    string NoPays;
+                                    if (_Pays.TryGetValue(cleMap, out NoPays))
+                                        Famille.Adresses.No_Pays = NoPays;
 
                                     // On fiche les cartes
                                     string[] NumCartes = ListeStr[21].Split(',');
