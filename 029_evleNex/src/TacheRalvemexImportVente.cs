@@ -218,6 +218,7 @@ namespace evleNex
                                 if (codes != "")
                                 {
                                     String no_membre = "";
+                                    bool PlusieursMembres = false;
                                     SQLDirectReader sdrmem = new SQLDirectReader(ctx.Pool, String.Format("SELECT distinct no_membre FROM carte AS c LEFT JOIN codecarte AS cc ON(cc.no_carte = c.no_carte) LEFT JOIN code AS co ON(co.no_code = cc.no_code) WHERE code IN({0}) AND ({1})",
                                         StringSQL.GenerationINCote(codes.Split(',')), ConditionCode.RetourWhereClient("co")));
                                     sdrmem.DatasTraitment += delegate(SQLDirectReader Reader, SQLReaderResult SqlDataResult)
@@ -234,10 +235,15 @@ namespace evleNex
                                         {
                                             OutArgs.IsError = true;
                                             OutArgs.Message = LoadPack.StringFormat("Plus d'un client sélection avec la liste de code suivant : {0}", codes);
+                                            PlusieursMembres = true;
                                             return;
                                         }
                                     };
                                     sdrmem.Execute(ctx.ProgressTraitment);
+                                    if (PlusieursMembres)
+                                    {
+                                        return;
+                                    }
 
 
                                     if (no_membre != "")
@@ -532,6 +538,7 @@ namespace evleNex
                                     CreateDetVte = true;
                                 }
 
+                                bool RegInconnu = false;
                                 SQLDirectReader sdrt = new SQLDirectReader(ctx.Pool, String.Format("SELECT no_reglement FROM reglement WHERE lower(type_reg) = '{0}'", typereg.Replace("'", "''")));
                                 sdrt.DatasTraitment += delegate(SQLDirectReader Reader, SQLReaderResult SqlDataResult)
                                 {
@@ -543,10 +550,15 @@ namespace evleNex
                                     {
                                         OutArgs.IsError = true;
                                         OutArgs.Message = LoadPack.StringFormat("Mode de règlement {0} inconnue", typereg);
+                                        RegInconnu = true;
                                         return;
                                     }
                                 };
                                 sdrt.Execute(ctx.ProgressTraitment);
+                                if (RegInconnu)
+                                {
+                                    return;
+                                }
 
                                 SQLDirectReader SDRTR = new SQLDirectReader(ctx.Pool);
                                 SDRTR.RawTraitement += delegate(SQLDirectReader Reader)
