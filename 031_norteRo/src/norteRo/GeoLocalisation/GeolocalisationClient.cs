@@ -243,8 +243,8 @@ namespace norteRo.GeoLocalisation
           loc.no_code_postal = SqlDataResult.DataReader.GetString(0);
           loc.code_postal = SqlDataResult.DataReader.GetString(1);
           loc.ville = SqlDataResult.DataReader.GetString(2);
-          loc.pays = SqlDataResult.DataReader.GetString(3);
-          string iso = SqlDataResult.DataReader.GetString(4);
+          loc.pays = SqlDataResult.DataReader.IsDBNull(3) ? "" : SqlDataResult.DataReader.GetString(3);
+          string iso = SqlDataResult.DataReader.IsDBNull(4) ? "" : SqlDataResult.DataReader.GetString(4);
           // Only the last two characters of the ISO code are used for region and language. Shorter
           // codes leave isoPays empty.
           if (iso.Length >= 2)
