@@ -923,10 +923,11 @@ namespace norteRo.Metier.Mouvement
                                         string MagIndex = string.Format("{0}-{1}-{2}", No_CritMod, No_Magasin, InfoMag.No_Magasin);
                                         int Qte = Reste;
                                         // Never takes more than the donor's recorded stock.
-                                        // InfoMag.Stock is not lowered afterwards.
+                                        // InfoMag.Stock is lowered by what is taken.
                                         if (Qte > InfoMag.Stock)
                                             Qte = InfoMag.Stock;
                                         InfoStock.Qte -= Qte;
+                                        InfoMag.Stock -= Qte;
                                         if (!dicLignes.ContainsKey(MagIndex))
                                         {
                                             MetierMvt.LigneTra MetierLigneTra = new MetierMvt.LigneTra();
@@ -1075,9 +1076,9 @@ namespace norteRo.Metier.Mouvement
                     "LEFT JOIN critmod AS c ON(a.no_critmod = c.no_critmod) LEFT JOIN modele AS m ON(c.no_modele = m.no_modele)" +
                     " LEFT JOIN magasin AS ma ON(a.no_magasin = ma.no_magasin)" +
                     " LEFT JOIN taxe AS t1 ON(m.no_groupe_taxe = t1.no_groupe_taxe AND t1.no_pays = ma.no_pays AND t1.ordre = 1)" +
-                    " LEFT JOIN tauxtaxe AS tt1 ON(tt1.no_taxe = t1.no_taxe AND tt1.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut >= '{2}' AND tt.date_fin <= '{2}' AND tt.no_taxe = t1.no_taxe AND tt.quarantaine = '{3}'))" +
+                    " LEFT JOIN tauxtaxe AS tt1 ON(tt1.no_taxe = t1.no_taxe AND tt1.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut <= '{2}' AND tt.date_fin >= '{2}' AND tt.no_taxe = t1.no_taxe AND tt.quarantaine = '{3}'))" +
                     " LEFT JOIN taxe AS t2 ON(m.no_groupe_taxe = t2.no_groupe_taxe AND t2.no_pays = ma.no_pays AND t2.ordre = 10)" +
-                    " LEFT JOIN tauxtaxe AS tt2 ON(tt2.no_taxe = t2.no_taxe AND tt2.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut >= '{2}' AND tt.date_fin <= '{2}' AND tt.no_taxe = t2.no_taxe AND tt.quarantaine = '{3}')) " +
+                    " LEFT JOIN tauxtaxe AS tt2 ON(tt2.no_taxe = t2.no_taxe AND tt2.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut <= '{2}' AND tt.date_fin >= '{2}' AND tt.no_taxe = t2.no_taxe AND tt.quarantaine = '{3}')) " +
                     " WHERE a.no_article IN({0})" +
                     " ORDER BY a.no_magasin, a.no_critmod",
                     RepCommon.StringSQL.GenerationIN(Articles), 0, RepCommon.StringSQL.FormatSQLDate(this._ParameCaisse.DateDeb), 0);
