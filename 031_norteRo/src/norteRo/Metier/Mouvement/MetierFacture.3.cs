@@ -619,27 +619,27 @@ namespace norteRo.Metier.Mouvement
         public static string RetourSQlMvtBon(DateTime Debut, DateTime Fin, bool Membre, bool AutoFactVteInt, bool AutoFactTraNoCoef)
         {
             StringBuilder builder = new StringBuilder();
-            builder.Append("SELECT no_mvtmagasin ");
-            builder.Append("FROM mvtmagasin ");
+            builder.Append("SELECT mvtmagasin.no_mvtmagasin ");
+            builder.Append("FROM mvtmagasin LEFT JOIN mvtmagasinlien AS maglien ON (maglien.no_mvtmagasinvers = mvtmagasin.no_mvtmagasin) ");
             builder.AppendFormat("WHERE maj = {0} AND annulation = false ", (int)OpMaj.Envoyee);
             builder.AppendFormat("AND datevaleur >= '{0}' AND datevaleur <= '{1}' ", StringSQL.FormatSQLDate(Debut), StringSQL.FormatSQLDate(Fin));
             if (Membre)
             {
-                builder.AppendFormat("AND typeent = {0} AND (soustype & x'2000') <> x'2000' ", (int)MetierMvt.TypeRealMvt.EmissionStock);
-                builder.Append("AND ((soustype & x'FF') <> x'FF' OR ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false)))");
+                builder.AppendFormat("AND typeent = {0} AND (soustype & x'2000'::integer) <> x'2000'::integer ", (int)MetierMvt.TypeRealMvt.EmissionStock);
+                builder.Append("AND ((soustype & x'FF'::integer) <> x'FF'::integer OR ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false)))");
             }
             else if (AutoFactVteInt && AutoFactTraNoCoef)
             {
-                builder.AppendFormat("AND typeent = {0} AND (soustype & x'2000') <> x'2000' ", (int)MetierMvt.TypeRealMvt.VenteClient);
-                builder.Append("AND ((soustype & x'FF') <> x'FF' OR ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false)))");
+                builder.AppendFormat("AND typeent = {0} AND (soustype & x'2000'::integer) <> x'2000'::integer ", (int)MetierMvt.TypeRealMvt.VenteClient);
+                builder.Append("AND ((soustype & x'FF'::integer) <> x'FF'::integer OR ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false)))");
             }
             else
             {
                 string complement = "";
                 if (AutoFactTraNoCoef)
-                    complement = string.Format("((soustype & x'1000') <> x'1000' OR ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false))) ");
+                    complement = string.Format("((soustype & x'1000'::integer) <> x'1000'::integer OR ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false))) ");
                 else
-                    complement = string.Format("((soustype & x'1000') = x'1000' OR ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false))) ");
+                    complement = string.Format("((soustype & x'1000'::integer) = x'1000'::integer OR ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) WHERE facture.t_annulation = false))) ");
                 builder.AppendFormat(" AND typeent = {0} AND {1} ", (int)MetierMvt.TypeRealMvt.VenteClient, complement);
             }
             return builder.ToString();
