@@ -542,9 +542,11 @@ namespace norteRo.Metier.Mouvement
                 modelName = "FACTURE_INTERNE";
 
             modelName += International + no;
-            // The stamp is sent whether or not a template is returned below.
-            SetFacturesPrinted(Contexte, new string[] { Infos.NoFacture.ToString() });
-            return ObtainFactureFormat(Contexte, modelName);
+            // The stamp is sent only when a template is returned below.
+            CustomReportDesc desc = ObtainFactureFormat(Contexte, modelName);
+            if (desc != null)
+                SetFacturesPrinted(Contexte, new string[] { Infos.NoFacture.ToString() });
+            return desc;
         }
 
         /// <summary>
@@ -1725,8 +1727,8 @@ namespace norteRo.Metier.Mouvement
             }
             else
             {
-                // The link row is created before the checks below, and the exception thrown after
-                // them leaves this row in the table.
+                // The link row is created before the checks below, and is marked for deletion
+                // before the exception thrown after them.
                 TClassTable ligvteFacture = tbles.AddNewClassTable();
                 ligvteFacture["no_ligvte"] = No_LigVte;
                 string msg = "";
@@ -1747,7 +1749,10 @@ namespace norteRo.Metier.Mouvement
                 ).Execute(ContexteMetier.ProgressTraitment);
 
                 if (msg != "")
+                {
+                    ligvteFacture.Delete();
                     throw new UEG_Exception((int)CodeExceptionCreate.NumberNotLongOrNull, msg);
+                }
 
                 this._DicLigVte.Add(No_LigVte, ligvteFacture.MagicNumber);
                 return ligvteFacture.MagicNumber;
