@@ -229,10 +229,22 @@ namespace norteRo.Metier.Mouvement
                     }
                     // The force flag applies to a single save only.
                     _ForceSauveEntete = false;
+                    List<String> _CleLienIncomplet = new List<String>();
+                    foreach (KeyValuePair<String, InfomagasinLien> EltLien in _DicMagasinLien)
+                    {
+                        if (EltLien.Value.MvtMagasinE == null || EltLien.Value.MvtMagasinR == null)
+                        {
+                            _CleLienIncomplet.Add(EltLien.Key);
+                        }
+                    }
+                    foreach (String CleLien in _CleLienIncomplet)
+                    {
+                        _DicMagasinLien.Remove(CleLien);
+                    }
                     foreach (InfomagasinLien MagasinLien in _DicMagasinLien.Values)
                     {
                         // This ties the reception header to the emission header of the same store
-                        // pair for automatic calculation. Every entry built above is used here.
+                        // pair for automatic calculation. Only entries with both sides are kept here.
                         MagasinLien.MvtMagasinR.SetPointeurMemoireAutoCalcul(MagasinLien.MvtMagasinE, 0, 64.ToString());
                     }
 
