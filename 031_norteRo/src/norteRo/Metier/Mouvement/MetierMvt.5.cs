@@ -110,7 +110,7 @@ namespace norteRo.Metier.Mouvement
                         MvtDet["pcf"] = Article["pa_hc"];
                         GetPAHT(Article, MvtDet, "paht");
 
-                        if (PaManuel)
+                        if (PvManuel)
                         {
                             GetPCHT(Article, MvtDet, "pvht");
                         }
@@ -127,7 +127,10 @@ namespace norteRo.Metier.Mouvement
                         // A return takes its sale price from the article of the linked shop, at
                         // pamp on emission and at pa on reception.
                         TClassTable ArticlePamp = GetArticle((long)No_MagasinLien, MagicCritmod, Ordre);
-                        GetPCHT(ArticlePamp, MvtDet, "pvht", No_Magasin, (long)No_MagasinLien, MetierMvt.PolitiquePrixCession.Pamp);
+                        if (ArticlePamp != null)
+                        {
+                            GetPCHT(ArticlePamp, MvtDet, "pvht", No_Magasin, (long)No_MagasinLien, MetierMvt.PolitiquePrixCession.Pamp);
+                        }
                     }
                     break;
                 case MetierMvt.TypeUniversalMvt.ReceptionRet:
