@@ -253,7 +253,7 @@ namespace norteRo.Metier.Mouvement
                                          // orders for other sizes but none for this size, a
                                          // zero-quantity detail is made for the size, based on the
                                          // first detail found for the model.
-                                         if (dicCdecrit.ContainsKey(trans.No_CritMod) && !dicCdecrit[trans.No_CritMod].ContainsKey(trans.No_LibTaille))
+                                         if (dicCdecrit.ContainsKey(trans.No_CritMod))
                                          {
                                             // Only the first detail of the first size key is used
                                             // as the template, which is why both loops break at
@@ -270,7 +270,7 @@ namespace norteRo.Metier.Mouvement
                                             }
                                             if (transcde != null)
                                             {
-                                                if (dicCdeRecep.ContainsKey(transcde.no_entcde) && dicCdeRecep[transcde.no_entcde].ContainsKey(transcde.no_ligcde))
+                                                if (dicCdeRecep.ContainsKey(transcde.no_entcde) && dicCdeRecep[transcde.no_entcde].ContainsKey(transcde.no_ligcde) && !dicCdecrit[trans.No_CritMod].ContainsKey(trans.No_LibTaille))
                                                 {
                                                     // No_DetCde = 0 marks this detail as not tied to an
                                                     // existing order detail. Further down, that sends an
@@ -484,29 +484,29 @@ namespace norteRo.Metier.Mouvement
                             }
                         }
 
-                        // Every header already written is set to maj = 2 and linked to the
-                        // receiving shop in mvtrec. This runs inside the loop, so it may repeat
-                        // for each order and each model.
-                        Instructions inst = new Instructions();
-                        foreach (REntMvt entm in dicEntMvt.Values)
-                        {
-                            if (entm.ReadOk())
-                            {
-                                InstUpdateNoInterne insup = new InstUpdateNoInterne("entmvt", new Field[] { new Field("maj", 2) }, entm.No_Interne);
-                                inst.Add(insup);
-
-                                TClassTable mvtrec = _MvtEnt.GetTables("mvtrec").AddNewClassTable();
-                                mvtrec["no_entmvt"] = entm.No_Interne;
-                                mvtrec["no_magasin"] = GetMagasinReception();
-                            }
-                        }
-                        {
-                            if (inst.Count > 0)
-                            {
-                                ContexteMetier.SendToReplicateur(inst, Constantes.RepPriorities.Normal, Constantes.JobTypes.Utilisateur);
-                            }
-                        }
                     }
+                }
+            }
+
+            // Every header already written is set to maj = 2 and linked to the
+            // receiving shop in mvtrec. This runs once, after every order and every model.
+            Instructions inst = new Instructions();
+            foreach (REntMvt entm in dicEntMvt.Values)
+            {
+                if (entm.ReadOk())
+                {
+                    InstUpdateNoInterne insup = new InstUpdateNoInterne("entmvt", new Field[] { new Field("maj", 2) }, entm.No_Interne);
+                    inst.Add(insup);
+
+                    TClassTable mvtrec = _MvtEnt.GetTables("mvtrec").AddNewClassTable();
+                    mvtrec["no_entmvt"] = entm.No_Interne;
+                    mvtrec["no_magasin"] = GetMagasinReception();
+                }
+            }
+            {
+                if (inst.Count > 0)
+                {
+                    ContexteMetier.SendToReplicateur(inst, Constantes.RepPriorities.Normal, Constantes.JobTypes.Utilisateur);
                 }
             }
         }
