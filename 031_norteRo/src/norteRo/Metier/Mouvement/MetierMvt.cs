@@ -140,9 +140,14 @@ namespace norteRo.Metier.Mouvement
                     int result = -2;
                     int result2 = -2;
                     // Stops without committing when the selected movements differ in type or
-                    // state, are none, or are draft or in error; the reasons are already in the
-                    // log.
-                    if (!ControlMvtMagasins(ContexteMetier, logwriter, mvtmagasins, ref result, ref result2)) return;
+                    // state, are none, or are draft or in error; the rollback does not run the
+                    // close handler, so the log that holds the reasons is saved here.
+                    if (!ControlMvtMagasins(ContexteMetier, logwriter, mvtmagasins, ref result, ref result2))
+                    {
+                        ContexteMetier.RollBack();
+                        SauveLog(logwriter, ContexteMetier, new NoReturns());
+                        return;
+                    }
 
 
                     // result holds the movement type and result2 its update state, both read from
