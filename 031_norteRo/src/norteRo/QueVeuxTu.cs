@@ -463,9 +463,10 @@ namespace norteRo
         private void _RechercherMvt(string ChampRecherche)
         {
             ChampRecherche = ChampRecherche.PadLeft(13, '0');
-            if (ChampRecherche.Length == 13)
+            long PartieHaute, PartieBasse;
+            if (ChampRecherche.Length == 13 && long.TryParse(ChampRecherche.Substring(4, 8), out PartieHaute) && long.TryParse(ChampRecherche.Substring(0, 4), out PartieBasse))
             {
-                long cle = (Convert.ToInt64(ChampRecherche.Substring(4, 8)) << 14) + Convert.ToInt64(ChampRecherche.Substring(0, 4));
+                long cle = (PartieHaute << 14) + PartieBasse;
                 _ContexteMetier.SQLReader(string.Format("SELECT '{0}', mm.typeent, mm.no_mvtmagasin, mm.soustype, mm.maj, mm.t_qt_cde, mm.t_qt_mvtcde, mm.t_qt_a, mm.t_qt_mvt " +
                                                             " FROM mvtmagasin AS mm WHERE (mm.no_mvtmagasin IN({1}) AND (mm.typeent = {2} OR mm.typeent = {3})) " +
                                                             "OR (concat(mm.code_ent::varchar, '-', mm.no_collection::varchar) IN(SELECT concat(code_ent::varchar, '-', no_collection::varchar) FROM mvtmagasin AS mm1 WHERE mm1.no_mvtmagasin IN({1}) AND mm1.typeent = {4}) AND mm.typeent = {3})", (int)TypeInformation.Mouvement, cle, (int)TypeMvtMagasin.cdevte, (int)TypeMvtMagasin.fctfinvte, (int)TypeMvtMagasin.ventes), new SQLDirectReader.DataTraitmentEventHandler(SQLReader_DatasTraitment));
