@@ -309,6 +309,7 @@ namespace norteRo.Utilitaire.Inventaires
             HashSet<long> magasins = new HashSet<long>();
             HashSet<long> critmods = new HashSet<long>();
             HashSet<long> invarticles = new HashSet<long>();
+            HashSet<string> magasinsblock = new HashSet<string>();
 
 
             long oldp100 = 0;
@@ -422,13 +423,14 @@ namespace norteRo.Utilitaire.Inventaires
 
                         }
 
-                        // Instructions are flushed to the shop's replication every 100 items to
-                        // bound memory. The shop passed is the current row's, while the batch may
-                        // also hold rows from other shops met earlier in it.
+                        // Instructions are flushed every 100 items to bound memory, replicated to
+                        // every shop whose rows are in the batch.
+                        magasinsblock.Add(magasin.ToString());
                         if (listeIArticle.Count >= 100)
                         {
-                            SauvegardeParBlock(1000, listeIArticle, new string[] { magasin.ToString() });
+                            SauvegardeParBlock(1000, listeIArticle, magasinsblock.ToArray());
                             listeIArticle.Clear();
+                            magasinsblock.Clear();
                         }
 
                     });
@@ -445,9 +447,10 @@ namespace norteRo.Utilitaire.Inventaires
                 listeIArticle.Add(ium);
 
 
-                // The header instruction is flushed with no shop list.
-                SauvegardeParBlock(1000, listeIArticle, new string[] { });
+                // The remaining instructions are flushed to the shops of the rows they hold.
+                SauvegardeParBlock(1000, listeIArticle, magasinsblock.ToArray());
                 listeIArticle.Clear();
+                magasinsblock.Clear();
                 //suppression de invarticle
                 List<string> nos_invarticle = new List<string>();
                 // Old lines are deleted in chunks of at most 2000 numbers per statement. For 4500
