@@ -96,8 +96,8 @@ namespace sydaZo.IPSIO
                                                     LEFT JOIN modele ON (modele.no_modele = critmod.no_modele) LEFT JOIN si_marque ON (si_marque.no_marque = modele.no_marque AND si_marque.no_si_site = {0})
                                                     WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId), (result) =>
                 {
-                    long noMarque = result.DataReader.GetInt64(0);
-                    string ipsSmartURL = result.DataReader.GetString(1);
+                    long noMarque = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                    string ipsSmartURL = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
 
                     if (ipsSmartURL != "")
                     {
@@ -124,8 +124,8 @@ namespace sydaZo.IPSIO
                                                         LEFT JOIN modele ON (modele.no_modele = critmod.no_modele) LEFT JOIN si_categorie{1} ON (si_categorie{1}.no_categorie{1} = modele.no_categorie{1} AND si_categorie{1}.no_si_site = {0})
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, psWebService.Configuration.Config.CategoryIndex), (result) =>
                         {
-                            long NoCategorie = result.DataReader.GetInt64(0);
-                            string ipsSmartURL = result.DataReader.GetString(1);
+                            long NoCategorie = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                            string ipsSmartURL = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
 
                             if (ipsSmartURL != "")
                             {
@@ -146,8 +146,8 @@ namespace sydaZo.IPSIO
                                                         LEFT JOIN si_sous_famille ON (si_sous_famille.no_sous_famille = modele.no_sous_famille AND si_sous_famille.no_si_site = {0})
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, psWebService.Configuration.Config.CategoryIndex), (result) =>
                         {
-                            long NoCategorie = result.DataReader.GetInt64(0);
-                            string ipsSmartURL = result.DataReader.GetString(1);
+                            long NoCategorie = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                            string ipsSmartURL = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
 
                             if (ipsSmartURL != "")
                             {
@@ -166,8 +166,8 @@ namespace sydaZo.IPSIO
                                                         LEFT JOIN si_famille ON (si_famille.no_famille = sous_famille.no_famille AND si_famille.no_si_site = {0})
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, psWebService.Configuration.Config.CategoryIndex), (result) =>
                         {
-                            long NoCategorie = result.DataReader.GetInt64(0);
-                            string ipsSmartURL = result.DataReader.GetString(1);
+                            long NoCategorie = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                            string ipsSmartURL = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
 
                             if (ipsSmartURL != "")
                             {
@@ -187,8 +187,8 @@ namespace sydaZo.IPSIO
                                                         LEFT JOIN si_rayon ON (si_rayon.no_rayon = famille.no_rayon AND si_rayon.no_si_site = {0})
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, psWebService.Configuration.Config.CategoryIndex), (result) =>
                         {
-                            long NoCategorie = result.DataReader.GetInt64(0);
-                            string ipsSmartURL = result.DataReader.GetString(1);
+                            long NoCategorie = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                            string ipsSmartURL = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
 
                             if (ipsSmartURL != "")
                             {
