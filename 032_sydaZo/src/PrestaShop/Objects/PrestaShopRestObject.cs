@@ -70,7 +70,7 @@ namespace sydaZo.PrestaShop.Objects
 			var toReturn = new List<string>();
 			var webClient = WebService.GetWebClient();
 			var query = new StringBuilder();
-			query.Append(GetResourceURL(null, rootURL: false));
+			query.Append(GetResourceURL(null, rootURL: true));
 			query.Append("?");
 			// Null filters, and null entries in the array, are ignored; each filter appends its
 			// own query part.
@@ -330,8 +330,8 @@ namespace sydaZo.PrestaShop.Objects
 				var loaded = nPerLoop;
 				var wLS = limitStart;
 				// An ID sort is forced so pages are stable between requests; a given sort list
-				// gets "id_ASC" placed before its closing bracket.
-				if (sorts == null) sorts = "id_ASC"; else sorts = sorts.Replace("]", "id_ASC]");
+				// gets ",id_ASC" appended before the brackets are added.
+				if (sorts == null) sorts = "id_ASC"; else sorts = sorts + ",id_ASC";
 				while (loaded == nPerLoop)
 				{
 					// The next page starts after the number of records actually read, e.g. 0,
