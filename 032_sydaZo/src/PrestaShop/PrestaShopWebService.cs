@@ -238,7 +238,7 @@ namespace sydaZo.PrestaShop
                             if (httpWebResponse != null)
                             {
                                 if (
-                                    httpWebResponse.StatusCode == HttpStatusCode.Moved ||
+                                    httpWebResponse.StatusCode == HttpStatusCode.Found ||
                                     httpWebResponse.StatusCode == HttpStatusCode.MovedPermanently
                                 )
                                 {
@@ -2661,11 +2661,11 @@ namespace sydaZo.PrestaShop
                             }
                         }
 
-                        // The activation check goes through the indexer before ContainsKey, so a
-                        // product with no known state throws here.
+                        // The activation check only reads the state of products whose state is
+                        // known.
                         if (manageActivation
-                            && (info.P_Stock != info.PS_Stock || (info.P_Stock > 0 && !psProductActivated[info.PS_ProductID] || info.P_Stock <= 0 && psProductActivated[info.PS_ProductID]))
                             && psProductActivated.ContainsKey(info.PS_ProductID)
+                            && (info.P_Stock != info.PS_Stock || (info.P_Stock > 0 && !psProductActivated[info.PS_ProductID] || info.P_Stock <= 0 && psProductActivated[info.PS_ProductID]))
                             && !productStockActivationCheckList.ContainsKey(info.PS_ProductID))
                             productStockActivationCheckList.Add(info.PS_ProductID, 0);
                     }
@@ -2948,8 +2948,8 @@ namespace sydaZo.PrestaShop
                         }
 
                         if (manageActivation
-                            && (info.P_Stock != info.PS_Stock || (info.P_Stock > 0 && !psProductActivated[info.PS_ProductID] || info.P_Stock <= 0 && psProductActivated[info.PS_ProductID]))
                             && psProductActivated.ContainsKey(info.PS_ProductID)
+                            && (info.P_Stock != info.PS_Stock || (info.P_Stock > 0 && !psProductActivated[info.PS_ProductID] || info.P_Stock <= 0 && psProductActivated[info.PS_ProductID]))
                             && !productStockActivationCheckList.ContainsKey(info.PS_ProductID))
                             productStockActivationCheckList.Add(info.PS_ProductID, 0);
                     }
