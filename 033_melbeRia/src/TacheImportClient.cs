@@ -363,6 +363,7 @@ namespace melbeRia
 											if (dnewC.ContainsKey(no_type_carte))
 											{
 												erreur.AppendLine(LoadResources.LoadPack.StringFormat("Erreur sur le code {0}",lcode2[0].Trim()));
+												j=k;
 											}
 											else
 											{
@@ -414,6 +415,8 @@ namespace melbeRia
 											if (dnewC.ContainsKey(no_type_carte))
 											{
 												erreur.AppendLine(LoadResources.LoadPack.StringFormat("Erreur sur le code {0}",lcode2[0].Trim()));
+												j=k;
+												continue;
 											}
 											dnewC.Add(no_type_carte,carte);
 
@@ -549,7 +552,7 @@ namespace melbeRia
 					string formatCode=tcart.OptionCarte.FormatCode.Trim();
 					foreach (string code in lcode)
 					{
-						if (code.Substring(0,formatCode.Length) == formatCode)
+						if (code.StartsWith(formatCode, StringComparison.Ordinal))
 						{
 							return tcart.No_Interne;
 						}
