@@ -90,7 +90,7 @@ namespace evroBex
             if (_OptionCP.ADateDebut == true && _OptionCP.ADateFin == true && _OptionCP.DateDebut > _OptionCP.DateFin) ListErr.Add(5);   // DateDebut > DateFin
             if (_OptionCP.ActiverBonus && _OptionCP.P100 <= 0) ListErr.Add(6);                      // P100
             if (_OptionCP.ValeurMax && _OptionCP.MaxValue <= 0) ListErr.Add(7);                     // MaxValue
-            if (_OptionCP.EncodageDefaut == true && _OptionCP.FormatCode == "") ListErr.Add(8);     // FormatCode
+            if (_OptionCP.EncodageDefaut == false && _OptionCP.FormatCode == "") ListErr.Add(8);    // FormatCode
             if (_OptionCP.CodePre && _OptionCP.CodeDeReconnaissance == "") ListErr.Add(9);                 // CodeDeReconnaissance
 
             // Verif monnaie
