@@ -41,7 +41,7 @@ namespace evroBex
 
             public long? No_ModReg
             {
-                get { return (long)_ModReg["no_modreg"]; }
+                get { return (long?)_ModReg["no_modreg"]; }
             }
 
             public long No_Reglement
