@@ -192,9 +192,9 @@ namespace evroBex
                     continue;
                 }
                 // When the key is already known, the units were matched for an earlier line with
-                // the same key. Only the line is added, because repeating the search would add the
-                // same units twice.
-                if (_GVentes.ContainsKey(Clef) == true)
+                // the same key. A line on sale or promotion only counts for Solde groups, which the
+                // earlier line already matched, so only the line is added.
+                if (_GVentes.ContainsKey(Clef) == true && DetVte.IsSoldeOrPromo == true)
                 {
                     _GVentes[Clef].AddDetVte(DetVte);
                     continue;
@@ -235,7 +235,10 @@ namespace evroBex
                                 GVente G = new GVente(Clef);
                                 _GVentes.Add(Clef, G);
                             }
-                            _GVentes[Clef].PUnites.Add(promoUnite);
+                            if (_GVentes[Clef].PUnites.Contains(promoUnite) == false)
+                            {
+                                _GVentes[Clef].PUnites.Add(promoUnite);
+                            }
                             _GVentes[Clef].AddDetVte(DetVte);
                         } // fin if
                     }// Fin foreach PUnite
@@ -269,8 +272,8 @@ namespace evroBex
                 foreach (PUnite promy in G.PUnites)
                 {
                     PGroup promoGroup = promy.Parent;
-                    // Key matching in Recolte ran the eligibility checks only for the first line
-                    // of a key. They are run again here for every line.
+                    // Key matching in Recolte skipped the eligibility checks for a line on sale
+                    // added to an existing key. They are run again here for every line.
                     foreach (MetierDebit.DetVte DetVte in G.DetVtes.Keys)
                     {
                         if (DetVte.GetQuarantaine() == RepCommon.TypeQuarantaine.FXG)
@@ -582,11 +585,12 @@ namespace evroBex
         /// </summary>
         void _RepartitionPromo(List<PEncours> Promos)
         {
-            // dernier is not reset between groups. Once one IsDernier group has given its discount
-            // to its cheapest item, later IsDernier groups give nothing to their earlier items.
+            // dernier is reset for each group, so every IsDernier group gives its discount to its
+            // own cheapest item.
             bool dernier = false;
             foreach (PEncours encours in Promos)
             {
+                dernier = false;
                 decimal remise = RoundEuro(encours.PGroup.IsRoundEuro, encours.Remise);
                 for (int cpt = 0; cpt < encours.Indices.Count - 1; cpt++)
                 {
@@ -635,6 +639,7 @@ namespace evroBex
             bool dernier = false;
             foreach (PEncours encours in Promos)
             {
+                dernier = false;
                 decimal remise = RoundEuro(encours.PGroup.IsRoundEuro, encours.Remise);
                 tmpRemise += remise;
                 for (int cpt = 0; cpt < encours.Indices.Count - 1; cpt++)
