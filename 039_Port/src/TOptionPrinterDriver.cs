@@ -424,7 +424,7 @@ namespace Port
         }
 
         /// <summary>
-        /// The options built here are not passed to BuildAndRender; the template gets null. After
+        /// The options built here are passed to BuildAndRender for the template. After
         /// printing on Bon support, bit 0 of Flag marks the voucher as printed, and the update is
         /// replicated so it is not treated as unprinted again; the voucher's other bits are kept.
         /// </summary>
@@ -433,7 +433,7 @@ namespace Port
             if ((Bon.No_Interne == null)  || (Bon.No_Interne == "")) return ;
             var opt = new CustomReportOptions();
             _OptionVentesToCustomReportOptions(OptionVente, ref opt);
-            new CustomReport(Source, "BON_CAISSE_DEFAUT").BuildAndRender(Source, null, null, null, Bon.No_Interne).Print(PrinterName);
+            new CustomReport(Source, "BON_CAISSE_DEFAUT").BuildAndRender(Source, null, opt, null, Bon.No_Interne).Print(PrinterName);
             if (((OptionsBon.Support == TemplateObjet.ParamsControl.TypeParametre.OptionsBon.TSupport.Bon) && ((Bon.Flag & 0x1) == 0)))
             {
                 Bon.Flag |= 1;
