@@ -155,12 +155,12 @@ namespace Referencier.Utilitaires
                 switch (TypeExportEdit)
                 {
                     case mellaNia.ExportationEDI.TypeExportEdit.Commande:
-                        if (donnee.Magasin.CodeInterne_API != "" || donnee.Magasin.CodeArticle_ZZZ != "")
+                        if (donnee.Magasin.Actif && (donnee.Magasin.CodeInterne_API != "" || donnee.Magasin.CodeArticle_ZZZ != ""))
                             Actif = true;
                     break;
 
                     case mellaNia.ExportationEDI.TypeExportEdit.Facture:
-                         if (donnee.Magasin.CodeVte_FG != "" || donnee.Magasin.Code_X47!="")
+                         if (donnee.Magasin.Actif && (donnee.Magasin.CodeVte_FG != "" || donnee.Magasin.Code_X47!=""))
                             Actif = true;
                     break;
                 }
