@@ -1762,7 +1762,17 @@ namespace RepClient
             switch (NoticeMsg.ToLower())
             {
                 case "userinfos":
-                    new Thread(LoadUserInfos).Start();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            LoadUserInfos();
+                        }
+                        catch (Exception Except)
+                        {
+                            ULog.ThreadLog.Error(Except);
+                        }
+                    }).Start();
                     break;
             }
             return false;
@@ -2116,6 +2126,10 @@ namespace RepClient
                                 throw;
                         }
                         sourceStream.Seek(UploadStartPosition + RemoteSize, SeekOrigin.Begin);
+                    }
+                    else if (sourceStream.CanSeek)
+                    {
+                        sourceStream.Seek(UploadStartPosition, SeekOrigin.Begin);
                     }
                     md5 = WC.Upload(uploadTraitment, string.Format("/core/api/Files.Upload?file={0}&startAt={1}&expectedSize={2}", serverFilePath, RemoteSize, TotalUploadSize), sourceStream, TotalUploadSize - RemoteSize);
                 }
