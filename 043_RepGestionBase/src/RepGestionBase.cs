@@ -90,9 +90,10 @@ namespace RepGestionBase
             }
             catch
             {
-                // If construction fails, the context will never be disposed, so the connection is
-                // handed back here before rethrowing.
-                env.Daemon.SqlPool.Delock(sqlConnection);
+                // If construction fails, the context will never be disposed, so a connection taken
+                // here is handed back here before rethrowing.
+                if (disposeConnectionAfterUse)
+                    env.Daemon.SqlPool.Delock(sqlConnection);
                 throw;
             }
         }
@@ -116,7 +117,8 @@ namespace RepGestionBase
             }
             catch
             {
-                daemon.SqlPool.Delock(sqlConnection);
+                if (disposeConnectionAfterUse)
+                    daemon.SqlPool.Delock(sqlConnection);
                 throw;
             }
         }
