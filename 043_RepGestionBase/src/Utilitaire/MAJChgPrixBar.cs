@@ -358,6 +358,9 @@ namespace RepGestionBase.Utilitaire
                             {
                                 InstPlantAchat.NiveauTaille Qte =new InstPlantAchat.NiveauTaille();
                                 Qte.No_LibTaille = detCB.No_Taille;
+                                Qte.Qte = detCB.QteStock;
+                                // The plan holds the value (quantity × unit price), as in the other plans.
+                                Qte.PA = detCB.QteStock * detCB.PA;
 
                                 if (Qte.Qte != 0 || Qte.PA != 0)
                                     Qtes.Add(Qte);
@@ -366,10 +369,10 @@ namespace RepGestionBase.Utilitaire
                             {
                                 GenPlan pa = new GenPlan(
                                 new Field[]{
-                                new Field("no_magasin", _EnteteCB.No_Magasin),
+                                new Field("no_magasin", ecb.No_Magasin),
                                 new Field("no_critmod", ligneCB.No_Critmod),
-                                new Field("no_collection", _EnteteCB.No_Collection),
-                                new Field("date", _EnteteCB.Date)},
+                                new Field("no_collection", ecb.No_Collection),
+                                new Field("date", ecb.Date)},
                                  Qtes,
                                 InstPlantAchat.TypeMouvement.Mvt
                                 );
@@ -635,7 +638,9 @@ namespace RepGestionBase.Utilitaire
                     //création en fonction du code et du magasin saisi
                     if (CB_Inconnu)
                     {
-                        InstructionInsert Inst = InstCreateArticle(No_Critmod, No_Mag, Detail); //critères en return
+                        // Without an article of the same model and size to copy, the article is
+                        // created with the prices InstArticle takes from the model.
+                        InstructionInsert Inst = InstCreateArticle(No_Critmod, No_Mag, Detail) ?? new InstArticle(No_Critmod, No_Mag, Detail.No_Taille); //critères en return
                         _LogWriter.Add(LoadPack.Translate("Création de l'article manquant"));
 
 
