@@ -723,7 +723,11 @@ namespace RepGestionBase.Utilitaire
             if (this._ForceMaj)
               Det.Qtes.Add(new DetReceptionQte(QteD, NoReccode, SqlDataResult.DataReader.GetDecimal(SqlDataResult.DataReader.GetOrdinal("t_pa")), SqlDataResult.DataReader.GetDecimal(SqlDataResult.DataReader.GetOrdinal("t_pv")))) ;
             else
+            {
               Det.Qtes.Add(new DetReceptionQte(QteD - Qte_m, NoReccode, SqlDataResult.DataReader.GetDecimal(SqlDataResult.DataReader.GetOrdinal("t_pa")), SqlDataResult.DataReader.GetDecimal(SqlDataResult.DataReader.GetOrdinal("t_pv"))));
+              // The quantity already booked is the starting point of the booked total of this scanned line.
+              this._Qte_Used[NoReccode] = Qte_m ;
+            }
           }
           break ;
       }
