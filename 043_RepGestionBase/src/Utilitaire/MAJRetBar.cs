@@ -772,28 +772,28 @@ namespace RepGestionBase.Utilitaire
         }
 
         /// <summary>
-        /// One voucher line per critmod; its details are merged per article number.
+        /// One voucher line per critmod; its details are kept per scan.
         /// </summary>
         private class _lLigneRetour
         {
             public void Add(_lDetailRetour DetailToAdd)
             {
 
-                // A second detail for an article already present has its quantities added to the
+                // A second detail for a scan already present has its quantities added to the
                 // existing detail.
-                if (Tailles.ContainsKey(DetailToAdd.No_Art))
+                if (Tailles.ContainsKey(DetailToAdd.No_MvtCode))
                 {
-                    Tailles[DetailToAdd.No_Art].Add(DetailToAdd);
+                    Tailles[DetailToAdd.No_MvtCode].Add(DetailToAdd);
                 }
                 else
                 {
-                    Tailles.Add(DetailToAdd.No_Art, DetailToAdd);
+                    Tailles.Add(DetailToAdd.No_MvtCode, DetailToAdd);
                 }
             }
 
             public bool PM;
 
-            // Key = No_Art
+            // Key = No_MvtCode
             public Dictionary<string, _lDetailRetour> Tailles = new Dictionary<string, _lDetailRetour>();
             public string No_Critmod;
         }
