@@ -163,7 +163,7 @@ namespace TechUtils.Utilitaires
                     CheckOrFindUtilityTool(
                             ref Configuration.BddSaveUtilities,
                             Path.GetPathRoot(Environment.SystemDirectory) + Path.DirectorySeparatorChar + "Program Files" + Path.DirectorySeparatorChar + "PostgreSQL",
-                            "psql"
+                            Environment.OSVersion.Platform == PlatformID.Unix ? "psql" : "psql.exe"
                         );
                 }
 
