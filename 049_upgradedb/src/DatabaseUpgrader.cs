@@ -491,8 +491,9 @@ namespace upgrade_db
                 }
                 rep = msg.AnswerCode + " - " + msg.StrErr;
             }
-            catch
+            catch (Exception e)
             {
+                rep = e.Message;
             }
             finally
             {
@@ -721,6 +722,7 @@ namespace upgrade_db
             }
 
             Process p = new Process();
+            string errOutput = "";
             try
             {
                 InstallerPath = "\"" + InstallerPath + "\"";
@@ -730,6 +732,8 @@ namespace upgrade_db
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.RedirectStandardOutput = true;
                 p.Start();
+                p.BeginOutputReadLine();
+                errOutput = p.StandardError.ReadToEnd();
                 p.WaitForExit();
             }
             catch (Exception e)
@@ -748,7 +752,7 @@ namespace upgrade_db
 
 
             if (p.ExitCode != 0)
-                throw new Exception("Erreur pendant l'installation de PostgreSQL ! Erreur retournée :" + p.ExitCode + " " + p.StandardError.ReadToEnd());
+                throw new Exception("Erreur pendant l'installation de PostgreSQL ! Erreur retournée :" + p.ExitCode + " " + errOutput);
         }
 
         private static List<String> _DetectPgSql()
