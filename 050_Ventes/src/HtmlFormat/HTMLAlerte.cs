@@ -541,8 +541,9 @@ namespace Ventes.HtmlFormat
                         Carte.Card.expired_at != null && Carte.Card.expired_at != Carte.Customer.third_id)
                     {
                         int Cpt = 0;
-                        // LigVte is dereferenced here even though the block above checks it for
-                        // null. Codes are trimmed before the comparison.
+                        // LigVte may be null here, as in the block above, and then nothing is
+                        // counted. Codes are trimmed before the comparison.
+                        if (LigVte != null)
                         foreach (TDetVte DetVte in LigVte.DetVtes)
                         {
                             if (DetVte.Code.Trim() == CurrentUser.Params.GetString("FidelisaCodeCadeaux") && DetVte.PVT == 0)
