@@ -127,9 +127,9 @@ namespace Ventes.HtmlFormat
 			MiniHtmlWriter html = new MiniHtmlWriter();
 			NumberFormatInfo format = entVte.GetNumberFormatInfo();
 
-			// points starts as the floating points remaining on the sale date. In the fidelite
-			// branch, gift points already spent in this debit are subtracted from it, before it is
-			// shown for Point cards.
+			// points starts as the floating points remaining on the sale date, and is shown for
+			// Point cards. In the fidelite branch, gift points already spent in this debit are
+			// subtracted from pointsCadeaux before it is shown.
 			int points = Carte.GetPointFlottantRestant(entVte.GetEntVteDateVte());
 			int pointsCadeaux = MetierDebit.FPoint;
 
@@ -240,10 +240,9 @@ namespace Ventes.HtmlFormat
 
 						articleEnCadeaux = articleEnCadeaux + MetierDebit.GetTotalArticleCadeaux();
 
-						// Example: 120 points remaining, with 30 spent on gift articles, leaves
-						// points at 90. For fidelite cards this value is not displayed afterwards,
-						// because the points row below is shown only for Point cards.
-						points = points - MetierDebit.GetTotalPointCadeaux(false);
+						// Example: 120 gift points, with 30 spent on gift articles, leaves
+						// pointsCadeaux at 90, which is the value shown in the gift-points row.
+						pointsCadeaux = pointsCadeaux - MetierDebit.GetTotalPointCadeaux(false);
 
 						if (fidelite.Cadeau)
 						{
