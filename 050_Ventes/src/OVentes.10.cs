@@ -287,7 +287,7 @@ namespace Ventes
                                         }
                                         else
                                         {
-                                            if (listeSFam != null && listeSFam.IndexOf(detvte.No_Sous_Famille) < 0)
+                                            if (listeSFam != null && listeSFam.IndexOf(detvte.No_Sous_Famille.TrimStart('0').Trim()) < 0)
                                                 continue;
                                         }
                                     }
