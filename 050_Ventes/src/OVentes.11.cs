@@ -145,11 +145,10 @@ namespace Ventes
                     {
                         if (modreg.Quarantaine != TypeQuarantaine.QUARANTAINE_ERREUR)
                         {
-                            // The flags are masked with CARTEPREPAYEE but compared with
-                            // TICKETRESTAURANT, so this branch runs only when the masked bits
-                            // equal TICKETRESTAURANT; the cheque is printed only if a cheque port
-                            // is configured.
-                            if ((modreg.Reglement.ComportementReglement & ComportementReglement.CARTEPREPAYEE) == ComportementReglement.TICKETRESTAURANT && ImpressionDirect.ParamIDirect.OptionIDirect.PortCheque.IsParametrage)
+                            // This branch runs only for cheque payments (the payment type is the
+                            // masked type code, not a single bit); the cheque is printed only if a
+                            // cheque port is configured.
+                            if ((modreg.Reglement.ComportementReglement & ComportementReglement.MasqueType) == ComportementReglement.CHEQUE && ImpressionDirect.ParamIDirect.OptionIDirect.PortCheque.IsParametrage)
                             {
                                 // The culture's number format is cloned so the currency symbol and
                                 // decimal count can be changed for this message without altering
