@@ -412,10 +412,15 @@ namespace Ventes
                                     if (client3.Qte_restante > 0)
                                     {
                                         string key = string.Format("{0}-{1}", client2.Produit.NoCritmod, client3.Taille.NoLibTaille);
-                                        // This lookup throws if a model and size pair had no code
-                                        // in the database, since the dictionary only holds pairs
-                                        // found by the query.
-                                        this.OwnObj.AddArticle(client2.Produit.NoCritmod, client3.Taille.NoLibTaille, this.dic[key], norteRo.QueVeuxTu.TAction.nSortieCdeClient, client3.Qte_restante, client3.Pvuttc, null, 1, TypeQuarantaine.Aucune);
+                                        string code;
+                                        // A model and size pair with no code in the database is
+                                        // skipped, since the dictionary only holds pairs found by
+                                        // the query.
+                                        if (!this.dic.TryGetValue(key, out code))
+                                        {
+                                            continue;
+                                        }
+                                        this.OwnObj.AddArticle(client2.Produit.NoCritmod, client3.Taille.NoLibTaille, code, norteRo.QueVeuxTu.TAction.nSortieCdeClient, client3.Qte_restante, client3.Pvuttc, null, 1, TypeQuarantaine.Aucune);
                                     }
                                 }
                             }
