@@ -413,7 +413,8 @@ namespace Ventes
                 if (Cartevalides.Count == 1)
                 {
                     _NouvelleCarte(Cartevalides[0]);
-                    this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                    if (this.InfoVente.Carte != null)
+                        this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                     InformationHtml();
                     _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                 }
@@ -423,7 +424,8 @@ namespace Ventes
                     ambiguiteCarte.EventSelect += (sender, e) =>
                         {
                             _NouvelleCarte(e.Parametre);
-                            this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                            if (this.InfoVente.Carte != null)
+                                this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                             InformationHtml();
                             _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                         };
@@ -432,7 +434,8 @@ namespace Ventes
                 else if (Carteadates.Count == 1)
                 {
                     _NouvelleCarte(Carteadates[0]);
-                    this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                    if (this.InfoVente.Carte != null)
+                        this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                     InformationHtml();
                     _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                 }
@@ -442,7 +445,8 @@ namespace Ventes
                     ambiguiteCarte.EventSelect += (sender, e) =>
                         {
                             _NouvelleCarte(e.Parametre);
-                            this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                            if (this.InfoVente.Carte != null)
+                                this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                             InformationHtml();
                             _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                         };
@@ -451,7 +455,8 @@ namespace Ventes
                 else if (Cartesmag.Count == 1)
                 {
                     _NouvelleCarte(Cartesmag[0]);
-                    this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                    if (this.InfoVente.Carte != null)
+                        this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                     InformationHtml();
                     _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                 }
@@ -461,7 +466,8 @@ namespace Ventes
                     ambiguiteCarte.EventSelect += (sender, e) =>
                         {
                             _NouvelleCarte(e.Parametre);
-                            this.InfoVente.Membre = this.InfoVente.Carte.Membre;
+                            if (this.InfoVente.Carte != null)
+                                this.InfoVente.Membre = this.InfoVente.Carte.Membre;
                             InformationHtml();
                             _FenetreVente.ChangementDePhase(PhaseDeVente.Vente);
                         };
