@@ -623,8 +623,11 @@ namespace Ventes
                 t.TraitmentComplete += (Traitment sender, Exception e, ref bool handled) =>
                 {
                     CloseTheDroit();
-                    FormerVente();
-                    initdebitvendeur(nom);
+                    if (e == null)
+                    {
+                        FormerVente();
+                        initdebitvendeur(nom);
+                    }
                 }; 
                 _DebitEncours.SetCarte(InfoVente.Carte);
                 // A clone is saved so the live basket can be reset by FormerVente without changing
