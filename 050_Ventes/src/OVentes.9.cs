@@ -45,8 +45,8 @@ namespace Ventes
     {
         private void initdebitvendeur(string nom)
         {
-            string querydebit = string.Format("SELECT no_ligvte FROM ligvte LEFT JOIN vendeur USING(no_vendeur) WHERE code_vendeur = {0} and no_entvte = {1} and flag & {2} = {2}", nom, this.InfoVente.No_EntVte, 1);
-            string queryvendeur = string.Format("SELECT no_vendeur From vendeur WHERE code_vendeur = {0}", nom);
+            string querydebit = string.Format("SELECT no_ligvte FROM ligvte LEFT JOIN vendeur USING(no_vendeur) WHERE code_vendeur = '{0}' and no_entvte = {1} and flag & {2} = {2}", nom.Replace("'", "''"), this.InfoVente.No_EntVte, 1);
+            string queryvendeur = string.Format("SELECT no_vendeur From vendeur WHERE code_vendeur = '{0}'", nom.Replace("'", "''"));
 
             TLigVte ligvte = null;
             long no_ligvte = 0;
