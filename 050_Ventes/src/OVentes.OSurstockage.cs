@@ -313,7 +313,8 @@ namespace Ventes
                     // Cancellation is cleared on both the ticket and its saved prior state, so the
                     // reopened ticket can be edited again.
                     _DebitEncours.Annulation = false;
-                    _DebitEncours.LigVteAvant.Annulation = false;
+                    if (_DebitEncours.LigVteAvant != null)
+                        _DebitEncours.LigVteAvant.Annulation = false;
                     InfoVente.Vendeur = ((object[])Source.ContextReturnDatas)[6] as LVendeur;
                     InfoVente.No_Caissier = InfoVente.Vendeur.No_Interne;
                     // SetDebit runs in both branches. A pending ticket's card goes through
