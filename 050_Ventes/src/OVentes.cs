@@ -580,7 +580,7 @@ namespace Ventes
                     _ProcessClaviers = new Process();
                     ProcessStartInfo Info = new ProcessStartInfo();
                     Info.FileName = "osk.exe";
-                    Info.WorkingDirectory = "%HOMEDRIVE%%HOMEPATH%";
+                    Info.WorkingDirectory = Environment.ExpandEnvironmentVariables("%HOMEDRIVE%%HOMEPATH%");
                     _ProcessClaviers.StartInfo = Info;
                     _ProcessClaviers.Start();
                 }
