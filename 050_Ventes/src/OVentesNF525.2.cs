@@ -352,8 +352,8 @@ namespace Ventes
                 this._SuppListDetvte.Enabled = false;
 
             // Removing the client needs a client card on the ticket and the sale phase.
-            // _MetierDebit must not be null when the menu opens.
-            if (!_MetierDebit.IsCarte() || _PhaseDeVente != PhaseDeVente.Vente)
+            // Without a current ticket the option stays disabled.
+            if (_MetierDebit == null || !_MetierDebit.IsCarte() || _PhaseDeVente != PhaseDeVente.Vente)
                 this._SuppClient1.Enabled = false;
             else
                 this._SuppClient1.Enabled = true;
