@@ -235,7 +235,7 @@ namespace Ventes
                     if (_FenetreVente.ListReglement.SelectValide() && _PhaseDeVente == PhaseDeVente.Vente)
                         _SuppListReglement.Enabled = true;
                     else _SuppListReglement.Enabled = false;
-                    if (_MetierDebit.IsCarte() && _PhaseDeVente == PhaseDeVente.Vente)
+                    if (_MetierDebit != null && _MetierDebit.IsCarte() && _PhaseDeVente == PhaseDeVente.Vente)
                         _SuppClient2.Enabled = true;
                     else _SuppClient2.Enabled = false;
                 };
