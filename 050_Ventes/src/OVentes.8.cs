@@ -78,7 +78,7 @@ namespace Ventes
                                 cadeau = ListeSA[a];
                             }
                         }
-                        else if (ListeSFam != null && ListeSFam.IndexOf(l.No_Sous_Famille) < 0)
+                        else if (ListeSFam != null && ListeSFam.IndexOf(l.No_Sous_Famille.TrimStart('0').Trim()) < 0)
                         {
                             s = false;
                         }
