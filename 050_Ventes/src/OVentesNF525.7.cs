@@ -69,10 +69,13 @@ namespace Ventes
 								// delivered lines bring nothing into the sale.
 								if (dlcc.Qte_restante > 0L)
 								{
-									// The key is "product-size", for example "120-3", and it must
-									// exist in dic, or the indexer throws.
+									// The key is "product-size", for example "120-3". A pair with no code
+									// in dic (none found by the query) is skipped.
 									string zomberoide = $"{lcc.Produit.NoCritmod}-{dlcc.Taille.NoLibTaille}";
-									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), dic[zomberoide], norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, (TypeQuarantaine)0);
+									string code;
+									if (!dic.TryGetValue(zomberoide, out code))
+										continue;
+									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), code, norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, (TypeQuarantaine)0);
 								}
 							}
 						}
