@@ -698,7 +698,7 @@ namespace Ventes
                     _ProcessClaviers = new Process();
                     ProcessStartInfo processStartInfo = new ProcessStartInfo();
                     processStartInfo.FileName = "osk.exe";
-                    processStartInfo.WorkingDirectory = "%HOMEDRIVE%%HOMEPATH%";
+                    processStartInfo.WorkingDirectory = Environment.ExpandEnvironmentVariables("%HOMEDRIVE%%HOMEPATH%");
                     _ProcessClaviers.StartInfo = processStartInfo;
                     _ProcessClaviers.Start();
                 }
