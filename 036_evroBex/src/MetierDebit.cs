@@ -924,7 +924,9 @@ namespace evroBex
                         }
                     }
                 }
-                if (Calcul)
+                // Only a TTC percentage card turns its summed base into the member's percentage;
+                // gift amounts stay whole, as the second pass puts them back on the lines.
+                if (Calcul && OptionCarte.ActionCarte == TypeCarte.Remise_Percentage_TTC)
                     RemiseCarte = OptionCarte.Arrondi.Round(RemiseCarte * MetierCarteClient.GetCarteClientPRemise() / 100, TailleDecimale);
             }
 
@@ -3973,7 +3975,7 @@ namespace evroBex
                                                                 MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
                                                         break;
                                                     case TypeSelecteur.MontantFixe:
-                                                        TOMontantCadeaux += (DetailVenteDetVte.PVT - DetailVenteDetVte.RemiseAuto) * Selecteur.Donnee;
+                                                        TOMontantCadeaux += ((decimal)DetailVenteDetVte.QT_Vte * Selecteur.Donnee);
                                                         break;
                                                 }
 
@@ -4187,9 +4189,9 @@ namespace evroBex
                             {
                                 case Declancheur.Article_TTC:
                                     int NPassagePoint = ANPassage;
-                                    // This visit is counted only when NoDebitEncours is set,
-                                    // unlike the loyalty branch above.
-                                    if (QteCalDeb > 0 && MontantCalDeb > 0 && OptionPoint.NoDebitEncours)
+                                    // As in the loyalty branch above, this ticket counts as one
+                                    // more visit when it has a positive quantity and amount.
+                                    if (ABANArticle > 0 && ABAVente > 0 && !OptionPoint.NoDebitEncours)
                                         NPassagePoint += 1;
                                     QDebPoint = OptionPoint.ReturnPalier(NPassagePoint);
                                     PointMax = NPassagePoint;
