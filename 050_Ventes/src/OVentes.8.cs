@@ -46,6 +46,9 @@ namespace Ventes
                 // and their gift amount.
                 if (l.OptionCarte == default(TDetVte.TOptionCarte) && l.Quarantaine != TypeQuarantaine.Option)
                 {
+                    // Code-less items with a sub-family are left for the sub-family pass.
+                    if (Listecode != null && ListeSFam == null && (l.Code == null || l.Code == "" || l.Code == "%nil%") && l.No_Sous_Famille != "%nil%")
+                        continue;
                     TypeSA cadeau = null;
                     bool s = true;
                     // The article, code and sub-family filters apply only when the card option
