@@ -180,9 +180,9 @@ namespace evleNex
                                                                                           "SELECT distinct m.no_membre FROM membre AS m LEFT JOIN carte AS c ON(c.no_membre = m.no_membre) LEFT JOIN codecarte AS cc ON(cc.no_carte = c.no_carte) LEFT JOIN code AS co ON(co.no_code = cc.no_code) WHERE co.code IN({0}) AND ({1})",
                                                                                           StringSQL.GenerationINCote(ListeStr[21].Split(',')),
                                                                                           ConditionCode.RetourWhereClient("co")));
-                                    // Only the last matching row is kept. If several members share
-                                    // the listed card codes, an error is flagged but the line is
-                                    // still processed against that last member.
+                                    // If several members share the listed card codes, an error is
+                                    // flagged and the line is skipped.
+                                    bool PlusieursMembres = false;
                                     ReaderCheck.DatasTraitment += delegate(SQLDirectReader Reader1,
                                                                            SQLReaderResult SqlDataResult)
                                         {
@@ -199,9 +199,12 @@ namespace evleNex
                                                 OutArgs.IsError = true;
                                                 OutArgs.Message =
                                                     LoadPack.StringFormat("Plus d'un client sélection avec la liste de code suivant : {0}", ListeStr[21]);
+                                                PlusieursMembres = true;
                                             }
                                         };
                                     ReaderCheck.Execute((ctx as ContexteMetier).ProgressTraitment);
+                                    if (PlusieursMembres)
+                                        continue;
 
                                     #endregion
 
