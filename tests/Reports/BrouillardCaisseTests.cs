@@ -106,6 +106,21 @@ namespace Magasin.Tests.Reports
             }
         }
 
+        /// <summary>Ligne 102 payée 50 € espèces puis 20 € rendus : une seule opération espèces (30 €).</summary>
+        [Fact]
+        public void Z_EspecesRenduesSurLaMemeLigne_UneSeuleOperation()
+        {
+            using (var b = new BaseDeTest(Journee() +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, typevente, n_debit, no_vendeur) VALUES (102, 10, 0, 3, 5);" +
+                "INSERT INTO detvte (no_ligvte, qt_vte, pv, pvt, statutvte, defectueux) VALUES (102, 1, 30, 30, 0, false);" +
+                "INSERT INTO modreg (no_ligvte, no_reglement, rg, valeurdevise, date_dif) VALUES (102, 1, 50, 0, '0001-01-01'), (102, 1, -20, 0, '0001-01-01');"))
+            {
+                IPrintableFormater f;
+                DataSet ds = Construire(new SqlConnectionsPool(b.ConnectionString), O.VENTES_EDITION | O.REMISE_BANQUE_EDITION, out f);
+                Assert.Equal(new object[] { 3m, 37m }, Ligne(ds, "1 Paris", "Encaissements", "ESP"));
+            }
+        }
+
         /// <summary>
         /// Le brouillard de fin de journée en édition non définitive, avec les parties de détail : la caisse non
         /// clôturée est éditée et marquée, une page de total suit, les ventes (non demandées) n'y sont pas.
