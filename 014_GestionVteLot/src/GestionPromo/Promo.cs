@@ -272,10 +272,10 @@ namespace GestionVte.Lot.GestionPromo
                 else
                     Cle = "A" + DetVte.No_Critmod;
 
-                // Once a key exists, more lines with that key join the group without their
-                // promotions being rechecked. So the first line seen decides which units the key
-                // gets.
-                if (_GroupVentes.ContainsKey(Cle))
+                // Once a key exists, a later line on sale or promotion joins the group without its
+                // promotions being rechecked: it only counts for Solde groups, which the earlier line
+                // already matched. A full-price line is matched again.
+                if (_GroupVentes.ContainsKey(Cle) && DetVte.IsSoldeOrPromo)
                 {
                     _GroupVentes[Cle].AddDetVte(DetVte);
                 }
@@ -307,7 +307,8 @@ namespace GestionVte.Lot.GestionPromo
                                             GroupVente Group = new GroupVente(Cle);
                                             _GroupVentes.Add(Cle, Group);
                                         }
-                                        _GroupVentes[Cle].PromoUnites.Add(Unites);
+                                        if (!_GroupVentes[Cle].PromoUnites.Contains(Unites))
+                                            _GroupVentes[Cle].PromoUnites.Add(Unites);
                                         _GroupVentes[Cle].AddDetVte(DetVte);
                                     }
                                 }
@@ -672,11 +673,12 @@ namespace GestionVte.Lot.GestionPromo
         /// </summary>
         private void _RepartitionPromo(List<PromoEncours> Promos)
         {
-            // This flag is shared by all promotions. After one "dernier" line has been credited,
-            // no other promotion in the list credits a line in this loop.
+            // The flag is reset for each promotion, so every "dernier" promotion credits its own
+            // line at the lowest price.
             bool Dernier = false;
             foreach (PromoEncours Promo in Promos)
             {
+                Dernier = false;
                 decimal Remise = RoundEuro(Promo.PromoGroup.IsRoundEuro, Promo.Remise);
 
                 for (int i = 0; i < Promo.Indices.Count - 1; i++)
@@ -737,6 +739,7 @@ namespace GestionVte.Lot.GestionPromo
             bool Dernier = false;
             foreach (PromoEncours Promo in Promos)
             {
+                Dernier = false;
                 decimal Remises = RoundEuro(Promo.PromoGroup.IsRoundEuro, Promo.Remise);
 
                 Total += Remises;
