@@ -26,10 +26,13 @@ namespace Magasin.Tests.RepGestionBase
             "INSERT INTO entmvtbar (no_entmvtbar, date, flag, libelle, maj, no_collection, no_magasin) VALUES (5, '2026-03-10', 1, 'retour', 0, 1, 1);" +
             "INSERT INTO mvtcode (no_entmvtbar, code, qte_d, qte_m, maj, quarantaine) VALUES (5, '3012345678901', 2, 0, 0, 0);";
 
-        [Fact]
-        public void MAJRetBar_RejoueeNeRepostePasLesCodesTraites()
+        // Un seul bon, validé (maj 2) avec sa ligne ; chaque code scanné validé, sa quantité appliquée (un second scan du même article compris).
+        [Theory]
+        [InlineData("", "2:-2|2:2|2")]
+        [InlineData("INSERT INTO mvtcode (no_entmvtbar, code, qte_d, qte_m, maj, quarantaine) VALUES (5, '3012345678901', 3, 0, 0, 0);", "2:-5|2:2,2:3|2")]
+        public void MAJRetBar_RejoueeNeRepostePasLesCodesTraites(string Scans, string Attendu)
         {
-            using (var b = new BaseDeTest(Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees))
+            using (var b = new BaseDeTest(Magasin.Tests.norteRo.QueVeuxTuTests.Schema() + Donnees + Scans))
             {
                 var pool = new SqlConnectionsPool(b.ConnectionString);
                 var env = new RepEnvironment(new ReplicationDaemon(pool), new TemplateObjet.ParamsControl.ParamsValues(), "1");
@@ -48,10 +51,9 @@ namespace Magasin.Tests.RepGestionBase
                         pool.Delock(conn);
                     }
                 }
-                // Un seul bon, validé (maj 2) avec sa ligne de -2 ; le code scanné validé, sa quantité appliquée.
-                Assert.Equal("2:-2|2:2|2", b.Scalaire(
+                Assert.Equal(Attendu, b.Scalaire(
                     "SELECT string_agg(e.maj || ':' || (SELECT sum(d.qt_liv) FROM ligmvt l JOIN detmvt d USING (no_ligmvt) WHERE l.no_entmvt = e.no_entmvt), ',') || '|' || " +
-                    "(SELECT string_agg(maj || ':' || qte_m, ',') FROM mvtcode) || '|' || (SELECT maj FROM entmvtbar) FROM entmvt e"));
+                    "(SELECT string_agg(maj || ':' || qte_m, ',' ORDER BY no_mvtcode) FROM mvtcode) || '|' || (SELECT maj FROM entmvtbar) FROM entmvt e"));
             }
         }
     }
