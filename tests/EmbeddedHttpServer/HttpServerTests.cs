@@ -69,7 +69,8 @@ namespace Magasin.Tests.EmbeddedHttpServer
         public void ACL_LectureAccordeeEcritureRefusee()
         {
             ACLHandler acl = new ACLHandler();
-            acl.LoadFrom(new MemoryStream(Encoding.UTF8.GetBytes("order deny,allow\nallow read from 127.0.0.0/8\n")));
+            // Une règle sans valeur (« deny read from ») est ignorée.
+            acl.LoadFrom(new MemoryStream(Encoding.UTF8.GetBytes("order deny,allow\ndeny read from\nallow read from 127.0.0.0/8\n")));
             int appels = 0;
             _Server.Map("/fichiers/", (q, r) => appels++, acl);
             string body;

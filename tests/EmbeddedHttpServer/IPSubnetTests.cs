@@ -13,6 +13,7 @@ namespace Magasin.Tests.EmbeddedHttpServer
         [InlineData("localhost", "::1", true)]
         [InlineData("none", "127.0.0.1", false)]
         [InlineData("any", "8.8.8.8", true)]
+        [InlineData("0.0.0.0", "192.168.1.10", true)]
         [InlineData("::1/128", "127.0.0.1", false)]
         public void IsOnSubnet_SuitLaNotationCIDR(string subnet, string address, bool attendu)
         {
