@@ -64,6 +64,18 @@ namespace Magasin.Tests.norteRo
             }
         }
 
+        // Le préfixe de mouvement suivi d'un texte (« ~*pull ») n'est pas un code de mouvement : la recherche ne lève rien.
+        [Fact]
+        public void PrefixeMouvementSuiviDUnTexte_ChercheSansErreur()
+        {
+            using (var b = new BaseDeTest(Schema() + Article))
+            {
+                var q = new QueVeuxTu { No_Magasin = 1 };
+                q.Rechercher(new ContexteDeTest(new SqlConnectionsPool(b.ConnectionString)), "~*pull");
+                Assert.Equal(QueVeuxTu.TAction.Indeterminer, q.Action);
+            }
+        }
+
         // Un nom tapé : deux clients Durand sans carte sont deux réponses (le choix du client s'ouvre) ; le code d'une
         // carte de type 3 (ARTICLE, les cartes importées) donne son client.
         [Fact]
