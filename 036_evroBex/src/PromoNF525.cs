@@ -427,7 +427,8 @@ namespace evroBex
         }
 
         /// <summary>
-        /// Picks the items for each unit of one group, skipping items already used on this path. It
+        /// Picks the items for each unit of one group, skipping items already used on this path or
+        /// by an earlier unit of the same group. It
         /// returns null when a unit cannot get exactly Qte items, or at least Qte items when the
         /// group is not limited.
         /// </summary>
@@ -435,6 +436,7 @@ namespace evroBex
         {
             PGroup promoGroup = Enregistrement.Key;
             PEncours pen = new PEncours(promoGroup);
+            Dictionary<PossibleGroup.Key, bool> DejaGroupe = new Dictionary<PossibleGroup.Key, bool>();
 
             foreach (PUnite promoUnite in promoGroup.PUnites)
             {
@@ -479,7 +481,7 @@ namespace evroBex
                 }
                 foreach (PossibleGroup.Indice indice in lj)
                 {
-                    if (DejaUtiliser.ContainsKey(indice.Key) == true)
+                    if (DejaUtiliser.ContainsKey(indice.Key) == true || DejaGroupe.ContainsKey(indice.Key) == true)
                     {
                         continue;
                     }
@@ -490,6 +492,7 @@ namespace evroBex
                         Indices.Add(new PossibleGroup.Indice());
                     }
                     Indices[TotalTrouver] = indice; 
+                    DejaGroupe[indice.Key] = true;
                     TotalTrouver++;
                     if (promoUnite.Parent.IsNonLimite == false && TotalTrouver == promoUnite.Qte)
                     {
@@ -798,9 +801,10 @@ namespace evroBex
             public void AddIndice(PossibleGroup.Indice[] Indices)
             {
                 // This is decimal.MaxValue, so the first item always becomes the cheapest one. It
-                // is reset on every call, so only the last batch of items counts for the cheapest
-                // price, while _TotalBonus keeps adding up.
-                this._MoinsChere = new decimal(-1, -1, -1, false, 0);   // le max
+                // is set on the first call only, so like _TotalBonus the cheapest price covers
+                // every batch.
+                if (this.Indices.Count == 0)
+                    this._MoinsChere = new decimal(-1, -1, -1, false, 0);   // le max
                 this.Indices.AddRange(Indices);
                 foreach (PossibleGroup.Indice indice in Indices)
                 {
