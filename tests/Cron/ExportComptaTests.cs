@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using global::RepCommon;
 using global::RepGestionBase;
 using global::RepGestionSQL;
@@ -92,6 +93,30 @@ namespace Magasin.Tests.Cron
                 Assert.EndsWith(";707;10.00;0;7;2;3-000001;;;411", lignes[2]);
                 // La journée (no_entvte bigint, lu en texte) est marquée comptabilisée.
                 Assert.Equal(true, b.Scalaire("SELECT compta FROM entvte WHERE no_entvte = 5"));
+            });
+            Directory.Delete(dossier, true);
+        }
+
+        [Fact]
+        public void JournalDesReglements_DeuxReglementsEgaux_TousExportes()
+        {
+            const string donnees =
+                "INSERT INTO magasin (no_magasin, code_magasin, no_societe, quarantaine) VALUES (1, 7, 1, 0);" +
+                "INSERT INTO entvte (no_entvte, caisse, cloture, compta, date_vte, no_magasin, quarantaine) VALUES (5, 2, true, false, '2026-03-05', 1, 0);" +
+                "INSERT INTO ligvte (no_ligvte, no_entvte, n_debit, typevente) VALUES (6, 5, 16387, 0);" +
+                "INSERT INTO reglement (no_reglement, flag, libelle, type_reg, quarantaine) VALUES (1, 0, 'Especes', 'ES', 0);" +
+                "INSERT INTO modreg (no_modreg, no_ligvte, no_reglement, rg, quarantaine) VALUES (1, 6, 1, 6, 0), (2, 6, 1, 6, 0);" +
+                "INSERT INTO cpt_compte (no_cpt_compte, compte, libelle, lien, no_magasin, quarantaine) VALUES (1, '411', 'Clients', 0, 1, 0), (2, '530', 'Caisse', 1, 1, 0);";
+            string dossier = Path.Combine(Path.GetTempPath(), "compta-" + Guid.NewGuid().ToString("N"));
+            AvecContexte(donnees, (ctx, b) =>
+            {
+                var args = new CronArgsCompta { URL = new VNWURL { Path = dossier }, Format = FormatCompta.Normal, ListJournaux = new List<JournauxCompta> { JournauxCompta.reglements }, ListeMagasin = new List<long> { 1 } };
+                var res = new TacheCompta().Execute(ctx, args.ToXml(), "");
+                Assert.False(res.IsError, res.Message);
+                // Deux espèces de 6 sur le même débit : la caisse reçoit 12.
+                decimal caisse = File.ReadAllLines(Assert.Single(Directory.GetFiles(dossier, "Compta-*.csv"))).Where(l => l.Contains(";530;0;"))
+                    .Sum(l => decimal.Parse(l.Split(';')[7], System.Globalization.CultureInfo.InvariantCulture));
+                Assert.Equal(12m, caisse);
             });
             Directory.Delete(dossier, true);
         }
