@@ -192,9 +192,9 @@ namespace evroBex
                     continue;
                 }
                 // When the key is already known, the units were matched for an earlier line with
-                // the same key. Only the line is added, because repeating the search would add the
-                // same units twice.
-                if (_GVentes.ContainsKey(Clef) == true)
+                // the same key. A line on sale or promotion only counts for Solde groups, which the
+                // earlier line already matched, so only the line is added.
+                if (_GVentes.ContainsKey(Clef) == true && DetVte.IsSoldeOrPromo == true)
                 {
                     _GVentes[Clef].AddDetVte(DetVte);
                     continue;
@@ -235,7 +235,10 @@ namespace evroBex
                                 GVente G = new GVente(Clef);
                                 _GVentes.Add(Clef, G);
                             }
-                            _GVentes[Clef].PUnites.Add(promoUnite);
+                            if (_GVentes[Clef].PUnites.Contains(promoUnite) == false)
+                            {
+                                _GVentes[Clef].PUnites.Add(promoUnite);
+                            }
                             _GVentes[Clef].AddDetVte(DetVte);
                         } // fin if
                     }// Fin foreach PUnite
@@ -269,8 +272,8 @@ namespace evroBex
                 foreach (PUnite promy in G.PUnites)
                 {
                     PGroup promoGroup = promy.Parent;
-                    // Key matching in Recolte ran the eligibility checks only for the first line
-                    // of a key. They are run again here for every line.
+                    // Key matching in Recolte skipped the eligibility checks for a line on sale
+                    // added to an existing key. They are run again here for every line.
                     foreach (MetierDebit.DetVte DetVte in G.DetVtes.Keys)
                     {
                         if (DetVte.GetQuarantaine() == RepCommon.TypeQuarantaine.FXG)
@@ -424,7 +427,8 @@ namespace evroBex
         }
 
         /// <summary>
-        /// Picks the items for each unit of one group, skipping items already used on this path. It
+        /// Picks the items for each unit of one group, skipping items already used on this path or
+        /// by an earlier unit of the same group. It
         /// returns null when a unit cannot get exactly Qte items, or at least Qte items when the
         /// group is not limited.
         /// </summary>
@@ -432,6 +436,7 @@ namespace evroBex
         {
             PGroup promoGroup = Enregistrement.Key;
             PEncours pen = new PEncours(promoGroup);
+            Dictionary<PossibleGroup.Key, bool> DejaGroupe = new Dictionary<PossibleGroup.Key, bool>();
 
             foreach (PUnite promoUnite in promoGroup.PUnites)
             {
@@ -476,7 +481,7 @@ namespace evroBex
                 }
                 foreach (PossibleGroup.Indice indice in lj)
                 {
-                    if (DejaUtiliser.ContainsKey(indice.Key) == true)
+                    if (DejaUtiliser.ContainsKey(indice.Key) == true || DejaGroupe.ContainsKey(indice.Key) == true)
                     {
                         continue;
                     }
@@ -487,6 +492,7 @@ namespace evroBex
                         Indices.Add(new PossibleGroup.Indice());
                     }
                     Indices[TotalTrouver] = indice; 
+                    DejaGroupe[indice.Key] = true;
                     TotalTrouver++;
                     if (promoUnite.Parent.IsNonLimite == false && TotalTrouver == promoUnite.Qte)
                     {
@@ -582,11 +588,12 @@ namespace evroBex
         /// </summary>
         void _RepartitionPromo(List<PEncours> Promos)
         {
-            // dernier is not reset between groups. Once one IsDernier group has given its discount
-            // to its cheapest item, later IsDernier groups give nothing to their earlier items.
+            // dernier is reset for each group, so every IsDernier group gives its discount to its
+            // own cheapest item.
             bool dernier = false;
             foreach (PEncours encours in Promos)
             {
+                dernier = false;
                 decimal remise = RoundEuro(encours.PGroup.IsRoundEuro, encours.Remise);
                 for (int cpt = 0; cpt < encours.Indices.Count - 1; cpt++)
                 {
@@ -635,6 +642,7 @@ namespace evroBex
             bool dernier = false;
             foreach (PEncours encours in Promos)
             {
+                dernier = false;
                 decimal remise = RoundEuro(encours.PGroup.IsRoundEuro, encours.Remise);
                 tmpRemise += remise;
                 for (int cpt = 0; cpt < encours.Indices.Count - 1; cpt++)
@@ -793,9 +801,10 @@ namespace evroBex
             public void AddIndice(PossibleGroup.Indice[] Indices)
             {
                 // This is decimal.MaxValue, so the first item always becomes the cheapest one. It
-                // is reset on every call, so only the last batch of items counts for the cheapest
-                // price, while _TotalBonus keeps adding up.
-                this._MoinsChere = new decimal(-1, -1, -1, false, 0);   // le max
+                // is set on the first call only, so like _TotalBonus the cheapest price covers
+                // every batch.
+                if (this.Indices.Count == 0)
+                    this._MoinsChere = new decimal(-1, -1, -1, false, 0);   // le max
                 this.Indices.AddRange(Indices);
                 foreach (PossibleGroup.Indice indice in Indices)
                 {

@@ -46,6 +46,9 @@ namespace Ventes
                 // and their gift amount.
                 if (l.OptionCarte == default(TDetVte.TOptionCarte) && l.Quarantaine != TypeQuarantaine.Option)
                 {
+                    // Code-less items with a sub-family are left for the sub-family pass.
+                    if (Listecode != null && ListeSFam == null && (l.Code == null || l.Code == "" || l.Code == "%nil%") && l.No_Sous_Famille != "%nil%")
+                        continue;
                     TypeSA cadeau = null;
                     bool s = true;
                     // The article, code and sub-family filters apply only when the card option
@@ -78,7 +81,7 @@ namespace Ventes
                                 cadeau = ListeSA[a];
                             }
                         }
-                        else if (ListeSFam != null && ListeSFam.IndexOf(l.No_Sous_Famille) < 0)
+                        else if (ListeSFam != null && ListeSFam.IndexOf(l.No_Sous_Famille.TrimStart('0').Trim()) < 0)
                         {
                             s = false;
                         }
@@ -623,8 +626,11 @@ namespace Ventes
                 t.TraitmentComplete += (Traitment sender, Exception e, ref bool handled) =>
                 {
                     CloseTheDroit();
-                    FormerVente();
-                    initdebitvendeur(nom);
+                    if (e == null)
+                    {
+                        FormerVente();
+                        initdebitvendeur(nom);
+                    }
                 }; 
                 _DebitEncours.SetCarte(InfoVente.Carte);
                 // A clone is saved so the live basket can be reset by FormerVente without changing
