@@ -6,7 +6,7 @@ using RepGestionSQL;
 namespace Ventes
 {
     /// <summary>
-    /// Champs des classes de contexte d'OVentes.13/14 que leurs méthodes lisent : le contrôleur
+    /// Champs des classes de contexte d'OVentes.FermeturesSaisie et OVentes.FermeturesChargement que leurs méthodes lisent : le contrôleur
     /// (rf), le vendeur choisi, les paramètres de l'annulation des débits en attente et le
     /// règlement trouvé pour un type.
     /// </summary>

@@ -46,7 +46,7 @@ namespace Magasin.Tests.norroZo.Utilitaire
                     var ctx = new ContexteReplicateur(pt, new RepEnvironment(daemon, param, "1"), conn);
                     var api = new FidelisaApi(ctx);
                     var gain = api.GetGains(ctx, 1).Gain.Single(g => g.code == "BON5");
-                    // Le gain pris en règlement à la validation du débit (OVentes.10) est consommé sur le service.
+                    // Le gain pris en règlement à la validation du débit (OVentes.ApresTicket) est consommé sur le service.
                     api.ConsommationGain(gain.customer_id, gain.uuid);
                     Assert.Equal("BON10", string.Join(",", api.GetGains(ctx, 1).Gain.Select(g => g.code)));
                 }

@@ -14,7 +14,7 @@ namespace norteRo.Metier.Mouvement
 {
     /// <summary>
     /// Partie de MetierMvt qui porte l'état du document (entête mvtent, magasins, modèle en cours) et les membres
-    /// que lisent ses pièces MetierMvt.cs à .7.cs.
+    /// que lisent ses pièces MetierMvt.cs et MetierMvt.*.cs.
     /// </summary>
     public partial class MetierMvt
     {

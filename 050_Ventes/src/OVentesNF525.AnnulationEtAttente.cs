@@ -689,7 +689,7 @@ namespace Ventes
 			RepCommon.ParameCaisse ParameCaisse,
 			Traitment.TraitmentCompleteEventHandler CompleteEventHandler)
 		{
-			// Débits en attente de la période lus dans la base par ChargementDebitsAttente (OVentesNF525.7),
+			// Débits en attente de la période lus dans la base par ChargementDebitsAttente (OVentesNF525.Fermetures),
 			// qui propose de les annuler avant de laisser la clôture continuer.
 			ChargementDebitsAttente Chargement = new ChargementDebitsAttente { ParameCaisse = ParameCaisse, Control = Control,
 				CompleteEventHandler = CompleteEventHandler, listdebitAttente = new List<InfoDebit>() };
@@ -719,7 +719,7 @@ namespace Ventes
 			Traitment.TraitmentComplete
 				+= CompleteEventHandler;
 
-			// Les débits en attente (Parametres[3]) sont annulés par AnnulationDebitsAttente (OVentesNF525.7).
+			// Les débits en attente (Parametres[3]) sont annulés par AnnulationDebitsAttente (OVentesNF525.Fermetures).
 			Traitment.TraitmentProc += new AnnulationDebitsAttente { Parametres = Parametres, msgLogin = msgLogin }.Annuler;
 
 			Traitment.BeginExecute(Control.FindForm(),

@@ -257,7 +257,7 @@ namespace Ventes
             t.Execute(_FenetreVente.GetForm());
         }   
 
-#if NF525_ONEDIT // seconde version, non branchée, de ListDetvte_ValideEdit / ListReglement_ValideEdit (OVentesNF525.3/.4) : hors compilation
+#if NF525_ONEDIT // seconde version, non branchée, de ListDetvte_ValideEdit / ListReglement_ValideEdit (OVentesNF525.DetailVente, OVentesNF525.ReglementEtRaccourcis) : hors compilation
         /// <summary>
         /// Fills the editor with the current value when a cell is opened, then sets the handler
         /// that applies the new value once the edit is confirmed.
