@@ -1,4 +1,4 @@
-// Écrit par l'aide "screens" (issue 15) pour 004 : RepMessage.AnswerStatus.Ok y est comparé à AnswerCode.
+// Utilisé par 004 et 050 : AnswerCode y est comparé à RepMessage.AnswerStatus.Ok.
 using RepClient.RepMessaging;
 
 namespace RepClient

@@ -5,7 +5,6 @@ namespace RepCommon
 {
     /// <summary>
     /// Conversions des quantités vendues selon le système métrique du modèle.
-    /// Écrit par la partie norteRo pour QueVeuxTu (les enums racine de RepCommon sont à la partie modèle).
     /// </summary>
     public static class ConvertionMetrique
     {

@@ -1,4 +1,4 @@
-// Écrit par l'aide "ventes2" (issue 16) pour l'écran de vente NF525 (050).
+// Utilisé par l'écran de vente NF525 (050).
 using System;
 using System.Windows.Forms;
 using evroBex;

@@ -1,4 +1,4 @@
-// Écrit par l'aide "ventes2" (issue 16) pour l'écran de vente NF525 (050) : F5 et le bouton des réservations.
+// Utilisé par l'écran de vente NF525 (050) : F5 et le bouton des réservations.
 using System;
 using System.Collections.Generic;
 using System.Data;

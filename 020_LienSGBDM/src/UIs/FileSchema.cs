@@ -1,4 +1,4 @@
-// Écrit par l'aide "ventes2" (issue 16) pour SaisieCodePostal (050).
+// Utilisé par SaisieCodePostal (050).
 using System.ComponentModel;
 using RepCommon;
 

@@ -1,4 +1,4 @@
-// Écrit par l'aide "screens" (issue 15) pour 003 et 011 : LienSGBDM.UIs n'avait pas de propriétaire.
+// Utilisé par les écrans de 003, 011 et 050 (SaisieCodePostal).
 using System.ComponentModel;
 
 namespace LienSGBDM.UIs

@@ -1,4 +1,4 @@
-// Écrit par l'aide "screens" (issue 15) pour 017 (glisser-déposer des pièces jointes vers l'explorateur).
+// Utilisé par 017 (glisser-déposer des pièces jointes vers l'explorateur).
 using System.IO;
 using TemplateObjet;
 

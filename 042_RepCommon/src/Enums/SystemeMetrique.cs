@@ -4,7 +4,6 @@ namespace RepCommon
     /// Unité de vente d'un modèle (colonne modele.unite) : à la pièce, ou au système métrique (poids,
     /// longueur, volume), la quantité étant alors gardée en sous-unités (TailleEnVente sous-unités font
     /// une unité de vente).
-    /// Écrit par la partie norteRo pour QueVeuxTu (les enums racine de RepCommon sont à la partie modèle).
     /// </summary>
     public enum SystemeMetrique
     {

@@ -1,4 +1,4 @@
-// Écrit par norte2 (norteRo), faute de l'avoir sur main : MetierInventaire en a besoin. À reprendre par sql2 (RepGestionBase).
+// Utilisé par MetierInventaire (norteRo).
 namespace RepGestionBase.Replication
 {
     /// <summary>

@@ -2,8 +2,7 @@ using RepCommon.Constantes;
 
 namespace RepGestionBase.Replication
 {
-    // Ajouté par la branche cron (tâches 027, 029, 031 qui appellent TraitementOperation(ctx, null, Way)) :
-    // à reprendre par la partie RepGestionBase si elle en écrit une autre forme.
+    // Forme appelée par les tâches cron de 027, 029 et 031 : TraitementOperation(ctx, null, Way).
     public partial class Operation
     {
         /// <summary>
