@@ -253,14 +253,14 @@ namespace torbeZo
 
         public List<Selecteur> GetSelecteurs()
         {
-            List<Selecteur> sAvet = new List<Selecteur>();
+            List<Selecteur> selecteurs = new List<Selecteur>();
 
             foreach (TClassTable item in _TypeCarteClient.GetTables("selecteur").A_Afficher)
             {
-                sAvet.Add(new Selecteur(item));
+                selecteurs.Add(new Selecteur(item));
             }
 
-            return sAvet;
+            return selecteurs;
         }
 
         /// <summary>

@@ -157,9 +157,9 @@ namespace Ventes
                                 Comp_NumberFormat.CurrencySymbol = InfoVente.SymboleMonetaire;
                                 Comp_NumberFormat.CurrencyDecimalDigits = Parametre.CurrentUser.Params.Comportement.TailleDecimal;
 
-                                string messageestampe = LoadResources.LoadPack.StringFormat(Comp_NumberFormat, "Le chèque d'un montant de {0:c} va être imprimé.\nCliquer sur Ok pour continuer.", modreg.Rg);
+                                string messageImpression = LoadResources.LoadPack.StringFormat(Comp_NumberFormat, "Le chèque d'un montant de {0:c} va être imprimé.\nCliquer sur Ok pour continuer.", modreg.Rg);
 
-                                if (MessageBox.Show(Source.GraphicsInvokeControl.FindForm(), messageestampe, LoadPack.Translate("Demande d'impression"),
+                                if (MessageBox.Show(Source.GraphicsInvokeControl.FindForm(), messageImpression, LoadPack.Translate("Demande d'impression"),
                                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                                 {
                                     var autoEvents1 = new[] { new AutoResetEvent(false) };

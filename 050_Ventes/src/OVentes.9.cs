@@ -621,18 +621,18 @@ namespace Ventes
                     }
                     if (pvu)
                     {
-                        MsgLogin Json_Planteur = new MsgLogin();
-                        Json_Planteur.Caisse = this.InfoVente.Caisse;
-                        Json_Planteur.CodeMagasin = this.InfoVente.Code_Magasin;
-                        Json_Planteur.Date = this.InfoVente.Date_Vte;
-                        Json_Planteur.Nofication = true;
+                        MsgLogin msgLogin = new MsgLogin();
+                        msgLogin.Caisse = this.InfoVente.Caisse;
+                        msgLogin.CodeMagasin = this.InfoVente.Code_Magasin;
+                        msgLogin.Date = this.InfoVente.Date_Vte;
+                        msgLogin.Nofication = true;
 
                         if ((!VBVerrou.Autorisation((CSTRights)CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_UNITAIRE,
                         (CSTRights)CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_INFERIEUR_PRIX_CIBLE, _FenetreVente.GetForm(),
-                        Json_Planteur,
+                        msgLogin,
                         new TemplateDelegateP<object>(ValidationPVU),
                         new TemplateDelegateP<object>(_CancelVente),
-                        tfinvente, pvt, Json_Planteur, clonedebit)))
+                        tfinvente, pvt, msgLogin, clonedebit)))
                         {
                             new VCtrlHotSpot(_FenetreVente.ControlRecherche, 150994973);
                         }

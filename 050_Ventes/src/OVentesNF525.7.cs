@@ -71,9 +71,9 @@ namespace Ventes
 								{
 									// The key is "product-size", for example "120-3". A pair with no code
 									// in dic (none found by the query) is skipped.
-									string zomberoide = $"{lcc.Produit.NoCritmod}-{dlcc.Taille.NoLibTaille}";
+									string cleProduitTaille = $"{lcc.Produit.NoCritmod}-{dlcc.Taille.NoLibTaille}";
 									string code;
-									if (!dic.TryGetValue(zomberoide, out code))
+									if (!dic.TryGetValue(cleProduitTaille, out code))
 										continue;
 									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), code, norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, (TypeQuarantaine)0);
 								}

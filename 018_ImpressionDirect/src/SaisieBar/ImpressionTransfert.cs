@@ -278,7 +278,7 @@ namespace ImpressionDirect.SaisieBar
                                 Command(FontBNormal);    // Caractères fin (12*24)
                                 _WriteLigneB(string.Format("Edite le : {0:F}", System.DateTime.Now));
 
-                                string legaite = RetourCode(noMvtMagasin);
+                                string codeEan = RetourCode(noMvtMagasin);
 
                                 Command(Centrer);
                                 if (ParamIDirect.OptionIDirect.InformationEpson.SupportCodeBarre)
@@ -287,11 +287,11 @@ namespace ImpressionDirect.SaisieBar
                                     // The printed barcode data is left-padded with zeros to 13
                                     // characters. The same code is printed as text below it,
                                     // whether or not barcodes are supported.
-                                    Command(CodeBarres, legaite.Trim().PadLeft(13, '0'), FinChaine);
+                                    Command(CodeBarres, codeEan.Trim().PadLeft(13, '0'), FinChaine);
                                 }
 
                                 Command(SautLigne);
-                                WriteLn(legaite);
+                                WriteLn(codeEan);
                                 Command(InitPrint);
 
                                 Command(FontBNormal);    // Caractères fin (12*24)

@@ -835,8 +835,8 @@ namespace torbeZo
 
         private void DeleteDossier(string chemindetravail)
         {
-            DirectoryInfo di_titi = new DirectoryInfo(chemindetravail);
-            foreach (FileSystemInfo fsi_tab in di_titi.GetFileSystemInfos())
+            DirectoryInfo dossier = new DirectoryInfo(chemindetravail);
+            foreach (FileSystemInfo fsi_tab in dossier.GetFileSystemInfos())
             {
                 if ((fsi_tab.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
                 {

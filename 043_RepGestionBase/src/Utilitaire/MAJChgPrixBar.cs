@@ -465,12 +465,12 @@ namespace RepGestionBase.Utilitaire
             // The log is written even when there was nothing to update.
             Operation OpLogger = new Operation();
             OpLogger.Instructions.Add(_LogWriter.InstructionsWrite());
-            RepGestionBase.Replication.NoReturns Death = OpLogger.TraitementOperation(_MAJTraitment, _Environment, _SqlConnection);
+            RepGestionBase.Replication.NoReturns Retours = OpLogger.TraitementOperation(_MAJTraitment, _Environment, _SqlConnection);
 
             //Distribution du tag sur le client?!
-            Death.ReturnNoReturn("logapplicatif").Tag = _LogWriter.NiveauErreur;
+            Retours.ReturnNoReturn("logapplicatif").Tag = _LogWriter.NiveauErreur;
 
-            return Death;
+            return Retours;
         }
         private void getNoBon_DatasTraitment(SQLDirectReader Reader, SQLReaderResult SqlDataResult)
         {

@@ -53,8 +53,8 @@ namespace RepClient.Utilitaires
             StringWriter result = new StringWriter();
             try
             {
-                XmlSerializer Biniou = new XmlSerializer(typeof(UpdateParams));
-                Biniou.Serialize(result, this);
+                XmlSerializer Serialiseur = new XmlSerializer(typeof(UpdateParams));
+                Serialiseur.Serialize(result, this);
                 // Base64 keeps the text free of quotes and line breaks, so ReadFromArgsFile can
                 // read it back with a single ReadLine.
                 return Convert.ToBase64String(Encoding.UTF8.GetBytes(result.GetStringBuilder().ToString()));
@@ -69,11 +69,11 @@ namespace RepClient.Utilitaires
         {
             try
             {
-                StreamReader Biniou = new StreamReader(Filename, Encoding.UTF8);
+                StreamReader Lecteur = new StreamReader(Filename, Encoding.UTF8);
                 // Only the first line is read, because SaveIntoArgsFile writes the encoded
                 // parameters as one line.
-                try { return GetFrom(Biniou.ReadLine()); }
-                finally { Biniou.Close(); }
+                try { return GetFrom(Lecteur.ReadLine()); }
+                finally { Lecteur.Close(); }
             }
             finally
             {}
@@ -86,9 +86,9 @@ namespace RepClient.Utilitaires
             string Result = Path.GetTempFileName();
             try
             {
-                StreamWriter Biniou = new StreamWriter(Result, false, Encoding.UTF8);
-                try {Biniou.Write(CreateParams());}
-                finally {Biniou.Close(); }
+                StreamWriter Ecrivain = new StreamWriter(Result, false, Encoding.UTF8);
+                try {Ecrivain.Write(CreateParams());}
+                finally {Ecrivain.Close(); }
             }
             catch (Exception e)
             {
@@ -105,8 +105,8 @@ namespace RepClient.Utilitaires
             StringReader Input = new StringReader( Encoding.UTF8.GetString( Convert.FromBase64String(args) ) );
             try
             {
-                XmlSerializer Biniou = new XmlSerializer(typeof(UpdateParams));
-                return (UpdateParams)Biniou.Deserialize(Input);
+                XmlSerializer Serialiseur = new XmlSerializer(typeof(UpdateParams));
+                return (UpdateParams)Serialiseur.Deserialize(Input);
             }
             finally
             {

@@ -290,8 +290,8 @@ namespace norteRo.Metier.Mouvement
                     // Stores and companies carry no separate legal name here, so the seller's
                     // raison sociale is always blank.
                     this._Facture["vd_raisonsociale"] = "";
-                    BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(e.ContexteMetier, MetMag.GetMagasinNoPays().ToString());
-                    this._Facture["vd_pays"] = ppssss.GetPaysPays();
+                    BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(e.ContexteMetier, MetMag.GetMagasinNoPays().ToString());
+                    this._Facture["vd_pays"] = pays.GetPaysPays();
                 }
                 else if (this.GetFactureNoSocieteE() != null)
                 {
@@ -303,8 +303,8 @@ namespace norteRo.Metier.Mouvement
                     this._Facture["vd_code_poste"] = MetSoc.GetSocietesCodePostal();
                     this._Facture["vd_ville"] = MetSoc.GetSocietesVille();
                     this._Facture["vd_raisonsociale"] = "";
-                    BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(e.ContexteMetier, MetSoc.GetSocietesNoPays().ToString());
-                    this._Facture["vd_pays"] = ppssss.GetPaysPays();
+                    BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(e.ContexteMetier, MetSoc.GetSocietesNoPays().ToString());
+                    this._Facture["vd_pays"] = pays.GetPaysPays();
                 }
                 else
                     throw new NotImplementedException();
@@ -367,8 +367,8 @@ namespace norteRo.Metier.Mouvement
             this._Facture["ac_code_poste"] = addr.GetAdressesCodePostal();
             this._Facture["ac_raisonsociale"] = addr.GetAdressesRaisonSociale();
             this._Facture["ac_ville"] = addr.GetAdressesVille();
-            BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(ctx, addr.GetAdressesNoPays().ToString());
-            this._Facture["ac_pays"] = ppssss.GetPaysPays();
+            BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(ctx, addr.GetAdressesNoPays().ToString());
+            this._Facture["ac_pays"] = pays.GetPaysPays();
         }
 
         /// <summary>
@@ -389,8 +389,8 @@ namespace norteRo.Metier.Mouvement
             this._Facture["ac_code_poste"] = addr.GetAdressesCodePostal();
             this._Facture["ac_raisonsociale"] = addr.GetAdressesRaisonSociale();
             this._Facture["ac_ville"] = addr.GetAdressesVille();
-            BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(ctx, addr.GetAdressesNoPays().ToString());
-            this._Facture["ac_pays"] = ppssss.GetPaysPays();
+            BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(ctx, addr.GetAdressesNoPays().ToString());
+            this._Facture["ac_pays"] = pays.GetPaysPays();
         }
 
         /// <summary>
@@ -408,8 +408,8 @@ namespace norteRo.Metier.Mouvement
             this._Facture["ac_code_poste"] = magasin.GetMagasinCodePostal();
             this._Facture["ac_raisonsociale"] = "";
             this._Facture["ac_ville"] = magasin.GetMagasinVille();
-            BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(ctx, magasin.GetMagasinNoPays().ToString());
-            this._Facture["ac_pays"] = ppssss.GetPaysPays();
+            BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(ctx, magasin.GetMagasinNoPays().ToString());
+            this._Facture["ac_pays"] = pays.GetPaysPays();
         }
 
         /// <summary>
@@ -426,8 +426,8 @@ namespace norteRo.Metier.Mouvement
             this._Facture["ac_code_poste"] = societe.GetSocietesCodePostal();
             this._Facture["ac_raisonsociale"] = "";
             this._Facture["ac_ville"] = societe.GetSocietesVille();
-            BaseSetup.MetierPays ppssss = BaseSetup.MetierPays.LoadFromPays(ctx, societe.GetSocietesNoPays().ToString());
-            this._Facture["ac_pays"] = ppssss.GetPaysPays();
+            BaseSetup.MetierPays pays = BaseSetup.MetierPays.LoadFromPays(ctx, societe.GetSocietesNoPays().ToString());
+            this._Facture["ac_pays"] = pays.GetPaysPays();
         }
 
         #region Static Method
