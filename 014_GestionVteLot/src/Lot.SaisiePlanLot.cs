@@ -287,7 +287,7 @@ namespace GestionVte.Lot
                 RepMessage repMessage = LienSGBDM.SGBDM.SendToReplicateur(Source, instructions);
                 // Any reply code other than 250 is treated as failure. The RepException reaches
                 // the completion handler as Error, so the lists are not refreshed.
-                if ((int)repMessage.AnswerCode != 250)
+                if (repMessage.AnswerCode != RepMessage.AnswerStatus.Ok)
                 {
                     throw new RepException(repMessage);
                 }
@@ -408,7 +408,7 @@ namespace GestionVte.Lot
             if (instructions.Count > 0)
             {
                 RepMessage repMessage = LienSGBDM.SGBDM.SendToReplicateur(Source, instructions);
-                if ((int)repMessage.AnswerCode != 250)
+                if (repMessage.AnswerCode != RepMessage.AnswerStatus.Ok)
                 {
                     throw new RepException(repMessage);
                 }

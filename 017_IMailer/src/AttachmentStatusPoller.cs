@@ -94,7 +94,7 @@ namespace IMailer
                     catch (CancelException) { throw; }
                     catch { throw new Exception(LoadPack.Translate("Erreur de communication avec le service de réplication !")); }
 
-                    if (MyResult != null && (int)MyResult.AnswerCode != 250)
+                    if (MyResult != null && MyResult.AnswerCode != RepProtocol.OK)
                         throw new Exception(LoadPack.Translate("Impossible de récupérer les informations d'avancement du rapatriement des pièces jointes !"));
 
                     Res = SerializableXml<PJProgression>.LoadFromXMLWithError(MyResult.StrErr);

@@ -166,7 +166,7 @@ namespace LienSGBDM
                 {
 					RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, ReturnNameFile(), Instructions, RepPriorities, JobTypes, No_Magasins, Differee);
 					// 250 is the only success code. Any other answer is raised as a RepException.
-					if ((int)Answer.AnswerCode != 250)
+					if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
 					{
 						throw new RepGestionBase.RepException(Answer);
 					}
@@ -204,7 +204,7 @@ namespace LienSGBDM
                 {
                     Job.NomDeTransation=ReturnNameFile();
                     RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, Job);
-                    if ((int)Answer.AnswerCode != 250)
+                    if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                     {
                         throw new RepGestionBase.RepException(Answer);
                     }
@@ -276,7 +276,7 @@ namespace LienSGBDM
                             {
                                 RepStream.StopInterceptNotice(_ContexteTransaction.TransactionName, _NetworkNoticeHandler);
                             }
-                            if (Answer != null && (int)Answer.AnswerCode != 250)
+                            if (Answer != null && Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                             {
                                 // The server reports a user cancel only through this French text
                                 // in StrErr, which is mapped to CancelException so callers can
@@ -344,7 +344,7 @@ namespace LienSGBDM
 						Contenu.SetEncryption(VNWCrypting.None);
 
 						RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-						if ((int)Answer.AnswerCode != 250)
+						if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
 						{
 							throw new RepGestionBase.RepException(Answer);
 						}
@@ -378,7 +378,7 @@ namespace LienSGBDM
                         Contenu.SetEncryption(VNWCrypting.None);
 
                         RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-                        if ((int)Answer.AnswerCode != 250)
+                        if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                         {
                             throw new RepGestionBase.RepException(Answer);
                         }

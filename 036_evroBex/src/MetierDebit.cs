@@ -2769,7 +2769,7 @@ namespace evroBex
             /// </summary>
             public object[] GetQteVteMetrique()
             {
-                SystemeMetrique SM = (SystemeMetrique)0;
+                SystemeMetrique SM = SystemeMetrique.Unite;
                 int tailleEnVente = 1;
                 //TailleEnVente
                 //C'est une donnée de l'modele
@@ -3217,7 +3217,7 @@ namespace evroBex
                     if (modele.IsPrimaryKey)
                         return (SystemeMetrique)modele["unite"];
                     else
-                        return (SystemeMetrique)0;
+                        return SystemeMetrique.Unite;
                 }
             }
             /// <summary>

@@ -159,7 +159,7 @@ namespace TemplateRecord
             }
 
             RepClient.RepMessage reponse = SGBDM.SendToReplicateur(DeleteTraitment, GetOpPriority(), instructions, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
         }
         /// <summary>
@@ -481,7 +481,7 @@ namespace TemplateRecord
                     ;
             }
             var reponse = SGBDM.SendToReplicateur(DeleteTraitment, metier.GetRepPriorities(),instructions, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
         }
         #endregion

@@ -92,7 +92,7 @@ namespace TemplateRecord
             if (Parametre.Params.DesignMode)
                 return;
             var reponse = SGBDM.SendToReplicateur(WritingTraitment, GetOpPriority(), (Instructions)Data, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
             if (IsInCreation)
             {

@@ -83,7 +83,7 @@ namespace TemplateRecord
             if (Parametre.Params.DesignMode)
                 return;
             var reponse = SGBDM.SendToReplicateur(WritingTraitment, GetOpPriority(), (RepGestionBase.Replication.Instructions)Data, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
             var noreturn = TemplateObjet.SerializableXml<RepGestionBase.Replication.NoReturns>.LoadFromXML(reponse.StrErr);
             if (IsInCreation)
@@ -105,7 +105,7 @@ namespace TemplateRecord
             for (int i = 0; i < reference.Length; i++)
                 instructions.Add(InstructionDelete(Convert.ToString(reference[i]), Convert.ToString(Quarantaine[i])));
             var reponse = SGBDM.SendToReplicateur(DeleteTraitment, GetOpPriority(), instructions, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
         }
 

@@ -117,7 +117,7 @@ namespace TemplateRecord
                 if (instructions.Count >= 0)
                 {
                     var reponse = SGBDM.SendToReplicateur(WritingTraitment, GetOpPriority(), instructions, No_Magasins);
-                    if ((int)reponse.AnswerCode != 250)
+                    if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                         throw new RepGestionBase.RepException(reponse);
 
                     // The replicator answer carries serialized XML in StrErr, which lists the
@@ -190,7 +190,7 @@ namespace TemplateRecord
                 instructions.Add(InstructionDelete(Convert.ToString(reference[i]), Convert.ToString(Quarantaine[i])));
             }
             var reponse = SGBDM.SendToReplicateur(DeleteTraitment, GetOpPriority(), instructions, No_Magasins);
-            if ((int)reponse.AnswerCode != 250)
+            if (reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(reponse);
         }
         protected virtual RepGestionBase.Replication.Instruction InstructionDelete(string reference, string Quarantaine)

@@ -627,8 +627,8 @@ namespace Ventes
                         msgLogin.Date = this.InfoVente.Date_Vte;
                         msgLogin.Nofication = true;
 
-                        if ((!VBVerrou.Autorisation((CSTRights)CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_UNITAIRE,
-                        (CSTRights)CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_INFERIEUR_PRIX_CIBLE, _FenetreVente.GetForm(),
+                        if ((!VBVerrou.Autorisation(CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_UNITAIRE,
+                        CSTRights.MODULE_VENTE_OPT_VENTE_PRIX_INFERIEUR_PRIX_CIBLE, _FenetreVente.GetForm(),
                         msgLogin,
                         new TemplateDelegateP<object>(ValidationPVU),
                         new TemplateDelegateP<object>(_CancelVente),

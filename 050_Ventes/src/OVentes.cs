@@ -51,7 +51,7 @@ namespace Ventes
         /// Mask that keeps only the payment-type bits of ComportementReglement, so the equality
         /// tests in _ConstLigneReglement ignore the other flags.
         /// </summary>
-        private const ComportementReglement MasqueTypeReglement = (ComportementReglement)133693440;
+        private const ComportementReglement MasqueTypeReglement = ComportementReglement.MasqueType;
         private Form _Owner;//Form parent
         private IVentes _FenetreVente;
         /// <summary>

@@ -75,7 +75,7 @@ namespace Ventes
 									string code;
 									if (!dic.TryGetValue(cleProduitTaille, out code))
 										continue;
-									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), code, norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, (TypeQuarantaine)0);
+									pw.AddArticle(Convert.ToInt64(lcc.Produit.NoCritmod), Convert.ToInt64(dlcc.Taille.NoLibTaille), code, norteRo.QueVeuxTu.TAction.Rabbit, dlcc.Qte_restante, dlcc.Pvuttc, null, 0, TypeQuarantaine.Aucune);
 								}
 							}
 						}

@@ -351,7 +351,7 @@ namespace Ventes {
                     return;
                 }
             }
-            else if (((mb.GetBonDateValidite() != null) && (mb.GetBonDateValidite() < _MetierJourneeVente.GetEntVteDateVte())) ||  mb.GetBonQuarantaine()== (TypeQuarantaine)1){
+            else if (((mb.GetBonDateValidite() != null) && (mb.GetBonDateValidite() < _MetierJourneeVente.GetEntVteDateVte())) ||  mb.GetBonQuarantaine()== TypeQuarantaine.Supprime){
                 if (MessageBox.Show(_FenetreVente.GetForm(),LoadPack.StringFormat("Le bon [{0}] était valable jusqu'au {1:d} ou a été supprimé.\nSouhaitez-vous l'accepter quand même ?",FormatString.FormatageCodeBarre(mb.GetBonCode()),mb.GetBonDateValidite()),LoadPack.Translate("Bon périmé !"),MessageBoxButtons.YesNo,MessageBoxIcon.Asterisk,MessageBoxDefaultButton.Button2) == DialogResult.No){
                     ModReg.Remove();
                     return;

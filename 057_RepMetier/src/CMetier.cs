@@ -480,7 +480,7 @@ namespace RepMetier
             {
                 if (T.IsPrimaryKey)
                     I = Info.Champs.ReturnPos("quarantaine") != -1
-                        ? (Instruction)new InstructionUpdate(T.Ref.Table, new[] { new Field("quarantaine", (int)1) }, T[Cle])
+                        ? (Instruction)new InstructionUpdate(T.Ref.Table, new[] { new Field("quarantaine", (int)TypeQuarantaine.Supprime) }, T[Cle])
                         : new InstructionDelete(T.Ref.Table, T[Cle]);
             }
             else

@@ -86,7 +86,7 @@ namespace Clients
         protected override void WritingData(Traitment WritingTraitment, object Data)
         {
             RepClient.RepMessage Reponse = SGBDM.SendToReplicateur(WritingTraitment, GetOpPriority(), (Instructions)Data, SGBDM.Replicateur.CurrentService.NoMagasin);
-            if ((int)Reponse.AnswerCode != 250)
+            if (Reponse.AnswerCode != RepClient.RepMessage.AnswerStatus.Ok)
                 throw new RepGestionBase.RepException(Reponse);
             if (IsInCreation)
                 _Reference = TemplateObjet.SerializableXml<NoReturns>.LoadFromXML(Reponse.StrErr).ReturnNo_Interne("membre");

@@ -66,7 +66,7 @@ namespace RepGestionBase.Utilitaire
 		
 		public override CSTRights[] NeedRights()
 		{
-			return new CSTRights[]{(CSTRights)IOLicence.CSTRights.MAJ_Fichier_Reception};
+			return new CSTRights[]{IOLicence.CSTRights.MAJ_Fichier_Reception};
 		}
 		
 		public override string GetTraitmentName()
