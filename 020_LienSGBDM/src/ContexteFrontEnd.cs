@@ -128,8 +128,7 @@ namespace LienSGBDM
             }
 
             // The true flag and the 10 are passed to UploadFile unchanged.
-            var result = RepStream.UploadFile(ProgressTraitment, filename, filename_to, true, 10);
-            return result;
+            return RepStream.UploadFile(ProgressTraitment, filename, filename_to, true, 10);
         }
 
         public override string SendFilesToReplicateur(Stream data, string filename_to = null)
@@ -143,8 +142,7 @@ namespace LienSGBDM
                 {
                     data.CopyTo(stream_out);
                 }
-                var result = SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
-                return result;
+                return SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
             }
             finally
             {

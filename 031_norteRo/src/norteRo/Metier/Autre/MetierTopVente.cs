@@ -32,8 +32,7 @@ namespace norteRo.Metier.Autre
     {
       // The header table is the only root, so every line added later hangs under _TopVentes.
       _TopVentes = new TClassTable(Parent, new Ref_TopVenteEnt(), ContexteCMetier);
-      TClassTable[] trrc = { _TopVentes };
-      return trrc;
+      return new TClassTable[] { _TopVentes };
     }
 
     private class Ref_TopVenteEnt : TRefTable

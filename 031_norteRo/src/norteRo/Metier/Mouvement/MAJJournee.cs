@@ -1177,8 +1177,7 @@ namespace norteRo.Metier.Mouvement
                         if (qvt != 0 || qvs != 0)
                         {
                             //Mise à jour du stock
-                            InstMajArticle _InstMajArticle = new InstMajArticle(Info.No_Article, false, new Field("qvt", qvt), new Field("qvs", qvs));
-                            Instructions.Add(_InstMajArticle);
+                            Instructions.Add(new InstMajArticle(Info.No_Article, false, new Field("qvt", qvt), new Field("qvs", qvs)));
                         }
 
                         // A movement line is created only when the shop is actually short after

@@ -567,9 +567,7 @@ namespace norteRo.Metier.Mouvement
                             // loaded once and only when first needed.
                             if (!(bool)Temp["pm"])
                             {
-                                var Aenator = new MvtPrixTra(this, No_MagasinRecepteur, NoMagasinEmetted, (int)SensMvt, Temp, null);
-
-                                ListPrixExportation.Add(Aenator);
+                                ListPrixExportation.Add(new MvtPrixTra(this, No_MagasinRecepteur, NoMagasinEmetted, (int)SensMvt, Temp, null));
                             }
                             else
                             {
@@ -582,9 +580,7 @@ namespace norteRo.Metier.Mouvement
                                 {
                                     if (Taille.libTaille.Trim() != "")
                                     {
-                                        var Aenator = new MvtPrixTra(this, No_MagasinRecepteur, NoMagasinEmetted, (int)SensMvt, Temp, Taille);
-
-                                        ListPrixExportation.Add(Aenator);
+                                        ListPrixExportation.Add(new MvtPrixTra(this, No_MagasinRecepteur, NoMagasinEmetted, (int)SensMvt, Temp, Taille));
                                     }
                                 }
                             }

@@ -495,8 +495,7 @@ namespace norteRo.Metier.Mouvement
             {
                 if (entm.ReadOk())
                 {
-                    InstUpdateNoInterne insup = new InstUpdateNoInterne("entmvt", new Field[] { new Field("maj", 2) }, entm.No_Interne);
-                    inst.Add(insup);
+                    inst.Add(new InstUpdateNoInterne("entmvt", new Field[] { new Field("maj", 2) }, entm.No_Interne));
 
                     TClassTable mvtrec = _MvtEnt.GetTables("mvtrec").AddNewClassTable();
                     mvtrec["no_entmvt"] = entm.No_Interne;
