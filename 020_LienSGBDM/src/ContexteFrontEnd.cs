@@ -128,8 +128,7 @@ namespace LienSGBDM
             }
 
             // The true flag and the 10 are passed to UploadFile unchanged.
-            var result = RepStream.UploadFile(ProgressTraitment, filename, filename_to, true, 10);
-            return result;
+            return RepStream.UploadFile(ProgressTraitment, filename, filename_to, true, 10);
         }
 
         public override string SendFilesToReplicateur(Stream data, string filename_to = null)
@@ -143,8 +142,7 @@ namespace LienSGBDM
                 {
                     data.CopyTo(stream_out);
                 }
-                var result = SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
-                return result;
+                return SendFilesToReplicateur(tempFile, filename_to == null ? Guid.NewGuid().ToString() : filename_to);
             }
             finally
             {
@@ -166,7 +164,7 @@ namespace LienSGBDM
                 {
 					RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, ReturnNameFile(), Instructions, RepPriorities, JobTypes, No_Magasins, Differee);
 					// 250 is the only success code. Any other answer is raised as a RepException.
-					if ((int)Answer.AnswerCode != 250)
+					if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
 					{
 						throw new RepGestionBase.RepException(Answer);
 					}
@@ -204,7 +202,7 @@ namespace LienSGBDM
                 {
                     Job.NomDeTransation=ReturnNameFile();
                     RepMessage Answer = SGBDM.SendToReplicateur(ProgressTraitment, Job);
-                    if ((int)Answer.AnswerCode != 250)
+                    if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                     {
                         throw new RepGestionBase.RepException(Answer);
                     }
@@ -276,7 +274,7 @@ namespace LienSGBDM
                             {
                                 RepStream.StopInterceptNotice(_ContexteTransaction.TransactionName, _NetworkNoticeHandler);
                             }
-                            if (Answer != null && (int)Answer.AnswerCode != 250)
+                            if (Answer != null && Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                             {
                                 // The server reports a user cancel only through this French text
                                 // in StrErr, which is mapped to CancelException so callers can
@@ -344,7 +342,7 @@ namespace LienSGBDM
 						Contenu.SetEncryption(VNWCrypting.None);
 
 						RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-						if ((int)Answer.AnswerCode != 250)
+						if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
 						{
 							throw new RepGestionBase.RepException(Answer);
 						}
@@ -378,7 +376,7 @@ namespace LienSGBDM
                         Contenu.SetEncryption(VNWCrypting.None);
 
                         RepMessage Answer = SGBDM.Replicateur.Send(ProgressTraitment, Contenu);
-                        if ((int)Answer.AnswerCode != 250)
+                        if (Answer.AnswerCode != RepMessage.AnswerStatus.Ok)
                         {
                             throw new RepGestionBase.RepException(Answer);
                         }
