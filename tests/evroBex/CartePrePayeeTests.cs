@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using global::evroBex;
 using global::RepGestionBase;
 using global::RepGestionSQL;
@@ -89,6 +91,30 @@ namespace Magasin.Tests.evroBex
                     Assert.Equal(30, cartes.DicCritModParam["7"].OptionCarte.NombreDeJour);
                     Assert.Equal(new OptionCP().TypeValidite, cartes.DicCritModParam["8"].OptionCarte.TypeValidite);
                 });
+        }
+
+        [Fact]
+        public void MotDePasseFaux_PuisFenetreFermee_CarteNonPrise()
+        {
+            using (var b = new BaseDeTest(TestsSchema.Magasin()))
+            using (var Caisse = new Form())
+            {
+                var cartes = new global::GestionVteBis.Cartepaiement.CartePrePayeeFE(new ProgressTraitment(null, "caisse"), new SqlConnectionsPool(b.ConnectionString), "1");
+                bool Prise = false;
+                cartes.EvValidationPassWord += (o, e) => Prise = true;
+                Caisse.Show();
+                var carte = new global::norteRo.QueVeuxTu.RetourCarteInterne { Valeur = 20, PW = "abc" };
+                carte.No_Magasins.Add("1");
+                cartes.ControlDuMotDePasse(Caisse, carte, DateTime.Today, "1");
+                var Demande = Application.OpenForms.OfType<global::GestionVteBis.Cartepaiement.EntrePass>().Single();
+                // Un mot de passe faux, Valider : le message d'erreur est fermé, puis la fenêtre par sa croix.
+                Demande.Controls.Find("vTextBox1", true)[0].Text = "xyz";
+                using (global::Magasin.Tests.Ventes.SessionDeVente.Reponses(DialogResult.OK))
+                    ((Button)Demande.Controls.Find("vOk", true)[0]).PerformClick();
+                Assert.False(Demande.IsDisposed);
+                Demande.Close();
+                Assert.False(Prise);
+            }
         }
     }
 }

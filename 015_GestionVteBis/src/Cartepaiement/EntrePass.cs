@@ -38,7 +38,9 @@ namespace GestionVteBis.Cartepaiement
             }
             else
             {
-                // A wrong password leaves the dialog open for another try.
+                // A wrong password leaves the dialog open for another try, and takes back the OK
+                // that the Valider button gave the form before this handler ran.
+                DialogResult = System.Windows.Forms.DialogResult.None;
                 System.Windows.Forms.MessageBox.Show(this, LoadPack.Translate("Le mot de passe n'est pas correct"), LoadPack.Translate("Erreur de saisie"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
