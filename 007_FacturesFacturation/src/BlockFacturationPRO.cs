@@ -26,16 +26,19 @@ namespace Factures.Facturation
                     Invoke(new ThreadStart(
                         delegate()
                         {
-                            // Only AutoClient and Societe are handled here; any other recipient
-                            // type throws, although CheckData accepts four types.
+                            // The four recipient types that CheckData accepts are handled here;
+                            // any other recipient type throws.
                             switch (Metier.GetFactureTypeRecepteur())
                             {
                                 case norteRo.Metier.Mouvement.MetierFacture.TypeRecepteurFacture.AutreClient:
+                                case norteRo.Metier.Mouvement.MetierFacture.TypeRecepteurFacture.PassagerParticulier:
                                 // The second argument selects company mode: false for another
-                                // client, true for a company.
+                                // client or a private passenger, true for a company or an
+                                // identified legal entity.
                                 panelFacturationSociete1.SetMetier(Metier,false);
                                     break;
                                 case norteRo.Metier.Mouvement.MetierFacture.TypeRecepteurFacture.Societe:
+                                case norteRo.Metier.Mouvement.MetierFacture.TypeRecepteurFacture.PersonneMoraleAuSensFacturederDocumentIdentifiée:
                                     panelFacturationSociete1.SetMetier(Metier,true);
                                     break;
                                 default:

@@ -81,5 +81,23 @@ namespace Magasin.Tests.Screens
             }
             }
         }
+
+        [Fact]
+        public void PersonneMoraleIdentifiee_BlocMontreLaRaisonSociale()
+        {
+            MetierFacture m = new MetierFacture();
+            m.SetTypeRecepteurFacture(MetierFacture.TypeRecepteurFacture.PersonneMoraleAuSensFacturederDocumentIdentifiée);
+            m.SetFactureAcRaisonSociale("SARL Durand");
+            using (FicheFacture f = new FicheFacture { Metier = m })
+            {
+                f.Show();
+                BlockFacturationPro b = new BlockFacturationPro();
+                f.Controls.Add(b);
+                Application.DoEvents();
+                PanelFacturationSociete p = Champ<PanelFacturationSociete>(b, "panelFacturationSociete1");
+                Assert.True(Champ<VTextBox>(p, "vRaisonSociale").Visible);
+                Assert.Equal("sarl durand", Champ<VTextBox>(p, "vRaisonSociale").Text);
+            }
+        }
     }
 }
