@@ -103,6 +103,11 @@ namespace MelnoBex
         private static bool _VisualStyleNotSupported = false;
 
         /// <summary>
+        /// Text passed to Show while that call runs (the popup is raised within it), else null.
+        /// </summary>
+        private string _TextShow = null;
+
+        /// <summary>
         /// Constrcteur
         /// </summary>
         public VTooltip()
@@ -167,7 +172,8 @@ namespace MelnoBex
             }
             using (Graphics g = e.AssociatedControl.CreateGraphics())
             {
-                string Text = _RealToolTip.GetToolTip(e.AssociatedControl);
+                // Text given to Show is what is shown; otherwise the control's registered text.
+                string Text = _TextShow ?? _RealToolTip.GetToolTip(e.AssociatedControl);
 
                 // The title becomes a bold first line of the text rather than using the native
                 // title area.
@@ -436,7 +442,9 @@ namespace MelnoBex
         /// <param name="Window">window owning the Tooltip</param>
         public void Show(string Text, IWin32Window Window)
         {
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window);
+            _TextShow = null;
         }
 
         /// <summary>
@@ -447,7 +455,9 @@ namespace MelnoBex
         /// <param name="Duration">Tootip live duration</param>
         public void Show(string Text, IWin32Window Window, int Duration)
         {
+                _TextShow = Text;
                 _RealToolTip.Show(Text,Window,Duration);
+                _TextShow = null;
         }
 
         /// <summary>
@@ -461,7 +471,9 @@ namespace MelnoBex
         {
             // IsBalloon stays set on the shared tooltip and also applies to later Show calls.
             _RealToolTip.IsBalloon=IsBalloon;
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window,Duration);
+            _TextShow = null;
         }
 
         /// <summary>
@@ -472,7 +484,9 @@ namespace MelnoBex
         /// <param name="Point">orgigine of tootip Point</param>
         public void Show(string Text, IWin32Window Window, System.Drawing.Point Point)
         {
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window,Point);
+            _TextShow = null;
         }
 
         /// <summary>
@@ -484,7 +498,9 @@ namespace MelnoBex
         /// <param name="Y">y coordinated to origin of Tootip</param>
         public void Show(string Text, IWin32Window Window, int X, int Y)
         {
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window,X,Y);
+            _TextShow = null;
         }
 
         /// <summary>
@@ -496,7 +512,9 @@ namespace MelnoBex
         /// <param name="Duration">Tootip live duration</param>
         public void Show(string Text, IWin32Window Window, System.Drawing.Point Point, int Duration)
         {
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window,Point,Duration);
+            _TextShow = null;
         }
 
         /// <summary>
@@ -509,7 +527,9 @@ namespace MelnoBex
         /// <param name="Duration">Tootip live duration</param>
         public void Show(string Text, IWin32Window Window, int X, int Y, int Duration)
         {
+            _TextShow = Text;
             _RealToolTip.Show(Text,Window,X,Y,Duration);
+            _TextShow = null;
         }
 
         /// <summary>

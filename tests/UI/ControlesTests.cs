@@ -51,5 +51,24 @@ namespace Magasin.Tests.UI
                 Assert.Equal("&Annuler", Champ<VButtonTemplate>(f, "vAnnule").Text);
             }
         }
+
+        [Fact]
+        public void BulleMontreeAvecSonTexte_TailleDeCeTexte()
+        {
+            using (var f = new System.Windows.Forms.Form())
+            using (var bulle = new VTooltip())
+            {
+                var bouton = new System.Windows.Forms.Button();
+                f.Controls.Add(bouton);
+                f.Show();
+                bulle.SetToolTip(bouton, "a");
+                System.Windows.Forms.PopupEventArgs Montree = null;
+                bulle.EvPopup += (o, e) => Montree = e;
+                bulle.Show("Un message bien plus long que la bulle du bouton", bouton, 1000);
+                // La bulle prend la largeur du texte montré, pas celle du texte du bouton.
+                Assert.True(Montree.ToolTipSize.Width > 100, Montree.ToolTipSize.ToString());
+                bulle.Hide(bouton);
+            }
+        }
     }
 }
