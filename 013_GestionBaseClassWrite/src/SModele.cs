@@ -320,8 +320,8 @@ namespace GestionBase.ClassWrite
 				myField.Add(new Field("No_Modele", _I_No_Modele));
 				foreach (var thememodele in ThemeModeles)
 				{
-					// The same Fields object is reused, so each insert gets one more No_Theme
-					// field than the one before.
+					// The same Fields object is reused; each insert copies it when built and
+					// keeps the last No_Theme given, so it carries only its own theme.
 					myField.Add(new Field("No_Theme", thememodele._I_No_Theme));
 					List.Add(new InstInsLien("ThemeModele", myField));
 				}
