@@ -216,8 +216,8 @@ namespace GestionBase.ClassWrite
                 F.Add(new Field("No_Modele", _I_No_Modele));
                 foreach (var ThemeModele in _ThemeModeles)
                 {
-                    // The same field set is reused for every theme, so each insert receives every
-                    // theme number added so far, not just its own.
+                    // The same field set is reused for every theme; each insert copies it when
+                    // built and keeps the last No_Theme given, so it receives only its own.
                     F.Add(new Field("No_Theme", ThemeModele._I_No_Theme));
                     List.Add(new InstInsLien("ThemeModele", F));
                 }
