@@ -1010,9 +1010,8 @@ namespace evroBex
             {
                 ListErreur.Add(1);
             }
-            // The range test adds error 2 for every till from 0 to 9999, which is the opposite of
-            // a range check.
-            if (_EntVte["caisse"] == null || (short)_EntVte["caisse"] >= 0 && (short)_EntVte["caisse"] <= 9999)
+            // Error 2: no till, or a till outside 0 to 9999.
+            if (_EntVte["caisse"] == null || (short)_EntVte["caisse"] < 0 || (short)_EntVte["caisse"] > 9999)
             {
                 ListErreur.Add(2);
             }
@@ -1036,9 +1035,7 @@ namespace evroBex
             {
                 ListErreur.Add(6);
             }
-            // Returns a new empty list and not ListErreur, so callers never see the errors
-            // gathered above.
-            return new List<int>();
+            return ListErreur;
         }
 
         /// <summary>

@@ -74,6 +74,20 @@ namespace Magasin.Tests.evroBex
             });
         }
 
+        [Theory]
+        [InlineData(1, (short)2)]
+        [InlineData(0, (short)-1)]
+        public void JourneeInvalide_DateFutureOuCaisseHorsLimites_PasEcrite(int Jours, short Caisse)
+        {
+            // La journée du 10 mars, caisse 2, s'écrit (AvecJournee) ; demain, ou une caisse hors de 0 à 9999, est refusée.
+            AvecJournee("", (b, ctx, jour) =>
+            {
+                MetierJourneeVente autre = MetierJourneeVente.CreateMetierJourneeVente(ctx, DateTime.Today.AddDays(Jours), 1, Caisse);
+                Assert.Throws<InvalidOperationException>(() => autre.Sauvegarde(ctx));
+                Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM entvte"));
+            });
+        }
+
         [Fact]
         public void RemiseEnBanque_JourneeSansVente_RienEnCaisse()
         {
