@@ -3163,8 +3163,8 @@ namespace evroBex
                 {
                     if (GroupeEdit != value)
                     {
-                        const int AND = ~0x7FFF00FE;
-                        _DetVte["flag"] = (_Flag & AND) + value << 8;
+                        const int AND = ~0xFF00;
+                        _DetVte["flag"] = (_Flag & AND) + (value << 8);
                     }
                 }
             }

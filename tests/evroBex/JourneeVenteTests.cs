@@ -89,6 +89,22 @@ namespace Magasin.Tests.evroBex
         }
 
         [Fact]
+        public void LigneChangeeDeGroupeEdition_SeulLeGroupeEcritDansLeFlag()
+        {
+            AvecJournee("", (b, ctx, jour) =>
+            {
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                var ligne = ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 1, 15m);
+                ligne.GroupeEdit = 1;
+                ligne.GroupeEdit = 2;
+                ticket.AddModReg("ES", 15m);
+                ticket.Sauvegarde(ctx);
+                // Le groupe 2 occupe les bits 8 à 15 : 0x200.
+                Assert.Equal(0x200, b.Scalaire("SELECT flag FROM detvte"));
+            });
+        }
+
+        [Fact]
         public void RemiseEnBanque_JourneeSansVente_RienEnCaisse()
         {
             // Les sommes des règlements d'une journée sans vente sont NULL : elles se lisent 0.
