@@ -74,6 +74,36 @@ namespace Magasin.Tests.evroBex
             });
         }
 
+        [Theory]
+        [InlineData(1, (short)2)]
+        [InlineData(0, (short)-1)]
+        public void JourneeInvalide_DateFutureOuCaisseHorsLimites_PasEcrite(int Jours, short Caisse)
+        {
+            // La journée du 10 mars, caisse 2, s'écrit (AvecJournee) ; demain, ou une caisse hors de 0 à 9999, est refusée.
+            AvecJournee("", (b, ctx, jour) =>
+            {
+                MetierJourneeVente autre = MetierJourneeVente.CreateMetierJourneeVente(ctx, DateTime.Today.AddDays(Jours), 1, Caisse);
+                Assert.Throws<InvalidOperationException>(() => autre.Sauvegarde(ctx));
+                Assert.Equal(1L, b.Scalaire("SELECT count(*) FROM entvte"));
+            });
+        }
+
+        [Fact]
+        public void LigneChangeeDeGroupeEdition_SeulLeGroupeEcritDansLeFlag()
+        {
+            AvecJournee("", (b, ctx, jour) =>
+            {
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                var ligne = ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 1, 15m);
+                ligne.GroupeEdit = 1;
+                ligne.GroupeEdit = 2;
+                ticket.AddModReg("ES", 15m);
+                ticket.Sauvegarde(ctx);
+                // Le groupe 2 occupe les bits 8 à 15 : 0x200.
+                Assert.Equal(0x200, b.Scalaire("SELECT flag FROM detvte"));
+            });
+        }
+
         [Fact]
         public void RemiseEnBanque_JourneeSansVente_RienEnCaisse()
         {
