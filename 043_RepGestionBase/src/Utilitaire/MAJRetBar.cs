@@ -242,11 +242,11 @@ namespace RepGestionBase.Utilitaire
                                         ), Typeligne.Warning);
                                 else
                                 {
-                                    // Stays "%nil%" for a return batch, so all its lines are
+                                    // Stays "%nil%" for an unsold batch, so all its lines are
                                     // grouped under that one key.
                                     string FourIndef = "%nil%";
 
-                                    if (this._EnteteCB.TypeMvt != TypeMvt.Retour)
+                                    if (this._EnteteCB.TypeMvt == TypeMvt.Retour)
                                     {
                                         string NoMarque = SqlDataResult.DataReader.GetString(SqlDataResult.DataReader.GetOrdinal("marq_no_marque"));
                                         if (NoMarque == null)
