@@ -699,8 +699,8 @@ namespace Ventes
 				#endregion
 					_Run();
 				};
-			Tr.BeginExecute(_Owner);
 			Tr.ContextData = _MsgJournee;
+			Tr.BeginExecute(_Owner);
 			}
 		#endregion
 
