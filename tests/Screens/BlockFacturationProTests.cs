@@ -28,6 +28,16 @@ namespace Magasin.Tests.Screens
             return (T)Objet.GetType().GetField(Nom, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Objet);
         }
 
+        // La fiche montrée avec son bloc de facturation ; rend le panneau du destinataire.
+        private static PanelFacturationSociete Bloc(FicheFacture f, out BlockFacturationPro b)
+        {
+            f.Show();
+            b = new BlockFacturationPro();
+            f.Controls.Add(b);
+            Application.DoEvents();
+            return Champ<PanelFacturationSociete>(b, "panelFacturationSociete1");
+        }
+
         [Fact]
         public void FactureSociete_DestinataireIncompletRefusePuisComplete_EnregistreeTelleQueSaisie()
         {
@@ -43,11 +53,7 @@ namespace Magasin.Tests.Screens
             m.SetTypeRecepteurFacture(MetierFacture.TypeRecepteurFacture.Societe);
             using (FicheFacture f = new FicheFacture { Metier = m })
             {
-                f.Show();
-                BlockFacturationPro b = new BlockFacturationPro();
-                f.Controls.Add(b);
-                Application.DoEvents();
-                PanelFacturationSociete p = Champ<PanelFacturationSociete>(b, "panelFacturationSociete1");
+                PanelFacturationSociete p = Bloc(f, out BlockFacturationPro b);
                 // Mode société : la raison sociale est saisie, pas le nom.
                 Assert.True(Champ<VTextBox>(p, "vRaisonSociale").Visible);
                 Assert.False(Champ<VTextBox>(p, "vNom").Visible);
@@ -90,11 +96,7 @@ namespace Magasin.Tests.Screens
             m.SetFactureAcRaisonSociale("SARL Durand");
             using (FicheFacture f = new FicheFacture { Metier = m })
             {
-                f.Show();
-                BlockFacturationPro b = new BlockFacturationPro();
-                f.Controls.Add(b);
-                Application.DoEvents();
-                PanelFacturationSociete p = Champ<PanelFacturationSociete>(b, "panelFacturationSociete1");
+                PanelFacturationSociete p = Bloc(f, out _);
                 Assert.True(Champ<VTextBox>(p, "vRaisonSociale").Visible);
                 Assert.Equal("sarl durand", Champ<VTextBox>(p, "vRaisonSociale").Text);
             }
