@@ -226,7 +226,7 @@ namespace upgrade_db
                                     accessor.Read(0, out b);
                                 }
                                 if (b == 1)
-                                    throw new Exception("Attente annuler");
+                                    return -1;
 								//arbitrary frequency waiting loop
 								//1 sec ou jusqu'a la date )
 								var waitTime = Math.Min(1000, (upgradeArgs.WaitUntil - DateTime.Now).TotalMilliseconds);
