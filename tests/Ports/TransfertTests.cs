@@ -27,12 +27,14 @@ namespace Magasin.Tests.Ports
             "INSERT INTO code (no_code, code, type) VALUES (6, '2000000000053', 0);" +
             "INSERT INTO critcode (no_critmod, no_libtaille, no_code) VALUES (2, 4, 6);" +
             "INSERT INTO mvtent (no_mvtent, libelle) VALUES (1, 'Réassort');" +
-            "INSERT INTO mvtmagasin (no_mvtmagasin, typeent, code_ent, no_collection, datevaleur, no_magasin, no_magasinlien, no_mvtent) VALUES (9, 27, 5, 4, '2026-03-10', 1, 2, 1);" +
-            "INSERT INTO mvtlig (no_mvtlig, no_critmod, no_mvtmagasin) VALUES (1, 2, 9);" +
+            "INSERT INTO mvtmagasin (no_mvtmagasin, typeent, code_ent, no_collection, datevaleur, no_magasin, no_magasinlien, no_mvtent) VALUES ({0}, 27, 5, 4, '2026-03-10', 1, 2, 1);" +
+            "INSERT INTO mvtlig (no_mvtlig, no_critmod, no_mvtmagasin) VALUES (1, 2, {0});" +
             "INSERT INTO mvtdet (no_mvtdet, no_article, no_mvtlig, qt_cde, qt_mvt, qt_a) VALUES (1, 5, 1, 3, 0, 0);";
 
-        [Fact]
-        public void BonDePreparationDeTransfert_EnteteCodeBarresLigneEtTotal()
+        [Theory]
+        [InlineData(9L, "0009000000003")]
+        [InlineData(12345L, "2345000000000")] // 14 bits bas de 10000 ou plus : leurs quatre derniers chiffres
+        public void BonDePreparationDeTransfert_EnteteCodeBarresLigneEtTotal(long NoMvt, string Code)
         {
             ImpressionDirect.Ticket.TicketEpson.AnnuleBufferEntete();
             // Le poste a déjà imprimé pour son magasin (sinon le pied de ticket le demande au service connecté).
@@ -43,13 +45,13 @@ namespace Magasin.Tests.Ports
             var pool = LienSGBDM.SGBDM.ListeConnexions;
             try
             {
-                using (var b = new BaseDeTest(Magasin.Tests.evroBex.TestsSchema.Magasin() + Donnees))
+                using (var b = new BaseDeTest(Magasin.Tests.evroBex.TestsSchema.Magasin() + string.Format(Donnees, NoMvt)))
                 using (var p = new Peripherique<ImprimanteEscPos>("transfert", c => new ImprimanteEscPos(c)))
                 {
                     // Le bon lit ses lignes par les connexions du programme.
                     LienSGBDM.SGBDM.ListeConnexions = new SqlConnectionsPool(b.ConnectionString);
                     var option = new OptionSaisieBarre { TypeSaisie = TypeSaisie.Transfert };
-                    option.No_Entetes.Add(9);
+                    option.No_Entetes.Add(NoMvt);
                     new TOptionFichier { Chemin = p.Paire.CotePoste }.ImpressionTransfert(new Magasin.Tests.Reports.ContexteDeTest(LienSGBDM.SGBDM.ListeConnexions), option);
 
                     Peripherique<ImprimanteEscPos>.Attend(() => p.Appareil.Lignes.Any(l => l.Contains("Reçu par")) && p.Appareil.Recu.Skip(p.Appareil.Recu.Length - 3).SequenceEqual(new byte[] { 0x1D, 0x56, 0x01 }));
@@ -60,7 +62,7 @@ namespace Magasin.Tests.Ports
                     Assert.Equal("Date : 10/03/2026", lignes[2]);
                     // Le code du bon : numéro du mouvement en EAN 13, en code-barres et en clair.
                     string code = Assert.Single(p.Appareil.CodesBarres);
-                    Assert.Equal("0009000000003", code);
+                    Assert.Equal(Code, code);
                     Assert.Contains(code, lignes);
                     int modele = lignes.IndexOf("M1");
                     Assert.True(modele > 0, string.Join("|", lignes));

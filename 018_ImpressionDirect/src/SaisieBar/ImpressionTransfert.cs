@@ -353,10 +353,10 @@ namespace ImpressionDirect.SaisieBar
 
         private string RetourCode(long noMvtMagasin)
         {
-            // Low 14 bits of the movement number as at least four digits, then the remaining high
-            // bits as eight digits. Example: 16385 gives 1 and 1, so "0001" + "00000001". The
-            // result goes to CalculEan.
-            string code = string.Format("{0:0000}{1:00000000}", noMvtMagasin & 0x3FFF, noMvtMagasin >> 14);
+            // Low 14 bits of the movement number as four digits (their last four from 10000 on), then
+            // the remaining high bits as eight digits. Example: 16385 gives 1 and 1, so "0001" +
+            // "00000001". The result goes to CalculEan.
+            string code = string.Format("{0:0000}{1:00000000}", (noMvtMagasin & 0x3FFF) % 10000, noMvtMagasin >> 14);
 
             return TemplateObjet.API.Ean13.CalculEan(code);
         }
