@@ -834,7 +834,7 @@ namespace evroBex
             /// </summary>
             public bool IsComportementReglement(ComportementReglement ComportementReglement)
             {
-                return ((ComportementReglement & ComportementReglement.ReglementMask) == ComportementReglement);
+                return ((this.ComportementReglement & ComportementReglement.ReglementMask) == ComportementReglement);
             }
         }
 

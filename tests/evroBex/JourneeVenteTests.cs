@@ -112,6 +112,14 @@ namespace Magasin.Tests.evroBex
         }
 
         [Fact]
+        public void TypeDeReglement_ComparaisonAvecLeFlagDuReglement()
+        {
+            // Le règlement 1 est en espèces : il n'est pas une carte.
+            AvecJournee("", (b, ctx, jour) => Assert.Equal("True|False", jour.GetReglement(1L).IsComportementReglement(RepCommon.ComportementReglement.Espece) + "|" +
+                jour.GetReglement(1L).IsComportementReglement(RepCommon.ComportementReglement.Carte)));
+        }
+
+        [Fact]
         public void OuvertureDuTiroir_CompteeSurUnPosteNeuf()
         {
             AvecJournee("", (b, ctx, jour) =>
