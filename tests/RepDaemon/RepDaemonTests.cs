@@ -323,6 +323,42 @@ namespace Magasin.Tests.RepDaemon
         }
 
         [Fact]
+        public void TacheFidelisa_PointsRefusesPourUneCarte_LigneNonMarqueeLesAutresEnvoyees()
+        {
+            using (var Fidelisa = new Stubs.Fidelisa.ServeurFidelisa(Magasin.Tests.PortLibre.Donner(), "cle-essai"))
+            {
+                // Deux ventes avec carte d'un magasin : la carte de la première est inconnue du service, qui refuse ses points.
+                long N = new Random().Next(100000, 999999) * 10L;
+                string Inconnue = "7777" + N, Connue = "7778" + N;
+                Fidelisa.AjouterCarte(Connue, "Fidélité", 5, "c-" + N);
+                Scalaire(string.Format("INSERT INTO magasin (no_magasin, code_magasin) VALUES ({0}, 7);" +
+                    "INSERT INTO membre (no_membre, nom, quarantaine) VALUES ({0}, 'A', 0), ({1}, 'B', 0);" +
+                    "INSERT INTO carte (no_carte, no_membre) VALUES ({0}, {0}), ({1}, {1});" +
+                    "INSERT INTO code (no_code, code, type) VALUES ({0}, '{2}', 3), ({1}, '{3}', 3);" +
+                    "INSERT INTO codecarte (no_carte, no_code) VALUES ({0}, {0}), ({1}, {1});" +
+                    "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, quarantaine) VALUES ({0}, {0}, 1, '2026-03-10', 0);" +
+                    "INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, n_point, n_debit, fidelite) VALUES ({0}, {0}, {0}, 10, 1, 0), ({1}, {0}, {1}, 20, 2, 0);",
+                    N, N + 1, Inconnue, Connue));
+                Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
+                    "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
+                try
+                {
+                    PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
+                    var Args = new global::torbeZo.CronArgsFidelisa { DateRef = new DateTime(2026, 3, 1) };
+                    Args.Magasins.Add(N.ToString());
+                    var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = Args.ToXml() };
+                    Assert.False(_Service.ExecuterTache(Entree, Tache));
+                    // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
+                    Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
+                }
+                finally
+                {
+                    Scalaire("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'");
+                }
+            }
+        }
+
+        [Fact]
         public void InstructionDExtension_AppeleePendantLOperation()
         {
             Connecter("secret");

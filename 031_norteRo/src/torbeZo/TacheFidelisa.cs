@@ -580,12 +580,13 @@ namespace torbeZo
                         {
                             string libelle = string.Format("Correction point sur vente {0}-{1:000000} caisse {2} magasin {3} du {4:d}", maj.n_debit & 16383, maj.n_debit >> 14, maj.caisse, maj.code_magasin, maj.date_vte);
                             fa.PostPoint(ctx, maj.no_carte, maj.n_point, libelle);
-                        }
-                        finally
-                        {
                             Instructions majligne = new Instructions();
                             majligne.Add(new InsUpdateMagic("ligvte", new Field[] { new UField("fidelite", 1, "+", "0") }, maj.no_ligvte.ToString()));
                             ctx.SendToReplicateur(majligne, Constantes.RepPriorities.tour_magasin, Constantes.JobTypes.TESTpresence, new string[] { maj.no_magasin.ToString() }, false);
+                        }
+                        catch (Exception ex)
+                        {
+                            erreur.AppendLine(ex.ToString());
                         }
                     }
                 }
