@@ -792,8 +792,7 @@ namespace evroBex
         /// <summary>
         /// Caps a discount at the ticket amount. When both are non-negative, 30 against 20 gives
         /// 20. Otherwise the ticket amount is returned when the discount is below it. In every
-        /// other case the result is 0, not the discount itself; callers must read 0 as "no cap",
-        /// not "no discount".
+        /// other case the discount itself is returned: 5 against 20 gives 5.
         /// </summary>
         private decimal ControlRemise(decimal Rg, decimal MontantDebit)
         {
@@ -804,7 +803,7 @@ namespace evroBex
             }
             else if (Rg < MontantDebit)
                 return MontantDebit;
-            return 0;
+            return Rg;
         }
 
 

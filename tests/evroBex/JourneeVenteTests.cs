@@ -74,6 +74,30 @@ namespace Magasin.Tests.evroBex
             });
         }
 
+        [Fact]
+        public void CarteFidelite_PalierAtteint_RemiseSousLeTicketAppliquee()
+        {
+            // Dès un article sur le ticket, la carte donne 5 de remise : le ticket de 15 la garde entière.
+            var fidelite = new global::torbeZo.TFidelite { ActionCarte = global::torbeZo.TypeCarte.Fidelite, Declancheur = global::torbeZo.Declancheur.MonoMagasin, NbPalier = 1, Avantage = global::torbeZo.Avantage.Cadeau_Montant };
+            fidelite.Paliers.Add(1);
+            fidelite.ListMontant.Add(5);
+            string xml = new global::torbeZo.SerialiseurOption(fidelite).ToXml().Replace("'", "''");
+            string Carte = string.Format("INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, {0}, 'Remise carte', 'RF', 1, 0, 'RF');", (int)RepCommon.ComportementReglement.CARTE_REMISE) +
+                "INSERT INTO typecarte (no_typecarte, libelle, paramobject, quarantaine) VALUES (1, 'fidélité', '" + xml + "', 0);" +
+                "INSERT INTO cartemagasin (no_magasin, no_typecarte) VALUES (1, 1);" +
+                "INSERT INTO carte (no_carte, no_typecarte, quarantaine) VALUES (9, 1, 0);";
+            AvecJournee(Carte, (b, ctx, jour) =>
+            {
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 1, 15m);
+                ticket.AddCarte(ctx, 9);
+                ticket.CalCulCarte();
+                MetierDebit.ModReg remise = ticket.RechercherRemise(RepCommon.ComportementReglement.CARTE_REMISE);
+                Assert.NotNull(remise);
+                Assert.Equal(5m, remise.Rg);
+            });
+        }
+
         [Theory]
         [InlineData(1, (short)2)]
         [InlineData(0, (short)-1)]
