@@ -1232,7 +1232,8 @@ namespace evroBex
 
         /// <summary>
         /// True when the negative cash amount is not exactly offset: it differs from the
-        /// overpayment, exceeds the positive cash amount, or has no positive cash amount at all.
+        /// overpayment, is larger in size than the positive cash amount (-70 against 50), or has no
+        /// positive cash amount at all.
         /// </summary>
         private bool _ControleRemboursement()
         {
@@ -1255,7 +1256,7 @@ namespace evroBex
                     ModReg MonnaiePosReg = RechercherReg(C.MONNAIE, "+");
                     if (MonnaiePosReg != null)
                     {
-                        if (MonnaiePosReg.Rg < RemboursementReg.Rg)
+                        if (MonnaiePosReg.Rg < -RemboursementReg.Rg)
                             Remboursement = true;
                     }
                     else

@@ -98,6 +98,22 @@ namespace Magasin.Tests.evroBex
             });
         }
 
+        [Fact]
+        public void RenduPlusGrandQueLesEspecesDonnees_DroitDeRemboursementDemande()
+        {
+            // Ticket de 15 : 30 en carte, 10 en espèces, 25 rendus ; 15 des espèces rendues sortent du tiroir.
+            string Carte = string.Format("INSERT INTO reglement (no_reglement, flag, libelle, libellecourt, no_monnaies, quarantaine, type_reg) VALUES (2, {0}, 'Carte', 'CB', 1, 0, 'CB');", (int)RepCommon.ComportementReglement.Carte);
+            AvecJournee(Carte, (b, ctx, jour) =>
+            {
+                MetierDebit ticket = jour.CreateDebit(ctx, 3);
+                ticket.AddDetail(ctx, 5, QueVeuxTu.TAction.Article, 1, 15m);
+                ticket.AddModReg("CB", 30m);
+                ticket.AddModReg("ES", 10m);
+                ticket.AddModReg("ES", -25m);
+                Assert.Contains(new global::IOLicence.QDroit(global::IOLicence.CSTRights.Vente_Remboursement_Autorisation, global::IOLicence.CSTRights.Vente_Remboursement_Autorisation), ticket.GetDroit());
+            });
+        }
+
         [Theory]
         [InlineData(1, (short)2)]
         [InlineData(0, (short)-1)]
