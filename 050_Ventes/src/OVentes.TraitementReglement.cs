@@ -470,7 +470,7 @@ namespace Ventes
                     TModReg RegPlus = LigVte.ModRegs.RechercherRegPlus(ComportementReglement.AvoirAAvoir);
                     if (RegPlus != null && RegPlus.Quarantaine == TypeQuarantaine.Aucun )
                     {
-                        if (RegPlus.Rg < AvoirAAvoir.Rg)
+                        if (RegPlus.Rg < -AvoirAAvoir.Rg)
                         {
                             Controle = true;
                         }
