@@ -792,8 +792,7 @@ namespace evroBex
         /// <summary>
         /// Caps a discount at the ticket amount. When both are non-negative, 30 against 20 gives
         /// 20. Otherwise the ticket amount is returned when the discount is below it. In every
-        /// other case the result is 0, not the discount itself; callers must read 0 as "no cap",
-        /// not "no discount".
+        /// other case the discount itself is returned: 5 against 20 gives 5.
         /// </summary>
         private decimal ControlRemise(decimal Rg, decimal MontantDebit)
         {
@@ -804,7 +803,7 @@ namespace evroBex
             }
             else if (Rg < MontantDebit)
                 return MontantDebit;
-            return 0;
+            return Rg;
         }
 
 
@@ -1233,7 +1232,8 @@ namespace evroBex
 
         /// <summary>
         /// True when the negative cash amount is not exactly offset: it differs from the
-        /// overpayment, exceeds the positive cash amount, or has no positive cash amount at all.
+        /// overpayment, is larger in size than the positive cash amount (-70 against 50), or has no
+        /// positive cash amount at all.
         /// </summary>
         private bool _ControleRemboursement()
         {
@@ -1256,7 +1256,7 @@ namespace evroBex
                     ModReg MonnaiePosReg = RechercherReg(C.MONNAIE, "+");
                     if (MonnaiePosReg != null)
                     {
-                        if (MonnaiePosReg.Rg < RemboursementReg.Rg)
+                        if (MonnaiePosReg.Rg < -RemboursementReg.Rg)
                             Remboursement = true;
                     }
                     else
