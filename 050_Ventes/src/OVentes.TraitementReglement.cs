@@ -453,7 +453,7 @@ namespace Ventes
             bool Controle = false;
             // Approval is needed when a live outgoing refund-to-refund is not exactly offset by a
             // live cash float, or exceeds the incoming refund-to-refund, or has no incoming one.
-            // Example: out 50 with float -50 passes; out 50 with float -40 asks.
+            // Example: out -50 with float 50 passes; out -50 with float 40 asks.
             TModReg AvoirAAvoir = LigVte.ModRegs.RechercherRegMoins(ComportementReglement.AvoirAAvoir);
             if (AvoirAAvoir != null && AvoirAAvoir.Quarantaine == TypeQuarantaine.Aucun)
             {
