@@ -281,6 +281,28 @@ namespace Magasin.Tests.RepDaemon
             Assert.Equal("4|3", Convert.ToString(Scalaire(string.Format("SELECT (SELECT qsi FROM invnewarticle WHERE no_article = {0}) || '|' || (SELECT qte_m FROM invcode WHERE no_entinvbar = {1})", N + 5, N))));
         }
 
+        /// <summary>
+        /// Lance la tâche « Gestion des cartes sur mobiles » du service avec le service Fidelisa donné dans les paramètres
+        /// de la base, puis retire ces paramètres.
+        /// </summary>
+        private bool LancerFidelisa(Stubs.Fidelisa.ServeurFidelisa Fidelisa, global::torbeZo.CronArgsFidelisa Args, out string Resultat)
+        {
+            Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
+                "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
+            try
+            {
+                PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
+                var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = Args.ToXml() };
+                bool Reussi = _Service.ExecuterTache(Entree, Tache);
+                Resultat = Tache.DernierResultat;
+                return Reussi;
+            }
+            finally
+            {
+                Scalaire("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'");
+            }
+        }
+
         [Fact]
         public void TacheJamaisLancee_ParametresDeLaBase_AtteintFidelisa_CarteImporteeEnvoyee()
         {
@@ -298,27 +320,17 @@ namespace Magasin.Tests.RepDaemon
                 Assert.True(_Service.ExecuterTache(Import, TacheImport), TacheImport.DernierResultat);
                 Fidelisa.Clients["c-" + Nom] = new System.Collections.Generic.Dictionary<string, object> { { "uuid", "c-" + Nom }, { "last_name", Nom }, { "first_name", "Ana" }, { "updated_at", "2026-12-13 10:00:00" } };
                 Fidelisa.AjouterCarte("29" + new Random().Next(10000000, 99999999), "Fidélité", 5, "c-" + Nom);
-                Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
-                    "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
                 // Deux membres de même portable : l'ancien est fondu dans le récent (son bon passe au récent).
                 long N = new Random().Next(100000, 999999) * 10L;
                 Scalaire(string.Format("INSERT INTO familleclient (no_familleclient, date_create) VALUES ({0}, '2020-01-01'), ({1}, '2024-01-01');" +
                     "INSERT INTO membre (no_membre, no_familleclient, nom, tel1, quarantaine) VALUES ({0}, {0}, 'ANCIEN', '060{0}', 0), ({1}, {1}, 'RECENT', '060{0}', 0);" +
                     "INSERT INTO bon (no_bon, no_membre) VALUES ({0}, {0})", N, N + 1));
-                try
-                {
-                    PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
-                    var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = new global::torbeZo.CronArgsFidelisa().ToXml() };
-                    Assert.True(_Service.ExecuterTache(Entree, Tache), Tache.DernierResultat);
-                    Assert.Equal(1L, Scalaire("SELECT count(*) FROM membre WHERE nom = '" + Nom.ToUpper() + "' OR nom = '" + Nom + "'"));
-                    Assert.Equal("1|" + (N + 1), Scalaire(string.Format("SELECT (SELECT quarantaine FROM membre WHERE no_membre = {0}) || '|' || (SELECT no_membre FROM bon WHERE no_bon = {0})", N)));
-                    // Le client importé et sa carte sont envoyés à Fidelisa.
-                    Assert.Equal("imp@exemple.fr", Fidelisa.Clients[(string)Fidelisa.Cartes[Code]["customer_uuid"]]["email"] + "");
-                }
-                finally
-                {
-                    Scalaire("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'");
-                }
+                string Resultat;
+                Assert.True(LancerFidelisa(Fidelisa, new global::torbeZo.CronArgsFidelisa(), out Resultat), Resultat);
+                Assert.Equal(1L, Scalaire("SELECT count(*) FROM membre WHERE nom = '" + Nom.ToUpper() + "' OR nom = '" + Nom + "'"));
+                Assert.Equal("1|" + (N + 1), Scalaire(string.Format("SELECT (SELECT quarantaine FROM membre WHERE no_membre = {0}) || '|' || (SELECT no_membre FROM bon WHERE no_bon = {0})", N)));
+                // Le client importé et sa carte sont envoyés à Fidelisa.
+                Assert.Equal("imp@exemple.fr", Fidelisa.Clients[(string)Fidelisa.Cartes[Code]["customer_uuid"]]["email"] + "");
             }
         }
 
@@ -339,22 +351,12 @@ namespace Magasin.Tests.RepDaemon
                     "INSERT INTO entvte (no_entvte, no_magasin, caisse, date_vte, quarantaine) VALUES ({0}, {0}, 1, '2026-03-10', 0);" +
                     "INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, n_point, n_debit, fidelite) VALUES ({0}, {0}, {0}, 10, 1, 0), ({1}, {0}, {1}, 20, 2, 0);",
                     N, N + 1, Inconnue, Connue));
-                Scalaire(string.Format("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'; INSERT INTO params_base (params_key, params_value) VALUES " +
-                    "('FidelisaActif', 'true'), ('FidelisaURL', '{0}/'), ('FidelisaCle', 'cle-essai')", Fidelisa.Url));
-                try
-                {
-                    PlugIns.PluginCronTache Entree = (PlugIns.PluginCronTache)Array.Find(PlugIns.PluginManager.DefaultManager.GetAllEntries(), e => e.Title == "Gestion des cartes sur mobiles");
-                    var Args = new global::torbeZo.CronArgsFidelisa { DateRef = new DateTime(2026, 3, 1) };
-                    Args.Magasins.Add(N.ToString());
-                    var Tache = new global::RepDaemon.TachePlanifiee { Nom = Entree.Title, Args = Args.ToXml() };
-                    Assert.False(_Service.ExecuterTache(Entree, Tache));
-                    // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
-                    Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
-                }
-                finally
-                {
-                    Scalaire("DELETE FROM params_base WHERE params_key LIKE 'Fidelisa%'");
-                }
+                var Args = new global::torbeZo.CronArgsFidelisa { DateRef = new DateTime(2026, 3, 1) };
+                Args.Magasins.Add(N.ToString());
+                string Resultat;
+                Assert.False(LancerFidelisa(Fidelisa, Args, out Resultat));
+                // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
+                Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
             }
         }
 
