@@ -354,9 +354,17 @@ namespace Magasin.Tests.RepDaemon
                 var Args = new global::torbeZo.CronArgsFidelisa { DateRef = new DateTime(2026, 3, 1) };
                 Args.Magasins.Add(N.ToString());
                 string Resultat;
-                Assert.False(LancerFidelisa(Fidelisa, Args, out Resultat));
-                // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
-                Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
+                try
+                {
+                    Assert.False(LancerFidelisa(Fidelisa, Args, out Resultat));
+                    // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
+                    Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
+                }
+                finally
+                {
+                    // Les ventes de la journée partagent la base des autres tests (liste des ventes) : elles sont retirées.
+                    Scalaire("DELETE FROM ligvte WHERE no_entvte = " + N + "; DELETE FROM entvte WHERE no_entvte = " + N);
+                }
             }
         }
 
