@@ -353,10 +353,9 @@ namespace Magasin.Tests.RepDaemon
                     N, N + 1, Inconnue, Connue));
                 var Args = new global::torbeZo.CronArgsFidelisa { DateRef = new DateTime(2026, 3, 1) };
                 Args.Magasins.Add(N.ToString());
-                string Resultat;
                 try
                 {
-                    Assert.False(LancerFidelisa(Fidelisa, Args, out Resultat));
+                    Assert.False(LancerFidelisa(Fidelisa, Args, out _));
                     // La ligne refusée reste à exporter ; l'autre est envoyée et marquée.
                     Assert.Equal("0|1|25", Scalaire(string.Format("SELECT (SELECT fidelite FROM ligvte WHERE no_ligvte = {0}) || '|' || (SELECT fidelite FROM ligvte WHERE no_ligvte = {1})", N, N + 1)) + "|" + Fidelisa.Cartes[Connue]["points"]);
                 }
